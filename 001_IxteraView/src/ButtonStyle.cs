@@ -1,0 +1,16 @@
+namespace Ixtera.View
+{
+    /// <summary>
+    /// Each member has an explicit number, so reordering members keeps every value unchanged.
+    /// </summary>
+    public enum ButtonStyle
+    {
+        Primary = 0,
+        Secondary = 1,
+        Gold = 2,
+        Danger = 3,
+        Ghost = 4,
+        Round = 5,
+        Go = 6,
+    }
+}

@@ -1,0 +1,330 @@
+using System.Collections;
+using System.Collections.Generic;
+using Ixtera.Sim;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Ixtera.View
+{
+    public sealed partial class WorldView
+    {
+        /// <summary>
+        /// One world grown through the five ages. The capital takes its halls and
+        /// the first works. Each later age then fills out its plots, moves on,
+        /// takes its techs and raises its buildings and its Great Work. Every age
+        /// is shot from two distances and with the realm's sheets. The first age
+        /// also gets a levelled Farm; the later ones get the research bench. The
+        /// battle runs after.
+        /// </summary>
+        private IEnumerator Era()
+        {
+            WorldSession.Speed = 4f;
+            yield return new WaitForSeconds(2f);
+            Realm test = world.RealmOf(Me);
+            int near = world.Players[Me].Capital;
+            // The ring is sorted nearest first, so the Farm search in the first age finds the Farm
+            // closest to the capital.
+            List<int> land = new List<int>();
+            map.Around(near, 6, land);
+            land.Sort((a, b) => map.Distance(a, near) - map.Distance(b, near));
+            foreach (int cell in land)
+            {
+                // Only free, holdable plots are granted, and the capital cell is skipped so its
+                // hall is not handed over again.
+                if (cell != near && map.Holdable(cell) && world.Owner[cell] < 0) world.Grant(Me, cell);
+            }
+            for (int hall = 2; hall <= FieldRows; hall++)
+            {
+                refill();
+                // Population is raised to each hall's requirement before the upgrade, and never
+                // lowered if the realm already holds more.
+                test.Population = Mathf.Max(test.Population, World.HallPopulation[hall]);
+                world.Upgrade(Me, near);
+                Building m = world.Buildings[near];
+                // Setting ReadyMs to the current time finishes the upgrade at once, so the next
+                // pass of the loop builds on a done hall.
+                m.ReadyMs = world.TimeMs; // the test means to look, not to watch
+                world.Buildings[near] = m;
+            }
+            Dirty(near, true, true);
+            yield return new WaitForSeconds(1.5f);
+            // Building 2 appears twice, so two of them are raised.
+            foreach (int def in new int[] { 2, 2, 3, 4, 5, 6, 7, FieldRows })
+                raise(def);
+            for (int era = 1; era <= 5; era++)
+            {
+                if (era >= 2)
+                {
+                    refill();
+                    test.Population = Mathf.Max(test.Population, World.EraPopulationOf[era - 1]);
+                    // Grants repeat until the realm holds the age's plot count.
+                    while (world.Players[Me].Tiles < World.EraPlotsOf[era - 1])
+                    {
+                        int had = world.Players[Me].Tiles;
+                        List<int> far = new List<int>();
+                        map.Around(near, 48, far);
+                        foreach (int cell in far)
+                            if (world.Players[Me].Tiles < World.EraPlotsOf[era - 1] && map.Holdable(cell)
+                                && world.Owner[cell] < 0 && world.CampAt(cell) == null)
+                                world.Grant(Me, cell);
+                        // A pass that grants nothing ends the loop, so running out of free land
+                        // cannot hang the coroutine.
+                        if (world.Players[Me].Tiles == had) break;
+                    }
+                    yield return new WaitForSeconds(FogLiftSeconds);
+                    // The workplaces take the people their works call for, so every
+                    // one of the age's works is on its feet when the shots go.
+                    test.Population = Mathf.Max(test.Population, World.EraPopulationOf[era - 1]);
+                    // Advance returns null when the move succeeds, and a reason otherwise. A
+                    // refusal is logged and the run goes on, so the shots still show what was
+                    // built.
+                    string left = world.Advance(Me);
+                    if (left != null) Debug.Log($"[Ixtera] era test: can't move on to era {era}: {left}");
+                    // Every tech of the age is granted except the one behind its Great Work, which
+                    // the research shot below starts by hand.
+                    foreach (TechDef tech in World.TechDefs)
+                        if (tech.Era == era && tech.Id != World.DefOf(World.GreatWorkOf[era]).Tech)
+                            test.Techs |= 1L << tech.Id;
+                    foreach (BuildingDef def in World.BuildingDefs)
+                        if (def.Era == era && !def.Great) raise(def.Id);
+                    raise(World.GreatWorkOf[era]);
+                }
+                // The wait lets the fog lift over newly held land before the camera moves.
+                yield return new WaitForSeconds(FogLiftSeconds);
+                rig.focus = Pos(near); rig.distance = 11f; rig.Place();
+                yield return new WaitForSeconds(1.5f);
+                Shot($"era-{era}-home");
+                // Each shot is followed by a frame so the capture finishes before the camera or UI
+                // changes.
+                yield return null;
+                rig.distance = 6.5f; rig.Place();
+                yield return new WaitForSeconds(1f);
+                Shot($"era-{era}-close");
+                yield return null;
+                OpenRealm();
+                yield return new WaitForSeconds(2.4f);
+                Shot($"era-{era}-realm");
+                yield return null;
+                CloseRealm();
+                if (era == 1)
+                {
+                    // Level the Farm and shoot its sheet.
+                    yield return new WaitForSeconds(0.5f);
+                    int farm = -1;
+                    foreach (int cell in land)
+                        if (world.Owner[cell] == Me && world.Buildings[cell].Type == 3)
+                        { farm = cell; break; }
+                    if (farm < 0) Debug.Log("[Ixtera] era test: no Farm for the choice shot");
+                    else
+                    {
+                        // Level 1 puts the Farm in its levelled state for the sheet.
+                        Building level = world.Buildings[farm]; level.Level = 1; world.Buildings[farm] = level;
+                        Dirty(farm, true, true);
+                        rig.focus = Pos(farm); rig.distance = 8f; rig.Place();
+                        OpenTile(farm);
+                        yield return new WaitForSeconds(1.5f);
+                        Shot("era-1-farm");
+                        yield return null;
+                        CloseSheet();
+                    }
+                }
+                if (era >= 2)
+                {
+                    yield return new WaitForSeconds(0.5f);
+                    // Research begins, and the bench shows it in progress.
+                    test.Techs &= ~(1L << World.DefOf(World.GreatWorkOf[era]).Tech);
+                    test.Researching = 0;
+                    world.StartResearch(Me, World.DefOf(World.GreatWorkOf[era]).Tech);
+                    OpenResearch();
+                    yield return new WaitForSeconds(2f);
+                    Shot($"era-{era}-research");
+                    yield return null;
+                    CloseResearch();
+                    // The tech is granted again afterwards, and research is cleared, so the next
+                    // age starts from a finished realm.
+                    test.Techs |= 1L << World.DefOf(World.GreatWorkOf[era]).Tech;
+                    test.Researching = 0;
+                }
+                yield return new WaitForSeconds(0.5f);
+            }
+            Debug.Log($"[Ixtera] era test: world done, era {test.Era}, launched {test.Launched}; on to the battle");
+            SceneManager.LoadScene("Battle");
+        }
+
+        /// <summary>
+        /// Stocks the realm, takes the land around the capital and raises its hall
+        /// and first works. It then goes through the five ages, each after the
+        /// first with one new building, announcing each one.
+        /// </summary>
+        private IEnumerator EveryAge(Realm r, int cap)
+        {
+            // Every stock is set so high that no raise or upgrade is refused for cost.
+            for (int i = 0; i < 16; i++) r.Stock[i] = 1000000000L;
+            List<int> near = new List<int>();
+            map.Around(cap, 3, near);
+            foreach (int c in near)
+                if (world.Owner[c] < 0 && map.Holdable(c)) world.Grant(Me, c);
+            // Only up to hall 4 here, unlike the era test, which goes up to FieldRows.
+            for (int hall = 2; hall <= 4; hall++)
+            {
+                r.Population = Mathf.Max(r.Population, World.HallPopulation[hall]);
+                world.Upgrade(Me, cap);
+                Building m = world.Buildings[cap];
+                m.ReadyMs = world.TimeMs;
+                world.Buildings[cap] = m;
+            }
+            yield return new WaitForSeconds(1.5f);
+            foreach (int def in new int[] { 2, 2, 3, 4, 5, 7 })
+                raise(def);
+            rig.focus = Pos(cap); rig.distance = 9f; rig.Place();
+            for (int era = 1; era <= 5; era++)
+            {
+                if (era > 1)
+                {
+                    // The age is set directly and not through Advance, so no plot or population
+                    // rule applies to it.
+                    r.Era = era;
+                    foreach (BuildingDef def in World.BuildingDefs)
+                        if (def.Era == era && !def.Great) { raise(def.Id); break; }
+                    for (int c = 0; c < world.Owner.Length; c++)
+                        if (world.Owner[c] == Me && world.Buildings[c].Type != 0) Dirty(c, false, true);
+                }
+                Say("The " + World.EraNames[era], UiTheme.Gold, null, "castle");
+                // Nine seconds per age leaves time to read each announcement.
+                yield return new WaitForSeconds(9f);
+            }
+            Say("That is every age. Back to the editor when you are done.", UiTheme.You, null, null);
+        }
+
+        /// <summary>
+        /// The land test. The capital's ring is taken and its works put up, and
+        /// each work's sheet is shot with its output logged. The Farm's plot comes
+        /// next, then an ally's and a rival's land around the capital. After that
+        /// come the hovered right bar and a sloped held plot, and then the game quits.
+        /// </summary>
+        private IEnumerator GrowWorld()
+        {
+            yield return new WaitForSeconds(2f);
+            Realm r = world.RealmOf(Me);
+            int cap = world.Players[Me].Capital;
+            Building capital = world.Buildings[cap];
+            // The capital is set straight to the top level without going through upgrades.
+            capital.Level = FieldRows;
+            world.Buildings[cap] = capital;
+            List<int> near = new List<int>();
+            map.Around(cap, 4, near);
+            // Around reaches radius 4, but only plots within 3 are taken. This leaves the outer
+            // band free for the ally and rival grants below.
+            foreach (int c in near) if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 3) world.Grant(Me, c);
+            for (int i = 0; i < 16; i++) r.Stock[i] = 500000L;
+            // Stock 4 is emptied before the works go up and again after the wait, because the
+            // works may have filled it in the meantime.
+            r.Stock[4] = 0;
+            List<(int Plot, string What)> after = new List<(int, string)>();
+            // The shrine is raised first and its plot is kept aside, so it is still shot after the
+            // others.
+            int shrine = Gateway(8, 4, 8);
+            // Four houses are raised without being shot. Only the fifth is added to the list.
+            for (int s = 0; s < 4; s++) Gateway(2, 2 + s, 2);
+            after.Add((Gateway(2, 3, 2), "house"));
+            after.Add((Gateway(3, 1, 3), "farm"));
+            after.Add((Gateway(34, 4, 3), "livestock"));
+            after.Add((Gateway(40, 3, 4), "sawmill"));
+            after.Add((Gateway(42, 2, 5), "steelworks"));
+            after.Add((shrine, "shrine"));
+            after.Add((Gateway(30, 6, 3), "barn"));
+            r.Horses = 14;
+            r.HorsesMid = 4;
+            r.HorsesHigh = 2;
+            r.Population = Mathf.Max(r.Population, 40);
+            yield return new WaitForSeconds(2.5f);
+            r.Stock[4] = 0;
+            foreach ((int plot, string what) in after)
+            {
+                // A negative plot means the building could not be placed, so its shot is skipped.
+                if (plot < 0) continue;
+                rig.focus = Pos(plot); rig.distance = 8f; rig.Place();
+                OpenTile(plot);
+                yield return new WaitForSeconds(FogLiftSeconds);
+                World.PlotOutput output = world.OutputOf(plot);
+                string made = output != null
+                    ? $"staff {output.Staff}/{output.Need}, makes {string.Join(", ", output.Makes.ConvertAll(MakeText))}, idle {output.Idle}"
+                    : "no output";
+                Debug.Log($"[Ixtera] land test: {what} at {plot} opens {sheetKind}; {made}");
+                Shot("land-" + what);
+                yield return null;
+                CloseSheet();
+            }
+            // Index 1 is the Farm, by the order of the adds above.
+            if (after[1].Plot >= 0)
+            {
+                OpenTile(after[1].Plot, true);
+                yield return new WaitForSeconds(FogLiftSeconds);
+                Shot("land-farm-plot");
+                yield return null;
+                CloseSheet();
+            }
+            List<WorldPlayer> others = world.Players.FindAll(isOther);
+            // An ally and a rival need at least two other players, so the whole border, hover and
+            // slope part is skipped otherwise.
+            if (others.Count >= 2)
+            {
+                int friend = others[0].Id;
+                int rival = others[1].Id;
+                // Sharing team 7 makes the first other player an ally, and the second stays a
+                // rival.
+                world.Players[Me].Team = 7;
+                world.Players[friend].Team = 7;
+                List<int> ring = new List<int>();
+                map.Around(cap, 6, ring);
+                int given = 0;
+                foreach (int c in ring)
+                {
+                    if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) >= 4)
+                    {
+                        // Plots at distance 4 to 6 alternate between ally and rival, so both
+                        // border colours show.
+                        world.Grant(given++ % 2 == 0 ? friend : rival, c);
+                        Dirty(c, true, true);
+                    }
+                }
+                // A second redraw pass over the whole ring updates the borders of neighbouring
+                // plots too.
+                foreach (int c in ring) Dirty(c, true, false);
+                rig.focus = Pos(cap); rig.distance = 22f; rig.Place();
+                yield return new WaitForSeconds(1.5f);
+                Shot("land-colours");
+                yield return null;
+                // The first right button has two forms, and the one that is active is used.
+                UiButton button = rightButtons[0].Item1.gameObject.activeInHierarchy ? rightButtons[0].Item1 : rightButtons[0].Item2;
+                HoverName hover = button != null ? button.GetComponent<HoverName>() : null;
+                // Pointer events are faked with a null event data to bring up the hover label for
+                // the shot.
+                if (hover != null) hover.OnPointerEnter(null);
+                yield return new WaitForSeconds(0.5f);
+                Transform label = button != null ? button.transform.Find("Name") : null;
+                string where = label != null
+                    ? ((RectTransform)label).position + " " + ((RectTransform)label).rect.size + " active " + label.gameObject.activeInHierarchy
+                    : "none";
+                Debug.Log($"[Ixtera] land test: hover on {button?.name} active {button?.gameObject.activeInHierarchy}, label {where}");
+                Shot("land-rightbar");
+                yield return null;
+                if (hover != null) hover.OnPointerExit(null);
+                int slope = -1;
+                foreach (int c in ring)
+                    if (world.Owner[c] >= 0 && RampOf(c) >= 0) { slope = c; break; }
+                Debug.Log($"[Ixtera] land test: a sloped held plot {slope}");
+                if (slope >= 0)
+                {
+                    selectedCell = slope;
+                    rig.focus = Pos(slope); rig.distance = 4.5f; rig.Place();
+                    yield return new WaitForSeconds(FogLiftSeconds);
+                    Shot("land-slope");
+                    yield return null;
+                }
+            }
+            Debug.Log("[Ixtera] land test: done");
+            Application.Quit();
+        }
+    }
+}
