@@ -5,6 +5,7 @@ namespace Ixtera.Sim;
 
 public sealed partial class Battle
 {
+#if OLD_TABLES // older copy: Battle.5.cs holds the built one
     /// <summary>Which kind of troop a weather table is for.</summary>
     enum WeatherKind
     {
@@ -14,6 +15,7 @@ public sealed partial class Battle
         /// </summary>
         Ranged, Horse, Foot, Shield, Wild, Other
     }
+#endif
 
     /// <summary>
     /// Runs the passive skills of every living hero once a tick; the order of heroes decides which

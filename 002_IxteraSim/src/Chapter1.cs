@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>The first chapter's places, found on the map around a starting point.</summary>

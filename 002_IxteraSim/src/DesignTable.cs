@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>The empire's patterns, by land and power, weighted among the equals.</summary>

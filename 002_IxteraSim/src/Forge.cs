@@ -1,3 +1,5 @@
+using System;
+
 namespace Ixtera.Sim;
 
 /// <summary>One forge job: a piece, a restudy, an exclusive, a reroll or a merge, and what has been paid for it.</summary>

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>A piece of gear for one of a pawn's three slots, by tier and by the line it suits.</summary>

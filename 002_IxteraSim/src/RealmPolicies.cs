@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>What one of the five slots holds, and how often it has been redrawn.</summary>

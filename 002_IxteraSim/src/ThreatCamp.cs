@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>A camp in the wilds: robbers, pirates off the water, or monsters in a lair.</summary>

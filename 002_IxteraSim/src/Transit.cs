@@ -1,3 +1,5 @@
+using System;
+
 namespace Ixtera.Sim;
 
 /// <summary>Merchants on the road, carrying a trade or a gift.</summary>

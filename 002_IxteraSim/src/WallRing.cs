@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixtera.Sim;
 
 /// <summary>A defensive wall around one cell: the cells inside, the edges it runs along, its gates and its broken stretches.</summary>

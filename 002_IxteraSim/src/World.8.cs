@@ -6,6 +6,7 @@ namespace Ixtera.Sim
 {
     public sealed partial class World
     {
+#if OLD_TABLES // older copy: World.GodBonus.cs holds the built one
         /// <summary>What a plot makes and burns an hour, and the figures behind it.</summary>
         public sealed class PlotOutput
         {
@@ -14,6 +15,7 @@ namespace Ixtera.Sim
             public readonly List<(int res, int perHour)> Makes = new List<(int, int)>();
             public readonly List<(int res, int perHour)> Burns = new List<(int, int)>();
         }
+#endif
 
         public PlotOutput OutputOf(int cell)
         {
