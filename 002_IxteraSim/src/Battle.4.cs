@@ -32,7 +32,7 @@ public sealed partial class Battle
     // Stun-immune fighters shrug stuns off; heroes, wall guards and knights can't be charmed.
     private bool Refuses(Fighter f, BuffKind kind)
         => kind == BuffKind.Stun ? f.Buffs is not null && HasBuff(f, BuffKind.StunImmune)
-         : kind == BuffKind.Charm && (f.Hero is not null || f.OnWall || f.Def.Type == PawnType.Knight);
+         : kind == BuffKind.Charm && (f.Hero is not null || f.OnWall || f.Def.Type == PawnType.Peltast);
 
     public bool Charmed(Fighter f) => f.Buffs is not null && HasBuff(f, BuffKind.Charm);
 
@@ -84,7 +84,7 @@ public sealed partial class Battle
         int landing = -1;
         foreach (int cell in LineFrom(f.Cell, throughCell, length))
         {
-            if (TerrainOf(cell) == T.Wall) break;
+            if (TerrainOf(cell) == Blocked) break;
             int o = occupant[cell];
             // An occupant of -1 marks a free cell. The landing spot is the last free cell seen
             // before a wall or the end of the line.
@@ -270,7 +270,7 @@ public sealed partial class Battle
         for (int k = 0; k < 6; k++)
         {
             int n = Grid.Neighbors[f.Cell * 6 + k];
-            if (n >= 0 && TerrainOf(n) == T.Wall) return true;
+            if (n >= 0 && TerrainOf(n) == Blocked) return true;
         }
         return false;
     }

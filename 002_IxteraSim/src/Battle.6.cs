@@ -241,6 +241,21 @@ namespace Ixtera.Sim
 			return null;
 		}
 
+		// A named skill's amount, per thousand, at the strength its rank gives.
+		int Scale(int sc, int x) => x * sc / HitRageMs;
+
+		// A skill blow of pct per thousand of the striker's attack; the dead are passed over.
+		void Hit(Fighter f, Fighter e, int pct, bool ranged)
+		{
+			if (e != null && !e.Dead) SkillHit(f, e, AttackerDamage(f, e, pct), ranged);
+		}
+
+		// The leap of a charge: onto the free cell beside the mark, chosen when the skill was aimed.
+		void Crash(Fighter f)
+		{
+			if (f.TargetCell >= 0 && f.TargetCell != f.Cell && occupant[f.TargetCell] == -1) MoveTo(f, f.TargetCell);
+		}
+
 		bool LandNamed(Fighter f, int skill, int rank, ref int centre, ref int radius)
 		{
 			var sc = HeroKit.GetSkill(skill).At(rank);
@@ -462,9 +477,9 @@ namespace Ixtera.Sim
 				{
 					var ground = EnemiesWithin(f.Cell, f.Def.Range, f.Camp);
 				    ground.RemoveAll(e => e.OnWall);
-				    // Targets are ordered by the firer's range affinity for each target's range
-				    // slot, highest first.
-				    ground.Sort((a, b) => f.RangeAff[b.Def.RangeSlot].CompareTo(f.RangeAff[a.Def.RangeSlot]));
+				    // Targets are ordered by how much the firer's hits count against each
+				    // target's kind (CounterFactor), highest first.
+				    ground.Sort((a, b) => CounterFactor(f, b).CompareTo(CounterFactor(f, a)));
 				    var shells = new List<Fighter>();
 				    for (int i = 0; i < 5 && ground.Count > 0; i++)
 				        shells.Add(ground[i % ground.Count]);
@@ -512,7 +527,7 @@ namespace Ixtera.Sim
 				{
 					var ground = EnemiesWithin(f.Cell, f.Def.Range, f.Camp);
 					ground.RemoveAll(e => e.OnWall);
-					ground.Sort((a, b) => f.RangeAff[b.Def.RangeSlot].CompareTo(f.RangeAff[a.Def.RangeSlot]));
+					ground.Sort((a, b) => CounterFactor(f, b).CompareTo(CounterFactor(f, a)));
 					var shells = new List<Fighter>();
 					for (int i = 0; i < 4 && ground.Count > 0; i++)
 						shells.Add(ground[i % ground.Count]);

@@ -77,6 +77,6 @@ public sealed class BuildingDef
     /// <summary>
     /// Extra outputs as (resource id, per-level rates), in the same 3-level layout as Rate.
     /// </summary>
-    public (int, int[])[] AlsoMakes = [];
-    public (int, int[])[] AlsoUses = [];
+    public (int Good, int[] Rate)[] AlsoMakes = [];
+    public (int Good, int[] Rate)[] AlsoUses = [];
 }

@@ -17,11 +17,12 @@ namespace Ixtera.Sim {
     public bool Wild;
     public FormationHold Hold;         // the held-land formation
     // The persisted force: `Wounded`/`Seconds`/`Thirds` are (def, level) pairs, `Gears` are per-piece loadouts.
-    public List<(PawnDef, int)> Wounded, Seconds, Thirds;
-    public List<(PawnDef, int[])> Gears;
+    public List<(PawnDef Def, int HitPerit)> Wounded;
+    public List<(PawnDef Base, int Kind)> Seconds, Thirds;
+    public List<(PawnDef Base, int[] Slots)> Gears;
     public PawnDef CarrierDef;
     public bool CarrierGiven;
-    public List<(PawnDef, int)> Xps;   // piece -> xp to start at
+    public List<(PawnDef Base, int Stage)> Xps;   // piece -> xp to start at
     public int HpPct = 100;            // the hero's current HP at battle start, as a % of max
     /// <summary>
     /// A null priority falls back to index order.

@@ -20,6 +20,9 @@ public sealed class FormationHold
     /// <summary>Hold until somebody reaches the formation.</summary>
     public const int UntilContact = 4;
 
+    /// <summary>A shaped arrival: it keeps its shape until it meets the enemy.</summary>
+    public const int Shape = UntilContact;
+
     /// <summary>Names for each mode, by its number.</summary>
     public static readonly string[] ModeNames =
     {

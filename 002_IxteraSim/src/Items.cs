@@ -174,7 +174,7 @@ namespace Ixtera.Sim
 
         /// <summary>The id of blueprint `blueprint` at study `study` (ceiling
         /// MaxStudy), raised by `gem` (NoGem, Diamond, Emerald).</summary>
-        public static int PieceId(int blueprint, int study, int gem)
+        public static int PieceId(int blueprint, int study = 0, int gem = 0)
         {
             // Study takes the tens digit and the gem the units digit. Blueprint 3 at study 5 with
             // an Emerald gives 100000 + 300 + 50 + 2 = 100352.

@@ -12,7 +12,7 @@ namespace Ixtera.Sim
         {
             // Only shape formations with stored places use this path; returning false lets the
             // caller place the army the ordinary way.
-            if (a.Formation != FormationKind.Shape || a.Places == null) return false;
+            if (a.Formation != FormCustom || a.Places == null) return false;
             var shape = ShapeOf(a, out Hex anchor);
             int radius = b.Grid.Radius;
             var send = new List<PawnDef>();
@@ -75,7 +75,7 @@ namespace Ixtera.Sim
         /// zone for this edge and field.
         /// </summary>
         private bool GreenFree(Battle b, int cell, int edge, string field)
-            => b.OccupantOf(cell) == -1 && b.TerrainOf(cell) != TerrainKind.Water
+            => b.OccupantOf(cell) == -1 && b.TerrainOf(cell) != Battle.Blocked
                 && FormationZones.InZone(b.Grid.Cells[cell], true, edge, b.Grid.Radius, field);
 
         // The spot with the most free cells for the shape; ties go to the one nearest the anchor.
@@ -367,7 +367,7 @@ namespace Ixtera.Sim
             // refused forge costs nothing.
             Pay(r, cost);
             // Paid keeps the exact cost on the job.
-            QueueForge(player, r, new ForgeJob { Kind = ForgeJob.ExclusiveKind, Slot = slot, Paid = cost });
+            QueueForge(player, r, new ForgeJob { Kind = ForgeJob.Exclusive, Slot = slot, Paid = cost });
             return null;
         }
         public static int ForgeSecondsOf(int entry)
@@ -380,7 +380,7 @@ namespace Ixtera.Sim
         {
             // The Armoury policy cuts the time by its percentage, with a floor of 100 ms. For
             // example, 120 s at 25 gives 90000 ms.
-            return Math.Max(100, ForgeSecondsOf(entry) * 1000 * (100 - PolicyValue(player, Policy.Armoury)) / 100);
+            return Math.Max(100, ForgeSecondsOf(entry) * 1000 * (100 - PolicyValue(player, Policies.QuickStudy)) / 100);
         }
         private void ForgedExclusive(Realm r, int slot)
         {
@@ -622,14 +622,14 @@ namespace Ixtera.Sim
                 bool close = cap == 2;
                 // Only forest within six steps goes to the land list. Open ground is used only
                 // when it is right at the border.
-                if (Map.Type[c] == TerrainKind.Forest && cap <= 6)
+                if (Map.Type[c] == Land.Wood && cap <= 6)
                     (close ? closeForest : land).Add(c);
                 else if (close)
                     closeOpen.Add(c);
                 for (int d = 0; d < 6; d++)
                 {
                     int w = Map.Neighbor(c, d);
-                    if (w >= 0 && (Map.Type[w] == TerrainKind.Sea || Map.Type[w] == TerrainKind.Lake)
+                    if (w >= 0 && (Map.Type[w] == Land.Sea || Map.Type[w] == Land.Lake)
                         && ShipAt(w) == null) { (close ? closeCoast : coast).Add((c, w)); break; }
                 }
             }
@@ -640,10 +640,10 @@ namespace Ixtera.Sim
             if (closeForest.Count > 0) land = closeForest;
             else if (closeOpen.Count > 0) land = closeOpen;
             // Boats are chosen when there is coast and either no land or a coin flip says so.
-            if (kind == 0) kind = coast.Count > 0 && (land.Count == 0 || Rand(2) == 0) ? ThreatCamp.Boat : ThreatCamp.Robbers;
+            if (kind == 0) kind = coast.Count > 0 && (land.Count == 0 || Rand(2) == 0) ? ThreatCamp.Pirates : ThreatCamp.Robbers;
             int camp;
             int ship = -1;
-            if (kind == ThreatCamp.Boat && coast.Count > 0)
+            if (kind == ThreatCamp.Pirates && coast.Count > 0)
             {
                 (int c, int w) = coast[Rand(coast.Count)];
                 camp = c; ship = w;
@@ -657,7 +657,7 @@ namespace Ixtera.Sim
             int level = Math.Min(5, 1 + beaten / 2 + (r != null ? StageOf(r.HallLevel) - 1 : 0));
             var t = new ThreatCamp { Id = nextCampId++, Cell = camp, Kind = kind, Target = player,
                 Level = level, Ship = ship, NextRaidMs = TimeMs + FirstRaidMs };
-            int[] band = kind == ThreatCamp.Boat ? PirateBand : RobberBand;
+            int[] band = kind == ThreatCamp.Pirates ? PirateBand : RobberBand;
             int soldiers = BandSize(level);
             // Falls back to the level-1 pawn when no old pawn exists for that level.
             for (int i = 0; i < soldiers; i++) t.Band.Add(PawnTable.Old(band[i % band.Length], Math.Min(level, 5)) ?? PawnTable.Get(band[i % band.Length], 1));
@@ -668,7 +668,7 @@ namespace Ixtera.Sim
             // The report names the place.
             string at = "(" + Map.Col(camp) + ", " + Map.Row(camp) + ")";
             Reports.Add(new BattleReport { Cell = camp, WinnerPlayer = -1, Threat = true, Players = new[] { player },
-                Text = kind == ThreatCamp.Boat ? "Pirates have landed on the " + (Map.Type[ship] == TerrainKind.Lake ? "lake shore" : "coast") + " at " + at + "! They will raid your land."
+                Text = kind == ThreatCamp.Pirates ? "Pirates have landed on the " + (Map.Type[ship] == Land.Lake ? "lake shore" : "coast") + " at " + at + "! They will raid your land."
                     : "Robbers have made camp in the forest at " + at + "! They will raid your land." });
             return t;
         }
@@ -760,7 +760,7 @@ namespace Ixtera.Sim
             {
                 // Takes level + 1 villagers, but always leaves at least one.
                 captives = Math.Max(0, Math.Min(1 + camp.Level, r.Population - 1));
-                int tribute = PolicyValue(camp.Target, Policy.Tribute);
+                int tribute = PolicyValue(camp.Target, Policies.Watchmen);
                 // Tribute of 10 or more halves the captives, 7–9 quarters them, and any lower
                 // positive value takes none.
                 if (tribute > 0) captives = tribute >= 10 ? captives / 2 : tribute >= 7 ? captives / 4 : 0;

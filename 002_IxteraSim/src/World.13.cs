@@ -193,7 +193,7 @@ namespace Ixtera.Sim
                 {
                     for (int i = 1; i < d.Troops.Length; i += 2)
                     {
-                        if (PawnTable.Get(d.Troops[i], 1)?.Type == (int)UnitType.Commander)
+                        if (PawnTable.Get(d.Troops[i], 1)?.Type == PawnType.Hero)
                         {
                             continue;
                         }
@@ -350,7 +350,7 @@ namespace Ixtera.Sim
                 return "its weapon comes with its job: train it at the Drill Ground, or give it a second weapon";
             }
             PawnDef want = PawnTable.Get(kind, 1);
-            if (want == null || want.Type != now.Type || want.Type == (int)UnitType.Commander)
+            if (want == null || want.Type != now.Type || want.Type == PawnType.Hero)
             {
                 return "not a weapon for this unit";
             }
@@ -656,13 +656,13 @@ namespace Ixtera.Sim
                 switch (a.Formation)
                 {
                     case 3: // march: riders up front, cavalry, slingers and the commander at the back
-                        r = a.Troops[i].Mounted ? 0 : type == (int)UnitType.Cavalry || type == (int)UnitType.Slinger || type == (int)UnitType.Commander ? 2 : 1;
+                        r = a.Troops[i].Mounted ? 0 : type == PawnType.Sowar || type == PawnType.Archer || type == PawnType.Hero ? 2 : 1;
                         break;
                     case 4: // column: cavalry leading, the commander last
-                        r = type == (int)UnitType.Commander ? 2 : type == (int)UnitType.Cavalry ? 0 : 1;
+                        r = type == PawnType.Hero ? 2 : type == PawnType.Sowar ? 0 : 1;
                         break;
                     default: // line: pikemen in front, cavalry, slingers and the commander rearmost
-                        r = type == (int)UnitType.Pikeman ? 0 : type == (int)UnitType.Cavalry || type == (int)UnitType.Slinger || type == (int)UnitType.Commander ? 2 : 1;
+                        r = type == PawnType.Pikeman ? 0 : type == PawnType.Sowar || type == PawnType.Archer || type == PawnType.Hero ? 2 : 1;
                         break;
                 }
                 rank[r].Add(i);

@@ -261,7 +261,7 @@ public sealed partial class World {
     /// BuildingDefs; if PadDefs reads BuildingDefs, moving it above would run it while BuildingDefs
     /// is still null.
     /// </summary>
-    static readonly BuildingDef[] defsPadded = PadDefs();
+    static readonly bool defsPadded = PadDefs();
 
     /// <summary>
     /// Indexed by stage, not hall level. Stage 1 to 4 is Village to Capital, and the hall help maps

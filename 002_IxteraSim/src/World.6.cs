@@ -309,7 +309,7 @@ public sealed partial class World
         // 80.
         int chance = Math.Max(10, Math.Min(80, 30 + (r.Happiness - 50) / 2));                       // the contentment makes the draw, 10 to 80 in a hundred
         if (Rand(100) >= chance) return;
-        int room = Math.Min(r.Housing - r.Population, 1 + Math.Max(0, Map.Level[cell]));             // no more people than the housing and the land have room for
+        int room = Math.Min(r.Housing - r.Population, 1 + Math.Max(0, (int)Map.Level[cell]));             // no more people than the housing and the land have room for
         if (room <= 0) return;
         r.Population += room; Migrations.Add((player, cell, room));
     }

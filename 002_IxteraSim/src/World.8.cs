@@ -815,7 +815,7 @@ namespace Ixtera.Sim
             if (r.HireQueue.Count == 1) r.HireReadyMs = TimeMs + AltarJobSeconds(player, 0) * 1000;
         }
 
-        private string QueueHire(int player, int heroId, HeroLoadout named, int what)
+        private string QueueHire(int player, int heroId, HeroLoadout named = null, int what = 0)
         {
             Realm r = RealmOf(player);
             // The queue holds at most 3 hires.

@@ -880,7 +880,7 @@ namespace Ixtera.Sim
         /// <summary>How many builders a realm has: by its Village Hall's level, and what policies add.</summary>
         public int Builders(int player)
         {
-            return HallBuilders[RealmOf(player)?.HallLevel ?? 1] + PolicyValue(player, Pol.ExtraBuilders);
+            return HallBuilders[RealmOf(player)?.HallLevel ?? 1] + PolicyValue(player, Policies.HarmonizedSteps);
         }
 
         /// <summary>The buildings whose levels run to twenty, each level costing its base cost again.</summary>
@@ -897,7 +897,7 @@ namespace Ixtera.Sim
         public int MaxCountOf(int player, BuildingDef d)
         {
             // A policy adds to the count of buildings a realm may have more than one of.
-            return d.MaxCount >= 2 && d.Id != Walls && !IsWallPiece(d.Id) && !IsSpecialTwo(d.Id) ? d.MaxCount + PolicyValue(player, Pol.ShrineCount) : d.MaxCount;
+            return d.MaxCount >= 2 && d.Id != Walls && !IsWallPiece(d.Id) && !IsSpecialTwo(d.Id) ? d.MaxCount + PolicyValue(player, Policies.ExquisiteArchitecture) : d.MaxCount;
         }
 
         /// <summary>
@@ -909,7 +909,7 @@ namespace Ixtera.Sim
             // The walls policy's discount, given on the wall pieces.
             var cost = CostOf(type, level);
             // The rebate is a percentage and rounds down. With a 15% cut, 130 stone becomes 110.
-            int cut = IsWallPiece(type) ? PolicyValue(player, Pol.WallsDiscount) : 0;
+            int cut = IsWallPiece(type) ? PolicyValue(player, Policies.ImminentVictory) : 0;
             if (cut > 0) for (int i = 0; i < cost.Length; i++) cost[i] = cost[i] * (100 - cut) / 100;
             return cost;
         }
@@ -921,21 +921,21 @@ namespace Ixtera.Sim
             // Times are reduced in whole percents. For example, 100 s with a 10% discount becomes
             // 90 s. A wall upgrade with a 15% walls discount loses another 15 * 4 / 3 = 20%,
             // giving 72 s.
-            ms = ms * (100 - PolicyValue(player, Pol.BuildTimeDiscount)) / 100;
-            if (upgrade && IsWallPiece(type)) ms = ms * (100 - PolicyValue(player, Pol.WallsDiscount) * 4 / 3) / 100;
+            ms = ms * (100 - PolicyValue(player, Policies.IndustrialRevolution)) / 100;
+            if (upgrade && IsWallPiece(type)) ms = ms * (100 - PolicyValue(player, Policies.ImminentVictory) * 4 / 3) / 100;
             return ms;
         }
 
         /// <summary>How long the Barracks takes over one recruit: a policy can speed it.</summary>
         public int RecruitMsOf(int player)
         {
-            return RecruitMs * (100 - PolicyValue(player, Pol.RecruitTimeDiscount)) / 100;
+            return RecruitMs * (100 - PolicyValue(player, Policies.WarriorsMindset)) / 100;
         }
 
         /// <summary>How many of a recruiting order a realm's free recruits pay for.</summary>
         public int FreeRecruits(int player, int count)
         {
-            return Math.Min(count, FreeLeft(player, Pol.FreeRecruits));
+            return Math.Min(count, FreeLeft(player, Policies.MercenaryLord));
         }
 
         /// <summary>
@@ -1081,7 +1081,7 @@ namespace Ixtera.Sim
             var r = RealmOf(player);
             int free = FreeRecruits(player, count);
             Pay(r, RecruitCost(player, pawnId, count - free));
-            for (int i = 0; i < free; i++) UseFree(player, Pol.FreeRecruits);
+            for (int i = 0; i < free; i++) UseFree(player, Policies.MercenaryLord);
             // The timer starts only when the queue was empty. Otherwise the recruit in front keeps
             // its own timer.
             if (r.Training.Count == 0) r.TrainReadyMs = TimeMs + RecruitMsOf(player);
