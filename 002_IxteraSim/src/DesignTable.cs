@@ -58,6 +58,9 @@ public sealed class DesignTable
         return null;
     }
 
+    /// <summary>A table with no patterns yet.</summary>
+    public static DesignTable Default() => new();
+
     /// <summary>The Map holds its terrain; its plan belongs here.</summary>
     public FieldPlan For(WorldMap map, int cell) => EntryFor(cell, map.Type[cell], map.Level[cell])?.Plan;
 }

@@ -165,6 +165,83 @@ namespace Ixtera.Sim
         private int[] stampOf;
         private int stamp;
 
+        // Who is in the world and what they hold.
+        public readonly List<WorldPlayer> Players = new List<WorldPlayer>();
+        public readonly List<WorldArmy> Armies = new List<WorldArmy>();
+        public readonly List<Realm> Realms = new List<Realm>();     // by player; null for one without a realm
+        public readonly List<WorldBattle> Battles = new List<WorldBattle>();
+        public readonly List<ThreatCamp> Camps = new List<ThreatCamp>();
+        public readonly List<WeatherFront> Fronts = new List<WeatherFront>();
+        public readonly List<WallRing> Rings = new List<WallRing>();
+        public readonly List<TradeOrder> Orders = new List<TradeOrder>();
+        public readonly List<Transit> Transits = new List<Transit>();
+        public readonly List<int> Decrees = new List<int>();
+        public readonly List<int> FallenCapitals = new List<int>();
+        public readonly List<(int, int, long)> Masons = new List<(int, int, long)>();   // (wall edge key, owner, when mended)
+        public readonly Dictionary<int, List<PawnDef>> StoryGarrisons = new Dictionary<int, List<PawnDef>>();
+        public readonly Dictionary<string, int> StoryPlaces = new Dictionary<string, int>();
+        public ZoneTable FormationZones = new ZoneTable();
+
+        // What happened, for the players to be told.
+        public readonly List<BattleReport> Reports = new List<BattleReport>();
+        public readonly List<XpGain> XpGains = new List<XpGain>();
+        public readonly List<(int Player, int Cell, int Count)> Migrations = new List<(int, int, int)>();   // cell -1: drawn by happiness
+        // Cells whose building, camp, fog (for the watcher) or ruler changed.
+        public readonly List<int> BuildingChanges = new List<int>(), CampChanges = new List<int>(), FogChanges = new List<int>(), OwnerChanges = new List<int>();
+
+        // The world's settings, saved with it.
+        public int StepMs = 5000;                                  // a march step on open ground
+        public int CapitalTruceMs = 30 * 60 * 1000;                // a new capital's truce
+        public int TowerId = 7001, TowerLevel = 1, CityGuard;      // every capital's tower, and the guard all capitals have
+        public bool PvE = true;                                    // nobody attacks a player's land
+        public bool Threats = true, WeatherOn = true;
+        public int ThreatFirstMs = 60 * 60 * 1000, ThreatEveryMs = 60 * 60 * 1000, MaxCamps = 2;
+        public int FirstRaidMs = 5 * 60 * 1000, RaidEveryMs = 5 * 60 * 1000;
+        public int WindDir, WindSpeed;                             // tenths of a degree; tiles a minute
+
+        private int nextArmyId = 1, nextBattleId = 1, nextCampId = 1, nextFrontId = 1, nextTradeId = 1;   // 0 means none
+        private long nextEconomyMs, policyClockMs;
+        private int ringsReadySeen;
+        private int wilds = -1;                                    // the outlaws' player, once there is one
+        private uint weatherRng;
+        private int windX, windY, windDirTarget, windSpeedTarget;
+        private readonly List<int> buildingCells = new List<int>();
+        private readonly List<int> around = new List<int>();       // a shared buffer for Map.Around
+        private readonly Dictionary<int, int> campsBeaten = new Dictionary<int, int>();
+        private readonly Dictionary<int, long> nextThreatMs = new Dictionary<int, long>(), lastRaidMs = new Dictionary<int, long>();
+        private readonly Dictionary<long, (WallRing, int)> wallEdges = new Dictionary<long, (WallRing, int)>();   // cell * 6 + side -> (ring, edge)
+
+        /// <summary>A world on a map, with nobody in it yet; the seed starts its random streams.</summary>
+        public World(WorldMap map, uint seed)
+        {
+            Map = map;
+            Owner = new int[map.Count];
+            for (int i = 0; i < Owner.Length; i++) Owner[i] = -1;
+            // A zero state would keep xorshift at zero.
+            rng = seed == 0 ? 1 : seed;
+            weatherRng = rng;
+        }
+
+        /// <summary>A new player, with no land yet: they see nothing until they hold something.</summary>
+        public WorldPlayer AddPlayer(string name, bool bot)
+        {
+            var p = new WorldPlayer { Id = Players.Count, Name = name, Bot = bot, Seeing = new short[Map.Count], Seen = new byte[Map.Count] };
+            Players.Add(p);
+            return p;
+        }
+
+        /// <summary>The world's own draw, 0 to n - 1, from the seeded stream (xorshift 13, 17, 5).</summary>
+        private int Rand(int n)
+        {
+            rng ^= rng << 13;
+            rng ^= rng >> 17;
+            rng ^= rng << 5;
+            return (int)(rng % (uint)Math.Max(1, n));
+        }
+
+        /// <summary>The middle cell of the map.</summary>
+        public int Centre => Map.Height / 2 * Map.Width + Map.Width / 2;
+
         public const int FullHealth = 1000;
         private long nextHealMs;
 
@@ -236,6 +313,7 @@ namespace Ixtera.Sim
 #endif
 
         private DesignTable designs = DesignTable.Default();
+        public DesignTable Designs { get => designs; set => designs = value; }
 
         public const int DoorMaxLevel = 5;
 #if OLD_TABLES // older copy: World.14.cs holds the built one
@@ -618,6 +696,19 @@ namespace Ixtera.Sim
             if (b.Type != 0 && !had) buildingCells.Add(cell);
             if (b.Type == 0 && had) buildingCells.Remove(cell);
             BuildingChanges.Add(cell);
+        }
+
+        /// <summary>The cells a player holds, in cell order; kept until the next change of ruler.</summary>
+        public List<int> OwnedCells(int player)
+        {
+            if (ownedCache == null) ownedCache = new Dictionary<int, List<int>>();
+            if (!ownedCache.TryGetValue(player, out List<int> cells))
+            {
+                cells = new List<int>();
+                for (int i = 0; i < Owner.Length; i++) if (Owner[i] == player) cells.Add(i);
+                ownedCache[player] = cells;
+            }
+            return cells;
         }
 
         public int CountOf(int player, int type)
