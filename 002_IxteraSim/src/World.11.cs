@@ -497,6 +497,65 @@ namespace Ixtera.Sim
             return null;
         }
 
+        // Whether one of the cell's neighbours is the player's own.
+        public bool Borders(int player, int cell)
+        {
+            for (int d = 0; d < 6; d++) { int n = Map.Neighbor(cell, d); if (n >= 0 && Owner[n] == player) return true; }
+            return false;
+        }
+
+        // A cell passes to a player: the old ruler loses it and its sight, the new one gains both.
+        internal void Claim(WorldPlayer p, int cell)
+        {
+            int was = Owner[cell];
+            if (was == p.Id) return;
+            if (was >= 0) { Players[was].Tiles--; AddVision(Players[was], cell, VisionLand, -1); }
+            Owner[cell] = p.Id;
+            p.Tiles++;
+            AddVision(p, cell, VisionLand, 1);
+            OwnerChanges.Add(cell);
+            ownedCache = null;
+        }
+
+        // A capital set down for a player without one (a fall or a new start): the free cells round
+        // it are claimed, the realm begins again from its Village Hall, and the truce starts.
+        private void PlaceCapital(WorldPlayer p, int cell)
+        {
+            p.Capital = cell;
+            Map.Around(cell, StartReach, around);
+            foreach (int c in new List<int>(around))
+                if (Owner[c] < 0 || Owner[c] == p.Id) Claim(p, c);
+            AddVision(p, cell, VisionCapital, 1);
+            FoundRealm(p);
+            p.TruceUntilMs = TimeMs + CapitalTruceMs;
+        }
+
+        // Sight over the cells within r of a cell, added (+1) or taken back (-1). A cell seen for
+        // the first time is marked seen; for the watching player every change of fog is recorded.
+        public void AddVision(WorldPlayer p, int cell, int r, int delta)
+        {
+            Map.Around(cell, r, around);
+            foreach (int c in around)
+            {
+                bool saw = p.Seeing[c] > 0;
+                p.Seeing[c] = (short)(p.Seeing[c] + delta);
+                bool fog = saw != (p.Seeing[c] > 0);
+                if (p.Seeing[c] > 0 && p.Seen[c] == 0) { p.Seen[c] = 1; fog = true; }
+                if (fog && p.Id == Watcher) FogChanges.Add(c);
+            }
+        }
+
+        // A save from before sight was kept: every player's sight is worked out again from their
+        // land, capital and armies, and the camps set against them.
+        private void RebuildVision()
+        {
+            foreach (WorldPlayer p in Players) Array.Clear(p.Seeing, 0, p.Seeing.Length);
+            for (int c = 0; c < Owner.Length; c++) if (Owner[c] >= 0) AddVision(Players[Owner[c]], c, VisionLand, 1);
+            foreach (WorldPlayer p in Players) if (p.Capital >= 0) AddVision(p, p.Capital, VisionCapital, 1);
+            foreach (WorldArmy a in Armies) AddVision(Players[a.Owner], a.Cell, VisionArmy, 1);
+            foreach (ThreatCamp c in Camps) if (c.Target >= 0 && c.Target < Players.Count) AddVision(Players[c.Target], c.Cell, CampSight, 1);
+        }
+
         // The realm that holds the outlaws' armies.
         public int Wilds { get { return wilds; } }
 

@@ -1188,6 +1188,21 @@ namespace Ixtera.Sim
             return -1;
         }
 
+        /// <summary>The castle door's level: the one being raised counts once it is done.</summary>
+        public int DoorLevel(int player)
+        {
+            Realm r = RealmOf(player);
+            if (r == null) return 1;
+            int level = TimeMs < r.DoorReadyMs ? r.DoorLevel - 1 : r.DoorLevel;
+            return System.Math.Max(1, System.Math.Min(DoorMaxLevel, level));
+        }
+
+        /// <summary>The castle door's strength from the tower's: raised by the door's level and the Iron-Bound Door policy, in percent.</summary>
+        public int DoorHp(int owner, int hp)
+        {
+            return hp * (100 + DoorBonus[DoorLevel(owner)] + PolicyValue(owner, Policies.IronBoundDoor)) / 100;
+        }
+
         /// <summary>Getting harder with the realm's hall: a wall edge stands 5 times a gate. A ring that is not closed stands at half a gate's strength on every edge.</summary>
         public int WallHp(WallRing ring, int edge)
         {

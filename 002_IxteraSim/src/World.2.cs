@@ -202,6 +202,38 @@ namespace Ixtera.Sim
             return null;
         }
 
+        /// <summary>Sets an army marching to a cell along the best way there: null when it goes,
+        /// else why it can't.</summary>
+        public string Send(WorldArmy a, int cell)
+        {
+            if (a.BattleId != 0) return "it is fighting";
+            if (cell == a.Cell) return "it is already there";
+            if (!OnMap(cell) || !Map.Passable(cell)) return "that land cannot be crossed";
+            List<int> path = FindPath(a.Cell, cell, 200000, a.Owner);
+            if (path == null) return "there is no way there";
+            a.Path.Clear();
+            a.Path.AddRange(path);
+            a.Target = cell;
+            a.MarchFrom = a.Cell;
+            a.MarchStartMs = TimeMs;
+            a.StepStartMs = TimeMs;
+            a.StepMs = StepCost(path[0], a);
+            return null;
+        }
+
+        /// <summary>How long an army takes to step onto a cell: its own fixed pace if it has one,
+        /// else the world's, half again on heavy ground (as FindPath weighs it), less what its
+        /// owner's marching policies take off.</summary>
+        public int StepCost(int cell, WorldArmy a)
+        {
+            if (a.FixedStepMs > 0) return a.FixedStepMs;
+            int ms = StepMs * (Map.Type[cell] == 9 || Map.Type[cell] == 2 ? 3 : 2) / 2;
+            // "x% faster": the pace is divided by 100 + x.
+            int faster = PolicyValue(a.Owner, Policies.RapidMarch)
+                + (Owner[cell] == a.Owner ? PolicyValue(a.Owner, Policies.EmergencyRelief) : 0);
+            return Math.Max(1, ms * 100 / (100 + faster));
+        }
+
         // What each unit in a force stands at: out of 1000. A force with no list is whole.
         public static int HealthOf(WorldArmy a, int unit)
         {

@@ -106,6 +106,33 @@ namespace Ixtera.Sim
                 MigrantsFrom(p.Id, cell);
         }
 
+        /// <summary>A garrison beaten on its own ground leaves its treasure to the winner: gold by
+        /// the plot's level, as a camp's, raised by the winner's bounty policy.</summary>
+        private void Plunder(int winner, int cell)
+        {
+            Realm r = RealmOf(winner);
+            if (r == null) return;
+            int gold = 20 * Math.Max(1, (int)Map.Level[cell]) * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100;
+            r.Stock[Res.Gold] += gold * 1000L;
+        }
+
+        /// <summary>The formation zone a fight on a cell is laid out by: a capital's, a wall's, the
+        /// design standing on the cell, or else its land's (farmland, forest, quarry, open).</summary>
+        public string ZoneFieldOf(int cell, bool siege, bool wall)
+        {
+            if (siege) return ZoneTable.Capital;
+            if (wall) return ZoneTable.Wall;
+            var design = designs?.EntryFor(cell, Map.Type[cell], Map.Level[cell]);
+            if (design != null) return ZoneTable.Design(design.Id);
+            switch (Map.Type[cell])
+            {
+                case Land.Crop: return ZoneTable.Farm;
+                case Land.Wood: return ZoneTable.Forest;
+                case Land.Stone: return ZoneTable.Quarry;
+                default: return ZoneTable.Open;
+            }
+        }
+
         private void Open(int cell, WorldArmy attacker, int from, List<WorldArmy> defenders, List<PawnDef> garrison)
         {
             // Rand(int.MaxValue) + 1 keeps the seed from ever being 0.

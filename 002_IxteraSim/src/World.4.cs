@@ -589,6 +589,12 @@ namespace Ixtera.Sim
             return out_;
         }
 
+        /// <summary>Ground a capital can stand on: free land that can be held, with no camp,
+        ///  story garrison or battle on it and no camp near.</summary>
+        private bool GoodSeat(int cell)
+            => Map.Holdable(cell) && Owner[cell] < 0 && CampAt(cell) == null && !StoryGarrisons.ContainsKey(cell)
+            && BattleAt(cell) == null && FarFromCamps(cell);
+
         private bool NobodyWithin(int cell, int radius)
         {
             var cells = new System.Collections.Generic.List<int>();
@@ -788,6 +794,40 @@ namespace Ixtera.Sim
             if (r == null || index < 0 || index >= r.Wounded.Count) return "no such wounded unit";
             r.Wounded.RemoveAt(index);
             return null;
+        }
+
+        /// <summary>The Clinic's save: each realm's wounded, its heal queue and the queue's timer.</summary>
+        private void WriteClinic(System.IO.BinaryWriter w)
+        {
+            foreach (Realm r in Realms) if (r != null)
+            {
+                w.Write(r.Wounded.Count);
+                foreach (WoundedUnit u in r.Wounded) { WriteDef(w, u.Unit); w.Write(u.Xp); w.Write(u.Heavy); }
+                w.Write(r.HealQueue.Count);
+                foreach (HealJob j in r.HealQueue)
+                {
+                    WriteDef(w, j.Unit.Unit); w.Write(j.Unit.Xp); w.Write(j.Unit.Heavy);
+                    w.Write(j.Army); IntArray(w, j.Paid);
+                }
+                w.Write(r.HealReadyMs);
+            }
+        }
+
+        /// <summary>Read in the order WriteClinic writes.</summary>
+        private void ReadClinic(System.IO.BinaryReader rd)
+        {
+            foreach (Realm r in Realms) if (r != null)
+            {
+                int n = rd.ReadInt32();
+                for (int i = 0; i < n; i++) r.Wounded.Add(new WoundedUnit { Unit = ReadDef(rd), Xp = rd.ReadInt32(), Heavy = rd.ReadBoolean() });
+                n = rd.ReadInt32();
+                for (int i = 0; i < n; i++)
+                {
+                    var u = new WoundedUnit { Unit = ReadDef(rd), Xp = rd.ReadInt32(), Heavy = rd.ReadBoolean() };
+                    r.HealQueue.Add(new HealJob { Unit = u, Army = rd.ReadInt32(), Paid = ReadIntArray(rd) ?? new int[0] });
+                }
+                r.HealReadyMs = ReadTime(rd);
+            }
         }
     }
 }

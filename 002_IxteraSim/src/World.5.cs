@@ -39,6 +39,55 @@ namespace Ixtera.Sim
             return null;
         }
 
+        // How many job slots are open at a Barracks level.
+        public static int JobSlotsOpenAt(int level)
+        {
+            int n = 0;
+            for (int i = 0; i < JobSlotLevels.Length; i++) if (level >= JobSlotLevels[i]) n++;
+            return n;
+        }
+
+        // What a job slot deals: slots 1 and 3 melee jobs, slots 2 and 4 ranged jobs, the rest any job.
+        public static int JobSlotKind(int slot)
+        {
+            return slot == 0 || slot == 2 ? MeleeJobs : slot == 1 || slot == 3 ? RangedJobs : AnyJobs;
+        }
+
+        // The first open job slot without a job, or -1 when every open slot has one.
+        public int NextJobSlot(int player)
+        {
+            Realm r = RealmOf(player);
+            if (r == null) return -1;
+            int open = JobSlotsOpenAt(BarracksLevel(player));
+            for (int i = 0; i < open; i++) if (i >= r.JobSlots.Count || r.JobSlots[i].Picked == 0) return i;
+            return -1;
+        }
+
+        // Up to three jobs of the slot's kind, drawn at random among those the realm doesn't have;
+        // a job that needs research is dealt only once it is researched.
+        private int[] DealJobs(int player, int slot)
+        {
+            Realm r = RealmOf(player);
+            int kind = JobSlotKind(slot);
+            var pool = new List<int>();
+            foreach (int basic in Jobs.Basics)
+            {
+                // The Barbarian (31xx) and Knight (32xx) lines fight up close; Rangers and Mages from afar.
+                bool melee = basic / 100 == 31 || basic / 100 == 32;
+                if ((kind == MeleeJobs && !melee) || (kind == RangedJobs && melee)) continue;
+                foreach (int job in Jobs.JobsOf(basic))
+                    if (!r.Unlocked.Contains(job) && (Jobs.TechFor(job) == 0 || HasTech(player, Jobs.TechFor(job)))) pool.Add(job);
+            }
+            var @out = new List<int>();
+            while (@out.Count < 3 && pool.Count > 0)
+            {
+                int i = Rand(pool.Count);
+                @out.Add(pool[i]);
+                pool.RemoveAt(i);
+            }
+            return @out.ToArray();
+        }
+
         // The drill yard's save: job slots, the drill queue and its timer.
         private void WriteDrill(System.IO.BinaryWriter w)
         {

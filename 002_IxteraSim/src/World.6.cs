@@ -302,6 +302,8 @@ public sealed partial class World
         if (r.Happiness > 50 && !r.Starving && r.Population < r.Housing && Rand(100) < r.Happiness - 50) { int n = Math.Min(r.Housing - r.Population, Flow(r)); r.Population += n; Migrations.Add((pi, -1, n)); }
         else if (r.Happiness < 40 && r.Happiness >= 30 && r.Population > 1 && Rand(100) < (40 - r.Happiness) * 3) r.Population--;
     }
+    /// <summary>How many happy people move in at once: one, and one more for each ten points of happiness above 50.</summary>
+    static int Flow(Realm r) => 1 + Math.Max(0, r.Happiness - 50) / 10;
     /// <summary>Newcomers from a cell just gained: by the realm's happiness, a chance that some move in, up to the free housing and the cell's level plus one.</summary>
     void MigrantsFrom(int player, int cell) {
         var r = RealmOf(player); if (r == null || IsWild(player) || r.Population >= r.Housing) return;
@@ -359,6 +361,24 @@ public sealed partial class World
     public static int[] TrainCost(int level) => Res.Of(40 * level, 0, 0, 80 * level);
     /// <summary>An Altar job's seconds.</summary>
     public static int TrainSeconds(int level) => 30 * level;
+    /// <summary>An Altar job's seconds at the Drill Ground, for this realm: less its level's discount, then the drill policy's.</summary>
+    public int HeroTrainSeconds(int player, int level) =>
+        Math.Max(1, TrainSeconds(level) * (100 - DrillDiscount(DrillLevel(player))) / 100 * (100 - PolicyValue(player, Policies.Perseverance)) / 100);
+    /// <summary>Why a troop's hero can't be queued to train a level, or null when it can.</summary>
+    public string? CanTrainHero(int player, WorldArmy? a)
+    {
+        var r = RealmOf(player);
+        if (r == null || a == null || a.Owner != player) return "not your troop";
+        if (a.Hero == null) return "that troop has no hero";
+        if (DrillLevel(player) == 0) return "build a Drill Ground first";
+        if (!AtHome(a)) return "heroes train at home";
+        int lv = HeroKit.LevelFor(a.Hero.Xp);
+        if (lv >= HeroKit.MaxLevel) return $"already the top level ({HeroKit.MaxLevel})";
+        foreach (var o in r.DrillQueue) if (o.Army == a.Id && o.Unit < 0) return "the hero is in the queue already";
+        int room = WorkQueueMax + PolicyValue(player, Policies.TalentsGathering);
+        if (r.DrillQueue.Count >= room) return $"the Drill Ground's queue is full ({room})";
+        return Afford(r, TrainCost(lv));
+    }
     /// <summary>Why the Altar can't do anything just now, or null when it can.</summary>
     string? AltarWhy(int player) => AltarLevel(player) > 0 ? null : "build an Altar of Heroes first";
     /// <summary>Recalls a fallen hero into the Altar's queue, their levels kept.</summary>

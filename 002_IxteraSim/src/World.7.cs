@@ -356,6 +356,35 @@ namespace Ixtera.Sim
       return level;
     }
 
+    /// <summary>The top level units train to at a Drill Ground level: half of it, at least 1
+    /// (level 1 up to Drill Ground 3, level 10 at 20); none without a Drill Ground.</summary>
+    public static int TrainCap(int level)
+    {
+      return level <= 0 ? 0 : Math.Max(1, Math.Min(DrillTop, level) / 2);
+    }
+
+    /// <summary>The time a Drill Ground, Altar, Clinic or Blacksmith takes off its jobs, in
+    /// percent: none at level 1, rising evenly to 40 at level 20.</summary>
+    public static int DrillDiscount(int level)
+    {
+      return level <= 1 ? 0 : ((Math.Min(DrillTop, level) - 1) * 40 + 9) / 19;
+    }
+
+    /// <summary>A unit moved to another troop: its drill orders go with it, and those of the
+    /// units behind it in the old troop move up one.</summary>
+    private void DrillMoved(int player, int fromArmy, int unit, int toArmy, int toUnit)
+    {
+      Realm r = RealmOf(player);
+      if (r == null) return;
+      foreach (DrillOrder o in r.DrillQueue)
+      {
+        // A hero's order (unit -1) stays with its troop.
+        if (o.Army != fromArmy || o.Unit < 0) continue;
+        if (o.Unit == unit) { o.Army = toArmy; o.Unit = toUnit; }
+        else if (o.Unit > unit) o.Unit--;
+      }
+    }
+
     public int JobSlots(int player)
     {
       return JobSlotsOpenAt(BarracksLevel(player));

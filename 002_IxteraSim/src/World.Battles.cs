@@ -236,6 +236,9 @@ namespace Ixtera.Sim {
     // finishing becomes visible.
     if(ready!=ringsReadySeen) { ringsReadySeen=ready; RecomputeWalls(); }
   }
+  /// <summary>Which half turn a point lies in, for the angle sort: 0 for angles from 0 up to
+  /// (not including) 180 degrees, 1 for the rest.</summary>
+  private static int eg(long x,long y) { return y<0 || (y==0 && x<0) ? 1 : 0; }
   private void Flat(int cell,out long x,out long y)
   {
     int col=Map.Col(cell),row=Map.Row(cell);
