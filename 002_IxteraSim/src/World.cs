@@ -197,7 +197,7 @@ namespace Ixtera.Sim
         public bool Threats = true, WeatherOn = true;
         public int ThreatFirstMs = 60 * 60 * 1000, ThreatEveryMs = 60 * 60 * 1000, MaxCamps = 2;
         public int FirstRaidMs = 5 * 60 * 1000, RaidEveryMs = 5 * 60 * 1000;
-        public int WindDir, WindSpeed;                             // tenths of a degree; tiles a minute
+        public int WindDir, WindSpeed;                             // tenths of a degree; tiles a second (SetWind)
 
         private int nextArmyId = 1, nextBattleId = 1, nextCampId = 1, nextFrontId = 1, nextTradeId = 1;   // 0 means none
         private long nextEconomyMs, policyClockMs;
