@@ -8,7 +8,9 @@ namespace Ixtera.View
 {
     public sealed partial class BattleView : MonoBehaviour
     {
+#if WALLTOP_IN_BATTLEVIEW_8 // wallTop is built from its copy in BattleView.12.cs
         private float wallTop;                 // how far a fighter on the wall stands above the ground
+#endif
 
         /// <summary>A flat ring on the ground, from the inner to the outer radius.</summary>
         private static UnityEngine.Mesh RingMesh(float inner, float outer)

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using Ixtera.Sim;
-using Ixtera.Sim.Chapter1;
+using static Ixtera.Sim.Chapter1;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

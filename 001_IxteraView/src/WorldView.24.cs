@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Ixtera.Sim;
-using CrowdLibrary;
+using static Ixtera.View.CrowdLibrary;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -8,7 +8,7 @@ namespace Ixtera.View {
     public sealed partial class WorldView : MonoBehaviour {
         /// <summary>The arms test path: walks through the arms-path features end to
         ///  end, screenshotting each.</summary>
-        IEnumerator ArmsTest() {
+        IEnumerator ArmsShots() {
             // Doubled speed shortens the waits between screens.
             WorldSession.Speed = 2f;
             yield return new WaitForSeconds(2f);

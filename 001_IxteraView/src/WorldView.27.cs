@@ -122,7 +122,7 @@ namespace Ixtera.View
         /// <summary>Troop walk-through: grants land and buildings around the capital, fills the
         ///  player's army, drills, equips and arranges it, visits the forge and the drill
         ///  ground, then marches on a bordering plot and opens the battle that follows.</summary>
-        IEnumerator TroopTest()
+        IEnumerator TroopShots()
         {
             // Speed is doubled so that the march to the plot takes less time.
             WorldSession.Speed = 2f;

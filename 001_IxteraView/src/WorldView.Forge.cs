@@ -48,12 +48,12 @@ public sealed partial class WorldView
         // forward over a changing index list would skip entries.
         for (int i = forgeBody.childCount - 1; i >= 0; i--) Destroy(forgeBody.GetChild(i).gameObject);
 
-        SetText(TopLeft(Spawn("Label_Tapered_01_Yellow", forgeBody), 610f, 26f, 420f, 62f), "BLACKSMITH");
-        Pressable(TopLeft(Spawn("Button_Close_Circle_01", forgeBody), 1504f, 26f, 103f, 105f), CloseForgeCard);
+        SetText(Gui.TopLeft(Spawn("Label_Tapered_01_Yellow", forgeBody), 610f, 26f, 420f, 62f), "BLACKSMITH");
+        Pressable(Gui.TopLeft(Spawn("Button_Close_Circle_01", forgeBody), 1504f, 26f, 103f, 105f), CloseForgeCard);
 
         if (level == 0)
         {
-            TopLeft(Text(forgeBody, "Build a Blacksmith (on any plot of yours) to unlock blueprints and forge weapons and gear.", 30f, GuiPro.Ink, TextAlignmentOptions.Center).rectTransform, 60f, 300f, 1520f, 60f);
+            Gui.TopLeft(Text(forgeBody, "Build a Blacksmith (on any plot of yours) to unlock blueprints and forge weapons and gear.", 30f, GuiPro.Ink, TextAlignmentOptions.Center).rectTransform, 60f, 300f, 1520f, 60f);
             return;
         }
 
@@ -67,13 +67,13 @@ public sealed partial class WorldView
         string jobsText = mine.ForgeJobs.Count > 0 ? $"queue {mine.ForgeJobs.Count}/{10}, the next in {Mathf.Max(0f, (mine.ForgeReadyMs - world.TimeMs + 999) / 1000)} s" : $"queue 0/{10}";
         int weaponSlots = world.WeaponSlots(Me);
         int drill = World.DrillDiscount(level);
-        TopLeft(Text(forgeBody, $"Level {level}  ·  blueprints {slotsUsed}/{slotsOpen}  ·  {jobsText}  ·  {weaponSlots} weapon slot{(weaponSlots == 1 ? "" : "s")} a unit{(drill > 0 ? $"  ·  {drill}% quicker" : "")}  ·  Diamonds {mine.Gems[1]}, Emeralds {mine.Gems[2]}", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center).rectTransform, 60f, 100f, 1520f, 40f);
+        Gui.TopLeft(Text(forgeBody, $"Level {level}  ·  blueprints {slotsUsed}/{slotsOpen}  ·  {jobsText}  ·  {weaponSlots} weapon slot{(weaponSlots == 1 ? "" : "s")} a unit{(drill > 0 ? $"  ·  {drill}% quicker" : "")}  ·  Diamonds {mine.Gems[1]}, Emeralds {mine.Gems[2]}", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center).rectTransform, 60f, 100f, 1520f, 40f);
 
         string[] tabLabels = { "Blueprints", "Forge", "Inventory" };
         for (int i = 0; i < tabLabels.Length; i++)
         {
             int tab = i;
-            RectTransform tile = TopLeft(Spawn(i == forgeTab ? "Button_02_Blue" : "Button_02_Yellow", forgeBody), 430f + i * 264, UnitCardH - 4f, 252f, 64f);
+            RectTransform tile = Gui.TopLeft(Spawn(i == forgeTab ? "Button_02_Blue" : "Button_02_Yellow", forgeBody), 430f + i * 264, UnitCardH - 4f, 252f, 64f);
             string label = tabLabels[i];
             if (i == 0 && world.NextSmithSlot(Me) >= 0) label += " (pick!)";
             SetText(tile, label);
@@ -88,7 +88,7 @@ public sealed partial class WorldView
             BuildingDef def = World.DefOf(28);
             if (level < def.MaxLevel)
             {
-                RectTransform upg = TopLeft(Spawn("Button_02_Green", forgeBody), 60f, UnitCardH - 4f, 300f, 64f);
+                RectTransform upg = Gui.TopLeft(Spawn("Button_02_Green", forgeBody), 60f, UnitCardH - 4f, 300f, 64f);
                 SetText(upg, $"Upgrade to {level + 1}");
                 string blocked = world.CanUpgrade(Me, smithCell);
                 UiButton u = Pressable(upg, () =>
@@ -103,9 +103,9 @@ public sealed partial class WorldView
                 // message; null means the upgrade is allowed.
                 Enable(u, blocked == null, blocked);
                 u.Cost = world.CostOf(28, level + 1);
-                TopLeft(Text(forgeBody, $"Level {level + 1}: {Gives(def, level + 1)}  ·  {CostText(world.CostOf(28, level + 1))}", 18f, UiTheme.You, TextAlignmentOptions.Center).rectTransform, 60f, 212f, 1520f, 24f);
+                Gui.TopLeft(Text(forgeBody, $"Level {level + 1}: {Gives(def, level + 1)}  ·  {CostText(world.CostOf(28, level + 1))}", 18f, UiTheme.You, TextAlignmentOptions.Center).rectTransform, 60f, 212f, 1520f, 24f);
             }
-            RectTransform gate = TopLeft(Spawn("Button_02_Yellow", forgeBody), 1280f, UnitCardH - 4f, 300f, 64f);
+            RectTransform gate = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1280f, UnitCardH - 4f, 300f, 64f);
             SetText(gate, "The plot");
             Pressable(gate, () => { CloseForgeCard(); OpenTile(smithCell, true); });
         }
@@ -126,7 +126,7 @@ public sealed partial class WorldView
             SmithSlot ss = r.SmithSlots[slot];
             bool exclusive = World.IsExclusiveSlot(slot);
             string intro = exclusive ? $"Exclusive slot (level {World.SmithSlotLevels[slot]}): a job's own weapon, only for that job (the jobs you unlocked at the Barracks)" : $"Slot {slot + 1} (level {World.SmithSlotLevels[slot]}): pick one blueprint, for good";
-            TopLeft(Text(forgeBody, intro, 26f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 60f, top, width, 36f);
+            Gui.TopLeft(Text(forgeBody, intro, 26f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 60f, top, width, 36f);
             // At most three offer cards are drawn, since each is 416 wide inside a 1,520 row that
             // also holds the reset button.
             int count = Mathf.Min(ss.Offer.Length, 3);
@@ -137,12 +137,12 @@ public sealed partial class WorldView
                 // so bp stays null for them and every bp use is guarded by !exclusive.
                 Items.Blueprint bp = exclusive ? null : Items.Get(id);
                 string name = exclusive ? Exclusives.Name(id) : bp?.Name ?? "?";
-                RectTransform card = TopLeft(Block(forgeBody, GuiPro.Cream, "Offer").rectTransform, 60f + i * 416f, top + 44f, 400f, 150f);
-                TopLeft(Picture(card, exclusive ? ItemIcon(id) : BlueprintIcon(bp), 56f).rectTransform, 10f, 12f, 56f, 56f);
-                TopLeft(Text(card, name, 26f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 8f, 314f, 34f);
+                RectTransform card = Gui.TopLeft(Block(forgeBody, GuiPro.Cream, "Offer").rectTransform, 60f + i * 416f, top + 44f, 400f, 150f);
+                Gui.TopLeft(Picture(card, exclusive ? ItemIcon(id) : BlueprintIcon(bp), 56f).rectTransform, 10f, 12f, 56f, 56f);
+                Gui.TopLeft(Text(card, name, 26f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 8f, 314f, 34f);
                 string use = exclusive ? $"only for {PawnTable.Get(id, 1)?.Name}s" : $"{Items.KindNames[bp.Kind]}, tier {bp.Tier}: {BlueprintStats(bp, 0, 0, true)}\nforge: {CostText(bp.Cost)}";
                 TextMeshProUGUI useText = Text(card, use, 19f, GuiPro.InkSoft, TextAlignmentOptions.Left);
-                TopLeft(useText.rectTransform, 76f, 44f, 314f, 100f);
+                Gui.TopLeft(useText.rectTransform, 76f, 44f, 314f, 100f);
                 useText.enableAutoSizing = true; useText.fontSizeMin = 13f; useText.fontSizeMax = 19f;
                 Pressable(card, () => AskPopup.Show("Unlock for good?", $"<b>{name}</b> in slot {slot + 1} ({(exclusive ? "exclusive" : "normal")}).\n\nYou can't swap it: it only changes if your capital falls and your realm starts again on another plot, or the match is reset." + (exclusive ? "" : "\n\nYou can still restudy it: 8 times, each raising its stats to their top."), $"Unlock {name}", () =>
                 {
@@ -152,7 +152,7 @@ public sealed partial class WorldView
                 }, "Cancel"));
             }
             bool paid = world.SmithResetIsPaid(Me, slot);
-            RectTransform reset = TopLeft(Spawn("Button_02_Yellow", forgeBody), 1308f, top + 70f, 240f, 96f);
+            RectTransform reset = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1308f, top + 70f, 240f, 96f);
             TextMeshProUGUI rIcon = SetText(reset, paid ? $"Reset\n{30} Coins" : "Free Reset");
             if (rIcon != null) { rIcon.enableAutoSizing = true; rIcon.fontSizeMin = 18f; rIcon.fontSizeMax = 30f; }
             UiButton rUi = Pressable(reset, () =>
@@ -179,7 +179,7 @@ public sealed partial class WorldView
             string note = slot >= 0 && World.IsExclusiveSlot(slot) ? "The exclusive slot deals the jobs you unlocked: pick a job at the Barracks first." :
                           slot >= 0 ? "Dealing the next blueprints..." :
                           nextOpen > 0 ? $"Every open slot has its blueprint. The next slot opens at Blacksmith level {nextOpen}: upgrade it on the map." : $"All {World.SmithSlotLevels.Length} slots have their blueprints.";
-            TopLeft(Text(forgeBody, note, 26f, GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 60f, top, width, 40f);
+            Gui.TopLeft(Text(forgeBody, note, 26f, GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 60f, top, width, 40f);
             top += 56f;
         }
         // Five tiles share the width after 40 px of gaps. For example, (1520 − 40) / 5 = 296 px
@@ -195,12 +195,12 @@ public sealed partial class WorldView
             int picked = i < r.SmithSlots.Count ? r.SmithSlots[i].Picked : 0;
             bool open = level >= World.SmithSlotLevels[i];
             Color cream = picked != 0 ? exclusive ? new Color(1f, 0.88f, 0.6f) : GuiPro.Cream : open ? new Color(0.85f, 0.95f, 0.8f) : GuiPro.SandDark;
-            RectTransform tileRect = TopLeft(Block(forgeBody, cream, "Slot").rectTransform, left, y, tile, 94f);
-            TopLeft(Text(tileRect, $"Lv.{World.SmithSlotLevels[i]}{(exclusive ? "  exclusive" : "")}", 18f, exclusive ? UiTheme.Warn : GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 10f, 4f, tile - 20f, 24f);
+            RectTransform tileRect = Gui.TopLeft(Block(forgeBody, cream, "Slot").rectTransform, left, y, tile, 94f);
+            Gui.TopLeft(Text(tileRect, $"Lv.{World.SmithSlotLevels[i]}{(exclusive ? "  exclusive" : "")}", 18f, exclusive ? UiTheme.Warn : GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 10f, 4f, tile - 20f, 24f);
             TextMeshProUGUI nameText = Text(tileRect, picked != 0 ? exclusive ? Exclusives.Name(picked) : Items.Get(picked)?.Name ?? "?" : open ? "to pick" : "shut", 21f, picked != 0 ? GuiPro.Ink : GuiPro.InkSoft, TextAlignmentOptions.Left);
-            TopLeft(nameText.rectTransform, 10f, 28f, tile - 20f, 34f);
+            Gui.TopLeft(nameText.rectTransform, 10f, 28f, tile - 20f, 34f);
             nameText.enableAutoSizing = true; nameText.fontSizeMin = 13f; nameText.fontSizeMax = 21f;
-            if (picked != 0 && !exclusive) TopLeft(Text(tileRect, Stars(r.SmithSlots[i].Study), 18f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 10f, 62f, tile - 20f, 26f);
+            if (picked != 0 && !exclusive) Gui.TopLeft(Text(tileRect, Stars(r.SmithSlots[i].Study), 18f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 10f, 62f, tile - 20f, 26f);
         }
     }
 
@@ -224,7 +224,7 @@ public sealed partial class WorldView
                             : $"{(job.Gem != 0 ? Items.GemNames[job.Gem] + " " : "")}{bp?.Name}";
                 // Only the head of the queue is timed; the later jobs wait behind it.
                 if (i == 0) line += $"  {Mathf.Max(0f, (r.ForgeReadyMs - world.TimeMs + 999) / 1000)} s";
-                RectTransform tile = TopLeft(Spawn(i == 0 ? "Button_02_Green" : "Button_02_Yellow", forgeBody), x, top, 178f, 54f);
+                RectTransform tile = Gui.TopLeft(Spawn(i == 0 ? "Button_02_Green" : "Button_02_Yellow", forgeBody), x, top, 178f, 54f);
                 TextMeshProUGUI t = SetText(tile, line + "  ×");
                 if (t != null) { t.enableAutoSizing = true; t.fontSizeMin = 11f; t.fontSizeMax = 17f; }
                 Pressable(tile, () =>
@@ -252,27 +252,27 @@ public sealed partial class WorldView
             if (y > 810f) break;
             row++;
             int at = i;
-            RectTransform card = TopLeft(Block(forgeBody, GuiPro.Cream, "Blueprint").rectTransform, 60f, y, width, 84f);
+            RectTransform card = Gui.TopLeft(Block(forgeBody, GuiPro.Cream, "Blueprint").rectTransform, 60f, y, width, 84f);
             if (World.IsExclusiveSlot(i))
             {
                 Ui.Size(card, width, Slot, -1);
                 // An exclusive row takes an extra row step, since its card is resized taller than
                 // the 92 px stride.
                 row++;
-                TopLeft(Picture(card, ItemIcon(ss.Picked), 56f).rectTransform, 10f, 14f, 56f, 56f);
-                TopLeft(Text(card, $"{Exclusives.Name(ss.Picked)}  {Stars(ss.Study)}  <size=18>(exclusive, only for {PawnTable.Get(ss.Picked, 1)?.Name}s)</size>", 24f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 4f, width - 140f, 34f);
+                Gui.TopLeft(Picture(card, ItemIcon(ss.Picked), 56f).rectTransform, 10f, 14f, 56f, 56f);
+                Gui.TopLeft(Text(card, $"{Exclusives.Name(ss.Picked)}  {Stars(ss.Study)}  <size=18>(exclusive, only for {PawnTable.Get(ss.Picked, 1)?.Name}s)</size>", 24f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 4f, width - 140f, 34f);
                 (Items.Stat basic, int floor, int ceiling) = SmithExclusives.Basic(ss.Picked);
                 List<string> lines = new() { Items.StatText(basic, SmithExclusives.BasicAt(ss.Picked, ss.Study)), SmithExclusives.FixedText(ss.Picked, ss.Study) };
                 if (ss.Extra >= 0) lines.Add("extra: " + Items.StatText(SmithExclusives.Extras[ss.Extra].Item1, SmithExclusives.Extras[ss.Extra].Item2));
                 else lines.Add($"extra effect at Blacksmith Lv.{8}");
                 foreach (int piece in new[] { ss.Merge1, ss.Merge2 }) if (piece != 0) lines.Add($"merged: {Items.Name(piece)} ({Items.StudyOf(piece)}/8)");
                 TextMeshProUGUI eff = Text(card, string.Join("  ·  ", lines) + $"\nforge {CostText(World.ExclusiveForgeCost(i))}, {world.ForgeTime(Me, World.ExclusiveForgeSeconds(i))} s", 18f, GuiPro.InkSoft, TextAlignmentOptions.Left);
-                TopLeft(eff.rectTransform, 76f, 38f, width - 90f, 46f);
+                Gui.TopLeft(eff.rectTransform, 76f, 38f, width - 90f, 46f);
                 eff.enableAutoSizing = true; eff.fontSizeMin = 12f; eff.fontSizeMax = 18f;
                 float left = 76f;
                 void Act(string sprite, string text, string blocked, int[] price, Command command, float size)
                 {
-                    RectTransform b = TopLeft(Spawn(sprite, card), left, 10f, size - 10f, 64f);
+                    RectTransform b = Gui.TopLeft(Spawn(sprite, card), left, 10f, size - 10f, 64f);
                     SetText(b, text);
                     UiButton u = Pressable(b, () => Issue(command));
                     if (price != null) u.Cost = price;
@@ -298,7 +298,7 @@ public sealed partial class WorldView
                     if (piece == null || piece.Kind != 0 || left > width - 340f) continue;
                     Act("Button_02_Green", $"Merge {charge + 1}: {piece.Name}", world.CanMerge(Me, i, j, charge), null, new Command { Kind = CommandKind.Merge, A = at, B = j, C = charge }, 200f);
                 }
-                RectTransform forge = TopLeft(Spawn("Button_02_Green", card), width - 180f, 10f, 166f, 64f);
+                RectTransform forge = Gui.TopLeft(Spawn("Button_02_Green", card), width - 180f, 10f, 166f, 64f);
                 SetText(forge, "Forge");
                 UiButton mc = Pressable(forge, () => StartExclusiveCraft(at));
                 mc.Cost = World.ExclusiveForgeCost(i);
@@ -310,15 +310,15 @@ public sealed partial class WorldView
             // A picked id not known to Items leaves an empty card with no controls, but it still
             // uses up its row.
             if (bp == null) continue;
-            TopLeft(Picture(card, BlueprintIcon(bp), 56f).rectTransform, 10f, 14f, 56f, 56f);
-            TopLeft(Text(card, $"{bp.Name}  {Stars(ss.Study)}", 24f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 4f, 520f, 34f);
+            Gui.TopLeft(Picture(card, BlueprintIcon(bp), 56f).rectTransform, 10f, 14f, 56f, 56f);
+            Gui.TopLeft(Text(card, $"{bp.Name}  {Stars(ss.Study)}", 24f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 4f, 520f, 34f);
             TextMeshProUGUI stats = Text(card, $"{BlueprintStats(bp, ss.Study, 0, false)}  ·  forge {CostText(bp.Cost)}, {world.ForgeTime(Me, bp.Seconds)} s  ·  in store {StoreOf(r, bp.Id)}", 18f, GuiPro.InkSoft, TextAlignmentOptions.Left);
-            TopLeft(stats.rectTransform, 76f, 40f, width - 760f, 40f);
+            Gui.TopLeft(stats.rectTransform, 76f, 40f, width - 760f, 40f);
             stats.enableAutoSizing = true; stats.fontSizeMin = 12f; stats.fontSizeMax = 18f;
             float right = width - 670f;
             void Tap(string sprite, string text, string blocked, int[] price, System.Action onClick, float size)
             {
-                RectTransform b = TopLeft(Spawn(sprite, card), right, 10f, size - 10f, 64f);
+                RectTransform b = Gui.TopLeft(Spawn(sprite, card), right, 10f, size - 10f, 64f);
                 SetText(b, text);
                 UiButton u = Pressable(b, onClick);
                 if (price != null) u.Cost = price;
@@ -339,7 +339,7 @@ public sealed partial class WorldView
         }
         // Row is still 0 only when no slot has a pick, so the hint appears just for a realm with
         // nothing picked.
-        if (row == 0) TopLeft(Text(forgeBody, "Nothing to forge yet: pick a blueprint in the Blueprints tab first. The jobs' own weapons need no forging.", 28f, GuiPro.Ink, TextAlignmentOptions.Center).rectTransform, 60f, top + 60f, width, 80f);
+        if (row == 0) Gui.TopLeft(Text(forgeBody, "Nothing to forge yet: pick a blueprint in the Blueprints tab first. The jobs' own weapons need no forging.", 28f, GuiPro.Ink, TextAlignmentOptions.Center).rectTransform, 60f, top + 60f, width, 80f);
     }
 
     private static int StoreOf(Realm r, int blueprint)
