@@ -214,6 +214,9 @@ namespace UnityEngine
             if (mb.enabled && !mb.destroyed && mb.gameObject.activeInHierarchy && !mb.enabledCalled) Enable(mb);
         }
 
+        // A copied behaviour joins the loop; it wakes when its tree does.
+        internal static void Adopt(MonoBehaviour mb) => behaviours.Add(mb);
+
         // An instantiated tree comes alive as a whole.
         internal static void Activate(GameObject go)
         {
@@ -316,13 +319,20 @@ namespace UnityEngine
 
         // ---- messages ----
 
+        // A script's message by name: one taking no argument, else (for SendMessage) one taking one.
         internal static MethodInfo Method(Type type, string name)
         {
             if (methods.TryGetValue((type, name), out var m)) return m;
+            MethodInfo one = null;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && m == null; t = t.BaseType)
                 foreach (var candidate in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (candidate.Name == name && candidate.GetParameters().Length <= 1) { m = candidate; break; }
-            return methods[(type, name)] = m;
+                {
+                    if (candidate.Name != name) continue;
+                    int n = candidate.GetParameters().Length;
+                    if (n == 0) { m = candidate; break; }
+                    if (n == 1) one ??= candidate;
+                }
+            return methods[(type, name)] = m ?? one;
         }
 
         // Calls a message if the script has it; what it throws is logged, as the engine does.

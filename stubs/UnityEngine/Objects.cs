@@ -274,6 +274,7 @@ namespace UnityEngine
                 copy.Attach(go);
                 copy.Cloned(c);
                 go.components.Add(copy);
+                if (copy is MonoBehaviour mb) Engine.Adopt(mb);
                 map[c] = copy;
             }
             foreach (var child in m_transform.children)
