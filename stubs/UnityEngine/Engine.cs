@@ -168,6 +168,11 @@ namespace UnityEngine
         static void RunInitializers(bool beforeScene)
         {
             var mine = typeof(Engine).Assembly.GetName().Name;
+            // The program's own references too, which may not be loaded before their first use.
+            var entry = Assembly.GetEntryAssembly();
+            if (entry != null)
+                foreach (var name in entry.GetReferencedAssemblies())
+                    try { Assembly.Load(name); } catch (Exception e) when (e is IOException || e is BadImageFormatException) { }
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
                 if (asm != typeof(Engine).Assembly && Array.TrueForAll(asm.GetReferencedAssemblies(), r => r.Name != mine)) continue;
