@@ -53,8 +53,6 @@ namespace UnityEngine
         public static void Run(bool readStandardInput = true)
         {
             if (readStandardInput) ReadStandardInput();
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            long frames = 0;
             while (!QuitRequested)
             {
                 if (TakeCommand(out var line))
@@ -64,28 +62,27 @@ namespace UnityEngine
                     if (QuitRequested) break;
                 }
                 RunFrame();
-                frames++;
-                if (Paced)
-                {
-                    var ahead = frames * FrameTime - clock.Elapsed.TotalSeconds;
-                    if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
-                }
+                Pace();
             }
             Shutdown();
         }
 
         public static void RunFrames(int count)
         {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            for (int i = 0; i < count && !QuitRequested; i++)
-            {
-                RunFrame();
-                if (Paced)
-                {
-                    var ahead = (i + 1) * FrameTime - clock.Elapsed.TotalSeconds;
-                    if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
-                }
-            }
+            for (int i = 0; i < count && !QuitRequested; i++) { RunFrame(); Pace(); }
+        }
+
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        static double due;
+
+        // Waits out the rest of the frame's 1/60 s; a loop that fell behind starts afresh.
+        static void Pace()
+        {
+            if (!Paced) return;
+            double now = clock.Elapsed.TotalSeconds;
+            if (due < now - 0.25) due = now;
+            due += FrameTime;
+            if (due > now) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(due - now));
         }
 
         /// <summary>One frame: scene swap, input, Start, Update, Invoke and coroutines,
@@ -120,8 +117,9 @@ namespace UnityEngine
 
             Each("LateUpdate");
             UI.Layout.RebuildAll();
-            ImGui.Frame();
+            ImGui.Begin();
             Each("OnGUI");
+            ImGui.End();
             ResumeCoroutines(true);
 
             foreach (var d in doomed.ToArray())
@@ -198,11 +196,6 @@ namespace UnityEngine
         // Every component of type T on an active object.
         internal static IEnumerable<T> Live<T>() where T : Object
         {
-            if (typeof(T) == typeof(GameObject))
-            {
-                foreach (var go in objects.ToArray()) if (go.activeInHierarchy) yield return (T)(Object)go;
-                yield break;
-            }
             foreach (var go in objects.ToArray())
             {
                 if (go.destroyed || !go.activeInHierarchy) continue;
@@ -507,7 +500,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, WebGLPlayer = 17, Android = 11 }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
 
     public static class Application
     {
@@ -544,7 +537,7 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write("[exception] " + exception);
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute

@@ -85,28 +85,29 @@ namespace UnityEngine
     internal static class ImGui
     {
         internal enum Kind { Label, Button, Toggle }
+        internal static List<(Kind kind, string text, bool enabled, int depth)> Shown = new List<(Kind, string, bool, int)>();
+        static List<(Kind, string, bool, int)> building = new List<(Kind, string, bool, int)>();
         static int depth;
-        internal static List<(Kind kind, string text, bool enabled)> Shown = new List<(Kind, string, bool)>();
-        static List<(Kind, string, bool)> next = new List<(Kind, string, bool)>();
+        static bool armed;
         internal static string PendingClick;
 
-        internal static void Frame()
+        // Before the frame's OnGUI calls: a click waits one pass for its control, then lapses.
+        internal static void Begin()
         {
-            Shown = next;
-            next = new List<(Kind, string, bool)>();
+            building = new List<(Kind, string, bool, int)>();
             depth = 0;
-            // A click waits one pass for its control, then lapses.
             if (armed) PendingClick = null;
             armed = PendingClick != null;
         }
-        static bool armed;
+
+        internal static void End() => Shown = building;
 
         internal static void Depth(int d) => depth = Math.Max(0, depth + d);
 
         // Lists a control; a button or toggle whose text the pending click names reports the click.
         internal static bool Add(Kind kind, string shown, string label = null)
         {
-            next.Add((kind, new string(' ', depth * 2) + shown, GUI.enabled));
+            building.Add((kind, shown, GUI.enabled, depth));
             if (kind == Kind.Label || PendingClick == null || !GUI.enabled) return false;
             if ((label ?? shown).IndexOf(PendingClick, StringComparison.OrdinalIgnoreCase) < 0) return false;
             PendingClick = null;

@@ -8,8 +8,8 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum FindObjectsSortMode { None }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
@@ -63,12 +63,7 @@ namespace UnityEngine
             foreach (var o in Engine.Live<T>()) return o;
             return null;
         }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-        {
-            var list = new List<T>(Engine.Live<T>());
-            if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.id.CompareTo(b.id));
-            return list.ToArray();
-        }
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => new List<T>(Engine.Live<T>()).ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
@@ -92,9 +87,9 @@ namespace UnityEngine
             clone.name = source.name + "(Clone)";
             foreach (var pair in map) if (pair.Value is Component c) Remap(c, map);
             var t = clone.transform;
-            if (parent != null) t.SetParent(parent, worldPositionStays);
-            if (place != null) { t.position = place.Value.Item1; t.rotation = place.Value.Item2; }
-            else if (parent != null && worldPositionStays) { t.position = source.transform.position; t.rotation = source.transform.rotation; }
+            if (parent != null) t.SetParent(parent, false);
+            if (place != null) { t.rotation = place.Value.Item2; t.position = place.Value.Item1; }
+            else if (parent == null || worldPositionStays) { t.rotation = source.transform.rotation; t.position = source.transform.position; }
             Engine.Activate(clone);
             return original is GameObject ? clone : map[original];
         }
@@ -130,7 +125,6 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_active = true;
         internal bool keep;
-        internal int sceneHandle;
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
@@ -139,7 +133,6 @@ namespace UnityEngine
             m_transform = new Transform();
             m_transform.Attach(this);
             this.components.Add(m_transform);
-            sceneHandle = Engine.SceneHandle;
             Engine.Register(this);
             foreach (var t in components) AddComponent(t);
         }
@@ -150,7 +143,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !destroyed && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => new SceneManagement.Scene(sceneHandle);
 
         public void SetActive(bool value)
         {

@@ -9,10 +9,10 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
 
     public class Shader : Object { }
 
@@ -375,8 +375,8 @@ namespace UnityEngine
     // ---- particles ----
 
     public enum ParticleSystemRenderMode { Billboard }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemSortMode { None, Distance }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
@@ -508,7 +508,7 @@ namespace UnityEngine
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public sealed class AnimationClip : Object
     {
@@ -560,9 +560,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public abstract class RenderPipeline
     {

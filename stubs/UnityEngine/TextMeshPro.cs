@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace TMPro
 {
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, Midline, MidlineRight, BottomLeft, Bottom, BottomRight }
     public enum TextWrappingModes { NoWrap, Normal }
     public enum TextOverflowModes { Overflow, Ellipsis }

@@ -272,7 +272,7 @@ namespace UnityEngine
             {
                 sb.Append("== OnGUI\n");
                 foreach (var c in ImGui.Shown)
-                    sb.Append("  ").Append(c.kind == ImGui.Kind.Button ? "[" + c.text.TrimStart() + "]" : c.text.TrimStart()).Append(c.enabled ? "" : " (disabled)").Append('\n');
+                    sb.Append(' ', 2 + c.depth * 2).Append(c.kind == ImGui.Kind.Button ? "[" + c.text + "]" : c.text).Append(c.enabled ? "" : " (disabled)").Append('\n');
             }
             return sb.ToString();
         }

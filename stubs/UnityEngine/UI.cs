@@ -127,8 +127,8 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Sliced, Filled = 3 }
+        public enum FillMethod { Horizontal, Radial360 = 4 }
         public enum OriginHorizontal { Left, Right }
 
         public Sprite sprite { get; set; }
@@ -190,7 +190,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IPointerClickHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard, IntegerNumber = 2, EmailAddress = 6, Password = 7 }
         public class OnChangeEvent : Events.UnityEvent<string> { }
         public class EndEditEvent : Events.UnityEvent<string> { }
         public class SubmitEvent : Events.UnityEvent<string> { }
@@ -294,7 +294,7 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped }
         public class ScrollRectEvent : Events.UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
@@ -539,7 +539,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { Flexible, FixedColumnCount }
         public Vector2 cellSize { get; set; } = new Vector2(100, 100);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
@@ -549,7 +549,6 @@ namespace UnityEngine.UI
         int Columns(int n)
         {
             if (constraint == Constraint.FixedColumnCount) return count;
-            if (constraint == Constraint.FixedRowCount) return Math.Max(1, (n + count - 1) / count);
             float width = rectTransform.rect.width - padding.horizontal;
             return Math.Max(1, (int)Math.Floor((width + spacing.x + 0.001f) / (cellSize.x + spacing.x)));
         }
@@ -580,7 +579,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : UIBehaviour, IRectComponent
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize = 2 }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
@@ -616,11 +615,7 @@ namespace UnityEngine.UI
             if (fitter != null && fitter.enabled)
             {
                 var fit = axis == 0 ? fitter.horizontalFit : fitter.verticalFit;
-                if (fit != ContentSizeFitter.FitMode.Unconstrained)
-                {
-                    var s = Sizes(rt, axis);
-                    rt.SetSizeWithCurrentAnchors(axis, fit == ContentSizeFitter.FitMode.MinSize ? s.x : s.y);
-                }
+                if (fit == ContentSizeFitter.FitMode.PreferredSize) rt.SetSizeWithCurrentAnchors(axis, Sizes(rt, axis).y);
             }
             var group = rt.GetComponent<LayoutGroup>();
             if (group != null && group.enabled) group.Arrange(axis);
