@@ -89,6 +89,10 @@ namespace Ixtera.View
 
         const int MagicBolt = 5101;
 
+        enum Page { Heroes, Soldiers, Monsters, Characters, Outfits, Looks, Grips }
+        enum Mode { Off, Moves, Clips, Attacks }
+        enum LookFilter { }
+
         Page page;
         Mode mode;
         int move;

@@ -102,6 +102,12 @@ namespace Ixtera.View
         /// <summary>The blueprint with that key, or null.</summary>
         internal static Items.Blueprint BlueprintByKey(string key) => Items.All.Find(x => x.Key == key);
 
+        // What the rigs' helpers below are handed: the realm, the plots near home and the tallies.
+        struct cc { public Realm r; public List<int> near; }
+        struct eu { public Realm r; public List<int> near; }
+        struct gm { public int[] counts; }
+        struct hr { public List<int> near; public int built; public bool done; }
+
         /// <summary>Grants a building's tech, then raises it ready-built on the first free plot near home that will take it.</summary>
         void RaiseAtHome(int type, ref cc rig)
         {

@@ -39,6 +39,17 @@ public static class Land
 }
 
 /// <summary>
+/// The map's land types under the names the view draws them by, as WorldMap.Type holds them;
+/// Open and Wall are a battle cell's ground.
+/// </summary>
+public static class Terrain
+{
+    public const byte Open = 0, Wall = Battle.Blocked;
+    public const byte Hills = Land.Cliff, Bridge = Land.Pass, Farmland = Land.Crop, Forest = Land.Wood, Stone = Land.Stone;
+    public const byte Mountain = Land.Mountain, DeepWater = Land.Sea, Shallows = Land.Lake, Beach = Land.Beach;
+}
+
+/// <summary>
 /// The full world: every hex with land type and level, stored row by
 /// row. Odd rows are offset when turned into axial hex coordinates.
 /// </summary>
