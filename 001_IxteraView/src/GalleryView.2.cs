@@ -27,7 +27,7 @@ namespace Ixtera.View
         // C.1218: changing which kind of weapon is in a hand.
         private void UseTesters(int kind)
         {
-            var (trial, partner, raised) = Testers(WeaponSort.Kinds[kind].Kind);
+            var (trial, partner, raised) = Testers(WeaponSort.Kinds[kind].kind);
             gripHero = trial;
             gripRight = raised;
             // C.1222: and to the soldier who carries that kind. ONLY when the kind changes.
@@ -104,7 +104,7 @@ namespace Ixtera.View
             for (int k = 0; k < WeaponSort.Kinds.Length; k++)
             {
                 int kind = k;
-                Ed.Tab(kinds, WeaponSort.Kinds[k].Kind.Replace(" and ", " & "), k == gripKind,
+                Ed.Tab(kinds, WeaponSort.Kinds[k].kind.Replace(" and ", " & "), k == gripKind,
                     () => { if (kind != gripKind) { var m = WeaponSort.Of(catalog, kind, true); ShowGripKind(kind, m.Count > 0 ? m[0] : gripModel); } },
                     48f, 164f);
             }
@@ -170,7 +170,7 @@ namespace Ixtera.View
             Shoot("grips-pick-headwear");
             yield return null;
             // The fifth cell is picked when there is one; otherwise the pick is null.
-            Pick(pickCells.Count > 4 ? pickCells[4].Model : null);
+            Pick(pickCells.Count > 4 ? pickCells[4].id : null);
             yield return new WaitForSeconds(1f);
             Shoot("grips-pick-headwear-worn");
             yield return null;
@@ -184,6 +184,25 @@ namespace Ixtera.View
             Shoot("grips-pick-weapon");
             yield return null;
             Debug.Log("[Ixtera] grips test done");
+            Application.Quit();
+        }
+
+        // Every weapon of every kind in the hand, in the T-pose, one shot each.
+        private System.Collections.IEnumerator GripSheet()
+        {
+            yield return new WaitForSeconds(2f);
+            spin = false; spinYaw = 150f; gripClip = TPose;
+            int n = 0;
+            for (int k = 0; k < WeaponSort.Kinds.Length; k++)
+                foreach (var model in WeaponSort.Of(catalog, k, true))
+                {
+                    ShowGripKind(k, model);
+                    yield return new WaitForSeconds(0.6f);
+                    Debug.Log("[Ixtera] grip sheet " + n + ": " + model + (WeaponGrips.Has(model) ? "" : " (no grip saved)"));
+                    Shoot("grip-" + (n++).ToString("000"));
+                    yield return null;
+                }
+            Debug.Log("[Ixtera] grip sheet done");
             Application.Quit();
         }
 

@@ -52,12 +52,12 @@ namespace Ixtera.View {
 			lookTable = false; spin = false;
 			foreach (string look in new[] { "Knight", "Guardian", "Hoplite", "Crusader", "Sentinel" }) {
 				var ci = LookTargets().FindIndex(delegate (LookTarget t) { return t.Spec != null && t.Spec.Name == look; });
-				IEnumerator<object> shot = LookShot(ci, look.ToLowerInvariant());
+				IEnumerator<object> shot = ShootShield(ci, look.ToLowerInvariant());
 				while (shot.MoveNext()) yield return shot.Current;
 			}
 			// The hero knight is the first class with no portrait, which LookTargets puts first.
 			int knight = LookTargets().FindIndex(delegate (LookTarget t) { return t.Kind == 0 && t.Portrait == 0; });
-			IEnumerator<object> heroShot = LookShot(knight, "hero");
+			IEnumerator<object> heroShot = ShootShield(knight, "hero");
 			while (heroShot.MoveNext()) yield return heroShot.Current;
 			// Grip turn check: same rider, same shield, turns on each axis, so "which way up" is visible.
 			Vector3[] turns = { Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, -90f, 0f), new Vector3(0f, 180f, 0f),
@@ -94,6 +94,29 @@ namespace Ixtera.View {
 				Shoot("head-" + (n++).ToString("00")); yield return null;
 			}
 			Debug.Log("[Ixtera] head sheet done");
+			Application.Quit();
+		}
+
+		/// <summary> The table of looks, a hero and a soldier in the editor, a resized look, and a part picker. </summary>
+		IEnumerator LooksShots() {
+			yield return new WaitForSeconds(1.5f);
+			spin = false;
+			Shoot("looks-table"); yield return null;
+			lookTable = false;
+			GoTo(LookTargets().FindIndex(delegate (LookTarget t) { return t.Kind == 0 && t.Portrait == 0; }));
+			yield return new WaitForSeconds(1f);
+			Shoot("looks-hero"); yield return null;
+			GoTo(LookTargets().FindIndex(delegate (LookTarget t) { return t.Spec != null; }));
+			yield return new WaitForSeconds(1f);
+			Shoot("looks-soldier"); yield return null;
+			looking.height = 1.2f; looking.head = 1.3f; LookChanged();
+			yield return new WaitForSeconds(1f);
+			Shoot("looks-sized"); yield return null;
+			OpenPicker(nameof(OutfitSlot.Body));
+			yield return new WaitForSeconds(3f);
+			Shoot("looks-pick-body"); yield return null;
+			ClosePicker();
+			Debug.Log("[Ixtera] looks test done");
 			Application.Quit();
 		}
 
@@ -338,7 +361,7 @@ namespace Ixtera.View {
 				int at = Mathf.Max(0, weapons.IndexOf(cur));
 				Action<string> hold = v => { if (right) looking.Right = v; else looking.Left = v; LookChanged(); };
 				LookRow(lookRight, right ? PickRight : PickLeft,
-					WeaponName(cur) + (string.IsNullOrEmpty(cur) ? "" : " <size=15>" + (at - 1) + "/" + (weapons.Count - 2) + "</size>"),
+					WeaponSort.Name(cur) + (string.IsNullOrEmpty(cur) ? "" : " <size=15>" + (at - 1) + "/" + (weapons.Count - 2) + "</size>"),
 					() => hold(weapons[(at + 1) % weapons.Count]),
 					() => hold(weapons[(at + weapons.Count - 1) % weapons.Count]),
 					() => {
@@ -376,13 +399,7 @@ namespace Ixtera.View {
 			RectTransform buttons = Ui.Rect(lookRight, "Buttons");
 			Ui.HStack(buttons, 6f, 0, TextAnchor.MiddleLeft);
 			Ui.Size(buttons, -1f, 64f, -1f);
-			EdButton(buttons, "Save", null, ButtonStyle.Gold, () => {
-				// A copy is stored so later edits to looking do not change the saved design.
-				LookStore.Put(looking.Copy());
-				lookDirty = false;
-				lookNote = "Saved.";
-				BuildLookPanels();
-			}, 64f);
+			EdButton(buttons, "Save", null, ButtonStyle.Gold, () => SaveLook(), 64f);
 			// Clearing looking makes CastLooks reload the stored design, dropping every unsaved
 			// change.
 			EdButton(buttons, "Revert", null, ButtonStyle.Secondary, () => { looking = null; lookDirty = false; lookNote = null; Cast(); }, 64f);
@@ -394,6 +411,91 @@ namespace Ixtera.View {
 			Ed.Button(lookRight, worn > 0 ? "Attachments: hair, beards, crowns (" + worn + " worn)" : "Attachments: hair, beards, crowns",
 				ButtonStyle.Primary, () => { lookAttach = true; BuildLookPanels(); }, 60f, -1f);
 			ShowPicker();
+		}
+
+		void SaveLook() {
+			// A copy is stored so later edits to looking do not change the saved design.
+			LookStore.Save(looking.Copy());
+			lookDirty = false;
+			lookNote = "Saved.";
+			BuildLookPanels();
+		}
+
+		/// <summary> The pose button's name: the soldier and hero stand, attack or walk. </summary>
+		string Pose() { return outfitPose == 1 ? "Attacking" : outfitPose == 2 ? "Walking" : "Standing"; }
+
+		void NextPose() { outfitPose = (outfitPose + 1) % 3; BuildLookPanels(); }
+
+		/// <summary> Own part first, then none where the slot may be bare, then every group the library has for the slot. </summary>
+		List<string> Choices(OutfitSlot s) {
+			List<string> list = new List<string> { null };
+			if (!OutfitLibrary.Required(s)) list.Add("");
+			if (outfits != null) foreach (OutfitLibrary.Group g in outfits.InSlot(s)) list.Add(g.id);
+			return list;
+		}
+
+		/// <summary> Back to the table of looks, and another look's saved design to copy into this one. </summary>
+		void EditTools(RectTransform panel) {
+			Ed.Button(panel, "< All looks", ButtonStyle.Secondary, () => { lookTable = true; Cast(); }, RowH, 220f);
+			List<LookTarget> targets = LookTargets();
+			RectTransform row = LookRow(panel, "Copy from", copyFrom >= 0 ? targets[copyFrom].Label : "(another look)",
+				() => { copyFrom = (copyFrom + 1) % targets.Count; BuildLookPanels(); },
+				() => { copyFrom = (copyFrom + targets.Count - 1) % targets.Count; BuildLookPanels(); });
+			Ed.Button(row, "Copy", ButtonStyle.Primary, () => {
+				LookDesign other = copyFrom >= 0 ? LookStore.Get(targets[copyFrom].Id) : null;
+				if (other == null) { lookNote = "That look was never saved: there is nothing to copy."; BuildLookPanels(); return; }
+				LookDesign copy = other.Copy();
+				copy.id = looking.id;
+				looking = copy;
+				LookChanged();
+			}, RowH, 110f);
+		}
+
+		/// <summary> Every look target in a table (saved, name, sizes, hands, attachments); a row opens that look. </summary>
+		void BuildLookTable() {
+			RectTransform root = (RectTransform)labels.parent;
+			lookLeft = EdPanel(root, UiTheme.Paper, 22f, "Looks").rectTransform;
+			lookLeft.anchorMin = new Vector2(0f, 0f); lookLeft.anchorMax = new Vector2(0f, 1f); lookLeft.pivot = new Vector2(0f, 1f);
+			lookLeft.offsetMin = new Vector2(12f, 12f); lookLeft.offsetMax = new Vector2(1290f, -104f);
+			Ui.VStack(lookLeft, 6f, 12, TextAnchor.UpperLeft);
+			RectTransform tabs = Ui.Rect(lookLeft, "Filters");
+			Ui.HStack(tabs, 6f, 0, TextAnchor.MiddleLeft);
+			Ui.Size(tabs, -1f, RowH, -1f);
+			foreach (LookFilter f in Enum.GetValues(typeof(LookFilter))) {
+				LookFilter on = f;
+				Ed.Tab(tabs, f.ToString(), f == lookFilter, () => { lookFilter = on; BuildLookPanels(); }, RowH, 180f);
+			}
+			RectTransform Row(RectTransform into, string[] cells, Color ink, Action open) {
+				RectTransform line = Ui.Rect(into, "Row");
+				Ui.HStack(line, 4f, 0, TextAnchor.MiddleLeft);
+				Ui.Size(line, -1f, RowH, -1f);
+				for (int c = 0; c < cells.Length; c++) Ui.Size(Ed.Label(line, cells[c], 20f, ink, TextAlignmentOptions.MidlineLeft, c == 1), Cols[c], RowH, -1f);
+				if (open != null) {
+					UiButton press = line.gameObject.AddComponent<UiButton>();
+					press.Background = line.gameObject.AddComponent<Image>();
+					press.Background.color = new Color(1f, 1f, 1f, 0f);
+					press.OnClick = open;
+				}
+				return line;
+			}
+			Row(lookLeft, new[] { "", "Look of", "Height", "Head", "Right hand", "Left hand", "Attachments" }, Ed.Soft, null);
+			RectTransform area = Ui.Rect(lookLeft, "Area");
+			area.gameObject.AddComponent<LayoutElement>().flexibleHeight = 1f;
+			RectTransform list = Ed.Scroll(area, 2f);
+			List<LookTarget> targets = LookTargets();
+			for (int i = 0; i < targets.Count; i++) {
+				LookTarget t = targets[i];
+				if (lookFilter == LookFilter.Heroes && t.Spec != null || lookFilter == LookFilter.Soldiers && t.Spec == null) continue;
+				LookDesign d = LookStore.Get(t.Id);
+				int at = i;
+				RectTransform line = Row(list, new[] { "", t.Label,
+					d != null ? Mathf.RoundToInt(d.height * 100f) + "%" : "", d != null ? Mathf.RoundToInt(d.head * 100f) + "%" : "",
+					d != null ? WeaponSort.Name(d.Right) : "", d != null ? WeaponSort.Name(d.Left) : "",
+					d != null && d.attachments != null && d.attachments.Count > 0 ? d.attachments.Count + " worn" : "" },
+					i == lookAt ? Ed.Accent : Ed.Ink, () => { lookTable = false; GoTo(at); });
+				// A dot in the first column marks a look that has been saved.
+				if (d != null) Ed.Dot(line.GetChild(0), Ed.Good, 16f);
+			}
 		}
 
 		static bool Approximately(Color a, Color b) {

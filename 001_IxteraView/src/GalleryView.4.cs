@@ -27,6 +27,51 @@ namespace Ixtera.View
         }
 
         /// <summary>
+        /// Starts a pick: what was worn is kept for Cancel (the whole look for a whole outfit).
+        /// </summary>
+        private void OpenPicker(string what)
+        {
+            ClosePicker();
+            pickWhat = what;
+            pickBefore = what == PickWearAll ? looking.Copy() : (object)Current();
+            ShowPicker();
+        }
+
+        private void ClosePicker()
+        {
+            if (lookPick != null) Destroy(lookPick.gameObject);
+            lookPick = null;
+            pickWhat = null;
+            pickBefore = null;
+            pickKind = -1;
+            pickCells.Clear();
+            thumbShooter?.Forget();
+            if (lookLeft != null) lookLeft.gameObject.SetActive(true);
+        }
+
+        private bool PickHand => pickWhat == PickRight || pickWhat == PickLeft;
+
+        /// <summary>What the thing being picked holds now, as the picker's cells name it.</summary>
+        private string Current()
+        {
+            if (PickHand) return pickWhat == PickRight ? looking.Right : looking.Left;
+            if (pickWhat == PickWearAll) { var all = WearAllChars(); return lookBase >= 0 && lookBase < all.Count ? CharId(all[lookBase]) : null; }
+            if (pickWhat == PickAttach) return AttachNow?.model ?? "";
+            return looking[Slot(pickWhat)];
+        }
+
+        private static OutfitSlot Slot(string name) => (OutfitSlot)Enum.Parse(typeof(OutfitSlot), name);
+
+        /// <summary>The characters with an outfit of their own in the library, as WearAll counts them.</summary>
+        private List<CharacterLibrary.Character> WearAllChars() => characters != null
+            ? characters.characters.FindAll(c => outfits != null && outfits.groups.Exists(g => g.character == c.name && g.pack == c.pack))
+            : new List<CharacterLibrary.Character>();
+
+        private static string CharId(CharacterLibrary.Character c) => c.pack + "/" + c.name;
+
+        private ThumbShooter Thumbs => thumbShooter ??= new ThumbShooter(112, Ed.PaperDeep);
+
+        /// <summary>
         /// Does nothing until a pick has been started. The panel is built once and reused, and only
         /// the highlight is refreshed on each call.
         /// </summary>

@@ -184,6 +184,139 @@ namespace Ixtera.View
             rig.pitch = 32f;
         }
 
+        /// <summary>
+        /// The Outfits page: one hero wearing the outfit being dressed, and the panel of its parts.
+        /// The outfit being edited is kept across casts until the hero changes.
+        /// </summary>
+        private void CastOutfit()
+        {
+            HideOutfitPanel();
+            outfitHero = (outfitHero % Heroes.All.Length + Heroes.All.Length) % Heroes.All.Length;
+            var heroId = Heroes.All[outfitHero];
+            if (editing == null || editing.heroId != heroId)
+            {
+                editing = Profile.Current.OutfitOf(heroId)?.Copy() ?? new HeroOutfit { heroId = heroId };
+            }
+            if (heroPrefabs != null && outfitHero < heroPrefabs.Length)
+            {
+                var a = new Actor { Def = Heroes.Get(heroId), Kind = outfitHero, Home = Vector3.zero, Outfit = true };
+                a.Go = Instantiate(heroPrefabs[outfitHero], transform);
+                a.Go.transform.localScale = Vector3.one * 0.325f;
+                a.Anim = a.Go.GetComponent<Animator>();
+                Material[] skins = null;
+                // Four skins per hero class, as the Looks page takes them.
+                if (heroSkins != null && heroSkins.Length >= (outfitHero + 1) * 4)
+                {
+                    skins = new Material[4];
+                    Array.Copy(heroSkins, outfitHero * 4, skins, 0, 4);
+                }
+                OutfitDresser.Apply(a.Go, editing, outfits, catalog, skins);
+                actors.Add(a);
+            }
+            rig.focus = new Vector3(-0.8f, 0.45f, 0f);
+            rig.distance = 2.6f;
+            rig.pitch = 40f;
+
+            outfitPanel = Ed.Panel((RectTransform)labels.parent, Ed.Paper, "Outfit").rectTransform;
+            Ui.At(outfitPanel, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(12f, -104f), new Vector2(800f, 0f));
+            Ui.VStack(outfitPanel, 3f, 12, TextAnchor.UpperLeft);
+            Ui.FitContent(outfitPanel, false, true);
+            LookRow(outfitPanel, "Hero", HeroNames[outfitHero], () => { outfitHero++; Cast(); }, () => { outfitHero--; Cast(); });
+            LookRow(outfitPanel, "Colours", "Look " + (editing.look + 1) + " of 4",
+                () => { editing.look = (editing.look + 1) % 4; Changed(); }, () => { editing.look = (editing.look + 3) % 4; Changed(); });
+            var price = 0;
+            foreach (OutfitSlot s in Enum.GetValues(typeof(OutfitSlot)))
+            {
+                var slot = s;
+                var choices = Choices(slot);
+                var at = Mathf.Max(0, choices.IndexOf(editing[slot]));
+                var g = outfits?.Get(editing[slot]);
+                if (!Profile.Current.Owns(g)) price += g.price;
+                var tag = g == null ? "" : g.free ? " <size=15>free</size>" : Profile.Current.Owns(g) ? " <size=15>yours</size>" : " <size=15>" + g.price + " BT</size>";
+                LookRow(outfitPanel, slot.ToString(), PartName(editing[slot]) + tag,
+                    () => { editing[slot] = choices[(at + 1) % choices.Count]; Changed(); },
+                    () => { editing[slot] = choices[(at + choices.Count - 1) % choices.Count]; Changed(); });
+            }
+            foreach (var right in new[] { true, false })
+            {
+                var h = right ? 0 : 1;
+                var cur = right ? editing.right : editing.left;
+                if (!string.IsNullOrEmpty(cur)) handKind[h] = WeaponSort.IndexOf(cur);
+                var weapons = LookWeapons(handKind[h]);
+                var at = Mathf.Max(0, weapons.IndexOf(cur));
+                Action<string> hold = v => { if (right) editing.right = v; else editing.left = v; Changed(); };
+                LookRow(outfitPanel, right ? PickRight : PickLeft, WeaponSort.Name(cur),
+                    () => hold(weapons[(at + 1) % weapons.Count]),
+                    () => hold(weapons[(at + weapons.Count - 1) % weapons.Count]),
+                    () => { handKind[h] = (handKind[h] + 1) % WeaponSort.Kinds.Length; var kind = LookWeapons(handKind[h]); hold(kind.Count > 2 ? kind[2] : ""); },
+                    () => { handKind[h] = (handKind[h] + WeaponSort.Kinds.Length - 1) % WeaponSort.Kinds.Length; var kind = LookWeapons(handKind[h]); hold(kind.Count > 2 ? kind[2] : ""); });
+            }
+            outfitInfo = Ui.Label(outfitPanel, price > 0
+                ? $"Parts to unlock: {price} BT (you have {Profile.Current.tallies})."
+                : "Everything worn is yours.", 22, Ed.Ink, TextAnchor.MiddleLeft);
+            Ui.Size(outfitInfo.rectTransform, -1f, 52f, -1f);
+            var buttons = Ui.Rect(outfitPanel, "Buttons");
+            Ui.HStack(buttons, 6f, 0, TextAnchor.MiddleLeft);
+            Ui.Size(buttons, -1f, 64f, -1f);
+            EdButton(buttons, "Keep", null, ButtonStyle.Gold, () =>
+            {
+                // Each part not yet owned is paid for in turn; the first that cannot be stops the keep.
+                string why = null;
+                foreach (OutfitSlot s in Enum.GetValues(typeof(OutfitSlot)))
+                    why ??= Profile.Current.Unlock(outfits?.Get(editing[s]));
+                if (why != null) { outfitInfo.text = "Not kept: " + why + "."; return; }
+                Profile.Current.Keep(editing);
+                Cast();
+                outfitInfo.text = "Kept: your hero wears it in battle.";
+            }, 64f);
+            EdButton(buttons, "Revert", null, ButtonStyle.Secondary, () => { editing = null; Cast(); }, 64f);
+            EdButton(buttons, Pose(), null, ButtonStyle.Secondary, () => { outfitPose = (outfitPose + 1) % 3; Cast(); }, 64f);
+            EdButton(buttons, spin ? "Spin" : "Still", null, ButtonStyle.Secondary, () => { spin = !spin; Cast(); }, 64f);
+        }
+
+        private void HideOutfitPanel()
+        {
+            if (outfitPanel != null)
+            {
+                Destroy(outfitPanel.gameObject);
+            }
+            outfitPanel = null;
+            outfitInfo = null;
+        }
+
+        /// <summary>The outfit was edited: the hero is dressed again in it.</summary>
+        private void Changed()
+        {
+            Cast();
+        }
+
+        /// <summary>
+        /// A dressed hero (Outfits, Looks, Grips) turning with the spin: it stands, attacks or walks
+        /// as the pose says, or holds the grip page's clip sampled on it.
+        /// </summary>
+        private void UpdateOutfitActor(Actor a)
+        {
+            if (spin && !paused)
+            {
+                spinYaw += Time.deltaTime * 25f * speed;
+            }
+            if (GripClip(CharacterLibrary.Rig.Medium) != null)
+            {
+                if (a.Anim != null)
+                {
+                    a.Anim.enabled = false;
+                    a.State = null;
+                }
+                SampleGripClip(a.Go, CharacterLibrary.Rig.Medium);
+            }
+            else if (a.Anim != null)
+            {
+                a.Anim.enabled = true;
+                Play(a, Poses[outfitPose] ?? BattleView.HeroAttack[a.Kind], 1f);
+            }
+            a.Go.transform.SetPositionAndRotation(a.Home, Quaternion.Euler(0f, spinYaw, 0f));
+        }
+
         /// <summary>Up to six level-one kinds of a soldier type, in table order.</summary>
         private static List<PawnDef> KindsOf(int type)
         {

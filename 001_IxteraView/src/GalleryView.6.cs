@@ -364,7 +364,7 @@ namespace Ixtera.View
         private bool spin = true;
         private float spinYaw = 180f;
         private int pickKind = -1;   // which weapon kind's grid is showing
-        private readonly List<(string file, Image cell, TextMeshProUGUI text)> pickCells = new();
+        private readonly List<(string id, Image plate, TextMeshProUGUI label)> pickCells = new();
         private static readonly string[] GripViews = { "Perspective", "Front", "Side", "Back", "Top" };
 
         private static readonly Color[] AxisColour = { new(0.96f, 0.25f, 0.33f), new(0.53f, 0.86f, 0.18f), new(0.2f, 0.55f, 1f) };
@@ -391,6 +391,20 @@ namespace Ixtera.View
         }
 
         private static readonly float[] Cols = { 34, 380, 70, 70, 230, 250, 200 };
+
+        /// <summary>The kit colours the two sides of the stage wear: yours, and the enemy's.</summary>
+        private static class Faction
+        {
+            public const int Hero = 1, Enemy = 2;
+        }
+
+        /// <summary>Where a model is worn before any look has placed it: the player's own attachments on
+        /// the head, anything else (a weapon carried on the back) on the chest.</summary>
+        private static class Attachments
+        {
+            public static LookAttachment Fit(string model) =>
+                new LookAttachment { model = model, bone = model.StartsWith(WeaponSort.Attachments) ? "head" : "chest" };
+        }
 
         /// <summary>Dresses the target with the given portrait in a skin and custom attachments,
         /// then photographs it from the front and from the side.</summary>

@@ -91,7 +91,7 @@ namespace Ixtera.View
 
         enum Page { Heroes, Soldiers, Monsters, Characters, Outfits, Looks, Grips }
         enum Mode { Off, Moves, Clips, Attacks }
-        enum LookFilter { }
+        enum LookFilter { All, Heroes, Soldiers }
 
         Page page;
         Mode mode;
@@ -376,6 +376,19 @@ namespace Ixtera.View
             EdButton(buttons, spin ? "Spin" : "Still", null, ButtonStyle.Secondary, () => { spin = !spin; BuildLookPanels(); }, 64f);
         }
 
+        /* The keys' steps on the panel: 5 and 45 degrees a turn, 1 and 5 cm a shift. */
+        void AttachTurnRow(string label, Func<float> get, Action<float> set)
+        {
+            void Step(float by) { set(Mathf.Repeat(get() + by + 180f, 360f) - 180f); AttachMoved(); }
+            LookRow(lookRight, label, string.Format("{0:0}°", get()), () => Step(5f), () => Step(-5f), () => Step(45f), () => Step(-45f), null);
+        }
+
+        void AttachShiftRow(string label, Func<float> get, Action<float> set)
+        {
+            void Step(float by) { set(Mathf.Round((get() + by) * 1000f) / 1000f); AttachMoved(); }
+            LookRow(lookRight, label, string.Format("{0:0.00}", get()), () => Step(0.01f), () => Step(-0.01f), () => Step(0.05f), () => Step(-0.05f), null);
+        }
+
         /* Logs where each head piece and attachment sits in the head bone's space. */
         static void LogHead(GameObject go, string what)
         {
@@ -413,13 +426,13 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1.5f);
             lookTable = false;
             spin = false;
-            var guanYu = AttachShot(1101, "attach-guanyu", SkinPaint.Colours[1].Item2, new[] { "Long_beard_black" });
+            var guanYu = ShootLook(1101, "attach-guanyu", SkinPaint.Colours[1].Item2, new[] { "Long_beard_black" });
             while (guanYu.MoveNext()) yield return guanYu.Current;
-            var einstein = AttachShot(1404, "attach-einstein", Color.clear, new[] { "Einstein_hair", "Einstein_moustache" });
+            var einstein = ShootLook(1404, "attach-einstein", Color.clear, new[] { "Einstein_hair", "Einstein_moustache" });
             while (einstein.MoveNext()) yield return einstein.Current;
-            var sidePart = AttachShot(1104, "attach-sidepart", Color.clear, new[] { "Side_part_hair", "Toothbrush_moustache" });
+            var sidePart = ShootLook(1104, "attach-sidepart", Color.clear, new[] { "Side_part_hair", "Toothbrush_moustache" });
             while (sidePart.MoveNext()) yield return sidePart.Current;
-            var newton = AttachShot(1405, "attach-newton", SkinPaint.Colours[3].Item2, new[] { "Newton_wig" });
+            var newton = ShootLook(1405, "attach-newton", SkinPaint.Colours[3].Item2, new[] { "Newton_wig" });
             while (newton.MoveNext()) yield return newton.Current;
 
             // From here each step sets the scene, waits for it to settle, and then shoots. The
@@ -567,12 +580,12 @@ namespace Ixtera.View
             int at = list.IndexOf(gripModel);
             LookRow(gripRightPanel, "Weapon", $"{at + 1} of {list.Count}", () => { gripModel = WeaponSort.Cycle(list, gripModel); CastGrips(); }, () => { gripModel = WeaponSort.Cycle(list, gripModel, -1); CastGrips(); });
             GripClipRows(gripRightPanel);
-            GripTurnRow("Turn X", () => g.Turn.x, v => g.Turn.x = v);
-            GripTurnRow("Turn Y", () => g.Turn.y, v => g.Turn.y = v);
-            GripTurnRow("Turn Z", () => g.Turn.z, v => g.Turn.z = v);
-            GripShiftRow("Shift X", () => g.Shift.x, v => g.Shift.x = v);
-            GripShiftRow("Shift Y", () => g.Shift.y, v => g.Shift.y = v);
-            GripShiftRow("Shift Z", () => g.Shift.z, v => g.Shift.z = v);
+            GripTurnRow("Turn X", () => g.turn.x, v => g.turn.x = v);
+            GripTurnRow("Turn Y", () => g.turn.y, v => g.turn.y = v);
+            GripTurnRow("Turn Z", () => g.turn.z, v => g.turn.z = v);
+            GripShiftRow("Shift X", () => g.shift.x, v => g.shift.x = v);
+            GripShiftRow("Shift Y", () => g.shift.y, v => g.shift.y = v);
+            GripShiftRow("Shift Z", () => g.shift.z, v => g.shift.z = v);
             LookRow(gripRightPanel, "Size", $"{Mathf.RoundToInt(g.Size * 100f)}%", () => StepGripSize(0.01f), () => StepGripSize(-0.01f), () => StepGripSize(0.1f), () => StepGripSize(-0.1f), null);
             string note = gripNote ?? "Drag the arrows to move the weapon, the rings to turn it (Ctrl: bigger steps); the panel's rows still work. One grip per weapon, for every hand that holds it. A green dot marks a saved grip.";
             Ui.Size(EdLabel(gripRightPanel, note, 19, UiTheme.InkSoft, TextAnchor.MiddleLeft), -1f, 92f);
@@ -589,6 +602,93 @@ namespace Ixtera.View
             // kind still have a zero grip. It counts those weapons.
             int without = list.FindAll(id => WeaponGrips.Get(id).IsZero).Count;
             if (without > 0 && !g.IsZero) Ed.Button(gripRightPanel, $"Same grip for {without} other {WeaponSort.Kinds[gripKind].Item1.ToLowerInvariant()}", ButtonStyle.Primary, () => CopyGrip(list), 60);
+        }
+
+        /* The drag's steps on the panel: 1 and 15 degrees a turn, 5 mm and 5 cm a shift. */
+        void GripTurnRow(string label, Func<float> get, Action<float> set)
+        {
+            void Step(float by) { set(Tidy(get() + by)); GripChanged(); }
+            LookRow(gripRightPanel, label, string.Format("{0:0.#}°", get()), () => Step(1f), () => Step(-1f), () => Step(15f), () => Step(-15f), null);
+        }
+
+        void GripShiftRow(string label, Func<float> get, Action<float> set)
+        {
+            void Step(float by) { set(Mathf.Round((get() + by) * 1000f) / 1000f); GripChanged(); }
+            LookRow(gripRightPanel, label, string.Format("{0:0.000}", get()), () => Step(0.005f), () => Step(-0.005f), () => Step(0.05f), () => Step(-0.05f), null);
+        }
+
+        void StepGripSize(float by)
+        {
+            Trying.size = Mathf.Max(0.05f, Mathf.Round((Trying.Size + by) * 100f) / 100f);
+            GripChanged();
+        }
+
+        /* The grip page's animation: the file and the clip tried in the hands. */
+        void GripClipRows(RectTransform panel)
+        {
+            int file = Mathf.Max(0, Array.FindIndex(GripClipFiles, f => f.file == (gripClipFile ?? ClipFileOf(gripClip))));
+            LookRow(panel, "Clips of", GripClipFiles[file].label,
+                () => { gripClipFile = GripClipFiles[(file + 1) % GripClipFiles.Length].file; RefreshGripMarks(); Cast(); },
+                () => { gripClipFile = GripClipFiles[(file + GripClipFiles.Length - 1) % GripClipFiles.Length].file; RefreshGripMarks(); Cast(); });
+            var clips = ClipsIn(GripClipFiles[file].file);
+            int at = clips.FindIndex(c => c.Name == gripClip);
+            LookRow(panel, "Animation", gripClip == null ? Pose() : gripClip.Replace('_', ' '),
+                () => { if (clips.Count > 0) ChooseGripClip(clips[(at + 1) % clips.Count].Name); },
+                () => { if (clips.Count > 0) ChooseGripClip(clips[at < 0 ? clips.Count - 1 : (at + clips.Count - 1) % clips.Count].Name); });
+        }
+
+        /* Off a clip onto the pose, or on to the next pose. */
+        void NextGripClip()
+        {
+            if (gripClip != null) gripClip = null;
+            else outfitPose = (outfitPose + 1) % 3;
+            Cast();
+        }
+
+        void ShowGripHand(int step)
+        {
+            gripHero = (gripHero + step + Ixtera.Sim.Heroes.All.Length) % Ixtera.Sim.Heroes.All.Length;
+            Cast();
+        }
+
+        void SaveGrip()
+        {
+            WeaponGrips.Save(Trying);
+            gripDirty = false;
+            gripNote = "Saved the grip of " + WeaponSort.Name(gripModel) + ".";
+            // The list is built again so the saved weapon wears its green dot.
+            RefreshGripMarks();
+            Cast();
+        }
+
+        void RevertGrip()
+        {
+            WeaponGrips.Trying = null;
+            gripNote = null;
+            Cast();
+        }
+
+        void ZeroGrip()
+        {
+            Trying.turn = Vector3.zero;
+            Trying.shift = Vector3.zero;
+            Trying.size = 1f;
+            GripChanged();
+        }
+
+        /* This grip, saved for every weapon of the list that has none yet. */
+        void CopyGrip(List<string> list)
+        {
+            var g = Trying;
+            int done = 0;
+            foreach (var id in list.FindAll(id => id != gripModel && WeaponGrips.Get(id).IsZero))
+            {
+                WeaponGrips.Save(new WeaponGrips.Grip { model = id, turn = g.turn, shift = g.shift, size = g.Size });
+                done++;
+            }
+            gripNote = "Saved the same grip for " + done + " other " + WeaponSort.Kinds[gripKind].Item1.ToLowerInvariant() + ".";
+            RefreshGripMarks();
+            Cast();
         }
 
         #endregion

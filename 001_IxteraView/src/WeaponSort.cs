@@ -73,6 +73,16 @@ namespace Ixtera.View
             return model == "" ? "None" : model.Substring(model.LastIndexOf('/') + 1).Replace('_', ' ');
         }
 
+        /// The model after `model` in the list (before it when `step` is
+        /// negative), round the ends; the first or last when it is not there.
+        public static string Cycle(List<string> list, string model, int step = 1)
+        {
+            if (list.Count == 0) return model;
+            int i = list.IndexOf(model);
+            if (i < 0) return step > 0 ? list[0] : list[list.Count - 1];
+            return list[((i + step) % list.Count + list.Count) % list.Count];
+        }
+
         /// Built once, so a kind's list is the same List instance on
         /// every call.
         static Dictionary<string, List<string>> byKind;
