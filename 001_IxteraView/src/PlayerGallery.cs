@@ -145,6 +145,13 @@ namespace Ixtera.View
             open.closed = closed;
         }
 
+        /// <summary>-gallerytest opens the gallery over the first scene, for its screenshot run.</summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void OpenFromCommandLine()
+        {
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-gallerytest") >= 0) Show(StoryAssets.Load()?.theme);
+        }
+
         /// <summary>Close it (from anywhere) and call what it was opened with.</summary>
         public static void Close()
         {

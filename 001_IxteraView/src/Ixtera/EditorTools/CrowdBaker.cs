@@ -121,7 +121,7 @@ namespace Ixtera.EditorTools
                     if (Array.IndexOf(spec.Hide, mr.gameObject.name) >= 0)
                         mr.enabled = false;
                 // DressSoldiers.Uniform: the admin design's own Outfit, nothing else.
-                OutfitDresser.Apply(go, design.AsOutfit(), outfitParts);
+                OutfitDresser.Apply(go, design.AsOutfit(0), outfitParts, null);
                 // Attachments before the tint, the sheet recipe (DressSoldiers): the
                 // knee pad tinted its owner's weapons back then and must now.
                 LookDresser.Attach(go, design, catalog != null ? catalog
