@@ -102,7 +102,7 @@ namespace Ixtera.View {
             // Without this the layout group stretches every child across the row; each icon and
             // amount keeps its own size instead.
             have.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
-            foreach (int i in new[] { World.ResFood, World.ResWood, World.ResStone, World.ResCoins }) {
+            foreach (int i in new[] { Res.Food, Res.Wood, Res.Stone, Res.Gold }) {
                 Ui.Size(Gui.Picture(have, WorldView.CostIconOf(i), 40), 40, 40, -1);
                 var amtNoWrap = Gui.Text(have, r.Amount(i).ToString("N0"), 32, Pk.Ink);
                 // Amounts must not wrap, since the width set next is taken from preferredWidth; a
@@ -268,7 +268,7 @@ namespace Ixtera.View {
             // Just the resources the realm's era has opened.
             var show = new List<int>();
             // A resource is shown once the realm's era has reached the era it opens in.
-            for (int i = 0; i < World.ResCount; i++) if (Res.FromEra[i] <= r.Era) show.Add(i);
+            for (int i = 0; i < Res.Count; i++) if (Res.FromEra[i] <= r.Era) show.Add(i);
             bool anyFull = false;
             // Up to seven cards share one row of fixed width, laid out as seven slots even when
             // fewer are shown; more than seven drop to two shorter rows.
@@ -319,7 +319,7 @@ namespace Ixtera.View {
                 { "Villagers", $"{Mathf.Max(0, r.Population - rulers)} + {rulers} ruling family" },
                 { "Happiness", $"{r.Happiness} / 100" },
                 { "Troops", $"{troops} / {w.MaxArmiesOf(me)} ({soldiers} units)" },
-                { "Taxes", $"{r.TaxRate}%  ·  {r.Income[World.ResCoins]} gold a minute in all" },
+                { "Taxes", $"{r.TaxRate}%  ·  {r.Income[Res.Gold]} gold a minute in all" },
                 { "Builders", $"{w.BuildersAtWork(me)} / {w.Builders(me)} busy" }};
             for (int i = 0; i < rows.GetLength(0); i++) {
                 Pk.Text(b, rows[i, 0], 76, 616 + i * 40, 260, 34, 22, align: TextAlignmentOptions.Left);
@@ -431,7 +431,7 @@ namespace Ixtera.View {
             Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
             Pk.Text(b, rate + "%", rx + 96, 690, 150, 72, 52, Pk.Ink, TextAlignmentOptions.Center, bold: true);
             Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
-            Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[World.ResCoins]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
+            Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[Res.Gold]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
             Pk.Text(b, "villagers × the rate, more from happy ones", 1150, 728, rw - 370, 30, 19, Pk.Soft);
             Pk.Text(b, "More gold, less happy villagers: each 1% above 10% costs 2 happiness. Below 40 people leave; above 50 families move in while there are houses.", rx + 18, 782, rw - 36, 100, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);
         }
@@ -454,7 +454,7 @@ namespace Ixtera.View {
             foreach (WorldArmy ar in w.Armies) if (ar.Owner == me) troops++;
             int stores = 0;
             // Storage is per resource, so the fullest store is the one compared with the cap.
-            for (int i = 0; i < Ixtera.Sim.World.ResCount; i++) stores = Mathf.Max(stores, r.Amount(i));
+            for (int i = 0; i < Res.Count; i++) stores = Mathf.Max(stores, r.Amount(i));
             // The realm's storage over the hall's base storage for this level, kept as a whole
             // number so the next level's figure can be scaled the same way. The 1 guards against
             // dividing by zero.
