@@ -21,7 +21,7 @@ namespace Ixtera.View {
         /// Opens a building the Capital window listed, by its plot.
         public static Action<int> OnOpenCell;
 
-        public static void Register() { BuildingPopups.Register(World.Capital, Draw); }
+        public static void Register() { BuildingPopups.Register(World.Hall, Draw); }
 
         /// <summary>
         /// Kept across openings and redraws because it is static, so the window reopens on the tab
@@ -92,7 +92,7 @@ namespace Ixtera.View {
         static void Header(Popup p, Realm r, int cap) {
             World w = Pk.W;
             var b = p.Box;
-            BuildingDef castle = World.DefOf(World.Capital);
+            BuildingDef castle = World.DefOf(World.Hall);
             Pk.Img(b, castle?.Icon ?? "castle", 44, 22, 96, 96);
             Pk.Text(b, $"Lv.{r.HallLevel}", 160, 24, 160, 64, 46, Pk.Blue, TextAlignmentOptions.Left, bold: true);
             if (castle != null)
@@ -170,7 +170,7 @@ namespace Ixtera.View {
                 // past the strip.
                 float needW = Mathf.Min(520, need.preferredWidth + 12);
                 Gui.TopLeft(need.rectTransform, 66, 172, needW, 36);
-                Pk.Cost(b, w.CostOf(World.Capital, next), 66 + needW, 172, 36, 22, r, work: w.HallUpgradeMs(me, next));
+                Pk.Cost(b, w.CostOf(World.Hall, next), 66 + needW, 172, 36, 22, r, work: w.HallUpgradeMs(me, next));
                 string bad = w.CanUpgrade(me, cap);
                 Pk.Button(b, "Button_02_Green", "Upgrade", 1260, 142, 240, 62, () => {
                     // At Lv.10 the capital becomes a castle over the six plots round it: ask
@@ -516,7 +516,7 @@ namespace Ixtera.View {
             switch (type) {
                 case World.Barracks:      return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
                 case World.Blacksmith:    return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
-                case World.Stables:       return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
+                case World.Barn:          return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
                 case World.Market:        int out2 = w.Transits.FindAll(t => t.Owner == me).Count;
                                           return out2 > 0 ? $"{out2} caravans out" : "";
                 default:                  return "";
