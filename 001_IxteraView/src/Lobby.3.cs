@@ -147,6 +147,10 @@ namespace Ixtera.View
 
         // --- the muster --------------------------------------------------------------------------
 
+        // The four currencies' pictures, on the wallet, the muster and the shop.
+        private const string TallyIcon = "Economy_Coin_02_Bronze", StoneIcon = "Material_Ore_02_01",
+            CoinIcon = "Economy_Coin_02_Gold", IngotIcon = "Economy_Goldbar_01";
+
         private void ShowMuster()
         {
             if (Net?.Mine == null)
@@ -225,7 +229,57 @@ namespace Ixtera.View
             }
         }
 
+        /// <summary>
+        /// One banner: what it gives, what you hold to draw with, how many draws until a big pile
+        /// is sure, and a draw of one or of ten.
+        /// </summary>
+        private void MusterColumn(byte banner, string title, string picture, string blurb, int have, int sinceBig, string icon)
+        {
+            RectTransform row = Ui.Panel(musterBody, GuiPro.Cream, 20f, title).rectTransform;
+            Ui.Size(row, -1f, 150f, -1f);
+            Gui.TopLeft(Gui.Picture(row, picture, 110f).rectTransform, 20f, 20f, 110f, 110f);
+            Gui.TopLeft(Gui.Text(row, title, 32f, GuiPro.Ink, TextAlignmentOptions.Left, false, false).rectTransform, 150f, 10f, popupInner - 530f, 42f);
+            Gui.TopLeft(Gui.Text(row, blurb, 20f, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false).rectTransform, 150f, 54f, popupInner - 530f, 50f);
+            Gui.TopLeft(Gui.Picture(row, icon, 34f).rectTransform, 150f, 108f, 34f, 34f);
+            // The BigPityAt-th draw without a big pile is a big one.
+            Gui.TopLeft(Gui.Text(row, $"<b>{have:N0}</b> {Muster.CurrencyNames(banner)}  ·  a big pile within {Muster.BigPityAt - sinceBig} draws",
+                20f, GuiPro.InkWarm, TextAlignmentOptions.Left, false, false).rectTransform, 192f, 110f, popupInner - 572f, 32f);
+            foreach (int times in new[] { 1, 10 })
+            {
+                int n = times;
+                UiButton draw = Gui.Button(row, $"Draw {n}", n == 1 ? ButtonStyle.Primary : ButtonStyle.Gold, () => Net?.Draw(banner, n), 72f, 170f);
+                Gui.TopLeft((RectTransform)draw.transform, popupInner - (n == 1 ? 370f : 190f), 39f, 170f, 72f);
+                draw.Interactable = have >= n * Muster.DrawCost;
+                draw.Why = $"needs {n * Muster.DrawCost} " + (n * Muster.DrawCost == 1 ? Muster.CurrencyName(banner) : Muster.CurrencyNames(banner));
+            }
+        }
+
+        /// <summary>Ingots traded into one currency: sign 1 for Bronze Tallies, -1 for Smithing Stones.</summary>
+        private void TradeRow(string icon, string what, int sign)
+        {
+            int ingots = Net?.Mine?.Ingots ?? 0;
+            RectTransform row = Ui.Rect(musterBody, what);
+            Ui.HStack(row, 14f, 0, TextAnchor.MiddleLeft);
+            Ui.Size(row, -1f, 80f, -1f);
+            Ui.Size(Gui.Picture(row, icon, 48f), 48f, 48f);
+            Ui.Size(Gui.Text(row, what, 26f, GuiPro.Ink, TextAlignmentOptions.Left, false, false), 240f, 80f);
+            foreach (int times in new[] { 1, 10 })
+            {
+                int n = times;
+                UiButton trade = Gui.Button(row, $"{n} for {n * Muster.IngotsPerTally} Ingots", ButtonStyle.Secondary, () => Net?.TradeIngots(sign * n), 72f, 280f);
+                trade.Interactable = ingots >= n * Muster.IngotsPerTally;
+                trade.Why = $"needs {n * Muster.IngotsPerTally} Ingots";
+            }
+        }
+
         // --- the shop ----------------------------------------------------------------------------
+
+        /// <summary>One line of what a package holds: the currency's picture and the amount.</summary>
+        private static void PackageLine(RectTransform box, string icon, int n, string what, float y)
+        {
+            Gui.TopLeft(Gui.Picture(box, icon, 36f).rectTransform, 30f, y + 4f, 36f, 36f);
+            Gui.TopLeft(Gui.Text(box, $"{n:N0} {what}", 24f, Color.white, TextAlignmentOptions.Left, true, true).rectTransform, 78f, y, 200f, 44f);
+        }
 
         private void ShowShop()
         {

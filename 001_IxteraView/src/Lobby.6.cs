@@ -573,6 +573,76 @@ namespace Ixtera.View
             return row;
         }
 
+        /// <summary>Per hand: the kind of weapon it holds, the weapon (own, none,
+        /// then the offered ones of that kind) and its size.</summary>
+        private void WardrobeWeapons(RectTransform list, PropLibrary catalog, PlayerProfile mine)
+        {
+            for (int h = 0; h < 2; h++)
+            {
+                var hand = h;
+                var current = hand == 0 ? wearing.Right : wearing.Left;
+                // A weapon in the hand sets the kind, so a saved look opens on its own kind.
+                if (!string.IsNullOrEmpty(current))
+                {
+                    wardrobeHand[hand] = WeaponSort.IndexOf(current);
+                }
+                // The player's own sculpted weapons are nobody else's to wear, so they stay out.
+                System.Func<int, List<string>> weapons = k =>
+                {
+                    var all = new List<string> { null, "" };
+                    all.AddRange(Offered(WeaponSort.Of(catalog, k, false), mine));
+                    return all;
+                };
+                System.Action<string> hold = v =>
+                {
+                    if (hand == 0) wearing.Right = v; else wearing.Left = v;
+                    FillWardrobe();
+                };
+                // Another kind puts its first weapon in the hand, or none when it has none.
+                System.Action<int> kindStep = step =>
+                {
+                    wardrobeHand[hand] = (wardrobeHand[hand] + step + WeaponSort.Kinds.Length) % WeaponSort.Kinds.Length;
+                    var next = weapons(wardrobeHand[hand]);
+                    hold(next.Count > 2 ? next[2] : "");
+                };
+                var choices = weapons(wardrobeHand[hand]);
+                var at = Mathf.Max(0, choices.IndexOf(current));
+                WardrobeRow(list, hand == 0 ? "Right hand" : "Left hand", WeaponSort.Kinds[wardrobeHand[hand]].kind, () => kindStep(1), () => kindStep(-1));
+                WardrobeRow(list, "Weapon", WeaponSort.Name(current) + PriceTag(Skins.ItemOfWeapon(current), mine),
+                    () => hold(choices[(at + 1) % choices.Count]),
+                    () => hold(choices[(at - 1 + choices.Count) % choices.Count]));
+                if (hand == 0)
+                {
+                    WardrobeSize(list, "Size", () => wearing.RightSize, v => wearing.RightSize = v);
+                }
+                else
+                {
+                    WardrobeSize(list, "Size", () => wearing.LeftSize, v => wearing.LeftSize = v);
+                }
+            }
+        }
+
+        /// <summary>The body's proportions.</summary>
+        private void WardrobeSizes(RectTransform list)
+        {
+            WardrobeSize(list, "Height", () => wearing.Height, v => wearing.Height = v);
+            WardrobeSize(list, "Width", () => wearing.Width, v => wearing.Width = v);
+            WardrobeSize(list, "Head", () => wearing.Head, v => wearing.Head = v);
+            WardrobeSize(list, "Body", () => wearing.Body, v => wearing.Body = v);
+            WardrobeSize(list, "Arms", () => wearing.Arms, v => wearing.Arms = v);
+            WardrobeSize(list, "Hands", () => wearing.Hands, v => wearing.Hands = v);
+            WardrobeSize(list, "Legs", () => wearing.Legs, v => wearing.Legs = v);
+            WardrobeSize(list, "Feet", () => wearing.Feet, v => wearing.Feet = v);
+        }
+
+        /// <summary>One size in percent, stepped by 5 within what a skin may have.</summary>
+        private void WardrobeSize(RectTransform list, string label, System.Func<int> get, System.Action<int> set)
+        {
+            WardrobeRow(list, label, get() + "%",
+                () => { set(Mathf.Min(Skins.MaxSize, get() + 5)); FillWardrobe(); },
+                () => { set(Mathf.Max(Skins.MinSize, get() - 5)); FillWardrobe(); });
+        }
+
         /// <summary>The art for a weapon id: the named ones, bows for the
         /// 33xx ids, a staff for the rest.</summary>
         public static string WeaponIcon(int id)

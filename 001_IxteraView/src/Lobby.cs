@@ -10,6 +10,291 @@ namespace Ixtera.View {
     /// <summary>Opening screen: the game modes, and the manual for them.</summary>
     public sealed partial class Lobby : MonoBehaviour {
         /// <summary>
+        /// The lobby on screen. Show does nothing while it is set, and every way out clears it
+        /// before the object goes.
+        /// </summary>
+        static Lobby open;
+        public static bool IsOpen => open != null;
+        /// <summary>
+        /// Set once a mode is played from here (Go): the World scene then starts without the
+        /// lobby. BackToLobby clears it.
+        /// </summary>
+        public static bool Passed;
+        const string PageKey = "lobby-page";
+
+        NetClient Net => NetClient.Instance;
+
+        RectTransform root, page, detail, drawer, drawerBody, toast, purse, inviteCard, chip;
+        RectTransform partyRow, actionRow, servers, dots;
+        RectTransform profileBody, portraitBody, weaponBody, wardrobeBody, musterBody, shopBody, boardBody;
+        RectTransform chatList, chatChannels, chatBadge, friendsBadge;
+        InputField profileName, uidField, chatField;
+        int pageIndex, drawerKind, chatWith, seenChats, profileUid, portraitPage, weaponPage, wardrobeAt, wardrobeTab;
+        float toastUntil, popupInner;
+        string purseShows;
+        bool choosingPicture, showCollection, refocusChat;
+        FriendsTab friendsTab;
+        Leaderboard boardShown;
+        SkinRecord wearing;
+        static List<WardrobeTarget> wardrobeTargets;
+        NetClient.State shownStatus;
+
+        /// <summary>Puts the lobby over the scene that is up, the World scene, once.</summary>
+        public static void Show(UiTheme theme) {
+            if (open != null) return;
+            Ui.Theme = theme;
+            open = new GameObject("Lobby").AddComponent<Lobby>();
+        }
+
+        /// <summary>
+        /// From a world or a match back to this screen: out of any room, then the World scene
+        /// again, which opens the lobby now that it is no longer passed.
+        /// </summary>
+        public static void BackToLobby() {
+            NetClient.Instance?.LeaveRoom();
+            Passed = false;
+            SceneManager.LoadScene("World");
+        }
+
+        void Awake() {
+            var canvas = Ui.Canvas("Lobby", 50);
+            canvas.transform.SetParent(transform, false);
+            root = (RectTransform)canvas.transform;
+        }
+
+        void Start() {
+            // The card tapped last opens again.
+            pageIndex = Mathf.Clamp(PlayerPrefs.GetInt(PageKey, 0), 0, Modes.Length - 1);
+            // The lobby wants no room: one is entered from here only, by Play, Continue, Watch
+            // or a new server.
+            if (WorldSession.WantOnline) {
+                NetClient.WantRoom = -1;
+                NetClient.Open();
+            }
+            Build(true);
+            if (Profile.LobbyTest != null) StartCoroutine(Shots());
+        }
+
+        void Update() {
+            NetClient net = Net;
+            // The server has put this client in a room: the world takes over.
+            if (net != null && net.RoomId >= 0) {
+                Go();
+                return;
+            }
+            if (net != null && (net.Changed != shownChanged || net.Status != shownStatus)) {
+                shownChanged = net.Changed;
+                shownStatus = net.Status;
+                if (paged) {
+                    Chip();
+                    if (partyRow != null) PartySlots(net.Lobby);
+                    if (actionRow != null) ActionButton(Modes[pageIndex], net.Lobby);
+                    if (servers != null) ServerList(Modes[pageIndex], net.Lobby);
+                }
+                // The grid's cards count the servers, so the grid is made again.
+                else Build(false);
+                RefreshPurse();
+                RefreshSocial();
+                RefreshProfile();
+                RefreshLeaderboard();
+                RefreshPortraits();
+                RefreshWeapons();
+                RefreshWardrobe();
+            }
+            foreach ((TextMeshProUGUI text, LobbyState.Room room) in clocks) {
+                string now = Clock(net, room);
+                if (text != null && text.text != now) text.text = now;
+            }
+            UpdateSocial();
+        }
+
+        void OnDestroy() {
+            if (open == this) open = null;
+        }
+
+        /// <summary>
+        /// The page under everything else: the modes (one to a page, or the grid), the wallet,
+        /// the account, chat and friends. Popups, the drawer and the toast stay above it.
+        /// </summary>
+        void Build(bool animate) {
+            if (page != null) Destroy(page.gameObject);
+            clocks.Clear();
+            purse = chip = null;
+            page = Ui.Rect(root, "Page");
+            Ui.Fill(page, 0);
+            page.SetSiblingIndex(0);
+            page.gameObject.AddComponent<Image>().color = new Color(0.12f, 0.15f, 0.2f, 1f);
+            if (paged) Paged(animate);
+            else Grid(animate);
+            Purse();
+            Chip();
+            SocialButtons();
+            Gui.Pressable(IconButton("Button_02_Blue", "helmet", "Wardrobe", new Vector2(-324, 32)), ShowWardrobe);
+            RefreshSocial();
+        }
+
+        /// <summary>One mode to a page (true), or every mode's card at once.</summary>
+        void SetView(bool paged) {
+            this.paged = paged;
+            Build(true);
+        }
+
+        /// <summary>The next or an earlier mode's page, round from the last to the first.</summary>
+        void Turn(int step) {
+            pageIndex = ((pageIndex + step) % Modes.Length + Modes.Length) % Modes.Length;
+            Build(true);
+        }
+
+        /// <summary>Empties a holder: its children are hidden at once and destroyed at the frame's end.</summary>
+        static void Clear(RectTransform holder) {
+            foreach (Transform child in holder) {
+                child.gameObject.SetActive(false);
+                Destroy(child.gameObject);
+            }
+        }
+
+        /// <summary>
+        /// One mode's page: its island, what it is, the way to play it, its servers, the party
+        /// that goes in with you, and a dot for each mode.
+        /// </summary>
+        void Paged(bool animate) {
+            Mode m = Modes[pageIndex];
+            LobbyState lobby = Net?.Lobby;
+            // The page keeps clear of the wallet on the left and the servers on the right.
+            float w = Mathf.Clamp(ScreenFit.CanvasWidth - 1000f, 480f, 900f);
+            RectTransform card = Ui.Rect(page, m.name);
+            Ui.At(card, new Vector2(0.5f, 1), new Vector2(0.5f, 1), new Vector2(0, -40), new Vector2(w, 710));
+
+            TextMeshProUGUI title = Gui.Text(card, m.name + "\n<size=30><color=" + UiTheme.Html(GuiPro.Cream) + ">"
+                + m.length + "  ·  " + m.players + "</color></size>", 60, Color.white, TextAlignmentOptions.Center, false, true);
+            Gui.TopLeft(title.rectTransform, 0, 0, w, 124);
+            Gui.TopLeft((RectTransform)Gui.Button(card, "All modes", ButtonStyle.Secondary, () => SetView(false), 64, 160).transform, 0, 30, 160, 64);
+            Gui.TopLeft((RectTransform)Gui.Button(card, "Rules", ButtonStyle.Secondary, () => OpenDetail(m), 64, 160).transform, w - 160, 30, 160, 64);
+
+            RawImage island = Ui.Rect(card, "Island").gameObject.AddComponent<RawImage>();
+            Gui.TopLeft(island.rectTransform, 0, 134, w, 400);
+            ModeStage.Make(island, m.id);
+            Gui.TopLeft((RectTransform)Gui.Button(card, "<", ButtonStyle.Round, () => Turn(-1), 120, 96).transform, -120, 274, 96, 120);
+            Gui.TopLeft((RectTransform)Gui.Button(card, ">", ButtonStyle.Round, () => Turn(1), 120, 96).transform, w + 24, 274, 96, 120);
+
+            TextMeshProUGUI blurb = Gui.Text(card, m.blurb, 28, m.ready ? Color.white : GuiPro.Cream, TextAlignmentOptions.Center);
+            Gui.TopLeft(blurb.rectTransform, 0, 544, w, 64);
+
+            actionRow = Ui.Rect(card, "Action");
+            Gui.TopLeft(actionRow, 0, 614, w, 96);
+            Ui.HStack(actionRow, 16, 0, TextAnchor.MiddleCenter);
+            ActionButton(m, lobby);
+            if (animate) Tween.PopIn(card, 0.38f);
+
+            servers = null;
+            if (m.servers) {
+                servers = Ui.Rect(page, "Servers");
+                Ui.At(servers, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-28, -136), new Vector2(440, 640));
+                Ui.VStack(servers, 12, 0, TextAnchor.UpperLeft);
+                ServerList(m, lobby);
+            }
+
+            dots = Ui.Rect(page, "Dots");
+            Ui.At(dots, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 186), new Vector2(Modes.Length * 34, 24));
+            Ui.HStack(dots, 14, 0, TextAnchor.MiddleCenter);
+            for (int i = 0; i < Modes.Length; i++) {
+                int to = i;
+                RectTransform dot = Ui.Panel(dots, i == pageIndex ? Color.white : new Color(1, 1, 1, 0.35f), 10, Modes[i].name).rectTransform;
+                Ui.Size(dot, 20, 20);
+                Gui.Pressable(dot, () => { pageIndex = to; Build(true); });
+            }
+
+            partyRow = Ui.Rect(page, "Party");
+            Ui.At(partyRow, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 40), new Vector2(5 * 120 + 4 * 12, 130));
+            Ui.HStack(partyRow, 12, 0, TextAnchor.MiddleCenter);
+            PartySlots(lobby);
+        }
+
+        /// <summary>
+        /// The servers of a mode: each one's name, owner, seats and clock, with Continue for
+        /// yours, Join for an open one, and Watch for its starter and for staff.
+        /// </summary>
+        void ServerList(Mode m, LobbyState lobby) {
+            Clear(servers);
+            clocks.Clear();
+            if (lobby == null) {
+                Ui.Size(Gui.Text(servers, "Servers: log in to see them", 28, GuiPro.Cream, TextAlignmentOptions.Left), -1, 50);
+                return;
+            }
+            List<LobbyState.Room> rooms = lobby.Rooms.FindAll(r => r.Mode == m.id);
+            Ui.Size(Gui.Text(servers, $"Servers  <size=24>{rooms.Count} of {MatchModes.MaxRunning} running</size>", 34,
+                Color.white, TextAlignmentOptions.Left, false, true), -1, 50);
+            if (rooms.Count == 0)
+                Ui.Size(Gui.Text(servers, "None is running: start one and bring your friends.", 24, GuiPro.Cream,
+                    TextAlignmentOptions.Left), -1, 70);
+            foreach (LobbyState.Room r in rooms) {
+                LobbyState.Room room = r;
+                RectTransform row = Ui.Panel(servers, new Color(1f, 0.97f, 0.88f), 18, "Server " + r.Id).rectTransform;
+                Ui.Size(row, 440, 170);
+                TextMeshProUGUI name = Gui.Text(row, r.Name, 28, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
+                Gui.TopLeft(name.rectTransform, 16, 10, 408, 36);
+                name.textWrappingMode = TextWrappingModes.NoWrap;
+                name.enableAutoSizing = true; name.fontSizeMin = 16f; name.fontSizeMax = 28f;
+                Gui.TopLeft(Gui.Text(row, $"by {r.Owner}  ·  {r.Seated}/{r.Seats} players, {r.Online} online{(r.Open ? "" : "  ·  invited only")}",
+                    20, GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 16, 48, 408, 28);
+                TextMeshProUGUI clock = Gui.Text(row, Clock(Net, r), 20, GuiPro.InkWarm, TextAlignmentOptions.Left, true);
+                Gui.TopLeft(clock.rectTransform, 16, 76, 408, 28);
+                clocks.Add((clock, r));
+                if (r.Mine) {
+                    Gui.TopLeft((RectTransform)Gui.Button(row, "Continue", ButtonStyle.Gold, () => EnterRoom(room), 54, 170).transform, 16, 108, 170, 54);
+                }
+                else {
+                    UiButton join = Gui.Button(row, "Join", ButtonStyle.Go, () => EnterRoom(room), 54, 170);
+                    Gui.TopLeft((RectTransform)join.transform, 16, 108, 170, 54);
+                    join.Interactable = r.CanEnter;
+                    join.Why = r.Seated >= r.Seats ? "full" : "invited only";
+                }
+                if (Net.Staff || r.OwnerUid == Net.Uid)
+                    Gui.TopLeft((RectTransform)Gui.Button(row, "Watch", ButtonStyle.Secondary, () => WatchRoom(room), 54, 150).transform, 202, 108, 150, 54);
+            }
+        }
+
+        /// <summary>How long a server has run and how long it has left, by the server's clock.</summary>
+        static string Clock(NetClient net, LobbyState.Room r) {
+            long now = net != null ? net.NowUnixMs : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            return "running " + Span(now - r.StartUnixMs) + "  ·  ends in " + Span(r.EndUnixMs - now);
+        }
+
+        // Whole minutes, never below zero: 5,430,000 ms reads "1h 30m".
+        static string Span(long ms) {
+            long min = Math.Max(0, ms) / 60000;
+            return min >= 60 ? (min / 60) + "h " + (min % 60).ToString("00") + "m" : min + " min";
+        }
+
+        /// <summary>
+        /// Who is signed in, at the top right; a tap opens their profile. Logged out, the way to
+        /// log in; offline or connecting, what the connection says.
+        /// </summary>
+        void Chip() {
+            if (chip != null) Destroy(chip.gameObject);
+            chip = Ui.Rect(page, "Account");
+            Ui.At(chip, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-28, -28), new Vector2(440, 96));
+            NetClient net = Net;
+            PlayerProfile mine = net?.Mine;
+            if (mine != null) {
+                RectTransform pic = Ui.Rect(chip, "Picture");
+                Gui.TopLeft(pic, 344, 0, 96, 96);
+                Avatar(pic, mine.Avatar, mine.BestTier, 92);
+                TextMeshProUGUI name = Gui.Text(chip, mine.Name + $"\n<size=22>Lv {Mathf.Max(1, mine.Level)}  ·  UID {mine.Uid}</size>",
+                    30, Color.white, TextAlignmentOptions.Right, false, true);
+                Gui.TopLeft(name.rectTransform, 0, 4, 330, 88);
+                Gui.Pressable(chip, () => ShowProfile(0));
+                return;
+            }
+            if (net != null && (net.Status == NetClient.State.NeedLogin || net.Status == NetClient.State.LoggingIn)) {
+                Gui.TopLeft((RectTransform)Gui.Button(chip, "Log in", ButtonStyle.Go, ShowLogin, 84, 240).transform, 200, 6, 240, 84);
+                return;
+            }
+            TextMeshProUGUI note = Gui.Text(chip, net == null ? "Playing offline" : net.Message, 24, GuiPro.Cream, TextAlignmentOptions.Right);
+            Gui.TopLeft(note.rectTransform, 0, 4, 440, 88);
+        }
+
+        /// <summary>
         /// The party row: one slot per seat, the leader marked with a crown; an empty
         /// seat opens the friends list.
         /// </summary>
@@ -356,7 +641,7 @@ namespace Ixtera.View {
                 // built from the mode and the account name.
                 string t = name.text.Trim();
                 if (Net != null)
-                    Net.StartServer(m.id,
+                    Net.Create(m.id, open,
                         string.IsNullOrEmpty(t) ? ServerRooms.Name(m.id, Net.AccountName) : t);
                 // The popup closes whether or not a request was sent.
                 CloseDetail();

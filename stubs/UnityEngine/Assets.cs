@@ -216,15 +216,25 @@ namespace UnityEngine
         static Dictionary<string, int> values;
         static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
 
+        static Dictionary<string, int> Values
+        {
+            get
+            {
+                if (values == null)
+                {
+                    try { values = File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(FilePath)) : null; }
+                    catch (JsonException) { values = null; }
+                    values ??= new Dictionary<string, int>();
+                }
+                return values;
+            }
+        }
+
+        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out int v) ? v : defaultValue;
+
         public static void SetInt(string key, int value)
         {
-            if (values == null)
-            {
-                try { values = File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(FilePath)) : null; }
-                catch (JsonException) { values = null; }
-                values ??= new Dictionary<string, int>();
-            }
-            values[key] = value;
+            Values[key] = value;
             File.WriteAllText(FilePath, JsonSerializer.Serialize(values));
         }
     }
