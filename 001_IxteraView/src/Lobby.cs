@@ -288,6 +288,8 @@ namespace Ixtera.View {
             }
             if (net != null && (net.Status == NetClient.State.NeedLogin || net.Status == NetClient.State.LoggingIn)) {
                 Gui.TopLeft((RectTransform)Gui.Button(chip, "Log in", ButtonStyle.Go, ShowLogin, 84, 240).transform, 200, 6, 240, 84);
+                // Why the last login failed, if it did.
+                Gui.TopLeft(Gui.Text(chip, net.Message, 20, UiTheme.Hex("D04040"), TextAlignmentOptions.Right).rectTransform, 0, 4, 190, 88);
                 return;
             }
             TextMeshProUGUI note = Gui.Text(chip, net == null ? "Playing offline" : net.Message, 24, GuiPro.Cream, TextAlignmentOptions.Right);
