@@ -1197,6 +1197,28 @@ namespace Ixtera.Sim
             return System.Math.Max(1, System.Math.Min(DoorMaxLevel, level));
         }
 
+        /// <summary>Why the castle door can't be raised a level now, or null when it can.</summary>
+        public string CanUpgradeDoor(int player)
+        {
+            Realm r = RealmOf(player);
+            if (r == null || Players[player].Capital < 0) return "no capital";
+            if (TimeMs < r.DoorReadyMs) return "the door is being raised";
+            if (r.DoorLevel >= DoorMaxLevel) return "the door is at its top level";
+            return Afford(r, DoorCost[r.DoorLevel + 1]);
+        }
+
+        /// <summary>Raises the castle door a level, paid now; the level counts once its time is up.</summary>
+        public string UpgradeDoor(int player)
+        {
+            string why = CanUpgradeDoor(player);
+            if (why != null) return why;
+            Realm r = RealmOf(player);
+            r.DoorLevel++;
+            Pay(r, DoorCost[r.DoorLevel]);
+            r.DoorReadyMs = TimeMs + DoorSeconds[r.DoorLevel] * 1000L;
+            return null;
+        }
+
         /// <summary>The castle door's strength from the tower's: raised by the door's level and the Iron-Bound Door policy, in percent.</summary>
         public int DoorHp(int owner, int hp)
         {

@@ -234,6 +234,67 @@ namespace Ixtera.Sim
             return Math.Max(1, ms * 100 / (100 + faster));
         }
 
+        /// <summary>A player sends one of their troops to a cell.</summary>
+        public string March(int player, int armyId, int cell)
+        {
+            WorldArmy a = ArmyOf(player, armyId);
+            if (a == null) return "not your troop";
+            string why = Send(a, cell);
+            if (why == null) { a.Returning = false; a.Goal = -1; }
+            return why;
+        }
+
+        /// <summary>Turns a troop on its way back to the cell it set out from; one still on its
+        /// first step simply stops.</summary>
+        public string CancelMarch(int player, int armyId)
+        {
+            WorldArmy a = ArmyOf(player, armyId);
+            if (a == null) return "not your troop";
+            if (a.BattleId != 0) return "it is fighting";
+            if (!a.Marching || a.Returning) return "it isn't marching out";
+            if (a.MarchFrom < 0 || a.MarchFrom == a.Cell)
+            {
+                a.Path.Clear(); a.MarchFrom = -1; a.Target = -1; a.Goal = -1;
+                return null;
+            }
+            string why = Send(a, a.MarchFrom);
+            if (why == null) { a.Returning = true; a.Goal = -1; }
+            return why;
+        }
+
+        /// <summary>
+        /// Every marching army whose step is done moves onto the next cell of its way, its sight
+        /// going with it. Crossing a foreign wall halts it there for the wall's battle, its goal
+        /// kept for when it breaks through; at the end of the way it arrives.
+        /// </summary>
+        private void MarchArmies()
+        {
+            // A copy: arrivals open battles, and raids go home into their camps.
+            foreach (WorldArmy a in new List<WorldArmy>(Armies))
+            {
+                if (!a.Marching || a.BattleId != 0 || !Armies.Contains(a) || TimeMs < a.StepStartMs + a.StepMs) continue;
+                int from = a.Cell;
+                a.Cell = a.Path[0];
+                a.Path.RemoveAt(0);
+                AddVision(Players[a.Owner], from, VisionArmy, -1);
+                AddVision(Players[a.Owner], a.Cell, VisionArmy, 1);
+                bool wall = a.Path.Count > 0 && WallCross(from, a.Cell, a.Owner) > 0;
+                if (a.Path.Count > 0 && !wall)
+                {
+                    a.StepStartMs = TimeMs;
+                    a.StepMs = StepCost(a.Path[0], a);
+                    continue;
+                }
+                if (wall) { a.Goal = a.Target; a.Path.Clear(); }
+                a.MarchFrom = -1;
+                a.Returning = false;
+                a.Target = -1;
+                if (a.Goal == a.Cell) a.Goal = -1;
+                if (wall) WallFight(a, from);
+                else ArriveAt(a, from);
+            }
+        }
+
         // What each unit in a force stands at: out of 1000. A force with no list is whole.
         public static int HealthOf(WorldArmy a, int unit)
         {

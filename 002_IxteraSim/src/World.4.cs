@@ -796,6 +796,31 @@ namespace Ixtera.Sim
             return null;
         }
 
+        /// <summary>The healer's queue: the unit at its head, once healed, rejoins the troop
+        ///  it was put in for while that troop is at home with room, else a troop at home
+        ///  with room, else a new one; with none of these it waits.</summary>
+        private void TickHeal(int player, Realm r)
+        {
+            if (r.HealQueue.Count == 0 || TimeMs < r.HealReadyMs) return;
+            HealJob j = r.HealQueue[0];
+            WorldArmy to = ArmyOf(player, j.Army);
+            if (to == null || !AtHome(to) || to.Troops.Count >= MaxUnits)
+                to = Armies.Find(a => a.Owner == player && AtHome(a) && a.Troops.Count < MaxUnits);
+            if (to == null)
+            {
+                if (Players[player].Capital < 0 || Armies.FindAll(a => a.Owner == player).Count >= MaxArmiesOf(player)) return;
+                to = NewArmy(Players[player], 0, null);
+            }
+            to.Troops.Add(j.Unit.Unit);
+            to.Slots = null;
+            SetXp(to, to.Troops.Count - 1, j.Unit.Xp);
+            FitHealth(to);
+            r.HealQueue.RemoveAt(0);
+            r.HealReadyMs = r.HealQueue.Count > 0
+                ? TimeMs + HealSeconds(player, r.HealQueue[0].Unit.Unit) * 1000
+                : 0L;
+        }
+
         /// <summary>The Clinic's save: each realm's wounded, its heal queue and the queue's timer.</summary>
         private void WriteClinic(System.IO.BinaryWriter w)
         {

@@ -409,6 +409,26 @@ public sealed partial class World
         r.DrillQueue.Add(new DrillOrder { Army = a.Id, Unit = -1, Kind = a.Hero.HeroId, Level = lv, Paid = cost });
         return null;
     }
+    /// <summary>The Drill Ground's queue: the order at its head, once its time is up, takes its troop's hero to the level after the one it was queued at; the next order then starts its time.</summary>
+    void TickDrill(int player, Realm r)
+    {
+        if (r.DrillQueue.Count == 0 || TimeMs < r.DrillReadyMs) return;
+        var o = r.DrillQueue[0];
+        r.DrillQueue.RemoveAt(0);
+        var a = ArmyOf(player, o.Army);
+        if (o.Unit < 0 && a?.Hero != null) a.Hero.Xp = Math.Max(a.Hero.Xp, HeroKit.LevelXp[Math.Min(HeroKit.MaxLevel, o.Level + 1)]);
+        if (r.DrillQueue.Count > 0) r.DrillReadyMs = TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000;
+    }
+    /// <summary>Calls off a Drill Ground order: what it paid comes back, and an order moving to the head starts its time.</summary>
+    public string? CancelDrill(int player, int index)
+    {
+        var r = RealmOf(player);
+        if (r == null || index < 0 || index >= r.DrillQueue.Count) return "no such order";
+        Refund(r, r.DrillQueue[index].Paid);
+        r.DrillQueue.RemoveAt(index);
+        if (index == 0) r.DrillReadyMs = r.DrillQueue.Count > 0 ? TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000 : 0;
+        return null;
+    }
     /// <summary>Puts a risen hero with the largest idle troop at the capital, else in a new troop. False when there is no capital or no room for another troop.</summary>
     bool PlaceLoadout(int pi, HeroLoadout h) { var p = Players[pi]; if (p.Capital < 0) return false; WorldArmy? best = null; int n = 0; foreach (var a in Armies) if (a.Owner == pi) { n++; if (a.Hero == null && a.Cell == p.Capital && !a.Marching && a.BattleId == 0 && (best == null || a.Size > best.Size)) best = a; } if (best == null && n >= MaxArmiesOf(pi)) return false; if (best != null) best.Hero = h; else NewArmy(p, 0, h); return true; }
     /// <summary>Musters heroes whose revival is done, with the largest idle troop at the capital or in a new one, and finishes hero training: a level up, to the tenth at most.</summary>
@@ -461,6 +481,43 @@ public sealed partial class World
             int more = Rand(2) == 0 ? 3101 : 3201;
             for (int i = 0; i < 2; i++) a.Troops.Add(PawnTable.Get(more, 0));
         }
+    }
+    /// <summary>Seats every player still without a capital as a world begins: on good ground from near to far steps from the centre and at least apart steps from every capital, each with the starting troop.</summary>
+    public void Seat(int near, int apart, int far)
+    {
+        foreach (var p in Players)
+        {
+            if (p.Capital >= 0 || IsWild(p.Id)) continue;
+            var sites = new List<int>();
+            for (int c = 0; c < Map.Count; c++)
+            {
+                int d = Map.Distance(c, Centre);
+                if (d < near || d > far || !GoodSeat(c)) continue;
+                bool clear = true;
+                foreach (var q in Players) if (q.Capital >= 0 && Map.Distance(q.Capital, c) < apart) { clear = false; break; }
+                if (clear) sites.Add(c);
+            }
+            if (sites.Count == 0) continue;
+            PlaceCapital(p, sites[Rand(sites.Count)]);
+            StartTroop(p);
+        }
+    }
+    /// <summary>A commander joins the world (a new one takes the next seat): named, with the hero their soldiers follow and their banner, on fresh land with the starting troop.</summary>
+    public string? JoinWorld(int player, string name, int hero, int banner)
+    {
+        if (player == Players.Count) AddPlayer(string.IsNullOrEmpty(name) ? "Commander" : name, false);
+        if (player < 0 || player >= Players.Count) return "no such player";
+        var p = Players[player];
+        if (p.Capital >= 0) return "your village already stands";
+        if (!string.IsNullOrEmpty(name)) p.Name = name;
+        if (Heroes.Get(hero) != null) p.Hero = hero;
+        p.Banner = banner;
+        int cell = FreshSite(-1);
+        if (cell < 0) return "no free land to start on";
+        PlaceCapital(p, cell);
+        StartTroop(p);
+        ScheduleThreat(p.Id, TimeMs + ThreatFirstMs);
+        return null;
     }
     /// <summary>Starts one player over on fresh land: their land, buildings, troops, walls, policies, scouts, trade orders and deliveries go, and a new capital is placed. Refused while they fight or are attacked.</summary>
     public string? RestartPlayer(int player, int hero)

@@ -242,6 +242,166 @@ namespace Ixtera.Sim
         /// <summary>The middle cell of the map.</summary>
         public int Centre => Map.Height / 2 * Map.Width + Map.Width / 2;
 
+        /// <summary>
+        /// One step of the world, TickMs long. The clock moves first and every part runs at the
+        /// new time: each realm's works and queues, the policy clock and the decrees, the scouts,
+        /// the threats (which start the tick's list of camp changes, so they come before anything
+        /// that frees a camp), the bots, the walls, the marches and what they arrive at, the
+        /// battles, the healing of armies at rest, the traders and the weather.
+        /// </summary>
+        public void Tick()
+        {
+            TimeMs += TickMs;
+            for (int i = 0; i < Realms.Count; i++)
+            {
+                Realm r = Realms[i];
+                if (r == null) continue;
+                TickBuildQueue(i, r);
+                Research(i, r);
+                TickTraining(i, r);
+                TickHeal(i, r);
+                TickDrill(i, r);
+                TickHeroes(i, r);
+                TickHire(i, r);
+                TickUnlock(r);
+                TickStudy(r);
+                TickRepairs(r);
+                TickForge(i, r);
+                TickForgeJobs(i, r);
+                TickSmith(i, r);
+                TickBreed(i, r);
+                TickPolicies(i, r);
+                Migrate(i, r);
+                TickRescue(i, r);
+            }
+            if (TimeMs - policyClockMs >= PolicyClockMs)
+            {
+                policyClockMs = TimeMs;
+                for (int i = 0; i < Realms.Count; i++) if (Realms[i] != null) PolicyClock(i, Realms[i]);
+            }
+            TickDecrees();
+            TickScouts();
+            TickThreats();
+            for (int i = 0; i < Players.Count; i++)
+            {
+                WorldPlayer p = Players[i];
+                if (!p.Bot) continue;
+                Muster(p);
+                if (TimeMs >= p.NextThinkMs) BotThink(p);
+            }
+            TickBotDrill();
+            TickRings();
+            TickMasons();
+            MarchArmies();
+            TickBattles();
+            TickHealing();
+            TickTrade();
+            TickWeather();
+        }
+
+        /// <summary>
+        /// Carries out one player's command: null when it is done, else why it isn't. Only the
+        /// join request may come from the next seat, which it fills. A is mostly the troop, the
+        /// cell, the slot or the index in a queue; B and C what is asked of it; S a list or a name.
+        /// The paid flag of a reset (C) and an account weapon's tier and effects are set by the
+        /// server, which takes the Coins and knows the account.
+        /// </summary>
+        public string Apply(Command c)
+        {
+            int p = c.Player;
+            if (p < 0 || p > Players.Count || p == Players.Count && c.Kind != CommandKind.Join) return "no such player";
+            switch (c.Kind)
+            {
+                case CommandKind.Join: return JoinWorld(p, c.S, c.A, c.B);
+                case CommandKind.March: return March(p, c.A, c.B);
+                case CommandKind.Build: return Build(p, c.A, c.B);
+                case CommandKind.Upgrade: return Upgrade(p, c.A);
+                case CommandKind.Demolish: return Demolish(p, c.A);
+                case CommandKind.Tax: return SetTax(p, c.A);
+                case CommandKind.Recruit: return Recruit(p, c.A, c.B, c.C);
+                case CommandKind.Hire: return HireHero(p, c.A, c.C, c.S);
+                case CommandKind.Zone: return SetZone(p, c.A, c.B);
+                case CommandKind.Research: return StartResearch(p, c.A);
+                case CommandKind.Advance: return Advance(p);
+                // A is a Blacksmith slot (pieces of its blueprint, C the gem) or a kind of gear.
+                case CommandKind.Forge:
+                    return c.A >= 0 && c.A < SmithSlotLevels.Length ? ForgePiece(p, c.A, c.B, c.C) : Forge(p, c.A, c.B);
+                // S names the place: Weapon 1 or 2 ("w1", "w2"), the second or third weapon ("2", "3").
+                case CommandKind.Equip:
+                    switch (c.S)
+                    {
+                        case "w1": return EquipGear(p, c.A, c.B, 1, c.C);
+                        case "w2": return EquipGear(p, c.A, c.B, 2, c.C);
+                        case "2": return EquipSecond(p, c.A, c.B, c.C);
+                        case "3": return EquipThird(p, c.A, c.B, c.C);
+                        default: return Equip(p, c.A, c.B, c.C);
+                    }
+                case CommandKind.Formation: return SetFormation(p, c.A, c.B, c.S);
+                case CommandKind.Priority: return SetPriority(p, c.A, c.S);
+                case CommandKind.MoveUnit: return MoveUnit(p, c.A, c.B, c.C);
+                case CommandKind.Saddle: return Saddle(p, c.A, c.B, c.C != 0, int.TryParse(c.S, out int q) ? q : -1);
+                case CommandKind.Hero: return SetHero(p, c.A, c.B, c.C, c.S);
+                case CommandKind.Exclusive: return SetExclusive(p, c.A, c.B, c.C, c.S);
+                case CommandKind.Recast: return RecastExclusive(p, c.A, c.B);
+                case CommandKind.Smelt: return SmeltExclusive(p, c.A, c.C, c.S);
+                case CommandKind.Policy: return PolicyCommand(p, c.A, c.B, c.C);
+                case CommandKind.FreeLevel: return FreeLevelUp(p, c.A, c.B, c.C);
+                case CommandKind.UpgradeDoor: return UpgradeDoor(p);
+                // A packs the good sold and the good asked for; S is "scope,life".
+                case CommandKind.TradePost:
+                {
+                    string[] f = (c.S ?? "").Split(',');
+                    int scope = f.Length > 0 && int.TryParse(f[0], out int s0) ? s0 : 0;
+                    int life = f.Length > 1 && int.TryParse(f[1], out int s1) ? s1 : 2;
+                    return PostOrder(p, c.A / TradePack, c.B, c.A % TradePack, c.C, scope, life);
+                }
+                case CommandKind.TradeCancel: return CancelOrder(p, c.A);
+                case CommandKind.TradeBuy: return BuyOrder(p, c.A, c.B);
+                case CommandKind.TradeGift: return Gift(p, c.A, c.B, c.C);
+                case CommandKind.NatureTrade: return NatureExchange(p, c.A, c.B, c.C);
+                case CommandKind.Blueprint: return StudyBlueprint(p, c.A);
+                case CommandKind.Repair: return Repair(p, c.A, c.B);
+                case CommandKind.Scout: return SendScout(p, c.A);
+                case CommandKind.WallRing: return BuildRing(p, c.A, c.B, c.S);
+                case CommandKind.WallRingUp: return UpgradeRing(p);
+                case CommandKind.WallRingMend: return MendRing(p);
+                case CommandKind.Captain: return SetCaptain(p, c.A, c.B);
+                case CommandKind.Revive: return Revive(p, c.A);
+                case CommandKind.TrainHero: return TrainHero(p, c.A);
+                case CommandKind.Restart: return RestartPlayer(p, c.A);
+                case CommandKind.Carrier: return SetCarrier(p, c.A, c.B);
+                case CommandKind.FarmChoice: return ChooseFarm(p, c.A, c.B);
+                // A Books; B the troop (C its unit, -1 all of it), or no troop for the research.
+                case CommandKind.ReadBooks: return c.B != 0 ? ReadBooksTo(p, c.B, c.C, c.A) : ReadBooks(p, c.A);
+                case CommandKind.UseScroll: return UseScroll(p, c.A, c.B, c.C);
+                case CommandKind.Level: return SetLevel(p, c.A);
+                case CommandKind.UnlockJob: return UnlockJob(p, c.A);
+                case CommandKind.ForgetJob: return ForgetJob(p, c.A);
+                case CommandKind.Heal: return Heal(p, c.A, c.B);
+                case CommandKind.CancelHeal: return CancelHeal(p, c.A);
+                case CommandKind.QuitWounded: return QuitWounded(p, c.A);
+                case CommandKind.RenameTroop: return RenameTroop(p, c.A, c.S);
+                case CommandKind.TroopMoves: return SetTroopMoves(p, c.A, c.B != 0);
+                case CommandKind.CancelBuild: return CancelBuild(p, c.A);
+                case CommandKind.CancelMarch: return CancelMarch(p, c.A);
+                case CommandKind.Breed: return Breed(p, c.A);
+                case CommandKind.CancelBreed: return CancelBreed(p);
+                case CommandKind.CancelHire: return CancelHire(p, c.A);
+                case CommandKind.SmithSlot: return SmithSlotCommand(p, c.A, c.B, c.C);
+                case CommandKind.ForgeExclusive: return ForgeExclusive(p, c.A);
+                case CommandKind.CancelDrill: return CancelDrill(p, c.A);
+                case CommandKind.JobSlot: return JobSlotCommand(p, c.A, c.B, c.C);
+                case CommandKind.WearExclusive: return WearExclusive(p, c.A, c.B, c.C);
+                case CommandKind.CancelRecruit: return CancelRecruit(p, c.A);
+                case CommandKind.Restudy: return RestudyBlueprint(p, c.A);
+                case CommandKind.CancelForge: return CancelForge(p, c.A);
+                case CommandKind.Reroll: return RerollExtra(p, c.A);
+                case CommandKind.Merge: return MergeInto(p, c.A, c.B, c.C);
+                case CommandKind.CancelHall: return CancelHall(p);
+                default: return "unknown command: " + c.Kind;
+            }
+        }
+
         public const int FullHealth = 1000;
         private long nextHealMs;
 
@@ -1207,6 +1367,31 @@ namespace Ixtera.Sim
             // being trained.
             if (index == 0) r.TrainReadyMs = r.Training.Count > 0 ? TimeMs + RecruitMsOf(player) : 0;
             return null;
+        }
+
+        /// <summary>The Barracks' queue: a recruit whose time is up takes its villager into the
+        /// troop its order named while that troop is at home, else into a troop at home (a new
+        /// one if there is room for another). With nowhere to go it waits at the Barracks.</summary>
+        private void TickTraining(int player, Realm r)
+        {
+            while (r.Training.Count > 0 && TimeMs >= r.TrainReadyMs)
+            {
+                WorldPlayer p = Players[player];
+                if (p.Capital < 0) return;
+                WorldArmy to = ArmyOf(player, r.RecruitTroops.Count > 0 ? r.RecruitTroops[0] : 0);
+                if (to == null || !AtHome(to)) to = Armies.Find(a => a.Owner == player && AtHome(a));
+                if (to == null)
+                {
+                    if (Armies.FindAll(a => a.Owner == player).Count >= MaxArmiesOf(player)) return;
+                    to = NewArmy(p, 0, null);
+                }
+                if (AddUnits(to, new List<PawnDef> { FreshUnit(r.Training.Peek()) }) > 0) return;
+                r.Training.Dequeue();
+                // Each soldier takes a villager.
+                r.Population = Math.Max(0, r.Population - 1);
+                OrderDone(r);
+                r.TrainReadyMs = TimeMs + RecruitMsOf(player);
+            }
         }
     }
 }
