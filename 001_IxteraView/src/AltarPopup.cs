@@ -399,7 +399,7 @@ namespace Ixtera.View
                             // FallenHeroes, not the loop variable.
                             var at = index;
                             Pk.Button(root, full != null ? "Button_02_Gray" : "Button_02_Blue", "Bring back", x + per - 140f, y + 132f, 128f, 48f,
-                                () => p.Do(new Command { Kind = CommandKind.ReviveHero, A = at }, "Bringing back " + name + "  ·  in the Altar's queue"), full != null, full, size: 18f);
+                                () => p.Do(new Command { Kind = CommandKind.Revive, A = at }, "Bringing back " + name + "  ·  in the Altar's queue"), full != null, full, size: 18f);
                         }
                         else
                         {
@@ -529,8 +529,8 @@ namespace Ixtera.View
                     // Only a named hero carries tier and expertise; a class hero sends her id
                     // alone.
                     var cmd = e.Named
-                        ? new Command { Kind = CommandKind.HireHero, A = e.Id, C = e.Tier, S = e.Ex ?? "" }
-                        : new Command { Kind = CommandKind.HireHero, A = e.Id };
+                        ? new Command { Kind = CommandKind.Hire, A = e.Id, C = e.Tier, S = e.Ex ?? "" }
+                        : new Command { Kind = CommandKind.Hire, A = e.Id };
                     // The pick is cleared only when the command returns null, which here marks it
                     // as sent.
                     if (p.Do(cmd, $"{e.Name} is called  ·  comes in {w.AltarSeconds(me, 60)} s") == null)

@@ -405,9 +405,9 @@ namespace Ixtera.View
             {
                 WorldArmy by = row.Army;
                 Gui.TopLeft(Gui.Button(panel, "Saddle all", ButtonStyle.Secondary,
-                    () => Do(new Command { Kind = CommandKind.SetMount, A = by.Id, B = -1, C = 1 }, "horses on"), 44, 160).transform, 760, 6, 160, 44);
+                    () => Do(new Command { Kind = CommandKind.Saddle, A = by.Id, B = -1, C = 1 }, "horses on"), 44, 160).transform, 760, 6, 160, 44);
                 Gui.TopLeft(Gui.Button(panel, "Unsaddle", ButtonStyle.Secondary,
-                    () => Do(new Command { Kind = CommandKind.SetMount, A = by.Id, B = -1, C = 0 }, "horses off"), 44, 160).transform, 928, 6, 160, 44);
+                    () => Do(new Command { Kind = CommandKind.Saddle, A = by.Id, B = -1, C = 0 }, "horses off"), 44, 160).transform, 928, 6, 160, 44);
             }
             int captain = row.Army != null ? World.CaptainOf(row.Army) : -1;
             // At most 12 cards per row, matching the line count above.
@@ -556,7 +556,7 @@ namespace Ixtera.View
                 string blocked = army.Hero != null ? "its hero leads it" : isCaptain ? "it leads the troop" : null;
                 UiButton lead = Gui.Button(box, isCaptain ? "The troop's captain" : army.Hero != null ? "Its hero is the captain" : "Make captain",
                     isCaptain || army.Hero != null ? ButtonStyle.Secondary : ButtonStyle.Accent,
-                    () => Do(new Command { Kind = CommandKind.SetCaptain, A = army.Id, B = pickUnit }, "a new captain: it stands for the troop on the map"),
+                    () => Do(new Command { Kind = CommandKind.Captain, A = army.Id, B = pickUnit }, "a new captain: it stands for the troop on the map"),
                     56, w - 48);
                 Gui.TopLeft(lead.transform, 24, y, w - 48, 56);
                 // The button is still drawn when command cannot change hands, but it cannot be
@@ -586,7 +586,7 @@ namespace Ixtera.View
                 Gui.TopLeft(Gui.Button(box, label, d.Mounted ? ButtonStyle.Secondary : ButtonStyle.Primary,
                     () =>
                     {
-                        Command c = new Command { Kind = CommandKind.SetMount, A = army.Id, B = pickUnit, C = d.Mounted ? 0 : 1 };
+                        Command c = new Command { Kind = CommandKind.Saddle, A = army.Id, B = pickUnit, C = d.Mounted ? 0 : 1 };
                         Do(c, d.Mounted ? "horse off" : "horse on");
                     }, 56, w - 48).transform, 24, y, w - 48, 56);
                 y += 66;
@@ -651,7 +651,7 @@ namespace Ixtera.View
                                 EquipAll(army, d.Type, kind);
                                 return;
                             }
-                            Command c = new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = pickUnit, C = kind };
+                            Command c = new Command { Kind = CommandKind.Equip, A = army.Id, B = pickUnit, C = kind };
                             Do(c, "weapon changed");
                         }, 50, w - 160).transform, 24, y, w - 160, 50);
                     Gui.TopLeft(Gui.Button(box, "All", ButtonStyle.Primary, () => EquipAll(army, d.Type, kind), 50, 100).transform,
@@ -667,7 +667,7 @@ namespace Ixtera.View
             {
                 UiButton exB = Gui.Button(box, exclusive ? "Carries the " + PawnTable.Get(army.Exclusive.Id, 1)?.Name + "'s exclusive weapon (both hands)" : "Carry the exclusive weapon",
                     exclusive ? ButtonStyle.Secondary : ButtonStyle.Accent,
-                    () => Do(new Command { Kind = CommandKind.SetExclusive, A = army.Id, B = pickUnit }, "it carries the exclusive weapon"),
+                    () => Do(new Command { Kind = CommandKind.Carrier, A = army.Id, B = pickUnit }, "it carries the exclusive weapon"),
                     50, w - 48);
                 Gui.TopLeft(exB.transform, 24, y, w - 48, 50);
                 exB.Interactable = !exclusive;
@@ -710,7 +710,7 @@ namespace Ixtera.View
                 }
                 // WorldSession.Do returns null on success and the reason text on refusal. The loop
                 // and the note both rely on that.
-                refused = WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = a.Id, B = i, C = kind });
+                refused = WorldSession.Do(new Command { Kind = CommandKind.Equip, A = a.Id, B = i, C = kind });
                 if (refused != null)
                 {
                     break;                       // refused: stop and say why, once

@@ -139,10 +139,10 @@ namespace Ixtera.View
                 : r.Amount(0) < 20 ? "Not enough food" : null;
             // Up to five at once, but never past what is free.
             var five = Mathf.Max(1, Mathf.Min(5, Mathf.Min(10 - queued, Mathf.Max(1, room2))));
-            var breed = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Blue", "Breed ×" + five, 1090f, 238f, 170f, 52f, () => p.Do(new Command { Kind = CommandKind.BreedHorse, A = five },
+            var breed = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Blue", "Breed ×" + five, 1090f, 238f, 170f, 52f, () => p.Do(new Command { Kind = CommandKind.Breed, A = five },
                 five + " horses ordered  ·  paid " + five * 20 + " food  ·  the quality shows when born"), why != null, why, null, 24f);
 
-            var go = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Breed a horse", 1270f, 228f, 250f, 72f, () => p.Do(new Command { Kind = CommandKind.BreedHorse, A = 1 },
+            var go = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Breed a horse", 1270f, 228f, 250f, 72f, () => p.Do(new Command { Kind = CommandKind.Breed, A = 1 },
                 "1 horse ordered  ·  paid " + 20 + " food  ·  the quality shows when born"), why != null, why, null, 28f);
             // When blocked, both buttons explain why instead of showing costs.
             if (why != null) { Pk.Tip(breed.transform as RectTransform, why); Pk.Tip(go.transform as RectTransform, why); }
@@ -236,7 +236,7 @@ namespace Ixtera.View
                             w.StabledOf(r, ride) <= 0 ? "No " + QWord[ride] + " horse in the stables" : null);
             var armyId = army?.Id ?? 0;
             Pk.Tip(Pk.Button(box, needWord != null ? "Button_02_Gray" : "Button_02_Blue", "Saddle all", 1270f, 504f, 250f, 62f, () =>
-                p.Do(new Command { Kind = CommandKind.EquipHorse, A = armyId, B = -1, C = 1, S = ride.ToString() },
+                p.Do(new Command { Kind = CommandKind.Saddle, A = armyId, B = -1, C = 1, S = ride.ToString() },
                     "Units of " + BuildingPopups.TroopName(army) + " on " + QWord[ride] + " horses"), needWord != null, needWord, null, 26f).transform as RectTransform,
                 needWord ?? "Put a " + QWord[ride] + " horse on every unit without one");
 
@@ -286,7 +286,7 @@ namespace Ixtera.View
                 Pk.Text(box, "?", x, y, 110f, 110f, 50f, Color.white, TextAlignmentOptions.Center, false, true);
                 Pk.Tip(slot, "A horse, " + Pk.Clock(seconds) + "  ·  its quality shows when it is born");
                 Pk.Button(box, "Button_Close_Circle_01", "", x + 110f - 34f, y - 8f, 42f, 42f, () =>
-                    p.Do(new Command { Kind = CommandKind.CancelHorse }, "Called off a horse  ·  " + 20 + " food back"),
+                    p.Do(new Command { Kind = CommandKind.CancelBreed }, "Called off a horse  ·  " + 20 + " food back"),
                     false, null, "Call off: " + 20 + " food back");
                 if (k == 0)
                 {
@@ -316,7 +316,7 @@ namespace Ixtera.View
             var on = d.Mounted ? World.HorseQOf(t, k) : -1;
             // Same quality means unsaddle. This is checked before the can-ride and stock checks,
             // so a unit can be unsaddled even when none of that quality is stabled.
-            if (on == q) { p.Do(new Command { Kind = CommandKind.EquipHorse, A = t.Id, B = k, C = 0 }, d.Name + " unsaddled  ·  the " + QWord[q] + " horse is back in the stables"); return; }
+            if (on == q) { p.Do(new Command { Kind = CommandKind.Saddle, A = t.Id, B = k, C = 0 }, d.Name + " unsaddled  ·  the " + QWord[q] + " horse is back in the stables"); return; }
             if (!d.Mounted && !SoldierLines.CanRide(d)) { p.Toast(d.Name + " can't ride", true); return; }
             if (w.StabledOf(r, q) <= 0) { p.Toast("No " + QWord[q] + " horse in the stables", true); return; }
 
@@ -326,10 +326,10 @@ namespace Ixtera.View
                 // The old horse comes off through WorldSession.Do, which returns an error. On
                 // failure nothing is saddled and the unit keeps its horse. Only the second command
                 // goes through p.Do with a message.
-                var err = WorldSession.Do(new Command { Kind = CommandKind.EquipHorse, Player = Pk.Me, A = t.Id, B = k, C = 0 });
+                var err = WorldSession.Do(new Command { Kind = CommandKind.Saddle, Player = Pk.Me, A = t.Id, B = k, C = 0 });
                 if (err != null) { p.Toast("Can't: " + err, true); return; }
             }
-            p.Do(new Command { Kind = CommandKind.EquipHorse, A = t.Id, B = k, C = 1, S = q.ToString() }, d.Name + " rides a " + QWord[q] + " horse" + (on >= 0 ? " (its " + QWord[on] + " horse went back)" : ""));
+            p.Do(new Command { Kind = CommandKind.Saddle, A = t.Id, B = k, C = 1, S = q.ToString() }, d.Name + " rides a " + QWord[q] + " horse" + (on >= 0 ? " (its " + QWord[on] + " horse went back)" : ""));
         }
 
         // What each quality gives, for every line, in one place.

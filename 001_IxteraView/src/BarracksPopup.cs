@@ -339,7 +339,7 @@ namespace Ixtera.View
                 // 50 Coins.
                 bool enough = !costs || (WorldSession.Online && coins >= 50);
                 Pk.Button(box, "Button_02_Yellow", costs ? "Reset  ·  50 Coins" : "Reset  ·  free", 540f, 720f, 380f, 76f,
-                    () => { string err = WorldSession.Do(new Command { Kind = CommandKind.ResetJobSlot, Player = Pk.Me, A = slot, B = 0 }); if (err != null) p.Toast("Can't: " + err, true); Pick(p, slot); },
+                    () => { string err = WorldSession.Do(new Command { Kind = CommandKind.JobSlot, Player = Pk.Me, A = slot, B = 0 }); if (err != null) p.Toast("Can't: " + err, true); Pick(p, slot); },
                     !enough, costs ? (WorldSession.Online ? $"A reset costs 50 Coins; you have {coins}" : "A paid reset is online only") : null);
                 Pk.Text(box, costs ? $"Resets so far: {q.Resets}" : "The first reset is free", 40f, 728f, 360f, 60f, 24f, Pk.Soft,
                     TextAlignmentOptions.Left);
@@ -361,7 +361,7 @@ namespace Ixtera.View
                 Pk.Button(box, "Button_02_Brown", "Cancel", 40f, 384f, 260f, 76f, () => Pick(p, slot), fontMax: 30);
                 // The confirm modal is closed before the command is sent.
                 Pk.Button(box, "Button_02_Green", $"Choose {def.Name}", 520f, 384f, 380f, 76f,
-                    () => { p.CloseModal(); p.Do(new Command { Kind = CommandKind.ResetJobSlot, A = slot, B = job }, $"Job slot {slot + 1}: {def.Name}  ·  for good"); }, fontMax: def.Name.Length > 10 ? 26 : 30);
+                    () => { p.CloseModal(); p.Do(new Command { Kind = CommandKind.JobSlot, A = slot, B = job }, $"Job slot {slot + 1}: {def.Name}  ·  for good"); }, fontMax: def.Name.Length > 10 ? 26 : 30);
             });
         }
 

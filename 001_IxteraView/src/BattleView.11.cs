@@ -248,7 +248,7 @@ namespace Ixtera.View
                 Hex h = ZoneTable.FromField(battle.Grid.Cells[c], false, 1, battle.Grid.Radius);
                 texts.Add(h.Q + "," + h.R);
             }
-            string msg = WorldSession.Do(new Command { Kind = CommandKind.ArmyFormation, A = a.Id, B = a.Formation, S = "d:" + string.Join(";", texts) });
+            string msg = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = a.Id, B = a.Formation, S = "d:" + string.Join(";", texts) });
             Note(msg == null ? "Moved. That is where it stands when this plot is attacked." : "Can't: " + msg);
             // On refusal the look key is cleared so the next check rebuilds the field from the
             // real state.
@@ -440,7 +440,7 @@ namespace Ixtera.View
             Hex? husk = null;
             foreach (Fighter f in battle.Fighters)
                 if (shapeUnitOf.TryGetValue(f.Id, out int u)) { Hex here = battle.Grid.Cells[f.Cell]; if (u < 0) husk = here; else if (u < cells.Length) cells[u] = here; }
-            string msg = WorldSession.Do(new Command { Kind = CommandKind.ArmyFormation, A = a.Id, B = 1, S = World.ShapeText(new List<Hex>(cells), a.Hero == null ? default(Hex?) : husk) });
+            string msg = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = a.Id, B = 1, S = World.ShapeText(new List<Hex>(cells), a.Hero == null ? default(Hex?) : husk) });
             ShapeSay(msg == null ? "Moved. The troop takes this formation into every battle it attacks." : "Can't: " + msg);
             if (msg != null) RebuildShape();   // snap back to what it really is
         }
@@ -479,7 +479,7 @@ namespace Ixtera.View
             WorldArmy a = ShapeTroop;
             FormationSlots.Slot s = FormationSlots.Parse(SlotTexts()[slot]);
             if (a == null || s.Empty) return;
-            string msg = WorldSession.Do(new Command { Kind = CommandKind.ArmyFormation, A = a.Id, B = 1, S = FormationSlots.ApplyText(s, a) });
+            string msg = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = a.Id, B = 1, S = FormationSlots.ApplyText(s, a) });
             ShapeSay(msg == null ? "\"" + (s.Name.Length > 0 ? s.Name : "Formation " + (slot + 1)) + "\" laid on the troop: each unit to a place of its own kind." : "Can't: " + msg);
             StartCoroutine(RebuildSoon());
         }

@@ -97,7 +97,7 @@ namespace Ixtera.View
             {
                 // B asks for the opposite of the current mode: 1 turns arriving together on, 0
                 // turns it off. A non-null result is the reason the change was refused.
-                string r = WorldSession.Do(new Command { Kind = CommandKind.SetTroopSync, A = troop.Id, B = troop.Together ? 0 : 1 });
+                string r = WorldSession.Do(new Command { Kind = CommandKind.TroopMoves, A = troop.Id, B = troop.Together ? 0 : 1 });
                 ShapeSay(r != null ? "Can't: " + r
                     : (troop.Together ? "Arrive together: each unit goes from its place straight to the fight."
                         : "Keep formation: in battle the troop walks in as one block, at its slowest unit's pace, until it meets the enemy."));

@@ -187,7 +187,7 @@ namespace Ixtera.View {
             => r.HallLevel < World.MaxHallLevel && (World.StageOf(r.HallLevel) < 4 || w.CanAdvance(Pk.Me) != null);
 
         static void Grow(Popup p, int next)
-            => p.Do(new Command { Kind = CommandKind.UpgradeHall, A = Pk.W.Players[Pk.Me].Capital },
+            => p.Do(new Command { Kind = CommandKind.Upgrade, A = Pk.W.Players[Pk.Me].Capital },
                     $"The Capital is going up to Lv.{next} ({World.StageName(next)})");
 
         /// The era ahead, with its button; or the top level when the era can't be moved on yet.
@@ -218,7 +218,7 @@ namespace Ixtera.View {
             // Reads the era when the button is pressed, so the message names the era being entered
             // at that moment.
             int era = Pk.W.RealmOf(Pk.Me).Era;
-            p.Do(new Command { Kind = CommandKind.AdvanceEra },
+            p.Do(new Command { Kind = CommandKind.Advance },
                  era < 5 ? "The " + World.EraNames[era + 1] + " begins! New buildings, research and soldiers." : "The colony ship lifts off for a new world!");
         }
 
@@ -428,9 +428,9 @@ namespace Ixtera.View {
             int rate = r.TaxRate;
             // Taxes move in steps of 5; the buttons stop at 0 and 30, and the new rate itself is
             // sent as the command's A.
-            Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
+            Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.Tax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
             Pk.Text(b, rate + "%", rx + 96, 690, 150, 72, 52, Pk.Ink, TextAlignmentOptions.Center, bold: true);
-            Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
+            Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.Tax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
             Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[World.ResCoins]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
             Pk.Text(b, "villagers × the rate, more from happy ones", 1150, 728, rw - 370, 30, 19, Pk.Soft);
             Pk.Text(b, "More gold, less happy villagers: each 1% above 10% costs 2 happiness. Below 40 people leave; above 50 families move in while there are houses.", rx + 18, 782, rw - 36, 100, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);

@@ -343,7 +343,7 @@ namespace Ixtera.View
             // the units they were chosen for.
             for (int k = take.Count - 1; k >= 0; k--)                  // so the removals do not shift the others
             {
-                string e = WorldSession.Do(new Command { Kind = CommandKind.HealUnit, Player = me, A = take[k], B = armyId });
+                string e = WorldSession.Do(new Command { Kind = CommandKind.Heal, Player = me, A = take[k], B = armyId });
                 if (e != null) { why = e; continue; }
                 // done[k] was captured before any removal, so this drops the right unit from the
                 // selection even though r.Wounded has shifted. A failed command keeps its unit

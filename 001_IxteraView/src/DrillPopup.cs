@@ -374,7 +374,7 @@ namespace Ixtera.View {
                 // final value of the loop variable.
                 int at = i;
                 Pk.Button(box, "Button_Close_Circle_01", "", x2 + 128 - 36, yy - 8, 44, 44, () => p.Do(
-                    new Command { Kind = CommandKind.DrillCancel, A = at }, "Called off: " + name + " Lv." + from + " → " + to + "  ·  paid back"), false, null,
+                    new Command { Kind = CommandKind.CancelDrill, A = at }, "Called off: " + name + " Lv." + from + " → " + to + "  ·  paid back"), false, null,
                     "Call off: refunds " + CostWords(o.Paid));
                 // Only the head of the queue is running: its progress is its remaining time
                 // against its full time, with the full time held at 1 or more so the division is
@@ -401,8 +401,8 @@ namespace Ixtera.View {
             foreach (int k in sel) {      // hero first, then units, each re-checked
                 if (done >= left) break;
                 string why;
-                if (k < 0) why = WorldSession.Do(new Command { Kind = CommandKind.DrillHero, Player = me, A = t.Id });
-                else if (k < t.Troops.Count) why = WorldSession.Do(new Command { Kind = CommandKind.DrillTrain, Player = me, A = t.Id, B = k, C = JobFor(r, t.Troops[k]) });
+                if (k < 0) why = WorldSession.Do(new Command { Kind = CommandKind.TrainHero, Player = me, A = t.Id });
+                else if (k < t.Troops.Count) why = WorldSession.Do(new Command { Kind = CommandKind.Drill, Player = me, A = t.Id, B = k, C = JobFor(r, t.Troops[k]) });
                 else continue;
                 // A refused command keeps its selection so the toast can count it among the ones
                 // left, and its reason becomes the one shown.

@@ -933,7 +933,7 @@ namespace Ixtera.View
                 bool restudy = j.Kind == JobRestudy;
                 // The cancel takes the queue position copied from i, not a job id.
                 Pk.Button(box, "Button_Close_Circle_01", "", px + 118f - 34f, 762f, 42f, 42f,
-                    () => p.Do(new Command { Kind = CommandKind.Cancel, A = at2 },
+                    () => p.Do(new Command { Kind = CommandKind.CancelForge, A = at2 },
                         "Called off: " + gerund + "  ·  all paid back"),
                     false, null,
                     "Call it off: pays back " + CostWords(j.Paid)
@@ -1208,7 +1208,7 @@ namespace Ixtera.View
                       (mw - 380f) / 2f, mh - up, 380f, 76f, () =>
             {
                 // A PickSlot command with B = 0 is a reset, meaning no blueprint is chosen.
-                string e = WorldSession.Do(new Command { Kind = CommandKind.PickSlot,
+                string e = WorldSession.Do(new Command { Kind = CommandKind.SmithSlot,
                                                          Player = Pk.Me, A = slot, B = 0 });
                 if (e != null)
                     p.Toast("Can't: " + e, true);
@@ -1279,7 +1279,7 @@ namespace Ixtera.View
                             p.State["gem"] = NoGem;
                             // The slot is selected, and an exclusive's sheet opened, only when the
                             // command succeeds, which p.Do reports as null.
-                            if (p.Do(new Command { Kind = CommandKind.PickSlot,
+                            if (p.Do(new Command { Kind = CommandKind.SmithSlot,
                                                    A = slot, B = id },
                                      ex ? name + ": blueprint unlocked for good"
                                         : name + ": blueprint unlocked for good"

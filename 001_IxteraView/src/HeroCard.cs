@@ -510,7 +510,7 @@ namespace Ixtera.View {
       void Lead() {
         // S holds the picks joined by commas. The job is appended after "|" only for the plain
         // character: picks 3 and 7 with job 12 give "3,7|12".
-        WorldSession.Do(new Command { Kind = CommandKind.SetHeroSpec, A = army.Id, B = portrait, C = Tier(portrait), S = string.Join(",", picked) + (portrait == 0 ? "|" + job : "") });
+        WorldSession.Do(new Command { Kind = CommandKind.Hero, A = army.Id, B = portrait, C = Tier(portrait), S = string.Join(",", picked) + (portrait == 0 ? "|" + job : "") });
         // The card is not updated in place; it is rebuilt from the world's copy of the army after
         // the command.
         StartCoroutine(Reopen(army));

@@ -294,7 +294,7 @@ namespace Ixtera.View
                 {
                     string why = w.CanUpgrade(me, cell);
                     Pk.Button(box, "Button_02_Green", "Upgrade", 1380, 132, 200, 56,
-                        () => p.Do(new Command { Kind = CommandKind.UpgradeBuilding, A = cell }, "Market going up to Lv." + to),
+                        () => p.Do(new Command { Kind = CommandKind.Upgrade, A = cell }, "Market going up to Lv." + to),
                         why != null && !why.StartsWith("all") && !why.Contains("builder"), why, null, 26);
                 }
             }
@@ -425,7 +425,7 @@ namespace Ixtera.View
             {
                 // A listing comes down whole.
                 Pk.Button(box, "Button_02_Brown", "Take down", x + 20, y + ch - 62, cw - 40, 48,
-                    () => p.Do(new Command { Kind = CommandKind.CancelOrder, A = id }, string.Format("Listing taken down  ·  {0} {1} back", o.SellCount, Name(good))), false, null, "The rest comes back to your goods", 20);
+                    () => p.Do(new Command { Kind = CommandKind.TradeCancel, A = id }, string.Format("Listing taken down  ·  {0} {1} back", o.SellCount, Name(good))), false, null, "The rest comes back to your goods", 20);
                 return;
             }
             string qk = "q" + id;
@@ -452,7 +452,7 @@ namespace Ixtera.View
             string why = w.CanBuyOrder(me, id, count);
             UiButton buy = Pk.Button(box, why == null ? "Button_02_Green" : "Button_02_Gray",
                 string.Format("Buy · {0:N0}", cost), x + 10, y + 200, cw - 20, 34,
-                () => { p.State.Remove(qk); p.Do(new Command { Kind = CommandKind.AcceptOrder, A = id, B = count }, string.Format("Bought {0} {1} from {2} for {3} {4}  ·  their merchants bring it", qty, Name(good), w.Players[o.Seller].Name, cost, Name(pay))); },
+                () => { p.State.Remove(qk); p.Do(new Command { Kind = CommandKind.TradeBuy, A = id, B = count }, string.Format("Bought {0} {1} from {2} for {3} {4}  ·  their merchants bring it", qty, Name(good), w.Players[o.Seller].Name, cost, Name(pay))); },
                 why != null, why, null, 18);
             if (why == null) Pk.Tip((RectTransform)buy.transform, string.Format("{0} {1} for {2} {3}  ·  {4}'s merchants bring it", qty, Name(good), cost, Name(pay), w.Players[o.Seller].Name));
         }
@@ -626,7 +626,7 @@ namespace Ixtera.View
             {
                 // The good goes in the high 16 bits of A and the pay good in the low ones; scope
                 // and duration travel as the text "scope,dur".
-                string bad = Send(new Command { Kind = CommandKind.PostOrder, A = part.Good * 65536 + pay, B = part.Count, C = part.Price, S = scope + "," + dur });
+                string bad = Send(new Command { Kind = CommandKind.TradePost, A = part.Good * 65536 + pay, B = part.Count, C = part.Price, S = scope + "," + dur });
                 // The first refusal stops the rest; listings already made stay up.
                 if (bad != null) { err = Name(part.Good) + ": " + bad; break; }
                 posted++;
@@ -657,7 +657,7 @@ namespace Ixtera.View
             // Goes over a copy of the basket.
             foreach (int g in new List<int>(basket))   // one gift at a time; a bad one stops the rest
             {
-                string bad = Send(new Command { Kind = CommandKind.SendGoods, A = to, B = g, C = inBasket[g] });
+                string bad = Send(new Command { Kind = CommandKind.TradeGift, A = to, B = g, C = inBasket[g] });
                 if (bad != null) { err = Name(g) + ": " + bad; break; }
                 sent++;
             }
@@ -772,7 +772,7 @@ namespace Ixtera.View
                 string why = w.CanNature(me, from, to, n);
                 Pk.Button(box, "Button_02_Brown", "Close", 44, 370, 260, 70, p.CloseModal, false, null, null, 28);
                 Pk.Button(box, why == null ? "Button_02_Green" : "Button_02_Gray", "Exchange", 536, 370, 360, 70,
-                    () => p.Do(new Command { Kind = CommandKind.NatureExchange, A = from, B = to, C = n },
+                    () => p.Do(new Command { Kind = CommandKind.NatureTrade, A = from, B = to, C = n },
                         "Exchanged " + n + " " + Name(from).ToLowerInvariant() + " for " + World.NatureGives(n) + " " + Name(to).ToLowerInvariant()), why != null, why, null, 28);
             });
         }

@@ -241,7 +241,7 @@ namespace Ixtera.View
             // An empty name or the default "Commander" falls back to the account name. If that is
             // empty too, "Commander" is used.
             var name = string.IsNullOrEmpty(me.commander) || me.commander == "Commander" ? (string.IsNullOrEmpty(AccountName) ? "Commander" : AccountName) : me.commander;
-            Do(new Command { Kind = CommandKind.SpawnCommander, S = name, A = hero, B = me.banner });
+            Do(new Command { Kind = CommandKind.Join, S = name, A = hero, B = me.banner });
             Message = "Finding a place for your village...";
         }
 
@@ -629,7 +629,7 @@ namespace Ixtera.View
                     var err = world.Apply(c);
                     // Errors are only reported for this player's own commands. Errors from
                     // SpawnCommander are never reported.
-                    if (err != null && c.Player == WorldSession.Me && c.Kind != CommandKind.SpawnCommander)
+                    if (err != null && c.Player == WorldSession.Me && c.Kind != CommandKind.Join)
                         myError?.Invoke(err);
                 }
 

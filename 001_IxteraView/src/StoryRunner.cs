@@ -329,7 +329,7 @@ namespace Ixtera.View
                     {
                         // The step goes through WorldSession.Do as a StoryStep command carrying
                         // the whole action string, rather than being changed locally.
-                        var setup = new Command { Kind = CommandKind.StoryStep, S = a }; // the world makes it come true on both sides
+                        var setup = new Command { Kind = CommandKind.Story, S = a }; // the world makes it come true on both sides
                         string err = WorldSession.Do(setup);
                         if (err != null) Debug.Log("[Ixtera] story " + a + ": " + err);
                     }

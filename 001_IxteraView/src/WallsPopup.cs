@@ -149,7 +149,7 @@ namespace Ixtera.View
                 string bBlock = going ? "The builders are busy on the walls" : !ring.Closed ? "Mend the broken wall first"
                     : to > World.AltarLevelCap(r.HallLevel) ? $"Upgrade the Village Hall to level {to - 5} first" : Afford(r, full);
                 Pk.Button(box, bBlock == null ? "Button_02_Green" : "Button_02_Gray", "Upgrade", W - 300, 142, 240, 70,
-                          () => p.Do(new Command { Kind = CommandKind.UpgradeRing }, $"The walls going up to Lv.{to}"), bBlock != null, bBlock, bBlock, 0f);
+                          () => p.Do(new Command { Kind = CommandKind.WallRingUp }, $"The walls going up to Lv.{to}"), bBlock != null, bBlock, bBlock, 0f);
             }
             else Pk.Text(box, "<b>Top level</b>", 66, 156, W - 560, 40, 28);
 
@@ -212,7 +212,7 @@ namespace Ixtera.View
             // Cells go comma-separated in the command's S string, e.g. "12,40".
             string outsList = string.Join(",", outs);
             Pk.Button(box, block == null ? "Button_02_Green" : "Button_02_Gray", built ? "Rebuild" : "Build ring", rx + rw - 260, 400, 260, 64,
-                      () => p.Do(new Command { Kind = CommandKind.Ring, A = rad, B = outsTurn, S = outsList },
+                      () => p.Do(new Command { Kind = CommandKind.WallRing, A = rad, B = outsTurn, S = outsList },
                                  built ? $"A new ring of radius {rad} going up: the old one came down, half its price back"
                                        : $"Building a ring of radius {rad}: {pn} edges"),
                       block != null, block, block, 28);
@@ -267,7 +267,7 @@ namespace Ixtera.View
                 Pk.Text(box, Pk.C("#C83A3A", Pk.B(nb + " edge" + (nb > 1 ? "s" : "") + " broken")) + "  ·  mend:", rx, 734, 270, 50, 22);
                 Pk.Cost(box, fix, rx + 262, 742, 34, 22, r, 3000L);
                 Pk.Button(box, fblock == null ? "Button_02_Orange" : "Button_02_Gray", "Mend", rx + rw - 200, 734, 200, 56,
-                          () => p.Do(new Command { Kind = CommandKind.MendRing }, "The walls are mended: the ring is closed again"),
+                          () => p.Do(new Command { Kind = CommandKind.WallRingMend }, "The walls are mended: the ring is closed again"),
                           fblock != null, fblock, fblock, 26);
             }
             else Pk.Text(box, built ? Pk.C("#2E8B2E", "Nothing broken: the ring is closed") : Pk.C("#8B5C45", "A broken edge opens the ring until it is mended"),

@@ -88,7 +88,7 @@ namespace Ixtera.View
         {
             if (Observer) return "you are watching as this room's admin: nothing can be changed";
             // While a chapter runs, the story may hold back a march. See StoryRunner.
-            if (c.Kind == CommandKind.MarchTo && Chapter.HasValue)
+            if (c.Kind == CommandKind.March && Chapter.HasValue)
             {
                 var held = StoryRunner.TutorialMarch(c.B);
                 if (held != null) return held;

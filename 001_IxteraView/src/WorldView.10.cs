@@ -115,7 +115,7 @@ namespace Ixtera.View
             // Sends the current rate plus the step as an absolute value rather than a relative
             // change. The screen is then rebuilt right away so the buttons re-dim from the new
             // state.
-            WorldSession.Do(new Command { Kind = CommandKind.SetTax, A = realm.TaxRate + step });
+            WorldSession.Do(new Command { Kind = CommandKind.Tax, A = realm.TaxRate + step });
             RefreshRealm();
         }
 

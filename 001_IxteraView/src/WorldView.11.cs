@@ -45,7 +45,7 @@ namespace Ixtera.View
             bool garrison = a.Cell == world.Players[Me].Capital && !a.Marching && a.BattleId == 0;
             RectTransform go = Gui.TopLeft(Gui.Spawn("Button_02_Green", troopSide), 20f, 160f, gap, 84f);
             Gui.SetText(go, "Train them all (queue)");
-            UiButton goBtn = Gui.Pressable(go, () => TroopDo(new Command { Kind = CommandKind.Train, A = a.Id, B = -1 }));
+            UiButton goBtn = Gui.Pressable(go, () => TroopDo(new Command { Kind = CommandKind.Drill, A = a.Id, B = -1 }));
             // The missing Drill Ground is reported before the home rule, so the player sees the
             // first thing to build.
             string goWhy = world.DrillLevel(Me) == 0 ? "build a Drill Ground first" : (garrison ? null : "units train at home");
@@ -56,7 +56,7 @@ namespace Ixtera.View
             // Auto-sizing shrinks long labels down to 16 but never grows them past the font size
             // set by SetText.
             if (bookT != null) { bookT.enableAutoSizing = true; bookT.fontSizeMin = 16f; bookT.fontSizeMax = bookT.fontSize; }
-            UiButton pushBtn = Gui.Pressable(push, () => TroopDo(new Command { Kind = CommandKind.Learn, A = 1, B = a.Id, C = -1 }));
+            UiButton pushBtn = Gui.Pressable(push, () => TroopDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = a.Id, C = -1 }));
             string pushWhy = skybooks == 0 ? "no Books: a Scriptorium makes them" : (garrison ? null : "units read at home");
             Enable(pushBtn, pushWhy == null, pushWhy);
             // The Blacksmith's forge card.
@@ -76,7 +76,7 @@ namespace Ixtera.View
             Gui.SetText(sa, saddleQ < 0 ? "Saddle them all" : "Saddle all (" + World.HorseNames[saddleQ] + ")");
             // A negative saddleQ sends no horse quality, leaving the choice to the command
             // handler.
-            UiButton saBtn = Gui.Pressable(sa, () => TroopDo(new Command { Kind = CommandKind.Mount, A = a.Id, B = -1, C = 1, S = saddleQ < 0 ? null : saddleQ.ToString() }));
+            UiButton saBtn = Gui.Pressable(sa, () => TroopDo(new Command { Kind = CommandKind.Saddle, A = a.Id, B = -1, C = 1, S = saddleQ < 0 ? null : saddleQ.ToString() }));
             // The checks run in order, so the first unmet need is the reason shown.
             string saWhy = world.BarnLevel(Me) == 0 ? "build a Barn to breed horses"
                 : !OwnGround(a) ? "horses are saddled on your own land, out of battle"
@@ -85,7 +85,7 @@ namespace Ixtera.View
             Enable(saBtn, saWhy == null, saWhy);
             RectTransform un = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 30f + gap, 260f, gap, 84f);
             Gui.SetText(un, "Unsaddle all");
-            Enable(Gui.Pressable(un, () => TroopDo(new Command { Kind = CommandKind.Mount, A = a.Id, B = -1, C = 0 })),
+            Enable(Gui.Pressable(un, () => TroopDo(new Command { Kind = CommandKind.Saddle, A = a.Id, B = -1, C = 0 })),
                 riding > 0 && OwnGround(a), riding == 0 ? "nobody is riding" : "horses are taken off on your own land, out of battle");
             int queued = 0;
             // Counts this troop's orders in the realm-wide Drill queue; no realm means nothing is
@@ -95,7 +95,7 @@ namespace Ixtera.View
             RectTransform stop = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * gap, 260f, gap, 84f);
             TextMeshProUGUI stopT = Gui.SetText(stop, "Stop training");
             if (stopT != null) { stopT.enableAutoSizing = true; stopT.fontSizeMin = 16f; stopT.fontSizeMax = stopT.fontSize; }
-            Enable(Gui.Pressable(stop, () => TroopDo(new Command { Kind = CommandKind.Train, A = a.Id, B = -1, S = "stop" })),
+            Enable(Gui.Pressable(stop, () => TroopDo(new Command { Kind = CommandKind.Drill, A = a.Id, B = -1, S = "stop" })),
                 queued > 0, "none of them is in the queue");
             int ms = world.MarchMsPerTile(a);
             Gui.TopLeft(Gui.Text(troopSide, riding + " riding · " + (rm != null ? rm.Horses : 0) + " horses in the Barn · "
@@ -168,8 +168,8 @@ namespace Ixtera.View
             // A queued unit's button cancels its order; otherwise a unit with no job and a pick
             // chooses that job, and any other unit trains a level.
             UiButton trBtn = Gui.Pressable(tr, () => TroopDo(drilling
-                ? new Command { Kind = CommandKind.Train, A = a.Id, B = unit, S = "stop" }
-                : new Command { Kind = none && pick != 0 ? CommandKind.ChooseJob : CommandKind.Train, A = a.Id, B = unit, C = pick }));
+                ? new Command { Kind = CommandKind.Drill, A = a.Id, B = unit, S = "stop" }
+                : new Command { Kind = none && pick != 0 ? CommandKind.DrillJob : CommandKind.Drill, A = a.Id, B = unit, C = pick }));
             // No check is needed to cancel; everything else defers to the world's own training
             // rules, whose reason string disables the button.
             string trWhy = drilling ? null : world.CanTrain(Me, a, unit, pick);
@@ -181,7 +181,7 @@ namespace Ixtera.View
             RectTransform rd = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + tw, RightIcon, tw, 76f);
             TextMeshProUGUI rdT = Gui.SetText(rd, "Read a Book" + " (" + books + ")");
             if (rdT != null) { rdT.enableAutoSizing = true; rdT.fontSizeMin = 14f; rdT.fontSizeMax = rdT.fontSize; }
-            UiButton rdBtn = Gui.Pressable(rd, () => TroopDo(new Command { Kind = CommandKind.Learn, A = 1, B = a.Id, C = unit }));
+            UiButton rdBtn = Gui.Pressable(rd, () => TroopDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = a.Id, C = unit }));
             string rdWhy = books == 0 ? "no Books: a Scriptorium makes them"
                 : (!garrison ? "units read at home"
                 : (u.Type == (int)PawnType.Machine ? "machines don't read"
@@ -192,7 +192,7 @@ namespace Ixtera.View
             RectTransform sk = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * tw, RightIcon, tw, 76f);
             TextMeshProUGUI skT = Gui.SetText(sk, "EXP Scroll" + " (" + scrolls + ")");
             if (skT != null) { skT.enableAutoSizing = true; skT.fontSizeMin = 14f; skT.fontSizeMax = skT.fontSize; }
-            UiButton skBtn = Gui.Pressable(sk, () => TroopDo(new Command { Kind = CommandKind.Scroll, A = a.Id, B = unit, C = pick }));
+            UiButton skBtn = Gui.Pressable(sk, () => TroopDo(new Command { Kind = CommandKind.UseScroll, A = a.Id, B = unit, C = pick }));
             string skWhy = scrolls == 0 ? "no EXP Scrolls: a War Academy makes them"
                 : (!garrison ? "only at home"
                 : (u.Type == (int)PawnType.Machine ? "machines don't read"
@@ -267,7 +267,7 @@ namespace Ixtera.View
             RectTransform mo = Gui.TopLeft(Gui.Spawn(u.Mounted ? "Button_02_Yellow" : "Button_02_Blue", troopSide), 420f, 390f, 300f, 76f);
             Gui.SetText(mo, u.Mounted ? "Unsaddle (" + World.HorseNames[World.HorseQOf(a, unit)] + " horse)"
                 : (saddleQ < 0 ? "Saddle" : "Saddle (" + World.HorseNames[saddleQ] + ")"));
-            UiButton moBtn = Gui.Pressable(mo, () => TroopDo(new Command { Kind = CommandKind.Mount, A = a.Id, B = unit, C = u.Mounted ? 0 : 1,
+            UiButton moBtn = Gui.Pressable(mo, () => TroopDo(new Command { Kind = CommandKind.Saddle, A = a.Id, B = unit, C = u.Mounted ? 0 : 1,
                 S = saddleQ < 0 ? null : saddleQ.ToString() }));
             // Unsaddling needs only own ground; saddling also needs a unit that rides, a Barn and
             // horses.

@@ -86,7 +86,7 @@ namespace Ixtera.View
                 if (!ring.Closed)
                 {
                     Gui.Button(row, $"Mend ({Price(world.RingCost(Me, ring.Broken.Count, ring.Level))})", ButtonStyle.Go,
-                        () => RingDo(new Command { Kind = CommandKind.RingHeal, A = Me }), 66, W);
+                        () => RingDo(new Command { Kind = CommandKind.WallRingMend, A = Me }), 66, W);
                 }
                 else if (ring.Level < 20)
                 {
@@ -94,7 +94,7 @@ namespace Ixtera.View
                     // figure shown is five times the gate's.
                     var next = ring.Level + 1;
                     var raise = Gui.Button(row, $"Raise to level {next} ({Price(world.RingCost(Me, ring.Edges.Count, next))})",
-                        ButtonStyle.Go, () => RingDo(new Command { Kind = CommandKind.Upgrade, A = (int)BuildingType.Wall }), 66, W);
+                        ButtonStyle.Go, () => RingDo(new Command { Kind = CommandKind.WallRingUp, A = (int)BuildingType.Wall }), 66, W);
                     // The raise button stays visible but is disabled until the ring's ReadyMs has
                     // passed.
                     if (world.TimeMs < ring.ReadyMs)

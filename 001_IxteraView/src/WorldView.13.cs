@@ -196,11 +196,11 @@ namespace Ixtera.View
 
                 RectTransform recast = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 60, y, 360, 80);
                 Gui.SetText(recast, $"Recast ({60} iron)");
-                Enable(Gui.Pressable(recast, () => ExclusiveDo(new Command { Kind = CommandKind.RecastExclusive, A = a.Id })), athome && iron >= 60,
+                Enable(Gui.Pressable(recast, () => ExclusiveDo(new Command { Kind = CommandKind.Recast, A = a.Id })), athome && iron >= 60,
                     !athome ? "at home only" : $"needs {60} iron (you have {iron})");
                 RectTransform take = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", exBody), 440, y, 260, 80);
                 Gui.SetText(take, "Take it off");
-                Enable(Gui.Pressable(take, () => ExclusiveDo(new Command { Kind = CommandKind.WearExclusive, A = a.Id, B = 0 })), athome, "at home only");
+                Enable(Gui.Pressable(take, () => ExclusiveDo(new Command { Kind = CommandKind.Exclusive, A = a.Id, B = 0 })), athome, "at home only");
                 Gui.TopLeft(Gui.Text(exBody, $"Iron here: {iron}. A recast rolls its two effects again and keeps them on your account.", 20f, GuiPro.InkSoft).rectTransform, 720, y + 10, 510, 60);
                 y += 100f;
 
@@ -248,7 +248,7 @@ namespace Ixtera.View
                                 // The target is packed as source field times FieldRows plus this
                                 // weapon's field; with FieldRows 2, source effect 1 into place 2
                                 // gives 3.
-                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.SmeltExclusive, A = a.Id, B = src.Id, C = from * WorldView.FieldRows + into }); smeltFrom = 0; }), athome && iron >= 120 && src.Fragments >= 3,
+                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * WorldView.FieldRows + into }); smeltFrom = 0; }), athome && iron >= 120 && src.Fragments >= 3,
                                     !athome ? "at home only" : iron < 120 ? $"needs {120} iron" : $"needs {3} of its fragments");
                             }
                             y += 68f;
@@ -283,7 +283,7 @@ namespace Ixtera.View
                 Gui.TopLeft(Gui.Text(row, $"<b>{Exclusives.Name(rid)}</b>  ·  {Lobby.WeaponTierWord(rec.Tier)}\n<size=20>+{Exclusives.StatBonus[rec.Tier]}%  ·  {Effects(rec.Effects)}</size>", 26f, GuiPro.Ink).rectTransform, 104, 10, 780, 80);
                 RectTransform use = Gui.TopLeft(Gui.Spawn("Button_02_Green", row), 900, 12f, 260, 76);
                 Gui.SetText(use, "Carry it");
-                Enable(Gui.Pressable(use, () => ExclusiveDo(new Command { Kind = CommandKind.WearExclusive, A = a.Id, B = rid })), athome, "at home only");
+                Enable(Gui.Pressable(use, () => ExclusiveDo(new Command { Kind = CommandKind.Exclusive, A = a.Id, B = rid })), athome, "at home only");
                 y += UnitCardH - 40f;
             }
         }

@@ -92,7 +92,7 @@ namespace Ixtera.View
             Shot("realm-upgrading");
             yield return null;
             // and that the work can be stopped
-            Debug.Log($"[Ixtera] realm test: hall {world.Buildings[world.Players[Me].Capital].Level}, cancel {WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.CancelHallUpgrade }) ?? "ok"}, now {world.Buildings[world.Players[Me].Capital].Level}");
+            Debug.Log($"[Ixtera] realm test: hall {world.Buildings[world.Players[Me].Capital].Level}, cancel {WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.CancelHall }) ?? "ok"}, now {world.Buildings[world.Players[Me].Capital].Level}");
             CloseRealm();
             yield return new WaitForSeconds(0.5f);
             OpenDoor();
@@ -113,7 +113,7 @@ namespace Ixtera.View
             // Picks can be empty, in which case no policy is enacted and the shot shows the card
             // unchanged.
             if (policies != null && policies.Slots[0].Picks.Length > 0)
-                WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.EnactPolicy, A = 0, B = policies.Slots[0].Picks[0] });
+                WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.Policy, A = 0, B = policies.Slots[0].Picks[0] });
             var near = new List<int>();
             world.Map.Around(world.Players[Me].Capital, 6, near);
             // Plots are granted until the player holds 13; Tiles is read on each pass, so it grows
@@ -167,7 +167,7 @@ namespace Ixtera.View
             // the first Move that Do accepts (a null reply); if none accepts, the army stays put
             // and the log shows it not marching.
             foreach (var t in reach)
-                if (t != army.Cell && WorldSession.Do(new Ixtera.Sim.Command { Kind = Ixtera.Sim.CommandKind.Move, A = army.Id, B = t }) == null)
+                if (t != army.Cell && WorldSession.Do(new Ixtera.Sim.Command { Kind = Ixtera.Sim.CommandKind.March, A = army.Id, B = t }) == null)
                     break;
             OpenArmy(army);
             yield return new WaitForSeconds(FogLiftSeconds);

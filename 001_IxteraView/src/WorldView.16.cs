@@ -115,7 +115,7 @@ namespace Ixtera.View
             var button = IconSheetButton(row, "view", $"{(again ? "Scout again" : "Send scout")}: {gold} gold · {secs} s", ButtonStyle.Primary, () =>
             {
                 // The scout goes through WorldSession, the same route as the march command.
-                var err = WorldSession.Do(new Command { Kind = CommandKind.SendScout, A = c });
+                var err = WorldSession.Do(new Command { Kind = CommandKind.Scout, A = c });
                 if (err != null) Say("Can't: " + err, UiTheme.Warn);
                 else Say($"A scout sets off: there in {secs} s", UiTheme.Good);
                 // Rebuilt on success and on failure alike, so cost, button state and the arrival

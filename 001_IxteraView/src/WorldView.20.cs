@@ -391,7 +391,7 @@ namespace Ixtera.View {
             ScreenCapture.CaptureScreenshot("shot-watch-far.png");
             yield return null;
             // A settle command is sent so the log shows what Do returns for a watcher.
-            UnityEngine.Debug.Log($"[Ixtera] watch test: observer {WorldSession.Observer}, god view {WorldSession.GodView}, me {Me}, commands refused: {WorldSession.Do(new Command { Kind = CommandKind.SettlePlot, A = 1, B = 1 })}");
+            UnityEngine.Debug.Log($"[Ixtera] watch test: observer {WorldSession.Observer}, god view {WorldSession.GodView}, me {Me}, commands refused: {WorldSession.Do(new Command { Kind = CommandKind.Build, A = 1, B = 1 })}");
             Application.Quit();
         }
 

@@ -119,7 +119,7 @@ namespace Ixtera.View {
             Shot("arms-tile-unknown");
             yield return null;
             // A null result from Do means the command went through, hence "ok".
-            string scouted = WorldSession.Do(new Command { Kind = CommandKind.ScoutTile, A = unknown });
+            string scouted = WorldSession.Do(new Command { Kind = CommandKind.Scout, A = unknown });
             Debug.Log("[Ixtera] arms test: scout sent (" + (scouted ?? "ok") + ")");
             // The tick count scales with the scout's path: ScoutSteps of 2 gives (2 * 15 + 2) =
             // 32, times FieldRows ticks, so the report is in before the tile is reopened.
@@ -143,7 +143,7 @@ namespace Ixtera.View {
             int ranger = home.Troops.FindIndex(u => u.Type == 3);
             if (ranger >= 0) {
                 Debug.Log("[Ixtera] arms test: a Ranger's axe ("
-                          + (WorldSession.Do(new Command { Kind = CommandKind.AssignGear, A = home.Id, B = ranger,
+                          + (WorldSession.Do(new Command { Kind = CommandKind.Equip, A = home.Id, B = ranger,
                                                             C = 3101, S = "2" }) ?? "ok") + ")");
                 AreaArmies.Open(cap, null);
                 AreaArmies.Pick(home, ranger);
@@ -193,7 +193,7 @@ namespace Ixtera.View {
                         if (World.IsExclusiveSlot(at) || want == 0 || slot % 2 == 1)
                             want = pool[0];
                         Debug.Log($"[Ixtera] arms test: slot {at + 1}: "
-                                  + (WorldSession.Do(new Command { Kind = CommandKind.PickSmithOffer, A = at, B = want })
+                                  + (WorldSession.Do(new Command { Kind = CommandKind.SmithSlot, A = at, B = want })
                                      ?? "picked " + want));
                     }
                 }
@@ -212,7 +212,7 @@ namespace Ixtera.View {
                 // anything.
                 for (int i = 0; i < 16; i++) r.Stock[i] = 500000;
                 foreach (var g in world.ForgeableGear(Me)) {
-                    WorldSession.Do(new Command { Kind = CommandKind.Smith, A = g, B = 2 });
+                    WorldSession.Do(new Command { Kind = CommandKind.Forge, A = g, B = 2 });
                     // A single forge order is enough for the forge tab to show one in progress.
                     break;
                 }

@@ -30,14 +30,14 @@ namespace Ixtera.View
             yield return new WaitForSeconds(0.5f);
             if (lord >= 0)
                 Debug.Log("[Ixtera] market test: lord offer " + (world.PostOrder(lord, 1, 200, 3, 80, 0, 2) ?? "up"));
-            WorldSession.Do(new Command { Kind = CommandKind.PostOrder, Player = Me, A = 2, B = 100, C = 90, S = "1,0" });
+            WorldSession.Do(new Command { Kind = CommandKind.TradePost, Player = Me, A = 2, B = 100, C = 90, S = "1,0" });
             int piece = Items.PieceId(1, 3, 0);
             world.RealmOf(Me).Armoury[piece] = 3;
             // A is packed as goods * 65536 + count. For example, with goods 7 and a count of 3, A
             // is 458755.
             Debug.Log("[Ixtera] market test: piece listing " + (WorldSession.Do(new Command
             {
-                Kind = CommandKind.PostOrder, Player = Me, A = World.PieceGoods(piece) * 65536 + 3, B = 2, C = 80, S = "0,1"
+                Kind = CommandKind.TradePost, Player = Me, A = World.PieceGoods(piece) * 65536 + 3, B = 2, C = 80, S = "0,1"
             }) ?? "up"));
             postSell = World.PieceGoods(piece);
             postBuy = 50;
@@ -73,11 +73,11 @@ namespace Ixtera.View
             if (half != null)
             {
                 Debug.Log("[Ixtera] market test: buy half "
-                    + (WorldSession.Do(new Command { Kind = CommandKind.BuyOrder, Player = Me, A = half.Id, B = half.SellCount / 2 }) ?? "ok")
+                    + (WorldSession.Do(new Command { Kind = CommandKind.TradeBuy, Player = Me, A = half.Id, B = half.SellCount / 2 }) ?? "ok")
                     + string.Format(", {0} left listed", half.SellCount));
             }
             if (lord >= 0)
-                WorldSession.Do(new Command { Kind = CommandKind.Gift, Player = Me, A = lord, B = 0, C = 150 });
+                WorldSession.Do(new Command { Kind = CommandKind.TradeGift, Player = Me, A = lord, B = 0, C = 150 });
             marketTab = 5;
             RefreshMarket();
             yield return new WaitForSeconds(0.8f);
@@ -291,7 +291,7 @@ namespace Ixtera.View
             // The hero takes the cell nearest to three rows back only when the army has one.
             // Otherwise the shape text carries no hero cell.
             Hex? hero = army.Hero == null ? (Hex?)null : World.NearestFreeShape(new Hex(0, 3), taken);
-            result = WorldSession.Do(new Command { Kind = CommandKind.SetFormation, A = army.Id, B = 1, S = World.ShapeText(shape, hero) });
+            result = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = army.Id, B = 1, S = World.ShapeText(shape, hero) });
             Debug.Log("[Ixtera] troop test: a wedge on the 37 tiles (" + (result ?? "ok") + ")");
             troopKey = null;
             RefreshTroopCard();
@@ -302,8 +302,8 @@ namespace Ixtera.View
             // The own formation is read before the line formation replaces it, so that it can be
             // put back afterwards through FieldPlacesOf and PlacesText.
             short[] places = army.Places;
-            WorldSession.Do(new Command { Kind = CommandKind.SetFormation, A = army.Id, B = 2 });
-            WorldSession.Do(new Command { Kind = CommandKind.SetLines, A = army.Id, S = "3,4" });
+            WorldSession.Do(new Command { Kind = CommandKind.Formation, A = army.Id, B = 2 });
+            WorldSession.Do(new Command { Kind = CommandKind.Priority, A = army.Id, S = "3,4" });
             troopKey = null;
             RefreshTroopCard();
             yield return new WaitForSeconds(1f);
@@ -311,7 +311,7 @@ namespace Ixtera.View
             yield return null;
             // This restores the wedge saved above, so the forge card and the march that follow use
             // it and not the lines.
-            WorldSession.Do(new Command { Kind = CommandKind.SetFormation, A = army.Id, B = 1, S = PlacesText(FieldPlacesOf(places)) });
+            WorldSession.Do(new Command { Kind = CommandKind.Formation, A = army.Id, B = 1, S = PlacesText(FieldPlacesOf(places)) });
             troopKey = null;
             RefreshTroopCard();
             OpenForgeCard();

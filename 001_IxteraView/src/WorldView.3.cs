@@ -294,8 +294,8 @@ namespace Ixtera.View
             var arm = world.Armies.Find(a => a.Owner == Me && a.Cell == cap && a.Troops.Count < 12);
             // The second heal is sent as well to log what a repeat gives. A null result from Do is
             // shown as ok.
-            if (arm != null) Debug.Log("[Ixtera] jobs test: heal " + (WorldSession.Do(new Command { Kind = CommandKind.HealArmy, A = 0, B = arm.Id }) ?? "ok") + ", "
-                + (WorldSession.Do(new Command { Kind = CommandKind.HealArmy, A = 0, B = arm.Id }) ?? "ok"));
+            if (arm != null) Debug.Log("[Ixtera] jobs test: heal " + (WorldSession.Do(new Command { Kind = CommandKind.Heal, A = 0, B = arm.Id }) ?? "ok") + ", "
+                + (WorldSession.Do(new Command { Kind = CommandKind.Heal, A = 0, B = arm.Id }) ?? "ok"));
             yield return new WaitForSeconds(1f);
             rig.focus = Pos(clinic); rig.distance = 8f; rig.Place(); OpenTile(clinic);
             yield return new WaitForSeconds(1.5f); Shot("jobs-clinic"); yield return null;
@@ -373,8 +373,8 @@ namespace Ixtera.View
                 // The first troop that is not type 5 is taken. When there is none, idx is -1 and
                 // the commands are sent with it anyway.
                 int idx = army.Troops.FindIndex(d => d.Type != 5);
-                Debug.Log($"[Ixtera] forge test: w1 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("sword").Id, 8, 2), S = "w1" }) ?? "ok"}"
-                    + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
+                Debug.Log($"[Ixtera] forge test: w1 {WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("sword").Id, 8, 2), S = "w1" }) ?? "ok"}"
+                    + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
                 OpenUnitCard(army, idx);
                 yield return new WaitForSeconds(1f); Shot("forge-unit"); yield return null;
                 CloseUnitCard(); yield return new WaitForSeconds(RoofFlagHeight);
@@ -423,7 +423,7 @@ namespace Ixtera.View
                         + kd.Help + "\n\nIt never goes back: only by demolishing it and building again.",
                         "Make it " + Article(kd.Name) + " " + kd.Name, () =>
                         {
-                            string err = WorldSession.Do(new Command { Kind = CommandKind.ChooseFarm, A = c, B = k });
+                            string err = WorldSession.Do(new Command { Kind = CommandKind.FarmChoice, A = c, B = k });
                             Say(err == null ? "The " + d.Name + " becomes " + Article(kd.Name) + " " + kd.Name : "Can't: " + err,
                                 err == null ? UiTheme.You : UiTheme.Bad);
                             RebuildSheet();

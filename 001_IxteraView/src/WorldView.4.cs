@@ -171,7 +171,7 @@ namespace Ixtera.View {
 				if (army == null) {
 					continue;
 				}
-				string error = WorldSession.Do(new Command { Kind = CommandKind.MoveArmy, A = army.Id, B = marchCell });
+				string error = WorldSession.Do(new Command { Kind = CommandKind.March, A = army.Id, B = marchCell });
 				// Only the last refusal is kept, so the message names one reason even when several
 				// troops failed.
 				if (error != null) {
@@ -458,7 +458,7 @@ namespace Ixtera.View {
 				int price = World.PartPrice(o, take);
 				Enable(Gui.Button(row, "Buy for " + price, ButtonStyle.Gold,
 					() => { buyPart.Remove(o.Id);
-						MarketDo(new Command { Kind = CommandKind.AcceptTrade, A = o.Id, B = take >= o.SellCount ? 0 : take }, "Bought: the traders are on their way"); },
+						MarketDo(new Command { Kind = CommandKind.TradeBuy, A = o.Id, B = take >= o.SellCount ? 0 : take }, "Bought: the traders are on their way"); },
 					52, 230), why == null, why);
 			}
 		}

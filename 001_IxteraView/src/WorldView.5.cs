@@ -59,7 +59,7 @@ namespace Ixtera.View
             Enable(Gui.Button(post, $"List ({world.MerchantsFor(Me, postSell, postSellN)} merchants)",
                 ButtonStyle.Go, () => MarketDo(new Command
                 {
-                    Kind = CommandKind.PostTrade, A = postSell * 65536 + postBuy,
+                    Kind = CommandKind.TradePost, A = postSell * 65536 + postBuy,
                     B = postSellN, C = postBuyN,
                     S = $"{postScope},{postLife}"
                 }, "Listed on the " + (postScope == 1 ? "Union" : "World") + " market for "
@@ -79,7 +79,7 @@ namespace Ixtera.View
                     22f, GuiPro.Orange, TextAlignmentOptions.Left), 940f, 54f);
                 int id = o.Id;
                 Gui.Button(row, "Cancel", ButtonStyle.Secondary,
-                    () => MarketDo(new Command { Kind = CommandKind.CancelTrade, A = id },
+                    () => MarketDo(new Command { Kind = CommandKind.TradeCancel, A = id },
                         "Listing taken down: the goods are back"), 52f, 200f);
             }
         }
@@ -116,7 +116,7 @@ namespace Ixtera.View
             Enable(Gui.Button(send, $"Send ({world.MerchantsFor(Me, giftType, giftN)} merchants)",
                 ButtonStyle.Go, () => MarketDo(new Command
                 {
-                    Kind = CommandKind.Gift, A = giftTo, B = giftType, C = giftN
+                    Kind = CommandKind.TradeGift, A = giftTo, B = giftType, C = giftN
                 }, "Your traders set out with the gift"), 60f, 320f), why == null, why);
             MarketLine(page, "Traders near a robbers' camp or a pirate landing may lose some "
                 + "goods on the way.", 20f, 36f).color = GuiPro.InkSoft;
@@ -367,7 +367,7 @@ namespace Ixtera.View
             map.Around(centre, 4, ring);
             foreach (int c in ring)
                 if (world.Owner[c] < 0) world.Grant(Me, c); // a cleared space for the town
-            WorldSession.Do(new Command { Kind = CommandKind.Upgrade, A = centre, B = 2 });
+            WorldSession.Do(new Command { Kind = CommandKind.Build, A = centre, B = 2 });
             rig.focus = Pos(centre);
             rig.distance = 13f;
             rig.Place();
@@ -387,7 +387,7 @@ namespace Ixtera.View
                 // Goods 1 and 2 are topped up before every piece so each wall can be paid for.
                 r.Stock[1] = r.Stock[2] = 500_000;
                 if (world.Buildings[c].Type == 0)
-                    WorldSession.Do(new Command { Kind = CommandKind.Upgrade, A = c, B = 26 });
+                    WorldSession.Do(new Command { Kind = CommandKind.Build, A = c, B = 26 });
                 yield return new WaitForSeconds(0.45f);
             }
             yield return new WaitForSeconds(1.5f);

@@ -50,7 +50,7 @@ namespace Ixtera.View
             // a posted job and a recruit order
             var j = world.NextJobSlot(Me);
             if (j >= 0 && j < me.JobSlots.Count && me.JobSlots[j].Offer.Length > 0)
-                WorldSession.Do(new Command { Kind = CommandKind.PostJob, A = j, B = me.JobSlots[j].Offer[0] });
+                WorldSession.Do(new Command { Kind = CommandKind.JobSlot, A = j, B = me.JobSlots[j].Offer[0] });
             Debug.Log("[Ixtera] plot card test: recruit 5 ("
                 + (WorldSession.Do(new Command { Kind = CommandKind.Recruit, A = world.FirstRecruit(Me), B = 5 }) ?? "ok") + ")");
 
@@ -109,9 +109,9 @@ namespace Ixtera.View
                 // is not refused for lack of goods.
                 for (var r = 0; r < 16; r++) me.Stock[r] = 500000;
                 var queued = type == Buildings.Barn
-                    ? WorldSession.Do(new Command { Kind = CommandKind.BreedHorses, A = 5 })
-                    : WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = Heroes.All[0] })
-                      ?? WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = Heroes.All[1] });
+                    ? WorldSession.Do(new Command { Kind = CommandKind.Breed, A = 5 })
+                    : WorldSession.Do(new Command { Kind = CommandKind.Hire, A = Heroes.All[0] })
+                      ?? WorldSession.Do(new Command { Kind = CommandKind.Hire, A = Heroes.All[1] });
                 Debug.Log($"[Ixtera] plot card test: {name} queue: {queued ?? "ok"}"
                     + $" (horses ordered {me.BreedOrders}, heroes on the way {me.HireQueue.Count})");
                 rig.focus = Pos(at); rig.distance = 8f; rig.Place();

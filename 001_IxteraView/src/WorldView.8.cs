@@ -131,7 +131,7 @@ namespace Ixtera.View
                     // index, so a list that shifted since the row was drawn still lets go of the
                     // right one.
                     int i = world.RealmOf(Me)?.Wounded.IndexOf(w) ?? -1;
-                    string e = i < 0 ? "it is no longer on the list" : WorldSession.Do(new Command { Kind = CommandKind.CancelWound, A = i });
+                    string e = i < 0 ? "it is no longer on the list" : WorldSession.Do(new Command { Kind = CommandKind.QuitWounded, A = i });
                     Say(e == null ? "The " + w.Unit.Name + " let go" : "Can't: " + e, e == null ? UiTheme.InkSoft : UiTheme.Bad);
                     RebuildSheet();
                 }, 52f);
@@ -195,7 +195,7 @@ namespace Ixtera.View
                 int n = count;
                 var order = SheetButton(row, $"Order {count}", "farm", ButtonStyle.Go, () =>
                 {
-                    string e = WorldSession.Do(new Command { Kind = CommandKind.BreedHorse, A = n });
+                    string e = WorldSession.Do(new Command { Kind = CommandKind.Breed, A = n });
                     Say(e == null ? "Horses ordered" : "Can't: " + e, e == null ? UiTheme.You : UiTheme.Bad);
                     RebuildSheet();
                 }, 56f);
@@ -257,7 +257,7 @@ namespace Ixtera.View
                     "Recruit " + name,
                     () =>
                     {
-                        string e = WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = hero });
+                        string e = WorldSession.Do(new Command { Kind = CommandKind.Hire, A = hero });
                         Say(e == null ? $"A {name} is called: it comes in its turn" : "Can't: " + e, e == null ? UiTheme.Good : UiTheme.Bad);
                         RebuildSheet();
                     }, "Cancel");
@@ -314,7 +314,7 @@ namespace Ixtera.View
                                 "Recruit " + pt.Name,
                                 () =>
                                 {
-                                    string e = WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = pid, C = tier, S = ex });
+                                    string e = WorldSession.Do(new Command { Kind = CommandKind.Hire, A = pid, C = tier, S = ex });
                                     Say(e == null ? pt.Name + " is called: on the way in turn" : "Can't: " + e, e == null ? UiTheme.Good : UiTheme.Bad);
                                     RebuildSheet();
                                 }, "Cancel");
@@ -359,7 +359,7 @@ namespace Ixtera.View
                 var c = World.ReviveCost(fallen);
                 var reviveUi = SheetButton(hr, $"Bring back · {c[0]} food, {c[3]} gold, {world.AltarSeconds(Me, World.ReviveSeconds(fallen))} s", "helmet", ButtonStyle.Go, () =>
                 {
-                    string e = WorldSession.Do(new Command { Kind = CommandKind.ReviveHero, A = index });
+                    string e = WorldSession.Do(new Command { Kind = CommandKind.Revive, A = index });
                     Say(e == null ? "On the way back, in the Altar's queue" : "Can't: " + e, e == null ? UiTheme.Good : UiTheme.Bad);
                     RebuildSheet();
                 }, 60f);
@@ -427,7 +427,7 @@ namespace Ixtera.View
                 int pick = z;
                 var btn = SheetButton(row, World.ZoneNames[z], null, z == zone ? ButtonStyle.Primary : ButtonStyle.Secondary, () =>
                 {
-                    string err = WorldSession.Do(new Command { Kind = CommandKind.SetZone, A = c, B = pick });
+                    string err = WorldSession.Do(new Command { Kind = CommandKind.Zone, A = c, B = pick });
                     if (err != null)
                     {
                         Say(err, UiTheme.Warn);

@@ -176,7 +176,7 @@ namespace Ixtera.View
                 // Cancel sits off to the right.
                 var cancel = Gui.Button(box, "Cancel", ButtonStyle.Secondary, () =>
                 {
-                    string err = WorldSession.Do(new Command { Kind = CommandKind.CancelHallUpgrade });
+                    string err = WorldSession.Do(new Command { Kind = CommandKind.CancelHall });
                     // A null error means the cancel was accepted.
                     Say(err == null ? "Upgrade cancelled: everything paid back" : "Can't: " + err, err == null ? UiTheme.Good : UiTheme.Bad, null);
                     RefreshRealm();
@@ -284,7 +284,7 @@ namespace Ixtera.View
             // The target level is read before the command runs, so the message names the level
             // being built towards.
             int lvl = world.RealmOf(Me).HallLevel + 1;
-            string err = WorldSession.Do(new Command { Kind = CommandKind.Build, A = world.Players[Me].Capital });
+            string err = WorldSession.Do(new Command { Kind = CommandKind.Upgrade, A = world.Players[Me].Capital });
             if (err == null) Say("Your Capital is going up to level " + lvl + " (" + World.StageName(lvl) + ")", UiTheme.Good); else Say("Can't yet: " + err, UiTheme.Bad);
             if (err == null && realmStrip != null) Tween.Punch(realmStrip, 0.05f, 0.45f);
             // Redrawn whether or not the command succeeded, so the strip matches the world either

@@ -89,7 +89,7 @@ public sealed partial class WorldView {
 			// Ending an edit without a real change sends no command; the text is trimmed only for
 			// this comparison and sent as typed.
 			if ((text ?? "").Trim() == (a.Title ?? "")) return;        // nothing changed
-			string err = WorldSession.Do(new Command { Kind = CommandKind.RenameArmy, A = a.Id, S = text });
+			string err = WorldSession.Do(new Command { Kind = CommandKind.RenameTroop, A = a.Id, S = text });
 			if (err != null) Say("Can't: " + err, UiTheme.Bad);
 		});
 		string place = a.Cell == world.Players[Me].Capital ? "at home" : string.Format("at ({0}, {1})", map.Col(a.Cell), map.Row(a.Cell));
@@ -126,7 +126,7 @@ public sealed partial class WorldView {
 			a.Together ? ButtonStyle.Highlight : ButtonStyle.Plain, () => {
 				// The command asks for the opposite of the current mode; the message reads
 				// a.Together after the command, so it names the mode now in force.
-				string err = WorldSession.Do(new Command { Kind = CommandKind.SetTogether, A = a.Id, B = a.Together ? 0 : 1 });
+				string err = WorldSession.Do(new Command { Kind = CommandKind.TroopMoves, A = a.Id, B = a.Together ? 0 : 1 });
 				if (err != null) Say("Can't: " + err, UiTheme.Bad);
 				else Say(!a.Together ? "Keep formation: the troop walks into battle as one block until it meets the enemy"
 					: "Arrive together: each unit goes from its place straight to the fight", UiTheme.You);
@@ -329,7 +329,7 @@ public sealed partial class WorldView {
 		}
 		WorldArmy troop = world.Armies.Find(a => a.Owner == Me);
 		if (troop == null) { Debug.Log("[Ixtera] armies test: no troop"); Application.Quit(); yield break; }
-		Debug.Log("[Ixtera] armies test: rename " + (WorldSession.Do(new Command { Kind = CommandKind.RenameArmy, A = troop.Id, S = "Iron Wall" }) ?? "ok"));
+		Debug.Log("[Ixtera] armies test: rename " + (WorldSession.Do(new Command { Kind = CommandKind.RenameTroop, A = troop.Id, S = "Iron Wall" }) ?? "ok"));
 		OpenArmiesBox();
 		yield return new WaitForSeconds(FogLiftSeconds);
 		Shot("armies-box");

@@ -136,8 +136,8 @@ namespace Ixtera.View
             if (trainLabel) { trainLabel.enableAutoSizing = true; trainLabel.fontSizeMin = 14; trainLabel.fontSizeMax = 30; }
             // A second tap calls the order off and takes its books back.
             var act = Gui.Pressable(train, () => UnitDo(ordered >= 0
-                ? new Command { Kind = CommandKind.TrainUnit, A = army.Id, B = index, S = "stop" }
-                : new Command { Kind = pickedJob != 0 ? CommandKind.TrainBasicUnit : CommandKind.TrainUnit, A = army.Id, B = index, C = pickedJob }, ordered >= 0 ? "called off" : "queued at the Drill Ground"));
+                ? new Command { Kind = CommandKind.Drill, A = army.Id, B = index, S = "stop" }
+                : new Command { Kind = pickedJob != 0 ? CommandKind.DrillJob : CommandKind.Drill, A = army.Id, B = index, C = pickedJob }, ordered >= 0 ? "called off" : "queued at the Drill Ground"));
             // Calling an order off is never blocked. Only a new order asks the world for a reason
             // it cannot train, and that reason becomes the disabled hint.
             var cause = ordered >= 0 ? null : world.CanTrain(Me, army, index, pickedJob);
@@ -145,11 +145,11 @@ namespace Ixtera.View
             var books = realm.Amount(ResBook); var scrolls = realm.Amount(ResScroll);
             var book = Gui.TopLeft(Gui.Spawn("Button_02_Blue", who), 20, 590, 234, 72);
             Gui.SetText(book, $"Book ({books})");
-            Enable(Gui.Pressable(book, () => UnitDo(new Command { Kind = CommandKind.SetUnitMoney, A = 1, B = army.Id, C = index }, null)),
+            Enable(Gui.Pressable(book, () => UnitDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = army.Id, C = index }, null)),
                 books > 0 && ready, books == 0 ? "no Books: a Scriptorium makes them" : "units read at home");
             var scroll = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", who), 266, 590, 234, 72);
             Gui.SetText(scroll, $"Scroll ({scrolls})");
-            Enable(Gui.Pressable(scroll, () => UnitDo(new Command { Kind = CommandKind.SetUnitEvolution, A = army.Id, B = index, C = pickedJob }, null)),
+            Enable(Gui.Pressable(scroll, () => UnitDo(new Command { Kind = CommandKind.UseScroll, A = army.Id, B = index, C = pickedJob }, null)),
                 scrolls > 0 && ready && (!basic || pickedJob != 0), scrolls == 0 ? "no EXP Scrolls: a War Academy makes them" : !ready ? "only at home" : "pick a job of its line first");
             Gui.TopLeft(Gui.Text(who, "Weapons and gear are changed on your own land, out of battle.", 18, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left).rectTransform, 20, 676, 480, 60);
 
@@ -214,7 +214,7 @@ namespace Ixtera.View
                 // The slot command is taken now, so the tap acts on the slot shown even if
                 // unitSlot changes later.
                 var slotCommand = SlotCommand(unitSlot);
-                Gui.Pressable(back, () => UnitDo(new Command { Kind = CommandKind.SetUnitGear, A = army.Id, B = index, C = 0, S = slotCommand }, "back in the armoury"));
+                Gui.Pressable(back, () => UnitDo(new Command { Kind = CommandKind.Equip, A = army.Id, B = index, C = 0, S = slotCommand }, "back in the armoury"));
                 items++;
             }
             foreach (var kind in owned)
@@ -232,7 +232,7 @@ namespace Ixtera.View
                 var achievement = Gui.Text(option, BlueprintStats(Items.BlueprintOfPiece(kind), Items.StudyOf(kind), Items.GemOf(kind), false), 15, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left);
                 Gui.TopLeft(achievement.rectTransform, 64, 34, cw - 72, 32); achievement.enableAutoSizing = true; achievement.fontSizeMin = 10; achievement.fontSizeMax = 15;
                 var slotCommand = SlotCommand(unitSlot);
-                Gui.Pressable(option, () => UnitDo(new Command { Kind = CommandKind.SetUnitGear, A = army.Id, B = index, C = kind, S = slotCommand }, ItemName(kind) + " on"));
+                Gui.Pressable(option, () => UnitDo(new Command { Kind = CommandKind.Equip, A = army.Id, B = index, C = kind, S = slotCommand }, ItemName(kind) + " on"));
             }
             // With nothing in the chosen slot and no pieces left, this note is the only content in
             // the catalogue area.
@@ -247,7 +247,7 @@ namespace Ixtera.View
             {
                 var strip = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", unitBody), pw, p, cw + 148, 70);
                 Gui.SetText(strip, "Take the " + Exclusives.Name(army.Exclusive.Id) + " off");
-                Gui.Pressable(strip, () => UnitDo(new Command { Kind = CommandKind.SetUnitExclusive, A = army.Id, B = -1 }, "back in the store"));
+                Gui.Pressable(strip, () => UnitDo(new Command { Kind = CommandKind.WearExclusive, A = army.Id, B = -1 }, "back in the store"));
                 shown++;
             }
             // Every stored forged weapon that fits this unit, four at most.
@@ -262,7 +262,7 @@ namespace Ixtera.View
                 var put = Gui.TopLeft(Gui.Spawn("Button_02_Green", unitBody), pw + (shown % 2) * (cw + 168), p + (shown / 2) * 80, cw + 148, ch);
                 var putText = Gui.SetText(put, "Put on: " + Exclusives.Name(e.Id) + " (" + (SmithExclusives.IsSmith(e) ? $"study {SmithExclusives.StudyOf(e)}/8" : Exclusives.TierName[e.Tier]) + ")");
                 if (putText) { putText.enableAutoSizing = true; putText.fontSizeMin = 14; putText.fontSizeMax = 24; }
-                Enable(Gui.Pressable(put, () => UnitDo(new Command { Kind = CommandKind.SetUnitExclusive, A = army.Id, B = index2, C = index }, "exclusive weapon on")),
+                Enable(Gui.Pressable(put, () => UnitDo(new Command { Kind = CommandKind.WearExclusive, A = army.Id, B = index2, C = index }, "exclusive weapon on")),
                     OwnGround(army), "weapons are changed on your own land, out of battle");
                 shown++;
             }

@@ -319,7 +319,7 @@ namespace Ixtera.View {
         Gui.TopLeft((RectTransform)Gui.Button(row, "Cancel", ButtonStyle.Secondary, () => {
           // The way home is estimated as the time already walked.
           var walked = (int)((world.TimeMs - capture.MarchStartMs) / 1000);
-          var err = WorldSession.Do(new Command { Kind = CommandKind.Cancel, A = capture.Id });
+          var err = WorldSession.Do(new Command { Kind = CommandKind.CancelMarch, A = capture.Id });
           Say(err == null ? $"{World.TitleOf(capture)} turns back: home in about {(walked >= 60 ? $"{walked / 60}:{walked % 60:00}" : walked + " s")}" : "Can't: " + err, err == null ? UiTheme.You : UiTheme.Bad);
           // Online, the redraw waits half a second for the server. Offline it redraws on the next
           // check.

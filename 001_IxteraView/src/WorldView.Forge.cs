@@ -146,7 +146,7 @@ public sealed partial class WorldView
                 useText.enableAutoSizing = true; useText.fontSizeMin = 13f; useText.fontSizeMax = 19f;
                 Pressable(card, () => AskPopup.Show("Unlock for good?", $"<b>{name}</b> in slot {slot + 1} ({(exclusive ? "exclusive" : "normal")}).\n\nYou can't swap it: it only changes if your capital falls and your realm starts again on another plot, or the match is reset." + (exclusive ? "" : "\n\nYou can still restudy it: 8 times, each raising its stats to their top."), $"Unlock {name}", () =>
                 {
-                    string result = WorldSession.Do(new Command { Kind = CommandKind.SmithPick, A = slot, B = id });
+                    string result = WorldSession.Do(new Command { Kind = CommandKind.SmithSlot, A = slot, B = id });
                     Say(result == null ? $"{name}: blueprint unlocked" : "Can't: " + result, result == null ? UiTheme.Good : UiTheme.Bad);
                     forgeKey = null; RefreshForgeCard();
                 }, "Cancel"));
@@ -162,7 +162,7 @@ public sealed partial class WorldView
                 if (paid && !WorldSession.Online) { Say($"A reset after the free one costs {30} Coins, online only.", UiTheme.Bad); return; }
                 // A pick with B = 0 is the reset command. Zero is the same "nothing picked" value
                 // used for slots.
-                string result = WorldSession.Do(new Command { Kind = CommandKind.SmithPick, A = slot, B = 0 });
+                string result = WorldSession.Do(new Command { Kind = CommandKind.SmithSlot, A = slot, B = 0 });
                 if (result != null) Say("Can't: " + result, UiTheme.Bad);
                 forgeKey = null; RefreshForgeCard();
             });
@@ -284,8 +284,8 @@ public sealed partial class WorldView
                 // cost show the next step not yet queued. For example, Study 3 with two queued
                 // gives "Restudy 6/8".
                 foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == (int)ForgeKind.Restudy && f.Slot == i) study++;
-                Act("Button_02_Blue", study >= 8 ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < 8 ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.ExclusiveMode, A = at }, 160f);
-                Act("Button_02_Yellow", "Reroll extra", world.CanReroll(Me, i), World.RerollCost, new Command { Kind = CommandKind.ExclusiveReroll, A = at }, 150f);
+                Act("Button_02_Blue", study >= 8 ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < 8 ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.Restudy, A = at }, 160f);
+                Act("Button_02_Yellow", "Reroll extra", world.CanReroll(Me, i), World.RerollCost, new Command { Kind = CommandKind.Reroll, A = at }, 150f);
                 // Both merge charges are listed for every eligible slot. CanMerge decides which of
                 // them are usable.
                 for (int charge = 0; charge < 2; charge++)

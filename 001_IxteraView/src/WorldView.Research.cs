@@ -76,7 +76,7 @@ namespace Ixtera.View
         {
             // The era is read before the command runs, because a successful advance changes it.
             int era = world.RealmOf(Me).Era;
-            var err = WorldSession.Do(new Command { Kind = CommandKind.AdvanceEra });
+            var err = WorldSession.Do(new Command { Kind = CommandKind.Advance });
             if (err != null) { Say("Not yet: " + err, UiTheme.Bad); return; }
             // Eras below 5 announce the next name in EraNames at index era + 1. Era 5 has no next
             // name, so it gets the lift-off message instead.
@@ -234,7 +234,7 @@ namespace Ixtera.View
                 if (ml != null) { ml.enableAutoSizing = true; ml.fontSizeMin = 14; ml.fontSizeMax = 22; }
                 Gui.Pressable(m, () =>
                 {
-                    TroopDo(new Command { Kind = CommandKind.SetFormation, A = a.Id, B = mode });
+                    TroopDo(new Command { Kind = CommandKind.Formation, A = a.Id, B = mode });
                 });
             }
             Gui.TopLeft(Gui.Text(troopBody, "Attack first", 30, GuiPro.InkWarm, TextAlignmentOptions.Left).rectTransform, xs, 296, cw, 40);
@@ -251,7 +251,7 @@ namespace Ixtera.View
                 if (ol != null) { ol.enableAutoSizing = true; ol.fontSizeMin = 13; ol.fontSizeMax = 22; }
                 Gui.Pressable(o, () =>
                 {
-                    TroopDo(new Command { Kind = CommandKind.SetOrder, A = a.Id, S = OrderText(a, kind) });
+                    TroopDo(new Command { Kind = CommandKind.Priority, A = a.Id, S = OrderText(a, kind) });
                 });
             }
             Gui.TopLeft(Gui.Text(troopBody, a.Priority == null ? "None set: the nearest enemy first, as the original."
@@ -478,7 +478,7 @@ namespace Ixtera.View
                 if (unit >= 0) places[unit] = was; // they take the old spot
                 places[troopPick] = new Hex(q, r);
                 troopPick = -1;
-                TroopDo(new Command { Kind = CommandKind.MoveFormation, A = a.Id, B = 1, S = PlacesText(places) });
+                TroopDo(new Command { Kind = CommandKind.Formation, A = a.Id, B = 1, S = PlacesText(places) });
                 return;
             }
             // A tap on another unit picks it. A tap on the picked unit or an empty hex clears the

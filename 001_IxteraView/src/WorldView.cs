@@ -552,7 +552,7 @@ namespace Ixtera.View
                     // waiting for another tap.
                     dutyConfirm = 0;
                     string err = WorldSession.Do(new Command
-                        { Kind = CommandKind.PolicyChoose, A = slot, B = id });
+                        { Kind = CommandKind.Policy, A = slot, B = id });
                     Say(err == null ? Policies.Get(id).Name + " enacted" : "Can't: " + err,
                         err == null ? UiTheme.Good : UiTheme.Bad, null, "castle");
                     RefreshDuty();
@@ -582,7 +582,7 @@ namespace Ixtera.View
                 // A reset reuses the choose command with policy 0, the same value that marks an
                 // empty slot.
                 string err = WorldSession.Do(new Command
-                    { Kind = CommandKind.PolicyChoose, A = slot, B = 0 });
+                    { Kind = CommandKind.Policy, A = slot, B = 0 });
                 if (err != null)
                     Say("Can't: " + err, UiTheme.Bad);
                 RefreshDuty();
