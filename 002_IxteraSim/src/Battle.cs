@@ -74,7 +74,7 @@ public sealed partial class Battle
 
     public bool Over => Winner != Undecided;
 
-    public Battle(int radius, PlotKind kind, int holderCamp, uint seed = 20241024)
+    public Battle(int radius, PlotKind kind, int holderCamp = -1, uint seed = 20241024)
     {
         rng = seed == 0 ? 1 : seed;
         Grid = new HexGrid(radius);
@@ -364,7 +364,7 @@ public sealed partial class Battle
     }
 
     /// <summary>Queue a batch to stream in at an edge starting at AtMs.</summary>
-    public void Arrive(Army army, IEnumerable<PawnDef> soldiers, int edge, int atMs)
+    public void Arrive(Army army, IEnumerable<PawnDef> soldiers, int edge, int atMs = 0)
     {
         if (!Armies.Contains(army)) Armies.Add(army);
         arrivals.Add(new Arrival

@@ -6,7 +6,7 @@ namespace Ixtera.Sim
     {
         public const int Defender = 1, Attacker = 2;
 
-        public static System.Collections.Generic.List<PawnDef> Troops(int count, int level, int offset = 0, int hero = 0)
+        public static System.Collections.Generic.List<PawnDef> Troops(int count, int level = 1, int offset = 0, int hero = 0)
         {
             // Room for one hero on top of the count.
             var l = new System.Collections.Generic.List<PawnDef>(count + 1);

@@ -545,6 +545,9 @@ namespace Ixtera.Sim
             }
         }
 
+        // Whether a player sees a cell now (not only saw it once).
+        public bool Sees(int player, int cell) => Players[player].Seeing[cell] > 0;
+
         // A save from before sight was kept: every player's sight is worked out again from their
         // land, capital and armies, and the camps set against them.
         private void RebuildVision()

@@ -1188,6 +1188,9 @@ namespace Ixtera.Sim
             return -1;
         }
 
+        /// <summary>Whether the castle door is being raised a level just now.</summary>
+        public bool DoorBusy(int player) { Realm r = RealmOf(player); return r != null && TimeMs < r.DoorReadyMs; }
+
         /// <summary>The castle door's level: the one being raised counts once it is done.</summary>
         public int DoorLevel(int player)
         {

@@ -221,13 +221,25 @@ namespace Ixtera.Sim
             return null;
         }
 
+        /// <summary>An army's step on open ground: its own fixed pace if it has one; with every unit
+        /// on a horse, its slowest rider's pace; else the world's walk.</summary>
+        public int MarchMsPerTile(WorldArmy a)
+        {
+            if (a.FixedStepMs > 0) return a.FixedStepMs;
+            int slowest = a.Troops.Count > 0 ? int.MaxValue : 1000;
+            // A rider's pace is its speed on the horse against its own speed on foot, per mille.
+            foreach (PawnDef u in a.Troops)
+                slowest = Math.Min(slowest, u.Mounted ? u.Velocity * 1000 / Math.Max(1, SoldierLines.OnFoot(u).Velocity) : 1000);
+            return StepMs * 1000 / Math.Max(1, slowest);
+        }
+
         /// <summary>How long an army takes to step onto a cell: its own fixed pace if it has one,
-        /// else the world's, half again on heavy ground (as FindPath weighs it), less what its
+        /// else its march pace, half again on heavy ground (as FindPath weighs it), less what its
         /// owner's marching policies take off.</summary>
         public int StepCost(int cell, WorldArmy a)
         {
             if (a.FixedStepMs > 0) return a.FixedStepMs;
-            int ms = StepMs * (Map.Type[cell] == 9 || Map.Type[cell] == 2 ? 3 : 2) / 2;
+            int ms = MarchMsPerTile(a) * (Map.Type[cell] == 9 || Map.Type[cell] == 2 ? 3 : 2) / 2;
             // "x% faster": the pace is divided by 100 + x.
             int faster = PolicyValue(a.Owner, Policies.RapidMarch)
                 + (Owner[cell] == a.Owner ? PolicyValue(a.Owner, Policies.EmergencyRelief) : 0);

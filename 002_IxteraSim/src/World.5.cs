@@ -39,6 +39,13 @@ namespace Ixtera.Sim
             return null;
         }
 
+        // Whether dealing a job slot again costs Coins: every deal after its first.
+        public bool JobResetIsPaid(int player, int slot)
+        {
+            Realm r = RealmOf(player);
+            return r != null && slot >= 0 && slot < r.JobSlots.Count && r.JobSlots[slot].Resets > 0;
+        }
+
         // How many job slots are open at a Barracks level.
         public static int JobSlotsOpenAt(int level)
         {

@@ -362,8 +362,20 @@ public sealed partial class World
     /// <summary>An Altar job's seconds.</summary>
     public static int TrainSeconds(int level) => 30 * level;
     /// <summary>An Altar job's seconds at the Drill Ground, for this realm: less its level's discount, then the drill policy's.</summary>
-    public int HeroTrainSeconds(int player, int level) =>
-        Math.Max(1, TrainSeconds(level) * (100 - DrillDiscount(DrillLevel(player))) / 100 * (100 - PolicyValue(player, Policies.Perseverance)) / 100);
+    public int HeroTrainSeconds(int player, int level) => DrillSeconds(player, TrainSeconds(level));
+    /// <summary>A unit's level at the Drill Ground, by the level it reaches: the level's exercise points at a food and DrillSecondsPerXp each, and Books from level 4 (1 to level 4, 2 to 5...).</summary>
+    public static int[] TrainLevelCost(int level) { var c = Res.Of(LevelPoints(level)); c[Res.Books] = Math.Max(0, level - 3); return c; }
+    public int TrainLevelSeconds(int player, int level) => DrillSeconds(player, LevelPoints(level) * DrillSecondsPerXp);
+    static int LevelPoints(int level) { level = Math.Max(1, Math.Min(Jobs.MaxLevel, level)); return Jobs.XpTo[level] - Jobs.XpTo[level - 1]; }
+    /// <summary>Drill seconds for this realm: less its Drill Ground's discount, then the drill policy's.</summary>
+    int DrillSeconds(int player, int seconds) =>
+        Math.Max(1, seconds * (100 - DrillDiscount(DrillLevel(player))) / 100 * (100 - PolicyValue(player, Policies.Perseverance)) / 100);
+    /// <summary>How many orders the Drill Ground's queue holds.</summary>
+    public int DrillQueueMax(int player) => WorkQueueMax + PolicyValue(player, Policies.TalentsGathering);
+    /// <summary>Where a unit's order (unit -1: the hero's) stands in the Drill Ground's queue, or -1.</summary>
+    public int DrillOrderOf(int player, int armyId, int unit) => RealmOf(player)?.DrillQueue.FindIndex(o => o.Army == armyId && o.Unit == unit) ?? -1;
+    /// <summary>Whether a troop has any order in the Drill Ground's queue: it stays home.</summary>
+    public bool InDrill(int player, int armyId) => RealmOf(player)?.DrillQueue.Exists(o => o.Army == armyId) ?? false;
     /// <summary>Why a troop's hero can't be queued to train a level, or null when it can.</summary>
     public string? CanTrainHero(int player, WorldArmy? a)
     {
@@ -375,9 +387,28 @@ public sealed partial class World
         int lv = HeroKit.LevelFor(a.Hero.Xp);
         if (lv >= HeroKit.MaxLevel) return $"already the top level ({HeroKit.MaxLevel})";
         foreach (var o in r.DrillQueue) if (o.Army == a.Id && o.Unit < 0) return "the hero is in the queue already";
-        int room = WorkQueueMax + PolicyValue(player, Policies.TalentsGathering);
+        int room = DrillQueueMax(player);
         if (r.DrillQueue.Count >= room) return $"the Drill Ground's queue is full ({room})";
         return Afford(r, TrainCost(lv));
+    }
+    /// <summary>Why a troop's unit can't be queued to train a level, or null when it can: a level-0 basic takes the job given, at level 1.</summary>
+    public string? CanTrain(int player, WorldArmy? a, int unit, int job)
+    {
+        var r = RealmOf(player);
+        if (r == null || a == null || a.Owner != player) return "not your troop";
+        if (DrillLevel(player) == 0) return "build a Drill Ground first";
+        if (!AtHome(a)) return "units train at home";
+        if (unit < 0 || unit >= a.Troops.Count) return "no such unit";
+        if (DrillOrderOf(player, a.Id, unit) >= 0) return "it is in the queue already";
+        PawnDef u = a.Troops[unit];
+        if (!Jobs.NewScale(u.Id) || u.Type == 8) return "it can't train";
+        bool basic = u.Level == 0 && Jobs.IsBasic(u.Id);
+        if (basic && job == 0) return "choose its job";
+        if (basic && !r.Unlocked.Contains(job)) return "pick that job in a Barracks job slot first";
+        if (basic && !TakesJob(u, job)) return "only a " + PawnTable.Get(Jobs.BasicOf(job), 1)?.Name + " can become a " + PawnTable.Get(job, 1)?.Name;
+        if (!basic && u.Level >= MaxUnitLevel(player)) return $"level {MaxUnitLevel(player)} is the most: raise the Drill Ground";
+        if (r.DrillQueue.Count >= DrillQueueMax(player)) return $"the Drill Ground's queue is full ({DrillQueueMax(player)})";
+        return Afford(r, TrainLevelCost(basic ? 1 : u.Level + 1));
     }
     /// <summary>Why the Altar can't do anything just now, or null when it can.</summary>
     string? AltarWhy(int player) => AltarLevel(player) > 0 ? null : "build an Altar of Heroes first";

@@ -846,6 +846,19 @@ namespace Ixtera.Sim
             return null;
         }
 
+        /// <summary>Builds a kind on the first of the cells (else of the player's land, the capital
+        /// aside) that takes it, standing at once when done: 1 when one went up, else 0.</summary>
+        public int FindSpot(int player, int type, List<int> cells = null, bool done = false)
+        {
+            foreach (int c in cells ?? OwnedCells(player))
+            {
+                if (c == Players[player].Capital || Build(player, c, type) != null) continue;
+                if (done && Buildings[c].Type == type) { var b = Buildings[c]; b.ReadyMs = TimeMs; SetBuilding(c, b); }
+                return 1;
+            }
+            return 0;
+        }
+
         /// <summary>Whether the building on a cell can go up a level: null if it can, else why not.</summary>
         public string CanUpgrade(int player, int cell)
         {

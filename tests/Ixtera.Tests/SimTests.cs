@@ -30,6 +30,27 @@ public class SimTests
     }
 
     [Fact]
+    public void ATroopAllOnHorsesMarchesFasterThanOneOnFoot()
+    {
+        var map = new WorldMap(16, 16);
+        for (int i = 0; i < map.Count; i++) { map.Type[i] = Land.Crop; map.Level[i] = 1; }
+        var world = new World(map, 7u);
+        var you = world.AddPlayer("You", false);
+        int home = map.IndexOf(new Hex(3, 4));
+        world.Grant(you.Id, home);
+        Assert.Null(world.Found(you.Id, home));
+        world.SeatCamp(you, home, 9001, 6, 3201);
+        WorldArmy a = world.Armies.Find(x => x.Owner == you.Id);
+
+        int walk = world.MarchMsPerTile(a);
+        for (int i = 1; i < a.Troops.Count; i++) a.Troops[i] = SoldierLines.Mounted(a.Troops[i]);
+        Assert.Equal(walk, world.MarchMsPerTile(a));
+        a.Troops[0] = SoldierLines.Mounted(a.Troops[0]);
+        Assert.True(world.MarchMsPerTile(a) < walk);
+        Assert.True(world.StepCost(home, a) < walk);
+    }
+
+    [Fact]
     public void FieldBattleEndsWithOneSideStanding()
     {
         Battle b = Scenarios.Field(8, 6, 1, HeroLoadout.Default(9002), HeroLoadout.Default(9003));
