@@ -21,7 +21,7 @@ namespace Ixtera.View
             for (int i = 0; i < 36; i++) first.Add(PawnTable.Top(firsts[i % firsts.Length], 3));
             for (int i = 0; i < 24; i++) mounts.Add(PawnTable.Top(seconds[i % seconds.Length], 2));
             // The fixed seed makes each run, and so each screenshot, repeat exactly.
-            var b = new Battle(12, PlotKind.EMPTY, -1, 20241024UL);
+            var b = new Battle(12, PlotKind.Den, -1, 20241024u);
             b.Arrive(new Army(1, 1), mounts, 3, 0);
             b.Arrive(new Army(2, 2), first, 0);
             fieldDesign = null;
@@ -65,7 +65,7 @@ namespace Ixtera.View
             int[] archers = { 3306, ToxicRanger, Pyromancer };
             for (int i = 0; i < 18; i++) a.Add(PawnTable.Get(archers[i % archers.Length], 3));
             for (int i = 0; i < 18; i++) d.Add(PawnTable.Get(3101, 3));
-            var b = new Battle(12, PlotKind.EMPTY, -1, 20241024UL);
+            var b = new Battle(12, PlotKind.Den, -1, 20241024u);
             b.Arrive(new Army(1, 1), d, 3, 0);
             b.Arrive(new Army(2, 2), a, 0);
             fieldDesign = null;
@@ -115,7 +115,7 @@ namespace Ixtera.View
                 {
                     // A field battle: a full-strength camp of beasts or bandits ringed round the centre,
                     // against the attacker's troops.
-                    b = new Battle(10, PlotKind.EMPTY, -1, 20241024UL);
+                    b = new Battle(10, PlotKind.Den, -1, 20241024u);
                     observeLand = id == "field-beasts" ? 4 : 5;      // the world grid's own tile ids, not the land table's
                     b.Obstacles(observeLand, id == "field-beasts" ? 11U : 23U);
                     var camp = new Army(-1, 1) { HpPct = 200 };      // full, whatever the world's record of them says
@@ -138,7 +138,7 @@ namespace Ixtera.View
                 case "eras":
                 {
                     // First-line men for the attacker against second-line men, so the ages can be read off one shot.
-                    b = new Battle(9, PlotKind.EMPTY, -1, 20241024UL);
+                    b = new Battle(9, PlotKind.Den, -1, 20241024u);
                     var a = new List<PawnDef>(); var d = new List<PawnDef>();
                     int[] firsts = { 3105, 3202, 3302, 3404, 5201, 5301, 5401, 5501, 3501, 3105 };
                     int[] seconds = { 6101, 6301, 6401, 6501, 8101, 8201, 8301, 8401, 6301, 8301 };
@@ -153,7 +153,7 @@ namespace Ixtera.View
                 case "open-wall":
                 {
                     // A walled plot: a manned wall, a gate with a garrison behind it, a wall nearly down.
-                    b = new Battle(10, PlotKind.CAMP_1, 1, 20241024UL);
+                    b = new Battle(10, PlotKind.Door, 1, 20241024u);
                     // Multiplying before dividing keeps the integer maths exact. A GateHp[0] of
                     // 1000 gives 1000 for the gate, 5000 for the wall and 500 for the open wall.
                     int gateHp = id == "gate" ? Sim.World.GateHp[0]
@@ -165,7 +165,7 @@ namespace Ixtera.View
                         // a held wall is manned by fifteen men
                         var crew = new List<PawnDef>();
                         for (int i = 0; i < 15; i++) crew.Add(PawnTable.Get(i % 3 == 0 ? 3302 : 3301, 2));
-                        b.PlaceOnWall(new Army(-5, 1), crew);
+                        b.PlaceOnWall(new Army(-5, 1), crew, false);
                     }
                     if (id == "gate")                                    // a standing garrison behind the gate
                     {
@@ -184,7 +184,7 @@ namespace Ixtera.View
                 {
                     // A monster lair: the mushroom king and a muster of monsters at full strength,
                     // against a levelled hero's troops.
-                    b = new Battle(12, PlotKind.EMPTY, -1, 20241024UL);
+                    b = new Battle(12, PlotKind.Den, -1, 20241024u);
                     var camp = new Army(-1, 1) { HpPct = 200 };
                     var mob = new List<int>();
                     foreach (var m in Monsters.All) if (m.Name == "Big MushroomKing") mob.Add(m.Id);
@@ -220,7 +220,7 @@ namespace Ixtera.View
             if (Observe.Shots) StartCoroutine(Observe.Shoot(id, new[] { 3f, 9f, 16f }));
             // A battle without a label is titled by its id.
             string title = System.Array.Find(Observe.Battles, x => x.Id == id).Label ?? id;
-            Use(b, $"{title}  ·  {(Observe.Weather == Sim.Weather.CLEAR ? "clear" : Sim.World.LevelName(Observe.Weather))}", b.Grid.Radius);
+            Use(b, $"{title}  ·  {(Observe.Weather == WeatherLevel.None ? "clear" : Sim.World.LevelName(Observe.Weather))}", b.Grid.Radius);
         }
 
 

@@ -284,8 +284,8 @@ namespace Ixtera.View
             // Wall and castle fields start from a bare plot with side 1; open fields start from
             // wood with -1. The seed is forced to at least 1 so a zero seed is never passed.
             var battle = wall || door
-                ? new Battle(radius, PlotKind.None, 1, (uint)Mathf.Max(1, t.seed))
-                : new Battle(radius, PlotKind.Wood, -1, (uint)Mathf.Max(1, t.seed));
+                ? new Battle(radius, PlotKind.Door, 1, (uint)Mathf.Max(1, t.seed))
+                : new Battle(radius, PlotKind.Den, -1, (uint)Mathf.Max(1, t.seed));
             if (plan != null) { plan.ApplyTo(battle); fieldDesign = design; }
             int land = BattleTest.LandOf(t.field);
             // The obstacle seed comes from the field seed with its own mix, so obstacles differ

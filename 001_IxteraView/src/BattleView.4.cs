@@ -388,9 +388,9 @@ namespace Ixtera.View
         Vector3 FighterPoint(Fighter f)
         {
             Vector3 o = CellPos(f.Cell);
-            // The position is only interpolated during an attack with a positive duration, which
+            // The position is only interpolated during a move with a positive duration, which
             // also avoids dividing by zero.
-            if (f.Act == Act.Attack && f.ActEndMs > f.ActStartMs)
+            if (f.Act == Act.Moving && f.ActEndMs > f.ActStartMs)
                 o = Vector3.Lerp(CellPos(f.FromCell), CellPos(f.Cell), Mathf.Clamp01((float)(battle.TimeMs - f.ActStartMs) / (f.ActEndMs - f.ActStartMs)));
             float head = f.IsDoor ? (wallBattle ? wallTop + 0.6f : 2.1f) :
                 f.OnWall ? wallTop + 0.9f :

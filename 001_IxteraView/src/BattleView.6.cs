@@ -363,14 +363,14 @@ namespace Ixtera.View
                 Play(a, "Death_A", 1f);
                 pos.y -= Mathf.Clamp01((sinceWord - 2000) / 1500f) * .6f;  // settle the last foot into the floor
             }
-            else if (f.Act == Act.Move && f.FromCell != f.Cell)
+            else if (f.Act == Act.Moving && f.FromCell != f.Cell)
             {
                 float arrival = (f.ActEndMs - f.ActStartMs) / 1000f;
                 // The walk clip is sped up to fit twice in the move time, and the time floors at
                 // 0.1 s so the speed stays finite.
                 Play(a, "Walking_A", Length("Walking_A") / Mathf.Max(.1f, arrival * 2f));
             }
-            else if (f.Act == Act.Cast)
+            else if (f.Act == Act.Casting)
             {
                 string cast = HeroCast[a.Kind];
                 // A new act start time sets the state to null, so Play crossfades again and the
@@ -378,7 +378,7 @@ namespace Ixtera.View
                 if (a.SwingStart != f.ActStartMs) { a.SwingStart = f.ActStartMs; a.State = null; }
                 Play(a, cast, Length(cast) / 0.7f);
             }
-            else if (f.Act == Act.Attack)                     // swing rate follows what the sim scheduled
+            else if (f.Act == Act.Swinging)                     // swing rate follows what the sim scheduled
             {
                 string atk = HeroAttack[a.Kind];
                 // A ranged hero's swing spans twice its hit time; a melee swing uses its swing
@@ -522,7 +522,7 @@ namespace Ixtera.View
             if (fx != null && !paused)
                 foreach (var b in f.Buffs)
                 {
-                    if (b.Kind != BuffKind.Death || battle.TimeMs >= b.UntilMs) continue;
+                    if (b.Kind != BuffKind.Burn || battle.TimeMs >= b.UntilMs) continue;
                     bool toxic = IsToxic(battle.Get(b.SourceId));
                     fx.Afflicted(pos, toxic, Time.deltaTime);
                     // Only the first live burn is shown. Poison words appear only on the frame a
@@ -546,10 +546,10 @@ namespace Ixtera.View
                     // A value under 1000 seems to be a scale below one, shown in the weakening
                     // colour.
                     case BuffKind.Attack: col = b.Value < 1000 ? new Color(0.5f, 0.75f, 1f, .7f) : new Color(1f, 0.3f, 0.3f, .8f); break;
-                    case BuffKind.Death: col = new Color(1f, 0.55f, 0.1f, .8f); break;
-                    case BuffKind.Heal: col = new Color(0.6f, 0.95f, 1f, .7f); break;
-                    case BuffKind.Escape: col = new Color(1f, 0.75f, 0.2f, .7f); break;
-                    case BuffKind.Range: col = b.Value < 1000 ? new Color(1f, 0.4f, 0.1f, .7f) : new Color(0.6f, 0.95f, 1f, .7f); break;
+                    case BuffKind.Burn: col = new Color(1f, 0.55f, 0.1f, .8f); break;
+                    case BuffKind.Regen: col = new Color(0.6f, 0.95f, 1f, .7f); break;
+                    case BuffKind.CheatDeath: col = new Color(1f, 0.75f, 0.2f, .7f); break;
+                    case BuffKind.Velocity: col = b.Value < 1000 ? new Color(1f, 0.4f, 0.1f, .7f) : new Color(0.6f, 0.95f, 1f, .7f); break;
                     default: continue;
                 }
                 heroRings.Ring(at, 0.30f, 0.025f, col);

@@ -596,10 +596,10 @@ namespace Ixtera.View
         {
             if (f.Dead) return SoldierLooks.DeathRow(lk, (t - f.DiedAtMs) / 1000f);
             // Travel only counts as walking if the fighter actually changes cell.
-            if (f.Act == Act.Travel && f.FromCell != f.Cell)
+            if (f.Act == Act.Moving && f.FromCell != f.Cell)
                 return SoldierLooks.WalkRow(lk, sk, t / 1000f,
                     (f.ActEndMs - f.ActStartMs) / 1000f, f.Id);
-            if (f.Act == Act.Combat) return SoldierLooks.AttackRow(lk, sk,
+            if (f.Act == Act.Swinging) return SoldierLooks.AttackRow(lk, sk,
                 (t - f.ActStartMs) / 1000f,
                 Battle.Paced(f.Def.IsRanged ? f.Def.HitMs * 2 : f.Def.SwingMs) / 1000f);
             return SoldierLooks.IdleRow(lk, sk, t / 1000f, f.Id);

@@ -179,7 +179,7 @@ namespace Ixtera.View
                 // and the rest toward 0.
                 float facing = this.facing.TryGetValue(f.Id, out var fa) ? fa : (f.Camp == 2 ? 180f : 0f);
                 float strike = 0f, strikeAt = -1f, moveTime = 0f;
-                if (f.Act == Act.Move && f.FromCell != f.Cell)
+                if (f.Act == Act.Moving && f.FromCell != f.Cell)
                 {
                     var from = CellPos(f.FromCell);
                     // Walk progress from 0 at the act's start to 1 at its end; the span is at
@@ -191,7 +191,7 @@ namespace Ixtera.View
                     if (!hero && !animated) pos.y += SoldierKit.Hop(t);
                     facing = Yaw(CellPos(f.Cell) - from);
                 }
-                else if (f.Act == Act.Attack && f.TargetCell >= 0)
+                else if (f.Act == Act.Swinging && f.TargetCell >= 0)
                 {
                     var to = CellPos(f.TargetCell) - pos;
                     facing = Yaw(to);

@@ -375,9 +375,9 @@ namespace Ixtera.View
             // scales from the original value and never compounds.
             if (skySun != null && skySunBase > 0f)
             {
-                float want = weather == WeatherLevel.Black ? 0.6f : weather == WeatherLevel.Overcast ? 0.72f
-                           : weather == WeatherLevel.Grey ? 0.85f : weather == WeatherLevel.Thin ? 0.95f
-                           : weather == WeatherLevel.Clear ? 1.08f : 0.5f;
+                float want = weather == WeatherLevel.HeavyRain ? 0.6f : weather == WeatherLevel.Raining ? 0.72f
+                           : weather == WeatherLevel.LightRain ? 0.85f : weather == WeatherLevel.Cloudy ? 0.95f
+                           : weather == WeatherLevel.None ? 1.08f : 0.5f;
                 // The first frame snaps straight to the target. After that it eases at 0.2 per
                 // second, so a weather change fades in over a few seconds.
                 skyDim = skyDim <= 0f ? want : Mathf.MoveTowards(skyDim, want, Time.deltaTime * 0.2f);
@@ -387,8 +387,8 @@ namespace Ixtera.View
                 skySun.intensity = skySunBase * skyDim + skyFlash;
             }
 
-            // Lighter weather than Grey dims the sun but draws no rain.
-            if (weather < WeatherLevel.Grey) return;
+            // Lighter weather than light rain dims the sun but draws no rain.
+            if (weather < WeatherLevel.LightRain) return;
             bool storm = weather == WeatherLevel.Storm;
 
             skyRain.Clear();
@@ -399,7 +399,7 @@ namespace Ixtera.View
             // This is the radius of a disc that covers the grid plus three hexes, using the same
             // sqrt(3)/2 hex spacing.
             float half = (battle.Grid.Radius + 3) * 0.5f * Sqrt3;
-            int count = storm ? 1400 : weather == WeatherLevel.Black ? 1200 : weather == WeatherLevel.Overcast ? 900 : 300;
+            int count = storm ? 1400 : weather == WeatherLevel.HeavyRain ? 1200 : weather == WeatherLevel.Raining ? 900 : 300;
             Color lit = new Color(0.82f, 0.88f, 0.98f, storm ? 0.75f : 0.62f);
             Color clear = new Color(lit.r, lit.g, lit.b, 0f);
             Vector3 slant = new Vector3(0.45f, 0f, 0.2f) * (storm ? 0.3f : 0.1f);

@@ -318,8 +318,8 @@ namespace Ixtera.View
         private void WeatherButtons(Transform parent, WeatherLevel now,
                                     Action<WeatherLevel> pick, float width = 680f)
         {
-            WeatherLevel[] levels = { WeatherLevel.Clear, WeatherLevel.Warm, WeatherLevel.Cool,
-                                      WeatherLevel.Cold, WeatherLevel.Hot, WeatherLevel.Severe };
+            WeatherLevel[] levels = { WeatherLevel.None, WeatherLevel.Cloudy, WeatherLevel.LightRain,
+                                      WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm };
             var row = Wrap(parent, 3, 64f, 8f, width);
             foreach (var lv in levels)
             {

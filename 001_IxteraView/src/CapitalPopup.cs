@@ -21,7 +21,7 @@ namespace Ixtera.View {
         /// Opens a building the Capital window listed, by its plot.
         public static Action<int> OnOpenCell;
 
-        public static void Register() { BuildingPopups.Register(World.Capital, Draw); }
+        public static void Register() { BuildingPopups.Register(World.Hall, Draw); }
 
         /// <summary>
         /// Kept across openings and redraws because it is static, so the window reopens on the tab
@@ -92,7 +92,7 @@ namespace Ixtera.View {
         static void Header(Popup p, Realm r, int cap) {
             World w = Pk.W;
             var b = p.Box;
-            BuildingDef castle = World.DefOf(World.Capital);
+            BuildingDef castle = World.DefOf(World.Hall);
             Pk.Img(b, castle?.Icon ?? "castle", 44, 22, 96, 96);
             Pk.Text(b, $"Lv.{r.HallLevel}", 160, 24, 160, 64, 46, Pk.Blue, TextAlignmentOptions.Left, bold: true);
             if (castle != null)
@@ -102,7 +102,7 @@ namespace Ixtera.View {
             // Without this the layout group stretches every child across the row; each icon and
             // amount keeps its own size instead.
             have.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
-            foreach (int i in new[] { World.ResFood, World.ResWood, World.ResStone, World.ResCoins }) {
+            foreach (int i in new[] { Res.Food, Res.Wood, Res.Stone, Res.Gold }) {
                 Ui.Size(Gui.Picture(have, WorldView.CostIconOf(i), 40), 40, 40, -1);
                 var amtNoWrap = Gui.Text(have, r.Amount(i).ToString("N0"), 32, Pk.Ink);
                 // Amounts must not wrap, since the width set next is taken from preferredWidth; a
@@ -170,7 +170,7 @@ namespace Ixtera.View {
                 // past the strip.
                 float needW = Mathf.Min(520, need.preferredWidth + 12);
                 Gui.TopLeft(need.rectTransform, 66, 172, needW, 36);
-                Pk.Cost(b, w.CostOf(World.Capital, next), 66 + needW, 172, 36, 22, r, work: w.HallUpgradeMs(me, next));
+                Pk.Cost(b, w.CostOf(World.Hall, next), 66 + needW, 172, 36, 22, r, work: w.HallUpgradeMs(me, next));
                 string bad = w.CanUpgrade(me, cap);
                 Pk.Button(b, "Button_02_Green", "Upgrade", 1260, 142, 240, 62, () => {
                     // At Lv.10 the capital becomes a castle over the six plots round it: ask
@@ -184,7 +184,7 @@ namespace Ixtera.View {
         /// True while the strip offers the next level; false at the top level, or once a
         /// castle can move on to the next era.
         static bool Growing(World w, Realm r)
-            => r.HallLevel < World.MaxHallLevel && (World.StageOf(r.HallLevel) < 4 || w.CanAdvance(Pk.Me) != null);
+            => r.HallLevel < World.HallTop && (World.StageOf(r.HallLevel) < 4 || w.CanAdvance(Pk.Me) != null);
 
         static void Grow(Popup p, int next)
             => p.Do(new Command { Kind = CommandKind.UpgradeHall, A = Pk.W.Players[Pk.Me].Capital },
@@ -201,7 +201,7 @@ namespace Ixtera.View {
             string bad = w.CanAdvance(Pk.Me);
             // At the top level with the era not yet open, only the capital's figures are shown and
             // there is no button.
-            if (r.HallLevel >= World.MaxHallLevel && bad != null) {
+            if (r.HallLevel >= World.HallTop && bad != null) {
                 Pk.Text(b, $"<b>Top level</b>  ·  {World.TroopsByHall[r.HallLevel]} troops  ·  {World.HouseCap(r.HallLevel)} houses  ·  storage {w.StorageOf(r):N0}  ·  see the Realm tab for the next era",
                     66, 152, 1300, 44, 24, align: TextAlignmentOptions.Left);
                 return;
@@ -240,7 +240,7 @@ namespace Ixtera.View {
                     float px = 44 + (k % 2) * cw, py = 170 + (k / 2) * 64;
                     Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", px, py, cw - 12, 56);
                     string what = nc < 0 ? Pk.C("#8B5C45", "off the map")
-                        : $"({w.Map.Col(nc)}, {w.Map.Row(nc)}): " + (w.Buildings[nc].Type == World.Empty ? Pk.C("#8B5C45", "empty")
+                        : $"({w.Map.Col(nc)}, {w.Map.Row(nc)}): " + (w.Buildings[nc].Type == 0 ? Pk.C("#8B5C45", "empty")
                         : "<b>" + Pk.C("#C83A3A", $"{World.DefOf(w.Buildings[nc].Type)?.Name} Lv.{w.Buildings[nc].Level}") + "</b>");
                     Pk.Text(box, what, px + 16, py + 10, cw - 40, 36, 22);
                 }
@@ -268,7 +268,7 @@ namespace Ixtera.View {
             // Just the resources the realm's era has opened.
             var show = new List<int>();
             // A resource is shown once the realm's era has reached the era it opens in.
-            for (int i = 0; i < World.ResCount; i++) if (Res.FromEra[i] <= r.Era) show.Add(i);
+            for (int i = 0; i < Res.Count; i++) if (Res.FromEra[i] <= r.Era) show.Add(i);
             bool anyFull = false;
             // Up to seven cards share one row of fixed width, laid out as seven slots even when
             // fewer are shown; more than seven drop to two shorter rows.
@@ -319,7 +319,7 @@ namespace Ixtera.View {
                 { "Villagers", $"{Mathf.Max(0, r.Population - rulers)} + {rulers} ruling family" },
                 { "Happiness", $"{r.Happiness} / 100" },
                 { "Troops", $"{troops} / {w.MaxArmiesOf(me)} ({soldiers} units)" },
-                { "Taxes", $"{r.TaxRate}%  ·  {r.Income[World.ResCoins]} gold a minute in all" },
+                { "Taxes", $"{r.TaxRate}%  ·  {r.Income[Res.Gold]} gold a minute in all" },
                 { "Builders", $"{w.BuildersAtWork(me)} / {w.Builders(me)} busy" }};
             for (int i = 0; i < rows.GetLength(0); i++) {
                 Pk.Text(b, rows[i, 0], 76, 616 + i * 40, 260, 34, 22, align: TextAlignmentOptions.Left);
@@ -400,7 +400,7 @@ namespace Ixtera.View {
                 Pk.Img(b, "UI_Social_Friends_01", cx + 9, cy + 9, 44, 44);
                 if (i < 2) Pk.Img(b, "Economy_Crown_01_Gold", cx + 38, cy - 12, 30, 30);
             }
-            if (r.HallLevel < World.MaxHallLevel)
+            if (r.HallLevel < World.HallTop)
                 Pk.Text(b, $"Lv.{r.HallLevel + 1}: {World.Royals(r.HallLevel + 1)} in the family", X, 600 + ((rulers + 9) / 10) * 84,
                         680, 30, 19, Pk.Soft);
             float rx = 800, rw = W - X - rx;
@@ -431,7 +431,7 @@ namespace Ixtera.View {
             Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
             Pk.Text(b, rate + "%", rx + 96, 690, 150, 72, 52, Pk.Ink, TextAlignmentOptions.Center, bold: true);
             Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
-            Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[World.ResCoins]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
+            Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[Res.Gold]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
             Pk.Text(b, "villagers × the rate, more from happy ones", 1150, 728, rw - 370, 30, 19, Pk.Soft);
             Pk.Text(b, "More gold, less happy villagers: each 1% above 10% costs 2 happiness. Below 40 people leave; above 50 families move in while there are houses.", rx + 18, 782, rw - 36, 100, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);
         }
@@ -441,8 +441,8 @@ namespace Ixtera.View {
             var b = p.Box;
             // next is clamped to the top level so the per-level tables stay in range at Lv.20;
             // maxed then hides the next-level column.
-            int me = Pk.Me, lvl = r.HallLevel, next = Mathf.Min(World.MaxHallLevel, lvl + 1);
-            bool maxed = lvl >= World.MaxHallLevel;
+            int me = Pk.Me, lvl = r.HallLevel, next = Mathf.Min(World.HallTop, lvl + 1);
+            bool maxed = lvl >= World.HallTop;
             Pk.Text(b, "What your Capital's level allows " + Pk.C("#8B5C45", "·  a conquered capital's houses, farms, lumber camps and quarries add to these"), X, 302, IW, 40, 24);
             float[] lx = { PX + 36, 536, 776, 1016, 1246 };
             float[] lw = { 460, 220, 220, 220, 230 };
@@ -454,7 +454,7 @@ namespace Ixtera.View {
             foreach (WorldArmy ar in w.Armies) if (ar.Owner == me) troops++;
             int stores = 0;
             // Storage is per resource, so the fullest store is the one compared with the cap.
-            for (int i = 0; i < Ixtera.Sim.World.ResCount; i++) stores = Mathf.Max(stores, r.Amount(i));
+            for (int i = 0; i < Res.Count; i++) stores = Mathf.Max(stores, r.Amount(i));
             // The realm's storage over the hall's base storage for this level, kept as a whole
             // number so the next level's figure can be scaled the same way. The 1 guards against
             // dividing by zero.
@@ -462,12 +462,12 @@ namespace Ixtera.View {
             var rows = new List<(string name, int have, int now, int atMax, string note)> {
                 ("Troops (12 units each)", troops, w.MaxArmiesOf(me), World.TroopsByHall[next], "soldiers are recruited at the Barracks"),
                 ("Horses (stabled, ridden, ordered)", w.HorsesHeld(me), w.HorseLimit(me), World.TroopsByHall[next] * 6, "troops × 6"),
-                ("Houses", w.GroupCount(me, World.GrpHouse), World.HouseCap(lvl), World.HouseCap(next), ConquestsNote(World.GrpHouse, w, me)),
+                ("Houses", w.GroupCount(me, World.House), World.HouseCap(lvl), World.HouseCap(next), ConquestsNote(World.House, w, me)),
                 ("People (room in houses)", r.Population, r.Housing, -1, "build houses for more"),
                 ("Ruling family", World.Royals(lvl), World.Royals(lvl), World.Royals(next), "live in the Capital"),
-                ("Farms (with Livestock Farms, Barns)", w.GroupCount(me, World.GrpFarm), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpFarm, w, me)),
-                ("Lumber camps (with Saw Mills)", w.GroupCount(me, World.GrpCamp), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpCamp, w, me)),
-                ("Quarries (Stone, Iron, Steel Works)", w.GroupCount(me, World.GrpQuarry), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpQuarry, w, me)),
+                ("Farms (with Livestock Farms, Barns)", w.GroupCount(me, World.Farm), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.Farm, w, me)),
+                ("Lumber camps (with Saw Mills)", w.GroupCount(me, World.LumberCamp), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.LumberCamp, w, me)),
+                ("Quarries (Stone, Iron, Steel Works)", w.GroupCount(me, World.Quarry), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.Quarry, w, me)),
                 ("Storage (each resource)", stores, w.StorageOf(r), Ixtera.Sim.World.HallStorage[next] * mult, "more is lost"),
                 ("Builders (upgrades at once)", w.BuildersAtWork(me), w.Builders(me), World.HallBuilders[next], "") };
             for (int i = 0; i < rows.Count; i++) {
@@ -497,7 +497,7 @@ namespace Ixtera.View {
             for (int c = 0; c < w.Owner.Length; c++) {
                 if (w.Owner[c] != me || c == cap) continue;
                 Building b = w.Buildings[c];
-                if (b.Type == World.Empty || World.IsWallPiece(b.Type)) continue;
+                if (b.Type == 0 || World.IsWallPiece(b.Type)) continue;
                 bool busy = b.ReadyMs > w.TimeMs;
                 if (by.TryGetValue(b.Type, out var cur))
                     by[b.Type] = (b.Level > cur.lvHi ? c : cur.rep, cur.count + 1,
@@ -516,7 +516,7 @@ namespace Ixtera.View {
             switch (type) {
                 case World.Barracks:      return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
                 case World.Blacksmith:    return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
-                case World.Stables:       return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
+                case World.Barn:       return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
                 case World.Market:        int out2 = w.Transits.FindAll(t => t.Owner == me).Count;
                                           return out2 > 0 ? $"{out2} caravans out" : "";
                 default:                  return "";

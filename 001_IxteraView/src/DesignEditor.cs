@@ -1293,10 +1293,10 @@ namespace Ixtera.View
             RectTransform weather = Ui.Rect(observePanel, "Weather");
             Ui.HStack(weather, 6f, 0, TextAnchor.MiddleLeft);
             Ui.Size(weather, height: 60f);
-            foreach (WeatherLevel lv in new[] { WeatherLevel.Clear, WeatherLevel.Rain, WeatherLevel.HeavyRain,
-                                                WeatherLevel.Flooding, WeatherLevel.RainingFire, WeatherLevel.Ashfall })
+            foreach (WeatherLevel lv in new[] { WeatherLevel.None, WeatherLevel.Cloudy, WeatherLevel.LightRain,
+                                                WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm })
             {
-                Ed.Tab(weather, lv == WeatherLevel.Clear ? "Clear" : World.LevelName(lv), Observe.Weather == lv, () =>
+                Ed.Tab(weather, lv == WeatherLevel.None ? "Clear" : World.LevelName(lv), Observe.Weather == lv, () =>
                 {
                     Observe.Weather = lv;
                     // Closing and reopening rebuilds the panel, so the selected weather tab shows.

@@ -350,8 +350,8 @@ namespace Ixtera.View
 
         private static string Range(StatRange st)
         {
-            // Slow is the one stat shown with a minus sign. Flat stats drop the percent sign.
-            return (st.Stat == Stat.Slow ? "-" : "+")
+            // Damage taken is the one stat shown with a minus sign. Flat stats drop the percent sign.
+            return (st.Stat == Stat.DamageTaken ? "-" : "+")
                 + "(" + st.Min + " - " + st.Max + ")"
                 + (Items.Flat(st.Stat) ? "" : "%");
         }

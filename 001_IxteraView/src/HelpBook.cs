@@ -33,7 +33,7 @@ namespace Ixtera.View
         /// <summary>
         /// The order here is the order of the rules list and of the tutorial rows.
         /// </summary>
-        static readonly byte[] RuleModes = { MatchModes.Story, MatchModes.Classic, MatchModes.Brawl,
+        static readonly byte[] RuleModes = { MatchModes.Normal, MatchModes.Classic, MatchModes.Brawl,
                                              MatchModes.Quick, MatchModes.Mini };
         static byte rulesMode;
         static int topic;
@@ -182,7 +182,7 @@ namespace Ixtera.View
         /// Story outside a room.</summary>
         public static byte CurrentMode => NetClient.Instance != null && NetClient.Instance.RoomId > 0
             ? NetClient.Instance.RoomMode
-            : MatchModes.Story;
+            : MatchModes.Normal;
 
         /// <summary>
         /// Both the scene and a loaded world are needed: the World scene can be active while its
@@ -195,7 +195,7 @@ namespace Ixtera.View
         {
             switch (mode)
             {
-                case MatchModes.Story:
+                case MatchModes.Normal:
                     return
                         "<b>Story Mode: the shared world, permanent</b>\n" +
                         "Everyone builds in the same world, and it keeps going while you are away. It never ends, and there is no winner.\n\n" +
@@ -465,7 +465,7 @@ namespace Ixtera.View
                 string what = ModeTour.Seen(m) ? "played" : "not played yet";
                 // Story's tutorial is the opening story arc and the tour of
                 // the screen combined.
-                string story = m == MatchModes.Story
+                string story = m == MatchModes.Normal
                     ? "Chapter 1, Two Spears (your first battles, founding your village), then the tour of the screen and Story Mode's rules."
                     : m == MatchModes.Brawl
                         ? "The tour of the screen and the Brawl's rules (the Brawl opens later)."
@@ -475,7 +475,7 @@ namespace Ixtera.View
                                       28f, GuiPro.Ink, TextAlignmentOptions.TopLeft);
                 label.textWrappingMode = TextWrappingModes.Normal;
                 Gui.TopLeft(label.rectTransform, 24f, 14f,
-                            1400f - (m == MatchModes.Story ? 580 : 520), 110f);
+                            1400f - (m == MatchModes.Normal ? 580 : 520), 110f);
                 // Auto-size shrinks long descriptions to as little as 18 so they fit the 110-high
                 // box.
                 label.enableAutoSizing = true;
@@ -483,7 +483,7 @@ namespace Ixtera.View
                 label.fontSizeMax = 28f;
 
                 float btnX = 910f;
-                if (m == MatchModes.Story)
+                if (m == MatchModes.Normal)
                 {
                     var replay = Gui.Button(row, "Replay Chapter 1", ButtonStyle.Gold, () =>
                     {
@@ -498,7 +498,7 @@ namespace Ixtera.View
                                 24f, 250f, 84f);
                     // Replay stays possible offline, while playing Story, or outside the world;
                     // online inside a match it is disabled.
-                    replay.Interactable = !WorldSession.Online || CurrentMode == MatchModes.Story || !InWorld;
+                    replay.Interactable = !WorldSession.Online || CurrentMode == MatchModes.Normal || !InWorld;
                     var tour = Gui.Button(row, here ? "Tour now" : "Tour next time", ButtonStyle.Primary, () =>
                         PlayTour(mode, here), 84f, 210f);
                     Gui.TopLeft((RectTransform)tour.transform, btnX + 225f, 24f, 210f, 84f);

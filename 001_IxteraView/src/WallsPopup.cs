@@ -17,9 +17,9 @@ namespace Ixtera.View
 
         public static void Register()
         {
-            BuildingPopups.Register(Building.Walls, Draw);
-            BuildingPopups.Register(Building.Outpost, Draw);
-            BuildingPopups.Register(Building.TownHall, Draw);
+            BuildingPopups.Register(World.Walls, Draw);
+            BuildingPopups.Register(World.CastleWall, Draw);
+            BuildingPopups.Register(World.CastleGate, Draw);
         }
 
         public static void OpenRing()
@@ -363,7 +363,7 @@ namespace Ixtera.View
                 bool yand = insideSet.Contains(c);
                 bool land = w.Map.Holdable(c);
                 int t = w.Map.Type[c];
-                bool water = t == Land.Ocean || t == Land.Lake;
+                bool water = t == Land.Sea || t == Land.Lake;
                 string hex = !land && dist > 0 ? (water ? "7FB8E6" : "B59A78")
                            : dist == 0 ? "E8B84A" : yand ? (mine ? "A9CF7A" : "E79A8A") : (mine ? "CFE0B0" : "D9CBB3");
                 Vector2 pos = at(w.Map.HexOf(c));

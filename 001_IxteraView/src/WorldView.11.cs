@@ -50,7 +50,7 @@ namespace Ixtera.View
             // first thing to build.
             string goWhy = world.DrillLevel(Me) == 0 ? "build a Drill Ground first" : (garrison ? null : "units train at home");
             Enable(goBtn, goWhy == null, goWhy);
-            int skybooks = rm != null ? rm.Amount(Res.Skybook) : 0;
+            int skybooks = rm != null ? rm.Amount(Res.Books) : 0;
             RectTransform push = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + gap, 160f, gap, 84f);
             TextMeshProUGUI bookT = Gui.SetText(push, "Books for all" + " (" + skybooks + ")");
             // Auto-sizing shrinks long labels down to 16 but never grows them past the font size
@@ -176,8 +176,8 @@ namespace Ixtera.View
             Enable(trBtn, trWhy == null, trWhy);
 
             // Read a Book, or use an EXP Scroll.
-            int books = rm != null ? rm.Amount(Res.Skybook) : 0;
-            int scrolls = rm != null ? rm.Amount(Res.Scroll) : 0;
+            int books = rm != null ? rm.Amount(Res.Books) : 0;
+            int scrolls = rm != null ? rm.Amount(Res.Scrolls) : 0;
             RectTransform rd = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + tw, RightIcon, tw, 76f);
             TextMeshProUGUI rdT = Gui.SetText(rd, "Read a Book" + " (" + books + ")");
             if (rdT != null) { rdT.enableAutoSizing = true; rdT.fontSizeMin = 14f; rdT.fontSizeMax = rdT.fontSize; }
@@ -277,9 +277,9 @@ namespace Ixtera.View
             Enable(moBtn, moWhy == null, moWhy);
             if (!u.Mounted && SoldierLines.CanRide(u))
             {
-                string gain = u.Type == (int)PawnType.Knight ? "+50% speed: Knights ride best"
-                    : u.Type == (int)PawnType.Snipe ? "+40% speed, 15% more misses"
-                    : u.Type == (int)PawnType.Wiz ? "+40% speed, -20% magic" : "+15% speed, -20% attack";
+                string gain = u.Type == (int)PawnType.Peltast ? "+50% speed: Knights ride best"
+                    : u.Type == (int)PawnType.Archer ? "+40% speed, 15% more misses"
+                    : u.Type == (int)PawnType.Sowar ? "+40% speed, -20% magic" : "+15% speed, -20% attack";
                 Gui.TopLeft(Gui.Text(troopSide, "On a horse: " + gain, 18f, GuiPro.InkSoft, TextAlignmentOptions.Right).rectTransform,
                     320f, 216f, w - PageY, 28f);
             }
@@ -369,7 +369,7 @@ namespace Ixtera.View
             foreach (Items.StatRange r in b.Stats)
             {
                 lines.Add(ranges
-                    ? Items.StatNames[(int)r.Stat] + " " + (r.Stat == Items.Stat.Bonded ? "-" : "+") + r.Min + "-" + r.Max + (Items.Flat(r.Stat) ? "" : "%")
+                    ? Items.StatNames[(int)r.Stat] + " " + (r.Stat == Items.Stat.DamageTaken ? "-" : "+") + r.Min + "-" + r.Max + (Items.Flat(r.Stat) ? "" : "%")
                     : Items.StatText(r.Stat, Items.ValueAt(r, study, gem)));
             }
             return string.Join("  ·  ", lines);

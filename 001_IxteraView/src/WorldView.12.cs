@@ -162,7 +162,7 @@ namespace Ixtera.View
                 }
             }
             var build = Gui.Button(ringBody, ring == null ? "Build the ring" : "Build this ring instead", ButtonStyle.Gold,
-                () => RingDo(new Command { Kind = CommandKind.WallRing, A = ringRadius, B = ringGateTurn, IDs = ringLeftOut.ToList() }), 96, W);
+                () => RingDo(new Command { Kind = CommandKind.WallRing, A = ringRadius, B = ringGateTurn, S = string.Join(",", ringLeftOut) }), 96, W);
             // The build button is pinned at y 790, below the notes, whatever height they took.
             Gui.TopLeft(build.transform.GetComponent<RectTransform>(), X, 790, W, 96);
             build.Interactable = missing == null;
@@ -434,10 +434,10 @@ namespace Ixtera.View
                 SheetButton(sizes, label, null, testRadius == r ? ButtonStyle.Gold : ButtonStyle.Secondary, () => { testRadius = r; RebuildSheet(); });
             }
             var clouds = Row(10);
-            foreach (var lv in new[] { WeatherLevel.Drizzle, WeatherLevel.Shower, WeatherLevel.Storm, WeatherLevel.Wild, WeatherLevel.Deluge })
+            foreach (var lv in new[] { WeatherLevel.Cloudy, WeatherLevel.LightRain, WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm })
             {
                 SheetButton(clouds, World.LevelName(lv), null,
-                    lv == WeatherLevel.Deluge ? ButtonStyle.Danger : lv >= WeatherLevel.Storm ? ButtonStyle.Gold : ButtonStyle.Secondary,
+                    lv == WeatherLevel.Storm ? ButtonStyle.Danger : lv >= WeatherLevel.Raining ? ButtonStyle.Gold : ButtonStyle.Secondary,
                     () =>
                     {
                         var cell = CellAtPoint(rig.focus);
@@ -464,7 +464,7 @@ namespace Ixtera.View
                 Say($"{World.LevelName(before)} -> {World.LevelName(f.Level)}" + (f.Rising ? " (still growing)" : " (waning)"), UiTheme.You, null, "flag");
                 RebuildSheet();
             });
-            next.Interactable = near != null && near.Level != WeatherLevel.Clear;
+            next.Interactable = near != null && near.Level != WeatherLevel.None;
             // The reason text is set always but only shows while the button is disabled.
             next.Why = "no cloud near the view";
             SheetButton(plan, "Clear the sky here", null, ButtonStyle.Danger, () =>
@@ -511,7 +511,7 @@ namespace Ixtera.View
         {
             // Clamped at zero so an overdue change shows 0:00, not a negative time.
             var seconds = (int)System.Math.Max(0L, f.NextMs - world.TimeMs) / 1000;
-            var stage = f.Level == Ixtera.Sim.WeatherLevel.Clear ? "fading out" : $"next change in {seconds / 60}:{seconds % 60:00} ({(f.Rising ? "growing" : "waning")})";
+            var stage = f.Level == Ixtera.Sim.WeatherLevel.None ? "fading out" : $"next change in {seconds / 60}:{seconds % 60:00} ({(f.Rising ? "growing" : "waning")})";
             return $"Nearest: {World.LevelName(f.Level)}  ·  radius {f.Radius}  ·  {cells:0} cells away  ·  {stage}";
         }
 
@@ -535,7 +535,7 @@ namespace Ixtera.View
         {
             yield return new WaitForSeconds(2f);
             var home = Pos(HomeCell);
-            var wind = new[] { WeatherLevel.Drizzle, WeatherLevel.Shower, WeatherLevel.Storm, WeatherLevel.Wild, WeatherLevel.Deluge };
+            var wind = new[] { WeatherLevel.Cloudy, WeatherLevel.LightRain, WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm };
             var placed = new Ixtera.Sim.WeatherFront[wind.Length];
             for (var i = 0; i < wind.Length; i++)
             {

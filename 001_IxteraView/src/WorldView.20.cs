@@ -502,7 +502,7 @@ namespace Ixtera.View {
                 var realm = world.RealmOf(owner);
                 // Children show only where the realm is not starving, has happiness of 50 or more,
                 // is not hidden, and the cell's level is under 2.
-                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || world.LevelAt(cell) >= 2) { continue; }
+                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || (byte)world.LevelAt(cell) >= 2) { continue; }
                 homes.TryGetValue(owner, out var shown);
                 var alive = 0;
                 // Counts every home of the owner in lifeCells, ready or not, on each pass, so the

@@ -97,7 +97,7 @@ namespace Ixtera.View {
         else { clip = JobOf(bd.Type, out maxWorkers);
                // a task with items (Sit_Floor_Idle) fits any crew; every other shape follows the hands the building has
                if (clip != "Sit_Floor_Idle") maxWorkers = Mathf.Min(maxWorkers, bd.Staff); }
-        bool fog = (byte)world.LevelAt(c) >= (byte)WeatherLevel.Bad;   // folk do not go out to work in a storm
+        bool fog = (byte)world.LevelAt(c) >= (byte)WeatherLevel.Storm;   // folk do not go out to work in a storm
         for (int s = 0; s < maxWorkers; s++) {
           // Crew slots are keyed as cell * 4 + slot, so each cell has four keys and a building
           // offering more than four workers would run into the next cell's keys.
@@ -141,8 +141,8 @@ namespace Ixtera.View {
         // between 5.
         int cap = rz.Starving ? 0 : rz.Happiness < 40 ? 1 : rz.Happiness >= 75 ? 7 : 5;
         var weather = world.LevelAt(houses[0]);
-        if ((byte)weather >= (byte)WeatherLevel.Alert) cap = 0;           // nobody strolls in a storm
-        else if ((byte)weather >= (byte)WeatherLevel.On) cap /= 2;
+        if ((byte)weather >= (byte)WeatherLevel.Storm) cap = 0;           // nobody strolls in a storm
+        else if ((byte)weather >= (byte)WeatherLevel.LightRain) cap /= 2;
         // Example: 5 idle, a cap of 5 and 2 houses give a goal of min(5, 5, 3) = 3. At most one
         // stroller is added per realm on each plan, and only on 45% of rolls.
         int goal = Mathf.Min(idle, Mathf.Min(cap, 1 + houses.Count));
@@ -182,7 +182,7 @@ namespace Ixtera.View {
             f.WaveUntil = Time.time + 2.5f; f.NextWave = Time.time + 15f; f.WaveAt = Pos(a.Cell); break;
           }
       // strollers caught out in bad weather head home
-      foreach (var f in folk) if (f.Key < 0 && f.State != FolkState.Gone && (f.State != FolkState.Walk || f.Then != FolkState.Gone) && world.LevelAt(Mathf.Max(0, CellAtPoint(f.Pos))) >= WeatherLevel.Alert) GoHome(f, false);
+      foreach (var f in folk) if (f.Key < 0 && f.State != FolkState.Gone && (f.State != FolkState.Walk || f.Then != FolkState.Gone) && world.LevelAt(Mathf.Max(0, CellAtPoint(f.Pos))) >= WeatherLevel.Storm) GoHome(f, false);
       // idle strollers close together turn to each other
       foreach (var f in folk) {
         if (f.Key >= 0 || f.State != FolkState.Linger || f.Clip == "Sit_Floor_Idle" || f.Delivering) continue;
@@ -254,7 +254,7 @@ namespace Ixtera.View {
       f.To = to; f.Then = then; f.State = FolkState.Walk;
       // A stroll speed is FolkWalk times a random factor between FolkRun and 1.15.
       f.Speed = f.Running ? FolkRun : FolkWalk * FolkR(FolkRun, 1.15f); // a saunter, not a run-by
-      int c = CellAtPoint(f.Pos); if (!f.Running && c >= 0 && (byte)world.LevelAt(c) >= (byte)WeatherLevel.On) f.Speed *= 1.5f;   // in bad weather: quicker
+      int c = CellAtPoint(f.Pos); if (!f.Running && c >= 0 && (byte)world.LevelAt(c) >= (byte)WeatherLevel.LightRain) f.Speed *= 1.5f;   // in bad weather: quicker
     }
 
     void StepFolk(Folk f, float dt) {

@@ -185,7 +185,7 @@ namespace Ixtera.View
                 // The weather level is stored as a byte and used as the cloud batch key and as an
                 // index into cloudMats and CloudTint, so both arrays must cover every level value.
                 int level = (byte)front.Level;
-                bool wet = front.Level >= WeatherLevel.Drizzle;
+                bool wet = front.Level >= WeatherLevel.LightRain;
 
                 if (cloudsOn > 0f)
                 {
@@ -206,7 +206,7 @@ namespace Ixtera.View
                         at.y += Mathf.Sin(time * 0.25f + i) * 0.12f;
                         float scale = (0.45f + U(hash, 5) * 0.55f)
                                       * (front.Level == WeatherLevel.Storm ? 1.3f
-                                         : front.Level == WeatherLevel.Downpour ? 1.15f : 1f)
+                                         : front.Level == WeatherLevel.HeavyRain ? 1.15f : 1f)
                                       * life * cloudsOn * CloudScale;
                         PropLibrary.Prop prop = props.Get((hash & 1u) == 0u ? "cloud_big" : "cloud_small");
                         if (prop == null) continue;
@@ -259,16 +259,16 @@ namespace Ixtera.View
             if (sun != null && sunBase > 0f)
             {
                 int cell = CellAtPoint(focus);
-                WeatherLevel here = cell < 0 ? WeatherLevel.Clear : world.LevelAt(cell);
+                WeatherLevel here = cell < 0 ? WeatherLevel.None : world.LevelAt(cell);
                 // The target follows the weather over the camera focus. Levels not listed, such as
                 // Storm, dim to 0.5.
                 float target = here switch
                 {
-                    WeatherLevel.Downpour => 0.6f,
-                    WeatherLevel.Rain => 0.7f,
-                    WeatherLevel.Drizzle => 0.82f,
+                    WeatherLevel.HeavyRain => 0.6f,
+                    WeatherLevel.Raining => 0.7f,
+                    WeatherLevel.LightRain => 0.82f,
                     WeatherLevel.Cloudy => 0.92f,
-                    WeatherLevel.Clear => 1.08f,
+                    WeatherLevel.None => 1.08f,
                     _ => 0.5f,
                 };
                 // Moves at 0.25 per second, so going from clear (1.08) to downpour (0.6) takes
@@ -294,7 +294,7 @@ namespace Ixtera.View
                 : world.AddFront(stormCell, WeatherLevel.Storm, 5);
             WeatherFront wet = wetCell < 0
                 ? FrontWithSky(Sky.Rain) ?? SpawnFront(Sky.Rain)
-                : world.AddFront(wetCell, WeatherLevel.Downpour, 6);
+                : world.AddFront(wetCell, WeatherLevel.HeavyRain, 6);
             ReportFront(storm);
             ReportFront(wet);
 
@@ -398,12 +398,12 @@ namespace Ixtera.View
         {
             bool storm = f.Level == WeatherLevel.Storm;
             float height = Mathf.Max(2.6f, rig.distance * 0.12f);
-            float density = f.Level == WeatherLevel.Drizzle ? 0.8f
-                          : f.Level == WeatherLevel.Rain ? 3f
-                          : f.Level == WeatherLevel.Downpour ? 4.5f : 5f;
+            float density = f.Level == WeatherLevel.LightRain ? 0.8f
+                          : f.Level == WeatherLevel.Raining ? 3f
+                          : f.Level == WeatherLevel.HeavyRain ? 4.5f : 5f;
             // The streak count grows with the front's area, density and fade, and is capped per
             // level. For example, radius 6 in Rain at full life gives 6·6·3 = 108 streaks.
-            int count = Mathf.Min(storm ? 700 : f.Level == WeatherLevel.Downpour ? 600 : 450,
+            int count = Mathf.Min(storm ? 700 : f.Level == WeatherLevel.HeavyRain ? 600 : 450,
                                   (int)(r * r * density * life));
             Vector3 drift = new Vector3((float)f.Vx, 0f, (float)f.Vy).normalized * (storm ? 0.35f : 0.12f);
             float speed = storm ? 9f : 6.5f;

@@ -69,7 +69,7 @@ namespace Ixtera.View {
             yield return null;
 
             // the captain model beside the plot its troop stands in
-            int aside = near.Find(c => world.Barracks(Me, c) != 0);
+            int aside = near.Find(c => world.Buildings[c].Type == World.Barracks);
             if (aside >= 0) {
                 // The troop is moved onto the barracks plot only for this shot and put back
                 // afterwards.
@@ -154,7 +154,7 @@ namespace Ixtera.View {
             }
 
             // the altar's sheet with a fallen hero waiting
-            int altar = near.Find(c => world.Buildings[c].Type == World.TypeAltar);
+            int altar = near.Find(c => world.Buildings[c].Type == World.Altar);
             if (altar >= 0) {
                 // A fallen hero is queued before opening, so the altar sheet has one waiting.
                 r.FallenHeroes.Add(HeroLoadout.Default(9004));
@@ -175,7 +175,7 @@ namespace Ixtera.View {
             Shot("arms-restart");
             yield return null;
             HeroChoice.Close();
-            int forge = near.Find(c => world.Buildings[c].Type == World.TypeAltar);
+            int forge = near.Find(c => world.Buildings[c].Type == World.Blacksmith);
             if (forge >= 0) {
                 var b = world.Buildings[forge];
                 b.Level = 12;

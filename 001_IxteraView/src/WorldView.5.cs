@@ -294,8 +294,8 @@ namespace Ixtera.View
                 case "weather":
                     // five clouds in a row, one of each stage
                     world.WeatherOn = true;
-                    var levels = new[] { WeatherLevel.Cloudy, WeatherLevel.Light, WeatherLevel.Rain,
-                                         WeatherLevel.Heavy, WeatherLevel.Thunder };
+                    var levels = new[] { WeatherLevel.Cloudy, WeatherLevel.LightRain, WeatherLevel.Raining,
+                                         WeatherLevel.HeavyRain, WeatherLevel.Storm };
                     for (int k = 0; k < levels.Length; k++)
                     {
                         // Five clouds spread around the capital, 9 cells apart with the middle one

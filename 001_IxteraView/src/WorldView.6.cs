@@ -216,8 +216,8 @@ namespace Ixtera.View
             // A camp is named only on a cell the player can see now.
             var camp = SeesCell(c) ? world.CampAt(c) : null;
             if (camp != null)
-                return (camp.Kind == ThreatCamp.Pirate ? "Pirate landing"
-                    : camp.Kind == ThreatCamp.Monster ? "Monster lair" : "Robbers' camp")
+                return (camp.Kind == ThreatCamp.Pirates ? "Pirate landing"
+                    : camp.Kind == ThreatCamp.Lair ? "Monster lair" : "Robbers' camp")
                     + $"  Lv.{camp.Level}";
             // Buildings are read only on owned cells; everywhere else the default record is used,
             // which the check below treats as no building.

@@ -419,7 +419,7 @@ namespace Ixtera.View
         // with ground and what fits it picked out - the old tool's board.
         private float ShapePreview(WorldArmy a, float gx, float gy, float fw, bool animate)
         {
-            int rings = World.MaxNeed; // 3 rings
+            int rings = World.ShapeRadius; // 3 rings
             // The board is 2 × rings + 1 hexes wide, capped at 84 each. With 3 rings and a width
             // of 660 that is 7 columns: 94.3 is capped to 84.
             float hexW = Mathf.Min(fw / (rings * 2 + 1), 84f);
