@@ -158,9 +158,9 @@ namespace Ixtera.View
         // Every (troop, unit-or--1 for the hero, still to place) the line has
         // left loose: loose is the count less what the saved placement holds
         // for it, so a placed figure is never lost and a new one appears.
-        public static List<(int, int, int)> Unplaced(TestSide side)
+        public static List<(int troop, int unit, int left)> Unplaced(TestSide side)
         {
-            var list = new List<(int, int, int)>();
+            var list = new List<(int troop, int unit, int left)>();
             for (int t = 0; t < side.troops.Count; t++)
             {
                 var tr = side.troops[t];

@@ -334,6 +334,27 @@ namespace Ixtera.View
             selectedCell = centre;
         }
 
+        // -armstest ends inside the capital: a shot as it stands and, when troops of ours stand
+        // there, one while setting their formation; then it quits.
+        private System.Collections.IEnumerator ArmsLookShots()
+        {
+            yield return new WaitForSeconds(2f);
+            Shot("shot-arms-inside.png");
+            yield return null;
+            if (LookOwn && LookHasMine())
+            {
+                lookSetting = true;
+                if (lookRig != null) lookRig.locked = true;
+                testOverlay++;
+                BuildLookHud();
+                yield return new WaitForSeconds(1f);
+                Shot("shot-arms-inside-formation.png");
+                yield return null;
+            }
+            Debug.Log("[Ixtera] arms test done");
+            Application.Quit();
+        }
+
         // ---- looking inside a plot ----
 
         private Sim.World LookWorld => WorldSession.World;

@@ -385,7 +385,7 @@ namespace Ixtera.View
             var army = new Army(a.Id, 1, a.Priority, a.Hero);
             shapeUnitOf.Clear();
             Hex husk = default;
-            List<Hex> cells = World.ShapeOf(a, ref husk);
+            List<Hex> cells = World.ShapeOf(a, out husk);
             // The hero is keyed as -1 in the unit map; troops are keyed by their slot index.
             if (a.Hero != null) { var hf = fresh.Place(army, Heroes.Get(a.Hero.HeroId), fresh.Grid.IndexOf(husk)); if (hf != null) shapeUnitOf[hf.Id] = -1; }
             for (int i = 0; i < a.Troops.Count; i++) { var f = fresh.Place(army, a.Troops[i], fresh.Grid.IndexOf(cells[i])); if (f != null) shapeUnitOf[f.Id] = i; }

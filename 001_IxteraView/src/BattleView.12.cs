@@ -186,6 +186,24 @@ namespace Ixtera.View
             Application.Quit();
         }
 
+        // -armiestest inside the formation: the troop as it stands, then with one unit moved by
+        // hand, which gives it a formation of its own; then back to the map for its last shot.
+        private IEnumerator ShapeShots()
+        {
+            yield return new WaitForSeconds(1.5f);
+            Shot("shot-armies-formation.png");
+            yield return null;
+            Fighter unit = battle.Fighters.Find(f => shapeUnitOf.TryGetValue(f.Id, out int u) && u >= 0);
+            int to = -1;
+            for (int i = 0; i < battle.Grid.Count && to < 0; i++)
+                if (battle.OccupantOf(i) == -1 && battle.TerrainOf(i) != 1) to = i;
+            if (unit != null && to >= 0) { shapePick = unit.Id; ShapeMove(to); }
+            yield return new WaitForSeconds(1f);
+            Shot("shot-armies-formation-moved.png");
+            yield return null;
+            ShapeBack();
+        }
+
         private IEnumerator WallBattleShots()
         {
             CameraRig rig = FindFirstObjectByType<CameraRig>();
@@ -226,6 +244,28 @@ namespace Ixtera.View
         private bool showStats = true;
         private bool showDamage = true;
 
+        /// <summary>True while the test page is up, so the sandbox panel gives up its place.</summary>
+        private static bool testPage;
+        private bool testMode, testRunning;
+        // testDirty rebuilds the battle, testPageDirty the page; testOverlay is bumped to redraw the cursor.
+        private bool testDirty, testPageDirty;
+        private int testOverlay;
+        private float testBuildAt;
+        private int testStep, troopSide, placeSide;
+        private int testRadius, testEdge;
+        private CameraRig testRig;
+        private RectTransform testPageLayer, testHudLayer, testPopupLayer;
+        private ScrollRect testScrollRect;
+        private (int troop, int unit)? placePick;
+        private bool placeErase, painting, erasing, zoneEdit, zoneChanged, showSaved, gridBeforePlacing;
+        private TestTroop pickTroop;
+        private TestUnit pickUnit;
+        private TMP_Text hudTitle, hudInfo;
+        private bool hudPaused, hudOver;
+        private RectTransform statsBody;
+        private float statsAt;
+        private Canvas floaterCanvas;
+
         private WeatherLevel hudWeather = (WeatherLevel)255;
         private float hudSpeed = -1f;
 
@@ -238,6 +278,67 @@ namespace Ixtera.View
         private sealed class Floater { public Vector3 At; public float Start, Life, Size; public bool Crit; public TextMeshProUGUI Text; }
 
         public Color grassColor = new Color(0.78f, 0.80f, 0.26f);
+        public PropLibrary props;
+        public PropLibrary catalog;
+        public Material kaykitMaterial;
+        public Material flashMaterial;
+        public Material groundMaterial, groundAltMaterial, edgeMaterial, terrainMaterial;
+        public Material overlayMaterial;
+        public Material projectileMaterial;
+        public Material doorMaterial;
+        public Material[] campMaterials;
+        public GameObject[] heroPrefabs;
+        public Material[] heroSkins;
+        public OutfitLibrary outfits;
+        public CrowdLibrary crowdLibrary;
+        public UiTheme theme;
+
+        private const float KayKitScale = 0.8660258f;
+        private const float UnitScale = 1.2990386f;
+        private const float HeroScale = 0.325f;
+        private const float WallHeight = 1.2f;
+        private const float LineLift = 0.03f;    // lines and rings sit just above the ground
+        private const int CountryRings = 24;     // the scattered country round the field
+        private const int RageFilling = -1, RageFull = -2;   // bar kinds beside the camps in hpBars
+        private const int MagicBolt = 5101, FireArrowBullet = 5019;
+        private const int ToxicRanger = 3303, Pyromancer = 3406;
+
+        private Battle battle;
+        private WorldBattle live;                // the world's battle being watched, null for any other
+        private bool liveOver, resultShown, leaving;
+        private Canvas liveHud;
+        private bool paused;
+        private float accMs;                     // battle time not yet stepped, in ms
+        private float simMsAvg;
+        private BattleFx fx;
+        private bool fxTried;
+        private Wildlife wildlife;
+        private SoldierKit kit;
+        private SoldierKit.Sink pieceSink;
+        private SoldierLooks.CatalogSink catalogSink;
+        private Mesh hexMesh, capsule, cube, cylinder, sphere, barQuad, campRing;
+        private Mesh groundMesh, gridMesh, borderMesh, cursorMesh, heroRingMesh;
+        private Material smokeMaterial, barBack;
+        private CrowdLibrary.Look wallArcherLook;
+        private SoldierLooks.Kit wallArcherKit;
+
+        // What the field shows besides the fight: set by each way in, read by Use and the drawing.
+        private List<(Hex, int, int)> townLayout;     // the town's buildings: hex, type, level
+        private TileDesign fieldDesign;
+        private int observeLand, obstacleLand;
+        private bool observeWall, observeGate, observeSiege, wallBattle, gateBattle;
+        private Vector3[] wallHex;
+        private bool keepFrame;
+        private int scenarioRadius;
+        private Army attackerArmy, defenderArmy;
+        private bool showGrid, lineup;
+        private bool pressed;
+        private Vector2 pressAt;
+        private float edgeShownUntil;
+        private int tab, attackerPrio, defenderPrio;
+        private Vector2 heroScroll;
+        private static GUIStyle label, panel, rich;
+        private static string[] labels;
         private int nextArmyId = 10;
         private float speed = 1f;
         private string scenarioName = "";
@@ -279,6 +380,11 @@ namespace Ixtera.View
         private int cursorFor = -2, cursorSel = -2, cursorEdge = -1, cursorOverlay = -1;
 
         private int shapeArmy = -1;
+        private Canvas shapeHud;
+        private TMP_Text shapeNote;
+        private RectTransform shapeEnemyTag, shapeEntryTag;
+        private string shapeSlotsKey;
+        private float shapeBackZ;
         private int shapePick = -1;
         private readonly Dictionary<int, int> shapeUnitOf = new Dictionary<int, int>();
         private int shapeLastSelected = -1;
@@ -294,6 +400,10 @@ namespace Ixtera.View
         private int editSide = 2;
         private readonly LineBuilder skyRain = new LineBuilder();
         private float skySunBase = -1f;
+        private Light skySun;
+        private float skyDim, skyFlash, skyNextBolt;
+        private Vector3 skyBoltAt;
+        private Mesh skyRainMesh;
         private float weatherShotAt = -1f;
         private readonly List<(Vector3 at, float frac, int kind, float size)> hpBars = new List<(Vector3, float, int, float)>();
         private readonly Dictionary<int, Material> barFill = new Dictionary<int, Material>();
@@ -301,6 +411,14 @@ namespace Ixtera.View
         /// lookPick and lookLastSelected follow the same -1 convention for nothing chosen.
         /// </summary>
         private int lookCell = -1;              // the spot the LOOK card is about, -1 for none
+        private CameraRig lookRig;
+        private Canvas lookHud;
+        private TMP_Text lookNote;
+        private string lookKey, lookPlacesKey, lookField;
+        private bool lookBuilt, lookSetting, lookViewFree;
+        private int lookMovesPending, lookBuilds;
+        private float lookCheckAt;
+        private List<int> townCells;
         private int lookPick = -1;
         private int lookLastSelected = -1;
         private readonly List<(RectTransform r, int camp)> townPlaques = new List<(RectTransform, int)>();
@@ -360,6 +478,37 @@ namespace Ixtera.View
             t.overflowMode = TextOverflowModes.Ellipsis;                 // '…' where it would have been cut
             // Without a LayoutElement on the cell, the text is 34 high.
             Ui.Size(t, w, r.GetComponent<LayoutElement>()?.preferredHeight ?? 34f);
+        }
+
+        /// <summary>A bare strip of the given height, its children side by side.</summary>
+        private static RectTransform Row(Transform parent, float height, float spacing = 6f)
+        {
+            RectTransform row = Ed.Row(parent, null, height);
+            row.GetComponent<HorizontalLayoutGroup>().spacing = spacing;
+            return row;
+        }
+
+        /// <summary>Choices in even columns, wrapping onto as many lines as they need.</summary>
+        private static RectTransform Wrap(Transform parent, int columns, float height, float spacing = 8f, float width = 660f)
+        {
+            RectTransform wrap = Ui.Rect(parent, "Wrap");
+            var grid = wrap.gameObject.AddComponent<GridLayoutGroup>();
+            grid.cellSize = new Vector2((width - spacing * (columns - 1)) / columns, height);
+            grid.spacing = new Vector2(spacing, spacing);
+            grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            grid.constraintCount = columns;
+            Ui.Size(wrap, width, -1f);
+            Ui.FitContent(wrap, false, true);
+            return wrap;
+        }
+
+        /// <summary>A named value between two arrows, on a row of its own.</summary>
+        private static TextMeshProUGUI Stepper(RectTransform parent, string caption, string value, Action prev, Action next, float width = 220f) =>
+            Ed.Stepper(Ed.Row(parent, caption, Ed.H, 240f), value, prev, next, width);
+
+        private static void Clear(RectTransform rt)
+        {
+            for (int i = rt.childCount - 1; i >= 0; i--) Destroy(rt.GetChild(i).gameObject);
         }
     }
 }

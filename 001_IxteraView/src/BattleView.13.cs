@@ -144,6 +144,9 @@ namespace Ixtera.View
             yield return null;
             Application.Quit();
         }
+
+        // One frame of a capture run, filed under the run's tag.
+        void CaptureShot(string tag, string name) => Shot("shot-" + tag + "-" + name + ".png");
     }
     /// Confirm/cancel modal with the asker's body under the title.
     public static class AskPopup

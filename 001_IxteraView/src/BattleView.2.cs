@@ -52,7 +52,7 @@ namespace Ixtera.View
             Ui.Size(list, -1, 460);
             RectTransform content = Ed.Scroll(list);
             if (BattleTest.SavedTests.Count == 0)
-                Words(content, "Nothing saved yet.", 28, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
+                Ed.Label(content, "Nothing saved yet.", 28, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
             foreach (TestSetup t in BattleTest.SavedTests)
             {
                 // The loop variable is copied for the button callbacks below.
@@ -83,47 +83,47 @@ namespace Ixtera.View
             TestSide side = placeSide == 0 ? S.attacker : S.defender;
             bool att = placeSide == 0;
             RectTransform frm = Row(c, 72, 10);
-            Choice(frm, "Place them yourself", side.formation == 0, () => TestDo(() => side.formation = 0), 72, 340);
-            Choice(frm, "Each troop's own (game)", side.formation == 1, () => TestDo(() => side.formation = 1), 72, 340);
+            Ed.Tab(frm, "Place them yourself", side.formation == 0, () => TestDo(() => side.formation = 0), 72, 340);
+            Ed.Tab(frm, "Each troop's own (game)", side.formation == 1, () => TestDo(() => side.formation = 1), 72, 340);
 
             if (side.formation == 1)
             {
-                Words(c, "Each troop stands in its own 3 x 5 formation as the game places it, then they fight freely.",
+                Ed.Label(c, "Each troop stands in its own 3 x 5 formation as the game places it, then they fight freely.",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
                 for (int i = 0; i < side.troops.Count; i++)
                 {
                     TestTroop t = side.troops[i];
                     RectTransform line = Wrap(c, 3, 60, 8, 680);
-                    Words(line, $"Troop {i + 1}", 26);
+                    Ed.Label(line, $"Troop {i + 1}", 26);
                     // Forms 0 and 1 are left out; only forms from 2 upward are offered per troop.
                     for (int f = 2; f < World.FormNames.Length; f++)
                     {
                         int fi = f;
-                        Choice(line, World.FormNames[f], t.gameFormation == f, () => TestDo(() => t.gameFormation = fi), 60);
+                        Ed.Tab(line, World.FormNames[f], t.gameFormation == f, () => TestDo(() => t.gameFormation = fi), 60);
                     }
                 }
             }
             else if (zoneEdit)
             {
                 string whose = att ? "the attacker" : "the defender";
-                Words(c, $"Paint where {whose} may set up on this kind of field: green tiles take units, red ones do not. " +
+                Ed.Label(c, $"Paint where {whose} may set up on this kind of field: green tiles take units, red ones do not. " +
                          "Drag with the left button to paint with the brush; the right button paints the other colour. " +
                          "It turns with the attacker's edge, is saved at once and ships with the next build.",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
                 RectTransform tools = Row(c, 72, 10);
-                Choice(tools, "Green brush", zoneBrushGreen, () => { zoneBrushGreen = true; testPageDirty = true; }, 72, 220);
-                Choice(tools, "Red brush", !zoneBrushGreen, () => { zoneBrushGreen = false; testPageDirty = true; }, 72, 220);
+                Ed.Tab(tools, "Green brush", zoneBrushGreen, () => { zoneBrushGreen = true; testPageDirty = true; }, 72, 220);
+                Ed.Tab(tools, "Red brush", !zoneBrushGreen, () => { zoneBrushGreen = false; testPageDirty = true; }, 72, 220);
                 // Default stores null for this field and side, then lifts off any placed unit the
                 // default rows no longer cover.
                 Gui.Button(tools, "Default", ButtonStyle.Danger, () => TestDo(() => { FormationZones.Set(BattleTest.ZoneField(S), att, null); FormationZones.Save(); DropOffZone(side, att); testOverlay++; }), 72, 200);
                 bool custom = FormationZones.Get(BattleTest.ZoneField(S), att) != null;
-                Words(c, custom ? $"{BattleTest.FieldNames[S.field]}: painted for {whose}." : $"{BattleTest.FieldNames[S.field]}: the default rows for {whose} (nothing painted yet).",
+                Ed.Label(c, custom ? $"{BattleTest.FieldNames[S.field]}: painted for {whose}." : $"{BattleTest.FieldNames[S.field]}: the default rows for {whose} (nothing painted yet).",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
                 Gui.Button(c, "Done editing tiles", ButtonStyle.Gold, () => { zoneEdit = false; testPageDirty = true; testOverlay++; }, 72, 340);
             }
             else
             {
-                Words(c, $"Pick a unit in the tray below, then tap or drag over the green tiles; red tiles take no units. Right-click (or Remove) takes units off. " +
+                Ed.Label(c, $"Pick a unit in the tray below, then tap or drag over the green tiles; red tiles take no units. Right-click (or Remove) takes units off. " +
                          $"Units you do not place come in {(att ? "at the edge" : "round the middle")} and fight freely.",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
                 Gui.Button(c, "Edit green / red tiles (admin)", ButtonStyle.Secondary, () => { zoneEdit = true; placePick = null; placeErase = false; testPageDirty = true; testOverlay++; }, 64, 420);
@@ -133,12 +133,12 @@ namespace Ixtera.View
                 Gui.Button(tools, "Clear", ButtonStyle.Danger, () => TestDo(() => side.placed.Clear()), 72, 160);
                 Ui.Size(Gui.Text(tools, $"{side.placed.Count} placed", 26, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft), 200, 72);
 
-                Heading(c, "Keeping the formation");
+                Ed.Heading(c, "Keeping the formation");
                 RectTransform hold = Wrap(c, 2, 64, 8, 680);
                 for (int i = 0; i < FormationHold.ModeNames.Length; i++)
                 {
                     int mi = i;
-                    Choice(hold, FormationHold.ModeNames[i], side.hold == i, () => TestDo(() => side.hold = mi), 64);
+                    Ed.Tab(hold, FormationHold.ModeNames[i], side.hold == i, () => TestDo(() => side.hold = mi), 64);
                 }
                 if (side.hold == 1)
                     Stepper(c, "Seconds on the field", side.holdSeconds + " s",
@@ -148,19 +148,19 @@ namespace Ixtera.View
                     Stepper(c, "Until fewer than", side.holdMin + " units",
                         () => TestDo(() => side.holdMin = Mathf.Max(1, side.holdMin - 1)),
                         () => TestDo(() => side.holdMin = Mathf.Min(240, side.holdMin + 1)), 280);
-                Words(c, side.hold == 0 ? "They start where you placed them, then fight freely at once."
+                Ed.Label(c, side.hold == 0 ? "They start where you placed them, then fight freely at once."
                     : att ? "While it holds, the block walks in at its slowest unit's pace, its front first; each unit strikes only what it reaches from its place."
                         : "While it holds, they stand where you placed them and strike only what comes within reach.",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
             }
 
-            Heading(c, "Attack first");
+            Ed.Heading(c, "Attack first");
             RectTransform prio = Wrap(c, 3, 60, 8, 680);
             string[] names = Labels();
             for (int i = 0; i < names.Length; i++)
             {
                 int ip = i;
-                Choice(prio, names[i], side.priority == i, () => TestDo(() => side.priority = ip), 60);
+                Ed.Tab(prio, names[i], side.priority == i, () => TestDo(() => side.priority = ip), 60);
             }
         }
 
@@ -407,16 +407,16 @@ namespace Ixtera.View
             TestSide side = troopSide == 0 ? S.attacker : S.defender;
             RectTransform look = Row(c, 64, 8);
             bool signedIn = NetClient.Instance?.Mine != null;
-            Ui.Size(Words(look, "Skins", 28, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft), 110, 64);
-            Choice(look, "Game looks", side.skins == 0, () => TestDo(() => side.skins = 0), 64, 180);
-            Choice(look, "Sample pack", side.skins == 1, () => TestDo(() => side.skins = 1), 64, 190);
-            UiButton mine = Choice(look, "My skins", side.skins == 2, () => TestDo(() => side.skins = 2), 64, 170);
+            Ui.Size(Ed.Label(look, "Skins", 28, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft), 110, 64);
+            Ed.Tab(look, "Game looks", side.skins == 0, () => TestDo(() => side.skins = 0), 64, 180);
+            Ed.Tab(look, "Sample pack", side.skins == 1, () => TestDo(() => side.skins = 1), 64, 190);
+            UiButton mine = Ed.Tab(look, "My skins", side.skins == 2, () => TestDo(() => side.skins = 2), 64, 170);
             // The sample pack stays open to anyone as a demo; a player's own skins
             // are theirs alone, so the choice locks down when nobody is signed in.
             if (!signedIn) { mine.Interactable = false; mine.Why = "Sign in to wear your own skins."; }
             // The wall-top choice shows only for the defender on fields 5 and 6.
             if (troopSide == 1 && (S.field == 5 || S.field == 6))
-                Choice(c, side.wallTop ? "Rangers and mages climb the wall's top (the game's rule)" : "Rangers and mages stay on the ground",
+                Ed.Tab(c, side.wallTop ? "Rangers and mages climb the wall's top (the game's rule)" : "Rangers and mages stay on the ground",
                     side.wallTop, () => TestDo(() => side.wallTop = !side.wallTop), 64);
 
             for (int i = 0; i < side.troops.Count; i++)

@@ -19,7 +19,7 @@ namespace Ixtera.View
             var d = BattleTest.DefOf(u);
             var who = Row(box, 96f);
             UnitTile(who, u.kind, "Lv" + u.level, null, "ItemFrame_01_Normal_Blue", 92f, null);
-            Ui.Size(Words(who, string.Format("{0} x{1}\n<size=20><color=#{2}>HP {3} · atk {4} · reach {5}{6}</color></size>",
+            Ui.Size(Ed.Label(who, string.Format("{0} x{1}\n<size=20><color=#{2}>HP {3} · atk {4} · reach {5}{6}</color></size>",
                 BattleTest.NameOf(u.kind), u.count, ColorUtility.ToHtmlStringRGB(GuiPro.InkSoft),
                 d?.Hp, d?.Attack, d?.Range, SoldierLines.SpecialText(u.kind) is string s ? " · " + s : ""), 26f), 560f, 96f);
 
@@ -31,17 +31,17 @@ namespace Ixtera.View
                 {
                     // The loop variable is copied so each button sets its own weapon.
                     var id = w;
-                    Choice(line, BattleTest.NameOf(w), u.kind == w, () => TestDo(() => { u.kind = id; }), 60f);
+                    Ed.Tab(line, BattleTest.NameOf(w), u.kind == w, () => TestDo(() => { u.kind = id; }), 60f);
                 }
             }
             var lv = Row(box, 72f);
-            Ui.Size(Words(lv, "Level", 26f, GuiPro.InkSoft), 100f, 72f);
+            Ui.Size(Ed.Label(lv, "Level", 26f, GuiPro.InkSoft), 100f, 72f);
             Gui.Button(lv, "-", ButtonStyle.Round, () => TestDo(() => { u.level = Mathf.Max(1, u.level - 1); }), 64f, 72f);
             Ui.Size(Gui.Text(lv, "Lv" + u.level, 30f, GuiPro.Ink, TextAlignmentOptions.Center, true, false), 100f, 72f);
             // The upper bound is the kind's MaxLevel, or 1 when the kind is unknown.
             Gui.Button(lv, "+", ButtonStyle.Round, () => TestDo(() => { u.level = Mathf.Min(k?.MaxLevel ?? 1, u.level + 1); }), 64f, 72f);
             if (k != null && k.CanRide)
-                Choice(lv, u.horse ? "On a horse" : "On foot", u.horse, () => TestDo(() => { u.horse = !u.horse; }), 64f, 220f);
+                Ed.Tab(lv, u.horse ? "On a horse" : "On foot", u.horse, () => TestDo(() => { u.horse = !u.horse; }), 64f, 220f);
         }
 
         // Damaged or working, which exclusive, its tier and its seeded effects
@@ -59,7 +59,7 @@ namespace Ixtera.View
             for (int i = 0; i <= 4; i++)
             {
                 int tier = i;
-                Choice(tiers, Exclusives.TierName[i], t.weaponTier == tier, () => TestDo(() => { t.weaponTier = tier; }), 56f);
+                Ed.Tab(tiers, Exclusives.TierName[i], t.weaponTier == tier, () => TestDo(() => { t.weaponTier = tier; }), 56f);
             }
             var gear = BattleTest.WeaponOf(t);
             var bits = new List<string>();
@@ -70,7 +70,7 @@ namespace Ixtera.View
             string special = Exclusives.SpecialText(gear.Id, gear.Tier);
             if (special != null && special.Length > 0) bits.Add(special);
             bool matches = t.units.Exists(u => u.kind == t.weapon);
-            Words(box, (gear.Tier == 0 ? "Damaged: does nothing until repaired. " : "") + string.Join("; ", bits)
+            Ed.Label(box, (gear.Tier == 0 ? "Damaged: does nothing until repaired. " : "") + string.Join("; ", bits)
                 + (matches ? "" : "\n<color=#C0392B>It works only on " + BattleTest.NameOf(t.weapon) + " units: none in this troop.</color>"), 24f, GuiPro.InkSoft);
             // Keeps the seed in 1..9973 and always changes it. For example, 9973 becomes 1 and 5
             // becomes 6, so the seed is never 0.
@@ -91,9 +91,9 @@ namespace Ixtera.View
             foreach (float mult in new[] { 0.5f, 1f, 2f, 4f })
             {
                 float sp = mult;
-                Choice(speeds, "x" + mult, !paused && Mathf.Approximately(speed, mult), () => { speed = sp; paused = false; testPageDirty = true; }, 84f, 100f);
+                Ed.Tab(speeds, "x" + mult, !paused && Mathf.Approximately(speed, mult), () => { speed = sp; paused = false; testPageDirty = true; }, 84f, 100f);
             }
-            Choice(speeds, "||", paused, () => { paused = !paused; testPageDirty = true; }, 84f, 84f);
+            Ed.Tab(speeds, "||", paused, () => { paused = !paused; testPageDirty = true; }, 84f, 84f);
             hudSpeed = speed; hudPaused = paused;
 
             var info = Gui.Card(testHudLayer, 0f, "BasicFrame_Rectangle_04_Border_Ivory", 28, 16, 6f);
@@ -108,21 +108,21 @@ namespace Ixtera.View
 
             var weather = Gui.Card(testHudLayer, 720f, "BasicFrame_Rectangle_04_Border_Ivory", 26, 20, 8f);
             Ui.At(weather, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(24f, 24f), new Vector2(720f, 0f));
-            Heading(weather, "Weather (changes at once)");
+            Ed.Heading(weather, "Weather (changes at once)");
             WeatherButtons(weather, battle.Weather, lv => { battle.Weather = lv; testPageDirty = true; }, 660f);
             hudWeather = battle.Weather;
             var opts = Row(weather, 64f, 8f);
-            Choice(opts, "Damage numbers", showDamage, () => { showDamage = !showDamage; if (!showDamage) ClearFloaters(); testPageDirty = true; }, 64f, 260f);
-            Choice(opts, "Tally", showStats, () => { showStats = !showStats; testPageDirty = true; }, 64f, 160f);
-            Choice(opts, "Hex grid", showGrid, () => { showGrid = !showGrid; testPageDirty = true; }, 64f, 200f);
+            Ed.Tab(opts, "Damage numbers", showDamage, () => { showDamage = !showDamage; if (!showDamage) ClearFloaters(); testPageDirty = true; }, 64f, 260f);
+            Ed.Tab(opts, "Tally", showStats, () => { showStats = !showStats; testPageDirty = true; }, 64f, 160f);
+            Ed.Tab(opts, "Hex grid", showGrid, () => { showGrid = !showGrid; testPageDirty = true; }, 64f, 200f);
 
-            Words(weather, "<color=#E0A000>Big gold!</color> = critical   <color=#3A9A2A>green</color> = burn/poison   grey = miss", 22f, GuiPro.InkSoft);
+            Ed.Label(weather, "<color=#E0A000>Big gold!</color> = critical   <color=#3A9A2A>green</color> = burn/poison   grey = miss", 22f, GuiPro.InkSoft);
 
             if (showStats)
             {
                 var tally = Gui.Card(testHudLayer, 820f, "BasicFrame_Rectangle_04_Border_Ivory", 24, 18, 4f);
                 Ui.At(tally, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-24f, -230f), new Vector2(820f, 0f));
-                Heading(tally, "What each kind of unit did");
+                Ed.Heading(tally, "What each kind of unit did");
                 statsBody = Ui.Rect(tally, "Rows");
                 Ui.VStack(statsBody, 2f); Ui.FitContent(statsBody, false, true);
                 statsAt = 0f;
@@ -159,10 +159,110 @@ namespace Ixtera.View
             }
             hudInfo.text = string.Join("   ·   ", parts);
 
+            // An ending shows the result over the field; hudOver starts opposite, so a HUD built
+            // again over an ended battle shows it again.
+            if (battle.Over != hudOver)
+            {
+                hudOver = battle.Over;
+                if (battle.Over)
+                    ShowResult(testHudLayer, camp => camp == 2, BattleTest.FieldNames[S.field],
+                        battle.Winner == 2 ? "Attacker wins" : battle.Winner == 1 ? "Defender holds" : "No winner",
+                        () => TestDo(StopTestBattle));
+            }
+
             // The tally table is rebuilt at most twice a second on unscaled time. Clearing and
             // refilling it every frame would be costly, and the pause or speed setting must not
             // stop it.
             if (statsBody != null && Time.unscaledTime >= statsAt) { statsAt = Time.unscaledTime + 0.5f; FillStats(); }
+        }
+
+        // ==== A watched battle of the world: back to the map, the readout, the world's speed ====
+
+        void BuildLiveHud()
+        {
+            Ui.Theme = theme;
+            if (liveHud != null) Destroy(liveHud.gameObject);
+            var root = (RectTransform)(liveHud = Ui.Canvas("Battle HUD", 10)).transform;
+            var back = Gui.Button(root, "Map", ButtonStyle.Primary, BackToMap, 84f, 180f);
+            Ui.At((RectTransform)back.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f, -20f), new Vector2(180f, 84f));
+
+            // The speed is the world's: the whole world keeps running while you watch.
+            var speeds = Ui.At(Ui.Rect(root, "Speed"), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-24f, -20f), new Vector2(0f, 84f));
+            Ui.HStack(speeds, 10f, 0, TextAnchor.MiddleRight); Ui.FitContent(speeds, true, false);
+            foreach (float mult in new[] { 1f, 2f, 4f })
+            {
+                float sp = mult;
+                Ed.Tab(speeds, "x" + mult, !WorldSession.Paused && Mathf.Approximately(WorldSession.Speed, mult),
+                    () => { WorldSession.Speed = sp; WorldSession.Paused = false; }, 84f, 100f);
+            }
+            Ed.Tab(speeds, "||", WorldSession.Paused, () => WorldSession.Paused = !WorldSession.Paused, 84f, 84f);
+            hudSpeed = WorldSession.Speed; hudPaused = WorldSession.Paused;
+
+            var info = Gui.Card(root, 0f, "BasicFrame_Rectangle_04_Border_Ivory", 28, 16, 6f);
+            info.GetComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            info.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.UpperCenter;
+            Ui.At(info, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -16f), Vector2.zero);
+            hudTitle = Gui.Text(info, "", 32f, GuiPro.InkWarm, TextAlignmentOptions.Center, false, false);
+            hudTitle.textWrappingMode = TextWrappingModes.NoWrap;
+            hudInfo = Gui.Text(info, "", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false);
+            Ui.Size(hudInfo, 720f);
+            // Opposite to the battle's state, as on the test's HUD, so the first update sees a change.
+            hudOver = !liveOver;
+            UpdateLiveHud();
+        }
+
+        void UpdateLiveHud()
+        {
+            if (hudTitle == null) return;
+            // A speed or pause changed here or by a key builds the HUD again, so its buttons match.
+            if (!Mathf.Approximately(WorldSession.Speed, hudSpeed) || WorldSession.Paused != hudPaused) { BuildLiveHud(); return; }
+            hudTitle.text = (live.Siege ? "Siege of " : "Battle at ") + liveTitle + "  ·  " + (battle.TimeMs / 1000f).ToString("0.0") + " s";
+
+            var standing = new SortedDictionary<int, int>();
+            foreach (var f in battle.Fighters)
+                if (!f.Dead && !f.IsDoor && !f.IsTower) standing[f.Camp] = (standing.TryGetValue(f.Camp, out var n) ? n : 0) + 1;
+            var parts = new List<string>();
+            foreach (var side in standing)
+                parts.Add("<color=#" + ColorUtility.ToHtmlStringRGB(KitTint[Kit(side.Key)]) + ">" + CampLabel(side.Key) + "</color> " + side.Value + " standing");
+            if (battle.Door != null) parts.Add(battle.Door.Dead ? "the castle has fallen" : "castle door " + battle.Door.Hp + "/" + battle.Door.MaxHp);
+            if (battle.PendingArrivals > 0) parts.Add(battle.PendingArrivals + " waiting at the edge");
+            hudInfo.text = string.Join("   ·   ", parts);
+
+            if (liveOver != hudOver)
+            {
+                hudOver = liveOver;
+                // A Winner of 100 is the plot's garrison, which held.
+                if (liveOver)
+                    ShowResult(liveHud.transform, IsMine, "Battle at " + liveTitle,
+                        battle.Winner == 100 ? "The garrison held" : battle.Winner >= 0 ? CampLabel(battle.Winner) + " won" : "No winner",
+                        BackToMap);
+            }
+        }
+
+        // The result over an ended battle, counted for the camps that are ours: ours won, ours
+        // lost, or, with none of ours in it, a battle that is simply over.
+        void ShowResult(Transform parent, Func<int, bool> ours, string place, string line, Action toMap)
+        {
+            int standing = 0, fallen = 0, beaten = 0;
+            Fighter hero = null;
+            foreach (var f in battle.Fighters)
+            {
+                if (f.IsDoor || f.IsTower) continue;
+                if (!ours(f.Camp)) { if (f.Dead) beaten++; continue; }
+                if (f.Dead) fallen++; else standing++;
+                if (hero == null && f.Hero != null) hero = f;
+            }
+            var tiles = new List<BattleResult.Tile>
+            {
+                new BattleResult.Tile("Gear_Helmet_04", "Standing", standing),
+                new BattleResult.Tile("UI_Play_Skull_01", "Fallen", fallen),
+                new BattleResult.Tile("Gear_Weapons_Sword_01", "Foes beaten", beaten),
+            };
+            if (hero != null) tiles.Add(new BattleResult.Tile("Economy_Star_01_Yellow", "Hero Lv." + hero.Hero.Level, hero.Hero.Xp));
+            var outcome = battle.Winner >= 0 && ours(battle.Winner) ? BattleResult.Outcome.Victory
+                : standing + fallen > 0 ? BattleResult.Outcome.Defeat : BattleResult.Outcome.Over;
+            resultShown = true;
+            BattleResult.Show(parent, outcome, place, line, tiles, toMap, () => resultShown = false);
         }
 
         void FillStats()
@@ -172,9 +272,9 @@ namespace Ixtera.View
             // that have not yet dealt or taken damage still get a row.
             foreach (var f in battle.Fighters) if (f.Camp == 2 || f.Camp == 1) StatOf(f);
             var head = Row(statsBody, 34f, 4f);
-            Txt(head, "unit", 300f, GuiPro.InkSoft, false, TextAlignmentOptions.MidlineLeft);
+            FitLine(head, "unit", 300f, GuiPro.InkSoft, false, TextAlignmentOptions.MidlineLeft);
             foreach (var h in new[] { "alive", "dealt", "each", "taken", "kills", "crits", "missed" })
-                Txt(head, h, 64f, GuiPro.InkSoft, false, TextAlignmentOptions.MidlineRight);
+                FitLine(head, h, 64f, GuiPro.InkSoft, false, TextAlignmentOptions.MidlineRight);
 
             foreach (int camp in new[] { 2, 1 })
             {
@@ -189,16 +289,16 @@ namespace Ixtera.View
                     // longer resolves counts as dead.
                     foreach (int id in r.Ids) { var f = battle.Get(id); if (f != null && !f.Dead) alive++; }
                     var row = Row(statsBody, 34f, 4f);
-                    Txt(row, r.Name, 300f, ink, false, TextAlignmentOptions.MidlineLeft);
-                    Txt(row, alive + "/" + r.Units, 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
-                    Txt(row, r.Dealt.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Name, 300f, ink, false, TextAlignmentOptions.MidlineLeft);
+                    FitLine(row, alive + "/" + r.Units, 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Dealt.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
                     // Average damage per unit; a row with zero units shows "-" so the division
                     // never runs. For example, 1500 dealt over 6 units shows 250.
-                    Txt(row, r.Units > 0 ? ((float)r.Dealt / r.Units).ToString("0") : "-", 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
-                    Txt(row, r.Taken.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
-                    Txt(row, r.Kills.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
-                    Txt(row, r.Crits.ToString(), 64f, r.Crits > 0 ? UiTheme.Hex("E0A000") : GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
-                    Txt(row, r.Misses.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Units > 0 ? ((float)r.Dealt / r.Units).ToString("0") : "-", 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Taken.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Kills.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Crits.ToString(), 64f, r.Crits > 0 ? UiTheme.Hex("E0A000") : GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
+                    FitLine(row, r.Misses.ToString(), 64f, GuiPro.Ink, true, TextAlignmentOptions.MidlineRight);
                 }
             }
         }
@@ -217,7 +317,7 @@ namespace Ixtera.View
             Ui.Theme = theme;
             BuildTest(false);
             BuildTestPage();
-            if (BattleTest.Shots) StartCoroutine(TestShots());
+            if (BattleTest.Shots) StartCoroutine(CaptureShowcase());
         }
 
         // Every change waits to the end of the frame (a rebuild would otherwise destroy the control that reported it)
@@ -260,6 +360,36 @@ namespace Ixtera.View
             TestPagePointer();
             UpdateTestHud();
             UpdateFloaters();
+        }
+
+        // The page over the ground: the setup's steps, or the running battle's controls, with a
+        // popup above either
+        void BuildTestPage()
+        {
+            testPage = true;
+            ZoomReadout.Suppressed = true;
+            testRig = FindFirstObjectByType<CameraRig>();
+            var root = (RectTransform)Ui.Canvas("Battle test", 10).transform;
+            testPageLayer = Ui.Rect(root, "Setup");
+            testHudLayer = Ui.Rect(root, "Battle");
+            testPopupLayer = Ui.Rect(root, "Popup");
+            foreach (var layer in new[] { testPageLayer, testHudLayer, testPopupLayer }) Ui.Fill(layer, 0f);
+            RefreshTestPage();
+        }
+
+        // Built again whole; the step's card keeps its scroll, so a change does not throw it back to the top
+        void RefreshTestPage()
+        {
+            Vector2? scrolled = testScrollRect != null ? testScrollRect.content.anchoredPosition : (Vector2?)null;
+            Clear(testPageLayer);
+            Clear(testHudLayer);
+            Clear(testPopupLayer);
+            testScrollRect = null;
+            if (testRunning) BuildTestHud();
+            else BuildSetupPage();
+            if (testScrollRect != null && scrolled.HasValue) testScrollRect.content.anchoredPosition = scrolled.Value;
+            if (showSaved) SavedPopup();
+            else if (pickTroop != null || pickUnit != null) UnitPicker();
         }
 
         // Sets the ground and the armies up again; keepCamera keeps the frame as it is

@@ -577,7 +577,7 @@ namespace Ixtera.View
         }
 
         // Batches one prop's meshes, in the override material when there is one.
-        void Piece(PropLibrary.Prop p, in Matrix4x4 world, UnityEngine.Material over)
+        void Piece(PropLibrary.Prop p, in Matrix4x4 world, UnityEngine.Material over = null)
         {
             if (p == null) return;
             for (int m = 0; m < p.meshes.Length; m++)
@@ -587,7 +587,7 @@ namespace Ixtera.View
             }
         }
 
-        void DrawSoldier(int type, int camp, int beastLook, Matrix4x4 root, float strike, UnityEngine.Material over) =>
+        void DrawSoldier(int type, int camp, int beastLook, Matrix4x4 root, float strike, UnityEngine.Material over = null) =>
             kit.Draw(type, camp, beastLook, root, strike, over, pieceSink);
     }
 }

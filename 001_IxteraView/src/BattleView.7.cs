@@ -527,6 +527,16 @@ namespace Ixtera.View
             return best;
         }
 
+        // What lies under a point of the scene: a cell of the field (given out), or the bank of
+        // open country round it, where the animals roam.
+        enum TerrainType { Field, Riverbank }
+
+        TerrainType TerrainAt(Vector3 p, out int cell)
+        {
+            cell = battle.Grid.IndexOf(PointToHex(p));
+            return cell >= 0 || InWallRing(p, -0.6f) ? TerrainType.Field : TerrainType.Riverbank;
+        }
+
         void SpawnWildlife()
         {
             if (crowdLibrary == null) return;
@@ -536,7 +546,7 @@ namespace Ixtera.View
                 crowdLibrary, crowd, transform, 0.25f, 0.5f * Sqrt3,
                 p => TerrainAt(p, out _) == TerrainType.Riverbank,
                 p => false,
-                ElevationAt, NearestFighter);
+                GroundHeight, NearestFighter);
             wildlife.Clear();
             int r = battle.Grid.Radius;
             // A random base angle, so the groups land in different spots around the field each

@@ -69,7 +69,7 @@ namespace Ixtera.View
                 // The loop index is copied so that each tab's callback keeps its own step and not
                 // the loop's final value.
                 int step = i;
-                Choice(tabs, StepNames[i], testStep == i, () => GoToStep(step), 76f);
+                Ed.Tab(tabs, StepNames[i], testStep == i, () => GoToStep(step), 76f);
             }
 
             // Top right: the saved list, then start.
@@ -205,14 +205,14 @@ namespace Ixtera.View
         private void FieldStep(RectTransform c)
         {
             var s = S;
-            Heading(c, "Where the battle is fought");
+            Ed.Heading(c, "Where the battle is fought");
 
             var fields = Wrap(c, 1, 64f, 8f, 680f);
             for (int i = 0; i < BattleTest.FieldNames.Length; i++)
             {
                 // The index is copied for the callback, as with the step tabs.
                 int f = i;
-                var choice = Choice(fields, BattleTest.FieldNames[i], s.field == i, () => TestDo(() =>
+                var choice = Ed.Tab(fields, BattleTest.FieldNames[i], s.field == i, () => TestDo(() =>
                 {
                     s.field = f;   // the troop cap follows the ground
                     // A new ground can lower the troop cap, so the extra troops are cut at once.
@@ -238,7 +238,7 @@ namespace Ixtera.View
                     : Mathf.Max(1, blows * 5 * 10 / 100);
                 Stepper(c, "Wall level", "Lv" + s.wallLevel, () => TestDo(() => s.wallLevel = Mathf.Max(1, s.wallLevel - 1)),
                     () => TestDo(() => s.wallLevel = Mathf.Min(3, s.wallLevel + 1)), 280f);
-                Words(c, $"Strength {strength} blows: a soldier's blow is 1, a machine's 3. Its archers on top fall first; only rangers, mages and machines reach them.",
+                Ed.Label(c, $"Strength {strength} blows: a soldier's blow is 1, a machine's 3. Its archers on top fall first; only rangers, mages and machines reach them.",
                     24, GuiPro.InkSoft);
             }
             if (s.field == 6 || s.field == 7)
@@ -273,13 +273,13 @@ namespace Ixtera.View
             // Walled fields and the keep skip the garrison choice.
             if (!BattleTest.IsWall(s.field) && s.field != 7)
             {
-                Choice(c, s.defender.garrison
+                Ed.Tab(c, s.defender.garrison
                     ? "Defenders are the plot's garrison (HP x2)"
                     : "Defenders are a player's troops", s.defender.garrison,
                     () => TestDo(() => s.defender.garrison = !s.defender.garrison));
             }
 
-            Heading(c, "The attacker marches in from");
+            Ed.Heading(c, "The attacker marches in from");
             var from = Wrap(c, 3, 64f, 8f, 680f);
             for (int e = 0; e < 6; e++)
             {
@@ -287,7 +287,7 @@ namespace Ixtera.View
                 // On a walled field, the edges whose direction has R == 0 are closed, and only the
                 // open side can be chosen.
                 bool closed = BattleTest.IsWall(s.field) && Ixtera.Sim.Hex.Directions[e].R == 0;
-                var pick = Choice(from, BattleTest.EdgeNames[e], BattleTest.EdgeOf(s) == e, () =>
+                var pick = Ed.Tab(from, BattleTest.EdgeNames[e], BattleTest.EdgeOf(s) == e, () =>
                     TestDo(() => s.edge = edge));
                 if (closed)
                 {
@@ -296,7 +296,7 @@ namespace Ixtera.View
                 }
             }
 
-            Heading(c, "Weather at the start");
+            Ed.Heading(c, "Weather at the start");
             WeatherButtons(c, (WeatherLevel)s.weather,
                 lv => TestDo(() => s.weather = (byte)lv), 680f);
 
@@ -310,7 +310,7 @@ namespace Ixtera.View
                 () => TestDo(() => s.seed = Mathf.Max(1, s.seed - 1)),
                 () => TestDo(() => s.seed = Mathf.Min(999, s.seed + 1)), 280f);
 
-            Words(c, $"A side brings at most {BattleTest.TroopCap(S)} troops here (8 on a plot, 16 on a big tile); a troop is 15 units and one hero.", 24, GuiPro.InkSoft);
+            Ed.Label(c, $"A side brings at most {BattleTest.TroopCap(S)} troops here (8 on a plot, 16 on a big tile); a troop is 15 units and one hero.", 24, GuiPro.InkSoft);
         }
 
         /// The six weather levels as chunky buttons, the chosen one
@@ -324,11 +324,11 @@ namespace Ixtera.View
             foreach (var lv in levels)
             {
                 var l = lv;
-                Choice(row, (byte)lv == 0 ? "Clear" : World.LevelName(lv), now == lv,
+                Ed.Tab(row, (byte)lv == 0 ? "Clear" : World.LevelName(lv), now == lv,
                     () => pick(l));
             }
             // Levels 3 and above show the weather's effects in blue.
-            Words(parent, Battle.Effects(now), 24, (byte)now >= 3 ? UiTheme.Hex("2F6FE0") : GuiPro.InkSoft);
+            Ed.Label(parent, Battle.Effects(now), 24, (byte)now >= 3 ? UiTheme.Hex("2F6FE0") : GuiPro.InkSoft);
         }
 
         private void TrimTroops()
@@ -344,9 +344,9 @@ namespace Ixtera.View
         private void SideTabs(Transform parent, int now, Action<int> pick)
         {
             var tabs = Row(parent, 76f, 10f);
-            Choice(tabs, $"Attacker  ({S.attacker.troops.Count} troops, {S.attacker.Units})", now == 0,
+            Ed.Tab(tabs, $"Attacker  ({S.attacker.troops.Count} troops, {S.attacker.Units})", now == 0,
                 () => pick(0), 76f, 335f);
-            Choice(tabs, $"Defender  ({S.defender.troops.Count} troops, {S.defender.Units})", now == 1,
+            Ed.Tab(tabs, $"Defender  ({S.defender.troops.Count} troops, {S.defender.Units})", now == 1,
                 () => pick(1), 76f, 335f);
         }
 
@@ -355,7 +355,7 @@ namespace Ixtera.View
             SideTabs(c, troopSide, i => { troopSide = i; testPageDirty = true; });
             var s = troopSide == 0 ? S.attacker : S.defender;
             int cap = BattleTest.TroopCap(S);
-            Words(c, $"{s.troops.Count} of {cap} troops. A troop holds 15 units and one hero. Pick any unit; its weapon, level and horse are in step 4.", 24, GuiPro.InkSoft);
+            Ed.Label(c, $"{s.troops.Count} of {cap} troops. A troop holds 15 units and one hero. Pick any unit; its weapon, level and horse are in step 4.", 24, GuiPro.InkSoft);
 
             for (int i = 0; i < s.troops.Count; i++)
             {
@@ -392,7 +392,7 @@ namespace Ixtera.View
                     // Entry 0 means no hero. Each later name maps to the hero id at the same
                     // position, less one, in Heroes.All.
                     int id = h == 0 ? 0 : Ixtera.Sim.Heroes.All[h - 1];
-                    Choice(heroes, heroNames[h], t.hero == id, () =>
+                    Ed.Tab(heroes, heroNames[h], t.hero == id, () =>
                         TestDo(() =>
                         {
                             // The portrait is reset only when the hero actually changes, so
@@ -413,7 +413,7 @@ namespace Ixtera.View
                     UnitTile(row, u.kind, "Lv" + u.level, null, "ItemFrame_01_Normal_Blue", 92f,
                         () => { pickUnit = stat; pickTroop = null; pickGroup = BattleTest.KindOf(stat.kind)?.Group ?? pickGroup; testPageDirty = true; });
                     // The unit's name and its HP, attack and reach.
-                    Ui.Size(Words(row, $"{BattleTest.NameOf(u.kind)}\n<size=20><color=#{UnityEngine.ColorUtility.ToHtmlStringRGB(GuiPro.InkSoft)}>HP {def?.Hp} · atk {def?.Attack} · reach {def?.Range}</color></size>", 26), 220f, 96f);
+                    Ui.Size(Ed.Label(row, $"{BattleTest.NameOf(u.kind)}\n<size=20><color=#{UnityEngine.ColorUtility.ToHtmlStringRGB(GuiPro.InkSoft)}>HP {def?.Hp} · atk {def?.Attack} · reach {def?.Range}</color></size>", 26), 220f, 96f);
                     // The headroom for this unit: the 12-unit total minus the other units already
                     // in the troop. With 10 units in the troop, 4 of them this one, room is 12 −
                     // 10 + 4 = 6.
@@ -461,6 +461,11 @@ namespace Ixtera.View
             // Portrait id 0 stands for the class's own hero and is always offered first.
             Pick(0, "Class hero");
             foreach (var p in fam) Pick(p.Id, p.Name);
+
+            // One portrait as a tile with its name; the one the troop wears is lit.
+            void Pick(int id, string name) => UnitTile(heroes, -1, null, name,
+                t.portrait == id ? "ItemFrame_01_Normal_Yellow" : "ItemFrame_01_Normal_Plum", 124f,
+                () => TestDo(() => t.portrait = id), HeroIcon(t.hero));
         }
 
         private void UnitPicker()
@@ -489,7 +494,7 @@ namespace Ixtera.View
                 // A group with no kinds gets no tab.
                 if (!BattleTest.Kinds.Exists(k => k.Group == gname)) continue;  // never an empty tab
                 string gn = gname;
-                Choice(groups, gname, pickGroup == gname, () => { pickGroup = gn; testPageDirty = true; });
+                Ed.Tab(groups, gname, pickGroup == gname, () => { pickGroup = gn; testPageDirty = true; });
             }
 
             // The selected group's units, their portraits and names;
