@@ -424,6 +424,19 @@ namespace Ixtera.View
                 }
         }
 
+        /// <summary> A run named on the command line that plays in this scene alone, with no
+        /// world part before it, comes straight here from the first scene; Awake picks it. </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void FromArgs()
+        {
+            var all = Environment.GetCommandLineArgs();
+            int observe = Array.IndexOf(all, "-observebattle");
+            bool alone = FxTest || (observe >= 0 && observe + 1 < all.Length) || Array.IndexOf(all, "-siegetest") >= 0
+                || Array.IndexOf(all, "-skintest") >= 0 || Array.IndexOf(all, "-ruintest") >= 0;
+            if (alone && SceneManager.GetActiveScene().name != "Battle")
+                SceneManager.LoadScene("Battle");
+        }
+
         void Awake()
         {
             Application.targetFrameRate = 60;
