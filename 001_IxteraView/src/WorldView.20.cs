@@ -391,7 +391,7 @@ namespace Ixtera.View {
             ScreenCapture.CaptureScreenshot("shot-watch-far.png");
             yield return null;
             // A settle command is sent so the log shows what Do returns for a watcher.
-            UnityEngine.Debug.Log($"[Ixtera] watch test: observer {WorldSession.Observer}, god view {WorldSession.GodView}, me {Me}, commands refused: {WorldSession.Do(new Command { Kind = CommandKind.SettlePlot, A = 1, B = 1 })}");
+            UnityEngine.Debug.Log($"[Ixtera] watch test: observer {WorldSession.Observer}, god view {WorldSession.GodView}, me {Me}, commands refused: {WorldSession.Do(new Command { Kind = CommandKind.Build, A = 1, B = 1 })}");
             Application.Quit();
         }
 
@@ -502,7 +502,7 @@ namespace Ixtera.View {
                 var realm = world.RealmOf(owner);
                 // Children show only where the realm is not starving, has happiness of 50 or more,
                 // is not hidden, and the cell's level is under 2.
-                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || world.LevelAt(cell) >= 2) { continue; }
+                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || (byte)world.LevelAt(cell) >= 2) { continue; }
                 homes.TryGetValue(owner, out var shown);
                 var alive = 0;
                 // Counts every home of the owner in lifeCells, ready or not, on each pass, so the
