@@ -233,7 +233,7 @@ namespace Ixtera.View
                 hudOver = liveOver;
                 // A Winner of 100 is the plot's garrison, which held.
                 if (liveOver)
-                    ShowResult(liveHud.transform, IsMine, "Battle at " + liveTitle,
+                    ShowResult(liveHud.transform, IsMine, scenarioName,
                         battle.Winner == 100 ? "The garrison held" : battle.Winner >= 0 ? CampLabel(battle.Winner) + " won" : "No winner",
                         BackToMap);
             }
