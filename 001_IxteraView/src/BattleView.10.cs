@@ -219,7 +219,7 @@ namespace Ixtera.View
             b.Weather = Observe.Weather;
             if (Observe.Shots) StartCoroutine(Observe.Shoot(id, new[] { 3f, 9f, 16f }));
             // A battle without a label is titled by its id.
-            string title = System.Array.Find(Observe.Battles, x => x.Id == id).Label ?? id;
+            string title = System.Array.Find(Observe.Battles, x => x.Item1 == id).Item2 ?? id;
             Use(b, $"{title}  ·  {(Observe.Weather == WeatherLevel.None ? "clear" : Sim.World.LevelName(Observe.Weather))}", b.Grid.Radius);
         }
 
@@ -332,6 +332,27 @@ namespace Ixtera.View
             Debug.Log("[Ixtera] shot shot-plotcard-inside.png");
             yield return new WaitForSeconds(0.4f);
             selectedCell = centre;
+        }
+
+        // -armstest ends inside the capital: a shot as it stands and, when troops of ours stand
+        // there, one while setting their formation; then it quits.
+        private System.Collections.IEnumerator ArmsLookShots()
+        {
+            yield return new WaitForSeconds(2f);
+            Shot("shot-arms-inside.png");
+            yield return null;
+            if (LookOwn && LookHasMine())
+            {
+                lookSetting = true;
+                if (lookRig != null) lookRig.locked = true;
+                testOverlay++;
+                BuildLookHud();
+                yield return new WaitForSeconds(1f);
+                Shot("shot-arms-inside-formation.png");
+                yield return null;
+            }
+            Debug.Log("[Ixtera] arms test done");
+            Application.Quit();
         }
 
         // ---- looking inside a plot ----
