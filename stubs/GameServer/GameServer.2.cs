@@ -422,7 +422,7 @@ namespace Ixtera.Server
         {
             var a = c.Account;
             if (c.Room == null || c.Room.Mode != MatchModes.Normal || !a.Chapters.Add(chapter)) return;
-            PlayerLevels.Add(ref a.Profile.Level, ref a.Profile.Xp, PlayerLevels.StoryChapter);
+            if (PlayerLevels.Add(ref a.Profile.Level, ref a.Profile.Xp, PlayerLevels.StoryChapter) > 0) LevelTo(a);
             Changed(a);
         }
     }

@@ -19,10 +19,10 @@ namespace Ixtera.Server
             public bool Open;
             public long StartUnixMs, EndUnixMs;
             public World World;
-            public readonly List<Command> Queue = new List<Command>();     // commands for the next tick
+            public readonly List<(Command Command, int Uid)> Queue = new List<(Command, int)>();   // for the next tick
             public readonly Dictionary<int, int> Seats = new Dictionary<int, int>();          // uid -> player
             public readonly Dictionary<int, long> SeatedAtMs = new Dictionary<int, long>();   // uid -> world time
-            public readonly Dictionary<int, int> Joining = new Dictionary<int, int>();        // uid -> the join's stamp
+            public readonly HashSet<int> Joining = new HashSet<int>();     // asked for a seat, not yet given
             public readonly HashSet<int> Party = new HashSet<int>();       // who came in with the owner
             public readonly List<Conn> Conns = new List<Conn>();
             public long SavedAtMs = -1;
@@ -40,6 +40,7 @@ namespace Ixtera.Server
             world.Mode = mode;
             world.MatchStartMs = 0;
             world.MatchLengthMs = (int)MatchModes.LengthMs(mode);
+            world.RecordXp = mode == MatchModes.Classic;                    // the long match
             long now = Now, length = MatchModes.LengthMs(mode);
             return new Room { Id = id, Mode = mode, Name = name, OwnerUid = owner?.Uid ?? 0, OwnerName = owner?.Profile.Name ?? "",
                               Open = open, StartUnixMs = now, EndUnixMs = length > 0 ? now + length : 0, World = world };
@@ -143,21 +144,19 @@ namespace Ixtera.Server
             int uid = c.Account.Uid;
             if (r.Seats.TryGetValue(uid, out int seat))
             {
-                // The server alone gives these: a seat, a start over (after the password), a level.
-                if (cmd.Kind == CommandKind.SpawnCommander || cmd.Kind == CommandKind.Join
-                    || cmd.Kind == CommandKind.Restart || cmd.Kind == CommandKind.Level) return;
+                // The server alone gives these: a start over (after the password), a level.
+                if (cmd.Kind == CommandKind.Restart || cmd.Kind == CommandKind.Level) return;
                 cmd.Player = seat;
-                r.Queue.Add(cmd);
+                r.Queue.Add((cmd, uid));
                 return;
             }
-            if (cmd.Kind != CommandKind.SpawnCommander || r.Joining.ContainsKey(uid)) return;
+            if (cmd.Kind != CommandKind.Join || r.Joining.Contains(uid)) return;
             string why = CanEnter(c.Account, r);
             if (why != null) { c.Send(Notice(why)); return; }
             string name = Net.Clean(cmd.S, 18);
             cmd.S = name.Length > 0 ? name : c.Account.Profile.Name;
-            cmd.Player = r.World.Players.Count + r.Joining.Count;       // the seat it will take
-            r.Joining[uid] = cmd.Player;
-            r.Queue.Add(cmd);
+            r.Joining.Add(uid);
+            r.Queue.Add((cmd, uid));
         }
 
         /// <summary>Begin again in the shared world: the password first, then the world's own restart.</summary>
@@ -167,10 +166,50 @@ namespace Ixtera.Server
             if (r == null || r.Id != 0 || c.Watching || !r.Seats.TryGetValue(c.Account.Uid, out int seat))
             { c.Send(Notice("Only a commander in Story Mode can begin again.")); return; }
             if (!PasswordOk(c.Account, password)) { c.Send(Notice("Wrong password: nothing was changed.")); return; }
-            r.Queue.Add(new Command { Kind = CommandKind.Restart, Player = seat, A = hero });
+            r.Queue.Add((new Command { Kind = CommandKind.Restart, Player = seat, A = hero }, c.Account.Uid));
         }
 
-        int UidOf(Room r, int seat)
+        /// <summary>The account's level, for the world's level gaps, wherever the account has a seat.</summary>
+        void LevelTo(Account a)
+        {
+            foreach (var r in rooms)
+                if (r.Seats.TryGetValue(a.Uid, out int seat))
+                    r.Queue.Add((new Command { Kind = CommandKind.Level, Player = seat, A = a.Profile.Level }, a.Uid));
+        }
+
+        /// <summary>What the account knows and the client may not claim: a named hero's tier and
+        /// expertise, an account weapon's tier and effects, and whether a reset is paid (its Coins
+        /// taken once the world has done it). Null, or the Coins a paid reset costs.</summary>
+        int FromAccount(World w, ref Command cmd, PlayerProfile p)
+        {
+            int a = cmd.A, b = cmd.B;
+            switch (cmd.Kind)
+            {
+                case CommandKind.Hire when HeroSkills.KitOf(cmd.A) != null:
+                    var portrait = p.Portraits.Find(x => x.Id == a);
+                    cmd.C = portrait?.Tier ?? 0;
+                    cmd.S = portrait?.Expertise != null ? string.Join(",", portrait.Expertise) : "";
+                    return 0;
+                case CommandKind.Exclusive when cmd.B != 0:
+                    var weapon = p.Exclusives.Find(x => x.Id == b);
+                    cmd.C = weapon?.Tier ?? 0;
+                    cmd.S = weapon?.Effects != null ? string.Join(",", weapon.Effects) : "";
+                    return 0;
+                case CommandKind.Policy:
+                case CommandKind.SmithSlot:
+                case CommandKind.JobSlot:
+                    var realm = cmd.Player < w.Realms.Count ? w.Realms[cmd.Player] : null;
+                    bool paid = cmd.B == 0 && (cmd.Kind == CommandKind.Policy ? w.ResetIsPaid(cmd.Player, cmd.A)
+                        : cmd.Kind == CommandKind.SmithSlot ? w.SmithResetIsPaid(cmd.Player, cmd.A)
+                        : realm != null && cmd.A >= 0 && cmd.A < realm.JobSlots.Count && realm.JobSlots[cmd.A].Resets > 0);
+                    int coins = cmd.Kind == CommandKind.JobSlot ? World.JobResetCoins : Policies.ResetCoins;
+                    cmd.C = paid && p.Coins >= coins ? 1 : 0;
+                    return cmd.C == 1 ? coins : 0;
+            }
+            return 0;
+        }
+
+        static int UidOf(Room r, int seat)
         {
             foreach (var kv in r.Seats) if (kv.Value == seat) return kv.Key;
             return 0;
@@ -187,35 +226,51 @@ namespace Ixtera.Server
         {
             var w = r.World;
             int tick = (int)(w.TimeMs / World.TickMs);
-            var commands = new List<Command>(r.Queue);
-            r.Queue.Clear();
+            var commands = new List<Command>();
             var told = new List<(int Uid, byte[] Message)>();
-            foreach (var cmd in commands)
+            var queue = r.Queue.ToArray();
+            r.Queue.Clear();
+            foreach (var (queued, uid) in queue)
             {
+                var cmd = queued;
+                var a = byUid[uid];
                 int players = w.Players.Count;
+                if (cmd.Kind == CommandKind.Join && !r.Seats.ContainsKey(uid)) cmd.Player = players;   // the next seat
+                int coins = FromAccount(w, ref cmd, a.Profile);
+                commands.Add(cmd);
                 string err = w.Apply(cmd);
-                if (cmd.Kind == CommandKind.SpawnCommander)
+                if (err == null && coins > 0) { a.Profile.Coins -= coins; Changed(a); }
+                if (cmd.Kind == CommandKind.Join && r.Joining.Remove(uid))
                 {
-                    int uid = 0;
-                    foreach (var kv in r.Joining) if (kv.Value == cmd.Player) uid = kv.Key;
-                    r.Joining.Remove(uid);
-                    if (err == null && w.Players.Count > players)
+                    if (w.Players.Count > players)
                     {
-                        int seat = w.Players.Count - 1;
-                        r.Seats[uid] = seat;
+                        r.Seats[uid] = cmd.Player;
                         r.SeatedAtMs[uid] = w.TimeMs;
-                        told.Add((uid, Net.Message(Net.Joined, m => m.Write(seat))));
+                        told.Add((uid, Net.Message(Net.Joined, m => m.Write(cmd.Player))));
+                        r.Queue.Add((new Command { Kind = CommandKind.Level, Player = cmd.Player, A = a.Profile.Level }, uid));
                     }
-                    else told.Add((uid, Notice("No place for your village: " + (err ?? "the world is full"))));
+                    if (err != null) told.Add((uid, Notice("No place for your village: " + err)));
                 }
                 else if (cmd.Kind == CommandKind.Restart)
-                    told.Add((UidOf(r, cmd.Player), Notice(err == null ? "You begin again." : "Can't begin again: " + err)));
+                    told.Add((uid, Notice(err == null ? "You begin again." : "Can't begin again: " + err)));
             }
             // As the client does: a tick that throws still counts, and a later hash tells.
             try { w.Tick(); }
             catch (Exception e) { Log("room " + r.Id + " tick " + tick + ": " + e); }
             ToRoom(r, Net.FrameMessage(tick, commands));
             if (tick % HashEvery == HashEvery - 1) ToRoom(r, Net.Message(Net.HashCheck, m => { m.Write(w.TimeMs); m.Write(w.Hash()); }));
+            // What the tick decided that only the server keeps: the xp the accounts earn; the
+            // lists the players' screens read are not the server's to keep.
+            foreach (var g in w.XpGains)
+            {
+                int uid = UidOf(r, g.Player);
+                if (uid == 0) continue;
+                var a = byUid[uid];
+                if (PlayerLevels.Add(ref a.Profile.Level, ref a.Profile.Xp, g.Amount) > 0) LevelTo(a);
+                Changed(a);
+            }
+            w.XpGains.Clear(); w.Reports.Clear(); w.Migrations.Clear();
+            w.BuildingChanges.Clear(); w.FogChanges.Clear(); w.OwnerChanges.Clear();
             bool seated = false;
             foreach (var (uid, message) in told)
             {
