@@ -179,7 +179,7 @@ namespace Ixtera.Server
 
         /// <summary>What the account knows and the client may not claim: a named hero's tier and
         /// expertise, an account weapon's tier and effects, and whether a reset is paid (its Coins
-        /// taken once the world has done it). Null, or the Coins a paid reset costs.</summary>
+        /// taken once the world has done it). The Coins a paid reset costs, else 0.</summary>
         int FromAccount(World w, ref Command cmd, PlayerProfile p)
         {
             int a = cmd.A, b = cmd.B;
