@@ -18,7 +18,10 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public bool richText { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
+        public GUIStyleState normal { get; } = new GUIStyleState();
     }
+
+    public sealed class GUIStyleState { public Texture2D background { get; set; } }
 
     public sealed class GUISkin
     {

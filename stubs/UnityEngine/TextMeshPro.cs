@@ -19,6 +19,7 @@ namespace TMPro
         string m_text = "";
         public string text { get => m_text; set => m_text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
+        public Vector4 margin { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
