@@ -28,8 +28,7 @@ namespace UnityEngine
     }
 
     /// <summary>Reads what Unity's Resources folders ship: the files under one folder, by path
-    /// without extension. Text files come back as TextAsset; no other kind of asset is kept
-    /// there, so any other type loads as null.</summary>
+    /// without extension, come back as TextAsset; other assets are those filed with Add.</summary>
     public static class Resources
     {
         static string root;
@@ -51,8 +50,14 @@ namespace UnityEngine
             set => root = value;
         }
 
+        // Assets that Unity keeps as .asset files (ScriptableObjects, materials): the Player
+        // makes them and files them here under their Resources path.
+        static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        public static void Add(string path, Object asset) => assets[path] = asset;
+
         public static T Load<T>(string path) where T : Object
         {
+            if (assets.TryGetValue(path, out var kept)) return kept as T;
             if (!typeof(T).IsAssignableFrom(typeof(TextAsset))) return null;
             var full = Path.Combine(Root, path.Replace('/', Path.DirectorySeparatorChar));
             var dir = Path.GetDirectoryName(full);
