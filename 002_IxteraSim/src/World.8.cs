@@ -84,6 +84,108 @@ namespace Ixtera.Sim
             return o;
         }
 
+        // The economy steps once a second; Income and Upkeep are a minute's, in whole units.
+        public const int EconomyMs = 1000;
+
+        /// <summary>
+        /// One second of a realm's economy. Its housing (the Capital's by level and era, and every
+        /// ready building's); its villagers staffing the ready buildings, oldest first, as many as
+        /// each needs while any are free (recruits in training work nowhere); a minute's income
+        /// (what the buildings make, taxes, policies) and upkeep (what they burn, the food of
+        /// villagers and soldiers, soldiers' pay, wool worn), of which this second's sixtieth
+        /// goes into the stores, capped by storage; starving once the food is gone and more is
+        /// eaten than made; happiness a point nearer its target; and with no food, happiness
+        /// under 30 or more people than room, a villager leaving each minute.
+        /// </summary>
+        private void TickEconomy(int pi, Realm r)
+        {
+            var made = new long[Res.Count];
+            var used = new long[Res.Count];
+            var happy = new Dictionary<string, int>();
+            var houses = new List<int>();
+            var shrines = new List<int>();
+            int free = Math.Max(0, r.Population - r.Training.Count);
+            r.Housing = HallHousing[r.HallLevel] + EraHallHousing[r.Era];
+            r.Jobs = r.Workers = 0;
+            foreach (int c in buildingCells)
+            {
+                if (Owner[c] != pi) continue;
+                Building b = Buildings[c];
+                BuildingDef d = DefOf(b.Type);
+                int staff = 0;
+                if (Ready(c) && d != null)
+                {
+                    int li = b.Level - 1;
+                    r.Housing += d.Housing[li];
+                    r.Jobs += d.Workers[li];
+                    staff = Math.Min(d.Workers[li], free);
+                    free -= staff;
+                    r.Workers += staff;
+                    if (b.Type == House) houses.Add(c);
+                    else if (b.Type == Shrine) shrines.Add(c);
+                    else if (d.Happiness[li] > 0) { happy.TryGetValue(d.Name, out int h); happy[d.Name] = h + d.Happiness[li]; }
+                }
+                if (b.Staff != staff) { b.Staff = staff; Buildings[c] = b; }
+            }
+            foreach (int c in buildingCells)
+            {
+                PlotOutput o = Owner[c] == pi ? OutputOf(c) : null;
+                if (o == null) continue;
+                foreach (var (res, n) in o.Makes) made[res] += n * 1000L;
+                foreach (var (res, n) in o.Burns) used[res] += n * 1000L;
+            }
+            // Villagers pay the tax rate in gold a minute, half as much again at most from the
+            // happy: one percent more for each point above 50 (where families move in).
+            int commoners = Math.Max(0, r.Population - Royals(r.HallLevel));
+            made[Res.Gold] += commoners * r.TaxRate * 10L * (100 + Math.Max(0, r.Happiness - 50)) / 100
+                * (100 + PolicyValue(pi, Policies.TaxCollectors)) / 100;
+            int harvest = PolicyValue(pi, Policies.BountifulHarvest) * EraOutput[r.Era] / 100;
+            for (int res = Res.Food; res <= Res.Stone; res++) made[res] += harvest * 1000L;
+            int soldiers = 0;
+            foreach (WorldArmy a in Armies) if (a.Owner == pi) soldiers += a.Troops.Count;
+            used[Res.Food] += (long)r.Population * VillagerFood + (long)soldiers * SoldierFood;
+            used[Res.Gold] += (long)soldiers * SoldierGold;
+            Array.Clear(r.Upkeep);
+            int wool = WoolWorn(r);
+            used[Res.Wool] += r.Upkeep[Res.Wool] * 1000L;
+            // This second's part of a minute's flow: the sixty parts of a minute add up to it.
+            long second = TimeMs / EconomyMs % 60;
+            for (int res = 0; res < Res.Count; res++)
+            {
+                r.Income[res] = (int)(made[res] / 1000);
+                r.Upkeep[res] = (int)(used[res] / 1000);
+                long net = made[res] * (second + 1) / 60 - made[res] * second / 60 - (used[res] * (second + 1) / 60 - used[res] * second / 60);
+                if (net > 0) Gain(r, res, net);
+                else r.Stock[res] = Math.Max(0, r.Stock[res] + net);
+            }
+            r.Starving = r.Stock[Res.Food] <= 0 && used[Res.Food] > made[Res.Food];
+
+            // Happiness: 50 is content; fed and safe (no raid in RaidMemoryMs) a realm at the
+            // usual 10% tax stands at the 60 it starts at, so each counts as wool does (5).
+            r.HappinessWhy.Clear();
+            r.HappinessWhy.Add(r.Starving ? ("Hungry", -WoolHappiness) : ("Fed", WoolHappiness));
+            if (RaidedAgoMs(pi) >= RaidMemoryMs) r.HappinessWhy.Add(("Safe", WoolHappiness));
+            if (r.TaxRate != 10) r.HappinessWhy.Add(("Taxes", (10 - r.TaxRate) * 2));
+            if (wool > 0) r.HappinessWhy.Add(("Wool", wool));
+            // A house is as happy as the best shrine reaching it; the realm as its houses on average.
+            int blessed = 0;
+            if (shrines.Count > 0) foreach (int h in houses) { int sn = ShrineAt(shrines, h); if (sn > 0) blessed += ShrineHappiness(sn); }
+            if (blessed > 0) r.HappinessWhy.Add(("Shrines", blessed / houses.Count));
+            foreach (var kv in happy) r.HappinessWhy.Add((kv.Key, kv.Value));
+            int festivals = PolicyValue(pi, Policies.Festivals);
+            if (festivals > 0) r.HappinessWhy.Add(("Festivals", festivals));
+            int target = 50;
+            foreach (var (_, n) in r.HappinessWhy) target += n;
+            r.HappinessTarget = Math.Max(0, Math.Min(100, target));
+            r.Happiness += Math.Sign(r.HappinessTarget - r.Happiness);
+
+            // People leave one a minute, as Migrate moves them; the last one stays.
+            bool leaving = r.Starving || r.Happiness < 30 || r.Population > r.Housing;
+            if (!leaving || r.Population <= 1) r.LeaveMs = 0;
+            else if (r.LeaveMs == 0) r.LeaveMs = 60000;
+            else if ((r.LeaveMs -= EconomyMs) <= 0) { r.Population--; r.LeaveMs = 60000; }
+        }
+
         /// <summary>The season, 0 to 3: each takes a quarter of the cycle.</summary>
         public int Season => (int)((TimeMs / SeasonMs) % 4);
         /// <summary>

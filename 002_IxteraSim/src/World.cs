@@ -244,14 +244,17 @@ namespace Ixtera.Sim
 
         /// <summary>
         /// One step of the world, TickMs long. The clock moves first and every part runs at the
-        /// new time: each realm's works and queues, the policy clock and the decrees, the scouts,
-        /// the threats (which start the tick's list of camp changes, so they come before anything
-        /// that frees a camp), the bots, the walls, the marches and what they arrive at, the
-        /// battles, the healing of armies at rest, the traders and the weather.
+        /// new time: each realm's works, queues and (each second) economy, the policy clock and
+        /// the decrees, the scouts, the threats (which start the tick's list of camp changes, so
+        /// they come before anything that frees a camp), the bots, the walls, the marches and
+        /// what they arrive at, the battles, the healing of armies at rest, the traders and the
+        /// weather.
         /// </summary>
         public void Tick()
         {
             TimeMs += TickMs;
+            bool economy = TimeMs >= nextEconomyMs;
+            if (economy) nextEconomyMs = TimeMs + EconomyMs;
             for (int i = 0; i < Realms.Count; i++)
             {
                 Realm r = Realms[i];
@@ -271,6 +274,7 @@ namespace Ixtera.Sim
                 TickSmith(i, r);
                 TickBreed(i, r);
                 TickPolicies(i, r);
+                if (economy) TickEconomy(i, r);
                 Migrate(i, r);
                 TickRescue(i, r);
             }
