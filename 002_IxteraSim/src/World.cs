@@ -253,6 +253,11 @@ namespace Ixtera.Sim
         public void Tick()
         {
             TimeMs += TickMs;
+            // The changed cells shown to the readers after the last tick go; those since (from
+            // commands or the view) stay, with this tick's, until after the next.
+            BuildingChanges.RemoveRange(0, Math.Min(buildingSeen, BuildingChanges.Count));
+            OwnerChanges.RemoveRange(0, Math.Min(ownerSeen, OwnerChanges.Count));
+            FogChanges.RemoveRange(0, Math.Min(fogSeen, FogChanges.Count));
             bool economy = TimeMs >= nextEconomyMs;
             if (economy) nextEconomyMs = TimeMs + EconomyMs;
             for (int i = 0; i < Realms.Count; i++)
@@ -301,6 +306,7 @@ namespace Ixtera.Sim
             TickHealing();
             TickTrade();
             TickWeather();
+            buildingSeen = BuildingChanges.Count; ownerSeen = OwnerChanges.Count; fogSeen = FogChanges.Count;
         }
 
         /// <summary>
