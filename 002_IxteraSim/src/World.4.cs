@@ -312,6 +312,69 @@ namespace Ixtera.Sim
             }
         }
 
+        /// <summary>A story step's part in the world (a chapter's "spawn:", "lord:" and "gift:"
+        ///  acts): robbers, pirates (robbers where no shore is near) or a monster lair near
+        ///  the player, its cell the player's place of that name; the bot kingdom nearest the
+        ///  player that plays no other lord crowned as the named one, kept under "lord:" and
+        ///  its capital the player's place; a gift, as often as StoryGifts allows each player.
+        ///  A place already made is kept.</summary>
+        public string StoryStep(int player, string action)
+        {
+            string[] f = (action ?? "").Split(':');
+            string name = f.Length > 1 ? f[1] : "", at = player + ":" + name;
+            switch (f[0])
+            {
+                case "spawn" when name == "robbers" || name == "pirates" || name == "lair":
+                {
+                    if (StoryPlaces.ContainsKey(at)) return null;
+                    ThreatCamp camp = name == "lair" ? SpawnLair(player)
+                        : Spawn(player, name == "pirates" ? ThreatCamp.Pirates : ThreatCamp.Robbers);
+                    if (camp == null) return "no room near you for the " + name;
+                    StoryPlaces[at] = camp.Cell;
+                    return null;
+                }
+                case "lord" when System.Array.IndexOf(StoryLords, name) >= 0:
+                {
+                    if (StoryPlaces.TryGetValue("lord:" + name, out int crowned))
+                    {
+                        if (!StoryPlaces.ContainsKey(at) && Players[crowned].Capital >= 0) StoryPlaces[at] = Players[crowned].Capital;
+                        return null;
+                    }
+                    var taken = new System.Collections.Generic.List<int>();
+                    foreach (string l in StoryLords) if (StoryPlaces.TryGetValue("lord:" + l, out int t)) taken.Add(t);
+                    int bot = NearestLord(player, taken);
+                    if (bot < 0) return "no kingdom left for the " + name;
+                    // Sized against the story's own assault on a lord (100 and 60 an era soldiers,
+                    // a level 8 hero): 60 an era more guards, a retinue of a fresh army's size led
+                    // by a level 8 hero, its units at the bots' cap for the era (Jobs.EraCap, on the
+                    // old scale Crown reads).
+                    int era = RealmOf(player)?.Era ?? 1;
+                    Crown(bot, name switch
+                    {
+                        "baron" => LordNames.Baron, "warlord" => LordNames.Warlord, "duke" => LordNames.Duke,
+                        "admiral" => LordNames.Admiral, "magnate" => LordNames.Magnate, _ => LordNames.Overseer,
+                    }, 60 * era, 1, FreshArmySize, 8, era + 1);
+                    StoryPlaces["lord:" + name] = bot;
+                    StoryPlaces[at] = Players[bot].Capital;
+                    Reveal(player, Players[bot].Capital, CampSight);
+                    return null;
+                }
+                case "gift":
+                {
+                    string gift = f.Length == 3 ? name + ":" + f[2] : "";
+                    int res = System.Array.FindIndex(Res.Names, n => string.Equals(n, name, System.StringComparison.OrdinalIgnoreCase));
+                    Realm r = RealmOf(player);
+                    if (!StoryGifts.TryGetValue(gift, out int most) || res < 0 || r == null) return "no such gift";
+                    StoryPlaces.TryGetValue(player + ":gift:" + gift, out int given);
+                    if (given >= most) return "that gift is given already";
+                    StoryPlaces[player + ":gift:" + gift] = given + 1;
+                    Gain(r, res, int.Parse(f[2]) * 1000L);
+                    return null;
+                }
+            }
+            return "unknown story step: " + action;
+        }
+
         /// <summary>Shows a player part of the globe.</summary>
         public void Reveal(int player, int centre, int radius)
         {

@@ -331,6 +331,8 @@ namespace Ixtera.Sim
                 case CommandKind.Recruit: return Recruit(p, c.A, c.B, c.C);
                 case CommandKind.Hire: return HireHero(p, c.A, c.C, c.S);
                 case CommandKind.Zone: return SetZone(p, c.A, c.B);
+                // S is the chapter's act: "spawn:NAME", "lord:NAME" or "gift:RESOURCE:AMOUNT".
+                case CommandKind.Story: return StoryStep(p, c.S);
                 case CommandKind.Research: return StartResearch(p, c.A);
                 case CommandKind.Advance: return Advance(p);
                 // A is a Blacksmith slot (pieces of its blueprint, C the gem) or a kind of gear.
