@@ -251,6 +251,7 @@ namespace Ixtera.Sim
         {
             WorldArmy a = ArmyOf(player, armyId);
             if (a == null) return "not your troop";
+            if (InDrill(player, armyId)) return "it is training at the Drill Ground: it stays until the training ends or is called off";
             string why = Send(a, cell);
             if (why == null) { a.Returning = false; a.Goal = -1; }
             return why;

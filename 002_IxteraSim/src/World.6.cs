@@ -440,15 +440,49 @@ public sealed partial class World
         r.DrillQueue.Add(new DrillOrder { Army = a.Id, Unit = -1, Kind = a.Hero.HeroId, Level = lv, Paid = cost });
         return null;
     }
-    /// <summary>The Drill Ground's queue: the order at its head, once its time is up, takes its troop's hero to the level after the one it was queued at; the next order then starts its time.</summary>
+    /// <summary>Queues a level of drill, paid up front, for a troop's unit (a level-0 basic takes the job given, else the first of its line picked at the Barracks, at level 1) or for each of its units that can train (unit -1); "stop" calls the unit's orders off instead (unit -1: all of the troop's, its hero's too).</summary>
+    public string? Drill(int player, int armyId, int unit, int job, string? order)
+    {
+        var r = RealmOf(player); var a = ArmyOf(player, armyId);
+        if (r == null || a == null) return "not your troop";
+        int n = 0; string? why = null;
+        if (order == "stop")
+        {
+            for (int i = r.DrillQueue.Count - 1; i >= 0; i--)
+                if (r.DrillQueue[i].Army == armyId && (unit < 0 || r.DrillQueue[i].Unit == unit)) { CancelDrill(player, i); n++; }
+            return n > 0 ? null : "none of them is in the queue";
+        }
+        for (int k = Math.Max(0, unit); k < (unit < 0 ? a.Troops.Count : unit + 1); k++)
+        {
+            PawnDef? u = k < a.Troops.Count ? a.Troops[k] : null;
+            int pick = job != 0 || u == null ? job : r.Unlocked.Find(j => Jobs.BasicOf(j) == u.Id);
+            why = CanTrain(player, a, k, pick);
+            if (why != null) continue;
+            bool basic = u!.Level == 0 && Jobs.IsBasic(u.Id);
+            var cost = TrainLevelCost(basic ? 1 : u.Level + 1); Pay(r, cost);
+            var o = new DrillOrder { Army = a.Id, Unit = k, Kind = u.Id, Level = u.Level, Job = basic ? pick : 0, Paid = cost };
+            if (r.DrillQueue.Count == 0) r.DrillReadyMs = TimeMs + OrderSeconds(player, o) * 1000L;
+            r.DrillQueue.Add(o); n++;
+        }
+        return n > 0 ? null : why;
+    }
+    /// <summary>An order's seconds at the Drill Ground: a hero's by the level it stands at, a unit's by the level it reaches.</summary>
+    int OrderSeconds(int player, DrillOrder o) => o.Unit < 0 ? HeroTrainSeconds(player, o.Level) : TrainLevelSeconds(player, o.Level == 0 && Jobs.IsBasic(o.Kind) ? 1 : o.Level + 1);
+    /// <summary>The Drill Ground's queue: the order at its head, once its time is up and its troop is at home, takes the troop's hero to the level after the one it was queued at, or gives the unit still in its place the exercise points of the level it trained for (with the job it was queued with) and settles it; the next order then starts its time.</summary>
     void TickDrill(int player, Realm r)
     {
         if (r.DrillQueue.Count == 0 || TimeMs < r.DrillReadyMs) return;
         var o = r.DrillQueue[0];
-        r.DrillQueue.RemoveAt(0);
         var a = ArmyOf(player, o.Army);
+        if (a != null && !AtHome(a)) return;
+        r.DrillQueue.RemoveAt(0);
         if (o.Unit < 0 && a?.Hero != null) a.Hero.Xp = Math.Max(a.Hero.Xp, HeroKit.LevelXp[Math.Min(HeroKit.MaxLevel, o.Level + 1)]);
-        if (r.DrillQueue.Count > 0) r.DrillReadyMs = TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000;
+        else if (o.Unit >= 0 && a != null && o.Unit < a.Troops.Count && a.Troops[o.Unit].Id == o.Kind)
+        {
+            SetXp(a, o.Unit, Math.Max(XpOf(a, o.Unit), Jobs.XpTo[o.Level == 0 && Jobs.IsBasic(o.Kind) ? 1 : o.Level + 1]));
+            Settle(a, o.Unit, o.Job);
+        }
+        if (r.DrillQueue.Count > 0) r.DrillReadyMs = TimeMs + OrderSeconds(player, r.DrillQueue[0]) * 1000L;
     }
     /// <summary>Calls off a Drill Ground order: what it paid comes back, and an order moving to the head starts its time.</summary>
     public string? CancelDrill(int player, int index)
@@ -457,7 +491,7 @@ public sealed partial class World
         if (r == null || index < 0 || index >= r.DrillQueue.Count) return "no such order";
         Refund(r, r.DrillQueue[index].Paid);
         r.DrillQueue.RemoveAt(index);
-        if (index == 0) r.DrillReadyMs = r.DrillQueue.Count > 0 ? TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000 : 0;
+        if (index == 0) r.DrillReadyMs = r.DrillQueue.Count > 0 ? TimeMs + OrderSeconds(player, r.DrillQueue[0]) * 1000L : 0;
         return null;
     }
     /// <summary>Puts a risen hero with the largest idle troop at the capital, else in a new troop. False when there is no capital or no room for another troop.</summary>

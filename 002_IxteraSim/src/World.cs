@@ -402,6 +402,8 @@ namespace Ixtera.Sim
                 case CommandKind.SmithSlot: return SmithSlotCommand(p, c.A, c.B, c.C);
                 case CommandKind.ForgeExclusive: return ForgeExclusive(p, c.A);
                 case CommandKind.CancelDrill: return CancelDrill(p, c.A);
+                // A the troop, B its unit (-1 all of them), C the job a level-0 unit takes; S "stop" calls orders off.
+                case CommandKind.Drill: case CommandKind.DrillJob: return Drill(p, c.A, c.B, c.C, c.S);
                 case CommandKind.JobSlot: return JobSlotCommand(p, c.A, c.B, c.C);
                 case CommandKind.WearExclusive: return WearExclusive(p, c.A, c.B, c.C);
                 case CommandKind.CancelRecruit: return CancelRecruit(p, c.A);
