@@ -11,7 +11,7 @@ public class WorldTickTests
 {
     // A world as WorldSession.Start makes it: you and seven bots on a small map of farmland,
     // forest and quarries, seated by Seat(10, 10, 40).
-    static World Started()
+    internal static World Started()
     {
         var map = new WorldMap(64, 64);
         for (int i = 0; i < map.Count; i++) { map.Type[i] = (byte)(Land.Crop + (i * 7 + i / 64 * 3) % 3); map.Level[i] = (byte)(1 + i % 3); }
