@@ -51,7 +51,7 @@ namespace Ixtera.View {
                 // leave every button selecting the value i has after the loop, which is 4.
                 int t = i;
                 Pk.Button(b, tab == i ? "Button_02_Orange" : "Button_02_Brown", tabs[i],
-                          40 + i * 176, 226, 168, X, () => { tab = t; p.Redraw(); }, fontSize: 24);
+                          40 + i * 176, 226, 168, X, () => { tab = t; p.Redraw(); }, size: 24);
             }
             // Shortcuts to the places the realm is run from.
             (string name, string key)[] shortcuts =
@@ -65,7 +65,7 @@ namespace Ixtera.View {
                 // starts at 1520 - 4×186 + 6 = 782, and each next one 186 further right.
                 Pk.Button(b, "Button_02_Yellow", shortcuts[i].name, 1520 - (4 - i) * 186 + 6, 226, 180, X,
                           () => Shortcut(p, key), disabled: gated,
-                          tip: gated ? "Research opens in the " + World.EraNames[2] : null, fontSize: 21);
+                          tip: gated ? "Research opens in the " + World.EraNames[2] : null, size: 21);
             }
             Pk.Piece(b, "BasicFrame_Rectangle_04_Border_Beige", PX, PY, PW, PH);       // the page the active tab fills
             // Any tab value other than 0, 1 or 2 falls through to the Buildings tab.
@@ -184,10 +184,10 @@ namespace Ixtera.View {
         /// True while the strip offers the next level; false at the top level, or once a
         /// castle can move on to the next era.
         static bool Growing(World w, Realm r)
-            => r.HallLevel < World.MaxHallLevel && (World.StageOf(r.HallLevel) < 4 || w.CanAdvance(Pk.Me) != null);
+            => r.HallLevel < World.HallTop && (World.StageOf(r.HallLevel) < 4 || w.CanAdvance(Pk.Me) != null);
 
         static void Grow(Popup p, int next)
-            => p.Do(new Command { Kind = CommandKind.UpgradeHall, A = Pk.W.Players[Pk.Me].Capital },
+            => p.Do(new Command { Kind = CommandKind.Upgrade, A = Pk.W.Players[Pk.Me].Capital },
                     $"The Capital is going up to Lv.{next} ({World.StageName(next)})");
 
         /// The era ahead, with its button; or the top level when the era can't be moved on yet.
@@ -201,7 +201,7 @@ namespace Ixtera.View {
             string bad = w.CanAdvance(Pk.Me);
             // At the top level with the era not yet open, only the capital's figures are shown and
             // there is no button.
-            if (r.HallLevel >= World.MaxHallLevel && bad != null) {
+            if (r.HallLevel >= World.HallTop && bad != null) {
                 Pk.Text(b, $"<b>Top level</b>  ·  {World.TroopsByHall[r.HallLevel]} troops  ·  {World.HouseCap(r.HallLevel)} houses  ·  storage {w.StorageOf(r):N0}  ·  see the Realm tab for the next era",
                     66, 152, 1300, 44, 24, align: TextAlignmentOptions.Left);
                 return;
@@ -218,7 +218,7 @@ namespace Ixtera.View {
             // Reads the era when the button is pressed, so the message names the era being entered
             // at that moment.
             int era = Pk.W.RealmOf(Pk.Me).Era;
-            p.Do(new Command { Kind = CommandKind.AdvanceEra },
+            p.Do(new Command { Kind = CommandKind.Advance },
                  era < 5 ? "The " + World.EraNames[era + 1] + " begins! New buildings, research and soldiers." : "The colony ship lifts off for a new world!");
         }
 
@@ -240,17 +240,17 @@ namespace Ixtera.View {
                     float px = 44 + (k % 2) * cw, py = 170 + (k / 2) * 64;
                     Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", px, py, cw - 12, 56);
                     string what = nc < 0 ? Pk.C("#8B5C45", "off the map")
-                        : $"({w.Map.Col(nc)}, {w.Map.Row(nc)}): " + (w.Buildings[nc].Type == World.Empty ? Pk.C("#8B5C45", "empty")
+                        : $"({w.Map.Col(nc)}, {w.Map.Row(nc)}): " + (w.Buildings[nc].Type == 0 ? Pk.C("#8B5C45", "empty")
                         : "<b>" + Pk.C("#C83A3A", $"{World.DefOf(w.Buildings[nc].Type)?.Name} Lv.{w.Buildings[nc].Level}") + "</b>");
                     Pk.Text(box, what, px + 16, py + 10, cw - 40, 36, 22);
                 }
                 Pk.Text(box, $"<b>This can't be undone.</b>", 44, 380, 892, 36, 24, Pk.Red);
                 Pk.Text(box, "Their workers go back to the free villagers; a demolished farm, house, camp or quarry no longer counts in your limits.",
                     44, 418, 892, 60, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);
-                Pk.Button(box, "Button_02_Brown", "Cancel", 40, 490, 240, 72, p.CloseModal, fontSize: 28);
+                Pk.Button(box, "Button_02_Brown", "Cancel", 40, 490, 240, 72, p.CloseModal, size: 28);
                 // The modal is closed before Grow so the command's result is shown on the Capital
                 // window itself.
-                Pk.Button(box, "Button_02_Red", $"Upgrade and demolish them", 480, 490, 460, 72, () => { p.CloseModal(); Grow(p, World.CastleLevel); }, fontSize: 24);
+                Pk.Button(box, "Button_02_Red", $"Upgrade and demolish them", 480, 490, 460, 72, () => { p.CloseModal(); Grow(p, World.CastleLevel); }, size: 24);
             });
         }
 
@@ -351,7 +351,7 @@ namespace Ixtera.View {
                 Pk.Text(b, Pk.C(starShown ? "#2E8B2E" : "#C83A3A", starName + " " + (starShown ? "ready" : "not built")),
                         o + 24, 618, ow - 48, 34, 22);
                 Pk.Button(b, eraBad == null ? "Button_02_Green" : "Button_02_Gray", "Launch", o + ow - 260, 820, 230, 58,
-                          () => Advance(p), disabled: eraBad != null, tip: eraBad, fontSize: 24);
+                          () => Advance(p), disabled: eraBad != null, tip: eraBad, size: 24);
             } else {
                 Pk.Text(b, "On to the " + World.EraNames[era + 1], o + 20, 576, ow - 40, 34, 24, Pk.Orange);
                 var reqs = new List<(string text, bool ok)> {
@@ -363,7 +363,7 @@ namespace Ixtera.View {
                     Pk.Text(b, "<b>" + Pk.C(reqs[i].ok ? "#2E8B2E" : "#C83A3A", reqs[i].ok ? "done" : "not yet") + "</b>   " + reqs[i].text, o + 24, 618 + i * 40, ow - 48, 34, 22);
                 Pk.Text(b, "A new era opens new buildings, jobs and resources for the whole realm.", o + 24, 780, ow - 48, 30, 19, Pk.Soft);
                 Pk.Button(b, eraBad == null ? "Button_02_Green" : "Button_02_Gray", "Move on", o + ow - 260, 820, 230, 58,
-                          () => Advance(p), disabled: eraBad != null, tip: eraBad, fontSize: 24);
+                          () => Advance(p), disabled: eraBad != null, tip: eraBad, size: 24);
             }
         }
 
@@ -400,7 +400,7 @@ namespace Ixtera.View {
                 Pk.Img(b, "UI_Social_Friends_01", cx + 9, cy + 9, 44, 44);
                 if (i < 2) Pk.Img(b, "Economy_Crown_01_Gold", cx + 38, cy - 12, 30, 30);
             }
-            if (r.HallLevel < World.MaxHallLevel)
+            if (r.HallLevel < World.HallTop)
                 Pk.Text(b, $"Lv.{r.HallLevel + 1}: {World.Royals(r.HallLevel + 1)} in the family", X, 600 + ((rulers + 9) / 10) * 84,
                         680, 30, 19, Pk.Soft);
             float rx = 800, rw = W - X - rx;
@@ -428,9 +428,9 @@ namespace Ixtera.View {
             int rate = r.TaxRate;
             // Taxes move in steps of 5; the buttons stop at 0 and 30, and the new rate itself is
             // sent as the command's A.
-            Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
+            Pk.Button(b, "Button_Minus", "", rx + 18, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.Tax, A = rate - 5 }, null), disabled: rate <= 0, tip: "taxes are already at nothing");
             Pk.Text(b, rate + "%", rx + 96, 690, 150, 72, 52, Pk.Ink, TextAlignmentOptions.Center, bold: true);
-            Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.SetTax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
+            Pk.Button(b, "Button_Plus",  "", rx + 252, 690, 72, 72, () => p.Do(new Command { Kind = CommandKind.Tax, A = rate + 5 }, null), disabled: rate >= 30, tip: "30% is the most");
             Pk.Text(b, "<b>" + Pk.C("#2E8B2E", $"{r.Income[Res.Gold]} gold") + "</b> a minute in all", 1150, 694, rw - 370, 34, 24);
             Pk.Text(b, "villagers × the rate, more from happy ones", 1150, 728, rw - 370, 30, 19, Pk.Soft);
             Pk.Text(b, "More gold, less happy villagers: each 1% above 10% costs 2 happiness. Below 40 people leave; above 50 families move in while there are houses.", rx + 18, 782, rw - 36, 100, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);
@@ -441,8 +441,8 @@ namespace Ixtera.View {
             var b = p.Box;
             // next is clamped to the top level so the per-level tables stay in range at Lv.20;
             // maxed then hides the next-level column.
-            int me = Pk.Me, lvl = r.HallLevel, next = Mathf.Min(World.MaxHallLevel, lvl + 1);
-            bool maxed = lvl >= World.MaxHallLevel;
+            int me = Pk.Me, lvl = r.HallLevel, next = Mathf.Min(World.HallTop, lvl + 1);
+            bool maxed = lvl >= World.HallTop;
             Pk.Text(b, "What your Capital's level allows " + Pk.C("#8B5C45", "·  a conquered capital's houses, farms, lumber camps and quarries add to these"), X, 302, IW, 40, 24);
             float[] lx = { PX + 36, 536, 776, 1016, 1246 };
             float[] lw = { 460, 220, 220, 220, 230 };
@@ -462,12 +462,12 @@ namespace Ixtera.View {
             var rows = new List<(string name, int have, int now, int atMax, string note)> {
                 ("Troops (12 units each)", troops, w.MaxArmiesOf(me), World.TroopsByHall[next], "soldiers are recruited at the Barracks"),
                 ("Horses (stabled, ridden, ordered)", w.HorsesHeld(me), w.HorseLimit(me), World.TroopsByHall[next] * 6, "troops × 6"),
-                ("Houses", w.GroupCount(me, World.GrpHouse), World.HouseCap(lvl), World.HouseCap(next), ConquestsNote(World.GrpHouse, w, me)),
+                ("Houses", w.GroupCount(me, World.House), World.HouseCap(lvl), World.HouseCap(next), ConquestsNote(World.House, w, me)),
                 ("People (room in houses)", r.Population, r.Housing, -1, "build houses for more"),
                 ("Ruling family", World.Royals(lvl), World.Royals(lvl), World.Royals(next), "live in the Capital"),
-                ("Farms (with Livestock Farms, Barns)", w.GroupCount(me, World.GrpFarm), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpFarm, w, me)),
-                ("Lumber camps (with Saw Mills)", w.GroupCount(me, World.GrpCamp), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpCamp, w, me)),
-                ("Quarries (Stone, Iron, Steel Works)", w.GroupCount(me, World.GrpQuarry), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.GrpQuarry, w, me)),
+                ("Farms (with Livestock Farms, Barns)", w.GroupCount(me, World.Farm), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.Farm, w, me)),
+                ("Lumber camps (with Saw Mills)", w.GroupCount(me, World.LumberCamp), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.LumberCamp, w, me)),
+                ("Quarries (Stone, Iron, Steel Works)", w.GroupCount(me, World.Quarry), World.FieldCap(lvl), World.FieldCap(next), ConquestsNote(World.Quarry, w, me)),
                 ("Storage (each resource)", stores, w.StorageOf(r), Ixtera.Sim.World.HallStorage[next] * mult, "more is lost"),
                 ("Builders (upgrades at once)", w.BuildersAtWork(me), w.Builders(me), World.HallBuilders[next], "") };
             for (int i = 0; i < rows.Count; i++) {
@@ -497,7 +497,7 @@ namespace Ixtera.View {
             for (int c = 0; c < w.Owner.Length; c++) {
                 if (w.Owner[c] != me || c == cap) continue;
                 Building b = w.Buildings[c];
-                if (b.Type == World.Empty || World.IsWallPiece(b.Type)) continue;
+                if (b.Type == 0 || World.IsWallPiece(b.Type)) continue;
                 bool busy = b.ReadyMs > w.TimeMs;
                 if (by.TryGetValue(b.Type, out var cur))
                     by[b.Type] = (b.Level > cur.lvHi ? c : cur.rep, cur.count + 1,
@@ -516,7 +516,7 @@ namespace Ixtera.View {
             switch (type) {
                 case World.Barracks:      return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
                 case World.Blacksmith:    return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
-                case World.Barn:          return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
+                case World.Barn:       return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
                 case World.Market:        int out2 = w.Transits.FindAll(t => t.Owner == me).Count;
                                           return out2 > 0 ? $"{out2} caravans out" : "";
                 default:                  return "";
