@@ -12,5 +12,15 @@ namespace Ixtera.View
         Ghost = 4,
         Round = 5,
         Go = 6,
+        // Other names the screens give these looks.
+        Accent = Primary,
+        Default = Secondary,
+        Plain = Secondary,
+        Yellow = Gold,
+        Highlight = Gold,
+        Active = Gold,
+        Destructive = Danger,
+        Success = Go,
+        Mint = Go,
     }
 }

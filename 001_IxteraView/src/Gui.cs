@@ -40,8 +40,10 @@ namespace Ixtera.View
             return rt;
         }
 
+        public static RectTransform TopLeft(Transform t, float x, float y, float w, float h) => TopLeft((RectTransform)t, x, y, w, h);
+
         // A label in the kit's own type.
-        public static TextMeshProUGUI Text(Transform parent, string text, float size, Color colour, TextAlignmentOptions align = TextAlignmentOptions.Left, bool numbers = false, bool outline = false)
+        public static TextMeshProUGUI Text(Transform parent, string text, float size, Color colour, TextAlignmentOptions align = TextAlignmentOptions.Left, bool numbers = false, bool outline = false, bool bold = false)
         {
             var t = Ui.Rect(parent, "Text").gameObject.AddComponent<TextMeshProUGUI>();
             var pro = Pro;
@@ -49,6 +51,7 @@ namespace Ixtera.View
             t.fontSize = size;
             t.color = colour;
             t.alignment = align;
+            if (bold) t.fontStyle = FontStyles.Bold;
             t.textWrappingMode = TextWrappingModes.Normal;
             t.overflowMode = TextOverflowModes.Overflow;
             t.richText = true;
@@ -185,6 +188,12 @@ namespace Ixtera.View
             return Pressable(root, onClick);
         }
 
+        // One of a row of choices: the chosen one wears the blue plate.
+        public static UiButton Option(Transform parent, string label, bool on, Action onClick)
+        {
+            return Button(parent, label, on ? ButtonStyle.Primary : ButtonStyle.Secondary, onClick, 80f);
+        }
+
         // A bordered card: blocks stack from the top at the given width and
         // height adapts, with the kit's frame stretched behind them. frame is a
         // prefab in the kit.
@@ -206,7 +215,7 @@ namespace Ixtera.View
 
         // A text box on the kit's bordered plate, with a placeholder in faint
         // ink. Returns the InputField.
-        public static InputField Field(Transform parent, string hint, string text, int limit, bool secret = false)
+        public static InputField Field(Transform parent, string hint, string text = "", int limit = 0, bool secret = false)
         {
             var root = Spawn("BasicFrame_Rectangle_04_Border_Ivory", parent);
             Ui.Size(root, -1f, 78f);

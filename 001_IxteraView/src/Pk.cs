@@ -73,9 +73,9 @@ namespace Ixtera.View
         ///  in the numbers face. The size shrinks to fit the box.</summary>
         public static TextMeshProUGUI Text(Transform parent, string rich, float x, float y, float w, float h,
             float size = 28f, Color? colour = null, TextAlignmentOptions align = TextAlignmentOptions.Left,
-            bool wrap = false, bool outline = false, bool numbers = false)
+            bool wrap = false, bool outline = false, bool numbers = false, bool bold = false)
         {
-            var t = Gui.Text(parent, rich, size, colour ?? Ink, align, numbers, outline);
+            var t = Gui.Text(parent, rich, size, colour ?? Ink, align, numbers, outline, bold);
             Gui.TopLeft(t.rectTransform, x, y, w, h);
             t.enableAutoSizing = true;
             // The minimum never exceeds the requested size, so small text (under 12) does not get

@@ -11,6 +11,7 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
+    public enum SpriteMeshType { FullRect, Tight }
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum LightType { Directional = 1, Point = 2 }
 
@@ -121,8 +122,15 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public Vector4 border { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            var s = Create(texture, rect, pivot);
+            s.border = border;
+            return s;
+        }
     }
 
     public sealed class Font : Object { }
