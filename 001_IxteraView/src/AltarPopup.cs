@@ -463,7 +463,7 @@ namespace Ixtera.View
                     }
                     else
                     {
-                        Pk.Text(root, Pk.Clock(cost), x, y + 80f + 2f, 80f, 26f, 18f, Pk.Soft, TextAlignmentOptions.Center, shrink: true);
+                        Pk.Text(root, Pk.Clock(cost), x, y + 80f + 2f, 80f, 26f, 18f, Pk.Soft, TextAlignmentOptions.Center);
                         total += cost;
                     }
                 }

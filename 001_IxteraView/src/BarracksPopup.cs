@@ -358,10 +358,10 @@ namespace Ixtera.View
                 Pk.Text(box, $"<b>{def.Name}</b> {Pk.C("#8B5C45", $"·  {basic}  ·  job slot {slot + 1}")}", 250f, 70f, 650f, 44f, 28f);
                 Pk.Text(box, $"Once chosen, <b>{def.Name}</b> stays in job slot {slot + 1} <b>{Pk.C("#C83A3A", "for good")}</b>: you can't swap it for another job.\n\nIt only changes if your capital falls and your realm starts again on another plot, or the match is reset. The Altar's {def.Name} heroes open with it.",
                     250f, 120f, 650f, 220f, 23f, Pk.Ink, TextAlignmentOptions.TopLeft, true);
-                Pk.Button(box, "Button_02_Brown", "Cancel", 40f, 384f, 260f, 76f, () => Pick(p, slot), fontMax: 30);
+                Pk.Button(box, "Button_02_Brown", "Cancel", 40f, 384f, 260f, 76f, () => Pick(p, slot), size: 30);
                 // The confirm modal is closed before the command is sent.
                 Pk.Button(box, "Button_02_Green", $"Choose {def.Name}", 520f, 384f, 380f, 76f,
-                    () => { p.CloseModal(); p.Do(new Command { Kind = CommandKind.ResetJobSlot, A = slot, B = job }, $"Job slot {slot + 1}: {def.Name}  ·  for good"); }, fontMax: def.Name.Length > 10 ? 26 : 30);
+                    () => { p.CloseModal(); p.Do(new Command { Kind = CommandKind.ResetJobSlot, A = slot, B = job }, $"Job slot {slot + 1}: {def.Name}  ·  for good"); }, size: def.Name.Length > 10 ? 26 : 30);
             });
         }
 

@@ -236,7 +236,7 @@ public static class BuildingPopups {
         string errup = w.CanUpgrade(Pk.Me, cell);
         Pk.Button(box, "Button_02_Green", "Upgrade", 1260f, y + 12f, 240f, 70f, () => p.Do(
             new Command { Kind = CommandKind.Upgrade, A = cell }, $"{def.Name} going up to Lv.{next}"),
-            errup != null && !errup.StartsWith("all") && !errup.Contains("builder"), tooltip: errup);
+            errup != null && !errup.StartsWith("all") && !errup.Contains("builder"), tip: errup);
     }
 
     /// <summary>The guide box that explains a building: its picture, its level

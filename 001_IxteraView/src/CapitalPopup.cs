@@ -51,7 +51,7 @@ namespace Ixtera.View {
                 // leave every button selecting the value i has after the loop, which is 4.
                 int t = i;
                 Pk.Button(b, tab == i ? "Button_02_Orange" : "Button_02_Brown", tabs[i],
-                          40 + i * 176, 226, 168, X, () => { tab = t; p.Redraw(); }, fontSize: 24);
+                          40 + i * 176, 226, 168, X, () => { tab = t; p.Redraw(); }, size: 24);
             }
             // Shortcuts to the places the realm is run from.
             (string name, string key)[] shortcuts =
@@ -65,7 +65,7 @@ namespace Ixtera.View {
                 // starts at 1520 - 4×186 + 6 = 782, and each next one 186 further right.
                 Pk.Button(b, "Button_02_Yellow", shortcuts[i].name, 1520 - (4 - i) * 186 + 6, 226, 180, X,
                           () => Shortcut(p, key), disabled: gated,
-                          tip: gated ? "Research opens in the " + World.EraNames[2] : null, fontSize: 21);
+                          tip: gated ? "Research opens in the " + World.EraNames[2] : null, size: 21);
             }
             Pk.Piece(b, "BasicFrame_Rectangle_04_Border_Beige", PX, PY, PW, PH);       // the page the active tab fills
             // Any tab value other than 0, 1 or 2 falls through to the Buildings tab.
@@ -247,10 +247,10 @@ namespace Ixtera.View {
                 Pk.Text(box, $"<b>This can't be undone.</b>", 44, 380, 892, 36, 24, Pk.Red);
                 Pk.Text(box, "Their workers go back to the free villagers; a demolished farm, house, camp or quarry no longer counts in your limits.",
                     44, 418, 892, 60, 20, Pk.Soft, TextAlignmentOptions.TopLeft, wrap: true);
-                Pk.Button(box, "Button_02_Brown", "Cancel", 40, 490, 240, 72, p.CloseModal, fontSize: 28);
+                Pk.Button(box, "Button_02_Brown", "Cancel", 40, 490, 240, 72, p.CloseModal, size: 28);
                 // The modal is closed before Grow so the command's result is shown on the Capital
                 // window itself.
-                Pk.Button(box, "Button_02_Red", $"Upgrade and demolish them", 480, 490, 460, 72, () => { p.CloseModal(); Grow(p, World.CastleLevel); }, fontSize: 24);
+                Pk.Button(box, "Button_02_Red", $"Upgrade and demolish them", 480, 490, 460, 72, () => { p.CloseModal(); Grow(p, World.CastleLevel); }, size: 24);
             });
         }
 
@@ -351,7 +351,7 @@ namespace Ixtera.View {
                 Pk.Text(b, Pk.C(starShown ? "#2E8B2E" : "#C83A3A", starName + " " + (starShown ? "ready" : "not built")),
                         o + 24, 618, ow - 48, 34, 22);
                 Pk.Button(b, eraBad == null ? "Button_02_Green" : "Button_02_Gray", "Launch", o + ow - 260, 820, 230, 58,
-                          () => Advance(p), disabled: eraBad != null, tip: eraBad, fontSize: 24);
+                          () => Advance(p), disabled: eraBad != null, tip: eraBad, size: 24);
             } else {
                 Pk.Text(b, "On to the " + World.EraNames[era + 1], o + 20, 576, ow - 40, 34, 24, Pk.Orange);
                 var reqs = new List<(string text, bool ok)> {
@@ -363,7 +363,7 @@ namespace Ixtera.View {
                     Pk.Text(b, "<b>" + Pk.C(reqs[i].ok ? "#2E8B2E" : "#C83A3A", reqs[i].ok ? "done" : "not yet") + "</b>   " + reqs[i].text, o + 24, 618 + i * 40, ow - 48, 34, 22);
                 Pk.Text(b, "A new era opens new buildings, jobs and resources for the whole realm.", o + 24, 780, ow - 48, 30, 19, Pk.Soft);
                 Pk.Button(b, eraBad == null ? "Button_02_Green" : "Button_02_Gray", "Move on", o + ow - 260, 820, 230, 58,
-                          () => Advance(p), disabled: eraBad != null, tip: eraBad, fontSize: 24);
+                          () => Advance(p), disabled: eraBad != null, tip: eraBad, size: 24);
             }
         }
 

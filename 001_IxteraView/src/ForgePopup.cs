@@ -1268,7 +1268,7 @@ namespace Ixtera.View
                             TextAlignmentOptions.TopLeft, true);
                     Pk.Button(box, "Button_02_Brown", "Cancel",
                               40f, 384f, 260f, 76f, () => Pick(p, slot),
-                              fontSize: 30f);
+                              size: 30f);
                     Pk.Button(box, "Button_02_Green",
                               name.Length > 16 ? "Unlock" : "Unlock " + name, 520f, 384f, 400f, 76f,
                         delegate
@@ -1290,7 +1290,7 @@ namespace Ixtera.View
                                     ExInfo(p, slot);
                             }
                         },
-                        fontSize: name.Length > 10 ? 24f : 30f);
+                        size: name.Length > 10 ? 24f : 30f);
                 });
         }
 
@@ -1358,7 +1358,7 @@ namespace Ixtera.View
                     });
                 }
                 Pk.Button(box, "Button_02_Brown", "Cancel",
-                          none ? 400f : 40f, 504f, 300f, 76f, p.CloseModal, fontSize: 30f);
+                          none ? 400f : 40f, 504f, 300f, 76f, p.CloseModal, size: 30f);
                 if (!none)
                 {
                     // the choice only counts once confirmed
@@ -1370,7 +1370,7 @@ namespace Ixtera.View
                                      + (pick == Emerald ? "an" : "a") + " "
                                      + Items.GemNames[pick], false);
                                  p.Set("gem", pick);
-                             }, pick == NoGem, "Tap Diamond or Emerald first", fontSize: 30f);
+                             }, pick == NoGem, "Tap Diamond or Emerald first", size: 30f);
                 }
             });
         }
@@ -1396,7 +1396,7 @@ namespace Ixtera.View
                 int tab = t;
                 UiButton tb = Pk.Button(box, tab == cur ? "Button_02_Orange" : "Button_02_Brown",
                           labels[tab], 40 + t * 300, 60f, 280f, 60f,
-                          () => p.Set(key, tab), fontSize: 26f);
+                          () => p.Set(key, tab), size: 26f);
                 // The open tab's button is disabled, so tapping it again cannot reset state.
                 if (tab == cur)
                     tb.Interactable = false;

@@ -313,7 +313,7 @@ namespace Ixtera.View {
       }
     }
 
-    internal static string Describe(HeroKit.Skill s, int rank) {
+    internal static string Describe(HeroKit.Skill s, int rank = 1) {
       // P reads tenths of a percent, so 125 becomes "12.5%". Sec reads milliseconds, so 2500
       // becomes "2.5 s".
       string P(int v) => (v / 10f).ToString("0.#") + "%";

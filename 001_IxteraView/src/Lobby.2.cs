@@ -468,9 +468,9 @@ namespace Ixtera.View
             var buttons = Ui.Rect(into, "Collection buttons");
             Ui.HStack(buttons, 14f, align: TextAnchor.MiddleCenter);
             Ui.Size(buttons, h: 84f);
-            Gui.Button(buttons, "Portraits", ButtonStyle.Primary, () => ShowPortraits(0), h: 80f, w: 230f);
-            Gui.Button(buttons, "Weapons", ButtonStyle.Primary, () => ShowWeapons(0), h: 80f, w: 230f);
-            Gui.Button(buttons, "Muster", ButtonStyle.Gold, ShowMuster, h: 80f, w: 200f);
+            Gui.Button(buttons, "Portraits", ButtonStyle.Primary, () => ShowPortraits(0), height: 80f, width: 230f);
+            Gui.Button(buttons, "Weapons", ButtonStyle.Primary, () => ShowWeapons(0), height: 80f, width: 230f);
+            Gui.Button(buttons, "Muster", ButtonStyle.Gold, ShowMuster, height: 80f, width: 200f);
         }
 
         /// <summary>The frame a weapon's icon sits in at each rank.</summary>
@@ -545,9 +545,9 @@ namespace Ixtera.View
             // The uid is read now, so the back button returns to the profile this card was opened
             // from.
             int uid = owner.Uid;
-            Gui.Button(buttons, "Back to the profile", ButtonStyle.Secondary, () => ShowProfile(uid), h: 86f, w: 340f);
+            Gui.Button(buttons, "Back to the profile", ButtonStyle.Secondary, () => ShowProfile(uid), height: 86f, width: 340f);
             // Only the owner is offered the manage button that leads to the redraw page.
-            if (mine) Gui.Button(buttons, manage, ButtonStyle.Primary, open, h: 86f, w: 340f);
+            if (mine) Gui.Button(buttons, manage, ButtonStyle.Primary, open, height: 86f, width: 340f);
         }
 
         static string NameWithLevel(string name, int level) =>

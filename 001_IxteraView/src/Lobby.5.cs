@@ -289,7 +289,7 @@ namespace Ixtera.View
                 Gui.TopLeft(heading.rectTransform, 0, 0, 660, 44);
                 var search = Ui.Rect(drawerBody, "Search"); Gui.TopLeft(search, 0, 52, 660, 84);
                 Ui.HStack(search, 12, alignment: TextAnchor.MiddleLeft);
-                uidField = Gui.Field(search, "UID (7 digits)", kind: 9, numeric: false);
+                uidField = Gui.Field(search, "UID (7 digits)");
                 uidField.onSubmit.AddListener(_ => Search());
                 uidField.contentType = InputField.ContentType.IntegerNumber;
                 Ui.Size(uidField, 440, 78, -1);

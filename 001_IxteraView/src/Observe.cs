@@ -61,7 +61,7 @@ namespace Ixtera.View
         /// Takes one frame per entry of at, each at that many unscaled seconds from the start, then
         /// quits. Times should rise: an earlier one than the last fires at once.
         /// </summary>
-        public static IEnumerator Shoot(string name, float[] at)
+        public static IEnumerator Shoot(string name, params float[] at)
         {
             float start = Time.unscaledTime;
             for (int k = 0; k < at.Length; k++)

@@ -19,7 +19,7 @@ namespace Ixtera.View
         /// <summary>Dress a hero obeying the wardrobe. (hero, its outfit, the outfit
         /// library, the weapon catalog, its four skin materials — look n is skins[n]).</summary>
         public static void Apply(GameObject hero, HeroOutfit o, OutfitLibrary lib,
-            PropLibrary catalog, Material[] skins)
+            PropLibrary catalog, Material[] skins = null)
         {
             if (hero == null || o == null || lib == null) return;
             // An offscreen hero keeps animating, so skinned wear meshes keep tracking the body.

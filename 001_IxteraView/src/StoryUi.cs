@@ -162,7 +162,7 @@ namespace Ixtera.View
             r.sizeDelta = new Vector2(Mathf.Max(0, x1 - x0), Mathf.Max(0, y1 - y0));
         }
 
-        public void Say(string speaker, Texture portrait, string text, Action next)
+        public void Say(string speaker, Texture portrait, string text, Action next = null)
         {
             HideDialog();
             // A battle's dialog rides at the bottom; elsewhere it hangs from the top.

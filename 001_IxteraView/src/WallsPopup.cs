@@ -108,7 +108,7 @@ namespace Ixtera.View
             // ---- head ----
             Pk.Img(box, "gen:shield", 44, 22, 96, 96);
             Pk.Text(box, built ? $"Lv.{ring.Level}" : "Not built", 160, 24, 200, 64, built ? 46 : 34,
-                    Pk.Blue, TextAlignmentOptions.Left, print: built);
+                    Pk.Blue, TextAlignmentOptions.Left, bold: built);
             // the walls' rules, what every level costs and what it does, at hand
             Pk.IconButton(box, "Button_01_Blue", "info", 340, 28, 56, 56, () => Guide(p, L), "Walls guide: every level");
             var stock = Gui.TopLeft(Ui.Rect(box, "Have"), 1040, 30, 340, 56);
@@ -167,7 +167,7 @@ namespace Ixtera.View
             Pk.Button(box, "Button_Minus", "", rx + 120, 288, 48, 48, () => { ClearOuts(p); p.Set("rad", Mathf.Max(1, rad - 1)); },
                       rad <= 1, "The smallest ring is radius 1");
             Pk.Text(box, rad.ToString(), rx + 172, 284, 60, 56, 36,
-                    plan.Why != null && plan.Why.Contains("isn't yours") ? Pk.Red : Pk.Blue, TextAlignmentOptions.Center, print: true);
+                    plan.Why != null && plan.Why.Contains("isn't yours") ? Pk.Red : Pk.Blue, TextAlignmentOptions.Center, bold: true);
             Pk.Button(box, "Button_Plus", "", rx + 236, 288, 48, 48, () => { ClearOuts(p); p.Set("rad", Mathf.Min(6, rad + 1)); },
                       rad >= 6, "The widest ring is radius 6");
             int foreign = 0;

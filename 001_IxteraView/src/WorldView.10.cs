@@ -363,7 +363,7 @@ namespace Ixtera.View
                 {
                     string denied = WorldSession.Do(new Command { Kind = CommandKind.Research, A = id });
                     Say(denied == null ? "Your scholars begin " + World.TechOf(id).Name : "Can't yet: " + denied,
-                        denied == null ? UiTheme.Good : UiTheme.Bad, cue: "book");
+                        denied == null ? UiTheme.Good : UiTheme.Bad, icon: "book");
                     RefreshResearch();
                 });
                 // Staggers each card's slide-in by 0.06 s so the cards enter one after another.

@@ -336,7 +336,7 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1f);
             Shot("hero-chooser");
             yield return null; yield return null;
-            HeroCard.Close(deselect: true);
+            HeroCard.Close(true);
             // And with a few unlocks on the realm.
             army.Hero = HeroLoadout.Default(9001);
             // The unlocks stay added on the realm for the rest of the run.
@@ -347,7 +347,7 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1f);
             Shot("hero-chooser-plain");
             yield return null; yield return null;
-            HeroCard.Close(deselect: true);
+            HeroCard.Close(true);
             // Troop card and the exclusive-weapon card on one troop.
             army.Troops.Clear();
             for (int i = 0; i < 8; i++) army.Troops.Add(PawnTable.Get(3306, 1));

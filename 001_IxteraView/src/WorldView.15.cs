@@ -351,7 +351,7 @@ namespace Ixtera.View
             FindTarget(null);
         }
 
-        void FindTarget(WorldArmy army)
+        void FindTarget(WorldArmy army = null)
         {
             army = army ?? BestArmy();
             if (army == null) { Say("All your armies are busy. Your capital sends a new one soon.", UiTheme.Warn); return; }

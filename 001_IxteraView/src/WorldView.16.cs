@@ -250,7 +250,7 @@ namespace Ixtera.View
                 {
                     var err = world.Found(Me, c);
                     if (err != null) { Say(err, UiTheme.Warn); return; }
-                    Say("Your village is founded!", UiTheme.Good, art: "castle");
+                    Say("Your village is founded!", UiTheme.Good, icon: "castle");
                     // The sheet is rebuilt so the "found" button goes away and the owned-plot
                     // sections appear.
                     RebuildSheet();

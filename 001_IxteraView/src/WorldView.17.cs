@@ -237,7 +237,7 @@ namespace Ixtera.View
             // The legend fills whatever width the map leaves, with the same page margin on the
             // right as on the left.
             float legendW = 1640f - legendLeft - PageX;
-            Gui.TopLeft(Gui.Text(mapCard, "On the map", 34f, GuiPro.InkWarm, textAlign: TextAlignmentOptions.Left).rectTransform,
+            Gui.TopLeft(Gui.Text(mapCard, "On the map", 34f, GuiPro.InkWarm, align: TextAlignmentOptions.Left).rectTransform,
                 legendLeft, 116f, legendW, 44f);
             for (int i = 0; i < 11; i++)
             {
@@ -247,7 +247,7 @@ namespace Ixtera.View
                     legendLeft, 168 + i * 58, legendW, 52f);
                 var picture = MarkPicture(cell, (Mark)i, 42f);
                 Gui.TopLeft(picture.rectTransform, 16f, 5f, 42f, 42f);
-                var name = Gui.Text(cell, MarkNames[i], 24f, GuiPro.Ink, textAlign: TextAlignmentOptions.Left);
+                var name = Gui.Text(cell, MarkNames[i], 24f, GuiPro.Ink, align: TextAlignmentOptions.Left);
                 Gui.TopLeft(name.rectTransform, 74f, 10f, legendW - 150f, 44f);
                 name.enableAutoSizing = true; name.fontSizeMin = 16f; name.fontSizeMax = 24f;
                 mapLegendRows[i] = cell.gameObject.AddComponent<CanvasGroup>();
@@ -261,7 +261,7 @@ namespace Ixtera.View
                 Tween.SlideIn(cell, new Vector2(40f, 0f), 0.3f, 0.1f + i * 0.04f);
             }
             Gui.TopLeft(Gui.Text(mapCard, "Drag to look around, wheel or pinch to zoom, tap a place to go there. G or Esc closes.", 22f, GuiPro.InkSoft,
-                textAlign: TextAlignmentOptions.Left).rectTransform, legendLeft, 814f, legendW, 80f);
+                align: TextAlignmentOptions.Left).rectTransform, legendLeft, 814f, legendW, 80f);
             // Both timers are set to zero so the first refresh draws the picture and the markers
             // straight away.
             mapTexAt = mapMarksAt = 0f;
@@ -452,7 +452,7 @@ namespace Ixtera.View
                 Gui.TopLeft(dot.rectTransform, MapPoint(cell).x * mapSize.x - 12f, MapPoint(cell).y * mapSize.y - 12f, 24f, 24f);
                 if (label != null)
                 {
-                    var tag = Gui.Text(dot.transform, label, 16f, GuiPro.Ink, textAlign: TextAlignmentOptions.Left);
+                    var tag = Gui.Text(dot.transform, label, 16f, GuiPro.Ink, align: TextAlignmentOptions.Left);
                     Gui.TopLeft(tag.rectTransform, 22f, -10f, mapSize.x, 24f);
                 }
                 counts[(int)kind]++;

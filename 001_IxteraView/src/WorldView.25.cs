@@ -21,10 +21,11 @@ namespace Ixtera.View {
             foreach (var c in near)
                 if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 2)
                     world.Grant(Me, c);
-            Place(6);
-            Place(28);
-            Place(30);
-            Place(31);
+            var stores = new eu { r = r, near = near };
+            PlaceFree(6, ref stores);
+            PlaceFree(28, ref stores);
+            PlaceFree(30, ref stores);
+            PlaceFree(31, ref stores);
 
             // the capital's own troop, for the captain and gear tests below
             var home = world.Armies.Find(a => a.Owner == Me);

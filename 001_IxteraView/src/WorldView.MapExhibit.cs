@@ -66,7 +66,7 @@ namespace Ixtera.View
             figure.rectTransform.pivot = new Vector2(0.5f, 0f); // its feet on the spot
             figure.rectTransform.anchoredPosition = Vector2.zero;
             figure.rectTransform.sizeDelta = new Vector2(pin, pin);
-            var caption = Gui.Text(mapMarks, "You", 22f / mapZoom, gold, TextAlignmentOptions.Bottom, white: true);
+            var caption = Gui.Text(mapMarks, "You", 22f / mapZoom, gold, TextAlignmentOptions.Bottom, outline: true);
             caption.rectTransform.anchorMin = caption.rectTransform.anchorMax = foot;
             caption.rectTransform.pivot = new Vector2(0.5f, 0f);
             // The caption is raised by the figure's height, so it sits above the figure's head.
