@@ -83,5 +83,8 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
+        public static Rect safeArea => new Rect(0, 0, width, height);
+        // No window to switch: the choice is kept, as a player would report it.
+        public static bool fullScreen { get; set; }
     }
 }
