@@ -388,9 +388,9 @@ namespace Ixtera.View
         Vector3 FighterPoint(Fighter f)
         {
             Vector3 o = CellPos(f.Cell);
-            // The position is only interpolated during an attack with a positive duration, which
+            // The position is only interpolated during a move with a positive duration, which
             // also avoids dividing by zero.
-            if (f.Act == Act.Attack && f.ActEndMs > f.ActStartMs)
+            if (f.Act == Act.Moving && f.ActEndMs > f.ActStartMs)
                 o = Vector3.Lerp(CellPos(f.FromCell), CellPos(f.Cell), Mathf.Clamp01((float)(battle.TimeMs - f.ActStartMs) / (f.ActEndMs - f.ActStartMs)));
             float head = f.IsDoor ? (wallBattle ? wallTop + 0.6f : 2.1f) :
                 f.OnWall ? wallTop + 0.9f :
@@ -422,6 +422,19 @@ namespace Ixtera.View
                     var c = atk ? new Color(1f, 0.4f, 0.3f, 0.95f) : new Color(0.35f, 0.6f, 1f, 0.95f);
                     if (i >= 0) Outline(lb, i, c, 0.03f, new Color(c.r, c.g, c.b, 0.25f));
                 }
+        }
+
+        /// <summary> A run named on the command line that plays in this scene alone, with no
+        /// world part before it, comes straight here from the first scene; Awake picks it. </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void FromArgs()
+        {
+            var all = Environment.GetCommandLineArgs();
+            int observe = Array.IndexOf(all, "-observebattle");
+            bool alone = FxTest || (observe >= 0 && observe + 1 < all.Length) || Array.IndexOf(all, "-siegetest") >= 0
+                || Array.IndexOf(all, "-skintest") >= 0 || Array.IndexOf(all, "-ruintest") >= 0;
+            if (alone && SceneManager.GetActiveScene().name != "Battle")
+                SceneManager.LoadScene("Battle");
         }
 
         void Awake()

@@ -362,8 +362,20 @@ public sealed partial class World
     /// <summary>An Altar job's seconds.</summary>
     public static int TrainSeconds(int level) => 30 * level;
     /// <summary>An Altar job's seconds at the Drill Ground, for this realm: less its level's discount, then the drill policy's.</summary>
-    public int HeroTrainSeconds(int player, int level) =>
-        Math.Max(1, TrainSeconds(level) * (100 - DrillDiscount(DrillLevel(player))) / 100 * (100 - PolicyValue(player, Policies.Perseverance)) / 100);
+    public int HeroTrainSeconds(int player, int level) => DrillSeconds(player, TrainSeconds(level));
+    /// <summary>A unit's level at the Drill Ground, by the level it reaches: the level's exercise points at a food and DrillSecondsPerXp each, and Books from level 4 (1 to level 4, 2 to 5...).</summary>
+    public static int[] TrainLevelCost(int level) { var c = Res.Of(LevelPoints(level)); c[Res.Books] = Math.Max(0, level - 3); return c; }
+    public int TrainLevelSeconds(int player, int level) => DrillSeconds(player, LevelPoints(level) * DrillSecondsPerXp);
+    static int LevelPoints(int level) { level = Math.Max(1, Math.Min(Jobs.MaxLevel, level)); return Jobs.XpTo[level] - Jobs.XpTo[level - 1]; }
+    /// <summary>Drill seconds for this realm: less its Drill Ground's discount, then the drill policy's.</summary>
+    int DrillSeconds(int player, int seconds) =>
+        Math.Max(1, seconds * (100 - DrillDiscount(DrillLevel(player))) / 100 * (100 - PolicyValue(player, Policies.Perseverance)) / 100);
+    /// <summary>How many orders the Drill Ground's queue holds.</summary>
+    public int DrillQueueMax(int player) => WorkQueueMax + PolicyValue(player, Policies.TalentsGathering);
+    /// <summary>Where a unit's order (unit -1: the hero's) stands in the Drill Ground's queue, or -1.</summary>
+    public int DrillOrderOf(int player, int armyId, int unit) => RealmOf(player)?.DrillQueue.FindIndex(o => o.Army == armyId && o.Unit == unit) ?? -1;
+    /// <summary>Whether a troop has any order in the Drill Ground's queue: it stays home.</summary>
+    public bool InDrill(int player, int armyId) => RealmOf(player)?.DrillQueue.Exists(o => o.Army == armyId) ?? false;
     /// <summary>Why a troop's hero can't be queued to train a level, or null when it can.</summary>
     public string? CanTrainHero(int player, WorldArmy? a)
     {
@@ -375,9 +387,28 @@ public sealed partial class World
         int lv = HeroKit.LevelFor(a.Hero.Xp);
         if (lv >= HeroKit.MaxLevel) return $"already the top level ({HeroKit.MaxLevel})";
         foreach (var o in r.DrillQueue) if (o.Army == a.Id && o.Unit < 0) return "the hero is in the queue already";
-        int room = WorkQueueMax + PolicyValue(player, Policies.TalentsGathering);
+        int room = DrillQueueMax(player);
         if (r.DrillQueue.Count >= room) return $"the Drill Ground's queue is full ({room})";
         return Afford(r, TrainCost(lv));
+    }
+    /// <summary>Why a troop's unit can't be queued to train a level, or null when it can: a level-0 basic takes the job given, at level 1.</summary>
+    public string? CanTrain(int player, WorldArmy? a, int unit, int job)
+    {
+        var r = RealmOf(player);
+        if (r == null || a == null || a.Owner != player) return "not your troop";
+        if (DrillLevel(player) == 0) return "build a Drill Ground first";
+        if (!AtHome(a)) return "units train at home";
+        if (unit < 0 || unit >= a.Troops.Count) return "no such unit";
+        if (DrillOrderOf(player, a.Id, unit) >= 0) return "it is in the queue already";
+        PawnDef u = a.Troops[unit];
+        if (!Jobs.NewScale(u.Id) || u.Type == 8) return "it can't train";
+        bool basic = u.Level == 0 && Jobs.IsBasic(u.Id);
+        if (basic && job == 0) return "choose its job";
+        if (basic && !r.Unlocked.Contains(job)) return "pick that job in a Barracks job slot first";
+        if (basic && !TakesJob(u, job)) return "only a " + PawnTable.Get(Jobs.BasicOf(job), 1)?.Name + " can become a " + PawnTable.Get(job, 1)?.Name;
+        if (!basic && u.Level >= MaxUnitLevel(player)) return $"level {MaxUnitLevel(player)} is the most: raise the Drill Ground";
+        if (r.DrillQueue.Count >= DrillQueueMax(player)) return $"the Drill Ground's queue is full ({DrillQueueMax(player)})";
+        return Afford(r, TrainLevelCost(basic ? 1 : u.Level + 1));
     }
     /// <summary>Why the Altar can't do anything just now, or null when it can.</summary>
     string? AltarWhy(int player) => AltarLevel(player) > 0 ? null : "build an Altar of Heroes first";
@@ -407,6 +438,26 @@ public sealed partial class World
         // ahead of them.
         if (r!.DrillQueue.Count == 0) r.DrillReadyMs = TimeMs + HeroTrainSeconds(player, lv) * 1000;
         r.DrillQueue.Add(new DrillOrder { Army = a.Id, Unit = -1, Kind = a.Hero.HeroId, Level = lv, Paid = cost });
+        return null;
+    }
+    /// <summary>The Drill Ground's queue: the order at its head, once its time is up, takes its troop's hero to the level after the one it was queued at; the next order then starts its time.</summary>
+    void TickDrill(int player, Realm r)
+    {
+        if (r.DrillQueue.Count == 0 || TimeMs < r.DrillReadyMs) return;
+        var o = r.DrillQueue[0];
+        r.DrillQueue.RemoveAt(0);
+        var a = ArmyOf(player, o.Army);
+        if (o.Unit < 0 && a?.Hero != null) a.Hero.Xp = Math.Max(a.Hero.Xp, HeroKit.LevelXp[Math.Min(HeroKit.MaxLevel, o.Level + 1)]);
+        if (r.DrillQueue.Count > 0) r.DrillReadyMs = TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000;
+    }
+    /// <summary>Calls off a Drill Ground order: what it paid comes back, and an order moving to the head starts its time.</summary>
+    public string? CancelDrill(int player, int index)
+    {
+        var r = RealmOf(player);
+        if (r == null || index < 0 || index >= r.DrillQueue.Count) return "no such order";
+        Refund(r, r.DrillQueue[index].Paid);
+        r.DrillQueue.RemoveAt(index);
+        if (index == 0) r.DrillReadyMs = r.DrillQueue.Count > 0 ? TimeMs + HeroTrainSeconds(player, r.DrillQueue[0].Level) * 1000 : 0;
         return null;
     }
     /// <summary>Puts a risen hero with the largest idle troop at the capital, else in a new troop. False when there is no capital or no room for another troop.</summary>
@@ -461,6 +512,43 @@ public sealed partial class World
             int more = Rand(2) == 0 ? 3101 : 3201;
             for (int i = 0; i < 2; i++) a.Troops.Add(PawnTable.Get(more, 0));
         }
+    }
+    /// <summary>Seats every player still without a capital as a world begins: on good ground from near to far steps from the centre and at least apart steps from every capital, each with the starting troop.</summary>
+    public void Seat(int near, int apart, int far)
+    {
+        foreach (var p in Players)
+        {
+            if (p.Capital >= 0 || IsWild(p.Id)) continue;
+            var sites = new List<int>();
+            for (int c = 0; c < Map.Count; c++)
+            {
+                int d = Map.Distance(c, Centre);
+                if (d < near || d > far || !GoodSeat(c)) continue;
+                bool clear = true;
+                foreach (var q in Players) if (q.Capital >= 0 && Map.Distance(q.Capital, c) < apart) { clear = false; break; }
+                if (clear) sites.Add(c);
+            }
+            if (sites.Count == 0) continue;
+            PlaceCapital(p, sites[Rand(sites.Count)]);
+            StartTroop(p);
+        }
+    }
+    /// <summary>A commander joins the world (a new one takes the next seat): named, with the hero their soldiers follow and their banner, on fresh land with the starting troop.</summary>
+    public string? JoinWorld(int player, string name, int hero, int banner)
+    {
+        if (player == Players.Count) AddPlayer(string.IsNullOrEmpty(name) ? "Commander" : name, false);
+        if (player < 0 || player >= Players.Count) return "no such player";
+        var p = Players[player];
+        if (p.Capital >= 0) return "your village already stands";
+        if (!string.IsNullOrEmpty(name)) p.Name = name;
+        if (Heroes.Get(hero) != null) p.Hero = hero;
+        p.Banner = banner;
+        int cell = FreshSite(-1);
+        if (cell < 0) return "no free land to start on";
+        PlaceCapital(p, cell);
+        StartTroop(p);
+        ScheduleThreat(p.Id, TimeMs + ThreatFirstMs);
+        return null;
     }
     /// <summary>Starts one player over on fresh land: their land, buildings, troops, walls, policies, scouts, trade orders and deliveries go, and a new capital is placed. Refused while they fight or are attacked.</summary>
     public string? RestartPlayer(int player, int hero)
