@@ -37,7 +37,7 @@ namespace Ixtera.View
             offset = UnityEngine.Random.value * 5f;
         }
 
-        public enum Pose { Idle, Walk, Attack }
+        public enum Pose { Idle, Walk, Attack, Marching = Walk, Attacking = Attack }
 
         // phase is 0..1 through an attack
         public void Show(Pose pose, float phase = 0)

@@ -1,6 +1,7 @@
 using System;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Ixtera.View
@@ -272,6 +273,53 @@ namespace Ixtera.View
             // second.
             if (ub.Whole == null) ub.Whole = root.gameObject.AddComponent<CanvasGroup>();
             return ub;
+        }
+    }
+    // Over a text box the pointer turns into the text cursor, and back when it
+    // leaves or the box goes.
+    public sealed class TextPointer : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    {
+        private static Texture2D beam;
+        private bool over;
+
+        public void OnPointerEnter(PointerEventData e)
+        {
+            over = true;
+            Cursor.SetCursor(Beam, new Vector2(8, 16), CursorMode.Auto);
+        }
+
+        public void OnPointerExit(PointerEventData e) { Leave(); }
+
+        private void OnDisable() { Leave(); }
+
+        private void Leave()
+        {
+            if (!over) return;
+            over = false;
+            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+        }
+
+        // An I-beam in the kit's ink with a light rim, so it shows on any plate;
+        // drawn once and kept.
+        private static Texture2D Beam
+        {
+            get
+            {
+                if (beam != null) return beam;
+                const int w = 16, h = 32;
+                beam = new Texture2D(w, h, TextureFormat.RGBA32, false);
+                var pixels = new Color32[w * h];
+                for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
+                {
+                    // The stem runs down the middle, with a bar across its top and foot.
+                    bool In(int grow) => Mathf.Abs(x - 7.5f) <= 1 + grow && y >= 3 - grow && y <= h - 4 + grow
+                        || Mathf.Abs(x - 7.5f) <= 5 + grow && (Mathf.Abs(y - 3) <= grow || Mathf.Abs(y - (h - 4)) <= grow);
+                    pixels[y * w + x] = In(0) ? (Color32)GuiPro.Ink : In(1) ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0);
+                }
+                beam.SetPixels32(pixels);
+                beam.Apply();
+                return beam;
+            }
         }
     }
 }

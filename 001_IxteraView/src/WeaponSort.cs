@@ -112,5 +112,14 @@ namespace Ixtera.View
             return byKind != null ? byKind[Kinds[kind].kind] : new List<string>();
         }
 
+        // The model step places after current, round the ends; from outside the list, the
+        // first one forward or the last one back.
+        public static string Cycle(List<string> list, string current, int step = 1)
+        {
+            if (list.Count == 0) return current;
+            int i = list.IndexOf(current);
+            if (i < 0) i = step > 0 ? -1 : 0;
+            return list[((i + step) % list.Count + list.Count) % list.Count];
+        }
     }
 }

@@ -326,5 +326,8 @@ namespace Ixtera.View
             Debug.Log("[Ixtera] land test: done");
             Application.Quit();
         }
+
+        /// <summary>A good a plot makes, as the land test logs it: "12 food".</summary>
+        private static string MakeText((int Good, int Amount) made) => made.Amount + " " + Res.Names[made.Good].ToLowerInvariant();
     }
 }

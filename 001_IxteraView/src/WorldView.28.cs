@@ -6,10 +6,11 @@ namespace Ixtera.View
 {
     public sealed partial class WorldView : MonoBehaviour
     {
-        private enum Mark { Home, Army, Battle, Special, Robbers, Pirates, Lair, Lord, Player, Hills, Water, Count }
+        private enum Mark { Home, Army, Battle, Special, Robbers, Pirates, Lair, Lord, Player, Hills, Water, Count,
+            Camp = Robbers, Outpost = Pirates, BotCity = Lord, City = Player }
         private enum Brush { Land, Special, Erase }
         private enum MarchSide { Mine, Enemy, Ally }
-        private enum SheetKind { None, Tile, Army, Armies, More, Realm, Weather, Building }
+        private enum SheetKind { None, Tile, Army, Armies, More, Realm, Weather, Building, Build = None }
         private enum FolkState { Walk, Work, Linger, Gone }
 
         private System.Collections.IEnumerator village()

@@ -523,6 +523,7 @@ namespace UnityEngine
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static void Quit() => Engine.RequestQuit();
+        public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.HasScene(levelName);
         // No browser here: the address is written out for whoever watches.
         public static void OpenURL(string url) => Console.Out.WriteLine("[OpenURL] " + url);
     }

@@ -87,4 +87,13 @@ namespace UnityEngine
         // No window to switch: the choice is kept, as a player would report it.
         public static bool fullScreen { get; set; }
     }
+
+    public enum CursorMode { Auto, ForceSoftware }
+
+    // No pointer is drawn: the cursor asked for is kept.
+    public static class Cursor
+    {
+        internal static Texture2D texture;
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) => Cursor.texture = texture;
+    }
 }

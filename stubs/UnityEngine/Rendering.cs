@@ -72,6 +72,8 @@ namespace UnityEngine
         }
         internal override void Cloned(Object original) => pixels = (Color[])pixels.Clone();
 
+        public bool isReadable => true;
+        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
