@@ -170,7 +170,7 @@ namespace Ixtera.View {
                 // past the strip.
                 float needW = Mathf.Min(520, need.preferredWidth + 12);
                 Gui.TopLeft(need.rectTransform, 66, 172, needW, 36);
-                Pk.Cost(b, w.CostOf(World.Hall, next), 66 + needW, 172, 36, 22, r, work: w.HallUpgradeMs(me, next));
+                Pk.Cost(b, w.CostOf(World.Hall, next), 66 + needW, 172, 36, 22, r, ms: w.HallUpgradeMs(me, next));
                 string bad = w.CanUpgrade(me, cap);
                 Pk.Button(b, "Button_02_Green", "Upgrade", 1260, 142, 240, 62, () => {
                     // At Lv.10 the capital becomes a castle over the six plots round it: ask

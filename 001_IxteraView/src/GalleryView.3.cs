@@ -378,7 +378,7 @@ namespace Ixtera.View {
 			Ui.Size(buttons, -1f, 64f, -1f);
 			EdButton(buttons, "Save", null, ButtonStyle.Gold, () => {
 				// A copy is stored so later edits to looking do not change the saved design.
-				LookStore.Put(looking.Copy());
+				LookStore.Save(looking.Copy());
 				lookDirty = false;
 				lookNote = "Saved.";
 				BuildLookPanels();

@@ -392,7 +392,7 @@ namespace Ixtera.View
                 OutfitSlot slot = OutfitLibrary.SlotOf(LookDresser.PartName(r.transform));
                 // Only head pieces, unslotted parts and look attachments are logged. Everything
                 // else worn is skipped.
-                if (slot != OutfitSlot.Head && slot != OutfitSlot.None && !r.transform.parent.name.StartsWith("Look attachment")) continue;
+                if (slot != OutfitSlot.Head && slot != OutfitSlot.Extra && !r.transform.parent.name.StartsWith("Look attachment")) continue;
                 Bounds world = r.bounds;
                 var local = new Bounds(head.InverseTransformPoint(world.center), Vector3.zero);
                 for (int j = 0; j < 8; j++)

@@ -168,7 +168,7 @@ namespace Ixtera.View
         // at a time) but it waits in a corner until it is answered.
         void ShowInvite((int uid, string name) invite)
         {
-            inviteCard = Gui.Card(root, 620, "Popup_Box_02_DecoLine_Basic", kind: 40, pad: 32);
+            inviteCard = Gui.Card(root, 620, "Popup_Box_02_DecoLine_Basic", 40, 32);
             Ui.At(inviteCard, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-30, -150), new Vector2(620, 0));
             Ui.Size(Gui.Text(inviteCard, "Party invitation", 34, GuiPro.Ink, TextAlignmentOptions.Center), -1, 46, -1);
             Ui.Size(Gui.Text(inviteCard, invite.name + " asks you into their party. You will go into their match servers with them, as one team.",

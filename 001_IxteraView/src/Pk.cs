@@ -117,7 +117,7 @@ namespace Ixtera.View
             img.sprite = d != null ? UnitShot.Of(d) : null;
             // The troop icon is only a fallback when the unit has no portrait and the Pro sprite
             // set is loaded.
-            if (img.sprite == null && d != null && Gui.Pro != null) img.sprite = Gui.Pro.Sprite(WorldView.TroopIconOf(d.Type));
+            if (img.sprite == null && d != null && Gui.Pro != null) img.sprite = Gui.Pro.Sprite(WorldView.TroopIcon(d.Type));
             img.enabled = img.sprite != null;
             Gui.TopLeft(go, x, y, w, h);
             if (shadow) img.color = new Color(0.15f, 0.15f, 0.2f, 0.55f);

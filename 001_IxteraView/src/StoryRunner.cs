@@ -980,7 +980,7 @@ namespace Ixtera.View
                             if (why == "ok" || !why.Contains("castle")) break;
                         }
                         var h = w.RealmOf(Me);
-                        why += $"; hall {h.HallLevel}, era {h.Era}, storage {w.StorageOf(h)}, stone {h.Amount(Good.Stone)}, gold {h.Amount(Good.Gold)}, iron {h.Amount(Good.Iron)}";
+                        why += $"; hall {h.HallLevel}, era {h.Era}, storage {w.StorageOf(h)}, stone {h.Amount(Res.Stone)}, gold {h.Amount(Res.Gold)}, iron {h.Amount(Res.Iron)}";
                     }
                     Debug.Log($"[Ixtera] campaign test stuck at {chapterNo}.{index} ({s.until}) {why}");
                     break;

@@ -334,7 +334,7 @@ namespace Ixtera.View
             if (StoryGoal != null && StoryRunner.ShowMe()) return;   // the story chapter shows the way itself
             // Stage 1 searches for free farmland, stage 2 for any free plot (0 means any type),
             // and the other stages use -1, which skips the search and hunts for an army target.
-            int want = goalStage == 1 ? (int)TileType.Farmland
+            int want = goalStage == 1 ? Terrain.Farmland
                      : goalStage == 2 ? 0 : -1;
             if (goalStage == 4) { OpenSheet(SheetKind.Realm); return; }
             if (want < 0 || world.Buildings == null) { FindTarget(null); return; }
@@ -346,7 +346,7 @@ namespace Ixtera.View
                     && (want == 0 || map.Type[index] == want))
                 { rig.focus = Pos(index); OpenTile(index); return; }
 
-            Say(want == (int)TileType.Farmland ? "You hold no free farmland yet: take a farmland plot first."
+            Say(want == Terrain.Farmland ? "You hold no free farmland yet: take a farmland plot first."
                                                : "No free plot of yours: take more land.", UiTheme.Warn);
             FindTarget(null);
         }
@@ -594,11 +594,11 @@ namespace Ixtera.View
         {
             switch (type)
             {
-                case (int)TileType.Mountain:
-                case (int)TileType.Hill: return "mountain";
-                case (int)TileType.Forest: return "tree";
-                case (int)TileType.Quarry: return "stone";
-                case (int)TileType.Farmland: return "farm";
+                case Terrain.Mountain:
+                case Terrain.Hills: return "mountain";
+                case Terrain.Forest: return "tree";
+                case Terrain.Stone: return "stone";
+                case Terrain.Farmland: return "farm";
                 default: return "flag";
             }
         }
@@ -608,14 +608,14 @@ namespace Ixtera.View
         {
             switch (d.Type)
             {
-                case UnitType.Raider: return "axe";
-                case UnitType.Sworn: return "shield";
-                case UnitType.Archer: return "bow";
-                case UnitType.Faith: return "staff";
-                case UnitType.Ram: return "catapult";
-                case UnitType.Tames: return "beast";
-                case UnitType.Scout: return "helmet";
-                case UnitType.Ape: return "enemy";
+                case PawnType.Pikeman: return "axe";
+                case PawnType.Peltast: return "shield";
+                case PawnType.Archer: return "bow";
+                case PawnType.Sowar: return "staff";
+                case PawnType.Machine: return "catapult";
+                case PawnType.Beast: return "beast";
+                case PawnType.Cateran: return "helmet";
+                case PawnType.Monster: return "enemy";
                 default: return "enemy";
             }
         }

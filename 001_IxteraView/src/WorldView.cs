@@ -437,7 +437,7 @@ namespace Ixtera.View
             string decrees = world.Decrees.Count == 0
                 ? "none yet"
                 : string.Join(",  ", world.Decrees.ConvertAll(id => Policies.Get(id)?.Name ?? id.ToString()));
-            string cadence = world.Mode != default(GameMode)
+            string cadence = world.Mode != MatchModes.Normal
                 ? "one at the start and each quarter of the match"
                 : "a new one each game day";
             Gui.TopLeft(Gui.Text(dutyBody, "<b>World Decrees</b> <size=22>(" + cadence
