@@ -83,11 +83,11 @@ namespace Ixtera.View
                 // Shows at most five reasons, because the frame is 230 tall and each row takes 36.
                 // Reasons past the fifth are dropped without notice.
                 if (n >= 5) break;
-                At(why, item.Reason, 18, 44 + n * 36, Left - 160, 32, 20, GuiPro.Ink, AlignmentOptions.Left);
+                At(why, item.Why, 18, 44 + n * 36, Left - 160, 32, 20, GuiPro.Ink, AlignmentOptions.Left);
                 // Positive amounts get an explicit plus sign. Zero shows with no sign and in
                 // green, because only negative amounts are coloured red.
-                At(why, $"<b>{(item.Amount > 0 ? "+" : "")}{item.Amount}</b>", Left - 140, 44 + n * 36, 120, 32, 20,
-                    item.Amount < 0 ? UiTheme.Hex("D04040") : UiTheme.Hex("2E9E52"), AlignmentOptions.Right);
+                At(why, $"<b>{(item.Rate > 0 ? "+" : "")}{item.Rate}</b>", Left - 140, 44 + n * 36, 120, 32, 20,
+                    item.Rate < 0 ? UiTheme.Hex("D04040") : UiTheme.Hex("2E9E52"), AlignmentOptions.Right);
                 n++;
             }
             // An empty reason list would otherwise leave the frame with just its heading.
@@ -147,12 +147,12 @@ namespace Ixtera.View
             {
                 ("Troops (12 units each)", armies, world.MaxArmiesOf(Me), World.TroopsByHall[next], "soldiers are recruited at the Barracks"),
                 ("Horses (stabled, ridden, ordered)", world.HorsesHeld(Me), world.HorseLimit(Me), World.TroopsByHall[next] * 6, "troops × 6"),
-                ("Houses", world.GroupCount(Me, 2), World.HouseCap(hall), World.HouseCap(next), (Conquered(2) > 0 ? $"+{Conquered(2)} conquered" : "")),
+                ("Houses", world.GroupCount(Me, 2), World.HouseCap(hall), World.HouseCap(next), (CountConquered(2) > 0 ? $"+{CountConquered(2)} conquered" : "")),
                 ("People (room in houses)", r.Population, r.Housing, -1, "build houses for more"),
                 ("Ruling family", World.Royals(hall), World.Royals(hall), World.Royals(next), "live in the Capital"),
-                ("Farms (with Livestock Farms, Barns)", world.GroupCount(Me, 3), World.FieldCap(hall), World.FieldCap(next), (Conquered(3) > 0 ? $"+{Conquered(3)} conquered" : "")),
-                ("Lumber camps (with Saw Mills)", world.GroupCount(Me, 4), World.FieldCap(hall), World.FieldCap(next), (Conquered(4) > 0 ? $"+{Conquered(4)} conquered" : "")),
-                ("Quarries (Stone, Iron, Steel Works)", world.GroupCount(Me, 5), World.FieldCap(hall), World.FieldCap(next), (Conquered(5) > 0 ? $"+{Conquered(5)} conquered" : "")),
+                ("Farms (with Livestock Farms, Barns)", world.GroupCount(Me, 3), World.FieldCap(hall), World.FieldCap(next), (CountConquered(3) > 0 ? $"+{CountConquered(3)} conquered" : "")),
+                ("Lumber camps (with Saw Mills)", world.GroupCount(Me, 4), World.FieldCap(hall), World.FieldCap(next), (CountConquered(4) > 0 ? $"+{CountConquered(4)} conquered" : "")),
+                ("Quarries (Stone, Iron, Steel Works)", world.GroupCount(Me, 5), World.FieldCap(hall), World.FieldCap(next), (CountConquered(5) > 0 ? $"+{CountConquered(5)} conquered" : "")),
                 ("Storage (each resource)", biggest, world.StorageOf(r), World.HallStorage[next] * unitStorage, "more is lost"),
                 ("Builders (upgrades at once)", world.BuildersAtWork(Me), world.Builders(Me), World.HallBuilders[next], ""),
             };
@@ -202,7 +202,7 @@ namespace Ixtera.View
             foreach (var kv in found) list.Add((kv.Key, kv.Value.First, kv.Value.Count, kv.Value.Lo, kv.Value.Hi, kv.Value.Upgrading));
             // Sorts by group first and then by type id, so cards of related kinds sit together in
             // a fixed order.
-            list.Sort((a, b) => Group(a.Item1) == Group(b.Item1) ? a.Item1.CompareTo(b.Item1) : Group(a.Item1).CompareTo(Group(b.Item1)));
+            list.Sort((a, b) => World.LimitGroup(a.Item1) == World.LimitGroup(b.Item1) ? a.Item1.CompareTo(b.Item1) : World.LimitGroup(a.Item1).CompareTo(World.LimitGroup(b.Item1)));
             return list;
         }
 

@@ -63,7 +63,7 @@ namespace Ixtera.View
             RectTransform fg = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * gap, 160f, gap, 84f);
             TextMeshProUGUI forgeT = Gui.SetText(fg, "Forge weapons");
             if (forgeT != null) { forgeT.enableAutoSizing = true; forgeT.fontSizeMin = 16f; forgeT.fontSizeMax = forgeT.fontSize; }
-            Enable(Gui.Pressable(fg, OpenForgeCard), world.CountOf(Me, Bq.Blacksmith) > 0, "build a Blacksmith first");
+            Enable(Gui.Pressable(fg, OpenForgeCard), world.CountOf(Me, World.Blacksmith) > 0, "build a Blacksmith first");
 
             // How many here ride, and how many could.
             int riding = 0, rides = 0;

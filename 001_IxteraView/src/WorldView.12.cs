@@ -94,7 +94,7 @@ namespace Ixtera.View
                     // figure shown is five times the gate's.
                     var next = ring.Level + 1;
                     var raise = Gui.Button(row, $"Raise to level {next} ({Price(world.RingCost(Me, ring.Edges.Count, next))})",
-                        ButtonStyle.Go, () => RingDo(new Command { Kind = CommandKind.Upgrade, A = (int)BuildingType.Wall }), 66, W);
+                        ButtonStyle.Go, () => RingDo(new Command { Kind = CommandKind.Upgrade, A = World.Walls }), 66, W);
                     // The raise button stays visible but is disabled until the ring's ReadyMs has
                     // passed.
                     if (world.TimeMs < ring.ReadyMs)
@@ -162,7 +162,7 @@ namespace Ixtera.View
                 }
             }
             var build = Gui.Button(ringBody, ring == null ? "Build the ring" : "Build this ring instead", ButtonStyle.Gold,
-                () => RingDo(new Command { Kind = CommandKind.WallRing, A = ringRadius, B = ringGateTurn, IDs = ringLeftOut.ToList() }), 96, W);
+                () => RingDo(new Command { Kind = CommandKind.WallRing, A = ringRadius, B = ringGateTurn, S = string.Join(",", ringLeftOut) }), 96, W);
             // The build button is pinned at y 790, below the notes, whatever height they took.
             Gui.TopLeft(build.transform.GetComponent<RectTransform>(), X, 790, W, 96);
             build.Interactable = missing == null;
@@ -299,7 +299,7 @@ namespace Ixtera.View
                 }
             }
             // A level 7 fort is put on the capital straight away, ready now.
-            world.Buildings[cap] = new Building { Type = BuildingType.Fort, Level = 7, ReadyMs = 0 };
+            world.Buildings[cap] = new Building { Type = World.Hall, Level = 7, ReadyMs = 0 };
             for (var i = 0; i < 20; i++)
             {
                 world.Tick();

@@ -35,7 +35,7 @@ namespace Ixtera.View
                 workCells.Clear();
                 Realm mine = world.RealmOf(Me);
                 for (int i = 0; i < map.Count; i++)
-                    if (world.Owner[i] == Me && world.Buildings[i].Type != BuildingType.None && !world.Ready(i)) workCells.Add(i);
+                    if (world.Owner[i] == Me && world.Buildings[i].Type != 0 && !world.Ready(i)) workCells.Add(i);
                 // A queued cell already counting down is added once; its chip shows the countdown,
                 // since that branch is checked before the queue.
                 if (mine != null) foreach (BuildJob j in mine.BuildQueue) if (!workCells.Contains(j.Cell)) workCells.Add(j.Cell);
@@ -66,7 +66,7 @@ namespace Ixtera.View
                 chip.anchoredPosition = new Vector2(sp.x * scale, sp.y * scale);
                 Building b = world.Buildings[cell];
                 BuildJob job = queue?.Find(j => j.Cell == cell);
-                if (b.Type != BuildingType.None && !world.Ready(cell))
+                if (b.Type != 0 && !world.Ready(cell))
                 {
                     // The remaining time is clamped at zero so a build past its ready time reads
                     // 0:00, not a negative count; whole seconds, so 59999 ms shows 0:59.

@@ -199,7 +199,7 @@ namespace Ixtera.View
                 windText.text = world.WeatherOn
                     ? $"{Compass(world.WindDir)} {world.WindSpeed * 60 / 1000f:0.0}/min" : "Calm";
                 windText.transform.parent.gameObject.SetActive(SeesWeather);
-                speedButton.SetLabel(WorldSession.Online ? "Live" : paused ? "||" : "x" + speed);
+                speedButton.SetLabel(WorldSession.Online ? "Live" : WorldSession.Paused ? "||" : "x" + WorldSession.Speed);
                 windowButton?.SetLabel(ScreenFit.Fullscreen ? "Window" : "Full screen");
                 UpdateGoal();
                 UpdateMarchesButton();
@@ -286,9 +286,9 @@ namespace Ixtera.View
                 Say("The shared world runs in real time, the same for everybody.", UiTheme.InkSoft);
                 return;
             }
-            if (paused) { paused = false; speed = 1f; return; }
+            if (WorldSession.Paused) { WorldSession.Paused = false; WorldSession.Speed = 1f; return; }
             // Offline speed steps 1, 4, 16, then back to 1. Leaving pause always resumes at 1.
-            speed = speed >= 16f ? 1f : speed * 4f;
+            WorldSession.Speed = WorldSession.Speed >= 16f ? 1f : WorldSession.Speed * 4f;
         }
 
         /// <summary>The goal ladder shown on the left; its last rung grows with the town.</summary>
@@ -396,6 +396,18 @@ namespace Ixtera.View
             rig.focus = Pos(best);
             rig.distance = Mathf.Min(rig.distance, 22f);
             OpenTile(best);
+        }
+
+        /// <summary>Home: your capital, else where your first troop stands, else the middle of the map.</summary>
+        int HomeCell
+        {
+            get
+            {
+                int cap = world.Players[Me].Capital;
+                if (cap >= 0) return cap;
+                WorldArmy first = world.Armies.Find(a => a.Owner == Me);
+                return first != null ? first.Cell : world.Centre;
+            }
         }
 
         WorldArmy BestArmy()
@@ -600,6 +612,24 @@ namespace Ixtera.View
                 case (int)TileType.Quarry: return "stone";
                 case (int)TileType.Farmland: return "farm";
                 default: return "flag";
+            }
+        }
+
+        /// <summary>The picture for a unit type, as the hero tray draws the classes.</summary>
+        public static string TroopIcon(int type)
+        {
+            switch (type)
+            {
+                case PawnType.Pikeman: return "Gear_Weapons_Axe_01";
+                case PawnType.Peltast: return "Gear_Shield_03_Blue";
+                case PawnType.Archer: return "Gear_Bow_01";
+                case PawnType.Sowar: return "Item_Book_02_Purple";
+                case PawnType.Machine: return "Gear_Weapons_Hammer_01";
+                case PawnType.Cateran: return "Gear_Weapons_Sickle_01";
+                case PawnType.Hero: return "Economy_Crown_01_Gold";
+                case PawnType.Beast:
+                case PawnType.Monster: return "UI_Play_Skull_01";
+                default: return "Gear_Helmet_04";
             }
         }
 

@@ -99,6 +99,17 @@ namespace Ixtera.View
             if (scout >= 0) Note($"Your scout gets there in {Mathf.Max(0, (player.Scouts[scout].Item2 - world.TimeMs) / 1000)} s.");
         }
 
+        /// <summary>What a wild camp is: its band and level, whom it holds, and when it raids.</summary>
+        private void CampLines(ThreatCamp camp)
+        {
+            Note($"A {camp.Place}: {camp.Band.Count} {camp.Name.ToLowerInvariant()}, level {camp.Level}"
+                + (camp.Captives > 0 ? $", holding {camp.Captives} captives" : ""), UiTheme.Enemy);
+            if (camp.Kind == ThreatCamp.Lair) { Note("Beat them for treasure."); return; }
+            var left = camp.NextRaidMs - world.TimeMs;
+            if (camp.Raid != null) Note("Its raiders are out.", UiTheme.Warn);
+            else if (left > 0) Note($"Its next raid in {left / 60000}:{left / 1000 % 60:00}.", UiTheme.Warn);
+        }
+
         /// <summary>The scout button: "Send scout" when nobody has been, "Scout again" once there is a report.</summary>
         private UiButton ScoutButton(Transform row, int c, bool again)
         {
@@ -147,7 +158,7 @@ namespace Ixtera.View
                 : Land.Name(map.Type[c]) + (map.Level[c] > 0 ? $"  Lv.{map.Level[c]}" : "");
             var building = world.Buildings != null && capital < 0 && !ruin && camp == null && owner >= 0 && SeesCell(c)
                 ? world.Buildings[c] : default(Building);
-            var structure = building.Type != BuildingType.None ? World.DefOf(building.Type) : null;
+            var structure = building.Type != 0 ? World.DefOf(building.Type) : null;
             // A structure's name takes over the title. Until the site is Ready it is marked
             // "(building)".
             if (structure != null) title = $"{structure.Name}  Lv.{building.Level}" + (world.Ready(c) ? "" : "  (building)");

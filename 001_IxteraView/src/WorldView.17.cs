@@ -29,7 +29,7 @@ namespace Ixtera.View
                 RebuildSheet();
             }, 104f);
             if (!WorldSession.Online)
-                SheetButton(row, paused ? "Resume" : "Pause", null, ButtonStyle.Secondary, () => { paused = !paused; RebuildSheet(); }, 104f);
+                SheetButton(row, WorldSession.Paused ? "Resume" : "Pause", null, ButtonStyle.Secondary, () => { WorldSession.Paused = !WorldSession.Paused; RebuildSheet(); }, 104f);
             // The editor buttons show to an admin, or inside the editor, and only in a build
             // that carries the editor.
             bool editorAccess = (Profile.Current.admin || Profile.Current.localAdmin || Application.isEditor) && GameBuild.HasEditor;

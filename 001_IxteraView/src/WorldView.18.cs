@@ -63,6 +63,15 @@ namespace Ixtera.View
             fogFlushedAt = Time.unscaledTime;
         }
 
+        /// <summary>Whether you see a cell now: in your sight, or everything in the god view.</summary>
+        private bool SeesCell(int c) => WorldSession.GodView || world.Players[Me].Seeing[c] > 0;
+
+        /// <summary>Whether you have ever seen a cell.</summary>
+        private bool SeenCell(int c) => WorldSession.GodView || world.Players[Me].Seen[c] != 0;
+
+        /// <summary>A cell's fog: clear in sight (and all of it while painting), half lifted where seen before, dark elsewhere.</summary>
+        private byte FogValue(int c) => painting || SeesCell(c) ? (byte)255 : SeenCell(c) ? (byte)150 : (byte)0;
+
         private float Height(int c)
         {
             // A ramp cell's centre stands halfway up its ramp, a quarter above its base.
@@ -138,6 +147,27 @@ namespace Ixtera.View
             if (ramps == null || ramps[c] < 0)
                 return -1;
             return ramps[c];
+        }
+
+        /// <summary>The centre of a cell on the ground plane: columns Sqrt3 apart, rows 1.5 apart, odd rows
+        /// half a column further on.</summary>
+        public Vector3 Pos(int cell)
+        {
+            int col = cell % map.Width, row = cell / map.Width;
+            return new Vector3(Sqrt3 * (col + 0.5f * (row & 1)), 0f, 1.5f * row);
+        }
+
+        /// <summary>The cell whose hexagon holds a point on the ground, or -1 off the map.</summary>
+        private int CellAtPoint(Vector3 p)
+        {
+            // The point in axial coordinates, rounded in cube space: the axis that rounded
+            // furthest is rebuilt from the other two, so q + r + s stays 0.
+            float q = Sqrt3 / 3f * p.x - p.z / 3f, r = 2f / 3f * p.z, s = -q - r;
+            int rq = Mathf.RoundToInt(q), rr = Mathf.RoundToInt(r), rs = Mathf.RoundToInt(s);
+            float dq = Mathf.Abs(rq - q), dr = Mathf.Abs(rr - r), ds = Mathf.Abs(rs - s);
+            if (dq > dr && dq > ds) rq = -rr - rs;
+            else if (dr > ds) rr = -rq - rs;
+            return map.IndexOf(new Hex(rq, rr));
         }
 
         /// <summary>The cell across edge <paramref name="e"/> of this one, or -1 off the map.</summary>
@@ -685,7 +715,7 @@ namespace Ixtera.View
                 // A neutral cell around a big centre that a Viking camp holds is drawn as the edge of
                 // its lair.
                 int centre = owner < 0 ? world.BigCentre(c) : -1;
-                if (centre >= 0 && centre != c && world.CampAt(centre) is { Kind: ThreatKind.VikingCamp })
+                if (centre >= 0 && centre != c && world.CampAt(centre) is { Kind: ThreatCamp.Lair })
                 { PlaceLairEdge(ch, c); continue; }
 
                 var ship = world.ShipAt(c);
@@ -701,7 +731,7 @@ namespace Ixtera.View
                         bool done = (World.DefOf(world.Buildings[c].Type)?.Great ?? false) && world.Ready(c);
                         float s = capital
                             ? (world.BigCastle(c) ? 1.7f : 0.8f)
-                            : done ? (world.Buildings[c].Type == BuildingType.Lighthouse ? 0.55f : 0.8f) : 0.475f;
+                            : done ? (world.Buildings[c].Type == World.GreatWork ? 0.55f : 0.8f) : 0.475f;
                         Place(ch.Big, model, Pos(c) + Vector3.up * Height(c),
                               30f + (Hash(c, 3u) % 6u) * 60f, s);
                         // The drawn height of the building is kept per cell for use elsewhere.
@@ -833,7 +863,7 @@ namespace Ixtera.View
                 Vector3 centre = onSurface(Pos(c));
                 lines.Fill(centre, 1f,
                     new Color(o.r, o.g, o.b, owner == Me || ally ? 0.5f : 0.68f), 1f, onSurface);
-                if (owner == Me && world.Zones != null && world.Zones[c] != Zone.None)
+                if (owner == Me && world.Zones != null && world.Zones[c] != World.ZoneNone)
                 {
                     Color z = ZoneColours[(int)world.Zones[c]];
                     for (int k = 0; k < 6; k++)

@@ -135,6 +135,21 @@ namespace Ixtera.View
             }
         }
 
+        /// <summary>Marks the chunks of a cell and of the cells round it (their borders and big buildings
+        /// reach across) for their props, their overlay, or both to be built again.</summary>
+        void Dirty(int cell, bool props = true, bool overlay = true)
+        {
+            for (int k = -1; k < 6; k++)
+            {
+                int c = k < 0 ? cell : map.Neighbor(cell, k);
+                if (c < 0) continue;
+                Chunk ch = chunks[c / map.Width / ChunkSize * chunksX + c % map.Width / ChunkSize];
+                if (ch == null) continue;
+                if (props) ch.PropsDirty = true;
+                if (overlay) ch.OverlayDirty = true;
+            }
+        }
+
         void Draw()
         {
             // Streaming and rebatching come first so that every draw below uses this frame's
@@ -255,7 +270,7 @@ namespace Ixtera.View
             foreach (var (look, kit, m, row) in raidersToDraw)
             {
                 worldCrowd.Add(look, m, row, Color.clear);
-                SoldierLooks.DrawHands(look, kit, m, row, catalog, null, DrawHandPiece);
+                SoldierLooks.DrawHands(look, kit, m, row, catalog, null, AddTintedProp);
             }
             raidersToDraw.Clear();
         }
@@ -282,7 +297,7 @@ namespace Ixtera.View
             raidersToDraw.Clear();
             // Positions are drawn 100 ms behind world time, plus the time built up since the last
             // tick, so movement eases between ticks.
-            float now = world.TimeMs - 100 + accMs;
+            float now = world.TimeMs - 100 + WorldSession.AccMs;
 
             foreach (WorldArmy a in world.Armies)
             {
@@ -319,9 +334,9 @@ namespace Ixtera.View
                         if (!o.Marching && o.Cell == a.Cell) seat++;
                     }
                     Building b = world.Buildings != null ? world.Buildings[a.Cell] : default;
-                    if (b.Type != BuildingId.None && !world.IsWild(a.Owner))
+                    if (b.Type != 0 && !world.IsWild(a.Owner))
                     {
-                        if (world.IsCapital(a.Cell) || b.Type == BuildingId.Hall || World.DefOf(b.Type).Great)
+                        if (world.IsCapital(a.Cell) || b.Type == World.Hall || World.DefOf(b.Type).Great)
                         {
                             // At a capital, hall or great building, only the first camped army
                             // plants a flag; the others draw nothing.

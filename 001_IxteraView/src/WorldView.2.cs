@@ -160,6 +160,36 @@ namespace Ixtera.View
                 rightBar.anchoredPosition = new Vector2(rightBar.anchoredPosition.x, newY);
         }
 
+        /// <summary>
+        /// The right bar: one square button for each building that keeps a queue, which opens
+        /// it, and in its place, until it is built, a grey one that points at where it can go.
+        /// </summary>
+        private void BuildRightBar(RectTransform root)
+        {
+            rightBar = Ui.At(Ui.Rect(root, "Right bar"), new Vector2(1, 0.5f), new Vector2(1, 0.5f),
+                new Vector2(-24, RightBarRestY), new Vector2(RightIcon, 0));
+            rightBar.pivot = new Vector2(1, 1);
+            Ui.VStack(rightBar, 12, 0, TextAnchor.UpperRight);
+            Ui.FitContent(rightBar, false, true);
+            foreach (var (kind, icon) in new[] { (6, "Gear_Helmet_04"), (29, "UI_ETC_Target_01"), (37, "Consumable_Potion_01_Red"),
+                                                 (28, "Item_Anvil_01_Dark"), (31, "Economy_Crown_01_Gold"), (30, "Item_Horseshoe_01_Silver") })
+            {
+                string word = World.DefOf(kind).Name;
+                var open = IconButton(rightBar, "Button_01_Blue", icon, word, () => ShowBuilding(kind));
+                var prog = IconButton(rightBar, "Button_02_Gray", icon, word, () => StoryBuildPlot(kind));
+                rightButtons.Add((open, prog, word, kind));
+            }
+            rightBar.gameObject.SetActive(false);
+        }
+
+        /// <summary>Your first building of a kind, by cell, or -1.</summary>
+        private int MyBuilding(int type)
+        {
+            foreach (int c in world.OwnedCells(Me))
+                if (world.Buildings[c].Type == type) return c;
+            return -1;
+        }
+
         private void RefreshRightBar()
         {
             if (rightBar == null) return;

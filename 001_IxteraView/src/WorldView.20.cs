@@ -92,7 +92,7 @@ namespace Ixtera.View {
                 // current step elapsed, with the clock taken 100 ms back and accMs added for time
                 // not yet stepped. The divisor is held at 1 or more, so a zero StepMs cannot
                 // divide by zero. Example: 300 ms into a 600 ms step gives t 0.5.
-                var t = a.Path.Count > 0 ? Mathf.Clamp01((world.TimeMs - 100 + accMs - a.StepStartMs) / Mathf.Max(1f, a.StepMs)) : 0f;
+                var t = a.Path.Count > 0 ? Mathf.Clamp01((world.TimeMs - 100 + WorldSession.AccMs - a.StepStartMs) / Mathf.Max(1f, a.StepMs)) : 0f;
                 // With an empty path the line starts at the army's own cell, and the loop below
                 // draws nothing.
                 var prev = a.Path.Count > 0 ? Vector3.Lerp(Pos(a.Cell), Pos(a.Path[0]), t) : Pos(a.Cell);
@@ -230,7 +230,7 @@ namespace Ixtera.View {
             }
             rig.focus = Pos(army.Cell);
             rig.distance = 18f;
-            speed = 1.0f;
+            WorldSession.Speed = 1.0f;
             yield return new WaitForSeconds(2.0f);
             ScreenCapture.CaptureScreenshot("shot-world-march.png");
             UnityEngine.Debug.Log($"[Ixtera] shot shot-world-march.png at {Time.realtimeSinceStartup:F1}s fps {fpsAvg:F0}");
@@ -295,13 +295,13 @@ namespace Ixtera.View {
             if (troops != null && plot >= 0 && world.Send(troops, plot) == null) {
                 rig.focus = Pos(plot);
                 rig.distance = 12f;
-                speed = 4f;
+                WorldSession.Speed = 4f;
                 // Waits at most 100 times 0.2 s, about 20 s of real time, at four times speed for
                 // the battle to open, then goes on whether or not it did.
                 for (var i = 0; i < 100 && world.BattleAt(plot) == null; i++) {
                     yield return new WaitForSeconds(0.2f);
                 }
-                speed = 1f;
+                WorldSession.Speed = 1f;
                 yield return new WaitForSeconds(0.5f);
                 selectedCell = plot;
                 yield return new WaitForSeconds(0.3f);
@@ -330,11 +330,11 @@ namespace Ixtera.View {
             rig.focus = Pos(rival.Capital);
             rig.distance = 12f;
             // Sped up until the battle at the capital starts.
-            speed = 4f;
+            WorldSession.Speed = 4f;
             for (var i = 0; i < 100 && world.BattleAt(rival.Capital) == null; i++) {
                 yield return new WaitForSeconds(0.2f);
             }
-            speed = 1f;
+            WorldSession.Speed = 1f;
             selectedCell = rival.Capital;
             yield return new WaitForSeconds(0.5f);
             ScreenCapture.CaptureScreenshot("shot-world-siege.png");
@@ -441,6 +441,28 @@ namespace Ixtera.View {
                     var sizes = "ABCDEFG";
                     ArmyPiece(rp, "horse_" + sizes[(int)(r % 7)], Matrix4x4.TRS(spot, Quaternion.Euler(0f, heading, 0f), Vector3.one * 0.3117693f));
                 }
+            }
+        }
+
+        // Where a trader is on the road now, out from its town or on the way back, and which
+        // way it faces.
+        Vector3 TraderAt(Transit t, out float yaw) {
+            var from = Pos(t.Leg == 0 ? t.FromCell : t.ToCell);
+            var to = Pos(t.Leg == 0 ? t.ToCell : t.FromCell);
+            var at = Vector3.Lerp(from, to, t.Progress);
+            at.y = Ground(at);
+            yaw = Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
+            return at;
+        }
+
+        // The merchants' carts on the roads you can see, in their owners' colours.
+        void DrawTraderCarts(RenderParams rp) {
+            foreach (var t in world.Transits) {
+                var at = TraderAt(t, out var yaw);
+                var cell = CellAtPoint(at);
+                if (cell < 0 || !SeesCell(cell)) { continue; }
+                var kit = KitColour[WorldSession.Slot(t.Owner) % KitColour.Length];
+                ArmyPiece(rp, "cart_merchant_" + kit + "_full", Matrix4x4.TRS(at, Quaternion.Euler(0f, yaw, 0f), Vector3.one * 1.9052569f));
             }
         }
 
@@ -578,7 +600,7 @@ namespace Ixtera.View {
                 var m = Matrix4x4.TRS(post, Quaternion.Euler(0f, yaw - look.facing, 0f), Vector3.one * sc);
                 worldCrowd.Add(look, m, row, Color.clear);
                 // Weapons and shields in hand.
-                SoldierLooks.DrawHands(look, kit, m, row, catalog, null, new SoldierLooks.CatalogSink(AddCatalogPiece));
+                SoldierLooks.DrawHands(look, kit, m, row, catalog, null, new SoldierLooks.CatalogSink(AddFadedProp));
                 // A training target in front of each soldier, further out for
                 // ranged attackers, hip high.
                 if (target != null) {

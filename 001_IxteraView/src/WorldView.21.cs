@@ -70,6 +70,23 @@ namespace Ixtera.View {
       DrawTraderFolk();
     }
 
+    // A trader walks beside each cart near the camera that you can see.
+    void DrawTraderFolk() {
+      if (traderLook == null) traderLook = crowdLibrary.Get("Folk Trader");
+      if (traderLook == null) return;
+      var walk = traderLook.Get("Walk") ?? traderLook.Get("Idle");
+      foreach (var t in world.Transits) {
+        var at = TraderAt(t, out var yaw);
+        int c = CellAtPoint(at);
+        if (c < 0 || !SeesCell(c) || (at - rig.focus).sqrMagnitude > LifeRange * LifeRange) continue;
+        var beside = at + Quaternion.Euler(0f, yaw, 0f) * new Vector3(0.22f, 0f, 0f);
+        beside.y = Ground(beside);
+        float frame = traderLook.Row(walk, Time.time + t.Id * 0.37f);
+        worldCrowd.Add(traderLook, Matrix4x4.TRS(beside, Quaternion.Euler(0f, yaw - traderLook.facing, 0f),
+          Vector3.one * (FolkHeight / Mathf.Max(0.1f, traderLook.height))), frame, Color.clear);
+      }
+    }
+
     void PlanFolk(Vector3 centre) {
       float range = LifeRange;
       // Folk are dropped only past about 1.26 times the planning range (the square root of 1.6),
@@ -81,13 +98,13 @@ namespace Ixtera.View {
       var slotsWant = new HashSet<int>();
       foreach (var c in nearCells) {
         int owner = world.Owner[c]; var bd = world.Buildings[c];
-        if (owner < 0 || bd.Type == Buildings.None || world.IsWild(owner)) continue;
+        if (owner < 0 || bd.Type == 0 || world.IsWild(owner)) continue;
         if (owner != Me && !SeesCell(c)) continue;
         bool hide = FolkHide(owner, c);
         NoteLife(c, owner, bd.Type);
-        if (bd.Type == Buildings.House && world.Ready(c))
+        if (bd.Type == World.House && world.Ready(c))
           (housesOf.TryGetValue(owner, out var houses) ? houses : housesOf[owner] = new()).Add(c);
-        if (bd.Type is Buildings.Farm or Buildings.Workshop or Buildings.Library)
+        if (bd.Type is World.Farm or World.Blacksmith or World.GrandLibrary)
           if (world.Ready(c))
             (placesOf.TryGetValue(owner, out var prace) ? prace : placesOf[owner] = new()).Add(c);
         string clip; int maxWorkers;
@@ -222,7 +239,7 @@ namespace Ixtera.View {
       int doors = 0, free = 0;
       // Sides that lead off the map, onto impassable cells or into water are never used.
       for (int n = 0; n < 6; n++) { int m = map.Neighbor(cell, n); if (m < 0 || !map.Passable(m) || IsWater(m)) continue; free |= 1 << n;
-        if (world.Buildings[m].Type == Buildings.None && world.Players.FindIndex(p => p.Capital >= 0 && map.Distance(p.Capital, m) <= 1) < 0) doors |= 1 << n; }
+        if (world.Buildings[m].Type == 0 && world.Players.FindIndex(p => p.Capital >= 0 && map.Distance(p.Capital, m) <= 1) < 0) doors |= 1 << n; }
       // Preference goes to empty, non-capital neighbours, then to any usable neighbour, then to
       // all six sides, so count is never zero at the modulo below.
       int mask = doors != 0 ? doors : free != 0 ? free : 0b111111;

@@ -15,8 +15,8 @@ namespace Ixtera.View
     {
         readonly List<(UiButton i, UiButton u, string glyph, int code)> rightButtons =
             new List<(UiButton i, UiButton u, string glyph, int code)>();
-        readonly Dictionary<UiButton, (TMP_Text count, HoverName names)> rightBadges =
-            new Dictionary<UiButton, (TMP_Text count, HoverName names)>();
+        readonly Dictionary<UiButton, (TMP_Text count, HoverName name)> rightBadges =
+            new Dictionary<UiButton, (TMP_Text count, HoverName name)>();
         int keptTab = -1;
 
         readonly Dictionary<int, List<(WallRing ring, int cell, int originRow)>> ringEdges =
@@ -97,7 +97,7 @@ namespace Ixtera.View
         readonly List<Batch> batches = new List<Batch>();
         readonly LineBuilder cursor = new LineBuilder();
         readonly Dictionary<int, Batch> armyBatches = new Dictionary<int, Batch>();
-        readonly Dictionary<int, (GameObject go, long id, int hall)> captains = new Dictionary<int, (GameObject, long, int)>();
+        readonly Dictionary<int, (GameObject go, long key, int frame)> captains = new Dictionary<int, (GameObject, long, int)>();
         readonly List<(CrowdLibrary.Look look, SoldierLooks.Kit kit, Matrix4x4 trs, float clipH)> raidersToDraw =
             new List<(CrowdLibrary.Look, SoldierLooks.Kit, Matrix4x4, float)>();
 
@@ -290,13 +290,13 @@ namespace Ixtera.View
             int stormCell = CellAtPoint(home + new Vector3(12f, 0f, 4f) * 1f * Sqrt3);
             int wetCell = CellAtPoint(home + new Vector3(-6f, 0f, 3f) * 1f * Sqrt3);
             WeatherFront storm = stormCell < 0
-                ? FrontWithSky(Sky.Storm) ?? SpawnFront(Sky.Storm)
+                ? FrontInMap(Sky.Storm) ?? SpawnFront(Sky.Storm)
                 : world.AddFront(stormCell, WeatherLevel.Storm, 5);
             WeatherFront wet = wetCell < 0
-                ? FrontWithSky(Sky.Rain) ?? SpawnFront(Sky.Rain)
+                ? FrontInMap(Sky.Rain) ?? SpawnFront(Sky.Rain)
                 : world.AddFront(wetCell, WeatherLevel.Downpour, 6);
-            ReportFront(storm);
-            ReportFront(wet);
+            RevealFront(storm);
+            RevealFront(wet);
 
             if (storm != null)
             {

@@ -151,6 +151,15 @@ namespace Ixtera.View
             return -1;
         }
 
+        /// <summary>Raises the base building ready-built near home as PlaceFree does, then makes it the kind and level asked for — its cell, or -1.</summary>
+        int PlaceFree(int type, int level, int from, ref eu rig)
+        {
+            int at = PlaceFree(from, ref rig);
+            if (at < 0) return -1;
+            var b = world.Buildings[at]; b.Type = type; b.Level = level; b.ReadyMs = world.TimeMs; world.Buildings[at] = b;
+            return at;
+        }
+
         /// <summary>Counts a seen cell's mark and, if its kind is shown, lays its icon on the map — with its name once zoomed in.</summary>
         void AddMark(Mark kind, int cell, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string name, ref gm tally)
         {
@@ -248,6 +257,10 @@ namespace Ixtera.View
                     return f;
             return null;
         }
+
+        /// <summary>A front of that kind set down over home, with the size the weather test gives it.</summary>
+        Ixtera.Sim.WeatherFront SpawnFront(Sky k)
+            => world.AddFront(HomeCell, k == Sky.Storm ? WeatherLevel.Storm : WeatherLevel.HeavyRain, k == Sky.Storm ? 5 : 6);
 
         sealed class DutyKeys : MonoBehaviour
         {

@@ -33,6 +33,9 @@ namespace Ixtera.View
                 // hall is not handed over again.
                 if (cell != near && map.Holdable(cell) && world.Owner[cell] < 0) world.Grant(Me, cell);
             }
+            // The stores are filled before each step, so no raise or upgrade is refused for cost.
+            void refill() { for (int i = 0; i < 16; i++) test.Stock[i] = 1000000000L; }
+            var home = new cc { r = test, near = land };
             for (int hall = 2; hall <= FieldRows; hall++)
             {
                 refill();
@@ -50,7 +53,7 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1.5f);
             // Building 2 appears twice, so two of them are raised.
             foreach (int def in new int[] { 2, 2, 3, 4, 5, 6, 7, FieldRows })
-                raise(def);
+                RaiseAtHome(def, ref home);
             for (int era = 1; era <= 5; era++)
             {
                 if (era >= 2)
@@ -86,8 +89,8 @@ namespace Ixtera.View
                         if (tech.Era == era && tech.Id != World.DefOf(World.GreatWorkOf[era]).Tech)
                             test.Techs |= 1L << tech.Id;
                     foreach (BuildingDef def in World.BuildingDefs)
-                        if (def.Era == era && !def.Great) raise(def.Id);
-                    raise(World.GreatWorkOf[era]);
+                        if (def.Era == era && !def.Great) RaiseAtHome(def.Id, ref home);
+                    RaiseAtHome(World.GreatWorkOf[era], ref home);
                 }
                 // The wait lets the fog lift over newly held land before the camera moves.
                 yield return new WaitForSeconds(FogLiftSeconds);
@@ -164,6 +167,7 @@ namespace Ixtera.View
             map.Around(cap, 3, near);
             foreach (int c in near)
                 if (world.Owner[c] < 0 && map.Holdable(c)) world.Grant(Me, c);
+            var home = new cc { r = r, near = near };
             // Only up to hall 4 here, unlike the era test, which goes up to FieldRows.
             for (int hall = 2; hall <= 4; hall++)
             {
@@ -175,7 +179,7 @@ namespace Ixtera.View
             }
             yield return new WaitForSeconds(1.5f);
             foreach (int def in new int[] { 2, 2, 3, 4, 5, 7 })
-                raise(def);
+                RaiseAtHome(def, ref home);
             rig.focus = Pos(cap); rig.distance = 9f; rig.Place();
             for (int era = 1; era <= 5; era++)
             {
@@ -185,7 +189,7 @@ namespace Ixtera.View
                     // rule applies to it.
                     r.Era = era;
                     foreach (BuildingDef def in World.BuildingDefs)
-                        if (def.Era == era && !def.Great) { raise(def.Id); break; }
+                        if (def.Era == era && !def.Great) { RaiseAtHome(def.Id, ref home); break; }
                     for (int c = 0; c < world.Owner.Length; c++)
                         if (world.Owner[c] == Me && world.Buildings[c].Type != 0) Dirty(c, false, true);
                 }
@@ -221,18 +225,19 @@ namespace Ixtera.View
             // works may have filled it in the meantime.
             r.Stock[4] = 0;
             List<(int Plot, string What)> after = new List<(int, string)>();
+            var plots = new eu { r = r, near = near };
             // The shrine is raised first and its plot is kept aside, so it is still shot after the
             // others.
-            int shrine = Gateway(8, 4, 8);
+            int shrine = PlaceFree(8, 4, 8, ref plots);
             // Four houses are raised without being shot. Only the fifth is added to the list.
-            for (int s = 0; s < 4; s++) Gateway(2, 2 + s, 2);
-            after.Add((Gateway(2, 3, 2), "house"));
-            after.Add((Gateway(3, 1, 3), "farm"));
-            after.Add((Gateway(34, 4, 3), "livestock"));
-            after.Add((Gateway(40, 3, 4), "sawmill"));
-            after.Add((Gateway(42, 2, 5), "steelworks"));
+            for (int s = 0; s < 4; s++) PlaceFree(2, 2 + s, 2, ref plots);
+            after.Add((PlaceFree(2, 3, 2, ref plots), "house"));
+            after.Add((PlaceFree(3, 1, 3, ref plots), "farm"));
+            after.Add((PlaceFree(34, 4, 3, ref plots), "livestock"));
+            after.Add((PlaceFree(40, 3, 4, ref plots), "sawmill"));
+            after.Add((PlaceFree(42, 2, 5, ref plots), "steelworks"));
             after.Add((shrine, "shrine"));
-            after.Add((Gateway(30, 6, 3), "barn"));
+            after.Add((PlaceFree(30, 6, 3, ref plots), "barn"));
             r.Horses = 14;
             r.HorsesMid = 4;
             r.HorsesHigh = 2;
@@ -264,6 +269,7 @@ namespace Ixtera.View
                 yield return null;
                 CloseSheet();
             }
+            bool isOther(WorldPlayer p) => p.Id != Me && !world.IsWild(p.Id);
             List<WorldPlayer> others = world.Players.FindAll(isOther);
             // An ally and a rival need at least two other players, so the whole border, hover and
             // slope part is skipped otherwise.

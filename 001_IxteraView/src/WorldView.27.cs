@@ -119,6 +119,37 @@ namespace Ixtera.View
             Application.Quit();
         }
 
+        /// <summary>A realm made ready to trade for the market test: full stores, and a finished Market
+        ///  on its own land by its capital.</summary>
+        void StockForMarket(int player)
+        {
+            Realm r = world.RealmOf(player);
+            int cap = world.Players[player].Capital;
+            if (r == null || cap < 0) return;
+            for (int i = 0; i < 16; i++) r.Stock[i] = 500000L;
+            if (world.CountOf(player, World.Market) > 0) return;
+            var near = new List<int>();
+            map.Around(cap, 2, near);
+            foreach (int c in near)
+                if (world.Owner[c] < 0 && map.Holdable(c)) world.Grant(player, c);
+            foreach (int c in near)
+                if (world.Owner[c] == player && world.Buildings[c].Type == 0 && world.CanBuild(player, c, World.Market) == null)
+                {
+                    world.Build(player, c, World.Market);
+                    Building b = world.Buildings[c];
+                    b.Level = 5;
+                    b.ReadyMs = world.TimeMs;
+                    world.Buildings[c] = b;
+                    return;
+                }
+        }
+
+        /// <summary>An offer of the lord's that can be shown split: more than one piece.</summary>
+        static bool OfferToSplit(TradeOrder o, int lord) => o.Seller == lord && o.SellCount > 1;
+
+        /// <summary>An offer of the lord's that you can buy half of now.</summary>
+        bool OfferToBuy(TradeOrder o, int lord) => OfferToSplit(o, lord) && world.CanBuyOrder(Me, o.Id, o.SellCount / 2) == null;
+
         /// <summary>Troop walk-through: grants land and buildings around the capital, fills the
         ///  player's army, drills, equips and arranges it, visits the forge and the drill
         ///  ground, then marches on a bordering plot and opens the battle that follows.</summary>
@@ -138,9 +169,10 @@ namespace Ixtera.View
                 if (world.Owner[tile] < 0 && map.Holdable(tile) && map.Distance(tile, capital) <= 2)
                     world.Grant(Me, tile);
             }
-            PlaceTestBuilding(6, realm, near);
-            PlaceTestBuilding(28, realm, near);
-            int drill = PlaceTestBuilding(29, realm, near);
+            var plots = new eu { r = realm, near = near };
+            PlaceFree(6, ref plots);
+            PlaceFree(28, ref plots);
+            int drill = PlaceFree(29, ref plots);
             if (drill >= 0)
             {
                 Building ground = world.Buildings[drill];

@@ -56,7 +56,7 @@ namespace Ixtera.View
             for (var i = 0; i < want.Length; i++)
             {
                 var job = want[i];
-                var w = folk.Find(x => x.Job == job);
+                var w = folk.Find(x => x.Clip == job);
                 Debug.Log("[Ixtera] village test: " + job + " " + (w != null ? "at work" : "nobody"));
                 if (w != null)
                 {
@@ -189,12 +189,13 @@ namespace Ixtera.View
             // Keeps a larger population if the realm already has one, and otherwise raises it to
             // 200.
             r.Population = Mathf.Max(r.Population, 200);
+            var plots = new eu { r = r, near = near };
             var items = new List<(int, string)>
             {
-                (fill(6, 8, 6), "barracks"), (fill(29, 8, 29), "drill"), (fill(37, 8, 37), "clinic"),
-                (fill(28, 8, 28), "forge"), (fill(31, 8, 31), "altar"), (fill(7, 5, 7), "market"), (fill(30, 4, 3), "barn"),
-                (fill(2, 3, 2), "house"), (fill(3, 1, 3), "farm"), (fill(4, 3, 4), "lumber"), (fill(5, 3, 5), "quarry"),
-                (fill(34, 3, 3), "livestock"), (fill(8, 3, 8), "shrine"),
+                (PlaceFree(6, 8, 6, ref plots), "barracks"), (PlaceFree(29, 8, 29, ref plots), "drill"), (PlaceFree(37, 8, 37, ref plots), "clinic"),
+                (PlaceFree(28, 8, 28, ref plots), "forge"), (PlaceFree(31, 8, 31, ref plots), "altar"), (PlaceFree(7, 5, 7, ref plots), "market"), (PlaceFree(30, 4, 3, ref plots), "barn"),
+                (PlaceFree(2, 3, 2, ref plots), "house"), (PlaceFree(3, 1, 3, ref plots), "farm"), (PlaceFree(4, 3, 4, ref plots), "lumber"), (PlaceFree(5, 3, 5, ref plots), "quarry"),
+                (PlaceFree(34, 3, 3, ref plots), "livestock"), (PlaceFree(8, 3, 8, ref plots), "shrine"),
             };
             yield return new WaitForSeconds(2.5f);
             // A negative index means fill found nowhere for that building, so its window is
@@ -215,7 +216,7 @@ namespace Ixtera.View
                 }
             }
             // under construction
-            var b = fill(30, 1, 3);
+            var b = PlaceFree(30, 1, 3, ref plots);
             if (b >= 0)
             {
                 var bb = world.Buildings[b];

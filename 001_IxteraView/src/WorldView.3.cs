@@ -211,6 +211,13 @@ namespace Ixtera.View
 
         // ---- test shots (-helptest, -jobstest, -forgetest) ------------------------------
 
+        /// <summary>A picture of the screen as it stands, shot-NAME.png, and a line in the log.</summary>
+        void Shot(string name)
+        {
+            ScreenCapture.CaptureScreenshot("shot-" + name + ".png");
+            Debug.Log($"[Ixtera] shot shot-{name}.png at {Time.realtimeSinceStartup:F1}s fps {fpsAvg:F0}");
+        }
+
         public static bool EraTest => Array.IndexOf(Environment.GetCommandLineArgs(), "-eratest") >= 0;
 
         public static bool ForgeTest => Array.IndexOf(Environment.GetCommandLineArgs(), "-forgetest") >= 0;
@@ -339,22 +346,22 @@ namespace Ixtera.View
             for (int i = 0; i < nowStudying.Length; i++)
             {
                 while (r.SmithSlots.Count <= i) r.SmithSlots.Add(new SmithSlot());
-                r.SmithSlots[i].Picked = ItemByKey(nowStudying[i]).Id;
-                r.SmithSlots[i].Offer = new[] { ItemByKey(nowStudying[i]).Id };
-                r.Blueprints.Add(ItemByKey(nowStudying[i]).Id);
+                r.SmithSlots[i].Picked = BlueprintByKey(nowStudying[i]).Id;
+                r.SmithSlots[i].Offer = new[] { BlueprintByKey(nowStudying[i]).Id };
+                r.Blueprints.Add(BlueprintByKey(nowStudying[i]).Id);
             }
             r.SmithSlots[0].Study = 8; r.SmithSlots[1].Study = 3;
             // the fifth slot: an exclusive piece, part studied
             while (r.SmithSlots.Count <= 4) r.SmithSlots.Add(new SmithSlot());
             r.SmithSlots[4].Picked = 3102; r.SmithSlots[4].Offer = new[] { 3102 }; r.SmithSlots[4].Study = 3;
-            r.SmithSlots[4].Extra = 4; r.SmithSlots[4].Merge1 = Items.PieceId(ItemByKey("sword").Id, 8, 0);
-            r.ExclusiveStore.Add(SmithExclusives.Make(3102, 3, 4, Items.PieceId(ItemByKey("sword").Id, 8, 0), 0));
+            r.SmithSlots[4].Extra = 4; r.SmithSlots[4].Merge1 = Items.PieceId(BlueprintByKey("sword").Id, 8, 0);
+            r.ExclusiveStore.Add(SmithExclusives.Make(3102, 3, 4, Items.PieceId(BlueprintByKey("sword").Id, 8, 0), 0));
             r.Unlocked.Add(3102);
             world.GiveGem(Me, 1, 2); world.GiveGem(Me, 2, 3);
-            r.Armoury[Items.PieceId(ItemByKey("sword").Id, 8, 2)] = 4;
-            r.Armoury[Items.PieceId(ItemByKey("sword").Id, 8, 0)] = 6;
-            r.Armoury[Items.PieceId(ItemByKey("cap").Id, 3, 0)] = 5;
-            r.Armoury[Items.PieceId(ItemByKey("handaxe").Id, 0, 0)] = 3;
+            r.Armoury[Items.PieceId(BlueprintByKey("sword").Id, 8, 2)] = 4;
+            r.Armoury[Items.PieceId(BlueprintByKey("sword").Id, 8, 0)] = 6;
+            r.Armoury[Items.PieceId(BlueprintByKey("cap").Id, 3, 0)] = 5;
+            r.Armoury[Items.PieceId(BlueprintByKey("handaxe").Id, 0, 0)] = 3;
             Debug.Log($"[Ixtera] forge test: restudy {WorldSession.Do(new Command { Kind = CommandKind.Restudy, A = 1 }) ?? "ok"}"
                 + $", forge {WorldSession.Do(new Command { Kind = CommandKind.Forge, A = 2, B = 3 }) ?? "ok"}"
                 + $", gem {WorldSession.Do(new Command { Kind = CommandKind.Forge, A = 0, B = 1, C = 1 }) ?? "ok"}");
@@ -373,8 +380,8 @@ namespace Ixtera.View
                 // The first troop that is not type 5 is taken. When there is none, idx is -1 and
                 // the commands are sent with it anyway.
                 int idx = army.Troops.FindIndex(d => d.Type != 5);
-                Debug.Log($"[Ixtera] forge test: w1 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("sword").Id, 8, 2), S = "w1" }) ?? "ok"}"
-                    + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(ItemByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
+                Debug.Log($"[Ixtera] forge test: w1 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(BlueprintByKey("sword").Id, 8, 2), S = "w1" }) ?? "ok"}"
+                    + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.SetWeapon, A = army.Id, B = idx, C = Items.PieceId(BlueprintByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
                 OpenUnitCard(army, idx);
                 yield return new WaitForSeconds(1f); Shot("forge-unit"); yield return null;
                 CloseUnitCard(); yield return new WaitForSeconds(RoofFlagHeight);
@@ -389,6 +396,36 @@ namespace Ixtera.View
         }
 
         static bool LandWindow(int type) => World.TenLevels(type);
+
+        /// <summary>The kinds with a window of their own on the plot panel: the land works, and the buildings
+        /// that keep a queue of their own there.</summary>
+        static bool HasWindow(int type) => LandWindow(type) || type == 29 || type == 37 || type == 30 || type == 31;
+
+        /// <summary>A plot of yours whose building has a window.</summary>
+        bool WindowCell(int c) => world.Owner[c] == Me && world.Buildings != null && HasWindow(world.Buildings[c].Type);
+
+        void OpenBuildingWindow(int c)
+        {
+            sheetCell = c;
+            selectedCell = c;
+            OpenSheet(SheetKind.Building);
+        }
+
+        /// <summary>A building's window: its name and level, then what it keeps: the drill, the wounded,
+        /// the horses, the heroes, or the land's work.</summary>
+        void BuildingWindow(int c)
+        {
+            Building b = world.Buildings[c];
+            BuildingDef d = World.DefOf(b.Type);
+            // The window closes once the plot is no longer yours or its building is gone.
+            if (d == null || world.Owner[c] != Me) { CloseSheet(); return; }
+            Header(d.Icon, $"{d.Name}  Lv.{b.Level}", Land.Name(map.Type[c]));
+            if (b.Type == 29) DrillSection();
+            else if (b.Type == 37) ClinicSection();
+            else if (b.Type == 31) AltarSection();
+            else if (b.Type == 30) BarnSection();
+            if (LandWindow(b.Type)) LandSection(c, b, d);
+        }
 
         void LandSection(int c, Building b, BuildingDef d)
         {

@@ -314,7 +314,7 @@ namespace Ixtera.View
                     yield return WallsDemo(cap, r);
                     yield break;
                 case "eras":
-                    yield return ErasDemo(cap, r);
+                    yield return EveryAge(r, cap);
                     yield break;
                 case "lair":
                     // A monster lair near home, and the camera there: a big tile of seven plots,

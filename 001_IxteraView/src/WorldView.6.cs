@@ -33,9 +33,9 @@ namespace Ixtera.View
                 if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 2) world.Grant(Me, c);
             foreach (var c in near)
                 if (world.Owner[c] == Me && !world.Protected(c)
-                    && world.Buildings[c].Type == Buildings.None && world.CanBuild(Me, c, Buildings.Barracks) == null)
+                    && world.Buildings[c].Type == 0 && world.CanBuild(Me, c, World.Barracks) == null)
                 {
-                    world.Build(Me, c, Buildings.Barracks);
+                    world.Build(Me, c, World.Barracks);
                     // The build is finished at once by setting its ready time to the current world
                     // time, so the card shows a standing Barracks and not one under construction.
                     var fin = world.Buildings[c]; fin.ReadyMs = world.TimeMs; world.Buildings[c] = fin; Dirty(c, true, true);
@@ -92,14 +92,14 @@ namespace Ixtera.View
             story.Destroy();
 
             // a barn with horses ordered, an altar with heroes hired; each one's card
-            foreach (var (type, level, name) in new[] { (Buildings.Barn, 3, "barn"), (Buildings.Altar, 20, "altar") })
+            foreach (var (type, level, name) in new[] { (World.Barn, 3, "barn"), (World.Altar, 20, "altar") })
             {
                 var found = near.FindIndex(c => world.Owner[c] == Me && !world.Protected(c)
-                    && world.Buildings[c].Type == Buildings.None
-                    && world.CanBuild(Me, c, Buildings.House) == null);
+                    && world.Buildings[c].Type == 0
+                    && world.CanBuild(Me, c, World.House) == null);
                 var at = found < 0 ? -1 : near[found];
                 if (at < 0) { Debug.Log("[Ixtera] plot card test: no plot for the " + name); continue; }
-                world.Build(Me, at, Buildings.House);
+                world.Build(Me, at, World.House);
                 // A House is built only to pass the build checks, and the record is then rewritten
                 // to the wanted type and level and finished at once.
                 var fin = world.Buildings[at]; fin.Type = type; fin.Level = level; fin.ReadyMs = world.TimeMs;
@@ -108,7 +108,7 @@ namespace Ixtera.View
                 // Stock is refilled after the build, so the horse order or hero hire that follows
                 // is not refused for lack of goods.
                 for (var r = 0; r < 16; r++) me.Stock[r] = 500000;
-                var queued = type == Buildings.Barn
+                var queued = type == World.Barn
                     ? WorldSession.Do(new Command { Kind = CommandKind.BreedHorses, A = 5 })
                     : WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = Heroes.All[0] })
                       ?? WorldSession.Do(new Command { Kind = CommandKind.HireHero, A = Heroes.All[1] });
@@ -222,7 +222,7 @@ namespace Ixtera.View
             // Buildings are read only on owned cells; everywhere else the default record is used,
             // which the check below treats as no building.
             var b = world.Buildings != null && world.Owner[c] >= 0 ? world.Buildings[c] : default;
-            if (b.Type != Buildings.None)
+            if (b.Type != 0)
             {
                 var def = World.DefOf(b.Type);
                 if (def != null)

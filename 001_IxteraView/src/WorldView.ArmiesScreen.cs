@@ -260,6 +260,40 @@ public sealed partial class WorldView {
 			60f, rowTop + 84f, 1380f, 60f);
 	}
 
+	// Put the chosen piece in the empty slots of the units on your own land: Weapon 1, Weapon 2, or both (0) where
+	// a second slot is open. One command per slot, stopping at the first refusal or when the armoury runs out.
+	private void BulkFill(int which, int slots) {
+		int done = 0;
+		string refused = null;
+		foreach ((WorldArmy a, int i) in new List<(WorldArmy, int)>(BulkUnits())) {
+			for (int slot = 1; slot <= 2 && refused == null; slot++) {
+				if ((which != 0 && which != slot) || (slot == 2 && slots < 2) || World.GearOf(a, i, slot) != 0) continue;
+				if (world.InStore(Me, bulkPiece) <= 0) { refused = "no more in the armoury"; break; }
+				refused = WorldSession.Do(new Command { Kind = CommandKind.SetUnitGear, A = a.Id, B = i, C = bulkPiece, S = SlotCommand(slot - 1) });
+				if (refused == null) done++;
+			}
+			if (refused != null) break;
+		}
+		if (done > 0) Say(string.Format("{0} × {1} put on", done, Items.Name(bulkPiece)) + (refused != null ? " (then: " + refused + ")" : ""), UiTheme.You);
+		else Say("Can't: " + (refused ?? "no empty slot on your own land"), UiTheme.Bad);
+		BuildArmiesBox();
+	}
+
+	// Every piece off the units on your own land, back to the armoury.
+	private void BulkTakeOff() {
+		int done = 0;
+		string refused = null;
+		foreach ((WorldArmy a, int i) in new List<(WorldArmy, int)>(BulkUnits()))
+			for (int slot = 1; slot <= 2 && refused == null; slot++) {
+				if (World.GearOf(a, i, slot) == 0) continue;
+				refused = WorldSession.Do(new Command { Kind = CommandKind.SetUnitGear, A = a.Id, B = i, C = 0, S = SlotCommand(slot - 1) });
+				if (refused == null) done++;
+			}
+		if (done > 0) Say(string.Format("{0} piece{1} back in the armoury", done, done == 1 ? "" : "s"), UiTheme.You);
+		else Say(refused != null ? "Can't: " + refused : "Nothing to take off", refused != null ? UiTheme.Bad : UiTheme.InkSoft);
+		BuildArmiesBox();
+	}
+
 	// The weapons marks on a unit card: its own weapon, the pieces in its two slots, "needs gear" when a slot is
 	// empty, and a star on the carrier.
 	private static void WeaponMarks(RectTransform tile, WorldArmy a, int i) {
@@ -357,6 +391,91 @@ public sealed partial class WorldView {
 		// The panel is fitted straight away, since the handler only fires on later screen changes.
 		FitArmyPanel(ScreenFit.Portrait);
 		RefreshArmyPanel();
+	}
+
+	// The army card along the bottom: the troop's name and strength, what it is doing, its hero and units, and
+	// what it can do. The parts that change are filled in by RefreshArmyPanel; a first opening slides up.
+	private void BuildArmyPanel(WorldArmy a, bool first) {
+		armyPanel = Gui.Spawn("Popup_Box_02_DecoLine_Basic", armyCanvas.transform);
+		Ui.At(armyPanel, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), Vector2.zero, new Vector2(AW, AH));
+		armyPanel.pivot = new Vector2(0.5f, 0f);
+		// A clear Image catches taps on the card, so they don't fall through to the map.
+		armyPanel.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0);
+		Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", armyPanel), AW - 130f, 12f, 103f, 105f), CloseSheet);
+		aStrength = Gui.Text(armyPanel, "", 30f, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
+		Gui.TopLeft(aStrength.rectTransform, 40f, 26f, AW - 200f, 44f);
+		aStrength.enableAutoSizing = true; aStrength.fontSizeMin = 18f; aStrength.fontSizeMax = 30f;
+		armyState = Gui.TopLeft(Ui.Rect(armyPanel, "State"), 40f, 72f, AW - 200f, 38f);
+		Gui.TopLeft(Ui.Rect(armyPanel, "Hero"), 40f, 116f, UnitCardW, UnitCardH);
+		armyTroops = Gui.TopLeft(Ui.Rect(armyPanel, "Troops"), 40f + UnitCardW + 10f, 116f, AW - 90f - UnitCardW, UnitCardH);
+		float x = 40f;
+		UiButton Act(string label, ButtonStyle style, Action go, float w) {
+			UiButton b = Gui.Button(armyPanel, label, style, go, 76f, w);
+			Gui.TopLeft((RectTransform)b.transform, x, 298f, w, 76f);
+			x += w + 16f;
+			return b;
+		}
+		aUnits = Act("Units", ButtonStyle.Primary, () => OpenTroopCard(armyShown), 200f);
+		aEasy = Act("Easy target", ButtonStyle.Go, () => FindTarget(armyShown), 260f);
+		aTarget = Act("Its target", ButtonStyle.Secondary, () => { int t = armyShown.Target; CloseSheet(); rig.focus = Pos(t); OpenTile(t); }, 240f);
+		aHome = Act("Home", ButtonStyle.Secondary, () => March(armyShown, world.Players[Me].Capital), 200f);
+		aWatch = Act("Watch the battle", ButtonStyle.Danger, () => { WorldBattle b = WorldSession.FindBattle(armyShown.BattleId); if (b != null) Watch(b); }, 300f);
+		armyHeroKey = armyTroopKey = armyStateKey = null;
+		if (first) {
+			RectTransform panel = armyPanel;
+			Tween.To(panel, 0.25f, (k) => { panel.anchoredPosition = new Vector2(0f, -AH * (1f - k)); }, Ease.OutCubic);
+		}
+	}
+
+	// The army card kept up with its troop, twice a second; each part is rebuilt only when what it shows changed.
+	private void RefreshArmyPanel() {
+		armyRefreshAt = Time.unscaledTime + 0.5f;
+		WorldArmy a = armyShown;
+		// The card goes when its troop is gone.
+		if (a == null || !world.Armies.Contains(a)) { CloseSheet(); return; }
+		int capital = world.Players[Me].Capital;
+		aStrength.text = string.Format("{0}  ·  {1}/{2} units  ·  strength {3:N0}", World.TitleOf(a), a.Troops.Count, 12, a.Power);
+		int left = MarchSecondsLeft(a);
+		string state = a.BattleId != 0 ? Ui.Rich("Fighting", UiTheme.Bad) + string.Format(" at ({0}, {1})", map.Col(a.Cell), map.Row(a.Cell))
+			: a.Marching ? string.Format("{0} ({1}, {2}): {3}", a.Returning ? "Going home to" : "Marching to", map.Col(a.Target), map.Row(a.Target),
+				left >= 60 ? string.Format("{0}:{1:00} left", left / 60, left % 60) : left + " s left")
+			: a.Cell == capital ? "At home" : string.Format("Standing at ({0}, {1})", map.Col(a.Cell), map.Row(a.Cell));
+		if (state != armyStateKey) {
+			armyStateKey = state;
+			for (int i = armyState.childCount - 1; i >= 0; i--) Destroy(armyState.GetChild(i).gameObject);
+			Ui.Fill(Gui.Text(armyState, state, 24f, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false).rectTransform);
+		}
+		string hero = a.Hero != null ? a.Hero.HeroId + ":" + HeroKit.LevelFor(a.Hero.Xp) : "";
+		if (hero != armyHeroKey) {
+			armyHeroKey = hero;
+			RectTransform box = (RectTransform)armyPanel.Find("Hero");
+			for (int i = box.childCount - 1; i >= 0; i--) Destroy(box.GetChild(i).gameObject);
+			if (a.Hero != null) HeroUnitCard(box, a, 0f, 0f);
+		}
+		var troops = new System.Text.StringBuilder();
+		for (int i = 0; i < a.Troops.Count; i++)
+			troops.Append(a.Troops[i].Id).Append(':').Append(a.Troops[i].Level).Append(a.Troops[i].Mounted ? "h" : "").Append(':').Append(World.HealthOf(a, i) / 100).Append(',');
+		if (troops.ToString() != armyTroopKey) {
+			armyTroopKey = troops.ToString();
+			for (int i = armyTroops.childCount - 1; i >= 0; i--) Destroy(armyTroops.GetChild(i).gameObject);
+			int cap = World.CaptainOf(a);
+			// Twelve cards share the row beside the hero's: 1238 wide, so each is about 95.
+			float w = Mathf.Min(UnitCardW, (AW - 90f - UnitCardW + 8f) / Mathf.Max(1, a.Troops.Count) - 8f);
+			for (int i = 0; i < a.Troops.Count; i++) {
+				int unit = i;
+				Gui.Pressable(AreaArmies.UnitCard(armyTroops, a, a.Troops[i], i, cap, false, i * (w + 8f), 0f, w, UnitCardH),
+					() => OpenUnitCard(armyShown, unit));
+			}
+		}
+		bool home = a.Cell == capital && !a.Marching;
+		aTarget.Interactable = a.Marching && a.Target >= 0;
+		aTarget.Why = "it is not on the march";
+		aHome.Interactable = capital >= 0 && !home && a.BattleId == 0;
+		aHome.Why = capital < 0 ? "found your village first" : home ? "it is at home" : "it is fighting";
+		aWatch.Interactable = a.BattleId != 0;
+		aWatch.Why = "it is not fighting";
+		aEasy.Interactable = !a.Marching && a.BattleId == 0;
+		aEasy.Why = "it is busy";
 	}
 
 	private void CloseArmyPanel()

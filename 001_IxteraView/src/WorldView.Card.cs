@@ -176,7 +176,7 @@ namespace Ixtera.View
                 if (picture != null) Gui.TopLeft(Gui.Picture(frame, picture, 76).rectTransform, pd / 2 - 38, 38, 76, 76);
                 var label = all ? Exclusives.Name(army.Exclusive.Id) + (i == 1 ? " (fights alone)" : "")
                     : locked ? "opens at Blacksmith Lv.8"
-                    : display == TroopType.Machine ? "machines carry nothing"
+                    : display == PawnType.Machine ? "machines carry nothing"
                     : gear != 0 ? ItemName(gear) + "  " + Stars(Items.StudyOf(gear)) : "empty";
                 var text = Gui.Text(frame, label, 18, gear != 0 | all ? GuiPro.Ink : GuiPro.InkSoft, TMPro.TextAlignmentOptions.Center);
                 Gui.TopLeft(text.rectTransform, 8, 118, pd - 16, 34); text.enableAutoSizing = true; text.fontSizeMin = 12; text.fontSizeMax = 18;
@@ -188,7 +188,7 @@ namespace Ixtera.View
                 // Clearing the key forces a repaint, because changing the selected slot alone
                 // would otherwise match the key only once unitSlot was read.
                 Enable(Gui.Pressable(frame, () => { unitSlot = slot; unitKey = null; RefreshUnitCard(); }),
-                    !locked && !all && display != TroopType.Machine, locked ? "Weapon 2 opens at Blacksmith level 8"
+                    !locked && !all && display != PawnType.Machine, locked ? "Weapon 2 opens at Blacksmith level 8"
                    : all ? "it carries the exclusive weapon, which fights alone" : "machines carry nothing");
             }
 

@@ -178,7 +178,7 @@ namespace Ixtera.View {
     // armies, and others marching to your land, hostile or allied. Sorted
     // mine first, then the ones that'll land soonest.
     List<(WorldArmy A, MarchSide Side)> Marches() {
-      var list = new List<(WorldArmy, MarchSide)>();
+      var list = new List<(WorldArmy A, MarchSide Side)>();
       foreach (var a in world.Armies) {
         if (!a.Marching || a.Target < 0) continue;
         if (a.Owner == Me) { list.Add((a, MarchSide.Mine)); continue; }

@@ -219,8 +219,8 @@ public sealed partial class WorldView
                 Items.Blueprint bp = world.BlueprintIn(Me, job.Slot);
                 // Restudy shows the next step out of 8. Extra counts the steps already done, so
                 // Extra 2 reads "3/8".
-                string line = job.Kind == (int)ForgeKind.Restudy ? $"Restudy {bp?.Name} {job.Extra + 1}/8"
-                            : job.Kind == (int)ForgeKind.Exclusive ? Exclusives.Name(r.SmithSlots[job.Slot].Picked) ?? ""
+                string line = job.Kind == (int)ForgeJob.Restudy ? $"Restudy {bp?.Name} {job.Extra + 1}/8"
+                            : job.Kind == (int)ForgeJob.Exclusive ? Exclusives.Name(r.SmithSlots[job.Slot].Picked) ?? ""
                             : $"{(job.Gem != 0 ? Items.GemNames[job.Gem] + " " : "")}{bp?.Name}";
                 // Only the head of the queue is timed; the later jobs wait behind it.
                 if (i == 0) line += $"  {Mathf.Max(0f, (r.ForgeReadyMs - world.TimeMs + 999) / 1000)} s";
@@ -283,7 +283,7 @@ public sealed partial class WorldView
                 // Queued restudies for this slot are added to the stored study, so the label and
                 // cost show the next step not yet queued. For example, Study 3 with two queued
                 // gives "Restudy 6/8".
-                foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == (int)ForgeKind.Restudy && f.Slot == i) study++;
+                foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == (int)ForgeJob.Restudy && f.Slot == i) study++;
                 Act("Button_02_Blue", study >= 8 ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < 8 ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.ExclusiveMode, A = at }, 160f);
                 Act("Button_02_Yellow", "Reroll extra", world.CanReroll(Me, i), World.RerollCost, new Command { Kind = CommandKind.ExclusiveReroll, A = at }, 150f);
                 // Both merge charges are listed for every eligible slot. CanMerge decides which of
@@ -326,7 +326,7 @@ public sealed partial class WorldView
                 right += size;
             }
             int studying = ss.Study;
-            foreach (ForgeJob j in r.ForgeJobs) if (j.Kind == (int)ForgeKind.Restudy && j.Slot == i) studying++;
+            foreach (ForgeJob j in r.ForgeJobs) if (j.Kind == (int)ForgeJob.Restudy && j.Slot == i) studying++;
             Tap("Button_02_Blue", studying >= 8 ? "Studied" : $"Restudy {studying + 1}/8", world.CanRestudy(Me, i), studying < 8 ? Items.RestudyCost(bp, studying) : null, () => StartRestudy(at), 170f);
             Tap("Button_02_Yellow", "+1", world.CanForgePiece(Me, i, 1, 0), bp.Cost, () => StartForge(at, 1, 0), 70f);
             // The +5 button shows no price, unlike +1.
@@ -341,6 +341,20 @@ public sealed partial class WorldView
         // nothing picked.
         if (row == 0) Gui.TopLeft(Text(forgeBody, "Nothing to forge yet: pick a blueprint in the Blueprints tab first. The jobs' own weapons need no forging.", 28f, GuiPro.Ink, TextAlignmentOptions.Center).rectTransform, 60f, top + 60f, width, 80f);
     }
+
+    // One forge order from the card, with what came of it said and the card redrawn.
+    private void Issue(Command c)
+    {
+        string result = WorldSession.Do(c);
+        Say(result == null ? "Into the forge's queue" : "Can't: " + result, result == null ? UiTheme.You : UiTheme.Bad);
+        forgeKey = null; RefreshForgeCard();
+    }
+
+    private void StartForge(int slot, int count, int gem) => Issue(new Command { Kind = CommandKind.Forge, A = slot, B = count, C = gem });
+
+    private void StartRestudy(int slot) => Issue(new Command { Kind = CommandKind.Restudy, A = slot });
+
+    private void StartExclusiveCraft(int slot) => Issue(new Command { Kind = CommandKind.ForgeExclusive, A = slot });
 
     private static int StoreOf(Realm r, int blueprint)
     {

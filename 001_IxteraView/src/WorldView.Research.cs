@@ -215,7 +215,7 @@ namespace Ixtera.View
             // ShapePreview returns the height it used, and the button and the hint below are
             // placed under that height.
             var fieldH = ShapePreview(a, 60, 200, 660, animate);
-            Gui.TopLeft((RectTransform)Gui.Button(troopBody, "Set the formation", ButtonStyle.Primary, SpeedsOpen, 70, 320).transform, 230, 200 + fieldH + 8, 320, 70);
+            Gui.TopLeft((RectTransform)Gui.Button(troopBody, "Set the formation", ButtonStyle.Primary, () => OpenFormation(a), 70, 320).transform, 230, 200 + fieldH + 8, 320, 70);
             Gui.TopLeft(Gui.Text(troopBody, a.Formation == 0 ? "No formation: they come in as they can and attack on their own."
                 : a.Together ? "Arrive together: each unit goes from its place straight to the fight."
                 : "Keep formation: the troop walks in as one block until it meets the enemy.",
@@ -267,6 +267,14 @@ namespace Ixtera.View
             var err = WorldSession.Do(c);
             if (err != null) Say("Can't: " + err, UiTheme.Bad);
             RefreshTroopCard();
+        }
+
+        // The attack order with a kind tapped: taken out when it is in, put last when it is not.
+        private static string OrderText(WorldArmy a, int kind)
+        {
+            var order = new List<int>(a.Priority ?? new int[0]);
+            if (!order.Remove(kind)) order.Add(kind);
+            return string.Join(",", order);
         }
 
         // --- the field ---

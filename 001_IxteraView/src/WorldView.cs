@@ -262,6 +262,8 @@ namespace Ixtera.View
         private const float SmallPropsUntil = 45f;
         private World world;
         private WorldMap map;
+        // The seat you play: the session's.
+        private static int Me => WorldSession.Me;
         private WorldCamera rig;
         private int chunksX;
         private int chunksY;
