@@ -476,6 +476,180 @@ namespace Ixtera.View
             StoryShowCell(bare);
         }
 
+        // ---- the scene's start and its frames -------------------------------------------
+
+        private void Start()
+        {
+            // Screenshot runs rely on a steady frame rate, as in the other scenes.
+            Application.targetFrameRate = 60;
+            Ui.Theme = theme;
+            rig = FindFirstObjectByType<WorldCamera>();
+            // A battle named on the command line is watched in its own scene.
+            if (Observe.Battle != null) { enabled = false; UnityEngine.SceneManagement.SceneManager.LoadScene("Battle"); return; }
+            var runs = ScriptedRuns();
+            // The lobby comes first, until its Play passes it; a scripted run or a test owns the
+            // scene instead.
+            if (!Lobby.Passed && runs.Count == 0 && !StoryRunner.AnyTest && Profile.OnlineTest == null)
+            {
+                enabled = false;
+                new GameObject("Lobby").AddComponent<Lobby>();
+                return;
+            }
+            // A world of your own: chapter 1 while the story should run, else you and the bots,
+            // unless the shared world is wanted.
+            if (WorldSession.World == null && (runs.Count > 0 || StoryRunner.ShouldRun || !WorldSession.WantOnline))
+            {
+                var fresh = WorldMap.FromBytes(Resources.Load<TextAsset>("World/" + mapName).bytes);
+                uint seed = (uint)UnityEngine.Random.Range(1, int.MaxValue);
+                if (runs.Count == 0 && StoryRunner.ShouldRun) WorldSession.StartChapter1(fresh, seed);
+                else WorldSession.Start(fresh, bots, seed);
+            }
+            // The shared world: the gate stays up until its server has seated you, and then
+            // loads this scene again.
+            if (WorldSession.World == null || (WorldSession.Online && NetClient.Instance?.Status != NetClient.State.Ready))
+            {
+                enabled = false;
+                OnlineGate.Show(theme);
+                return;
+            }
+            world = WorldSession.World;
+            map = world.Map;
+            StoryRunner.Attach();
+            gameObject.AddComponent<Reminders>().View = this;
+
+            // The land streams in by chunks; the fog is one byte a cell.
+            chunksX = (map.Width + ChunkSize - 1) / ChunkSize;
+            chunksY = (map.Height + ChunkSize - 1) / ChunkSize;
+            chunks = new Chunk[chunksX * chunksY];
+            propsSeen = new bool[map.Count];
+            godShown = WorldSession.GodView;
+            fogPixels = new byte[map.Count];
+            for (int c = 0; c < map.Count; c++) fogPixels[c] = FogValue(c);
+            fogShown = new byte[map.Count];
+            fogTex = new Texture2D(map.Width, map.Height, TextureFormat.R8, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+            if (groundMaterial != null) groundMaterial.SetTexture("_FogTex", fogTex);
+            FlushFog(true);
+            // Buildings going up are watched, so each is drawn done once it is ready.
+            if (world.Buildings != null)
+                for (int c = 0; c < map.Count; c++)
+                    if (world.Buildings[c].Type != 0 && !world.Ready(c)) readyWatch.Add(c);
+
+            // The camera: back where it was before a battle or the formation editor, else home.
+            rig.bounds = new Rect(0f, 0f, Sqrt3 * map.Width, 1.5f * map.Height);
+            rig.focus = returnFocus ?? Pos(HomeCell);
+            rig.distance = returnFocus.HasValue ? returnDistance : WorldCamera.StartDistance;
+            returnFocus = null;
+            rig.Place();
+            BuildHud();
+            if (WorldSession.OpenTileOnReturn >= 0) { OpenTile(WorldSession.OpenTileOnReturn); WorldSession.OpenTileOnReturn = -1; }
+            if (WorldSession.ArmiesOnReturn) { WorldSession.ArmiesOnReturn = false; OpenArmiesBox(); }
+            foreach (var run in runs) StartCoroutine(run);
+        }
+
+        /// <summary>The scripted runs asked for on the command line, each by its flag. A run that passes
+        /// through another scene finds its place again here, by its own stage.</summary>
+        private List<IEnumerator> ScriptedRuns()
+        {
+            var args = Environment.GetCommandLineArgs();
+            bool Has(string flag) => Array.IndexOf(args, flag) >= 0;
+            var runs = new List<IEnumerator>();
+            if (Observe.World != null) runs.Add(ObserveWorld());
+            if (WindowsTest) runs.Add(windows());
+            if (JobsTest) runs.Add(JobsShots());
+            if (ForgeTest) runs.Add(ForgeShots());
+            if (LandTest) runs.Add(GrowWorld());
+            if (HelpTest) runs.Add(HelpShots());
+            if (EraTest) runs.Add(Era());
+            if (WallTest) runs.Add(WallShots());
+            if (TroopTest) runs.Add(TroopShots());
+            if (ArmiesTest) runs.Add(ArmiesShots());
+            if (ArmsTest) runs.Add(ArmsShots());
+            if (PlotCardTest) runs.Add(PlotCardShots());
+            if (CapitalFieldTest) runs.Add(CapitalFieldShots());
+            if (Has("-villagetest")) runs.Add(village());
+            if (Has("-markettest")) runs.Add(MarketTest());
+            if (Has("-painttest")) runs.Add(PaintShots());
+            if (Has("-herotest")) runs.Add(HeroShots());
+            if (Has("-resulttest")) runs.Add(ResultShots());
+            if (Has("-realmtest")) runs.Add(RealmShots());
+            if (Has("-armytest")) runs.Add(ArmyShots());
+            if (Has("-plottest")) runs.Add(PlotShots());
+            if (Has("-hudtest")) runs.Add(HudShots());
+            if (Has("-uitest")) runs.Add(UiShots());
+            if (Has("-cloudtest")) runs.Add(CloudShots());
+            if (Has("-maptest")) runs.Add(MapShots());
+            if (Has("-weathertest")) runs.Add(WeatherShots());
+            if (Has("-lifetest")) runs.Add(LifeShots());
+            if (Has("-watchtest") && WorldSession.Observer) runs.Add(WatchShots());
+            // The -autoshot tour comes back here from the siege's battle as its second phase.
+            if (Has("-autoshot")) runs.Add(WorldSession.ShotPhase == 1 ? AfterSiegeShots() : AutoShot());
+            return runs;
+        }
+
+        private void Update()
+        {
+            // A shared world replaced under the view (a resync) is taken up by starting the scene
+            // again on it.
+            if (WorldSession.World != null && WorldSession.World != world)
+            {
+                enabled = false;
+                UnityEngine.SceneManagement.SceneManager.LoadScene("World");
+                return;
+            }
+            float started = Time.realtimeSinceStartup;
+            WorldSession.Advance(Time.deltaTime, AfterTick);
+            // Both are smoothed over some twenty frames, for the More card and the shot logs.
+            simMsAvg = Mathf.Lerp(simMsAvg, (Time.realtimeSinceStartup - started) * 1000f, 0.05f);
+            fpsAvg = Mathf.Lerp(fpsAvg, 1f / Mathf.Max(0.001f, Time.unscaledDeltaTime), 0.05f);
+            // The god view turned on or off redoes the fog.
+            if (godShown != WorldSession.GodView) { godShown = WorldSession.GodView; LiftFog(); }
+            LevelCapitals();
+            WatchEras();
+            WatchRings();
+            HandleKeys();
+            HandlePointer();
+            UpdateHoverLabel();
+            UpdateHud();
+            Draw();
+            FlushFog(false);
+        }
+
+        /// <summary>What one tick changed, brought onto the map: owners, camps, fog and buildings
+        /// redrawn, a building drawn done once it is ready, and the news of your battles.</summary>
+        private void AfterTick()
+        {
+            StoryRefresh();
+            foreach (var tile in world.BuildingChanges) { Dirty(tile); readyWatch.Add(tile); }
+            world.OwnerChanges.Clear();
+            world.CampChanges.Clear();
+            world.FogChanges.Clear();
+            world.BuildingChanges.Clear();
+            readyWatch.RemoveWhere(c => { if (!world.Ready(c)) return false; Dirty(c); return true; });
+            foreach (var b in world.Battles)
+                if ((b.Players.Contains(Me) || world.Owner[b.Cell] == Me) && announced.Add(b.Id))
+                {
+                    var fight = b;
+                    Say($"A battle at ({map.Col(b.Cell)}, {map.Row(b.Cell)})", UiTheme.Enemy,
+                        () => { if (world.Battles.Contains(fight)) Watch(fight); }, "sword");
+                }
+            foreach (var r in world.Reports)
+            {
+                FolkNews(r);
+                if (r.Players == null || Array.IndexOf(r.Players, Me) < 0 || string.IsNullOrEmpty(r.Text)) continue;
+                int at = r.Cell;
+                Say(r.Text, r.WinnerPlayer == Me ? UiTheme.Good : r.WinnerPlayer >= 0 ? UiTheme.Enemy : UiTheme.Warn,
+                    () => { rig.focus = Pos(at); OpenTile(at); });
+            }
+            world.Reports.Clear();
+        }
+
+        /// <summary>One tick of the world at once, brought onto the map as the frame's clock would.</summary>
+        private void Step()
+        {
+            world.Tick();
+            AfterTick();
+        }
+
         private void BuildHud()
         {
             hud = Ui.Canvas("HUD", 10);

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, R8 = 63 }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
@@ -79,12 +79,13 @@ namespace UnityEngine
         public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
         {
             var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes<T>(data).ToArray();
-            int size = format == TextureFormat.RGB24 ? 3 : format == TextureFormat.RGBAHalf ? 8 : 4;
+            int size = format == TextureFormat.R8 ? 1 : format == TextureFormat.RGB24 ? 3 : format == TextureFormat.RGBAHalf ? 8 : 4;
             for (int i = 0; i < pixels.Length && (i + 1) * size <= bytes.Length; i++)
             {
                 int o = i * size;
                 if (format == TextureFormat.RGBAHalf)
                     pixels[i] = new Color((float)BitConverter.ToHalf(bytes, o), (float)BitConverter.ToHalf(bytes, o + 2), (float)BitConverter.ToHalf(bytes, o + 4), (float)BitConverter.ToHalf(bytes, o + 6));
+                else if (size == 1) pixels[i] = new Color32(bytes[o], 0, 0, 255);
                 else pixels[i] = new Color32(bytes[o], bytes[o + 1], bytes[o + 2], size == 4 ? bytes[o + 3] : (byte)255);
             }
         }
