@@ -108,7 +108,7 @@ namespace Ixtera.View {
     }
 
     void AmountRow(string word, List<(int Resource, int Amount)> amounts, Color colour) {
-      var row = Row(gap: 8);
+      var row = Row(8);
       FixedLabel(row, word, 22, colour, 90);
       foreach (var (resource, amount) in amounts) {
         // Pack picks which widget set draws the row. Each branch has its own icon table and number
