@@ -92,7 +92,7 @@ namespace Ixtera.View
             Shot("realm-upgrading");
             yield return null;
             // and that the work can be stopped
-            Debug.Log($"[Ixtera] realm test: hall {world.Buildings[world.Players[Me].Capital].Level}, cancel {WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.CancelHallUpgrade }) ?? "ok"}, now {world.Buildings[world.Players[Me].Capital].Level}");
+            Debug.Log($"[Ixtera] realm test: hall {world.Buildings[world.Players[Me].Capital].Level}, cancel {WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.CancelHall }) ?? "ok"}, now {world.Buildings[world.Players[Me].Capital].Level}");
             CloseRealm();
             yield return new WaitForSeconds(0.5f);
             OpenDoor();
@@ -113,7 +113,7 @@ namespace Ixtera.View
             // Picks can be empty, in which case no policy is enacted and the shot shows the card
             // unchanged.
             if (policies != null && policies.Slots[0].Picks.Length > 0)
-                WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.EnactPolicy, A = 0, B = policies.Slots[0].Picks[0] });
+                WorldSession.Do(new Ixtera.Sim.Command { Kind = CommandKind.Policy, A = 0, B = policies.Slots[0].Picks[0] });
             var near = new List<int>();
             world.Map.Around(world.Players[Me].Capital, 6, near);
             // Plots are granted until the player holds 13; Tiles is read on each pass, so it grows
@@ -167,7 +167,7 @@ namespace Ixtera.View
             // the first Move that Do accepts (a null reply); if none accepts, the army stays put
             // and the log shows it not marching.
             foreach (var t in reach)
-                if (t != army.Cell && WorldSession.Do(new Ixtera.Sim.Command { Kind = Ixtera.Sim.CommandKind.Move, A = army.Id, B = t }) == null)
+                if (t != army.Cell && WorldSession.Do(new Ixtera.Sim.Command { Kind = Ixtera.Sim.CommandKind.March, A = army.Id, B = t }) == null)
                     break;
             OpenArmy(army);
             yield return new WaitForSeconds(FogLiftSeconds);
@@ -484,15 +484,16 @@ namespace Ixtera.View
             Application.targetFrameRate = 60;
             Ui.Theme = theme;
             rig = FindFirstObjectByType<WorldCamera>();
-            // A battle named on the command line is watched in its own scene.
-            if (Observe.Battle != null) { enabled = false; UnityEngine.SceneManagement.SceneManager.LoadScene("Battle"); return; }
+            // A battle named on the command line is watched in its own scene, which BattleView
+            // loads next.
+            if (Observe.Battle != null) { enabled = false; return; }
             var runs = ScriptedRuns();
             // The lobby comes first, until its Play passes it; a scripted run or a test owns the
             // scene instead.
             if (!Lobby.Passed && runs.Count == 0 && !StoryRunner.AnyTest && Profile.OnlineTest == null)
             {
                 enabled = false;
-                new GameObject("Lobby").AddComponent<Lobby>();
+                Lobby.Show(theme);
                 return;
             }
             // A world of your own: chapter 1 while the story should run, else you and the bots,
