@@ -1,6 +1,7 @@
 using System;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Ixtera.View
@@ -40,8 +41,10 @@ namespace Ixtera.View
             return rt;
         }
 
+        public static RectTransform TopLeft(Transform t, float x, float y, float w, float h) => TopLeft((RectTransform)t, x, y, w, h);
+
         // A label in the kit's own type.
-        public static TextMeshProUGUI Text(Transform parent, string text, float size, Color colour, TextAlignmentOptions align = TextAlignmentOptions.Left, bool numbers = false, bool outline = false)
+        public static TextMeshProUGUI Text(Transform parent, string text, float size, Color colour, TextAlignmentOptions align = TextAlignmentOptions.Left, bool numbers = false, bool outline = false, bool bold = false)
         {
             var t = Ui.Rect(parent, "Text").gameObject.AddComponent<TextMeshProUGUI>();
             var pro = Pro;
@@ -49,6 +52,7 @@ namespace Ixtera.View
             t.fontSize = size;
             t.color = colour;
             t.alignment = align;
+            if (bold) t.fontStyle = FontStyles.Bold;
             t.textWrappingMode = TextWrappingModes.Normal;
             t.overflowMode = TextOverflowModes.Overflow;
             t.richText = true;
@@ -185,6 +189,12 @@ namespace Ixtera.View
             return Pressable(root, onClick);
         }
 
+        // One of a row of choices: the chosen one wears the blue plate.
+        public static UiButton Option(Transform parent, string label, bool on, Action onClick)
+        {
+            return Button(parent, label, on ? ButtonStyle.Primary : ButtonStyle.Secondary, onClick, 80f);
+        }
+
         // A bordered card: blocks stack from the top at the given width and
         // height adapts, with the kit's frame stretched behind them. frame is a
         // prefab in the kit.
@@ -206,7 +216,7 @@ namespace Ixtera.View
 
         // A text box on the kit's bordered plate, with a placeholder in faint
         // ink. Returns the InputField.
-        public static InputField Field(Transform parent, string hint, string text, int limit, bool secret = false)
+        public static InputField Field(Transform parent, string hint, string text = "", int limit = 0, bool secret = false)
         {
             var root = Spawn("BasicFrame_Rectangle_04_Border_Ivory", parent);
             Ui.Size(root, -1f, 78f);
@@ -263,6 +273,53 @@ namespace Ixtera.View
             // second.
             if (ub.Whole == null) ub.Whole = root.gameObject.AddComponent<CanvasGroup>();
             return ub;
+        }
+    }
+    // Over a text box the pointer turns into the text cursor, and back when it
+    // leaves or the box goes.
+    public sealed class TextPointer : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    {
+        private static Texture2D beam;
+        private bool over;
+
+        public void OnPointerEnter(PointerEventData e)
+        {
+            over = true;
+            Cursor.SetCursor(Beam, new Vector2(8, 16), CursorMode.Auto);
+        }
+
+        public void OnPointerExit(PointerEventData e) { Leave(); }
+
+        private void OnDisable() { Leave(); }
+
+        private void Leave()
+        {
+            if (!over) return;
+            over = false;
+            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+        }
+
+        // An I-beam in the kit's ink with a light rim, so it shows on any plate;
+        // drawn once and kept.
+        private static Texture2D Beam
+        {
+            get
+            {
+                if (beam != null) return beam;
+                const int w = 16, h = 32;
+                beam = new Texture2D(w, h, TextureFormat.RGBA32, false);
+                var pixels = new Color32[w * h];
+                for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
+                {
+                    // The stem runs down the middle, with a bar across its top and foot.
+                    bool In(int grow) => Mathf.Abs(x - 7.5f) <= 1 + grow && y >= 3 - grow && y <= h - 4 + grow
+                        || Mathf.Abs(x - 7.5f) <= 5 + grow && (Mathf.Abs(y - 3) <= grow || Mathf.Abs(y - (h - 4)) <= grow);
+                    pixels[y * w + x] = In(0) ? (Color32)GuiPro.Ink : In(1) ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0);
+                }
+                beam.SetPixels32(pixels);
+                beam.Apply();
+                return beam;
+            }
         }
     }
 }

@@ -73,9 +73,9 @@ namespace Ixtera.View
         ///  in the numbers face. The size shrinks to fit the box.</summary>
         public static TextMeshProUGUI Text(Transform parent, string rich, float x, float y, float w, float h,
             float size = 28f, Color? colour = null, TextAlignmentOptions align = TextAlignmentOptions.Left,
-            bool wrap = false, bool outline = false, bool numbers = false)
+            bool wrap = false, bool outline = false, bool numbers = false, bool bold = false)
         {
-            var t = Gui.Text(parent, rich, size, colour ?? Ink, align, numbers, outline);
+            var t = Gui.Text(parent, rich, size, colour ?? Ink, align, numbers, outline, bold);
             Gui.TopLeft(t.rectTransform, x, y, w, h);
             t.enableAutoSizing = true;
             // The minimum never exceeds the requested size, so small text (under 12) does not get
@@ -117,7 +117,7 @@ namespace Ixtera.View
             img.sprite = d != null ? UnitShot.Of(d) : null;
             // The troop icon is only a fallback when the unit has no portrait and the Pro sprite
             // set is loaded.
-            if (img.sprite == null && d != null && Gui.Pro != null) img.sprite = Gui.Pro.Sprite(WorldView.TroopIconOf(d.Type));
+            if (img.sprite == null && d != null && Gui.Pro != null) img.sprite = Gui.Pro.Sprite(WorldView.TroopIcon(d.Type));
             img.enabled = img.sprite != null;
             Gui.TopLeft(go, x, y, w, h);
             if (shadow) img.color = new Color(0.15f, 0.15f, 0.2f, 0.55f);

@@ -244,14 +244,22 @@ namespace Ixtera.Sim
 
         /// <summary>
         /// One step of the world, TickMs long. The clock moves first and every part runs at the
-        /// new time: each realm's works and queues, the policy clock and the decrees, the scouts,
-        /// the threats (which start the tick's list of camp changes, so they come before anything
-        /// that frees a camp), the bots, the walls, the marches and what they arrive at, the
-        /// battles, the healing of armies at rest, the traders and the weather.
+        /// new time: each realm's works, queues and (each second) economy, the policy clock and
+        /// the decrees, the scouts, the threats (which start the tick's list of camp changes, so
+        /// they come before anything that frees a camp), the bots, the walls, the marches and
+        /// what they arrive at, the battles, the healing of armies at rest, the traders and the
+        /// weather.
         /// </summary>
         public void Tick()
         {
             TimeMs += TickMs;
+            // The changed cells shown to the readers after the last tick go; those since (from
+            // commands or the view) stay, with this tick's, until after the next.
+            BuildingChanges.RemoveRange(0, Math.Min(buildingSeen, BuildingChanges.Count));
+            OwnerChanges.RemoveRange(0, Math.Min(ownerSeen, OwnerChanges.Count));
+            FogChanges.RemoveRange(0, Math.Min(fogSeen, FogChanges.Count));
+            bool economy = TimeMs >= nextEconomyMs;
+            if (economy) nextEconomyMs = TimeMs + EconomyMs;
             for (int i = 0; i < Realms.Count; i++)
             {
                 Realm r = Realms[i];
@@ -271,6 +279,7 @@ namespace Ixtera.Sim
                 TickSmith(i, r);
                 TickBreed(i, r);
                 TickPolicies(i, r);
+                if (economy) TickEconomy(i, r);
                 Migrate(i, r);
                 TickRescue(i, r);
             }
@@ -297,6 +306,7 @@ namespace Ixtera.Sim
             TickHealing();
             TickTrade();
             TickWeather();
+            buildingSeen = BuildingChanges.Count; ownerSeen = OwnerChanges.Count; fogSeen = FogChanges.Count;
         }
 
         /// <summary>
@@ -321,6 +331,8 @@ namespace Ixtera.Sim
                 case CommandKind.Recruit: return Recruit(p, c.A, c.B, c.C);
                 case CommandKind.Hire: return HireHero(p, c.A, c.C, c.S);
                 case CommandKind.Zone: return SetZone(p, c.A, c.B);
+                // S is the chapter's act: "spawn:NAME", "lord:NAME" or "gift:RESOURCE:AMOUNT".
+                case CommandKind.Story: return StoryStep(p, c.S);
                 case CommandKind.Research: return StartResearch(p, c.A);
                 case CommandKind.Advance: return Advance(p);
                 // A is a Blacksmith slot (pieces of its blueprint, C the gem) or a kind of gear.
@@ -390,6 +402,8 @@ namespace Ixtera.Sim
                 case CommandKind.SmithSlot: return SmithSlotCommand(p, c.A, c.B, c.C);
                 case CommandKind.ForgeExclusive: return ForgeExclusive(p, c.A);
                 case CommandKind.CancelDrill: return CancelDrill(p, c.A);
+                // A the troop, B its unit (-1 all of them), C the job a level-0 unit takes; S "stop" calls orders off.
+                case CommandKind.Drill: case CommandKind.DrillJob: return Drill(p, c.A, c.B, c.C, c.S);
                 case CommandKind.JobSlot: return JobSlotCommand(p, c.A, c.B, c.C);
                 case CommandKind.WearExclusive: return WearExclusive(p, c.A, c.B, c.C);
                 case CommandKind.CancelRecruit: return CancelRecruit(p, c.A);
