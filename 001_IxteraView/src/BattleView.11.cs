@@ -42,7 +42,7 @@ namespace Ixtera.View
                 RectTransform tag = Gui.Spawn("BasicFrame_Rectangle_04_Border_Ivory", root);
                 tag.sizeDelta = new Vector2(190f, 52f);
                 tag.pivot = new Vector2(0.5f, 0f);
-                var lbl = Gui.Text(tag, $"<b>{(bd.Type == BuildingType.Capital ? "Capital" : def.Name)}</b> Lv.{bd.Level}",
+                var lbl = Gui.Text(tag, $"<b>{(bd.Type == World.Hall ? "Capital" : def.Name)}</b> Lv.{bd.Level}",
                     20f, GuiPro.Ink);
                 // The tag holds the name at its own size: longer names shrink to fit.
                 Ui.Fill(lbl.rectTransform, 4f);
@@ -171,7 +171,7 @@ namespace Ixtera.View
                 return (w.Owner[lookCell] == WorldSession.Me ? "your" : w.Owner[lookCell] >= 0 ? w.Players[w.Owner[lookCell]].Name + "'s" : "a")
                     + $" Capital Lv.{w.Buildings[lookCell].Level}";
             Building b = w.Buildings == null || w.Owner[lookCell] < 0 ? default : w.Buildings[lookCell];
-            if (b.Type != BuildingType.None)
+            if (b.Type != 0)
             {
                 BuildingDef d = World.DefOf(b.Type);
                 if (d != null) return $"{d.Name} Lv.{b.Level}";
@@ -186,7 +186,7 @@ namespace Ixtera.View
         bool OnPlotBuilding(int cell)
         {
             World w = LookWorld;
-            if (w?.Buildings == null || lookCell < 0 || w.Buildings[lookCell].Type == BuildingType.None) return false;
+            if (w?.Buildings == null || lookCell < 0 || w.Buildings[lookCell].Type == 0) return false;
             return battle.TerrainOf(cell) == 1 && Hex.Distance(battle.Grid.Cells[cell], new Hex(0, 0)) <= 1;
         }
 
@@ -350,7 +350,7 @@ namespace Ixtera.View
             string say = rep != null ? $"As your scout saw it {AreaArmies.Ago(rep.AtMs)} ago: scout again for news."
              : !LookOwn ? "Your ally's troops, standing as they would defend."
              : !lookSetting
-                ? (LookHasMine() ? "Your troops stand where they would defend. \"Set formation\" to move them." : "None of your troops stand here.") + (LookOwn && w.Buildings != null && w.Buildings[lookCell].Type != BuildingType.None && !w.IsCapital(lookCell) ? $"  Tap the {World.DefOf(w.Buildings[lookCell].Type).Name} to use it." : "") + (LookOwn && townLayout != null ? "  Tap a building inside your walls to open its window." : "")
+                ? (LookHasMine() ? "Your troops stand where they would defend. \"Set formation\" to move them." : "None of your troops stand here.") + (LookOwn && w.Buildings != null && w.Buildings[lookCell].Type != 0 && !w.IsCapital(lookCell) ? $"  Tap the {World.DefOf(w.Buildings[lookCell].Type).Name} to use it." : "") + (LookOwn && townLayout != null ? "  Tap a building inside your walls to open its window." : "")
                 : lookViewFree ? "Turn and zoom the view, then \"Back to placing\"."
                 : $"Tap one of your units, then a green tile: it stands there to defend. Red tiles (two rows along every edge) take no units. The attacker comes from the orange edge; your places turn to face wherever an attack comes from.";
             var t = Gui.Text(card, say, 22f, GuiPro.InkSoft); t.textWrappingMode = TMPro.TextWrappingModes.Normal; Ui.Size(t, 1040f);
