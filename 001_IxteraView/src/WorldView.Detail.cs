@@ -108,7 +108,7 @@ namespace Ixtera.View {
     }
 
     void AmountRow(string word, List<(int Resource, int Amount)> amounts, Color colour) {
-      var row = Row(gap: 8);
+      var row = Row(8);
       FixedLabel(row, word, 22, colour, 90);
       foreach (var (resource, amount) in amounts) {
         // Pack picks which widget set draws the row. Each branch has its own icon table and number
@@ -178,7 +178,7 @@ namespace Ixtera.View {
     // armies, and others marching to your land, hostile or allied. Sorted
     // mine first, then the ones that'll land soonest.
     List<(WorldArmy A, MarchSide Side)> Marches() {
-      var list = new List<(WorldArmy, MarchSide)>();
+      var list = new List<(WorldArmy A, MarchSide Side)>();
       foreach (var a in world.Armies) {
         if (!a.Marching || a.Target < 0) continue;
         if (a.Owner == Me) { list.Add((a, MarchSide.Mine)); continue; }
