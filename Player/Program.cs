@@ -8,6 +8,7 @@ using Ixtera.View;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Ixtera.Player
