@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Ixtera.Tests;
 
+[Collection("Engine")]
 public class UiButtonTests
 {
     [Fact]
