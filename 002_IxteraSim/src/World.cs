@@ -265,6 +265,7 @@ namespace Ixtera.Sim
                 Realm r = Realms[i];
                 if (r == null) continue;
                 TickBuildQueue(i, r);
+                TickHall(i, r);
                 Research(i, r);
                 TickTraining(i, r);
                 TickHeal(i, r);
@@ -1153,6 +1154,13 @@ namespace Ixtera.Sim
             b.ReadyMs = TimeMs;
             SetBuilding(cell, b);
             return null;
+        }
+
+        /// <summary>The realm stands at its Village Hall's level once the hall's upgrade is built.</summary>
+        private void TickHall(int player, Realm r)
+        {
+            int cell = Players[player].Capital;
+            if (cell >= 0 && Buildings[cell].Type == Hall && Ready(cell)) r.HallLevel = Buildings[cell].Level;
         }
 
         /// <summary>How many builders a realm has: by its Village Hall's level, and what policies add.</summary>

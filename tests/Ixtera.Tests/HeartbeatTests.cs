@@ -20,6 +20,20 @@ public class HeartbeatTests
     }
 
     [Fact]
+    public void TheRealmStandsAtItsHallsLevelOnceTheUpgradeIsBuilt()
+    {
+        World w = WorldTickTests.Started();
+        Realm r = w.RealmOf(0);
+        for (int s = 0; s < Res.Count; s++) r.Stock[s] = 1_000_000_000L;
+        r.Population = World.HallPopulation[2];
+        Assert.Null(w.Apply(new Command { Kind = CommandKind.Upgrade, Player = 0, A = w.Players[0].Capital }));
+        Run(w, 1);
+        Assert.Equal(1, r.HallLevel);
+        Run(w, w.HallUpgradeMs(0, 2) / 1000 + 1);
+        Assert.Equal(2, r.HallLevel);
+    }
+
+    [Fact]
     public void StoresGrowByWhatTheBuildingsMakeUpToStorage()
     {
         World w = WorldTickTests.Started();
