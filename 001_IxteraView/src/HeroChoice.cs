@@ -28,6 +28,8 @@ namespace Ixtera.View
         {
             Build("CHOOSE YOUR SOLDIERS", "Your first troop: pick its soldiers. Heroes come later, recruited at the Altar of Heroes.", false,
                 (h, _) => done(h));
+            // Asked for as a room is entered, while the lobby gives way to the world scene.
+            UnityEngine.Object.DontDestroyOnLoad(canvas.gameObject);
         }
 
         static InputField password;

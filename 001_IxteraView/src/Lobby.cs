@@ -77,8 +77,8 @@ namespace Ixtera.View {
 
         void Update() {
             NetClient net = Net;
-            // The server has put this client in a room: the world takes over.
-            if (net != null && net.RoomId >= 0) {
+            // The server has put this client in a room and sent its world: the world takes over.
+            if (net != null && net.RoomId >= 0 && WorldSession.Online) {
                 Go();
                 return;
             }
