@@ -39,6 +39,12 @@ namespace Ixtera.Player
         {
             theme = new UiTheme { gui = Kit() };
             props = new PropLibrary();
+            // Blank props (a name, no meshes) for the models the jobs look up by name: a few of the
+            // editor's first pack, and the weapons the Gallery's grip runs show.
+            foreach (var name in new[] { "tree_single_A", "rock_single_A", "Character Weapons/4GTN/4GTN_Katana",
+                "Fantasy Weapons/spear_B", "Fantasy Weapons/hammer_B", "Adventurer Props/shield_round_color" })
+                props.props.Add(new PropLibrary.Prop { name = name, pack = name.Contains('/') ? name.Substring(0, name.IndexOf('/')) : "Medieval Hexagon",
+                    meshes = new Mesh[0], submeshes = new int[0], local = new Matrix4x4[0] });
             Resources.Add("StoryAssets", new StoryAssets { theme = theme, catalog = props, outfits = new OutfitLibrary(), characters = new CharacterLibrary() });
             foreach (var fx in new[] { "Flame", "Spark", "Glow", "Smoke", "Bubble" }) Resources.Add("Fx/" + fx, Blank(fx));
             Engine.RegisterScene("World", () =>
@@ -77,9 +83,14 @@ namespace Ixtera.Player
                     v.props = props; v.catalog = props; v.theme = theme; v.outfits = new OutfitLibrary(); v.characters = new CharacterLibrary();
                     v.kaykitMaterial = Blank("KayKit"); v.flashMaterial = Blank("Flash"); v.projectileMaterial = Blank("Projectile");
                     v.groundMaterial = Blank("Ground"); v.overlayMaterial = Blank("Overlay");
+                    // The heroes' clips, blank, under the names and files the page reads them by.
+                    v.clips = new[] { Clip("Idle_A"), Clip("Walking_A"), Clip("Hit_A"), Clip("Death_A") };
+                    v.clipFiles = new[] { "General", "MovementBasic", "General", "General" };
                 });
             });
         }
+
+        static AnimationClip Clip(string name) => new AnimationClip { name = name };
 
         static Camera Camera(string name)
         {
