@@ -278,6 +278,7 @@ namespace Ixtera.Sim
                 TickForge(i, r);
                 TickForgeJobs(i, r);
                 TickSmith(i, r);
+                TickJobs(i, r);
                 TickBreed(i, r);
                 TickPolicies(i, r);
                 if (economy) TickEconomy(i, r);
