@@ -87,10 +87,16 @@ namespace UnityEngine
             return true;
         }
 
+        // Keys joined by '+' (LeftControl+S) are held together, as a chord.
         public static bool Key(string name)
         {
-            if (!Enum.TryParse(name, true, out KeyCode key) || key == KeyCode.None) return false;
-            Input.PressKey(key);
+            var keys = new List<KeyCode>();
+            foreach (var part in name.Split('+'))
+            {
+                if (!Enum.TryParse(part.Trim(), true, out KeyCode key) || key == KeyCode.None) return false;
+                keys.Add(key);
+            }
+            foreach (var key in keys) Input.PressKey(key);
             return true;
         }
 
