@@ -70,6 +70,16 @@ namespace Ixtera.Sim
             return -1;
         }
 
+        // The next open job slot has its three jobs dealt while it has none, as the Blacksmith's slots do.
+        private void TickJobs(int player, Realm r)
+        {
+            if (Players[player].Bot) return;
+            int i = NextJobSlot(player);
+            if (i < 0) return;
+            while (r.JobSlots.Count <= i) r.JobSlots.Add(new SmithSlot());
+            if (r.JobSlots[i].Offer.Length == 0) r.JobSlots[i].Offer = DealJobs(player, i);
+        }
+
         // Up to three jobs of the slot's kind, drawn at random among those the realm doesn't have;
         // a job that needs research is dealt only once it is researched.
         private int[] DealJobs(int player, int slot)

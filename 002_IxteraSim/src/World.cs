@@ -264,6 +264,7 @@ namespace Ixtera.Sim
             {
                 Realm r = Realms[i];
                 if (r == null) continue;
+                TickHall(i, r);
                 TickBuildQueue(i, r);
                 Research(i, r);
                 TickTraining(i, r);
@@ -277,6 +278,7 @@ namespace Ixtera.Sim
                 TickForge(i, r);
                 TickForgeJobs(i, r);
                 TickSmith(i, r);
+                TickJobs(i, r);
                 TickBreed(i, r);
                 TickPolicies(i, r);
                 if (economy) TickEconomy(i, r);
@@ -1119,6 +1121,13 @@ namespace Ixtera.Sim
             b.ReadyMs = TimeMs + BuildMs(player, b.Type, seconds * 1000, true);
             SetBuilding(cell, b);
             return null;
+        }
+
+        /// <summary>The realm's hall level follows its capital's Village Hall once an upgrade is done.</summary>
+        private void TickHall(int player, Realm r)
+        {
+            int cap = Players[player].Capital;
+            if (cap >= 0 && Buildings[cap].Type == Hall && Ready(cap) && Buildings[cap].Level > r.HallLevel) r.HallLevel = Buildings[cap].Level;
         }
 
         /// <summary>How long the Village Hall takes to reach a level, for this realm.</summary>
