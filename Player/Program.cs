@@ -110,7 +110,8 @@ namespace Ixtera.Player
             string[] plain = { "Popup_Box_01_Basic", "Popup_Box_02_DecoLine_Basic", "BasicFrame_Circle_H96_Border",
                 "BasicFrame_Rectangle_04_Border_Beige", "BasicFrame_Rectangle_04_Border_Ivory", "ItemFrame_01_Normal_Blue",
                 "ItemFrame_01_Normal_Brown", "ItemFrame_01_Normal_Gray", "ItemFrame_01_Normal_Green", "ItemFrame_01_Normal_Plum",
-                "ItemFrame_01_Normal_Red", "ItemFrame_01_Normal_Yellow", "Button_Close_Circle_01", "Button_Plus", "Button_Minus" };
+                "ItemFrame_01_Normal_Red", "ItemFrame_01_Normal_Yellow", "Button_Close_Circle_01", "Button_Plus", "Button_Minus",
+                "ArrowButton_01_Prev", "ArrowButton_01_Next" };
             foreach (var name in labelled)
             {
                 var plate = Plate(name, null);
