@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using Ixtera.Sim;
+using Ixtera.View;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Ixtera.Tests;
+
+// The World scene as the Player builds it, offline, for a commander past chapter 1; then the
+// realm's rules its jobs rest on.
+[Collection("Engine")]
+public class WorldSceneTests
+{
+    const string PastChapter1 = "{\"chapter1\":1,\"chapter\":10,\"commander\":\"Zed\",\"banner\":1}";
+
+    static string DataWithProfile()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "ixtera-" + Guid.NewGuid().ToString("N"), "data");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "profile.json"), PastChapter1);
+        return data;
+    }
+
+    [Fact]
+    public void OfflineTheLobbyOpensAndPlayGivesTheRealmWithItsHud()
+    {
+        string output = PlayerRun.Run("wait 1\nscreen\nclick Play\nwait 2\nscreen\nquit\n", 60, "-offline", "-datapath", DataWithProfile());
+        int lobby = output.IndexOf("== Lobby"), hud = output.IndexOf("== HUD");
+        Assert.True(lobby >= 0 && hud > lobby, output);
+        string realm = output.Substring(hud);
+        foreach (string part in new[] { "[Help]", "[Marches]", "[Buildings 0/1]", "[Realm]", "[Armies]", "[Attack]", "[Home]", "[Map]", "[More]" })
+            Assert.Contains(part, realm);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void AHouseBuiltThroughItsConfirmBoxSpendsWoodAndRisesAfterItsBuildTime()
+    {
+        Application.persistentDataPath = DataWithProfile();
+        WorldSession.OfflineChosen = true;
+        Engine.Paced = false;
+        Ixtera.Player.Scenes.Register();
+        SceneManager.LoadScene("World");
+        Engine.RunFrames(10);
+        Assert.Equal("", Engine.Execute("click Play"));
+        Engine.RunFrames(60);
+        Engine.Execute("click Skip");                        // the mode's tour
+        Engine.RunFrames(30);
+
+        World w = WorldSession.World;
+        int me = WorldSession.Me;
+        Realm r = w.RealmOf(me);
+        int plot = w.OwnedCells(me).Find(c => w.CanBuild(me, c, World.House) == null);
+        Vector3 at = Camera.main.WorldToScreenPoint(UnityEngine.Object.FindFirstObjectByType<WorldView>().Pos(plot));
+        Engine.Execute($"tap {at.x} {at.y}");
+        Engine.RunFrames(10);
+        Assert.Equal("", Engine.Execute("click House"));
+        Engine.RunFrames(10);
+        Assert.Contains("Build a House?", Engine.ScreenText());
+
+        long wood = r.Stock[Res.Wood];
+        int housing = r.Housing;
+        Assert.Equal("", Engine.Execute("click Build"));
+        Engine.RunFrames(2);
+        Assert.Equal(wood - w.CostOf(World.House, 1)[Res.Wood] * 1000L, r.Stock[Res.Wood]);
+        Assert.Equal(World.House, w.Buildings[plot].Type);
+        Assert.False(w.Ready(plot));
+
+        Engine.RunFrames((int)((w.Buildings[plot].ReadyMs - w.TimeMs) * 60 / 1000) + 90);
+        Assert.True(w.Ready(plot));
+        Assert.True(r.Housing > housing);
+        Assert.Contains("House  Lv.1", Engine.ScreenText());
+    }
+
+    [Fact]
+    public void TheWindowsTestOpensEveryBuildingWindowAndIsDone()
+    {
+        string output = PlayerRun.Run("", 120, "-windowstest");
+        Assert.Contains("[Ixtera] windows test done", output);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void AFinishedHallUpgradeRaisesTheRealmsHallLevel()
+    {
+        World w = WorldTickTests.Started();
+        Realm r = w.RealmOf(0);
+        int hall = w.Players[0].Capital;
+        r.Population = World.HallPopulation[2];
+        Assert.Null(w.Upgrade(0, hall));
+        w.Tick();
+        Assert.Equal(1, r.HallLevel);
+        while (!w.Ready(hall)) w.Tick();
+        w.Tick();
+        Assert.Equal(2, r.HallLevel);
+        Assert.Equal(World.HallBuilders[2], w.Builders(0));
+    }
+
+    [Fact]
+    public void ABarracksJobSlotIsDealtThreeJobsToPickFrom()
+    {
+        World w = WorldTickTests.Started();
+        Realm r = w.RealmOf(0);
+        int home = w.Players[0].Capital;
+        int plot = w.OwnedCells(0).Find(c => c != home && w.CanBuild(0, c, World.Barracks) == null);
+        Assert.Null(w.Build(0, plot, World.Barracks));
+        w.Tick();
+        Assert.Empty(r.JobSlots);
+        while (!w.Ready(plot)) w.Tick();
+        w.Tick();
+        int[] offer = r.JobSlots[0].Offer;
+        Assert.Equal(3, offer.Length);
+        Assert.All(offer, job => Assert.Contains(job / 100, new[] { 31, 32 }));   // the first slot deals melee jobs
+        Assert.False(w.JobResetIsPaid(0, 0));
+
+        Assert.Null(w.Apply(new Command { Kind = CommandKind.JobSlot, Player = 0, A = 0, B = offer[1] }));
+        Assert.Contains(offer[1], r.Unlocked);
+        Assert.Equal(-1, w.NextJobSlot(0));
+        w.Tick();
+        Assert.Equal(offer, r.JobSlots[0].Offer);
+    }
+}
