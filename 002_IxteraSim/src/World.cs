@@ -264,8 +264,8 @@ namespace Ixtera.Sim
             {
                 Realm r = Realms[i];
                 if (r == null) continue;
-                TickHall(i, r);
                 TickBuildQueue(i, r);
+                TickHall(i, r);
                 Research(i, r);
                 TickTraining(i, r);
                 TickHeal(i, r);
@@ -1123,13 +1123,6 @@ namespace Ixtera.Sim
             return null;
         }
 
-        /// <summary>The realm's hall level follows its capital's Village Hall once an upgrade is done.</summary>
-        private void TickHall(int player, Realm r)
-        {
-            int cap = Players[player].Capital;
-            if (cap >= 0 && Buildings[cap].Type == Hall && Ready(cap) && Buildings[cap].Level > r.HallLevel) r.HallLevel = Buildings[cap].Level;
-        }
-
         /// <summary>How long the Village Hall takes to reach a level, for this realm.</summary>
         public int HallUpgradeMs(int player, int level)
         {
@@ -1162,6 +1155,13 @@ namespace Ixtera.Sim
             b.ReadyMs = TimeMs;
             SetBuilding(cell, b);
             return null;
+        }
+
+        /// <summary>The realm stands at its Village Hall's level once the hall's upgrade is built.</summary>
+        private void TickHall(int player, Realm r)
+        {
+            int cell = Players[player].Capital;
+            if (cell >= 0 && Buildings[cell].Type == Hall && Ready(cell)) r.HallLevel = Buildings[cell].Level;
         }
 
         /// <summary>How many builders a realm has: by its Village Hall's level, and what policies add.</summary>

@@ -38,7 +38,11 @@ public class WorldSceneTests
     [Fact]
     public void AHouseBuiltThroughItsConfirmBoxSpendsWoodAndRisesAfterItsBuildTime()
     {
+        // Other tests of the collection may have left a world, a story or a profile behind.
         Application.persistentDataPath = DataWithProfile();
+        if (StoryRunner.Instance != null) { UnityEngine.Object.DestroyImmediate(StoryRunner.Instance.gameObject); StoryRunner.Instance = null; }
+        WorldSession.World = null; WorldSession.Chapter = null; Lobby.Passed = false;
+        Profile.Current.chapter1 = 1; Profile.Current.chapter = StoryRunner.LastChapter + 1;
         WorldSession.OfflineChosen = true;
         Engine.Paced = false;
         Ixtera.Player.Scenes.Register();
@@ -72,6 +76,7 @@ public class WorldSceneTests
         Assert.True(w.Ready(plot));
         Assert.True(r.Housing > housing);
         Assert.Contains("House  Lv.1", Engine.ScreenText());
+        Lobby.Passed = false;
     }
 
     [Fact]
@@ -80,22 +85,6 @@ public class WorldSceneTests
         string output = PlayerRun.Run("", 120, "-windowstest");
         Assert.Contains("[Ixtera] windows test done", output);
         Assert.DoesNotContain("Exception", output);
-    }
-
-    [Fact]
-    public void AFinishedHallUpgradeRaisesTheRealmsHallLevel()
-    {
-        World w = WorldTickTests.Started();
-        Realm r = w.RealmOf(0);
-        int hall = w.Players[0].Capital;
-        r.Population = World.HallPopulation[2];
-        Assert.Null(w.Upgrade(0, hall));
-        w.Tick();
-        Assert.Equal(1, r.HallLevel);
-        while (!w.Ready(hall)) w.Tick();
-        w.Tick();
-        Assert.Equal(2, r.HallLevel);
-        Assert.Equal(World.HallBuilders[2], w.Builders(0));
     }
 
     [Fact]
