@@ -133,6 +133,7 @@ namespace Ixtera.View
                     if (design == null) goto case "field-beasts";
                     TestDesign(design);
                     battle.Weather = Observe.Weather;
+                    if (Observe.Shots) StartCoroutine(Observe.Shoot(id, new[] { 3f, 9f, 16f }));
                     return;
                 }
                 case "eras":
@@ -332,6 +333,9 @@ namespace Ixtera.View
             Debug.Log("[Ixtera] shot shot-plotcard-inside.png");
             yield return new WaitForSeconds(0.4f);
             selectedCell = centre;
+            yield return new WaitForSeconds(1f);
+            // The tap opens the building's window in here; the run goes on back on the map, at its card.
+            Popup.CloseAll(); WorldSession.OpenTileOnReturn = lookCell; BackToMap();
         }
 
         // -armstest ends inside the capital: a shot as it stands and, when troops of ours stand
