@@ -480,6 +480,9 @@ namespace Ixtera.View
             // Then a second building, still inside the field.
             int p = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 4) : -1;
             if (p >= 0) selectedCell = battle.Grid.IndexOf(townLayout[p].Item1);
+            yield return new WaitForSeconds(1f);
+            // A land plot's window opens in here too; the run goes on back on the map, at that building.
+            Popup.CloseAll(); if (p >= 0) WorldSession.OpenTileOnReturn = townCells[p]; BackToMap();
         }
     }
 }
