@@ -373,7 +373,7 @@ namespace Ixtera.Sim
                 if (s == 0 || before == now) return;
                 // Each entry compares against the previous stage only, so the text lists what this
                 // level adds over the one below it, not the total against clear weather.
-                parts.Add(now > before ? who + " " + now + "% " + what : who + " down to " + now + "% " + what);
+                parts.Add(now > before ? who + " " + now / 10 + "% " + what : who + " down to " + now / 10 + "% " + what);
             }
         }
 
