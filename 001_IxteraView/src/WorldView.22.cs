@@ -478,9 +478,9 @@ namespace Ixtera.View
             Debug.Log(string.Format("[Ixtera] shot shot-life-world.png, {0} animals, {1} birds, {2} flocks",
                                     worldLife?.Count, worldLife?.Birds, worldLife?.Flocks));
             yield return new WaitForSeconds(0.3f);
-            worldLife.AddFlock(rig.focus, 6f, 4f);
+            worldLife?.AddFlock(rig.focus, 6f, 4f);
             yield return new WaitForSeconds(2.5f);
-            Vector3? flock = worldLife.FirstFlock;
+            Vector3? flock = worldLife?.FirstFlock;
             if (flock.HasValue)
             {
                 rig.focus = new Vector3(flock.Value.x, 0f, flock.Value.z);
