@@ -258,7 +258,10 @@ namespace Ixtera.Sim
         private int[] DealSmith(int player, int slot)
         {
             Realm r = RealmOf(player);
-            List<int> pool = IsExclusiveSlot(slot) ? ExclusivePool(r) : SmithPool(player, slot);
+            return DealThree(IsExclusiveSlot(slot) ? ExclusivePool(r) : SmithPool(player, slot));
+        }
+        private int[] DealThree(List<int> pool)
+        {
             var @out = new List<int>();
             // Draws without replacement, so the three offers are distinct. A small pool gives
             // fewer offers, and an empty pool gives none.

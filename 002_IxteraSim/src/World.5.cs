@@ -95,14 +95,7 @@ namespace Ixtera.Sim
                 foreach (int job in Jobs.JobsOf(basic))
                     if (!r.Unlocked.Contains(job) && (Jobs.TechFor(job) == 0 || HasTech(player, Jobs.TechFor(job)))) pool.Add(job);
             }
-            var @out = new List<int>();
-            while (@out.Count < 3 && pool.Count > 0)
-            {
-                int i = Rand(pool.Count);
-                @out.Add(pool[i]);
-                pool.RemoveAt(i);
-            }
-            return @out.ToArray();
+            return DealThree(pool);
         }
 
         // The drill yard's save: job slots, the drill queue and its timer.
