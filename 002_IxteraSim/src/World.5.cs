@@ -81,6 +81,16 @@ namespace Ixtera.Sim
             return -1;
         }
 
+        // The next open job slot has its three jobs dealt while it has none, as the Blacksmith's slots do.
+        private void TickJobs(int player, Realm r)
+        {
+            if (Players[player].Bot) return;
+            int i = NextJobSlot(player);
+            if (i < 0) return;
+            while (r.JobSlots.Count <= i) r.JobSlots.Add(new SmithSlot());
+            if (r.JobSlots[i].Offer.Length == 0) r.JobSlots[i].Offer = DealJobs(player, i);
+        }
+
         // Up to three jobs of the slot's kind, drawn at random among those the realm doesn't have;
         // a job that needs research is dealt only once it is researched.
         private int[] DealJobs(int player, int slot)
@@ -96,14 +106,7 @@ namespace Ixtera.Sim
                 foreach (int job in Jobs.JobsOf(basic))
                     if (!r.Unlocked.Contains(job) && (Jobs.TechFor(job) == 0 || HasTech(player, Jobs.TechFor(job)))) pool.Add(job);
             }
-            var @out = new List<int>();
-            while (@out.Count < 3 && pool.Count > 0)
-            {
-                int i = Rand(pool.Count);
-                @out.Add(pool[i]);
-                pool.RemoveAt(i);
-            }
-            return @out.ToArray();
+            return DealThree(pool);
         }
 
         // The drill yard's save: job slots, the drill queue and its timer.
