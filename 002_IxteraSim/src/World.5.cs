@@ -60,17 +60,6 @@ namespace Ixtera.Sim
             return slot == 0 || slot == 2 ? MeleeJobs : slot == 1 || slot == 3 ? RangedJobs : AnyJobs;
         }
 
-        // The next open job slot is dealt its three jobs once it stands empty, as TickSmith deals
-        // the Blacksmith's; the first reset is then free.
-        private void TickJobs(int player, Realm r)
-        {
-            if (Players[player].Bot) return;
-            int i = NextJobSlot(player);
-            if (i < 0) return;
-            while (r.JobSlots.Count <= i) r.JobSlots.Add(new SmithSlot());
-            if (r.JobSlots[i].Offer.Length == 0) r.JobSlots[i].Offer = DealJobs(player, i);
-        }
-
         // The first open job slot without a job, or -1 when every open slot has one.
         public int NextJobSlot(int player)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Ixtera.Sim;
 using Xunit;
 
 namespace Ixtera.Tests;
@@ -52,24 +51,5 @@ public class ScreensTests
         Assert.Contains("== Army card", output);
         Assert.Contains("[GOAL | Chapter 1 | Tap the meadow", output);
         Assert.DoesNotContain("Exception", output);
-    }
-
-    [Fact]
-    public void ABarracksDealsItsFirstJobSlotAndTheFirstResetIsFree()
-    {
-        World w = WorldTickTests.Started();
-        int home = w.Players[0].Capital;
-        int plot = w.OwnedCells(0).Find(c => c != home && w.CanBuild(0, c, World.Barracks) == null);
-        w.Build(0, plot, World.Barracks);
-        var built = w.Buildings[plot]; built.ReadyMs = w.TimeMs; w.Buildings[plot] = built;
-        w.Tick();
-
-        Realm r = w.RealmOf(0);
-        Assert.Equal(3, r.JobSlots[0].Offer.Length);
-        Assert.Null(w.Apply(new Command { Kind = CommandKind.JobSlot, Player = 0, A = 0, B = 0 }));
-        Assert.Equal("a reset costs 50 Coins", w.Apply(new Command { Kind = CommandKind.JobSlot, Player = 0, A = 0, B = 0 }));
-        int job = r.JobSlots[0].Offer[0];
-        Assert.Null(w.Apply(new Command { Kind = CommandKind.JobSlot, Player = 0, A = 0, B = job }));
-        Assert.Contains(job, r.Unlocked);
     }
 }
