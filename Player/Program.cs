@@ -37,6 +37,7 @@ namespace Ixtera.Player
 
         public static void Register()
         {
+            if (theme != null) return;
             theme = new UiTheme { gui = Kit() };
             props = new PropLibrary();
             // Blank props (a name, no meshes) for the models the jobs look up by name: a few of the

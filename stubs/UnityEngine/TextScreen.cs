@@ -235,9 +235,13 @@ namespace UnityEngine
                     }
                 return false;
             }
+            // The pointer goes to the target's middle and presses whatever lies on top there, as
+            // a real one would: a panel over the target takes the click.
             var at = ScreenRect(found.rectTransform).center;
+            var hit = found.gameObject;
+            foreach (var g in Targets()) if (Hit(g, at)) { hit = g.gameObject; break; }
             var data = Data(at);
-            Release(found.gameObject, Press(found.gameObject, data), data);
+            Release(hit, Press(hit, data), data);
             return true;
         }
 

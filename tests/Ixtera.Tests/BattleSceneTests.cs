@@ -1,6 +1,5 @@
 using Ixtera.View;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Ixtera.Tests;
@@ -11,12 +10,8 @@ public class BattleSceneTests
     [Fact]
     public void ATestSetupRunsToTheResult()
     {
-        Application.persistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixtera-" + System.Guid.NewGuid().ToString("N"));
-        Engine.Paced = false;
-        Ixtera.Player.Scenes.Register();
         BattleTest.Open = true;
-        SceneManager.LoadScene("Battle");
-        Engine.RunFrames(10);
+        InGame.Load("Battle");
         Assert.Equal("", Engine.Execute("click Start battle"));
         Engine.Execute("click x4");
         for (int s = 0; s < 300 && !BattleResult.IsOpen; s++) Engine.RunFrames(60);

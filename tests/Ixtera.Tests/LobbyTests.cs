@@ -1,8 +1,5 @@
-using System;
-using System.IO;
 using Ixtera.View;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Ixtera.Tests;
@@ -13,13 +10,8 @@ public class LobbyTests
     // The World scene offline, its lobby turned to every mode's card.
     static string ModeGrid()
     {
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ixtera-" + Guid.NewGuid().ToString("N"));
-        WorldSession.OfflineChosen = true;
-        Lobby.Passed = false;
-        Engine.Paced = false;
-        Ixtera.Player.Scenes.Register();
-        SceneManager.LoadScene("World");
-        Engine.RunFrames(30);
+        InGame.Load("World");
+        Engine.RunFrames(20);
         Assert.Equal("", Engine.Execute("click All modes"));
         Engine.RunFrames(5);
         return Engine.ScreenText();

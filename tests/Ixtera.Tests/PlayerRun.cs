@@ -26,3 +26,24 @@ static class PlayerRun
         return output.Result + err.Result;
     }
 }
+
+/// <summary>The game in this process, for the tests of the "Engine" collection: a scene of the
+/// Player's loaded offline on a fresh data folder, with what earlier tests left behind cleared.</summary>
+static class InGame
+{
+    public static void Load(string scene, bool pastChapter1 = false)
+    {
+        UnityEngine.Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ixtera-" + Guid.NewGuid().ToString("N"));
+        if (Ixtera.View.StoryRunner.Instance != null) UnityEngine.Object.DestroyImmediate(Ixtera.View.StoryRunner.Instance.gameObject);
+        Ixtera.View.StoryRunner.Instance = null;
+        Ixtera.View.WorldSession.World = null;
+        Ixtera.View.WorldSession.Chapter = null;
+        Ixtera.View.WorldSession.OfflineChosen = true;
+        Ixtera.View.Lobby.Passed = false;
+        if (pastChapter1) { Ixtera.View.Profile.Current.chapter1 = 1; Ixtera.View.Profile.Current.chapter = Ixtera.View.StoryRunner.LastChapter + 1; }
+        UnityEngine.Engine.Paced = false;
+        Ixtera.Player.Scenes.Register();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+        UnityEngine.Engine.RunFrames(10);
+    }
+}

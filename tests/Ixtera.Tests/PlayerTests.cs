@@ -1,6 +1,5 @@
 using Ixtera.View;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Ixtera.Tests;
@@ -11,12 +10,8 @@ public class PlayerTests
     [Fact]
     public void TheWorldSceneOpensOnTheLobby()
     {
-        Application.persistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixtera-" + System.Guid.NewGuid().ToString("N"));
-        WorldSession.OfflineChosen = true;
-        Engine.Paced = false;
-        Ixtera.Player.Scenes.Register();
-        SceneManager.LoadScene("World");
-        Engine.RunFrames(30);
+        InGame.Load("World");
+        Engine.RunFrames(20);
 
         string screen = Engine.ScreenText();
         Assert.Contains("== Lobby", screen);

@@ -10,7 +10,7 @@ public class UiButtonTests
     [Fact]
     public void ClickRunsTheButtonAndAGreyedOneSaysWhy()
     {
-        var canvas = Ui.Canvas("Test card", 10);
+        var canvas = Ui.Canvas("Test card", 1000);
         int pressed = 0;
         string said = null;
         UiButton.ShowWhy = why => said = why;

@@ -3,7 +3,6 @@ using System.IO;
 using Ixtera.Sim;
 using Ixtera.View;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Ixtera.Tests;
@@ -38,16 +37,7 @@ public class WorldSceneTests
     [Fact]
     public void AHouseBuiltThroughItsConfirmBoxSpendsWoodAndRisesAfterItsBuildTime()
     {
-        // Other tests of the collection may have left a world, a story or a profile behind.
-        Application.persistentDataPath = DataWithProfile();
-        if (StoryRunner.Instance != null) { UnityEngine.Object.DestroyImmediate(StoryRunner.Instance.gameObject); StoryRunner.Instance = null; }
-        WorldSession.World = null; WorldSession.Chapter = null; Lobby.Passed = false;
-        Profile.Current.chapter1 = 1; Profile.Current.chapter = StoryRunner.LastChapter + 1;
-        WorldSession.OfflineChosen = true;
-        Engine.Paced = false;
-        Ixtera.Player.Scenes.Register();
-        SceneManager.LoadScene("World");
-        Engine.RunFrames(10);
+        InGame.Load("World", pastChapter1: true);
         Assert.Equal("", Engine.Execute("click Play"));
         Engine.RunFrames(60);
         Engine.Execute("click Skip");                        // the mode's tour
