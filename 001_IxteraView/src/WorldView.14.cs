@@ -620,11 +620,8 @@ namespace Ixtera.View
         private void AfterTick()
         {
             StoryRefresh();
+            // The sim keeps each change list to what came since its last tick: read, not cleared.
             foreach (var tile in world.BuildingChanges) { Dirty(tile); readyWatch.Add(tile); }
-            world.OwnerChanges.Clear();
-            world.CampChanges.Clear();
-            world.FogChanges.Clear();
-            world.BuildingChanges.Clear();
             readyWatch.RemoveWhere(c => { if (!world.Ready(c)) return false; Dirty(c); return true; });
             foreach (var b in world.Battles)
                 if ((b.Players.Contains(Me) || world.Owner[b.Cell] == Me) && announced.Add(b.Id))
