@@ -96,15 +96,7 @@ namespace Ixtera.View
             Ed.Tab(speeds, "||", paused, () => { paused = !paused; testPageDirty = true; }, 84f, 84f);
             hudSpeed = speed; hudPaused = paused;
 
-            var info = Gui.Card(testHudLayer, 0f, "BasicFrame_Rectangle_04_Border_Ivory", 28, 16, 6f);
-            info.GetComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-            info.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.UpperCenter;
-            Ui.At(info, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -16f), Vector2.zero);
-            hudTitle = Gui.Text(info, "", 32f, GuiPro.InkWarm, TextAlignmentOptions.Center, false, false);
-            hudTitle.textWrappingMode = TextWrappingModes.NoWrap;
-            hudInfo = Gui.Text(info, "", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false);
-            Ui.Size(hudInfo, 720f);
-            Tween.SlideIn(info, new Vector2(0f, 140f));
+            Tween.SlideIn(HudInfo(testHudLayer), new Vector2(0f, 140f));
 
             var weather = Gui.Card(testHudLayer, 720f, "BasicFrame_Rectangle_04_Border_Ivory", 26, 20, 8f);
             Ui.At(weather, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(24f, 24f), new Vector2(720f, 0f));
@@ -176,6 +168,20 @@ namespace Ixtera.View
             if (statsBody != null && Time.unscaledTime >= statsAt) { statsAt = Time.unscaledTime + 0.5f; FillStats(); }
         }
 
+        // The readout card at the top middle: the title and the line under it.
+        RectTransform HudInfo(RectTransform parent)
+        {
+            var info = Gui.Card(parent, 0f, "BasicFrame_Rectangle_04_Border_Ivory", 28, 16, 6f);
+            info.GetComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            info.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.UpperCenter;
+            Ui.At(info, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -16f), Vector2.zero);
+            hudTitle = Gui.Text(info, "", 32f, GuiPro.InkWarm, TextAlignmentOptions.Center, false, false);
+            hudTitle.textWrappingMode = TextWrappingModes.NoWrap;
+            hudInfo = Gui.Text(info, "", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false);
+            Ui.Size(hudInfo, 720f);
+            return info;
+        }
+
         // ==== A watched battle of the world: back to the map, the readout, the world's speed ====
 
         void BuildLiveHud()
@@ -198,14 +204,7 @@ namespace Ixtera.View
             Ed.Tab(speeds, "||", WorldSession.Paused, () => WorldSession.Paused = !WorldSession.Paused, 84f, 84f);
             hudSpeed = WorldSession.Speed; hudPaused = WorldSession.Paused;
 
-            var info = Gui.Card(root, 0f, "BasicFrame_Rectangle_04_Border_Ivory", 28, 16, 6f);
-            info.GetComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-            info.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.UpperCenter;
-            Ui.At(info, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -16f), Vector2.zero);
-            hudTitle = Gui.Text(info, "", 32f, GuiPro.InkWarm, TextAlignmentOptions.Center, false, false);
-            hudTitle.textWrappingMode = TextWrappingModes.NoWrap;
-            hudInfo = Gui.Text(info, "", 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false);
-            Ui.Size(hudInfo, 720f);
+            HudInfo(root);
             // Opposite to the battle's state, as on the test's HUD, so the first update sees a change.
             hudOver = !liveOver;
             UpdateLiveHud();
