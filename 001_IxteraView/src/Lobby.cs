@@ -71,6 +71,8 @@ namespace Ixtera.View {
                 NetClient.WantRoom = -1;
                 NetClient.Open();
             }
+            // A greyed button's reason shows in the lobby's toast until the world's HUD takes it.
+            UiButton.ShowWhy = Toast;
             Build(true);
             if (Profile.LobbyTest != null) StartCoroutine(Shots());
         }

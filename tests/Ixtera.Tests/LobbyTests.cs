@@ -36,6 +36,19 @@ public class LobbyTests
     }
 
     [Fact]
+    public void AGreyedButtonSaysWhyItCantBePressed()
+    {
+        InGame.Load("World");
+        Engine.RunFrames(20);
+        Engine.Execute("click Classic Match");
+        Engine.RunFrames(5);
+        Assert.Contains("[Start a server] (disabled)", Engine.ScreenText());
+        Assert.Equal("", Engine.Execute("click Start a server"));
+        Engine.RunFrames(2);
+        Assert.Contains("log in first", Engine.ScreenText());
+    }
+
+    [Fact]
     public void AModeNotReadyIsComingSoonAndCantBePlayed()
     {
         Assert.Contains("A faster Classic Match, over in a day. | Coming soon]", ModeGrid());
