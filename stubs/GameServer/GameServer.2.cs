@@ -106,9 +106,9 @@ namespace Ixtera.Server
         {
             Leave(c);
             c.Account = a;
-            // No admins or teachers here. A login by username, not email, stands for the school's
+            // Staff as the start named them. A login by username, not email, stands for the school's
             // own: a student, who is shown the shop (every purchase still answers unpaid).
-            c.Send(Net.Message(Net.Welcome, w => { w.Write(session); w.Write(a.Uid); w.Write(a.Profile.Name); w.Write(false); w.Write(false); w.Write(!a.Key.Contains('@')); }));
+            c.Send(Net.Message(Net.Welcome, w => { w.Write(session); w.Write(a.Uid); w.Write(a.Profile.Name); w.Write(Admins.Contains(a.Key)); w.Write(Teachers.Contains(a.Key)); w.Write(!a.Key.Contains('@')); }));
             c.Send(FormationsOf(a));
             foreach (int leader in a.Invites) c.Send(PartyInvited(byUid[leader]));
             lobbyDirty = true;

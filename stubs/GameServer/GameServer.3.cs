@@ -39,9 +39,9 @@ namespace Ixtera.Server
             var world = new World(WorldMap.FromBytes(mapBytes), (uint)random.Next(1, int.MaxValue)) { Watcher = -1 };
             world.Mode = mode;
             world.MatchStartMs = 0;
-            world.MatchLengthMs = (int)MatchModes.LengthMs(mode);
+            long now = Now, length = MatchModes.LengthMs(mode) > 0 && MatchLengthMs > 0 ? MatchLengthMs : MatchModes.LengthMs(mode);
+            world.MatchLengthMs = (int)length;
             world.RecordXp = mode == MatchModes.Classic;                    // the long match
-            long now = Now, length = MatchModes.LengthMs(mode);
             return new Room { Id = id, Mode = mode, Name = name, OwnerUid = owner?.Uid ?? 0, OwnerName = owner?.Profile.Name ?? "",
                               Open = open, StartUnixMs = now, EndUnixMs = length > 0 ? now + length : 0, World = world };
         }
@@ -84,7 +84,7 @@ namespace Ixtera.Server
             var a = c.Account;
             var r = rooms.Find(x => x.Id == id);
             string why = r == null ? "That server has ended."
-                : watch ? (r.OwnerUid == a.Uid ? null : "Only the one who started a server can watch it.")
+                : watch ? (r.OwnerUid == a.Uid || Admins.Contains(a.Key) || Teachers.Contains(a.Key) ? null : "Only the one who started a server, or staff, can watch it.")
                 : CanEnter(a, r);
             if (why != null)
             {
@@ -282,6 +282,23 @@ namespace Ixtera.Server
             if (r.EndUnixMs > 0 && Now >= r.EndUnixMs) End(r);
         }
 
+        /// <summary>A finish's shards, as many hero fragments as weapon fragments, each drawn at
+        /// random from the muster's pools, given to the profile; what was given, by id.</summary>
+        List<(byte, int, int)> Fragments(PlayerProfile p, int shards)
+        {
+            var given = new List<(byte Kind, int Id, int Count)>();
+            for (int i = 0; i < 2 * shards; i++)
+            {
+                byte kind = i < shards ? Rewards.HeroKind : Rewards.WeaponKind;
+                int id = kind == Rewards.HeroKind ? HeroKit.Portraits[Roll(HeroKit.Portraits.Length)].Id : Rewards.Weapons[Roll(Rewards.Weapons.Length)];
+                Rewards.Give(p.Portraits, p.Exclusives, kind, id, 1);
+                int at = given.FindIndex(x => x.Kind == kind && x.Id == id);
+                if (at < 0) given.Add((kind, id, 1));
+                else given[at] = (kind, id, given[at].Count + 1);
+            }
+            return given;
+        }
+
         /// <summary>The match is over: the standings by plots held, each counted finish paid as
         /// Rewards says, then the room closes.</summary>
         void End(Room r)
@@ -291,6 +308,7 @@ namespace Ixtera.Server
             foreach (var kv in r.Seats) seats.Add((kv.Key, kv.Value));
             seats.Sort((x, y) => w.Players[y.Seat].Tiles != w.Players[x.Seat].Tiles ? w.Players[y.Seat].Tiles.CompareTo(w.Players[x.Seat].Tiles) : x.Seat.CompareTo(y.Seat));
             var result = new MatchResult { RoomName = r.Name, Mode = r.Mode, EndUnixMs = r.EndUnixMs };
+            var gains = new Dictionary<int, List<(byte, int, int)>>();
             int counted = 0;
             foreach (var (uid, seat) in seats)
                 if (Rewards.Counts(w.TimeMs - r.SeatedAtMs[uid], w.MatchLengthMs, w.Players[seat].Tiles)) counted++;
@@ -299,7 +317,7 @@ namespace Ixtera.Server
             {
                 var wp = w.Players[seat];
                 var p = byUid[uid].Profile;
-                var row = new MatchResult.Row { Rank = ++rank, Uid = uid, Name = wp.Name, Tiles = wp.Tiles, Team = wp.Team, Hero = 0, Weapon = 0,
+                var row = new MatchResult.Row { Rank = ++rank, Uid = uid, Name = wp.Name, Tiles = wp.Tiles, Team = wp.Team,
                                                 Counted = Rewards.Counts(w.TimeMs - r.SeatedAtMs[uid], w.MatchLengthMs, wp.Tiles) };
                 var mode = p.Modes[Math.Min(r.Mode, (byte)(p.Modes.Length - 1))];
                 mode.Played++;
@@ -310,8 +328,11 @@ namespace Ixtera.Server
                 {
                     int band = Rewards.Band(++countedRank, counted);
                     var (coins, ingots) = Rewards.Currency(r.Mode, band);
+                    var (shards, _, choice) = Rewards.For(r.Mode, band);
                     row.Coins = coins;
-                    row.Choice = Rewards.For(r.Mode, band).unlockForYou;
+                    row.Hero = row.Weapon = shards;
+                    row.Choice = choice;
+                    gains[uid] = Fragments(p, shards);
                     p.Coins += coins;
                     p.Ingots += ingots;
                     p.Choices += row.Choice;
@@ -322,6 +343,8 @@ namespace Ixtera.Server
             foreach (var (uid, seat) in seats)
             {
                 result.MyUid = uid;
+                result.Gains.Clear();
+                if (gains.TryGetValue(uid, out var mine)) result.Gains.AddRange(mine);
                 var message = Net.Message(Net.MatchOver, m => result.Write(m));
                 ToUid(uid, message);
                 Changed(byUid[uid]);

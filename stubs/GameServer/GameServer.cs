@@ -35,6 +35,15 @@ namespace Ixtera.Server
 
         public int Port { get; private set; }
 
+        /// <summary>The accounts (by the name or email they log in with) that are staff: an admin
+        /// or a teacher may watch any room.</summary>
+        public readonly HashSet<string> Admins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public readonly HashSet<string> Teachers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Above 0, every match started here lasts this long instead of its mode's length,
+        /// so one can be played to its end.</summary>
+        public long MatchLengthMs;
+
         /// <summary>The map is the one the offline world starts on; found above the program's
         /// folder when no path is given.</summary>
         public GameServer(string mapPath = null)
@@ -57,15 +66,23 @@ namespace Ixtera.Server
         {
             if (args.Length == 0 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: GameServer PORT [--account NAME:PASSWORD]... [--map maps_13.bytes]");
+                Console.Error.WriteLine("usage: GameServer PORT [--account NAME:PASSWORD]... [--admin NAME]... [--teacher NAME]... [--match-seconds N] [--map maps_13.bytes]");
                 return 2;
             }
             var made = new List<string>();
             string map = null;
+            long matchMs = 0;
+            var admins = new List<string>();
+            var teachers = new List<string>();
             for (int i = 1; i + 1 < args.Length; i += 2)
                 if (args[i] == "--account") made.Add(args[i + 1]);
                 else if (args[i] == "--map") map = args[i + 1];
-            var server = new GameServer(map);
+                else if (args[i] == "--admin") admins.Add(args[i + 1]);
+                else if (args[i] == "--teacher") teachers.Add(args[i + 1]);
+                else if (args[i] == "--match-seconds" && long.TryParse(args[i + 1], out long seconds)) matchMs = seconds * 1000;
+            var server = new GameServer(map) { MatchLengthMs = matchMs };
+            server.Admins.UnionWith(admins);
+            server.Teachers.UnionWith(teachers);
             foreach (string s in made)
             {
                 int colon = s.IndexOf(':');
