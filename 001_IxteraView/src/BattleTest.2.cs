@@ -289,7 +289,7 @@ namespace Ixtera.View
                     var hh = new Hex(x, y);
                     if (Hex.Distance(hh, new Hex(0, 0)) <= radius) all.Add(hh);
                 }
-            all.Sort((a, b) => a.R != b.R ? (attacker ? a.R.CompareTo(b.R) : b.R.CompareTo(a.R))
+            all.Sort((a, b) => a.R != b.R ? (attacker ? b.R.CompareTo(a.R) : a.R.CompareTo(b.R))
                 : Mathf.Abs(a.Q + a.R * .5f).CompareTo(Mathf.Abs(b.Q + b.R * .5f)));
             foreach (var cell in all)
             {
