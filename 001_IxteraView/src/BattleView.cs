@@ -374,6 +374,7 @@ namespace Ixtera.View
                     var copy = t.Copy();
                     copy.portrait = 0;
                     s.troops.Insert(index + 1, copy);
+                    foreach (var p in s.placed) if (p.troop > index) p.troop++;
                 }), 60f, 130f).Interactable = s.troops.Count < cap;
                 Gui.Button(head, "Remove", ButtonStyle.Danger, () => TestDo(() =>
                 {
