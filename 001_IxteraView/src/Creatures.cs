@@ -101,8 +101,11 @@ namespace Ixtera.View
         {
             colour = Color.white;
             // Drops the " (Instance)" suffix so "Wolf (Instance)" finds the "Wolf" tint.
-            return material != null &&
-                AnimalColours.TryGetValue(material.Replace(" (Instance)", ""), out colour);
+            if (material == null ||
+                !AnimalColours.TryGetValue(material.Replace(" (Instance)", ""), out var found))
+                return false;
+            colour = found;
+            return true;
         }
 
         static Spec Animal(string name, float height, Dictionary<string, string> clips) => new() {
