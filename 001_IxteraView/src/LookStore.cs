@@ -185,8 +185,9 @@ namespace Ixtera.View
             scales.Clear();
             foreach (var (mf, smr, og) in swapped)
             {
-                if (mf != null) mf.sharedMesh = og;
-                if (smr != null) smr.sharedMesh = og;
+                // Only a grown copy still in place goes back; a mesh swapped in since then stays.
+                if (mf != null && grown.ContainsValue(mf.sharedMesh)) mf.sharedMesh = og;
+                if (smr != null && grown.ContainsValue(smr.sharedMesh)) smr.sharedMesh = og;
             }
             swapped.Clear();
             transform.localScale = baseScale;
