@@ -150,7 +150,7 @@ namespace Ixtera.View
         {
             b.Interactable = false;
             b.Why = why;
-            (b.GetComponent<CanvasGroup>() ?? b.gameObject.AddComponent<CanvasGroup>()).alpha = 0.5f;
+            var cg = b.GetComponent<CanvasGroup>(); if (cg == null) cg = b.gameObject.AddComponent<CanvasGroup>(); cg.alpha = 0.5f;
         }
 
         /// <summary>A plain tap target over a rect.</summary>
@@ -159,7 +159,7 @@ namespace Ixtera.View
         /// <summary>The tooltip shown over a piece on hover.</summary>
         public static void Tip(RectTransform rt, string words)
         {
-            var tip = rt.gameObject.GetComponent<PkTip>() ?? rt.gameObject.AddComponent<PkTip>();
+            var tip = rt.gameObject.GetComponent<PkTip>(); if (tip == null) tip = rt.gameObject.AddComponent<PkTip>();
             tip.Words = words;
         }
 
@@ -244,8 +244,8 @@ namespace Ixtera.View
                     // The modal closes before the command runs, so a refusal toast shows over the
                     // popup, which stays open; only a successful demolish closes the whole popup.
                     p.CloseModal();
-                    // Unlike Popup.Do, this sends the command without setting its Player.
-                    string err = WorldSession.Do(new Command { Kind = CommandKind.Demolish, A = cell });
+                    // Like Popup.Do, this stamps the command with the local player.
+                    string err = WorldSession.Do(new Command { Kind = CommandKind.Demolish, A = cell, Player = Me });
                     if (err != null) p.Toast("Can't: " + err, true); else { p.Toast(name + " demolished"); p.Close(); }
                 }, false, null, null, 28);
             });
