@@ -142,7 +142,7 @@ namespace Ixtera.View {
 			Gui.TopLeft(have.rectTransform, 200, 112, 710, 110);
 			have.enableAutoSizing = true; have.fontSizeMin = 20; have.fontSizeMax = 34;
 
-			var (who, uses, gets) = Text[res];
+			var (who, uses, gets) = res < Text.Length ? Text[res] : (Res.Names[res] + ".", "", "");
 			var body = Gui.Text(box, who + "\n\n<b>What it is for</b>\n" + uses + "\n\n<b>How to get more</b>\n" + gets, 26, GuiPro.Ink, TextAlignmentOptions.TopLeft);
 			body.textWrappingMode = TextWrappingModes.Normal;
 			Gui.TopLeft(body.rectTransform, 70, 240, 840, 410);
