@@ -174,12 +174,12 @@ namespace Ixtera.View
 
         void OnDestroy()
         {
+            SceneManager.sceneLoaded -= OnScene;
             // Only the runner still in charge may clear the story banner.
             if (Instance != this) return;
             WorldView.StoryGoal = null;
             WorldView.StoryTitle = null;
             WorldView.StoryProgress = -1f;
-            SceneManager.sceneLoaded -= OnScene;
             if (Instance == this) Instance = null;
         }
 
@@ -479,8 +479,8 @@ namespace Ixtera.View
                 // been found at all.
                 case "battleOver": return WorldSession.FindBattle(WorldSession.WatchingBattleId) == null && Time.unscaledTime - stepStart > 1.5f;
                 // "taken" and "cleared" both mean the plot now belongs to this player.
-                case "taken":   return WorldSession.World.Owner[cell] == Me;
-                case "cleared": return WorldSession.World.Owner[cell] == Me;
+                case "taken":   return cell >= 0 && WorldSession.World.Owner[cell] == Me;
+                case "cleared": return cell >= 0 && WorldSession.World.Owner[cell] == Me;
                 case "soldiers":
                 {
                     var army = MyArmy();
