@@ -147,10 +147,10 @@ namespace Ixtera.View
             float ay = below ? y0 - 10 - bob : y1 + 10 + bob;
             Place(arrow, cx - 34, ay, cx + 34, ay + 78);
             // The sprite's pivot is at its base, so a 180° turn swings the arrow down from its
-            // anchor; the second Place shifts the rect down by its own height so the rotated tip
-            // still ends next to the target.
+            // anchor; the second Place moves that base pivot to the far corner so the rotated
+            // arrow sits centred below the target with its tip next to it.
             arrow.rectTransform.localEulerAngles = new Vector3(0, 0, below ? 180f : 0f);
-            if (below) Place(arrow, cx - 34, ay - 78, cx + 34, ay); // recomputed so the bob lands on the target
+            if (below) Place(arrow, cx + 34, ay, cx + 102, ay + 78); // recomputed so the bob lands on the target
         }
 
         private static void Place(Graphic g, float x0, float y0, float x1, float y1)
