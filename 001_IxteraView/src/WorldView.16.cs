@@ -163,7 +163,7 @@ namespace Ixtera.View
             // "(building)".
             if (structure != null) title = $"{structure.Name}  Lv.{building.Level}" + (world.Ready(c) ? "" : "  (building)");
             var holder = owner == Me ? Ui.Rich("Yours", UiTheme.You)
-                : owner > 0 ? Ui.Rich("Held by " + world.Players[owner].Name, UiTheme.Enemy)
+                : owner >= 0 ? Ui.Rich("Held by " + world.Players[owner].Name, UiTheme.Enemy)
                 : map.Holdable(c) ? "Free land" : "Can't be held";
             var seen = SeesCell(c) ? "in sight" : SeenCell(c) ? "seen before" : "never seen";
             if (camp != null) holder = Ui.Rich("Outlaws", UiTheme.Enemy) + " on " + Land.Name(map.Type[c]).ToLowerInvariant();
