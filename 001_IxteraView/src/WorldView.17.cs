@@ -447,9 +447,10 @@ namespace Ixtera.View
             var counts = new int[11];
             void Pin(Mark kind, int cell, string label = null)
             {
+                if (!markShown[(int)kind]) { counts[(int)kind]++; return; }
                 var dot = Gui.Picture(mapMarks, MarkIcons[(int)kind], 24f);
                 // Each pin is centred on its cell: 12 is half the 24-unit icon.
-                Gui.TopLeft(dot.rectTransform, MapPoint(cell).x * mapSize.x - 12f, MapPoint(cell).y * mapSize.y - 12f, 24f, 24f);
+                Gui.TopLeft(dot.rectTransform, MapPoint(cell).x * mapContent.sizeDelta.x - 12f, MapPoint(cell).y * mapSize.y - 12f, 24f, 24f);
                 if (label != null)
                 {
                     var tag = Gui.Text(dot.transform, label, 16f, GuiPro.Ink, align: TextAlignmentOptions.Left);
@@ -512,7 +513,7 @@ namespace Ixtera.View
             for (int i = 0; i < 11; i++)
             {
                 mapCounts[i].text = counts[i].ToString();
-                // Pins are counted whether shown or hidden. Here a hidden kind only dims its
+                // Pins are counted whether shown or hidden. Here a hidden kind also dims its
                 // legend row to 40%.
                 if (mapLegendRows[i] != null) mapLegendRows[i].alpha = markShown[i] ? 1f : 0.4f;
             }
