@@ -93,7 +93,8 @@ namespace Ixtera.View {
 
             // the empty-plot sheet, then a plot nobody has walked to, scouted
             // from the town
-            int plot = near.Find(c => world.Owner[c] < 0 && map.Holdable(c) && world.CampAt(c) == null && map.Distance(c, cap) <= 2);
+            int plot = near.FindIndex(c => world.Owner[c] < 0 && map.Holdable(c) && world.CampAt(c) == null && map.Distance(c, cap) <= 2);
+            plot = plot >= 0 ? near[plot] : -1;
             if (plot >= 0) {
                 OpenTile(plot);
                 yield return new WaitForSeconds(FogLiftSeconds);
