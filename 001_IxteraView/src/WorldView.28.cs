@@ -233,7 +233,7 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(0.3f);
             }
             // the build list
-            var found = near.FindIndex(i => world.Owner[i] < 0 && world.FindSpot(Me, 3) >= 0);
+            var found = near.FindIndex(i => world.CanBuild(Me, i, 3) == null);
             if (found >= 0)
             {
                 rig.focus = Pos(near[found]); rig.distance = 10f; rig.Place();
