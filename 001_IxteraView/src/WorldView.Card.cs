@@ -30,7 +30,8 @@ namespace Ixtera.View
             var index = unitIndex;
             // The key takes in everything the card prints that can change while it is open: id,
             // level, horse, chosen slot, XP, health, both slots, the exclusive, the store size,
-            // the armoury, books, scrolls and the drill order. A value printed here but left out
+            // the armoury, books, scrolls, the drill order, where the army stands and the level
+            // cap. A value printed here but left out
             // of the key would go stale on screen.
             var key = new StringBuilder().Append(army.Troops[index].Id).Append('/').Append(army.Troops[index].Level)
                 .Append('/').Append(army.Troops[index].Mounted).Append('/').Append(unitSlot).Append('/').Append(World.XpOf(army, index))
@@ -44,7 +45,9 @@ namespace Ixtera.View
             // drops a piece that runs out.
             foreach (var own in realm.Armoury) key.Append('a').Append(own.Key).Append('=').Append(own.Value);
             key.Append('b').Append(realm.Amount(ResBook)).Append('s').Append(realm.Amount(ResScroll))
-               .Append('q').Append(world.DrillOrderOf(Me, army.Id, index));
+               .Append('q').Append(world.DrillOrderOf(Me, army.Id, index))
+               .Append('r').Append(army.Cell == world.Players[Me].Capital && !army.Marching && army.BattleId == 0)
+               .Append('o').Append(OwnGround(army)).Append('m').Append(world.MaxUnitLevel(Me));
             var repaint = key.ToString();
             // An unchanged key means the card on screen is still right, so nothing is torn down.
             if (repaint == unitKey) return;
