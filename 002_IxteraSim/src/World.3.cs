@@ -99,7 +99,7 @@ namespace Ixtera.Sim
             cleared[cell] = 1;
 
             // Read before Claim changes the owner, or it would always be false.
-            bool taken = Owner[cell] != p.Id;   // ground won off an owner, not taken over empty
+            bool taken = Owner[cell] >= 0 && Owner[cell] != p.Id;   // ground won off an owner, not taken over empty
 
             Claim(p, cell);
             if (taken && Map.Holdable(cell))
