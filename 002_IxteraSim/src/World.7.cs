@@ -474,7 +474,7 @@ namespace Ixtera.Sim
         }
         int job = 0;
         int missing = DrillLimit(army, i, job) - XpOf(army, i);
-        if (missing <= 0)
+        if (missing <= 0 || !Jobs.NewScale(army.Troops[i].Id))
         {
           why = DrillFull(army, i, job);
           continue;
