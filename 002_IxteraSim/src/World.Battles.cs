@@ -376,16 +376,17 @@ namespace Ixtera.Sim {
   {
     int cell=wb.Cell;
     // Looks first for the defender's ring whose stored edge still sits at the battle plot, in case
-    // the ring was rebuilt; otherwise any ring of the defender.
+    // the ring was rebuilt; otherwise the defender's ring with an edge at that plot, at its first such edge.
+    int wallEdge=wb.WallEdge;
     var ring=Rings.Find(r=>wb.WallEdge>=0 && wb.WallEdge<r.Edges.Count && r.Edges[wb.WallEdge].Item1==cell && r.Owner==wb.Defender)
-      ?? Rings.Find(r=>r.Owner==wb.Defender);
+      ?? Rings.Find(r=>r.Owner==wb.Defender && (wallEdge=r.Edges.FindIndex(e=>e.Item1==cell))>=0);
     string where=$"({Map.Col(cell)}, {Map.Row(cell)})";string kind=wb.Gate?"gate":"wall";
     // Winner -2 is treated as a draw, and the wall stands then too.
     if(wb.Battle.Winner==CampOf(wb.Defender) || wb.Battle.Winner==-2 || ring==null)
     { text=$"The {kind} at {where} held"; return; }
-    ring.Broken.Add(wb.WallEdge); RecomputeWalls();
+    ring.Broken.Add(wallEdge); RecomputeWalls();
     int masters=PolicyValue(ring.Owner,1111);
-    var (edgeCell,edgeDir)=ring.Edges[wb.WallEdge];
+    var (edgeCell,edgeDir)=ring.Edges[wallEdge];
     // Policy 1111 gives the mason delay in minutes; zero means no masons come.
     if(masters>0) Masons.Add((edgeCell*6+edgeDir,ring.Owner,TimeMs+masters*60*1000));
     string winner2= winner>=0 ? Players[winner].Name : "Raiders";
