@@ -70,11 +70,51 @@ public class WorldSceneTests
     }
 
     [Fact]
+    public void TheGoodsPageOpensTheGuideOfItsLastRow()
+    {
+        InGame.Load("World", pastChapter1: true);
+        Assert.Equal("", Engine.Execute("click Play"));
+        Engine.RunFrames(60);
+        Engine.Execute("click Skip");                        // the mode's tour
+        Engine.RunFrames(30);
+
+        ResourceGuide.ShowGoods(WorldSession.World.RealmOf(WorldSession.Me));   // as the Goods chip does
+        Engine.RunFrames(10);
+        Assert.Equal("", Engine.Execute("click Planks"));     // the goods page's last row
+        Engine.RunFrames(10);
+        string page = Engine.ScreenText();
+        Assert.Contains("PLANKS", page);
+        Assert.Contains("How to get more", page);
+        Lobby.Passed = false;
+    }
+
+    [Fact]
     public void TheWindowsTestOpensEveryBuildingWindowAndIsDone()
     {
         string output = PlayerRun.Run("", 120, "-windowstest");
         Assert.Contains("[Ixtera] windows test done", output);
         Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void ABookReadAtHomeGivesXpOnlyToAUnitThatCanLevel()
+    {
+        World w = WorldTickTests.Started();
+        const int bot = 1;                                   // its era lets units train to level 2
+        Realm r = w.RealmOf(bot);
+        WorldArmy army = w.Armies.Find(a => a.Owner == bot);
+        r.Stock[Res.Books] = 5000L;
+        army.Troops[0] = PawnTable.Get(3201, 0);
+        Command read = new Command { Kind = CommandKind.ReadBooks, Player = bot, A = 1, B = army.Id, C = 0 };
+
+        Assert.Null(w.Apply(read));
+        Assert.Equal(20, World.XpOf(army, 0));
+        Assert.Equal(4000L, r.Stock[Res.Books]);
+        army.Troops[0] = PawnTable.Get(4201, 1);             // a raider in its place: off the level scale
+        int xp = World.XpOf(army, 0);
+        Assert.Equal("it can't drill", w.Apply(read));
+        Assert.Equal(xp, World.XpOf(army, 0));
+        Assert.Equal(4000L, r.Stock[Res.Books]);
     }
 
     [Fact]
