@@ -195,7 +195,7 @@ namespace Ixtera.View
         {
             // An existing CanvasGroup is reused so that repeated fades set the alpha instead of
             // stacking components.
-            CanvasGroup cg = rt.GetComponent<CanvasGroup>() ?? rt.gameObject.AddComponent<CanvasGroup>();
+            CanvasGroup cg = rt.GetComponent<CanvasGroup>(); if (cg == null) cg = rt.gameObject.AddComponent<CanvasGroup>();
             cg.alpha = alpha;
         }
 
