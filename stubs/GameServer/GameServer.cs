@@ -1,4 +1,4 @@
-// A stand-in for the game's server, written from the client's calls (001_IxteraView/src/NetClient.cs,
+// A stand-in for the game's server, written from the client's calls (Ixtera.View/src/NetClient.cs,
 // AccountSignUp.cs, UpdateCheck.cs): not the real server. Everything is kept in memory, on 127.0.0.1 only.
 using System;
 using System.Collections.Generic;
@@ -56,7 +56,7 @@ namespace Ixtera.Server
         {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                string path = Path.Combine(dir.FullName, "001_IxteraView", "Resources", "World", "maps_13.bytes");
+                string path = Path.Combine(dir.FullName, "Ixtera.View", "Resources", "World", "maps_13.bytes");
                 if (File.Exists(path)) return path;
             }
             throw new FileNotFoundException("maps_13.bytes is not above " + AppContext.BaseDirectory + ": give --map PATH");

@@ -34,7 +34,7 @@ namespace UnityEngine
         static string root;
 
         /// <summary>The Resources folder. The Player may set it; by default the first
-        /// "001_IxteraView/Resources" found walking up from the program's folder.</summary>
+        /// "Ixtera.View/Resources" found walking up from the program's folder.</summary>
         public static string Root
         {
             get
@@ -42,7 +42,7 @@ namespace UnityEngine
                 if (root != null) return root;
                 for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
                 {
-                    var candidate = Path.Combine(dir.FullName, "001_IxteraView", "Resources");
+                    var candidate = Path.Combine(dir.FullName, "Ixtera.View", "Resources");
                     if (Directory.Exists(candidate)) return root = candidate;
                 }
                 return root = Path.Combine(AppContext.BaseDirectory, "Resources");
