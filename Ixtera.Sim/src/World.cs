@@ -22,7 +22,7 @@ namespace Ixtera.Sim
         public const int WarAcademy = 36;
         public const int SawMill = 40, IronQuarry = 41, SteelWorks = 42;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         /// <summary>
         /// Level arrays here may be shorter than the building's depth. PadDefs stretches them
         /// afterwards, so a short array such as Rate = new[] { 6 } means the same rate at every
@@ -131,7 +131,7 @@ namespace Ixtera.Sim
 
         // How long one recruit takes to train, and the kinds recruited when nothing else is unlocked.
         public const int RecruitMs = 3000;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] RecruitKinds = { ExclusiveTable.Guardsman, ExclusiveTable.PurpleSpearman };
 #endif
 
@@ -456,13 +456,13 @@ namespace Ixtera.Sim
         public const int QueueMax = 5;
         public const int HeroGold = 150, HeroFood = 50;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] WallGuards = { 0, 20, 40, 80, 120, 180 };
 #endif
 
         // Zoning: each plot's zone makes those buildings a little quicker.
         public const int ZoneNone = 0, ZoneFarms = 1, ZoneHomes = 2, ZoneIndustry = 3, ZoneTrade = 4;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] ZoneNames = { "Open", "Farmland", "Homes", "Workshops", "Market district" };
 #endif
         public const int ZoneBonus = 10;    // 10% quicker
@@ -481,7 +481,7 @@ namespace Ixtera.Sim
         public const int JobHeavy = 30;
         public const int ClinicTop = 20;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] StoryLords = { "dock", "monastery", "mill", "plain", "harbour" };
         public static readonly Dictionary<string, int> StoryGifts = new Dictionary<string, int> {
             { "dock", 10 }, { "monastery", 10 }, { "mill", 120 }, { "plain", 6000 }, { "harbour", 1000 },
@@ -492,7 +492,7 @@ namespace Ixtera.Sim
         public DesignTable Designs { get => designs; set => designs = value; }
 
         public const int DoorMaxLevel = 5;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] DoorBonus = { 0, 8, 8, 8, 8, 8 };     // percent
         public static readonly int[][] DoorCost = { null,
             new[] { 100, 200 }, new[] { 200, 400 }, new[] { 350, 600 }, new[] { 500, 800 }, new[] { 750, 1000 } };
@@ -500,7 +500,7 @@ namespace Ixtera.Sim
 #endif
 
         public const int DrillTop = 20;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] JobSlotLevels = { 1, 4, 6, 8, 10, 13, 15, 16, 18, 20 };
 #endif
         public const int JobResetCoins = 50;
@@ -511,7 +511,7 @@ namespace Ixtera.Sim
 
         /// <summary>Eras of history, in order.</summary>
         public const int Eras = 5;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] EraNames = { "Azoic", "Motte and Bailey", "Medieval", "Age of Exploration", "Industrial Revolution" };
         public static readonly int[] EraOutput = { 100, 112, 125, 140, 155 };           // % output bonus index (0..4)
         public static readonly int[] EraHallHousing = { 10, 15, 20, 30, 40 };
@@ -521,7 +521,7 @@ namespace Ixtera.Sim
         public static readonly int[] GreatWorkOf = { 0, 0, 0, 2000, 5000 };
 #endif
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         // The techs, with what each level costs.
         public static readonly TechDef[] TechDefs = {
             new TechDef { Tech = Tech.ExportsCrate, Name = "Exports Crate", LevelCost = new[] { 0, 110, 200 }, MaxLevel = 3,
@@ -555,7 +555,7 @@ namespace Ixtera.Sim
 
         public const int AltarTop = 20;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] AltarForHeroes = { 0, 1, 3, 4 };
 #endif
 
@@ -563,7 +563,7 @@ namespace Ixtera.Sim
         public const int HorseMid = 1;
         public const int HorseHigh = 2;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] HorseNames = { "War horse", "Warhorse", "Destrier" };
 #endif
 
@@ -577,7 +577,7 @@ namespace Ixtera.Sim
 
         public const long SeasonMs = 1800000L;        // half an hour
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] SeasonNames = { "Spring", "Summer", "Autumn", "Winter" };
         public static readonly int[] SeasonFood = { 130, 100, 130, 80 };        // % rate on Food
 #endif
@@ -611,17 +611,17 @@ namespace Ixtera.Sim
         private const int SaveVersion = 32;
 
         public const int SecondBonus = 80, ShapeRadius = 3;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly Hex ShapeAnchor = new Hex(0, 0);
 #endif
         public const int MaxTitle = 24;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly Hex HeroFront = new Hex(1, 0);
 #endif
         public const int SmithTop = 20;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         // The Blacksmith's levels that open a slot.
         public static readonly int[] SmithSlotLevels = { 1, 5, 10, 15, 20 };
 
@@ -631,7 +631,7 @@ namespace Ixtera.Sim
 #endif
         public const int Tier2At = 5, Tier3At = 10;
         public const int AccountExclusiveAt = 8;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         private static readonly int[] RobberBand = { 0, 3, 9, 18, 35, 60 };
         private static readonly int[] PirateBand;
 #endif
@@ -640,7 +640,7 @@ namespace Ixtera.Sim
         public const int CampSight = 2;
         public const int RaidMemoryMs = 5 * 60 * 1000;         // five minutes
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         // Merchants by the Village Hall's level.
         public static readonly int[] MerchantsByLevel = {
             0, 0, 5, 12, 30, 48, 66, 84, 100, 125, 145,
@@ -651,7 +651,7 @@ namespace Ixtera.Sim
 
         public const int MarketTop = 20;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         // How long one swap takes, by the Market's level.
         public static readonly int[] ListingMs = {
             1200000, 960000, 720000, 480000, 360000, 240000,
@@ -662,7 +662,7 @@ namespace Ixtera.Sim
 
         public const int MerchantLoad = 200;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         // What traded goods weigh, and what they are worth.
         public static readonly int[] TradeWeight = { 10, 25, 1, 1 };
         public static readonly int[] FairValue = { 20, 50, 1, 1 };
@@ -691,7 +691,7 @@ namespace Ixtera.Sim
         public const int MachineWallTimes = 3;
         public const int HorseFood = 20;        // food per breeding order
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] TroopsByHall = { 15, 15, 15, 15, 15, 14, 10, 9, 9, 8 };
 #endif
         public const int PlotTroops = 8;
@@ -700,11 +700,11 @@ namespace Ixtera.Sim
         // Battle formation: three rows of five.
         public const int FormRows = 3, FormCols = 5;
         public const int FormNone = 0, FormCustom = 1, FormLine = 2, FormWedge = 3, FormArchersAhead = 4;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly string[] FormNames = { "Village Hall default", "Custom", "line", "wedge", "archers_ahead" };
 #endif
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] BreedSeconds = { 0, 100000, 25000 };
 
         public static readonly int[] Stabling = { 0, 3, 6 };
@@ -717,7 +717,7 @@ namespace Ixtera.Sim
 
         // --- walls ---
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] GateHp = { 1500, 2900, 4300, 13600, 20300 };
 #endif
         public const int RingTop = 20;
@@ -728,11 +728,11 @@ namespace Ixtera.Sim
         public const int RingSpeed = 4;
         public const int MaxRingRadius = 6;
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] EdgeCost = { 1000, 500, 500 };      // stone, timber, gold
 #endif
         public const int EdgeSeconds = 3;
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         public static readonly int[] RingLevelTimes = { 1000, 1250, 1550, 1900, 2300, 2800 };
 #endif
 
@@ -750,7 +750,7 @@ namespace Ixtera.Sim
         public const int WindSpeedMin = 3, WindSpeedMax = 12;
         private const int WindTurnPerSecond = 1;              // degrees of turn, at most, per second
 
-#if OLD_TABLES // older copy: World.14.cs holds the built one
+#if OLD_TABLES // older copy: World.Tables.cs holds the built one
         /// <summary>sin(a) a quarter-wave at a time; sin(a + 180) is -sin(a).</summary>
         private static readonly short[] Sin90 =
         {

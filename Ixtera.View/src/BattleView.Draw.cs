@@ -8,7 +8,7 @@ namespace Ixtera.View
 {
     public sealed partial class BattleView : MonoBehaviour
     {
-#if WALLTOP_IN_BATTLEVIEW_8 // wallTop is built from its copy in BattleView.12.cs
+#if OLD_TABLES // wallTop is built from its copy in BattleView.Fields.cs
         private float wallTop;                 // how far a fighter on the wall stands above the ground
 #endif
 

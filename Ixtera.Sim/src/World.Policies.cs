@@ -6,7 +6,7 @@ namespace Ixtera.Sim
 {
     public sealed partial class World
     {
-#if OLD_TABLES // older copy: World.GodBonus.cs holds the built one
+#if OLD_TABLES // older copy: World.NestedTypes.cs holds the built one
         /// <summary>What a plot makes and burns an hour, and the figures behind it.</summary>
         public sealed class PlotOutput
         {

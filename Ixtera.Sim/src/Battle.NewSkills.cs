@@ -5,7 +5,7 @@ namespace Ixtera.Sim;
 
 public sealed partial class Battle
 {
-#if OLD_TABLES // older copy: Battle.5.cs holds the built one
+#if OLD_TABLES // older copy: Battle.Sky.cs holds the built one
     /// <summary>Which kind of troop a weather table is for.</summary>
     enum WeatherKind
     {
