@@ -76,8 +76,8 @@ namespace Ixtera.Sim {
     var around=new List<((int,int) edge,long x,long y)>();
     foreach(var e in plan.Edges)
     {
-      Flat(e.Item1,out long ex,out long ey);
-      var h=Hex.Directions[e.Item2];
+      Flat(e.Cell,out long ex,out long ey);
+      var h=Hex.Directions[e.Dir];
       // Midpoints are kept at twice the scale so they stay integers: the shift to the neighbour's
       // centre is (2q+r)*866 across and r*1500 down, and halving it lands on the shared edge.
       long mx=2L*ex+(2L*h.Q+h.R)*866L, my=2L*ey+h.R*1500L;
@@ -86,7 +86,7 @@ namespace Ixtera.Sim {
       around.Add((e,mx-2L*cx,my-2L*cy));
     }
     around.Sort((a,b)=>{
-      int sa=eg(a.x,a.y),sb=eg(b.x,b.y);
+      int sa=HalfTurn(a.x,a.y),sb=HalfTurn(b.x,b.y);
       if(sa!=sb) return sa.CompareTo(sb);
       // Cross product of the two midpoint offsets orders edges in the same half-plane by angle;
       // the offsets are bounded by the map size, so the products stay within a long.
@@ -238,7 +238,7 @@ namespace Ixtera.Sim {
   }
   /// <summary>Which half turn a point lies in, for the angle sort: 0 for angles from 0 up to
   /// (not including) 180 degrees, 1 for the rest.</summary>
-  private static int eg(long x,long y) { return y<0 || (y==0 && x<0) ? 1 : 0; }
+  private static int HalfTurn(long x,long y) { return y<0 || (y==0 && x<0) ? 1 : 0; }
   private void Flat(int cell,out long x,out long y)
   {
     int col=Map.Col(cell),row=Map.Row(cell);
@@ -385,12 +385,12 @@ namespace Ixtera.Sim {
     if(wb.Battle.Winner==CampOf(wb.Defender) || wb.Battle.Winner==-2 || ring==null)
     { text=$"The {kind} at {where} held"; return; }
     ring.Broken.Add(wallEdge); RecomputeWalls();
-    int masters=PolicyValue(ring.Owner,1111);
+    int masonMinutes=PolicyValue(ring.Owner,1111);
     var (edgeCell,edgeDir)=ring.Edges[wallEdge];
     // Policy 1111 gives the mason delay in minutes; zero means no masons come.
-    if(masters>0) Masons.Add((edgeCell*6+edgeDir,ring.Owner,TimeMs+masters*60*1000));
-    string winner2= winner>=0 ? Players[winner].Name : "Raiders";
-    text=$"{winner2} broke through the {kind} at {where}";
+    if(masonMinutes>0) Masons.Add((edgeCell*6+edgeDir,ring.Owner,TimeMs+masonMinutes*60*1000));
+    string winnerName= winner>=0 ? Players[winner].Name : "Raiders";
+    text=$"{winnerName} broke through the {kind} at {where}";
     foreach(var d in wb.Sides.Values)
       if(d.Owner!=ring.Owner && d.Size>0 && Armies.Contains(d) && d.Goal>=0 && d.Goal!=cell) Send(d,d.Goal);
   }

@@ -255,16 +255,16 @@ public sealed partial class World
         if (count < 1) return "read at least one book"; int left = (int)Math.Max(0L, r.ResearchReadyMs - TimeMs); if (left <= 0) return "the research is done";
         // The count is cut to the minutes still needed, rounded up. With 90,001 ms left, (90001 +
         // 59999) / 60000 = 2 Books, so no Book is spent on time that is already gone.
-        count = Math.Min(count, (left + 60000 - 1) / 60000); if (r.Amount(Cathedral) < count) return $"needs {count} Books";
+        count = Math.Min(count, (left + 60000 - 1) / 60000); if (r.Amount(Res.Books) < count) return $"needs {count} Books";
         // Stock is kept at 1000 per Book, so count Books come off as count * 1000. The ready time
         // never falls below now, so a partial last minute finishes the research at once.
-        r.Stock[Cathedral] -= count * 1000L; r.ResearchReadyMs = Math.Max(TimeMs, r.ResearchReadyMs - count * 60 * 1000);
+        r.Stock[Res.Books] -= count * 1000L; r.ResearchReadyMs = Math.Max(TimeMs, r.ResearchReadyMs - count * 60 * 1000);
         return null;
     }
-    /// <summary>A school with stock and people uses some up, one per fifty people and at least one, and gives 5; otherwise 0.</summary>
+    /// <summary>A realm with wool in stock and people wears some, one per fifty people and at least one, and gives 5; otherwise 0.</summary>
     int WoolWorn(Realm r) {
-        if (r.Stock[School] <= 0L || r.Population <= 0) return 0;
-        r.Upkeep[School] += Math.Max(1, r.Population / 50);
+        if (r.Stock[Res.Wool] <= 0L || r.Population <= 0) return 0;
+        r.Upkeep[Res.Wool] += Math.Max(1, r.Population / 50);
         return 5;
     }
     /// <summary>A main hall's city stage: 1 up to level 3, 2 up to 6, 3 up to 9, 4 from level 10.</summary>
@@ -644,7 +644,7 @@ public sealed partial class World
         }
     }
     /// <summary>Seconds between foals at a stables level: 120 at level 1, down to 60 at level 10.</summary>
-    public static int BreedSecondsAt(int level) => 120 - ((Math.Max(1, Math.Min(10, level)) - 1) * 60 * 2 + 9) / OilWell;
+    public static int BreedSecondsAt(int level) => 120 - ((Math.Max(1, Math.Min(10, level)) - 1) * 60 * 2 + 9) / 18;
     /// <summary>The Royal Stables' cap: ten horses a level, up to 100.</summary>
     public static int StablesAt(int level) => level > 0 ? 10 * Math.Min(10, level) : 0;
 };

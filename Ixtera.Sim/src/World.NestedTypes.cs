@@ -27,22 +27,21 @@ public sealed partial class World
 
         public bool Idle;
         public readonly List<(int Good, int Pct)> Makes = new();
-        public readonly List<(int Good, int PerDay)> Burns = new();
+        public readonly List<(int Good, int PerMinute)> Burns = new();
     }
 
-    /// <summary>Where an army is going to be able to walk to.  Recomputed only when the
-    /// map changes, which is the whole of this project's terrain rule: nothing moves a
-    /// frontier, a road, or a blocked tile of its own accord.</summary>
+    /// <summary>A wall ring laid out round a capital (PlanRing): the plots inside, the wall
+    /// edges in order round the centre and the blocked plots on the rim.</summary>
     public sealed class RingPlan
     {
         public int Radius;
         public readonly List<int> Inside = new();
-        public readonly List<(int Item1, int Item2)> Edges = new();
+        public readonly List<(int Cell, int Dir)> Edges = new();
         public readonly List<int> Blocked = new();
         /// <summary>
-        /// Text saying what change makes this plan stale.
+        /// Why the ring can't be built, or null when it can.
         /// </summary>
-        public string Why;        // the moment this plan stops answering
+        public string Why;
     }
 
     /// <summary>The soldier lines, in their table order, with the name each one is shown by.</summary>

@@ -54,9 +54,9 @@ namespace Ixtera.Sim
             // staffed. Example: 3 staff against a need of 4 gives 750.
             int share = o.Need == 0 ? 1000 : b.Staff * 1000 / o.Need;
             // A building stops when the realm is out of what it uses.
-            bool horseless = d.Uses >= 0 && r.Stock[d.Uses] <= 0;
-            if (horseless) share = 0;
-            o.Idle = horseless;
+            bool outOfInput = d.Uses >= 0 && r.Stock[d.Uses] <= 0;
+            if (outOfInput) share = 0;
+            o.Idle = outOfInput;
             // Any exhausted secondary input stops the whole plot, not just that input's share.
             foreach (var (res, _) in d.AlsoUses) if (r.Stock[res] <= 0) { share = 0; o.Idle = true; }
             o.Share = share;
@@ -70,13 +70,13 @@ namespace Ixtera.Sim
             {
                 // Each factor is divided out in turn, so every step truncates. Example: rate 200,
                 // land 115, zone 110, era 120 gives 230, then 253, then 303.
-                int coin = d.Rate[li] * land / 100 * zone / 100 * eraPct / 100;   // the era lifts product, never upkeep
+                int made = d.Rate[li] * land / 100 * zone / 100 * eraPct / 100;   // the era lifts product, never upkeep
                 // This policy works Farms only, on land of level 2 and up.
                 int rain = PolicyValue(pid, 1103);
-                if (rain > 0 && b.Type == Farm && (int)LevelAt(cell) >= 2) { coin = coin * (100 + rain) / 100; o.RainPct = rain; }
+                if (rain > 0 && b.Type == Farm && (int)LevelAt(cell) >= 2) { made = made * (100 + rain) / 100; o.RainPct = rain; }
                 // A Farm's grain follows the season.
-                if (d.Makes == 0 && PathBase(b.Type) == Farm) { o.SeasonPct = SeasonFood[Season]; coin = coin * o.SeasonPct / 100; }
-                o.Makes.Add((d.Makes, coin * share / 1000));
+                if (d.Makes == 0 && PathBase(b.Type) == Farm) { o.SeasonPct = SeasonFood[Season]; made = made * o.SeasonPct / 100; }
+                o.Makes.Add((d.Makes, made * share / 1000));
             }
             foreach (var (res, rates) in d.AlsoMakes)
                 o.Makes.Add((res, rates[li] * land / 100 * zone / 100 * eraPct / 100 * share / 1000));
@@ -711,17 +711,17 @@ namespace Ixtera.Sim
         {
             // The hash depends on order, and it wraps on overflow under C#'s default unchecked
             // arithmetic.
-            int h = GrandLibrary;
-            foreach (int d in Decrees) h = h * Altar + d;
+            int h = 17;
+            foreach (int d in Decrees) h = h * 31 + d;
             foreach (Realm r in Realms)
                 if (r?.Policies != null)
                 {
-                    foreach (PolicySlot s in r.Policies.Slots) { h = h * Altar + s.Id; h = h * Altar + s.Picks.Length; }
-                    h = h * Altar + r.Policies.FreeLevels;
+                    foreach (PolicySlot s in r.Policies.Slots) { h = h * 31 + s.Id; h = h * 31 + s.Picks.Length; }
+                    h = h * 31 + r.Policies.FreeLevels;
                 }
-            h = h * Altar + (int)policyClockMs;
-            foreach (Realm r in Realms) { if (r != null) { h = h * Altar + r.DoorLevel; h = h * Altar + (int)r.DoorReadyMs; } }
-            foreach (var (pl, cell, s) in Masons) { h = h * Altar + pl; h = h * Altar + (int)s; }
+            h = h * 31 + (int)policyClockMs;
+            foreach (Realm r in Realms) { if (r != null) { h = h * 31 + r.DoorLevel; h = h * 31 + (int)r.DoorReadyMs; } }
+            foreach (var (pl, cell, s) in Masons) { h = h * 31 + pl; h = h * 31 + (int)s; }
             return h;
         }
 

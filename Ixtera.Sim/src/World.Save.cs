@@ -25,8 +25,8 @@ public sealed partial class World
     void TickHire(int player, Realm r)
     {
         if (r.HireQueue.Count == 0 || TimeMs < r.HireReadyMs) return;
-        var isRevived = r.HireRevived.Count > 0 ? r.HireRevived[0] : null;
-        bool placed = isRevived != null ? PlaceLoadout(player, isRevived) : PlaceHero(player, r.HireQueue[0]);
+        var revived = r.HireRevived.Count > 0 ? r.HireRevived[0] : null;
+        bool placed = revived != null ? PlaceLoadout(player, revived) : PlaceHero(player, r.HireQueue[0]);
         if (!placed) return;
         r.HireQueue.RemoveAt(0);
         if (r.HireRevived.Count > 0) r.HireRevived.RemoveAt(0);
@@ -378,7 +378,7 @@ public sealed partial class World
             Expertise = ReadIntArray(r),
             Xp = r.ReadInt32(), Tier = r.ReadInt32(),
         };
-        if (readVersion >= Factory) h.Job = r.ReadInt32();
+        if (readVersion >= 19) h.Job = r.ReadInt32();
         return h;
     }
 
@@ -398,7 +398,7 @@ public sealed partial class World
     {
         if (!r.ReadBoolean()) return null!;
         int id = r.ReadInt32(); int level = r.ReadInt32();
-        if (readVersion < OilWell && Jobs.NewScale(id)) level = Jobs.FromOld(id, level);
+        if (readVersion < 18 && Jobs.NewScale(id)) level = Jobs.FromOld(id, level);
         string? name = r.ReadString(); int type = r.ReadInt32(); int velocity = r.ReadInt32();
         int attackSpeed = r.ReadInt32(); int hp = r.ReadInt32(); int attack = r.ReadInt32();
         int range = r.ReadInt32(); int swing = r.ReadInt32(); int hit = r.ReadInt32();
@@ -464,8 +464,8 @@ public sealed partial class World
     {
         if (run < 1 || run > len - done) throw new InvalidDataException("bad run length in world data");
     }
-    // Saves before the Blacksmith version kept times as ints.
-    internal static long ReadTime(BinaryReader r) => readVersion < Blacksmith ? r.ReadInt32() : r.ReadInt64();
+    // Saves before version 28 kept times as ints.
+    internal static long ReadTime(BinaryReader r) => readVersion < 28 ? r.ReadInt32() : r.ReadInt64();
     static void TimeMap(BinaryWriter w, Dictionary<int, long> m)
     {// deterministic bytes whatever the insertion order
         var keys = new List<int>(m.Keys); keys.Sort();

@@ -594,9 +594,9 @@ namespace Ixtera.Sim
 
         public const int WeatherReader = 1401;
         /// <summary>
-        /// 60 * 100 * 100 = 600000 ms.
+        /// 10 * 60 * 1000 = 600000 ms.
         /// </summary>
-        public const int PolicyClockMs = 60 * TickMs * TickMs;             // ten minutes
+        public const int PolicyClockMs = 10 * 60 * 1000;             // ten minutes
         public const int PredictionRuns = 3;
         public const int PredictionMaxTicks = 12000;
         public const int WorkQueueMax = 10;

@@ -129,7 +129,7 @@ public sealed class ScoutReport
     public int BuildingLevel;
     public long AtMs;
     public readonly List<PawnDef> Garrison = [];
-    public readonly List<(int Juniors, int WarLevel)> Armies = [];
+    public readonly List<(int Owner, int Size)> Armies = [];
 }
 
 /// <summary>A battle over one cell.</summary>
