@@ -8,14 +8,14 @@ public sealed partial class World
     ///   Staff         whoever is on this plot, and who has to be fed for them;
     ///   Need          how many hands a good crop wants, and what Staff multiplies to
     ///                 pull it from the soil (1 per hand up to the plot's own limit);
-    ///   LandPct       the soil, and what the place is on (harvest.md 3.1-3.2);
+    ///   LandPct       the soil, and what the place is on;
     ///   ZonePct       whether a zoned place cares for its row;
     ///   ShrinePct     what the place's own shrine is doing for it;
     ///   ShrineLevel   and which of them supplies it;
     ///   Share         this plot's claim on a district's Influence pool;
-    ///   Makes         the 4.2 yield modifier of every good made there;
+    ///   Makes         the yield of every good made there;
     ///   Idle          nobody to work it.
-    /// Recipe-side modifiers (harvest.md 2.2: recipe, skill, shrine, support) are the
+    /// Recipe-side modifiers (recipe, skill, shrine, support) are the
     /// Harvester's job -- they belong to the recipe being made, not to the place.</summary>
     public sealed class PlotOutput
     {
