@@ -75,16 +75,16 @@ namespace Ixtera.View
             if (r == null) return;
             int level = w.Buildings[cell].Level;
             int clinic = w.ClinicLevel(me);
-            int drill = World.DrillDiscount(clinic);
+            int discount = World.DrillDiscount(clinic);
             int cap = w.ClinicRoom(me);
             int qcap = w.HealPlaces(me);
 
             // --- header pitch: what the Clinic does ---
-            string invest3 =
+            string headline =
                 $"heals the wounded back into your troops  ·  holds <b>{Pk.C("#341B19", World.ClinicBeds(level).ToString())}</b>  ·  healing time "
               + $"<b>{Pk.C("#2E8B2E", $"−{World.DrillDiscount(level)}%")}</b>  ·  heavy wounds <b>{Pk.C("#2E8B2E", $"{World.ClinicHeavy(level)}%")}</b>";
             // The refund note appears in the header.
-            BuildingPopups.Header(p, cell, invest3, new[] { 0, 3 },
+            BuildingPopups.Header(p, cell, headline, new[] { 0, 3 },
                 "Healing in its queue is cancelled and paid back: those soldiers go back to the wounded.");
             BuildingPopups.UpgradeStrip(p, cell, Gain, 130, 92);
 
@@ -190,13 +190,13 @@ namespace Ixtera.View
             Pk.Button(box, "ArrowButton_01_Next", "", 850, 446, 64, 64, () => Step(1), false, null, "Next troop");
             Pk.Text(box, $"{Pk.C(room <= 0 ? "#C83A3A" : have == 12 ? "#2E8B2E" : "#341B19", $"{have}/12")} units" + (headed > 0 ? $"  ·  {Pk.C("#2F6FD0", $"{headed} healing")}" : ""), 930, 450, 320, 56, 28, null, TextAlignmentOptions.Left, false, false, false);
 
-            int takeLast = qcap - r.HealQueue.Count;
+            int queueRoom = qcap - r.HealQueue.Count;
             // Heals no more than what is selected, what the troop can still take, and what the
             // queue has places for. Example: 5 selected, room 3, 2 queue places left gives 2.
-            int will = Mathf.Min(n, Mathf.Min(room, takeLast));
+            int will = Mathf.Min(n, Mathf.Min(room, queueRoom));
             string gate = clinic == 0 ? "The Clinic heals once it is built" : n == 0 ? "No wounded unit selected"
                 : room <= 0 ? (shown != null ? $"{BuildingPopups.TroopName(shown)} is full: pick another troop" : $"No room for a new troop: you have {w.MaxArmiesOf(me)} troops already")
-                : takeLast <= 0 ? $"The queue is full ({qcap})" : null;
+                : queueRoom <= 0 ? $"The queue is full ({qcap})" : null;
             int[] pay = new int[16];
             long heal = 0;
             foreach (int i in sel)
@@ -260,13 +260,13 @@ namespace Ixtera.View
             }
             if (n > 0)
             {
-                TextMeshProUGUI sel2 = Pk.Text(box, $"<b>{n} selected</b>  ·", 44, 664, 300, 46, 28, null, TextAlignmentOptions.Left, false, false, false);
+                TextMeshProUGUI selectedLabel = Pk.Text(box, $"<b>{n} selected</b>  ·", 44, 664, 300, 46, 28, null, TextAlignmentOptions.Left, false, false, false);
                 // The cost row starts after the "n selected" text, at most 300 in from the left.
-                float cx = 44 + Mathf.Min(300, sel2.preferredWidth + 12);
-                RectTransform httl = Pk.Cost(box, pay, cx, 664, 46, 28, r, heal);
-                if (drill > 0)  // the Clinic's discount off the healing time
+                float cx = 44 + Mathf.Min(300, selectedLabel.preferredWidth + 12);
+                RectTransform costRow = Pk.Cost(box, pay, cx, 664, 46, 28, r, heal);
+                if (discount > 0)  // the Clinic's discount off the healing time
                 {
-                    TextMeshProUGUI disc = Gui.Text(httl, Pk.C("#2E8B2E", $"(−{drill}%)"), 28, Pk.Ink, TextAlignmentOptions.Left, false, false);
+                    TextMeshProUGUI disc = Gui.Text(costRow, Pk.C("#2E8B2E", $"(−{discount}%)"), 28, Pk.Ink, TextAlignmentOptions.Left, false, false);
                     disc.textWrappingMode = TextWrappingModes.NoWrap;
                     Ui.Size(disc, disc.preferredWidth + 8, 46);
                 }

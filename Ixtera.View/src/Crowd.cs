@@ -46,7 +46,7 @@ namespace Ixtera.View
             get { var n = 0; foreach (var b in buckets.Values) n += b.Matrices.Count; return n; }
         }
 
-        readonly Matrix4x4[] m = new Matrix4x4[MaxBatch];
+        readonly Matrix4x4[] matrices = new Matrix4x4[MaxBatch];
         readonly float[] rows = new float[MaxBatch];
         readonly Vector4[] tints = new Vector4[MaxBatch];
 
@@ -57,7 +57,7 @@ namespace Ixtera.View
                 {
                     // With 2500 figures this gives slices of 1023, 1023 and 454.
                     var n = Mathf.Min(MaxBatch, b.Matrices.Count - from);
-                    b.Matrices.CopyTo(from, m, 0, n);
+                    b.Matrices.CopyTo(from, matrices, 0, n);
                     b.Rows.CopyTo(from, rows, 0, n);
                     b.Tints.CopyTo(from, tints, 0, n);
                     // Reuses one property block for every slice; it is cleared before each fill so
@@ -79,7 +79,7 @@ namespace Ixtera.View
                             shadowCastingMode = ShadowCastingMode.Off,
                             matProps = block,
                         };
-                        Graphics.RenderMeshInstanced(p, look.mesh, material, m, n);
+                        Graphics.RenderMeshInstanced(p, look.mesh, material, matrices, n);
                     }
                 }
         }

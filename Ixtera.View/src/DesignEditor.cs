@@ -159,9 +159,9 @@ namespace Ixtera.View
             if (undo.Count == 0) { return; }
             // The id is kept across the restore, so Save still overwrites this design and Step
             // still finds it.
-            string text = design.id;
+            string id = design.id;
             design = JsonUtility.FromJson<TileDesign>(undo[undo.Count - 1]);
-            design.id = text;            // the same design, just changed back
+            design.id = id;            // the same design, just changed back
             undo.RemoveAt(undo.Count - 1);
             selected = -1;
             RefreshUi();
@@ -321,17 +321,17 @@ namespace Ixtera.View
                 }
             }
 
-            if (Input.GetMouseButton(0) && !overUi && GroundPoint(out Vector3 q2))
+            if (Input.GetMouseButton(0) && !overUi && GroundPoint(out Vector3 point))
             {
                 if (dragging && selected >= 0)
                 {
-                    Vector3 at = Snapped(q2 + dragOffset);
+                    Vector3 at = Snapped(point + dragOffset);
                     Placements[selected].x = at.x;
                     Placements[selected].z = at.z;
                 }
                 else if (tool != Tool.Select && view == View.Field && !Input.GetMouseButtonDown(0))
                 {
-                    Brush(q2);
+                    Brush(point);
                 }
             }
             if (Input.GetMouseButtonUp(0)) { dragging = false; }

@@ -50,12 +50,12 @@ namespace Ixtera.View {
         /// <summary>A hero's own picture (his portrait, like every list in the game), his
         /// herald art if he has no saved portrait, or the token if he is gone.</summary>
         static void HeroPic(Transform parent, HeroLoadout h, int heroId, float x, float y, float w, float hh, bool dim = false) {
-            int pf = h != null ? h.PortraitId : 0;
+            int portraitId = h != null ? h.PortraitId : 0;
             Image pic = null;
-            if (pf != 0) {
-                pic = Pk.Img(parent, "portrait_" + pf, x, y, w, hh, false);
+            if (portraitId != 0) {
+                pic = Pk.Img(parent, "portrait_" + portraitId, x, y, w, hh, false);
                 if (!pic.enabled) {
-                    var bust = HeroStage.Bust(pf);
+                    var bust = HeroStage.Bust(portraitId);
                     if (bust != null) { pic.sprite = bust; pic.enabled = true; }
                 }
                 // Neither the portrait image nor the bust could be shown, so the empty image is
@@ -296,11 +296,11 @@ namespace Ixtera.View {
                 trainMs += ms;
             }
             if (n > 0) {
-                var pre = Pk.Text(box, "<b>" + n + " selected</b>  ·  each one level up  ·", 44, 478, 460, 50, 28);
-                float cx = 44 + Mathf.Min(460f, pre.preferredWidth + 12f);
-                var cr = Pk.Cost(box, total, cx, 478, 50, 28, r, trainMs);
+                var selectedLabel = Pk.Text(box, "<b>" + n + " selected</b>  ·  each one level up  ·", 44, 478, 460, 50, 28);
+                float cx = 44 + Mathf.Min(460f, selectedLabel.preferredWidth + 12f);
+                var costRow = Pk.Cost(box, total, cx, 478, 50, 28, r, trainMs);
                 if (disc > 0) {
-                    var pct = Gui.Text(cr, Pk.C("#2E8B2E", "(−" + disc + "%)"), 28, Pk.Ink, TextAlignmentOptions.Left, false);
+                    var pct = Gui.Text(costRow, Pk.C("#2E8B2E", "(−" + disc + "%)"), 28, Pk.Ink, TextAlignmentOptions.Left, false);
                     pct.textWrappingMode = TextWrappingModes.NoWrap;
                     Ui.Size(pct, pct.preferredWidth + 8, 50);
                 }

@@ -474,25 +474,25 @@ namespace Ixtera.View
             // The panel draws nothing without a realm for this player.
             if (r == null)
                 return;
-            int b = Level;
+            int level = Level;
             // This is the number of extra effects exclusives have at this level: 1 from Lv.8, 2
             // from Lv.10 and 3 from Lv.18, and 0 below Lv.8.
-            int tier = b >= 18 ? 3 : b >= 10 ? 2 : b >= 8 ? 1 : 0;
+            int extraEffects = level >= 18 ? 3 : level >= 10 ? 2 : level >= 8 ? 1 : 0;
             int lastSlot = 0;
             // This ends on the highest normal slot already open, which sets the tier shown in the
             // header. With none open it stays at slot 0.
             for (int i = 0; i < World.SmithSlotLevels.Length; i++)
-                if (!World.IsExclusiveSlot(i) && b >= World.SmithSlotLevels[i])
+                if (!World.IsExclusiveSlot(i) && level >= World.SmithSlotLevels[i])
                     lastSlot = i;
 
             BuildingPopups.Header(p, cell,
                 "normal blueprints up to " + Pk.B(Pk.C("#341B19", "tier " + SlotTier(lastSlot)))
                 + "  ·  exclusives: "
-                + Pk.B(Pk.C("#341B19", tier > 0
-                       ? tier + " extra effect" + (tier > 1 ? "s" : "")
+                + Pk.B(Pk.C("#341B19", extraEffects > 0
+                       ? extraEffects + " extra effect" + (extraEffects > 1 ? "s" : "")
                        : "from Lv.8"))
                 + "  ·  forging and restudy time "
-                + Pk.B(Pk.C("#2E8B2E", "-" + World.DrillDiscount(b) + "%")),
+                + Pk.B(Pk.C("#2E8B2E", "-" + World.DrillDiscount(level) + "%")),
                 null,
                 "Forging in its queue is called off and paid back (gems too); blueprint slots above Lv.1 close until it levels up again.",
                 "The blueprints you picked stay yours (for good), and so do your forged weapons.");
@@ -549,7 +549,7 @@ namespace Ixtera.View
             // r.SmithSlots[sel] valid.
             if (sel >= 0
                 && (sel >= r.SmithSlots.Count || r.SmithSlots[sel].Picked == 0
-                    || b < World.SmithSlotLevels[sel]))
+                    || level < World.SmithSlotLevels[sel]))
             {
                 sel = -1;
                 p.State["sel"] = -1;
@@ -572,7 +572,7 @@ namespace Ixtera.View
 
                 // A slot above the current level is drawn locked whether or not it was picked
                 // before.
-                if (b < World.SmithSlotLevels[slot])
+                if (level < World.SmithSlotLevels[slot])
                 {
                     RectTransform locked = Pk.Piece(box,
                         ex ? "ItemFrame_01_Normal_Yellow" : "ItemFrame_01_Normal_Gray", sx, sy, 112f, 112f, null);
@@ -760,21 +760,21 @@ namespace Ixtera.View
                                  : selEx ? ExForgeWhy(r, sel, 1)
                                          : w.CanForgePiece(me, sel, 1, selGem);
             // the biggest order you can send now, up to five
-            int n5 = 0;
+            int batch = 0;
             // Batches are offered only without a gem. With a gem, go blocks the ×N button.
             if (why == null && selGem == NoGem)
             {
                 // This counts down from the largest size and stops at the first size that passes,
-                // so n5 is the biggest affordable batch that fits. It stays 0 when even one fails.
-                for (int q = sendMax; q >= 1 && n5 == 0; q--)
+                // so batch is the biggest affordable batch that fits. It stays 0 when even one fails.
+                for (int q = sendMax; q >= 1 && batch == 0; q--)
                     if ((selEx ? ExForgeWhy(r, sel, q)
                                : w.CanForgePiece(me, sel, q, NoGem)) == null)
-                        n5 = q;
+                        batch = q;
             }
             // A ×N order is blocked by the single-forge reason first, then by a chosen gem, then
             // by nothing being affordable.
             string go = why ?? (selGem != NoGem ? "One gem piece at a time"
-                : n5 == 0 ? "Not enough wood, stone or gold" : null);
+                : batch == 0 ? "Not enough wood, stone or gold" : null);
             string name = sel >= 0 ? SlotName(r, sel, selGem) : "";
 
             void Send(int n)
@@ -811,7 +811,7 @@ namespace Ixtera.View
 
             UiButton many = Pk.Button(box, go != null ? "Button_02_Gray" : "Button_02_Blue",
                       "Forge ×" + sendMax,
-                      1060f, 490f, 180f, 56f, () => Send(n5), go != null, go, null, 24f);
+                      1060f, 490f, 180f, 56f, () => Send(batch), go != null, go, null, 24f);
             UiButton one = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Forge",
                       1260f, 476f, 260f, 84f, () => Send(1), why != null, why, null, 34f);
             if (why == null)
@@ -820,7 +820,7 @@ namespace Ixtera.View
                 Pk.Tip((RectTransform)one.transform, "1 " + name + ": " + CostWords(unit)
                     + (selGem != NoGem ? ", 1 " + Items.GemNames[selGem] : ""));
                 if (go == null)
-                    Pk.Tip((RectTransform)many.transform, n5 + " x " + name + ": " + CostWords(Times(unit, n5)));
+                    Pk.Tip((RectTransform)many.transform, batch + " x " + name + ": " + CostWords(Times(unit, batch)));
             }
 
             // ---- armoury: forged pieces waiting to be equipped from a unit's card ----
@@ -887,7 +887,7 @@ namespace Ixtera.View
                     "·  " + r.ForgeJobs.Count + "/" + ForgeQueue
                     + "  ·  one at a time  ·  the red X calls it off (all paid back)"),
                     44f, 722f, 1100f, 40f, 28f);
-            long total2 = 0;
+            long queueTotal = 0;
             // All ForgeQueue positions are drawn, and the empty ones are faded.
             for (int i = 0; i < ForgeQueue; i++)
             {
@@ -919,21 +919,21 @@ namespace Ixtera.View
                     Pk.Text(box, tag, px - 4f, 770f + 118f - 34f, 126f,
                             32f, 19f, Color.white, TextAlignmentOptions.Center, false, true);
                 }
-                string what2 = excl
+                string what = excl
                     ? ExName(slotPick)
                     : (jobGem != NoGem ? Items.GemNames[jobGem] + " " : "") + (jb?.Name ?? "?");
                 // For a merge, Extra holds the piece being merged when it is a piece id.
                 if (j.Kind == JobMerge && Items.IsPiece(j.Extra))
-                    what2 = Items.Name(j.Extra) + " into " + ExName(slotPick);
+                    what = Items.Name(j.Extra) + " into " + ExName(slotPick);
                 long myMs = JobMs(r, j);
-                Pk.Tip(tile, (tag ?? "Forge") + ": " + what2 + "  ·  "
+                Pk.Tip(tile, (tag ?? "Forge") + ": " + what + "  ·  "
                              + Pk.Clock(myMs));
-                int at2 = i;
+                int at = i;
                 string gerund = JobWord(j);
                 bool restudy = j.Kind == JobRestudy;
                 // The cancel takes the queue position copied from i, not a job id.
                 Pk.Button(box, "Button_Close_Circle_01", "", px + 118f - 34f, 762f, 42f, 42f,
-                    () => p.Do(new Command { Kind = CommandKind.CancelForge, A = at2 },
+                    () => p.Do(new Command { Kind = CommandKind.CancelForge, A = at },
                         "Called off: " + gerund + "  ·  all paid back"),
                     false, null,
                     "Call it off: pays back " + CostWords(j.Paid)
@@ -946,7 +946,7 @@ namespace Ixtera.View
                     Pk.Bar(box, "Slider_01_Green", px, 770f + 118f + 4f, 118f, 30f,
                            1f - Mathf.Clamp01(left / Mathf.Max(1f, myMs)), Pk.Clock(left));
                     // An overdue head job adds nothing, rather than a negative amount.
-                    total2 += Math.Max(0, left);
+                    queueTotal += Math.Max(0, left);
                 }
                 else
                 {
@@ -954,12 +954,12 @@ namespace Ixtera.View
                     Pk.Text(box, Pk.Clock(myMs), px, 770f + 118f + 2f, 118f, 30f,
                             22f, Pk.Soft, TextAlignmentOptions.Center, false, false, true);
                     // A waiting job adds its whole discounted time, since jobs run one at a time.
-                    total2 += myMs;
+                    queueTotal += myMs;
                 }
             }
             if (r.ForgeJobs.Count > 0)
                 Pk.Text(box, "All " + r.ForgeJobs.Count + " done in "
-                        + Pk.C("#2F6FD0", Pk.Clock(total2)),
+                        + Pk.C("#2F6FD0", Pk.Clock(queueTotal)),
                         1040f, 722f, 480f, 40f, 28f, Pk.Ink, TextAlignmentOptions.Right);
             else
                 Pk.Text(box, "Nothing is being forged", 1040f, 722f, 480f, 40f, 28f,
@@ -1023,13 +1023,13 @@ namespace Ixtera.View
                 return "all 10 slots open  ·  exclusives have 3 extra effects";
             // This is the slot that opens at exactly level n, or -1 when n opens none. IndexOf
             // returns the first such slot.
-            int lvl = Array.IndexOf(World.SmithSlotLevels, n);
+            int slot = Array.IndexOf(World.SmithSlotLevels, n);
             string s;
-            if (lvl >= 0)
-                s = World.IsExclusiveSlot(lvl)
-                    ? "opens exclusive slot " + ExNo(lvl)
+            if (slot >= 0)
+                s = World.IsExclusiveSlot(slot)
+                    ? "opens exclusive slot " + ExNo(slot)
                       + (n == 8 ? "  ·  exclusives get 1 extra effect" : "")
-                    : "opens normal slot " + NormalNo(lvl) + " (tier " + SlotTier(lvl) + ")";
+                    : "opens normal slot " + NormalNo(slot) + " (tier " + SlotTier(slot) + ")";
             else
             {
                 // Array.Find returns 0 when no later level exists, which falls through to "all
@@ -1128,20 +1128,20 @@ namespace Ixtera.View
                                       () => Confirm(p, slot, job));
                         }
                         // more unclaimed jobs than were dealt: a reset deals again
-                        int extra2 = 0;
+                        int unclaimed = 0;
                         // This counts unlocked jobs that no exclusive slot holds yet. Reset is
                         // offered only when more of them exist than were dealt.
-                        foreach (int j2 in r.Unlocked)
+                        foreach (int job in r.Unlocked)
                         {
                             bool claimed = false;
                             for (int k = 0; k < r.SmithSlots.Count; k++)
                                 if (World.IsExclusiveSlot(k)
-                                    && r.SmithSlots[k].Picked == j2)
+                                    && r.SmithSlots[k].Picked == job)
                                     claimed = true;
                             if (!claimed)
-                                extra2++;
+                                unclaimed++;
                         }
-                        if (extra2 > n)
+                        if (unclaimed > n)
                             ResetRow(p, box, r, slot, 1460f, 780f, 24f);
                     }
                     else
@@ -1511,18 +1511,18 @@ namespace Ixtera.View
                         return;
                     }
                     // restudy table for this blueprint (with its own cost and time)
-                    float label = 300f, cols = 860f, costCol = 200f,
-                          row = 300f, col = (cols - costCol - row) / Mathf.Max(1, b.Stats.Length);
-                    Pk.Text(box, "<b>Step</b>", label + 10f, 150f, costCol - 10f,
+                    float tableX = 300f, tableW = 860f, stepColW = 200f,
+                          costColW = 300f, col = (tableW - stepColW - costColW) / Mathf.Max(1, b.Stats.Length);
+                    Pk.Text(box, "<b>Step</b>", tableX + 10f, 150f, stepColW - 10f,
                             40f, 22f);
                     for (int k = 0; k < b.Stats.Length; k++)
                     {
                         Pk.Text(box, "<b>" + Items.StatNames[(int)b.Stats[k].Stat] + "</b> "
                                      + Range(b.Stats[k]),
-                                label + costCol + k * col, 150f, col - 8f, 40f, 20f, Pk.Ink,
+                                tableX + stepColW + k * col, 150f, col - 8f, 40f, 20f, Pk.Ink,
                                 TextAlignmentOptions.Center);
                     }
-                    Pk.Text(box, "<b>Restudy cost and time</b>", label + cols - row, 150f, row,
+                    Pk.Text(box, "<b>Restudy cost and time</b>", tableX + tableW - costColW, 150f, costColW,
                             40f, 20f, Pk.Ink, TextAlignmentOptions.Center);
                     // Rows run from 0 (unlocked) to StudyMax inclusive, nine rows in all.
                     for (int st = 0; st <= StudyMax; st++)
@@ -1531,24 +1531,24 @@ namespace Ixtera.View
                         bool now = st == s.Study;
                         bool done = st < s.Study;
                         if (now)
-                            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", label, ty - 2f, cols, 56f, null);
-                        Color name = done ? Pk.Soft : Pk.Ink;
+                            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", tableX, ty - 2f, tableW, 56f, null);
+                        Color stepInk = done ? Pk.Soft : Pk.Ink;
                         Pk.Text(box, (st == 0 ? "Unlocked"
                                               : "Restudy " + st)
                                      + (now ? "  " + Pk.C("#2F6FD0", "<b>NOW</b>") : ""),
-                                label + 10f, ty, costCol - 10f, 52f, 22f, name);
+                                tableX + 10f, ty, stepColW - 10f, 52f, 22f, stepInk);
                         for (int k = 0; k < b.Stats.Length; k++)
                         {
-                            float cx = label + costCol + k * col;
+                            float cx = tableX + stepColW + k * col;
                             Pk.Text(box, Value(b.Stats[k], st), cx, ty, col - 8f, 52f, 24f,
                                     done ? Pk.Soft : Pk.Green, TextAlignmentOptions.Center, false, false, true);
                         }
                         if (st == 0)
-                            Pk.Text(box, "-", label + cols - row, ty, row, 52f, 22f, Pk.Soft,
+                            Pk.Text(box, "-", tableX + tableW - costColW, ty, costColW, 52f, 22f, Pk.Soft,
                                     TextAlignmentOptions.Center);
                         else
                             CostRow(box, null, Items.RestudyCost(b, st - 1),
-                                label + cols - row, ty + 10f, row, 32f, 17f, null,
+                                tableX + tableW - costColW, ty + 10f, costColW, 32f, 17f, null,
                                 w.ForgeTime(me, Items.RestudySeconds(b, st - 1)) * 1000L,
                                 NoGem, TextAnchor.MiddleCenter);
                     }
@@ -1682,23 +1682,23 @@ namespace Ixtera.View
                         Pk.Tip(rng, "Range: " + Items.StatNames[(int)bs] + " +("
                                     + bMin + " - " + bMax + ")  ·  "
                                     + SmithExclusives.FixedRange(job));
-                        int step2 = s.Study + queued;   // next restudy, queued ones ahead
-                        if (step2 >= StudyMax)
+                        int step = s.Study + queued;   // next restudy, queued ones ahead
+                        if (step >= StudyMax)
                             Pk.Text(box, "Top stats", 300f + RW - 290f, y0 + 54f, 260f, 66f,
                                     30f, Pk.Green, TextAlignmentOptions.Center);
                         else
                         {
-                            CostRow(box, "Next:", World.ExclusiveRestudyCost(step2),
+                            CostRow(box, "Next:", World.ExclusiveRestudyCost(step),
                                     300f + RW - 700f, y0 + 104f, 400f, 30f, 19f, r,
-                                    w.ForgeTime(me, 120 * (step2 + 1)) * 1000L, NoGem, TextAnchor.MiddleRight);
+                                    w.ForgeTime(me, 120 * (step + 1)) * 1000L, NoGem, TextAnchor.MiddleRight);
                             string why = w.CanRestudy(me, slot);
                             Pk.Button(box, why != null
                                     ? "Button_02_Gray" : "Button_02_Green",
-                                      "Restudy " + (step2 + 1) + "/" + StudyMax, 300f + RW
+                                      "Restudy " + (step + 1) + "/" + StudyMax, 300f + RW
                                       - 290f, y0 + 40f, 260f, 62f, () =>
                                 p.Do(new Command { Kind = CommandKind.Restudy,
                                                    A = slot },
-                                     "Restudy " + (step2 + 1) + " / " + StudyMax + " queued: "
+                                     "Restudy " + (step + 1) + " / " + StudyMax + " queued: "
                                      + ExName(job)), why != null, why,
                                 "Raises the basic stat and the fixed effect one step");
                         }
@@ -1812,11 +1812,11 @@ namespace Ixtera.View
                                            / Mathf.Max(1, from.Count));
                 for (int i = 0; i < from.Count; i++)
                 {
-                    int from0 = from[i];
-                    Blueprint b = w.BlueprintIn(me, from0);
-                    int st = r.SmithSlots[from0].Study;
+                    int fromSlot = from[i];
+                    Blueprint b = w.BlueprintIn(me, fromSlot);
+                    int st = r.SmithSlots[fromSlot].Study;
                     float x = 40f + i * (cw + cg), y = 84f;
-                    if (pick == from0)
+                    if (pick == fromSlot)
                         Pk.Piece(box, "ItemFrame_01_Normal_Yellow", x - 6f, y - 6f,
                                  cw + 12f, 352f, null);
                     RectTransform pickTile = Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", x, y, cw,
@@ -1831,7 +1831,7 @@ namespace Ixtera.View
                     Stars(box, st, x + (cw - 120f) / 2f, y + 172f, 26f, 4f);
                     Pk.Text(box, NormalSummary(b, st, NoGem).Replace("  ·  ", "\n"),
                             x + 8f, y + 204f, cw - 16f, 120f, 20f, Pk.Green, TextAlignmentOptions.Top, true);
-                    Pk.Tap(pickTile, () => p.Set("mergePick", from0));
+                    Pk.Tap(pickTile, () => p.Set("mergePick", fromSlot));
                 }
                 Pk.Text(box, "Merge: " + Pk.Clock(10000L) + " only (no resources)  ·  it goes in the forge's queue",
                         40f, 482f, 700f, 50f, 24f);

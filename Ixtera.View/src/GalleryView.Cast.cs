@@ -107,9 +107,9 @@ namespace Ixtera.View
 
             // Only Looks keeps lookView and only Grips keeps gripView. Leaving those pages clears
             // them so they do not carry over to another page.
-            var grip = page == Page.Looks;
-            var orbital = grip || page == Page.Grips;
-            if (!grip)
+            var onLooks = page == Page.Looks;
+            var orbital = onLooks || page == Page.Grips;
+            if (!onLooks)
             {
                 lookView = null;
             }
@@ -899,7 +899,7 @@ namespace Ixtera.View
 
             var rot = Quaternion.Euler(0f, yaw, 0f);
             var over = flash ? flashMaterial : null;
-            Matrix4x4 ww;
+            Matrix4x4 bodyMatrix;
             if (look.Mounted)
             {
                 var p = pos;
@@ -911,15 +911,15 @@ namespace Ixtera.View
                     SoldierKit.Fall(Mathf.Min(1f, since / 900f), ref p, ref q);
                 }
                 var h = kit.DrawHorse(a.Camp, Matrix4x4.TRS(p, q, Vector3.one * 1.2990386f), over, pieceSink);
-                ww = SoldierLooks.Saddle(crowdLook, in h);
+                bodyMatrix = SoldierLooks.Saddle(crowdLook, in h);
             }
             else
             {
-                ww = Matrix4x4.TRS(pos, rot, Vector3.one * 0.25f);
+                bodyMatrix = Matrix4x4.TRS(pos, rot, Vector3.one * 0.25f);
             }
 
-            crowd.Add(crowdLook, in ww, row, flash ? new Color(1f, 1f, 1f, 0.6f) : Color.clear);
-            SoldierLooks.DrawHands(crowdLook, look, in ww, row, catalog, over, CatalogPiece);
+            crowd.Add(crowdLook, in bodyMatrix, row, flash ? new Color(1f, 1f, 1f, 0.6f) : Color.clear);
+            SoldierLooks.DrawHands(crowdLook, look, in bodyMatrix, row, catalog, over, CatalogPiece);
             return true;
         }
 

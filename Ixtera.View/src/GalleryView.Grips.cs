@@ -10,7 +10,7 @@ namespace Ixtera.View
         // Necromancer has only a staff for his own hand, which is no help looking at a sword or
         // a gun, so his partner is borrowed from the matching troupe wherever there is one. ONLY
         // for looking: it has no say in what the hero or a soldier actually carries.
-        private static (int Trial, string Partner, bool Raised) Testers(string kind) => kind switch
+        private static (int Hero, string Partner, bool RightHand) Testers(string kind) => kind switch
         {
             "Shields" => (0, "Shield", false),
             "Bows" => (2, "Archer", false),
@@ -27,9 +27,9 @@ namespace Ixtera.View
         // C.1218: changing which kind of weapon is in a hand.
         private void UseTesters(int kind)
         {
-            var (trial, partner, raised) = Testers(WeaponSort.Kinds[kind].kind);
-            gripHero = trial;
-            gripRight = raised;
+            var (hero, partner, rightHand) = Testers(WeaponSort.Kinds[kind].kind);
+            gripHero = hero;
+            gripRight = rightHand;
             // C.1222: and to the soldier who carries that kind. ONLY when the kind changes.
             int i = GripSoldiers().FindIndex(x => x.Name == partner);
             if (i >= 0) gripSoldier = i;

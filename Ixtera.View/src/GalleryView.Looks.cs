@@ -20,9 +20,9 @@ namespace Ixtera.View {
 			yield return new WaitForSeconds(1.5f);
 			lookTable = false; spin = false;
 			string[] argv = Environment.GetCommandLineArgs();
-			int ok = Array.IndexOf(argv, "-only");
+			int onlyAt = Array.IndexOf(argv, "-only");
 			// "-only" with no value after it is ignored and every portrait is shot.
-			List<string> only = ok >= 0 && ok + 1 < argv.Length ? new List<string>(argv[ok + 1].Split(',')) : null;
+			List<string> only = onlyAt >= 0 && onlyAt + 1 < argv.Length ? new List<string>(argv[onlyAt + 1].Split(',')) : null;
 			foreach (HeroKit.Portrait p in HeroKit.Portraits) if (only == null || only.Contains(p.Id.ToString())) {
 				GoTo(LookTargets().FindIndex(delegate (LookTarget t) { return t.Portrait == p.Id; }));
 				foreach ((float yaw, string side) in new (float, string)[] { (180f, "front"), (140f, "side") }) {

@@ -107,15 +107,15 @@ namespace Ixtera.View
             Ed.Button(head, "Cancel", ButtonStyle.Secondary, () => {
                 // These are copied into locals before ClosePicker, so the restore uses the values
                 // from while the picker was open, whatever closing does to the fields.
-                var before = pickBefore; var what1 = pickWhat;
+                var before = pickBefore; var what = pickWhat;
                 ClosePicker();
                 // pickBefore holds a string for single slots and a LookDesign for the whole
                 // outfit, so the cast must match the branch.
-                if (what1 == PickRight) looking.Right = (string)before;
-                else if (what1 == PickLeft) looking.Left = (string)before;
-                else if (what1 == PickWearAll) { looking = ((LookDesign)before).Copy(); lookBase = -1; }
-                else if (what1 == PickAttach) { SetAttachment((string)before); return; }
-                else looking[Slot(what1)] = (string)before;
+                if (what == PickRight) looking.Right = (string)before;
+                else if (what == PickLeft) looking.Left = (string)before;
+                else if (what == PickWearAll) { looking = ((LookDesign)before).Copy(); lookBase = -1; }
+                else if (what == PickAttach) { SetAttachment((string)before); return; }
+                else looking[Slot(what)] = (string)before;
                 // Attachment restore returns above, because SetAttachment handles that case
                 // itself.
                 LookChanged();
@@ -248,12 +248,12 @@ namespace Ixtera.View
                 {
                     var image = Ui.At(Ui.Rect(plate.rectTransform, "Thumb"), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0, -5), new Vector2(112, 112)).gameObject.AddComponent<RawImage>();
                     image.raycastTarget = false;
-                    var (make, sideBow) = art.Value;
+                    var (make, view) = art.Value;
                     // The thumbnail cache key tells weapons ("w:") from characters ("c:").
                     // Character keys also carry pickWhat, so one character gets a separate picture
                     // per slot.
-                    var look = sideBow == ThumbShooter.Side ? "w:" + choice : "c:" + choice + ":" + pickWhat;
-                    Thumbs.Want(look, make, sideBow, image);
+                    var cacheKey = view == ThumbShooter.Side ? "w:" + choice : "c:" + choice + ":" + pickWhat;
+                    Thumbs.Want(cacheKey, make, view, image);
                 }
                 // Without a picture the name sits centred in the cell rather than under it.
                 label = Ed.Label(plate.rectTransform, name(choice), art == null ? 22 : 15, Ed.Ink,

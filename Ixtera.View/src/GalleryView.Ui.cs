@@ -153,26 +153,26 @@ namespace Ixtera.View
             Ui.FitContent(controls, false, true);
             statusText = Ed.Label(controls, "", 24, Ed.Ink, TextAlignmentOptions.MidlineLeft, false);
             Ui.Size(statusText, height: 80);
-            bar = Ui.Rect(controls, "Buttons");
-            Ui.HStack(bar, 8, childAlignment: TextAnchor.MiddleLeft);
-            Ui.Size(bar, height: 60);
-            bar2 = Ui.Rect(controls, "Filters");
-            Ui.HStack(bar2, 6, childAlignment: TextAnchor.MiddleLeft);
-            Ui.Size(bar2, height: 60);
-            bar3 = Ui.Rect(controls, "Clip files");
-            Ui.HStack(bar3, 6, childAlignment: TextAnchor.MiddleLeft);
-            Ui.Size(bar3, height: 60);
+            buttonBar = Ui.Rect(controls, "Buttons");
+            Ui.HStack(buttonBar, 8, childAlignment: TextAnchor.MiddleLeft);
+            Ui.Size(buttonBar, height: 60);
+            filterBar = Ui.Rect(controls, "Filters");
+            Ui.HStack(filterBar, 6, childAlignment: TextAnchor.MiddleLeft);
+            Ui.Size(filterBar, height: 60);
+            clipFileBar = Ui.Rect(controls, "Clip files");
+            Ui.HStack(clipFileBar, 6, childAlignment: TextAnchor.MiddleLeft);
+            Ui.Size(clipFileBar, height: 60);
             RefreshUi();
         }
 
         private void RefreshUi()
         {
-            // BuildUi creates bar before it calls this, so an earlier call finds nothing to
+            // BuildUi creates buttonBar before it calls this, so an earlier call finds nothing to
             // rebuild and returns.
-            if (bar == null) return;
+            if (buttonBar == null) return;
             // The button row is rebuilt from scratch on every refresh, so each tab and button
             // captures the current page, mode and labels.
-            foreach (Transform c in bar) Destroy(c.gameObject);
+            foreach (Transform c in buttonBar) Destroy(c.gameObject);
             if (appBar != null) BuildAppBar((RectTransform)appBar.parent);
             controls.gameObject.SetActive(page != Page.Looks && page != Page.Grips);
             // Clicking the tab that is already open does nothing, so the cast is not rebuilt and
@@ -212,13 +212,13 @@ namespace Ixtera.View
             // emptied and hidden, and the early return skips paging and facing.
             if (page == Page.Outfits || page == Page.Looks || page == Page.Grips)
             {
-                foreach (Transform c in bar2) Destroy(c.gameObject);
-                foreach (Transform c in bar3) Destroy(c.gameObject);
-                bar2.gameObject.SetActive(false);
-                bar3.gameObject.SetActive(false);
-                EdButton(bar, paused ? "Play" : "Pause", null, paused ? ButtonStyle.Success : ButtonStyle.Secondary,
+                foreach (Transform c in filterBar) Destroy(c.gameObject);
+                foreach (Transform c in clipFileBar) Destroy(c.gameObject);
+                filterBar.gameObject.SetActive(false);
+                clipFileBar.gameObject.SetActive(false);
+                EdButton(buttonBar, paused ? "Play" : "Pause", null, paused ? ButtonStyle.Success : ButtonStyle.Secondary,
                     () => { paused = !paused; RefreshUi(); }, 84);
-                EdButton(bar, $"Speed x{speed:0.##}", null, ButtonStyle.Secondary,
+                EdButton(buttonBar, $"Speed x{speed:0.##}", null, ButtonStyle.Secondary,
                     () => { speed = speed >= 2f ? .25f : speed * 2f; RefreshUi(); }, 84);
                 return;
             }
@@ -241,14 +241,14 @@ namespace Ixtera.View
             var charsMode = page == Page.Characters;
             // Prev and Next page through character clips, hero clips or battle moves, depending on
             // the page and mode.
-            EdButton(bar, "< Prev", null, ButtonStyle.Secondary,
+            EdButton(buttonBar, "< Prev", null, ButtonStyle.Secondary,
                 () =>
                 {
                     if (charsMode) ShowCharClip(charClip - 1);
                     else if (clipsMode) ShowClip(clip - 1);
                     else { move = NextMove(move, -1); Restart(); RefreshUi(); }
                 }, 84);
-            EdButton(bar, "Next >", null, ButtonStyle.Secondary,
+            EdButton(buttonBar, "Next >", null, ButtonStyle.Secondary,
                 () =>
                 {
                     if (charsMode) ShowCharClip(charClip + 1);
@@ -259,22 +259,22 @@ namespace Ixtera.View
             // clips.
             if (!clipsMode && !charsMode)
                 Tab(auto ? "Auto: on" : "Auto: off", auto, () => { auto = !auto; RefreshUi(); });
-            EdButton(bar, "Replay", null, ButtonStyle.Secondary, () => Restart(), 84);
-            EdButton(bar, paused ? "Play" : "Pause", null, paused ? ButtonStyle.Success : ButtonStyle.Secondary,
+            EdButton(buttonBar, "Replay", null, ButtonStyle.Secondary, () => Restart(), 84);
+            EdButton(buttonBar, paused ? "Play" : "Pause", null, paused ? ButtonStyle.Success : ButtonStyle.Secondary,
                 () => { paused = !paused; RefreshUi(); }, 84);
-            EdButton(bar, $"Speed x{speed:0.##}", null, ButtonStyle.Secondary,
+            EdButton(buttonBar, $"Speed x{speed:0.##}", null, ButtonStyle.Secondary,
                 () => { speed = speed >= 2f ? .25f : speed * 2f; RefreshUi(); }, 84);
-            EdButton(bar, facing == 0 ? "Facing: front" : facing == 1 ? "Facing: side" : "Facing: back", null, ButtonStyle.Secondary,
+            EdButton(buttonBar, facing == 0 ? "Facing: front" : facing == 1 ? "Facing: side" : "Facing: back", null, ButtonStyle.Secondary,
                 () => { facing = (facing + 1) % 3; RefreshUi(); }, 84);
 
             // The filter rows: monster families, or the characters page's packs and clip files.
-            foreach (Transform c in bar2) Destroy(c.gameObject);
-            foreach (Transform c in bar3) Destroy(c.gameObject);
-            bar2.gameObject.SetActive(charsMode || page == Page.Monsters);
-            bar3.gameObject.SetActive(charsMode);
+            foreach (Transform c in filterBar) Destroy(c.gameObject);
+            foreach (Transform c in clipFileBar) Destroy(c.gameObject);
+            filterBar.gameObject.SetActive(charsMode || page == Page.Monsters);
+            clipFileBar.gameObject.SetActive(charsMode);
             if (page == Page.Monsters)
                 foreach (var family in new[] { "Big", "Blob", "Flying" })
-                    EdButton(bar2, family, null, monsterFamily == family ? ButtonStyle.Primary : ButtonStyle.Secondary,
+                    EdButton(filterBar, family, null, monsterFamily == family ? ButtonStyle.Primary : ButtonStyle.Secondary,
                         () => { monsterFamily = family; Cast(); RefreshUi(); }, 64);
             if (charsMode)
             {
@@ -282,19 +282,19 @@ namespace Ixtera.View
                 var packNames = new List<string> { "All" };
                 packNames.AddRange(Packs());
                 foreach (var pack in packNames)
-                    EdButton(bar2, pack, null, packFilter == pack ? ButtonStyle.Primary : ButtonStyle.Secondary,
+                    EdButton(filterBar, pack, null, packFilter == pack ? ButtonStyle.Primary : ButtonStyle.Secondary,
                         () => { packFilter = pack; Cast(); RefreshUi(); }, 64);
                 foreach (var file in ClipFiles)
-                    EdButton(bar3, file.Replace("Movement", "Move ").Replace("Combat", ""), null,
+                    EdButton(clipFileBar, file.Replace("Movement", "Move ").Replace("Combat", ""), null,
                         clipFile == file ? ButtonStyle.Success : ButtonStyle.Secondary,
                         () => { clipFile = file; ShowCharClip(0); }, 64);
             }
         }
 
         private void Tab(string label, bool on, System.Action click) =>
-            Ed.Tab(bar, label, on, click, 60);
+            Ed.Tab(buttonBar, label, on, click, 60);
 
-        private void Gap() => Ui.Size(Gui.Block(bar, Ed.Line, "Gap"), width: 3, height: 36);
+        private void Gap() => Ui.Size(Gui.Block(buttonBar, Ed.Line, "Gap"), width: 3, height: 36);
 
         private string Status()
         {

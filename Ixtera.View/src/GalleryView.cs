@@ -111,7 +111,7 @@ namespace Ixtera.View
         int charClip;
 
         RectTransform labels;
-        RectTransform bar, bar2, bar3;
+        RectTransform buttonBar, filterBar, clipFileBar;
         TextMeshProUGUI statusText;
         RectTransform controls;
 
@@ -572,7 +572,7 @@ namespace Ixtera.View
             // The asterisk marks changes that have not been saved.
             Ui.Size(Ed.Heading(gripRightPanel, WeaponSort.Name(gripModel) + (gripDirty ? " *" : ""), 30f), -1f, 50f);
             var soldiers = GripSoldiers();
-            LookRow(gripRightPanel, "Hero", HeroNames[gripHero], () => ShowGripHand(1), () => ShowGripHand(-1));
+            LookRow(gripRightPanel, "Hero", HeroNames[gripHero], () => StepGripHero(1), () => StepGripHero(-1));
             if (soldiers.Count > 0) LookRow(gripRightPanel, "Soldier", soldiers[gripSoldier].Name, () => { gripSoldier = (gripSoldier + 1) % soldiers.Count; BuildGripPanels(); }, () => { gripSoldier = (gripSoldier + soldiers.Count - 1) % soldiers.Count; BuildGripPanels(); });
             LookRow(gripRightPanel, "Held in", gripRight ? PickRight : PickLeft, () => { gripRight = !gripRight; gripDirty = false; CastGrips(); }, () => { gripRight = !gripRight; gripDirty = false; CastGrips(); });
             var list = WeaponSort.Of(catalog, gripKind, true);
@@ -645,7 +645,7 @@ namespace Ixtera.View
             Cast();
         }
 
-        void ShowGripHand(int step)
+        void StepGripHero(int step)
         {
             gripHero = (gripHero + step + Ixtera.Sim.Heroes.All.Length) % Ixtera.Sim.Heroes.All.Length;
             Cast();

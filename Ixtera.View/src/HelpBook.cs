@@ -24,8 +24,8 @@ namespace Ixtera.View
         static RectTransform body;
         static Tab tab;
 
-        const float W2 = 1500f;
-        const float H2 = 940f;
+        const float SheetW = 1500f;
+        const float SheetH = 940f;
         const float ListX = 50f;
         const float ListY = 170f;
         const float ListW = 420f;
@@ -281,12 +281,12 @@ namespace Ixtera.View
             Gui.Pressable(dim.rectTransform, Close);
 
             var sheet = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
-                              Vector2.zero, new Vector2(W2, H2));
+                              Vector2.zero, new Vector2(SheetW, SheetH));
             // Scale the sheet down to fit narrow canvases with a 16-unit margin each side, and
             // never above 1.1148937. For example, a canvas 1232 wide gives (1232 - 32) / 1500 =
             // 0.8, so the 1500 x 940 sheet shows at 1200 x 752; any canvas wide enough for a scale
             // of 1 or more still gets 1, since the smallest of the three wins.
-            float fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / W2, 1.1148937f);
+            float fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / SheetW, 1.1148937f);
             sheet.localScale = new Vector3(fit, fit, 1f);
             var bg = Gui.Spawn("Popup_Box_02_DecoLine_Basic", sheet);
             Ui.Fill(bg);
@@ -403,7 +403,7 @@ namespace Ixtera.View
             float pageX = 500f;
             // The page fills the rest of the sheet right of the list, less a 60-unit margin: 1500
             // - 500 - 60 = 940 wide.
-            float pageW = W2 - pageX - 60f;
+            float pageW = SheetW - pageX - 60f;
             var viewport = Gui.TopLeft(
                 Ui.Rect(Gui.TopLeft(Gui.Spawn("BasicFrame_Rectangle_04_Border_Ivory", body), pageX, ListY, pageW, 710f), "Page"),
                 24f, 18f, pageW - 48f, 674f);

@@ -183,9 +183,9 @@ namespace Ixtera.View {
       RectTransform focus = Gui.Child(frame, "Focus");
       // Only the active skill's frame lights its Focus child and pulses it.
       if (focus != null) { focus.gameObject.SetActive(true); Tween.Glow(focus.gameObject.AddComponent<CanvasGroup>(), 0.35f, 1f, 1.6f); }
-      string line = PawnTable.Get(state.Loadout.Job, 1)?.Name;
+      string jobName = PawnTable.Get(state.Loadout.Job, 1)?.Name;
       SkillTexts(box, active, state.Rank[0], $"Active  ·  rank {state.Rank[0]} of 3  ·  at {state.RageNeeded} rage"
-        + (line != null ? "  ·  job: " + line : ""), 194, 710, 40, 28);
+        + (jobName != null ? "  ·  job: " + jobName : ""), 194, 710, 40, 28);
       Tween.SlideIn(box, new Vector2(60, 0), 0.4f, 0.30f);
 
       for (int n = 0; n < 2; n++) {

@@ -100,10 +100,10 @@ namespace Ixtera.View
             }
 
             // the people you have
-            float cx = 940, cy = 580;
+            float cx = 940, panelW = 580;
             int royals = World.Royals(r.HallLevel);
-            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", cx, 222, cy, 186);
-            Pk.Text(box, "Your realm's people", cx + 18, 228, cy - 36, 32, 22, Pk.Orange, TextAlignmentOptions.Left);
+            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", cx, 222, panelW, 186);
+            Pk.Text(box, "Your realm's people", cx + 18, 228, panelW - 36, 32, 22, Pk.Orange, TextAlignmentOptions.Left);
             var rows = new List<(string, string, string)>
             {
                 ("Living in your realm", $"{r.Population}", $"room for {r.Housing}, the ruling family's {royals} in the Capital"),
@@ -115,12 +115,12 @@ namespace Ixtera.View
                 Pk.Text(box, rows[i].Item1, cx + 18, 266 + i * 46, 300, 26, 20, null, TextAlignmentOptions.Left);
                 Pk.Text(box, Pk.B(rows[i].Item2), cx + 320, 266 + i * 46, 200, 26, 21, Pk.Green,
                     TextAlignmentOptions.Left, false, false, true);
-                Pk.Text(box, rows[i].Item3, cx + 18, 288 + i * 46, cy - 36, 22, 15, Pk.Soft, TextAlignmentOptions.Left);
+                Pk.Text(box, rows[i].Item3, cx + 18, 288 + i * 46, panelW - 36, 22, 15, Pk.Soft, TextAlignmentOptions.Left);
             }
 
             // happiness & taxes
             Pk.Text(box, "Who lives here", cx, 414, 300, 34, 24, null, TextAlignmentOptions.Left);
-            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", cx, 450, cy, 210);
+            Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", cx, 450, panelW, 210);
             // Happiness of 70 or more is green, under 40 red, anything between stays in the
             // default text colour.
             string mood = r.Happiness >= 70 ? Pk.C("#2E8B2E", $"{r.Happiness}")
@@ -128,7 +128,7 @@ namespace Ixtera.View
             Pk.Text(box,
                 $"Your people live where there is room: each house holds its share of them, so this one has <b>{living}</b> of its {places} places filled.\n\n"
                 + $"Happiness <b>{mood}</b>  ·  taxes <b>{r.TaxRate}%</b>  ·  more houses and happier people bring more villagers; unhappy ones leave.",
-                cx + 18, 462, cy - 36, 186, 20, Pk.Ink,
+                cx + 18, 462, panelW - 36, 186, 20, Pk.Ink,
                 TextAlignmentOptions.TopLeft, true);
 
             Limits(box, w, r, me, 690);

@@ -437,12 +437,12 @@ namespace Ixtera.View
                     : "None repaired yet.", 24f, GuiPro.InkSoft), h: 36f);
             else
             {
-                var grid2 = OwnedGrid(into);
+                var weaponGrid = OwnedGrid(into);
                 foreach (var e in weapons)
                 {
                     // Copied for the same reason, so each press closes over its own weapon.
                     var rec = e;
-                    var tile = Ui.Rect(grid2, "Weapon " + e.Id);
+                    var tile = Ui.Rect(weaponGrid, "Weapon " + e.Id);
                     var frame = Gui.Spawn(WeaponFrame(e.Tier), tile);
                     Gui.TopLeft(frame, 8f, 0f, 96f, 96f);
                     Gui.TopLeft(WeaponStage.Picture(frame, e.Id, 76f).rectTransform, 10f, 10f, 76f, 76f);
@@ -456,11 +456,11 @@ namespace Ixtera.View
                 }
             }
 
-            int held = 0, held2 = 0;
+            int heroFragments = 0, weaponFragments = 0;
             // Fragments are summed over every record, repaired or not.
-            foreach (var r in p.Portraits) held += r.Fragments;
-            foreach (var e in p.Exclusives) held2 += e.Fragments;
-            Ui.Size(Gui.Text(into, $"Fragments kept: {held} hero, {held2} weapon. Everything here is yours for good and comes with you into every match. The Gallery shows all there is.",
+            foreach (var r in p.Portraits) heroFragments += r.Fragments;
+            foreach (var e in p.Exclusives) weaponFragments += e.Fragments;
+            Ui.Size(Gui.Text(into, $"Fragments kept: {heroFragments} hero, {weaponFragments} weapon. Everything here is yours for good and comes with you into every match. The Gallery shows all there is.",
                 21f, GuiPro.InkFaint));
 
             // The buttons for managing the collection appear only on the player's own profile.

@@ -440,20 +440,20 @@ namespace Ixtera.EditorTools
             }
 
             // 32-bit indices because welded parts can exceed 65535 vertices.
-            var mesh2 = new Mesh { name = "Crowd " + name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
-            mesh2.SetVertices(verts);
-            mesh2.SetNormals(norms);
-            mesh2.SetUVs(0, uvs);
+            var crowdMesh = new Mesh { name = "Crowd " + name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            crowdMesh.SetVertices(verts);
+            crowdMesh.SetNormals(norms);
+            crowdMesh.SetUVs(0, uvs);
             // Bone indices and weights travel in UV channels 1 and 2 as Vector4s, four influences
             // per vertex.
-            mesh2.SetUVs(1, idx);
-            mesh2.SetUVs(2, wts);
-            mesh2.subMeshCount = tris.Count;
-            for (int i = 0; i < tris.Count; i++) mesh2.SetTriangles(tris[i], i);
+            crowdMesh.SetUVs(1, idx);
+            crowdMesh.SetUVs(2, wts);
+            crowdMesh.subMeshCount = tris.Count;
+            for (int i = 0; i < tris.Count; i++) crowdMesh.SetTriangles(tris[i], i);
             // Unity's automatic bounds are measured at rest, not over the animation.
             // A crowd stands on its feet, so the bound is written to contain the figure
             // for every frame and raised above the head.
-            mesh2.bounds = new Bounds(new Vector3(0, 1.2f, 0), new Vector3(5, 4, 5));
+            crowdMesh.bounds = new Bounds(new Vector3(0, 1.2f, 0), new Vector3(5, 4, 5));
 
             // Three texels per slot per row, each the first three matrix rows; linear, half-float,
             // point-filtered and unmipped so the shader reads exact values.
@@ -500,7 +500,7 @@ namespace Ixtera.EditorTools
                     mat.SetTexture("_BoneTex", tex);
                     look.materials[i] = mat;
                 }
-                look.mesh = mesh2;
+                look.mesh = crowdMesh;
             }
             Debug.Log($"[Ixtera] crowd {name}: {source}, {verts.Count} vertices, {slots.Count} bones, " +
                 $"{rows.Count} frames, {look.clips.Count} clips, {b0.max.y:F2} tall, facing {look.facing:F0} degrees");
