@@ -6,7 +6,7 @@ namespace Ixtera.View
 {
     public sealed partial class GalleryView : MonoBehaviour
     {
-        // C.1218: which testers to borrow for each style of weapon being set in a hand - the
+        // which testers to borrow for each style of weapon being set in a hand - the
         // Necromancer has only a staff for his own hand, which is no help looking at a sword or
         // a gun, so his partner is borrowed from the matching troupe wherever there is one. ONLY
         // for looking: it has no say in what the hero or a soldier actually carries.
@@ -24,18 +24,18 @@ namespace Ixtera.View
             _ => (3, "Necromancer", true)
         };
 
-        // C.1218: changing which kind of weapon is in a hand.
+        // changing which kind of weapon is in a hand.
         private void UseTesters(int kind)
         {
             var (hero, partner, rightHand) = Testers(WeaponSort.Kinds[kind].kind);
             gripHero = hero;
             gripRight = rightHand;
-            // C.1222: and to the soldier who carries that kind. ONLY when the kind changes.
+            // and to the soldier who carries that kind. ONLY when the kind changes.
             int i = GripSoldiers().FindIndex(x => x.Name == partner);
             if (i >= 0) gripSoldier = i;
         }
 
-        // C.1218: a choice of kind - and choosing the same kind again must NOT throw away a
+        // a choice of kind - and choosing the same kind again must NOT throw away a
         // weapon that is already shown, or which has a grip waiting on this very machine.
         private void ShowGripKind(int kind, string model)
         {
@@ -64,7 +64,7 @@ namespace Ixtera.View
             Cast();
         }
 
-        // C.1218: from the weapon list - choosing the model already shown does nothing.
+        // from the weapon list - choosing the model already shown does nothing.
         private void ChooseGrip(string model)
         {
             // The same model returns early, so an unsaved grip and its Trying are kept.
@@ -75,7 +75,7 @@ namespace Ixtera.View
             Cast();
         }
 
-        // C.1218: the list of weapons - reached by choosing a kind - down the left side.
+        // the list of weapons - reached by choosing a kind - down the left side.
         private void BuildGripList(RectTransform root)
         {
             gripLeft = Ed.Panel(root, Ed.Paper, "Weapons", true).rectTransform;
@@ -86,7 +86,7 @@ namespace Ixtera.View
             gripLeft.offsetMax = new Vector2(542f, -104f);
             Ui.VStack(gripLeft, 6f, 12, TextAnchor.UpperLeft);
 
-            // C.1276: the weapons or their animations, both in this panel.
+            // the weapons or their animations, both in this panel.
             var modes = Ui.Rect(gripLeft, "Modes");
             Ui.HStack(modes, 6f, 0, TextAnchor.MiddleLeft);
             Ui.Size(modes, -1f, 48f, -1f);
@@ -94,7 +94,7 @@ namespace Ixtera.View
             Ed.Tab(modes, "Animations", gripAnims, () => { if (!gripAnims) { gripAnims = true; RefreshGripMarks(); Cast(); } }, 48f, 250f);
             if (gripAnims) { BuildGripClips(gripLeft); return; }
 
-            // C.1271: the kinds sit in a GRID.
+            // the kinds sit in a GRID.
             var kinds = Ui.Rect(gripLeft, "Kinds");
             var grid = kinds.gameObject.AddComponent<UnityEngine.UI.GridLayoutGroup>();
             grid.cellSize = new Vector2(164f, 48f);
@@ -114,7 +114,7 @@ namespace Ixtera.View
                 WeaponSort.Name, WeaponPicture, ChooseGrip, gripCells, WeaponGrips.Has, 4);
         }
 
-        // C.1276: switching the mode throws the panel away, so it is built again for the new one.
+        // switching the mode throws the panel away, so it is built again for the new one.
         private void RefreshGripMarks()
         {
             // The panel is destroyed and the cells are forgotten, so the next build starts from
@@ -153,14 +153,14 @@ namespace Ixtera.View
             yield return new WaitForSeconds(2f);
             Shoot("grips-spear");
             yield return null;
-            // C.1296: a turned weapon - and nothing kept.
+            // a turned weapon - and nothing kept.
             Trying.turn = new Vector3(0, 0f, 90f); GripChanged();
             yield return new WaitForSeconds(1f);
             Shoot("grips-turned");
             yield return null;
             WeaponGrips.Trying = null;
 
-            // C.1276: the LOOKS page carries its own picker, so it is shot too.
+            // the LOOKS page carries its own picker, so it is shot too.
             HideGripPanels();
             page = Page.Looks; lookTable = false; Cast(); RefreshUi();
             GoTo(LookTargets().FindIndex(t => t.Portrait == 1101));
@@ -246,7 +246,7 @@ namespace Ixtera.View
             Cast();
         }
 
-        // C.1276: the files in a grid, and the clips of the chosen file in two columns below.
+        // the files in a grid, and the clips of the chosen file in two columns below.
         private void BuildGripClips(RectTransform into)
         {
             if (gripClipFile == null) gripClipFile = gripClip != null ? ClipFileOf(gripClip) : GripClipFiles[0].Item1;

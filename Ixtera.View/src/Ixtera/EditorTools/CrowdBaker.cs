@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Ixtera.EditorTools
 {
-    /// Bakes a GPU-crowd population (SOLDIERS.md §1): a character's skinned mesh welded
+    /// Bakes a GPU-crowd population: a character's skinned mesh welded
     /// into one world-space mesh driven by a bone-matrix texture. The texture holds one
     /// row per (clip, sampled frame) with every bone already multiplied by the mesh root
     /// inverse, so the vertex stage is a single weighted sum and the per-instance cost
@@ -14,7 +14,7 @@ namespace Ixtera.EditorTools
     /// rider walked up the hierarchy and over the legs it does not drive.
     public static class CrowdBaker
     {
-        /// Bone rows per second of clip (SOLDIER-PERFORMANCE.md §6).
+        /// Bone rows per second of clip.
         private const float Fps = 15f;
 
         /// The outfit library, for Look crowds — set by CharacterShowroom, which already
@@ -74,7 +74,7 @@ namespace Ixtera.EditorTools
         }
 
         // The library names the tactical idle "Idle_A", not "Idle" — the sheet baker
-        // maps before it looks, and so must this one (BUG.md: crowds were baking rigid).
+        // maps before it looks, and so must this one (otherwise crowds bake rigid).
         private static readonly Dictionary<string, string> LibraryClip =
             new Dictionary<string, string>
         {
@@ -91,7 +91,7 @@ namespace Ixtera.EditorTools
         /// keeps a mounted regular's arms reaching while his legs stay in the saddle.
         public static CrowdLibrary.Look BakeSoldier(string dir, SoldierLooks.LookSpec spec,
             CharacterLibrary.Character c, CharacterLibrary lib, Shader shader,
-            LookDesign design = null,     // the skin, dressed and tinted like the admin's look (ADMIN-AUTHORED-TROOPS.md)
+            LookDesign design = null,     // the skin, dressed and tinted like the admin's look
             CrowdLibrary.Look altFrom = null, // the Look whose materials carry the stock textures this one borrows from
             string lookName = null)       // the key the game asks by — SkinNames, not LookDesign.SoldierId
         {
@@ -105,14 +105,14 @@ namespace Ixtera.EditorTools
             var sampleOn = string.IsNullOrEmpty(c.sampleRoot)
                 ? go : go.transform.Find(c.sampleRoot).gameObject;
 
-            // An admin's skin (ADMIN-AUTHORED-TROOPS.md §D.2): its OWN mesh, dressed
+            // An admin's skin: its OWN mesh, dressed
             // and tinted exactly as LookReview shows it — not spec.Hide plus the
             // placeholder's pieces, which is how the admin's shirt came out
             // outsleeved. The look is the fit (per-bone scales from the admin's
             // per-bone offsets) so the animation drives the look the admin tuned.
             if (design == null && dir != null)                       // rig refresh: re-mirror BOTH skin tables
                 design = LookStore.Get(LookDesign.SoldierId(spec.Name)); // (std:/mtd:) — a Look expands through
-                                                                  // `dir` (IS-5 composite view)
+                                                                  // `dir` (composite view)
             if (design != null && outfitParts != null)
             {
                 // The per-piece mesh filter the sheet's rig.Hide goes through — the
@@ -153,7 +153,7 @@ namespace Ixtera.EditorTools
             {
                 names.Add("Ride");          // the seat the game poses for a rider (MountPose)
                 names.Add("RideHit");       // the rider's own react (Hit_A)
-                // A mounted crowd attacks too (ADMIN-SKIN-MOUNT-PLAN.md §M.7, pinned D8):
+                // A mounted crowd attacks too:
                 // every recipe attack gets its rider row, the seat with that attack's
                 // upright beats over the legs it does not drive.
                 foreach (var a in spec.Attacks) names.Add("Ride:" + a);
@@ -226,7 +226,7 @@ namespace Ixtera.EditorTools
             }
             var look = Core(dir, lookName ?? spec.Name, go, parts, Rigid(go, spec.Hide), Find(go.transform, "handslot.r"),
                 Find(go.transform, "handslot.l"), jobs, spec.Size, shader, c.pack + "/" + c.name);
-            // Alternative patterns (ADMIN-CROWDS.md): the same population in the same poses
+            // Alternative patterns: the same population in the same poses
             // with another canvas pattern — the parole regiment's statue weave, in marble.
             if (look != null && !string.IsNullOrEmpty(spec.Texture))
                 foreach (var mat in look.materials)
@@ -272,7 +272,7 @@ namespace Ixtera.EditorTools
         /// parts into one mesh with the bones in bone space, pose it clip by clip, and
         /// write the bone texture. Shared by an admin's trained crowd and a head's, which
         /// bake nothing of their own — they ride their soldier's crowd and wear their head
-        /// over the seat (SOLDIER-PERFORMANCE.md §7, §9).
+        /// over the seat.
         public static CrowdLibrary.Look Core(string dir, string name, GameObject go,
             List<SkinnedMeshRenderer> parts, List<MeshFilter> rigid,
             Transform handR, Transform handL, List<Job> jobs, float size, Shader shader,
@@ -591,7 +591,7 @@ namespace Ixtera.EditorTools
             return null;
         }
 
-        /// The in-game baker (ADMIN-HATS.md §C.3): its own body, from the designer's
+        /// The in-game baker: its own body, from the designer's
         /// plate and pattern, with the base look's shader and stock textures.
         /// Null when the character or the base look is missing, or the bake fails.
         public static CrowdLibrary.Look BakeInGame(SoldierLooks.LookSpec spec,
