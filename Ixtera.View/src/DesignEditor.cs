@@ -1339,8 +1339,7 @@ namespace Ixtera.View
             RectTransform r = Ui.Rect(observePanel, name);
             r.gameObject.AddComponent<GridLayoutGroup>().cellSize = new Vector2(560f, 60f);
             // Fetched again so the spacing is set on the same GridLayoutGroup component.
-            var g = r.GetComponent<GridLayoutGroup>();
-            g.spacing = new Vector2(12f, 8f);
+            r.GetComponent<GridLayoutGroup>().spacing = new Vector2(12f, 8f);
             Ui.FitContent(r, width: false, height: true);
             return r;
         }

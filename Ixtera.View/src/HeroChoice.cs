@@ -63,7 +63,7 @@ namespace Ixtera.View
                 UnityEngine.Object.Destroy(root.GetChild(i).gameObject);
             }
             var dim = Gui.Block(root, new Color(0.05f, 0.04f, 0.03f, 0.7f), "Dim");
-            var dimRect = ((Graphic)dim).rectTransform;
+            var dimRect = dim.rectTransform;
             Ui.Fill(dimRect);
             // The dim layer catches raycasts, so taps cannot reach the screens behind while the
             // popup is open.

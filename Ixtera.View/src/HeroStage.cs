@@ -199,8 +199,7 @@ namespace Ixtera.View
             }
 
             Hide();
-            var design2 = design ?? new LookDesign();
-            var o = design2.AsOutfit(0);
+            var o = (design ?? new LookDesign()).AsOutfit(0);
             o.right = design?.Right ?? kit?.Right ?? "";
             o.left = design?.Left ?? kit?.Left ?? "";
 
@@ -250,7 +249,7 @@ namespace Ixtera.View
             }
             // Clamped so a tiny or huge model still gets a usable camera distance.
             float height = Mathf.Clamp(b.size.y, 0.5f, 6f);
-            var shown = ((Graphic)img).rectTransform.rect.size;
+            var shown = img.rectTransform.rect.size;
             // Width over height of the shown image; 1.4 is used while the rect has no height yet,
             // so 420 tall gives a 588-wide texture.
             float shape = shown.y > 1f ? shown.x / shown.y : 1.4f;
