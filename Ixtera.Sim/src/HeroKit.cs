@@ -515,10 +515,9 @@ namespace Ixtera.Sim {
 
       public Portrait(int id, string name, int signature, string signatureName, int texture) {
         Id = id;
-        // Takes the hundreds of the id and then the remainder by MaxLevel. For example, 1101 gives
-        // 11 % 10 = 1 and 1417 gives 14 % 10 = 4. Changing MaxLevel would change every portrait's
-        // class.
-        Class = id / 100 % MaxLevel;
+        // Takes the hundreds of the id and then the remainder by 10. For example, 1101 gives
+        // 11 % 10 = 1 and 1417 gives 14 % 10 = 4.
+        Class = id / 100 % 10;
         Name = name;
         Signature = signature;
         SignatureName = signatureName;

@@ -89,7 +89,7 @@ namespace Ixtera.Sim
             // This applies only when ten or more draws all came up size 1. The last result is
             // swapped to the small size after the pity count was updated, so sinceBig does not see
             // the change.
-            if (times >= IngotsPerTally && !results.Exists(r => r.Count > 1))
+            if (times >= 10 && !results.Exists(r => r.Count > 1))
                 { var d = results[results.Count - 1]; results[results.Count - 1] = (d.Banner, d.Id, small); }
             return results;
         }

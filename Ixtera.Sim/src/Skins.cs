@@ -171,13 +171,13 @@ namespace Ixtera.Sim
         internal static void WriteItem(BinaryWriter w, string s) { w.Write(s == null ? (byte)0 : (byte)1); if (s != null) w.Write(s); }
         internal static string ReadItem(BinaryReader r) => r.ReadByte() == 0 ? null : r.ReadString();
 
-        public static void WriteAll(BinaryWriter w, IList<(int Id, List<SkinRecord> Keys)> all)
+        public static void WriteAll(BinaryWriter w, IList<(int Id, List<SkinRecord> Skins)> all)
         {
             w.Write(all.Count);
-            foreach ((int id, List<SkinRecord> keys) in all)
+            foreach ((int id, List<SkinRecord> skins) in all)
             {
-                w.Write(id); w.Write(keys.Count);
-                foreach (SkinRecord s in keys) s.Write(w);
+                w.Write(id); w.Write(skins.Count);
+                foreach (SkinRecord s in skins) s.Write(w);
             }
         }
 

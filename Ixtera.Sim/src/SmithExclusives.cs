@@ -17,18 +17,13 @@ public static class SmithExclusives
     public const int FxPiece = 22;
 
     /// <summary>The highest study.</summary>
-    public const int ExtraAt = 8;
+    public const int MaxStudy = 8;
 
     /// <summary>
     /// Fixed-point scale: Tenths works in tenths, so a value t shows as t / 10 with t % 10 as one
     /// decimal.
     /// </summary>
-    public const int MergeAt = 10;
-
-    /// <summary>
-    /// Used as a range bound in Fixed and in Boost; it is not a study level.
-    /// </summary>
-    public const int Merge2At = 18;
+    public const int TenthsScale = 10;
 
     /// <summary>
     /// Each line's named art: its words with a {0} for the number,
@@ -37,30 +32,30 @@ public static class SmithExclusives
     public static readonly System.Collections.Generic.Dictionary<int,
         (string Text, int Min, int Max)> Fixed = new()
     {
-        [3101] = ("Cleave: each hit also strikes beside the target for {0}%", FxSmith, 40),
+        [3101] = ("Cleave: each hit also strikes beside the target for {0}%", 20, 40),
         [3102] = ("Fury lasts {0} s longer", 1, 3),
-        [3103] = ("Thrusts pierce: +{0}% damage to the enemies beside the target", MergeAt, FxSmith),
+        [3103] = ("Thrusts pierce: +{0}% damage to the enemies beside the target", 10, 20),
         [3104] = ("Stun chance +{0}%", 5, 12),
         [3105] = ("War Cry gives allies +{0}% attack", 5, 12),
-        [3106] = ("Lifesteal +{0}%", 4, MergeAt),
+        [3106] = ("Lifesteal +{0}%", 4, 10),
         [3201] = ("Shield blocks {0}% of damage", 5, 12),
-        [3202] = ("Guarding, takes {0}% less damage", MergeAt, 25),
-        [3203] = ("+{0}% HP", 8, Merge2At),
-        [3204] = ("Splash damage +{0}%", MergeAt, 25),
+        [3202] = ("Guarding, takes {0}% less damage", 10, 25),
+        [3203] = ("+{0}% HP", 8, 18),
+        [3204] = ("Splash damage +{0}%", 10, 25),
         [3205] = ("Healing +{0}%", 15, 30),
         [3206] = ("Riposte chance +{0}%", 5, 12),
-        [3301] = ("+{0}% damage at long range", 8, Merge2At),
-        [3302] = ("Heavy bolts pierce {0}% armour", 8, Merge2At),
+        [3301] = ("+{0}% damage at long range", 8, 18),
+        [3302] = ("Heavy bolts pierce {0}% armour", 8, 18),
         [3303] = ("Poison lasts {0} s longer", 1, 3),
         [3304] = ("+{0}% damage against beasts", 15, 30),
         [3305] = ("Crits deal +{0}% damage", 15, 35),
         [3306] = ("Burn damage +{0}%", 15, 30),
         [3401] = ("Bolts deal +{0}% damage", 5, 12),
         [3402] = ("Spells cast {0}% faster", 5, 12),
-        [3403] = ("+{0}% chance of a double blow", 8, Merge2At),
-        [3404] = ("Splash +{0}%", MergeAt, 25),
-        [3405] = ("Frost slows {0}% more", 8, Merge2At),
-        [3406] = ("Firestorm damage +{0}%", MergeAt, 25),
+        [3403] = ("+{0}% chance of a double blow", 8, 18),
+        [3404] = ("Splash +{0}%", 10, 25),
+        [3405] = ("Frost slows {0}% more", 8, 18),
+        [3406] = ("Firestorm damage +{0}%", 10, 25),
     };
 
     /// <summary>The extra stats a smith can add, with their amounts.</summary>
@@ -84,21 +79,21 @@ public static class SmithExclusives
     public static (Items.Stat Stat, int Min, int At8) Basic(int job) =>
         Jobs.BasicOf(job) switch
         {
-            3201 => (Items.Stat.Def, 8, FxSmith),
+            3201 => (Items.Stat.Def, 8, 20),
             3101 => (Items.Stat.Atk, 15, 40),
             _    => (Items.Stat.Atk, 12, 32),
         };
 
     /// <summary>Tenths between low and high for a study of 0..8.</summary>
     public static int Tenths(int min, int max, int study) =>
-        min * MergeAt + (max - min) * MergeAt * Math.Max(0, Math.Min(ExtraAt, study)) / ExtraAt;
+        min * TenthsScale + (max - min) * TenthsScale * Math.Max(0, Math.Min(MaxStudy, study)) / MaxStudy;
 
     /// <summary>The line's basic stat at this study, rounded.</summary>
     public static int BasicAt(int job, int study)
     {
         // Rounds to nearest: with min 15, max 40 and study 3, (120 + 75 + 4) / 8 = 24.
         var (_, min, max) = Basic(job);
-        return (min * ExtraAt + (max - min) * study + ExtraAt / 2) / ExtraAt;
+        return (min * MaxStudy + (max - min) * study + MaxStudy / 2) / MaxStudy;
     }
 
     /// <summary>The named art's words, filled in at this study.</summary>
@@ -108,7 +103,7 @@ public static class SmithExclusives
         if (!Fixed.TryGetValue(job, out var a)) return "";
         // Example: Min 5, Max 12, study 4 gives 50 + 70 * 4 / 8 = 85, written "8.5".
         var t = Tenths(a.Min, a.Max, study);
-        return a.Text.Replace("{0}", $"{t / MergeAt}{(t % MergeAt != 0 ? "." + t % MergeAt : "")}");
+        return a.Text.Replace("{0}", $"{t / TenthsScale}{(t % TenthsScale != 0 ? "." + t % TenthsScale : "")}");
     }
 
     /// <summary>What the tool shows before the line is chosen, every number written out.</summary>
@@ -124,7 +119,7 @@ public static class SmithExclusives
         var basic = Basic(g.Id);
         var words = new System.Collections.Generic.List<string>
         {
-            $"Study {study}/{ExtraAt}",
+            $"Study {study}/{MaxStudy}",
             Items.StatText(basic.Stat, BasicAt(g.Id, study)),
             FixedText(g.Id, study),
         };
@@ -215,7 +210,7 @@ public static class SmithExclusives
         var atk = basic.Stat == Items.Stat.Atk ? BasicAt(g.Id, study) : 0;
         var speed = 1000;
         // Hoplite's art adds HP in tenths of a percent: 80 at study 0, up to 180 at study 8.
-        if (g.Id == 3203) hp += Tenths(8, Merge2At, study);
+        if (g.Id == 3203) hp += Tenths(8, 18, study);
         // Less time per swing means faster attacks; Tenths(5, 12, 8) = 120 cuts swing and hit time
         // by 12%.
         if (g.Id == 3402) atkSpeed -= Tenths(5, 12, study);
@@ -280,7 +275,7 @@ public static class SmithExclusives
             case 3403: m.Crit += t; m.CritMul = Math.Max(m.CritMul, 2000); break;
             case 3404: m.Splash += t; break;
             // SlowPct takes whole percents, so the tenth is dropped: t = 125 gives 12.
-            case 3405: m.SlowPct += t / MergeAt; m.SlowMs = Math.Max(m.SlowMs, 2000); break;
+            case 3405: m.SlowPct += t / TenthsScale; m.SlowMs = Math.Max(m.SlowMs, 2000); break;
             case 3406: m.SkillDamage += t; break;
         }
         return m;

@@ -32,7 +32,7 @@ public static class SoldierLines
     /// <summary>
     /// Mount pace for type 1, per mille.
     /// </summary>
-    public const int HorseMiss = 150;
+    public const int PikemanHorseSpeed = 150;
 
     /// <summary>Every kind at every era, built on first use.</summary>
     public static IReadOnlyList<PawnDef> Rows
@@ -102,18 +102,18 @@ public static class SoldierLines
         // Filled as a side effect of building Rows, so SpecialOf must build Rows first.
         special[id] = sp;
         // The target type of the counter pairs, stored in both the dealt and taken arrays.
-        var god = Beats(type);
+        var foe = Beats(type);
         // One counter pair by default; a beast-bane adds two more.
-        var dest = sp == BeastBane ? new[] { god, CounterDealt, 6, 1300, 9, 1300 } : new[] { god, CounterDealt };
+        var attackRestrain = sp == BeastBane ? new[] { foe, CounterDealt, 6, 1300, 9, 1300 } : new[] { foe, CounterDealt };
         // Every row of a kind shares these same array instances.
-        var dead = new[] { god, CounterTaken };
+        var defenseRestrain = new[] { foe, CounterTaken };
         for (var era = 0; era <= 10; era++)
         {
             var g = Jobs.Growth[era];
             rows.Add(new PawnDef(id, era, name, type,
                 velocity, attackSpeed, hp * g / 1000, attack * g / 1000, range,
                 swing, hit, bulletSpeed, bullet,
-                dest, dead, false));
+                attackRestrain, defenseRestrain, false));
         }
     }
 
@@ -160,7 +160,7 @@ public static class SoldierLines
     public static int HorseSpeed(int type) => type switch
     {
         3 or 4 => 400, 2 => 500,
-        _ => type is 1 ? HorseMiss : 0,
+        _ => type is 1 ? PikemanHorseSpeed : 0,
     };
 
     /// <summary>How much attack a mounted unit of this type loses, per mille.</summary>

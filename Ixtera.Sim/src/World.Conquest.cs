@@ -160,12 +160,12 @@ namespace Ixtera.Sim
             // The capital's owner is only looked up for a siege; otherwise it stays -1.
             int defOwner = siege ? CapitalOwner(cell) : -1;
             // Counts everyone expected on the field; the field size below grows with it. For 100
-            // troops: 4 + 10 + 2 = 16, then limited by ResearchLab and at least 6.
+            // troops: 4 + 10 + 2 = 16, then limited to 21 and at least 6.
             int arriving = (attacker?.Size ?? 0) + (siege ? GuardOf(defOwner) : garrison.Count);
             foreach (var d in defenders) arriving += d.Size;
             // the tile sets the ground, but a growing fight needs the squares a bigger one offers
             int radius = siege ? 20
-                : Math.Max(6, Math.Min(ResearchLab, 4 + (int)Math.Sqrt(arriving) + arriving / 40));
+                : Math.Max(6, Math.Min(21, 4 + (int)Math.Sqrt(arriving) + arriving / 40));
             var field = FieldFor?.Invoke(cell);            // a scenario decides the ground
             if (field != null) radius = Math.Max(radius, field.Radius);  // and the squares to stand on
             var wb = new WorldBattle
@@ -207,12 +207,12 @@ namespace Ixtera.Sim
                 if (walled != null) wb.Battle.GiveHolderPolicy(walled);
                 // the door: the tower's pawn, raised by the defence policy as far as such a pawn exists
                 var towerPawn = PawnTable.Get(TowerId, TowerLevel) ?? PawnTable.Get(TowerId, 1);
-                int willDoor = TowerLevel + PolicyValue(defOwner, 1019);
-                var towerDoor = PawnTable.Get(TowerId, willDoor);
+                int doorLevel = TowerLevel + PolicyValue(defOwner, 1019);
+                var towerDoor = PawnTable.Get(TowerId, doorLevel);
                 // Steps the door's level back one at a time until a pawn exists, but never below
                 // TowerLevel; failing that it falls back to the tower pawn.
-                while (towerDoor == null && willDoor > TowerLevel)
-                    towerDoor = PawnTable.Get(TowerId, --willDoor);
+                while (towerDoor == null && doorLevel > TowerLevel)
+                    towerDoor = PawnTable.Get(TowerId, --doorLevel);
                 // Door health is worked out from the tower pawn's health, even when a stronger
                 // door pawn was found.
                 wb.Battle.SetupDoor(towerDoor ?? towerPawn, DoorHp(defOwner, towerPawn.Hp));
@@ -464,7 +464,7 @@ namespace Ixtera.Sim
                     // Earned experience is 3, plus 3 for the winner, plus 2 a kill, up to 20; a
                     // winner with 4 kills gets 3 + 3 + 8 = 14.
                     int earned = Math.Min(20, 3 + (victor ? 3 : 0) + 2 * f.Kills);
-                    if (a.Hero != null && a.Hero.Has(623)) earned = earned * World.Cathedral / 10;
+                    if (a.Hero != null && a.Hero.Has(623)) earned = earned * 13 / 10;
                     xp.Add(f.Xp); leads.Add(earned);
                 }
                 // troops that never got onto the field come back as they went in
@@ -482,35 +482,35 @@ namespace Ixtera.Sim
                         // so two waiting troops never share one.
                         int sec = 0;
                         if (kv.Key.Seconds != null)
-                            for (int i2 = 0; i2 < kv.Key.Seconds.Count; i2++)
-                                if (ReferenceEquals(kv.Key.Seconds[i2].Item1, d))
-                                { sec = kv.Key.Seconds[i2].Item2; kv.Key.Seconds.RemoveAt(i2); break; }
+                            for (int i = 0; i < kv.Key.Seconds.Count; i++)
+                                if (ReferenceEquals(kv.Key.Seconds[i].Item1, d))
+                                { sec = kv.Key.Seconds[i].Item2; kv.Key.Seconds.RemoveAt(i); break; }
                         seconds.Add(sec);
                         int thr = 0;
                         if (kv.Key.Thirds != null)
-                            for (int i3 = 0; i3 < kv.Key.Thirds.Count; i3++)
-                                if (ReferenceEquals(kv.Key.Thirds[i3].Item1, d))
-                                { thr = kv.Key.Thirds[i3].Item2; kv.Key.Thirds.RemoveAt(i3); break; }
+                            for (int i = 0; i < kv.Key.Thirds.Count; i++)
+                                if (ReferenceEquals(kv.Key.Thirds[i].Item1, d))
+                                { thr = kv.Key.Thirds[i].Item2; kv.Key.Thirds.RemoveAt(i); break; }
                         thirds.Add(thr);
                         int[] got = null;
                         if (kv.Key.Gears != null)
-                            for (int i4 = 0; i4 < kv.Key.Gears.Count; i4++)
-                                if (ReferenceEquals(kv.Key.Gears[i4].Item1, d))
-                                { got = kv.Key.Gears[i4].Item2; kv.Key.Gears.RemoveAt(i4); break; }
+                            for (int i = 0; i < kv.Key.Gears.Count; i++)
+                                if (ReferenceEquals(kv.Key.Gears[i].Item1, d))
+                                { got = kv.Key.Gears[i].Item2; kv.Key.Gears.RemoveAt(i); break; }
                         gear.AddRange(got ?? new int[3]);
-                        int y = 0;
+                        int unitXp = 0;
                         if (kv.Key.Xps != null)
-                            for (int i5 = 0; i5 < kv.Key.Xps.Count; i5++)
-                                if (ReferenceEquals(kv.Key.Xps[i5].Item1, d))
-                                { y = kv.Key.Xps[i5].Item2; kv.Key.Xps.RemoveAt(i5); break; }
-                        xp.Add(y); leads.Add(1);
+                            for (int i = 0; i < kv.Key.Xps.Count; i++)
+                                if (ReferenceEquals(kv.Key.Xps[i].Item1, d))
+                                { unitXp = kv.Key.Xps[i].Item2; kv.Key.Xps.RemoveAt(i); break; }
+                        xp.Add(unitXp); leads.Add(1);
                         // Troops that never fought come back at full health (1000) unless they
                         // entered wounded.
                         a.Troops.Add(d); int well = 1000;
                         if (kv.Key.Wounded != null)
-                            for (int i6 = 0; i6 < kv.Key.Wounded.Count; i6++)
-                                if (ReferenceEquals(kv.Key.Wounded[i6].Item1, d))
-                                { well = kv.Key.Wounded[i6].Item2; kv.Key.Wounded.RemoveAt(i6); break; }
+                            for (int i = 0; i < kv.Key.Wounded.Count; i++)
+                                if (ReferenceEquals(kv.Key.Wounded[i].Item1, d))
+                                { well = kv.Key.Wounded[i].Item2; kv.Key.Wounded.RemoveAt(i); break; }
                         health.Add((short)well);
                     }
                 }

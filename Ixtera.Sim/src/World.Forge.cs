@@ -542,7 +542,7 @@ namespace Ixtera.Sim
                 }
                 // The posts are stored flat as q0,r0,q1,r1 and so on, so unit i's post is at 2i
                 // and 2i+1.
-                short[] grid = new short[parts.Length * 2];
+                short[] posts = new short[parts.Length * 2];
                 HashSet<long> seen = new();
                 for (int i = 0; i < parts.Length; i++)
                 {
@@ -555,10 +555,10 @@ namespace Ixtera.Sim
                     {
                         return "two units can't share a place";
                     }
-                    grid[i * 2] = (short)q;
-                    grid[i * 2 + 1] = (short)r;
+                    posts[i * 2] = (short)q;
+                    posts[i * 2 + 1] = (short)r;
                 }
-                a.DefendPlaces = grid;
+                a.DefendPlaces = posts;
                 return null;
             }
             if (slots != null && slots.StartsWith("s:"))
@@ -643,7 +643,7 @@ namespace Ixtera.Sim
                 return a.Slots;
             }
             // slot index = rank * 5 + file, rank 0 front; the files fill from the centre outwards
-            int[] file = { 2, 1, 3, 0, 4 };
+            int[] fileOrder = { 2, 1, 3, 0, 4 };
             List<int>[] rank = new List<int>[3];
             for (int i = 0; i < 3; i++)
             {
@@ -686,11 +686,11 @@ namespace Ixtera.Sim
                     int pick = -1;
                     foreach (int pr in prefer[r])
                     {
-                        foreach (int file_ in file)
+                        foreach (int file in fileOrder)
                         {
-                            if (!taken[pr * 5 + file_])
+                            if (!taken[pr * 5 + file])
                             {
-                                pick = pr * 5 + file_;
+                                pick = pr * 5 + file;
                                 break;
                             }
                         }
@@ -940,7 +940,7 @@ namespace Ixtera.Sim
                 return null;
             }
             var near = new List<int>();
-            Map.Around(p.Capital, CastleWall, near);
+            Map.Around(p.Capital, 26, near);
             var ring = new List<int>();
             var close = new List<int>();
             foreach (int c in near)
@@ -1124,14 +1124,14 @@ namespace Ixtera.Sim
             int[] g = new int[20];
             for (int level = 1; level <= 20; level++)
             {
-                g[level - 1] = 200 + ((level - 1) * 130 * 2 + Factory) / 38 * 10;
+                g[level - 1] = 200 + ((level - 1) * 130 * 2 + 19) / 38 * 10;
             }
             return g;
         }
 
         /// <summary>Guards and archers grow with the realm's hall: archers 5 at one to 15 at 20, guards 6 to 30.</summary>
-        public static int ArchersAt(int level) { return 5 + ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 10 * 2 + Factory) / 38; }
-        public static int GuardsAt(int level) { return 6 + ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 24 * 2 + Factory) / 38; }
+        public static int ArchersAt(int level) { return 5 + ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 10 * 2 + 19) / 38; }
+        public static int GuardsAt(int level) { return 6 + ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 24 * 2 + 19) / 38; }
 
         public static bool IsWallPiece(int type) { return type == CastleWall || type == CastleGate; }
 

@@ -637,7 +637,7 @@ namespace Ixtera.Sim
         ///  the sites keep from the capitals.</summary>
         private System.Collections.Generic.List<(int, int)> Sites(int oldCapital, int apart, int clearRadius)
         {
-            var out_ = new System.Collections.Generic.List<(int, int)>();
+            var sites = new System.Collections.Generic.List<(int, int)>();
             for (int c = 0; c < Map.Count; c++)
             {
                 int dC = Map.Distance(c, Centre);
@@ -647,9 +647,9 @@ namespace Ixtera.Sim
                 bool far = true;
                 foreach (WorldPlayer q in Players)
                     if (q.Capital >= 0 && Map.Distance(q.Capital, c) < apart) { far = false; break; }
-                if (far && NobodyWithin(c, clearRadius)) out_.Add((dC, c));
+                if (far && NobodyWithin(c, clearRadius)) sites.Add((dC, c));
             }
-            return out_;
+            return sites;
         }
 
         /// <summary>Ground a capital can stand on: free land that can be held, with no camp,
@@ -673,10 +673,10 @@ namespace Ixtera.Sim
         public WorldArmy Raise(int player, int soldiers, HeroLoadout hero = null)
             => NewArmy(Players[player], soldiers, hero);
         public static int ClinicBeds(int level)
-        { if (level <= 0) return 0; return 50 + ((System.Math.Min(20, level) - 1) * 50 + Factory) / 38 * 10; }
+        { if (level <= 0) return 0; return 50 + ((System.Math.Min(20, level) - 1) * 50 + 19) / 38 * 10; }
 
         public static int ClinicHeavy(int level)
-        { return 30 - ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 40 + Factory) / 38; }
+        { return 30 - ((System.Math.Max(1, System.Math.Min(20, level)) - 1) * 40 + 19) / 38; }
 
         public static int JobDeath(int level)
         { return 20 - (System.Math.Max(1, System.Math.Min(10, level)) - 1) * 15 / 9; }

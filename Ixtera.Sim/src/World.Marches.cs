@@ -349,25 +349,25 @@ namespace Ixtera.Sim
             if (control < 0 || (control != player && !Allies(control, player))) return 0;
             if (BattleAt(cell) != null) return 0;           // you cannot have the surgeon in the fight
 
-            int sip = Buildings[cell].Type, sil = Math.Max(1, Buildings[cell].Level);
+            int siteType = Buildings[cell].Type, siteLevel = Math.Max(1, Buildings[cell].Level);
             // The capital heals like a type-1 site whose level is its hall stage.
-            if (IsCapital(cell)) { sip = 1; sil = Math.Max(1, HallStageOf(control)); }
-            else if (sip != 0 && !Ready(cell)) sip = 0;
+            if (IsCapital(cell)) { siteType = 1; siteLevel = Math.Max(1, HallStageOf(control)); }
+            else if (siteType != 0 && !Ready(cell)) siteType = 0;
 
             // A cell with no healing building of its own still heals at wall rate when it lies on
             // the side's own or an ally's wall ring.
-            if (sip == 0 || !HealingSite(sip))
+            if (siteType == 0 || !HealingSite(siteType))
                 if (OnWall(cell, out WallRing ring) && (ring.Owner == player || Allies(ring.Owner, player)))
-                { sip = CastleWall; sil = ring.Level; }
-            if (sip == 0) return 0;
+                { siteType = CastleWall; siteLevel = ring.Level; }
+            if (siteType == 0) return 0;
 
             // The level is capped at 4: level 1 gives 60 and level 4 or above gives 150; a site
             // that is not a healing site heals at half, e.g. 75.
-            int rate = 30 + 30 * Math.Min(4, sil);
-            if (!HealingSite(sip)) rate /= 2;
-            int work = PolicyValue(player, 1122);
+            int rate = 30 + 30 * Math.Min(4, siteLevel);
+            if (!HealingSite(siteType)) rate /= 2;
+            int surgeonsBonus = PolicyValue(player, 1122);
             // A policy value of 20 raises 150 to 180.
-            return rate * (100 + work) / 100;
+            return rate * (100 + surgeonsBonus) / 100;
         }
         private void TickHealing()
         {

@@ -23,9 +23,9 @@ public sealed partial class World
         readVersion = version;
         oldDrills.Clear();
         oldMarks.Clear();
-        int seed = r.ReadInt32();
-        int radius = r.ReadInt32();
-        var map = new WorldMap(seed, radius);
+        int width = r.ReadInt32();
+        int height = r.ReadInt32();
+        var map = new WorldMap(width, height);
         // Type and Level are read as raw bytes, map.Count of each. Their order must match the
         // order the save writes them in.
         r.Read(map.Type, 0, map.Count);
@@ -90,8 +90,8 @@ public sealed partial class World
             if (version >= 5)
                 for (int j = r.ReadInt32(); j > 0; j--)
                 {
-                    int aid = r.ReadInt32(), days = r.ReadInt32();
-                    b.Queue.Add((world.Armies[aid], days));
+                    int armyIndex = r.ReadInt32(), from = r.ReadInt32();
+                    b.Queue.Add((world.Armies[armyIndex], from));
                 }
             world.Battles.Add(b);
         }
@@ -202,7 +202,7 @@ public sealed partial class World
         world.FirstRaidMs = r.ReadInt32();
         world.RaidEveryMs = r.ReadInt32();
         // Older saves have their raid interval scaled by five, so a saved 60000 becomes 300000.
-        if (version < GrandLibrary) world.RaidEveryMs *= 5;
+        if (version < 17) world.RaidEveryMs *= 5;
         world.nextCampId = r.ReadInt32();
         world.wilds = r.ReadInt32();
         ReadIntMap(r, world.campsBeaten);
@@ -313,19 +313,19 @@ public sealed partial class World
             }
         }
         if (version >= 10) world.ReadPolicies(r);
-        if (version >= School) world.ReadTrade(r);
+        if (version >= 11) world.ReadTrade(r);
         if (version >= 12) world.FormationZones = ZoneTable.Read(r);
-        if (version >= Cathedral) world.ReadArms(r);
+        if (version >= 13) world.ReadArms(r);
         else world.GrantKnownBlueprints();
         if (version >= 14)
         {
             world.ReadRings(r);
             // Wall data is stored in the same order as the battles read above, one edge and one
             // gate per battle.
-            foreach (var sp in world.Battles)
+            foreach (var wb in world.Battles)
             {
-                sp.WallEdge = r.ReadInt32();
-                sp.Gate = r.ReadBoolean();
+                wb.WallEdge = r.ReadInt32();
+                wb.Gate = r.ReadBoolean();
             }
             world.ReadV14(r);
         }
@@ -335,12 +335,12 @@ public sealed partial class World
             world.ReadHeroes(r);
             world.ReadSeconds(r);
         }
-        if (version >= OilWell) world.ReadJobs(r);
-        if (version >= Factory) world.ReadClinic(r);
+        if (version >= 18) world.ReadJobs(r);
+        if (version >= 19) world.ReadClinic(r);
         if (version >= 20) world.ReadShapes(r);
         else world.ConvertTo20();
-        if (version >= ResearchLab) world.ReadBuildQueue(r);
-        if (version >= Railway)
+        if (version >= 21) world.ReadBuildQueue(r);
+        if (version >= 22)
             foreach (var p in world.Players) p.StartHero = r.ReadBoolean();
         else
             foreach (var p in world.Players) p.StartHero = !p.Bot && p.Capital >= 0;
@@ -348,13 +348,13 @@ public sealed partial class World
         else world.ConvertTo24();
         if (version >= 25) world.ReadSmith(r);
         else world.ConvertTo25();
-        if (version >= CastleWall) world.ReadDrill(r);
+        if (version >= 26) world.ReadDrill(r);
         else world.ConvertTo26();
-        if (version >= CastleGate) world.ReadGear(r);
-        if (version >= DrillGround) world.nextBotDrillMs = r.ReadInt64();
+        if (version >= 27) world.ReadGear(r);
+        if (version >= 29) world.nextBotDrillMs = r.ReadInt64();
         if (version >= 30) world.ReadLand(r);
         else world.ConvertTo30();
-        if (version >= Altar) world.ReadRecruits(r);
+        if (version >= 31) world.ReadRecruits(r);
         else world.ConvertTo31();
         if (version >= 32) world.ReadForge(r);
         else world.ConvertTo32();
@@ -369,7 +369,7 @@ public sealed partial class World
         // the walls and their straight stretches come from the plots and buildings just read
         world.RecomputeWalls();
         if (version < 5) world.SplitBigTroops();
-        if (version < OilWell) world.ConvertTo18(oldDrills, oldMarks);
+        if (version < 18) world.ConvertTo18(oldDrills, oldMarks);
         oldDrills.Clear();
         oldMarks.Clear();
         foreach (var p in world.Players)
@@ -399,9 +399,9 @@ public sealed partial class World
             a.Formation = r.ReadByte();
             a.Slots = ReadBytes(r);
             int mark = r.ReadInt32();
-            // Marks are remembered only for saves older than OilWell, and only when positive, for
+            // Marks are remembered only for saves older than version 18, and only when positive, for
             // ConvertTo18 to use.
-            if (readVersion < OilWell && mark > 0) oldMarks[a] = mark;
+            if (readVersion < 18 && mark > 0) oldMarks[a] = mark;
         }
         if (readVersion >= 9) a.Exclusive = ExclusiveGear.Read(r);
         if (readVersion >= 12)
@@ -414,7 +414,7 @@ public sealed partial class World
                 for (int i = 0; i < n; i++) a.Places[i] = r.ReadInt16();
             }
         }
-        if (readVersion >= CrystalMine)
+        if (readVersion >= 23)
         {
             a.MarchFrom = r.ReadInt32();
             a.MarchStartMs = ReadTime(r);

@@ -30,22 +30,22 @@ namespace Ixtera.Sim
                 army.Hold = new FormationHold { Mode = FormationHold.Shape, Advance = true, Anchor = landCenter };
             var stranded = new List<PawnDef>();
             // Holds the indices of pieces whose own shape cell was off the grid or not free green
-            // in the first pass. Despite the name, these are the pieces still waiting for a cell.
-            var claimed = new List<int>();
+            // in the first pass: the pieces still waiting for a cell.
+            var deferred = new List<int>();
             // First pass: every piece on its own shape cell. Second pass: the pieces whose cell was taken.
             for (int pass = 0; pass < 2; pass++)
                 for (int i = 0; i < send.Count; i++)
                 {
                     // The second pass only revisits the pieces recorded in the first pass, so no
                     // piece is placed twice.
-                    if (pass == 1 && !claimed.Contains(i)) continue;
+                    if (pass == 1 && !deferred.Contains(i)) continue;
                     Hex probe = ZoneTable.ToField(spot + cells[i], true, edge, radius);
                     int cell = b.Grid.IndexOf(probe);
                     if (pass == 0)
                     {
                         // Off-grid, occupied, water or out-of-zone cells defer the piece to the
                         // second pass rather than stranding it at once.
-                        if (cell < 0 || !GreenFree(b, cell, edge, field)) { claimed.Add(i); continue; }
+                        if (cell < 0 || !GreenFree(b, cell, edge, field)) { deferred.Add(i); continue; }
                     }
                     // By now every first-pass piece that fit has been placed. That way a deferred
                     // piece only takes a cell nobody else's shape cell wanted.
@@ -262,16 +262,16 @@ namespace Ixtera.Sim
         }
         private int[] DealThree(List<int> pool)
         {
-            var @out = new List<int>();
+            var offers = new List<int>();
             // Draws without replacement, so the three offers are distinct. A small pool gives
             // fewer offers, and an empty pool gives none.
-            while (@out.Count < 3 && pool.Count > 0)
+            while (offers.Count < 3 && pool.Count > 0)
             {
                 int i = Rand(pool.Count);
-                @out.Add(pool[i]);
+                offers.Add(pool[i]);
                 pool.RemoveAt(i);
             }
-            return @out.ToArray();
+            return offers.ToArray();
         }
         private void TickSmith(int player, Realm r)
         {
@@ -674,20 +674,20 @@ namespace Ixtera.Sim
                 bool taken = false;
                 foreach (WorldArmy a in Armies) if (a.Cell == c || a.Target == c) { taken = true; break; }
                 if (taken) continue;
-                int cap = int.MaxValue;
+                int gap = int.MaxValue;
                 // Stops early once a holding is closer than two, since such a cell is rejected
                 // anyway.
-                foreach (int h in own) { cap = Math.Min(cap, Map.Distance(h, c)); if (cap < 2) break; }
-                if (cap < 2 || cap > 8) continue;
+                foreach (int h in own) { gap = Math.Min(gap, Map.Distance(h, c)); if (gap < 2) break; }
+                if (gap < 2 || gap > 8) continue;
                 bool ring = true;
                 // Off-map neighbours count as clear. Any owned or camped neighbour rejects the
                 // cell.
                 for (int d = 0; d < 6 && ring; d++) { int n = Map.Neighbor(c, d); ring = n < 0 || (Owner[n] < 0 && CampAt(n) == null); }
                 if (!ring) continue;
-                bool close = cap == 2;
+                bool close = gap == 2;
                 // Only forest within six steps goes to the land list. Open ground is used only
                 // when it is right at the border.
-                if (Map.Type[c] == Land.Wood && cap <= 6)
+                if (Map.Type[c] == Land.Wood && gap <= 6)
                     (close ? closeForest : land).Add(c);
                 else if (close)
                     closeOpen.Add(c);

@@ -90,7 +90,7 @@ namespace Ixtera.Sim
 
         /// <summary>A Market's bonus at this level, rising evenly from nothing at the first
         /// level to twice the span at the twentieth.</summary>
-        static int MarketStep(int level, int span) { return ((Math.Max(1, Math.Min(20, level)) - 1) * span * 2 + Factory) / 38; }
+        static int MarketStep(int level, int span) { return ((Math.Max(1, Math.Min(20, level)) - 1) * span * 2 + 19) / 38; }
         /// <summary>How many merchants a Market of this level runs. Five at the first.</summary>
         public static int MerchantsAt(int level) { return level <= 0 ? 0 : 5 + MarketStep(level, 15); }
         /// <summary>How much one merchant carries.</summary>
@@ -538,8 +538,8 @@ namespace Ixtera.Sim
         internal int TradeHash()
         {
             int h = nextTradeId;
-            foreach (var o in Orders) h = h * Altar + o.Id * 7 + o.Seller * 3 + o.SellCount + o.BuyCount;
-            foreach (var t in Transits) h = h * Altar + t.Id * 7 + t.ElapsedMs + t.GoodsCount * 3 + t.Leg;
+            foreach (var o in Orders) h = h * 31 + o.Id * 7 + o.Seller * 3 + o.SellCount + o.BuyCount;
+            foreach (var t in Transits) h = h * 31 + t.Id * 7 + t.ElapsedMs + t.GoodsCount * 3 + t.Leg;
             return h;
         }
 
