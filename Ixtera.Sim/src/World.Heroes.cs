@@ -565,7 +565,7 @@ namespace Ixtera.Sim
             if (Buildings != null && Buildings[cap].Type == Hall)
                 SetBuilding(cap, default(Building));
             CapitalsTaken++;
-            GiveXp(conqueror, 300, "a capital taken");              // the conquest's own payout (§15)
+            GiveXp(conqueror, 300, "a capital taken");              // the conquest's own payout
             v.Capital = -1;
             AddVision(v, cap, 8, -1);
             TakeTown(victim, conqueror);
@@ -580,7 +580,7 @@ namespace Ixtera.Sim
                     Armies.RemoveAt(i);
                 }
             }
-            Spoils(victim, conqueror);                              // what was theirs (§10.3)
+            Spoils(victim, conqueror);                              // what was theirs
             ClearPolicies(victim);                                  // and what only their head did
             int site = FreshSite(cap);
             if (site >= 0) PlaceCapital(v, site);
@@ -593,7 +593,7 @@ namespace Ixtera.Sim
             });
         }
 
-        /// <summary>What a conqueror gets of the fallen capital (§10.3): a cut of
+        /// <summary>What a conqueror gets of the fallen capital: a cut of
         ///  its stores, and weapons by the conqueror's policy.</summary>
         private void Spoils(int victim, int conqueror)
         {
@@ -620,7 +620,7 @@ namespace Ixtera.Sim
             }
         }
 
-        /// <summary>A site for a fallen people (design-doc §15): 25+ hops from the
+        /// <summary>A site for a fallen people: 25+ hops from the
         ///  capital that fell, on an empty stretch, picked at random among the
         ///  nearest to the centre.</summary>
         private int FreshSite(int oldCapital)
@@ -719,8 +719,8 @@ namespace Ixtera.Sim
         }
 
         /// <summary>One dead fighter of THIS player: maybe their casualty — light
-        ///  (the wound), heavy (straight to a lower rank), or dead
-        ///  (design-doc §12.9). No room, no care: else dead.</summary>
+        ///  (the wound), heavy (straight to a lower rank), or dead.
+        ///  No room, no care: else dead.</summary>
         private int WoundRoll(int player, Fighter f)
         {
             Realm r = RealmOf(player);
@@ -789,7 +789,7 @@ namespace Ixtera.Sim
             {
                 WorldArmy a = Armies.Find(x => x.Id == armyId);
                 if (a == null || a.Owner != player) return "not your troop";
-                // At HOME — where the rest is: return the troop first (design-doc §4).
+                // At HOME — where the rest is: return the troop first.
                 if (a.Marching || a.BattleId != 0 || a.Cell != Players[player].Capital)
                     return "the troop must be at home in your capital";
                 int inFlight = 0;                                     // queued heals for this
