@@ -7,13 +7,13 @@ namespace Ixtera.Sim {
     // Wall level 1 gives era 1, level 2 era 3, level 3 era 5, held to 1..6.
     int era=Math.Max(1,Math.Min(6,1+(level-1)*2));
     var bow=PawnTable.Old(3301,era);
-    return new PawnDef(7010+level,era,"Wall Archer",3,0,bow.AttackSpeed,bow.Hp,bow.Attack,bow.Range+1,bow.SwingMs,bow.HitMs,bow.BulletSpeed,bow.BulletId,bow.AttackRestrain,bow.DefenseRestrain,false);
+    return new PawnDef(7010+level,era,"Wall Archer",PawnType.Archer,0,bow.AttackSpeed,bow.Hp,bow.Attack,bow.Range+1,bow.SwingMs,bow.HitMs,bow.BulletSpeed,bow.BulletId,bow.AttackRestrain,bow.DefenseRestrain,false);
   }
   /// <summary>Guards standing at a gate of a whole ring; none elsewhere.</summary>
   public int GateGuards(WallRing ring,int edge)
   {
     if(!ring.Closed || !ring.IsGate(edge)) return 0;
-    return GuardsAt(ring.Level)+PolicyValue(ring.Owner,1110);
+    return GuardsAt(ring.Level)+PolicyValue(ring.Owner,Policies.Gatekeepers);
   }
   /// <summary>
   /// The extra cost of crossing from one plot to the next over a wall:
@@ -40,7 +40,7 @@ namespace Ixtera.Sim {
     var plan=new RingPlan { Radius=radius };
     int capital=player>=0 && player<Players.Count ? Players[player].Capital : -1;
     if(capital<0) { plan.Why="you have no capital"; return plan; }
-    if(radius<1 || radius>6) { plan.Why="a ring's radius is 1 to 6"; return plan; }
+    if(radius<1 || radius>MaxRingRadius) { plan.Why="a ring's radius is 1 to 6"; return plan; }
     var cells=new List<int>();
     Map.Around(capital,radius,cells);
     int full=0;
@@ -117,17 +117,17 @@ namespace Ixtera.Sim {
   public int[] RingCost(int player,int edges,int level)
   {
     var cost=Res.Of(0,0,0);
-    int cut=PolicyValue(player,1013);
+    int cut=PolicyValue(player,Policies.ImminentVictory);
     // The level is held to 1..20 and policy 1013 takes that percent off; multiplying before
     // dividing keeps small costs from rounding to zero.
-    for(int i=0;i<16 && i<EdgeCost.Length;i++) cost[i]=EdgeCost[i]*edges*Math.Max(1,Math.Min(20,level))*(100-cut)/100;
+    for(int i=0;i<Res.Count && i<EdgeCost.Length;i++) cost[i]=EdgeCost[i]*edges*Math.Max(1,Math.Min(RingTop,level))*(100-cut)/100;
     return cost;
   }
   public int RingSeconds(int player,int edges,int level)
   {
     // Build time gets 4/3 of the same policy cut, so time drops faster than cost; a cut of 75 or
     // more brings the time to zero or below.
-    return 3*edges*Math.Max(1,Math.Min(20,level))*(100-PolicyValue(player,1013)*4/3)/100;
+    return EdgeSeconds*edges*Math.Max(1,Math.Min(RingTop,level))*(100-PolicyValue(player,Policies.ImminentVictory)*4/3)/100;
   }
   /// <summary>
   /// Builds a new ring, replacing the old one (which pays back half its
@@ -173,7 +173,7 @@ namespace Ixtera.Sim {
     var realm=RealmOf(player); var ring=RingOf(player);
     if(realm==null || ring==null) return "you have no wall ring";
     if(TimeMs<ring.ReadyMs) return "the ring is still being built";
-    if(ring.Level>=20) return "the ring is at its highest level";
+    if(ring.Level>=RingTop) return "the ring is at its highest level";
     // The level cap comes from the hall level; the message assumes hall level sits five below the
     // ring level it unlocks.
     if(ring.Level+1>AltarLevelCap(realm.HallLevel)) return $"upgrade the Village Hall to level {ring.Level+1-5} first";
@@ -258,7 +258,7 @@ namespace Ixtera.Sim {
       if(Owner[cell]>=0) { var r=RealmOf(Owner[cell]); if(r!=null)
         for(int level=1;level<=Math.Max(1,b.Level);level++)
         { var cost=CostAt(DefOf(World.CastleWall),level);
-          for(int i=0;i<16 && i<cost.Length;i++) r.Stock[i]+=cost[i]*1000L; }}
+          for(int i=0;i<Res.Count && i<cost.Length;i++) r.Stock[i]+=cost[i]*1000L; }}
       SetBuilding(cell,default(Building));
     }
     Masons.Clear();
@@ -320,7 +320,7 @@ namespace Ixtera.Sim {
     wb.Battle.Weather=BattleWeatherAt(cell);
     // Maps ring level 1..20 onto archer level 1..3; level 20 gives 1+19*2/19=3, which WallArcher
     // then turns into era 5.
-    var archer=WallArcher(1+(Math.Max(1,Math.Min(20,ring.Level))-1)*2/19);
+    var archer=WallArcher(1+(Math.Max(1,Math.Min(RingTop,ring.Level))-1)*2/19);
     // A facing straight along a row is turned to a slanted side.
     int facing=EdgeFacing(cell,from,true);
     // Row-aligned facings (R==0) become a slanted side, since the wall setup takes the row sign of
@@ -385,7 +385,7 @@ namespace Ixtera.Sim {
     if(wb.Battle.Winner==CampOf(wb.Defender) || wb.Battle.Winner==-2 || ring==null)
     { text=$"The {kind} at {where} held"; return; }
     ring.Broken.Add(wallEdge); RecomputeWalls();
-    int masonMinutes=PolicyValue(ring.Owner,1111);
+    int masonMinutes=PolicyValue(ring.Owner,Policies.MasonsGuild);
     var (edgeCell,edgeDir)=ring.Edges[wallEdge];
     // Policy 1111 gives the mason delay in minutes; zero means no masons come.
     if(masonMinutes>0) Masons.Add((edgeCell*6+edgeDir,ring.Owner,TimeMs+masonMinutes*60*1000));
@@ -430,7 +430,7 @@ namespace Ixtera.Sim {
     if(!WeatherOn || TimeMs<nextWeatherMs) return;
     bool first=nextWeatherMs==0; nextWeatherMs=TimeMs+1000;
     if(TimeMs>=nextWindMs) { nextWindMs=TimeMs+900000+WRand(600000);
-      windDirTarget=((WindDir+WRand(1801)-900)%3600+3600)%3600; windSpeedTarget=3+WRand(10); }
+      windDirTarget=((WindDir+WRand(1801)-900)%3600+3600)%3600; windSpeedTarget=WindSpeedMin+WRand(WindSpeedMax-WindSpeedMin+1); }
     // The signed turn -1800..1799 takes the shorter way round; 3500 to 100 gives +200.
     int da=((windDirTarget-WindDir)%3600+5400)%3600-1800;
     if(da!=0) WindDir=((WindDir+Math.Max(-1,Math.Min(1,da)))%3600+3600)%3600;
@@ -445,10 +445,10 @@ namespace Ixtera.Sim {
       if(f.Level==WeatherLevel.None && TimeMs>=f.EndMs) { Fronts.RemoveAt(i); continue; }
       if(f.Level!=WeatherLevel.None && TimeMs>=f.NextMs) StepFront(f);
     }
-    if(TimeMs>=nextFormMs) { nextFormMs=TimeMs+900000;
-      for(int y=0;y<Map.Height;y+=40) for(int x=0;x<Map.Width;x+=40)
-        if(WRand(100)<40)
-        { int px=Math.Min(Map.Width-1,x+WRand(40))*1000,py=Math.Min(Map.Height-1,y+WRand(40))*1000;
+    if(TimeMs>=nextFormMs) { nextFormMs=TimeMs+FormEveryMs;
+      for(int y=0;y<Map.Height;y+=FormRegion) for(int x=0;x<Map.Width;x+=FormRegion)
+        if(WRand(100)<FormChance)
+        { int px=Math.Min(Map.Width-1,x+WRand(FormRegion))*1000,py=Math.Min(Map.Height-1,y+WRand(FormRegion))*1000;
           if(Crowded(px,py)) continue;
           var f=NewFront(px,py,WeatherLevel.Cloudy,RandomRadius());
           // On the first tick the initial clouds get staggered holds, so they don't all rain at
@@ -459,7 +459,7 @@ namespace Ixtera.Sim {
   /// <summary>
   /// A spot with two fronts already within 8 tiles gets no new one.
   /// </summary>
-  private bool Crowded(int x,int y) { int n=0; long limit=8000; foreach(var f in Fronts) { long dx=f.X-x,dy=(f.Y-y)*866L/1000; if(dx*dx+dy*dy<=limit*limit) if(++n>=2) return true; } return false; }
+  private bool Crowded(int x,int y) { int n=0; long limit=CrowdRadius*1000L; foreach(var f in Fronts) { long dx=f.X-x,dy=(f.Y-y)*866L/1000; if(dx*dx+dy*dy<=limit*limit) if(++n>=CrowdMax) return true; } return false; }
   /// <summary>
   /// Radius 3–5 at 80%, 6–8 at 15%, 9–12 at 5%.
   /// </summary>
@@ -470,7 +470,7 @@ namespace Ixtera.Sim {
       Rising=level!=WeatherLevel.Storm, Radius=radius, X=x, Y=y, DriftX=WRand(3)-1, DriftY=WRand(3)-1,
       StartMs=TimeMs, EndMs=int.MaxValue,
       // A grey front holds 25 to 35 minutes; other levels step after 5 to 15.
-      NextMs=TimeMs+(level==WeatherLevel.Cloudy ? CloudyHoldMinMs+WRand(CloudyHoldMaxMs-CloudyHoldMinMs) : 300000+WRand(600000)) };
+      NextMs=TimeMs+(level==WeatherLevel.Cloudy ? CloudyHoldMinMs+WRand(CloudyHoldMaxMs-CloudyHoldMinMs) : StageMinMs+WRand(StageMaxMs-StageMinMs)) };
   }
   /// <summary>Climb or fall one intensity step; a storm always falls back.
   /// The next step comes 5 to 15 minutes later, and a front that clears is
@@ -481,15 +481,15 @@ namespace Ixtera.Sim {
     {
       default: return;
       case WeatherLevel.Cloudy: f.Level=f.Rising?WeatherLevel.LightRain:WeatherLevel.None; break;
-      case WeatherLevel.LightRain: if(f.Rising && WRand(100)<80) f.Level=WeatherLevel.Raining; else { f.Rising=false; f.Level=WeatherLevel.Cloudy; } break;
-      case WeatherLevel.Raining: if(f.Rising && WRand(100)<40) f.Level=WeatherLevel.HeavyRain; else { f.Rising=false; f.Level=WeatherLevel.LightRain; } break;
-      case WeatherLevel.HeavyRain: if(f.Rising && WRand(100)<20) f.Level=WeatherLevel.Storm; else { f.Rising=false; f.Level=WeatherLevel.Raining; } break;
+      case WeatherLevel.LightRain: if(f.Rising && WRand(100)<LightToRaining) f.Level=WeatherLevel.Raining; else { f.Rising=false; f.Level=WeatherLevel.Cloudy; } break;
+      case WeatherLevel.Raining: if(f.Rising && WRand(100)<RainingToHeavy) f.Level=WeatherLevel.HeavyRain; else { f.Rising=false; f.Level=WeatherLevel.LightRain; } break;
+      case WeatherLevel.HeavyRain: if(f.Rising && WRand(100)<HeavyToStorm) f.Level=WeatherLevel.Storm; else { f.Rising=false; f.Level=WeatherLevel.Raining; } break;
       case WeatherLevel.Storm: f.Rising=false; f.Level=WeatherLevel.HeavyRain; break;
     }
     // A storm never rises further, so the next step always falls.
     if(f.Level==WeatherLevel.Storm) f.Rising=false;
     f.Kind=SkyOf(f.Level);
-    f.NextMs=TimeMs+300000+WRand(600000);
+    f.NextMs=TimeMs+StageMinMs+WRand(StageMaxMs-StageMinMs);
     // A cleared front lingers a minute before the tick removes it.
     if(f.Level==WeatherLevel.None) f.EndMs=TimeMs+60000;
   }

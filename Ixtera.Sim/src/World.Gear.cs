@@ -18,7 +18,7 @@ public sealed partial class World
     /// <summary>Whether an item fits this unit: never a machine; an item of no line fits all, else it must be of the unit's line.</summary>
     public static bool GearFits(PawnDef unit, int id) {
         var g = GearTable.Get(id);
-        if (g == null || unit == null || unit.Type == 5 || unit.Type == 8) return false;
+        if (g == null || unit == null || unit.Type == PawnType.Machine || unit.Type == PawnType.Hero) return false;
         return g.Line == 0
             || Jobs.BasicOf(unit.Id) == g.Line
             || BasicOfType(unit.Type) == g.Line;
@@ -65,7 +65,7 @@ public sealed partial class World
         if (id != 0) {
             if (!Items.IsPiece(id)) return "not a piece the Blacksmith forges";
             var t = a.Troops[unit];
-            if (t.Type == 5 || t.Type == 8) return "machines carry no pieces";
+            if (t.Type == PawnType.Machine || t.Type == PawnType.Hero) return "machines carry no pieces";
             if (slot == 2 && WeaponSlots(player) < 2) return "Weapon 2 opens at Blacksmith level 8";
             if (CarrierOf(a) == unit) return "it carries the exclusive weapon, which fights alone";
             if (id == old) return "it carries that already";
@@ -276,7 +276,7 @@ public sealed partial class World
     /// <summary>Old records kept a hall's stage (1 to 4); it becomes the stage's first level.</summary>
     static int LevelFromStage(int old) => FirstLevelOf(Math.Max(1, Math.Min(4, old)));
     /// <summary>Whether a cell is a capital whose main hall stands at level 10 or more: the big castle.</summary>
-    public bool BigCastle(int capital) => capital >= 0 && Buildings != null && Buildings[capital].Type == 1 && Buildings[capital].Level >= 10 && IsCapital(capital);
+    public bool BigCastle(int capital) => capital >= 0 && Buildings != null && Buildings[capital].Type == Hall && Buildings[capital].Level >= CastleLevel && IsCapital(capital);
     /// <summary>Whether a cell lies beside its owner's big castle.</summary>
     public bool CastleGround(int cell) => cell >= 0 && Owner[cell] >= 0 && Players[Owner[cell]].Capital is var c && c >= 0 && c != cell && Map.Distance(c, cell) == 1 && BigCastle(c);
     /// <summary>The cells round a player's capital that hold a building.</summary>
@@ -324,7 +324,7 @@ public sealed partial class World
     void ReadV14(BinaryReader r) { foreach (var a in Armies) a.Captain = r.ReadInt32(); }
 
     /// <summary>Upgrades a v13 save: refunds old wall pieces, turns the stages of main halls and realms into hall levels (1, 4, 7 or 10) and splits big troops.</summary>
-    void UpgradeTo14() { RefundOldWallPieces(); if (Buildings != null) foreach (var c in new List<int>(buildingCells)) if (Buildings[c].Type == 1) { var b = Buildings[c]; b.Level = LevelFromStage(b.Level); Buildings[c] = b; } foreach (var r in Realms) if (r != null) r.HallLevel = LevelFromStage(r.HallLevel); SplitBigTroops(); }
+    void UpgradeTo14() { RefundOldWallPieces(); if (Buildings != null) foreach (var c in new List<int>(buildingCells)) if (Buildings[c].Type == Hall) { var b = Buildings[c]; b.Level = LevelFromStage(b.Level); Buildings[c] = b; } foreach (var r in Realms) if (r != null) r.HallLevel = LevelFromStage(r.HallLevel); SplitBigTroops(); }
 
     // ===== heroes =====
     /// <summary>The highest level of a player's finished Altars, 0 for none.</summary>
@@ -352,7 +352,7 @@ public sealed partial class World
         return n;
     }
     /// <summary>The highest Altar level a hall allows: five above it, up to 20.</summary>
-    public static int AltarLevelCap(int hallLevel) => Math.Min(20, hallLevel + 5);
+    public static int AltarLevelCap(int hallLevel) => Math.Min(AltarTop, hallLevel + 5);
     /// <summary>The cost of recalling a fallen hero, by their level at the fall.</summary>
     public static int[] ReviveCost(HeroLoadout h) { int l = HeroKit.LevelFor(h.Xp); return Res.Of(50 + 20 * l, 0, 0, 100 + 40 * l); }
     /// <summary>The seconds before one rises, the same way.</summary>
@@ -401,7 +401,7 @@ public sealed partial class World
         if (unit < 0 || unit >= a.Troops.Count) return "no such unit";
         if (DrillOrderOf(player, a.Id, unit) >= 0) return "it is in the queue already";
         PawnDef u = a.Troops[unit];
-        if (!Jobs.NewScale(u.Id) || u.Type == 8) return "it can't train";
+        if (!Jobs.NewScale(u.Id) || u.Type == PawnType.Hero) return "it can't train";
         bool basic = u.Level == 0 && Jobs.IsBasic(u.Id);
         if (basic && job == 0) return "choose its job";
         if (basic && !r.Unlocked.Contains(job)) return "pick that job in a Barracks job slot first";
@@ -420,7 +420,7 @@ public sealed partial class World
         if (index < 0 || index >= r.FallenHeroes.Count) return "no such hero";
         // The Altar shares one queue of three between hires and revivals. The cost is checked
         // before anything is paid or removed.
-        if (r.HireQueue.Count >= 3) return "the Altar's queue is full (3)";
+        if (r.HireQueue.Count >= HireQueueMax) return "the Altar's queue is full (3)";
         var h = r.FallenHeroes[index]; var cost = ReviveCost(h); why = Afford(r, cost); if (why != null) return why;
         Pay(r, cost); r.FallenHeroes.RemoveAt(index);
         AltarAdd(player, r, h.HeroId, h, 2);
@@ -521,7 +521,7 @@ public sealed partial class World
             var a = Armies.Find(x => x.Id == army);
             // Xp is raised to the next level's threshold and never lowered. Level 10 is the top,
             // so LevelXp is never read beyond index 10.
-            if (a?.Hero != null) { int lv = HeroKit.LevelFor(a.Hero.Xp); if (lv < 10) a.Hero.Xp = Math.Max(a.Hero.Xp, HeroKit.LevelXp[lv + 1]); }
+            if (a?.Hero != null) { int lv = HeroKit.LevelFor(a.Hero.Xp); if (lv < HeroKit.MaxLevel) a.Hero.Xp = Math.Max(a.Hero.Xp, HeroKit.LevelXp[lv + 1]); }
         }
     }
     // ===== world start =====
@@ -598,14 +598,14 @@ public sealed partial class World
             if (Buildings != null && Buildings[i].Type != 0) SetBuilding(i, default);
             // Each held cell gives back its vision and its tile count, and is reported as an owner
             // change.
-            Owner[i] = -1; p.Tiles--; AddVision(p, i, 4, -1);
+            Owner[i] = -1; p.Tiles--; AddVision(p, i, VisionLand, -1);
             OwnerChanges.Add(i);
         }
         // The owner cache is dropped after the ownership sweep so it can be rebuilt.
         ownedCache = null;
-        if (p.Capital >= 0) AddVision(p, p.Capital, 8, -1);
+        if (p.Capital >= 0) AddVision(p, p.Capital, VisionCapital, -1);
         p.Capital = -1;
-        for (int i = Armies.Count - 1; i >= 0; i--) { var a = Armies[i]; if (a.Owner == player) { AddVision(p, a.Marching && a.Path.Count > 0 ? a.Cell : a.Cell, 6, -1); Armies.RemoveAt(i); } }
+        for (int i = Armies.Count - 1; i >= 0; i--) { var a = Armies[i]; if (a.Owner == player) { AddVision(p, a.Marching && a.Path.Count > 0 ? a.Cell : a.Cell, VisionArmy, -1); Armies.RemoveAt(i); } }
         // Walls are recomputed only when a ring of theirs was actually removed.
         if (Rings.RemoveAll(r => r.Owner == player) > 0) RecomputeWalls();
         ClearPolicies(player);

@@ -25,7 +25,7 @@ namespace Ixtera.Sim
             Realm r = pid >= 0 ? RealmOf(pid) : null;
             // Types 0 and 1 and unfinished plots make no output, and neither does an ownerless
             // plot; callers get null for these.
-            if (r == null || b.Type == 0 || b.Type == 1 || !Ready(cell)) return null;
+            if (r == null || b.Type == 0 || b.Type == Hall || !Ready(cell)) return null;
             BuildingDef d = DefOf(b.Type);
             int li = b.Level - 1;
             var o = new PlotOutput();
@@ -37,9 +37,9 @@ namespace Ixtera.Sim
             // This scans every building on each call, so the cost grows with the number of
             // buildings.
             foreach (int n in buildingCells)
-                if (Owner[n] == pid && Buildings[n].Type == 8 && Ready(n)) shrines.Add(n);
+                if (Owner[n] == pid && Buildings[n].Type == Shrine && Ready(n)) shrines.Add(n);
             int sn = shrines.Count > 0 ? ShrineAt(shrines, cell) : 0;
-            if (sn > 0 && b.Type != 2 && b.Type != 8)
+            if (sn > 0 && b.Type != House && b.Type != Shrine)
             { o.ShrineLevel = sn; o.ShrinePct = ShrineWork(sn); zone = zone * (100 + ShrineWork(sn)) / 100; }
             int eraPct = EraOutput[r.Era];
             o.EraPct = eraPct;
@@ -72,10 +72,10 @@ namespace Ixtera.Sim
                 // land 115, zone 110, era 120 gives 230, then 253, then 303.
                 int made = d.Rate[li] * land / 100 * zone / 100 * eraPct / 100;   // the era lifts product, never upkeep
                 // This policy works Farms only, on land of level 2 and up.
-                int rain = PolicyValue(pid, 1103);
+                int rain = PolicyValue(pid, Policies.RainHarvest);
                 if (rain > 0 && b.Type == Farm && (int)LevelAt(cell) >= 2) { made = made * (100 + rain) / 100; o.RainPct = rain; }
                 // A Farm's grain follows the season.
-                if (d.Makes == 0 && PathBase(b.Type) == Farm) { o.SeasonPct = SeasonFood[Season]; made = made * o.SeasonPct / 100; }
+                if (d.Makes == Res.Food && PathBase(b.Type) == Farm) { o.SeasonPct = SeasonFood[Season]; made = made * o.SeasonPct / 100; }
                 o.Makes.Add((d.Makes, made * share / 1000));
             }
             foreach (var (res, rates) in d.AlsoMakes)
@@ -207,7 +207,7 @@ namespace Ixtera.Sim
                 if (Owner[cell] != victim) continue;
                 Building b = Buildings[cell];
                 // Types 1 and 9 and wall pieces stay as they are and keep their owner's state.
-                if (b.Type == 1 || IsWallPiece(b.Type) || b.Type == 9) continue;
+                if (b.Type == Hall || IsWallPiece(b.Type) || b.Type == Walls) continue;
                 // Buildings in a limit group survive and are marked conquered; all others are
                 // cleared.
                 if (LimitGroup(b.Type) != 0)
@@ -257,7 +257,7 @@ namespace Ixtera.Sim
             foreach (int cell in buildingCells)
             {
                 Building b = Buildings[cell];
-                if (b.Type == 2)
+                if (b.Type == House)
                 {
                     // Type 2 levels are remapped 1 to 3, 2 to 6, and anything higher to 10; level
                     // 0 also becomes 3.
@@ -288,9 +288,9 @@ namespace Ixtera.Sim
             int mine = LevelOf(player);
             int theirs = LevelOf(other);
             // A gap of exactly 5 levels is still allowed.
-            if (Math.Abs(mine - theirs) <= 5) return null;
+            if (Math.Abs(mine - theirs) <= PlayerLevels.LevelGap) return null;
             return string.Format("{0} is level {1} and you are level {2}: players trade and raid together only within {3} levels",
-                Players[other].Name, theirs, mine, 5);
+                Players[other].Name, theirs, mine, PlayerLevels.LevelGap);
         }
 
         private string RaidGapWhy(int player, int target)
@@ -320,7 +320,7 @@ namespace Ixtera.Sim
         {
             if (player < 0 || player >= Players.Count) return "no such player";
             // Levels are clamped to 1 through 50.
-            Players[player].Level = Math.Max(1, Math.Min(50, level));
+            Players[player].Level = Math.Max(1, Math.Min(PlayerLevels.Max, level));
             return null;
         }
 
@@ -336,12 +336,12 @@ namespace Ixtera.Sim
             {
                 // Allies of the winner count as winners. With no winner (negative), everyone gets
                 // the loser's 5.
-                if (winner >= 0 && (p == winner || Allies(p, winner))) GiveXp(p, 20 + 2 * level, "a battle won");
-                else GiveXp(p, 5, "a battle lost");
+                if (winner >= 0 && (p == winner || Allies(p, winner))) GiveXp(p, PlayerLevels.BattleWon + PlayerLevels.BattleWonPerLevel * level, "a battle won");
+                else GiveXp(p, PlayerLevels.BattleLost, "a battle lost");
             }
             // Capitals give no conquest XP. The level is floored at 1, so level 0 land still gives
             // 10.
-            if (taken && !capital && winner >= 0) GiveXp(winner, 10 * Math.Max(1, level), "a plot conquered");
+            if (taken && !capital && winner >= 0) GiveXp(winner, PlayerLevels.PlotPerLevel * Math.Max(1, level), "a plot conquered");
         }
 
         // ------------------------------ policies --------------------------------
@@ -361,14 +361,14 @@ namespace Ixtera.Sim
             // Holding the policy gives rank 1 and each matching decree adds one, capped at 3.
             int rank = pol == null || !pol.Holds(id) ? 0 : 1;
             foreach (int d in Decrees) if (d == id) rank++;
-            return Math.Min(3, rank);
+            return Math.Min(Policies.MaxRank, rank);
         }
 
         public bool SeesWeather(int player)
         {
             if (player < 0 || player >= Players.Count) return false;
             RealmPolicies pol = RealmOf(player) != null ? PoliciesOf(player) : null;
-            if (pol != null && (pol.Holds(1101) || pol.Holds(1102) || pol.Holds(1103))) return true;
+            if (pol != null && (pol.Holds(Policies.RainDrill) || pol.Holds(Policies.MudRiders) || pol.Holds(Policies.RainHarvest))) return true;
             foreach (WorldArmy a in Armies)
                 if (a.Owner == player && a.Hero != null && a.Hero.PortraitId == WeatherReader) return true;
             return false;
@@ -414,7 +414,7 @@ namespace Ixtera.Sim
                 case PolicyNeed.Barn: return CountOf(player, Barn) > 0;
                 case PolicyNeed.Ring: return Players[player].Capital >= 0 && InsideRingOf(Players[player].Capital, player);
                 case PolicyNeed.KingdomAge: return Realms[player] != null && Realms[player].Era >= 2;
-                case PolicyNeed.Siegecraft: return HasTech(player, 4);
+                case PolicyNeed.Siegecraft: return HasTech(player, Tech.Siegecraft);
                 default: return true;
             }
         }
@@ -422,7 +422,7 @@ namespace Ixtera.Sim
         public bool SlotOpen(int player, int slot)
         {
             Realm r = player >= 0 && player < Realms.Count ? Realms[player] : null;
-            if (r == null || slot < 0 || slot >= 5) return false;
+            if (r == null || slot < 0 || slot >= Policies.Slots) return false;
             // Outside mode 0, slots open by the realm's peak plot count, which never falls when
             // land is lost.
             if (Mode != 0) return PoliciesOf(player).PeakTiles >= Policies.PlotsToOpen(Mode)[slot];
@@ -455,7 +455,7 @@ namespace Ixtera.Sim
         {
             RealmPolicies pol = PoliciesOf(player);
             if (pol == null) return -1;
-            for (int s = 0; s < 5; s++)
+            for (int s = 0; s < Policies.Slots; s++)
                 if (pol.Slots[s].Id == 0) return SlotOpen(player, s) ? s : -1;
             return -1;
         }
@@ -476,7 +476,7 @@ namespace Ixtera.Sim
             var picks = new List<int>();
             // Up to 3 distinct picks, drawn without replacement by weight; fewer come back if the
             // pool is small.
-            while (picks.Count < 3 && pool.Count > 0)
+            while (picks.Count < Policies.Candidates && pool.Count > 0)
             {
                 int total = 0;
                 foreach (PolicyDef d in pool) total += WeightOf(d);
@@ -516,7 +516,7 @@ namespace Ixtera.Sim
             // day.
             int due = (int)(Mode != 0 && MatchLengthMs > 0
                 ? Math.Min(4L, 1L + (TimeMs - MatchStartMs) * 4L / MatchLengthMs)
-                : TimeMs / 86400000L);
+                : TimeMs / DecreeEveryMs);
             // At most one decree is drawn per tick, even if several are due.
             if (decreesDrawn >= due) return;
             decreesDrawn++;
@@ -535,16 +535,16 @@ namespace Ixtera.Sim
             }
             Decrees.Add(pool[i].Id);
             // Only the 4 newest decrees are kept, and the oldest is dropped.
-            if (Decrees.Count > 4) Decrees.RemoveAt(0);
+            if (Decrees.Count > MaxDecrees) Decrees.RemoveAt(0);
         }
 
-        private static bool OneOff(int id) => id == 1040 || id == 1041 || id == 1038 || id == 1039 || id == 1037;
+        private static bool OneOff(int id) => id == Policies.GoldenOpportunity || id == Policies.BedrockFoundation || id == Policies.MercenaryLord || id == Policies.CouncilOfSages || id == Policies.ThoroughlyTempered;
 
         private string PolicyCommand(int player, int slot, int policy, int paid)
         {
             RealmPolicies pol = PoliciesOf(player);
             if (pol == null || Players[player].Capital < 0) return "no realm";
-            if (slot < 0 || slot >= 5) return "no such slot";
+            if (slot < 0 || slot >= Policies.Slots) return "no such slot";
             if (pol.Slots[slot].Id != 0) return "that slot has its policy";
             if (!SlotOpen(player, slot)) return SlotOpensAt(slot);
             if (NextSlot(player) != slot) return "enact the previous policy first";
@@ -552,7 +552,7 @@ namespace Ixtera.Sim
             if (policy == 0)
             {
                 // The first reset of a slot is free. Later resets need paid set to 1.
-                if (s.Resets > 0 && paid != 1) return string.Format("a reset costs {0} Coins", 30);
+                if (s.Resets > 0 && paid != 1) return string.Format("a reset costs {0} Coins", Policies.ResetCoins);
                 s.Resets++;
                 s.Picks = Deal(player);
                 return null;
@@ -563,7 +563,7 @@ namespace Ixtera.Sim
         public bool ResetIsPaid(int player, int slot)
         {
             RealmPolicies pol = PoliciesOf(player);
-            return pol != null && slot >= 0 && slot < 5 && pol.Slots[slot].Resets > 0;
+            return pol != null && slot >= 0 && slot < Policies.Slots && pol.Slots[slot].Resets > 0;
         }
 
         private string Enact(int player, int slot, int policy)
@@ -583,11 +583,11 @@ namespace Ixtera.Sim
             Realm r = Realms[player];
             switch (policy)
             {
-                case 1040:
+                case Policies.GoldenOpportunity:
                     // Stock is kept in thousandths, so this adds 3 units.
-                    if (r != null) r.Stock[14] += 3000L;
+                    if (r != null) r.Stock[Res.Scrolls] += 3000L;
                     break;
-                case 1041:
+                case Policies.BedrockFoundation:
                     GiveWeapons(player, 3);
                     break;
             }
@@ -610,10 +610,10 @@ namespace Ixtera.Sim
 
         internal void PoliciesOnNewEra(int player)
         {
-            int bonus = PolicyValue(player, 1040);
+            int bonus = PolicyValue(player, Policies.GoldenOpportunity);
             // The value counts whole units, so it is multiplied by 1000 into stock units.
-            if (bonus > 0 && Realms[player] != null) Realms[player].Stock[14] += bonus * 1000L;
-            GiveWeapons(player, PolicyValue(player, 1041));
+            if (bonus > 0 && Realms[player] != null) Realms[player].Stock[Res.Scrolls] += bonus * 1000L;
+            GiveWeapons(player, PolicyValue(player, Policies.BedrockFoundation));
         }
 
         private void ClearPolicies(int player)
@@ -729,21 +729,21 @@ namespace Ixtera.Sim
         {
             int era = Math.Max(1, r.Era);
             long cap = StorageOf(r) * 1000L;
-            int interest = PolicyValue(pi, 1016);
+            int interest = PolicyValue(pi, Policies.IdleProfits);
             // Interest is capped at 50 units per point of interest per era. Example: 5% at era 2
             // caps at 500 units.
-            if (interest > 0) r.Stock[3] += Math.Min(r.Stock[3] * interest / 100L, 50L * interest * era * 1000L);
-            int growth = PolicyValue(pi, 1017);
+            if (interest > 0) r.Stock[Res.Gold] += Math.Min(r.Stock[Res.Gold] * interest / 100L, 50L * interest * era * 1000L);
+            int growth = PolicyValue(pi, Policies.AbundantResources);
             if (growth > 0)
             {
                 // Growth of resource 4 is capped by storage, but stock already above the cap is
                 // never reduced.
-                if (r.Amount(4) >= 100) r.Stock[4] = Math.Max(r.Stock[4], Math.Min(cap, r.Stock[4] * (100 + growth) / 100L));
-                if (r.Amount(5) >= 100) r.Stock[5] = r.Stock[5] * (100 + growth) / 100L;
+                if (r.Amount(Res.Iron) >= 100) r.Stock[Res.Iron] = Math.Max(r.Stock[Res.Iron], Math.Min(cap, r.Stock[Res.Iron] * (100 + growth) / 100L));
+                if (r.Amount(Res.Knowledge) >= 100) r.Stock[Res.Knowledge] = r.Stock[Res.Knowledge] * (100 + growth) / 100L;
             }
-            int foal = PolicyValue(pi, 1020);
-            int find = PolicyValue(pi, 1021);
-            int forge = PolicyValue(pi, 1022);
+            int foal = PolicyValue(pi, Policies.FarmMogul);
+            int find = PolicyValue(pi, Policies.QuarryMogul);
+            int forge = PolicyValue(pi, Policies.SawmillMogul);
             if (foal + find + forge == 0) return;
             var cells = new List<int>();
             foreach (int c in buildingCells) if (Owner[c] == pi && Ready(c)) cells.Add(c);
@@ -756,9 +756,9 @@ namespace Ixtera.Sim
                 // The else-if chain gives each plot at most one roll per tick.
                 if (type == Farm && foal > 0 && Rand(100) < foal && r.Horses < StableRoom(pi))
                     r.Horses++;
-                else if (type == 5 && find > 0 && Rand(100) < find)
-                    r.Stock[4] = Math.Max(r.Stock[4], Math.Min(cap, r.Stock[4] + 5000L * era));
-                else if (type == 4 && forge > 0 && forgeable.Count > 0 && Rand(100) < forge)
+                else if (type == Quarry && find > 0 && Rand(100) < find)
+                    r.Stock[Res.Iron] = Math.Max(r.Stock[Res.Iron], Math.Min(cap, r.Stock[Res.Iron] + 5000L * era));
+                else if (type == LumberCamp && forge > 0 && forgeable.Count > 0 && Rand(100) < forge)
                 {
                     int weapon = forgeable[Rand(forgeable.Count)];
                     r.Armoury.TryGetValue(weapon, out int held);
@@ -810,7 +810,7 @@ namespace Ixtera.Sim
             // The garrison's own power rating replaces its plain unit power in the total.
             p.EnemyPower = Garrisons.GarrisonPower(garrison) + Garrisons.Power(foe) - Garrisons.Power(garrison);
             // THREE runs, different seeds; the survivors are averaged over the wins.
-            for (int r = 0; r < 3; r++)
+            for (int r = 0; r < PredictionRuns; r++)
             {
                 // Fixed seeds built from the run index and cell make predictions repeatable for
                 // the same plot.
@@ -847,8 +847,8 @@ namespace Ixtera.Sim
             // The count is clamped to the queue room, stable room and horse limit, but is never
             // below 1, so a count of 0 queues one.
             count = Math.Max(1, Math.Min(count, Math.Min(cap, free)));
-            var need = new int[16];
-            need[0] = 20 * count;
+            var need = new int[Res.Count];
+            need[Res.Food] = HorseFood * count;
             string err = Afford(r, need);
             if (err != null) return err;
             Pay(r, need);
@@ -865,8 +865,8 @@ namespace Ixtera.Sim
             Realm r = RealmOf(player);
             if (r == null || r.BreedOrders == 0) return "no horse is being bred";
             r.BreedOrders--;
-            // This refunds the 20 coins paid in Breed, in the same thousandths.
-            r.Stock[0] += 20000L;   // 20 a horse, in milli-units
+            // This refunds the 20 food paid in Breed, in the same thousandths.
+            r.Stock[Res.Food] += HorseFood * 1000L;   // 20 a horse, in milli-units
             if (r.BreedOrders == 0) r.BreedReadyMs = 0L;
             return null;
         }
@@ -901,7 +901,7 @@ namespace Ixtera.Sim
             Realm r = RealmOf(player);
             bool revive = r != null && index < r.HireWhat.Count && r.HireWhat[index] == 2
                 && index < r.HireRevived.Count && r.HireRevived[index] != null;
-            return AltarSeconds(player, revive ? ReviveSeconds(r.HireRevived[index]) : 60);
+            return AltarSeconds(player, revive ? ReviveSeconds(r.HireRevived[index]) : HireSeconds);
         }
 
         public int AltarQueued(int player) => RealmOf(player)?.HireQueue.Count ?? 0;
@@ -921,8 +921,8 @@ namespace Ixtera.Sim
         {
             Realm r = RealmOf(player);
             // The queue holds at most 3 hires.
-            if (r.HireQueue.Count >= 3) return string.Format("the Altar's queue is full ({0})", 3);
-            Pay(r, new[] { 50, 0, 0, 150 });
+            if (r.HireQueue.Count >= HireQueueMax) return string.Format("the Altar's queue is full ({0})", HireQueueMax);
+            Pay(r, new[] { HeroFood, 0, 0, HeroGold });
             AltarAdd(player, r, heroId, named, what);
             return null;
         }

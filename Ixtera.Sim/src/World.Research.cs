@@ -28,7 +28,7 @@ namespace Ixtera.Sim
             SmithSlot s = r.JobSlots[slot];
             if (pick == 0)
             {
-                if (s.Resets > 0 && paid != 1) return $"a reset costs {50} Coins";
+                if (s.Resets > 0 && paid != 1) return $"a reset costs {JobResetCoins} Coins";
                 s.Resets++;
                 s.Offer = DealJobs(player, slot);
                 return null;
@@ -146,7 +146,7 @@ namespace Ixtera.Sim
             // The bonus is a percentage on top of hall and era storage: 2000 with a bonus of 25
             // gives 2500.
             int levels = HallStorage[r.HallLevel] * EraStorage[r.Era];
-            int b = PolicyValue(Realms.IndexOf(r), 1007);
+            int b = PolicyValue(Realms.IndexOf(r), Policies.HiddenProwess);
             return b > 0 ? levels * (100 + b) / 100 : levels;
         }
 
@@ -160,7 +160,7 @@ namespace Ixtera.Sim
             for (int dir = 0; dir < 6; dir++)
             {
                 int n = Map.Neighbor(cell, dir);
-                if (n >= 0 && (Map.Type[n] == 7 || Map.Type[n] == 8)) return true;
+                if (n >= 0 && (Map.Type[n] == Land.Sea || Map.Type[n] == Land.Lake)) return true;
             }
             return false;
         }
@@ -181,7 +181,7 @@ namespace Ixtera.Sim
         // Techs that wait for every other tech of their era.
         private static bool IsGreatTech(TechDef t)
         {
-            return t.Id == 5 || t.Id == 10 || t.Id == 15 || t.Id == 19;
+            return t.Id == Tech.Cathedrals || t.Id == Tech.PrintingPress || t.Id == Tech.Railways || t.Id == Tech.Starship;
         }
 
         // Why an idea cannot be started yet, or null when it can.
@@ -198,8 +198,8 @@ namespace Ixtera.Sim
                 foreach (TechDef other in TechDefs)
                     if (other.Era == d.Era && other.Id != d.Id && !HasTech(player, other.Id))
                         return $"research {other.Name} first";
-            if (r.Amount(5) < d.Knowledge)
-                return $"needs {d.Knowledge - r.Amount(5)} more knowledge";
+            if (r.Amount(Res.Knowledge) < d.Knowledge)
+                return $"needs {d.Knowledge - r.Amount(Res.Knowledge)} more knowledge";
             return null;
         }
 
@@ -210,10 +210,10 @@ namespace Ixtera.Sim
             Realm r = RealmOf(player);
             TechDef d = TechOf(tech);
             // Stock is kept in thousandths, so 30 knowledge removes 30000.
-            r.Stock[5] -= (long)d.Knowledge * 1000;
+            r.Stock[Res.Knowledge] -= (long)d.Knowledge * 1000;
             r.Researching = tech;
             // A policy value of 20 cuts a 100 s research to 80 s.
-            r.ResearchReadyMs = TimeMs + d.Seconds * 1000 * (100 - PolicyValue(player, 1112)) / 100;
+            r.ResearchReadyMs = TimeMs + d.Seconds * 1000 * (100 - PolicyValue(player, Policies.ScholarsPatronage)) / 100;
             return null;
         }
 
@@ -245,7 +245,7 @@ namespace Ixtera.Sim
 
         public bool Recruitable(int player, int kind)
         {
-            if (PawnTable.Get(kind, 0)?.Type == 5) return Researched(player, kind);
+            if (PawnTable.Get(kind, 0)?.Type == PawnType.Machine) return Researched(player, kind);
             Realm r = RealmOf(player);
             return Jobs.IsJob(kind) && r != null && r.Unlocked.Contains(kind) && (Jobs.TechFor(kind) == 0 || HasTech(player, Jobs.TechFor(kind)));
         }
@@ -276,18 +276,18 @@ namespace Ixtera.Sim
             int era = EraOf(player), kindEra = KindEra(kind);
             // Base costs rise with the realm's era: at era 3 the first two values are 25 and 20.
             // Extra resources depend on the troop's own era.
-            int[] cost = Res.Of(new[] { 15 + 5 * (era - 1), 0, 0, 8 + 6 * (era - 1) });
-            if (kindEra >= 2) cost[4] = kindEra == 2 ? 2 : kindEra == 3 ? 3 : 4;
-            if (kindEra >= 4) cost[6] = kindEra == 4 ? 2 : 1;
-            if (kindEra >= 5) cost[7] = 1;
-            if (PawnTable.Get(kind, 1)?.Type == 5)
+            int[] cost = Res.Of(new[] { RecruitFood + 5 * (era - 1), 0, 0, RecruitGold + 6 * (era - 1) });
+            if (kindEra >= 2) cost[Res.Iron] = kindEra == 2 ? 2 : kindEra == 3 ? 3 : 4;
+            if (kindEra >= 4) cost[Res.Oil] = kindEra == 4 ? 2 : 1;
+            if (kindEra >= 5) cost[Res.Crystal] = 1;
+            if (PawnTable.Get(kind, 1)?.Type == PawnType.Machine)
             {
-                cost[1] += 40;
-                cost[2] += 20;
-                cost[4] += kindEra >= 3 ? 10 : 0;
+                cost[Res.Wood] += 40;
+                cost[Res.Stone] += 20;
+                cost[Res.Iron] += kindEra >= 3 ? 10 : 0;
             }
             // The cost array is assumed to hold 16 entries.
-            for (int i = 0; i < 16; i++) cost[i] *= count;
+            for (int i = 0; i < Res.Count; i++) cost[i] *= count;
             return cost;
         }
 
@@ -327,7 +327,7 @@ namespace Ixtera.Sim
             if (r == null) return "no realm";
             if (r.Launched) return "the colony ship has already left";
             int era = r.Era;
-            if (StageOf(r.HallLevel) < 4) return $"become a Capital first (Village Hall level {10})";
+            if (StageOf(r.HallLevel) < 4) return $"become a Capital first (Village Hall level {CastleLevel})";
             if (era < 5 && r.Population < EraPopulationOf[era]) return $"needs {EraPopulationOf[era]} villagers";
             if (era < 5 && Players[player].Tiles < EraPlotsOf[era]) return $"needs {EraPlotsOf[era]} plots";
             if (!GreatWorkStands(player, era)) return $"build the {DefOf(GreatWorkOf[era]).Name} first";
@@ -377,7 +377,7 @@ namespace Ixtera.Sim
         private int StudyQueued(Realm r, int slot)
         {
             int study = slot >= 0 && slot < r.SmithSlots.Count ? r.SmithSlots[slot].Study : 0;
-            foreach (ForgeJob j in r.ForgeJobs) if (j.Slot == slot && j.Kind == 1) study++;
+            foreach (ForgeJob j in r.ForgeJobs) if (j.Slot == slot && j.Kind == ForgeJob.Restudy) study++;
             return study;
         }
 
@@ -388,21 +388,21 @@ namespace Ixtera.Sim
         /// </summary>
         public int ForgeTime(int player, int seconds)
         {
-            return Math.Max(1, seconds * (100 - DrillDiscount(SmithLevel(player))) / 100 * (100 - PolicyValue(player, 1123)) / 100);
+            return Math.Max(1, seconds * (100 - DrillDiscount(SmithLevel(player))) / 100 * (100 - PolicyValue(player, Policies.QuickStudy)) / 100);
         }
 
         private int JobSeconds(int player, Realm r, ForgeJob j)
         {
             switch (j.Kind)
             {
-                case 1:
+                case ForgeJob.Restudy:
                     {
                         Items.Blueprint b = BlueprintIn(player, j.Slot);
                         return ForgeTime(player, b != null ? Items.RestudySeconds(b, Math.Max(0, j.Extra)) : 120 * (Math.Max(0, j.Extra) + 1));
                     }
-                case 2: return ForgeTime(player, ExclusiveForgeSeconds(j.Slot));
-                case 3: return ForgeTime(player, 60);
-                case 4: return 10;
+                case ForgeJob.Exclusive: return ForgeTime(player, ExclusiveForgeSeconds(j.Slot));
+                case ForgeJob.Reroll: return ForgeTime(player, 60);
+                case ForgeJob.Merge: return 10;
                 default:
                     {
                         Items.Blueprint b = BlueprintIn(player, j.Slot);
@@ -444,7 +444,7 @@ namespace Ixtera.Sim
             }
             // Free pieces left under policy 1037 are taken off the count before the cost is
             // multiplied, so 3 pieces with 1 free cost twice the blueprint price.
-            int free = Math.Min(count, FreeLeft(player, 1037));
+            int free = Math.Min(count, FreeLeft(player, Policies.ThoroughlyTempered));
             int[] cost = (int[])b.Cost.Clone();
             for (int i = 0; i < cost.Length; i++) cost[i] *= count - free;
             return Afford(r, cost);
@@ -460,10 +460,10 @@ namespace Ixtera.Sim
             {
                 // Each piece uses up a free use on its own, and its Paid record is what a cancel
                 // gives back.
-                int[] paid = UseFree(player, 1037) ? new int[16] : (int[])b.Cost.Clone();
+                int[] paid = UseFree(player, Policies.ThoroughlyTempered) ? new int[Res.Count] : (int[])b.Cost.Clone();
                 Pay(r, paid);
                 if (gem != 0) r.Gems[gem]--;
-                QueueForge(player, r, new ForgeJob { Kind = 0, Slot = slot, Gem = gem, Paid = paid });
+                QueueForge(player, r, new ForgeJob { Kind = ForgeJob.Piece, Slot = slot, Gem = gem, Paid = paid });
             }
             return null;
         }
@@ -479,12 +479,12 @@ namespace Ixtera.Sim
             if (IsExclusiveSlot(slot))
             {
                 if (slot >= r.SmithSlots.Count || r.SmithSlots[slot].Picked == 0) return "pick that exclusive blueprint first";
-                if (study >= 8) return $"fully studied ({8} / {8})";
+                if (study >= SmithExclusives.MaxStudy) return $"fully studied ({SmithExclusives.MaxStudy} / {SmithExclusives.MaxStudy})";
                 return Afford(r, ExclusiveRestudyCost(study));
             }
             Items.Blueprint b = BlueprintIn(player, slot);
             if (b == null) return "pick a blueprint in that slot first";
-            if (study >= 8) return $"fully studied ({8} / {8})";
+            if (study >= Items.MaxStudy) return $"fully studied ({Items.MaxStudy} / {Items.MaxStudy})";
             return Afford(r, Items.RestudyCost(b, study));
         }
 
@@ -498,7 +498,7 @@ namespace Ixtera.Sim
             int[] cost = b != null ? Items.RestudyCost(b, study) : ExclusiveRestudyCost(study);
             Pay(r, cost);
             // Extra records the study step this restudy was priced at.
-            QueueForge(player, r, new ForgeJob { Kind = 1, Slot = slot, Extra = study, Paid = cost });
+            QueueForge(player, r, new ForgeJob { Kind = ForgeJob.Restudy, Slot = slot, Extra = study, Paid = cost });
             return null;
         }
 
@@ -540,7 +540,7 @@ namespace Ixtera.Sim
             if (!IsExclusiveSlot(slot) || slot >= r.SmithSlots.Count || r.SmithSlots[slot].Picked == 0) return "pick that exclusive blueprint first";
             if (r.SmithSlots[slot].Extra < 0) return $"its extra effect comes at Blacksmith level {8}";
             foreach (ForgeJob j in r.ForgeJobs)
-                if (j.Kind == 3 && j.Slot == slot) return "a reroll is in the queue already";
+                if (j.Kind == ForgeJob.Reroll && j.Slot == slot) return "a reroll is in the queue already";
             return Afford(r, RerollCost);
         }
 
@@ -550,7 +550,7 @@ namespace Ixtera.Sim
             if (why != null) return why;
             Realm r = RealmOf(player);
             Pay(r, RerollCost);
-            QueueForge(player, r, new ForgeJob { Kind = 3, Slot = slot, Paid = (int[])RerollCost.Clone() });
+            QueueForge(player, r, new ForgeJob { Kind = ForgeJob.Reroll, Slot = slot, Paid = (int[])RerollCost.Clone() });
             return null;
         }
 
@@ -572,7 +572,7 @@ namespace Ixtera.Sim
             int other = which == 0 ? s.Merge2 : s.Merge1;
             if (other != 0 && Items.BlueprintOf(other) == b.Id) return "that weapon is merged in already";
             foreach (ForgeJob j in r.ForgeJobs)
-                if (j.Kind == 4 && j.Slot == slot && j.Gem == which) return "that merge is in the queue already";
+                if (j.Kind == ForgeJob.Merge && j.Slot == slot && j.Gem == which) return "that merge is in the queue already";
             return null;
         }
 
@@ -582,7 +582,7 @@ namespace Ixtera.Sim
             if (why != null) return why;
             Realm r = RealmOf(player);
             Items.Blueprint b = BlueprintIn(player, from);
-            QueueForge(player, r, new ForgeJob { Kind = 4, Slot = slot, Gem = which, Extra = Items.PieceId(b.Id, r.SmithSlots[from].Study, 0) });
+            QueueForge(player, r, new ForgeJob { Kind = ForgeJob.Merge, Slot = slot, Gem = which, Extra = Items.PieceId(b.Id, r.SmithSlots[from].Study, 0) });
             return null;
         }
 
@@ -595,13 +595,13 @@ namespace Ixtera.Sim
             List<ForgeJob> drop = new List<ForgeJob> { job };
             // Later restudies of the same slot were priced and numbered from the study this one
             // would have reached, so they cannot stay once it is gone.
-            if (job.Kind == 1)
+            if (job.Kind == ForgeJob.Restudy)
                 for (int i = index + 1; i < r.ForgeJobs.Count; i++)
-                    if (r.ForgeJobs[i].Kind == 1 && r.ForgeJobs[i].Slot == job.Slot) drop.Add(r.ForgeJobs[i]);
+                    if (r.ForgeJobs[i].Kind == ForgeJob.Restudy && r.ForgeJobs[i].Slot == job.Slot) drop.Add(r.ForgeJobs[i]);
             foreach (ForgeJob j in drop)
             {
                 Refund(r, j.Paid);
-                if (j.Kind == 0 && j.Gem != 0) r.Gems[j.Gem]++;
+                if (j.Kind == ForgeJob.Piece && j.Gem != 0) r.Gems[j.Gem]++;
                 r.ForgeJobs.Remove(j);
             }
             if (index == 0 || r.ForgeJobs.Count == 0)
@@ -619,7 +619,7 @@ namespace Ixtera.Sim
                 r.ForgeJobs.RemoveAt(0);
                 switch (j.Kind)
                 {
-                    case 0: { Items.Blueprint b = BlueprintIn(player, j.Slot);
+                    case ForgeJob.Piece: { Items.Blueprint b = BlueprintIn(player, j.Slot);
                             // If the slot no longer holds a blueprint, the piece is refunded
                             // instead of made.
                             if (b == null) { Refund(r, j.Paid); break; }
@@ -629,18 +629,18 @@ namespace Ixtera.Sim
                             r.Armoury.TryGetValue(p, out int h);
                             // A chance for a double piece applies only to pieces without a gem; a
                             // policy value of 30 gives 2 pieces about 30 times in 100.
-                            int pf = j.Gem == 0 ? PolicyValue(player, 1015) : 0;
+                            int pf = j.Gem == 0 ? PolicyValue(player, Policies.Rekindled) : 0;
                             r.Armoury[p] = h + (pf > 0 && Rand(100) < pf ? 2 : 1);
                             break; }
-                    case 1:
+                    case ForgeJob.Restudy:
                         // Study is capped at 8 even if more restudies were queued.
                         if (j.Slot < r.SmithSlots.Count) r.SmithSlots[j.Slot].Study = Math.Min(8, r.SmithSlots[j.Slot].Study + 1);
                         break;
-                    case 2: ForgedExclusive(r, j.Slot); break;
-                    case 3:
+                    case ForgeJob.Exclusive: ForgedExclusive(r, j.Slot); break;
+                    case ForgeJob.Reroll:
                         if (j.Slot < r.SmithSlots.Count) r.SmithSlots[j.Slot].Extra = RollExtra(r.SmithSlots[j.Slot].Extra);
                         break;
-                    case 4:
+                    case ForgeJob.Merge:
                         // For merge jobs, Gem holds which merge (0 first, 1 second) and Extra
                         // holds the piece id taken when the job was queued.
                         if (j.Slot < r.SmithSlots.Count) { SmithSlot s = r.SmithSlots[j.Slot]; if (j.Gem == 0) s.Merge1 = j.Extra; else s.Merge2 = j.Extra; }

@@ -16,7 +16,7 @@ public sealed partial class World
         if (index < r.HireRevived.Count) r.HireRevived.RemoveAt(index);
         if (index < r.HireWhat.Count) r.HireWhat.RemoveAt(index);
         if (what == 2 && h != null) { Refund(r, ReviveCost(h)); r.FallenHeroes.Add(h); }
-        else { r.Stock[0] += 50000; r.Stock[3] += 150000; }
+        else { r.Stock[Res.Food] += HeroFood * 1000; r.Stock[Res.Gold] += HeroGold * 1000; }
         if (index == 0) r.HireReadyMs = r.HireQueue.Count > 0 ? TimeMs + AltarJobSeconds(player, 0) * 1000 : 0;
         return null;
     }
@@ -129,7 +129,7 @@ public sealed partial class World
         return n;
     }
 
-    bool CantRecruit(int player, Realm r) => r.Amount(Res.Food) < RecruitCost(player, StartKind(Players[player].Hero), 1)[0];
+    bool CantRecruit(int player, Realm r) => r.Amount(Res.Food) < RecruitCost(player, StartKind(Players[player].Hero), 1)[Res.Food];
 
     /// <summary>The muster, when a player has no troops and can't pay for
     /// one: every five minutes one starting troop appears, until the
@@ -142,22 +142,22 @@ public sealed partial class World
         bool need = p.RescueAtMs != 0 ? have < party.Length && CantRecruit(pi, r)
                                       : have == 0 && CantRecruit(pi, r);
         if (!need) { p.RescueAtMs = 0; return; }
-        if (p.RescueAtMs == 0) { p.RescueAtMs = TimeMs + 300000; Reports.Add(new BattleReport
+        if (p.RescueAtMs == 0) { p.RescueAtMs = TimeMs + RescueMs; Reports.Add(new BattleReport
             { Cell = p.Capital, WinnerPlayer = -1, Players = new[] { pi }, Text = p.Name + " has no troops and too little food: the capital musters the starting troop, a soldier every 5 minutes" }); return; }
         if (TimeMs < p.RescueAtMs) return;
         WorldArmy g = null;
-        foreach (var a in Armies) if (a.Owner == pi && a.Cell == p.Capital && !a.Marching && a.BattleId == 0 && a.Troops.Count < 12) { g = a; break; }
+        foreach (var a in Armies) if (a.Owner == pi && a.Cell == p.Capital && !a.Marching && a.BattleId == 0 && a.Troops.Count < MaxUnits) { g = a; break; }
         if (g == null) { int n = 0; foreach (var a in Armies) if (a.Owner == pi) n++;
-                         if (n >= MaxArmiesOf(pi)) { p.RescueAtMs = TimeMs + 300000; return; }
+                         if (n >= MaxArmiesOf(pi)) { p.RescueAtMs = TimeMs + RescueMs; return; }
                          g = NewArmy(p, 0, null); }
         var def = PawnTable.Get(party[Math.Min(have, party.Length - 1)], 0);
         if (def != null) AddUnits(g, new List<PawnDef> { def });
-        p.RescueAtMs = have + 1 < party.Length ? TimeMs + 300000 : 0;
+        p.RescueAtMs = have + 1 < party.Length ? TimeMs + RescueMs : 0;
     }
     static List<(int, int, int)> oldDrills => oldDrillsT ?? (oldDrillsT = new());
     static Dictionary<WorldArmy, int> oldMarks => oldMarksT ?? (oldMarksT = new());
 
-    internal static int CurrentSaveVersion => 32;
+    internal static int CurrentSaveVersion => SaveVersion;
 
     public byte[] Save()
     {

@@ -27,7 +27,7 @@ namespace Ixtera.Sim
       if (realm == null) return 0;
       // Hall level is clamped to 1..20 before indexing TroopsByHall, so the table needs entries up
       // to index 20.
-      return TroopsByHall[Math.Max(1, Math.Min(20, realm.HallLevel))] * 6;
+      return TroopsByHall[Math.Max(1, Math.Min(HallTop, realm.HallLevel))] * 6;
     }
 
     public int HorsesHeld(int player)
@@ -159,7 +159,7 @@ namespace Ixtera.Sim
       if (unit < 0 || unit >= army.Troops.Count) return 0;
       // Troop level is clamped to 0..10 for the table lookup; stored xp never reads below the
       // floor for the current level.
-      int floor = Jobs.XpTo[Math.Max(0, Math.Min(10, army.Troops[unit].Level))];
+      int floor = Jobs.XpTo[Math.Max(0, Math.Min(Jobs.MaxLevel, army.Troops[unit].Level))];
       if (army.Xp == null || unit >= army.Xp.Count) return floor;
       return Math.Max(floor, army.Xp[unit]);
     }
@@ -176,7 +176,7 @@ namespace Ixtera.Sim
       // New entries start at the level floor of the troop at that index, so padding never lowers a
       // unit's effective xp.
       while (army.Xp.Count < army.Troops.Count)
-        army.Xp.Add(Jobs.XpTo[Math.Max(0, Math.Min(10, army.Troops[army.Xp.Count].Level))]);
+        army.Xp.Add(Jobs.XpTo[Math.Max(0, Math.Min(Jobs.MaxLevel, army.Troops[army.Xp.Count].Level))]);
     }
 
     internal static void FitXp(WorldArmy army)
@@ -223,7 +223,7 @@ namespace Ixtera.Sim
       int xp = XpOf(army, unit);
       int cap = MaxUnitLevel(army.Owner);
       // Units off the new scale and type 8 never change level here.
-      if (!Jobs.NewScale(u.Id) || u.Type == 8) return;
+      if (!Jobs.NewScale(u.Id) || u.Type == PawnType.Hero) return;
       if (u.Level == 0 && Jobs.IsBasic(u.Id))
       {
         // A level 0 basic waits at level 0 until it has both a fitting job and the xp for level 1.
@@ -246,7 +246,7 @@ namespace Ixtera.Sim
       PawnDef u = army.Troops[unit];
       // A level 0 basic without a fitting job can only fill to the level 1 threshold.
       if (u.Level == 0 && Jobs.IsBasic(u.Id) && !TakesJob(u, job)) return Jobs.XpTo[1];
-      return Jobs.XpTo[Math.Min(10, MaxUnitLevel(army.Owner))];
+      return Jobs.XpTo[Math.Min(Jobs.MaxLevel, MaxUnitLevel(army.Owner))];
     }
 
     private int BattleLimit(WorldArmy army, int unit)
@@ -255,7 +255,7 @@ namespace Ixtera.Sim
       if (u.Level == 0 && Jobs.IsBasic(u.Id)) return Jobs.XpTo[1];
       // Battle lets xp run one level past the cap, clamped to table index 10; only drilling stops
       // at the cap itself.
-      return Jobs.XpTo[Math.Min(10, MaxUnitLevel(army.Owner) + 1)];
+      return Jobs.XpTo[Math.Min(Jobs.MaxLevel, MaxUnitLevel(army.Owner) + 1)];
     }
 
     private int GainXp(WorldArmy army, int unit, int amount, int limit, int job = 0)
@@ -284,9 +284,9 @@ namespace Ixtera.Sim
     {
       PawnDef u = army.Troops[unit];
       // The xp is read before the troop is replaced, so it survives the conversion.
-      if (!Jobs.NewScale(u.Id) || u.Type == 8) return;
+      if (!Jobs.NewScale(u.Id) || u.Type == PawnType.Hero) return;
       int xp = XpOf(army, unit);
-      if (u.Type == 5) return;
+      if (u.Type == PawnType.Machine) return;
       // Units outside the job lines become their type's level 0 basic, keeping their xp.
       if (!Jobs.InLines(u.Id))
       {
@@ -318,10 +318,10 @@ namespace Ixtera.Sim
     public static int BasicOfType(int type) =>
       type switch
       {
-        4 => 3401,
-        3 => 3301,
-        2 => 3201,
-        1 => 3101,
+        PawnType.Sowar => 3401,
+        PawnType.Archer => 3301,
+        PawnType.Peltast => 3201,
+        PawnType.Pikeman => 3101,
         _ => 0,
       };
 
@@ -334,7 +334,7 @@ namespace Ixtera.Sim
         Normalize(army, i);
         // Gains are indexed by troop; missing or non-positive entries and type 8 troops get
         // nothing.
-        if (i < gains.Count && gains[i] > 0 && army.Troops[i].Type != 8)
+        if (i < gains.Count && gains[i] > 0 && army.Troops[i].Type != PawnType.Hero)
           GainXp(army, i, gains[i], BattleLimit(army, i), 0);
       }
       FitXp(army);
@@ -344,7 +344,7 @@ namespace Ixtera.Sim
     {
       if (army.Owner < 0 || army.Owner >= Players.Count || Players[army.Owner].Bot) return;
       for (int i = 0; i < army.Troops.Count; i++)
-        GainXp(army, i, 1, BattleLimit(army, i), 0);
+        GainXp(army, i, Jobs.WaitedXp, BattleLimit(army, i), 0);
     }
 
     public int DrillLevel(int player)
@@ -467,7 +467,7 @@ namespace Ixtera.Sim
       string? why = null;
       for (int i = from; i <= to; i++)
       {
-        if (army.Troops[i].Type == 5)
+        if (army.Troops[i].Type == PawnType.Machine)
         {
           why = "machines don't read";
           continue;
@@ -480,16 +480,16 @@ namespace Ixtera.Sim
           continue;
         }
         // Each book gives 20 xp: 45 missing xp needs ceil(45/20) = 3 books, capped by count.
-        int books = Math.Min(count, (missing + 20 - 1) / 20);
+        int books = Math.Min(count, (missing + Jobs.BookXp - 1) / Jobs.BookXp);
         // Stock is kept in thousandths, so one book costs 1000.
-        if (realm.Amount(13) < books)
+        if (realm.Amount(Res.Books) < books)
         {
           why = books == 1 ? "needs a Book (made at a School)" : string.Format("needs {0} Books", books);
           // Stops at the first unit that can't be paid for; earlier units keep what they read.
           break;
         }
-        realm.Stock[13] -= books * 1000L;
-        GainXp(army, i, books * 20, DrillLimit(army, i, job), job);
+        realm.Stock[Res.Books] -= books * 1000L;
+        GainXp(army, i, books * Jobs.BookXp, DrillLimit(army, i, job), job);
         read += books;
       }
       // Succeeds if any book was read, even when later units were skipped.
@@ -518,7 +518,7 @@ namespace Ixtera.Sim
       if (!AtHome(army)) return free ? "units are raised at home" : "units read their scrolls at home";
       if (unit < 0 || unit >= army.Troops.Count) return "no such unit";
       PawnDef u = army.Troops[unit];
-      if (u.Type == 5) return "machines don't read";
+      if (u.Type == PawnType.Machine) return "machines don't read";
       if (!Jobs.NewScale(u.Id)) return "it can't be raised";
       int cap = MaxUnitLevel(player);
       bool basic = u.Level == 0 && Jobs.IsBasic(u.Id);
@@ -533,10 +533,10 @@ namespace Ixtera.Sim
       {
         return string.Format("level {0} is the most: raise the Drill Ground", cap);
       }
-      if (!free && realm.Amount(14) < 1) return "needs an EXP Scroll (made at a War Academy)";
+      if (!free && realm.Amount(Res.Scrolls) < 1) return "needs an EXP Scroll (made at a War Academy)";
       // Spending happens only after every check has passed.
       if (free) policies!.FreeLevels--;
-      else realm.Stock[14] -= 1000L;
+      else realm.Stock[Res.Scrolls] -= 1000L;
       int level = basic ? 1 : u.Level + 1;
       // Xp is raised to the new level's floor but never lowered.
       int xp = Math.Max(XpOf(army, unit), Jobs.XpTo[level]);
@@ -621,8 +621,8 @@ namespace Ixtera.Sim
           // Refund scales with level: level 4 gives refund 3, adding 40 to stock 0 and 20 to stock
           // 3 in whole units.
           int refund = found.Troops[unit].Level / 2 + 1;
-          realm.Stock[0] += (10 + 10 * refund) * 1000L;
-          realm.Stock[3] += (5 + 5 * refund) * 1000L;
+          realm.Stock[Res.Food] += (10 + 10 * refund) * 1000L;
+          realm.Stock[Res.Gold] += (5 + 5 * refund) * 1000L;
         }
       }
       foreach (WorldArmy army in Armies)
@@ -655,7 +655,7 @@ namespace Ixtera.Sim
           PawnDef? def = PawnTable.Get(kind, 0);
           // Queued non-basic units are swapped for their type's basic; machines and unmapped types
           // keep their kind.
-          realm.Training.Enqueue(def != null && def.Type != 5 && !Jobs.IsBasic(kind) && BasicOfType(def.Type) != 0
+          realm.Training.Enqueue(def != null && def.Type != PawnType.Machine && !Jobs.IsBasic(kind) && BasicOfType(def.Type) != 0
             ? BasicOfType(def.Type)
             : kind);
         }
@@ -688,7 +688,7 @@ namespace Ixtera.Sim
 
     public static bool TenLevels(int type)
     {
-      if (type == 2 || type == 8) return true;
+      if (type == House || type == Shrine) return true;
       return PathBase(type) != 0;
     }
 
@@ -696,9 +696,9 @@ namespace Ixtera.Sim
     {
       switch (type)
       {
-        case 3: case 30: case LivestockFarm: return 3;
-        case 4: case 40: return 4;
-        case 5: case IronQuarry: case SteelWorks: return 5;
+        case Farm: case Barn: case LivestockFarm: return Farm;
+        case LumberCamp: case SawMill: return LumberCamp;
+        case Quarry: case IronQuarry: case SteelWorks: return Quarry;
         default: return 0;
       }
     }
@@ -707,9 +707,9 @@ namespace Ixtera.Sim
     {
       switch (baseType)
       {
-        case 5: return new[] { 5, IronQuarry, SteelWorks };
-        case 4: return new[] { 4, 40 };
-        case 3: return new[] { 3, LivestockFarm, 30 };
+        case Quarry: return new[] { Quarry, IronQuarry, SteelWorks };
+        case LumberCamp: return new[] { LumberCamp, SawMill };
+        case Farm: return new[] { Farm, LivestockFarm, Barn };
         default: return new int[0];
       }
     }
@@ -740,20 +740,20 @@ namespace Ixtera.Sim
       int l = level;
       switch (d.Id)
       {
-        case 2: return Res.Of(new[] { 0, 40 * l, 20 * l });
+        case House: return Res.Of(new[] { 0, 40 * l, 20 * l });
         // Part of the level 2 cost is zero, as 10*max(0, l-2) only starts above level 2.
-        case 3: return Res.Of(new[] { 0, 30 * l, 10 * Math.Max(0, l - 2) });
-        case 30: case LivestockFarm: return Res.Of(new[] { 20 * l, 30 * l });
-        case 4: case 40: return Res.Of(new[] { 0, 20 * l, 10 * l });
-        case 5: case IronQuarry: case SteelWorks: return Res.Of(new[] { 0, 30 * l, 10 * l });
-        case 8: return Res.Of(new[] { 0, 40 * l, 80 * l, 20 * l });
+        case Farm: return Res.Of(new[] { 0, 30 * l, 10 * Math.Max(0, l - 2) });
+        case Barn: case LivestockFarm: return Res.Of(new[] { 20 * l, 30 * l });
+        case LumberCamp: case SawMill: return Res.Of(new[] { 0, 20 * l, 10 * l });
+        case Quarry: case IronQuarry: case SteelWorks: return Res.Of(new[] { 0, 30 * l, 10 * l });
+        case Shrine: return Res.Of(new[] { 0, 40 * l, 80 * l, 20 * l });
         default: return Res.Of(d.Cost);
       }
     }
 
     private static int TenSeconds(int type, int level)
     {
-      return (type == 8 ? 40 : 15) * level;
+      return (type == Shrine ? 40 : 15) * level;
     }
 
     private static string? TenCapWhy(Realm r, Building b)
@@ -808,28 +808,28 @@ namespace Ixtera.Sim
     public static int HouseCap(int hall)
     {
       // Hall clamped to 1..20 gives 5 at hall 1 up to 50 at hall 20.
-      return 5 + Round((Math.Max(1, Math.Min(20, hall)) - 1) * 45, 19);
+      return 5 + Round((Math.Max(1, Math.Min(HallTop, hall)) - 1) * 45, 19);
     }
 
     public static int FieldCap(int hall)
     {
       // 3 at hall 1 up to 15 at hall 20.
-      return 3 + Round((Math.Max(1, Math.Min(20, hall)) - 1) * 12, 19);
+      return 3 + Round((Math.Max(1, Math.Min(HallTop, hall)) - 1) * 12, 19);
     }
 
     public static int Royals(int hall)
     {
-      return 4 + Round((Math.Max(1, Math.Min(20, hall)) - 1) * 16, 19);
+      return 4 + Round((Math.Max(1, Math.Min(HallTop, hall)) - 1) * 16, 19);
     }
 
     public static int LimitGroup(int type)
     {
-      return type == 2 ? 2 : PathBase(type);
+      return type == House ? House : PathBase(type);
     }
 
     public static int LimitOf(int group, int hall)
     {
-      if (group == 2) return HouseCap(hall);
+      if (group == House) return HouseCap(hall);
       // Group 0 has no limit.
       if (group == 0) return int.MaxValue;
       return FieldCap(hall);
@@ -859,9 +859,9 @@ namespace Ixtera.Sim
       if (GroupCount(player, group) < limit) return null;
       string what = group switch
       {
-        4 => "lumber camps (Saw Mills too)",
-        3 => "farms (Livestock Farms and Barns too)",
-        2 => "houses",
+        LumberCamp => "lumber camps (Saw Mills too)",
+        Farm => "farms (Livestock Farms and Barns too)",
+        House => "houses",
         _ => "quarries (Iron Quarries and Steel Works too)",
       };
       return string.Format("your Capital allows {0} {1}: a higher Capital allows more", limit, what);

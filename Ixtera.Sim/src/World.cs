@@ -858,7 +858,7 @@ namespace Ixtera.Sim
                 Population = 4, Happiness = 60, TaxRate = 10, HallLevel = 1,
             };
             // Every realm begins with a stock of the first four resources.
-            realm.Stock[0] = 150000; realm.Stock[1] = 120000; realm.Stock[2] = 60000; realm.Stock[3] = 50000;
+            realm.Stock[Res.Food] = 150000; realm.Stock[Res.Wood] = 120000; realm.Stock[Res.Stone] = 60000; realm.Stock[Res.Gold] = 50000;
             Realms[p.Id] = realm;
             SetBuilding(p.Capital, new Building { Type = Hall, Level = 1, ReadyMs = TimeMs });
         }
@@ -918,8 +918,8 @@ namespace Ixtera.Sim
             if (TenLevels(d.Id)) return TenCost(d, level);
             // The bill always has 16 slots, whatever the length of the base cost, so index 12 can
             // be set below.
-            var cost = new int[16];
-            for (int i = 0; i < 16 && i < d.Cost.Length; i++)
+            var cost = new int[Res.Count];
+            for (int i = 0; i < Res.Count && i < d.Cost.Length; i++)
                 cost[i] = TwentyLevels(d.Id) ? d.Cost[i] * level : d.Cost[i] * LevelCost[level] / 1000;
             // Buildings of the late eras that cost no gold get some, from their first two resources.
             if (d.Era >= 4 && !d.Great && cost[12] == 0) cost[12] = Math.Max(5, (cost[1] + cost[2]) / 25);
@@ -936,7 +936,7 @@ namespace Ixtera.Sim
         private string Afford(Realm r, int[] cost)
         {
             // Reports only the first resource that falls short, in index order.
-            for (int i = 0; i < 16 && i < cost.Length; i++)
+            for (int i = 0; i < Res.Count && i < cost.Length; i++)
                 if (r.Amount(i) < cost[i])
                     return string.Format("needs {0} more {1}", cost[i] - r.Amount(i), Res.Names[i].ToLowerInvariant());
             return null;
@@ -948,7 +948,7 @@ namespace Ixtera.Sim
         /// </summary>
         private void Pay(Realm r, int[] cost)
         {
-            for (int i = 0; i < 16 && i < cost.Length; i++)
+            for (int i = 0; i < Res.Count && i < cost.Length; i++)
                 r.Stock[i] -= (long)cost[i] * 1000;
         }
 
@@ -1275,7 +1275,7 @@ namespace Ixtera.Sim
                     break;
                 case Barn:
                     // The food paid for the breeding orders is paid back.
-                    r.Stock[0] += (long)HorseFood * r.BreedOrders * 1000;
+                    r.Stock[Res.Food] += (long)HorseFood * r.BreedOrders * 1000;
                     r.BreedOrders = 0; r.BreedReadyMs = 0;
                     break;
                 case Altar:
