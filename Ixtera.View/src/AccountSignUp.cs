@@ -35,7 +35,7 @@ namespace Ixtera.View
             InputField email = Gui.Field(card, "Email", null, 120, false);
             email.contentType = InputField.ContentType.EmailAddress;
             InputField pass  = Gui.Field(card, "Password (8 or more)", null, 200, true);
-            InputField pass2 = Gui.Field(card, "The same password again", null, 200, true);
+            InputField passAgain = Gui.Field(card, "The same password again", null, 200, true);
             var msg = Gui.Text(card, "", 24, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Center, false, false);
             Ui.Size(msg, -1, 70);
             RectTransform row = Ui.Rect(card, "Row");
@@ -46,7 +46,7 @@ namespace Ixtera.View
             go = Gui.Button(row, "Sign up", ButtonStyle.Go, () =>
             {
                 // Mismatch is checked before length, and neither failure sends anything.
-                if (pass.text != pass2.text) { Say(msg, false, "The two passwords are not the same."); return; }
+                if (pass.text != passAgain.text) { Say(msg, false, "The two passwords are not the same."); return; }
                 if (pass.text.Length < 8) { Say(msg, false, "The password needs at least 8 characters."); return; }
                 Say(msg, true, "Sending...");
                 // Stays disabled until the answer arrives, so repeated clicks can't post twice.
@@ -60,7 +60,7 @@ namespace Ixtera.View
                     Say(msg, ok, text);
                     // Passwords are cleared only on success, so a rejected attempt can be
                     // corrected and retried.
-                    if (ok) { pass.text = ""; pass2.text = ""; }
+                    if (ok) { pass.text = ""; passAgain.text = ""; }
                 });
             }, 96f, 240);
             go.Why = "sending";

@@ -116,7 +116,7 @@ namespace Ixtera.View
         // sprite, else the battler of her job
         static void HeroPic(Transform parent, int portrait, int heroId, float x, float y, float s, bool dim = false)
         {
-            Graphic early = null;
+            Graphic pic = null;
             if (portrait == 0)
             {
                 // A class hero's bust is found by her position in Heroes.All, not by her id.
@@ -127,7 +127,7 @@ namespace Ixtera.View
                     img.sprite = art;
                     img.preserveAspect = true;
                     img.enabled = true;
-                    early = img;
+                    pic = img;
                 }
             }
             if (portrait != 0)
@@ -145,17 +145,17 @@ namespace Ixtera.View
                         img.enabled = true;
                     }
                 }
-                if (img.enabled) early = img;
+                if (img.enabled) pic = img;
                 else
                 {
                     // The empty image is removed before the unit art is drawn in its place.
                     UnityEngine.Object.Destroy(img.gameObject);
                     var kit = HeroSkills.KitOf(portrait);
-                    early = Pk.Unit(parent, kit.HasValue ? PawnTable.Get(kit.Value.Job, 1) : null, x, y, s, s);
+                    pic = Pk.Unit(parent, kit.HasValue ? PawnTable.Get(kit.Value.Job, 1) : null, x, y, s, s);
                 }
             }
-            else if (early == null) early = Pk.Unit(parent, Heroes.Get(heroId), x, y, s, s);
-            if (dim && early != null) early.color = new Color(0.62f, 0.62f, 0.62f, 0.6f);
+            else if (pic == null) pic = Pk.Unit(parent, Heroes.Get(heroId), x, y, s, s);
+            if (dim && pic != null) pic.color = new Color(0.62f, 0.62f, 0.62f, 0.6f);
         }
 
         // who this hero is: a named hero is her own name from the catalogue, a class hero is Heroes.All's
@@ -289,8 +289,8 @@ namespace Ixtera.View
                     else if (info.Have) p.Toast(info.Name + " is yours already", true);
                     else p.Set("pick", cur ? 0 : info.Id);
                 });
-                var cur2 = e.Named && HeroSkills.KitOf(e.Id) is HeroSkills.Kit k ? "  ·  " + HeroKit.GetSkill(k.Active)?.Name + ": " + HeroSkills.Text(k.Active) : "";
-                Pk.Tip(frame, $"{e.Name}  ·  {(e.Named ? JobName(e.Job) : "class hero")} ({ClassName[e.Cls]} line){cur2}"
+                var skillLine = e.Named && HeroSkills.KitOf(e.Id) is HeroSkills.Kit k ? "  ·  " + HeroKit.GetSkill(k.Active)?.Name + ": " + HeroSkills.Text(k.Active) : "";
+                Pk.Tip(frame, $"{e.Name}  ·  {(e.Named ? JobName(e.Job) : "class hero")} ({ClassName[e.Cls]} line){skillLine}"
                     + (!e.Owned ? "  ·  not yours: repair it in the Lobby" : !e.JobOpen ? $"  ·  locked: unlock {JobName(e.Job)} at the Barracks" : e.Have ? "  ·  yours already" : ""));
             }
 

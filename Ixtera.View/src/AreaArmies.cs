@@ -344,8 +344,8 @@ namespace Ixtera.View
                 pickUnit = -1;
             }
 
-            float boxW = H - 200f;               // the height of the list and of the detail beside it
-            RectTransform clip = Gui.TopLeft(Ui.Rect(body, "List"), 50, CardH, ListW, boxW);
+            float boxH = H - 200f;               // the height of the list and of the detail beside it
+            RectTransform clip = Gui.TopLeft(Ui.Rect(body, "List"), 50, 150f, ListW, boxH);
             clip.gameObject.AddComponent<RectMask2D>();
             clip.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0f);
             RectTransform content = Ui.Rect(clip, "Rows");
@@ -382,7 +382,7 @@ namespace Ixtera.View
 
             // The detail of the troop tapped, by its own side's rule.
             const float detailW = W - 1180 - 50;
-            UnitDetail(Gui.TopLeft(Gui.Block(body, GuiPro.Cream, "Unit").rectTransform, 1180, CardH, detailW, boxW), detailW, boxW);
+            UnitDetail(Gui.TopLeft(Gui.Block(body, GuiPro.Cream, "Unit").rectTransform, 1180, 150f, detailW, boxH), detailW, boxH);
         }
 
         /// <summary>
@@ -403,11 +403,11 @@ namespace Ixtera.View
             Gui.TopLeft(Gui.Text(panel, row.Title, 24, row.Colour).rectTransform, 16, 10, 740, 34);
             if (row.Army != null && CanChange(row.Army))
             {
-                WorldArmy by = row.Army;
+                WorldArmy army = row.Army;
                 Gui.TopLeft(Gui.Button(panel, "Saddle all", ButtonStyle.Secondary,
-                    () => Do(new Command { Kind = CommandKind.Saddle, A = by.Id, B = -1, C = 1 }, "horses on"), 44, 160).transform, 760, 6, 160, 44);
+                    () => Do(new Command { Kind = CommandKind.Saddle, A = army.Id, B = -1, C = 1 }, "horses on"), 44, 160).transform, 760, 6, 160, 44);
                 Gui.TopLeft(Gui.Button(panel, "Unsaddle", ButtonStyle.Secondary,
-                    () => Do(new Command { Kind = CommandKind.Saddle, A = by.Id, B = -1, C = 0 }, "horses off"), 44, 160).transform, 928, 6, 160, 44);
+                    () => Do(new Command { Kind = CommandKind.Saddle, A = army.Id, B = -1, C = 0 }, "horses off"), 44, 160).transform, 928, 6, 160, 44);
             }
             int captain = row.Army != null ? World.CaptainOf(row.Army) : -1;
             // At most 12 cards per row, matching the line count above.
@@ -492,12 +492,12 @@ namespace Ixtera.View
             int life = army != null ? World.HealthOf(army, i) : 1000;
             RectTransform hp = Gui.Block(card, new Color(0f, 0f, 0f, 0.45f), "Hp").rectTransform;
             Ui.At(hp, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 6), new Vector2(cardW - 24, 9));
-            RectTransform at = Gui.Block(hp, life > 600 ? UiTheme.Good : life > 300 ? UiTheme.Warn : UiTheme.Bad, "Bar").rectTransform;
-            at.anchorMin = new Vector2(0, 0);
+            RectTransform bar = Gui.Block(hp, life > 600 ? UiTheme.Good : life > 300 ? UiTheme.Warn : UiTheme.Bad, "Bar").rectTransform;
+            bar.anchorMin = new Vector2(0, 0);
             // Life runs 0 to 1000 and becomes the bar's right anchor. 450 gives a bar 45% wide,
             // drawn in the warning colour (over 300, not over 600).
-            at.anchorMax = new Vector2(life / 1000f, 1);
-            at.offsetMin = at.offsetMax = Vector2.zero;
+            bar.anchorMax = new Vector2(life / 1000f, 1);
+            bar.offsetMin = bar.offsetMax = Vector2.zero;
             return card;
         }
 

@@ -88,7 +88,7 @@ namespace Ixtera.View
             var level = Mathf.Max(1, w.BarnLevel(me) > 0 ? w.BarnLevel(me) : w.Buildings[cell].Level);
             var room = w.StableRoom(me);
             // Breed time in milliseconds, the unit of w.TimeMs and BreedReadyMs.
-            var seconds = World.BreedSecondsAt(level) * 1000;
+            var breedMs = World.BreedSecondsAt(level) * 1000;
             BuildingPopups.Header(p, cell, "a horse every " + Pk.B(Pk.C("#341B19", World.BreedSecondsAt(level) + " s")) + "  ·  stables " + Pk.B(Pk.C("#341B19", room.ToString())) + "  ·  " + 20 + " food a horse",
                 new[] { 0 }, "Horses in its queue are called off and paid back; Lv.1 has fewer stables.", "Horses already on your units stay.");
             BuildingPopups.UpgradeStrip(p, cell, Gain, 130f, 92f);
@@ -119,28 +119,28 @@ namespace Ixtera.View
             var total = w.HorsesHeld(me);
             // Whatever is neither stabled nor queued is counted as under riders; clamped at 0 so a
             // count that lags a tick never shows a negative.
-            var deaths = System.Math.Max(0, total - stabled - queued);
+            var ridden = System.Math.Max(0, total - stabled - queued);
             // Hall level is clamped to 1..20 before indexing TroopsByHall.
             var troopCap = World.TroopsByHall[Mathf.Clamp(r.HallLevel, 1, 20)];
             var limitText = Pk.Text(box, "Horse limit " + Pk.B(Pk.C(total >= limit ? "#C83A3A" : "#341B19", total + " / " + limit)) + " " + Pk.C("#8B5C45", "·  Capital Lv." + r.HallLevel + ": " + troopCap + " troops × 12 ÷ 2"), 760f, 276f, 420f, 40f, 20f, null, TextAlignmentOptions.Left);
             // Text does not take the pointer unless this is set, and the tooltip needs it.
             limitText.raycastTarget = true;
             Pk.Tip(limitText.rectTransform,
-                "Every horse alive counts: " + stabled + " in the stables, " + deaths + " under riders (here or away), " + queued + " being bred. A horse that dies frees its place.");
+                "Every horse alive counts: " + stabled + " in the stables, " + ridden + " under riders (here or away), " + queued + " being bred. A horse that dies frees its place.");
 
             // The taps that fill the queue, and the reason a tap will do nothing, so a full queue, full
             // stables, the limit or too little food SAYS so.
-            var room2 = System.Math.Min(room - stabled - queued, limit - total);
+            var free = System.Math.Min(room - stabled - queued, limit - total);
             // The checks run in this order, so the first reason that applies is the one the player
             // sees: queue cap, then space or limit, then food.
             var why = queued >= 10 ? "The queue is full (" + 10 + ")"
-                : room2 <= 0 ? limit - total <= 0 ? "The horse limit is reached (" + limit + ": half of " + troopCap + " troops × 12)  ·  raise the Capital for more troops"
+                : free <= 0 ? limit - total <= 0 ? "The horse limit is reached (" + limit + ": half of " + troopCap + " troops × 12)  ·  raise the Capital for more troops"
                     : "The stables are full: saddle some units or raise the Barn"
                 : r.Amount(0) < 20 ? "Not enough food" : null;
             // Up to five at once, but never past what is free.
-            var five = Mathf.Max(1, Mathf.Min(5, Mathf.Min(10 - queued, Mathf.Max(1, room2))));
-            var breed = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Blue", "Breed ×" + five, 1090f, 238f, 170f, 52f, () => p.Do(new Command { Kind = CommandKind.Breed, A = five },
-                five + " horses ordered  ·  paid " + five * 20 + " food  ·  the quality shows when born"), why != null, why, null, 24f);
+            var batch = Mathf.Max(1, Mathf.Min(5, Mathf.Min(10 - queued, Mathf.Max(1, free))));
+            var breed = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Blue", "Breed ×" + batch, 1090f, 238f, 170f, 52f, () => p.Do(new Command { Kind = CommandKind.Breed, A = batch },
+                batch + " horses ordered  ·  paid " + batch * 20 + " food  ·  the quality shows when born"), why != null, why, null, 24f);
 
             var go = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Breed a horse", 1270f, 228f, 250f, 72f, () => p.Do(new Command { Kind = CommandKind.Breed, A = 1 },
                 "1 horse ordered  ·  paid " + 20 + " food  ·  the quality shows when born"), why != null, why, null, 28f);
@@ -148,8 +148,8 @@ namespace Ixtera.View
             if (why != null) { Pk.Tip(breed.transform as RectTransform, why); Pk.Tip(go.transform as RectTransform, why); }
             else
             {
-                Pk.Tip(go.transform as RectTransform, "1 horse: " + 20 + " food, " + Pk.Clock(seconds) + "  ·  quality rolled when born");
-                Pk.Tip(breed.transform as RectTransform, five + " horses: " + five * 20 + " food");
+                Pk.Tip(go.transform as RectTransform, "1 horse: " + 20 + " food, " + Pk.Clock(breedMs) + "  ·  quality rolled when born");
+                Pk.Tip(breed.transform as RectTransform, batch + " horses: " + batch * 20 + " food");
             }
 
             // The stable: room for every horse. Quality draws its real frames here.
@@ -198,9 +198,9 @@ namespace Ixtera.View
             // wraps from the first troop to the last.
             Pk.Button(box, "ArrowButton_01_Prev", "", 160f, 434f, 64f, 64f, () => { if (troops.Count > 0) p.Set("troop", troops[(at - 1 + troops.Count) % troops.Count].Id); }, false, null, "Previous troop");
             var name = Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", 232f, 434f, 610f, 64f);
-            var aws = new System.Collections.Generic.List<string>();
-            foreach (var a in away) aws.Add(BuildingPopups.TroopName(a) + " (" + (a.Marching ? "marching" : a.BattleId != 0 ? "in a battle" : "away") + ")");
-            Pk.Tip(name, "Troops at home only" + (aws.Count > 0 ? "  ·  not here: " + string.Join(", ", aws) : ""));
+            var awayNames = new System.Collections.Generic.List<string>();
+            foreach (var a in away) awayNames.Add(BuildingPopups.TroopName(a) + " (" + (a.Marching ? "marching" : a.BattleId != 0 ? "in a battle" : "away") + ")");
+            Pk.Tip(name, "Troops at home only" + (awayNames.Count > 0 ? "  ·  not here: " + string.Join(", ", awayNames) : ""));
             Pk.Text(box, army == null ? Pk.C("#8B5C45", "No troop at home") : BuildingPopups.TroopName(army) + "  ·  " + Pk.C("#8B5C45", "in the capital") + "  ·  " + (at + 1) + "/" + troops.Count,
                 250f, 434f, 580f, 64f, 27f, Pk.Ink, TextAlignmentOptions.Center);
             Pk.Button(box, "ArrowButton_01_Next", "", 850f, 434f, 64f, 64f, () => { if (troops.Count > 0) p.Set("troop", troops[(at + 1) % troops.Count].Id); }, false, null, "Next troop");
@@ -241,22 +241,22 @@ namespace Ixtera.View
                 needWord ?? "Put a " + QWord[ride] + " horse on every unit without one");
 
             // The units: mounted ones marked, and a tap on any unit toggles its horse.
-            var us = 100f; var gap = (1480f - 12f * us) / 11f;
+            var unitSize = 100f; var gap = (1480f - 12f * unitSize) / 11f;
             for (var k = 0; k < 12; k++)
             {
-                var x = 40f + k * (us + gap); var y = 584f;
+                var x = 40f + k * (unitSize + gap); var y = 584f;
                 // Unused unit slots out of 12 are drawn faded, so the row keeps a fixed width.
-                if (army == null || k >= n) { Pk.Piece(box, "ItemFrame_01_Normal_Gray", x, y, us, us).gameObject.AddComponent<CanvasGroup>().alpha = 0.3f; continue; }
+                if (army == null || k >= n) { Pk.Piece(box, "ItemFrame_01_Normal_Gray", x, y, unitSize, unitSize).gameObject.AddComponent<CanvasGroup>().alpha = 0.3f; continue; }
                 // The unit index is copied for the same reason.
                 var t = army.Troops[k]; var unit = k;
                 // -1 marks a unit on foot. hq indexes QWord only when the unit is mounted.
                 var hq = t.Mounted ? World.HorseQOf(army, k) : -1;
-                var frame = Pk.Piece(box, Pk.LineFrame(t.Type), x, y, us, us);
-                Pk.Unit(box, t, x + 4f, y + 4f, us - 8f, us - 8f);
+                var frame = Pk.Piece(box, Pk.LineFrame(t.Type), x, y, unitSize, unitSize);
+                Pk.Unit(box, t, x + 4f, y + 4f, unitSize - 8f, unitSize - 8f);
                 if (t.Mounted)
                 {
-                    Pk.Piece(box, "BasicFrame_Circle_H96_Border", x + us - 46f, y + us - 46f, 50f, 50f);
-                    Horse(box, hq, x + us - 43f, y + us - 43f, 44f, 44f);
+                    Pk.Piece(box, "BasicFrame_Circle_H96_Border", x + unitSize - 46f, y + unitSize - 46f, 50f, 50f);
+                    Horse(box, hq, x + unitSize - 43f, y + unitSize - 43f, 44f, 44f);
                 }
                 Pk.Tap(frame, () => SaddleOne(p, army, unit, ride));
                 // The unit's name and what its horse gives, then what the tap does — which depends on
@@ -284,39 +284,39 @@ namespace Ixtera.View
                 var slot = Pk.Piece(box, "ItemFrame_01_Normal_Gray", x, y, 110f, 110f);
                 Horse(box, 0, x + 12f, y + 12f, 86f, 86f, true);
                 Pk.Text(box, "?", x, y, 110f, 110f, 50f, Color.white, TextAlignmentOptions.Center, false, true);
-                Pk.Tip(slot, "A horse, " + Pk.Clock(seconds) + "  ·  its quality shows when it is born");
+                Pk.Tip(slot, "A horse, " + Pk.Clock(breedMs) + "  ·  its quality shows when it is born");
                 Pk.Button(box, "Button_Close_Circle_01", "", x + 110f - 34f, y - 8f, 42f, 42f, () =>
                     p.Do(new Command { Kind = CommandKind.CancelBreed }, "Called off a horse  ·  " + 20 + " food back"),
                     false, null, "Call off: " + 20 + " food back");
                 if (k == 0)
                 {
-                    // Fraction done of the first horse. With seconds 60000 and until 15000, the
-                    // bar is 1 - 0.25 = 0.75. Max(1, seconds) keeps the divisor nonzero.
-                    if (until > 0) Pk.Bar(box, "Slider_01_Green", x, y + 110f + 4f, 110f, 30f, 1f - Mathf.Clamp01((float)until / Mathf.Max(1, seconds)), Pk.Clock(until));
+                    // Fraction done of the first horse. With breedMs 60000 and until 15000, the
+                    // bar is 1 - 0.25 = 0.75. Max(1, breedMs) keeps the divisor nonzero.
+                    if (until > 0) Pk.Bar(box, "Slider_01_Green", x, y + 110f + 4f, 110f, 30f, 1f - Mathf.Clamp01((float)until / Mathf.Max(1, breedMs)), Pk.Clock(until));
                     else Pk.Text(box, stabled >= room ? "stables full" : "any moment", x - 10f, y + 110f + 2f, 130f, 30f, 20f, Pk.Orange, TextAlignmentOptions.Center);
                 }
-                else Pk.Text(box, Pk.Clock(seconds), x, y + 110f + 2f, 110f, 30f, 22f, Pk.Soft, TextAlignmentOptions.Center, false, false, true);
+                else Pk.Text(box, Pk.Clock(breedMs), x, y + 110f + 2f, 110f, 30f, 22f, Pk.Soft, TextAlignmentOptions.Center, false, false, true);
             }
             // The first horse needs what is left of its time, clamped at 0, and each further horse
-            // a full breed time. With until 15000, 3 queued and seconds 60000, that is 15000 + 2 ×
+            // a full breed time. With until 15000, 3 queued and breedMs 60000, that is 15000 + 2 ×
             // 60000 = 135000 ms.
-            if (queued > 0) Pk.Text(box, "All " + queued + " born in " + Pk.C("#2F6FD0", Pk.Clock(System.Math.Max(0, until) + (long)(queued - 1) * seconds)),
+            if (queued > 0) Pk.Text(box, "All " + queued + " born in " + Pk.C("#2F6FD0", Pk.Clock(System.Math.Max(0, until) + (long)(queued - 1) * breedMs)),
                 1040f, 726f, 480f, 40f, 28f, Pk.Ink, TextAlignmentOptions.Right);
             else Pk.Text(box, "No horse is being bred", 1040f, 726f, 480f, 40f, 28f, Pk.Soft, TextAlignmentOptions.Right);
         }
 
         // Put a horse of quality q on unit k. A unit already on a horse of that quality is unsaddled
         // instead; a unit on another quality gets its old horse taken off first.
-        static void SaddleOne(Popup p, WorldArmy t, int k, int q)
+        static void SaddleOne(Popup p, WorldArmy army, int k, int q)
         {
             var w = Pk.W; var r = w.RealmOf(Pk.Me);
             // Guards a stale index when the army shrank after the popup was drawn.
-            if (r == null || t == null || k >= t.Troops.Count) return;
-            var d = t.Troops[k];
-            var on = d.Mounted ? World.HorseQOf(t, k) : -1;
+            if (r == null || army == null || k >= army.Troops.Count) return;
+            var d = army.Troops[k];
+            var on = d.Mounted ? World.HorseQOf(army, k) : -1;
             // Same quality means unsaddle. This is checked before the can-ride and stock checks,
             // so a unit can be unsaddled even when none of that quality is stabled.
-            if (on == q) { p.Do(new Command { Kind = CommandKind.Saddle, A = t.Id, B = k, C = 0 }, d.Name + " unsaddled  ·  the " + QWord[q] + " horse is back in the stables"); return; }
+            if (on == q) { p.Do(new Command { Kind = CommandKind.Saddle, A = army.Id, B = k, C = 0 }, d.Name + " unsaddled  ·  the " + QWord[q] + " horse is back in the stables"); return; }
             if (!d.Mounted && !SoldierLines.CanRide(d)) { p.Toast(d.Name + " can't ride", true); return; }
             if (w.StabledOf(r, q) <= 0) { p.Toast("No " + QWord[q] + " horse in the stables", true); return; }
 
@@ -326,10 +326,10 @@ namespace Ixtera.View
                 // The old horse comes off through WorldSession.Do, which returns an error. On
                 // failure nothing is saddled and the unit keeps its horse. Only the second command
                 // goes through p.Do with a message.
-                var err = WorldSession.Do(new Command { Kind = CommandKind.Saddle, Player = Pk.Me, A = t.Id, B = k, C = 0 });
+                var err = WorldSession.Do(new Command { Kind = CommandKind.Saddle, Player = Pk.Me, A = army.Id, B = k, C = 0 });
                 if (err != null) { p.Toast("Can't: " + err, true); return; }
             }
-            p.Do(new Command { Kind = CommandKind.Saddle, A = t.Id, B = k, C = 1, S = q.ToString() }, d.Name + " rides a " + QWord[q] + " horse" + (on >= 0 ? " (its " + QWord[on] + " horse went back)" : ""));
+            p.Do(new Command { Kind = CommandKind.Saddle, A = army.Id, B = k, C = 1, S = q.ToString() }, d.Name + " rides a " + QWord[q] + " horse" + (on >= 0 ? " (its " + QWord[on] + " horse went back)" : ""));
         }
 
         // What each quality gives, for every line, in one place.

@@ -133,30 +133,30 @@ namespace Ixtera.View
             // Arrivals count as taken. With 9 units and 2 coming, 1 place is empty. It can fall to
             // zero or below, and the checks below treat that as full.
             int empty = t != null ? 12 - have - arriving : 12;
-            int about = t?.Id ?? 0;
+            int troopId = t?.Id ?? 0;
             PawnDef selDef = selJob != 0 ? Def(selJob) : null;
             // The checks run in this order: no job, troop away from home, troop full, then the
             // world's own check. A null result means recruiting is allowed.
             string why = selJob == 0 ? "No soldier selected: tap a job slot first"
                 : t != null && !w.AtHome(t) ? "recruits join a troop at home"
                 : empty <= 0 ? BuildingPopups.TroopName(t) + " is full"
-                : w.CanRecruit(me, selJob, 1, about);
+                : w.CanRecruit(me, selJob, 1, troopId);
             // The fill button reuses the single-recruit reason first. Max(1, empty) keeps the
             // world check from being asked about zero soldiers.
-            string whyFill = why ?? w.CanRecruit(me, selJob, Mathf.Max(1, empty), about);
+            string whyFill = why ?? w.CanRecruit(me, selJob, Mathf.Max(1, empty), troopId);
             Pk.Button(box, whyFill != null ? "Button_02_Gray" : "Button_02_Blue",
                 empty > 0 ? $"Fill ({empty})" : "Fill", 1090f, 442f, 170f, 52f,
-                () => p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = empty, C = about }, $"{empty} {selDef?.Name} for {BuildingPopups.TroopName(t)}"), whyFill != null, whyFill, null, 24);
+                () => p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = empty, C = troopId }, $"{empty} {selDef?.Name} for {BuildingPopups.TroopName(t)}"), whyFill != null, whyFill, null, 24);
             UiButton recruit = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green",
                 selDef != null ? "Recruit " + selDef.Name : "Recruit", 1270f, 428f, 250f, 78f,
-                () => p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = 1, C = about }, "1 " + selDef?.Name + " for " + BuildingPopups.TroopName(t)),
+                () => p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = 1, C = troopId }, "1 " + selDef?.Name + " for " + BuildingPopups.TroopName(t)),
                 why != null, why, null, selDef != null && selDef.Name.Length > 8 ? 24 : 30);
             if (why == null)
                 Pk.Tip(recruit.transform as RectTransform, $"1 {selDef.Name} into {BuildingPopups.TroopName(t)}: {CostWords(w.RecruitCost(me, selJob, 1))}, {w.RecruitMsOf(me) / 1000f:0.#} s");
 
             // The troop's twelve slots: units, then its arrivals, then empty ones to fill.
             float size = 104f, space = (W - 80f - 12 * size) / 11;
-            var queue = QueueFor(w, realm, about);
+            var queue = QueueFor(w, realm, troopId);
             for (int s = 0; s < 12; s++)
             {
                 float x = 40 + s * (size + space), y = 510f;
@@ -183,14 +183,14 @@ namespace Ixtera.View
                     if (selDef != null) Pk.Unit(box, selDef, x + 4f, y + 4f, size - 8f, size - 8f, true);
                     // The reason is checked again on tap, so a locked place shows why instead of
                     // sending the order.
-                    Pk.Tap(spot, () => { if (why == null) p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = 1, C = about }, "1 " + selDef.Name + " for " + BuildingPopups.TroopName(t)); else p.Toast(why, true); });
+                    Pk.Tap(spot, () => { if (why == null) p.Do(new Command { Kind = CommandKind.Recruit, A = selJob, B = 1, C = troopId }, "1 " + selDef.Name + " for " + BuildingPopups.TroopName(t)); else p.Toast(why, true); });
                     Pk.Tip(spot, selDef != null ? "Recruit a " + selDef.Name + " here (" + CostWords(w.RecruitCost(me, selJob, 1)) + ")" : "No soldier selected");
                 }
             }
 
             // ---- The recruiting queue ----
             int each = w.RecruitMsOf(me);
-            List<(int Troops, int Order, int To)> queued = new List<(int, int, int)>();
+            List<(int Kind, int Order, int To)> queued = new List<(int, int, int)>();
             // Each order of n soldiers takes the next n entries of Training, in order. Orders [2,
             // 3] with five entries give positions 0–1 to order 0 and 2–4 to order 1. The walk
             // stops when Training runs out, so queued never outgrows it.
@@ -205,14 +205,14 @@ namespace Ixtera.View
             }
             Pk.Text(box, $"Recruiting {Pk.C("#8B5C45", $"·  {realm.RecruitOrders.Count}/10 orders  ·  a soldier every {each / 1000f:0.#} s  ·  the red X calls its order off (all paid back)")}",
                 44f, 628f, 1400f, 40f, 30f);
-            float cw = 128f, ch = 20f;
+            float cw = 128f, cellGap = 20f;
             // This always draws ten cells; queue entries past ten are only counted in the "+n
             // more" text.
-            int rows = Mathf.Max(10, Mathf.Min(queued.Count, 10));
-            for (int i = 0; i < rows; i++)
+            int cells = Mathf.Max(10, Mathf.Min(queued.Count, 10));
+            for (int i = 0; i < cells; i++)
             {
                 int col = i % 10;
-                float x = 44f + col * (cw + ch), y = 678f;
+                float x = 44f + col * (cw + cellGap), y = 678f;
                 if (i >= queued.Count)
                 {
                     // Empty line
@@ -229,11 +229,11 @@ namespace Ixtera.View
                 string label = aim != null ? "T" + (troops.IndexOf(aim) + 1) : "any";
                 Pk.Text(box, label, x + 10f, y + 6f, 70f, 34f, 26f, Color.white, TextAlignmentOptions.Left, false, true, true);
                 Pk.Tip(soldier, (def != null ? def.Name : null) + " for " + (aim != null ? BuildingPopups.TroopName(aim) : "any troop at home"));
-                int done = order;
+                int orderIndex = order;
                 // The cancel button takes the whole order's index, so every soldier of that order
                 // is called off together.
-                Pk.Button(box, "Button_Close_Circle_01", "", x + cw - 36f, y - 8f, 44f, 44f, () => p.Do(new Command { Kind = CommandKind.CancelRecruit, A = done }, "Called off: everything paid back"),
-                    tip: $"Call off this order ({realm.RecruitOrders[done]} soldiers): all paid back");
+                Pk.Button(box, "Button_Close_Circle_01", "", x + cw - 36f, y - 8f, 44f, 44f, () => p.Do(new Command { Kind = CommandKind.CancelRecruit, A = orderIndex }, "Called off: everything paid back"),
+                    tip: $"Call off this order ({realm.RecruitOrders[orderIndex]} soldiers): all paid back");
                 // The one in training carries the recruit bar, under it.
                 if (i == 0)
                 {

@@ -264,18 +264,18 @@ namespace Ixtera.View
 
             void Add(bool burst)
             {
-                var pro = Gui.Block(layer, Colours[random.Next(Colours.Length)], "Piece").rectTransform;
+                var paper = Gui.Block(layer, Colours[random.Next(Colours.Length)], "Piece").rectTransform;
                 Vector2 size = layer.rect.size;
-                pro.anchorMin = pro.anchorMax = new Vector2(0, 1);
-                pro.sizeDelta = new Vector2(R(14f, 22f), R(22f, 34f));
+                paper.anchorMin = paper.anchorMax = new Vector2(0, 1);
+                paper.sizeDelta = new Vector2(R(14f, 22f), R(22f, 34f));
                 // Burst pieces start near the middle, 30% down; trickle pieces start 40 units
                 // above the top edge at a random x.
-                pro.anchoredPosition = burst
+                paper.anchoredPosition = burst
                     ? new Vector2(size.x * 0.5f + R(-120f, 120f), -size.y * 0.3f)
                     : new Vector2(R(0f, size.x), 40f);
                 pieces.Add(new Piece
                 {
-                    Rt = pro,
+                    Rt = paper,
                     Velocity = burst ? new Vector2(R(-900f, 900f), R(300f, 1100f)) : new Vector2(R(-40f, 40f), R(-60f, -20f)),
                     Spin = R(-360f, 360f),
                     Sway = R(30f, 90f),

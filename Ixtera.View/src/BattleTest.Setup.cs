@@ -266,14 +266,14 @@ namespace Ixtera.View
                     if (onBand >= per) break;   // the rest waits for the next band
                     // The attacker's field cell is shifted back into its own zone frame before it
                     // is stored; the free test still reads the field cell.
-                    var base_ = attacker ? cell - new Hex(-(radius / 2), radius) : cell;
-                    if (taken.Contains(base_.Q * 100000L + base_.R) ||
+                    var zoneCell = attacker ? cell - new Hex(-(radius / 2), radius) : cell;
+                    if (taken.Contains(zoneCell.Q * 100000L + zoneCell.R) ||
                         !free(cell)) continue;
-                    taken.Add(base_.Q * 100000L + base_.R);
+                    taken.Add(zoneCell.Q * 100000L + zoneCell.R);
                     side.placed.Add(new TestPlace
                     {
                         troop = loose[i].Item1, unit = loose[i].Item2,
-                        q = base_.Q, r = base_.R
+                        q = zoneCell.Q, r = zoneCell.R
                     });
                     i++; onBand++;
                 }
@@ -294,13 +294,13 @@ namespace Ixtera.View
             foreach (var cell in all)
             {
                 if (i >= loose.Count) return;
-                var base_ = attacker ? cell - new Hex(-(radius / 2), radius) : cell;
-                if (taken.Contains(base_.Q * 100000L + base_.R) || !free(cell)) continue;
-                taken.Add(base_.Q * 100000L + base_.R);
+                var zoneCell = attacker ? cell - new Hex(-(radius / 2), radius) : cell;
+                if (taken.Contains(zoneCell.Q * 100000L + zoneCell.R) || !free(cell)) continue;
+                taken.Add(zoneCell.Q * 100000L + zoneCell.R);
                 side.placed.Add(new TestPlace
                 {
                     troop = loose[i].Item1, unit = loose[i].Item2,
-                    q = base_.Q, r = base_.R
+                    q = zoneCell.Q, r = zoneCell.R
                 });
                 i++;
             }
@@ -477,14 +477,14 @@ namespace Ixtera.View
         {
             if (t.hero == 0 || Heroes.Get(t.hero) == null) return null;
             var h = HeroLoadout.Default(t.hero);
-            HeroKit.Portrait por = t.portrait != 0 ? HeroKit.GetPortrait(t.portrait) : null;
+            HeroKit.Portrait portrait = t.portrait != 0 ? HeroKit.GetPortrait(t.portrait) : null;
             // Portrait, tier and signature apply only when the portrait's class maps to this
             // troop's hero; otherwise the class hero stays default.
-            if (por != null && Heroes.All[por.Class - 1] == t.hero)
+            if (portrait != null && Heroes.All[portrait.Class - 1] == t.hero)
             {
-                h.PortraitId = por.Id;
+                h.PortraitId = portrait.Id;
                 h.Tier = Mathf.Clamp(t.heroTier, 1, 8);
-                h.Expertise[0] = por.Signature;
+                h.Expertise[0] = portrait.Signature;
             }
             // The level is clamped to 1..10 before it indexes LevelXp.
             h.Xp = HeroKit.LevelXp[Mathf.Clamp(t.heroLevel, 1, 10)];
@@ -495,8 +495,8 @@ namespace Ixtera.View
         public static string HeroName(TestTroop t)
         {
             if (t.hero == 0) return "No hero";
-            var por = t.portrait != 0 ? HeroKit.GetPortrait(t.portrait) : null;
-            return (por != null ? por.Name : Heroes.Get(t.hero)?.Name + " (class hero)")
+            var portrait = t.portrait != 0 ? HeroKit.GetPortrait(t.portrait) : null;
+            return (portrait != null ? portrait.Name : Heroes.Get(t.hero)?.Name + " (class hero)")
                 + $" Lv{t.heroLevel}";
         }
 

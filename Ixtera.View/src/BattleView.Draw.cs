@@ -93,11 +93,11 @@ namespace Ixtera.View
             Matrix4x4 slot;
             if (sk.Mounted)
             {
-                var hp = pos;
-                var hr = rot;
+                var horsePos = pos;
+                var horseRot = rot;
                 // a dead horse goes down with its rider and stays down
-                if (dead) SoldierKit.Fall(Mathf.Min(1f, deadSince / 900f), ref hp, ref hr);
-                var h = kit.DrawHorse(kitColour, Matrix4x4.TRS(hp, hr, Vector3.one * UnitScale), mat, pieceSink);
+                if (dead) SoldierKit.Fall(Mathf.Min(1f, deadSince / 900f), ref horsePos, ref horseRot);
+                var h = kit.DrawHorse(kitColour, Matrix4x4.TRS(horsePos, horseRot, Vector3.one * UnitScale), mat, pieceSink);
                 slot = SoldierLooks.Saddle(lk, h); // on the horse's back, the rider following its fall
             }
             else
@@ -349,15 +349,15 @@ namespace Ixtera.View
                 }
 
                 bool burn = p.BulletId == 5003 || p.BulletId == 5004;
-                var target2 = CellPos(target.Cell) + Vector3.up *
+                var aimPoint = CellPos(target.Cell) + Vector3.up *
                               (0.4f + (target.OnWall && wallBattle ? wallTop : 0f));
                 // Progress along the flight, clamped to 0..1; the duration is at least 1 ms so a
                 // shot landing the instant it launches does not divide by zero.
                 float t = Mathf.Clamp01((timeMs - p.LaunchMs) / Mathf.Max(1f, p.LandMs - p.LaunchMs));
                 // the flat shots keep low and straight, the rest arc
                 float arc = (p.BulletId is 5111 or 5112 ? 0.03f : burn ? 0.45f : 0.25f) * Vector3.Distance(
-                    from, target2);
-                var pos = Vector3.Lerp(from, target2, t) + Vector3.up * (Mathf.Sin(t * Mathf.PI) * arc);
+                    from, aimPoint);
+                var pos = Vector3.Lerp(from, aimPoint, t) + Vector3.up * (Mathf.Sin(t * Mathf.PI) * arc);
 
                 int look = ArrowLook(p);
                 // Trails are not emitted while paused, so a paused shot is also not recorded in
@@ -367,10 +367,10 @@ namespace Ixtera.View
                     // This is the arc's direction at t: the straight run plus the derivative of
                     // sin(t·π)·arc, which is π·arc·cos(t·π). It points up at launch, level at the
                     // top and down at landing.
-                    var fv = target2 - from + Vector3.up * (Mathf.Cos(t * Mathf.PI) * Mathf.PI * arc);
+                    var fv = aimPoint - from + Vector3.up * (Mathf.Cos(t * Mathf.PI) * Mathf.PI * arc);
                     if (look == 3) fx.ToxicTrail(pos, fv);
                     else fx.FireTrail(pos, fv, look == 2);
-                    flying[(p.AttackerId, p.LaunchMs)] = (target2, look);
+                    flying[(p.AttackerId, p.LaunchMs)] = (aimPoint, look);
                 }
 
                 if (p.BulletId == MagicBolt)
@@ -384,7 +384,7 @@ namespace Ixtera.View
                 else if (p.BulletId == 5112)
                 {
                     // a long thin bolt, nose first
-                    var d = target2 - from;
+                    var d = aimPoint - from;
                     if (d.sqrMagnitude > 0.000001f)
                     {
                         var b = BatchFor(projectileMaterial, cube);
@@ -423,7 +423,7 @@ namespace Ixtera.View
                 else if (haveUnits && kit.Arrow != null)
                 {
                     // the arrow follows the arc's direction, nose first
-                    var dir = target2 - from + Vector3.up *
+                    var dir = aimPoint - from + Vector3.up *
                         (Mathf.Cos(t * Mathf.PI) * Mathf.PI * arc);
                     if (dir.sqrMagnitude > 0.000001f)
                     {

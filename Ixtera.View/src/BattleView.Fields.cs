@@ -131,13 +131,13 @@ namespace Ixtera.View
                 18f, GuiPro.InkSoft, TextAlignmentOptions.Left, numbers: false, bold: false);
             // SlotTexts is expected to give at least four entries, since the loop always reads
             // indices 0 to 3.
-            string[] blank = SlotTexts();
+            string[] slotTexts = SlotTexts();
             for (int i = 0; i < 4; i++)
             {
                 // Each button needs its own copy of the index. The lambda would otherwise capture
                 // the loop variable.
                 int slot = i;
-                FormationSlots.Slot s = FormationSlots.Parse(blank[i]);
+                FormationSlots.Slot s = FormationSlots.Parse(slotTexts[i]);
                 RectTransform row = Ui.Rect(saved, "Slot");
                 Ui.Size(row, 390f, rowh);
                 // A saved slot with no name is shown as "Formation N", using the same 1-based
@@ -421,7 +421,7 @@ namespace Ixtera.View
         private List<int> townCells;
         private int lookPick = -1;
         private int lookLastSelected = -1;
-        private readonly List<(RectTransform r, int camp)> townPlaques = new List<(RectTransform, int)>();
+        private readonly List<(RectTransform r, int cell)> townPlaques = new List<(RectTransform, int)>();
         private static readonly string[] ObstacleTrees = { "trees_A_medium", "trees_B_medium", "trees_A_large", "trees_B_large" };
         private static readonly string[] ObstacleRocks = { "rock_single_C", "rock_single_D", "rock_single_E", "rock_single_B" };
         private static readonly string[] ObstacleStones = { "rock_single_A", "rock_single_B" };

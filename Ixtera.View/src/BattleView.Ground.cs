@@ -9,7 +9,7 @@ namespace Ixtera.View
         void DrawWallEstate()
         {
             if (wallHex == null || battle.Door == null) return;
-            string m = CampColour(Kit(battle.Door.Camp));
+            string colour = CampColour(Kit(battle.Door.Camp));
             Vector3 c = Vector3.zero;
             foreach (var p in wallHex) c += p;
             // The castle stands at the average of the wall cells, which assumes the ring is
@@ -17,7 +17,7 @@ namespace Ixtera.View
             c /= wallHex.Length;
             float hexR = 0.5f * Sqrt3;
             c.y = GroundHeight(c);
-            DrawProp(scenery, "building_castle_" + m, c, 30f, 3f);
+            DrawProp(scenery, "building_castle_" + colour, c, 30f, 3f);
             float pitch = hexR * 2.5f;
             // Enough rows and columns of town plots to reach from the centre to the first wall
             // cell, pitch being 2.5 hex widths.
@@ -43,16 +43,16 @@ namespace Ixtera.View
                     float yaw = 30f + (((h >> 22) % 6u) * 60f);
                     // The thresholds split r into bands: homes take half, then the rarer buildings
                     // up to 0.88, trees to 0.92, and the rest stay empty.
-                    string which = r < 0.50f ? ((h >> 5 & 1) == 0 ? "building_home_A_" + m : "building_home_B_" + m)
-                        : r < 0.54f ? "building_market_" + m
-                        : r < 0.57f ? "building_church_" + m
-                        : r < 0.60f ? "building_tavern_" + m
-                        : r < 0.63f ? "building_blacksmith_" + m
-                        : r < 0.69f ? "building_windmill_" + m
+                    string which = r < 0.50f ? ((h >> 5 & 1) == 0 ? "building_home_A_" + colour : "building_home_B_" + colour)
+                        : r < 0.54f ? "building_market_" + colour
+                        : r < 0.57f ? "building_church_" + colour
+                        : r < 0.60f ? "building_tavern_" + colour
+                        : r < 0.63f ? "building_blacksmith_" + colour
+                        : r < 0.69f ? "building_windmill_" + colour
                         : r < 0.75f ? "building_grain"
-                        : r < 0.80f ? "building_lumbermill_" + m
-                        : r < 0.84f ? "building_mine_" + m
-                        : r < 0.88f ? "building_well_" + m : null;
+                        : r < 0.80f ? "building_lumbermill_" + colour
+                        : r < 0.84f ? "building_mine_" + colour
+                        : r < 0.88f ? "building_well_" + colour : null;
                     if (which != null) DrawProp(scenery, which, p, yaw, 1.6f);
                     else if (r < 0.92f)
                         DrawProp(scenery, Copse[(h >> 5) % (ulong)Copse.Length], p,
@@ -305,9 +305,9 @@ namespace Ixtera.View
         int ArrowLook(Projectile p)
         {
             var a = battle.Get(p.AttackerId);
-            int def = a?.Unit?.Id ?? a?.Def?.Id ?? 0;
-            if (def == 3303) return 3; // the Toxic Ranger's
-            if (p.BulletId == FireArrowBullet) return def == Pyromancer ? 2 : 1;
+            int unitId = a?.Unit?.Id ?? a?.Def?.Id ?? 0;
+            if (unitId == 3303) return 3; // the Toxic Ranger's
+            if (p.BulletId == FireArrowBullet) return unitId == Pyromancer ? 2 : 1;
             return 0;
         }
 
@@ -356,12 +356,12 @@ namespace Ixtera.View
             if (!a.Go.activeSelf) return;
             if (f.Dead)
             {
-                float sinceWord = t - f.DiedAtMs;
+                float sinceDeath = t - f.DiedAtMs;
                 // A dead hero is hidden after 3.5 s. From 2 s it sinks by up to 0.6 over the last
                 // 1.5 s.
-                if (sinceWord > 3500) { a.Go.SetActive(false); return; }
+                if (sinceDeath > 3500) { a.Go.SetActive(false); return; }
                 Play(a, "Death_A", 1f);
-                pos.y -= Mathf.Clamp01((sinceWord - 2000) / 1500f) * .6f;  // settle the last foot into the floor
+                pos.y -= Mathf.Clamp01((sinceDeath - 2000) / 1500f) * .6f;  // settle the last foot into the floor
             }
             else if (f.Act == Act.Moving && f.FromCell != f.Cell)
             {

@@ -648,7 +648,7 @@ namespace Ixtera.View
                         var yaw = Unit01(hash, 22) * 360f;
                         var scale = 0.8f + Unit01(hash, 7) * 0.45f;
                         var roll = Unit01(hash, 17);
-                        var roll2 = Unit01(hash, 27);
+                        var forestRoll = Unit01(hash, 27);
                         // Low-frequency noise mapped into 0 to 1 gives patches of woods. Noise
                         // below 0.42 gives 0, and noise at 0.72 or above gives 1.
                         var woods = Mathf.SmoothStep(0f, 1f, (Mathf.PerlinNoise(p.x * 0.16f + 5.3f, p.z * 0.16f + 2.9f) - 0.42f) / 0.3f);
@@ -664,7 +664,7 @@ namespace Ixtera.View
                         var treeChance = 0.06f + 0.42f * woods;
                         if (roll < treeChance)
                         {
-                            if (woods > 0.7f && roll2 < 0.35f)
+                            if (woods > 0.7f && forestRoll < 0.35f)
                                 DrawProp(scenery, Forest[(int)((hash >> 5) % (uint)Forest.Length)], p, yaw, scale);
                             else
                                 DrawProp(scenery, Copse[pick], p, yaw, scale * (0.8f + 0.3f * woods));

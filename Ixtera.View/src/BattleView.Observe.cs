@@ -107,7 +107,7 @@ namespace Ixtera.View
             string id = Observe.Battle;
             Battle b;
             var mine = Scenarios.Troops(12);
-            var ann = new List<PawnDef> { PawnTable.Get(3501), PawnTable.Get(3502), PawnTable.Get(3501), PawnTable.Get(3502) };
+            var engines = new List<PawnDef> { PawnTable.Get(3501), PawnTable.Get(3502), PawnTable.Get(3501), PawnTable.Get(3502) };
             switch (id)
             {
                 case "field-beasts":
@@ -175,7 +175,7 @@ namespace Ixtera.View
                             PlaceFront(b, garrison, man);
                     }
                     var work = new List<PawnDef>(Scenarios.Troops(id == "open-wall" ? 12 : 16));
-                    if (id != "open-wall") work.AddRange(ann);
+                    if (id != "open-wall") work.AddRange(engines);
                     b.Arrive(new Army(2, 2, null, Loadout(2)), work, 1);
                     observeWall = true;
                     observeGate = id == "gate";
@@ -213,7 +213,7 @@ namespace Ixtera.View
                         (new Hex(10, 5), 28, 1), (new Hex(0, 10), 2, 1), (new Hex(-10, 0), 5, 1), (new Hex(15, -10), 3, 2) };
                     foreach (var (cell, kind, _) in townLayout) b.PlaceBuilding(cell);
                     observeSiege = true;
-                    b.Arrive(new Army(3, 2), ann, 0, 2000);
+                    b.Arrive(new Army(3, 2), engines, 0, 2000);
                     break;
                 }
             }

@@ -157,22 +157,22 @@ namespace Ixtera.View
             var active = HeroKit.SkillsOf(kind, true);
             var passives = HeroKit.SkillsOf(kind, false);
 
-            var sprites = new List<HeroKit.Portrait>();
-            foreach (var p in HeroKit.Portraits) if (p.Class == kind) sprites.Add(p);
-            string[] spriteNames = new string[sprites.Count + 1];
-            spriteNames[0] = Heroes.Get(l.HeroId).Name;
-            for (int i = 0; i < sprites.Count; i++) spriteNames[i + 1] = sprites[i].Name;
+            var portraits = new List<HeroKit.Portrait>();
+            foreach (var p in HeroKit.Portraits) if (p.Class == kind) portraits.Add(p);
+            string[] portraitNames = new string[portraits.Count + 1];
+            portraitNames[0] = Heroes.Get(l.HeroId).Name;
+            for (int i = 0; i < portraits.Count; i++) portraitNames[i + 1] = portraits[i].Name;
             // FindIndex gives -1 when no portrait matches, so the +1 maps "no portrait" to entry
             // 0, the hero's own name.
-            int spriteChoice = sprites.FindIndex(p => p.Id == l.PortraitId) + 1;
-            int spriteNow = GUILayout.SelectionGrid(spriteChoice, spriteNames, 2);
-            if (spriteNow != spriteChoice)
+            int portraitChoice = portraits.FindIndex(p => p.Id == l.PortraitId) + 1;
+            int portraitNow = GUILayout.SelectionGrid(portraitChoice, portraitNames, 2);
+            if (portraitNow != portraitChoice)
             {
                 // Entry 0 stores PortraitId 0, which every later check reads as "no portrait".
-                l.PortraitId = spriteNow == 0 ? 0 : sprites[spriteNow - 1].Id;
+                l.PortraitId = portraitNow == 0 ? 0 : portraits[portraitNow - 1].Id;
                 // Tier 0 has no portrait meaning here. Choosing a portrait lifts it to 1 so the
                 // tier slider below, which runs from 1 to 8, starts inside its range.
-                if (spriteNow > 0 && l.Tier == 0) l.Tier = 1;
+                if (portraitNow > 0 && l.Tier == 0) l.Tier = 1;
             }
             if (l.PortraitId != 0)
             {
@@ -464,10 +464,10 @@ namespace Ixtera.View
             Ixtera.Sim.World w = WorldSession.World;
             // Type 6 is the building opened first and type 4 the second. Either step is skipped
             // when the town has no building of that type.
-            int b = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 6) : -1;
-            if (b >= 0)
+            int barracksAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 6) : -1;
+            if (barracksAt >= 0)
             {
-                selectedCell = battle.Grid.IndexOf(townLayout[b].Item1);
+                selectedCell = battle.Grid.IndexOf(townLayout[barracksAt].Item1);
                 yield return new WaitForSeconds(1.5f);
                 ScreenCapture.CaptureScreenshot("shot-capitalfield-barracks.png");
                 Debug.Log($"[Ixtera] shot shot-capitalfield-barracks.png; window open {Popup.IsOpen}");
@@ -478,11 +478,11 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(0.3f);
             }
             // Then a second building, still inside the field.
-            int p = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 4) : -1;
-            if (p >= 0) selectedCell = battle.Grid.IndexOf(townLayout[p].Item1);
+            int lumberCampAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 4) : -1;
+            if (lumberCampAt >= 0) selectedCell = battle.Grid.IndexOf(townLayout[lumberCampAt].Item1);
             yield return new WaitForSeconds(1f);
             // A land plot's window opens in here too; the run goes on back on the map, at that building.
-            Popup.CloseAll(); if (p >= 0) WorldSession.OpenTileOnReturn = townCells[p]; BackToMap();
+            Popup.CloseAll(); if (lumberCampAt >= 0) WorldSession.OpenTileOnReturn = townCells[lumberCampAt]; BackToMap();
         }
     }
 }

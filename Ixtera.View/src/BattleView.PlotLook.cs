@@ -114,16 +114,16 @@ namespace Ixtera.View
             {
                 // Buildings inside the walls take the tap before the plot's own building and
                 // before placing.
-                int bi = TownBuildingAt(selectedCell);
-                if (bi >= 0)
+                int buildingCell = TownBuildingAt(selectedCell);
+                if (buildingCell >= 0)
                 {
                     lookLastSelected = selectedCell;
                     if (LookWorld.BattleAt(lookCell) != null)
-                        { Note("A battle is on inside your walls: the " + (World.DefOf(LookWorld.Buildings[bi].Type)?.Name ?? "building") + " can't be used until it ends."); return; }
+                        { Note("A battle is on inside your walls: the " + (World.DefOf(LookWorld.Buildings[buildingCell].Type)?.Name ?? "building") + " can't be used until it ends."); return; }
                     // When no window opens here, the building index is handed to the map so it
                     // opens there on return.
-                    if (BuildingPopups.Open(bi)) return;
-                    WorldSession.OpenTileOnReturn = bi;
+                    if (BuildingPopups.Open(buildingCell)) return;
+                    WorldSession.OpenTileOnReturn = buildingCell;
                     BackToMap();
                     return;
                 }
@@ -323,8 +323,8 @@ namespace Ixtera.View
             var back = Gui.Button(r, "Map", ButtonStyle.Primary, BackToMap, 84f, 180f); Ui.At(back.GetComponent<RectTransform>(), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f, -20f), new Vector2(180f, 84f));
             // Closing the armies list clears the look key so any change made there is picked up at
             // the next check.
-            var at = Gui.Button(r, "Armies here", ButtonStyle.Gold, () => AreaArmies.Open(lookCell, () => lookKey = null), 84f, 300f);
-            Ui.At(at.GetComponent<RectTransform>(), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-24f, -20f), new Vector2(300f, 84f));
+            var armiesButton = Gui.Button(r, "Armies here", ButtonStyle.Gold, () => AreaArmies.Open(lookCell, () => lookKey = null), 84f, 300f);
+            Ui.At(armiesButton.GetComponent<RectTransform>(), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-24f, -20f), new Vector2(300f, 84f));
             if (LookOwn && LookHasMine())
             {
                 var btn = Gui.Button(r, lookSetting ? "Done" : "Set formation", lookSetting ? ButtonStyle.Primary : ButtonStyle.Default,
@@ -332,9 +332,9 @@ namespace Ixtera.View
                 Ui.At(btn.GetComponent<RectTransform>(), new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-24f, 24f), new Vector2(340f, 90f));
                 if (lookSetting)
                 {
-                    var v = Gui.Button(r, lookViewFree ? "Back to placing" : "Change view", lookViewFree ? ButtonStyle.Gold : ButtonStyle.Secondary,
+                    var viewButton = Gui.Button(r, lookViewFree ? "Back to placing" : "Change view", lookViewFree ? ButtonStyle.Gold : ButtonStyle.Secondary,
                         () => { lookViewFree = !lookViewFree; lookPick = -1; testOverlay++; if (lookRig != null) lookRig.locked = !lookViewFree; BuildLookHud(); }, 90f, 340f);
-                    Ui.At(v.GetComponent<RectTransform>(), new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-380f, 24f), new Vector2(340f, 90f));
+                    Ui.At(viewButton.GetComponent<RectTransform>(), new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-380f, 24f), new Vector2(340f, 90f));
                 }
             }
 
@@ -384,10 +384,10 @@ namespace Ixtera.View
             var fresh = new Battle(3, PlotKind.Den);
             var army = new Army(a.Id, 1, a.Priority, a.Hero);
             shapeUnitOf.Clear();
-            Hex husk = default;
-            List<Hex> cells = World.ShapeOf(a, out husk);
+            Hex heroCell = default;
+            List<Hex> cells = World.ShapeOf(a, out heroCell);
             // The hero is keyed as -1 in the unit map; troops are keyed by their slot index.
-            if (a.Hero != null) { var hf = fresh.Place(army, Heroes.Get(a.Hero.HeroId), fresh.Grid.IndexOf(husk)); if (hf != null) shapeUnitOf[hf.Id] = -1; }
+            if (a.Hero != null) { var hf = fresh.Place(army, Heroes.Get(a.Hero.HeroId), fresh.Grid.IndexOf(heroCell)); if (hf != null) shapeUnitOf[hf.Id] = -1; }
             for (int i = 0; i < a.Troops.Count; i++) { var f = fresh.Place(army, a.Troops[i], fresh.Grid.IndexOf(cells[i])); if (f != null) shapeUnitOf[f.Id] = i; }
             // No walls, gate, siege or town while this is showing.
             observeWall = observeGate = observeSiege = false; townLayout = null; plotBuildingCell = -1; observeLand = 0;
@@ -437,10 +437,10 @@ namespace Ixtera.View
             WorldArmy a = ShapeTroop;
             if (a == null) return;
             Hex[] cells = new Hex[a.Troops.Count];
-            Hex? husk = null;
+            Hex? heroCell = null;
             foreach (Fighter f in battle.Fighters)
-                if (shapeUnitOf.TryGetValue(f.Id, out int u)) { Hex here = battle.Grid.Cells[f.Cell]; if (u < 0) husk = here; else if (u < cells.Length) cells[u] = here; }
-            string msg = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = a.Id, B = 1, S = World.ShapeText(new List<Hex>(cells), a.Hero == null ? default(Hex?) : husk) });
+                if (shapeUnitOf.TryGetValue(f.Id, out int u)) { Hex here = battle.Grid.Cells[f.Cell]; if (u < 0) heroCell = here; else if (u < cells.Length) cells[u] = here; }
+            string msg = WorldSession.Do(new Command { Kind = CommandKind.Formation, A = a.Id, B = 1, S = World.ShapeText(new List<Hex>(cells), a.Hero == null ? default(Hex?) : heroCell) });
             ShapeSay(msg == null ? "Moved. The troop takes this formation into every battle it attacks." : "Can't: " + msg);
             if (msg != null) RebuildShape();   // snap back to what it really is
         }

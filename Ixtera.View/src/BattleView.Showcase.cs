@@ -27,7 +27,7 @@ namespace Ixtera.View
                     placeSide = 0;
                     // Troop 1 is removed from the attacker's placements and then picked, so the
                     // step 2 shot shows placement in progress.
-                    S.attacker.placed.RemoveAll(p => p.troop == 1);
+                    Setup.attacker.placed.RemoveAll(p => p.troop == 1);
                     placePick = (1, 0);
                     testDirty = true;
                 }
@@ -44,7 +44,7 @@ namespace Ixtera.View
                 placePick = (1, 0);
                 List<int> cells = new List<int>();
                 for (int i = 0; i < battle.Grid.Count; i++)
-                    if (BattleTest.InZone(battle.Grid.Cells[i], true, testEdge, testRadius, BattleTest.ZoneField(S)))
+                    if (BattleTest.InZone(battle.Grid.Cells[i], true, testEdge, testRadius, BattleTest.ZoneField(Setup)))
                         cells.Add(i);
                 Hex aim = BattleTest.Rot(new Hex(-2, testRadius - 3), testEdge - 1);
                 // Zone cells are sorted by distance from the aim hex, so painting fills outward
@@ -64,7 +64,7 @@ namespace Ixtera.View
                 yield return null;
                 yield return null;
                 // Units + 1 is the total logged against the placed count.
-                Debug.Log(string.Format("[Ixtera] painted: attacker placed {0} of {1}", S.attacker.placed.Count, S.attacker.Units + 1));
+                Debug.Log(string.Format("[Ixtera] painted: attacker placed {0} of {1}", Setup.attacker.placed.Count, Setup.attacker.Units + 1));
             }
             zoneEdit = true;
             testPageDirty = true;
@@ -82,16 +82,16 @@ namespace Ixtera.View
             Shot("zones");
             yield return null;
             yield return null;
-            Debug.Log(string.Format("[Ixtera] zones: attacker green {0}, placed {1}", FormationZones.Get(BattleTest.ZoneField(S), true)?.Count, S.attacker.placed.Count));
+            Debug.Log(string.Format("[Ixtera] zones: attacker green {0}, placed {1}", FormationZones.Get(BattleTest.ZoneField(Setup), true)?.Count, Setup.attacker.placed.Count));
             // The attacker's zone painted for the zones shot is reset to null, so the rest of the
             // run goes back to the field's default zones.
-            FormationZones.Set(BattleTest.ZoneField(S), true, null);
+            FormationZones.Set(BattleTest.ZoneField(Setup), true, null);
             zoneEdit = false;
             zoneChanged = false;
             testPageDirty = true;
             testOverlay++;
             GoToStep(1);
-            pickTroop = S.attacker.troops[0];
+            pickTroop = Setup.attacker.troops[0];
             yield return new WaitForSeconds(0.8f);
             Shot("picker");
             yield return null;
@@ -106,7 +106,7 @@ namespace Ixtera.View
             GoToStep(0);
             // Any attacker troops not yet placed are placed before the battle starts; the
             // predicate lets every hex through.
-            BattleTest.PlaceRest(S.attacker, true, testRadius, h => true);
+            BattleTest.PlaceRest(Setup.attacker, true, testRadius, h => true);
             StartTestBattle();
             foreach (float wait in new[] { 4f, 5f, 6f })
             {
@@ -379,9 +379,7 @@ namespace Ixtera.View
             if (ball && Spawn("FireBlast", at, 0.8f))
                 return;
             float scale = ball ? 1.5f : 1;
-            // CartoonScale is used here as the green channel of the glow colour, so changing it
-            // also changes the colour of the blast glow.
-            Emit(glow, at, Vector3.zero, 0.9f * scale, 0.25f, new Color(1, CartoonScale, 0.15f, 0.9f));
+            Emit(glow, at, Vector3.zero, 0.9f * scale, 0.25f, new Color(1, 0.55f, 0.15f, 0.9f));
             for (int i = 0; i < (ball ? 14 : 7); i++)
                 Emit(flame, at + Jitter(0.08f), Jitter(0.7f) + Vector3.up * 0.6f, UnityEngine.Random.Range(0.18f, 0.3f) * scale, UnityEngine.Random.Range(0.3f, 0.5f), Color.Lerp(FireCore, FireEdge, UnityEngine.Random.value));
             for (int i = 0; i < (ball ? 12 : 6); i++)

@@ -152,8 +152,8 @@ namespace Ixtera.View
 
         void ApplyTestSkins()
         {
-            var by = new Dictionary<int, List<SkinRecord>>();
-            var sides = new (TestSide, int)[] { (S.attacker, 2), (S.defender, 1) };
+            var skinsByPlayer = new Dictionary<int, List<SkinRecord>>();
+            var sides = new (TestSide, int)[] { (Setup.attacker, 2), (Setup.defender, 1) };
             foreach (var (side, camp) in sides)
             {
                 if (side.skins == 2)
@@ -162,7 +162,7 @@ namespace Ixtera.View
                     var skins = NetClient.Instance?.Mine?.Skins;
                     // If there is no client or no skins, this falls through. Because skins is 2
                     // and not 1, the side then gets no test skins at all.
-                    if (skins != null) { by[World.PlayerOf(camp)] = skins; continue; }
+                    if (skins != null) { skinsByPlayer[World.PlayerOf(camp)] = skins; continue; }
                 }
                 if (side.skins == 1)
                 {
@@ -195,12 +195,12 @@ namespace Ixtera.View
                         hr.Tints[3] = 0xD94D4D;
                         list.Add(hr);
                     }
-                    by[World.PlayerOf(camp)] = list;
+                    skinsByPlayer[World.PlayerOf(camp)] = list;
                 }
             }
             // The testing flag is only set when at least one side produced skins.
-            PlayerSkins.Testing = by.Count > 0;
-            PlayerSkins.SetRoom(by);
+            PlayerSkins.Testing = skinsByPlayer.Count > 0;
+            PlayerSkins.SetRoom(skinsByPlayer);
         }
 
         void StartTestBattle()
@@ -259,20 +259,20 @@ namespace Ixtera.View
             foreach (var h in battle.Hits)
             {
                 var target = battle.Get(h.TargetId);
-                var by = battle.Get(h.AttackerId);
+                var attacker = battle.Get(h.AttackerId);
                 // A hit on a fighter that no longer resolves is ignored entirely. A missing
                 // attacker still counts damage taken.
                 if (target == null) continue;
                 StatOf(target).Taken += h.Damage;
-                if (by != null)
+                if (attacker != null)
                 {
-                    var s = StatOf(by);
+                    var s = StatOf(attacker);
                     s.Dealt += h.Damage;
                     if (h.Killed) s.Kills++;
                     if (h.Crit) s.Crits++;
                 }
                 if (showDamage)
-                    AddFloater(target, h.Damage.ToString(), h.Crit, h.Dot, by?.Camp ?? 0, false);
+                    AddFloater(target, h.Damage.ToString(), h.Crit, h.Dot, attacker?.Camp ?? 0, false);
             }
             foreach (int id in battle.Misses)
             {
@@ -407,7 +407,7 @@ namespace Ixtera.View
             if (!testMode || testRunning || testStep != 2) return;
             bool attacking = placeSide == 0;
             var grid = battle.Grid;
-            string field = BattleTest.ZoneField(S);
+            string field = BattleTest.ZoneField(Setup);
             var own = new Color(0.1f, 0.9f, 0.2f, zoneEdit ? 0.55f : 0.45f);
             var no = new Color(1f, 0.08f, 0.06f, zoneEdit ? 0.5f : 0.4f);
             for (int i = 0; i < grid.Count; i++)
@@ -415,7 +415,7 @@ namespace Ixtera.View
                 if (battle.TerrainOf(i) == 1) continue;
                 lb.Fill(CellPos(i) + Vector3.up * LineLift, 0.44f, BattleTest.InZone(grid.Cells[i], attacking, testEdge, testRadius, field) ? own : no, 0.4f);
             }
-            foreach (var (side, atk) in new[] { (S.attacker, true), (S.defender, false) })
+            foreach (var (side, atk) in new[] { (Setup.attacker, true), (Setup.defender, false) })
                 foreach (var p in side.placed)
                 {
                     int i = grid.IndexOf(BattleTest.ToField(p, atk, testEdge, testRadius));

@@ -43,7 +43,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(card, "Saved tests", 40, GuiPro.Ink, TextAlignmentOptions.Center, false), -1, 60);
 
             RectTransform save = Row(card, 84, 10);
-            InputField name = Gui.Field(save, "Name this test", S.name, 40);
+            InputField name = Gui.Field(save, "Name this test", Setup.name, 40);
             Ui.Size(name, 640, 78);
             Gui.Button(save, "Save", ButtonStyle.Gold, () => { BattleTest.SaveAs(name.text); testPageDirty = true; }, 84, 220);
 
@@ -80,7 +80,7 @@ namespace Ixtera.View
             // Changing sides drops the pick and the Remove mode, so a unit of one side is never
             // placed for the other.
             SideTabs(c, placeSide, i => { placeSide = i; placePick = null; placeErase = false; testPageDirty = true; testOverlay++; });
-            TestSide side = placeSide == 0 ? S.attacker : S.defender;
+            TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             bool att = placeSide == 0;
             RectTransform frm = Row(c, 72, 10);
             Ed.Tab(frm, "Place them yourself", side.formation == 0, () => TestDo(() => side.formation = 0), 72, 340);
@@ -115,9 +115,9 @@ namespace Ixtera.View
                 Ed.Tab(tools, "Red brush", !zoneBrushGreen, () => { zoneBrushGreen = false; testPageDirty = true; }, 72, 220);
                 // Default stores null for this field and side, then lifts off any placed unit the
                 // default rows no longer cover.
-                Gui.Button(tools, "Default", ButtonStyle.Danger, () => TestDo(() => { FormationZones.Set(BattleTest.ZoneField(S), att, null); FormationZones.Save(); DropOffZone(side, att); testOverlay++; }), 72, 200);
-                bool custom = FormationZones.Get(BattleTest.ZoneField(S), att) != null;
-                Ed.Label(c, custom ? $"{BattleTest.FieldNames[S.field]}: painted for {whose}." : $"{BattleTest.FieldNames[S.field]}: the default rows for {whose} (nothing painted yet).",
+                Gui.Button(tools, "Default", ButtonStyle.Danger, () => TestDo(() => { FormationZones.Set(BattleTest.ZoneField(Setup), att, null); FormationZones.Save(); DropOffZone(side, att); testOverlay++; }), 72, 200);
+                bool custom = FormationZones.Get(BattleTest.ZoneField(Setup), att) != null;
+                Ed.Label(c, custom ? $"{BattleTest.FieldNames[Setup.field]}: painted for {whose}." : $"{BattleTest.FieldNames[Setup.field]}: the default rows for {whose} (nothing painted yet).",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
                 Gui.Button(c, "Done editing tiles", ButtonStyle.Gold, () => { zoneEdit = false; testPageDirty = true; testOverlay++; }, 72, 340);
             }
@@ -167,7 +167,7 @@ namespace Ixtera.View
         // The tray: this side's units still to place, with their count.
         void FormationTray()
         {
-            TestSide side = placeSide == 0 ? S.attacker : S.defender;
+            TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             // The tray only shows for hand placement outside zone editing.
             if (side.formation != 0 || zoneEdit) return;
 
@@ -207,9 +207,9 @@ namespace Ixtera.View
                 // and a gear icon.
                 int kind = ui == -1 ? -1 : troop.units[ui].kind;
                 string name = ui == -1 ? (troop.portrait != 0 ? HeroKit.GetPortrait(troop.portrait)?.Name : Heroes.Get(troop.hero)?.Name) : BattleTest.NameOf(kind);
-                int li = ti; int index = ui;
+                int troopIndex = ti; int index = ui;
                 RectTransform t = UnitTile(strip, kind, $"x{left}", $"T{ti + 1} {name}", sel ? "ItemFrame_01_Normal_Yellow" : ui == -1 ? "ItemFrame_01_Normal_Plum" : "ItemFrame_01_Normal_Blue",
-                    160, () => { placePick = sel ? ((int, int)?)null : (li, index); placeErase = false; testPageDirty = true; }, ui == -1 ? HeroIcon(troop.hero) : null);
+                    160, () => { placePick = sel ? ((int, int)?)null : (troopIndex, index); placeErase = false; testPageDirty = true; }, ui == -1 ? HeroIcon(troop.hero) : null);
                 if (sel) Tween.Pulse(t, 0.04f, 1.4f);
             }
             if (!any)
@@ -225,16 +225,16 @@ namespace Ixtera.View
             // Water or blocked ground (terrain 1) and cells outside the grid never take a unit,
             // whatever the zone says.
             if (index < 0 || battle.TerrainOf(index) == 1) return false;
-            if (!BattleTest.InZone(cell, attacker, testEdge, testRadius, BattleTest.ZoneField(S))) return false;
+            if (!BattleTest.InZone(cell, attacker, testEdge, testRadius, BattleTest.ZoneField(Setup))) return false;
             int held = battle.OccupantOf(index);
-            Fighter was = held < 0 ? null : battle.Get(held);
+            Fighter occupant = held < 0 ? null : battle.Get(held);
             // A cell held by a fighter whose army is missing or has an id below 100 is refused;
             // only fighters of armies with id 100 or more leave the cell open for placing.
-            if (was != null && (was.Army == null || was.Army.Id < 100)) return false;
+            if (occupant != null && (occupant.Army == null || occupant.Army.Id < 100)) return false;
 
             // Both sides are checked, so an attacker's placed unit also blocks the defender from
             // the same cell and the other way round.
-            foreach ((TestSide s, bool att) in new[] { (S.attacker, true), (S.defender, false) })
+            foreach ((TestSide s, bool att) in new[] { (Setup.attacker, true), (Setup.defender, false) })
                 foreach (TestPlace p in s.placed)
                     if (BattleTest.ToField(p, att, testEdge, testRadius).Equals(cell)) return false;
             return true;
@@ -258,7 +258,7 @@ namespace Ixtera.View
             // Clears the cell selection each frame this page owns the pointer.
             selectedCell = -1;
 
-            TestSide side = placeSide == 0 ? S.attacker : S.defender;
+            TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             // Hand placement only applies to formation 0; the game's own formations take no brush.
             if (side.formation != 0) return;
 
@@ -303,14 +303,14 @@ namespace Ixtera.View
 
         void PaintCell(int cell, bool erase)
         {
-            TestSide side = placeSide == 0 ? S.attacker : S.defender;
+            TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             bool attacker = placeSide == 0;
             Hex at = battle.Grid.Cells[cell];
 
             if (erase)
             {
                 bool removed = false;
-                foreach ((TestSide s, bool att) in new[] { (S.attacker, true), (S.defender, false) })
+                foreach ((TestSide s, bool att) in new[] { (Setup.attacker, true), (Setup.defender, false) })
                     removed |= s.placed.RemoveAll(p => BattleTest.ToField(p, att, testEdge, testRadius).Equals(at)) > 0;
                 if (removed) { testDirty = true; testPageDirty = true; testOverlay++; }
                 return;
@@ -346,8 +346,8 @@ namespace Ixtera.View
         {
             if (battle.TerrainOf(cell) == 1) return;
             bool attacker = placeSide == 0;
-            TestSide side = attacker ? S.attacker : S.defender;
-            string field = BattleTest.ZoneField(S);
+            TestSide side = attacker ? Setup.attacker : Setup.defender;
+            string field = BattleTest.ZoneField(Setup);
 
             // A null set means the field still uses the default rows, which is also why the
             // Default button stores null.
@@ -396,7 +396,7 @@ namespace Ixtera.View
         // Lifts off any unit a redrawn zone has left outside the paintable area.
         void DropOffZone(TestSide side, bool att)
         {
-            string field = BattleTest.ZoneField(S);
+            string field = BattleTest.ZoneField(Setup);
             side.placed.RemoveAll(x => !BattleTest.InZone(BattleTest.ToField(x, att, testEdge, testRadius), att, testEdge, testRadius, field));
         }
 
@@ -404,7 +404,7 @@ namespace Ixtera.View
         void GearStep(RectTransform c)
         {
             SideTabs(c, troopSide, i => { troopSide = i; testPageDirty = true; });
-            TestSide side = troopSide == 0 ? S.attacker : S.defender;
+            TestSide side = troopSide == 0 ? Setup.attacker : Setup.defender;
             RectTransform look = Row(c, 64, 8);
             bool signedIn = NetClient.Instance?.Mine != null;
             Ui.Size(Ed.Label(look, "Skins", 28, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft), 110, 64);
@@ -415,7 +415,7 @@ namespace Ixtera.View
             // are theirs alone, so the choice locks down when nobody is signed in.
             if (!signedIn) { mine.Interactable = false; mine.Why = "Sign in to wear your own skins."; }
             // The wall-top choice shows only for the defender on fields 5 and 6.
-            if (troopSide == 1 && (S.field == 5 || S.field == 6))
+            if (troopSide == 1 && (Setup.field == 5 || Setup.field == 6))
                 Ed.Tab(c, side.wallTop ? "Rangers and mages climb the wall's top (the game's rule)" : "Rangers and mages stay on the ground",
                     side.wallTop, () => TestDo(() => side.wallTop = !side.wallTop), 64);
 

@@ -135,11 +135,11 @@ namespace Ixtera.View
 
             string winner = battle.Over ? (battle.Winner == 2 ? "  ·  <color=#C0392B>Attacker wins</color>"
                 : battle.Winner == 1 ? "  ·  <color=#2F6FE0>Defender holds</color>" : "  ·  No winner") : "";
-            hudTitle.text = BattleTest.FieldNames[S.field] + "  ·  " + (battle.TimeMs / 1000f).ToString("0.0") + " s" + winner;
+            hudTitle.text = BattleTest.FieldNames[Setup.field] + "  ·  " + (battle.TimeMs / 1000f).ToString("0.0") + " s" + winner;
 
             var parts = new List<string> { "<color=#C0392B>Attacker " + Alive(2) + "</color>   VS   <color=#2F6FE0>Defender " + Alive(1) + "</color>" };
             if (battle.PendingArrivals > 0) parts.Add(battle.PendingArrivals + " still coming in");
-            if (battle.Door != null) parts.Add((battle.WallSide != 0 ? (S.field == 6 ? "Gate" : "Wall") : "Castle") + " " + battle.Door.Hp.ToString("N0") + "/" + battle.Door.MaxHp.ToString("N0"));
+            if (battle.Door != null) parts.Add((battle.WallSide != 0 ? (Setup.field == 6 ? "Gate" : "Wall") : "Castle") + " " + battle.Door.Hp.ToString("N0") + "/" + battle.Door.MaxHp.ToString("N0"));
             foreach (int camp in new[] { 2, 1 })
             {
                 var x = battle.Armies.Find(a => a.Camp == camp && a.Hold != null)?.Hold;
@@ -157,7 +157,7 @@ namespace Ixtera.View
             {
                 hudOver = battle.Over;
                 if (battle.Over)
-                    ShowResult(testHudLayer, camp => camp == 2, BattleTest.FieldNames[S.field],
+                    ShowResult(testHudLayer, camp => camp == 2, BattleTest.FieldNames[Setup.field],
                         battle.Winner == 2 ? "Attacker wins" : battle.Winner == 1 ? "Defender holds" : "No winner",
                         () => TestDo(StopTestBattle));
             }
@@ -304,7 +304,7 @@ namespace Ixtera.View
 
         // ---- Trying battles: soldiers straight on the ground ----
 
-        TestSetup S { get { return BattleTest.Setup; } }
+        TestSetup Setup { get { return BattleTest.Setup; } }
 
         // The battlefield page, wired to the ground; changing anything rebuilds the ground straight away
         void StartBattleTest()
@@ -394,42 +394,42 @@ namespace Ixtera.View
         // Sets the ground and the armies up again; keepCamera keeps the frame as it is
         void BuildTest(bool keepCamera)
         {
-            var t = S;
+            var setup = Setup;
             fieldDesign = null;
             observeWall = observeGate = observeSiege = false;
             observeLand = 0;
             townLayout = null;
-            bool wall = BattleTest.IsWall(t.field), door = t.field == 7, gate = t.field == 6;
-            bool lane = t.field == 5 || gate;
-            int edge = BattleTest.EdgeOf(t);
-            int radius = BattleTest.Radius(t);
+            bool wall = BattleTest.IsWall(setup.field), door = setup.field == 7, gate = setup.field == 6;
+            bool lane = setup.field == 5 || gate;
+            int edge = BattleTest.EdgeOf(setup);
+            int radius = BattleTest.Radius(setup);
             testRadius = radius;
             testEdge = edge;
 
             // A designed ground, filled out the way the ground would be
-            var design = t.field == 8 ? DesignStore.Get(t.design) : null;
+            var design = setup.field == 8 ? DesignStore.Get(setup.design) : null;
             var plan = design != null ? DesignStore.PlanOf(design) : null;
 
             // Wall and castle fields start from a bare plot with side 1; open fields start from
             // wood with -1. The seed is forced to at least 1 so a zero seed is never passed.
             var battle = wall || door
-                ? new Battle(radius, PlotKind.Door, 1, (uint)Mathf.Max(1, t.seed))
-                : new Battle(radius, PlotKind.Den, -1, (uint)Mathf.Max(1, t.seed));
+                ? new Battle(radius, PlotKind.Door, 1, (uint)Mathf.Max(1, setup.seed))
+                : new Battle(radius, PlotKind.Den, -1, (uint)Mathf.Max(1, setup.seed));
             if (plan != null) { plan.ApplyTo(battle); fieldDesign = design; }
-            int land = BattleTest.LandOf(t.field);
+            int land = BattleTest.LandOf(setup.field);
             // The obstacle seed comes from the field seed with its own mix, so obstacles differ
             // from the battle's other random draws. For example, seed 3 gives 23758.
-            if (land != 0) { observeLand = land; battle.Obstacles(land, (uint)(t.seed * 7919 + 1)); }
+            if (land != 0) { observeLand = land; battle.Obstacles(land, (uint)(setup.seed * 7919 + 1)); }
 
             // The chosen wall or castle, with its archers and defenders
-            int level = Mathf.Clamp(t.wallLevel, 1, 3);
+            int level = Mathf.Clamp(setup.wallLevel, 1, 3);
             if (wall)
             {
                 int full = World.GateHp[level - 1];
                 // A gate uses the full level HP, field 5 uses five times it, and other walls use
                 // 50%. For example, full 2000 gives a gate of 2000, field 5 of 10000 and other
                 // walls of 1000, never below 1.
-                int maxHp = gate ? full : (t.field == 5 ? full * 5 : Mathf.Max(1, full * 5 * 10 / 100));
+                int maxHp = gate ? full : (setup.field == 5 ? full * 5 : Mathf.Max(1, full * 5 * 10 / 100));
                 battle.SetupWall(maxHp, World.WallArcher(level), lane ? 5 : 0, Hex.Directions[edge].R);
                 observeWall = true;
                 observeGate = gate;
@@ -440,7 +440,7 @@ namespace Ixtera.View
                 var guard = PawnTable.Get(7001, 10) ?? PawnTable.Get(7001, 1);
                 // Door HP is the guard's HP raised by the door level's percent bonus, with the
                 // level clamped to 1..5. For example, HP 800 with a 25 bonus gives 1000.
-                battle.SetupDoor(guard, guard.Hp * (100 + World.DoorBonus[Mathf.Clamp(t.doorLevel, 1, 5)]) / 100);
+                battle.SetupDoor(guard, guard.Hp * (100 + World.DoorBonus[Mathf.Clamp(setup.doorLevel, 1, 5)]) / 100);
 
                 // A whole small town behind the door for the siege view to show
                 townLayout = new List<(Hex, int, int)>
@@ -456,27 +456,27 @@ namespace Ixtera.View
                 observeSiege = true;
             }
 
-            battle.Weather = (WeatherLevel)t.weather;
+            battle.Weather = (WeatherLevel)setup.weather;
 
             // The defender is placed before the garrison and the attacker, which fixes the order
             // that fighters are added in.
-            PlaceSide(battle, t.defender, 1, edge, false, lane, door, wall, radius);
+            PlaceSide(battle, setup.defender, 1, edge, false, lane, door, wall, radius);
             // A negative guards setting means the default: 6 per wall level at a gate, 10 at a
             // door, and none elsewhere.
-            int guards = t.guards >= 0 ? t.guards : (gate ? 6 * level : door ? 10 : 0);
+            int guards = setup.guards >= 0 ? setup.guards : (gate ? 6 * level : door ? 10 : 0);
             if ((gate || door) && guards > 0)
             {
                 var garrison = new Army(door ? -2 : -3, 1);
                 foreach (var p in Scenarios.Troops(guards, 1, door ? 5 : 2)) StandRound(battle, garrison, p, door ? 1 : 0);
             }
-            PlaceSide(battle, t.attacker, 2, edge, true, lane, door, wall, radius);
+            PlaceSide(battle, setup.attacker, 2, edge, true, lane, door, wall, radius);
             ApplyTestSkins();
 
             // The camera is kept only when asked for and the radius did not change; a different
             // radius needs a new frame. keepFrame is read inside Use and reset straight after it.
             keepFrame = keepCamera && scenarioRadius == radius;
             bool fresh = !keepFrame;
-            Use(battle, BattleTest.FieldNames[t.field], radius);
+            Use(battle, BattleTest.FieldNames[setup.field], radius);
             keepFrame = false;
 
             // A fresh test starts where the placing is done, not from the pane looking down above the midline
@@ -486,7 +486,7 @@ namespace Ixtera.View
             {
                 // Only armies with id 100 or above take the chosen priority from their side's
                 // setup, clamped to the table's range.
-                if (a.Id >= 100) a.Priority = Priorities[Mathf.Clamp((a.Camp == 2 ? t.attacker : t.defender).priority, 0, Priorities.Length - 1)].Item2;
+                if (a.Id >= 100) a.Priority = Priorities[Mathf.Clamp((a.Camp == 2 ? setup.attacker : setup.defender).priority, 0, Priorities.Length - 1)].Item2;
                 if (a.Id == -4) a.Priority = new[] { 3, 5 };
             }
             // Tallies and floaters belong to the old battle, so they are cleared along with it.

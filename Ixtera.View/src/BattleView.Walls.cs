@@ -450,14 +450,14 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1f);
             for (int cam = 0; cam < 16; cam++)
             {
-                Fighter cat = null, can = null;
+                Fighter catapult = null, cannon = null;
                 foreach (var f in battle.Fighters)
                     if (!f.Dead && f.Def.Type == 5)
                     {
-                        if (f.Def.Id == 3501 && cat == null) cat = f;
-                        if (f.Def.Id == 5501 && can == null) can = f;
+                        if (f.Def.Id == 3501 && catapult == null) catapult = f;
+                        if (f.Def.Id == 5501 && cannon == null) cannon = f;
                     }
-                var focus = cam < 8 ? cat : can;
+                var focus = cam < 8 ? catapult : cannon;
                 if (focus != null && rig != null)
                 {
                     rig.minDist = WallHeight;

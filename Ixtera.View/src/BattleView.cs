@@ -84,7 +84,7 @@ namespace Ixtera.View
 
             // A side with no units but a hero still counts, so a battle can start with heroes
             // alone.
-            bool canStart = S.attacker.Units > 0 || S.attacker.troops.Exists(t => t.hero != 0);
+            bool canStart = Setup.attacker.Units > 0 || Setup.attacker.troops.Exists(t => t.hero != 0);
             start.Interactable = canStart;
             if (!canStart) start.Why = "The attacker needs at least one unit.";
 
@@ -204,7 +204,7 @@ namespace Ixtera.View
 
         private void FieldStep(RectTransform c)
         {
-            var s = S;
+            var s = Setup;
             Ed.Heading(c, "Where the battle is fought");
 
             var fields = Wrap(c, 1, 64f, 8f, 680f);
@@ -310,7 +310,7 @@ namespace Ixtera.View
                 () => TestDo(() => s.seed = Mathf.Max(1, s.seed - 1)),
                 () => TestDo(() => s.seed = Mathf.Min(999, s.seed + 1)), 280f);
 
-            Ed.Label(c, $"A side brings at most {BattleTest.TroopCap(S)} troops here (8 on a plot, 16 on a big tile); a troop is 15 units and one hero.", 24, GuiPro.InkSoft);
+            Ed.Label(c, $"A side brings at most {BattleTest.TroopCap(Setup)} troops here (8 on a plot, 16 on a big tile); a troop is 15 units and one hero.", 24, GuiPro.InkSoft);
         }
 
         /// The six weather levels as chunky buttons, the chosen one
@@ -335,8 +335,8 @@ namespace Ixtera.View
         {
             // Troops past the cap are dropped from the end of the list, so the first troops are
             // kept.
-            int cap = BattleTest.TroopCap(S);
-            foreach (var side in new[] { S.attacker, S.defender })
+            int cap = BattleTest.TroopCap(Setup);
+            foreach (var side in new[] { Setup.attacker, Setup.defender })
                 if (side.troops.Count > cap) side.troops.RemoveRange(cap, side.troops.Count - cap);
         }
 
@@ -344,17 +344,17 @@ namespace Ixtera.View
         private void SideTabs(Transform parent, int now, Action<int> pick)
         {
             var tabs = Row(parent, 76f, 10f);
-            Ed.Tab(tabs, $"Attacker  ({S.attacker.troops.Count} troops, {S.attacker.Units})", now == 0,
+            Ed.Tab(tabs, $"Attacker  ({Setup.attacker.troops.Count} troops, {Setup.attacker.Units})", now == 0,
                 () => pick(0), 76f, 335f);
-            Ed.Tab(tabs, $"Defender  ({S.defender.troops.Count} troops, {S.defender.Units})", now == 1,
+            Ed.Tab(tabs, $"Defender  ({Setup.defender.troops.Count} troops, {Setup.defender.Units})", now == 1,
                 () => pick(1), 76f, 335f);
         }
 
         private void TroopsStep(RectTransform c)
         {
             SideTabs(c, troopSide, i => { troopSide = i; testPageDirty = true; });
-            var s = troopSide == 0 ? S.attacker : S.defender;
-            int cap = BattleTest.TroopCap(S);
+            var s = troopSide == 0 ? Setup.attacker : Setup.defender;
+            int cap = BattleTest.TroopCap(Setup);
             Ed.Label(c, $"{s.troops.Count} of {cap} troops. A troop holds 15 units and one hero. Pick any unit; its weapon, level and horse are in step 4.", 24, GuiPro.InkSoft);
 
             for (int i = 0; i < s.troops.Count; i++)
@@ -407,12 +407,12 @@ namespace Ixtera.View
                 foreach (var u in t.units)
                 {
                     // The loop variable is copied so that the tile's callback acts on this unit.
-                    var stat = u;
+                    var unit = u;
                     var row = Row(box, 96f, 8f);
                     // The unit as a square art tile.
                     var def = BattleTest.DefOf(u);
                     UnitTile(row, u.kind, "Lv" + u.level, null, "ItemFrame_01_Normal_Blue", 92f,
-                        () => { pickUnit = stat; pickTroop = null; pickGroup = BattleTest.KindOf(stat.kind)?.Group ?? pickGroup; testPageDirty = true; });
+                        () => { pickUnit = unit; pickTroop = null; pickGroup = BattleTest.KindOf(unit.kind)?.Group ?? pickGroup; testPageDirty = true; });
                     // The unit's name and its HP, attack and reach.
                     Ui.Size(Ed.Label(row, $"{BattleTest.NameOf(u.kind)}\n<size=20><color=#{UnityEngine.ColorUtility.ToHtmlStringRGB(GuiPro.InkSoft)}>HP {def?.Hp} · atk {def?.Attack} · reach {def?.Range}</color></size>", 26), 220f, 96f);
                     // The headroom for this unit: the 12-unit total minus the other units already
@@ -420,19 +420,19 @@ namespace Ixtera.View
                     // 10 + 4 = 6.
                     int room = 12 - t.Units + u.count;
                     // A unit's count never drops below 1. Removing a unit is left to the x button.
-                    Gui.Button(row, "-", ButtonStyle.Round, () => TestDo(() => stat.count = Mathf.Max(1, stat.count - 1)), 64f, 64f);
+                    Gui.Button(row, "-", ButtonStyle.Round, () => TestDo(() => unit.count = Mathf.Max(1, unit.count - 1)), 64f, 64f);
                     Ui.Size(Gui.Text(row, u.count.ToString(), 32, GuiPro.Ink, TextAlignmentOptions.Center, true, false), 56f, 64f);
-                    Gui.Button(row, "+", ButtonStyle.Round, () => TestDo(() => stat.count = Mathf.Min(room, stat.count + 1)), 64f, 64f);
+                    Gui.Button(row, "+", ButtonStyle.Round, () => TestDo(() => unit.count = Mathf.Min(room, unit.count + 1)), 64f, 64f);
                     Gui.Button(row, "x", ButtonStyle.Danger, () => TestDo(() =>
                     {
                         // The unit's index is taken before removal, because the placements that
                         // point at it and after it are matched by that index.
-                        int ui = t.units.IndexOf(stat);
-                        t.units.Remove(stat);
-                        s.placed.RemoveAll(p => p.troop == index && p.unit == ui);
+                        int unitIndex = t.units.IndexOf(unit);
+                        t.units.Remove(unit);
+                        s.placed.RemoveAll(p => p.troop == index && p.unit == unitIndex);
                         // Placements for later units in the same troop shift down by one, so they
                         // keep pointing at the same units.
-                        foreach (var p in s.placed) if (p.troop == index && p.unit > ui) p.unit--;
+                        foreach (var p in s.placed) if (p.troop == index && p.unit > unitIndex) p.unit--;
                     }), 64f, 64f);
                 }
                 var add = Gui.Button(box, t.Units < 12 ? "+ Add units" : "Full: 15 units",
@@ -451,9 +451,9 @@ namespace Ixtera.View
         {
             int cls = Ixtera.Sim.HeroKit.ClassOf(t.hero);
             // The portraits of the hero's class, as tiles.
-            var fam = new System.Collections.Generic.List<Ixtera.Sim.HeroKit.Portrait>();
+            var portraits = new System.Collections.Generic.List<Ixtera.Sim.HeroKit.Portrait>();
             // Only the portraits of the hero's own class are offered.
-            foreach (var p in Ixtera.Sim.HeroKit.Portraits) if (p.Class == cls) fam.Add(p);
+            foreach (var p in Ixtera.Sim.HeroKit.Portraits) if (p.Class == cls) portraits.Add(p);
             var heroes = Ui.Rect(box, "Heroes");
             var g = heroes.gameObject.AddComponent<GridLayoutGroup>();
             g.cellSize = new Vector2(124f, 150f);
@@ -461,7 +461,7 @@ namespace Ixtera.View
             Ui.FitContent(heroes, false, true);
             // Portrait id 0 stands for the class's own hero and is always offered first.
             Pick(0, "Class hero");
-            foreach (var p in fam) Pick(p.Id, p.Name);
+            foreach (var p in portraits) Pick(p.Id, p.Name);
 
             // One portrait as a tile with its name; the one the troop wears is lit.
             void Pick(int id, string name) => UnitTile(heroes, -1, null, name,
@@ -503,18 +503,18 @@ namespace Ixtera.View
             var holder = Ui.Rect(card, "Area");
             Ui.Size(holder, -1f, 560f);
             var area = Ed.Scroll(holder, 10f);
-            var g2 = Ui.Rect(area, "Units");
-            var grid = g2.gameObject.AddComponent<GridLayoutGroup>();
+            var units = Ui.Rect(area, "Units");
+            var grid = units.gameObject.AddComponent<GridLayoutGroup>();
             grid.cellSize = new Vector2(150f, 190f);
             grid.spacing = new Vector2(12f, 12f);
-            Ui.FitContent(g2, false, true);
+            Ui.FitContent(units, false, true);
             foreach (var kind in BattleTest.Kinds)
             {
                 // Only kinds in the chosen group are shown. If pickGroup names no group, the grid
                 // is left empty.
                 if (kind.Group != pickGroup) continue;
                 var def = Ixtera.Sim.PawnTable.Get(kind.Id, 1);
-                var cell = Ui.Rect(g2, "Unit");
+                var cell = Ui.Rect(units, "Unit");
                 Ui.VStack(cell, 2f, 0, TextAnchor.UpperCenter);
                 var k = kind;
                 UnitTile(cell, kind.Id, $"Lv1-{kind.MaxLevel}", null, "ItemFrame_01_Normal_Blue", 130f, () => PickKind(k));

@@ -51,7 +51,7 @@ namespace Ixtera.View {
                 // leave every button selecting the value i has after the loop, which is 4.
                 int t = i;
                 Pk.Button(b, tab == i ? "Button_02_Orange" : "Button_02_Brown", tabs[i],
-                          40 + i * 176, 226, 168, X, () => { tab = t; p.Redraw(); }, size: 24);
+                          40 + i * 176, 226, 168, 56f, () => { tab = t; p.Redraw(); }, size: 24);
             }
             // Shortcuts to the places the realm is run from.
             (string name, string key)[] shortcuts =
@@ -63,7 +63,7 @@ namespace Ixtera.View {
                 bool gated = key == "research" && r.Era < 2;
                 // Right-aligns the four shortcut buttons against x = 1520: with i = 0 the button
                 // starts at 1520 - 4×186 + 6 = 782, and each next one 186 further right.
-                Pk.Button(b, "Button_02_Yellow", shortcuts[i].name, 1520 - (4 - i) * 186 + 6, 226, 180, X,
+                Pk.Button(b, "Button_02_Yellow", shortcuts[i].name, 1520 - (4 - i) * 186 + 6, 226, 180, 56f,
                           () => Shortcut(p, key), disabled: gated,
                           tip: gated ? "Research opens in the " + World.EraNames[2] : null, size: 21);
             }
@@ -96,8 +96,8 @@ namespace Ixtera.View {
             Pk.Img(b, castle?.Icon ?? "castle", 44, 22, 96, 96);
             Pk.Text(b, $"Lv.{r.HallLevel}", 160, 24, 160, 64, 46, Pk.Blue, TextAlignmentOptions.Left, bold: true);
             if (castle != null)
-                Pk.IconButton(b, "Button_01_Blue", "info", 320, 28, X, X, () => BuildingPopups.Guide(p, castle, r.HallLevel), "Capital guide: all 20 levels");
-            var have = Gui.TopLeft(Ui.Rect(b, "Have"), 900, PX, 600, X);
+                Pk.IconButton(b, "Button_01_Blue", "info", 320, 28, 56f, 56f, () => BuildingPopups.Guide(p, castle, r.HallLevel), "Capital guide: all 20 levels");
+            var have = Gui.TopLeft(Ui.Rect(b, "Have"), 900, 30f, 600, 56f);
             Ui.HStack(have, 10, 0, TextAnchor.MiddleRight);
             // Without this the layout group stretches every child across the row; each icon and
             // amount keeps its own size instead.
@@ -108,7 +108,7 @@ namespace Ixtera.View {
                 // Amounts must not wrap, since the width set next is taken from preferredWidth; a
                 // wrapped amount would measure narrower and split onto two lines.
                 amtNoWrap.textWrappingMode = TextWrappingModes.NoWrap;
-                Ui.Size(amtNoWrap, amtNoWrap.preferredWidth + 12, X, -1);
+                Ui.Size(amtNoWrap, amtNoWrap.preferredWidth + 12, 56f, -1);
             }
             // Walks out from the current level while StageOf stays the same, to find the first and
             // last level of this stage; the header shows it as a range such as Lv.4-6.
@@ -517,8 +517,8 @@ namespace Ixtera.View {
                 case World.Barracks:      return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
                 case World.Blacksmith:    return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
                 case World.Barn:       return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
-                case World.Market:        int out2 = w.Transits.FindAll(t => t.Owner == me).Count;
-                                          return out2 > 0 ? $"{out2} caravans out" : "";
+                case World.Market:        int caravans = w.Transits.FindAll(t => t.Owner == me).Count;
+                                          return caravans > 0 ? $"{caravans} caravans out" : "";
                 default:                  return "";
             }
         }
@@ -542,17 +542,17 @@ namespace Ixtera.View {
             float icon = Mathf.Clamp(ch - 150, 40, 100);              // the icon, scaled down when many rows
             for (int n = 0; n < byType.Count; n++) {
                 var (type, rep, count, lv, lvHi, busy) = byType[n];
-                BuildingDef name = World.DefOf(type);
+                BuildingDef def = World.DefOf(type);
                 // A type without a definition is skipped, but its slot n is still used, which
                 // leaves a gap in the grid.
-                if (name == null) continue;
+                if (def == null) continue;
                 float cx = X + (n % 7) * (cw + 14), cy = PY + 62 + (n / 7) * (ch + 16);
                 var piece = Pk.Piece(b, busy ? "ItemFrame_01_Normal_Yellow" : "BasicFrame_Rectangle_04_Border_Ivory", cx, cy, cw, ch);
                 float iy = cy + Mathf.Min(14, ch * 0.06f);
-                Pk.Img(b, name.Icon, cx + (cw - icon) / 2, iy, icon, icon);
+                Pk.Img(b, def.Icon, cx + (cw - icon) / 2, iy, icon, icon);
                 // The three text lines share the space under the icon equally, at most 34 px each.
                 float ty = iy + icon + 6, th = Mathf.Min(34, (cy + ch - ty - 6) / 3f);
-                string pl = count > 1 ? Plural(name.Name) : name.Name;
+                string pl = count > 1 ? Plural(def.Name) : def.Name;
                 Pk.Text(b, "<b>" + pl + "</b>", cx + 6, ty, cw - 12, th, 22, Pk.Ink, align: TextAlignmentOptions.Center);
                 Pk.Text(b, count > 1 ? $"×{count}  ·  Lv.{(lvHi == lv ? $"{lv}" : $"{lv}-{lvHi}")}" : $"Lv.{lv}",
                         cx, ty + th, cw, th, 22, Pk.Blue, TextAlignmentOptions.Center, bold: true);
@@ -561,7 +561,7 @@ namespace Ixtera.View {
                 // Copied so each tap opens its own card's plot.
                 int at = rep;
                 Pk.Tap(piece, () => OpenCell(p, at));
-                Pk.Tip(piece, "Open the " + name.Name);
+                Pk.Tip(piece, "Open the " + def.Name);
             }
         }
 
