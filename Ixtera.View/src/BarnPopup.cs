@@ -371,9 +371,9 @@ namespace Ixtera.View
             scroll.content = content; scroll.viewport = vp;
             scroll.horizontal = true; scroll.vertical = false;
             scroll.movementType = ScrollRect.MovementType.Clamped; scroll.inertia = false; scroll.scrollSensitivity = 60f;
-            // Clamped to 0..contentW - w. Line 311 keeps that upper bound from going negative.
+            // Clamped to 0..contentW - w. The Max with w above keeps that upper bound from going negative.
             var drag = Mathf.Clamp(p.Get(key, 0), 0f, contentW - w);
-            // The content is positioned by contentW / 2 - drag, and line 319 stores the inverse.
+            // The content is positioned by contentW / 2 - drag, and the onValueChanged listener below stores the inverse.
             // With contentW 2000 and drag 300, x is 700, and 2000 / 2 - 700 gives back 300.
             content.anchoredPosition = new Vector2(contentW / 2f - drag, content.anchoredPosition.y);
             scroll.onValueChanged.AddListener(_ => p.State[key] = Mathf.RoundToInt(contentW / 2f - content.anchoredPosition.x));
