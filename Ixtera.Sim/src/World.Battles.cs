@@ -73,7 +73,7 @@ namespace Ixtera.Sim {
       for(int d=0;d<6;d++) { int n=Map.Neighbor(c,d); if(n<0 || !inside.Contains(n)) plan.Edges.Add((c,d)); }
     // Order the edges by the angle of their midpoints around the capital.
     Flat(capital,out long cx,out long cy);
-    var around=new List<((int,int) edge,long x,long y)>();
+    var around=new List<((int Cell,int Dir) edge,long x,long y)>();
     foreach(var e in plan.Edges)
     {
       Flat(e.Cell,out long ex,out long ey);
@@ -94,7 +94,7 @@ namespace Ixtera.Sim {
       if(cross!=0) return cross>0?1:-1;
       // Equal angle and half-plane falls back to cell*6+direction, so the order is total and the
       // same on every run.
-      return (a.edge.Item1*6+a.edge.Item2).CompareTo(b.edge.Item1*6+b.edge.Item2); });
+      return (a.edge.Cell*6+a.edge.Dir).CompareTo(b.edge.Cell*6+b.edge.Dir); });
     plan.Edges.Clear();
     foreach(var e in around) plan.Edges.Add(e.edge);
     // Fewer than 8 edges is refused only when no earlier reason was set, so the first reason found

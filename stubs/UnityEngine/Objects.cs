@@ -71,7 +71,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, (position, rotation));
 
-        static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? place)
+        static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3 Position, Quaternion Rotation)? place)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -88,7 +88,7 @@ namespace UnityEngine
             foreach (var pair in map) if (pair.Value is Component c) Remap(c, map);
             var t = clone.transform;
             if (parent != null) t.SetParent(parent, false);
-            if (place != null) { t.rotation = place.Value.Item2; t.position = place.Value.Item1; }
+            if (place != null) { t.rotation = place.Value.Rotation; t.position = place.Value.Position; }
             else if (parent == null || worldPositionStays) { t.rotation = source.transform.rotation; t.position = source.transform.position; }
             Engine.Activate(clone);
             return original is GameObject ? clone : map[original];
