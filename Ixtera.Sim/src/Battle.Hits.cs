@@ -31,12 +31,12 @@ namespace Ixtera.Sim
             var pol2 = PolicyOf(f);
             // The policy terms that feed Damage apply only to plain units. Heroes and towers get
             // zero here, even though pol2 still feeds PolicyBonus below.
-            bool third = pol2 != null && f.Hero == null && !f.IsTower;
+            bool policyApplies = pol2 != null && f.Hero == null && !f.IsTower;
             // skillX1000 defaults to HitRageMs, which makes the skill factor 1. A skill passing
             // at=1500 deals 1.5 times the base.
             int raw = (Damage(f.Def, target.Def,
-                              third ? pol2.WeaponMastery * Jobs.Tier(f.Def) : 0,
-                              third ? pol2.KnowThyEnemy * 10 : 0)
+                              policyApplies ? pol2.WeaponMastery * Jobs.Tier(f.Def) : 0,
+                              policyApplies ? pol2.KnowThyEnemy * 10 : 0)
                           * skillX1000 / HitRageMs)
                         * HeroCounterOf(f, target) / HitRageMs;
             int mult = Mult(f, BuffKind.Attack);
@@ -55,23 +55,23 @@ namespace Ixtera.Sim
             {
                 int af = f.Def.Type;
                 bool fresh = TimeMs - f.EnterMs < 10000;
-                if (af == 1) pressure += ExV(f, 501, 100) + ExV(f, 630, CellPx)
+                if (af == 1) pressure += ExV(f, 501, 100) + ExV(f, 630, 80)
                     + ExV(f, 513, 40);
-                if (af == 3) pressure += ExV(f, 503, 100) + ExV(f, 620, CellPx)
+                if (af == 3) pressure += ExV(f, 503, 100) + ExV(f, 620, 80)
                     + ExV(f, 633, 60) + ExV(f, 519, 40);
-                if (af == 2) pressure += ExV(f, 613, 120) + ExV(f, 514, CellPx);
+                if (af == 2) pressure += ExV(f, 613, 120) + ExV(f, 514, 80);
                 if (af == 4) pressure += ExV(f, 520, 100) + ExV(f, 523, 40);
                 if (af == 5) pressure += ExV(f, 624, 250);
                 if (f.Def.Mounted) pressure += ExV(f, 625, 120) + (fresh ? ExV(f, 504, 150) + ExV(f, 632, 120) : 0);
-                if (f.Hp * 2 < f.MaxHp) pressure += ExV(f, 618, CoverMissPer1000);
-                pressure += ExV(f, 626, 60) + ExV(f, 629, TickMs);
+                if (f.Hp * 2 < f.MaxHp) pressure += ExV(f, 618, 200);
+                pressure += ExV(f, 626, 60) + ExV(f, 629, 50);
             }
             // These timing bonuses are measured from EnterMs and apply to heroes and units alike,
             // unlike the job-specific ones above.
             int live = TimeMs - f.EnterMs;
             if (live < 8000) pressure += ExV(f, 508, 150) + ExV(f, 633, 100);
             if (live < 12000) pressure += ExV(f, 602, 100);
-            if (live < 6000) pressure += ExV(f, 628, CoverMissPer1000);
+            if (live < 6000) pressure += ExV(f, 628, 200);
             if (hr == null)
             {
                 pressure += AuraBonus(f) + Exclusives.CounterBonus(f.Army?.Exclusive, f.Def, target.Def);
@@ -99,7 +99,7 @@ namespace Ixtera.Sim
                 // whose at equals HitRageMs therefore gets no SkillDamage bonus.
                 if (weapon.SkillDamage > 0 && skillX1000 != HitRageMs)
                     raw = raw * (HitRageMs + weapon.SkillDamage) / HitRageMs;
-                if (weapon.Opening > 0 && TimeMs - f.EnterMs < ShellBurnMs)
+                if (weapon.Opening > 0 && TimeMs - f.EnterMs < 3000)
                     raw = raw * weapon.Opening / HitRageMs;
                 if (weapon.Crit > 0 && Chance(weapon.Crit)) { raw = raw * weapon.CritMul / HitRageMs; lastCrit = true; }
             }
@@ -112,9 +112,9 @@ namespace Ixtera.Sim
                 // Roll(801) is taken to give 0 to 800. Only the top part, above 1400, is flagged.
                 lastJolt = jolt > 1400;
             }
-            // This crit multiplies by UnreachableMs per thousand. It comes after the jolt and
+            // This crit multiplies by 1500 per thousand. It comes after the jolt and
             // weapon crits, so it stacks on top of them.
-            if (hr != null && hr.Loadout.Weapon == 4 && Chance(CoverMissPer1000)) { raw = raw * UnreachableMs / HitRageMs; lastCrit = true; }
+            if (hr != null && hr.Loadout.Weapon == 4 && Chance(200)) { raw = raw * 1500 / HitRageMs; lastCrit = true; }
             return Math.Max(1, raw);
         }
 
@@ -126,7 +126,7 @@ namespace Ixtera.Sim
                 case 11:
                     if (f.Hero == null || !(target.Def.Type == 6 || target.Def.Type == 9))
                         return 0;
-                    return RageFloor;
+                    return 300;
                 case 3:
                     if (f.Hp * 2 >= f.MaxHp) return 0;
                     return 200;
@@ -134,7 +134,7 @@ namespace Ixtera.Sim
                     if (target.Def.Type != 8 && target.Def.Type != 5) return 0;
                     return 200;
                 case 17:
-                    return (PacePct + JobEx(f, 554, 20)) * Math.Max(0, Reach(f.Cell, target) - 2);
+                    return (JobSkills.Deadeye + JobEx(f, 554, 20)) * Math.Max(0, Reach(f.Cell, target) - 2);
                 default:
                     return 0;
             }
@@ -197,7 +197,7 @@ namespace Ixtera.Sim
             int cut = heroes.Count > 0 ? NamedCut(target, ranged, attacker) : 0;
             // A type-5 job guards itself against everything. Only other targets hit by missiles
             // look for an adjacent type-5 guard, and at most one guard counts.
-            if (Sp(target) == 5) cut += CoverMissPer1000;
+            if (Sp(target) == 5) cut += JobSkills.Bulwark;
             else if (ranged)
             {
                 // A guard beside the mark covers it against missiles.
@@ -209,7 +209,7 @@ namespace Ixtera.Sim
                     int oc = c >= 0 ? occupant[c] : -1;
                     var guard = oc >= 0 ? Get(oc) : null;
                     if (guard != null && !guard.Dead && guard.Camp == target.Camp && Sp(guard) == 5)
-                    { cut += 100 + JobEx(guard, 546, CellPx); break; }
+                    { cut += 100 + JobEx(guard, 546, 80); break; }
                 }
             }
             if (targetHero != null)
@@ -224,7 +224,7 @@ namespace Ixtera.Sim
             {
                 // The equipment's own defensive idea, applied to whoever wields it.
                 int tp = target.Def.Type;
-                cut += ExV(target, 614, TickMs);
+                cut += ExV(target, 614, 50);
                 if (tp == 2) cut += ExV(target, 502, 100) + ExV(target, 627, 120) + ExV(target, 516, 40);
                 if (tp == 1) cut += ExV(target, 616, 120);
                 if (ranged) cut += ExV(target, 631, 150) + (tp == 4 ? ExV(target, 521, 150) : 0);
@@ -255,7 +255,7 @@ namespace Ixtera.Sim
                 // Heroes earn xp equal to the damage dealt plus 30 for a kill. A plain unit's hero
                 // below earns a tenth of the damage.
                 AddXp(attacker, after + (kill ? 30 : 0));
-                if (kill && attackerHero.Loadout.Has(603)) Heal(attacker, attacker.MaxHp * TickMs / HitRageMs);
+                if (kill && attackerHero.Loadout.Has(603)) Heal(attacker, attacker.MaxHp * 50 / HitRageMs);
                 Heal(attacker, after * attackerHero.PassiveValue(211) / HitRageMs);
                 if (!fromSkill && !ranged)
                 {
@@ -304,7 +304,7 @@ namespace Ixtera.Sim
             // The riposte chance adds the type-8 job base to the weapon's Riposte. Heroes never
             // use the weapon part.
             int riposte = (Sp(target) == 8
-                    ? CoverMissPer1000 + JobEx(target, 550, 100) + (JobOf(target) == 3206 ? ExV(target, 603, 100) : 0)
+                    ? 200 + JobEx(target, 550, 100) + (JobOf(target) == 3206 ? ExV(target, 603, 100) : 0)
                     : 0)
                 + (targetHero != null ? 0 : (target.Mods?.Riposte ?? 0));
             if (riposte > 0 && !target.Dead && !ranged && attacker != null && !attacker.Dead && !fromSkill && Chance(riposte))
@@ -315,7 +315,7 @@ namespace Ixtera.Sim
                 if (Chance(targetHero.PassiveValue(113))) Strike(target.Id, target.Camp, attacker, Math.Max(1, target.Def.Attack / 2));
                 // The reflect is checked for the attacker still being alive, because the counter
                 // just before it may have killed them.
-                if (targetHero.Loadout.Armour == 15 && !attacker.Dead) Strike(target.Id, target.Camp, attacker, Math.Max(1, after * CoverMissPer1000 / HitRageMs));
+                if (targetHero.Loadout.Armour == 15 && !attacker.Dead) Strike(target.Id, target.Camp, attacker, Math.Max(1, after * 200 / HitRageMs));
             }
         }
 
@@ -343,10 +343,10 @@ namespace Ixtera.Sim
             if (sp == 9) burnMs += JobEx(attacker, 552, 2000);
             int stunPct = 150 + (wm != null ? wm.StunChance : 0) + craftStun;
             int stunMs = HitRageMs + (wm != null ? wm.StunMs : 0);
-            if (sp == 2) { stunPct += JobEx(attacker, 543, PacePct) + (JobOf(attacker) == 3104 ? ExV(attacker, 630, TickMs) : 0); }
+            if (sp == 2) { stunPct += JobEx(attacker, 543, 70) + (JobOf(attacker) == 3104 ? ExV(attacker, 630, 50) : 0); }
             // Slow is a velocity value per thousand. 700 means 70 percent speed, and each point of
-            // SlowPct removes a further 10. The result never goes below CoverMissPer1000.
-            int slowPct = Math.Max(CoverMissPer1000, 700 - ((wm != null ? wm.SlowPct : 0) + craftSlow) * 10);
+            // SlowPct removes a further 10. The result never goes below 200.
+            int slowPct = Math.Max(200, 700 - ((wm != null ? wm.SlowPct : 0) + craftSlow) * 10);
             int slowMs = 2000 + (wm != null ? wm.SlowMs : 0);
             // Burning jobs already set a burn in the switch, so the weapon's separate burn is
             // suppressed for them. This keeps the burn from being applied twice.
@@ -355,7 +355,7 @@ namespace Ixtera.Sim
             switch (sp)
             {
                 case 3:
-                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (250 + JobEx(attacker, 544, CellPx) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
+                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (250 + JobEx(attacker, 544, 80) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
                     break;
                 case 2:
                     if (!fromSkill && !target.Dead && Chance(stunPct))
@@ -383,12 +383,12 @@ namespace Ixtera.Sim
                 if (wm.StunChance > 0 && sp != 2 && !fromSkill && !target.Dead && Chance(wm.StunChance + craftStun))
                     AddBuff(target, BuffKind.Stun, 0, stunMs, attacker);
                 if (wm.SlowPct > 0 && sp != 13 && !target.Dead)
-                    AddBuff(target, BuffKind.Velocity, Math.Max(CoverMissPer1000, HitRageMs - (wm.SlowPct + craftSlow) * 10), wm.SlowMs, attacker);
+                    AddBuff(target, BuffKind.Velocity, Math.Max(200, HitRageMs - (wm.SlowPct + craftSlow) * 10), wm.SlowMs, attacker);
                 if (wm.BurnPer > 0 && !wildfire && !target.Dead)
                     AddBuff(target, BuffKind.Burn, Math.Max(1, attacker.Def.Attack * wm.BurnPer / HitRageMs * (100 + craft) / 100), ShellBurnMs + burnMs, attacker);
             }
             // the machines' own scatter
-            int splash = (sp == 15 ? 250 : (sp == 6 || sp == 14 ? RageFloor : 0))
+            int splash = (sp == 15 ? 250 : (sp == 6 || sp == 14 ? JobSkills.Crush : 0))
                        + (wm != null ? wm.Splash : 0);
             if (sp == 6) splash += JobEx(attacker, 548, 100)
                       + (JobOf(attacker) == 3204 ? ExV(attacker, 601, 100) : 0);

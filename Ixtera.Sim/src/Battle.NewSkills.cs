@@ -91,7 +91,7 @@ public sealed partial class Battle
             {
                 // The attack factor is HitRageMs plus a share that grows with level, so at level 0
                 // it would be a plain HitRageMs factor.
-                AddBuff(f, BuffKind.Attack, HitRageMs + (CoverMissPer1000 * lv / HitRageMs), 10_000, h);
+                AddBuff(f, BuffKind.Attack, HitRageMs + (200 * lv / HitRageMs), 10_000, h);
                 // 900 against the HitRageMs scale means these men take less damage for the 10 s.
                 AddBuff(f, BuffKind.DamageTaken, 900, 10_000, h);
             }
@@ -266,17 +266,17 @@ public sealed partial class Battle
 
             case 1112:
                 if (!got) return false;
-                var mates = EnemiesWithin(f.Cell, 4, f.Camp);
-                mates.RemoveAll(e => e.Hero != null || e.OnWall || e.IsDoor || e.IsTower || e.Def.Type == 5);
+                var foes = EnemiesWithin(f.Cell, 4, f.Camp);
+                foes.RemoveAll(e => e.Hero != null || e.OnWall || e.IsDoor || e.IsTower || e.Def.Type == 5);
                 // Strongest attack first, EnterIndex breaking ties, so the two stunned are the
                 // same on every run.
-                mates.Sort((a, b) => { int c = b.Def.Attack.CompareTo(a.Def.Attack); return c != 0 ? c : a.EnterIndex.CompareTo(b.EnterIndex); });
-                for (int i = 0; i < 2 && i < mates.Count; i++)
+                foes.Sort((a, b) => { int c = b.Def.Attack.CompareTo(a.Def.Attack); return c != 0 ? c : a.EnterIndex.CompareTo(b.EnterIndex); });
+                for (int i = 0; i < 2 && i < foes.Count; i++)
                 {
                     // The stun has no value of its own; only its length, scaled by sc, matters.
-                    AddBuff(mates[i], BuffKind.Stun, 0, Scale(4000), f);
-                    foreach (Fighter e in EnemiesWithin(mates[i].Cell, 1, f.Camp))
-                        if (e != mates[i]) AddBuff(e, BuffKind.DamageTaken, 1200, 4000, f);
+                    AddBuff(foes[i], BuffKind.Stun, 0, Scale(4000), f);
+                    foreach (Fighter e in EnemiesWithin(foes[i].Cell, 1, f.Camp))
+                        if (e != foes[i]) AddBuff(e, BuffKind.DamageTaken, 1200, 4000, f);
                 }
                 radius = 1; centre = target.Cell;
                 break;
@@ -308,7 +308,7 @@ public sealed partial class Battle
             case 1115:
                 radius = 3; centre = f.Cell;
                 foreach (Fighter a in AlliesWithin(f.Cell, 3, f.Camp))
-                    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(RageFloor), 4000, f);
+                    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(300), 4000, f);
                 foreach (Fighter e in EnemiesWithin(f.Cell, 3, f.Camp))
                     AddBuff(e, BuffKind.Velocity, 700, 6000, f);
                 break;
@@ -321,8 +321,8 @@ public sealed partial class Battle
                     // At most three men of the caster's own army who are not heroes and are of
                     // type 2 get the buff; the rest are skipped.
                     if (lent >= 3 || a.Army != f.Army || a.Hero != null || a.Def.Type != 2) continue;
-                    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(RageFloor), 5000, f);
-                    AddBuff(a, BuffKind.Regen, Scale(TickMs), 5000, f);
+                    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(300), 5000, f);
+                    AddBuff(a, BuffKind.Regen, Scale(50), 5000, f);
                     lent++;
                 }
                 break;
@@ -341,8 +341,8 @@ public sealed partial class Battle
                 });
                 for (int i = 0; i < 3 && i < hurt.Count; i++)
                 {
-                    Heal(hurt[i], Math.Max(1, hurt[i].MaxHp * Scale(RageFloor) / HitRageMs));
-                    AddBuff(hurt[i], BuffKind.CheatDeath, 0, ShellBurnMs, f);
+                    Heal(hurt[i], Math.Max(1, hurt[i].MaxHp * Scale(300) / HitRageMs));
+                    AddBuff(hurt[i], BuffKind.CheatDeath, 0, 3000, f);
                 }
                 break;
 
@@ -366,7 +366,7 @@ public sealed partial class Battle
                 {
                     if (e.Hero != null) continue;
                     AddBuff(e, BuffKind.Attack, HitRageMs - Scale(250), 5000, f);
-                    if (e.Hp * 2 < e.MaxHp) AddBuff(e, BuffKind.Stun, 0, UnreachableMs, f);
+                    if (e.Hp * 2 < e.MaxHp) AddBuff(e, BuffKind.Stun, 0, 1500, f);
                     HitRage(e);
                 }
                 break;
@@ -384,13 +384,13 @@ public sealed partial class Battle
                 foreach (Fighter e in EnemiesWithin(f.Cell, 1, f.Camp))
                     Strike(e, Scale(1800), false);
                 foreach (Fighter e in EnemiesWithin(f.Cell, 2, f.Camp))
-                    if (e.Hero != null && !e.Dead) AddBuff(e, BuffKind.Stun, 0, UnreachableMs, f);
+                    if (e.Hero != null && !e.Dead) AddBuff(e, BuffKind.Stun, 0, 1500, f);
                 break;
 
             case 1215:
                 radius = 3; centre = f.Cell;
                 foreach (Fighter e in EnemiesWithin(f.Cell, 3, f.Camp))
-                    AddBuff(e, BuffKind.Stun, 0, Scale(UnreachableMs), f);
+                    AddBuff(e, BuffKind.Stun, 0, Scale(1500), f);
                 AddBuff(f, BuffKind.DamageTaken, 700, 4000, f);
                 break;
 
@@ -412,8 +412,8 @@ public sealed partial class Battle
                 foreach (Fighter a in Fighters)
                     if (!a.Dead && a.Army == f.Army)
                     {
-                        AddBuff(a, BuffKind.Attack, HitRageMs + Scale(RageFloor), 6000, f);
-                        AddBuff(a, BuffKind.Lifesteal, CoverMissPer1000, 6000, f);
+                        AddBuff(a, BuffKind.Attack, HitRageMs + Scale(300), 6000, f);
+                        AddBuff(a, BuffKind.Lifesteal, 200, 6000, f);
                     }
                 break;
 
@@ -430,7 +430,7 @@ public sealed partial class Battle
                 var farThree = far.GetRange(0, Math.Min(3, far.Count));
                 // Checked after the cut so an empty field gives no shells and no centre.
                 if (farThree.Count == 0) return false;
-                Shells(f, farThree, RageFloor, Scale(UnreachableMs), 0, 0);
+                Shells(f, farThree, 300, Scale(1500), 0, 0);
                 centre = farThree[0].Cell;
                 break;
 
@@ -462,7 +462,7 @@ public sealed partial class Battle
                 foreach (Fighter e in EnemiesWithin(target.Cell, 1, f.Camp))
                 {
                     AddBuff(e, BuffKind.Burn, BurnFor(250), 4000, f);
-                    AddBuff(e, BuffKind.MissMore, RageFloor, 4000, f);
+                    AddBuff(e, BuffKind.MissMore, 300, 4000, f);
                     HitRage(e);
                 }
                 break;
@@ -481,13 +481,13 @@ public sealed partial class Battle
                     if (!a.Dead && a.Army == f.Army)
                     {
                         AddBuff(a, BuffKind.Velocity, 1400, 5000, f);
-                        AddBuff(a, BuffKind.Attack, HitRageMs + Scale(CoverMissPer1000), 5000, f);
+                        AddBuff(a, BuffKind.Attack, HitRageMs + Scale(200), 5000, f);
                     }
                 break;
 
             case 1317:
                 if (!got) return false;
-                Strike(target, Scale(ShellBurnMs), true);
+                Strike(target, Scale(3000), true);
                 // Sets lastCrit after the strike, whatever the strike itself decided.
                 lastCrit = true;
                 centre = target.Cell;
@@ -508,7 +508,7 @@ public sealed partial class Battle
                 radius = 1; centre = target.Cell;
                 foreach (Fighter e in EnemiesWithin(target.Cell, 1, f.Camp))
                 {
-                    AddBuff(e, BuffKind.Burn, BurnFor(CoverMissPer1000), 6000, f);
+                    AddBuff(e, BuffKind.Burn, BurnFor(200), 6000, f);
                     AddBuff(e, BuffKind.Attack, 850, 6000, f);
                     HitRage(e);
                 }
@@ -535,7 +535,7 @@ public sealed partial class Battle
                 foreach (Fighter a in AlliesWithin(f.Cell, 4, f.Camp))
                 {
                     if (a != f) GainRage(a, Scale(10));
-                    AddBuff(a, BuffKind.RageCut, CoverMissPer1000, 6000, f);
+                    AddBuff(a, BuffKind.RageCut, 200, 6000, f);
                 }
                 break;
 
@@ -543,7 +543,7 @@ public sealed partial class Battle
                 radius = 4; centre = f.Cell;
                 foreach (Fighter a in AlliesWithin(f.Cell, 4, f.Camp))
                 {
-                    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(CoverMissPer1000), 5000, f);
+                    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(200), 5000, f);
                     AddBuff(a, BuffKind.AttackTime, 900, 5000, f);
                 }
                 break;
@@ -552,7 +552,7 @@ public sealed partial class Battle
                 if (!got) return false;
                 radius = 2; centre = target.Cell;
                 foreach (Fighter a in AlliesWithin(f.Cell, 2, f.Camp))
-                    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(RageFloor), 8000, f);
+                    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(300), 8000, f);
                 // Three rounds, each looking again for who is beside the target, so men killed in
                 // one round are not hit in the next.
                 for (int i = 0; i < 3; i++)
@@ -599,7 +599,7 @@ public sealed partial class Battle
                     Fighter e = idx >= 0 ? Get(idx) : null;
                     if (e == null || e.Dead || e.Camp == f.Camp || e.IsDoor || e.IsTower) continue;
                     Strike(e, Scale(1300), true);
-                    if (!e.Dead) AddBuff(e, BuffKind.Burn, BurnFor(CoverMissPer1000), ShellBurnMs, f);
+                    if (!e.Dead) AddBuff(e, BuffKind.Burn, BurnFor(200), ShellBurnMs, f);
                 }
                 centre = target.Cell;
                 break;

@@ -352,7 +352,7 @@ public sealed partial class Battle
             w.Write(a.Wounded is not null ? a.Wounded.Count : -1);
             if (a.Wounded is not null) foreach (var (def, hp) in a.Wounded) { World.WriteDef(w, def); w.Write(hp); }
             w.Write(a.Seconds is not null ? a.Seconds.Count : -1);
-            if (a.Seconds is not null) foreach (var (def, hp) in a.Seconds) { World.WriteDef(w, def); w.Write(hp); }
+            if (a.Seconds is not null) foreach (var (def, kind) in a.Seconds) { World.WriteDef(w, def); w.Write(kind); }
             w.Write(a.CarrierDef is not null);
             if (a.CarrierDef is not null) World.WriteDef(w, a.CarrierDef);
             w.Write(a.CarrierGiven);
@@ -405,7 +405,7 @@ public sealed partial class Battle
             w.Write(f.Kills);
             w.Write(f.Rage);
             w.Write(f.SkillSwing);
-            w.Write(f.HitRageMs);
+            w.Write(f.HitRageAtMs);
             w.Write(f.ThirdKind);
             w.Write(f.GearGuard);
             w.Write(f.GearDodge);
@@ -594,7 +594,7 @@ public sealed partial class Battle
                 f.Carries = f.Unit is not null;
             }
             if (version >= 18) { f.Xp = r.ReadInt32(); f.Kills = r.ReadInt32(); }
-            if (version >= 19) { f.Rage = r.ReadInt32(); f.SkillSwing = r.ReadBoolean(); f.HitRageMs = r.ReadInt32(); }
+            if (version >= 19) { f.Rage = r.ReadInt32(); f.SkillSwing = r.ReadBoolean(); f.HitRageAtMs = r.ReadInt32(); }
             if (version >= 27) { f.ThirdKind = r.ReadInt32(); f.GearGuard = r.ReadInt32(); f.GearDodge = r.ReadInt32(); f.Gear = World.ReadIntArray(r); }
             if (r.ReadBoolean())
             {
@@ -701,8 +701,8 @@ public sealed partial class Battle
     {
         // The time check limits hit rage to once per HitRageMs window. Fighters without a skill
         // skip the stamp entirely.
-        if (f is null || f.Dead || TimeMs - f.HitRageMs < HitRageMs || RageNeeded(f) <= 0) return;
-        f.HitRageMs = TimeMs;
+        if (f is null || f.Dead || TimeMs - f.HitRageAtMs < HitRageMs || RageNeeded(f) <= 0) return;
+        f.HitRageAtMs = TimeMs;
         GainRage(f, RageOnHit(f));
     }
 

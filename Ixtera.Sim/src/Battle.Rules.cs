@@ -143,8 +143,8 @@ public sealed partial class Battle
         // use 515.
         int bonus = (JobOf(f) / 100) switch
         {
-            33 => ExV(f, 518, CoverMissPer1000),
-            32 => ExV(f, 515, CoverMissPer1000),
+            33 => ExV(f, 518, 200),
+            32 => ExV(f, 515, 200),
             _ => 0,
         };
         return HitRageMs + bonus;
@@ -167,7 +167,7 @@ public sealed partial class Battle
 
     private int PaladinHeal(Fighter p)
     {
-        int heal = HitRageMs + JobEx(p, 549, CoverMissPer1000) + (JobOf(p) == 3205 ? ExV(p, 614, 150) : 0);
+        int heal = HitRageMs + JobEx(p, 549, 200) + (JobOf(p) == 3205 ? ExV(p, 614, 150) : 0);
         // The pawn mods bonus is skipped when the healer is a hero.
         int more = p.Hero == null ? p.Mods?.HealMore ?? 0 : 0;
         return heal + more;
@@ -577,8 +577,8 @@ public sealed partial class Battle
             flat = pm.ArmorMastery * Jobs.Tier(f.Def);
         }
         // Army HpPct applies only to armies without a hero; the default is 100%.
-        int def = hero != null ? f.Def.Hp : f.Def.Hp * (f.Army?.HpPct ?? 100) / 100;
-        return Math.Max(1, def * percent / HitRageMs + flat);
+        int baseHp = hero != null ? f.Def.Hp : f.Def.Hp * (f.Army?.HpPct ?? 100) / 100;
+        return Math.Max(1, baseHp * percent / HitRageMs + flat);
     }
 
     private int HeroMaxHp(Fighter f)
@@ -609,9 +609,9 @@ public sealed partial class Battle
             if (f.Dead || f.IsDoor || f.IsTower || f.Hero != null
                 || f.Camp != HolderCamp || (f.Army != null && f.Army.Id >= 0)) continue;
             // Keeps absolute damage taken, so a raised max raises current HP by the same amount.
-            int shielded = f.MaxHp - f.Hp;
+            int lost = f.MaxHp - f.Hp;
             f.MaxHp = SoldierMaxHp(f);
-            f.Hp = Math.Max(1, f.MaxHp - shielded);
+            f.Hp = Math.Max(1, f.MaxHp - lost);
         }
     }
 
@@ -668,18 +668,18 @@ public sealed partial class Battle
             int mul = HitRageMs;
             bool ranged = f.Def.Type == 3;
             mul += ExV(f, 505, 100) + ExV(f, 615, 150) + ExV(f, 622, 100)
-                 + ExV(f, 626, CellPx) + ExV(f, 629, 120);
-            if (ranged) mul += ExV(f, 620, 100) + ExV(f, 635, CellPx);
-            if (hero != null && hero.Trinket == 26) mul += CellPx;
+                 + ExV(f, 626, 80) + ExV(f, 629, 120);
+            if (ranged) mul += ExV(f, 620, 100) + ExV(f, 635, 80);
+            if (hero != null && hero.Trinket == 26) mul += 80;
             if (pm != null) mul += pm.SwiftFeet * 10;
             v = v * mul / HitRageMs;
         }
         else if (pm != null && pm.SwiftFeet > 0)
             v = v * (HitRageMs + pm.SwiftFeet * 10) / HitRageMs;
         if (TimeMs - f.EnterMs < 12000)
-            v = v * (HitRageMs + ExV(f, 602, CoverMissPer1000)) / HitRageMs;
+            v = v * (HitRageMs + ExV(f, 602, 200)) / HitRageMs;
         if (f.Hero == null && f.Def.Mounted && TimeMs - f.EnterMs < 10000)
-            v = v * (HitRageMs + ExV(f, 632, CoverMissPer1000)) / HitRageMs;
+            v = v * (HitRageMs + ExV(f, 632, 200)) / HitRageMs;
         if (heroes.Count > 0) v = v * NamedVelocity(f) / HitRageMs;
         // Velocity never falls below 10, which also keeps 80000 / velocity finite.
         return Math.Max(10, v * PacePct / 100);
@@ -692,7 +692,7 @@ public sealed partial class Battle
         {
             if (f.Def.Id == 3302)
                 t = t * (HitRageMs - ExV(f, 608, 120)) / HitRageMs;
-            t = t * (HitRageMs - ExV(f, 635, CellPx)) / HitRageMs * (HitRageMs - ExV(f, 517, 100)) / HitRageMs;
+            t = t * (HitRageMs - ExV(f, 635, 80)) / HitRageMs * (HitRageMs - ExV(f, 517, 100)) / HitRageMs;
         }
         if (f.Hp * 2 < f.MaxHp && Sp(f) == 1)
             t = t * 770 / HitRageMs;   // Below half HP, with no ramp.

@@ -139,9 +139,9 @@ namespace Ixtera.Sim
 			{
 				b += SigSum(target, HeroSkills.SigWhat.Taken) + (ranged ? SigSum(target, HeroSkills.SigWhat.RangedTaken) : 0);
 				if (attacker?.Hero != null && (n = TroopHero(target, 1115)) > 0)     b += 150 * n / HitRageMs;
-				// With 1214 present, the troop's taken value is lowered by TickMs whatever the
+				// With 1214 present, the troop's taken value is lowered by 50 whatever the
 				// rank.
-				if ((n = TroopHero(target, 1214)) > 0)                               b -= TickMs;
+				if ((n = TroopHero(target, 1214)) > 0)                               b -= 50;
 				// Only type-1 troops with at least one fellow from their own army in an adjacent
 				// cell gain this, and they gain it once however many neighbours there are.
 				if (target.Def.Type == 1 && (n = TroopHero(target, 1213)) > 0)
@@ -165,7 +165,7 @@ namespace Ixtera.Sim
 			int g = HitRageMs, n;
 			// Each factor multiplies the attack interval, so the effects compound rather than add;
 			// the cut applies only while the fighter is below half its hit points.
-			if ((n = Own(f, 1215)) > 0 && f.Hp * 2 < f.MaxHp) g = g * (HitRageMs - CoverMissPer1000 * n / HitRageMs) / HitRageMs;
+			if ((n = Own(f, 1215)) > 0 && f.Hp * 2 < f.MaxHp) g = g * (HitRageMs - 200 * n / HitRageMs) / HitRageMs;
 			if ((n = Aura(f.Cell, f.Camp, true, 1412, 2)) > 0) g = g * (HitRageMs - 100 * n / HitRageMs) / HitRageMs;
 			int s = SigSum(f, HeroSkills.SigWhat.Swing);
 			// Sig swing only ever shortens the interval; a zero or negative sum leaves it alone.
@@ -278,7 +278,7 @@ namespace Ixtera.Sim
 					radius = 1; centre = target.Cell;
 					Hit(f, target, Scale(sc, 2500), false);
 					lastCrit = true;
-					if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, UnreachableMs, f);
+					if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, 1500, f);
 					foreach (var e in EnemiesWithin(target.Cell, 1, f.Camp))
 						if (e != target) Hit(f, e, Scale(sc, 800), false);
 					break;
@@ -288,13 +288,13 @@ namespace Ixtera.Sim
 					if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, HitRageMs, f);
 					foreach (var u in Fighters)
 						if (!u.Dead && u.Army == f.Army)
-						    AddBuff(u, BuffKind.Velocity, HitRageMs + Scale(sc, CoverMissPer1000), 5000, f);
+						    AddBuff(u, BuffKind.Velocity, HitRageMs + Scale(sc, 200), 5000, f);
 					centre = target.Cell;
 					break;
 				case 1103: // Pierce: charge line
 					if (!hasTarget) return false;
 					centre = target.Cell;
-					DashThrough(f, target.Cell, 4, Scale(sc, UnreachableMs));
+					DashThrough(f, target.Cell, 4, Scale(sc, 1500));
 					break;
 				// === Archery ===
 				case 1104: // Volley — ranged aura
@@ -303,7 +303,7 @@ namespace Ixtera.Sim
 						if (a.Army == f.Army && (a.Def.Type == 2 || a == f))
 						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 250), 6000, f);
 					foreach (var e in EnemiesWithin(f.Cell, 2, f.Camp))
-					    AddBuff(e, BuffKind.Velocity, 800, ShellBurnMs, f);
+					    AddBuff(e, BuffKind.Velocity, 800, 3000, f);
 					break;
 				case 1105: // Rejuvenate — heal aura
 					radius = 3; centre = f.Cell;
@@ -323,7 +323,7 @@ namespace Ixtera.Sim
 					// At most three targets are taken, nearest first; with none in reach no shell
 					// flies and the centre is left as it was.
 					for (int i = 0; i < there.Count && ground.Count < 3; i++) ground.Add(there[i]);
-					Shells(f, ground, 600, Scale(sc, UnreachableMs), 500, 0);
+					Shells(f, ground, 600, Scale(sc, 1500), 500, 0);
 					if (ground.Count > 0) centre = ground[0].Cell;
 					break;
 				}
@@ -334,7 +334,7 @@ namespace Ixtera.Sim
 						if (e != target) Hit(f, e, Scale(sc, HitRageMs), false);
 					foreach (var a in Fighters)
 						if (!a.Dead && a.Army == f.Army && a.Def.Mounted)
-						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, CoverMissPer1000), 5000, f);
+						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 200), 5000, f);
 					radius = 1; centre = target.Cell;
 					break;
 					// Protect: allies near take less, from range most of all.
@@ -343,7 +343,7 @@ namespace Ixtera.Sim
 					foreach (var a in AlliesWithin(f.Cell, 2, f.Camp))
 					{
 						AddBuff(a, BuffKind.RangedTaken, HitRageMs - Scale(sc, 375), 6000, f);
-					    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(sc, CoverMissPer1000), 6000, f);
+					    AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(sc, 200), 6000, f);
 					}
 					break;
 					// Patrol: the troop near runs faster and strikes quicker.
@@ -351,8 +351,8 @@ namespace Ixtera.Sim
 					radius = 3; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 3, f.Camp))
 					{
-						AddBuff(a, BuffKind.Velocity, HitRageMs + Scale(sc, RageFloor), 5000, f);
-						AddBuff(a, BuffKind.AttackTime, HitRageMs - Scale(sc, CoverMissPer1000), 5000, f);
+						AddBuff(a, BuffKind.Velocity, HitRageMs + Scale(sc, 300), 5000, f);
+						AddBuff(a, BuffKind.AttackTime, HitRageMs - Scale(sc, 200), 5000, f);
 					}
 					break;
 					// Convalesce: the troop heals; the hero takes a little more in.
@@ -404,7 +404,7 @@ namespace Ixtera.Sim
 					foreach (var a in AlliesWithin(f.Cell, 3, f.Camp))
 					    if (a.Def.Type == 1 || a == f)
 					    {
-						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, CoverMissPer1000), 6000, f);
+						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 200), 6000, f);
 						    AddBuff(a, BuffKind.Velocity, 1200, 6000, f);
 					    }
 					Heal(f, f.MaxHp / 10);
@@ -419,23 +419,23 @@ namespace Ixtera.Sim
 					break;
 				case 1205: // Shadow Step — teleport + soft strike
 					if (!hasTarget) return false;
-					Crash(f); Hit(f, target, Scale(sc, ShellBurnMs), false);
+					Crash(f); Hit(f, target, Scale(sc, 3000), false);
 					// A kill refunds half the hero's rage.
 					if (target.Dead) f.Rage = HeroRage(f) / 2;
 					centre = target.Cell;
 					break;
 				case 1206: // Smoke Bomb — cleanse nearby + attack buff
-					if (hasTarget) Hit(f, target, Scale(sc, UnreachableMs), false);
+					if (hasTarget) Hit(f, target, Scale(sc, 1500), false);
 					radius = 2; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 2, f.Camp))
 					{
 						Cleanse(a);
-					    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, CoverMissPer1000), 5000, f);
+					    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 200), 5000, f);
 					}
 					break;
 				case 1207: // Ambush — charge in, the troop speeds up and strikes harder
 					if (!hasTarget) return false;
-					Crash(f); Hit(f, target, Scale(sc, UnreachableMs), false);
+					Crash(f); Hit(f, target, Scale(sc, 1500), false);
 					radius = 4; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 4, f.Camp))
 					    if (a.Army == f.Army && a.Hero == null)
@@ -450,7 +450,7 @@ namespace Ixtera.Sim
 					    if (a.Def.Type == 1 || a == f)
 					    {
 						    AddBuff(a, BuffKind.RangedTaken, HitRageMs - Scale(sc, 400), 6000, f);
-						    AddBuff(a, BuffKind.Lifesteal, Scale(sc, CoverMissPer1000), 6000, f);
+						    AddBuff(a, BuffKind.Lifesteal, Scale(sc, 200), 6000, f);
 					    }
 					break;
 				case 1210: // Hit the Lathe — mounted aura
@@ -495,7 +495,7 @@ namespace Ixtera.Sim
 				    break;
 				case 1304: // Cluster round: crit + mini-stun
 					if (!hasTarget) return false;
-				    Hit(f, target, Scale(sc, ShellBurnMs), true);
+				    Hit(f, target, Scale(sc, 3000), true);
 					lastCrit = true;
 				    if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, HitRageMs, f);
 				    centre = target.Cell;
@@ -538,7 +538,7 @@ namespace Ixtera.Sim
 				case 1307: // Incendiary: burn and weaken around the mark
 					if (!hasTarget) return false;
 					radius = 1; centre = target.Cell;
-				    int dps = Math.Max(1, f.Def.Attack * Scale(sc, RageFloor) / HitRageMs);
+				    int dps = Math.Max(1, f.Def.Attack * Scale(sc, 300) / HitRageMs);
 				    foreach (var e in EnemiesWithin(target.Cell, 1, f.Camp))
 				    {
 					    AddBuff(e, BuffKind.Burn, dps, 5000, f);
@@ -577,7 +577,7 @@ namespace Ixtera.Sim
 							int o = occupant[line[i]];
 							var e = o >= 0 ? Get(o) : null;
 							if (e == null || e.Dead || e.Camp == f.Camp || e.IsDoor || e.IsTower) continue;
-						    Hit(f, e, Scale(sc, UnreachableMs), true);
+						    Hit(f, e, Scale(sc, 1500), true);
 							if (e.Dead) continue;
 						    AddBuff(e, BuffKind.Burn, burn, 4000, f);
 						}
@@ -591,7 +591,7 @@ namespace Ixtera.Sim
 						{
 							Hit(f, e, Scale(sc, HitRageMs), true);
 							if (e.Dead) continue;
-							AddBuff(e, BuffKind.MissMore, RageFloor, ShellBurnMs, f);
+							AddBuff(e, BuffKind.MissMore, 300, 3000, f);
 						}
 						centre = target.Cell;
 						break;
@@ -599,8 +599,8 @@ namespace Ixtera.Sim
 					if (kind == 1406)
 					{
 						radius = 1;
-					    var shellz = new List<Fighter> { target };
-						Shells(f, shellz, 0, Scale(sc, 2500), 400, 0);
+					    var shells = new List<Fighter> { target };
+						Shells(f, shells, 0, Scale(sc, 2500), 400, 0);
 						foreach (var a in Fighters)
 						    if (!a.Dead && a.Army == f.Army && a.Def.Type == 5)
 						    	AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 250), 6000, f);
@@ -614,7 +614,7 @@ namespace Ixtera.Sim
 						Pull(target.Cell, 2, f.Camp);
 						foreach (var e in EnemiesWithin(target.Cell, 2, f.Camp))
 						{
-							Hit(f, e, Scale(sc, UnreachableMs), true);
+							Hit(f, e, Scale(sc, 1500), true);
 							if (e.Dead) continue;
 							AddBuff(e, BuffKind.Stun, 0, HitRageMs, f);
 						}
@@ -626,7 +626,7 @@ namespace Ixtera.Sim
 						foreach (var e in EnemiesWithin(target.Cell, 3, f.Camp))
 						{
 							AddBuff(e, BuffKind.Velocity, 500, 4000, f);
-							AddBuff(e, BuffKind.DamageTaken, HitRageMs + Scale(sc, CoverMissPer1000), 4000, f);
+							AddBuff(e, BuffKind.DamageTaken, HitRageMs + Scale(sc, 200), 4000, f);
 							HitRage(e);
 						}
 						break;
@@ -639,7 +639,7 @@ namespace Ixtera.Sim
 					{
 						Hit(f, e, Scale(sc, HitRageMs), true);
 					    if (e.Dead) continue;
-					    AddBuff(e, BuffKind.Stun, 0, UnreachableMs, f);
+					    AddBuff(e, BuffKind.Stun, 0, 1500, f);
 					    AddBuff(e, BuffKind.Velocity, 600, 5500, f);
 					}
 					break;
@@ -653,7 +653,7 @@ namespace Ixtera.Sim
 					radius = 1; centre = target.Cell;
 					foreach (var e in EnemiesWithin(target.Cell, 1, f.Camp))
 					{
-						AddBuff(e, BuffKind.Attack, HitRageMs - Scale(sc, RageFloor), 5000, f);
+						AddBuff(e, BuffKind.Attack, HitRageMs - Scale(sc, 300), 5000, f);
 						AddBuff(e, BuffKind.AttackTime, 1200, 5000, f);
 						HitRage(e);
 					}

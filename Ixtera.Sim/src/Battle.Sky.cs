@@ -76,7 +76,7 @@ namespace Ixtera.Sim
                             if (e == target || shooter != null)
                             {
                                 Hit(e, e == target ? p.Damage : Blow(e, 800));
-                                if (!e.Dead) AddBuff(e, BuffKind.Burn, burn, ShellBurnMs, shooter);
+                                if (!e.Dead) AddBuff(e, BuffKind.Burn, burn, JobSkills.FireRainMs, shooter);
                             }
                         break;
                     }
@@ -411,13 +411,13 @@ namespace Ixtera.Sim
             // A skill with no rage cost needs no charge, and none of the cuts apply.
             if (c <= 0) return 0;
             int cut = hs.PassiveValue(411) + (PolicyOf(f)?.CaptainsOath ?? 0) * 10;
-            if (hs.Loadout.Trinket == 23) cut += CoverMissPer1000;
+            if (hs.Loadout.Trinket == 23) cut += 200;
             if (hs.Loadout.Has(611))
                 cut += 250;
             if (hs.Loadout.Has(622))
                 cut += 150;
             if (hs.Loadout.Has(637))
-                cut += CoverMissPer1000;
+                cut += 200;
             cut += NewRageCut(f);
             cut = Math.Min(700, cut);
             // The cut is capped at 700, so a skill never drops below 30% of its rage. Rounding is
@@ -499,14 +499,14 @@ namespace Ixtera.Sim
                 if ((g = Own(target, 1104)) > 0 && target.Hp * 2 > target.MaxHp) c += 150 * g / 1000;
                 if ((g = Own(target, 1110)) > 0 && target.Hp * 10 < target.MaxHp * 3) c += 300 * g / 1000;
                 if ((g = Own(target, 1201)) > 0) c -= 100;
-                if ((g = Own(target, 1202)) > 0 && target.Hp * 2 < target.MaxHp) c += CoverMissPer1000 * g / 1000;
+                if ((g = Own(target, 1202)) > 0 && target.Hp * 2 < target.MaxHp) c += 200 * g / 1000;
                 if ((g = Own(target, 1204)) > 0) c += Math.Min(150, 30 * AlliesNear(target, 2)) * g / 1000;
                 // The ranged branch is a flat -250 not scaled by rank; only the melee +250 scales.
                 if ((g = Own(target, 1205)) > 0) c += ranged ? -250 : 250 * g / 1000;
             }
             else if (target.Def.Type == 2)
             {
-                if ((g = Aura(target.Cell, target.Camp, true, 1106, 2)) > 0) c += CellPx * g / 1000;
+                if ((g = Aura(target.Cell, target.Camp, true, 1106, 2)) > 0) c += 80 * g / 1000;
             }
             return c;
         }
@@ -529,18 +529,18 @@ namespace Ixtera.Sim
         {
             int swing = 1000;
             int g;
-            if ((g = Own(f, 1202)) > 0 && f.Hp * 2 < f.MaxHp) swing = swing * (1000 - CoverMissPer1000 * g / 1000) / 1000;
+            if ((g = Own(f, 1202)) > 0 && f.Hp * 2 < f.MaxHp) swing = swing * (1000 - 200 * g / 1000) / 1000;
             if (f.Hero == null && f.Def.Type == 2 &&
                 (g = TroopHero(f, 1109)) > 0 &&
-                Grid.Distance(HeroOf(f.Army).Cell, f.Cell) <= 3) swing = swing * (1000 - CellPx * g / 1000) / 1000;
+                Grid.Distance(HeroOf(f.Army).Cell, f.Cell) <= 3) swing = swing * (1000 - 80 * g / 1000) / 1000;
             if ((g = Aura(f.Cell, f.Camp, false, 1404, 2)) > 0) swing = swing * (1000 + 150 * g / 1000) / 1000;
             return swing * NewSwing(f) / 1000;
         }
 
         private int NamedVelocity(Fighter f)
         {
-            int ms = Aura(f.Cell, f.Camp, false, 1401, 3);
-            return (ms > 0 ? 1000 - 150 * ms / 1000 : 1000) * NewVelocity(f) / 1000;
+            int rank = Aura(f.Cell, f.Camp, false, 1401, 3);
+            return (rank > 0 ? 1000 - 150 * rank / 1000 : 1000) * NewVelocity(f) / 1000;
         }
 
         /// <summary>Per 1000 off a troop's rage, from its army's hero.</summary>
@@ -561,7 +561,7 @@ namespace Ixtera.Sim
             if (Own(f, 1105) > 0) AddBuff(f, BuffKind.StunImmune, 0, -1, f);
             int g = Own(f, 1203);
             // -1 duration makes the buff last the whole battle.
-            if (g > 0) AddBuff(f, BuffKind.CheatDeath, TickMs * g / 1000, -1, f);
+            if (g > 0) AddBuff(f, BuffKind.CheatDeath, 50 * g / 1000, -1, f);
             NewSpawn(f);
         }
 
@@ -572,7 +572,7 @@ namespace Ixtera.Sim
             // target.
             if (target.Hero != null && !ranged && attacker != null && !attacker.Dead && !target.Dead
                 && (g = Own(target, 1407)) > 0)
-                Strike(target.Id, target.Camp, attacker, Math.Max(1, dealt * CoverMissPer1000 / 1000 * g / 1000), false, false);
+                Strike(target.Id, target.Camp, attacker, Math.Max(1, dealt * 200 / 1000 * g / 1000), false, false);
             if (attacker?.Hero != null && !target.Dead)
             {
                 if (ranged && Own(attacker, 1405) > 0) DrainRage(target, 1);

@@ -376,13 +376,13 @@ public sealed partial class Battle
 
     Fighter Spawn(Army army, int camp, PawnDef def, int cell)
     {
-        int hit = Battle.HitRageMs;
+        int health = Battle.HitRageMs;
         if (army?.Wounded != null)
         {
             for (int i = 0; i < army.Wounded.Count; i++)
             {
                 if (army.Wounded[i].Def != def) continue;
-                hit = army.Wounded[i].HitPerit;
+                health = army.Wounded[i].Health;
                 army.Wounded.RemoveAt(i);
                 break;
             }
@@ -405,7 +405,7 @@ public sealed partial class Battle
             for (int i = 0; i < army.Xps.Count; i++)
             {
                 if (army.Xps[i].Base != def) continue;
-                xp = army.Xps[i].Stage;
+                xp = army.Xps[i].Xp;
                 army.Xps.RemoveAt(i);
                 break;
             }
@@ -447,8 +447,8 @@ public sealed partial class Battle
             Unit = unit
         };
         // Wounded soldiers come in with a per-mille share of MaxHp, never less than 1. For example
-        // hit 300 on MaxHp 200 gives 60 Hp.
-        if (hit < Battle.HitRageMs) f.Hp = System.Math.Max(1, (int)((long)f.MaxHp * hit / 1000));
+        // health 300 on MaxHp 200 gives 60 Hp.
+        if (health < Battle.HitRageMs) f.Hp = System.Math.Max(1, (int)((long)f.MaxHp * health / 1000));
         f.Carries = carried;
         f.Xp = xp;
         f.SecondKind = carried ? 0 : second;

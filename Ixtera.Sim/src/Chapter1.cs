@@ -23,17 +23,17 @@ public static class Chapter1
                 if (m.Distance(s, near) != ring || !m.Holdable(s)) continue;
                 for (int d = 0; d < 6; d++)
                 {
-                    int land = m.Neighbor(s, d);
+                    int meadow = m.Neighbor(s, d);
                     // Only a land type 3 cell at level 1 counts as the meadow; -1 means off the
                     // map.
-                    if (land < 0 || m.Type[land] != 3 || m.Level[land] != 1) continue;
+                    if (meadow < 0 || m.Type[meadow] != Land.Crop || m.Level[meadow] != 1) continue;
                     for (int e = 0; e < 6; e++)
                     {
-                        int camp = m.Neighbor(land, e);
+                        int camp = m.Neighbor(meadow, e);
                         // The camp borders the meadow but must not border the start, keeping it
                         // exactly two steps away.
                         if (camp < 0 || camp == s || m.Distance(camp, s) != 2 || !m.Holdable(camp)) continue;
-                        return new Sites { Start = s, Meadow = land, Camp = camp };
+                        return new Sites { Start = s, Meadow = meadow, Camp = camp };
                     }
                 }
             }

@@ -17,12 +17,12 @@ namespace Ixtera.Sim {
     public bool Wild;
     public FormationHold Hold;         // the held-land formation
     // The persisted force: `Wounded`/`Seconds`/`Thirds` are (def, level) pairs, `Gears` are per-piece loadouts.
-    public List<(PawnDef Def, int HitPerit)> Wounded;
+    public List<(PawnDef Def, int Health)> Wounded;
     public List<(PawnDef Base, int Kind)> Seconds, Thirds;
     public List<(PawnDef Base, int[] Slots)> Gears;
     public PawnDef CarrierDef;
     public bool CarrierGiven;
-    public List<(PawnDef Base, int Stage)> Xps;   // piece -> xp to start at
+    public List<(PawnDef Base, int Xp)> Xps;   // piece -> xp to start at
     public int HpPct = 100;            // the hero's current HP at battle start, as a % of max
     /// <summary>
     /// A null priority falls back to index order.
@@ -62,9 +62,9 @@ namespace Ixtera.Sim {
     public int ActStartMs;
     public int ActEndMs;
     /// <summary>
-    /// HitRageMs starts far in the past so the first rage check never counts as recent.
+    /// HitRageAtMs starts far in the past so the first rage check never counts as recent.
     /// </summary>
-    public int HitAtMs, HitRageMs = -1000000;
+    public int HitAtMs, HitRageAtMs = -1000000;
     /// <summary>
     /// -1 means no target; the same sentinel is used for TargetCell, UnreachableId and ChainTarget.
     /// </summary>
