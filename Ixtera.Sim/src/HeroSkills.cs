@@ -152,7 +152,7 @@ namespace Ixtera.Sim
 		{
 			// A portrait with no kit gives null rather than a default Kit.
 			Kit k;
-			return kits.TryGetValue(portrait, out k) ? (Kit?)k : null;
+			return kits.TryGetValue(portrait, out k) ? k : null;
 		}
 
 		public static string Text(int skillId)

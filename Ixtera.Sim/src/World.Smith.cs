@@ -604,8 +604,7 @@ namespace Ixtera.Sim
         {
             // The outlaw player is created lazily, once; later calls reuse its id.
             if (wilds >= 0) return wilds;
-            WorldPlayer wp = AddPlayer("Outlaws", true);
-            wilds = wp.Id;
+            wilds = AddPlayer("Outlaws", true).Id;
             return wilds;
         }
 
