@@ -12,7 +12,7 @@ public sealed partial class World
     ///   ZonePct       whether a zoned place cares for its row;
     ///   ShrinePct     what the place's own shrine is doing for it;
     ///   ShrineLevel   and which of them supplies it;
-    ///   Share         this plot's claim on a district's Influence pool;
+    ///   Share         how fully the plot is staffed, in thousandths;
     ///   Makes         the yield of every good made there;
     ///   Idle          nobody to work it.
     /// Recipe-side modifiers (recipe, skill, shrine, support) are the

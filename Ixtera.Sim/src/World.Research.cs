@@ -771,7 +771,7 @@ namespace Ixtera.Sim
             return g1 != 0 || g2 != 0 || g3 != 0 ? new[] { g1, g2, g3 } : null;
         }
 
-        // Keeps the third-troop list as long as the troops, dropping it when it holds nothing.
+        // Keeps the Third list (a weapon per unit) as long as the troops, dropping it when it holds nothing.
         private static void FitThird(WorldArmy a)
         {
             if (a.Third == null) return;
