@@ -114,8 +114,7 @@ namespace Ixtera.View
                 var r = BatchFor(CampMaterial(kitColour), campRing);
                 // The ring sits at LineLift on the ground, not at pos.y, so it stays flat under a
                 // raised or mounted unit.
-                var o = Matrix4x4.TRS(new Vector3(pos.x, LineLift, pos.z), Quaternion.identity, Vector3.one);
-                r.Add(o);
+                r.Add(Matrix4x4.TRS(new Vector3(pos.x, LineLift, pos.z), Quaternion.identity, Vector3.one));
             }
         }
 

@@ -72,8 +72,7 @@ namespace Ixtera.View
                 for (int m = 0; m < pr.meshes.Length; m++)
                 {
                     if (pr.materials[m] == null) continue;
-                    var world = root * pr.local[m];
-                    BatchIn(scenery, pr.materials[m], pr.meshes[m], pr.submeshes[m]).Add(world);
+                    BatchIn(scenery, pr.materials[m], pr.meshes[m], pr.submeshes[m]).Add(root * pr.local[m]);
                 }
             }
         }

@@ -36,8 +36,7 @@ namespace Ixtera.View
             for (var i = 0; i < prop.meshes.Length; i++)
             {
                 var batch = BatchFor(kaykitMaterial, prop.meshes[i], prop.submeshes[i]);
-                var m = place * prop.local[i];
-                batch.Add(in m);
+                batch.Add(place * prop.local[i]);
             }
         }
 
@@ -62,8 +61,7 @@ namespace Ixtera.View
                 for (var i = 0; i < prop.meshes.Length; i++)
                 {
                     var batch = BatchFor(kaykitMaterial, prop.meshes[i], prop.submeshes[i]);
-                    var m = place * prop.local[i];
-                    batch.Add(in m);
+                    batch.Add(place * prop.local[i]);
                 }
             }
         }
@@ -501,8 +499,7 @@ namespace Ixtera.View
             for (var i = 0; i < prop.meshes.Length; i++)
             {
                 var batch = BatchIn(set, kaykitMaterial, prop.meshes[i], prop.submeshes[i]);
-                var m = place * prop.local[i];
-                batch.Add(in m);
+                batch.Add(place * prop.local[i]);
             }
             return true;
         }

@@ -328,7 +328,7 @@ namespace Ixtera.View
         {
             yield return new WaitForSeconds(1.5f);                 // the field's fighters have thought about it
             int centre = battle.Grid.IndexOf(new Hex(0, 0));
-            Debug.Log($"[Ixtera] plot card test: inside, middle blocked {centre >= 0 && battle.TerrainOf(centre) == (byte)Terrain.Wall}, building cell {plotBuildingCell}");
+            Debug.Log($"[Ixtera] plot card test: inside, middle blocked {centre >= 0 && battle.TerrainOf(centre) == Terrain.Wall}, building cell {plotBuildingCell}");
             ScreenCapture.CaptureScreenshot("shot-plotcard-inside.png");
             Debug.Log("[Ixtera] shot shot-plotcard-inside.png");
             yield return new WaitForSeconds(0.4f);
@@ -396,7 +396,7 @@ namespace Ixtera.View
             townCells = enc.Siege ? w.TownCells(lookCell) : null;
             // A siege has no single building cell, so -1 stands for none.
             plotBuildingCell = enc.Siege ? -1 : lookCell;
-            observeLand = enc.Siege ? (int)(byte)Terrain.Open : map.Type[lookCell];       // the overlay only — the battle's ground is the custom design built just below
+            observeLand = enc.Siege ? Terrain.Open : map.Type[lookCell];       // the overlay only — the battle's ground is the custom design built just below
             fieldDesign = DesignStore.ForCell(map, lookCell, out _);            // the developed ground
             lookField = LookWorld.ZoneFieldOf(lookCell, enc.Siege, false);   // the world view's field, same judge as the overlay
             // The camera frame is kept only when rebuilding a look already shown. The first build

@@ -176,7 +176,7 @@ namespace Ixtera.View
                 BuildingDef d = World.DefOf(b.Type);
                 if (d != null) return $"{d.Name} Lv.{b.Level}";
             }
-            return $"{Land.Name((int)m.Type[lookCell])} Lv.{m.Level[lookCell]}";
+            return $"{Land.Name(m.Type[lookCell])} Lv.{m.Level[lookCell]}";
         }
 
         /// <summary>

@@ -55,8 +55,7 @@ namespace Ixtera.View
                 for (int m = 0; m < piece.meshes.Length; m++)
                 {
                     var b = BatchFor(mat, piece.meshes[m], piece.submeshes[m]);
-                    var local = world * piece.local[m];
-                    b.Add(in local);
+                    b.Add(world * piece.local[m]);
                 }
             }
             // The ring reuses the straight wall's direction and scale, so its pieces match the
@@ -78,8 +77,7 @@ namespace Ixtera.View
                 for (int i = 0; i < tower.meshes.Length; i++)
                 {
                     var b = BatchFor(kaykitMaterial, tower.meshes[i], tower.submeshes[i]);
-                    var m = world * tower.local[i];
-                    b.Add(in m);
+                    b.Add(world * tower.local[i]);
                 }
             }
             // Without a wall piece no towers are drawn either, because this return comes before
@@ -125,8 +123,7 @@ namespace Ixtera.View
                     for (int i = 0; i < wall.meshes.Length; i++)
                     {
                         var b = BatchFor(kaykitMaterial, wall.meshes[i], wall.submeshes[i]);
-                        var m = world * wall.local[i];
-                        b.Add(in m);
+                        b.Add(world * wall.local[i]);
                     }
                 }
                 // Walks to the next corner and turns, so the five edges trace the ring from end
@@ -188,8 +185,7 @@ namespace Ixtera.View
             var ring = BatchFor(CampMaterial(camp), campRing, 0);
             // The camp ring is laid flat at LineLift height under the vehicle, whatever height pos
             // is at.
-            var at = Matrix4x4.TRS(new Vector3(pos.x, LineLift, pos.z), Quaternion.identity, Vector3.one * 1.4f);
-            ring.Add(in at);
+            ring.Add(Matrix4x4.TRS(new Vector3(pos.x, LineLift, pos.z), Quaternion.identity, Vector3.one * 1.4f));
             return true;
         }
 
@@ -207,8 +203,7 @@ namespace Ixtera.View
                 if (armDeg != 0f && name.Contains("_arm")) local *= arm;
                 else if (wheelDeg != 0f && name.Contains("axle")) local *= wheel;
                 var b = BatchFor(over != null ? over : kaykitMaterial, p.meshes[i], p.submeshes[i]);
-                var m = world * local;
-                b.Add(in m);
+                b.Add(world * local);
             }
         }
 
@@ -234,8 +229,7 @@ namespace Ixtera.View
                     for (int i = 0; i < stone.meshes.Length; i++)
                     {
                         var b = BatchFor(kaykitMaterial, stone.meshes[i], stone.submeshes[i]);
-                        var m = Matrix4x4.TRS(at, rot, Vector3.one * 0.77942324f) * stone.local[i];
-                        b.Add(in m);
+                        b.Add(Matrix4x4.TRS(at, rot, Vector3.one * 0.77942324f) * stone.local[i]);
                     }
                 }
             }
@@ -328,9 +322,8 @@ namespace Ixtera.View
             if (k < 0.25f)
             {
                 var b = BatchFor(projectileMaterial, sphere, 0);
-                var m = Matrix4x4.TRS(mouth + ahead * 0.05f, Quaternion.identity,
-                    Vector3.one * (0.16f * (1f - k * 4f) + 0.04f));
-                b.Add(in m);
+                b.Add(Matrix4x4.TRS(mouth + ahead * 0.05f, Quaternion.identity,
+                    Vector3.one * (0.16f * (1f - k * 4f) + 0.04f)));
             }
             if (smokeMaterial == null && flashMaterial != null)
             {
@@ -350,8 +343,7 @@ namespace Ixtera.View
                     var at = mouth + ahead * (0.12f + 0.18f * k + 0.06f * i)
                         + Vector3.up * (0.25f * k + 0.04f * i);
                     var b = BatchFor(smokeMaterial, sphere, 0);
-                    var m = Matrix4x4.TRS(at, Quaternion.identity, Vector3.one * s);
-                    b.Add(in m);
+                    b.Add(Matrix4x4.TRS(at, Quaternion.identity, Vector3.one * s));
                 }
         }
 
@@ -584,8 +576,7 @@ namespace Ixtera.View
                 // Parts that have neither an override material nor their own material are skipped.
                 if (mat == null) continue;
                 var b = BatchFor(mat, p.meshes[i], p.submeshes[i]);
-                var m = world * p.local[i];
-                b.Add(in m);
+                b.Add(world * p.local[i]);
             }
         }
 
