@@ -92,7 +92,7 @@ namespace Ixtera.View
             Init(p, w, ring);
             bool built = ring != null;
             bool going = built && w.TimeMs < ring.ReadyMs;
-            int L = built ? ring.Level : 1;
+            int level = built ? ring.Level : 1;
             p.SetTitle(built ? $"Castle Walls Lv.{ring.Level}" : "Castle Walls");
 
             int rad = p.Get("rad", 2);
@@ -110,7 +110,7 @@ namespace Ixtera.View
             Pk.Text(box, built ? $"Lv.{ring.Level}" : "Not built", 160, 24, 200, 64, built ? 46 : 34,
                     Pk.Blue, TextAlignmentOptions.Left, bold: built);
             // the walls' rules, what every level costs and what it does, at hand
-            Pk.IconButton(box, "Button_01_Blue", "info", 340, 28, 56, 56, () => Guide(p, L), "Walls guide: every level");
+            Pk.IconButton(box, "Button_01_Blue", "info", 340, 28, 56, 56, () => Guide(p, level), "Walls guide: every level");
             var stock = Gui.TopLeft(Ui.Rect(box, "Have"), 1040, 30, 340, 56);
             Ui.HStack(stock, 10, 0, TextAnchor.MiddleRight);
             // Without this the layout would stretch each amount to fill the box and pull the pair
@@ -208,11 +208,11 @@ namespace Ixtera.View
             Pk.Text(box, (built ? "Rebuild" : "Build") + " at Lv.1:", rx, 406, 190, 50, 23);
             Pk.Cost(box, cost, rx + 180, 414, 34, 23, r, w.RingSeconds(pid, pn, 1) * 1000L);
             // the pinned hills and ponds travel as a list in the command's string
-            int outsTurn = Mod(turn, pn);
+            int gateTurn = Mod(turn, pn);
             // Cells go comma-separated in the command's S string, e.g. "12,40".
             string outsList = string.Join(",", outs);
             Pk.Button(box, block == null ? "Button_02_Green" : "Button_02_Gray", built ? "Rebuild" : "Build ring", rx + rw - 260, 400, 260, 64,
-                      () => p.Do(new Command { Kind = CommandKind.WallRing, A = rad, B = outsTurn, S = outsList },
+                      () => p.Do(new Command { Kind = CommandKind.WallRing, A = rad, B = gateTurn, S = outsList },
                                  built ? $"A new ring of radius {rad} going up: the old one came down, half its price back"
                                        : $"Building a ring of radius {rad}: {pn} edges"),
                       block != null, block, block, 28);
@@ -242,7 +242,7 @@ namespace Ixtera.View
                 guard = World.GuardsAt(1);
             }
             // the archers' own level, 1 to 3 across the twenty levels of the walls
-            int archLv = 1 + (Mathf.Max(1, Mathf.Min(20, L)) - 1) * 2 / 19;
+            int archLv = 1 + (Mathf.Max(1, Mathf.Min(20, level)) - 1) * 2 / 19;
             var rows = new[]
             {
                 ("Gate", $"{gHp} blows", "a soldier's blow is 1, a machine's 3"),
@@ -252,7 +252,7 @@ namespace Ixtera.View
                 ("Guards at each gate", open ? Pk.C("#C83A3A", "none") : $"{guard}", "of your era"),
                 ("Your armies inside", "march 4 x as fast", "only on a closed ring"),
             };
-            Pk.Text(box, built ? $"The walls at Lv.{L}" : "Once built (Lv.1)", rx + 20, 488, 400, 40, 24, Pk.Orange);
+            Pk.Text(box, built ? $"The walls at Lv.{level}" : "Once built (Lv.1)", rx + 20, 488, 400, 40, 24, Pk.Orange);
             for (int i = 0; i < rows.Length; i++)
             {
                 Pk.Text(box, rows[i].Item1, rx + 20, 528 + i * 37, 260, 34, 21);
@@ -360,12 +360,12 @@ namespace Ixtera.View
             {
                 int dist = w.Map.Distance(c, home);
                 bool mine = w.Owner[c] == pid;
-                bool yand = insideSet.Contains(c);
+                bool inside = insideSet.Contains(c);
                 bool land = w.Map.Holdable(c);
                 int t = w.Map.Type[c];
                 bool water = t == Land.Sea || t == Land.Lake;
                 string hex = !land && dist > 0 ? (water ? "7FB8E6" : "B59A78")
-                           : dist == 0 ? "E8B84A" : yand ? (mine ? "A9CF7A" : "E79A8A") : (mine ? "CFE0B0" : "D9CBB3");
+                           : dist == 0 ? "E8B84A" : inside ? (mine ? "A9CF7A" : "E79A8A") : (mine ? "CFE0B0" : "D9CBB3");
                 Vector2 pos = at(w.Map.HexOf(c));
                 bool pinned = blockedSet.Contains(c);
                 bool keep = outSet.Contains(c);
@@ -373,7 +373,7 @@ namespace Ixtera.View
                 // inside.
                 Color edge = pinned ? (keep ? Pk.Orange : Pk.Green) : Line;
 
-                var hexTile = HexTile(map, pos.x, pos.y, s, UiTheme.Hex(hex), edge, pinned ? 4f : 1.2f, yand || !land ? 1f : 0.75f);
+                var hexTile = HexTile(map, pos.x, pos.y, s, UiTheme.Hex(hex), edge, pinned ? 4f : 1.2f, inside || !land ? 1f : 0.75f);
                 string what = !land ? (water ? "Water" : Land.Name(t)) : dist == 0 ? "Your capital" : mine ? "Your plot" : w.Owner[c] >= 0 ? "Someone else's plot" : "A free plot";
                 if (pinned)
                 {
@@ -387,7 +387,7 @@ namespace Ixtera.View
                     Pk.Tap(hexTile, flip);
                     Pk.Tip(hexTile, (water ? "Water" : "A hill") + " on the wall's line: " + (keep ? "outside (the wall goes round its inside)" : "inside (the wall goes round its outside)") + "  ·  tap to change");
                 }
-                else Pk.Tip(hexTile, what + (yand ? "  ·  inside the ring" : ""));
+                else Pk.Tip(hexTile, what + (inside ? "  ·  inside the ring" : ""));
             }
 
             // the edges: one bar between the two hexes

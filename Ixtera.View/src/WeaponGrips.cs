@@ -45,7 +45,7 @@ namespace Ixtera.View
         }
 
         [Serializable]
-        private sealed class File
+        private sealed class GripsFile
         {
             public List<Grip> grips = new List<Grip>();
         }
@@ -113,7 +113,7 @@ namespace Ixtera.View
             {
                 // JsonUtility throws on malformed text. The catch below only logs it, so a broken
                 // file leaves whatever grips were already added.
-                File file = JsonUtility.FromJson<File>(json);
+                GripsFile file = JsonUtility.FromJson<GripsFile>(json);
                 if (file?.grips == null)
                 {
                     return;
@@ -206,7 +206,7 @@ namespace Ixtera.View
                 all[grip.model] = new Grip { model = grip.model, turn = grip.turn, shift = grip.shift, size = grip.Size };
             }
 
-            var file = new File();
+            var file = new GripsFile();
             file.grips.AddRange(all.Values);
             // Ordinal order by model keeps the file stable from one save to the next, so diffs
             // show only the grips that changed.

@@ -106,7 +106,7 @@ namespace Ixtera.View
             return b;
         }
 
-        private static Camera Camera(string name, RenderTexture target, Color background)
+        private static Camera MakeCamera(string name, RenderTexture target, Color background)
         {
             var cam = new GameObject(name, typeof(Camera)).GetComponent<Camera>();
             cam.cullingMask = 1 << Layer;
@@ -137,7 +137,7 @@ namespace Ixtera.View
             float aspect = size.y > 1f ? size.x / size.y : 1f;
             stage.rt = new RenderTexture(Mathf.RoundToInt(420f * aspect), 420, 16) { antiAliasing = 4 };
             img.texture = stage.rt;
-            stage.cam = Camera("Weapon stage camera", stage.rt, background);
+            stage.cam = MakeCamera("Weapon stage camera", stage.rt, background);
             stage.cam.fieldOfView = 26f;
             float span = Mathf.Max(b.size.y, Mathf.Max(b.size.x, b.size.z) / Mathf.Max(0.6f, aspect));
             float distance = span * 0.62f / Mathf.Tan(0.5f * 26f * Mathf.Deg2Rad);
@@ -182,7 +182,7 @@ namespace Ixtera.View
             b = Measure(model);
             var rt = RenderTexture.GetTemporary(IconSize, IconSize, 16, RenderTextureFormat.ARGB32);
             rt.antiAliasing = 1;
-            var cam = Camera("Weapon icon camera", rt, new Color(0, 0, 0, 0));
+            var cam = MakeCamera("Weapon icon camera", rt, new Color(0, 0, 0, 0));
             cam.orthographic = true;
             cam.orthographicSize = Mathf.Max(b.extents.x, b.extents.y) * 1.08f;
             cam.transform.SetPositionAndRotation(b.center + new Vector3(0f, 0f, 10f), Quaternion.LookRotation(Vector3.back));

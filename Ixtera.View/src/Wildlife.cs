@@ -432,8 +432,8 @@ namespace Ixtera.View
                     p.y = fl.Height + fl.Places[i].y + Mathf.Sin(time * 1.3f + i) * 0.05f * step;
                     // Here the sense is reversed from the eagles: a high sine means glide and the
                     // rest of the cycle means flap.
-                    bool beat = Mathf.Sin(time * 0.9f + fl.Beat[i] * 9f) > 0.55f;
-                    CrowdLibrary.Clip clip = beat ? glide : flap;
+                    bool gliding = Mathf.Sin(time * 0.9f + fl.Beat[i] * 9f) > 0.55f;
+                    CrowdLibrary.Clip clip = gliding ? glide : flap;
                     // Adding Beat times the clip length shifts each bird into its clip by a
                     // fraction of one cycle.
                     float gait = bird.Row(clip, time + fl.Beat[i] * clip.length);

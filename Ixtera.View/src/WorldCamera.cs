@@ -168,8 +168,8 @@ namespace Ixtera.View
 
             if (dragging && moved)
             {
-                Vector2 prev = pointer - last;
-                if (prev.sqrMagnitude > 0.01f)
+                Vector2 delta = pointer - last;
+                if (delta.sqrMagnitude > 0.01f)
                 {
                     if (Ground(last, out Vector3 a) && Ground(pointer, out Vector3 b))
                     {

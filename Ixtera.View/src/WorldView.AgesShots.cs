@@ -20,52 +20,52 @@ namespace Ixtera.View
         {
             WorldSession.Speed = 4f;
             yield return new WaitForSeconds(2f);
-            Realm test = world.RealmOf(Me);
-            int near = world.Players[Me].Capital;
+            Realm realm = world.RealmOf(Me);
+            int cap = world.Players[Me].Capital;
             // The ring is sorted nearest first, so the Farm search in the first age finds the Farm
             // closest to the capital.
             List<int> land = new List<int>();
-            map.Around(near, 6, land);
-            land.Sort((a, b) => map.Distance(a, near) - map.Distance(b, near));
+            map.Around(cap, 6, land);
+            land.Sort((a, b) => map.Distance(a, cap) - map.Distance(b, cap));
             foreach (int cell in land)
             {
                 // Only free, holdable plots are granted, and the capital cell is skipped so its
                 // hall is not handed over again.
-                if (cell != near && map.Holdable(cell) && world.Owner[cell] < 0) world.Grant(Me, cell);
+                if (cell != cap && map.Holdable(cell) && world.Owner[cell] < 0) world.Grant(Me, cell);
             }
             // The stores are filled before each step, so no raise or upgrade is refused for cost.
-            void refill() { for (int i = 0; i < 16; i++) test.Stock[i] = 1000000000L; }
-            var home = new cc { r = test, near = land };
-            for (int hall = 2; hall <= FieldRows; hall++)
+            void refill() { for (int i = 0; i < 16; i++) realm.Stock[i] = 1000000000L; }
+            var home = new HomePlots { r = realm, near = land };
+            for (int hall = 2; hall <= World.CastleLevel; hall++)
             {
                 refill();
                 // Population is raised to each hall's requirement before the upgrade, and never
                 // lowered if the realm already holds more.
-                test.Population = Mathf.Max(test.Population, World.HallPopulation[hall]);
-                world.Upgrade(Me, near);
-                Building m = world.Buildings[near];
+                realm.Population = Mathf.Max(realm.Population, World.HallPopulation[hall]);
+                world.Upgrade(Me, cap);
+                Building m = world.Buildings[cap];
                 // Setting ReadyMs to the current time finishes the upgrade at once, so the next
                 // pass of the loop builds on a done hall.
                 m.ReadyMs = world.TimeMs; // the test means to look, not to watch
-                world.Buildings[near] = m;
+                world.Buildings[cap] = m;
             }
-            Dirty(near, true, true);
+            Dirty(cap, true, true);
             yield return new WaitForSeconds(1.5f);
             // Building 2 appears twice, so two of them are raised.
-            foreach (int def in new int[] { 2, 2, 3, 4, 5, 6, 7, FieldRows })
+            foreach (int def in new int[] { World.House, World.House, World.Farm, World.LumberCamp, World.Quarry, World.Barracks, World.Market, World.GreatWork })
                 RaiseAtHome(def, ref home);
             for (int era = 1; era <= 5; era++)
             {
                 if (era >= 2)
                 {
                     refill();
-                    test.Population = Mathf.Max(test.Population, World.EraPopulationOf[era - 1]);
+                    realm.Population = Mathf.Max(realm.Population, World.EraPopulationOf[era - 1]);
                     // Grants repeat until the realm holds the age's plot count.
                     while (world.Players[Me].Tiles < World.EraPlotsOf[era - 1])
                     {
                         int had = world.Players[Me].Tiles;
                         List<int> far = new List<int>();
-                        map.Around(near, 48, far);
+                        map.Around(cap, 48, far);
                         foreach (int cell in far)
                             if (world.Players[Me].Tiles < World.EraPlotsOf[era - 1] && map.Holdable(cell)
                                 && world.Owner[cell] < 0 && world.CampAt(cell) == null)
@@ -77,7 +77,7 @@ namespace Ixtera.View
                     yield return new WaitForSeconds(FogLiftSeconds);
                     // The workplaces take the people their works call for, so every
                     // one of the age's works is on its feet when the shots go.
-                    test.Population = Mathf.Max(test.Population, World.EraPopulationOf[era - 1]);
+                    realm.Population = Mathf.Max(realm.Population, World.EraPopulationOf[era - 1]);
                     // Advance returns null when the move succeeds, and a reason otherwise. A
                     // refusal is logged and the run goes on, so the shots still show what was
                     // built.
@@ -87,14 +87,14 @@ namespace Ixtera.View
                     // the research shot below starts by hand.
                     foreach (TechDef tech in World.TechDefs)
                         if (tech.Era == era && tech.Id != World.DefOf(World.GreatWorkOf[era]).Tech)
-                            test.Techs |= 1L << tech.Id;
+                            realm.Techs |= 1L << tech.Id;
                     foreach (BuildingDef def in World.BuildingDefs)
                         if (def.Era == era && !def.Great) RaiseAtHome(def.Id, ref home);
                     RaiseAtHome(World.GreatWorkOf[era], ref home);
                 }
                 // The wait lets the fog lift over newly held land before the camera moves.
                 yield return new WaitForSeconds(FogLiftSeconds);
-                rig.focus = Pos(near); rig.distance = 11f; rig.Place();
+                rig.focus = Pos(cap); rig.distance = 11f; rig.Place();
                 yield return new WaitForSeconds(1.5f);
                 Shot($"era-{era}-home");
                 // Each shot is followed by a frame so the capture finishes before the camera or UI
@@ -121,7 +121,7 @@ namespace Ixtera.View
                     else
                     {
                         // Level 1 puts the Farm in its levelled state for the sheet.
-                        Building level = world.Buildings[farm]; level.Level = 1; world.Buildings[farm] = level;
+                        Building farmBuilding = world.Buildings[farm]; farmBuilding.Level = 1; world.Buildings[farm] = farmBuilding;
                         Dirty(farm, true, true);
                         rig.focus = Pos(farm); rig.distance = 8f; rig.Place();
                         OpenTile(farm);
@@ -135,8 +135,8 @@ namespace Ixtera.View
                 {
                     yield return new WaitForSeconds(0.5f);
                     // Research begins, and the bench shows it in progress.
-                    test.Techs &= ~(1L << World.DefOf(World.GreatWorkOf[era]).Tech);
-                    test.Researching = 0;
+                    realm.Techs &= ~(1L << World.DefOf(World.GreatWorkOf[era]).Tech);
+                    realm.Researching = 0;
                     world.StartResearch(Me, World.DefOf(World.GreatWorkOf[era]).Tech);
                     OpenResearch();
                     yield return new WaitForSeconds(2f);
@@ -145,12 +145,12 @@ namespace Ixtera.View
                     CloseResearch();
                     // The tech is granted again afterwards, and research is cleared, so the next
                     // age starts from a finished realm.
-                    test.Techs |= 1L << World.DefOf(World.GreatWorkOf[era]).Tech;
-                    test.Researching = 0;
+                    realm.Techs |= 1L << World.DefOf(World.GreatWorkOf[era]).Tech;
+                    realm.Researching = 0;
                 }
                 yield return new WaitForSeconds(0.5f);
             }
-            Debug.Log($"[Ixtera] era test: world done, era {test.Era}, launched {test.Launched}; on to the battle");
+            Debug.Log($"[Ixtera] era test: world done, era {realm.Era}, launched {realm.Launched}; on to the battle");
             SceneManager.LoadScene("Battle");
         }
 
@@ -167,8 +167,8 @@ namespace Ixtera.View
             map.Around(cap, 3, near);
             foreach (int c in near)
                 if (world.Owner[c] < 0 && map.Holdable(c)) world.Grant(Me, c);
-            var home = new cc { r = r, near = near };
-            // Only up to hall 4 here, unlike the era test, which goes up to FieldRows.
+            var home = new HomePlots { r = r, near = near };
+            // Only up to hall 4 here, unlike the era test, which goes up to the castle level.
             for (int hall = 2; hall <= 4; hall++)
             {
                 r.Population = Mathf.Max(r.Population, World.HallPopulation[hall]);
@@ -212,8 +212,8 @@ namespace Ixtera.View
             Realm r = world.RealmOf(Me);
             int cap = world.Players[Me].Capital;
             Building capital = world.Buildings[cap];
-            // The capital is set straight to the top level without going through upgrades.
-            capital.Level = FieldRows;
+            // The capital is set straight to the castle level without going through upgrades.
+            capital.Level = World.CastleLevel;
             world.Buildings[cap] = capital;
             List<int> near = new List<int>();
             map.Around(cap, 4, near);
@@ -225,7 +225,7 @@ namespace Ixtera.View
             // works may have filled it in the meantime.
             r.Stock[4] = 0;
             List<(int Plot, string What)> after = new List<(int, string)>();
-            var plots = new eu { r = r, near = near };
+            var plots = new StockedPlots { r = r, near = near };
             // The shrine is raised first and its plot is kept aside, so it is still shot after the
             // others.
             int shrine = PlaceFree(8, 4, 8, ref plots);
@@ -302,7 +302,7 @@ namespace Ixtera.View
                 Shot("land-colours");
                 yield return null;
                 // The first right button has two forms, and the one that is active is used.
-                UiButton button = rightButtons[0].Item1.gameObject.activeInHierarchy ? rightButtons[0].Item1 : rightButtons[0].Item2;
+                UiButton button = rightButtons[0].open.gameObject.activeInHierarchy ? rightButtons[0].open : rightButtons[0].buildFirst;
                 HoverName hover = button != null ? button.GetComponent<HoverName>() : null;
                 // Pointer events are faked with a null event data to bring up the hover label for
                 // the shot.

@@ -21,7 +21,7 @@ namespace Ixtera.View {
             foreach (var c in near)
                 if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 2)
                     world.Grant(Me, c);
-            var stores = new eu { r = r, near = near };
+            var stores = new StockedPlots { r = r, near = near };
             PlaceFree(6, ref stores);
             PlaceFree(28, ref stores);
             PlaceFree(30, ref stores);
@@ -81,9 +81,9 @@ namespace Ixtera.View {
                 rig.Place();
                 yield return new WaitForSeconds(FogLiftSeconds);
                 Shot("arms-captain-aside");
-                if (captains.TryGetValue(home.Id, out var hang) && hang.Item1 != null)
-                    Debug.Log($"[Ixtera] arms test: captain aside at {hang.Item1.transform.position}, active {hang.Item1.activeSelf}, "
-                              + $"on screen {Camera.main.WorldToScreenPoint(hang.Item1.transform.position)}, building at {Pos(aside)}");
+                if (captains.TryGetValue(home.Id, out var captain) && captain.go != null)
+                    Debug.Log($"[Ixtera] arms test: captain aside at {captain.go.transform.position}, active {captain.go.activeSelf}, "
+                              + $"on screen {Camera.main.WorldToScreenPoint(captain.go.transform.position)}, building at {Pos(aside)}");
                 else Debug.Log("[Ixtera] arms test: no captain model on the building's plot");
                 yield return null;
                 // This restores the troop's cell so the later screens see it at home.
@@ -124,8 +124,8 @@ namespace Ixtera.View {
             string scouted = WorldSession.Do(new Command { Kind = CommandKind.Scout, A = unknown });
             Debug.Log("[Ixtera] arms test: scout sent (" + (scouted ?? "ok") + ")");
             // The tick count scales with the scout's path: ScoutSteps of 2 gives (2 * 15 + 2) =
-            // 32, times FieldRows ticks, so the report is in before the tile is reopened.
-            for (int t = 0; t < (world.ScoutSteps(Me, unknown) * 15 + 2) * FieldRows; t++)
+            // 32, times 10 ticks, so the report is in before the tile is reopened.
+            for (int t = 0; t < (world.ScoutSteps(Me, unknown) * 15 + 2) * 10; t++)
                 world.Tick();
             OpenTile(unknown);
             yield return new WaitForSeconds(FogLiftSeconds);

@@ -157,12 +157,12 @@ namespace Ixtera.View {
             yield return new WaitForSeconds(0.6f);
             ScreenCapture.CaptureScreenshot("shot-hud-build.png");
             yield return null;
-            // An empty marsh plot gets a type 3 building, otherwise the empty
+            // An empty crop plot gets a type 3 building, otherwise the empty
             // plot a type 2.
-            var amber = plots.Where(c => world.Owner[c] == Me && world.Buildings[c].Type == 0 && map.Type[c] == 3).DefaultIfEmpty(-1).First();
-            // If neither an empty marsh plot nor an empty plot was found, the cell passed here is
+            var cropPlot = plots.Where(c => world.Owner[c] == Me && world.Buildings[c].Type == 0 && map.Type[c] == 3).DefaultIfEmpty(-1).First();
+            // If neither an empty crop plot nor an empty plot was found, the cell passed here is
             // -1.
-            world.Build(Me, amber >= 0 ? amber : empty, amber >= 0 ? 3 : 2);
+            world.Build(Me, cropPlot >= 0 ? cropPlot : empty, cropPlot >= 0 ? 3 : 2);
             OpenSheet(SheetKind.Realm);
             yield return new WaitForSeconds(0.8f);
             ScreenCapture.CaptureScreenshot("shot-hud-realm.png");
@@ -181,7 +181,7 @@ namespace Ixtera.View {
                         if (world.Owner[c] != Me || world.Buildings[c].Type != 0) {
                             continue;
                         }
-                        // Forest gets type 4, marsh type 3, anything else
+                        // Forest gets type 4, crop type 3, anything else
                         // type 2, falling back to type 2; one build per pass.
                         var t = map.Type[c] == 4 ? 4 : map.Type[c] == 3 ? 3 : 2;
                         // Build returns null on success here: the type-specific build stops the

@@ -95,7 +95,7 @@ namespace Ixtera.View
             // a capital or a great building flies the owner's flag
             var def = World.DefOf(b.Type);
             if (b.Type == 1 || (def != null && def.Great))
-                Place(ch.Big, "flag_" + kit, at + new Vector3(0.38f, 0f, FolkWalk), 0f, 1.2f);
+                Place(ch.Big, "flag_" + kit, at + new Vector3(0.38f, 0f, 0.32f), 0f, 1.2f);
             return true;
         }
 
@@ -109,7 +109,7 @@ namespace Ixtera.View
             {
                 switch (type)
                 {
-                    case 1: return new[] { new EraPart("City Builder/building_H", FolkRun, 0, 0, 0) };
+                    case 1: return new[] { new EraPart("City Builder/building_H", 0.85f, 0, 0, 0) };
                     // The model follows the level. Level 2 and up shows the larger model, and
                     // lower levels show the smaller one.
                     case 2: return new[] { new EraPart(level >= 2 ? "City Builder/building_B" : "City Builder/building_A", 0.62f, 0, 0, 0) };
@@ -117,32 +117,32 @@ namespace Ixtera.View
                     case 7: return new[] { new EraPart("City Builder/building_C", 0.66f, 0, 0, 0) };
                     case 11: case 14: case 21:
                         return new[] { new EraPart("City Builder/building_D", 0.66f, 0, 0, 0) };
-                    case 19: return new[] { new EraPart("Space Base/cargodepot_A", 0.75f, 0, 0, 0), new EraPart("City Builder/watertower", 0.3f, FolkWalk, -0.28f, 0) };
-                    case 18: return new[] { new EraPart("Space Base/drill_structure", RoofFlagHeight, 0, 0, 0) };
+                    case 19: return new[] { new EraPart("Space Base/cargodepot_A", 0.75f, 0, 0, 0), new EraPart("City Builder/watertower", 0.3f, 0.32f, -0.28f, 0) };
+                    case 18: return new[] { new EraPart("Space Base/drill_structure", 0.6f, 0, 0, 0) };
                     case 22: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
-                    case 3: return new[] { new EraPart("City Builder/park_base_decorated_trees", FolkRun, 0, 0, 0) };
+                    case 3: return new[] { new EraPart("City Builder/park_base_decorated_trees", 0.85f, 0, 0, 0) };
                 }
             }
             if (era == 5)
             {
                 switch (type)
                 {
-                    case 1: return new[] { new EraPart("Space Base/mobile_base_command", FolkRun, 0, 0, 0) };
-                    case 2: return new[] { new EraPart(level >= 2 ? "Space Base/basemodule_B" : "Space Base/basemodule_A", RoofFlagHeight, 0, 0, 0) };
-                    case 20: return new[] { new EraPart("Space Base/structure_tall", RoofFlagHeight, 0, 0, 0) };
+                    case 1: return new[] { new EraPart("Space Base/mobile_base_command", 0.85f, 0, 0, 0) };
+                    case 2: return new[] { new EraPart(level >= 2 ? "Space Base/basemodule_B" : "Space Base/basemodule_A", 0.6f, 0, 0, 0) };
+                    case 20: return new[] { new EraPart("Space Base/structure_tall", 0.6f, 0, 0, 0) };
                     case 24: return new[] { new EraPart("Space Base/basemodule_C", 0.66f, 0, 0, 0), new EraPart("Space Base/roofmodule_solarpanels", 0.4f, 0.3f, 0.25f, 0) };
                     case 3: return new[] { new EraPart("Space Base/space_farm_large", 0.8f, 0, 0, 0) };
-                    case 7: return new[] { new EraPart("Space Base/cargo_A_stacked", RoofFlagHeight, 0, 0, 0) };
+                    case 7: return new[] { new EraPart("Space Base/cargo_A_stacked", 0.6f, 0, 0, 0) };
                     case 6: return new[] { new EraPart("Space Base/basemodule_garage", 0.7f, 0, 0, 0) };
                     case 11: case 14: case 21:
                         return new[] { new EraPart("Space Base/eco_module", 0.66f, 0, 0, 0) };
                     case 19: return new[] { new EraPart("Space Base/cargodepot_B", 0.75f, 0, 0, 0) };
                     case 18: return new[] { new EraPart("Space Base/water_storage", 0.55f, 0, 0, 0) };
-                    case 23: return new[] { new EraPart("Space Base/rocks_A", RoofFlagHeight, 0, 0, 0), new EraPart("Space Base/drill_structure", 0.45f, 0.1f, 0.1f, 0) };
-                    case 25: return new[] { new EraPart("Space Base/landingpad_large", 0.95f, 0, 0, 0), new EraPart("Space Base/dropship", RoofFlagHeight, 0, 0, 0) };
+                    case 23: return new[] { new EraPart("Space Base/rocks_A", 0.6f, 0, 0, 0), new EraPart("Space Base/drill_structure", 0.45f, 0.1f, 0.1f, 0) };
+                    case 25: return new[] { new EraPart("Space Base/landingpad_large", 0.95f, 0, 0, 0), new EraPart("Space Base/dropship", 0.6f, 0, 0, 0) };
                     case 22: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
                     case 4: return new[] { new EraPart("Space Base/windturbine_tall", 0.45f, 0, 0, 0) };
-                    case 5: return new[] { new EraPart("Space Base/rocks_B", RoofFlagHeight, 0, 0, 0), new EraPart("Space Base/spacetruck", 0.3f, 0.3f, -0.2f, 0) };
+                    case 5: return new[] { new EraPart("Space Base/rocks_B", 0.6f, 0, 0, 0), new EraPart("Space Base/spacetruck", 0.3f, 0.3f, -0.2f, 0) };
                 }
             }
             return null;
@@ -314,7 +314,7 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(0.4f); Shot("jobs-clinic-scrolled"); yield return null; }
             clinicQuit = r.Wounded.Count > 0 ? r.Wounded[0] : null;     // the let-go card for the first wounded unit
             RebuildSheet();
-            yield return new WaitForSeconds(RoofFlagHeight); Shot("jobs-clinic-letgo");
+            yield return new WaitForSeconds(0.6f); Shot("jobs-clinic-letgo");
             Debug.Log($"[Ixtera] jobs test: wounded {r.Wounded.Count}, queue {r.HealQueue.Count}, clinic level {world.ClinicLevel(Me)}");
             yield return null;
             Application.Quit();
@@ -371,7 +371,7 @@ namespace Ixtera.View
             {
                 forgeTab = tab; OpenForgeCard(); forgeKey = null; RefreshForgeCard();
                 yield return new WaitForSeconds(1f); Shot("forge-tab" + tab); yield return null;
-                CloseForgeCard(); yield return new WaitForSeconds(RoofFlagHeight);
+                CloseForgeCard(); yield return new WaitForSeconds(0.6f);
             }
             // one soldier's kit: a sword and a cap
             var army = world.Armies.Find(a => a.Owner == Me && a.Cell == cap && a.Troops.Count > 0);
@@ -384,7 +384,7 @@ namespace Ixtera.View
                     + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = idx, C = Items.PieceId(BlueprintByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
                 OpenUnitCard(army, idx);
                 yield return new WaitForSeconds(1f); Shot("forge-unit"); yield return null;
-                CloseUnitCard(); yield return new WaitForSeconds(RoofFlagHeight);
+                CloseUnitCard(); yield return new WaitForSeconds(0.6f);
             }
             armiesWeapons = true; OpenArmiesBox();       // the Armies box on its Weapons tab
             yield return new WaitForSeconds(FogLiftSeconds); Shot("forge-armies"); yield return null;

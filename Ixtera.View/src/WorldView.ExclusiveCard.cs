@@ -54,7 +54,7 @@ namespace Ixtera.View
                 // pooled chips beyond the list count are hidden at the end rather than destroyed.
                 workChips[k] = (cell, chip, progress);
                 // Over the building: X and Z along it, Y far enough to clear it.
-                Vector3 sp = cam != null ? cam.WorldToScreenPoint(Pos(cell) + Vector3.up * (TopHeight(cell) + WorldView.BattleTurnSeconds)) : new Vector3(0, 0, -1);
+                Vector3 sp = cam != null ? cam.WorldToScreenPoint(Pos(cell) + Vector3.up * (TopHeight(cell) + 0.9f)) : new Vector3(0, 0, -1);
                 // A point behind the camera has z at or below zero and would project mirrored, so
                 // it is hidden; the 50 and 30 pixel margins let a chip near the edge stay up while
                 // half on screen.
@@ -93,7 +93,7 @@ namespace Ixtera.View
             if (back.sprite == null) back.sprite = Ui.Rounded;
             back.type = Image.Type.Sliced; back.color = new Color(0.10f, 0.09f, 0.08f, 0.82f); back.raycastTarget = false;
             HorizontalLayoutGroup row = Ui.HStack(chip, 6f, align: TextAnchor.MiddleCenter);
-            row.padding = new RectOffset(8, WorldView.LifeSpots, 2, 2);
+            row.padding = new RectOffset(8, 14, 2, 2);
             Ui.FitContent(chip);
             // Its own height; the width comes from the content.
             chip.sizeDelta = new Vector2(0f, 46f);
@@ -158,11 +158,11 @@ namespace Ixtera.View
         }
         static string Effects(int[] fx)
         {
-            var sb = new System.Collections.Generic.List<string>();
+            var parts = new System.Collections.Generic.List<string>();
             // Effects come as kind and value pairs; an odd trailing entry or a null array is
             // skipped, and no effects gives an empty string.
-            for (int i = 0; fx != null && i + 1 < fx.Length; i += 2) sb.Add(Exclusives.EffectText(fx[i], fx[i + 1]));
-            return string.Join("  ·  ", sb);
+            for (int i = 0; fx != null && i + 1 < fx.Length; i += 2) parts.Add(Exclusives.EffectText(fx[i], fx[i + 1]));
+            return string.Join("  ·  ", parts);
         }
         void FillExclusiveCard()
         {
@@ -192,7 +192,7 @@ namespace Ixtera.View
                 Gui.TopLeft(Gui.Text(exBody, $"For its {matching} {PawnTable.Get(gear.Id, 1)?.Name}{(matching == 1 ? "" : "s")}: attack and HP +{Exclusives.StatBonus[gear.Tier]}%  ·  {Effects(gear.Effects)}", 22f, GuiPro.InkWarm).rectTransform, 210, y + 46, 1020, 34);
                 string special = Exclusives.SpecialText(gear.Id, gear.Tier);
                 Gui.TopLeft(Gui.Text(exBody, special != null ? "Special: " + special : "No special until Tier 2 (redraw it in the Lobby).", 22f, GuiPro.InkSoft).rectTransform, 210, y + 80, 1020, 56);
-                y += UnitCardH;
+                y += 150f;
 
                 RectTransform recast = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 60, y, 360, 80);
                 Gui.SetText(recast, $"Recast ({60} iron)");
@@ -245,10 +245,10 @@ namespace Ixtera.View
                                 int into = f;   // field of this weapon
                                 RectTransform into1 = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 500 + f * 330, y, 310, 60);
                                 Gui.SetText(into1, $"Into place {f + 1}");
-                                // The target is packed as source field times FieldRows plus this
-                                // weapon's field; with FieldRows 2, source effect 1 into place 2
-                                // gives 3.
-                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * WorldView.FieldRows + into }); smeltFrom = 0; }), athome && iron >= 120 && src.Fragments >= 3,
+                                // The target is packed as source field times 10 plus this
+                                // weapon's field; source effect 1 into place 2
+                                // gives 11.
+                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * 10 + into }); smeltFrom = 0; }), athome && iron >= 120 && src.Fragments >= 3,
                                     !athome ? "at home only" : iron < 120 ? $"needs {120} iron" : $"needs {3} of its fragments");
                             }
                             y += 68f;
@@ -277,14 +277,14 @@ namespace Ixtera.View
                 // Rows stop 140 units above the card's foot.
                 if (y > EH - 140f) break;   // what doesn't fit is left out, not drawn over the card's edge
                 int rid = rec.Id;
-                RectTransform row = Gui.TopLeft(Gui.Block(exBody, GuiPro.Cream, "Fits").rectTransform, 60, y, 1180, UnitCardH - 50f);
+                RectTransform row = Gui.TopLeft(Gui.Block(exBody, GuiPro.Cream, "Fits").rectTransform, 60, y, 1180, 150f - 50f);
                 // The weapon's picture.
                 Gui.TopLeft(WeaponStage.Picture(row, rid, 76f).rectTransform, 12f, 12f, 76, 76);
                 Gui.TopLeft(Gui.Text(row, $"<b>{Exclusives.Name(rid)}</b>  ·  {Lobby.WeaponTierWord(rec.Tier)}\n<size=20>+{Exclusives.StatBonus[rec.Tier]}%  ·  {Effects(rec.Effects)}</size>", 26f, GuiPro.Ink).rectTransform, 104, 10, 780, 80);
                 RectTransform use = Gui.TopLeft(Gui.Spawn("Button_02_Green", row), 900, 12f, 260, 76);
                 Gui.SetText(use, "Carry it");
                 Enable(Gui.Pressable(use, () => ExclusiveDo(new Command { Kind = CommandKind.Exclusive, A = a.Id, B = rid })), athome, "at home only");
-                y += UnitCardH - 40f;
+                y += 150f - 40f;
             }
         }
         IEnumerator HeroShots()

@@ -106,7 +106,7 @@ namespace Ixtera.View {
           (housesOf.TryGetValue(owner, out var houses) ? houses : housesOf[owner] = new()).Add(c);
         if (bd.Type is World.Farm or World.Blacksmith or World.GrandLibrary)
           if (world.Ready(c))
-            (placesOf.TryGetValue(owner, out var prace) ? prace : placesOf[owner] = new()).Add(c);
+            (placesOf.TryGetValue(owner, out var places) ? places : placesOf[owner] = new()).Add(c);
         string clip; int maxWorkers;
         // Wall pieces never get builders; an unfinished building of any other kind gets two
         // hammering hands.
@@ -114,13 +114,13 @@ namespace Ixtera.View {
         else { clip = JobOf(bd.Type, out maxWorkers);
                // a task with items (Sit_Floor_Idle) fits any crew; every other shape follows the hands the building has
                if (clip != "Sit_Floor_Idle") maxWorkers = Mathf.Min(maxWorkers, bd.Staff); }
-        bool fog = (byte)world.LevelAt(c) >= (byte)WeatherLevel.Storm;   // folk do not go out to work in a storm
+        bool storm = (byte)world.LevelAt(c) >= (byte)WeatherLevel.Storm;   // folk do not go out to work in a storm
         for (int s = 0; s < maxWorkers; s++) {
           // Crew slots are keyed as cell * 4 + slot, so each cell has four keys and a building
           // offering more than four workers would run into the next cell's keys.
           int key = c * 4 + s;
           slotsWant.Add(key);
-          if (!hide && !fog) want[key] = (c, owner, clip, s);   // a hidden post's folk stay indoors
+          if (!hide && !storm) want[key] = (c, owner, clip, s);   // a hidden post's folk stay indoors
         }
       }
       // send home the folk whose posts are gone or out of range; a slot that
@@ -133,14 +133,14 @@ namespace Ixtera.View {
         if (f.State == FolkState.Gone || f.Then == FolkState.Gone || want.ContainsKey(f.Key)) arriving.Add(f.Key); else GoHome(f, FolkHide(f.Owner, CellAtPoint(f.Pos))); }
       foreach (var kv in want) { if (arriving.Contains(kv.Key) || folk.Count >= FolkMax) continue;
         var (cell, owner, clip, seed) = kv.Value;
-        var face = WorkSpot(cell, seed, clip, out var faced); var home = FolkLookFor(clip, cell + seed);
-        var f = NewFolk(home, owner); f.Key = kv.Key; f.Clip = clip; f.Face = faced; f.Tool = FolkTools.TryGetValue(clip, out var tool) ? tool.Item1 : null;
+        var spot = WorkSpot(cell, seed, clip, out var faced); var look = FolkLookFor(clip, cell + seed);
+        var f = NewFolk(look, owner); f.Key = kv.Key; f.Clip = clip; f.Face = faced; f.Tool = FolkTools.TryGetValue(clip, out var tool) ? tool.Item1 : null;
         // Only a slot that was wanted on the last plan too sends its new worker out from a house
         // door; a slot seen for the first time puts the worker straight on the spot, already
         // working.
-        int houseHere = folkKeysNear.Contains(kv.Key) ? NearestHouse(owner, face) : -1;
-        if (houseHere >= 0) { f.Pos = DoorOf(houseHere); f.Home = houseHere; WalkTo(f, face, FolkState.Work); }   // from the door
-        else { f.Pos = face; f.Home = NearestHouse(owner, face); f.State = FolkState.Work; }
+        int houseHere = folkKeysNear.Contains(kv.Key) ? NearestHouse(owner, spot) : -1;
+        if (houseHere >= 0) { f.Pos = DoorOf(houseHere); f.Home = houseHere; WalkTo(f, spot, FolkState.Work); }   // from the door
+        else { f.Pos = spot; f.Home = NearestHouse(owner, spot); f.State = FolkState.Work; }
         f.Timer = FolkR(8f, 30f);
       }
       folkKeysNear.Clear(); foreach (var k in slotsWant) folkKeysNear.Add(k);
@@ -151,12 +151,12 @@ namespace Ixtera.View {
       foreach (var f in folk) if (f.Key < 0 && f.State != FolkState.Gone) strollersOf[f.Owner] = (strollersOf.TryGetValue(f.Owner, out var cn) ? cn : 0) + 1;
       foreach (var kv in housesOf) {
         int owner = kv.Key; var houses = kv.Value;
-        var rz = world.RealmOf(owner); if (rz == null || houses.Count == 0) continue;
+        var realm = world.RealmOf(owner); if (realm == null || houses.Count == 0) continue;
         // Example: a population of 20 with 12 workers and 3 in training leaves 5 idle.
-        int idle = rz.Population - rz.Workers - rz.Training.Count;        // not tending a post, not at drill
+        int idle = realm.Population - realm.Workers - realm.Training.Count;        // not tending a post, not at drill
         // Starving gives 0 strollers, mood below 40 gives 1, 75 and above gives 7, anything in
         // between 5.
-        int cap = rz.Starving ? 0 : rz.Happiness < 40 ? 1 : rz.Happiness >= 75 ? 7 : 5;
+        int cap = realm.Starving ? 0 : realm.Happiness < 40 ? 1 : realm.Happiness >= 75 ? 7 : 5;
         var weather = world.LevelAt(houses[0]);
         if ((byte)weather >= (byte)WeatherLevel.Storm) cap = 0;           // nobody strolls in a storm
         else if ((byte)weather >= (byte)WeatherLevel.LightRain) cap /= 2;
@@ -171,11 +171,11 @@ namespace Ixtera.View {
         if (FolkHide(owner, cell)) continue;
         var f = NewFolk(FolkLook(folkRng.Next()), owner);
         f.Home = cell; f.Pos = DoorOf(cell);
-        var bound = placesOf.TryGetValue(owner, out var w) ? w : null;
+        var workplaces = placesOf.TryGetValue(owner, out var w) ? w : null;
         // Three strollers in four head for a workplace when the owner has one; the rest go to a
         // house.
-        int target = ((bound is { Count: > 0 }) && folkRng.NextDouble() < 0.75) ? bound[folkRng.Next(bound.Count)] : houses[folkRng.Next(houses.Count)];
-        var spot = EdgeSpot(target, folkRng.Next(), FolkR(-0.6f, RoofFlagHeight));
+        int target = ((workplaces is { Count: > 0 }) && folkRng.NextDouble() < 0.75) ? workplaces[folkRng.Next(workplaces.Count)] : houses[folkRng.Next(houses.Count)];
+        var spot = EdgeSpot(target, folkRng.Next(), FolkR(-0.6f, 0.6f));
         WalkTo(f, spot, FolkState.Linger);
         double roll = folkRng.NextDouble();
         f.Clip = roll < 0.45 ? "Idle" : roll < 0.7 ? "Waving" : roll < 0.9 ? "Sit_Floor_Idle" : "Cheering";
@@ -183,11 +183,11 @@ namespace Ixtera.View {
       }
       // a hall that has risen is greeted, for a while
       foreach (var kv in housesOf) {
-        var rz = world.RealmOf(kv.Key); if (rz == null) continue;
+        var realm = world.RealmOf(kv.Key); if (realm == null) continue;
         // The cheer fires only on a rise from a level already recorded, so the first plan that
         // sees a realm just stores its level.
-        if (folkHall.TryGetValue(kv.Key, out var before) && rz.HallLevel > before) folkCheer[kv.Key] = Time.time + 6f;
-        folkHall[kv.Key] = rz.HallLevel;
+        if (folkHall.TryGetValue(kv.Key, out var before) && realm.HallLevel > before) folkCheer[kv.Key] = Time.time + 6f;
+        folkHall[kv.Key] = realm.HallLevel;
       }
       // folk greet their own army marching close by
       foreach (var f in folk) if (!f.Running && !f.Delivering && Time.time >= f.NextWave &&
@@ -230,7 +230,7 @@ namespace Ixtera.View {
       var spot = EdgeSpot(cell, (int)(h % 997) + slot * 2, U(h, 8) - 0.5f);
       bool works = clip != "Hammering" && clip != "Sit_Floor_Idle";
       var dir = Pos(cell) - spot;
-      face = works ? spot + Quaternion.Euler(0f, slot % 2 == 0 ? 70f : RightBarRestY, 0f) * dir : Pos(cell);
+      face = works ? spot + Quaternion.Euler(0f, slot % 2 == 0 ? 70f : -70f, 0f) * dir : Pos(cell);
       return spot;
     }
     // A spot just outside cell `cell`, towards the neighbour `pick` chooses
@@ -269,8 +269,8 @@ namespace Ixtera.View {
     }
     void WalkTo(Folk f, Vector3 to, FolkState then) {
       f.To = to; f.Then = then; f.State = FolkState.Walk;
-      // A stroll speed is FolkWalk times a random factor between FolkRun and 1.15.
-      f.Speed = f.Running ? FolkRun : FolkWalk * FolkR(FolkRun, 1.15f); // a saunter, not a run-by
+      // A stroll speed is FolkWalk times a random factor between 0.85 and 1.15.
+      f.Speed = f.Running ? FolkRun : FolkWalk * FolkR(0.85f, 1.15f); // a saunter, not a run-by
       int c = CellAtPoint(f.Pos); if (!f.Running && c >= 0 && (byte)world.LevelAt(c) >= (byte)WeatherLevel.LightRain) f.Speed *= 1.5f;   // in bad weather: quicker
     }
 
@@ -285,7 +285,7 @@ namespace Ixtera.View {
             f.Timer = FolkR(6f, 14f); if (f.State == FolkState.Linger && f.Clip == "Sit_Floor_Idle") f.Timer += 6f;   // chatting on the step
             // A delivery linger uses FogLiftSeconds in place of the random 6 to 14.
             if (f.State == FolkState.Linger && f.Delivering) f.Timer = FogLiftSeconds;   // delivered: drop the load soon
-            if (f.State == FolkState.Work) f.Timer = FolkR(20f, SmallPropsUntil); }
+            if (f.State == FolkState.Work) f.Timer = FolkR(20f, 45f); }
           else { f.Pos += d.normalized * step; f.Yaw = Mathf.MoveTowardsAngle(f.Yaw, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, 540f * dt); }
         } break;
         case FolkState.Work: {
@@ -293,7 +293,7 @@ namespace Ixtera.View {
           if (d.sqrMagnitude > 1e-4f) f.Yaw = Mathf.MoveTowardsAngle(f.Yaw, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, 360f * dt);
           f.Timer -= dt;
           if (f.Timer <= 0f) {
-            f.Timer = FolkR(20f, SmallPropsUntil);
+            f.Timer = FolkR(20f, 45f);
             int capital = world.Players[f.Owner].Capital;
             // Only clips listed in FolkCarries make deliveries, and only when the capital lies
             // within 12 units; a distance under 0.1 is skipped because the offset could not be
@@ -372,6 +372,6 @@ namespace Ixtera.View {
       }
     }
 
-    Vector3 FrontPos(WeatherFront f) => new Vector3((Sqrt3 * f.X) / DoorW, 0f, (1.5f * f.Y) / DoorW);
+    Vector3 FrontPos(WeatherFront f) => new Vector3((Sqrt3 * f.X) / 1000f, 0f, (1.5f * f.Y) / 1000f);
   }
 }

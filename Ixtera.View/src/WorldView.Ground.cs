@@ -547,11 +547,11 @@ namespace Ixtera.View
             // cell whose ground it has reached, so a hill hides what lies behind it.
             float t0 = Mathf.Max(0f, (3.6f - ray.origin.y) / ray.direction.y);
             float t1 = (-0.3f - ray.origin.y) / ray.direction.y;
-            const int steps = 96;
+            const int samples = 96;
 
-            for (int i = 0; i <= steps; i++)
+            for (int i = 0; i <= samples; i++)
             {
-                Vector3 p = ray.GetPoint(Mathf.Lerp(t0, t1, i / (float)steps));
+                Vector3 p = ray.GetPoint(Mathf.Lerp(t0, t1, i / (float)samples));
                 int c = CellAtPoint(p);
                 if (c < 0) continue;
 
@@ -721,7 +721,7 @@ namespace Ixtera.View
                 var ship = world.ShipAt(c);
                 if (ship != null) { PlaceShip(ch, ship, c); continue; }
 
-                if (ringEdges.TryGetValue(c, out var bits)) PlaceRingEdges(ch, c, bits);
+                if (ringEdges.TryGetValue(c, out var walls)) PlaceRingEdges(ch, c, walls);
 
                 if (tint == null || !PlaceEraBuilding(ch, c, tint))
                 {

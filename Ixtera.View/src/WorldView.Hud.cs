@@ -33,7 +33,7 @@ namespace Ixtera.View
             RectTransform head = Ui.Rect(gc, "Head");
             Ui.HStack(head, 10f * S);
             RectTransform tag = Gui.Spawn("Label_Tapered_01_Yellow", head);
-            Ui.Size(tag, UnitCardH, 46f * S);
+            Ui.Size(tag, 150f, 46f * S);
             Gui.SetText(tag, "GOAL");
             goalTitle = Gui.Text(gc, "", 34f * S, GuiPro.Ink, TextAlignmentOptions.Left, false);
             goalText = Gui.Text(gc, "", 24f * S, GuiPro.InkSoft, TextAlignmentOptions.Left, false);
@@ -151,7 +151,7 @@ namespace Ixtera.View
             string room = NetClient.Instance != null ? NetClient.Instance.RoomName : "";
             Ui.Size(Gui.Text(observerBar,
                 "Watching <b>" + room + "</b> as its admin  ·  the whole map  ·  " +
-                "nothing can be changed", LifeRange, GuiPro.Ink, TextAlignmentOptions.Left, false),
+                "nothing can be changed", 26f, GuiPro.Ink, TextAlignmentOptions.Left, false),
                 -1f, 60f * S);
             Gui.Button(observerBar, "Map", ButtonStyle.Secondary, () => ToggleWorldMap(), 64f, 140f);
             Gui.Button(observerBar, "Leave", ButtonStyle.Danger,
@@ -440,8 +440,8 @@ namespace Ixtera.View
             Ui.Size(Ui.Panel(card, colour, 6f * S, "Stripe"), 10f * S, 56f * S);
             if (icon != null) Ui.Icon(card, icon, 56f * S);
             Ui.Size(Gui.Text(card, text + (onTap != null ? "  <color=#FFD84A>Tap</color>" : ""),
-                LifeRange * S, Color.white, TextAlignmentOptions.Left, false), -1f, -1f, 1f);
-            Tween.PopIn(card, 0.3f, 0f, FolkRun);
+                26f * S, Color.white, TextAlignmentOptions.Left, false), -1f, -1f, 1f);
+            Tween.PopIn(card, 0.3f, 0f, 0.85f);
             Toast t = card.gameObject.AddComponent<Toast>();
             // A note with a tap action stays 9 seconds instead of 6, giving time to act on it.
             t.Until = Time.unscaledTime + (onTap != null ? 9f : 6f);

@@ -65,7 +65,7 @@ namespace Ixtera.View
                 if (tabs[tab] == null) continue;
                 marketTab = tab;
                 RefreshMarket();
-                yield return new WaitForSeconds(RoofFlagHeight);
+                yield return new WaitForSeconds(0.6f);
                 Shot(tabs[tab]);
                 yield return null;
             }
@@ -169,7 +169,7 @@ namespace Ixtera.View
                 if (world.Owner[tile] < 0 && map.Holdable(tile) && map.Distance(tile, capital) <= 2)
                     world.Grant(Me, tile);
             }
-            var plots = new eu { r = realm, near = near };
+            var plots = new StockedPlots { r = realm, near = near };
             PlaceFree(6, ref plots);
             PlaceFree(28, ref plots);
             int drill = PlaceFree(29, ref plots);
@@ -297,7 +297,7 @@ namespace Ixtera.View
                 Shot("troop-unitcard-head");
                 yield return null;
                 CloseUnitCard();
-                yield return new WaitForSeconds(RoofFlagHeight);
+                yield return new WaitForSeconds(0.6f);
             }
 
             // A wedge: one more troop on each row, the hero behind.

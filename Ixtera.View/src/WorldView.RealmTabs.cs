@@ -52,8 +52,8 @@ namespace Ixtera.View
                 // blue frame. With 23 members, member 12 sits at column 2 of row 1.
                 var home = Frame(page, 8 + i % Across * (Box + 8), 272 + i / Across * (Box + 18), Box, Box,
                     i < 2 ? "ItemFrame_01_Normal_Yellow" : "ItemFrame_01_Normal_Blue");
-                Ui.At(Gui.Picture(home, i < 2 ? "Economy_Crown_01_Gold" : "UI_Social_Friends_01", PageX).rectTransform,
-                    new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(PageX, PageX));
+                Ui.At(Gui.Picture(home, i < 2 ? "Economy_Crown_01_Gold" : "UI_Social_Friends_01", 48f).rectTransform,
+                    new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(48f, 48f));
             }
             // Level 20 is treated as the top, so no next-level line is shown there.
             if (r.HallLevel < 20)
@@ -93,7 +93,7 @@ namespace Ixtera.View
             // An empty reason list would otherwise leave the frame with just its heading.
             if (n == 0) At(why, "Content: nothing pleases or troubles them.", 18, 44, Left - 36, 32, 20, GuiPro.InkSoft, AlignmentOptions.Left);
             // Taxes: their rate and what they bring in
-            var tax = Frame(page, 790, PageY, Left, 244, "BasicFrame_Rectangle_04_Border_Ivory");
+            var tax = Frame(page, 790, 340f, Left, 244, "BasicFrame_Rectangle_04_Border_Ivory");
             At(tax, "Taxes", 18, 8, 300, 36, 26, GuiPro.Orange, AlignmentOptions.Left);
             // The minus button is dimmed at 0% and the plus button at 30%. The buttons send steps
             // of 5, so the rate moves along 0, 5, … 30, but only these bounds are checked here.
@@ -216,7 +216,7 @@ namespace Ixtera.View
                 case 30: return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
                 // Counts every caravan the player has out, not only those from this building, so
                 // each card of this kind shows the same number.
-                case 7: { int out_ = world.Transits.FindAll(t => t.Owner == Me).Count; return out_ > 0 ? $"{out_} caravans out" : ""; }
+                case 7: { int caravans = world.Transits.FindAll(t => t.Owner == Me).Count; return caravans > 0 ? $"{caravans} caravans out" : ""; }
                 default: return "";
             }
         }
@@ -317,11 +317,11 @@ namespace Ixtera.View
             // Records the era on show, which lets it be compared with the realm's era later.
             tEra = r.Era;
             Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", researchCard), (Width - 420) / 2, 30, 420, 62), "RESEARCH");
-            Gui.TopLeft(Gui.Text(researchCard, World.EraNames[r.Era], 64, GuiPro.Ink, AlignmentOptions.Center, false).rectTransform, 0, RightIcon, Width, 76);
+            Gui.TopLeft(Gui.Text(researchCard, World.EraNames[r.Era], 64, GuiPro.Ink, AlignmentOptions.Center, false).rectTransform, 0, 92f, Width, 76);
             Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", researchCard), Width - 136, 26, 68 + 35, 70 + 35), () => CloseResearch());
             Gui.TopLeft(Gui.Picture(researchCard, CostIcons[5], 60).rectTransform, 60, Top + 18, 60, 60);
             tKnowledge = Gui.Text(researchCard, "", 34, GuiPro.InkWarm, AlignmentOptions.Left, false);
-            Gui.TopLeft(tKnowledge.rectTransform, 132, Top + 24, 560, PageX);
+            Gui.TopLeft(tKnowledge.rectTransform, 132, Top + 24, 560, 48f);
             tStudying = Gui.Text(researchCard, "", 30, GuiPro.InkSoft, AlignmentOptions.Right, false);
             Gui.TopLeft(tStudying.rectTransform, 660, Top + 28, 530, 44);
             tStudying.enableAutoSizing = true; tStudying.fontSizeMin = 18; tStudying.fontSizeMax = 30;

@@ -176,8 +176,8 @@ namespace Ixtera.View
             {
                 string word = World.DefOf(kind).Name;
                 var open = IconButton(rightBar, "Button_01_Blue", icon, word, () => ShowBuilding(kind));
-                var prog = IconButton(rightBar, "Button_02_Gray", icon, word, () => StoryBuildPlot(kind));
-                rightButtons.Add((open, prog, word, kind));
+                var buildFirst = IconButton(rightBar, "Button_02_Gray", icon, word, () => StoryBuildPlot(kind));
+                rightButtons.Add((open, buildFirst, word, kind));
             }
             rightBar.gameObject.SetActive(false);
         }
@@ -200,7 +200,7 @@ namespace Ixtera.View
             if (rightBar.gameObject.activeSelf != show) rightBar.gameObject.SetActive(show);
             if (!show) return;
             var realm = world.RealmOf(Me);
-            foreach (var (open, prog, word, kind) in rightButtons)
+            foreach (var (open, buildFirst, word, kind) in rightButtons)
             {
                 if (kind == 0) continue;
                 bool built = MyBuilding(kind) >= 0;
@@ -216,15 +216,15 @@ namespace Ixtera.View
                 };
                 // A positive queue count wins over "!". The "!" only appears when nothing is
                 // queued but a free slot can be picked.
-                bool open_ = (kind == 28 && world.NextSmithSlot(Me) >= 0)
+                bool slotFree = (kind == 28 && world.NextSmithSlot(Me) >= 0)
                     || (kind == 29 && world.NextJobSlot(Me) >= 0);
-                SetRightBadge(open, word, steps > 0 ? steps.ToString() : open_ ? "!" : null);
+                SetRightBadge(open, word, steps > 0 ? steps.ToString() : slotFree ? "!" : null);
                 if (open.gameObject.activeSelf != built)
                     open.gameObject.SetActive(built);
-                if (prog != null)
+                if (buildFirst != null)
                 {
-                    SetRightBadge(prog, word + " (build it first)", null);
-                    if (prog.gameObject.activeSelf == built) prog.gameObject.SetActive(!built);
+                    SetRightBadge(buildFirst, word + " (build it first)", null);
+                    if (buildFirst.gameObject.activeSelf == built) buildFirst.gameObject.SetActive(!built);
                 }
             }
         }
@@ -528,7 +528,7 @@ namespace Ixtera.View
             Gui.TopLeft(Gui.Picture(doorCard, "UI_Common_Home_01_Blue", 120f).rectTransform, 60f, 130f, 120f, 120f);
             doorText = Gui.Text(doorCard, "", 30f, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
             Gui.TopLeft(doorText.rectTransform, 210f, 120f, 730f, 330f);
-            var btn = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", doorCard), (DoorW - PageY) / 2, 470f, PageY, 100f);
+            var btn = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", doorCard), (DoorW - 340f) / 2, 470f, 340f, 100f);
             var lbl = Gui.SetText(btn, "Raise");
             if (lbl != null) { lbl.enableAutoSizing = true; lbl.fontSizeMin = 22f; lbl.fontSizeMax = lbl.fontSize; }
             doorRaise = Gui.Pressable(btn, () =>

@@ -57,10 +57,10 @@ namespace Ixtera.View
             {
                 Destroy(ringBody.GetChild(i).gameObject);
             }
-            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", ringBody), 590, LifeRange, 460, 62), "WALL RING");
-            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", ringBody), 1504, LifeRange, 103, 105), CloseRingCard);
+            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", ringBody), 590, 26f, 460, 62), "WALL RING");
+            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", ringBody), 1504, 26f, 103, 105), CloseRingCard);
             var plan = world.PlanRing(Me, ringRadius, ringLeftOut);
-            RingMap(60, 120, EH, 790, plan);
+            RingMap(60, 120, 860f, 790, plan);
             // X is the left edge of the right column; W fills the rest to 60 px short of 1640, so
             // W = 1640 - 960 - 60 = 620.
             float X = 960, W = 1640f - X - 60, y = 120;
@@ -119,8 +119,8 @@ namespace Ixtera.View
             // Radius never drops below 1.
             Gui.Button(radiusRow, "-", ButtonStyle.Secondary, () => { ringRadius = Mathf.Max(1, ringRadius - 1); RefreshRingCard(true); }, 70, 80);
             Ui.Size(Gui.Text(radiusRow, ringRadius.ToString(), 40, GuiPro.Ink, TMPro.TextAlignmentOptions.Center, true), 80, 70);
-            // Radius never exceeds FieldRows.
-            Gui.Button(radiusRow, "+", ButtonStyle.Secondary, () => { ringRadius = Mathf.Min(FieldRows, ringRadius + 1); RefreshRingCard(true); }, 70, 80);
+            // Radius never exceeds 10.
+            Gui.Button(radiusRow, "+", ButtonStyle.Secondary, () => { ringRadius = Mathf.Min(10, ringRadius + 1); RefreshRingCard(true); }, 70, 80);
             y += 90;
             int edges = plan.Edges.Count;
             Note($"{plan.Inside.Count} plots inside, {edges} edges of wall, 4 gates.");
@@ -230,9 +230,9 @@ namespace Ixtera.View
                 var img = t.gameObject.AddComponent<UnityEngine.UI.Image>();
                 img.sprite = HexSprite();
                 var blocked = plan.Blocked.Contains(c);
-                var foe = world.Owner[c];
+                var owner = world.Owner[c];
                 img.color = blocked ? (ringLeftOut.Contains(c) ? new UnityEngine.Color(0.6f, 0.6f, 0.6f, 0.9f) : new UnityEngine.Color(0.55f, 0.4f, 0.25f, 0.95f))
-                    : inside.Contains(c) ? (foe == Me ? new UnityEngine.Color(0.45f, 0.78f, 0.4f, 0.95f) : new UnityEngine.Color(0.9f, 0.3f, 0.25f, 0.95f))
+                    : inside.Contains(c) ? (owner == Me ? new UnityEngine.Color(0.45f, 0.78f, 0.4f, 0.95f) : new UnityEngine.Color(0.9f, 0.3f, 0.25f, 0.95f))
                     : new UnityEngine.Color(0.85f, 0.8f, 0.68f, 0.7f);
                 if (c == home)
                 {
@@ -535,17 +535,17 @@ namespace Ixtera.View
         {
             yield return new WaitForSeconds(2f);
             var home = Pos(HomeCell);
-            var wind = new[] { WeatherLevel.Cloudy, WeatherLevel.LightRain, WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm };
-            var placed = new Ixtera.Sim.WeatherFront[wind.Length];
-            for (var i = 0; i < wind.Length; i++)
+            var levels = new[] { WeatherLevel.Cloudy, WeatherLevel.LightRain, WeatherLevel.Raining, WeatherLevel.HeavyRain, WeatherLevel.Storm };
+            var placed = new Ixtera.Sim.WeatherFront[levels.Length];
+            for (var i = 0; i < levels.Length; i++)
             {
                 // Five clouds are spread evenly on a circle 11 hex widths round home, 72 degrees
                 // apart.
-                var angle = i * Mathf.PI * 2 / wind.Length;
+                var angle = i * Mathf.PI * 2 / levels.Length;
                 var cell = CellAtPoint(home + new UnityEngine.Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * 11 * Sqrt3);
                 if (cell >= 0)
                 {
-                    placed[i] = world.AddFront(cell, wind[i], 4);
+                    placed[i] = world.AddFront(cell, levels[i], 4);
                 }
             }
             // The fog lifted around home, so the clouds show over ground you can read.

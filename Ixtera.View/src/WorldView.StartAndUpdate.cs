@@ -439,15 +439,15 @@ namespace Ixtera.View
             if (type == 9)
             {
                 // every ring plot is built on: point at one to clear
-                var cov = -1;
+                var toClear = -1;
                 foreach (var tile in near)
                 {
                     if (world.Owner[tile] != Me || !world.Protected(tile) || tile == world.Players[Me].Capital
                         || world.Buildings[tile].Type == 0) continue;
-                    if (cov < 0 || (world.Buildings[tile].Type == 2 && world.Buildings[cov].Type != 2)) cov = tile;
+                    if (toClear < 0 || (world.Buildings[tile].Type == 2 && world.Buildings[toClear].Type != 2)) toClear = tile;
                 }
                 Say($"Walls stand on your capital's ring, and every ring plot is built on: demolish one building there (Demolish on its card), then build Walls.", UiTheme.Warn);
-                if (cov >= 0) StoryShowCell(cov);
+                if (toClear >= 0) StoryShowCell(toClear);
                 return;
             }
             Say(buildDef != null && buildDef.Land > 0
@@ -555,7 +555,7 @@ namespace Ixtera.View
             bool Has(string flag) => Array.IndexOf(args, flag) >= 0;
             var runs = new List<IEnumerator>();
             if (Observe.World != null) runs.Add(ObserveWorld());
-            if (WindowsTest) runs.Add(windows());
+            if (WindowsTest) runs.Add(WindowsShots());
             if (JobsTest) runs.Add(JobsShots());
             if (ForgeTest) runs.Add(ForgeShots());
             if (LandTest) runs.Add(GrowWorld());
@@ -567,7 +567,7 @@ namespace Ixtera.View
             if (ArmsTest) runs.Add(ArmsShots());
             if (PlotCardTest) runs.Add(PlotCardShots());
             if (CapitalFieldTest) runs.Add(CapitalFieldShots());
-            if (Has("-villagetest")) runs.Add(village());
+            if (Has("-villagetest")) runs.Add(VillageShots());
             if (Has("-markettest")) runs.Add(MarketTest());
             if (Has("-painttest")) runs.Add(PaintShots());
             if (Has("-herotest")) runs.Add(HeroShots());
@@ -728,7 +728,7 @@ namespace Ixtera.View
 
             // card
             sheet = Ui.Panel(root, UiTheme.Paper, 34f, "Sheet").rectTransform;
-            Ui.At(sheet, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 24), new Vector2(DoorW, 0));
+            Ui.At(sheet, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 24), new Vector2(1000f, 0));
             Ui.VStack(sheet, 16f, 28);
             Ui.FitContent(sheet, false, true);
             sheetBody = sheet;

@@ -32,8 +32,8 @@ namespace Ixtera.View
                 minZ = Mathf.Min(minZ, p.z); maxZ = Mathf.Max(maxZ, p.z);
             }
             // A chunk spans 32 hex widths across (about 55.4 units when Sqrt3 is the square root
-            // of three) and PageX along z.
-            float w = 32f * Sqrt3, hky = PageX;
+            // of three) and ChunkSize * 1.5 along z.
+            float w = ChunkSize * Sqrt3, chunkDepth = ChunkSize * 1.5f;
             // One extra chunk on every side, so land just off screen is already built when the
             // camera pans onto it.
             const int margin = 1;
@@ -41,8 +41,8 @@ namespace Ixtera.View
             // yields a single edge chunk, never an empty range.
             int x0 = Mathf.Clamp(Mathf.FloorToInt(minX / w) - margin, 0, chunksX - 1);
             int x1 = Mathf.Clamp(Mathf.FloorToInt(maxX / w) + margin, 0, chunksX - 1);
-            int y0 = Mathf.Clamp(Mathf.FloorToInt(minZ / hky) - margin, 0, chunksY - 1);
-            int y1 = Mathf.Clamp(Mathf.FloorToInt(maxZ / hky) + margin, 0, chunksY - 1);
+            int y0 = Mathf.Clamp(Mathf.FloorToInt(minZ / chunkDepth) - margin, 0, chunksY - 1);
+            int y1 = Mathf.Clamp(Mathf.FloorToInt(maxZ / chunkDepth) + margin, 0, chunksY - 1);
 
             bool small = rig.distance < SmallPropsUntil;
             // Crossing the small-props distance changes what is batched even when the chunk range
@@ -53,14 +53,14 @@ namespace Ixtera.View
             visible.Clear();
             // At most four new chunks are built per frame (the test passes for 3, 2, 1 and 0); the
             // rest are skipped and the batch is marked dirty so the next frame tries again.
-            int built = 3;
+            int buildBudget = 3;
             for (int cy = y0; cy <= y1; cy++)
             for (int cx = x0; cx <= x1; cx++)
             {
                 Chunk ch = chunks[cy * chunksX + cx];
                 // A skipped chunk is left out of the visible list for this frame, so its land and
                 // props are missing until it is built.
-                if (ch == null) { if (built-- <= 0) { visibleDirty = true; continue; } ch = GetChunk(cx, cy, build: true); }
+                if (ch == null) { if (buildBudget-- <= 0) { visibleDirty = true; continue; } ch = GetChunk(cx, cy, build: true); }
                 // Chunks marked dirty are rebuilt here, while they are visible.
                 if (ch.PropsDirty) { BuildProps(ch); visibleDirty = true; }
                 // Overlays rebuild without forcing a rebatch, because they are drawn per chunk and
@@ -205,7 +205,7 @@ namespace Ixtera.View
         }
 
         // The key is the man's look, not his place in the order of battle.
-        static long UnitKey(PawnDef d) => d.Id * 1000L + d.Level * FieldRows + (d.Mounted ? 1 : 0);
+        static long UnitKey(PawnDef d) => d.Id * 1000L + d.Level * 10 + (d.Mounted ? 1 : 0);
 
         bool PlaceCaptain(int id, long key, Func<GameObject> make, Vector3 pos, float yaw, CaptainActor.Pose pose, float phase)
         {
@@ -358,28 +358,28 @@ namespace Ixtera.View
                         p += Quaternion.Euler(0, seat * 120 + 30, 0) * new Vector3(0f, 0f, seat == 0 && !Crowded(a) ? 0f : 0.45f);
                     }
                 }
-                bool beast = world.IsWild(a.Owner);
+                bool wild = world.IsWild(a.Owner);
                 string kit = KitColour[WorldSession.Slot(a.Owner) % KitColour.Length];
-                string unit = beast ? "unit" : "unit_" + kit + "_full";
+                string unit = wild ? "unit" : "unit_" + kit + "_full";
                 Matrix4x4 place = Matrix4x4.TRS(p, Quaternion.Euler(0, yaw, 0), Vector3.one * 1.9052569f);
                 // Wild armies go through the crowd pipeline; everyone else shows a captain.
-                if (!beast || !DrawRaider(a, p, yaw))
+                if (!wild || !DrawRaider(a, p, yaw))
                 {
                     // Your own camped captain turns to face 180 degrees; a marching one faces
                     // along the route.
-                    if (beast || !ShowCaptain(a, p, a.Marching ? yaw : 180f, a.Marching ? CaptainActor.Pose.Marching : CaptainActor.Pose.Idle))
+                    if (wild || !ShowCaptain(a, p, a.Marching ? yaw : 180f, a.Marching ? CaptainActor.Pose.Marching : CaptainActor.Pose.Idle))
                     {
                         ArmyPiece(prop, unit, place * Matrix4x4.Translate(new Vector3(0, 0, 0.13f)));
                         ArmyPiece(prop, unit, place * Matrix4x4.Translate(new Vector3(-0.12f, 0, -0.08f)));
                         ArmyPiece(prop, unit, place * Matrix4x4.Translate(new Vector3(0.12f, 0, -0.08f)));
                     }
                     // On the way, your own flag marks the destination.
-                    if (a.Marching && !beast)
+                    if (a.Marching && !wild)
                     {
                         if (a.Owner == Me && a.Target >= 0)
                             ArmyPiece(prop, "flag_" + kit, Matrix4x4.TRS(Pos(a.Target) + Vector3.up * TopHeight(a.Target), Quaternion.identity, Vector3.one * 1.9052569f));
                     }
-                    else ArmyPiece(prop, beast ? "banner" : "flag_" + kit, place * Matrix4x4.Translate(new Vector3(0, 0, -0.25f)));
+                    else ArmyPiece(prop, wild ? "banner" : "flag_" + kit, place * Matrix4x4.Translate(new Vector3(0, 0, -0.25f)));
                 }
             }
 

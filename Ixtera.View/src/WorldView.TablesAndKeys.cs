@@ -11,8 +11,8 @@ namespace Ixtera.View
     {
         static readonly string[] TroopFrames = { "ItemFrame_01_Normal_Yellow", "ItemFrame_01_Normal_Blue", "ItemFrame_01_Normal_Plum", "ItemFrame_01_Normal_Gray" };
 
-        /// <summary>The right-hand bar's seven entries: tip, icon and band.</summary>
-        static readonly (string tip, string icon, int band)[] RightEntries =
+        /// <summary>The right-hand bar's seven entries: tip, icon and kind.</summary>
+        static readonly (string tip, string icon, int kind)[] RightEntries =
         {
             ("Recruit", "Gear_Weapons_Sword_01", 6),
             ("Train", "UI_ETC_Target_01", 29),
@@ -103,21 +103,21 @@ namespace Ixtera.View
         internal static Items.Blueprint BlueprintByKey(string key) => Items.All.Find(x => x.Key == key);
 
         // What the rigs' helpers below are handed: the realm, the plots near home and the tallies.
-        struct cc { public Realm r; public List<int> near; }
-        struct eu { public Realm r; public List<int> near; }
-        struct gm { public int[] counts; }
-        struct hr { public List<int> near; public int built; public bool done; }
+        struct HomePlots { public Realm r; public List<int> near; }
+        struct StockedPlots { public Realm r; public List<int> near; }
+        struct MarkTally { public int[] counts; }
+        struct BuildRun { public List<int> near; public int built; public bool done; }
 
         /// <summary>Grants a building's tech, then raises it ready-built on the first free plot near home that will take it.</summary>
-        void RaiseAtHome(int type, ref cc rig)
+        void RaiseAtHome(int type, ref HomePlots home)
         {
             var def = World.DefOf(type);
             // The tech is granted before the build so CanBuild does not refuse for want of it; a
             // tech of 0 grants nothing.
-            if (def.Tech != 0) rig.r.Techs |= 1L << def.Tech;              // its tech learned
+            if (def.Tech != 0) home.r.Techs |= 1L << def.Tech;              // its tech learned
             // Only the first plot near home that the player owns, is unprotected, empty and
             // accepted by CanBuild is used; if none is, nothing is built.
-            foreach (var near in rig.near)
+            foreach (var near in home.near)
                 if (world.Owner[near] == Me && !world.Protected(near) && world.Buildings[near].Type == 0 && world.CanBuild(Me, near, type) == null)
                 { world.Build(Me, near, type); var b = world.Buildings[near]; b.ReadyMs = world.TimeMs; world.Buildings[near] = b; break; }
         }
@@ -140,11 +140,11 @@ namespace Ixtera.View
         }
 
         /// <summary>Fills the stores, then raises a building ready-built on the first free plot near home that will take it — its cell, or -1.</summary>
-        int PlaceFree(int type, ref eu rig)
+        int PlaceFree(int type, ref StockedPlots plots)
         {
             // All 16 stores are filled first so cost never stops the build.
-            for (int s = 0; s < 16; s++) rig.r.Stock[s] = 500000L;
-            foreach (var near in rig.near)
+            for (int s = 0; s < 16; s++) plots.r.Stock[s] = 500000L;
+            foreach (var near in plots.near)
                 if (world.Owner[near] == Me && !world.Protected(near) && world.Buildings[near].Type == 0 && world.CanBuild(Me, near, type) == null)
                 { world.Build(Me, near, type); var b = world.Buildings[near]; b.ReadyMs = world.TimeMs; world.Buildings[near] = b; return near; }
             // -1 when no plot near home will take the building.
@@ -152,16 +152,16 @@ namespace Ixtera.View
         }
 
         /// <summary>Raises the base building ready-built near home as PlaceFree does, then makes it the kind and level asked for — its cell, or -1.</summary>
-        int PlaceFree(int type, int level, int from, ref eu rig)
+        int PlaceFree(int type, int level, int from, ref StockedPlots plots)
         {
-            int at = PlaceFree(from, ref rig);
+            int at = PlaceFree(from, ref plots);
             if (at < 0) return -1;
             var b = world.Buildings[at]; b.Type = type; b.Level = level; b.ReadyMs = world.TimeMs; world.Buildings[at] = b;
             return at;
         }
 
         /// <summary>Counts a seen cell's mark and, if its kind is shown, lays its icon on the map — with its name once zoomed in.</summary>
-        void AddMark(Mark kind, int cell, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string name, ref gm tally)
+        void AddMark(Mark kind, int cell, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string name, ref MarkTally tally)
         {
             // A negative cell or one the player has not seen is neither counted nor drawn.
             if (cell < 0 || !SeenCell(cell)) return;
@@ -198,18 +198,18 @@ namespace Ixtera.View
         void AddFadedProp(PropLibrary.Prop p, in Matrix4x4 m, Material over) => AddProp(p, m);
 
         /// <summary>Builds up to count of a building on the player's free plots near home, logging why a plot of its land refused.</summary>
-        void BuildMany(int type, int count, ref hr rig)
+        void BuildMany(int type, int count, ref BuildRun run)
         {
-            foreach (var near in rig.near)
+            foreach (var near in run.near)
             {
                 // The count is checked before each plot, so a count of zero or less builds
                 // nothing.
                 if (count <= 0) return;
                 if (world.Owner[near] != Me || world.Buildings[near].Type != 0) continue;
                 var why = world.Build(Me, near, type);
-                // When the rig asks for finished buildings, ReadyMs 0 makes each one built at
+                // When the run asks for finished buildings, ReadyMs 0 makes each one built at
                 // once.
-                if (why == null) { count--; rig.built++; if (rig.done) world.Buildings[near].ReadyMs = 0; }
+                if (why == null) { count--; run.built++; if (run.done) world.Buildings[near].ReadyMs = 0; }
                 else if (map.Type[near] == World.DefOf(type).Land || World.DefOf(type).Land == 0)
                     Debug.Log($"[Ixtera] village test: {World.DefOf(type).Name} at {near}: {why}");
             }
@@ -454,7 +454,7 @@ namespace Ixtera.View
                 box.type = Image.Type.Sliced;
                 box.color = new Color(0.08f, 0.07f, 0.06f, 0.92f);
                 box.raycastTarget = false;
-                var lab = Gui.Text(tip, Text, LifeRange, Color.white, TextAlignmentOptions.Center, false, false);
+                var lab = Gui.Text(tip, Text, 26f, Color.white, TextAlignmentOptions.Center, false, false);
                 lab.textWrappingMode = TextWrappingModes.NoWrap;
                 lab.raycastTarget = false;
                 // The box is the text's preferred width plus 28 for padding, so it never wraps.

@@ -47,19 +47,19 @@ namespace Ixtera.View
             // kinds give 1.
             var rows = (order.Count + 2) / 3;
             grid.gameObject.AddComponent<GridLayoutGroup>();
-            var wide = grid.gameObject.GetComponent<GridLayoutGroup>();
-            wide.cellSize = new Vector2(244, 60);
-            wide.spacing = new Vector2(10, 10);
-            wide.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            wide.constraintCount = 3;
+            var gridLayout = grid.gameObject.GetComponent<GridLayoutGroup>();
+            gridLayout.cellSize = new Vector2(244, 60);
+            gridLayout.spacing = new Vector2(10, 10);
+            gridLayout.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            gridLayout.constraintCount = 3;
             // Each row takes a 60-high cell plus 10 of spacing, so 3 rows come to 210 before
-            // FieldRows is taken off.
-            Ui.Size(grid, height: rows * 70 - FieldRows, flexible: 1);
+            // 10 is taken off.
+            Ui.Size(grid, height: rows * 70 - 10, flexible: 1);
             foreach (var key in order)
             {
                 var face = Ui.Panel(grid, UiTheme.PaperDark, 22, "Force").rectTransform;
                 ((HorizontalLayoutGroup)Ui.HStack(face, 6, align: TextAnchor.MiddleLeft)).padding =
-                    new RectOffset(8, FieldRows, 4, 4);
+                    new RectOffset(8, 10, 4, 4);
                 Ui.Icon(face, KindIcon(by[key].Item1), 48);
                 var line = Ui.Label(face, $"<b>{by[key].Item2}</b> {key}", 24, UiTheme.Ink, TextAnchor.MiddleLeft);
                 line.horizontalOverflow = HorizontalWrapMode.Wrap; line.resizeTextForBestFit = true;
@@ -271,8 +271,8 @@ namespace Ixtera.View
             if (SeesCell(c)) TroopLines(c);
 
             var ally = owner >= 0 && (owner == Me || world.Allies(owner, Me));
-            var staff = !ally && world.PvE && owner >= 0 && owner != Me && world.Human(owner) && camp == null;
-            var go = ally || staff ? "March here" : capital >= 0 ? "Besiege" : owner >= 0 || camp != null ? "Attack" : "March / take";
+            var pveFriend = !ally && world.PvE && owner >= 0 && owner != Me && world.Human(owner) && camp == null;
+            var go = ally || pveFriend ? "March here" : capital >= 0 ? "Besiege" : owner >= 0 || camp != null ? "Attack" : "March / take";
             var troops = world.TroopsPerSide(c);
             var here = 0;
             // Friendly armies standing here are counted, and so are the player's own armies
@@ -295,8 +295,8 @@ namespace Ixtera.View
             // Free land with no scout report is labelled as an attack, since what guards it is
             // unknown.
             if (freePlot && !known) go = "Attack";
-            var march = IconSheetButton(dataRow, ally || staff ? "mappin" : "attack", go,
-                ally || staff ? ButtonStyle.Go : ButtonStyle.Danger,
+            var march = IconSheetButton(dataRow, ally || pveFriend ? "mappin" : "attack", go,
+                ally || pveFriend ? ButtonStyle.Go : ButtonStyle.Danger,
                 () => OpenMarchPicker(c), 170);
             // Inside a story chapter marching is allowed without a village, but the tutorial may
             // still give a reason to refuse.

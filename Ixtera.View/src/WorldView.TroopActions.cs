@@ -17,7 +17,7 @@ namespace Ixtera.View
                 20f, 14f, w - 40f, 40f);
             // Its exclusive weapon, opened on its own card.
             RectTransform ex = Gui.TopLeft(Gui.Spawn(a.Exclusive != null ? "Button_02_Yellow" : "Button_02_Blue", troopSide),
-                w - 360f, 6f, PageY, 56f);
+                w - 360f, 6f, 340f, 56f);
             Gui.SetText(ex, a.Exclusive != null
                 ? PawnTable.Get(a.Exclusive.Id, 1)?.Name + "'s weapon · " + (SmithExclusives.IsSmith(a.Exclusive) ? "study " + SmithExclusives.StudyOf(a.Exclusive) + "/8" : Exclusives.TierName[a.Exclusive.Tier])
                 : "Exclusive weapon");
@@ -50,14 +50,14 @@ namespace Ixtera.View
             // first thing to build.
             string goWhy = world.DrillLevel(Me) == 0 ? "build a Drill Ground first" : (garrison ? null : "units train at home");
             Enable(goBtn, goWhy == null, goWhy);
-            int skybooks = rm != null ? rm.Amount(Res.Books) : 0;
+            int books = rm != null ? rm.Amount(Res.Books) : 0;
             RectTransform push = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + gap, 160f, gap, 84f);
-            TextMeshProUGUI bookT = Gui.SetText(push, "Books for all" + " (" + skybooks + ")");
+            TextMeshProUGUI bookT = Gui.SetText(push, "Books for all" + " (" + books + ")");
             // Auto-sizing shrinks long labels down to 16 but never grows them past the font size
             // set by SetText.
             if (bookT != null) { bookT.enableAutoSizing = true; bookT.fontSizeMin = 16f; bookT.fontSizeMax = bookT.fontSize; }
             UiButton pushBtn = Gui.Pressable(push, () => TroopDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = a.Id, C = -1 }));
-            string pushWhy = skybooks == 0 ? "no Books: a Scriptorium makes them" : (garrison ? null : "units read at home");
+            string pushWhy = books == 0 ? "no Books: a Scriptorium makes them" : (garrison ? null : "units read at home");
             Enable(pushBtn, pushWhy == null, pushWhy);
             // The Blacksmith's forge card.
             RectTransform fg = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * gap, 160f, gap, 84f);
@@ -132,7 +132,7 @@ namespace Ixtera.View
                 GuiPro.Ink).rectTransform, 20f, 12f, w - 40f, 42f);
             string job = JobSkills.Active(u.Id);
             string playskill = job != null ? job + " at " + JobSkills.Rage(u.Id) + " rage"
-                + (SoldierLines.SpecialText(u.Id) is string ff ? "; " + ff : "") : SoldierLines.SpecialText(u.Id);
+                + (SoldierLines.SpecialText(u.Id) is string special ? "; " + special : "") : SoldierLines.SpecialText(u.Id);
             Gui.TopLeft(Gui.Text(troopSide, PawnType.Name(u.Type) + (u.Mounted ? " on a horse" : "") + "  ·  " + u.Hp + " health  ·  " + u.Attack
                 + " attack  ·  reach " + u.Range + (playskill != null ? "  ·  " + playskill : ""), 20f, GuiPro.InkSoft).rectTransform,
                 20f, 54f, w - 40f, 34f);
@@ -150,7 +150,7 @@ namespace Ixtera.View
                 : (drilling && trainable.Contains(rm.DrillQueue[ord].Job) ? rm.DrillQueue[ord].Job
                 : (trainable.Count > 0 ? trainable[0] : 0));
             float tw = (w - 60f) / 3f;
-            RectTransform tr = Gui.TopLeft(Gui.Spawn(drilling ? "Button_02_Yellow" : "Button_02_Green", troopSide), 20f, RightIcon, tw, 76f);
+            RectTransform tr = Gui.TopLeft(Gui.Spawn(drilling ? "Button_02_Yellow" : "Button_02_Green", troopSide), 20f, 92f, tw, 76f);
             // A unit with no job is priced as going to level 1, since training it both gives the
             // job and the first level.
             int[] cost = World.TrainLevelCost(none ? 1 : u.Level + 1);
@@ -178,7 +178,7 @@ namespace Ixtera.View
             // Read a Book, or use an EXP Scroll.
             int books = rm != null ? rm.Amount(Res.Books) : 0;
             int scrolls = rm != null ? rm.Amount(Res.Scrolls) : 0;
-            RectTransform rd = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + tw, RightIcon, tw, 76f);
+            RectTransform rd = Gui.TopLeft(Gui.Spawn("Button_02_Blue", troopSide), 30f + tw, 92f, tw, 76f);
             TextMeshProUGUI rdT = Gui.SetText(rd, "Read a Book" + " (" + books + ")");
             if (rdT != null) { rdT.enableAutoSizing = true; rdT.fontSizeMin = 14f; rdT.fontSizeMax = rdT.fontSize; }
             UiButton rdBtn = Gui.Pressable(rd, () => TroopDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = a.Id, C = unit }));
@@ -189,7 +189,7 @@ namespace Ixtera.View
                 : (!none && u.Level >= top ? "level " + top + " is the most: raise the Drill Ground" : null))));
             Enable(rdBtn, rdWhy == null, rdWhy);
 
-            RectTransform sk = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * tw, RightIcon, tw, 76f);
+            RectTransform sk = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 40f + 2f * tw, 92f, tw, 76f);
             TextMeshProUGUI skT = Gui.SetText(sk, "EXP Scroll" + " (" + scrolls + ")");
             if (skT != null) { skT.enableAutoSizing = true; skT.fontSizeMin = 14f; skT.fontSizeMax = skT.fontSize; }
             UiButton skBtn = Gui.Pressable(sk, () => TroopDo(new Command { Kind = CommandKind.UseScroll, A = a.Id, B = unit, C = pick }));
@@ -200,11 +200,11 @@ namespace Ixtera.View
                 : (!none && u.Level >= top ? "level " + top + " is the most: raise the Drill Ground" : null))));
             Enable(skBtn, skWhy == null, skWhy);
 
-            // The next-level XP target is clamped to FieldRows, so a unit at or above it shows
+            // The next-level XP target is clamped to Jobs.MaxLevel, so a unit at or above it shows
             // only its XP as the top.
-            int at = System.Math.Min(FieldRows, u.Level + 1);
+            int at = System.Math.Min(Jobs.MaxLevel, u.Level + 1);
             string right = none ? "Level 0: train it at the Drill Ground to take its job"
-                : u.Level >= FieldRows ? "XP " + xp + ": the top" : "XP " + xp + " / " + Jobs.XpTo[at] + " to Lv." + at;
+                : u.Level >= Jobs.MaxLevel ? "XP " + xp + ": the top" : "XP " + xp + " / " + Jobs.XpTo[at] + " to Lv." + at;
             // The +999 rounds the remaining milliseconds up to whole seconds, so 1 ms left shows
             // as 1 s rather than 0; Max keeps a finished timer from showing a negative count.
             if (drilling) right += ord == 0 ? "  ·  training: " + System.Math.Max(0f, (rm.DrillReadyMs - world.TimeMs + 999)/1000) + " s to the next level"
@@ -217,9 +217,9 @@ namespace Ixtera.View
             if (none)
             {
                 Gui.TopLeft(Gui.Text(troopSide, "Its job", 24f, GuiPro.InkWarm).rectTransform, 20f, 212f, 300f, 34f);
-                int[] olines = Jobs.JobsOf(u.Id);
+                int[] jobs = Jobs.JobsOf(u.Id);
                 // jb is copied per loop pass so each chip's lambda captures its own job.
-                for (int i = 0; i < olines.Length; i++) { int jb = olines[i];
+                for (int i = 0; i < jobs.Length; i++) { int jb = jobs[i];
                     bool yours = trainable.Contains(jb);
                     RectTransform o = Gui.TopLeft(Gui.Spawn(jb == basePick ? "Button_02_Blue" : "Button_02_Yellow", row),
                         i * chip, 0f, chip - 8f, 68f);
@@ -281,7 +281,7 @@ namespace Ixtera.View
                     : u.Type == (int)PawnType.Archer ? "+40% speed, 15% more misses"
                     : u.Type == (int)PawnType.Sowar ? "+40% speed, -20% magic" : "+15% speed, -20% attack";
                 Gui.TopLeft(Gui.Text(troopSide, "On a horse: " + gain, 18f, GuiPro.InkSoft, TextAlignmentOptions.Right).rectTransform,
-                    320f, 216f, w - PageY, 28f);
+                    320f, 216f, w - 340f, 28f);
             }
         }
 

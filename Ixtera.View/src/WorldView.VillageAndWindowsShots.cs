@@ -13,7 +13,7 @@ namespace Ixtera.View
         private enum SheetKind { None, Tile, Army, Armies, More, Realm, Weather, Building, Build = None }
         private enum FolkState { Walk, Work, Linger, Gone }
 
-        private System.Collections.IEnumerator village()
+        private System.Collections.IEnumerator VillageShots()
         {
             yield return new WaitForSeconds(1.5f);
             // Rewards every later capture of this test: unlimited stock, a high hall level and
@@ -45,8 +45,8 @@ namespace Ixtera.View
             yield return new WaitForSeconds(4f);
             // Keep the rig's own minimum distance: minDist is dropped to 1 further down for
             // close-ups, and the village and alarm views return to the saved value.
-            var foldMin = rig.minDist;
-            rig.focus = Pos(cap); rig.distance = foldMin; rig.Place();
+            var savedMinDist = rig.minDist;
+            rig.focus = Pos(cap); rig.distance = savedMinDist; rig.Place();
             yield return new WaitForSeconds(6f);
             Shot("village");
             yield return null;
@@ -107,11 +107,11 @@ namespace Ixtera.View
             // Each pair is the caption and the building type searched for among owned, finished
             // tiles near the capital; a type that is missing is logged as at -1 and gets no
             // screenshot.
-            var desks = new[] { ("drill", 6), ("barn", 30), ("shrine", 8), ("smoke", 2) };
-            for (var i = 0; i < desks.Length; i++)
+            var sights = new[] { ("drill", 6), ("barn", 30), ("shrine", 8), ("smoke", 2) };
+            for (var i = 0; i < sights.Length; i++)
             {
-                var what = desks[i].Item1;
-                var type = desks[i].Item2;
+                var what = sights[i].Item1;
+                var type = sights[i].Item2;
                 var at = -1;
                 foreach (var n in near)
                     if (world.Owner[n] == Me && world.Buildings[n].Type == type && world.Ready(n)) { at = n; break; }
@@ -139,7 +139,7 @@ namespace Ixtera.View
             var market = -1;
             foreach (var i in near) if (world.Owner[i] == Me && world.Buildings[i].Type == 7) { market = i; break; }
             if (market >= 0) { rig.focus = Pos(market) + Vector3.up * Height(market); rig.distance = 2f; rig.Place(); }
-            yield return new WaitForSeconds(RoofFlagHeight);
+            yield return new WaitForSeconds(0.6f);
             Shot("village-market");
             yield return null;
             // a visitor from another realm, wandering
@@ -155,10 +155,10 @@ namespace Ixtera.View
             {
                 rig.focus = stroller.Pos; rig.distance = 2.4f; rig.Place();
             }
-            yield return new WaitForSeconds(RoofFlagHeight);
+            yield return new WaitForSeconds(0.6f);
             Shot("village-stroller");
             yield return null;
-            rig.focus = Pos(cap); rig.distance = foldMin; rig.Place();
+            rig.focus = Pos(cap); rig.distance = savedMinDist; rig.Place();
             // Sounding the alarm for this realm and zeroing the check time means the folk react on
             // the next check rather than the scheduled one; the second shot, 5 seconds later, and
             // the count logged after it show the village once it has emptied.
@@ -175,7 +175,7 @@ namespace Ixtera.View
             Application.Quit();
         }
 
-        private System.Collections.IEnumerator windows()
+        private System.Collections.IEnumerator WindowsShots()
         {
             yield return new WaitForSeconds(2f);
             var r = world.RealmOf(Me);
@@ -190,7 +190,7 @@ namespace Ixtera.View
             // Keeps a larger population if the realm already has one, and otherwise raises it to
             // 200.
             r.Population = Mathf.Max(r.Population, 200);
-            var plots = new eu { r = r, near = near };
+            var plots = new StockedPlots { r = r, near = near };
             var items = new List<(int, string)>
             {
                 (PlaceFree(6, 8, 6, ref plots), "barracks"), (PlaceFree(29, 8, 29, ref plots), "drill"), (PlaceFree(37, 8, 37, ref plots), "clinic"),

@@ -13,13 +13,13 @@ namespace Ixtera.View
 {
     public sealed partial class WorldView : MonoBehaviour
     {
-        readonly List<(UiButton i, UiButton u, string glyph, int code)> rightButtons =
-            new List<(UiButton i, UiButton u, string glyph, int code)>();
+        readonly List<(UiButton open, UiButton buildFirst, string word, int kind)> rightButtons =
+            new List<(UiButton open, UiButton buildFirst, string word, int kind)>();
         readonly Dictionary<UiButton, (TMP_Text count, HoverName name)> rightBadges =
             new Dictionary<UiButton, (TMP_Text count, HoverName name)>();
         int keptTab = -1;
 
-        readonly Dictionary<int, List<(WallRing ring, int cell, int originRow)>> ringEdges =
+        readonly Dictionary<int, List<(WallRing ring, int slot, int target)>> ringEdges =
             new Dictionary<int, List<(WallRing, int, int)>>();
 
         readonly HashSet<int> ringCellsDrawn = new HashSet<int>();
@@ -83,7 +83,7 @@ namespace Ixtera.View
 
         readonly List<(Mesh mesh, int sub, Material mat)> pieces =
             new List<(Mesh, int, Material)>();
-        readonly Dictionary<(int layout, int part, int mesh), int> pieceIndex =
+        readonly Dictionary<(int mesh, int sub, int mat), int> pieceIndex =
             new Dictionary<(int, int, int), int>();
         readonly Dictionary<Material, Material> worldMats =
             new Dictionary<Material, Material>();
@@ -98,12 +98,12 @@ namespace Ixtera.View
         readonly LineBuilder cursor = new LineBuilder();
         readonly Dictionary<int, Batch> armyBatches = new Dictionary<int, Batch>();
         readonly Dictionary<int, (GameObject go, long key, int frame)> captains = new Dictionary<int, (GameObject, long, int)>();
-        readonly List<(CrowdLibrary.Look look, SoldierLooks.Kit kit, Matrix4x4 trs, float clipH)> raidersToDraw =
+        readonly List<(CrowdLibrary.Look look, SoldierLooks.Kit kit, Matrix4x4 trs, float row)> raidersToDraw =
             new List<(CrowdLibrary.Look, SoldierLooks.Kit, Matrix4x4, float)>();
 
         int hoverCell = -1, selectedCell = -1;
 
-        readonly List<(int cell, int layout, int hall)> lifeCells = new List<(int, int, int)>();
+        readonly List<(int cell, int owner, int type)> lifeCells = new List<(int, int, int)>();
         readonly Dictionary<int, List<Matrix4x4>> smokeBatches = new Dictionary<int, List<Matrix4x4>>();
         readonly Dictionary<int, float> folkCheer = new Dictionary<int, float>();
         readonly Dictionary<int, int> folkHall = new Dictionary<int, int>();
@@ -119,7 +119,7 @@ namespace Ixtera.View
 
         readonly Hops hops = new Hops();
 
-        readonly Dictionary<(Material mat, Mesh mesh, int key), ToolBatch> toolBatches =
+        readonly Dictionary<(Material mat, Mesh mesh, int sub), ToolBatch> toolBatches =
             new Dictionary<(Material, Mesh, int), ToolBatch>();
 
         readonly Material[] cloudMats = new Material[6];
@@ -180,7 +180,7 @@ namespace Ixtera.View
                 // Adds the sub-step motion accumulated since the last simulation tick, so clouds
                 // and rain glide between ticks instead of jumping once per step.
                 Vector3 drift = new Vector3((float)front.Vx, 0f, (float)front.Vy)
-                                * (1f * Sqrt3 / DoorW) * (WorldSession.AccMs / DoorW);
+                                * (1f * Sqrt3 / 1000f) * (WorldSession.AccMs / 1000f);
                 centre += drift;
                 // The weather level is stored as a byte and used as the cloud batch key and as an
                 // index into cloudMats and CloudTint, so both arrays must cover every level value.

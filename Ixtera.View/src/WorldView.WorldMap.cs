@@ -15,13 +15,13 @@ namespace Ixtera.View
         {
             Header("hammer", "More", $"FPS {fpsAvg:F0}  ·  world {simMsAvg:F2} ms  ·  {built} map pieces loaded" +
                 (WorldSession.Online ? $"  ·  tick {NetClient.Perf.TickMs:F1} + after {NetClient.Perf.AfterMs:F1} ms, {NetClient.Perf.TicksPerFrame:F1}/frame, hash {NetClient.Perf.HashMs:F0} ms" : ""));
-            var LR = Row(14f);
-            SheetLabel(LR, "Language", 26f, UiTheme.InkSoft);
-            SheetButton(LR, "English", null, Lang.Current == "en" ? ButtonStyle.Primary : ButtonStyle.Secondary, () =>
+            var languageRow = Row(14f);
+            SheetLabel(languageRow, "Language", 26f, UiTheme.InkSoft);
+            SheetButton(languageRow, "English", null, Lang.Current == "en" ? ButtonStyle.Primary : ButtonStyle.Secondary, () =>
             {
                 Lang.Set("en"); RebuildSheet();
             }, 60f);
-            SheetButton(LR, "简体中文", null, Lang.Current == "zh" ? ButtonStyle.Primary : ButtonStyle.Secondary, () => { Lang.Set("zh"); RebuildSheet(); }, 60f);
+            SheetButton(languageRow, "简体中文", null, Lang.Current == "zh" ? ButtonStyle.Primary : ButtonStyle.Secondary, () => { Lang.Set("zh"); RebuildSheet(); }, 60f);
             var row = Row(14f);
             SheetButton(row, showGrid ? "Hide hex grid" : "Show hex grid", "flag", ButtonStyle.Secondary, () =>
             {
@@ -33,29 +33,29 @@ namespace Ixtera.View
             // The editor buttons show to an admin, or inside the editor, and only in a build
             // that carries the editor.
             bool editorAccess = (Profile.Current.admin || Profile.Current.localAdmin || Application.isEditor) && GameBuild.HasEditor;
-            var T = Row(14f);
+            var editorRow = Row(14f);
             if (editorAccess)
             {
-                SheetButton(T, "Battle sandbox", "sword", ButtonStyle.Secondary,
+                SheetButton(editorRow, "Battle sandbox", "sword", ButtonStyle.Secondary,
                     () => SceneManager.LoadScene("Battle"), 80f);
-                SheetButton(T, "Ixtera 3D Editor", "hammer", ButtonStyle.Secondary,
+                SheetButton(editorRow, "Ixtera 3D Editor", "hammer", ButtonStyle.Secondary,
                     () => SceneManager.LoadScene("Editor"), 80f);
             }
             if (editorAccess && !WorldSession.Online)
                 SheetButton(row, "Paint the map", "flag", ButtonStyle.Secondary, StartPainting, 104f);
-            var R = Row(14f);
+            var toolsRow = Row(14f);
             if (editorAccess && !WorldSession.Online)
-                SheetButton(R, "Weather test", "flag", ButtonStyle.Primary, () => OpenSheet(SheetKind.Weather), 104f);
+                SheetButton(toolsRow, "Weather test", "flag", ButtonStyle.Primary, () => OpenSheet(SheetKind.Weather), 104f);
             // A staff account online can switch the view of the whole world on and off.
             if (NetClient.Instance != null && NetClient.Instance.Staff && WorldSession.Online && !WorldSession.Observer)
-                SheetButton(R, WorldSession.GodView ? "God view: on" : "God view: off", "flag", WorldSession.GodView ? ButtonStyle.Go : ButtonStyle.Secondary, () =>
+                SheetButton(toolsRow, WorldSession.GodView ? "God view: on" : "God view: off", "flag", WorldSession.GodView ? ButtonStyle.Go : ButtonStyle.Secondary, () =>
                 {
                     WorldSession.GodView = !WorldSession.GodView;
                     RebuildSheet();
                 }, 104f);
             // Beginning again starts a new realm. Not offered to an observer, who owns no world to lose.
             if (WorldSession.Online && !WorldSession.Observer && NetClient.Instance != null && NetClient.Instance.RoomId == 0)
-                SheetButton(R, "Begin again", "castle", ButtonStyle.Danger, () =>
+                SheetButton(toolsRow, "Begin again", "castle", ButtonStyle.Danger, () =>
                 {
                     CloseSheet();
                     HeroChoice.ShowRestart((hero, pw) =>
@@ -64,7 +64,7 @@ namespace Ixtera.View
                         Say("Checking your password...", UiTheme.InkSoft);
                     });
                 }, 104f);
-            SheetButton(R, "Replay Chapter 1", "tent", ButtonStyle.Gold, () =>
+            SheetButton(toolsRow, "Replay Chapter 1", "tent", ButtonStyle.Gold, () =>
             {
                 StoryRunner.ReplayAsked = true;
                 WorldSession.World = null;
@@ -119,11 +119,11 @@ namespace Ixtera.View
             Note("Keys: WASD or arrows move the map (Shift faster) · Q / E zoom · Esc closes or goes back · 1-9 your armies · Tab next army" +
                 " · H home · R realm · T armies · F find a target · G world map · M more · Space show me · Enter attack/march (or next in the story)" +
                 " · F11 window · F1 this help", UiTheme.InkSoft);
-            var mine = new List<string>();
+            var holdings = new List<string>();
             foreach (WorldPlayer p in world.Players)
                 if (!world.IsWild(p.Id))
-                    mine.Add("<color=" + UiTheme.Html(Readable(LandOf(world, Me, p.Id))) + ">" + p.Name + "</color>" + (p.Id != Me && world.Allies(Me, p.Id) ? " (ally)" : "") + " " + p.Tiles);
-            Note("Land held: " + string.Join("   ", mine));
+                    holdings.Add("<color=" + UiTheme.Html(Readable(LandOf(world, Me, p.Id))) + ">" + p.Name + "</color>" + (p.Id != Me && world.Allies(Me, p.Id) ? " (ally)" : "") + " " + p.Tiles);
+            Note("Land held: " + string.Join("   ", holdings));
         }
 
         private void HandleKeys()
@@ -153,8 +153,8 @@ namespace Ixtera.View
             if (!waiting && Keys.Down(KeyCode.Space)) ShowGoal();
             if (!waiting && Keys.Confirm && tileGo != null)
             {
-                bool armyCard = sheet.gameObject.activeSelf || plotCanvas != null;
-                if (armyCard) tileGo();
+                bool cardOpen = sheet.gameObject.activeSelf || plotCanvas != null;
+                if (cardOpen) tileGo();
             }
             if (Keys.Down(KeyCode.H)) { rig.focus = Pos(HomeCell); CloseSheet(); }
             if (Keys.Down(KeyCode.R)) OpenSheet(SheetKind.Realm);
