@@ -43,7 +43,7 @@ public sealed partial class WorldView {
 		// The bulk room shares the title, close and toggle buttons but replaces the list, so the
 		// method stops here and builds no rows.
 		if (armiesBulk) { BulkEquip(); return; }
-		float listW = MarketW; float listH = 740f;
+		float listW = 1400f; float listH = 740f;
 		RectTransform listRoot = Gui.TopLeft(Ui.Rect(armiesBody, "List"), 50f, 150f, listW, listH);
 		// The mask clips rows scrolled outside the list area; the transparent image gives the
 		// empty parts of the list something to catch drags, so scrolling works between rows.
@@ -397,17 +397,17 @@ public sealed partial class WorldView {
 	// what it can do. The parts that change are filled in by RefreshArmyPanel; a first opening slides up.
 	private void BuildArmyPanel(WorldArmy a, bool first) {
 		armyPanel = Gui.Spawn("Popup_Box_02_DecoLine_Basic", armyCanvas.transform);
-		Ui.At(armyPanel, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), Vector2.zero, new Vector2(AW, AH));
+		Ui.At(armyPanel, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), Vector2.zero, new Vector2(ArmyPanelW, ArmyPanelH));
 		armyPanel.pivot = new Vector2(0.5f, 0f);
 		// A clear Image catches taps on the card, so they don't fall through to the map.
 		armyPanel.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0);
-		Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", armyPanel), AW - 130f, 12f, 103f, 105f), CloseSheet);
+		Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", armyPanel), ArmyPanelW - 130f, 12f, 103f, 105f), CloseSheet);
 		aStrength = Gui.Text(armyPanel, "", 30f, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
-		Gui.TopLeft(aStrength.rectTransform, 40f, 26f, AW - 200f, 44f);
+		Gui.TopLeft(aStrength.rectTransform, 40f, 26f, ArmyPanelW - 200f, 44f);
 		aStrength.enableAutoSizing = true; aStrength.fontSizeMin = 18f; aStrength.fontSizeMax = 30f;
-		armyState = Gui.TopLeft(Ui.Rect(armyPanel, "State"), 40f, 72f, AW - 200f, 38f);
+		armyState = Gui.TopLeft(Ui.Rect(armyPanel, "State"), 40f, 72f, ArmyPanelW - 200f, 38f);
 		Gui.TopLeft(Ui.Rect(armyPanel, "Hero"), 40f, 116f, UnitCardW, UnitCardH);
-		armyTroops = Gui.TopLeft(Ui.Rect(armyPanel, "Troops"), 40f + UnitCardW + 10f, 116f, AW - 90f - UnitCardW, UnitCardH);
+		armyTroops = Gui.TopLeft(Ui.Rect(armyPanel, "Troops"), 40f + UnitCardW + 10f, 116f, ArmyPanelW - 90f - UnitCardW, UnitCardH);
 		float x = 40f;
 		UiButton Act(string label, ButtonStyle style, Action go, float w) {
 			UiButton b = Gui.Button(armyPanel, label, style, go, 76f, w);
@@ -423,7 +423,7 @@ public sealed partial class WorldView {
 		armyHeroKey = armyTroopKey = armyStateKey = null;
 		if (first) {
 			RectTransform panel = armyPanel;
-			Tween.To(panel, 0.25f, (k) => { panel.anchoredPosition = new Vector2(0f, -AH * (1f - k)); }, Ease.OutCubic);
+			Tween.To(panel, 0.25f, (k) => { panel.anchoredPosition = new Vector2(0f, -ArmyPanelH * (1f - k)); }, Ease.OutCubic);
 		}
 	}
 
@@ -460,7 +460,7 @@ public sealed partial class WorldView {
 			for (int i = armyTroops.childCount - 1; i >= 0; i--) Destroy(armyTroops.GetChild(i).gameObject);
 			int cap = World.CaptainOf(a);
 			// Twelve cards share the row beside the hero's: 1238 wide, so each is about 95.
-			float w = Mathf.Min(UnitCardW, (AW - 90f - UnitCardW + 8f) / Mathf.Max(1, a.Troops.Count) - 8f);
+			float w = Mathf.Min(UnitCardW, (ArmyPanelW - 90f - UnitCardW + 8f) / Mathf.Max(1, a.Troops.Count) - 8f);
 			for (int i = 0; i < a.Troops.Count; i++) {
 				int unit = i;
 				Gui.Pressable(AreaArmies.UnitCard(armyTroops, a, a.Troops[i], i, cap, false, i * (w + 8f), 0f, w, UnitCardH),

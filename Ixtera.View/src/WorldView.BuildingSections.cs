@@ -77,10 +77,10 @@ namespace Ixtera.View
                 }
                 var pc = Row(8f);
                 SheetLabel(pc, "Heal into", 22f, UiTheme.InkSoft);
-                foreach (var at in troops)
+                foreach (var troop in troops)
                 {
-                    int id = at.Id;
-                    SheetButton(pc, $"Army {at.Id} ({at.Troops.Count}/{12})", null,
+                    int id = troop.Id;
+                    SheetButton(pc, $"Army {troop.Id} ({troop.Troops.Count}/{12})", null,
                         id == clinicTroop ? ButtonStyle.Primary : ButtonStyle.Secondary, () => { clinicTroop = id; RebuildSheet(); }, 52f);
                 }
             }
@@ -160,7 +160,7 @@ namespace Ixtera.View
                 return;
             }
             int room = world.StableRoom(Me);
-            Note($"<b>Horses</b> {mine.Horses}/{room}  ·  <b>ordered</b> {mine.BreedOrders}/{FieldRows}  ·  {20} food each, paid when ordered  ·  your realm keeps {world.HorseLimit(Me)} ({world.HorsesHeld(Me)} now: stabled, ridden, ordered)", UiTheme.Ink);
+            Note($"<b>Horses</b> {mine.Horses}/{room}  ·  <b>ordered</b> {mine.BreedOrders}/{10}  ·  {20} food each, paid when ordered  ·  your realm keeps {world.HorseLimit(Me)} ({world.HorsesHeld(Me)} now: stabled, ridden, ordered)", UiTheme.Ink);
             var odds = World.HorseOdds(world.BarnLevel(Me));
             Note($"In the stables: <color=#8B5A2B>{world.StabledOf(mine, 0)} low</color>, <color=#C0392B>{world.StabledOf(mine, 1)} medium</color>, <color=#C8A000>{world.StabledOf(mine, 2)} high</color>  ·  a new horse: {odds.Item1}% low, {odds.Item2}% medium, {odds.Item3}% high", UiTheme.InkSoft);
             // Which quality the troop card's Saddle buttons put on.
@@ -187,10 +187,10 @@ namespace Ixtera.View
             }
             var row = Row(8f);
             // What still fits is the smaller of free queue places and stable room not yet taken by
-            // horses or orders. Example: FieldRows 10, 3 ordered, room 20, 15 horses gives min(7,
+            // horses or orders. Example: a queue of 10, 3 ordered, room 20, 15 horses gives min(7,
             // 2) = 2.
-            int fits = Mathf.Min(FieldRows - mine.BreedOrders, room - mine.Horses - mine.BreedOrders);
-            foreach (int count in new[] { 1, 5, FieldRows })
+            int fits = Mathf.Min(10 - mine.BreedOrders, room - mine.Horses - mine.BreedOrders);
+            foreach (int count in new[] { 1, 5, 10 })
             {
                 int n = count;
                 var order = SheetButton(row, $"Order {count}", "farm", ButtonStyle.Go, () =>
@@ -202,7 +202,7 @@ namespace Ixtera.View
                 // A full queue takes priority as the reason. Every Order button shares the same
                 // reason, so Order 5 stays open with only 2 fitting; the note below says the order
                 // is cut to what fits.
-                string why = mine.BreedOrders >= FieldRows ? $"the Barn's queue is full ({FieldRows})"
+                string why = mine.BreedOrders >= 10 ? $"the Barn's queue is full ({10})"
                     : fits <= 0 ? "the stables are full: saddle some units or raise the Barn"
                     : null;
                 order.Interactable = why == null;
@@ -242,7 +242,7 @@ namespace Ixtera.View
             Note($"<b>Heroes</b> {have}/{cap}" + (lockedAt > 0 ? $"  ·  {cap + 1} at Altar level {lockedAt}" : "  ·  the most there can be"),
                 have < cap ? UiTheme.Good : UiTheme.InkSoft);
             var roster = Row(10f);
-            SheetLabel(roster, "Recruit", LifeRange, UiTheme.InkSoft);
+            SheetLabel(roster, "Recruit", 26f, UiTheme.InkSoft);
             foreach (int id in Heroes.All)
             {
                 int hero = id;
@@ -275,7 +275,7 @@ namespace Ixtera.View
             PlayerProfile me = serverMine ?? HeroCard.TestMine;
             if (me != null && me.Portraits != null)
             {
-                RectTransform big = null;
+                RectTransform heroRow = null;
                 int made = 0;
                 foreach (var rec in me.Portraits)
                 {
@@ -297,7 +297,7 @@ namespace Ixtera.View
                     // the checks, so skipped portraits leave no gaps.
                     if (made++ % 3 == 0)
                     {
-                        big = Row(10f);
+                        heroRow = Row(10f);
                     }
                     string jobName = PawnTable.Get(kit.Value.Job, 1)?.Name ?? "job";
                     int pid = rec.Id, tier = rec.Tier;
@@ -306,7 +306,7 @@ namespace Ixtera.View
                     string ex = string.Join(",", rec.Expertise ?? new int[0]);
                     // A reason tied to the named hero comes before the queue and hire checks.
                     string why = world.NamedHeroWhy(Me, pid) ?? (mine.HireQueue.Count >= 3 ? $"the Altar's queue is full ({3})" : world.CanHire(Me));
-                    var fire = SheetButton(big, pt.Name + " (" + jobName + ")", "helmet",
+                    var hire = SheetButton(heroRow, pt.Name + " (" + jobName + ")", "helmet",
                         why == null ? ButtonStyle.Gold : ButtonStyle.Secondary, () =>
                         {
                             AskPopup.Show("Recruit for good?",
@@ -319,8 +319,8 @@ namespace Ixtera.View
                                     RebuildSheet();
                                 }, "Cancel");
                         }, 60f);
-                    fire.Interactable = why == null;
-                    fire.Why = why;
+                    hire.Interactable = why == null;
+                    hire.Why = why;
                 }
                 if (made == 0)
                 {
@@ -378,12 +378,12 @@ namespace Ixtera.View
             // Heroes training at the Drill Ground, each with the time to its next level.
             foreach (var t in mine.HeroTraining)
             {
-                var at = world.Armies.Find(a => a.Id == t.Item1);
+                var army = world.Armies.Find(a => a.Id == t.Item1);
                 // The object cast makes this a plain reference null check, so Unity's overloaded
                 // null check is not used here.
-                if ((object)at?.Hero != null)
+                if ((object)army?.Hero != null)
                 {
-                    Note($"{HeroLabel(at.Hero)} trains: {Mathf.Max(0f, (t.Item2 - world.TimeMs + 999) / 1000)} s to its next level.", UiTheme.You);
+                    Note($"{HeroLabel(army.Hero)} trains: {Mathf.Max(0f, (t.Item2 - world.TimeMs + 999) / 1000)} s to its next level.", UiTheme.You);
                 }
             }
             Note("Heroes train at the Drill Ground (its window lists the heroes at home).", UiTheme.InkSoft);
@@ -419,7 +419,7 @@ namespace Ixtera.View
             var row = Row(8f);
             // Pack picks the TextMeshPro label; otherwise the plain UI label.
             if (Pack) Ui.Size(Gui.Text(row, "Zone", 28f, GuiPro.InkWarm, TextAlignmentOptions.Left), 110f, 60f);
-            else Ui.Size(Ui.Label(row, "Zone", LifeRange, UiTheme.InkSoft, TextAnchor.MiddleLeft, false, true), 110f);
+            else Ui.Size(Ui.Label(row, "Zone", 26f, UiTheme.InkSoft, TextAnchor.MiddleLeft, false, true), 110f);
             // With no zone map every plot reads as zone 0.
             int zone = world.Zones == null ? 0 : world.Zones[c];
             for (int z = 0; z < World.ZoneNames.Length; z++)
@@ -507,7 +507,7 @@ namespace Ixtera.View
             Tween.PopIn(realmCard, 0.38f, 0f, 0.82f);
             RealmHeader();
             // The strip above the page for the tabs, and the page inside the wood frame.
-            realmStrip = Gui.TopLeft(Ui.Rect(realmCard, "Upgrade"), PageX, UnitCardH, PageW, RightIcon);
+            realmStrip = Gui.TopLeft(Ui.Rect(realmCard, "Upgrade"), PageX, 150f, PageW, 92f);
             realmPage = Gui.TopLeft(Ui.Rect(realmCard, "Page"), PageX, PageY, PageW, PageH);
             RefreshRealm();
         }

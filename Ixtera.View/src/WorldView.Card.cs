@@ -56,8 +56,8 @@ namespace Ixtera.View
             // shrinks.
             for (var i = unitBody.childCount - 1; i >= 0; i--) Destroy(unitBody.GetChild(i).gameObject);
 
-            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", unitBody), 610, LifeRange, 420, 62), "UNIT");
-            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", unitBody), 1504, LifeRange, 103, 105), CloseUnitCard);
+            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", unitBody), 610, 26f, 420, 62), "UNIT");
+            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", unitBody), 1504, 26f, 103, 105), CloseUnitCard);
 
             var troop = army.Troops[index];
             // Only a level-0 unit of a basic line counts as having no job yet; it trains through a
@@ -72,15 +72,15 @@ namespace Ixtera.View
 
             var xp = World.XpOf(army, index);
             // How far along the road it has got, on the card's own wide bar.
-            var nextLevel = Mathf.Min(FieldRows, troop.Level + 1);
+            var nextLevel = Mathf.Min(Jobs.MaxLevel, troop.Level + 1);
             var maxLevel = world.MaxUnitLevel(Me);
-            var bar = Gui.TopLeft(Gui.Block(who, GuiPro.SandDark, "XP").rectTransform, 20, 186, 480, LifeRange);
+            var bar = Gui.TopLeft(Gui.Block(who, GuiPro.SandDark, "XP").rectTransform, 20, 186, 480, 26f);
             // The share is the part of the current level's XP span already earned. With
             // XpTo[level] = 100, XpTo[next] = 300 and 200 XP, it is 0.5. The span is at least 1,
-            // so equal thresholds never divide by zero, and a unit at FieldRows shows a full bar.
-            var share = troop.Level >= FieldRows ? 1f : Mathf.Clamp01((float)(xp - Jobs.XpTo[troop.Level]) / Mathf.Max(1, Jobs.XpTo[nextLevel] - Jobs.XpTo[troop.Level]));
-            Gui.TopLeft(Gui.Block(bar, UiTheme.Good, "Fill").rectTransform, 0, 0, 480 * share, LifeRange);
-            Gui.TopLeft(Gui.Text(who, troop.Level >= FieldRows ? $"XP {xp}: the top" : $"XP {xp} / {Jobs.XpTo[nextLevel]} to Lv.{nextLevel}  ·  trains to Lv.{maxLevel}", 20, GuiPro.Ink, TMPro.TextAlignmentOptions.Left).rectTransform, 20, 216, 480, 30);
+            // so equal thresholds never divide by zero, and a unit at Jobs.MaxLevel shows a full bar.
+            var share = troop.Level >= Jobs.MaxLevel ? 1f : Mathf.Clamp01((float)(xp - Jobs.XpTo[troop.Level]) / Mathf.Max(1, Jobs.XpTo[nextLevel] - Jobs.XpTo[troop.Level]));
+            Gui.TopLeft(Gui.Block(bar, UiTheme.Good, "Fill").rectTransform, 0, 0, 480 * share, 26f);
+            Gui.TopLeft(Gui.Text(who, troop.Level >= Jobs.MaxLevel ? $"XP {xp}: the top" : $"XP {xp} / {Jobs.XpTo[nextLevel]} to Lv.{nextLevel}  ·  trains to Lv.{maxLevel}", 20, GuiPro.Ink, TMPro.TextAlignmentOptions.Left).rectTransform, 20, 216, 480, 30);
 
             // What is on it, and what that adds up to: the gear on the bare blueprint, or the
             // exclusive weapon on the unit that carries it.
@@ -158,12 +158,12 @@ namespace Ixtera.View
 
             // The right side: the two slots = two weapons (the slot-1 weapon is the weapon gear),
             // then the blueprint catalogue (what is in the armoury), tap to put one on.
-            var pw = 620f; float pd = 300; float gap = 16;
+            var paneX = 620f; float slotW = 300; float gap = 16;
             // Only slots 0 and 1 exist, so a stray value falls back to the first slot before it
             // indexes PieceSlotTitles.
             if (unitSlot > 1) unitSlot = 0;
-            Gui.TopLeft(Gui.Text(unitBody, "Weapon 1 and Weapon 2  ·  each takes any piece: tap a slot, then a piece from the armoury", 24, GuiPro.InkWarm, TMPro.TextAlignmentOptions.Left).rectTransform, pw, 110, 960, 36);
-            int additional = world.WeaponSlots(Me);                 // a second weapon opens at Blacksmith level 8
+            Gui.TopLeft(Gui.Text(unitBody, "Weapon 1 and Weapon 2  ·  each takes any piece: tap a slot, then a piece from the armoury", 24, GuiPro.InkWarm, TMPro.TextAlignmentOptions.Left).rectTransform, paneX, 110, 960, 36);
+            int weaponSlots = world.WeaponSlots(Me);                 // a second weapon opens at Blacksmith level 8
             for (var i = 0; i < 2; i++)
             {
                 var slot = i;
@@ -171,38 +171,38 @@ namespace Ixtera.View
                 // The carrier of the exclusive shows the weapon in both slots, and neither slot
                 // can be tapped, since the weapon fights alone.
                 var all = army.Exclusive != null && World.CarrierOf(army) == index;
-                var display = troop.Type;
-                var locked = i == 1 && additional < 2;
-                var frame = Gui.TopLeft(Gui.Spawn(slot == unitSlot ? "ItemFrame_01_Normal_Yellow" : "ItemFrame_01_Normal_Blue", unitBody), pw + i * (pd + gap), UnitCardH, pd, 210);
-                Gui.TopLeft(Gui.Text(frame, PieceSlotTitles[i], 22, GuiPro.Ink, TMPro.TextAlignmentOptions.Center).rectTransform, 6, 8, pd - 12, 28);
+                var type = troop.Type;
+                var locked = i == 1 && weaponSlots < 2;
+                var frame = Gui.TopLeft(Gui.Spawn(slot == unitSlot ? "ItemFrame_01_Normal_Yellow" : "ItemFrame_01_Normal_Blue", unitBody), paneX + i * (slotW + gap), 150f, slotW, 210);
+                Gui.TopLeft(Gui.Text(frame, PieceSlotTitles[i], 22, GuiPro.Ink, TMPro.TextAlignmentOptions.Center).rectTransform, 6, 8, slotW - 12, 28);
                 var picture = all ? TroopIcon(PawnTable.Get(army.Exclusive.Id, 1)?.Type ?? troop.Type) : gear != 0 ? ItemIcon(gear) : null;
-                if (picture != null) Gui.TopLeft(Gui.Picture(frame, picture, 76).rectTransform, pd / 2 - 38, 38, 76, 76);
+                if (picture != null) Gui.TopLeft(Gui.Picture(frame, picture, 76).rectTransform, slotW / 2 - 38, 38, 76, 76);
                 var label = all ? Exclusives.Name(army.Exclusive.Id) + (i == 1 ? " (fights alone)" : "")
                     : locked ? "opens at Blacksmith Lv.8"
-                    : display == PawnType.Machine ? "machines carry nothing"
+                    : type == PawnType.Machine ? "machines carry nothing"
                     : gear != 0 ? ItemName(gear) + "  " + Stars(Items.StudyOf(gear)) : "empty";
                 var text = Gui.Text(frame, label, 18, gear != 0 | all ? GuiPro.Ink : GuiPro.InkSoft, TMPro.TextAlignmentOptions.Center);
-                Gui.TopLeft(text.rectTransform, 8, 118, pd - 16, 34); text.enableAutoSizing = true; text.fontSizeMin = 12; text.fontSizeMax = 18;
+                Gui.TopLeft(text.rectTransform, 8, 118, slotW - 16, 34); text.enableAutoSizing = true; text.fontSizeMin = 12; text.fontSizeMax = 18;
                 if (gear != 0 && Items.IsPiece(gear) && !all)
                 {
                     var stats = Gui.Text(frame, BlueprintStats(Items.BlueprintOfPiece(gear), Items.StudyOf(gear), Items.GemOf(gear), false), 15, Color.white, TMPro.TextAlignmentOptions.Center, false, true);
-                    Gui.TopLeft(stats.rectTransform, 6, 152, pd - 12, 52); stats.enableAutoSizing = true; stats.fontSizeMin = 10; stats.fontSizeMax = 15;
+                    Gui.TopLeft(stats.rectTransform, 6, 152, slotW - 12, 52); stats.enableAutoSizing = true; stats.fontSizeMin = 10; stats.fontSizeMax = 15;
                 }
                 // Clearing the key forces a repaint, because changing the selected slot alone
                 // would otherwise match the key only once unitSlot was read.
                 Enable(Gui.Pressable(frame, () => { unitSlot = slot; unitKey = null; RefreshUnitCard(); }),
-                    !locked && !all && display != PawnType.Machine, locked ? "Weapon 2 opens at Blacksmith level 8"
+                    !locked && !all && type != PawnType.Machine, locked ? "Weapon 2 opens at Blacksmith level 8"
                    : all ? "it carries the exclusive weapon, which fights alone" : "machines carry nothing");
             }
 
-            var op = 380f; var ok = SlotItem(army, index, unitSlot);
-            Gui.TopLeft(Gui.Text(unitBody, PieceSlotTitles[unitSlot] + ": " + (ok != 0 ? ItemName(ok) : "empty"), 24, GuiPro.Ink, TMPro.TextAlignmentOptions.Left).rectTransform, pw, op, 960, 34);
+            var op = 380f; var inSlot = SlotItem(army, index, unitSlot);
+            Gui.TopLeft(Gui.Text(unitBody, PieceSlotTitles[unitSlot] + ": " + (inSlot != 0 ? ItemName(inSlot) : "empty"), 24, GuiPro.Ink, TMPro.TextAlignmentOptions.Left).rectTransform, paneX, op, 960, 34);
             op += 40;
 
             var owned = new List<int>();
             // The piece already in the chosen slot, and pieces with no stock, are left out of the
             // choices.
-            foreach (var have in realm.Armoury) if (have.Value > 0 && have.Key != ok && Items.IsPiece(have.Key)) owned.Add(have.Key);
+            foreach (var have in realm.Armoury) if (have.Value > 0 && have.Key != inSlot && Items.IsPiece(have.Key)) owned.Add(have.Key);
             // Grouped by blueprint kind, the higher piece first within a kind.
             owned.Sort((p1, p2) => Items.BlueprintOfPiece(p1).Kind != Items.BlueprintOfPiece(p2).Kind
                 ? Items.BlueprintOfPiece(p1).Kind.CompareTo(Items.BlueprintOfPiece(p2).Kind)
@@ -210,9 +210,9 @@ namespace Ixtera.View
             // Up to nine tiles fit, in three rows of three. The Take off button, when it is shown,
             // uses the first tile.
             const float cw = 312f, ch = 70f; var cols = 3; var items = 0;
-            if (ok != 0)
+            if (inSlot != 0)
             {
-                var back = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", unitBody), pw, op, cw, ch);
+                var back = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", unitBody), paneX, op, cw, ch);
                 Gui.SetText(back, "Take off");
                 // The slot command is taken now, so the tap acts on the slot shown even if
                 // unitSlot changes later.
@@ -220,35 +220,35 @@ namespace Ixtera.View
                 Gui.Pressable(back, () => UnitDo(new Command { Kind = CommandKind.Equip, A = army.Id, B = index, C = 0, S = slotCommand }, "back in the armoury"));
                 items++;
             }
-            foreach (var kind in owned)
+            foreach (var piece in owned)
             {
                 if (items >= 9) break;   // three rows of three at most
                 var column = items % cols; var row = items / cols; items++;
-                var px = pw + column * (cw + 12); var py = op + row * (ch + 12);
+                var px = paneX + column * (cw + 12); var py = op + row * (ch + 12);
                 // The gem value tints the tile: 1 is pale blue, 2 is pale green, and anything else
                 // is cream.
-                var option = Gui.TopLeft(Gui.Block(unitBody, Items.GemOf(kind) == 1 ? new Color(.82f, .92f, 1f) : Items.GemOf(kind) == 2 ? new Color(.84f, 1f, .86f) : GuiPro.Cream, "Option").rectTransform, px, py, cw, ch);
-                Gui.TopLeft(Gui.Picture(option, ItemIcon(kind), 50).rectTransform, 8, 10, 50, 50);
-                var name = Gui.Text(option, $"{ItemName(kind)} ×{world.InStore(Me, kind)}", 20, GuiPro.Ink, TMPro.TextAlignmentOptions.Left);
+                var option = Gui.TopLeft(Gui.Block(unitBody, Items.GemOf(piece) == 1 ? new Color(.82f, .92f, 1f) : Items.GemOf(piece) == 2 ? new Color(.84f, 1f, .86f) : GuiPro.Cream, "Option").rectTransform, px, py, cw, ch);
+                Gui.TopLeft(Gui.Picture(option, ItemIcon(piece), 50).rectTransform, 8, 10, 50, 50);
+                var name = Gui.Text(option, $"{ItemName(piece)} ×{world.InStore(Me, piece)}", 20, GuiPro.Ink, TMPro.TextAlignmentOptions.Left);
                 Gui.TopLeft(name.rectTransform, 64, 4, cw - 72, 30); name.enableAutoSizing = true; name.fontSizeMin = 12; name.fontSizeMax = 20;
                 // What this piece does, so the choice is informed.
-                var achievement = Gui.Text(option, BlueprintStats(Items.BlueprintOfPiece(kind), Items.StudyOf(kind), Items.GemOf(kind), false), 15, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left);
-                Gui.TopLeft(achievement.rectTransform, 64, 34, cw - 72, 32); achievement.enableAutoSizing = true; achievement.fontSizeMin = 10; achievement.fontSizeMax = 15;
+                var stats = Gui.Text(option, BlueprintStats(Items.BlueprintOfPiece(piece), Items.StudyOf(piece), Items.GemOf(piece), false), 15, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left);
+                Gui.TopLeft(stats.rectTransform, 64, 34, cw - 72, 32); stats.enableAutoSizing = true; stats.fontSizeMin = 10; stats.fontSizeMax = 15;
                 var slotCommand = SlotCommand(unitSlot);
-                Gui.Pressable(option, () => UnitDo(new Command { Kind = CommandKind.Equip, A = army.Id, B = index, C = kind, S = slotCommand }, ItemName(kind) + " on"));
+                Gui.Pressable(option, () => UnitDo(new Command { Kind = CommandKind.Equip, A = army.Id, B = index, C = piece, S = slotCommand }, ItemName(piece) + " on"));
             }
             // With nothing in the chosen slot and no pieces left, this note is the only content in
             // the catalogue area.
-            if (items == 0) Gui.TopLeft(Gui.Text(unitBody, "No more pieces in the armoury: forge more at the Blacksmith (pick a blueprint first).", 22, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left).rectTransform, pw, op + 10, 960, 60);
+            if (items == 0) Gui.TopLeft(Gui.Text(unitBody, "No more pieces in the armoury: forge more at the Blacksmith (pick a blueprint first).", 22, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left).rectTransform, paneX, op + 10, 960, 60);
 
             // The Blacksmith's exclusive weapons: put one on here, on your own land out of battle.
             var p = 680f;
-            Gui.TopLeft(Gui.Text(unitBody, "Your Blacksmith's exclusive weapons (they fight alone: both slots)", 24, UiTheme.Warn, TMPro.TextAlignmentOptions.Left).rectTransform, pw, p, 960, 34); p += 40;
+            Gui.TopLeft(Gui.Text(unitBody, "Your Blacksmith's exclusive weapons (they fight alone: both slots)", 24, UiTheme.Warn, TMPro.TextAlignmentOptions.Left).rectTransform, paneX, p, 960, 34); p += 40;
             var shown = 0;
             // Take off is offered only for a forged exclusive on this very unit.
             if (army.ExclusiveForged && carrying)
             {
-                var strip = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", unitBody), pw, p, cw + 148, 70);
+                var strip = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", unitBody), paneX, p, cw + 148, 70);
                 Gui.SetText(strip, "Take the " + Exclusives.Name(army.Exclusive.Id) + " off");
                 Gui.Pressable(strip, () => UnitDo(new Command { Kind = CommandKind.WearExclusive, A = army.Id, B = -1 }, "back in the store"));
                 shown++;
@@ -262,7 +262,7 @@ namespace Ixtera.View
                 var index2 = i;
                 // The buttons sit two to a row, 80 apart, and a Take off button takes the first
                 // place.
-                var put = Gui.TopLeft(Gui.Spawn("Button_02_Green", unitBody), pw + (shown % 2) * (cw + 168), p + (shown / 2) * 80, cw + 148, ch);
+                var put = Gui.TopLeft(Gui.Spawn("Button_02_Green", unitBody), paneX + (shown % 2) * (cw + 168), p + (shown / 2) * 80, cw + 148, ch);
                 var putText = Gui.SetText(put, "Put on: " + Exclusives.Name(e.Id) + " (" + (SmithExclusives.IsSmith(e) ? $"study {SmithExclusives.StudyOf(e)}/8" : Exclusives.TierName[e.Tier]) + ")");
                 if (putText) { putText.enableAutoSizing = true; putText.fontSizeMin = 14; putText.fontSizeMax = 24; }
                 Enable(Gui.Pressable(put, () => UnitDo(new Command { Kind = CommandKind.WearExclusive, A = army.Id, B = index2, C = index }, "exclusive weapon on")),
@@ -271,7 +271,7 @@ namespace Ixtera.View
             }
             // The text tells an empty store apart from a store that holds nothing fitting this
             // unit.
-            if (shown == 0) Gui.TopLeft(Gui.Text(unitBody, realm.ExclusiveStore.Count == 0 ? "None in the store: the Blacksmith's exclusive slots open at levels 8 and 16." : "None in the store fits this unit.", 20, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left).rectTransform, pw, p, 960, 40);
+            if (shown == 0) Gui.TopLeft(Gui.Text(unitBody, realm.ExclusiveStore.Count == 0 ? "None in the store: the Blacksmith's exclusive slots open at levels 8 and 16." : "None in the store fits this unit.", 20, GuiPro.InkSoft, TMPro.TextAlignmentOptions.Left).rectTransform, paneX, p, 960, 40);
         }
 
         private static PawnDef ThirdApplied(PawnDef d, int third)

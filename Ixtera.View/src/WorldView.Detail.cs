@@ -25,9 +25,9 @@ namespace Ixtera.View {
       var living = Mathf.Clamp(Mathf.RoundToInt(capacity * Mathf.Min(1f, (float)adults / spots)), 0, capacity);
       Note($"<b>{living} / {capacity}</b> living here  ·  {b.Level} room{(b.Level == 1 ? "" : "s")}, 2 people a room  ·  a room opens each level", UiTheme.Ink);
       RectTransform row = null;
-      // Draws FieldRows room slots, five to a row. Slots below the house level are open, and the
+      // Draws 10 room slots, five to a row. Slots below the house level are open, and the
       // rest show the level that opens them.
-      for (var spot = 0; spot < FieldRows; spot++) {
+      for (var spot = 0; spot < 10; spot++) {
         if (spot % 5 == 0) row = Row();
         var room = Ui.Rect(row, "Room");
         Ui.HStack(room, gap: 2, align: TextAnchor.MiddleCenter);

@@ -73,7 +73,7 @@ public sealed partial class WorldView
         for (int i = 0; i < tabLabels.Length; i++)
         {
             int tab = i;
-            RectTransform tile = Gui.TopLeft(Spawn(i == forgeTab ? "Button_02_Blue" : "Button_02_Yellow", forgeBody), 430f + i * 264, UnitCardH - 4f, 252f, 64f);
+            RectTransform tile = Gui.TopLeft(Spawn(i == forgeTab ? "Button_02_Blue" : "Button_02_Yellow", forgeBody), 430f + i * 264, 150f - 4f, 252f, 64f);
             string label = tabLabels[i];
             if (i == 0 && world.NextSmithSlot(Me) >= 0) label += " (pick!)";
             SetText(tile, label);
@@ -88,7 +88,7 @@ public sealed partial class WorldView
             BuildingDef def = World.DefOf(28);
             if (level < def.MaxLevel)
             {
-                RectTransform upg = Gui.TopLeft(Spawn("Button_02_Green", forgeBody), 60f, UnitCardH - 4f, 300f, 64f);
+                RectTransform upg = Gui.TopLeft(Spawn("Button_02_Green", forgeBody), 60f, 150f - 4f, 300f, 64f);
                 SetText(upg, $"Upgrade to {level + 1}");
                 string blocked = world.CanUpgrade(Me, smithCell);
                 UiButton u = Pressable(upg, () =>
@@ -105,7 +105,7 @@ public sealed partial class WorldView
                 u.Cost = world.CostOf(28, level + 1);
                 Gui.TopLeft(Text(forgeBody, $"Level {level + 1}: {Gives(def, level + 1)}  ·  {CostText(world.CostOf(28, level + 1))}", 18f, UiTheme.You, TextAlignmentOptions.Center).rectTransform, 60f, 212f, 1520f, 24f);
             }
-            RectTransform gate = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1280f, UnitCardH - 4f, 300f, 64f);
+            RectTransform gate = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1280f, 150f - 4f, 300f, 64f);
             SetText(gate, "The plot");
             Pressable(gate, () => { CloseForgeCard(); OpenTile(smithCell, true); });
         }
@@ -153,8 +153,8 @@ public sealed partial class WorldView
             }
             bool paid = world.SmithResetIsPaid(Me, slot);
             RectTransform reset = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1308f, top + 70f, 240f, 96f);
-            TextMeshProUGUI rIcon = SetText(reset, paid ? $"Reset\n{30} Coins" : "Free Reset");
-            if (rIcon != null) { rIcon.enableAutoSizing = true; rIcon.fontSizeMin = 18f; rIcon.fontSizeMax = 30f; }
+            TextMeshProUGUI resetLabel = SetText(reset, paid ? $"Reset\n{30} Coins" : "Free Reset");
+            if (resetLabel != null) { resetLabel.enableAutoSizing = true; resetLabel.fontSizeMin = 18f; resetLabel.fontSizeMax = 30f; }
             UiButton rUi = Pressable(reset, () =>
             {
                 // A paid reset is refused offline before sending, since the coin cost is charged
@@ -234,8 +234,8 @@ public sealed partial class WorldView
                     forgeKey = null; RefreshForgeCard();
                 });
                 x += 184f;
-                // Queue tiles wrap to a new line once x passes MarketW. Each tile advances 184 px.
-                if (x > MarketW) { x = 60f; top += 60f; }
+                // Queue tiles wrap to a new line once x passes 1400. Each tile advances 184 px.
+                if (x > 1400f) { x = 60f; top += 60f; }
             }
             top += 66f;
         }

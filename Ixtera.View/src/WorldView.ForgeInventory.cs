@@ -78,8 +78,8 @@ namespace Ixtera.View
                 Gui.TopLeft(Gui.Text(forgeBody, "Exclusive weapons forged here",
                     24, UiTheme.Warn, TMPro.TextAlignmentOptions.Left).rectTransform, 60, by, 1520, 32);
                 by += 36f;
-                // Stop at EH, so blades that would fall below the pane's height are not listed.
-                for (int j = 0; j < r.ExclusiveStore.Count && by < EH; j++, by += 40f)
+                // Stop at 860, so blades that would fall below the pane's height are not listed.
+                for (int j = 0; j < r.ExclusiveStore.Count && by < 860f; j++, by += 40f)
                 {
                     ExclusiveGear g = r.ExclusiveStore[j];
                     List<string> fx = new List<string>();

@@ -265,8 +265,8 @@ namespace Ixtera.View
         {
             // One touch or the left mouse button counts as painting. When neither is down,
             // lastPainted is reset so the same cell can be painted again on the next stroke.
-            var painting = Input.touchCount == 1 || Input.GetMouseButton(0);
-            if (!painting) { lastPainted = -1; return; }
+            var pointerDown = Input.touchCount == 1 || Input.GetMouseButton(0);
+            if (!pointerDown) { lastPainted = -1; return; }
             // Each cell is painted once while the pointer stays over it, not once every frame.
             if (overUi || hoverCellForPaint < 0 || hoverCellForPaint == lastPainted) return;
             lastPainted = hoverCellForPaint;
@@ -372,18 +372,18 @@ namespace Ixtera.View
             yield return new WaitForSeconds(2f);
             // Paint near the village: a river, a short straight line of land, and a special tile.
             StartPainting();
-            var margin = map.HexOf(world.Players[Me].Capital);
+            var home = map.HexOf(world.Players[Me].Capital);
             brush = Brush.Land;
             brushLand = 8;
             brushSize = 2;
             // i % 3 moves two of every three steps one column over, so the line wanders as it runs
             // down 9 rows.
-            for (var i = 0; i < 9; i++) PaintAround(map.IndexOf(new Hex(margin.Q + 4 + (i % 3 == 0 ? 0 : 1), margin.R - 4 + i))); // a wobbly river
+            for (var i = 0; i < 9; i++) PaintAround(map.IndexOf(new Hex(home.Q + 4 + (i % 3 == 0 ? 0 : 1), home.R - 4 + i))); // a wobbly river
             brushLand = 6;
             brushSize = 1;
-            for (var i = 0; i < 5; i++) PaintAround(map.IndexOf(new Hex(margin.Q - 4, margin.R - 2 + i)));
+            for (var i = 0; i < 5; i++) PaintAround(map.IndexOf(new Hex(home.Q - 4, home.R - 2 + i)));
             var special = DesignStore.All().Find(d => d.special);
-            if (special != null) { brush = Brush.Special; brushDesign = special.id; PaintAround(map.IndexOf(new Hex(margin.Q + 1, margin.R + 3))); }
+            if (special != null) { brush = Brush.Special; brushDesign = special.id; PaintAround(map.IndexOf(new Hex(home.Q + 1, home.R + 3))); }
             BuildPaintBar();
             rig.distance = 18f;
             yield return new WaitForSeconds(1.5f);

@@ -21,11 +21,11 @@ namespace Ixtera.View {
 				Destroy(marchBody.GetChild(i).gameObject);
 			}
 			int cell = marchCell;
-			var head = Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", marchBody), 520, LifeRange, 460, 62);
+			var head = Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", marchBody), 520, 26f, 460, 62);
 			Gui.SetText(head, "WHO MARCHES?");
 			Gui.TopLeft(Gui.Text(marchBody, "To " + PlotLabel(cell) + "  (" + map.Col(cell) + ", " + map.Row(cell) + ")",
-				30f, GuiPro.InkWarm, TextAlignmentOptions.Center).rectTransform, 0, RightIcon, 1500, 44);
-			Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", marchBody), 1364, LifeRange, 103, 105), CloseMarchPicker);
+				30f, GuiPro.InkWarm, TextAlignmentOptions.Center).rectTransform, 0, 92f, 1500, 44);
+			Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", marchBody), 1364, 26f, 103, 105), CloseMarchPicker);
 			// Every troop of yours that could still go here, nearest first.
 			var troops = new List<WorldArmy>();
 			foreach (var a in world.Armies) {
@@ -34,7 +34,7 @@ namespace Ixtera.View {
 				}
 			}
 			troops.Sort((x, y) => map.Distance(x.Cell, cell).CompareTo(map.Distance(y.Cell, cell)));
-			float cardW = MarketW, rowH = DoorH;
+			float cardW = 1400f, rowH = 620f;
 			var viewport = Gui.TopLeft(Ui.Rect(marchBody, "List"), 50, 150, cardW, rowH);
 			viewport.gameObject.AddComponent<RectMask2D>();
 			viewport.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0);
@@ -87,7 +87,7 @@ namespace Ixtera.View {
 				string where = a.Cell == world.Players[Me].Capital ? "at home"
 					: "at (" + map.Col(a.Cell) + ", " + map.Row(a.Cell) + ")";
 				Gui.TopLeft(Gui.Text(card, "Troop " + a.Id + "  ·  " + who + "  ·  " + where,
-					LifeRange, GuiPro.Ink).rectTransform, 116, 10, cardW - 520, 36);
+					26f, GuiPro.Ink).rectTransform, 116, 10, cardW - 520, 36);
 				Gui.TopLeft(Gui.Text(card, string.Join(", ", parts) + "  (" + a.Troops.Count + "/" + 12 + ")",
 					22, GuiPro.InkSoft).rectTransform, 116, 52, cardW - 520, 50);
 				// The preview: who it faces and what to expect.
@@ -118,7 +118,7 @@ namespace Ixtera.View {
 				}
 				var note = Gui.Text(card, line, 22, tint, TextAlignmentOptions.MidlineRight);
 				note.textWrappingMode = TextWrappingModes.Normal;
-				Gui.TopLeft(note.rectTransform, cardW - 400, 10, 380, RightIcon);
+				Gui.TopLeft(note.rectTransform, cardW - 400, 10, 380, 92f);
 				// Its roster, one unit card each.
 				int captainHere = World.CaptainOf(a);
 				for (int i = 0; i < a.Troops.Count && i < 12; i++) {
@@ -256,7 +256,7 @@ namespace Ixtera.View {
 			marketCard.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0);
 			Tween.PopIn(marketCard, 0.38f, 0, 0.82f);
 			Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", marketCard), 490, 30, 420, 62), "MARKET");
-			Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", marketCard), 1264, LifeRange, 103, 105), CloseMarket);
+			Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", marketCard), 1264, 26f, 103, 105), CloseMarket);
 			marketBody = Ui.Rect(marketCard, "Body");
 			Gui.TopLeft(marketBody, 60, 110, 1280, 750);
 			RefreshMarket();
@@ -429,9 +429,9 @@ namespace Ixtera.View {
 				22, 36).color = GuiPro.InkSoft;
 			int shown = 0;
 			foreach (var o in orders) {
-				// Rows stop at FieldRows, and one more line tells how many listings were left out.
-				if (shown++ >= FieldRows) {
-					MarketLine(page, "... and " + (orders.Count - FieldRows) + " more", 20, 30).color = GuiPro.InkSoft;
+				// Rows stop at 10, and one more line tells how many listings were left out.
+				if (shown++ >= 10) {
+					MarketLine(page, "... and " + (orders.Count - 10) + " more", 20, 30).color = GuiPro.InkSoft;
 					break;
 				}
 				string left = Left(o.ExpireMs - world.TimeMs);
@@ -465,9 +465,9 @@ namespace Ixtera.View {
 
 		// A part's next size: steps of a tenth (at least one), wrapping to "all" (0) at the top.
 		private static int PartStep(int n, int total, int dir) {
-			// The step comes from the listing size divided by FieldRows and is never below one, so
+			// The step comes from the listing size divided by 10 and is never below one, so
 			// small listings still move.
-			int step = Mathf.Max(1, total / FieldRows);
+			int step = Mathf.Max(1, total / 10);
 			int v = n + dir * step;
 			// Reaching or passing the total wraps to 0, which the picker shows as "all"; stepping
 			// down never goes below one.

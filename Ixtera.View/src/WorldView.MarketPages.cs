@@ -260,14 +260,14 @@ namespace Ixtera.View
                     Ui.Size(row, w, 64f);
                     var name = Gui.Text(row, $"<b>{def.Name}</b>  <size=20>Lv.{b.Level}</size>", 24f,
                         GuiPro.Ink, TextAlignmentOptions.Left);
-                    // The name takes the first FolkWalk share of the row width, the coordinates
+                    // The name takes the first 0.32 share of the row width, the coordinates
                     // follow it, and the state fills what is left after a further 230 units.
-                    Gui.TopLeft(name.rectTransform, 16f, 4f, w * FolkWalk, 56f);
-                    ListCoord(row, c, 16f + w * FolkWalk);
+                    Gui.TopLeft(name.rectTransform, 16f, 4f, w * 0.32f, 56f);
+                    ListCoord(row, c, 16f + w * 0.32f);
                     var (text, tone) = StateOf(c);
                     var state = Gui.Text(row, text, 22f, tone, TextAlignmentOptions.Right);
-                    Gui.TopLeft(state.rectTransform, w * FolkWalk + 230f, 14f,
-                        w - (w * FolkWalk + 230f) - 16f, 36f);
+                    Gui.TopLeft(state.rectTransform, w * 0.32f + 230f, 14f,
+                        w - (w * 0.32f + 230f) - 16f, 36f);
                     // State text shrinks down to 14 rather than overflow its box.
                     state.enableAutoSizing = true;
                     state.fontSizeMin = 14f;
@@ -284,7 +284,7 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1.5f);
             Ui.At((RectTransform)Ed.Button(Ui.Canvas("Observe", 46).transform, "Back to the editor", ButtonStyle.Gold,
                     Observe.BackToEditor, 70f, 380f).transform,
-                new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-24f, UnitCardH), new Vector2(380f, 70f));
+                new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-24f, 150f), new Vector2(380f, 70f));
 
             var player = world.Players[Me];
             int cap = world.Players[Me].Capital;
@@ -304,7 +304,7 @@ namespace Ixtera.View
                         world.AddFront(c, levels[k], 4);
                     }
                     rig.focus = Pos(cap);
-                    rig.distance = LifeRange;
+                    rig.distance = 26f;
                     rig.Place();
                     Say("Five clouds, one of each stage, west to east: cloudy, light rain, rain, heavy rain, storm. "
                         + "The weather card makes more.", UiTheme.You, null, "flag");

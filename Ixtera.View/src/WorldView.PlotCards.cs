@@ -160,9 +160,9 @@ namespace Ixtera.View
                 Ui.Icon(row, Res.Icons[res], compact ? 26 : 34);
                 // A cost is marked short only when there is a realm. With no realm, every number
                 // shows in normal ink.
-                bool short1 = realm != null && realm.Amount(res) < cost[res];
+                bool isShort = realm != null && realm.Amount(res) < cost[res];
                 Text n = Ui.Label(row, cost[res].ToString(), compact ? 19 : 24,
-                    short1 ? UiTheme.Bad : UiTheme.Ink, TextAnchor.MiddleLeft, false, true);
+                    isShort ? UiTheme.Bad : UiTheme.Ink, TextAnchor.MiddleLeft, false, true);
                 n.horizontalOverflow = HorizontalWrapMode.Overflow;
             }
             // A cost with no positive entry shows "free" and not an empty row.
@@ -277,7 +277,7 @@ namespace Ixtera.View
                     ? "Farms, camps and quarries need their own land." : "", null);
                 RectTransform grid = Ui.Rect(sheetBody, "Buildings");
                 var g = grid.gameObject.AddComponent<GridLayoutGroup>();
-                g.cellSize = Pack ? new Vector2(360, 128) : new Vector2(300, UnitCardH);
+                g.cellSize = Pack ? new Vector2(360, 128) : new Vector2(300, 150f);
                 g.spacing = new Vector2(12, 12);
                 g.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
                 g.constraintCount = 3;
@@ -534,7 +534,7 @@ namespace Ixtera.View
                 int[] cost = World.TrainCost(lvl);
                 WorldArmy army = a;
                 RectTransform erow = Row(10f);
-                UiButton gn = SheetButton(erow, $"Train {HeroLabel(a.Hero)} to level {lvl + 1} · {cost[0]} food, {cost[3]} gold, "
+                UiButton trainButton = SheetButton(erow, $"Train {HeroLabel(a.Hero)} to level {lvl + 1} · {cost[0]} food, {cost[3]} gold, "
                     + $"{world.HeroTrainSeconds(Me, lvl)} s", "helmet", ButtonStyle.Primary, () =>
                     {
                         string err = WorldSession.Do(new Command
@@ -546,7 +546,7 @@ namespace Ixtera.View
                 string why = world.CanTrainHero(Me, a);
                 // The button is always drawn. When the hero can't train, it is disabled with the
                 // reason.
-                gn.Interactable = why == null; gn.Why = why;
+                trainButton.Interactable = why == null; trainButton.Why = why;
             }
             Note("Jobs are picked in the Barracks' job slots, and recruited there at level 1.", UiTheme.InkSoft);
         }

@@ -181,19 +181,19 @@ namespace Ixtera.View
                 bg.type = Image.Type.Sliced;
                 bg.color = new Color(0.08f, 0.07f, 0.06f, 0.9f);
                 bg.raycastTarget = false;
-                hoverLabelText = Gui.Text(hoverLabel, "", LifeRange, Color.white, TextAlignmentOptions.Center, false, false);
+                hoverLabelText = Gui.Text(hoverLabel, "", 26f, Color.white, TextAlignmentOptions.Center, false, false);
                 hoverLabelText.textWrappingMode = TextWrappingModes.NoWrap;
                 hoverLabelText.raycastTarget = false;
                 Ui.Fill(hoverLabelText.rectTransform);
             }
-            var map = PlotLabel(hoverCell);
+            var label = PlotLabel(hoverCell);
             // The label is resized only when its text changes, which saves measuring the text
             // again every frame.
-            if (hoverLabelText.text != map)
+            if (hoverLabelText.text != label)
             {
-                hoverLabelText.text = map;
+                hoverLabelText.text = label;
                 hoverLabel.sizeDelta = new Vector2(
-                    hoverLabelText.GetPreferredValues(map).x + 28f, 42f);
+                    hoverLabelText.GetPreferredValues(label).x + 28f, 42f);
             }
             var cam = Camera.main;
             if (cam == null) return;
@@ -240,7 +240,7 @@ namespace Ixtera.View
                 plotCanvas = Ui.Canvas("Plot card", 20);
                 var canvasRt = (RectTransform)plotCanvas.transform;
                 plotPanel = Ui.At(Ui.Rect(canvasRt, "Plot card"),
-                    new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 20f), new Vector2(PW, 0f));
+                    new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 20f), new Vector2(PlotPanelW, 0f));
                 Ui.VStack(plotPanel, 14f).padding = new RectOffset(44, 44, 34, 34);
                 Ui.FitContent(plotPanel, false);
                 var frame = Gui.Spawn("Popup_Box_02_DecoLine_Basic", plotPanel);
@@ -252,7 +252,7 @@ namespace Ixtera.View
                 // still get screen changes.
                 ScreenFit.Changed += FitPlotPanel;
                 FitPlotPanel(ScreenFit.Portrait);
-                Tween.SlideIn(plotPanel, new Vector2(0f, -500f), FolkWalk);
+                Tween.SlideIn(plotPanel, new Vector2(0f, -500f), 0.32f);
                 OverflowScroll.On(plotPanel);
             }
             // Rows and tiles animate only when the card opens on a different cell. A rebuild on
@@ -291,8 +291,8 @@ namespace Ixtera.View
         {
             if (plotPanel == null) return;
             // The panel shrinks to fit the canvas less 16 units a side, and never grows past full
-            // size: a 500 unit wide canvas with PW of 936 gives a scale of about 0.5.
-            var fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / PW);
+            // size: a 500 unit wide canvas with PlotPanelW of 936 gives a scale of about 0.5.
+            var fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / PlotPanelW);
             plotPanel.localScale = new Vector3(fit, fit, 1f);
         }
 
@@ -322,11 +322,11 @@ namespace Ixtera.View
             var titles = Ui.Rect(row, "Titles");
             Ui.VStack(titles);
             Ui.Size(titles, flex: 1f);
-            var heading = Gui.Text(titles, title, PageX, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
+            var heading = Gui.Text(titles, title, 48f, GuiPro.Ink, TextAlignmentOptions.Left, false, false);
             heading.textWrappingMode = TextWrappingModes.NoWrap;
             heading.overflowMode = TextOverflowModes.Ellipsis;
             if (!string.IsNullOrEmpty(subtitle))
-                Gui.Text(titles, subtitle, LifeRange, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false);
+                Gui.Text(titles, subtitle, 26f, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false);
             var close = Gui.Spawn("Button_Close_Circle_01", row);
             Ui.Size(close, 84f, 86f);
             Gui.Pressable(close, CloseSheet);
@@ -417,7 +417,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(row, word, 34f, colour, TextAlignmentOptions.Left, false, false), 200f, 49f);
             // With no wins predicted, the defender count is shown in place of survivors.
             var news = p.Wins > 0 ? $"you keep ~{p.Survivors} of {p.Size}" : $"{p.Enemies} defenders";
-            Ui.Size(Gui.Text(row, $"{news}  ·  {secs} s march", LifeRange,
+            Ui.Size(Gui.Text(row, $"{news}  ·  {secs} s march", 26f,
                 GuiPro.InkSoft, TextAlignmentOptions.Left, false, false), height: 49f, flex: 1f);
         }
 
@@ -449,8 +449,8 @@ namespace Ixtera.View
                 Ui.Size(Gui.Picture(row, CostIcons[r], dense ? 22 : 30), dense ? 22 : 30, dense ? 22 : 30);
                 // True when the player holds less than the cost, which turns the amount red; with
                 // no realm it stays false.
-                var can = me != null && me.Amount(r) < cost[r];
-                var amount = Gui.Text(row, cost[r].ToString("N0"), dense ? 19 : 24, can ? UiTheme.Hex("D04040") : GuiPro.Ink,
+                var isShort = me != null && me.Amount(r) < cost[r];
+                var amount = Gui.Text(row, cost[r].ToString("N0"), dense ? 19 : 24, isShort ? UiTheme.Hex("D04040") : GuiPro.Ink,
                     TextAlignmentOptions.Left, true, false);
                 amount.textWrappingMode = TextWrappingModes.NoWrap;
                 Ui.Size(amount, amount.preferredWidth + 6f, 32f);
@@ -465,7 +465,7 @@ namespace Ixtera.View
             // once, not at the end of the frame, before the grid is added.
             DestroyImmediate(row.GetComponent<HorizontalLayoutGroup>());
             var grid = row.gameObject.AddComponent<GridLayoutGroup>();
-            grid.cellSize = new Vector2(88f, LifeRange);
+            grid.cellSize = new Vector2(88f, 26f);
             grid.spacing = new Vector2(2f, 2f);
             grid.childAlignment = TextAnchor.MiddleCenter;
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;

@@ -161,15 +161,15 @@ namespace Ixtera.View
         /// of what the next rank changes.</summary>
         void UpgradeStrip(Realm r, Building hall)
         {
-            RectTransform box = Frame(realmStrip, 0f, 0f, PageW, RightIcon);
+            RectTransform box = Frame(realmStrip, 0f, 0f, PageW, 92f);
             // An upgrade in progress takes the whole strip and returns early. hall.Level is shown
             // as the level being reached, and the duration is looked up for that same level.
             if (hall.ReadyMs > world.TimeMs)
             {
                 long total = world.HallUpgradeMs(Me, hall.Level);
                 long left = hall.ReadyMs - world.TimeMs;
-                At(box, string.Format("<b>Going up to Lv.{0}</b>  ·  one builder at work", hall.Level), 24f, 8f, DoorH, 40f, 26f, GuiPro.Ink);
-                At(box, "Cancel pays everything back", 24f, 48f, DoorH, 34f, 21f, GuiPro.InkSoft);
+                At(box, string.Format("<b>Going up to Lv.{0}</b>  ·  one builder at work", hall.Level), 24f, 8f, 620f, 40f, 26f, GuiPro.Ink);
+                At(box, "Cancel pays everything back", 24f, 48f, 620f, 34f, 21f, GuiPro.InkSoft);
                 // Progress is 1 - left/total, so 15000 ms left of 60000 fills 0.75. A zero total
                 // shows a full bar instead of dividing by zero.
                 Bar(box, "Slider_01_Green", 660f, 26f, 560f, total > 0 ? 1f - (float)left / total : 1f, ClockMs(left));
@@ -200,8 +200,8 @@ namespace Ixtera.View
             if (World.FieldCap(next) > World.FieldCap(cur)) changes.Add(string.Format("farms, camps, quarries {0}→<b>{1}</b>", World.FieldCap(cur), World.FieldCap(next)));
             if (World.HallBuilders[next] > World.HallBuilders[cur]) changes.Add(string.Format("builders {0}→<b>{1}</b>", World.HallBuilders[cur], World.HallBuilders[next]));
             changes.Add(string.Format("storage <b>{0:N0}</b>", World.HallStorage[next]));
-            // Reaching level FieldRows turns the capital into a castle over its surrounding plots.
-            if (next == FieldRows) changes.Add("<b><color=#E47A35>a castle over 7 plots</color></b>");
+            // Reaching level World.CastleLevel turns the capital into a castle over its surrounding plots.
+            if (next == World.CastleLevel) changes.Add("<b><color=#E47A35>a castle over 7 plots</color></b>");
             At(box, string.Format("<b>Next: Lv.{0}</b>  ·  {1}", next, string.Join("  ·  ", changes)), 24f, 6f, 1204f, 40f, 23f, GuiPro.Ink);
 
             bool peopleOk = r.Population >= World.HallPopulation[next];
@@ -225,9 +225,9 @@ namespace Ixtera.View
 
             UiButton up = Gui.Button(box, "Upgrade", ButtonStyle.Go, () =>
             {
-                // Only the step to FieldRows can clear plots. If anything stands on them, the
+                // Only the step to World.CastleLevel can clear plots. If anything stands on them, the
                 // player is asked first; otherwise the upgrade goes straight ahead.
-                List<int> clears = next == FieldRows ? world.CastleClears(Me) : new List<int>();
+                List<int> clears = next == World.CastleLevel ? world.CastleClears(Me) : new List<int>();
                 if (clears.Count > 0) { ConfirmCastle(clears); return; }
                 GrowHall();
             }, 64f, 240f);
@@ -303,7 +303,7 @@ namespace Ixtera.View
             foreach (int b in clears) lost.Add(World.DefOf(w.Buildings[b].Type)?.Name + " Lv." + w.Buildings[b].Level + " (" + map.Col(b) + ", " + map.Row(b) + ")");
             AskPopup.Show("The castle needs its ground",
                 string.Format("At level {0} your capital becomes a castle over the six plots round it. What stands on them is demolished, and nothing can be built there after:\n\n{1}\n\nThis can't be undone. Their workers go back to the free villagers; a demolished farm, house, camp or quarry no longer counts in your limits.",
-                    FieldRows, string.Join("\n", lost)),
+                    World.CastleLevel, string.Join("\n", lost)),
                 "Upgrade and demolish them", GrowHall, "Cancel");
         }
 
@@ -330,7 +330,7 @@ namespace Ixtera.View
                 int i = show[k];
                 float x = (k % cols) * (cw + 14f), y = 44f + (k / cols) * 114f;
                 RectTransform card = Frame(page, x, y, cw, 104f);
-                Gui.TopLeft(Gui.Picture(card, ResIcons[i], PageX).rectTransform, 10f, 8f, PageX, PageX);
+                Gui.TopLeft(Gui.Picture(card, ResIcons[i], 48f).rectTransform, 10f, 8f, 48f, 48f);
                 int net = r.Income[i] - r.Upkeep[i];
                 At(card, (net >= 0 ? "+" : "") + net, 66f, 4f, cw - 76f, 34f, 30f,
                     net >= 0 ? UiTheme.Hex("2E9E52") : UiTheme.Hex("D04040"), TextAlignmentOptions.Left, true);
@@ -394,8 +394,8 @@ namespace Ixtera.View
             }
             At(road, "On to the " + World.EraNames[next + 1], 20f, 10f, rw - 40f, 34f, 24f, GuiPro.Orange);
             var needs = new List<(string text, bool ok)>();
-            // Stage 4 is the castle stage reached at level FieldRows, matching the label.
-            needs.Add(($"A Capital (Lv.{FieldRows}+)", World.StageOf(r.HallLevel) >= 4));
+            // Stage 4 is the castle stage reached at level World.CastleLevel, matching the label.
+            needs.Add(($"A Capital (Lv.{World.CastleLevel}+)", World.StageOf(r.HallLevel) >= 4));
             needs.Add(("The " + great.Name + " built", greatDone));
             needs.Add(($"{World.EraPopulationOf[next]} villagers ({r.Population})", r.Population >= World.EraPopulationOf[next]));
             needs.Add(($"{World.EraPlotsOf[next]} plots ({p.Tiles})", p.Tiles >= World.EraPlotsOf[next]));

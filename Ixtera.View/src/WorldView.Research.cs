@@ -463,8 +463,8 @@ namespace Ixtera.View
                     }
                     if (hero)
                     {
-                        var hp = Gui.Picture(tile, "Gear_Helmet_04", hexR * 1.3f);
-                        Ui.At(hp.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(hexR * 1.3f, hexR * 1.3f));
+                        var helmet = Gui.Picture(tile, "Gear_Helmet_04", hexR * 1.3f);
+                        Ui.At(helmet.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(hexR * 1.3f, hexR * 1.3f));
                     }
                     // The delay cycles every 37 tiles, up to 0.05 + 36 × 0.01 = 0.41 s.
                     if (animate) Tween.Bounce(tile, 0.25f, 0.05f + (n++ % 37) * 0.01f);
