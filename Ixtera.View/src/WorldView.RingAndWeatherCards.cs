@@ -18,9 +18,9 @@ namespace Ixtera.View
         /// </summary>
         public static bool WallTest => System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-walltest") >= 0;
 
-        // === Ring: a drawn plan (W) =========================================
+        // === Ring: a drawn plan =============================================
 
-        /// <summary>The ring card: the plan on the map, on one radius slider; building is a door press that pays once (W).</summary>
+        /// <summary>The ring card: the plan on the map, on one radius slider; building is a door press that pays once.</summary>
         private void RefreshRingCard(bool force = false)
         {
             if (ringCanvas == null)
@@ -198,7 +198,7 @@ namespace Ixtera.View
         }
 
         /// <summary>The blueprint: the plots around home, top-down: inside green (red where not yours), hills and ponds
-        /// on the line brown (grey when left out), the wall's edges dark and its gates gold (W).</summary>
+        /// on the line brown (grey when left out), the wall's edges dark and its gates gold.</summary>
         private void RingMap(float x0, float y0, float w, float h, World.RingPlan plan)
         {
             var blueprint = Gui.TopLeft(Gui.Block(ringBody, GuiPro.SandDark, "Map").rectTransform, x0, y0, w, h);
@@ -515,7 +515,7 @@ namespace Ixtera.View
             return $"Nearest: {World.LevelName(f.Level)}  ·  radius {f.Radius}  ·  {cells:0} cells away  ·  {stage}";
         }
 
-        /// <summary>The ground stats: what the weather's doing, while you're at the map, card shut (D).</summary>
+        /// <summary>The ground stats: what the weather's doing, while you're at the map, card shut.</summary>
         private void WeatherReadout()
         {
             // Without weather sight the readout is cleared.
@@ -530,7 +530,7 @@ namespace Ixtera.View
             ZoomReadout.Show(near == null || cells > 40 ? $"Weather: no cloud near  ·  {world.Fronts.Count} fronts on the map" : FrontLine(near, cells), 1);
         }
 
-        /// <summary>Shots of the sky: one cloud of each level around home, near and far views, then the weather card (S).</summary>
+        /// <summary>Shots of the sky: one cloud of each level around home, near and far views, then the weather card.</summary>
         private IEnumerator CloudShots()
         {
             yield return new WaitForSeconds(2f);

@@ -355,7 +355,7 @@ namespace Ixtera.View
             if (Pack) { PackWinBar(p, secs); return; }
             var row = Row(14);
             // At 80 and above the bar is green, from 40 up to 80 it is the warning colour, and
-            // below 40 it is red. Line 297 uses the same thresholds for its label.
+            // below 40 it is red. The label below uses the same thresholds.
             var color = p.WinPercent >= 80 ? UiTheme.Good : p.WinPercent >= 40 ? UiTheme.Warn : UiTheme.Bad;
             var track = Ui.Panel(row, UiTheme.PaperDark, 14, "Win track");
             Ui.Size(track, 300, 30);
