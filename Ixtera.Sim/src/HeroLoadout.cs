@@ -14,9 +14,9 @@ namespace Ixtera.Sim
         public int[] Passives = new int[2];
         /// <summary>Skill slot raised at each level past the first; slot 0 at most twice, the others at most three times.</summary>
         public int[] Plan = { 1, 0, 2, 1, 0, 2, 1, 2 };
-        public int Weapon = 1;
-        public int Armour = 11;
-        public int Trinket = 21;
+        public int Weapon = HeroKit.Balanced;
+        public int Armour = HeroKit.Padded;
+        public int Trinket = HeroKit.NoTrinket;
         public int PortraitId;
         public int Active;
         public int Xp;
@@ -33,7 +33,7 @@ namespace Ixtera.Sim
             int c = HeroKit.ClassOf(heroId);
             var a = HeroKit.SkillsOf(c, true); var p = HeroKit.SkillsOf(c, false);
             return new HeroLoadout { HeroId = heroId, Active = a[0].Id, Passives = new[] { p[0].Id, p[1].Id },
-                Expertise = new[] { 508, 505 } };
+                Expertise = new[] { HeroKit.Ambush, HeroKit.ForcedMarch } };
         }
 
         /// <summary>Validates: active is the hero's own class, passives are of the same class and distinct, the plan and kit are in range.</summary>
@@ -59,7 +59,7 @@ namespace Ixtera.Sim
             var port = PortraitId == 0 ? null : HeroKit.GetPortrait(PortraitId);
             if (PortraitId != 0 && (port == null || port.Class != c)) return "portrait not of this class";
             if (port != null && owned != null && !owned.Contains(PortraitId)) return "portrait not repaired";
-            if (PortraitId != 0 && (Tier < 1 || Tier > 8)) return "portrait not repaired";
+            if (PortraitId != 0 && (Tier < 1 || Tier > Portraits.MaxTier)) return "portrait not repaired";
             // The slot count depends on the portrait and tier checked above.
             if (Expertise == null || Expertise.Length < 1 || Expertise.Length > ExpertiseSlots) return "1 to " + ExpertiseSlots + " Expertise";
             // Duplicates are compared pairwise, which is enough for the two-to-few slots allowed.
@@ -70,14 +70,14 @@ namespace Ixtera.Sim
                 {
                     // Ids above 10000 stand for a portrait's signature taken at field reach,
                     // offset by 10000.
-                    if (e > 10000)
+                    if (e > HeroKit.FieldSig)
                     {
                         // A field signature is the portrait's own.
-                        if (port == null || port.Signature != e - 10000) return "a field signature must be the portrait's own";
-                        if (Tier < 8) return "only a Chosen portrait takes its signature at field reach";
+                        if (port == null || port.Signature != e - HeroKit.FieldSig) return "a field signature must be the portrait's own";
+                        if (Tier < Portraits.MaxTier) return "only a Chosen portrait takes its signature at field reach";
                         // This rejects a field signature alongside the plain signature id, as well
                         // as more than one field entry.
-                        if (++field > 1 || Has(e - 10000)) return "the signature once, at troop or field reach";
+                        if (++field > 1 || Has(e - HeroKit.FieldSig)) return "the signature once, at troop or field reach";
                     }
                     else
                     {
@@ -162,11 +162,11 @@ namespace Ixtera.Sim
         /// <summary>Cooldown of the active at this rank, with the cooldown-cutting passive, trinket and Expertise folded in.</summary>
         public int CooldownMs(int policyCut = 0)
         {
-            int cut = PassiveValue(411) + policyCut;
-            if (Loadout.Trinket == 23) cut += 200;
-            if (Loadout.Has(611)) cut += 250;
-            if (Loadout.Has(622)) cut += 150;
-            if (Loadout.Has(637)) cut += 200;
+            int cut = PassiveValue(HeroKit.SwiftMind) + policyCut;
+            if (Loadout.Trinket == HeroKit.Hourglass) cut += 200;
+            if (Loadout.Has(HeroKit.Patience)) cut += 250;
+            if (Loadout.Has(HeroKit.Relativity)) cut += 150;
+            if (Loadout.Has(HeroKit.GeneralStaff)) cut += 200;
             // The cut is in thousandths, and the factor never drops below 300. A 10000 ms skill
             // with a cut of 250 gives 7500 ms. A cut of 900 or more is held at 3000 ms.
             return ActiveSkill.CooldownMs * Math.Max(300, 1000 - cut) / 1000;
@@ -188,22 +188,22 @@ namespace Ixtera.Sim
             // Equipment
             switch (Loadout.Weapon)
             {
-                case 2: mulA += 250; mulS += 200; break;
-                case 3: mulA -= 100; mulS -= 200; break;
+                case HeroKit.Heavy: mulA += 250; mulS += 200; break;
+                case HeroKit.Swift: mulA -= 100; mulS -= 200; break;
             }
             switch (Loadout.Armour)
             {
-                case 12: mulH += 300; vel -= 15; break;
-                case 13: mulH -= 50; vel += 15; break;
-                case 14: mulH -= 100; break;
-                case 15: mulH -= 50; break;
+                case HeroKit.Plate: mulH += 300; vel -= 15; break;
+                case HeroKit.Leather: mulH -= 50; vel += 15; break;
+                case HeroKit.WardedRobe: mulH -= 100; break;
+                case HeroKit.SpikedMail: mulH -= 50; break;
             }
             // Skill values
-            mulH += PassiveValue(214);
-            vel += PassiveValue(114);
-            rng += PassiveValue(311);
+            mulH += PassiveValue(HeroKit.ThickSkin);
+            vel += PassiveValue(HeroKit.Vanguard);
+            rng += PassiveValue(HeroKit.EagleEye);
             // mulS scales swing and hit times, so a lower value means faster attacks.
-            mulS -= PassiveValue(312);
+            mulS -= PassiveValue(HeroKit.QuickDraw);
             // Portrait tier
             if (Loadout.PortraitId != 0)
             {
@@ -215,10 +215,10 @@ namespace Ixtera.Sim
                 mulA = mulA * (100 + bonus) / 100;
             }
             // Expertise
-            if (Loadout.Has(601)) mulA += 100;
-            if (Loadout.Has(607)) rng += 1;
-            if (Loadout.Has(617)) mulA += 200;
-            if (Loadout.Has(621)) { rng += 1; mulA += 100; }
+            if (Loadout.Has(HeroKit.GreenDragon)) mulA += 100;
+            if (Loadout.Has(HeroKit.OldGeneralsBow)) rng += 1;
+            if (Loadout.Has(HeroKit.Wrath)) mulA += 200;
+            if (Loadout.Has(HeroKit.Sharpshooter)) { rng += 1; mulA += 100; }
             // These jobs lift range to at least 2, but never lower a longer range.
             if (Loadout.Job == 3103 || Loadout.Job == 3203) rng = Math.Max(rng, 2);
             // Class skills

@@ -207,7 +207,7 @@ namespace Ixtera.Sim
                 if (walled != null) wb.Battle.GiveHolderPolicy(walled);
                 // the door: the tower's pawn, raised by the defence policy as far as such a pawn exists
                 var towerPawn = PawnTable.Get(TowerId, TowerLevel) ?? PawnTable.Get(TowerId, 1);
-                int doorLevel = TowerLevel + PolicyValue(defOwner, 1019);
+                int doorLevel = TowerLevel + PolicyValue(defOwner, Policies.HeartOfProtection);
                 var towerDoor = PawnTable.Get(TowerId, doorLevel);
                 // Steps the door's level back one at a time until a pawn exists, but never below
                 // TowerLevel; failing that it falls back to the tower pawn.
@@ -464,7 +464,7 @@ namespace Ixtera.Sim
                     // Earned experience is 3, plus 3 for the winner, plus 2 a kill, up to 20; a
                     // winner with 4 kills gets 3 + 3 + 8 = 14.
                     int earned = Math.Min(20, 3 + (victor ? 3 : 0) + 2 * f.Kills);
-                    if (a.Hero != null && a.Hero.Has(623)) earned = earned * 13 / 10;
+                    if (a.Hero != null && a.Hero.Has(HeroKit.KnowThyself)) earned = earned * 13 / 10;
                     xp.Add(f.Xp); leads.Add(earned);
                 }
                 // troops that never got onto the field come back as they went in

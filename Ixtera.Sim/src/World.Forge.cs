@@ -292,7 +292,7 @@ namespace Ixtera.Sim
             // Free forges pay for pieces first and only the rest is charged. For example, with
             // count 3 and one free forge, the cost is multiplied by 2. When every piece is free,
             // the cost becomes all zeros.
-            int freeLeft = System.Math.Min(count, FreeLeft(player, 1037));
+            int freeLeft = System.Math.Min(count, FreeLeft(player, Policies.ThoroughlyTempered));
             int[] cost = g ? GearTable.Cost(GearTable.Get(kind)) : ForgeCost(kind);
             for (int i = 0; i < 16; i++)
             {
@@ -307,7 +307,7 @@ namespace Ixtera.Sim
             Pay(r, cost);
             for (int i = 0; i < freeLeft; i++)
             {
-                UseFree(player, 1037);
+                UseFree(player, Policies.ThoroughlyTempered);
             }
             // The timer starts only when the queue was empty. Otherwise TickForge restarts it as
             // each earlier piece finishes.
@@ -409,7 +409,7 @@ namespace Ixtera.Sim
                 else
                 {
                     r.Armoury.TryGetValue(kind, out int have);
-                    int gift = PolicyValue(player, 1015);
+                    int gift = PolicyValue(player, Policies.Rekindled);
                     // policy 1015: a chance that one batch turns out a second piece
                     r.Armoury[kind] = have + (gift > 0 && Rand(100) < gift ? 2 : 1);
                 }
@@ -1070,7 +1070,7 @@ namespace Ixtera.Sim
             }
             // For example, a level-3 lair with no policy bonus gives 450. Stock is kept in
             // thousandths, hence the * 1000.
-            int gold = 150 * level * (100 + PolicyValue(winner, 1014)) / 100;
+            int gold = 150 * level * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100;
             r.Stock[3] += gold * 1000L;
             List<string> wasted = new();
             foreach (int res in new[] { 0, 1, 2 })
@@ -1234,7 +1234,7 @@ namespace Ixtera.Sim
             int hall = System.Math.Max(1, System.Math.Min(20, ring.Level));
             // The gate's strength by hall level (clamped to 1..20), raised by policy 1108 as a
             // percentage.
-            long hp = GateHp[hall - 1] * (100 + PolicyValue(ring.Owner, 1108)) / 100;
+            long hp = GateHp[hall - 1] * (100 + PolicyValue(ring.Owner, Policies.StoutGates)) / 100;
             if (!ring.Closed)
             {
                 // hp * 50 / 100 is half a gate, with a floor of 1. For example, 200 gives 100 on
@@ -1254,7 +1254,7 @@ namespace Ixtera.Sim
                 return 0;
             }
             // Policy 1109 adds flat archers on top of the level's count.
-            return ArchersAt(ring.Level) + PolicyValue(ring.Owner, 1109);
+            return ArchersAt(ring.Level) + PolicyValue(ring.Owner, Policies.WallGarrison);
         }
     }
 }

@@ -600,7 +600,7 @@ namespace Ixtera.Sim
             Realm kr = RealmOf(conqueror);
             if (kr == null) return;                   // nothing to loot among strangers
             Realm vr = RealmOf(victim);
-            int cut = PolicyValue(conqueror, 1032);      // % of the fallen kingdom's stores
+            int cut = PolicyValue(conqueror, Policies.Plunderer);      // % of the fallen kingdom's stores
             if (cut > 0 && vr != null)
             {
                 long cap = StorageOf(kr) * 1000L;
@@ -612,7 +612,7 @@ namespace Ixtera.Sim
                     vr.Stock[r] -= take;
                 }
             }
-            int weapons = PolicyValue(conqueror, 1031);
+            int weapons = PolicyValue(conqueror, Policies.Opportunist);
             if (weapons > 0)
             {
                 kr.Stock[3] += 100L * kr.Era * weapons * 1000L;
@@ -705,7 +705,7 @@ namespace Ixtera.Sim
         /// <summary>How many troops the healer works on at once: 10 with a Clinic,
         ///  plus what policies add.</summary>
         public int HealPlaces(int player)
-        { return ClinicLevel(player) == 0 ? 0 : 10 + PolicyValue(player, 1023); }
+        { return ClinicLevel(player) == 0 ? 0 : 10 + PolicyValue(player, Policies.ProsperousHub); }
 
         /// <summary>A wound's price, growing with the unit's level.</summary>
         public static int[] HealCost(PawnDef u)
@@ -714,7 +714,7 @@ namespace Ixtera.Sim
         public int HealSeconds(int player, PawnDef u)
         {
             int s = 20 + 10 * System.Math.Max(0, u != null ? u.Level : 0);
-            int d = DrillDiscount(ClinicLevel(player)) + PolicyValue(player, 1035);
+            int d = DrillDiscount(ClinicLevel(player)) + PolicyValue(player, Policies.HealersTouch);
             return System.Math.Max(1, s * (100 - System.Math.Min(90, d)) / 100);
         }
 
@@ -800,7 +800,7 @@ namespace Ixtera.Sim
             }
             WoundedUnit w = r.Wounded[index];
             int[] cost = HealCost(w.Unit);
-            if (UseFree(player, 1036))   // the treatment, free
+            if (UseFree(player, Policies.SaintsMercy))   // the treatment, free
                 cost = new int[cost.Length];
             else
             {

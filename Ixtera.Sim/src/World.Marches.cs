@@ -365,7 +365,7 @@ namespace Ixtera.Sim
             // that is not a healing site heals at half, e.g. 75.
             int rate = 30 + 30 * Math.Min(4, siteLevel);
             if (!HealingSite(siteType)) rate /= 2;
-            int surgeonsBonus = PolicyValue(player, 1122);
+            int surgeonsBonus = PolicyValue(player, Policies.FieldSurgeons);
             // A policy value of 20 raises 150 to 180.
             return rate * (100 + surgeonsBonus) / 100;
         }
@@ -430,7 +430,7 @@ namespace Ixtera.Sim
         }
 
         public int BlueprintSeconds(int player, int kind) =>
-            ForgeSeconds(kind) * 20 * (100 - PolicyValue(player, 1123)) / 100;
+            ForgeSeconds(kind) * 20 * (100 - PolicyValue(player, Policies.QuickStudy)) / 100;
 
         public string StudyBlueprint(int player, int kind) =>
             "blueprints come from the Blacksmith's slots now: pick one of the three dealt";
@@ -509,8 +509,8 @@ namespace Ixtera.Sim
                 WorldArmy a = side.Value;
                 Realm r = RealmOf(a.Owner);
                 if (r == null) continue;
-                int smiths = PolicyValue(a.Owner, 1120);
-                int horsemen = PolicyValue(a.Owner, 1121);
+                int smiths = PolicyValue(a.Owner, Policies.MasterSmiths);
+                int horsemen = PolicyValue(a.Owner, Policies.SteadfastSteeds);
 
                 void Scatter(int kind)
                 {

@@ -62,7 +62,7 @@ namespace Ixtera.Sim
             // Cash scales with level and the winner's policy 1014 as a percent bonus. For example,
             // level 3 with a 25 bonus gives 20*3*125/100 = 75 gold. The food figure defaults to
             // the full loot, which the report uses if there is no winner realm.
-            int cash = 20 * camp.Level * (100 + PolicyValue(winner, 1014)) / 100; long food = camp.Loot[0]; var over = new List<string>();
+            int cash = 20 * camp.Level * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100; long food = camp.Loot[0]; var over = new List<string>();
             if (to != null)
             {
                 // Stock and loot are kept in thousandths, so whole units are amount/1000. Whatever
@@ -548,7 +548,7 @@ namespace Ixtera.Sim
             // Hall level is clamped to 1..20 for the TroopsByHall lookup. A missing realm counts
             // as level 1.
             var p = Players[player]; int level = Math.Max(1, Math.Min(20, RealmOf(player)?.HallLevel ?? 1));
-            return TroopsByHall[level] + p.ExtraTroops + PolicyValue(player, 1011);
+            return TroopsByHall[level] + p.ExtraTroops + PolicyValue(player, Policies.ExpansionProtocol);
         }
 
         /// <summary>Puts men under the realm's order, as many as there is room for; the count
