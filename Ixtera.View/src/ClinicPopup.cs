@@ -26,7 +26,7 @@ namespace Ixtera.View
         /// <summary>
         /// Draws this popup for building type 37.
         /// </summary>
-        public static void Register() => BuildingPopups.Register(37, Draw);
+        public static void Register() => BuildingPopups.Register(World.Clinic, Draw);
 
         static string Gain(int n) => $"holds {World.ClinicBeds(n)}  ·  healing time {Pk.C("#2E8B2E", $"−{World.DrillDiscount(n)}%")}  ·  heavy wounds {Pk.C("#2E8B2E", $"{World.ClinicHeavy(n)}%")}";
         /// <summary>
@@ -36,7 +36,7 @@ namespace Ixtera.View
         {
             var v = new List<string>();
             // Reads at most 16 resource slots, and a null cost reads as free.
-            for (int i = 0; c != null && i < 16 && i < c.Length; i++) if (c[i] > 0) v.Add($"{c[i]} {Res.Names[i].ToLowerInvariant()}");
+            for (int i = 0; c != null && i < Res.Count && i < c.Length; i++) if (c[i] > 0) v.Add($"{c[i]} {Res.Names[i].ToLowerInvariant()}");
             return v.Count == 0 ? "free" : string.Join(", ", v);
         }
         /// <summary>
@@ -84,7 +84,7 @@ namespace Ixtera.View
                 $"heals the wounded back into your troops  ·  holds <b>{Pk.C("#341B19", World.ClinicBeds(level).ToString())}</b>  ·  healing time "
               + $"<b>{Pk.C("#2E8B2E", $"−{World.DrillDiscount(level)}%")}</b>  ·  heavy wounds <b>{Pk.C("#2E8B2E", $"{World.ClinicHeavy(level)}%")}</b>";
             // The refund note appears in the header.
-            BuildingPopups.Header(p, cell, headline, new[] { 0, 3 },
+            BuildingPopups.Header(p, cell, headline, new[] { Res.Food, Res.Gold },
                 "Healing in its queue is cancelled and paid back: those soldiers go back to the wounded.");
             BuildingPopups.UpgradeStrip(p, cell, Gain, 130, 92);
 
@@ -144,7 +144,7 @@ namespace Ixtera.View
                 away = all.FindAll(a => !w.AtHome(a));
             // A new troop is offered only when there is no troop at home or every one is full at
             // 12.
-            bool canAdd = troops.Count == 0 || !troops.Exists(a => a.Troops.Count < 12);
+            bool canAdd = troops.Count == 0 || !troops.Exists(a => a.Troops.Count < World.MaxUnits);
             int count = troops.Count + (canAdd ? 1 : 0);
             int tid = p.Get("troop", 0);
             int ti = troops.FindIndex(a => a.Id == tid);
@@ -153,7 +153,7 @@ namespace Ixtera.View
             if (ti < 0 && tid == -1 && canAdd) ti = troops.Count;                 // picked "a new troop"
             if (ti < 0)
             {
-                ti = troops.FindIndex(a => a.Troops.Count < 12);                  // else the first troop with room
+                ti = troops.FindIndex(a => a.Troops.Count < World.MaxUnits);                  // else the first troop with room
                 // With no troop having room and no new troop offered, the first troop is shown (it
                 // will report itself full); with no troops at all, index troops.Count stands for
                 // the new troop.
@@ -174,7 +174,7 @@ namespace Ixtera.View
             // Room is what the troop still lacks out of 12, less the units already healing toward
             // it. With no troop shown, a new troop has room for 12 only when HealRoom allows
             // another, else none.
-            int room = shown != null ? 12 - have - headed : w.HealRoom(me) ? 12 - headed : 0;
+            int room = shown != null ? World.MaxUnits - have - headed : w.HealRoom(me) ? World.MaxUnits - headed : 0;
 
             List<int> sel = new List<int>();
             // Selection is turned into indices in list order, because HealUnit commands address a
@@ -188,7 +188,7 @@ namespace Ixtera.View
             Pk.Text(box, shown != null ? $"{BuildingPopups.TroopName(shown)}  ·  {Pk.C("#8B5C45", Where(w, shown))}  ·  {ti + 1}/{count}" : $"A new troop  ·  {Pk.C("#8B5C45", "in the capital")}  ·  {ti + 1}/{count}",
                 240, 446, 590, 64, 27, Pk.Ink, TextAlignmentOptions.Center, false, false, false);
             Pk.Button(box, "ArrowButton_01_Next", "", 850, 446, 64, 64, () => Step(1), false, null, "Next troop");
-            Pk.Text(box, $"{Pk.C(room <= 0 ? "#C83A3A" : have == 12 ? "#2E8B2E" : "#341B19", $"{have}/12")} units" + (headed > 0 ? $"  ·  {Pk.C("#2F6FD0", $"{headed} healing")}" : ""), 930, 450, 320, 56, 28, null, TextAlignmentOptions.Left, false, false, false);
+            Pk.Text(box, $"{Pk.C(room <= 0 ? "#C83A3A" : have == World.MaxUnits ? "#2E8B2E" : "#341B19", $"{have}/12")} units" + (headed > 0 ? $"  ·  {Pk.C("#2F6FD0", $"{headed} healing")}" : ""), 930, 450, 320, 56, 28, null, TextAlignmentOptions.Left, false, false, false);
 
             int queueRoom = qcap - r.HealQueue.Count;
             // Heals no more than what is selected, what the troop can still take, and what the
@@ -197,12 +197,12 @@ namespace Ixtera.View
             string gate = clinic == 0 ? "The Clinic heals once it is built" : n == 0 ? "No wounded unit selected"
                 : room <= 0 ? (shown != null ? $"{BuildingPopups.TroopName(shown)} is full: pick another troop" : $"No room for a new troop: you have {w.MaxArmiesOf(me)} troops already")
                 : queueRoom <= 0 ? $"The queue is full ({qcap})" : null;
-            int[] pay = new int[16];
+            int[] pay = new int[Res.Count];
             long heal = 0;
             foreach (int i in sel)
             {
                 int[] c = World.HealCost(r.Wounded[i].Unit);
-                for (int k = 0; k < 16 && k < c.Length; k++) pay[k] += c[k];
+                for (int k = 0; k < Res.Count && k < c.Length; k++) pay[k] += c[k];
                 heal += w.HealSeconds(me, r.Wounded[i].Unit) * 1000;
             }
             string into = shown != null ? BuildingPopups.TroopName(shown) : "a new troop";
@@ -223,7 +223,7 @@ namespace Ixtera.View
             const float pitch = 104 + (W - 80 - 12 * 104) / 11;
             float hy = 552;
             List<HealJob> jobs = r.HealQueue.FindAll(j => j.Army == armyId);
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < World.MaxUnits; i++)
             {
                 float x = 40 + i * pitch;
                 // Places are filled in order: members of the troop, then units healing toward it,

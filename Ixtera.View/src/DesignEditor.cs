@@ -75,7 +75,7 @@ namespace Ixtera.View
         private int page;
         private string pack = "Medieval Hexagon";
         private static readonly float Sqrt3 = Mathf.Sqrt(3f);
-        private static readonly int[] Lands = { 3, 4, 5, 6, 1, 8, 7, 9, 2 };
+        private static readonly int[] Lands = { Land.Crop, Land.Wood, Land.Stone, Land.Mountain, Land.Cliff, Land.Lake, Land.Sea, Land.Beach, Land.Pass };
         private bool showDefenders;
         private RectTransform defendersPanel;
         private RectTransform observePanel;
@@ -129,7 +129,7 @@ namespace Ixtera.View
             }
         }
 
-        private static TileDesign NewDesign() => new TileDesign { name = "New design", land = 3, level = 1 };
+        private static TileDesign NewDesign() => new TileDesign { name = "New design", land = Land.Crop, level = 1 };
 
         private void Open(TileDesign d)
         {
@@ -366,7 +366,7 @@ namespace Ixtera.View
             // Cells beyond the field radius are ignored.
             if (Hex.Distance(h, new Hex(0, 0)) > design.fieldRadius) { return; }
             // 1 blocked, 2 slow, 0 open
-            byte flag = tool == Tool.Blocked ? (byte)1 : tool == Tool.Slow ? (byte)2 : (byte)0;
+            byte flag = tool == Tool.Blocked ? TileDesign.Blocked : tool == Tool.Slow ? TileDesign.Slow : TileDesign.Open;
             // Dragging over cells that already have this flag changes nothing and leaves the
             // design clean.
             if (design.FlagAt(h.Q, h.R) != flag)
@@ -426,7 +426,7 @@ namespace Ixtera.View
             Placement p = Placements[selected].Copy();
             // Off the world tile, the copy moves one cell to the right: HexSize·√3 = 0.5·√3, the
             // same x step that HexPos uses for one Q.
-            float nudge = view == View.World ? 0.25f : 0.5f * Mathf.Sqrt(3f);
+            float nudge = view == View.World ? 0.25f : HexSize * Sqrt3;
             p.x += nudge;
             Placements.Add(p);
             selected = Placements.Count - 1;
@@ -563,8 +563,8 @@ namespace Ixtera.View
                 {
                     Vector3 p = Lift(HexPos(h, HexSize));
                     byte flag = design.FlagAt(h.Q, h.R);
-                    if (flag == 1) { lines.Fill(p, HexSize * 0.95f, new Color(0.85f, 0.10f, 0.10f, 0.75f), 0.85f); }
-                    else if (flag == 2) { lines.Fill(p, HexSize * 0.95f, new Color(0.2f, 0.55f, 1f, 0.7f), 0.85f); }
+                    if (flag == TileDesign.Blocked) { lines.Fill(p, HexSize * 0.95f, new Color(0.85f, 0.10f, 0.10f, 0.75f), 0.85f); }
+                    else if (flag == TileDesign.Slow) { lines.Fill(p, HexSize * 0.95f, new Color(0.2f, 0.55f, 1f, 0.7f), 0.85f); }
                     // The grid always shows while painting, even when it is switched off.
                     if (showGrid || tool != Tool.Select)
                     {
@@ -1042,7 +1042,7 @@ namespace Ixtera.View
             });
 
             // Exact controls: each click steps to the next value.
-            Row("Land", Land.Name(design.land) + (design.land == 2 ? " (pass)" : ""), () =>
+            Row("Land", Land.Name(design.land) + (design.land == Land.Pass ? " (pass)" : ""), () =>
             {
                 // Land steps through the Lands order and wraps. A land that isn't in the list
                 // starts again at its first entry.
@@ -1051,9 +1051,9 @@ namespace Ixtera.View
                 dirty = true;
                 BuildDesignPanel();
             });
-            Row("Level", design.level == -1 ? "Any" : "Lv." + design.level, () =>
+            Row("Level", design.level == TileDesign.AnyLevel ? "Any" : "Lv." + design.level, () =>
             {
-                design.level = design.level >= 5 ? -1 : design.level + 1;
+                design.level = design.level >= 5 ? TileDesign.AnyLevel : design.level + 1;
                 dirty = true;
                 BuildDesignPanel();
             });

@@ -13,7 +13,7 @@ namespace Ixtera.View {
         public static System.Action<WorldArmy> OnMarch;
 
         public static void Register() {
-            BuildingPopups.Register(29, Draw);
+            BuildingPopups.Register(World.DrillGround, Draw);
         }
 
         // Popup state: "troop" (troop id), "s:h" (hero), "s:0".."s:11" (units).
@@ -37,8 +37,8 @@ namespace Ixtera.View {
             // reads 10; otherwise the next cap is shown with the level it comes at, 2·(to+1)
             // capped at 20, so a cap of 4 gives "Lv.5 at Lv.10".
             string a = to > now ? "units train to Lv." + to
-                     : to >= 10 ? "units train to Lv." + 10
-                     : "units train to Lv." + (to + 1) + " at Lv." + Mathf.Min(20, 2 * (to + 1));
+                     : to >= Jobs.MaxLevel ? "units train to Lv." + Jobs.MaxLevel
+                     : "units train to Lv." + (to + 1) + " at Lv." + Mathf.Min(World.DrillTop, 2 * (to + 1));
             return a + "  ·  training time " + Pk.C("#2E8B2E", "−" + World.DrillDiscount(n) + "%");
         }
 
@@ -93,15 +93,15 @@ namespace Ixtera.View {
                 // A hero already queued is refused first, before the level caps, so its message
                 // names the queue.
                 if (w.DrillOrderOf(me, t.Id, -1) >= 0) return HeroName(t.Hero) + " Lv." + lv + " is already in the queue";
-                if (lv >= 10) return "Already the top level (" + 10 + ")";
+                if (lv >= HeroKit.MaxLevel) return "Already the top level (" + HeroKit.MaxLevel + ")";
                 if (lv >= top) return "Lv." + lv + " is the top here: units train to Lv." + top;
                 return null;
             }
             var u = t.Troops[k];
             if (w.DrillOrderOf(me, t.Id, k) >= 0) return u.Name + " Lv." + u.Level + " is already in the queue";
             // Type 8 units are never trainable here, whatever their level.
-            if (!Jobs.NewScale(u.Id) || u.Type == 8) return u.Name + " can't train";
-            if (u.Level >= 10) return "Already the top level (" + 10 + ")";
+            if (!Jobs.NewScale(u.Id) || u.Type == PawnType.Hero) return u.Name + " can't train";
+            if (u.Level >= Jobs.MaxLevel) return "Already the top level (" + Jobs.MaxLevel + ")";
             // A basic Lv.0 unit is never capped here because it trains to Lv.1 by taking a job;
             // that case is checked by the next test.
             if (u.Level >= top && (u.Level != 0 || !Jobs.IsBasic(u.Id))) return "Lv." + u.Level + " is the top here: units train to Lv." + top;
@@ -126,7 +126,7 @@ namespace Ixtera.View {
         static string CostWords(int[] c) {
             var s = new List<string>();
             // At most 16 resource kinds are read, matching the fixed 16-slot total built in Draw.
-            for (int i = 0; c != null && i < 16 && i < c.Length; i++)
+            for (int i = 0; c != null && i < Res.Count && i < c.Length; i++)
                 if (c[i] > 0) s.Add(c[i] + " " + Res.Names[i].ToLowerInvariant());
             return s.Count > 0 ? string.Join(", ", s) : "free";
         }
@@ -143,7 +143,7 @@ namespace Ixtera.View {
             int disc = World.DrillDiscount(w.DrillLevel(me));
             BuildingPopups.Header(p, cell, "trains your units and heroes up a level  ·  they train to <b>"
                                              + Pk.C("#341B19", "Lv." + top) + "</b>  ·  training time <b>" + Pk.C("#2E8B2E", "−" + disc + "%") + "</b>",
-                new[] { 0, 3, 13 }, "Training in its queue is cancelled and paid back.", "Your troops and their levels stay.");
+                new[] { Res.Food, Res.Gold, Res.Books }, "Training in its queue is cancelled and paid back.", "Your troops and their levels stay.");
             BuildingPopups.UpgradeStrip(p, cell, Gain, 130f, 92f);
 
             // The troop that trains: one of yours at home.
@@ -210,7 +210,7 @@ namespace Ixtera.View {
             if (t != null) {
                 // drop whoever the rules changed their mind about (left over, is now max, got on a job)
                 if (On(p, HeroKey) && WhyNot(w, r, t, -1, top) != null) p.State.Remove(HeroKey);
-                for (int k = 0; k < 12; k++)
+                for (int k = 0; k < World.MaxUnits; k++)
                     if (On(p, UnitKey(k)) && (k >= t.Troops.Count || WhyNot(w, r, t, k, top) != null)) p.State.Remove(UnitKey(k));
             }
             // first, the hero
@@ -248,7 +248,7 @@ namespace Ixtera.View {
                           + CostWords(cost) + ", " + Pk.Clock(w.HeroTrainSeconds(me, hlv) * 1000L)));
                 }
             }
-            for (int k = 0; k < 12; k++) {
+            for (int k = 0; k < World.MaxUnits; k++) {
                 // Unit slot k is drawn one step to the right of the hero slot at x0, spaced by
                 // pick plus g.
                 float x = x0 + (k + 1) * (pick + g), y = y0;
@@ -289,10 +289,10 @@ namespace Ixtera.View {
             }
             int n = sel.Count;
             // Totals are summed from the per-pick prices shown in the tips, one level up each.
-            var total = new int[16]; long trainMs = 0;
+            var total = new int[Res.Count]; long trainMs = 0;
             foreach (int k in sel) {
                 var c = PriceOf(w, t, k, out long ms);
-                for (int i = 0; i < 16 && i < c.Length; i++) total[i] += c[i];
+                for (int i = 0; i < Res.Count && i < c.Length; i++) total[i] += c[i];
                 trainMs += ms;
             }
             if (n > 0) {

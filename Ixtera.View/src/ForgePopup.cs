@@ -32,7 +32,7 @@ namespace Ixtera.View
 
         public static void Register()
         {
-            BuildingPopups.Register(28, Draw);
+            BuildingPopups.Register(World.Blacksmith, Draw);
         }
 
         private static int Level
@@ -513,7 +513,7 @@ namespace Ixtera.View
                 Ui.HStack(row, 10f, 0, TextAnchor.MiddleRight);
                 row.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = false;
                 // Resources 1 to 3 are the three shown in the "have" row. Resource 0 is not shown.
-                foreach (int k in new[] { 1, 2, 3 })
+                foreach (int k in new[] { Res.Wood, Res.Stone, Res.Gold })
                     Have(WorldView.CostIconOf(k), r.Amount(k));
                 Have(GemIcon(Diamond), r.Gems[Diamond]);
                 Have(GemIcon(Emerald), r.Gems[Emerald]);
@@ -1019,7 +1019,7 @@ namespace Ixtera.View
         private static string Gain(int n)
         {
             // At Lv.20 or above, the summary for level n is the all-open line.
-            if (n >= 20 && Pk.W.SmithLevel(Pk.Me) >= 20)
+            if (n >= World.SmithTop && Pk.W.SmithLevel(Pk.Me) >= World.SmithTop)
                 return "all 10 slots open  ·  exclusives have 3 extra effects";
             // This is the slot that opens at exactly level n, or -1 when n opens none. IndexOf
             // returns the first such slot.

@@ -665,7 +665,7 @@ namespace Ixtera.View
                     // Counts skill cycles so the cast restarts at the start of each one.
                     var cycle = Mathf.FloorToInt(t / CastCycleMs);
                     var phase = t % CastCycleMs;
-                    const float WindupMs = 700f;
+                    const float WindupMs = HeroKit.CastMs;
                     // The cast clip plays only during the 700 ms windup, then the figure idles for
                     // the rest of the cycle.
                     if (phase < WindupMs)
@@ -683,8 +683,8 @@ namespace Ixtera.View
                         Play(a, "Idle_A", 1f);
                     }
                     // Fixed at 400 ms into the cycle, matching the caption.
-                    HitRing(pos, phase - 400f);
-                    caption = $"{state}  x{Length(state) / (WindupMs / 1000f):F2}\nlands at {400} of {WindupMs} ms";
+                    HitRing(pos, phase - HeroKit.CastHitMs);
+                    caption = $"{state}  x{Length(state) / (WindupMs / 1000f):F2}\nlands at {HeroKit.CastHitMs} of {WindupMs} ms";
                     break;
                 }
                 case "Hit":

@@ -90,7 +90,7 @@ namespace Ixtera.View
               "lowerarm.l", "lowerarm.r", "handslot.l", "handslot.r" };
 
         /// <summary>The soldier's battle types.</summary>
-        private static readonly int[] SoldierTypes = { 1, 2, 3, 4, 7, 5, 6 };
+        private static readonly int[] SoldierTypes = { PawnType.Pikeman, PawnType.Peltast, PawnType.Archer, PawnType.Sowar, PawnType.Cateran, PawnType.Machine, PawnType.Beast };
 
         private static readonly string[] HeroNames = { "Knight", "Barbarian", "Ranger", "Mage" };
 

@@ -110,7 +110,7 @@ namespace Ixtera.View {
       float fill; string xpCaption;
       // Level 10 is the cap. Below it, LevelXp is read at level + 1, so the table needs entries up
       // to index 10.
-      if (level >= 10) { fill = 1f; xpCaption = "MASTERY"; }
+      if (level >= HeroKit.MaxLevel) { fill = 1f; xpCaption = "MASTERY"; }
       else {
         int floor = HeroKit.LevelXp[level], next = HeroKit.LevelXp[level + 1];
         // Progress is measured inside the current level. With floor 300, next 700 and Xp 500, the
@@ -129,7 +129,7 @@ namespace Ixtera.View {
       (string icon, string name)[] kit = {
         (WeaponIcons[Mathf.Clamp(kind, 0, 3)], NameOf(HeroKit.Weapons, l.Weapon)),
         (ArmourIcon(l.Armour), NameOf(HeroKit.Armours, l.Armour)),
-        (TrinketIcon(l.Trinket), l.Trinket == 21 ? "No trinket" : NameOf(HeroKit.Trinkets, l.Trinket)),
+        (TrinketIcon(l.Trinket), l.Trinket == HeroKit.NoTrinket ? "No trinket" : NameOf(HeroKit.Trinkets, l.Trinket)),
       };
       // These frames pair with weapon, armour and trinket in that order. A slot with no icon uses
       // the gray frame instead.
@@ -294,21 +294,21 @@ namespace Ixtera.View {
 
     static string ArmourIcon(int id) {
       switch (id) {
-        case 15: return "Gear_Shield_01";
-        case 14: return "Item_Scarf_01_Red";
-        case 13: return "Gear_Glove_02_Red";
-        case 12: return "Gear_Helmet_02";
+        case HeroKit.SpikedMail: return "Gear_Shield_01";
+        case HeroKit.WardedRobe: return "Item_Scarf_01_Red";
+        case HeroKit.Leather: return "Gear_Glove_02_Red";
+        case HeroKit.Plate: return "Gear_Helmet_02";
         default: return "Gear_Chest_01";
       }
     }
 
     static string TrinketIcon(int id) {
       switch (id) {
-        case 26: return "Item_Horn_01_Wood";
-        case 25: return "Item_Flag_02_Red";
-        case 24: return "Misc_Clover_01_Green";
-        case 23: return "Item_Hourglass_01_Gold";
-        case 22: return "Consumable_Potion_01_Red";
+        case HeroKit.WarHorn: return "Item_Horn_01_Wood";
+        case HeroKit.BannerOfTheFallen: return "Item_Flag_02_Red";
+        case HeroKit.LuckyCoin: return "Misc_Clover_01_Green";
+        case HeroKit.Hourglass: return "Item_Hourglass_01_Gold";
+        case HeroKit.HealingCharm: return "Consumable_Potion_01_Red";
         default: return null;
       }
     }

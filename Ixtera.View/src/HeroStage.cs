@@ -120,8 +120,8 @@ namespace Ixtera.View
             var tex = RenderTexture.GetTemporary(256, 256, 16, RenderTextureFormat.ARGB32);
             var camObj = new GameObject("Bust camera", typeof(Camera));
             var bc = camObj.GetComponent<Camera>();
-            // The same as 1 << Layer; if one changes, the other has to change with it.
-            bc.cullingMask = 1 << 30;
+            // Only the stage's own layer, as the film camera sees it.
+            bc.cullingMask = 1 << Layer;
             bc.clearFlags = CameraClearFlags.SolidColor;
             bc.backgroundColor = new Color(0f, 0f, 0f, 0f);
             bc.orthographic = true;

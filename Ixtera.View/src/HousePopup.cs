@@ -16,7 +16,7 @@ namespace Ixtera.View
         {
             // Draws this popup for buildings of type 2, the same type counted as Houses in the
             // limits table.
-            BuildingPopups.Register(2, Draw);
+            BuildingPopups.Register(World.House, Draw);
         }
 
         /// <summary>Of ``places`` beds, how many the people here fill: everyone
@@ -54,7 +54,7 @@ namespace Ixtera.View
             BuildingPopups.Header(p, cell,
                 $"<b>{Pk.C("#341B19", $"{living} / {places}")}</b> living here  ·  {b.Level} room{(b.Level == 1 ? "" : "s")}, {PerRoom} people a room"
                 + (b.Conquered ? "  ·  " + Pk.C("#C25A1C", "conquered") : ""),
-                new[] { 1, 2 }, $"Lv.1 has room for {PerRoom}: anyone past that has to find another house.", null);
+                new[] { Res.Wood, Res.Stone }, $"Lv.1 has room for {PerRoom}: anyone past that has to find another house.", null);
 
             // upgrade strip
             BuildingPopups.UpgradeStrip(p, cell, n => n <= b.Level
@@ -170,7 +170,7 @@ namespace Ixtera.View
             // Only groups 2 to 5 are counted; conquered buildings in any other group are ignored
             // by the ContainsKey check, and the row loop below indexes this map by type, so every
             // non-population row type must have a key here.
-            var conquered = new Dictionary<int, int> { [2] = 0, [3] = 0, [4] = 0, [5] = 0 };
+            var conquered = new Dictionary<int, int> { [World.House] = 0, [World.Farm] = 0, [World.LumberCamp] = 0, [World.Quarry] = 0 };
             foreach (int cell in w.OwnedCells(me))
             {
                 var b = w.Buildings[cell];
@@ -181,8 +181,8 @@ namespace Ixtera.View
 
             int houseCap = World.HouseCap(hall);
             int popGain = 20;
-            var rows = new[] { ("Population", 0), ("Houses", 2), ("Farms", 3),
-                ("Lumber Camps", 4), ("Quarries", 5) };
+            var rows = new[] { ("Population", 0), ("Houses", World.House), ("Farms", World.Farm),
+                ("Lumber Camps", World.LumberCamp), ("Quarries", World.Quarry) };
             for (int i = 0; i < rows.Length; i++)
             {
                 float yy = y + 74 + i * 30;
@@ -193,7 +193,7 @@ namespace Ixtera.View
                 if (type == 0)   // population: houses' share + royals; conquered houses add +20 each
                 {
                     // Each conquered house adds the same 20 people as a house within the cap.
-                    int fromConq = conquered[2] * popGain;
+                    int fromConq = conquered[World.House] * popGain;
                     Pk.Text(box, $"{houseCap * popGain} + {royals} royals", 280, yy, 200, 28, 20, null, TextAlignmentOptions.Left, false, false, true);
                     Pk.Text(box, fromConq > 0 ? $"+{fromConq}" : "—", 470, yy, 160, 28, 20,
                         fromConq > 0 ? Pk.Orange : Pk.Soft, TextAlignmentOptions.Left, false, false, true);

@@ -55,7 +55,7 @@ namespace Ixtera.View
                 Ui.Size(Gui.Text(list, "Nobody is ranked yet.", 28f, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false), -1f, 60f, -1f);
             }
             // The player's own rank is added as a line below the rows only when it is beyond 50.
-            if (board.MyRank > 50)
+            if (board.MyRank > Leaderboard.Size)
             {
                 Ui.Size(Gui.Text(list, "You are " + Place(board.MyRank) + ".", 26f, GuiPro.InkWarm, TextAlignmentOptions.Center, false, false), -1f, 50f, -1f);
             }
@@ -179,8 +179,8 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(musterBody, "Heroes are drawn with Bronze Tallies, weapons with Smithing Stones. Most draws give 1 fragment; some give a pile "
                 + "(heroes 3, 9, 27 or 81; weapons 2, 4, 8 or 16). Ten draws always hold a pile, and every 50th draw without a big one gives one.",
                 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false), -1f, -1f, -1f);
-            MusterColumn(0, "Heroes", "Item_Card_01_Color", $"Fragments of the {HeroKit.Portraits.Length} named heroes: repair and raise their portraits.", mine.Tallies, mine.HeroSinceBig, TallyIcon);
-            MusterColumn(1, "Exclusive weapons", "Gear_Weapons_Sword_01", $"Fragments of the {Rewards.Weapons.Length} soldiers' own weapons.", mine.Stones, mine.WeaponSinceBig, StoneIcon);
+            MusterColumn(Muster.HeroBanner, "Heroes", "Item_Card_01_Color", $"Fragments of the {HeroKit.Portraits.Length} named heroes: repair and raise their portraits.", mine.Tallies, mine.HeroSinceBig, TallyIcon);
+            MusterColumn(Muster.WeaponBanner, "Exclusive weapons", "Gear_Weapons_Sword_01", $"Fragments of the {Rewards.Weapons.Length} soldiers' own weapons.", mine.Stones, mine.WeaponSinceBig, StoneIcon);
             (byte, List<(byte, int, int)>)? draw = Net.LastDraw;
             if (draw.HasValue)
             {
@@ -199,8 +199,8 @@ namespace Ixtera.View
                 {
                     // The frame shows the size of a pile: yellow for a big pile, plum for any
                     // other pile, gray for a single fragment.
-                    RectTransform card = Gui.Spawn(Muster.Big(kind == 0 ? (byte)0 : (byte)1, count) ? "ItemFrame_01_Normal_Yellow" : count > 1 ? "ItemFrame_01_Normal_Plum" : "ItemFrame_01_Normal_Gray", drawn);
-                    if (kind == 0)
+                    RectTransform card = Gui.Spawn(Muster.Big(kind == Rewards.HeroKind ? Muster.HeroBanner : Muster.WeaponBanner, count) ? "ItemFrame_01_Normal_Yellow" : count > 1 ? "ItemFrame_01_Normal_Plum" : "ItemFrame_01_Normal_Gray", drawn);
+                    if (kind == Rewards.HeroKind)
                     {
                         RectTransform bust = Ui.Rect(card, "Bust");
                         Gui.TopLeft(bust, 45f, 8f, 90f, 90f);
@@ -212,7 +212,7 @@ namespace Ixtera.View
                     }
                     // A non-zero kind is a weapon and is named from PawnTable, falling back to the
                     // raw id. Heroes take their name from Rewards.
-                    string name = kind != 0 ? PawnTable.Get(id, 1)?.Name ?? id.ToString() : Rewards.Name(kind, id);
+                    string name = kind != Rewards.HeroKind ? PawnTable.Get(id, 1)?.Name ?? id.ToString() : Rewards.Name(kind, id);
                     TextMeshProUGUI label = Gui.Text(card, $"{name}  <b>x{count}</b>", 20f, count > 1 ? Color.white : GuiPro.Ink, TextAlignmentOptions.Center, false, count > 1);
                     Gui.TopLeft(label.rectTransform, 4f, 104f, 172f, 40f);
                     label.enableAutoSizing = true;
@@ -477,8 +477,8 @@ namespace Ixtera.View
             tier.fontSizeMax = 22f;
             // Tier 8 and above has no further cost. Below that, Portraits.Cost is indexed by the
             // current tier and so needs entries for tiers 0 to 7.
-            int cost = rec.Tier >= 8 ? 0 : Portraits.Cost[rec.Tier];
-            string fragments = rec.Tier >= 8 ? $"{rec.Fragments} fragments" : $"{rec.Fragments}/{cost} fragments";
+            int cost = rec.Tier >= Portraits.MaxTier ? 0 : Portraits.Cost[rec.Tier];
+            string fragments = rec.Tier >= Portraits.MaxTier ? $"{rec.Fragments} fragments" : $"{rec.Fragments}/{cost} fragments";
             // Green marks a portrait that can be repaired or raised now. The cost > 0 check keeps
             // top-tier portraits, whose cost is 0, from turning green.
             TextMeshProUGUI count = Gui.Text(tile, fragments, 22f, rec.Fragments >= cost && cost > 0 ? new Color(0.2f, 0.55f, 0.2f) : GuiPro.InkSoft, TextAlignmentOptions.Left, false, false);

@@ -136,7 +136,7 @@ namespace Ixtera.View
 
                 Debug.Log($"[Ixtera] lobby test profile: {Net.Mine?.Name} wears {Net.Mine?.Avatar}");
 
-                var result = new MatchResult { RoomName = "Zed's Quick Match", Mode = 3, MyUid = Net.Uid };
+                var result = new MatchResult { RoomName = "Zed's Quick Match", Mode = MatchModes.Quick, MyUid = Net.Uid };
                 result.Rows.Add(new MatchResult.Row { Rank = 1, Uid = Net.Uid, Name = Net.AccountName, Tiles = 41, Team = 1, Hero = 6, Weapon = 6, Choice = 1, Counted = true });
                 result.Rows.Add(new MatchResult.Row { Rank = 1, Uid = 1,        Name = "mira",             Tiles = 33, Team = 1, Hero = 6, Weapon = 6, Choice = 1, Counted = true });
                 result.Rows.Add(new MatchResult.Row { Rank = 2, Uid = 2,        Name = "Alice the Bold",   Tiles = 52,           Hero = 5, Weapon = 5, Counted = true });
@@ -180,7 +180,7 @@ namespace Ixtera.View
                 yield return null;
 
                 ShowMuster();
-                Net.Draw(0, 10);
+                Net.Draw(Muster.HeroBanner, 10);
                 yield return new WaitForSeconds(2f);
                 Shot("-muster");
                 yield return null;
@@ -299,7 +299,7 @@ namespace Ixtera.View
                 // This object is kept across the scene load that entering the room brings, so it
                 // can still act once the room is entered.
                 DontDestroyOnLoad(new GameObject("Lobby test shot").AddComponent<EnteredShot>().gameObject);
-                Net.Create(4, true, "Zed's test match");
+                Net.Create(MatchModes.Mini, true, "Zed's test match");
                 // The create path ends here without quitting, since the app must stay open to
                 // enter the room.
                 yield break;
@@ -557,7 +557,7 @@ namespace Ixtera.View
         static void LevelBadge(RectTransform parent, int level, int xp, float x, float y, float w)
         {
             // Levels outside 1 to 50 are drawn as the nearest end, so a level of 0 reads "Lv 1".
-            level = Mathf.Clamp(level, 1, 50);
+            level = Mathf.Clamp(level, 1, PlayerLevels.Max);
             Gui.TopLeft(Gui.Text(parent, $"Lv {level}", 44f, GuiPro.Orange, TextAlignmentOptions.Right, true).rectTransform,
                         x, y, w, 56f);
             int toNext = PlayerLevels.ToNext(level);
