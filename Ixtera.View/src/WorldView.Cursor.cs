@@ -438,8 +438,7 @@ namespace Ixtera.View {
                     spot += Quaternion.Euler(0f, heading, 0f) * new Vector3(0f, 0f, Mathf.Sin(Time.time * 0.1f + h) * 0.08f);
                     spot.y = Ground(spot);
                     // The hash modulo 7 picks one of the seven letters A to G.
-                    var sizes = "ABCDEFG";
-                    ArmyPiece(rp, "horse_" + sizes[(int)(r % 7)], Matrix4x4.TRS(spot, Quaternion.Euler(0f, heading, 0f), Vector3.one * 0.3117693f));
+                    ArmyPiece(rp, "horse_" + "ABCDEFG"[(int)(r % 7)], Matrix4x4.TRS(spot, Quaternion.Euler(0f, heading, 0f), Vector3.one * 0.3117693f));
                 }
             }
         }

@@ -828,7 +828,7 @@ namespace Ixtera.View
             // Any tint turns the background gold; the colour passed in is not used beyond that
             // check.
             bg.color = tint.HasValue ? new Color(0.91f, 0.64f, 0.09f, 0.95f) : new Color(0.118f, 0.118f, 0.122f, 0.78f);
-            ((HorizontalLayoutGroup)Ui.HStack(chip, 8, 0, TextAnchor.MiddleCenter)).padding =
+            Ui.HStack(chip, 8, 0, TextAnchor.MiddleCenter).padding =
                 new RectOffset(icon != null ? 8 : 22, 22, 6, 6);
             Ui.Size(chip, height: 72f);
             if (icon != null)

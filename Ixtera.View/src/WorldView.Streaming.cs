@@ -532,7 +532,7 @@ namespace Ixtera.View
             hoverCell = -1;
             // Hover only follows a mouse, not a touch.
             bool touch = Input.touchCount > 0;
-            Vector2 p = touch ? (Vector2)Input.GetTouch(0).position : (Vector2)Input.mousePosition;
+            Vector2 p = touch ? Input.GetTouch(0).position : (Vector2)Input.mousePosition;
             if (!touch && !Ui.OverUi(p) && PickCell(p, out int c, out _)) hoverCell = c;
 
             if (painting) { hoverCellForPaint = !Ui.OverUi(p) && PickCell(p, out int c2, out _) ? c2 : -1; PaintPointer(Ui.OverUi(p)); return; }

@@ -39,7 +39,7 @@ namespace Ixtera.View
             }
             // Each kind gets a card with its own face, three cards to a row.
             var row = Row(10);
-            ((HorizontalLayoutGroup)row.GetComponent<HorizontalLayoutGroup>()).childAlignment = TextAnchor.UpperLeft;
+            row.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
             Ui.Size(Ui.Label(row, label, 28, UiTheme.InkSoft, TextAnchor.MiddleLeft, false, true), 170, 60);
             var grid = Ui.Rect(row, "Forces");
             Ui.Size(grid, flexible: 1);
@@ -58,7 +58,7 @@ namespace Ixtera.View
             foreach (var key in order)
             {
                 var face = Ui.Panel(grid, UiTheme.PaperDark, 22, "Force").rectTransform;
-                ((HorizontalLayoutGroup)Ui.HStack(face, 6, align: TextAnchor.MiddleLeft)).padding =
+                Ui.HStack(face, 6, align: TextAnchor.MiddleLeft).padding =
                     new RectOffset(8, 10, 4, 4);
                 Ui.Icon(face, KindIcon(by[key].Item1), 48);
                 var line = Ui.Label(face, $"<b>{by[key].Item2}</b> {key}", 24, UiTheme.Ink, TextAnchor.MiddleLeft);

@@ -30,7 +30,7 @@ namespace Ixtera.View
             {
                 // Machines never count as growable, and only units below the Drill Ground's cap
                 // do.
-                if (man.Level < cap && man.Type != (int)PawnType.Machine) growable++;
+                if (man.Level < cap && man.Type != PawnType.Machine) growable++;
                 // Level 0 of a basic line is the state of a unit still waiting for its job.
                 if (man.Level == 0 && Jobs.IsBasic(man.Id)) waiting++;
             }
@@ -156,7 +156,7 @@ namespace Ixtera.View
             int[] cost = World.TrainLevelCost(none ? 1 : u.Level + 1);
             // Index 13 of the cost array is read as the Book count and shown only when above zero,
             // with a plural for more than one.
-            string price = cost[(int)Res.Food] + " food" + (cost[13] > 0 ? ", " + cost[13] + " Book" + (cost[13] == 1 ? "" : "s") : "")
+            string price = cost[Res.Food] + " food" + (cost[13] > 0 ? ", " + cost[13] + " Book" + (cost[13] == 1 ? "" : "s") : "")
                 + ", " + (world.TrainLevelSeconds(Me, none ? 1 : u.Level + 1) / 60f).ToString("0.#") + " min";
             TextMeshProUGUI trT = Gui.SetText(tr, drilling ? "Call off its training"
                 : none ? (basePick != 0 ? "Train as " + PawnTable.Get(basePick, 1)?.Name + "\n" + price : "Pick its job")
@@ -184,7 +184,7 @@ namespace Ixtera.View
             UiButton rdBtn = Gui.Pressable(rd, () => TroopDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = a.Id, C = unit }));
             string rdWhy = books == 0 ? "no Books: a Scriptorium makes them"
                 : (!garrison ? "units read at home"
-                : (u.Type == (int)PawnType.Machine ? "machines don't read"
+                : (u.Type == PawnType.Machine ? "machines don't read"
                 : (none && pick == 0 && xp >= Jobs.XpTo[1] ? "it has 30 XP: give it a job"
                 : (!none && u.Level >= top ? "level " + top + " is the most: raise the Drill Ground" : null))));
             Enable(rdBtn, rdWhy == null, rdWhy);
@@ -195,7 +195,7 @@ namespace Ixtera.View
             UiButton skBtn = Gui.Pressable(sk, () => TroopDo(new Command { Kind = CommandKind.UseScroll, A = a.Id, B = unit, C = pick }));
             string skWhy = scrolls == 0 ? "no EXP Scrolls: a War Academy makes them"
                 : (!garrison ? "only at home"
-                : (u.Type == (int)PawnType.Machine ? "machines don't read"
+                : (u.Type == PawnType.Machine ? "machines don't read"
                 : (none && pick == 0 ? "pick a job of its line in a Barracks job slot"
                 : (!none && u.Level >= top ? "level " + top + " is the most: raise the Drill Ground" : null))));
             Enable(skBtn, skWhy == null, skWhy);
@@ -277,9 +277,9 @@ namespace Ixtera.View
             Enable(moBtn, moWhy == null, moWhy);
             if (!u.Mounted && SoldierLines.CanRide(u))
             {
-                string gain = u.Type == (int)PawnType.Peltast ? "+50% speed: Knights ride best"
-                    : u.Type == (int)PawnType.Archer ? "+40% speed, 15% more misses"
-                    : u.Type == (int)PawnType.Sowar ? "+40% speed, -20% magic" : "+15% speed, -20% attack";
+                string gain = u.Type == PawnType.Peltast ? "+50% speed: Knights ride best"
+                    : u.Type == PawnType.Archer ? "+40% speed, 15% more misses"
+                    : u.Type == PawnType.Sowar ? "+40% speed, -20% magic" : "+15% speed, -20% attack";
                 Gui.TopLeft(Gui.Text(troopSide, "On a horse: " + gain, 18f, GuiPro.InkSoft, TextAlignmentOptions.Right).rectTransform,
                     320f, 216f, w - 340f, 28f);
             }

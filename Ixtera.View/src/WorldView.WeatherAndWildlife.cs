@@ -380,7 +380,7 @@ namespace Ixtera.View
             // session.
             if (cloudMats[sky] == null)
             {
-                Material mat = cloudMats[sky] = new Material(propMaterial) { name = "Cloud " + ((WeatherLevel)(byte)sky).ToString() };
+                Material mat = cloudMats[sky] = new Material(propMaterial) { name = "Cloud " + ((WeatherLevel)sky).ToString() };
                 Color tint = CloudTint[sky];
                 mat.SetColor("_Tint", new Color(tint.r, tint.g, tint.b, 0.5f));
                 // These values set standard alpha blending (source alpha, one minus source alpha)
