@@ -54,7 +54,7 @@ public static class EraPawns
         int[] attackRestrain, int[] defenseRestrain, int from = 1)
     {
         // Every level's numbers go in the table, so the level a soldier took changes what
-        // one does — docs/arms.md's rule that a higher level is a better soldier.
+        // one does — the rule that a higher level is a better soldier.
         for (int level = 0; level <= 10; level++)
         {
             int growth = Jobs.Growth[level];

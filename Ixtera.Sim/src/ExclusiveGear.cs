@@ -5,13 +5,13 @@ namespace Ixtera.Sim;
 /// <summary>The exclusive gear of the campaign: every soldier there has ever been
 /// carries one weapon (a Bible kind), and its Forge record — which tier it is at,
 /// what it can do, and how close it is to changing again — belongs to that weapon
-/// and is the same for every soldier who holds it (docs/forge.md 2). Held, not owned:
-/// losing the soldier is never losing the gear (3.6).</summary>
+/// and is the same for every soldier who holds it. Held, not owned:
+/// losing the soldier is never losing the gear.</summary>
 public sealed class ExclusiveGear
 {
-    public int Tier;     // 0 = Damaged ... 4 = Chosen (forge.md 1)
+    public int Tier;     // 0 = Damaged ... 4 = Chosen
     public int Id;       // a Bible basic or skilled kind; the weapon's identity
-    public int[] Effects = new int[0];  // rolled (kind,value) pairs (forge.md 1.3)
+    public int[] Effects = new int[0];  // rolled (kind,value) pairs
 
     public ExclusiveGear Copy() => new() { Tier = Tier, Id = Id, Effects = (int[])Effects.Clone() };
 

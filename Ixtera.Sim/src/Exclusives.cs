@@ -3,18 +3,18 @@ using System.Collections.Generic;
 
 namespace Ixtera.Sim;
 
-/// <summary>Repair by repair content (forge.md 1.x).</summary>
+/// <summary>Repair by repair content.</summary>
 public sealed class WeaponMods
 {
     public int Bonus, Beast, Execute, Crit, CritMul = 1500, Opening, Guard; // permille
     public int Riposte, RiposteMore, BurnPer, BurnMs, BurnHeal;             // permille; ms
     public int StunChance, StunMs, Lifesteal, SlowPct, SlowMs, Splash, Aura, KillHeal, Reach;
-    public int WildFloor;       //: the wild roll's lower edge, permille (forge.md 1 Chosen)
+    public int WildFloor;       //: the wild roll's lower edge, permille (Chosen)
     public int SkillDamage, HealingReceived, RageGain;
     public int HitChance, ArmourPierce, DefFlat, SkillMs;
     /// <summary>What the weapon does against a kind, permille on top: built from its own
     /// rolled effects, and applied to an ordinary blow only at Boost time (like the wild
-    /// roll and Taunt) — not to a skill's own hit, skills.md 5.  Indexed 1-4 by Restraint's
+    /// roll and Taunt) — not to a skill's own hit.  Indexed 1-4 by Restraint's
     /// Kind, which is this table.</summary>
     public readonly int[] VsType = new int[16];
 
@@ -22,13 +22,13 @@ public sealed class WeaponMods
 }
 
 /// <summary>Forge — exclusive gear. Pure rules: nothing here knows a person, a queue
-/// or an item ledger, so every client reaches the same result from the same seed
-/// (forge.md 3.1, 3.7). The Bible's table is read only to know which weapons exist
-/// and that their effect ids are 1-32 (client_gameclient.hpp:500-520 — the values are
-/// free parameters, forge.md 0.4).</summary>
+/// or an item ledger, so every client reaches the same result from the same seed.
+/// The Bible's table is read only to know which weapons exist
+/// and that their effect ids are 1-32 (the values are
+/// free parameters).</summary>
 public static class Exclusives
 {
-    /// <summary>Tier 5 is not a tier (forge.md 1): the same weapon, rolled past its top.</summary>
+    /// <summary>Tier 5 is not a tier: the same weapon, rolled past its top.</summary>
     public const int MaxTier = 4;
 
     public static readonly string[] TierName = {
@@ -36,11 +36,10 @@ public static class Exclusives
     public static readonly string[] TierColour = {
         "#B6A591", "#75CCDE", "#F1CB5C", "#F66B6B", "#F66B6B" };
 
-    // forge.md 2.5..2.7
     public static readonly int[] Cost = { 5, 5, 8, 12 };            // fragments to attempt 1..4
     public static readonly int[] UpChance = { 30_000, 15_000, 5_000 };
     public static readonly int[] PityAt = { 4, 8, 15 };
-    public static readonly int[] StatBonus = { 0, 5, 10, 15, 25 };  // v1 simple bonus (3.3)
+    public static readonly int[] StatBonus = { 0, 5, 10, 15, 25 };  // a simple bonus
     static readonly (int Lo, int Hi)[] Range = {
         (0, 0), (40, 80), (40, 80), (30, 60), (30, 60), (30, 60),
         (30, 60), (60, 120), (60, 120), (60, 120), (60, 120) };
@@ -50,13 +49,13 @@ public static class Exclusives
     public const int FxAttack = 1, FxHp = 2, FxSpeed = 3, FxSwing = 4, FxCrit = 5, FxGuard = 6;
     public const int FxVsBarbarian = 7, FxVsKnight = 8, FxVsRanger = 9, FxVsMage = 10;
 
-    public const int ChosenCounter = 350;   // permille: a Chosen unit Restraints its counter hard (3.3 open question: owner's number)
+    public const int ChosenCounter = 350;   // permille: a Chosen unit Restraints its counter hard
 
     /// <summary>The weapon's name: its soldier kind's, or a plain number when the table has
     /// no such kind.</summary>
     public static string Name(int id) => (PawnTable.Get(id, 1)?.Name ?? "Soldier " + id) + "'s weapon";
 
-    /// <summary>One repair attempt (forge.md 2.5/2.6). <paramref name="random"/> is
+    /// <summary>One repair attempt. <paramref name="random"/> is
     /// the only way the world gets into a roll.</summary>
     public static string? Repair(ExclusiveRecord e, Func<int, int> random)
     {
@@ -95,7 +94,7 @@ public static class Exclusives
     public static int ChanceNow(ExclusiveRecord e) => e.Tier <= 0 || e.Tier >= MaxTier
         ? 0 : UpChance[e.Tier - 1] + e.Pity * (100_000 - UpChance[e.Tier - 1]) / PityAt[e.Tier - 1];
 
-    /// <summary>How many more attempts are guaranteed (pity, forge.md 2.7).</summary>
+    /// <summary>How many more attempts are guaranteed (pity).</summary>
     public static int GuaranteedIn(ExclusiveRecord e) => e.Tier <= 0 || e.Tier >= MaxTier
         ? 0 : Math.Max(1, PityAt[e.Tier - 1] - e.Pity);
 
@@ -115,9 +114,9 @@ public static class Exclusives
     }
 
     /// <summary>A word for one effect value, the way the chip prints it: a multiplier stat as the
-    /// percentage part of it over 1000 (forge.md 3.5; the integer core decides format, clients
-    /// don't), guard as the damage taken it costs.  Kind is the Bible's own attribute order
-    /// (client_gameclient.hpp:500).  The one English for a kind, so the menu and the bench both say it.</summary>
+    /// percentage part of it over 1000 (the integer core decides format, clients
+    /// don't), guard as the damage taken it costs.  Kind is the Bible's own attribute order.
+    /// The one English for a kind, so the menu and the bench both say it.</summary>
     public static string EffectText(int kind, int value)
     {
         // Values are permille, shown as a percentage with one decimal: 75 prints +7.5%.
@@ -176,7 +175,7 @@ public static class Exclusives
         return r;
     }
 
-    /// <summary>Smelting a lower weapon's counter into a higher one (forge.md 4.1):
+    /// <summary>Smelting a lower weapon's counter into a higher one:
     /// the donor's effect replaces the same kind if the target has it, rescaled to the target.</summary>
     public static int[] Smelt(int[] target, int targetTier, int[] source, int sourceTier, int from, int slot)
     {
@@ -203,7 +202,7 @@ public static class Exclusives
         return s;
     }
 
-    /// <summary>The gear applied to an ordinary unit (forge.md 3.3).</summary>
+    /// <summary>The gear applied to an ordinary unit.</summary>
     public static PawnDef Boost(PawnDef d, ExclusiveGear g)
     {
         if (SmithExclusives.IsSmith(g)) return SmithExclusives.Boost(d, g);
@@ -224,7 +223,7 @@ public static class Exclusives
                            d.BulletSpeed, d.BulletId, d.AttackRestrain, d.DefenseRestrain, d.Mounted);
     }
 
-    /// <summary>How much of a Chosen weapon's counter applies to a particular target (forge.md 3.3):
+    /// <summary>How much of a Chosen weapon's counter applies to a particular target:
     /// ChosenCounter permille on top when the weapon belongs to the line of the unit being boosted
     /// (<paramref name="unit"/>) and that line beats the thing it's aimed at (<paramref name="target"/>).
     /// Only for a Chosen weapon: below tier 4 there is nothing more to add.</summary>
@@ -249,7 +248,7 @@ public static class Exclusives
     public static bool Fits(int weapon, int kind) => kind == weapon
         || (Jobs.IsBasic(weapon) && Jobs.BasicOf(kind) == weapon);
 
-    /// <summary>Per-weapon special mods per tier (forge.md 3.3): the first special from
+    /// <summary>Per-weapon special mods per tier: the first special from
     /// tier 2, stronger from tier 3; tier 4 adds the second special.</summary>
     public static WeaponMods Mods(ExclusiveGear? g)
     {
@@ -257,9 +256,9 @@ public static class Exclusives
         var m = new WeaponMods();
         // Null or tier 0 returns default mods, where CritMul is still 1500 and all else is 0.
         if (g == null || g.Tier <= 0) return m;
-        m.Crit += Effect(g, FxCrit);           // the Bible's attribute 33 is a blow's chance, and 3.3's +9/+15 is permille
-        m.Guard += Effect(g, FxGuard);         // forge.md 3.3: takes damage -21/-38
-        m.VsType[1] += Effect(g, FxVsBarbarian);  // forge.md 3.3 + open question below (a)
+        m.Crit += Effect(g, FxCrit);           // the Bible's attribute 33 is a blow's chance, and its +9/+15 is permille
+        m.Guard += Effect(g, FxGuard);         // takes damage -21/-38
+        m.VsType[1] += Effect(g, FxVsBarbarian);
         m.VsType[2] += Effect(g, FxVsKnight);
         m.VsType[3] += Effect(g, FxVsRanger);
         m.VsType[4] += Effect(g, FxVsMage);
@@ -334,7 +333,7 @@ public static class Exclusives
         }
     }
 
-    // Chosen only, never alone (forge.md 3.3 stands on its own levels)
+    // Chosen only, never alone
     static void Second(WeaponMods m, int id)
     {
         switch (id)
@@ -367,7 +366,7 @@ public static class Exclusives
     }
 
     /// <summary>How a weapon's Forge mods read in a chip's terms — the "its own special"
-    /// part of one (forge.md 3.5).  Tier comes with it — a weapon below tier 2 has none —
+    /// part of one.  Tier comes with it — a weapon below tier 2 has none —
     /// and tier 4's second special is an "and", not a second thing.</summary>
     public static string? SpecialText(int id, int tier)
     {
