@@ -267,8 +267,8 @@ namespace Ixtera.View
 
         private void ShowWardrobe()
         {
-            var item = Net?.Mine;
-            if (item == null)
+            var mine = Net?.Mine;
+            if (mine == null)
             {
                 ShowLogin();
                 return;
@@ -694,8 +694,8 @@ namespace Ixtera.View
 
         private void ShowWeapons(int page = 0)
         {
-            var item = Net?.Mine;
-            if (item == null)
+            var mine = Net?.Mine;
+            if (mine == null)
             {
                 ShowLogin();
                 return;

@@ -92,10 +92,10 @@ namespace Ixtera.View
             {
                 // Effects are stored as flat pairs, e.g. {a, b, c, d} gives two effects; a
                 // trailing odd entry is skipped by the b + 1 test.
-                var fixedBits = rec.Effects ?? new int[0];
-                var bits = new List<string>();
-                for (int b = 0; b + 1 < fixedBits.Length; b += 2) bits.Add(Exclusives.EffectText(fixedBits[b], fixedBits[b + 1]));
-                Gui.TopLeft(Gui.Text(head, "Attack and HP +" + Exclusives.StatBonus[rec.Tier] + "%  ·  " + string.Join("  ·  ", bits),
+                var effects = rec.Effects ?? new int[0];
+                var effectTexts = new List<string>();
+                for (int b = 0; b + 1 < effects.Length; b += 2) effectTexts.Add(Exclusives.EffectText(effects[b], effects[b + 1]));
+                Gui.TopLeft(Gui.Text(head, "Attack and HP +" + Exclusives.StatBonus[rec.Tier] + "%  ·  " + string.Join("  ·  ", effectTexts),
                     22, GuiPro.InkSoft, TextAlignmentOptions.Left).rectTransform, 176, 108, 900, 36);
             }
             Ui.Size(Gui.Text(weaponBody, "The tiers", 30, GuiPro.Orange, TextAlignmentOptions.Left), -1, 40);

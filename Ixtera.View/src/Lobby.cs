@@ -307,7 +307,7 @@ namespace Ixtera.View {
 
             // The real party; before there is one, the box still offers you alone.
             List<LobbyState.Person> party = lobby?.Party;
-            var people = new List<(string name, bool leader, string avatar, int won)>();
+            var people = new List<(string name, bool leader, string avatar, int bestTier)>();
             if (party != null && party.Count > 0) {
                 foreach (LobbyState.Person p in party) {
                     // The leader is found by uid, so two people sharing a name are still told
@@ -333,12 +333,12 @@ namespace Ixtera.View {
                 Gui.TopLeft(card, 10, 0, 100, 100);
 
                 if (s < people.Count) {
-                    (string name, bool leader, string avatar, int won) = people[s];
+                    (string name, bool leader, string avatar, int bestTier) = people[s];
                     // Without an avatar, a plain icon stands in, and that icon is itself the crown
                     // for a leader.
                     if (avatar != null) {
                         // The chosen avatar, crowned if leading.
-                        Avatar(card, avatar, won, 92);
+                        Avatar(card, avatar, bestTier, 92);
                         if (leader) {
                             Image crown = Gui.Picture(card, "crown_1", 40);
                             Gui.TopLeft(crown.rectTransform, 62, -10, 44, 44);
@@ -380,10 +380,10 @@ namespace Ixtera.View {
             if (!m.ready) {
                 RectTransform held = Gui.Spawn("Label_Tapered_02_Red", actionRow);
                 Ui.Size(held, 380, 80);
-                TextMeshProUGUI t2 = Gui.SetText(held, "Coming soon");
-                if (t2 != null) {
-                    t2.fontSize = 34;
-                    t2.color = Color.white;
+                TextMeshProUGUI label = Gui.SetText(held, "Coming soon");
+                if (label != null) {
+                    label.fontSize = 34;
+                    label.color = Color.white;
                 }
                 return;
             }
@@ -507,8 +507,8 @@ namespace Ixtera.View {
             else {
                 RectTransform held = Gui.Spawn("Label_Tapered_02_Red", card);
                 Gui.TopLeft(held, (w - btnW) / 2, h - 104, btnW, 68);
-                TextMeshProUGUI t2 = Gui.SetText(held, "Coming soon");
-                if (t2 != null) { t2.fontSize = 30; t2.color = Color.white; }
+                TextMeshProUGUI label = Gui.SetText(held, "Coming soon");
+                if (label != null) { label.fontSize = 30; label.color = Color.white; }
             }
 
             Gui.Pressable(card, () => {
@@ -623,7 +623,7 @@ namespace Ixtera.View {
             string first = Net != null && !string.IsNullOrEmpty(Net.AccountName) ? Net.AccountName : "My";
             InputField name = Gui.Field(card, "The server's name", first + "'s " + m.name, 32);
 
-            bool open = true;
+            bool openToAll = true;
             RectTransform row = Ui.Rect(card, "Who");
             Ui.HStack(row, 16, align:TextAnchor.MiddleCenter);
             Ui.Size(row, h:90);
@@ -633,7 +633,7 @@ namespace Ixtera.View {
             rebuild = () => {
                 Clear(row);
                 if (m.servers)
-                    Gui.Option(row, "Anyone", open, () => { open = true; rebuild(); });
+                    Gui.Option(row, "Anyone", openToAll, () => { openToAll = true; rebuild(); });
             };
             rebuild();
 
@@ -645,7 +645,7 @@ namespace Ixtera.View {
                 // built from the mode and the account name.
                 string t = name.text.Trim();
                 if (Net != null)
-                    Net.Create(m.id, open,
+                    Net.Create(m.id, openToAll,
                         string.IsNullOrEmpty(t) ? ServerRooms.Name(m.id, Net.AccountName) : t);
                 // The popup closes whether or not a request was sent.
                 CloseDetail();

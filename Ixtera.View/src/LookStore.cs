@@ -183,11 +183,11 @@ namespace Ixtera.View
             // Reset to one, not to a saved value: sized bones are taken to sit at unit scale.
             foreach (var (t, _) in scales) if (t != null) t.localScale = Vector3.one;
             scales.Clear();
-            foreach (var (mf, smr, og) in swapped)
+            foreach (var (mf, smr, original) in swapped)
             {
                 // Only a grown copy still in place goes back; a mesh swapped in since then stays.
-                if (mf != null && grown.ContainsValue(mf.sharedMesh)) mf.sharedMesh = og;
-                if (smr != null && grown.ContainsValue(smr.sharedMesh)) smr.sharedMesh = og;
+                if (mf != null && grown.ContainsValue(mf.sharedMesh)) mf.sharedMesh = original;
+                if (smr != null && grown.ContainsValue(smr.sharedMesh)) smr.sharedMesh = original;
             }
             swapped.Clear();
             transform.localScale = baseScale;
@@ -240,24 +240,24 @@ namespace Ixtera.View
                 if (OutfitLibrary.SlotOf(LookDresser.PartName(r.transform)) != OutfitSlot.Head) continue;
                 var smr = r as SkinnedMeshRenderer;
                 var mf = smr == null ? r.GetComponent<MeshFilter>() : null;
-                var og = smr != null ? smr.sharedMesh : mf != null ? mf.sharedMesh : null;
-                if (og == null || !og.isReadable) continue;   // a mesh that cannot be read cannot be changed
-                if (!grown.TryGetValue((og, pct), out var m))
+                var original = smr != null ? smr.sharedMesh : mf != null ? mf.sharedMesh : null;
+                if (original == null || !original.isReadable) continue;   // a mesh that cannot be read cannot be changed
+                if (!grown.TryGetValue((original, pct), out var m))
                 {
-                    m = Instantiate(og);
-                    m.name = og.name;
-                    var c = og.bounds.center;
+                    m = Instantiate(original);
+                    m.name = original.name;
+                    var c = original.bounds.center;
                     var vs = m.vertices;
                     // Each vertex is scaled about the bounds centre. At 1.5, a vertex 0.2 from the
                     // centre ends up 0.3 away.
                     for (int i = 0; i < vs.Length; i++) vs[i] = c + (vs[i] - c) * d.headwear;
                     m.vertices = vs;
                     m.RecalculateBounds();
-                    grown[(og, pct)] = m;
+                    grown[(original, pct)] = m;
                 }
-                // mf cannot be null here, since og came from it when smr is null.
+                // mf cannot be null here, since original came from it when smr is null.
                 if (smr != null) smr.sharedMesh = m; else mf.sharedMesh = m;
-                list.Add((mf, smr, og));
+                list.Add((mf, smr, original));
             }
             return list;
         }

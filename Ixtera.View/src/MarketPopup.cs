@@ -241,8 +241,7 @@ namespace Ixtera.View
             Realm r = w.RealmOf(me);
 
             Pk.Img(box, d.Icon, 44, 22, 90, 90);
-            // The PX constant here is just used as a width.
-            Pk.Text(box, "Lv." + b.Level, 150, 24, PX, 64, 44, Pk.Blue, TextAlignmentOptions.Left, false, false, true);
+            Pk.Text(box, "Lv." + b.Level, 150, 24, 140, 64, 44, Pk.Blue, TextAlignmentOptions.Left, false, false, true);
             Pk.IconButton(box, "Button_01_Blue", "info", 300, 28, 56, 56, () => BuildingPopups.Guide(p, d, b.Level), "Market guide: every level");
             Pk.DemolishButton(p, box, 1390, 80, cell, "Market", b.Level, "Lv.1 has fewer merchants; caravans on the road finish their trip first.", "Your listings and goods stay.", 200);
 
@@ -289,7 +288,7 @@ namespace Ixtera.View
                 Gui.TopLeft(text.rectTransform, 60, 128, w2, 64);
                 Pk.Cost(box, w.CostFor(me, b.Type, to), 60 + w2 + 6, 128, 64, 24, r, World.UpgradeSeconds(b.Type, to) * 1000L);
                 if (r.BuildQueue.Exists(j => j.Cell == cell))
-                    Pk.Text(box, "waits for a free builder (paid)", 1120, PX, 460, 40, 22, Pk.Orange, TextAlignmentOptions.Right);
+                    Pk.Text(box, "waits for a free builder (paid)", 1120, 140, 460, 40, 22, Pk.Orange, TextAlignmentOptions.Right);
                 else
                 {
                     string why = w.CanUpgrade(me, cell);
@@ -314,7 +313,7 @@ namespace Ixtera.View
             }
 
             Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", 40, 256, 700, 320);
-            const int cols = 6, rows = 2, per = cols * rows; float g = 12;
+            const int cols = 6, rows = 2, per = cols * rows; float gap = 12;
             // Only goods the player holds are shown; goods that are all in the basket still show,
             // with 0 left.
             List<int> all = Goods(w, me).FindAll(x => (tab == 0 || KindOf(x) == tab) && w.GoodsOf(me, x) > 0);
@@ -327,19 +326,19 @@ namespace Ixtera.View
             if (all.Count == 0) Pk.Text(box, "Nothing of this kind to trade", 50, 366, 680, 60, 24, Pk.Soft, TextAlignmentOptions.Center);
             for (int i = page * per; i < all.Count && i < (page + 1) * per; i++)
             {
-                int g2 = all[i], slot = i - page * per;
-                float x = 50 + slot % cols * (100 + g), y = 266 + slot / cols * (100 + 32) + 6;
-                bool on = sel == g2; int left = Left(w, g2);
-                RectTransform frame = Pk.Piece(box, Frame(g2), x, y, 100, 100);
+                int good = all[i], slot = i - page * per;
+                float x = 50 + slot % cols * (100 + gap), y = 266 + slot / cols * (100 + 32) + 6;
+                bool on = sel == good; int left = Left(w, good);
+                RectTransform frame = Pk.Piece(box, Frame(good), x, y, 100, 100);
                 // The selected one keeps its pale edge, drawn in front of it.
                 if (on) Pk.Piece(box, "ItemFrame_01_Normal_Yellow", x - 5, y - 5, 110, 110).SetSiblingIndex(frame.GetSiblingIndex());
-                Picture(box, g2, x + 4, y + 4, 92);
+                Picture(box, good, x + 4, y + 4, 92);
                 Pk.Text(box, left.ToString("N0"), x, y + 100 - 28, 92, 26, 19, Pk.White, TextAlignmentOptions.Right, false, true, true);
-                if (InBasket(g2) > 0) Pk.Text(box, $"-{InBasket(g2)}", x + 4, y + 2, 92, 24, 17, Pk.White, TextAlignmentOptions.Left, false, true, true);
+                if (InBasket(good) > 0) Pk.Text(box, $"-{InBasket(good)}", x + 4, y + 2, 92, 24, 17, Pk.White, TextAlignmentOptions.Left, false, true, true);
                 // The name under the goods, like the trees' and the guide's.
-                Pk.Text(box, Name(g2), x - 10, y + 100 + 1, 120, 22, 15, on ? Pk.Orange : Pk.Ink, TextAlignmentOptions.Center);
-                Pk.Tap(frame, () => p.Set("sel", on ? -1 : g2));
-                Pk.Tip(frame, string.Format("{0}  ·  {1}  ·  weight {2} each  ·  worth about {3:0.#} food each", Name(g2), left, World.WeightOf(g2), World.FairValueOf(g2) / 10f));
+                Pk.Text(box, Name(good), x - 10, y + 100 + 1, 120, 22, 15, on ? Pk.Orange : Pk.Ink, TextAlignmentOptions.Center);
+                Pk.Tap(frame, () => p.Set("sel", on ? -1 : good));
+                Pk.Tip(frame, string.Format("{0}  ·  {1}  ·  weight {2} each  ·  worth about {3:0.#} food each", Name(good), left, World.WeightOf(good), World.FairValueOf(good) / 10f));
             }
             if (pages > 1) Pager(p, box, "page", page, pages, 590, 532);
 
@@ -348,18 +347,18 @@ namespace Ixtera.View
             // to the hint.
             if (sel >= 0 && w.GoodsOf(me, sel) > 0)
             {
-                int g2 = sel, left = Left(w, g2);
-                Pk.Img(box, Pic(g2), 54, 603, 38, 38);
-                Pk.Text(box, "<b>" + Name(g2) + "</b> " + Pk.C("#8B5C45", $"·  {left} left"), 98, 590, 256, 64, 21);
+                int good = sel, left = Left(w, good);
+                Pk.Img(box, Pic(good), 54, 603, 38, 38);
+                Pk.Text(box, "<b>" + Name(good) + "</b> " + Pk.C("#8B5C45", $"·  {left} left"), 98, 590, 256, 64, 21);
                 (int step, string label)[] steps = { (1, "+1"), (10, "+10"), (100, "+100"), (-1, "Max") };
                 for (int i = 0; i < steps.Length; i++)
                 {
                     // Horses and weapons get no +100 button; the gap it leaves in the row stays
                     // empty.
-                    if (steps[i].step == 100 && KindOf(g2) != 1) continue;   // +100 only for resources
+                    if (steps[i].step == 100 && KindOf(good) != 1) continue;   // +100 only for resources
                     int n = steps[i].step; string label2 = steps[i].label;
                     Pk.Button(box, i == 3 ? "Button_02_Green" : "Button_02_Blue", label2, 360 + i * 92, 598, 86, 50,
-                        () => Put(p, g2, n), false, null, "Into the basket", 22);
+                        () => Put(p, good, n), false, null, "Into the basket", 22);
                 }
             }
             else Pk.Text(box, Pk.C("#8B5C45", "Tap goods, then +1 / +10 / +100 / Max to put them in the basket  ·  exclusive weapons can't be sold or given"), 56, 590, 670, 64, 20, Pk.Ink, TextAlignmentOptions.MidlineLeft, true);
@@ -478,9 +477,9 @@ namespace Ixtera.View
                 RectTransform btn = Gui.TopLeft(Gui.Block(box, UiTheme.Hex(on ? "E0A020" : "E2CBA7"), "Player").rectTransform, x, ry, wdt - 8, rowH); Gui.TopLeft(Gui.Block(box, UiTheme.Hex(on ? "FFD968" : "FBF3E4"), "Block").rectTransform, x + (on ? 3 : 2), ry + (on ? 3 : 2), wdt - 8 - (on ? 6 : 4), rowH - (on ? 6 : 4));
                 int cells = Cells(w, me, id);
                 string near = Robbers(w, me, id) ? "  ·  " + Pk.C("#C83A3A", "robbers near the road") : "";
-                string gap2 = w.LevelGapWhy(me, id);
+                string levelGapWhy = w.LevelGapWhy(me, id);
                 Pk.Text(box, "<b>" + w.Players[id].Name + "</b> " + Pk.C(RelCol(w, id), "· " + RelWord(w, id)) +
-                    " <size=17>" + Pk.C("#8B5C45", string.Format("·  {0} cells  ·  {1}", cells, Pk.Clock(w.TradeMs(me, id)))) + near + (gap2 != null ? Pk.C("#C83A3A", "  ·  " + gap2) : "") + "</size>", x + 14, ry, wdt - 30, rowH, 20);
+                    " <size=17>" + Pk.C("#8B5C45", string.Format("·  {0} cells  ·  {1}", cells, Pk.Clock(w.TradeMs(me, id)))) + near + (levelGapWhy != null ? Pk.C("#C83A3A", "  ·  " + levelGapWhy) : "") + "</size>", x + 14, ry, wdt - 30, rowH, 20);
                 btn.GetComponent<Image>().raycastTarget = true;
                 Pk.Tap(btn, () => p.Set("to", id));
             }
@@ -509,13 +508,13 @@ namespace Ixtera.View
                 chip.GetComponent<Image>().raycastTarget = true; Pk.Tap(chip, () => TakeOut(p, g));
                 Pk.Tip(chip, string.Format("{0} {1}  ·  tap to take out", n, Name(g)));
             }
-            int merchants = Merchants(w), idle2 = w.MerchantsIdle(me);
+            int merchants = Merchants(w), idle = w.MerchantsIdle(me);
             int mine = Board(w, me, 2).Count;
             // Each good becomes its own listing, so listings already up plus goods in the basket
             // must stay within MaxListings. Gifts have no such cap.
             bool many = view != 3 && mine + basket.Count > MaxListings;   // each good is one listing
             string carry = string.Format("Weight <b>{0}</b>  ·  worth about <b>{1}</b> food  ·  <b>{2}</b> merchant{3} ({4} free)",
-                Weight(), Worth() / 10L, Pk.C(merchants > idle2 ? "#C83A3A" : "#341B19", merchants.ToString()), merchants == 1 ? "" : "s", idle2);
+                Weight(), Worth() / 10L, Pk.C(merchants > idle ? "#C83A3A" : "#341B19", merchants.ToString()), merchants == 1 ? "" : "s", idle);
             if (many) carry += "  ·  " + Pk.C("#C83A3A", string.Format("each good is one listing: {0} at most ({1} up now)", MaxListings, mine));
             Pk.Text(box, carry, 784, 586, 802, 30, 19);
             Pk.Button(box, "Button_02_Brown", "Clear", 1480, 546, 106, 38, () => Clear(p), basket.Count == 0, "The basket is empty", null, 17);
@@ -676,30 +675,30 @@ namespace Ixtera.View
             int me = Pk.Me;
             // My own caravans on both legs, and others' caravans coming to me only on the way out.
             List<Transit> road = w.Transits.FindAll(t => t.Owner == me || (t.To == me && t.Leg == 0));
-            int out_ = 0, mine = 0;
-            foreach (Transit t in w.Transits) if (t.Owner == me) out_ += t.Merchants;
+            int merchantsOut = 0, mine = 0;
+            foreach (Transit t in w.Transits) if (t.Owner == me) merchantsOut += t.Merchants;
             // Merchants tied up in my listings are counted apart from those on the road.
             foreach (TradeOrder o in w.Orders) if (o.Seller == me) mine += o.Merchants;
 
-            Pk.Text(box, "On the road " + Pk.C("#8B5C45", string.Format("·  {0}/{1} merchants out", out_, w.MerchantsOf(me)) + (mine > 0 ? string.Format("  ·  {0} with your listings", mine) : "")), 44, 664, 460, 40, 26);
+            Pk.Text(box, "On the road " + Pk.C("#8B5C45", string.Format("·  {0}/{1} merchants out", merchantsOut, w.MerchantsOf(me)) + (mine > 0 ? string.Format("  ·  {0} with your listings", mine) : "")), 44, 664, 460, 40, 26);
             Pk.Button(box, "Button_02_Yellow", "Nature Exchange", 520, 662, 230, 42,
                 () => Nature(p),
                 false, null, string.Format("Food, wood and stone swapped at once, less a {0}% fee  ·  {1} of {2} left today", 60, w.NatureLeft(me), 3), 20);
             if (road.Count == 0) { Pk.Text(box, "No merchants on the road", 50, 754, 600, 60, 26, Pk.Soft); return; }
-            const int rows = 3; int page2 = Mathf.Clamp(p.Get("roads"), 0, Math.Max(1, (road.Count + rows - 1) / rows) - 1);
+            const int rows = 3; int page = Mathf.Clamp(p.Get("roads"), 0, Math.Max(1, (road.Count + rows - 1) / rows) - 1);
             float tall = 176;
-            for (int i = page2 * rows; i < road.Count && i < (page2 + 1) * rows; i++)
+            for (int i = page * rows; i < road.Count && i < (page + 1) * rows; i++)
             {
                 Transit t = road[i];
-                float x = 40 + (i - page2 * rows) * 400 + 4, y = 714;
+                float x = 40 + (i - page * rows) * 400 + 4, y = 714;
                 bool back = t.Owner == me, gift = t.Kind == 1;
                 // The other side of the trip: the buyer or gift taker for my own caravans, the
                 // sender for caravans coming to me.
-                int everyone = back ? t.To : t.Owner;
+                int other = back ? t.To : t.Owner;
                 Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", x, y, 380, tall);
-                string title = !back ? (gift ? "Gift from " + w.Players[everyone].Name : "Bought from " + w.Players[everyone].Name) :
-                    gift ? "Gift to " + w.Players[everyone].Name : "Sold to " + w.Players[everyone].Name;
-                Pk.Text(box, "<b>" + title + "</b> " + Pk.C(RelCol(w, everyone), "· " + RelWord(w, everyone)), x + 14, y + 8, 352, 32, 21);
+                string title = !back ? (gift ? "Gift from " + w.Players[other].Name : "Bought from " + w.Players[other].Name) :
+                    gift ? "Gift to " + w.Players[other].Name : "Sold to " + w.Players[other].Name;
+                Pk.Text(box, "<b>" + title + "</b> " + Pk.C(RelCol(w, other), "· " + RelWord(w, other)), x + 14, y + 8, 352, 32, 21);
 
                 Pk.Text(box, back ? string.Format("{0} merchant{1}  ·", t.Merchants, t.Merchants > 1 ? "s" : "") : "their merchants  ·", x + 14, y + 42, 170, 34, 18);
                 // On the way home my own merchants no longer carry the goods.
@@ -708,10 +707,10 @@ namespace Ixtera.View
                 // A sale's merchants come home with the payment.
                 bool bring = !gift && t.BackCount > 0;
                 string paid = !back ? (gift ? "a gift for you" : "you paid") : t.Leg == 1 ? (bring ? "bringing" : "gift delivered") : (gift ? "a gift" : "for");
-                TextMeshProUGUI line2 = Pk.Text(box, paid, x + 14, y + 78, 352, 30, 18, Pk.Soft);
+                TextMeshProUGUI paidText = Pk.Text(box, paid, x + 14, y + 78, 352, 30, 18, Pk.Soft);
                 if (bring)
                 {
-                    float pw = line2.preferredWidth + 8;
+                    float pw = paidText.preferredWidth + 8;
                     Pk.Img(box, Pic(t.BackType), x + 14 + pw, y + 81, 22, 22);
                     Pk.Text(box, string.Format("{0:N0} {1}", t.BackCount, Name(t.BackType)), x + 40 + pw, y + 78, 326 - pw, 30, 18, Pk.Soft);
                 }
@@ -721,7 +720,7 @@ namespace Ixtera.View
                 // On the way home the bar runs backwards, from full to empty.
                 Pk.Bar(box, "Slider_01_Green", x + 14, y + 138, 300, 26, t.Leg == 1 ? 1 - prog : prog, Pk.Clock(Math.Max(0, t.NeedMs - t.ElapsedMs)));
             }
-            if (Math.Max(1, (road.Count + rows - 1) / rows) > 1) Pager(p, box, "roads", page2, Math.Max(1, (road.Count + rows - 1) / rows), 1280, 784);
+            if (Math.Max(1, (road.Count + rows - 1) / rows) > 1) Pager(p, box, "roads", page, Math.Max(1, (road.Count + rows - 1) / rows), 1280, 784);
         }
 
         // Food, wood and stone swapped with nature at once, less a fee.
@@ -757,7 +756,7 @@ namespace Ixtera.View
                 // The step grows with the amount: 10 while under 100, 50 up to 999, then 100.
                 // Since n is at least 100, -/+ use 50 or 100.
                 int step = n >= 1000 ? 100 : n >= 100 ? 50 : 10;
-                Pk.Text(box, "How many", 44, 278, PX, 60, 26);
+                Pk.Text(box, "How many", 44, 278, 140, 60, 26);
                 Pk.Button(box, "Button_02_Blue", $"-{step}", 190, 284, 80, 48, () => p.Set("nn", Math.Max(100, n - step)), false, null, null, 20);
                 Pk.Text(box, n.ToString("N0"), 274, 278, 120, 60, 28, Pk.Ink, TextAlignmentOptions.Center, false, false, true);
                 // The amount can't go past 100000 by steps.

@@ -31,9 +31,9 @@ namespace Ixtera.View
         public static ModeStage Make(RawImage img, byte mode)
         {
             Vector3 Hex(int q, int r) { return new Vector3(Mathf.Sqrt(3f) * Corner * (q + r * 0.5f), 0f, -1.7320501f * r); }
-            var library = FindFirstObjectByType<WorldView>();
-            var props = library != null ? library.props : null;
-            var mat = Lit(library != null ? library.propMaterial : null);
+            var view = FindFirstObjectByType<WorldView>();
+            var props = view != null ? view.props : null;
+            var mat = Lit(view != null ? view.propMaterial : null);
             if (props == null || mat == null) { img.enabled = false; return null; }
             var stage = img.gameObject.AddComponent<ModeStage>();
             // Each stage gets its own spot far below the play area, 80 units apart, so islands
@@ -60,16 +60,16 @@ namespace Ixtera.View
                     // The piece's own placement is applied after the prop's part matrix, so each
                     // part keeps its offset within the model before being moved, turned and
                     // scaled.
-                    Matrix4x4 mm = srt * prop.local[i];
-                    var p2 = new GameObject(model, typeof(MeshFilter), typeof(MeshRenderer)); p2.layer = Layer;
-                    var t = p2.transform; t.SetParent(stage.island.transform, false);
+                    Matrix4x4 placement = srt * prop.local[i];
+                    var part = new GameObject(model, typeof(MeshFilter), typeof(MeshRenderer)); part.layer = Layer;
+                    var t = part.transform; t.SetParent(stage.island.transform, false);
                     // Position, rotation and scale are read back out of the combined matrix
                     // because a Transform cannot take a matrix directly.
-                    t.localPosition = mm.GetColumn(3); t.localRotation = mm.rotation; t.localScale = mm.lossyScale;
-                    p2.GetComponent<MeshFilter>().sharedMesh = m;
+                    t.localPosition = placement.GetColumn(3); t.localRotation = placement.rotation; t.localScale = placement.lossyScale;
+                    part.GetComponent<MeshFilter>().sharedMesh = m;
                     var mats = new Material[m.subMeshCount];
                     for (int j = 0; j < mats.Length; j++) mats[j] = mat;
-                    var r = p2.GetComponent<MeshRenderer>();
+                    var r = part.GetComponent<MeshRenderer>();
                     // Every submesh gets the same shared material, and no shadows are cast since
                     // the island has no ground outside itself.
                     r.sharedMaterials = mats; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

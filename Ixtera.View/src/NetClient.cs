@@ -473,10 +473,10 @@ namespace Ixtera.View
                     break;
                 case Msg.Drawn:
                     {
-                        var bn = r.ReadByte(); int cn = r.ReadInt32();
+                        var banner = r.ReadByte(); int count = r.ReadInt32();
                         var list = new List<(byte kind, int id, int exp)>();
-                        for (int i = 0; i < cn; i++) list.Add((r.ReadByte(), r.ReadInt32(), r.ReadInt32()));
-                        LastDraw = (bn, list); Changed++;
+                        for (int i = 0; i < count; i++) list.Add((r.ReadByte(), r.ReadInt32(), r.ReadInt32()));
+                        LastDraw = (banner, list); Changed++;
                     }
                     break;
                 case Msg.LeaderboardData:
@@ -487,8 +487,8 @@ namespace Ixtera.View
                     break;
                 case Msg.ShopDone:
                     {
-                        var pk = Shop.Get(r.ReadString()); bool paid = r.ReadBoolean(); var text = r.ReadString();
-                        LobbyNotices.Enqueue(paid ? pk?.Name + " is yours!" : text);
+                        var package = Shop.Get(r.ReadString()); bool paid = r.ReadBoolean(); var text = r.ReadString();
+                        LobbyNotices.Enqueue(paid ? package?.Name + " is yours!" : text);
                         Changed++;
                     }
                     break;
@@ -508,11 +508,11 @@ namespace Ixtera.View
                     Changed++;
                     break;
                 case Msg.PartyInvite:
-                    var lead = r.ReadInt32(); var name2 = r.ReadString();
+                    var lead = r.ReadInt32(); var leaderName = r.ReadString();
                     // A new invite from the same leader replaces the old one, so each leader has
                     // at most one entry.
                     Invites.RemoveAll(i => i.uid == lead);
-                    Invites.Add((lead, name2));
+                    Invites.Add((lead, leaderName));
                     Changed++;
                     break;
                 case Msg.Snapshot:
@@ -571,9 +571,9 @@ namespace Ixtera.View
                     pending.Enqueue(m);
                     break;
                 case Msg.Notice:
-                    var nt = r.ReadString();
-                    if (RoomId >= 0 && WorldSession.Online) WorldSession.Notices.Enqueue(nt);
-                    else { LobbyNotices.Enqueue(nt); Changed++; }
+                    var notice = r.ReadString();
+                    if (RoomId >= 0 && WorldSession.Online) WorldSession.Notices.Enqueue(notice);
+                    else { LobbyNotices.Enqueue(notice); Changed++; }
                     break;
             }
         }
@@ -606,15 +606,15 @@ namespace Ixtera.View
                     continue;
                 }
                 pending.Dequeue();
-                int num = br.ReadInt32();
+                int tick = br.ReadInt32();
                 // The tick number has to equal the world's time divided by StepMs. For example, at
                 // TimeMs 12300 only tick 123 can be applied.
-                if (num != world.TimeMs / StepMs)
+                if (tick != world.TimeMs / StepMs)
                 {
                     // A tick that jumped ahead means the server moved past a step we
                     // never received, which only a fresh copy of the world can fix.
                     // A tick already behind us is dropped.
-                    if (num > world.TimeMs / StepMs)
+                    if (tick > world.TimeMs / StepMs)
                     {
                         pending.Clear();
                         Send(Net.Message((byte)Msg.DesyncDrift, null));

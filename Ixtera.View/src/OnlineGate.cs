@@ -96,9 +96,9 @@ namespace Ixtera.View
             if (card != null) Destroy(card.gameObject);
             card = Gui.Card(root, 940f, "Popup_Box_02_DecoLine_Basic", 56, 44, 18f);
             Ui.At(card, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(940f, 0f));
-            var twin = Gui.Spawn("Title_01_NoDeco_Tangerine", card);
-            Ui.Size(twin, -1f, 110f);
-            var name = Gui.SetText(twin, "The shared world");
+            var title = Gui.Spawn("Title_01_NoDeco_Tangerine", card);
+            Ui.Size(title, -1f, 110f);
+            var name = Gui.SetText(title, "The shared world");
             if (name != null) { if (Gui.Pro != null && Gui.Pro.wordsOutline != null) name.font = Gui.Pro.wordsOutline; name.color = Color.white; name.fontSize = 52f; }
             // Only the first build animates in; rebuilds on status change appear in place.
             if (shownBuilt++ == 0) Tween.PopIn(card, 0.38f, 0f, 0.82f);

@@ -23,8 +23,8 @@ namespace Ixtera.View
         {
             if (hero == null || o == null || lib == null) return;
             // An offscreen hero keeps animating, so skinned wear meshes keep tracking the body.
-            var onim = hero.GetComponent<Animator>();
-            if (onim != null) onim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+            var animator = hero.GetComponent<Animator>();
+            if (animator != null) animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             var bones = new Dictionary<string, Transform>();
             // Includes inactive children, so a hidden bone still resolves; on duplicate names the
             // earliest in the hierarchy walk is kept.

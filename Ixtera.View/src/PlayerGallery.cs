@@ -547,13 +547,13 @@ namespace Ixtera.View
                 $"{(d.IsRanged ? $"ranged, reach {d.Range}" : d.Range > 1 ? $"melee, reach {d.Range}" : "melee")}");
             // Kinds on the new job scale top out at level 10, and the others at level 6. The stat
             // boxes show level 1 to that top.
-            PawnDef at6 = PawnTable.Top(d.Id, Jobs.NewScale(d.Id) ? 10 : 6);
+            PawnDef top = PawnTable.Top(d.Id, Jobs.NewScale(d.Id) ? 10 : 6);
             RectTransform stats = Ui.Rect(card, "Stats");
             Ui.HStack(stats, 16, align: TextAnchor.MiddleCenter);
             Ui.Size(stats, h: 120);
-            Stat(stats, "Economy_Heart_Red", "Health", d.Hp, at6.Hp);
-            Stat(stats, "Stat_Attack_01", "Attack", d.Attack, at6.Attack);
-            Stat(stats, "Stat_MoveSpeed_01", "Speed", d.Velocity, at6.Velocity);
+            Stat(stats, "Economy_Heart_Red", "Health", d.Hp, top.Hp);
+            Stat(stats, "Stat_Attack_01", "Attack", d.Attack, top.Attack);
+            Stat(stats, "Stat_MoveSpeed_01", "Speed", d.Velocity, top.Velocity);
             Line(card, "Strengths", Restraints(d));
             string active = JobSkills.Active(d.Id);
             if (active != null)
@@ -576,14 +576,14 @@ namespace Ixtera.View
             DetailButtons(card);
         }
 
-        static void Stat(RectTransform row, string icon, string name, int lv1, int lv6)
+        static void Stat(RectTransform row, string icon, string name, int lv1, int lvTop)
         {
             RectTransform box = Gui.Spawn("BasicFrame_Rectangle_04_Border_Ivory", row);
             Ui.Size(box, w: 270, h: 110);
             Gui.TopLeft(Gui.Picture(box, icon, 56).rectTransform, 16, 27, 56, 56);
             TextMeshProUGUI text = Gui.Text(box,
                 $"<size=22><color={UiTheme.Html(GuiPro.InkSoft)}>{name}</color></size>\n{lv1}" +
-                (lv6 != lv1 ? $"<size=22><color={UiTheme.Html(GuiPro.InkSoft)}>  to {lv6}</color></size>" : ""),
+                (lvTop != lv1 ? $"<size=22><color={UiTheme.Html(GuiPro.InkSoft)}>  to {lvTop}</color></size>" : ""),
                 34, GuiPro.Ink);
             Gui.TopLeft(text.rectTransform, 84, 10, 180, 90);
             text.alignment = TextAlignmentOptions.MidlineLeft;
@@ -648,11 +648,11 @@ namespace Ixtera.View
             }
 
             Header(content, "Signature Expertise", "one a portrait: only a hero wearing that portrait has it");
-            RectTransform mine = Grid(content, width, 220, 250);
+            RectTransform signatures = Grid(content, width, 220, 250);
             foreach (HeroKit.Portrait p in HeroKit.Portraits)
             {
                 HeroKit.Portrait px = p;
-                Tile(mine, "ItemFrame_01_Normal_Plum", "Item_Book_02_Blue", null, p.SignatureName,
+                Tile(signatures, "ItemFrame_01_Normal_Plum", "Item_Book_02_Blue", null, p.SignatureName,
                     p.Name, () => ExpertiseDetail(px.Signature, px.SignatureName));
             }
         }

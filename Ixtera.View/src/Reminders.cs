@@ -212,9 +212,9 @@ namespace Ixtera.View
 
 		private string LastKey()
 		{
-			string k = null; float bestS = -1;
+			string k = null; float latest = -1;
 			// The latest shown time wins; ties keep whichever key the dictionary enumerates first.
-			foreach (var kv in shownAt) if (kv.Value > bestS) { bestS = kv.Value; k = kv.Key; }
+			foreach (var kv in shownAt) if (kv.Value > latest) { latest = kv.Value; k = kv.Key; }
 			return k;
 		}
 

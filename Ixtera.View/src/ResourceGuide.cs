@@ -13,7 +13,7 @@ namespace Ixtera.View {
 		private static Canvas canvas;
 
 		// what each resource is, what it is for, and how to get more
-		private static readonly (string who, string uses, string gets)[] Text = {
+		private static readonly (string what, string uses, string gets)[] Text = {
 			("Bread and grain from your fields.",
 			 "Villagers eat it, soldiers eat it, and recruiting and training cost it. If it runs out, villagers go hungry and leave.",
 			 "Build Farms on farmland plots and raise their level. Hold more farmland. Trade for it at the Market. Taking plots brings plunder."),
@@ -96,13 +96,13 @@ namespace Ixtera.View {
 				Gui.TopLeft(Gui.Picture(line, WorldView.CostIconOf(res), 56).rectTransform, 14, 11, 56, 56);
 				// Income and upkeep are multiplied by 60 for the hourly figure. For example,
 				// income 3 and upkeep 5 give (3 − 5) × 60 = −120.
-				int an = (r.Income[res] - r.Upkeep[res]) * 60;
+				int perHour = (r.Income[res] - r.Upkeep[res]) * 60;
 				// Zero counts as a gain and shows green with no sign. A negative figure gets its
 				// minus from ToString.
 				string how = has
 					? "<b>" + Res.Names[res] + "</b>   " + r.Amount(res).ToString("N0")
-						+ "   <color=" + (an >= 0 ? "#3FA34D" : "#D9483B") + ">"
-						+ (an > 0 ? "+" : "") + an.ToString("N0") + " an hour</color>"
+						+ "   <color=" + (perHour >= 0 ? "#3FA34D" : "#D9483B") + ">"
+						+ (perHour > 0 ? "+" : "") + perHour.ToString("N0") + " an hour</color>"
 					: "<b>" + Res.Names[res] + "</b>   <color=#9A8B76>comes with the "
 						+ World.EraNames[Res.FromEra[res]] + "</color>";
 				var title = Gui.Text(line, how, 28f, GuiPro.Ink, TextAlignmentOptions.Left);
@@ -142,8 +142,8 @@ namespace Ixtera.View {
 			Gui.TopLeft(have.rectTransform, 200, 112, 710, 110);
 			have.enableAutoSizing = true; have.fontSizeMin = 20; have.fontSizeMax = 34;
 
-			var (who, uses, gets) = res < Text.Length ? Text[res] : (Res.Names[res] + ".", "", "");
-			var body = Gui.Text(box, who + "\n\n<b>What it is for</b>\n" + uses + "\n\n<b>How to get more</b>\n" + gets, 26, GuiPro.Ink, TextAlignmentOptions.TopLeft);
+			var (what, uses, gets) = res < Text.Length ? Text[res] : (Res.Names[res] + ".", "", "");
+			var body = Gui.Text(box, what + "\n\n<b>What it is for</b>\n" + uses + "\n\n<b>How to get more</b>\n" + gets, 26, GuiPro.Ink, TextAlignmentOptions.TopLeft);
 			body.textWrappingMode = TextWrappingModes.Normal;
 			Gui.TopLeft(body.rectTransform, 70, 240, 840, 410);
 			body.enableAutoSizing = true; body.fontSizeMin = 17; body.fontSizeMax = 26;
@@ -168,10 +168,10 @@ namespace Ixtera.View {
 				// The pattern matches lowercase letters and spaces only, so a name is compared
 				// lowercased and trimmed. "needed" is rebuilt as what the realm has plus the
 				// shortfall. For example, having 10 with "needs 4 more wood" gives 14.
-				var mm = System.Text.RegularExpressions.Regex.Match(why, @"needs (\d+) more ([a-z ]+)");
-				if (mm.Success) for (int k = 0; k < 16; k++)
-					if (Res.Names[k].ToLowerInvariant() == mm.Groups[2].Value.Trim())
-						lacks.Add((k, r.Amount(k) + int.Parse(mm.Groups[1].Value)));
+				var match = System.Text.RegularExpressions.Regex.Match(why, @"needs (\d+) more ([a-z ]+)");
+				if (match.Success) for (int k = 0; k < 16; k++)
+					if (Res.Names[k].ToLowerInvariant() == match.Groups[2].Value.Trim())
+						lacks.Add((k, r.Amount(k) + int.Parse(match.Groups[1].Value)));
 			}
 			// Returning here, before Close, leaves any page already open untouched.
 			if (lacks.Count == 0) return false;
@@ -184,9 +184,9 @@ namespace Ixtera.View {
 
 			// The height grows with the rows: header 190, 208 per row, and 40 below. For example,
 			// two rows give 190 + 416 + 40 = 646, which fits unscaled on height.
-			float rows = 190f + lacks.Count * 208f + 40f;
-			var win = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1100, rows));
-			float fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32) / 1100f, 1048f / rows);  // fits the phone's height
+			float height = 190f + lacks.Count * 208f + 40f;
+			var win = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1100, height));
+			float fit = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32) / 1100f, 1048f / height);  // fits the phone's height
 			win.localScale = new Vector3(fit, fit, 1);
 			var box = Gui.Spawn("Popup_Box_02_DecoLine_Basic", win);
 			Ui.Fill(box);

@@ -13,12 +13,12 @@ namespace Ixtera.View
     public static class ShrinePopup
     {
         private const float PX = 120f, PY = 92f, PW = 1680f, PH = 940f;
-        const int Show = 8;
-        const int Empty = 0, Capital = 1, House = 2, Farm = 9;
+        const int Shrine = 8;
+        const int Empty = 0, Capital = 1, House = 2, Walls = 9;
 
         public static void Register()
         {
-            BuildingPopups.Register(Show, DrawWide, PX, PY, PW, PH, 520f);
+            BuildingPopups.Register(Shrine, DrawWide, PX, PY, PW, PH, 520f);
         }
 
         /// This player's shrines anywhere in the world, in cell order (their list number).
@@ -26,7 +26,7 @@ namespace Ixtera.View
         {
             var all = new List<int>();
             foreach (int c in w.OwnedCells(me))
-                if (w.Buildings[c].Type == Show && (!readyOnly || w.Ready(c))) all.Add(c);
+                if (w.Buildings[c].Type == Shrine && (!readyOnly || w.Ready(c))) all.Add(c);
             all.Sort();
             return all;
         }
@@ -46,8 +46,8 @@ namespace Ixtera.View
         /// only a wall) and farm plots give nothing by being in reach, so they count as neither,
         /// or the realm line and the map's in-reach tooltip would say "works better" while
         /// nothing of the sort happens.
-        static bool Counts(int type) => type != Empty && type != Capital && type != Show
-            && type != Farm && !World.IsWallPiece(type);
+        static bool Counts(int type) => type != Empty && type != Capital && type != Shrine
+            && type != Walls && !World.IsWallPiece(type);
 
         /// The wide look at the shrines your whole realm has. Your places are on a map you can
         /// tap; a shrine's reach is drawn round this one, and every plot in reach of one shows
@@ -60,9 +60,9 @@ namespace Ixtera.View
             Realm r = w.RealmOf(me);
             // The popup closes itself if the realm is gone or the building is no longer a shrine,
             // for example after demolition while the popup was open.
-            if (r == null || w.Buildings[cell].Type != Show) { p.Close(); return; }
+            if (r == null || w.Buildings[cell].Type != Shrine) { p.Close(); return; }
             Building b = w.Buildings[cell];
-            BuildingDef def = World.DefOf(Show);
+            BuildingDef def = World.DefOf(Shrine);
             p.SetTitle($"Shrine Lv.{b.Level}");
             var all = MyShrines(w, me, false);
             var ready = MyShrines(w, me, true);
@@ -136,8 +136,8 @@ namespace Ixtera.View
                 Pk.Text(box, $"Next Lv.{next}: happiness +{World.ShrineHappiness(next)}, productivity +{World.ShrineWork(next)}%, reach {World.ShrineReachAt(next)} tiles"
                     + (World.ShrineReachAt(next) > World.ShrineReachAt(next - 1) ? " (+1 ring)" : ""),
                     1150f, 334f, 470f, 28f, 19f, default, TextAlignmentOptions.Left, false, false, false);
-                Pk.Cost(box, w.CostFor(me, Show, next), 1150f, 362f, 24f, 18f, r,
-                    World.UpgradeSeconds(Show, next) * 1000L);
+                Pk.Cost(box, w.CostFor(me, Shrine, next), 1150f, 362f, 24f, 18f, r,
+                    World.UpgradeSeconds(Shrine, next) * 1000L);
                 if (r.BuildQueue.Exists(j => j.Cell == cell))
                     Pk.Text(box, "waits for a free builder (paid)", 1150f, 388f, 260f, 42f, 19f, Pk.Orange,
                         TextAlignmentOptions.Left, false, false, false);
@@ -301,24 +301,24 @@ namespace Ixtera.View
         {
             World w = Pk.W;
             int me = Pk.Me;
-            BuildingDef def = World.DefOf(Show);
+            BuildingDef def = World.DefOf(Shrine);
             int most = w.MaxCountOf(me, def);
-            int have = w.CountOf(me, Show);
+            int have = w.CountOf(me, Shrine);
             // The cap is checked before the dialog opens, so the player is never shown a build
             // they can't place.
             if (have >= most) { p.Toast($"A realm builds {most} shrines at most", true); return; }
             p.Modal(PH, 420f, 300f, "Build a Shrine?", box =>
             {
-                string why = w.CanBuild(me, cell, Show);
+                string why = w.CanBuild(me, cell, Shrine);
                 // This is only asked when CanBuild allowed the build, so the "builders are busy"
                 // note never appears beside a refusal.
-                bool waits = why == null && w.WouldWait(me, Show);
+                bool waits = why == null && w.WouldWait(me, Shrine);
                 Pk.Text(box, $"A new <b>Shrine</b> here ({have + 1}/{most}): houses within {World.ShrineReachAt(1)} tiles +{World.ShrineHappiness(1)} happiness,"
                     + $" work buildings +{World.ShrineWork(1)}%." + (waits
                         ? "\n" + Pk.C("#C25A1C", "Your builders are busy: it waits for a free one (paid now).")
                         : ""),
                     44f, 70f, 852f, 120f, 24f, Pk.Ink, TextAlignmentOptions.TopLeft, true, false, false);
-                Pk.Cost(box, w.CostFor(me, Show, 1), 44f, 200f, 40f, 26f, w.RealmOf(me), def.BuildS * 1000L);
+                Pk.Cost(box, w.CostFor(me, Shrine, 1), 44f, 200f, 40f, 26f, w.RealmOf(me), def.BuildS * 1000L);
                 if (why != null)
                     Pk.Text(box, Pk.C("#C83A3A", why), 44f, 250f, 852f, 40f, 22f,
                         default, TextAlignmentOptions.Left, false, false, false);
@@ -328,7 +328,7 @@ namespace Ixtera.View
                 // The same reason is also printed in red above the buttons.
                 Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Build",
                     536f, 308f, 360f, 74f, () => { p.CloseModal();
-                        p.Do(new Command { Kind = CommandKind.Build, A = cell, B = Show },
+                        p.Do(new Command { Kind = CommandKind.Build, A = cell, B = Shrine },
                             $"A shrine going up ({have + 1}/{most})"); },
                     why != null, why, null, 28f);
             });

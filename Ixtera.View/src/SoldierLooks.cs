@@ -478,10 +478,10 @@ namespace Ixtera.View
             // hand.
             if (catalog == null || look.handR == null)
                 return;
-            PropLibrary.Prop r = kit.Right != null ? catalog.Get(kit.Right) : null,
+            PropLibrary.Prop right = kit.Right != null ? catalog.Get(kit.Right) : null,
                 left = kit.Left != null ? catalog.Get(kit.Left) : null;
-            if (r != null)
-                sink(r, root * look.HandR(row) * WeaponGrips.Matrix(kit.Right), over);
+            if (right != null)
+                sink(right, root * look.HandR(row) * WeaponGrips.Matrix(kit.Right), over);
             if (left != null)
                 sink(left, (IsBow(kit.Left) ? root * look.HandL(row) * BowTurn : root * look.HandL(row))
                     * WeaponGrips.Matrix(kit.Left), over);

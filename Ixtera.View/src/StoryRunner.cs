@@ -496,7 +496,7 @@ namespace Ixtera.View
                 case "realm": return view != null && view.RealmOpen;
                 // The argument is a number of seconds since the step was entered. An unparsable
                 // value never completes.
-                case "wait": return float.TryParse(arg, out float s2) && Time.unscaledTime - stepStart > s2;
+                case "wait": return float.TryParse(arg, out float seconds) && Time.unscaledTime - stepStart > seconds;
             }
             return false;
         }
@@ -511,14 +511,14 @@ namespace Ixtera.View
             if (view.MarchPickerOpen)
             {
                 // With the march picker open, point at its March button.
-                var ob = view.ShownButton("March ", true);
-                if (ob != null)
+                var marchButton = view.ShownButton("March ", true);
+                if (marchButton != null)
                 {
-                    var oc = new Vector3[4];
-                    ((RectTransform)ob.transform).GetWorldCorners(oc);
+                    var corners = new Vector3[4];
+                    ((RectTransform)marchButton.transform).GetWorldCorners(corners);
                     // The spotlight rect is the button's corners widened by 8 on each side: corner
                     // 0 is the lower left and corner 2 the upper right.
-                    ui.Point(new Rect(oc[0].x - 8, oc[0].y - 8, oc[2].x - oc[0].x + 16, oc[2].y - oc[0].y + 16), true);
+                    ui.Point(new Rect(corners[0].x - 8, corners[0].y - 8, corners[2].x - corners[0].x + 16, corners[2].y - corners[0].y + 16), true);
                 }
                 else ui.Point(null, true);
                 return;
@@ -1054,7 +1054,7 @@ namespace Ixtera.View
                             w.Build(Me, c, made);
                             if (made == type) break;
                             // built from another building: it stands ready at once, then becomes the goal's building
-                            var made2 = w.Buildings[c]; made2.ReadyMs = w.TimeMs; w.Buildings[c] = made2;
+                            var building = w.Buildings[c]; building.ReadyMs = w.TimeMs; w.Buildings[c] = building;
                             w.ChooseFarm(Me, c, type);
                             break;
                         }
@@ -1062,11 +1062,11 @@ namespace Ixtera.View
                 }
                 case "troops":
                 {
-                    int have = 0; WorldArmy mine2 = null;
+                    int have = 0; WorldArmy freeArmy = null;
                     // Troops are added to the first army of this player that is not in a battle.
-                    foreach (var a in w.Armies) if (a.Owner == Me) { have += a.Troops.Count; if (mine2 == null && a.BattleId == 0) mine2 = a; }
-                    if (mine2 == null || have >= N(arg)) break;
-                    w.Grant(mine2, w.RecruitKind(Me, 0), N(arg) - have);
+                    foreach (var a in w.Armies) if (a.Owner == Me) { have += a.Troops.Count; if (freeArmy == null && a.BattleId == 0) freeArmy = a; }
+                    if (freeArmy == null || have >= N(arg)) break;
+                    w.Grant(freeArmy, w.RecruitKind(Me, 0), N(arg) - have);
                     break;
                 }
                 case "heroes": Rich(); if (w.CountOf(Me, 6) == 0)
@@ -1200,9 +1200,9 @@ namespace Ixtera.View
         {
             commanderScreen = true;
             WorldView.StoryGoal = "Choose your Commander";
-            var cm = Profile.Current;
+            var profile = Profile.Current;
             // The typed name is kept when the screen is rebuilt after a class or banner click.
-            string keep = nameField != null ? nameField.text : cm.commander;
+            string keep = nameField != null ? nameField.text : profile.commander;
             var card = ui.Card("Your Commander", "Who leads your people? You can change it later.");
             string account = NetClient.Instance != null ? NetClient.Instance.AccountName : "";
             // An empty name, or the default "Commander", is prefilled with the account name.
@@ -1214,7 +1214,7 @@ namespace Ixtera.View
             for (int i = 0; i < Heroes.All.Length; i++)
             {
                 int id = Heroes.All[i];
-                bool sel = cm.commanderHero == id;
+                bool sel = profile.commanderHero == id;
                 var tile = Gui.Spawn(sel ? "ItemFrame_01_Normal_Blue" : "BasicFrame_Rectangle_04_Border_Ivory", classes);
                 Ui.Size(tile, 190, 220);
                 // Every pick rebuilds the whole screen, so the selection frame and the pulse
@@ -1239,14 +1239,14 @@ namespace Ixtera.View
             for (int i = 0; i < Banners.Length; i++)
             {
                 int c = i;
-                var sw = Ui.Panel(bannerRow, Banners[i], 18, "Banner");
-                Ui.Size(sw, 150, 70);
-                var swb = sw.gameObject.AddComponent<UiButton>();
-                swb.Background = sw;
-                swb.OnClick = () => { Profile.Current.banner = c; ShowCommander(); };
-                Ui.Fill(Gui.Text(sw.rectTransform, BannerNames[i], cm.banner == i ? 32f : 26f,
+                var swatch = Ui.Panel(bannerRow, Banners[i], 18, "Banner");
+                Ui.Size(swatch, 150, 70);
+                var swatchButton = swatch.gameObject.AddComponent<UiButton>();
+                swatchButton.Background = swatch;
+                swatchButton.OnClick = () => { Profile.Current.banner = c; ShowCommander(); };
+                Ui.Fill(Gui.Text(swatch.rectTransform, BannerNames[i], profile.banner == i ? 32f : 26f,
                                  Color.white, TMPro.TextAlignmentOptions.Center, false, true).rectTransform);
-                if (cm.banner == i) View.Tween.Pulse(sw.rectTransform, 0.04f, 1.4f);
+                if (profile.banner == i) View.Tween.Pulse(swatch.rectTransform, 0.04f, 1.4f);
             }
             var go = Ui.Rect(card, "Go");
             Ui.HStack(go, 16, 0, TextAnchor.MiddleCenter);
@@ -1320,14 +1320,14 @@ namespace Ixtera.View
                         {
                             // The March button must lie under the spotlight.
                             yield return null;                      // the button click waits for a frame boundary
-                            var mb = view.ShownButton("March ", true);
-                            var mc = new Vector3[4];
-                            if (mb != null) ((RectTransform)mb.transform).GetWorldCorners(mc);
+                            var marchButton = view.ShownButton("March ", true);
+                            var corners = new Vector3[4];
+                            if (marchButton != null) ((RectTransform)marchButton.transform).GetWorldCorners(corners);
                             // The middle of the button must lie inside the last spotlight rect.
-                            var mid = (mc[0] + mc[2]) / 2f;
-                            bool mtap = mb != null && ui.LastPoint != null && ((Rect)ui.LastPoint).Contains(new Vector2(mid.x, mid.y));
-                            Debug.Log($"[Ixtera] story test: March under the spotlight at step {index}: {(mtap ? "yes" : "NO")}");
-                            if (!mtap) { Debug.LogError("[Ixtera] story test: the March button is covered: the player can't march"); Application.Quit(); yield break; }
+                            var mid = (corners[0] + corners[2]) / 2f;
+                            bool underSpotlight = marchButton != null && ui.LastPoint != null && ((Rect)ui.LastPoint).Contains(new Vector2(mid.x, mid.y));
+                            Debug.Log($"[Ixtera] story test: March under the spotlight at step {index}: {(underSpotlight ? "yes" : "NO")}");
+                            if (!underSpotlight) { Debug.LogError("[Ixtera] story test: the March button is covered: the player can't march"); Application.Quit(); yield break; }
                             wrong = view.StoryPress("March ");
                         }
                         else if (view.OpenTileCell != Place(arg)) view.StoryTap(Place(arg));

@@ -244,8 +244,8 @@ namespace Ixtera.View
 
             if (next != null)
             {
-                var go = Gui.Button(card, "Next", ButtonStyle.Go, next, 88, 160);
-                Tween.Bounce((RectTransform)go.transform, 0.35f, 0.25f);
+                var nextButton = Gui.Button(card, "Next", ButtonStyle.Go, next, 88, 160);
+                Tween.Bounce((RectTransform)nextButton.transform, 0.35f, 0.25f);
             }
 
             Tween.SlideIn(panel, new Vector2(0, 60f));

@@ -212,15 +212,15 @@ namespace Ixtera.View
             // ReadPixels reads from the active render texture, so the previous one is restored
             // straight after.
             RenderTexture.active = tex;
-            var png = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
-            png.ReadPixels(new Rect(0, 0, Size, Size), 0, 0);
-            png.Apply();
+            var image = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
+            image.ReadPixels(new Rect(0, 0, Size, Size), 0, 0);
+            image.Apply();
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(tex);
             UnityEngine.Object.Destroy(camGo);
             // Removed immediately so the figure cannot appear in any later shot or frame.
             UnityEngine.Object.DestroyImmediate(go);
-            var sprite = Sprite.Create(png, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f));
+            var sprite = Sprite.Create(image, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f));
             sprite.name = "unit_" + d.Id;
             return sprite;
         }
