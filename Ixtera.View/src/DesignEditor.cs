@@ -49,7 +49,7 @@ namespace Ixtera.View
         private Vector3 dragOffset;
 
         // Rebuilt from this editor's own placements every frame.
-        private readonly Dictionary<long, (Material, Mesh, int, List<Matrix4x4>)> batches
+        private readonly Dictionary<long, (Material material, Mesh mesh, int submesh, List<Matrix4x4> matrices)> batches
             = new Dictionary<long, (Material, Mesh, int, List<Matrix4x4>)>();
         private readonly LineBuilder lines = new LineBuilder();
         private Mesh lineMesh, groundMesh;
@@ -506,7 +506,7 @@ namespace Ixtera.View
         {
             // Only the matrix lists are emptied, not the dictionary, so the batches and their
             // lists are kept from frame to frame and only refilled.
-            foreach ((Material, Mesh, int, List<Matrix4x4>) b in batches.Values) { b.Item4.Clear(); }
+            foreach ((Material material, Mesh mesh, int submesh, List<Matrix4x4> matrices) b in batches.Values) { b.matrices.Clear(); }
             lines.Clear();
 
             // The ground hex is rebuilt only when the view or the field radius changes. groundFor
@@ -535,14 +535,14 @@ namespace Ixtera.View
                 lines.Ring(Lift(at), 0.12f, 0.01f, new Color(1f, 1f, 1f, 0.8f), 1f);
             }
 
-            foreach ((Material, Mesh, int, List<Matrix4x4>) b in batches.Values)
+            foreach ((Material material, Mesh mesh, int submesh, List<Matrix4x4> matrices) b in batches.Values)
             {
                 // Each call takes at most 1023 matrices, so a long batch is drawn in slices: 2500
                 // instances go out as 1023, 1023 and 454, starting at 0, 1023 and 2046.
-                for (int i = 0; i < b.Item4.Count; i += 1023)
+                for (int i = 0; i < b.matrices.Count; i += 1023)
                 {
-                    RenderParams p = new RenderParams(b.Item1) { shadowCastingMode = ShadowCastingMode.Off };
-                    Graphics.RenderMeshInstanced(in p, b.Item2, b.Item3, b.Item4, Mathf.Min(1023, b.Item4.Count - i), i);
+                    RenderParams p = new RenderParams(b.material) { shadowCastingMode = ShadowCastingMode.Off };
+                    Graphics.RenderMeshInstanced(in p, b.mesh, b.submesh, b.matrices, Mathf.Min(1023, b.matrices.Count - i), i);
                 }
             }
 
@@ -623,7 +623,7 @@ namespace Ixtera.View
                 }
                 // The part's own offset inside the model goes after the placement's matrix, so it
                 // is applied in the model's space.
-                b.Item4.Add(world * prop.local[i]);
+                b.matrices.Add(world * prop.local[i]);
             }
         }
 

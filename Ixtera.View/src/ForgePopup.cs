@@ -388,8 +388,8 @@ namespace Ixtera.View
             // The extra index is range-checked, so an unrolled extra (negative) simply shows
             // nothing.
             if (s.Extra >= 0 && s.Extra < SmithExclusives.Extras.Length)
-                parts.Add(Items.StatText(SmithExclusives.Extras[s.Extra].Item1,
-                                         SmithExclusives.Extras[s.Extra].Item2));
+                parts.Add(Items.StatText(SmithExclusives.Extras[s.Extra].Stat,
+                                         SmithExclusives.Extras[s.Extra].Amount));
             // A merge id of 0 means that merge row is empty.
             foreach (int m in new[] { s.Merge1, s.Merge2 })
                 if (m != 0)
@@ -1708,8 +1708,8 @@ namespace Ixtera.View
                     if (RowOpen(1, "Extra effect 1  ·  random from the pool", 8, out float y1))
                     {
                         string extra = s.Extra >= 0 && s.Extra < SmithExclusives.Extras.Length
-                            ? Items.StatText(SmithExclusives.Extras[s.Extra].Item1,
-                                         SmithExclusives.Extras[s.Extra].Item2)
+                            ? Items.StatText(SmithExclusives.Extras[s.Extra].Stat,
+                                         SmithExclusives.Extras[s.Extra].Amount)
                             : "being rolled...";
                         Pk.Text(box, extra, 324f, y1 + 52f,
                                 560f, 60f, 36f, Pk.Green);

@@ -217,7 +217,7 @@ namespace Ixtera.View
         {
             var found = characters?.clips.Find(x => x.Name == clip);
             // An unknown clip falls back to the first file in the list.
-            return found == null ? GripClipFiles[0].Item1 : found.file;
+            return found == null ? GripClipFiles[0].file : found.file;
         }
 
         // The clip being tried on the grip page, for the given rig - or the medium one.
@@ -249,7 +249,7 @@ namespace Ixtera.View
         // the files in a grid, and the clips of the chosen file in two columns below.
         private void BuildGripClips(RectTransform into)
         {
-            if (gripClipFile == null) gripClipFile = gripClip != null ? ClipFileOf(gripClip) : GripClipFiles[0].Item1;
+            if (gripClipFile == null) gripClipFile = gripClip != null ? ClipFileOf(gripClip) : GripClipFiles[0].file;
             var files = Ui.Rect(into, "Files");
             var grid = files.gameObject.AddComponent<UnityEngine.UI.GridLayoutGroup>();
             grid.cellSize = new Vector2(164f, 48f);

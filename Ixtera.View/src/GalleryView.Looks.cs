@@ -356,7 +356,7 @@ namespace Ixtera.View {
 				int h = right ? 0 : 1;
 				string cur = right ? looking.Right : looking.Left;
 				if (!string.IsNullOrEmpty(cur))
-					handKind[h] = Array.FindIndex(WeaponSort.Kinds, k => Array.Exists(k.Item2, w => cur.Contains(w)));
+					handKind[h] = Array.FindIndex(WeaponSort.Kinds, k => Array.Exists(k.words, w => cur.Contains(w)));
 				List<string> weapons = LookWeapons(handKind[h]);
 				int at = Mathf.Max(0, weapons.IndexOf(cur));
 				Action<string> hold = v => { if (right) looking.Right = v; else looking.Left = v; LookChanged(); };

@@ -141,7 +141,7 @@ namespace Ixtera.View
                 {
                     // kind is copied per iteration so each tab's callback keeps its own index.
                     int kind = k;
-                    Ed.Tab(type, WeaponSort.Kinds[k].Item1.Replace(" and ", " & "), k == pickKind, () =>
+                    Ed.Tab(type, WeaponSort.Kinds[k].kind.Replace(" and ", " & "), k == pickKind, () =>
                     {
                         pickKind = kind;
                         // Changing kind tears the picker down and rebuilds it from scratch.

@@ -339,7 +339,7 @@ namespace Ixtera.View
 
         private bool gripRight = true;   // vs left
         private int gripKind = 8;
-        private readonly List<(string file, Image cell, TextMeshProUGUI text)> gripCells = new();
+        private readonly List<(string model, Image plate, TextMeshProUGUI label)> gripCells = new();
         private string gripClip = "T-Pose";
         private static readonly (string file, string label)[] GripClipFiles =
         {

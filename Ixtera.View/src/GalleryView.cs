@@ -559,9 +559,9 @@ namespace Ixtera.View
             if (gripLeft == null) BuildGripList(parent);
             foreach (var cell in gripCells)
             {
-                bool on = cell.Item1 == gripModel;
-                cell.Item2.color = on ? Ed.Accent : Ed.PaperDeep;
-                cell.Item3.color = on ? new Color(1, 1, 1) : Ed.Ink;
+                bool on = cell.model == gripModel;
+                cell.plate.color = on ? Ed.Accent : Ed.PaperDeep;
+                cell.label.color = on ? new Color(1, 1, 1) : Ed.Ink;
             }
             BuildGripViewBar(parent);
             gripRightPanel = EdPanel(parent, UiTheme.Paper, 22f, "Grip").rectTransform;
@@ -601,7 +601,7 @@ namespace Ixtera.View
             // The copy button is offered only when this grip is set and some weapons of the same
             // kind still have a zero grip. It counts those weapons.
             int without = list.FindAll(id => WeaponGrips.Get(id).IsZero).Count;
-            if (without > 0 && !g.IsZero) Ed.Button(gripRightPanel, $"Same grip for {without} other {WeaponSort.Kinds[gripKind].Item1.ToLowerInvariant()}", ButtonStyle.Primary, () => CopyGrip(list), 60);
+            if (without > 0 && !g.IsZero) Ed.Button(gripRightPanel, $"Same grip for {without} other {WeaponSort.Kinds[gripKind].kind.ToLowerInvariant()}", ButtonStyle.Primary, () => CopyGrip(list), 60);
         }
 
         /* The drag's steps on the panel: 1 and 15 degrees a turn, 5 mm and 5 cm a shift. */
@@ -686,7 +686,7 @@ namespace Ixtera.View
                 WeaponGrips.Save(new WeaponGrips.Grip { model = id, turn = g.turn, shift = g.shift, size = g.Size });
                 done++;
             }
-            gripNote = "Saved the same grip for " + done + " other " + WeaponSort.Kinds[gripKind].Item1.ToLowerInvariant() + ".";
+            gripNote = "Saved the same grip for " + done + " other " + WeaponSort.Kinds[gripKind].kind.ToLowerInvariant() + ".";
             RefreshGripMarks();
             Cast();
         }

@@ -465,14 +465,14 @@ namespace Ixtera.View {
         GridLayoutGroup gg = grid.gameObject.AddComponent<GridLayoutGroup>();
         gg.cellSize = new Vector2(236, 40); gg.spacing = new Vector2(10, 4);
         gg.constraint = GridLayoutGroup.Constraint.FixedColumnCount; gg.constraintCount = 5;
-        List<(int, string)> options = new List<(int, string)>();
+        List<(int id, string name)> options = new List<(int, string)>();
         foreach ((int id, string name) in HeroKit.CommonExpertise) options.Add((id, name));
         Realm realm = WorldSession.World?.RealmOf(army.Owner);
         foreach ((int id, string name, int line) in HeroKit.JobExpertise)
           if (realm != null && realm.Unlocked.Contains(line)) options.Add((id, name));
         // Picks from job lines the realm no longer has unlocked are dropped before the buttons are
         // built.
-        picked.RemoveAll(e => !options.Exists(x => x.Item1 == e));
+        picked.RemoveAll(e => !options.Exists(x => x.id == e));
         foreach ((int e, string label) in options) {
           bool on = picked.Contains(e);
           UiButton b = Gui.Button(grid, label, on ? ButtonStyle.Go : ButtonStyle.Secondary, () => {

@@ -104,7 +104,7 @@ namespace Ixtera.View
             int royals = World.Royals(r.HallLevel);
             Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Ivory", cx, 222, panelW, 186);
             Pk.Text(box, "Your realm's people", cx + 18, 228, panelW - 36, 32, 22, Pk.Orange, TextAlignmentOptions.Left);
-            var rows = new List<(string, string, string)>
+            var rows = new List<(string label, string value, string note)>
             {
                 ("Living in your realm", $"{r.Population}", $"room for {r.Housing}, the ruling family's {royals} in the Capital"),
                 ("At work", $"{r.Workers}", "on the farms, camps, quarries and the rest"),
@@ -112,10 +112,10 @@ namespace Ixtera.View
             };
             for (int i = 0; i < rows.Count; i++)
             {
-                Pk.Text(box, rows[i].Item1, cx + 18, 266 + i * 46, 300, 26, 20, null, TextAlignmentOptions.Left);
-                Pk.Text(box, Pk.B(rows[i].Item2), cx + 320, 266 + i * 46, 200, 26, 21, Pk.Green,
+                Pk.Text(box, rows[i].label, cx + 18, 266 + i * 46, 300, 26, 20, null, TextAlignmentOptions.Left);
+                Pk.Text(box, Pk.B(rows[i].value), cx + 320, 266 + i * 46, 200, 26, 21, Pk.Green,
                     TextAlignmentOptions.Left, false, false, true);
-                Pk.Text(box, rows[i].Item3, cx + 18, 288 + i * 46, panelW - 36, 22, 15, Pk.Soft, TextAlignmentOptions.Left);
+                Pk.Text(box, rows[i].note, cx + 18, 288 + i * 46, panelW - 36, 22, 15, Pk.Soft, TextAlignmentOptions.Left);
             }
 
             // happiness & taxes

@@ -181,7 +181,7 @@ namespace Ixtera.View
                 24f, GuiPro.InkSoft, TextAlignmentOptions.Center, false, false), -1f, -1f, -1f);
             MusterColumn(Muster.HeroBanner, "Heroes", "Item_Card_01_Color", $"Fragments of the {HeroKit.Portraits.Length} named heroes: repair and raise their portraits.", mine.Tallies, mine.HeroSinceBig, TallyIcon);
             MusterColumn(Muster.WeaponBanner, "Exclusive weapons", "Gear_Weapons_Sword_01", $"Fragments of the {Rewards.Weapons.Length} soldiers' own weapons.", mine.Stones, mine.WeaponSinceBig, StoneIcon);
-            (byte, List<(byte, int, int)>)? draw = Net.LastDraw;
+            (byte banner, List<(byte, int, int)> awards)? draw = Net.LastDraw;
             if (draw.HasValue)
             {
                 Ui.Size(Gui.Text(musterBody, "You drew", 30f, GuiPro.Orange, TextAlignmentOptions.Left, false, false), -1f, 40f, -1f);
@@ -195,7 +195,7 @@ namespace Ixtera.View
                 // columns. There is never fewer than 1.
                 grid.constraintCount = Mathf.Max(1, Mathf.FloorToInt((popupInner + 10f) / 190f));
                 grid.childAlignment = TextAnchor.UpperCenter;
-                foreach ((byte kind, int id, int count) in draw.Value.Item2)
+                foreach ((byte kind, int id, int count) in draw.Value.awards)
                 {
                     // The frame shows the size of a pile: yellow for a big pile, plum for any
                     // other pile, gray for a single fragment.
