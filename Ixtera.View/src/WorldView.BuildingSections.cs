@@ -379,9 +379,7 @@ namespace Ixtera.View
             foreach (var t in mine.HeroTraining)
             {
                 var army = world.Armies.Find(a => a.Id == t.Item1);
-                // The object cast makes this a plain reference null check, so Unity's overloaded
-                // null check is not used here.
-                if ((object)army?.Hero != null)
+                if (army?.Hero != null)
                 {
                     Note($"{HeroLabel(army.Hero)} trains: {Mathf.Max(0f, (t.Item2 - world.TimeMs + 999) / 1000)} s to its next level.", UiTheme.You);
                 }

@@ -219,8 +219,8 @@ public sealed partial class WorldView
                 Items.Blueprint bp = world.BlueprintIn(Me, job.Slot);
                 // Restudy shows the next step out of 8. Extra counts the steps already done, so
                 // Extra 2 reads "3/8".
-                string line = job.Kind == (int)ForgeJob.Restudy ? $"Restudy {bp?.Name} {job.Extra + 1}/8"
-                            : job.Kind == (int)ForgeJob.Exclusive ? Exclusives.Name(r.SmithSlots[job.Slot].Picked) ?? ""
+                string line = job.Kind == ForgeJob.Restudy ? $"Restudy {bp?.Name} {job.Extra + 1}/8"
+                            : job.Kind == ForgeJob.Exclusive ? Exclusives.Name(r.SmithSlots[job.Slot].Picked) ?? ""
                             : $"{(job.Gem != 0 ? Items.GemNames[job.Gem] + " " : "")}{bp?.Name}";
                 // Only the head of the queue is timed; the later jobs wait behind it.
                 if (i == 0) line += $"  {Mathf.Max(0f, (r.ForgeReadyMs - world.TimeMs + 999) / 1000)} s";
@@ -283,7 +283,7 @@ public sealed partial class WorldView
                 // Queued restudies for this slot are added to the stored study, so the label and
                 // cost show the next step not yet queued. For example, Study 3 with two queued
                 // gives "Restudy 6/8".
-                foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == (int)ForgeJob.Restudy && f.Slot == i) study++;
+                foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == ForgeJob.Restudy && f.Slot == i) study++;
                 Act("Button_02_Blue", study >= 8 ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < 8 ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.Restudy, A = at }, 160f);
                 Act("Button_02_Yellow", "Reroll extra", world.CanReroll(Me, i), World.RerollCost, new Command { Kind = CommandKind.Reroll, A = at }, 150f);
                 // Both merge charges are listed for every eligible slot. CanMerge decides which of
@@ -326,7 +326,7 @@ public sealed partial class WorldView
                 right += size;
             }
             int studying = ss.Study;
-            foreach (ForgeJob j in r.ForgeJobs) if (j.Kind == (int)ForgeJob.Restudy && j.Slot == i) studying++;
+            foreach (ForgeJob j in r.ForgeJobs) if (j.Kind == ForgeJob.Restudy && j.Slot == i) studying++;
             Tap("Button_02_Blue", studying >= 8 ? "Studied" : $"Restudy {studying + 1}/8", world.CanRestudy(Me, i), studying < 8 ? Items.RestudyCost(bp, studying) : null, () => StartRestudy(at), 170f);
             Tap("Button_02_Yellow", "+1", world.CanForgePiece(Me, i, 1, 0), bp.Cost, () => StartForge(at, 1, 0), 70f);
             // The +5 button shows no price, unlike +1.
