@@ -8,7 +8,7 @@ using Ixtera.Sim;
 
 namespace Ixtera.View
 {
-    /// <summary>The panel language: every panel is laid out on a 1920x1080 virtual canvas with the kitty
+    /// <summary>The panel language: every panel is laid out on a 1920x1080 virtual canvas with the GUI Pro Kit
     ///  UI pieces. Coordinates are canvas pixels from the top-left (right/down positive).</summary>
     public static class Pk
     {
@@ -20,7 +20,7 @@ namespace Ixtera.View
         public static World W => WorldSession.World;
         public static int Me => WorldSession.Me;
 
-        /// <summary>The graded frame of a milestone line (kitty ItemFrame_01_Normal_*): yellow for 0,
+        /// <summary>The graded frame of a milestone line (GUI Pro Kit ItemFrame_01_Normal_*): yellow for 0,
         ///  then red, blue, green and plum for 1 to 4.</summary>
         public static string LineFrame(int type) => type == 4 ? "ItemFrame_01_Normal_Plum" : type == 3 ? "ItemFrame_01_Normal_Green" : type == 2 ? "ItemFrame_01_Normal_Blue" : type == 1 ? "ItemFrame_01_Normal_Red" : "ItemFrame_01_Normal_Yellow";
 
@@ -54,7 +54,7 @@ namespace Ixtera.View
             return rt;
         }
 
-        /// <summary>A progress bar (kitty slider piece): value 0..1, label over it.</summary>
+        /// <summary>A progress bar (GUI Pro Kit slider piece): value 0..1, label over it.</summary>
         public static RectTransform Bar(Transform parent, string prefab, float x, float y, float w, float h, float value, string text)
         {
             var rt = Piece(parent, prefab, x, y, w, h);
@@ -106,7 +106,7 @@ namespace Ixtera.View
             return img;
         }
 
-        /// <summary>The portrait of a unit (kitty UnitCamp portrait); without one, the troop icon of its type.
+        /// <summary>The portrait of a unit (GUI Pro Kit UnitCamp portrait); without one, the troop icon of its type.
         ///  Nothing found leaves the picture hidden.</summary>
         public static Image Unit(Transform parent, PawnDef d, float x, float y, float w, float h, bool shadow = false)
         {
@@ -124,7 +124,7 @@ namespace Ixtera.View
             return img;
         }
 
-        /// <summary>A kitty button with a label, at (x,y) sized w x h.
+        /// <summary>A GUI Pro Kit button with a label, at (x,y) sized w x h.
         ///  Disabled buttons grey out and hold no hits.</summary>
         public static UiButton Button(Transform parent, string prefab, string label, float x, float y, float w, float h,
             Action onClick, bool disabled = false, string why = null, string tip = null, float size = 0f)
@@ -218,7 +218,7 @@ namespace Ixtera.View
         public static string C(string hex, string text) => "<color=" + hex + ">" + text + "</color>";
         public static string B(string text) => "<b>" + text + "</b>";
 
-        /// <summary>The demolish button (Button_02_Red, kitty): a tap asks for confirmation first.</summary>
+        /// <summary>The demolish button (Button_02_Red, GUI Pro Kit): a tap asks for confirmation first.</summary>
         public static void DemolishButton(Popup p, Transform parent, float x, float y, int cell, string name, int level,
             string loses = null, string keeps = null, float w = 200)
         {
@@ -300,7 +300,7 @@ namespace Ixtera.View
         private void OnDestroy() { if (tip != null) Destroy(tip.gameObject); }
     }
 
-    /// <summary>A kitty popup panel centred over a dim backdrop: a 1920x1080 virtual stage scaled to the
+    /// <summary>A GUI Pro Kit popup panel centred over a dim backdrop: a 1920x1080 virtual stage scaled to the
     ///  screen, taps on the backdrop or the X close it, 'draw' lays the content on a fresh box after every
     ///  change (use Get/Set for panel state).</summary>
     public sealed class Popup : MonoBehaviour
@@ -328,7 +328,7 @@ namespace Ixtera.View
         public int Get(string key, int fallback = 0) => State.TryGetValue(key, out int v) ? v : fallback;
         public void Set(string key, int v) { State[key] = v; Redraw(); }
 
-        /// <summary>Opens the panel: box at (x,y), w x h, with the kitty title bar over it 'titleWidth' wide.</summary>
+        /// <summary>Opens the panel: box at (x,y), w x h, with the GUI Pro Kit title bar over it 'titleWidth' wide.</summary>
         public static Popup Open(string title, float x, float y, float w, float h, Action<Popup> draw, int cell = -1, float titleWidth = 620)
         {
             // Only one popup lives at a time: opening another closes the current one first, and
@@ -409,7 +409,7 @@ namespace Ixtera.View
 
         public void SetTitle(string t) { title = t; }
 
-        /// <summary>A second kitty panel stacked over this one (darker dim): 'drawBox' lays the box
+        /// <summary>A second GUI Pro Kit panel stacked over this one (darker dim): 'drawBox' lays the box
         ///  content on a fresh box each redraw. Used for confirm dialogs over a popup.</summary>
         public void Modal(float w, float h, float y, string boxTitle, Action<RectTransform> drawBox)
         {
