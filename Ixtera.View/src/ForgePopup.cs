@@ -22,11 +22,11 @@ namespace Ixtera.View
     {
         private const float W = 1560f;
 
-        private const int NoGem = 0, Diamond = 1, Emerald = 2;
-        private const int KindWeapon = 0, KindCape = 3;
-        private const int JobMake = 0, JobRestudy = 1, JobExclusive = 2, JobReroll = 3, JobMerge = 4;
+        private const int NoGem = Items.NoGem, Diamond = Items.Diamond, Emerald = Items.Emerald;
+        private const int KindWeapon = Items.Weapon, KindCape = Items.Cape;
+        private const int JobMake = ForgeJob.Piece, JobRestudy = ForgeJob.Restudy, JobExclusive = ForgeJob.Exclusive, JobReroll = ForgeJob.Reroll, JobMerge = ForgeJob.Merge;
         private const int ForgeQueue = 10;
-        private const int Resources = 16;
+        private const int Resources = Res.Count;
         private const int StudyMax = 8;
         private const int ResetPrice = 30;
 
