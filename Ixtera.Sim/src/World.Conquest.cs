@@ -82,7 +82,7 @@ namespace Ixtera.Sim
                 && (BordersFriendly(a.Owner, cell) || Players[a.Owner].Tiles == 0))
             {
                 Take(Players[a.Owner], cell); taken = true;
-                if (camp.Kind == 3) TakeBigTile(Players[a.Owner], cell);
+                if (camp.Kind == ThreatCamp.Lair) TakeBigTile(Players[a.Owner], cell);
             }
             string text = Free(camp, a.Owner);
             Reports.Add(new BattleReport
@@ -164,7 +164,7 @@ namespace Ixtera.Sim
             int arriving = (attacker?.Size ?? 0) + (siege ? GuardOf(defOwner) : garrison.Count);
             foreach (var d in defenders) arriving += d.Size;
             // the tile sets the ground, but a growing fight needs the squares a bigger one offers
-            int radius = siege ? 20
+            int radius = siege ? SiegeRadius
                 : Math.Max(6, Math.Min(21, 4 + (int)Math.Sqrt(arriving) + arriving / 40));
             var field = FieldFor?.Invoke(cell);            // a scenario decides the ground
             if (field != null) radius = Math.Max(radius, field.Radius);  // and the squares to stand on
@@ -227,7 +227,7 @@ namespace Ixtera.Sim
             else if (garrison.Count > 0)
             {
                 // a garrison fights as its own camp, at double health
-                var defn = new Army(-1, 100, null, null) { HpPct = 200 };
+                var defn = new Army(-1, GarrisonCamp, null, null) { HpPct = 200 };
                 foreach (var d in garrison) blocks.Add((defn, d));
             }
 
@@ -401,7 +401,7 @@ namespace Ixtera.Sim
                 wb.Battle.Weather = BattleWeatherAt(wb.Cell);
                 // Each world tick advances every battle by at most two of its own ticks, stopping
                 // early once it is over.
-                for (int round = 0; round < 2 && !wb.Battle.Over; round++)
+                for (int round = 0; round < BattleTicksPerWorldTick && !wb.Battle.Over; round++)
                 {
                     wb.Battle.Tick();
                     AfterBattleTick?.Invoke(wb);
@@ -463,7 +463,7 @@ namespace Ixtera.Sim
                     gear.AddRange(f.Gear ?? new int[3]);
                     // Earned experience is 3, plus 3 for the winner, plus 2 a kill, up to 20; a
                     // winner with 4 kills gets 3 + 3 + 8 = 14.
-                    int earned = Math.Min(20, 3 + (victor ? 3 : 0) + 2 * f.Kills);
+                    int earned = Math.Min(Jobs.MaxBattleXp, Jobs.BattleXp + (victor ? Jobs.WinXp : 0) + Jobs.KillXp * f.Kills);
                     if (a.Hero != null && a.Hero.Has(HeroKit.KnowThyself)) earned = earned * 13 / 10;
                     xp.Add(f.Xp); leads.Add(earned);
                 }
@@ -472,7 +472,7 @@ namespace Ixtera.Sim
                 {
                     // A waiting pawn of type 8 stands for the hero; the hero is kept only if the
                     // army still has one.
-                    if (d.Type == 8) hero = a.Hero != null;
+                    if (d.Type == PawnType.Hero) hero = a.Hero != null;
                     else
                     {
                         // The carried unit marks only the first matching troop, and only once.
@@ -506,7 +506,7 @@ namespace Ixtera.Sim
                         xp.Add(unitXp); leads.Add(1);
                         // Troops that never fought come back at full health (1000) unless they
                         // entered wounded.
-                        a.Troops.Add(d); int well = 1000;
+                        a.Troops.Add(d); int well = FullHealth;
                         if (kv.Key.Wounded != null)
                             for (int i = 0; i < kv.Key.Wounded.Count; i++)
                                 if (ReferenceEquals(kv.Key.Wounded[i].Item1, d))
@@ -539,7 +539,7 @@ namespace Ixtera.Sim
                 if (a.Size <= 0)
                 {
                     // Armies left empty lose their sight before they leave the table.
-                    AddVision(Players[a.Owner], a.Cell, 6, -1);
+                    AddVision(Players[a.Owner], a.Cell, VisionArmy, -1);
                     Armies.RemoveAt(i);
                 }
             }
@@ -559,12 +559,12 @@ namespace Ixtera.Sim
             {
                 Take(Players[winner], wb.Cell); take = true;
                 if (wb.Garrison) Plunder(winner, wb.Cell);
-                if (IsSpecial(wb.Cell) || CampAt(wb.Cell)?.Kind == 3) TakeBigTile(Players[winner], wb.Cell);
+                if (IsSpecial(wb.Cell) || CampAt(wb.Cell)?.Kind == ThreatCamp.Lair) TakeBigTile(Players[winner], wb.Cell);
             }
 
             BattlesFought++;
             // Winner 100 is the garrison's camp, the same camp a garrison army is given.
-            if (wb.Battle.Winner == 100) GarrisonsHeld++;
+            if (wb.Battle.Winner == GarrisonCamp) GarrisonsHeld++;
             if (take) PlotsTakenInBattle++;
             BattleXp(wb, winner, take, owner >= 0 && !wb.Wall);
             string where = Land.Name(Map.Type[wb.Cell]) + " Lv." + Map.Level[wb.Cell] + " (" + Map.Col(wb.Cell) + ", " + Map.Row(wb.Cell) + ")";
@@ -572,7 +572,7 @@ namespace Ixtera.Sim
             // The wall's ending text wins over every other; winner -1 means the garrison held or
             // nobody won.
             string text = siegeEnd ?? (winner < 0
-                ? (wb.Battle.Winner == 100 ? (CampAt(wb.Cell) != null ? "The " + CampAt(wb.Cell).Place + " at " : "The garrison of ") + where + " held"
+                ? (wb.Battle.Winner == GarrisonCamp ? (CampAt(wb.Cell) != null ? "The " + CampAt(wb.Cell).Place + " at " : "The garrison of ") + where + " held"
                     : "Nobody won at " + where)
                 : Players[winner].Name + " won the battle at " + where + (take ? " and took it" : ""));
             ThreatsAfterBattle(wb, winner, ref text);
@@ -615,14 +615,14 @@ namespace Ixtera.Sim
             if (TimeMs < p.NextMusterMs || p.Capital < 0 || !p.Bot) return;
             // The next muster is set before the count, so a bot with its three armies out still
             // waits the full 45 seconds.
-            p.NextMusterMs = TimeMs + 45000;
+            p.NextMusterMs = TimeMs + MusterEveryMs;
 
             int posted = 0;
             foreach (var a in Armies) if (a.Owner == p.Id && !a.Posted) posted++;
             // Only armies not posted count toward the limit of three.
-            if (posted >= 3) return;  // already out there
+            if (posted >= MaxArmies) return;  // already out there
 
-            NewArmy(p, 24, null);   // a bot's conjured retinue
+            NewArmy(p, FreshArmySize, null);   // a bot's conjured retinue
         }
 
         /// <summary>Raises a new army at the player's capital and puts it in the game's table.</summary>
@@ -633,7 +633,7 @@ namespace Ixtera.Sim
             // scenario troops.
             a.Troops.AddRange(p.Bot && soldiers > 0 ? BotTroops(p.Id, soldiers) : Scenarios.Troops(soldiers, 1, a.Id, 0));
             Armies.Add(a);
-            AddVision(p, a.Cell, 6, +1);
+            AddVision(p, a.Cell, VisionArmy, +1);
             return a;
         }
 
@@ -733,7 +733,7 @@ namespace Ixtera.Sim
         public static int UpgradeSeconds(int type, int level)
         {
             // The hall's table is read at level 20 at most.
-            if (type == Hall) return HallBuildS[Math.Min(level, 20)];
+            if (type == Hall) return HallBuildS[Math.Min(level, HallTop)];
             if (TenLevels(type)) return TenSeconds(type, level);
             var d = DefOf(type);
             // Twenty-level buildings scale linearly with level; the rest use LevelTime, capped at
@@ -833,7 +833,7 @@ namespace Ixtera.Sim
             if (paid == null) return;
             // Paid amounts are kept in whole units and stock in thousandths; only the first 16
             // resources are refunded.
-            for (int i = 0; i < 16 && i < paid.Length; i++) r.Stock[i] += paid[i] * 1000L;
+            for (int i = 0; i < Res.Count && i < paid.Length; i++) r.Stock[i] += paid[i] * 1000L;
         }
 
         /// <summary>Cancels a queued job and refunds what was paid for it.</summary>
@@ -884,7 +884,7 @@ namespace Ixtera.Sim
         /// <summary>How many armies a player may field: three for a bot, the troop cap otherwise.</summary>
         public int MaxArmiesOf(int player)
         {
-            return Players[player].Bot ? 3 : TroopCap(player);
+            return Players[player].Bot ? MaxArmies : TroopCap(player);
         }
 
         public string CanHire(int player)
@@ -896,7 +896,7 @@ namespace Ixtera.Sim
             if (HeroesOf(player) >= MaxHeroes(player))
                 return "you keep " + MaxHeroes(player) + " hero" + (MaxHeroes(player) == 1 ? "" : "es") + ": raise the Altar for more (2 at level 8, 3 at 14, 4 at 20)";
             // Every hire costs 50 of the first resource and 150 of the fourth.
-            return Afford(r, new[] { 50, 0, 0, 150 });
+            return Afford(r, new[] { HeroFood, 0, 0, HeroGold });
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Ixtera.Sim
             {
                 if (!HeroHasPlace(player))
                     return "every army has a hero or is away: bring one home without a hero";
-                Pay(RealmOf(player), new[] { 50, 0, 0, 150 });
+                Pay(RealmOf(player), new[] { HeroFood, 0, 0, HeroGold });
                 PlaceHero(player, heroId);
                 return null;
             }
@@ -230,22 +230,22 @@ namespace Ixtera.Sim
             int sum = CityGuard + Players[player].Guard;
             if (Buildings != null)
                 foreach (int c in buildingCells)
-                    if (Owner[c] == player && Buildings[c].Type == 9 && Ready(c))
+                    if (Owner[c] == player && Buildings[c].Type == Walls && Ready(c))
                         sum += WallGuards[System.Math.Min(2, Buildings[c].Level - 1)];
             return sum;
         }
 
-        /// <summary>Who a building MIGHT serve: 1 defence, 2 economy, 3 population,
-        ///  4 faith; 0 none.</summary>
+        /// <summary>Which zone a building MIGHT serve: 1 farmland, 2 homes, 3 workshops,
+        ///  4 market district; 0 none.</summary>
         public static int ZoneFor(int type)
         {
             switch (type)
             {
-                case 3: return 1;                                       // Fort
-                case 2: return 2;                                       // Market
-                case 4: case 5: return 3;                               // Flat, Manor
-                case 7: case 8: return 4;                               // Shrine, Temple
-                default: return 0;
+                case Farm: return ZoneFarms;
+                case House: return ZoneHomes;
+                case LumberCamp: case Quarry: return ZoneIndustry;
+                case Market: case Shrine: return ZoneTrade;
+                default: return ZoneNone;
             }
         }
 
@@ -307,7 +307,7 @@ namespace Ixtera.Sim
                 hero.Xp = HeroKit.LevelXp[System.Math.Max(1, System.Math.Min(heroLevel, HeroKit.LevelXp.Length - 1))];
                 WorldArmy a = NewArmy(p, soldiers, hero);
                 for (int j = 0; j < a.Troops.Count; j++)
-                    if (a.Troops[j].Type != 8) a.Troops[j] = PawnTable.Old(a.Troops[j].Id, troopLevel);
+                    if (a.Troops[j].Type != PawnType.Hero) a.Troops[j] = PawnTable.Old(a.Troops[j].Id, troopLevel);
                 a.Posted = true;                                         // her warriors are HERS at home
             }
         }
@@ -414,7 +414,7 @@ namespace Ixtera.Sim
         public void Gift(int player, int res, int amount)
         {
             Realm r = RealmOf(player);
-            if (r != null && res >= 0 && res < 16) r.Stock[res] += amount * 1000L;
+            if (r != null && res >= 0 && res < Res.Count) r.Stock[res] += amount * 1000L;
         }
 
         public bool IsCapital(int cell) => CapitalOwner(cell) >= 0;
@@ -512,7 +512,7 @@ namespace Ixtera.Sim
             int owner = Owner[capital];
             Hex ch = Map.HexOf(capital);
             var near = new System.Collections.Generic.List<int>();
-            Map.Around(capital, 3, near);        // same radius as TownCells
+            Map.Around(capital, TownReach, near);        // same radius as TownCells
             near.Sort();                         // same order as well: the client builds
                                                  // the town from this list
             foreach (int c in near)
@@ -531,7 +531,7 @@ namespace Ixtera.Sim
             if (capital < 0 || Buildings == null) return list;
             int owner = Owner[capital];
             var near = new System.Collections.Generic.List<int>();
-            Map.Around(capital, 3, near);
+            Map.Around(capital, TownReach, near);
             near.Sort();
             foreach (int c in near)
                 if (c != capital && Owner[c] == owner && Buildings[c].Type != 0 && Ready(c))
@@ -565,9 +565,9 @@ namespace Ixtera.Sim
             if (Buildings != null && Buildings[cap].Type == Hall)
                 SetBuilding(cap, default(Building));
             CapitalsTaken++;
-            GiveXp(conqueror, 300, "a capital taken");              // the conquest's own payout
+            GiveXp(conqueror, PlayerLevels.CapitalTaken, "a capital taken");              // the conquest's own payout
             v.Capital = -1;
-            AddVision(v, cap, 8, -1);
+            AddVision(v, cap, VisionCapital, -1);
             TakeTown(victim, conqueror);
             for (int i = 0; i < Owner.Length; i++)                  // their town passes with them
                 if (Owner[i] == victim) Take(k, i);
@@ -576,7 +576,7 @@ namespace Ixtera.Sim
                 WorldArmy a = Armies[i];
                 if (a.Owner == victim && a.BattleId == 0)
                 {
-                    AddVision(v, a.Cell, 6, -1);
+                    AddVision(v, a.Cell, VisionArmy, -1);
                     Armies.RemoveAt(i);
                 }
             }
@@ -604,7 +604,7 @@ namespace Ixtera.Sim
             if (cut > 0 && vr != null)
             {
                 long cap = StorageOf(kr) * 1000L;
-                for (int r = 0; r < 16; r++)
+                for (int r = 0; r < Res.Count; r++)
                 {
                     long take = vr.Stock[r] * cut / 100;
                     if (Res.Capped(r)) take = System.Math.Max(0, System.Math.Min(take, cap - kr.Stock[r]));
@@ -615,7 +615,7 @@ namespace Ixtera.Sim
             int weapons = PolicyValue(conqueror, Policies.Opportunist);
             if (weapons > 0)
             {
-                kr.Stock[3] += 100L * kr.Era * weapons * 1000L;
+                kr.Stock[Res.Gold] += 100L * kr.Era * weapons * 1000L;
                 GiveWeapons(conqueror, weapons);
             }
         }
@@ -740,7 +740,7 @@ namespace Ixtera.Sim
                 int to = System.Math.Max(1, u.Level - 1);
                 if (Jobs.NewScale(u.Id) && !Jobs.IsJob(u.Id)) to = System.Math.Max(0, u.Level - 1);
                 w.Unit = PawnTable.Get(u.Id, to) ?? u;
-                w.Xp = Jobs.XpTo[System.Math.Max(0, System.Math.Min(10, to))];
+                w.Xp = Jobs.XpTo[System.Math.Max(0, System.Math.Min(Jobs.MaxLevel, to))];
                 w.Heavy = true;
             }
             r.Wounded.Add(w);
@@ -795,8 +795,8 @@ namespace Ixtera.Sim
                 int inFlight = 0;                                     // queued heals for this
                 foreach (HealJob q in r.HealQueue)                    // troop count too
                     if (q.Army == armyId) inFlight++;
-                if (a.Troops.Count + inFlight >= 12)
-                    return $"that troop is full ({12} units)";
+                if (a.Troops.Count + inFlight >= MaxUnits)
+                    return $"that troop is full ({MaxUnits} units)";
             }
             WoundedUnit w = r.Wounded[index];
             int[] cost = HealCost(w.Unit);
@@ -827,7 +827,7 @@ namespace Ixtera.Sim
                 {
                     mine++;
                     if (a.Cell == cap && !a.Marching && a.BattleId == 0)
-                        free += 12 - a.Troops.Count;
+                        free += MaxUnits - a.Troops.Count;
                 }
             int queued = r != null ? r.HealQueue.Count : 0;
             return free > queued || mine < MaxArmiesOf(player);

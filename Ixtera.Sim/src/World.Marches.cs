@@ -81,14 +81,14 @@ namespace Ixtera.Sim
             if (up.Contains("builders are busy")) return;
 
             // Where trade is allowed, the middle stage wants a market.
-            if (StageOf(r.HallLevel) >= 2 && CountOf(p.Id, 7) == 0
+            if (StageOf(r.HallLevel) >= 2 && CountOf(p.Id, Market) == 0
                 && MatchModes.AllowsTrade(Mode))
             {
                     // Only one building is ordered per think; each successful Build returns at
                     // once.
                     foreach (int c in OwnedCells(p.Id))
-                        if (c != p.Capital && CanBuild(p.Id, c, 7) == null)
-                        { Build(p.Id, c, 7); return; }
+                        if (c != p.Capital && CanBuild(p.Id, c, Market) == null)
+                        { Build(p.Id, c, Market); return; }
 
                     // Or room has to be made for it: a house beyond what the people need, or a third
                     // building of a kind that is already plentiful.
@@ -98,15 +98,15 @@ namespace Ixtera.Sim
                         int t = Buildings[c].Type;
                         if (c == p.Capital || !Ready(c)) continue;
                         // The && binds tighter than ||: a house that is 10 or more above the
-                        // population, or a third-or-more building of type 4 or 5.
-                        if (t == 2 && r.Housing - r.Population >= 10 ||
-                            (t == 4 || t == 5) && CountOf(p.Id, t) > 2) weak = c;
+                        // population, or a third-or-more lumber camp or quarry.
+                        if (t == House && r.Housing - r.Population >= 10 ||
+                            (t == LumberCamp || t == Quarry) && CountOf(p.Id, t) > 2) weak = c;
                         if (weak >= 0) break;
                     }
                     // The market goes up only if the demolition succeeds and the freed cell will
                     // then take it.
-                    if (weak >= 0 && Demolish(p.Id, weak) == null && CanBuild(p.Id, weak, 7) == null)
-                    { Build(p.Id, weak, 7); return; }
+                    if (weak >= 0 && Demolish(p.Id, weak) == null && CanBuild(p.Id, weak, Market) == null)
+                    { Build(p.Id, weak, Market); return; }
                 }
 
             if (StageOf(r.HallLevel) >= 2 && CountOf(p.Id, DrillGround) == 0)
@@ -121,11 +121,11 @@ namespace Ixtera.Sim
 
             var wanted = new List<int>();
             // Houses go to the front of the list when population is within 2 of the housing.
-            if (r.Population + 2 >= r.Housing) wanted.Add(2);
-            if (r.Income[0] < r.Upkeep[0] + 10) wanted.Add(3);   // income before spending
-            // The usual order; 2 and 3 may show up twice, and the repeat is harmless because the
+            if (r.Population + 2 >= r.Housing) wanted.Add(House);
+            if (r.Income[Res.Food] < r.Upkeep[Res.Food] + 10) wanted.Add(Farm);   // income before spending
+            // The usual order; House and Farm may show up twice, and the repeat is harmless because the
             // first one that can be built wins.
-            wanted.AddRange(new[] { 4, 3, 5, 2, 7, 8 });
+            wanted.AddRange(new[] { LumberCamp, Farm, Quarry, House, Market, Shrine });
             foreach (int b in wanted)
                 foreach (int c in OwnedCells(p.Id))
                     if (c != p.Capital && CanBuild(p.Id, c, b) == null) { Build(p.Id, c, b); return; }
@@ -180,7 +180,7 @@ namespace Ixtera.Sim
                     // A negative crossing cost means the wall blocks this mover completely.
                     if (cross < 0) continue;
                     // Heavy ground costs half again as much as open ground.
-                    int step = (Map.Type[next] == 9 || Map.Type[next] == 2 ? 3 : 2) + cross;
+                    int step = (Map.Type[next] == Land.Beach || Map.Type[next] == Land.Pass ? 3 : 2) + cross;
                     int g = gScore[cur] + step;
                     // A cell is reopened whenever a cheaper cost reaches it; the older heap entry
                     // stays behind, and popping it again only repeats the work.
@@ -239,7 +239,7 @@ namespace Ixtera.Sim
         public int StepCost(int cell, WorldArmy a)
         {
             if (a.FixedStepMs > 0) return a.FixedStepMs;
-            int ms = MarchMsPerTile(a) * (Map.Type[cell] == 9 || Map.Type[cell] == 2 ? 3 : 2) / 2;
+            int ms = MarchMsPerTile(a) * (Map.Type[cell] == Land.Beach || Map.Type[cell] == Land.Pass ? 3 : 2) / 2;
             // "x% faster": the pace is divided by 100 + x.
             int faster = PolicyValue(a.Owner, Policies.RapidMarch)
                 + (Owner[cell] == a.Owner ? PolicyValue(a.Owner, Policies.EmergencyRelief) : 0);
@@ -312,13 +312,13 @@ namespace Ixtera.Sim
         public static int HealthOf(WorldArmy a, int unit)
         {
             // Missing list or an index outside it reads as full health, 1000.
-            if (a.Health == null || unit < 0 || unit >= a.Health.Count) return 1000;
+            if (a.Health == null || unit < 0 || unit >= a.Health.Count) return FullHealth;
             return a.Health[unit];
         }
         // Whether any unit in the force is below full health.
         public static bool Hurt(WorldArmy a)
         {
-            if (a.Health != null) foreach (short h in a.Health) if (h < 1000) return true;
+            if (a.Health != null) foreach (short h in a.Health) if (h < FullHealth) return true;
             return false;
         }
 
@@ -328,7 +328,7 @@ namespace Ixtera.Sim
         {
             // A force with no list is whole, so there is nothing to fit.
             if (a.Health == null) return;
-            while (a.Health.Count < a.Troops.Count) a.Health.Add(1000);
+            while (a.Health.Count < a.Troops.Count) a.Health.Add(FullHealth);
             if (a.Health.Count > a.Troops.Count) a.Health.RemoveRange(a.Troops.Count, a.Health.Count - a.Troops.Count);
             // Dropping the list once every unit is whole keeps "no list" meaning "unhurt"
             // everywhere.
@@ -337,7 +337,7 @@ namespace Ixtera.Sim
 
         // Which buildings heal at full rate.
         public static bool HealingSite(int type) =>
-            type == 1 || type == 6 || type == DrillGround || type == Clinic
+            type == Hall || type == Barracks || type == DrillGround || type == Clinic
             || type == CastleWall || type == CastleGate;
 
         // How fast a cell heals the force standing on it. Zero on land that is not its own side's, where a
@@ -351,7 +351,7 @@ namespace Ixtera.Sim
 
             int siteType = Buildings[cell].Type, siteLevel = Math.Max(1, Buildings[cell].Level);
             // The capital heals like a type-1 site whose level is its hall stage.
-            if (IsCapital(cell)) { siteType = 1; siteLevel = Math.Max(1, HallStageOf(control)); }
+            if (IsCapital(cell)) { siteType = Hall; siteLevel = Math.Max(1, HallStageOf(control)); }
             else if (siteType != 0 && !Ready(cell)) siteType = 0;
 
             // A cell with no healing building of its own still heals at wall rate when it lies on
@@ -385,7 +385,7 @@ namespace Ixtera.Sim
                 // The list is fitted before healing so it holds one entry per troop.
                 FitHealth(a);
                 if (a.Health == null) continue;
-                for (int i = 0; i < a.Health.Count; i++) a.Health[i] = (short)Math.Min(1000, a.Health[i] + rate);
+                for (int i = 0; i < a.Health.Count; i++) a.Health[i] = (short)Math.Min(FullHealth, a.Health[i] + rate);
                 if (!Hurt(a)) a.Health = null;
             }
         }
@@ -395,7 +395,7 @@ namespace Ixtera.Sim
         {
             if (a.Health == null) return;
             for (int i = 0; i < a.Troops.Count && i < a.Health.Count; i++)
-                if (a.Health[i] < 1000)
+                if (a.Health[i] < FullHealth)
                     (army.Wounded ?? (army.Wounded = new List<(PawnDef, int)>())).Add((a.Troops[i], a.Health[i]));
         }
 
@@ -416,7 +416,7 @@ namespace Ixtera.Sim
                 // Troops is read from index 1 in steps of 2, so only the odd entries are taken as
                 // weapon kinds.
                 for (int i = 1; i < t.Troops.Length; i += 2)
-                    if (t.Troops[i] == kind && PawnTable.Get(kind, 1)?.Type != 5) return true;
+                    if (t.Troops[i] == kind && PawnTable.Get(kind, 1)?.Type != PawnType.Machine) return true;
             }
             return false;
         }
@@ -518,8 +518,8 @@ namespace Ixtera.Sim
                     // 30 in 100 are dropped for the winner; a roll of at least 30 + max(0, 20 -
                     // smiths) goes home to be mended, e.g. 50 with no smiths, and the gap between
                     // is broken.
-                    if (roll < 30) dropped.Add(kind);
-                    else if (roll >= 30 + Math.Max(0, 20 - smiths))
+                    if (roll < WeaponDropPct) dropped.Add(kind);
+                    else if (roll >= WeaponDropPct + Math.Max(0, WeaponBreakPct - smiths))
                     {
                         r.Damaged.TryGetValue(kind, out int n);
                         r.Damaged[kind] = n + 1;
@@ -545,7 +545,7 @@ namespace Ixtera.Sim
                     if (carrier) fell = true;
                     // The main weapon of type-5 units or of units that Jobs.InLines reports is
                     // never scattered.
-                    if (!FreeWeapon(def.Id) && def.Type != 5 && !Jobs.InLines(def.Id)) Scatter(def.Id);
+                    if (!FreeWeapon(def.Id) && def.Type != PawnType.Machine && !Jobs.InLines(def.Id)) Scatter(def.Id);
                     Lose(f.SecondKind);
                     Lose(f.ThirdKind);
                     if (f.Gear != null) foreach (int g in f.Gear) Lose(g);
@@ -577,7 +577,7 @@ namespace Ixtera.Sim
                         // Any older mend entry for the same weapon is replaced, so there is one
                         // per weapon, due in ten minutes.
                         r.ExclusiveMend.RemoveAll(m => m.Item1 == id);
-                        r.ExclusiveMend.Add((id, TimeMs + 600000));
+                        r.ExclusiveMend.Add((id, TimeMs + ExclusiveMendSeconds * 1000));
                     }
                     a.Exclusive = null;
                     a.ExclusiveForged = false;
@@ -634,7 +634,7 @@ namespace Ixtera.Sim
             }
             WorldPlayer p = Players[player];
             if (p.Capital < 0) return "you have no land to send a scout from";
-            if (p.Scouts.Count >= 5) return string.Format("{0} scouts are out already", 5);
+            if (p.Scouts.Count >= MaxScouts) return string.Format("{0} scouts are out already", MaxScouts);
             if (p.Scouts.Exists(s => s.Item1 == cell)) return "a scout is on its way there";
             return null;
         }
@@ -654,7 +654,7 @@ namespace Ixtera.Sim
                 if (err != null) return err;
                 Pay(r, cost);
             }
-            Players[player].Scouts.Add((cell, TimeMs + steps * 15 * 1000));
+            Players[player].Scouts.Add((cell, TimeMs + steps * ScoutSecondsPerStep * 1000));
             return null;
         }
 
@@ -840,7 +840,7 @@ namespace Ixtera.Sim
                 Realm r = RealmOf(a.Owner);
                 if (r == null) continue;
                 foreach (PawnDef d in a.Troops)
-                    if (!FreeWeapon(d.Id) && d.Type != 5) r.Blueprints.Add(d.Id);
+                    if (!FreeWeapon(d.Id) && d.Type != PawnType.Machine) r.Blueprints.Add(d.Id);
             }
         }
 
@@ -849,7 +849,7 @@ namespace Ixtera.Sim
         /// <summary>
         /// Camp 100 and anything at or below 0 belong to no player; otherwise this undoes CampOf.
         /// </summary>
-        public static int PlayerOf(int camp) => camp != 100 && camp > 0 ? camp - 1 : -1;
+        public static int PlayerOf(int camp) => camp != GarrisonCamp && camp > 0 ? camp - 1 : -1;
 
         public ulong Hash()
         {
