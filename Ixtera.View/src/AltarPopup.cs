@@ -16,7 +16,7 @@ namespace Ixtera.View
 
         public static void Register()
         {
-            BuildingPopups.Register(31, Draw);
+            BuildingPopups.Register(World.Altar, Draw);
         }
 
         static readonly int[] TabClass = { 0, 2, 1, 3, 4 };
@@ -296,8 +296,8 @@ namespace Ixtera.View
 
             // ---- below the bowl: the hero you've picked, and the queue at the Altar ----
             var why = WhyHire(w, me, picked);
-            var seconds = w.AltarSeconds(me, 60);
-            var heroPrice = Res.Of(new[] { 50, 0, 0, 150 });
+            var seconds = w.AltarSeconds(me, World.HireSeconds);
+            var heroPrice = Res.Of(new[] { World.HeroFood, 0, 0, World.HeroGold });
             if (picked != null)
             {
                 var nx = Words(root, $"<b>{picked.Name}</b> {Pk.C("#8B5C45", "(" + (picked.Named ? JobName(picked.Job) : "class hero") + ")")}  ·  "
@@ -406,7 +406,7 @@ namespace Ixtera.View
                             var home = w.AtHome(a);
                             Pk.Text(root, "Leads " + BuildingPopups.TroopName(a) + "  ·  " + Pk.C(home ? "#2E8B2E" : "#8B5C45", home ? "at home" : "away"),
                                 x + 146f, y + 76f, per - 156f, 30f, 21f);
-                            Pk.Text(root, lv >= 10 ? Pk.C("#2E8B2E", "Top level") : Pk.C("#8B5C45", "Trains at the Drill Ground"),
+                            Pk.Text(root, lv >= HeroKit.MaxLevel ? Pk.C("#2E8B2E", "Top level") : Pk.C("#8B5C45", "Trains at the Drill Ground"),
                                 x + 146f, y + 106f, per - 156f, 28f, 19f);
                         }
                     }
@@ -449,8 +449,8 @@ namespace Ixtera.View
                     // else the fixed recruit price; index 0 is food and 3 gold.
                     var paid = what == 2 && h != null ? World.ReviveCost(h) : heroPrice;
                     Pk.Button(root, "Button_Close_Circle_01", "", x + 80f - 26f, y - 8f, 32f, 32f,
-                        () => p.Do(new Command { Kind = CommandKind.CancelHire, A = which }, $"Called off  ·  {paid[0]} food, {paid[3]} gold back"),
-                        tip: $"Call off: {paid[0]} food, {paid[3]} gold back");
+                        () => p.Do(new Command { Kind = CommandKind.CancelHire, A = which }, $"Called off  ·  {paid[Res.Food]} food, {paid[Res.Gold]} gold back"),
+                        tip: $"Call off: {paid[Res.Food]} food, {paid[Res.Gold]} gold back");
                     if (i == 0)
                     {
                         if (busyLeft > 0)
@@ -520,7 +520,7 @@ namespace Ixtera.View
                     250f, 120f, 650f, 200f, 23f, Pk.Ink, TextAlignmentOptions.TopLeft, true);
                 // the cost, and how many heroes there will be after this one
                 var nx = Words(box, $"Heroes after this: <b>{w.HeroesOf(me) + 1} / {w.MaxHeroes(me)}</b>  ·", 40f, 330f, 44f, 24f);
-                Pk.Cost(box, Res.Of(new[] { 50, 0, 0, 150 }), nx, 330f, 44f, 24f, realm, w.AltarSeconds(me, 60) * 1000L);
+                Pk.Cost(box, Res.Of(new[] { World.HeroFood, 0, 0, World.HeroGold }), nx, 330f, 44f, 24f, realm, w.AltarSeconds(me, World.HireSeconds) * 1000L);
                 Pk.Button(box, "Button_02_Brown", "Cancel", 40f, 400f, 260f, 76f, p.CloseModal, size: 30f);
                 // Long names are left out of the button label so it fits.
                 Pk.Button(box, "Button_02_Green", e.Name.Length > 14 ? "Recruit" : "Recruit " + e.Name, 520f, 400f, 380f, 76f, () =>
@@ -533,7 +533,7 @@ namespace Ixtera.View
                         : new Command { Kind = CommandKind.Hire, A = e.Id };
                     // The pick is cleared only when the command returns null, which here marks it
                     // as sent.
-                    if (p.Do(cmd, $"{e.Name} is called  ·  comes in {w.AltarSeconds(me, 60)} s") == null)
+                    if (p.Do(cmd, $"{e.Name} is called  ·  comes in {w.AltarSeconds(me, World.HireSeconds)} s") == null)
                         p.Set("pick", 0);
                 }, size: e.Name.Length > 10 ? 26 : 30);
             });

@@ -299,7 +299,7 @@ namespace Ixtera.View
             string hero = a.Hero != null ? "  ·  hero: " + HeroName(a) : "";
             rows.Add(new Row
             {
-                Title = side + PlayerName(a.Owner) + "  ·  Troop " + a.Id + hero + "  ·  " + a.Troops.Count + "/" + 12,
+                Title = side + PlayerName(a.Owner) + "  ·  Troop " + a.Id + hero + "  ·  " + a.Troops.Count + "/" + World.MaxUnits,
                 Colour = PlayerColour(a.Owner),
                 Army = a,
                 Units = a.Troops,
@@ -395,7 +395,7 @@ namespace Ixtera.View
             // Card height follows the row count. Units are capped at 12 and rounded up to rows of
             // six, with at least one row for an empty troop: 7 units make 2 rows, so 54 + 2 * 158
             // + 6 = 376.
-            int lines = Mathf.Max(1, (Mathf.Min(row.Units.Count, 12) + (int)PerRow - 1) / (int)PerRow);
+            int lines = Mathf.Max(1, (Mathf.Min(row.Units.Count, World.MaxUnits) + (int)PerRow - 1) / (int)PerRow);
             float cardH = 54 + lines * (CardH + Gap) + 6;
             // A soft paper where the rows are — the title wears the side's own colour.
             RectTransform panel = Gui.Block(parent, GuiPro.Sand, "Troop").rectTransform;
@@ -411,7 +411,7 @@ namespace Ixtera.View
             }
             int captain = row.Army != null ? World.CaptainOf(row.Army) : -1;
             // At most 12 cards per row, matching the line count above.
-            for (int i = 0; i < row.Units.Count && i < 12; i++)
+            for (int i = 0; i < row.Units.Count && i < World.MaxUnits; i++)
             {
                 PawnDef d = row.Units[i];
                 // Copied into a local so each press closure keeps its own index rather than the
@@ -489,7 +489,7 @@ namespace Ixtera.View
             name.fontSizeMax = 15;
             Ui.At(name.rectTransform, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 16), new Vector2(cardW - 8, 24));
             // Its own life, as a bar on the unit's card.
-            int life = army != null ? World.HealthOf(army, i) : 1000;
+            int life = army != null ? World.HealthOf(army, i) : World.FullHealth;
             RectTransform hp = Gui.Block(card, new Color(0f, 0f, 0f, 0.45f), "Hp").rectTransform;
             Ui.At(hp, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 6), new Vector2(cardW - 24, 9));
             RectTransform bar = Gui.Block(hp, life > 600 ? UiTheme.Good : life > 300 ? UiTheme.Warn : UiTheme.Bad, "Bar").rectTransform;
@@ -537,7 +537,7 @@ namespace Ixtera.View
             y += 44;
             string body = string.Join("\n", new[]
             {
-                stat("HP", (d.Hp * life / 1000) + " / " + d.Hp + "  (" + (life / 10) + "%)"),
+                stat("HP", (d.Hp * life / World.FullHealth) + " / " + d.Hp + "  (" + (life / 10) + "%)"),
                 stat("Attack", d.Attack + "") + "    " + stat("Reach", d.Range + ""),
                 stat("Speed", d.Velocity + ""),
                 stat("Weapon", SoldierLooks.DisplayName(d) ?? d.Name) + (World.FreeWeapon(d.Id) ? " (the line's own)" : ""),
@@ -592,7 +592,7 @@ namespace Ixtera.View
                 y += 66;
             }
             // Type 5 has a horse choice but no weapon list here.
-            if (d.Type == 5)
+            if (d.Type == PawnType.Machine)
             {
                 return;
             }

@@ -24,7 +24,7 @@ namespace Ixtera.View
         public static void Register()
         {
             // 30 is the building id this popup draws for.
-            BuildingPopups.Register(30, Draw);
+            BuildingPopups.Register(World.Barn, Draw);
         }
 
         // A horse, coloured for its quality. A Medium or High horse is drawn tinted toward red and gold;
@@ -33,7 +33,7 @@ namespace Ixtera.View
         {
             var img = Pk.Img(parent, "horse", x, y, w, h, shadow);
             // Shadows keep their sprite colour so queued horses reveal no quality.
-            if (!shadow) img.color = q == 2 ? new Color(1.00f, 0.86f, 0.35f) : q == 1 ? new Color(1.00f, 0.62f, 0.58f) : Color.white;
+            if (!shadow) img.color = q == World.HorseHigh ? new Color(1.00f, 0.86f, 0.35f) : q == World.HorseMid ? new Color(1.00f, 0.62f, 0.58f) : Color.white;
             return img;
         }
 
@@ -49,23 +49,23 @@ namespace Ixtera.View
         {
             // The speed multiplier is 1, 1.25 or 1.5 for Low, Medium and High. With HorseSpeed
             // 200, High shows 200 / 10 × 1.5 = "+30%".
-            var change = q == 2 ? 1.5f : q == 1 ? 1.25f : 1f;
+            var change = q == World.HorseHigh ? 1.5f : q == World.HorseMid ? 1.25f : 1f;
             // The attack penalty scales by 1, 0.5 or 0, so a High horse shows "no attack lost" for
             // any line with a cut.
-            var cut = q == 2 ? 0 : q == 1 ? 0.5f : 1f;
+            var cut = q == World.HorseHigh ? 0 : q == World.HorseMid ? 0.5f : 1f;
             var gait = SoldierLines.HorseSpeed(type) / 10f * change;
             var lines = new System.Collections.Generic.List<string> { Pk.C("#2E8B2E", "speed +" + Num(gait) + "%") };
             var attack = SoldierLines.HorseAttackCut(type);
             // Lines with no cut at all get no attack entry.
             if (attack > 0) lines.Add(attack * cut > 0 ? Pk.C("#C83A3A", "attack -" + Num(attack / 10f * cut) + "%") : Pk.C("#2E8B2E", "no attack lost"));
             // Only type 3 gets the misses entry.
-            if (type == 3)
+            if (type == PawnType.Archer)
             {
                 var miss = World.SaddleMissOf(q);
                 lines.Add(miss > 0 ? Pk.C("#C83A3A", "misses +" + Num(miss / 10f) + "%") : Pk.C("#2E8B2E", "no extra misses"));
             }
-            if (q != 0) lines.Add(Pk.C("#2E8B2E", "HP +" + (q == 2 ? 10 : 5) + "%"));
-            if (q == 2) lines.Add(Pk.C("#2E8B2E", "attack +5%"));
+            if (q != World.HorseLow) lines.Add(Pk.C("#2E8B2E", "HP +" + (q == World.HorseHigh ? 10 : 5) + "%"));
+            if (q == World.HorseHigh) lines.Add(Pk.C("#2E8B2E", "attack +5%"));
             return string.Join(", ", lines);
         }
 
@@ -89,7 +89,7 @@ namespace Ixtera.View
             var room = w.StableRoom(me);
             // Breed time in milliseconds, the unit of w.TimeMs and BreedReadyMs.
             var breedMs = World.BreedSecondsAt(level) * 1000;
-            BuildingPopups.Header(p, cell, "a horse every " + Pk.B(Pk.C("#341B19", World.BreedSecondsAt(level) + " s")) + "  ·  stables " + Pk.B(Pk.C("#341B19", room.ToString())) + "  ·  " + 20 + " food a horse",
+            BuildingPopups.Header(p, cell, "a horse every " + Pk.B(Pk.C("#341B19", World.BreedSecondsAt(level) + " s")) + "  ·  stables " + Pk.B(Pk.C("#341B19", room.ToString())) + "  ·  " + World.HorseFood + " food a horse",
                 new[] { 0 }, "Horses in its queue are called off and paid back; Lv.1 has fewer stables.", "Horses already on your units stay.");
             BuildingPopups.UpgradeStrip(p, cell, Gain, 130f, 92f);
 
@@ -121,7 +121,7 @@ namespace Ixtera.View
             // count that lags a tick never shows a negative.
             var ridden = System.Math.Max(0, total - stabled - queued);
             // Hall level is clamped to 1..20 before indexing TroopsByHall.
-            var troopCap = World.TroopsByHall[Mathf.Clamp(r.HallLevel, 1, 20)];
+            var troopCap = World.TroopsByHall[Mathf.Clamp(r.HallLevel, 1, World.HallTop)];
             var limitText = Pk.Text(box, "Horse limit " + Pk.B(Pk.C(total >= limit ? "#C83A3A" : "#341B19", total + " / " + limit)) + " " + Pk.C("#8B5C45", "·  Capital Lv." + r.HallLevel + ": " + troopCap + " troops × 12 ÷ 2"), 760f, 276f, 420f, 40f, 20f, null, TextAlignmentOptions.Left);
             // Text does not take the pointer unless this is set, and the tooltip needs it.
             limitText.raycastTarget = true;
@@ -136,20 +136,20 @@ namespace Ixtera.View
             var why = queued >= 10 ? "The queue is full (" + 10 + ")"
                 : free <= 0 ? limit - total <= 0 ? "The horse limit is reached (" + limit + ": half of " + troopCap + " troops × 12)  ·  raise the Capital for more troops"
                     : "The stables are full: saddle some units or raise the Barn"
-                : r.Amount(0) < 20 ? "Not enough food" : null;
+                : r.Amount(Res.Food) < World.HorseFood ? "Not enough food" : null;
             // Up to five at once, but never past what is free.
             var batch = Mathf.Max(1, Mathf.Min(5, Mathf.Min(10 - queued, Mathf.Max(1, free))));
             var breed = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Blue", "Breed ×" + batch, 1090f, 238f, 170f, 52f, () => p.Do(new Command { Kind = CommandKind.Breed, A = batch },
-                batch + " horses ordered  ·  paid " + batch * 20 + " food  ·  the quality shows when born"), why != null, why, null, 24f);
+                batch + " horses ordered  ·  paid " + batch * World.HorseFood + " food  ·  the quality shows when born"), why != null, why, null, 24f);
 
             var go = Pk.Button(box, why != null ? "Button_02_Gray" : "Button_02_Green", "Breed a horse", 1270f, 228f, 250f, 72f, () => p.Do(new Command { Kind = CommandKind.Breed, A = 1 },
-                "1 horse ordered  ·  paid " + 20 + " food  ·  the quality shows when born"), why != null, why, null, 28f);
+                "1 horse ordered  ·  paid " + World.HorseFood + " food  ·  the quality shows when born"), why != null, why, null, 28f);
             // When blocked, both buttons explain why instead of showing costs.
             if (why != null) { Pk.Tip(breed.transform as RectTransform, why); Pk.Tip(go.transform as RectTransform, why); }
             else
             {
-                Pk.Tip(go.transform as RectTransform, "1 horse: " + 20 + " food, " + Pk.Clock(breedMs) + "  ·  quality rolled when born");
-                Pk.Tip(breed.transform as RectTransform, batch + " horses: " + batch * 20 + " food");
+                Pk.Tip(go.transform as RectTransform, "1 horse: " + World.HorseFood + " food, " + Pk.Clock(breedMs) + "  ·  quality rolled when born");
+                Pk.Tip(breed.transform as RectTransform, batch + " horses: " + batch * World.HorseFood + " food");
             }
 
             // The stable: room for every horse. Quality draws its real frames here.
@@ -227,7 +227,7 @@ namespace Ixtera.View
                 Horse(box, q, x + 8f, 509f, 52f, 52f);
                 Pk.Text(box, Pk.C(QHex[q], QName[q]) + " " + Pk.C("#341B19", "×" + w.StabledOf(r, q)), x + 64f, 506f, 146f, 58f, 25f, null, TextAlignmentOptions.Left);
                 Pk.Tap(chip, () => p.Set("ride", pick));
-                Pk.Tip(chip, "Tap units to put " + QWord[q] + " horses on them  ·  Knights: " + Effects(2, q));
+                Pk.Tip(chip, "Tap units to put " + QWord[q] + " horses on them  ·  Knights: " + Effects(PawnType.Peltast, q));
             }
             // The first blocker wins: no troop, then no spare rider, then no stabled horse of the
             // chosen quality.
@@ -242,7 +242,7 @@ namespace Ixtera.View
 
             // The units: mounted ones marked, and a tap on any unit toggles its horse.
             var unitSize = 100f; var gap = (1480f - 12f * unitSize) / 11f;
-            for (var k = 0; k < 12; k++)
+            for (var k = 0; k < World.MaxUnits; k++)
             {
                 var x = 40f + k * (unitSize + gap); var y = 584f;
                 // Unused unit slots out of 12 are drawn faded, so the row keeps a fixed width.
@@ -286,8 +286,8 @@ namespace Ixtera.View
                 Pk.Text(box, "?", x, y, 110f, 110f, 50f, Color.white, TextAlignmentOptions.Center, false, true);
                 Pk.Tip(slot, "A horse, " + Pk.Clock(breedMs) + "  ·  its quality shows when it is born");
                 Pk.Button(box, "Button_Close_Circle_01", "", x + 110f - 34f, y - 8f, 42f, 42f, () =>
-                    p.Do(new Command { Kind = CommandKind.CancelBreed }, "Called off a horse  ·  " + 20 + " food back"),
-                    false, null, "Call off: " + 20 + " food back");
+                    p.Do(new Command { Kind = CommandKind.CancelBreed }, "Called off a horse  ·  " + World.HorseFood + " food back"),
+                    false, null, "Call off: " + World.HorseFood + " food back");
                 if (k == 0)
                 {
                     // Fraction done of the first horse. With breedMs 60000 and until 15000, the
@@ -343,7 +343,7 @@ namespace Ixtera.View
                 Pk.Piece(box, "BasicFrame_Rectangle_04_Border_Beige", 40f, 120f, 1320f, 540f);
                 // rows holds the type passed to Effects for each named column, in the same order
                 // as name.
-                var rows = new[] { 2, 3, 4, 1 }; var name = new[] { "Knights", "Rangers", "Mages", "Barbarians" };
+                var rows = new[] { PawnType.Peltast, PawnType.Archer, PawnType.Sowar, PawnType.Pikeman }; var name = new[] { "Knights", "Rangers", "Mages", "Barbarians" };
                 Pk.Text(box, Pk.B("Horse"), 60f, 136f, 220f, 44f, 26f, null, TextAlignmentOptions.Left);
                 for (var r = 0; r < rows.Length; r++) Pk.Text(box, Pk.B(name[r]), 280f + r * 270f, 136f, 254f, 44f, 26f, null, TextAlignmentOptions.Left);
                 for (var q = 0; q < QName.Length; q++)

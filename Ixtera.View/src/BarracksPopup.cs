@@ -11,15 +11,15 @@ namespace Ixtera.View
     {
         const float W = 1560f;
 
-        public static void Register() => BuildingPopups.Register(6, Draw);
+        public static void Register() => BuildingPopups.Register(World.Barracks, Draw);
 
         /// <summary>
         /// Kind 1 is a melee slot, 2 a ranged slot, and anything else takes any job.
         /// </summary>
         static string KindWord(int slot)
         {
-            if (World.JobSlotKind(slot) == 1) return "Melee";
-            if (World.JobSlotKind(slot) == 2) return "Ranged";
+            if (World.JobSlotKind(slot) == World.MeleeJobs) return "Melee";
+            if (World.JobSlotKind(slot) == World.RangedJobs) return "Ranged";
             return "Any job";
         }
 
@@ -127,12 +127,12 @@ namespace Ixtera.View
 
             // A troop holds at most 12 units, the same 12 the slot row and the empty count use.
             int have = t?.Troops.Count ?? 0;
-            Pk.Text(box, $"{Pk.C(have == 12 ? "#2E8B2E" : "#341B19", $"{have}/12")} units{(arriving > 0 ? "\n" + Pk.C("#2F6FD0", $"{arriving} coming") : "")}",
+            Pk.Text(box, $"{Pk.C(have == World.MaxUnits ? "#2E8B2E" : "#341B19", $"{have}/12")} units{(arriving > 0 ? "\n" + Pk.C("#2F6FD0", $"{arriving} coming") : "")}",
                 926f, 428f, 160f, 76f, 26f, Pk.Ink, TextAlignmentOptions.Left, true);
 
             // Arrivals count as taken. With 9 units and 2 coming, 1 place is empty. It can fall to
             // zero or below, and the checks below treat that as full.
-            int empty = t != null ? 12 - have - arriving : 12;
+            int empty = t != null ? World.MaxUnits - have - arriving : World.MaxUnits;
             int troopId = t?.Id ?? 0;
             PawnDef selDef = selJob != 0 ? Def(selJob) : null;
             // The checks run in this order: no job, troop away from home, troop full, then the
@@ -157,7 +157,7 @@ namespace Ixtera.View
             // The troop's twelve slots: units, then its arrivals, then empty ones to fill.
             float size = 104f, space = (W - 80f - 12 * size) / 11;
             var queue = QueueFor(w, realm, troopId);
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < World.MaxUnits; s++)
             {
                 float x = 40 + s * (size + space), y = 510f;
                 if (t != null && s < have)
@@ -304,7 +304,7 @@ namespace Ixtera.View
             List<string> parts = new List<string>();
             // At most 16 resource kinds are read. Zero or negative amounts are left out, and a
             // cost with no positive amount reads "free".
-            for (int i = 0; i < 16 && i < c.Length; i++)
+            for (int i = 0; i < Res.Count && i < c.Length; i++)
                 if (c[i] > 0) parts.Add($"{c[i]} {Res.Names[i].ToLowerInvariant()}");
             return parts.Count > 0 ? string.Join(", ", parts) : "free";
         }
@@ -322,8 +322,8 @@ namespace Ixtera.View
             p.Modal(1460f, 820f, 150f, $"Job slot {slot + 1}", box =>
             {
                 SmithSlot q = r.JobSlots[slot];
-                string which = World.JobSlotKind(slot) == 1 ? "a melee slot: Barbarian and Knight jobs"
-                    : World.JobSlotKind(slot) == 2 ? "a ranged slot: Ranger and Mage jobs"
+                string which = World.JobSlotKind(slot) == World.MeleeJobs ? "a melee slot: Barbarian and Knight jobs"
+                    : World.JobSlotKind(slot) == World.RangedJobs ? "a ranged slot: Ranger and Mage jobs"
                     : "any job";
                 Pk.Text(box, $"Pick one job for good  ·  {which}  ·  {Pk.C("#8B5C45", "none you already have")}", 30f, 56f, 1400f,
                     40f, 24f, Pk.Ink, TextAlignmentOptions.Center);
@@ -337,7 +337,7 @@ namespace Ixtera.View
                 int coins = NetClient.Instance?.Mine?.Coins ?? 0;
                 // A free reset is always allowed. A paid one needs an online session and at least
                 // 50 Coins.
-                bool enough = !costs || (WorldSession.Online && coins >= 50);
+                bool enough = !costs || (WorldSession.Online && coins >= World.JobResetCoins);
                 Pk.Button(box, "Button_02_Yellow", costs ? "Reset  ·  50 Coins" : "Reset  ·  free", 540f, 720f, 380f, 76f,
                     () => { string err = WorldSession.Do(new Command { Kind = CommandKind.JobSlot, Player = Pk.Me, A = slot, B = 0 }); if (err != null) p.Toast("Can't: " + err, true); Pick(p, slot); },
                     !enough, costs ? (WorldSession.Online ? $"A reset costs 50 Coins; you have {coins}" : "A paid reset is online only") : null);
@@ -396,6 +396,6 @@ namespace Ixtera.View
             if (onPick != null) Pk.Button(box, "Button_02_Green", "Choose", x + 60f, y + h - 64f, w - 120f, 64f, onPick);
         }
 
-        static string LineName(int type) { switch (type) { case 1: return "Barbarians"; case 2: return "Knights"; case 3: return "Rangers"; case 4: return "Mages"; default: return "-"; } }
+        static string LineName(int type) { switch (type) { case PawnType.Pikeman: return "Barbarians"; case PawnType.Peltast: return "Knights"; case PawnType.Archer: return "Rangers"; case PawnType.Sowar: return "Mages"; default: return "-"; } }
     }
 }

@@ -66,13 +66,13 @@ namespace Ixtera.View
             fighter.heroTier = 4;
             fighter.weapon = 3101;
             fighter.weaponTier = 4;
-            quick.attacker.hold = 1;
+            quick.attacker.hold = FormationHold.ForTime;
             quick.attacker.holdSeconds = 12;
             TestTroop riders = new TestTroop();
             riders.units.Add(new TestUnit { kind = 3305, count = 5, level = 3 });
             riders.units.Add(new TestUnit { kind = 3204, count = 6, level = 2, horse = true });
             quick.attacker.troops.Add(riders);
-            quick.defender.hold = 3;
+            quick.defender.hold = FormationHold.UntilFewer;
             quick.defender.holdMin = 8;
             // The radius is taken after both lines are complete, since it grows with the unit
             // count; placement must use the same depth the scene will read.
@@ -96,11 +96,11 @@ namespace Ixtera.View
             set => setup = value;
         }
 
-        public static bool IsWall(int field) => field == 4 || field == 5 || field == 6;
+        public static bool IsWall(int field) => field == FieldWall || field == FieldRingWall || field == FieldGate;
 
         // The land level a field reads as: 3 on a farm, 4 in a forest, 5 in
         // a quarry, 0 everywhere else.
-        public static int LandOf(int field) => field == 3 ? 5 : field == 2 ? 4 : field == 1 ? 3 : 0;
+        public static int LandOf(int field) => field == FieldQuarry ? Land.Stone : field == FieldForest ? Land.Wood : field == FieldFarm ? Land.Crop : 0;
 
         // The zone radius the scene and the placement read against: the
         // set-up's own, or one derived from what is testing (bigger on a
@@ -109,14 +109,14 @@ namespace Ixtera.View
         {
             if (s.radius > 0) return s.radius;
             // The capital plot always tests at radius 20 unless the setup sets its own.
-            if (s.field == 7) return 20;   // the capital plot
+            if (s.field == FieldCapital) return 20;   // the capital plot
             int n = s.attacker.Units + s.defender.Units;
             // With 30 units on open ground this gives 4 + 5 + 0 = 9; on a wall it gives 10. The
             // wall floor of 10 leaves room for the bigger line to move forward.
             int r = IsWall(s.field)
                 ? Mathf.Clamp(5 + (int)Mathf.Sqrt(n) + n / 40, 10, 21)
                 : Mathf.Clamp(4 + (int)Mathf.Sqrt(n) + n / 40, 6, 21);
-            if (s.field == 8)
+            if (s.field == FieldDesign)
             {
                 // a designed tile tests at least its own plot's radius
                 var d = DesignStore.Get(s.design);
@@ -147,7 +147,7 @@ namespace Ixtera.View
         }
         public static int AttackRows(int radius) => ZoneTable.AttackRows(radius);
         public static string ZoneField(TestSetup s) =>
-            s.field != 8 ? "field" + s.field : ZoneTable.Design(s.design);
+            s.field != FieldDesign ? "field" + s.field : ZoneTable.Design(s.design);
         public static bool InZone(Hex cell, bool attacker, int edge, int radius, string field) =>
             FormationZones.Table.InZone(cell, attacker, edge, radius, field);
 
@@ -207,11 +207,11 @@ namespace Ixtera.View
         // everything else last.
         public static int Rank(int type) => type switch
         {
-            2 => 0,
-            1 => 1, 6 => 1, 7 => 1, 9 => 1,
-            8 => 2,
-            4 => 3,
-            3 => 4,
+            PawnType.Peltast => 0,
+            PawnType.Pikeman => 1, PawnType.Beast => 1, PawnType.Cateran => 1, PawnType.Monster => 1,
+            PawnType.Hero => 2,
+            PawnType.Sowar => 3,
+            PawnType.Archer => 4,
             _ => 5,
         };
 
@@ -224,7 +224,7 @@ namespace Ixtera.View
             foreach (var (t, u, count) in Unplaced(side))
             {
                 // a hero ranks as heavy
-                int rank = Rank(u == -1 ? 8 : (PawnTable.Get(side.troops[t].units[u].kind) is PawnDef d ? d.Type : 0));
+                int rank = Rank(u == -1 ? PawnType.Hero : (PawnTable.Get(side.troops[t].units[u].kind) is PawnDef d ? d.Type : 0));
                 for (int N = 0; N < count; N++) loose.Add((t, u, rank));
             }
             // Sorted by rank, then by troop, then by unit, so a troop's figures of one rank sit
@@ -330,8 +330,8 @@ namespace Ixtera.View
         public static int TroopCap(TestSetup s)
         {
             // Field 8 returns 16 only when its design is found and marked special.
-            if (s.field == 7) return 16;
-            if (s.field == 8)
+            if (s.field == FieldCapital) return 16;
+            if (s.field == FieldDesign)
             {
                 var design = DesignStore.Get(s.design);
                 if (design != null && design.special) return 16;
@@ -382,7 +382,7 @@ namespace Ixtera.View
                     // The first table a kind appears in wins; later tables never overwrite it.
                     if (d == null || !seen.Add(d.Id)) return;
                     // no combat line to test
-                    if (d.Type == 100 || d.Type == 101 || d.Type == 8 || d.Attack <= 0) return;
+                    if (d.Type == PawnType.Build || d.Type == PawnType.Tower || d.Type == PawnType.Hero || d.Attack <= 0) return;
                     int max = 1;
                     while (max < 12 && PawnTable.Get(d.Id, max + 1) != null) max++;
                     kinds.Add(new Kind
@@ -416,10 +416,10 @@ namespace Ixtera.View
             if (lane == 32) return "Knights";
             if (lane == 33) return "Rangers";
             if (lane == 34) return "Mages";
-            if (d.Type == 5) return "Machines";
-            if (d.Type == 9) return "Monsters";
-            if (d.Type == 6) return "Beasts";
-            if (d.Type == 7) return "Bandits";
+            if (d.Type == PawnType.Machine) return "Machines";
+            if (d.Type == PawnType.Monster) return "Monsters";
+            if (d.Type == PawnType.Beast) return "Beasts";
+            if (d.Type == PawnType.Cateran) return "Bandits";
             if (d.Id >= 5000 && d.Id < 9000) return "Later eras";
             return "Others";
         }
@@ -487,7 +487,7 @@ namespace Ixtera.View
                 h.Expertise[0] = portrait.Signature;
             }
             // The level is clamped to 1..10 before it indexes LevelXp.
-            h.Xp = HeroKit.LevelXp[Mathf.Clamp(t.heroLevel, 1, 10)];
+            h.Xp = HeroKit.LevelXp[Mathf.Clamp(t.heroLevel, 1, HeroKit.MaxLevel)];
             return h;
         }
 

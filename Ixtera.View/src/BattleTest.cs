@@ -31,7 +31,7 @@ namespace Ixtera.View
         public int weapon;
         public int weaponTier = 2;
         public int weaponSeed = 1;
-        public int gameFormation = 2;
+        public int gameFormation = World.FormLine;
         public List<TestUnit> units = new List<TestUnit>();
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Ixtera.View
         /// <summary>
         /// hold, holdSeconds and holdMin are copied as values along with the rest.
         /// </summary>
-        public int hold = 2;
+        public int hold = FormationHold.Always;
         public int holdSeconds = 10;
         public int holdMin = 5;
         public bool garrison;

@@ -41,7 +41,7 @@ namespace Ixtera.View
         /// <summary>Every troop type once, both camps, facing each other across the lineup.</summary>
         private void DrawLineup()
         {
-            int[] types = { 1, 2, 3, 4, 5, 7 };
+            int[] types = { PawnType.Pikeman, PawnType.Peltast, PawnType.Archer, PawnType.Sowar, PawnType.Machine, PawnType.Cateran };
             for (int i = 0; i < types.Length; i++)
                 for (int camp = 0; camp < 2; camp++)
                 {
@@ -138,8 +138,8 @@ namespace Ixtera.View
             DrawEffects();
             // a watched live fight runs on the world's clock, a plain battle on its own
             float timeMs = live != null
-                ? battle.TimeMs - 100 + (liveOver ? 100f : WorldSession.AccMs)
-                : battle.TimeMs - 50 + accMs;
+                ? battle.TimeMs - World.TickMs + (liveOver ? World.TickMs : WorldSession.AccMs)
+                : battle.TimeMs - Battle.TickMs + accMs;
             bool haveUnits = HasUnits && kit != null;
             if (lineup && haveUnits)
             {
@@ -152,7 +152,7 @@ namespace Ixtera.View
             foreach (var f in battle.Fighters)
             {
                 if (lineup) break; // the lineup drew instead
-                bool hero = f.Def.Type == 8 && HasHeroes;
+                bool hero = f.Def.Type == PawnType.Hero && HasHeroes;
                 SoldierLooks.Kit sk = null;
                 var look = haveUnits && !hero ? LookOf(f.Def, out sk, f.Camp) : null;
                 bool animated = look != null;
@@ -278,7 +278,7 @@ namespace Ixtera.View
                                 if (haveUnits && DrawVehicle(f.Def.Id, Kit(f.Camp), pos, rot, strike,
                                         flash ? flashMaterial : null, strikeAt, moveTime))
                                     ;
-                                else if (haveUnits && f.Def.Type == 5
+                                else if (haveUnits && f.Def.Type == PawnType.Machine
                                     && DrawCatapult(Kit(f.Camp), pos, rot, flash ? flashMaterial : null,
                                         f.Dead ? -1f : strikeAt, moveTime))
                                     ;
@@ -288,19 +288,19 @@ namespace Ixtera.View
                                 else
                                     switch (f.Def.Type)
                                     {
-                                        case 2:
+                                        case PawnType.Peltast:
                                             var kb = BatchFor(mat, cube);
                                             var km = Matrix4x4.TRS(pos + Vector3.up * 0.32f, rot,
                                                 new Vector3(0.48f, 0.64f, 0.28f));
                                             kb.Add(km);
                                             break;
-                                        case 3:
+                                        case PawnType.Archer:
                                             var ab = BatchFor(mat, cylinder);
                                             var am = Matrix4x4.TRS(pos + Vector3.up * 0.36f, rot,
                                                 new Vector3(0.26f, 0.36f, 0.26f));
                                             ab.Add(am);
                                             break;
-                                        case 4:
+                                        case PawnType.Sowar:
                                             var cb = BatchFor(mat, cube);
                                             var cm = Matrix4x4.TRS(pos + Vector3.up * 0.25f, rot,
                                                 new Vector3(0.3f, 0.3f, 0.72f));

@@ -23,11 +23,11 @@ namespace Ixtera.View
         private static readonly (string name, int[] order)[] Priorities =
         {
             ("Default", null),
-            ("Ranger first", new[] { 3, 4, 1, 2 }),
-            ("Mage first", new[] { 4, 3, 1, 2 }),
-            ("Barbarian first", new[] { 1, 3, 4, 2 }),
-            ("Knight first", new[] { 2, 1, 4, 3 }),
-            ("Hero first", new[] { 8, 3, 4, 1, 2 }),
+            ("Ranger first", new[] { PawnType.Archer, PawnType.Sowar, PawnType.Pikeman, PawnType.Peltast }),
+            ("Mage first", new[] { PawnType.Sowar, PawnType.Archer, PawnType.Pikeman, PawnType.Peltast }),
+            ("Barbarian first", new[] { PawnType.Pikeman, PawnType.Archer, PawnType.Sowar, PawnType.Peltast }),
+            ("Knight first", new[] { PawnType.Peltast, PawnType.Pikeman, PawnType.Sowar, PawnType.Archer }),
+            ("Hero first", new[] { PawnType.Hero, PawnType.Archer, PawnType.Sowar, PawnType.Pikeman, PawnType.Peltast }),
         };
 
         // ---- Formation screen: the enemy at the top of the screen ----
@@ -196,7 +196,7 @@ namespace Ixtera.View
             Fighter unit = battle.Fighters.Find(f => shapeUnitOf.TryGetValue(f.Id, out int u) && u >= 0);
             int to = -1;
             for (int i = 0; i < battle.Grid.Count && to < 0; i++)
-                if (battle.OccupantOf(i) == -1 && battle.TerrainOf(i) != 1) to = i;
+                if (battle.OccupantOf(i) == -1 && battle.TerrainOf(i) != Battle.Blocked) to = i;
             if (unit != null && to >= 0) { shapePick = unit.Id; ShapeMove(to); }
             yield return new WaitForSeconds(1f);
             Shot("shot-armies-formation-moved.png");

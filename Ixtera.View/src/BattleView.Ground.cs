@@ -298,14 +298,14 @@ namespace Ixtera.View
         static bool IsToxic(Fighter f)
         {
             var d = f?.Unit ?? f?.Def;
-            return d != null && d.Id == 3303;
+            return d != null && d.Id == ToxicRanger;
         }
 
         int ArrowLook(Projectile p)
         {
             var a = battle.Get(p.AttackerId);
             int unitId = a?.Unit?.Id ?? a?.Def?.Id ?? 0;
-            if (unitId == 3303) return 3; // the Toxic Ranger's
+            if (unitId == ToxicRanger) return 3; // the Toxic Ranger's
             if (p.BulletId == FireArrowBullet) return unitId == Pyromancer ? 2 : 1;
             return 0;
         }

@@ -22,7 +22,7 @@ namespace Ixtera.View
             var centre = battle.Grid.IndexOf(new Hex(0, 0));
             // Draws only if the plot has a building and an owner, and the centre hex exists with
             // terrain 1.
-            if (building.Type == 0 || owner < 0 || centre < 0 || battle.TerrainOf(centre) != 1)
+            if (building.Type == 0 || owner < 0 || centre < 0 || battle.TerrainOf(centre) != Battle.Blocked)
                 return;
             var colour = CampColour(Kit(World.CampOf(owner)));
             // An unfinished plot shows scaffolding. If that prop is missing, it falls back to the
@@ -49,7 +49,7 @@ namespace Ixtera.View
             foreach (var (hex, type, level) in townLayout)
             {
                 var cell = battle.Grid.IndexOf(hex);
-                if (cell < 0 || battle.TerrainOf(cell) != 1)
+                if (cell < 0 || battle.TerrainOf(cell) != Battle.Blocked)
                     continue;
                 var prop = props.Get(TownModel(type, level, colour)) ?? props.Get("building_home_A_" + colour);
                 if (prop == null)
@@ -70,50 +70,50 @@ namespace Ixtera.View
         {
             switch (type)
             {
-                case 2:
-                case 20:
-                case 24:
+                case World.House:
+                case World.Apartment:
+                case World.Habitat:
                     // Level 0 and 1 homes use variant A, and level 2 and above use variant B.
                     return level < 2 ? "building_home_A_" + kit : "building_home_B_" + kit;
-                case 3:
+                case World.Farm:
                     return "building_windmill_" + kit;
-                case 4:
-                case 40:
+                case World.LumberCamp:
+                case World.SawMill:
                     return "building_lumbermill_" + kit;
-                case 5:
-                case 16:
-                case 23:
-                case 41:
+                case World.Quarry:
+                case World.GoldMine:
+                case World.CrystalMine:
+                case World.IronQuarry:
                     return "building_mine_" + kit;
-                case 42:
+                case World.SteelWorks:
                     return "building_blacksmith_" + kit;
-                case 6:
-                case 29:
+                case World.Barracks:
+                case World.DrillGround:
                     return "building_barracks_" + kit;
-                case 7:
+                case World.Market:
                     return "building_market_" + kit;
-                case 8:
-                case 13:
+                case World.Shrine:
+                case World.Cathedral:
                     return "building_church_" + kit;
-                case 9:
+                case World.Walls:
                     if (level >= 3)
                         return "building_tower_catapult_" + kit;
                     return level == 2 ? "building_tower_B_" + kit : "building_tower_A_" + kit;
-                case 10:
-                case 21:
+                case World.GreatWork:
+                case World.ResearchLab:
                     return "building_tower_B_" + kit;
-                case 11:
+                case World.School:
                     return "building_tavern_" + kit;
-                case 12:
-                case 18:
-                case 19:
-                case 28:
+                case World.IronMine:
+                case World.OilWell:
+                case World.Factory:
+                case World.Blacksmith:
                     return "building_blacksmith_" + kit;
-                case 14:
+                case World.University:
                     return "building_tower_A_" + kit;
-                case 15:
+                case World.Harbour:
                     return "building_watermill_" + kit;
-                case 17:
+                case World.GrandLibrary:
                     return "building_castle_" + kit;
                 default:
                     return "building_home_A_" + kit;
@@ -246,7 +246,7 @@ namespace Ixtera.View
                 string result;
                 // A Winner of 100 means the defending garrison held. Other negative values mean
                 // there was no winner.
-                if (battle.Winner == 100)
+                if (battle.Winner == World.GarrisonCamp)
                     result = "<b>The garrison held</b>";
                 else if (battle.Winner >= 0)
                     result = "<b><color=#" + ColorUtility.ToHtmlStringRGB(KitTint[Kit(battle.Winner)]) + ">" + CampLabel(battle.Winner) + " won</color></b>";
@@ -435,9 +435,9 @@ namespace Ixtera.View
                 // The ticks++ < 40 test caps work at 40 ticks, which is 2 s of simulated time, per
                 // frame. If the cap is hit, the leftover time is dropped below, so a slow frame
                 // cannot pile up a backlog that every later frame then has to burn through.
-                while (accMs >= 50f && ticks++ < 40)
+                while (accMs >= Battle.TickMs && ticks++ < 40)
                 {
-                    accMs -= 50f;
+                    accMs -= Battle.TickMs;
                     battle.Tick();
                     foreach (var hit in battle.Hits)
                         flashUntil[hit.TargetId] = battle.TimeMs + 100;

@@ -116,7 +116,7 @@ namespace Ixtera.View
                     // A field battle: a full-strength camp of beasts or bandits ringed round the centre,
                     // against the attacker's troops.
                     b = new Battle(10, PlotKind.Den, -1, 20241024u);
-                    observeLand = id == "field-beasts" ? 4 : 5;      // the world grid's own tile ids, not the land table's
+                    observeLand = id == "field-beasts" ? Land.Wood : Land.Stone;      // the world grid's own tile ids, not the land table's
                     b.Obstacles(observeLand, id == "field-beasts" ? 11U : 23U);
                     var camp = new Army(-1, 1) { HpPct = 200 };      // full, whatever the world's record of them says
                     int[] kinds = id == "field-beasts" ? new[] { 4101, 4102, 4103, 4105, 4107, 4110, 4112, 4119 }
@@ -259,7 +259,7 @@ namespace Ixtera.View
             // A door's bar floats above the wall top in a wall battle and at a fixed height
             // otherwise. It is always 1.6 wide.
             if (f.IsDoor) { hpBars.Add((CellPos(f.Cell) + Vector3.up * (wallBattle ? wallTop + 0.45f : 1.9f), fraction, f.Camp, 1.6f)); return; }
-            bool big = f.Def.Type == 8;
+            bool big = f.Def.Type == PawnType.Hero;
             bool riding = f.Def.Mounted;
             var at = pos + Vector3.up * (big ? 1.05f : riding ? 0.95f : 0.8f);
             float width = big ? 0.6f : 0.42f;

@@ -132,7 +132,7 @@ namespace Ixtera.View
             defenderHero = GUILayout.Toolbar(defenderHero, HeroChoices);
             GUILayout.BeginHorizontal();
             GUILayout.Label($"Start at level {startLevel}", GUILayout.Width(110));
-            startLevel = Mathf.RoundToInt(GUILayout.HorizontalSlider(startLevel, 1, 10));
+            startLevel = Mathf.RoundToInt(GUILayout.HorizontalSlider(startLevel, 1, HeroKit.MaxLevel));
             GUILayout.EndHorizontal();
 
             // The toolbar indexes 0 and 1 stand for camps 2 (attacker) and 1 (defender), so the
@@ -462,9 +462,9 @@ namespace Ixtera.View
             // A building opened as you stand inside it.
             yield return new WaitForSeconds(0.5f);
             Ixtera.Sim.World w = WorldSession.World;
-            // Type 6 is the building opened first and type 4 the second. Either step is skipped
+            // The Barracks is the building opened first and the Lumber Camp the second. Either step is skipped
             // when the town has no building of that type.
-            int barracksAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 6) : -1;
+            int barracksAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == World.Barracks) : -1;
             if (barracksAt >= 0)
             {
                 selectedCell = battle.Grid.IndexOf(townLayout[barracksAt].Item1);
@@ -478,7 +478,7 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(0.3f);
             }
             // Then a second building, still inside the field.
-            int lumberCampAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == 4) : -1;
+            int lumberCampAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == World.LumberCamp) : -1;
             if (lumberCampAt >= 0) selectedCell = battle.Grid.IndexOf(townLayout[lumberCampAt].Item1);
             yield return new WaitForSeconds(1f);
             // A land plot's window opens in here too; the run goes on back on the map, at that building.

@@ -21,7 +21,7 @@ namespace Ixtera.View
                 if (Hex.Distance(townLayout[i].Item1, c) <= 1 && battle.TerrainOf(battle.Grid.IndexOf(townLayout[i].Item1)) == 1)
                     return townCells[i];
             // The capital is not in the layout: it stands on the centre hex.
-            if (Hex.Distance(c, new Hex(0, 0)) <= 2 && battle.TerrainOf(fieldCell) == 1) return lookCell;
+            if (Hex.Distance(c, new Hex(0, 0)) <= 2 && battle.TerrainOf(fieldCell) == Battle.Blocked) return lookCell;
             return -1;
         }
 
@@ -54,7 +54,7 @@ namespace Ixtera.View
             {
                 int fieldCell = battle.Grid.IndexOf(townLayout[i].Item1);
                 // Layout hexes off the field or not on building ground get no tag.
-                if (fieldCell >= 0 && battle.TerrainOf(fieldCell) == 1) Plaque(fieldCell, townCells[i]);
+                if (fieldCell >= 0 && battle.TerrainOf(fieldCell) == Battle.Blocked) Plaque(fieldCell, townCells[i]);
             }
             // The capital stands on the centre hex.
             Plaque(battle.Grid.IndexOf(new Hex(0, 0)), lookCell);
@@ -187,7 +187,7 @@ namespace Ixtera.View
         {
             World w = LookWorld;
             if (w?.Buildings == null || lookCell < 0 || w.Buildings[lookCell].Type == 0) return false;
-            return battle.TerrainOf(cell) == 1 && Hex.Distance(battle.Grid.Cells[cell], new Hex(0, 0)) <= 1;
+            return battle.TerrainOf(cell) == Battle.Blocked && Hex.Distance(battle.Grid.Cells[cell], new Hex(0, 0)) <= 1;
         }
 
         WorldArmy OwnTroop(Fighter f)
@@ -209,7 +209,7 @@ namespace Ixtera.View
             lookPick = -1; testOverlay++;
             if (a == null) return;
             // Defenders stand on green tiles only.
-            if (battle.TerrainOf(to) == 1
+            if (battle.TerrainOf(to) == Battle.Blocked
                 || !LookWorld.FormationZones.InZone(battle.Grid.Cells[to], false, 1, battle.Grid.Radius, lookField))
                 { Note("Defenders stand on green tiles only."); return; }
             int o = battle.OccupantOf(to);
@@ -283,7 +283,7 @@ namespace Ixtera.View
                 {
                     // Building ground gets no fill; every other tile is green inside the defence
                     // zone and red outside.
-                    if (battle.TerrainOf(i) == 1) continue;
+                    if (battle.TerrainOf(i) == Battle.Blocked) continue;
                     lb.Fill(CellPos(i) + Vector3.up * LineLift, 0.44f,
                         LookWorld.FormationZones.InZone(g.Cells[i], false, 1, g.Radius, lookField) ? green : red, 0.4f, null);
                 }

@@ -18,10 +18,10 @@ namespace Ixtera.View
             int id = attacking ? 200 : 100;
             // A hold only exists when formation is 0 and some units were placed by hand. When hold
             // is 0, the mode falls back to 2 and the hold is marked broken.
-            bool holding = side.formation == 0 && side.placed.Count > 0;
+            bool holding = side.formation == BattleTest.FormPlaced && side.placed.Count > 0;
             FormationHold hold = !holding ? null : new FormationHold
             {
-                Mode = side.hold == 0 ? 2 : side.hold,
+                Mode = side.hold == 0 ? FormationHold.Always : side.hold,
                 Ms = Mathf.Max(0, side.holdSeconds) * 1000,
                 MinUnits = Mathf.Max(1, side.holdMin),
                 Advance = attacking,
@@ -67,7 +67,7 @@ namespace Ixtera.View
                         banner.Value.RemoveRange(0, n);
                     }
             }
-            if (side.formation == 1)
+            if (side.formation == BattleTest.FormGame)
             {
                 // Already in line: everyone is there when the clock starts.
                 for (int ti = 0; ti < armies.Count; ti++)
@@ -144,7 +144,7 @@ namespace Ixtera.View
                 {
                     if (Hex.Distance(b.Grid.Cells[i], new Ixtera.Sim.Hex(0, 0)) != ring) continue;
                     // Terrain 1 is treated as blocked, here and in the obstacle and overlay code.
-                    if (b.OccupantOf(i) != -1 || b.TerrainOf(i) == 1) continue;
+                    if (b.OccupantOf(i) != -1 || b.TerrainOf(i) == Battle.Blocked) continue;
                     b.Place(army, d, i);
                     return;
                 }
@@ -394,7 +394,7 @@ namespace Ixtera.View
                 o = Vector3.Lerp(CellPos(f.FromCell), CellPos(f.Cell), Mathf.Clamp01((float)(battle.TimeMs - f.ActStartMs) / (f.ActEndMs - f.ActStartMs)));
             float head = f.IsDoor ? (wallBattle ? wallTop + 0.6f : 2.1f) :
                 f.OnWall ? wallTop + 0.9f :
-                f.Def.Type == 8 ? WallHeight :
+                f.Def.Type == PawnType.Hero ? WallHeight :
                 f.Def.Mounted ? 1.05f : 0.9f;
             return o + Vector3.up * head;
         }
@@ -412,7 +412,7 @@ namespace Ixtera.View
             var no = new Color(1f, 0.08f, 0.06f, zoneEdit ? 0.5f : 0.4f);
             for (int i = 0; i < grid.Count; i++)
             {
-                if (battle.TerrainOf(i) == 1) continue;
+                if (battle.TerrainOf(i) == Battle.Blocked) continue;
                 lb.Fill(CellPos(i) + Vector3.up * LineLift, 0.44f, BattleTest.InZone(grid.Cells[i], attacking, testEdge, testRadius, field) ? own : no, 0.4f);
             }
             foreach (var (side, atk) in new[] { (Setup.attacker, true), (Setup.defender, false) })
@@ -558,7 +558,7 @@ namespace Ixtera.View
 
             foreach (string heroShot in new[] { "shot-hero-a.png", "shot-hero-b.png" })
             {
-                var hero = battle.Fighters.Find(x => x.Def.Type == 8 && !x.Dead);
+                var hero = battle.Fighters.Find(x => x.Def.Type == PawnType.Hero && !x.Dead);
                 // If there is no living hero, the remaining hero shots are skipped.
                 if (hero == null) break;
                 rig.focus = CellPos(hero.Cell);
@@ -622,12 +622,12 @@ namespace Ixtera.View
             if (obstacleLand == 0 || battle == null || wallBattle || townLayout != null || !HasKayKit) return;
             // A design that marks any cell with flag 1 draws its own blockers, so no props are
             // scattered over it.
-            if (fieldDesign != null && fieldDesign.cells.Exists(c => c.flag == 1)) return;
-            string[] pile = obstacleLand == 4 ? ObstacleTrees : obstacleLand == 5 ? ObstacleRocks : ObstacleStones;
-            float scale = obstacleLand == 4 ? 0.95f : obstacleLand == 5 ? 3.4f : 2.6f;
+            if (fieldDesign != null && fieldDesign.cells.Exists(c => c.flag == TileDesign.Blocked)) return;
+            string[] pile = obstacleLand == Land.Wood ? ObstacleTrees : obstacleLand == Land.Stone ? ObstacleRocks : ObstacleStones;
+            float scale = obstacleLand == Land.Wood ? 0.95f : obstacleLand == Land.Stone ? 3.4f : 2.6f;
             for (int i = 0; i < battle.Grid.Count; i++)
             {
-                if (battle.TerrainOf(i) != 1) continue;
+                if (battle.TerrainOf(i) != Battle.Blocked) continue;
                 Hex h = battle.Grid.Cells[i];
                 // Hashes the cell's coordinates so each blocked cell always gets the same prop,
                 // turn and size across redraws. Bits 4 and up pick the yaw, and bits 9 and up pick

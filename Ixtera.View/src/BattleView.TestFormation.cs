@@ -20,7 +20,7 @@ namespace Ixtera.View
             {
                 // A troop holds at most 12 units; a new kind gets up to 5 of them, fewer if less
                 // room is left, and nothing is added when the troop is full.
-                int room = 12 - t.Units;
+                int room = World.MaxUnits - t.Units;
                 if (room > 0)
                     TestDo(() => t.units.Add(new TestUnit { kind = k.Id, count = Mathf.Min(5, room) }));
             }
@@ -83,10 +83,10 @@ namespace Ixtera.View
             TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             bool att = placeSide == 0;
             RectTransform frm = Row(c, 72, 10);
-            Ed.Tab(frm, "Place them yourself", side.formation == 0, () => TestDo(() => side.formation = 0), 72, 340);
-            Ed.Tab(frm, "Each troop's own (game)", side.formation == 1, () => TestDo(() => side.formation = 1), 72, 340);
+            Ed.Tab(frm, "Place them yourself", side.formation == BattleTest.FormPlaced, () => TestDo(() => side.formation = BattleTest.FormPlaced), 72, 340);
+            Ed.Tab(frm, "Each troop's own (game)", side.formation == BattleTest.FormGame, () => TestDo(() => side.formation = BattleTest.FormGame), 72, 340);
 
-            if (side.formation == 1)
+            if (side.formation == BattleTest.FormGame)
             {
                 Ed.Label(c, "Each troop stands in its own 3 x 5 formation as the game places it, then they fight freely.",
                     24, GuiPro.InkSoft, TextAlignmentOptions.MidlineLeft);
@@ -96,7 +96,7 @@ namespace Ixtera.View
                     RectTransform line = Wrap(c, 3, 60, 8, 680);
                     Ed.Label(line, $"Troop {i + 1}", 26);
                     // Forms 0 and 1 are left out; only forms from 2 upward are offered per troop.
-                    for (int f = 2; f < World.FormNames.Length; f++)
+                    for (int f = World.FormLine; f < World.FormNames.Length; f++)
                     {
                         int fi = f;
                         Ed.Tab(line, World.FormNames[f], t.gameFormation == f, () => TestDo(() => t.gameFormation = fi), 60);
@@ -140,11 +140,11 @@ namespace Ixtera.View
                     int mi = i;
                     Ed.Tab(hold, FormationHold.ModeNames[i], side.hold == i, () => TestDo(() => side.hold = mi), 64);
                 }
-                if (side.hold == 1)
+                if (side.hold == FormationHold.ForTime)
                     Stepper(c, "Seconds on the field", side.holdSeconds + " s",
                         () => TestDo(() => side.holdSeconds = Mathf.Max(1, side.holdSeconds - (side.holdSeconds > 30 ? 5 : 1))),
                         () => TestDo(() => side.holdSeconds = Mathf.Min(600, side.holdSeconds + (side.holdSeconds >= 30 ? 5 : 1))), 280);
-                if (side.hold == 3)
+                if (side.hold == FormationHold.UntilFewer)
                     Stepper(c, "Until fewer than", side.holdMin + " units",
                         () => TestDo(() => side.holdMin = Mathf.Max(1, side.holdMin - 1)),
                         () => TestDo(() => side.holdMin = Mathf.Min(240, side.holdMin + 1)), 280);
@@ -169,7 +169,7 @@ namespace Ixtera.View
         {
             TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             // The tray only shows for hand placement outside zone editing.
-            if (side.formation != 0 || zoneEdit) return;
+            if (side.formation != BattleTest.FormPlaced || zoneEdit) return;
 
             RectTransform tray = Ui.Rect(testPageLayer, "Tray");
             tray.anchorMin = new Vector2(0, 0); tray.anchorMax = new Vector2(1, 0);
@@ -224,7 +224,7 @@ namespace Ixtera.View
             int index = battle.Grid.IndexOf(cell);
             // Water or blocked ground (terrain 1) and cells outside the grid never take a unit,
             // whatever the zone says.
-            if (index < 0 || battle.TerrainOf(index) == 1) return false;
+            if (index < 0 || battle.TerrainOf(index) == Battle.Blocked) return false;
             if (!BattleTest.InZone(cell, attacker, testEdge, testRadius, BattleTest.ZoneField(Setup))) return false;
             int held = battle.OccupantOf(index);
             Fighter occupant = held < 0 ? null : battle.Get(held);
@@ -260,7 +260,7 @@ namespace Ixtera.View
 
             TestSide side = placeSide == 0 ? Setup.attacker : Setup.defender;
             // Hand placement only applies to formation 0; the game's own formations take no brush.
-            if (side.formation != 0) return;
+            if (side.formation != BattleTest.FormPlaced) return;
 
             Vector2 mouse = Input.mousePosition;
             bool over = Ui.OverUi(mouse);
@@ -344,7 +344,7 @@ namespace Ixtera.View
         // rows the battle used rather than on blank tiles.
         void PaintZone(int cell, bool green)
         {
-            if (battle.TerrainOf(cell) == 1) return;
+            if (battle.TerrainOf(cell) == Battle.Blocked) return;
             bool attacker = placeSide == 0;
             TestSide side = attacker ? Setup.attacker : Setup.defender;
             string field = BattleTest.ZoneField(Setup);
@@ -360,7 +360,7 @@ namespace Ixtera.View
                 for (int i = 0; i < battle.Grid.Count; i++)
                 {
                     Hex h = battle.Grid.Cells[i];
-                    if (BattleTest.InDefaultZone(h, attacker, testEdge, testRadius) && battle.TerrainOf(i) != 1)
+                    if (BattleTest.InDefaultZone(h, attacker, testEdge, testRadius) && battle.TerrainOf(i) != Battle.Blocked)
                     { TestPlace p = BattleTest.FromField(h, attacker, testEdge, testRadius, 0, 0); cells.Add(FormationZones.Key(p.q, p.r)); }
                 }
             }
@@ -415,7 +415,7 @@ namespace Ixtera.View
             // are theirs alone, so the choice locks down when nobody is signed in.
             if (!signedIn) { mine.Interactable = false; mine.Why = "Sign in to wear your own skins."; }
             // The wall-top choice shows only for the defender on fields 5 and 6.
-            if (troopSide == 1 && (Setup.field == 5 || Setup.field == 6))
+            if (troopSide == 1 && (Setup.field == BattleTest.FieldRingWall || Setup.field == BattleTest.FieldGate))
                 Ed.Tab(c, side.wallTop ? "Rangers and mages climb the wall's top (the game's rule)" : "Rangers and mages stay on the ground",
                     side.wallTop, () => TestDo(() => side.wallTop = !side.wallTop), 64);
 
@@ -435,7 +435,7 @@ namespace Ixtera.View
                 {
                     Stepper(c2, BattleTest.HeroName(t), "Lv" + t.heroLevel,
                         () => TestDo(() => t.heroLevel = Mathf.Max(1, t.heroLevel - 1)),
-                        () => TestDo(() => t.heroLevel = Mathf.Min(10, t.heroLevel + 1)), 300);
+                        () => TestDo(() => t.heroLevel = Mathf.Min(HeroKit.MaxLevel, t.heroLevel + 1)), 300);
                     if (t.portrait != 0)
                         Stepper(c2, "Portrait tier", Portraits.TierName[Mathf.Clamp(t.heroTier, 0, 8)],
                             () => TestDo(() => t.heroTier = Mathf.Max(1, t.heroTier - 1)),

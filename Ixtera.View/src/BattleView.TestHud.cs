@@ -139,14 +139,14 @@ namespace Ixtera.View
 
             var parts = new List<string> { "<color=#C0392B>Attacker " + Alive(2) + "</color>   VS   <color=#2F6FE0>Defender " + Alive(1) + "</color>" };
             if (battle.PendingArrivals > 0) parts.Add(battle.PendingArrivals + " still coming in");
-            if (battle.Door != null) parts.Add((battle.WallSide != 0 ? (Setup.field == 6 ? "Gate" : "Wall") : "Castle") + " " + battle.Door.Hp.ToString("N0") + "/" + battle.Door.MaxHp.ToString("N0"));
+            if (battle.Door != null) parts.Add((battle.WallSide != 0 ? (Setup.field == BattleTest.FieldGate ? "Gate" : "Wall") : "Castle") + " " + battle.Door.Hp.ToString("N0") + "/" + battle.Door.MaxHp.ToString("N0"));
             foreach (int camp in new[] { 2, 1 })
             {
                 var x = battle.Armies.Find(a => a.Camp == camp && a.Hold != null)?.Hold;
                 if (x == null) continue;
                 string st = x.Broken ? "fighting freely"
-                    : x.Mode == 1 ? "in formation (" + Mathf.Max(0f, (x.Ms - battle.TimeMs) / 1000f).ToString("0") + " s left)"
-                    : x.Mode == 3 ? "in formation till fewer than " + x.MinUnits : "in formation";
+                    : x.Mode == FormationHold.ForTime ? "in formation (" + Mathf.Max(0f, (x.Ms - battle.TimeMs) / 1000f).ToString("0") + " s left)"
+                    : x.Mode == FormationHold.UntilFewer ? "in formation till fewer than " + x.MinUnits : "in formation";
                 parts.Add((camp == 2 ? "attacker " : "defender ") + st);
             }
             hudInfo.text = string.Join("   ·   ", parts);
@@ -233,7 +233,7 @@ namespace Ixtera.View
                 // A Winner of 100 is the plot's garrison, which held.
                 if (liveOver)
                     ShowResult(liveHud.transform, IsMine, scenarioName,
-                        battle.Winner == 100 ? "The garrison held" : battle.Winner >= 0 ? CampLabel(battle.Winner) + " won" : "No winner",
+                        battle.Winner == World.GarrisonCamp ? "The garrison held" : battle.Winner >= 0 ? CampLabel(battle.Winner) + " won" : "No winner",
                         BackToMap);
             }
         }
@@ -399,15 +399,15 @@ namespace Ixtera.View
             observeWall = observeGate = observeSiege = false;
             observeLand = 0;
             townLayout = null;
-            bool wall = BattleTest.IsWall(setup.field), door = setup.field == 7, gate = setup.field == 6;
-            bool lane = setup.field == 5 || gate;
+            bool wall = BattleTest.IsWall(setup.field), door = setup.field == BattleTest.FieldCapital, gate = setup.field == BattleTest.FieldGate;
+            bool lane = setup.field == BattleTest.FieldRingWall || gate;
             int edge = BattleTest.EdgeOf(setup);
             int radius = BattleTest.Radius(setup);
             testRadius = radius;
             testEdge = edge;
 
             // A designed ground, filled out the way the ground would be
-            var design = setup.field == 8 ? DesignStore.Get(setup.design) : null;
+            var design = setup.field == BattleTest.FieldDesign ? DesignStore.Get(setup.design) : null;
             var plan = design != null ? DesignStore.PlanOf(design) : null;
 
             // Wall and castle fields start from a bare plot with side 1; open fields start from
@@ -429,7 +429,7 @@ namespace Ixtera.View
                 // A gate uses the full level HP, field 5 uses five times it, and other walls use
                 // 50%. For example, full 2000 gives a gate of 2000, field 5 of 10000 and other
                 // walls of 1000, never below 1.
-                int maxHp = gate ? full : (setup.field == 5 ? full * 5 : Mathf.Max(1, full * 5 * 10 / 100));
+                int maxHp = gate ? full : (setup.field == BattleTest.FieldRingWall ? full * 5 : Mathf.Max(1, full * 5 * 10 / 100));
                 battle.SetupWall(maxHp, World.WallArcher(level), lane ? 5 : 0, Hex.Directions[edge].R);
                 observeWall = true;
                 observeGate = gate;
@@ -440,7 +440,7 @@ namespace Ixtera.View
                 var guard = PawnTable.Get(7001, 10) ?? PawnTable.Get(7001, 1);
                 // Door HP is the guard's HP raised by the door level's percent bonus, with the
                 // level clamped to 1..5. For example, HP 800 with a 25 bonus gives 1000.
-                battle.SetupDoor(guard, guard.Hp * (100 + World.DoorBonus[Mathf.Clamp(setup.doorLevel, 1, 5)]) / 100);
+                battle.SetupDoor(guard, guard.Hp * (100 + World.DoorBonus[Mathf.Clamp(setup.doorLevel, 1, World.DoorMaxLevel)]) / 100);
 
                 // A whole small town behind the door for the siege view to show
                 townLayout = new List<(Hex, int, int)>

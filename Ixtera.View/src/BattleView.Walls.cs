@@ -360,7 +360,7 @@ namespace Ixtera.View
             foreach (var f in battle.Fighters)
             {
                 // Type 8 is skipped in every camp-2 search below as well.
-                if (f.Camp != 2 || f.Def.Type == 8) continue;
+                if (f.Camp != 2 || f.Def.Type == PawnType.Hero) continue;
                 var sk = SoldierLooks.For(f.Def);
                 if (sk != null && !sk.Mounted) { look = sk.Look; break; }
             }
@@ -388,13 +388,13 @@ namespace Ixtera.View
         {
             var rig = FindFirstObjectByType<CameraRig>();
             // Waits up to 40 × 0.25 s = 10 s for a camp-2 fighter that is not type 8 to appear.
-            for (int i = 0; i < 40 && !battle.Fighters.Exists(x => x.Camp == 2 && x.Def.Type != 8); i++)
+            for (int i = 0; i < 40 && !battle.Fighters.Exists(x => x.Camp == 2 && x.Def.Type != PawnType.Hero); i++)
                 yield return new WaitForSeconds(0.25f);
             SkinTheAttacker();
             yield return new WaitForSeconds(1.5f);
             Fighter ours = null;
             foreach (var f in battle.Fighters)
-                if (!f.Dead && f.Def.Type != 8 && f.Camp == 2 && ours == null) ours = f;
+                if (!f.Dead && f.Def.Type != PawnType.Hero && f.Camp == 2 && ours == null) ours = f;
             if (ours != null && rig != null)
             {
                 // A minimum distance of WallHeight keeps the close camera from clipping into the
@@ -444,7 +444,7 @@ namespace Ixtera.View
             {
                 Fighter catapult = null, cannon = null;
                 foreach (var f in battle.Fighters)
-                    if (!f.Dead && f.Def.Type == 5)
+                    if (!f.Dead && f.Def.Type == PawnType.Machine)
                     {
                         if (f.Def.Id == 3501 && catapult == null) catapult = f;
                         if (f.Def.Id == 5501 && cannon == null) cannon = f;

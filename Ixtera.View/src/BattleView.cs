@@ -233,33 +233,33 @@ namespace Ixtera.View
                 // Field 6 uses the raw blows and field 5 uses five times the blows. Every other
                 // wall field uses half of five times the blows, in whole numbers, with at least 1.
                 // For example, 40 blows gives 40 × 5 × 10 / 100 = 20.
-                int strength = s.field == 6 ? blows
-                    : s.field == 5 ? blows * 5
+                int strength = s.field == BattleTest.FieldGate ? blows
+                    : s.field == BattleTest.FieldRingWall ? blows * 5
                     : Mathf.Max(1, blows * 5 * 10 / 100);
                 Stepper(c, "Wall level", "Lv" + s.wallLevel, () => TestDo(() => s.wallLevel = Mathf.Max(1, s.wallLevel - 1)),
                     () => TestDo(() => s.wallLevel = Mathf.Min(3, s.wallLevel + 1)), 280f);
                 Ed.Label(c, $"Strength {strength} blows: a soldier's blow is 1, a machine's 3. Its archers on top fall first; only rangers, mages and machines reach them.",
                     24, GuiPro.InkSoft);
             }
-            if (s.field == 6 || s.field == 7)
+            if (s.field == BattleTest.FieldGate || s.field == BattleTest.FieldCapital)
             {
                 // The defenders on the gate or in the keep: auto is 6 per
                 // wall level at a gate and 10 at the keep.
-                string auto = s.field == 6 ? $"auto ({6 * Mathf.Clamp(s.wallLevel, 1, 3)})" : "auto (10)";
+                string auto = s.field == BattleTest.FieldGate ? $"auto ({6 * Mathf.Clamp(s.wallLevel, 1, 3)})" : "auto (10)";
                 // A guards value below zero means auto. The minus button stops at −1, so auto is
                 // one step below zero, and the plus button stops at 60.
-                Stepper(c, s.field == 6 ? "Gate guards" : "City guard",
+                Stepper(c, s.field == BattleTest.FieldGate ? "Gate guards" : "City guard",
                     s.guards < 0 ? auto : s.guards.ToString(),
                     () => TestDo(() => s.guards = Mathf.Max(-1, s.guards - 1)),
                     () => TestDo(() => s.guards = Mathf.Min(60, s.guards + 1)), 280f);
             }
-            if (s.field == 7)
+            if (s.field == BattleTest.FieldCapital)
             {
                 Stepper(c, "Castle door", "Lv" + s.doorLevel,
                     () => TestDo(() => s.doorLevel = Mathf.Max(1, s.doorLevel - 1)),
-                    () => TestDo(() => s.doorLevel = Mathf.Min(5, s.doorLevel + 1)), 280f);
+                    () => TestDo(() => s.doorLevel = Mathf.Min(World.DoorMaxLevel, s.doorLevel + 1)), 280f);
             }
-            if (s.field == 8)
+            if (s.field == BattleTest.FieldDesign)
             {
                 var designs = DesignStore.All();
                 // An id that is not in the store gives FindIndex −1. This is turned into 0, so the
@@ -271,7 +271,7 @@ namespace Ixtera.View
                     () => { if (designs.Count > 0) TestDo(() => s.design = designs[(at + 1) % designs.Count].id); }, 280f);
             }
             // Walled fields and the keep skip the garrison choice.
-            if (!BattleTest.IsWall(s.field) && s.field != 7)
+            if (!BattleTest.IsWall(s.field) && s.field != BattleTest.FieldCapital)
             {
                 Ed.Tab(c, s.defender.garrison
                     ? "Defenders are the plot's garrison (HP x2)"
@@ -324,11 +324,11 @@ namespace Ixtera.View
             foreach (var lv in levels)
             {
                 var l = lv;
-                Ed.Tab(row, (byte)lv == 0 ? "Clear" : World.LevelName(lv), now == lv,
+                Ed.Tab(row, lv == WeatherLevel.None ? "Clear" : World.LevelName(lv), now == lv,
                     () => pick(l));
             }
             // Levels 3 and above show the weather's effects in blue.
-            Ed.Label(parent, Battle.Effects(now), 24, (byte)now >= 3 ? UiTheme.Hex("2F6FE0") : GuiPro.InkSoft);
+            Ed.Label(parent, Battle.Effects(now), 24, now >= WeatherLevel.Raining ? UiTheme.Hex("2F6FE0") : GuiPro.InkSoft);
         }
 
         private void TrimTroops()
@@ -418,7 +418,7 @@ namespace Ixtera.View
                     // The headroom for this unit: the 12-unit total minus the other units already
                     // in the troop. With 10 units in the troop, 4 of them this one, room is 12 −
                     // 10 + 4 = 6.
-                    int room = 12 - t.Units + u.count;
+                    int room = World.MaxUnits - t.Units + u.count;
                     // A unit's count never drops below 1. Removing a unit is left to the x button.
                     Gui.Button(row, "-", ButtonStyle.Round, () => TestDo(() => unit.count = Mathf.Max(1, unit.count - 1)), 64f, 64f);
                     Ui.Size(Gui.Text(row, u.count.ToString(), 32, GuiPro.Ink, TextAlignmentOptions.Center, true, false), 56f, 64f);
@@ -435,10 +435,10 @@ namespace Ixtera.View
                         foreach (var p in s.placed) if (p.troop == index && p.unit > unitIndex) p.unit--;
                     }), 64f, 64f);
                 }
-                var add = Gui.Button(box, t.Units < 12 ? "+ Add units" : "Full: 15 units",
+                var add = Gui.Button(box, t.Units < World.MaxUnits ? "+ Add units" : "Full: 15 units",
                     ButtonStyle.Gold, () => { pickTroop = t; pickUnit = null; testPageDirty = true; }, 64f, 660f);
                 // The add button is disabled when the troop is full.
-                add.Interactable = t.Units < 12;
+                add.Interactable = t.Units < World.MaxUnits;
             }
             Gui.Button(c, s.troops.Count < cap ? "+ Add a troop" : $"No more troops here ({cap})",
                 ButtonStyle.Go, () => TestDo(() => s.troops.Add(new TestTroop())), 76f, 700f)

@@ -60,7 +60,7 @@ public static class BuildingPopups {
             p.SetTitle($"{World.DefOf(w.Buildings[cell].Type)?.Name} Lv.{w.Buildings[cell].Level}");
             // Types 0 and 1 always open their own page, even while not ready; every other kind
             // shows the construction page until World.Ready says it is done.
-            if (w.Buildings[cell].Type != 1 && w.Buildings[cell].Type != 0 && !w.Ready(cell))
+            if (w.Buildings[cell].Type != World.Hall && w.Buildings[cell].Type != 0 && !w.Ready(cell))
                 UnderConstruction(p, cell);
             else draw(p, cell);
         }, cell, box[4]);

@@ -115,7 +115,7 @@ namespace Ixtera.View {
             int stageFirst = r.HallLevel;
             while (stageFirst > 1 && World.StageOf(stageFirst - 1) == World.StageOf(r.HallLevel)) stageFirst--;
             int stageLast = r.HallLevel;
-            while (stageLast < 20 && World.StageOf(stageLast + 1) == World.StageOf(r.HallLevel)) stageLast++;
+            while (stageLast < World.HallTop && World.StageOf(stageLast + 1) == World.StageOf(r.HallLevel)) stageLast++;
             Pk.Text(b, $"{Pk.C("#2F6FD0", "Your capital")}  ·  <b>{World.StageName(r.HallLevel)}</b> (Lv.{stageFirst}-{stageLast})  ·  {World.EraNames[r.Era]}" +
                    $"  ·  {w.Players[Pk.Me].Tiles} plots  ·  the heart of your realm: it can never be demolished",
                 160, 84, 1360, 36, 24, Pk.Soft, TextAlignmentOptions.Left);
@@ -208,7 +208,7 @@ namespace Ixtera.View {
             }
             // Era 5 is treated as the last: its move is the launch, and EraNames is never read at
             // Era + 1 there.
-            bool last = r.Era >= 5;
+            bool last = r.Era >= World.Eras;
             Pk.Text(b, last ? "<b>The last voyage</b>: the colony ship is ready" : "<b>On to the " + World.EraNames[r.Era + 1] + "</b>: everything it needs is done",
                 66, 152, 1100, 44, 26, align: TextAlignmentOptions.Left);
             Pk.Button(b, "Button_02_Green", last ? "Launch" : "Move on", 1260, 142, 240, 62, () => Advance(p), disabled: bad != null, tip: bad);
@@ -219,7 +219,7 @@ namespace Ixtera.View {
             // at that moment.
             int era = Pk.W.RealmOf(Pk.Me).Era;
             p.Do(new Command { Kind = CommandKind.Advance },
-                 era < 5 ? "The " + World.EraNames[era + 1] + " begins! New buildings, research and soldiers." : "The colony ship lifts off for a new world!");
+                 era < World.Eras ? "The " + World.EraNames[era + 1] + " begins! New buildings, research and soldiers." : "The colony ship lifts off for a new world!");
         }
 
         /// Lv.9 to 10: the castle takes over the six plots round the capital; this asks before
@@ -346,7 +346,7 @@ namespace Ixtera.View {
             string starName = World.DefOf(World.GreatWorkOf[era])?.Name ?? "great work";
             bool starShown = w.GreatWorkStands(me, era);
             string eraBad = w.CanAdvance(me);
-            if (era >= 5) {
+            if (era >= World.Eras) {
                 Pk.Text(b, "The last voyage", o + 20, 576, ow - 40, 34, 24, Pk.Orange);
                 Pk.Text(b, Pk.C(starShown ? "#2E8B2E" : "#C83A3A", starName + " " + (starShown ? "ready" : "not built")),
                         o + 24, 618, ow - 48, 34, 22);
@@ -510,7 +510,7 @@ namespace Ixtera.View {
             list.Sort((a, b) => Rank(a.Item1) == Rank(b.Item1) ? a.Item1.CompareTo(b.Item1) : Rank(a.Item1).CompareTo(Rank(b.Item1)));
             return list;
         }
-        static int Rank(int t) => World.IsSpecialTwo(t) || t == World.Market || t == 9 ? 0 : World.LimitGroup(t) == 0 ? 1 : 2;
+        static int Rank(int t) => World.IsSpecialTwo(t) || t == World.Market || t == World.Walls ? 0 : World.LimitGroup(t) == 0 ? 1 : 2;
 
         static string BusyWith(World w, int type, Realm r, int me) {
             switch (type) {
