@@ -356,8 +356,8 @@ namespace Ixtera.View
                     // Horses and weapons get no +100 button; the gap it leaves in the row stays
                     // empty.
                     if (steps[i].step == 100 && KindOf(good) != 1) continue;   // +100 only for resources
-                    int n = steps[i].step; string label2 = steps[i].label;
-                    Pk.Button(box, i == 3 ? "Button_02_Green" : "Button_02_Blue", label2, 360 + i * 92, 598, 86, 50,
+                    int n = steps[i].step;
+                    Pk.Button(box, i == 3 ? "Button_02_Green" : "Button_02_Blue", steps[i].label, 360 + i * 92, 598, 86, 50,
                         () => Put(p, good, n), false, null, "Into the basket", 22);
                 }
             }

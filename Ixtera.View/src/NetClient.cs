@@ -228,7 +228,7 @@ namespace Ixtera.View
         {
             Status = State.LoggingIn;
             Message = "Logging in...";
-            Send(Net.Message((byte)Msg.Login, w => { w.Write(id ?? ""); w.Write(password ?? ""); }));
+            Send(Net.Message(Msg.Login, w => { w.Write(id ?? ""); w.Write(password ?? ""); }));
         }
 
         public void JoinAs(int hero)
@@ -247,7 +247,7 @@ namespace Ixtera.View
 
         public void SaveFormation(int slot, string text)
         {
-            Send(Net.Message((byte)Msg.Formation, w => { w.Write((byte)slot); w.Write(text ?? ""); }));
+            Send(Net.Message(Msg.Formation, w => { w.Write((byte)slot); w.Write(text ?? ""); }));
         }
 
         /// <summary>Ask the server to restart this commander with the given hero.</summary>
@@ -255,7 +255,7 @@ namespace Ixtera.View
         {
             Profile.Current.commanderHero = hero;
             Profile.Current.Save();
-            Send(Net.Message((byte)Msg.Restart, w => { w.Write(password ?? ""); w.Write(hero); }));
+            Send(Net.Message(Msg.Restart, w => { w.Write(password ?? ""); w.Write(hero); }));
         }
 
         public void Do(Command c)
@@ -263,14 +263,14 @@ namespace Ixtera.View
             // Watching is only allowed for a room's admin, who has no seat and so sends no
             // commands.
             if (Observer) return;                                  // a watcher has no seat to command
-            Send(Net.Message((byte)Msg.Command, w => c.Write(w)));
+            Send(Net.Message(Msg.Command, w => c.Write(w)));
         }
         /// <summary>Watch a room as its admin, by number, without taking a seat in it.</summary>
         public void Watch(int room)
         {
             WantRoom = room;
             if (Status == State.Lobby)
-            { Send(Net.Message((byte)Msg.Watch, w => w.Write(room))); Status = State.Loading; Message = "Loading the world..."; }
+            { Send(Net.Message(Msg.Watch, w => w.Write(room))); Status = State.Loading; Message = "Loading the world..."; }
         }
         public void Go(int room)
         {
@@ -278,14 +278,14 @@ namespace Ixtera.View
             // Nothing is sent unless we are on the lobby and not already in that room. This stops
             // duplicate entry requests while one is still loading.
             if (room >= 0 && Status == State.Lobby && room != RoomId)
-            { Send(Net.Message((byte)Msg.EnterRoom, w => w.Write(room))); Status = State.Loading; Message = "Loading the world..."; }
+            { Send(Net.Message(Msg.EnterRoom, w => w.Write(room))); Status = State.Loading; Message = "Loading the world..."; }
         }
         /// <summary>Step out of a room back onto the lobby.</summary>
         public void LeaveRoom()
         {
             WantRoom = -1;
             if (RoomId < 0) return;   // already on the lobby
-            Send(Net.Message((byte)Msg.LeaveRoom, null));
+            Send(Net.Message(Msg.LeaveRoom, null));
             ToLobby();
         }
 
@@ -306,23 +306,23 @@ namespace Ixtera.View
             Changed++;
         }
 
-        public void Create(byte mode, bool open, string name)            { WantRoom = -1; Send(Net.Message((byte)Msg.CreateRoom, w => { w.Write(mode); w.Write(open); w.Write(name ?? ""); })); }
-        public void AskLobby()                                          => Send(Net.Message((byte)Msg.AskLobby, null));
-        public void FindFriend(int uid)                                  { FoundUid = -1; Send(Net.Message((byte)Msg.FindFriend, w => w.Write(uid))); }
-        public void AskFriend(int uid)                                  => Send(Net.Message((byte)Msg.AskFriend, w => w.Write(uid)));
-        public void AnswerFriend(int uid, bool yes)                     => Send(Net.Message((byte)Msg.AnswerFriend, w => { w.Write(uid); w.Write(yes); }));
-        public void RemoveFriend(int uid)                                => Send(Net.Message((byte)Msg.RemoveFriend, w => w.Write(uid)));
-        public void Say(int to, string text)                            => Send(Net.Message((byte)Msg.Chat, w => { w.Write(to); w.Write(text ?? ""); }));
-        public void InviteToParty(int uid)                              => Send(Net.Message((byte)Msg.InviteParty, w => w.Write(uid)));
+        public void Create(byte mode, bool open, string name)            { WantRoom = -1; Send(Net.Message(Msg.CreateRoom, w => { w.Write(mode); w.Write(open); w.Write(name ?? ""); })); }
+        public void AskLobby()                                          => Send(Net.Message(Msg.AskLobby, null));
+        public void FindFriend(int uid)                                  { FoundUid = -1; Send(Net.Message(Msg.FindFriend, w => w.Write(uid))); }
+        public void AskFriend(int uid)                                  => Send(Net.Message(Msg.AskFriend, w => w.Write(uid)));
+        public void AnswerFriend(int uid, bool yes)                     => Send(Net.Message(Msg.AnswerFriend, w => { w.Write(uid); w.Write(yes); }));
+        public void RemoveFriend(int uid)                                => Send(Net.Message(Msg.RemoveFriend, w => w.Write(uid)));
+        public void Say(int to, string text)                            => Send(Net.Message(Msg.Chat, w => { w.Write(to); w.Write(text ?? ""); }));
+        public void InviteToParty(int uid)                              => Send(Net.Message(Msg.InviteParty, w => w.Write(uid)));
         /// <summary>
         /// The invite is taken off the list right away, without waiting for the server, so the
         /// screen stops showing it.
         /// </summary>
-        public void AnswerParty(int leader, bool yes)                    { Invites.RemoveAll(i => i.uid == leader); Changed++; Send(Net.Message((byte)Msg.AnswerParty, w => { w.Write(leader); w.Write(yes); })); }
-        public void LeaveParty()                                        => Send(Net.Message((byte)Msg.LeaveParty, null));
-        public void AskProfile(int uid)                                 => Send(Net.Message((byte)Msg.Profile, w => w.Write(uid)));
-        public void RepairPortrait(int id, IList<int> keep = null)      => Send(Net.Message((byte)Msg.RepairPortrait, w => { w.Write(id); WriteKeep(w, keep); }));
-        public void RerollExpertise(int id, IList<int> keep)            => Send(Net.Message((byte)Msg.RerollExpertise, w => { w.Write(id); WriteKeep(w, keep); }));
+        public void AnswerParty(int leader, bool yes)                    { Invites.RemoveAll(i => i.uid == leader); Changed++; Send(Net.Message(Msg.AnswerParty, w => { w.Write(leader); w.Write(yes); })); }
+        public void LeaveParty()                                        => Send(Net.Message(Msg.LeaveParty, null));
+        public void AskProfile(int uid)                                 => Send(Net.Message(Msg.Profile, w => w.Write(uid)));
+        public void RepairPortrait(int id, IList<int> keep = null)      => Send(Net.Message(Msg.RepairPortrait, w => { w.Write(id); WriteKeep(w, keep); }));
+        public void RerollExpertise(int id, IList<int> keep)            => Send(Net.Message(Msg.RerollExpertise, w => { w.Write(id); WriteKeep(w, keep); }));
 
         static void WriteKeep(BinaryWriter w, IList<int> keep)
         {
@@ -332,17 +332,17 @@ namespace Ixtera.View
         }
 
         public void Draw(byte banner, int times)
-        { LastDraw = null; Send(Net.Message((byte)Msg.Draw, w => { w.Write(banner); w.Write(times); })); }
-        public void TradeIngots(int tallies)                            => Send(Net.Message((byte)Msg.TradeIngots, w => w.Write(tallies)));
-        public void Buy(string package)                                 => Send(Net.Message((byte)Msg.Buy, w => w.Write(package)));
-        public void SaveSkin(SkinRecord skin)                           => Send(Net.Message((byte)Msg.Skin, w => skin.Write(w)));
-        public void AskWallet()                                         => Send(Net.Message((byte)Msg.Wallet, null));
-        public void AskLeaderboard()                                    => Send(Net.Message((byte)Msg.Leaderboard, null));
-        public void ChapterDone(int chapter)                            => Send(Net.Message((byte)Msg.ChapterDone, w => w.Write(chapter)));
-        public void RepairExclusive(int id)                             => Send(Net.Message((byte)Msg.RepairExclusive, w => w.Write(id)));
-        public void ExchangePortrait(int a, int b, int c, int to)        => Send(Net.Message((byte)Msg.Exchange, w => { w.Write(a); w.Write(b); w.Write(c); w.Write(to); }));
-        public void ClaimChoice(byte kind, int id)                      => Send(Net.Message((byte)Msg.ClaimChoice, w => { w.Write(kind); w.Write(id); }));
-        public void SetProfile(string name, string avatar)               => Send(Net.Message((byte)Msg.SetProfile, w => { w.Write(name ?? ""); w.Write(avatar ?? ""); }));
+        { LastDraw = null; Send(Net.Message(Msg.Draw, w => { w.Write(banner); w.Write(times); })); }
+        public void TradeIngots(int tallies)                            => Send(Net.Message(Msg.TradeIngots, w => w.Write(tallies)));
+        public void Buy(string package)                                 => Send(Net.Message(Msg.Buy, w => w.Write(package)));
+        public void SaveSkin(SkinRecord skin)                           => Send(Net.Message(Msg.Skin, w => skin.Write(w)));
+        public void AskWallet()                                         => Send(Net.Message(Msg.Wallet, null));
+        public void AskLeaderboard()                                    => Send(Net.Message(Msg.Leaderboard, null));
+        public void ChapterDone(int chapter)                            => Send(Net.Message(Msg.ChapterDone, w => w.Write(chapter)));
+        public void RepairExclusive(int id)                             => Send(Net.Message(Msg.RepairExclusive, w => w.Write(id)));
+        public void ExchangePortrait(int a, int b, int c, int to)        => Send(Net.Message(Msg.Exchange, w => { w.Write(a); w.Write(b); w.Write(c); w.Write(to); }));
+        public void ClaimChoice(byte kind, int id)                      => Send(Net.Message(Msg.ClaimChoice, w => { w.Write(kind); w.Write(id); }));
+        public void SetProfile(string name, string avatar)               => Send(Net.Message(Msg.SetProfile, w => { w.Write(name ?? ""); w.Write(avatar ?? ""); }));
 
         void Update()
         {
@@ -359,7 +359,7 @@ namespace Ixtera.View
                 retries = 0;                                     // we reached it, so the next drop starts counting again
                 // Hello carries the protocol version and the stored session. If the session is
                 // empty or expired, the server answers with the error "login".
-                Send(Net.Message((byte)Msg.Hello, w => { w.Write(Msg.ProtoVersion); w.Write(Profile.Current.session ?? ""); }));
+                Send(Net.Message(Msg.Hello, w => { w.Write(Msg.ProtoVersion); w.Write(Profile.Current.session ?? ""); }));
                 return;
             }
             if (m.Length == 1 && m[0] == 255)                    // CLOSE
@@ -582,7 +582,7 @@ namespace Ixtera.View
         public int Pump(World world, System.Action onTick, System.Action<string> myError, int max = 300)
         {
             // Too far behind to catch up: drop the queued ticks and ask the server for the world again.
-            if (pending.Count > 6000) { pending.Clear(); Send(Net.Message((byte)Msg.DesyncDrift, null)); return 0; }
+            if (pending.Count > 6000) { pending.Clear(); Send(Net.Message(Msg.DesyncDrift, null)); return 0; }
             int ran = 0;
             while (pending.Count > 0 && ran < max)
             {
@@ -600,7 +600,7 @@ namespace Ixtera.View
                     {
                         Debug.LogWarning("[Ixtera] net: the world drifted at " + ms + " ms; asking for it again");
                         pending.Clear();
-                        Send(Net.Message((byte)Msg.DesyncDrift, null));
+                        Send(Net.Message(Msg.DesyncDrift, null));
                         return ran;
                     }
                     continue;
@@ -617,7 +617,7 @@ namespace Ixtera.View
                     if (tick > world.TimeMs / StepMs)
                     {
                         pending.Clear();
-                        Send(Net.Message((byte)Msg.DesyncDrift, null));
+                        Send(Net.Message(Msg.DesyncDrift, null));
                         return ran;
                     }
                     continue;

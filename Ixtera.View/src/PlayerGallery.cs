@@ -853,8 +853,7 @@ namespace Ixtera.View
             var sig = Array.Find(HeroKit.Portraits, x => x.Signature == id);
             DetailHead(card, Gui.Picture(null, sig != null ? "Item_Book_02_Blue" : "Item_Book_02_Purple", 120),
                 name, sig != null ? $"{sig.Name}'s signature Expertise" : "Expertise any hero can learn");
-            string text = HeroKit.ExpertiseText(id);
-            Line(card, "What it does", text);
+            Line(card, "What it does", HeroKit.ExpertiseText(id));
             DetailButtons(card);
         }
 
