@@ -12,16 +12,16 @@ namespace Ixtera.Sim
             lastCrit = false;
 
             // A gate has nobody in it: no job bonus, no defence, no luck.
-            if (target.Def.Type == 100)
+            if (target.Def.Type == PawnType.Build)
             {
                 // Against a gate, damage is a fixed count of 3 for job type 5 and 1 for everything
                 // else, before doubling. A policy can add to it, and each doubling source applies
                 // at most once.
-                int gate = f.Def.Type == 5 ? 3 : 1;
+                int gate = f.Def.Type == PawnType.Machine ? 3 : 1;
                 var pol = f.Hero == null && !f.IsTower ? PolicyOf(f) : null;
                 if (pol != null)
                 {
-                    if (f.Def.Type == 5) gate += pol.SiegeAndConquer;
+                    if (f.Def.Type == PawnType.Machine) gate += pol.SiegeAndConquer;
                     if (pol.SiegeExpert > 0 && Chance(pol.SiegeExpert * 10)) gate *= 2;
                 }
                 if (Own(f, 1406) > 0) gate *= 2;
@@ -46,22 +46,22 @@ namespace Ixtera.Sim
             if (hr != null)
             {
                 if (f.Hp * 2 < f.MaxHp) pressure += hr.PassiveValue(212);
-                if (target.Def.Type == 8 || target.Def.Mounted)
+                if (target.Def.Type == PawnType.Hero || target.Def.Mounted)
                     pressure += hr.PassiveValue(313);
-                if (target.Def.Type == 8 && hr.Loadout.Has(609)) pressure += 250;
+                if (target.Def.Type == PawnType.Hero && hr.Loadout.Has(609)) pressure += 250;
                 if (hr.Loadout.Has(619) && Chance(150)) { pressure += 1000; lastCrit = true; }
             }
             else
             {
                 int af = f.Def.Type;
                 bool fresh = TimeMs - f.EnterMs < 10000;
-                if (af == 1) pressure += ExV(f, 501, 100) + ExV(f, 630, 80)
+                if (af == PawnType.Pikeman) pressure += ExV(f, 501, 100) + ExV(f, 630, 80)
                     + ExV(f, 513, 40);
-                if (af == 3) pressure += ExV(f, 503, 100) + ExV(f, 620, 80)
+                if (af == PawnType.Archer) pressure += ExV(f, 503, 100) + ExV(f, 620, 80)
                     + ExV(f, 633, 60) + ExV(f, 519, 40);
-                if (af == 2) pressure += ExV(f, 613, 120) + ExV(f, 514, 80);
-                if (af == 4) pressure += ExV(f, 520, 100) + ExV(f, 523, 40);
-                if (af == 5) pressure += ExV(f, 624, 250);
+                if (af == PawnType.Peltast) pressure += ExV(f, 613, 120) + ExV(f, 514, 80);
+                if (af == PawnType.Sowar) pressure += ExV(f, 520, 100) + ExV(f, 523, 40);
+                if (af == PawnType.Machine) pressure += ExV(f, 624, 250);
                 if (f.Def.Mounted) pressure += ExV(f, 625, 120) + (fresh ? ExV(f, 504, 150) + ExV(f, 632, 120) : 0);
                 if (f.Hp * 2 < f.MaxHp) pressure += ExV(f, 618, 200);
                 pressure += ExV(f, 626, 60) + ExV(f, 629, 50);
@@ -83,7 +83,7 @@ namespace Ixtera.Sim
             if (weapon != null)
             {
                 int tp = target.Def.Type;
-                bool beast = tp == 6 || tp == 9;
+                bool beast = tp == PawnType.Beast || tp == PawnType.Monster;
                 pressure += weapon.Bonus + (tp >= 0 && tp < weapon.VsType.Length ? weapon.VsType[tp] : 0);
                 if (beast) pressure += weapon.Beast;
                 if (target.Hp * 10 < target.MaxHp * 3) pressure += weapon.Execute;
@@ -104,13 +104,13 @@ namespace Ixtera.Sim
                 if (weapon.Crit > 0 && Chance(weapon.Crit)) { raw = raw * weapon.CritMul / HitRageMs; lastCrit = true; }
             }
             lastJolt = false;
-            if (Sp(f) == 12)
+            if (Sp(f) == SoldierLines.Wild)
             {
-                int jolt = 700 + (f.Mods?.WildFloor ?? 0) + Roll(801);
+                int jolt = JobSkills.WildLow + (f.Mods?.WildFloor ?? 0) + Roll(JobSkills.WildSpread);
                 raw = raw * jolt / HitRageMs;
                 // The jolt factor runs from 700 to 1500 per thousand plus WildFloor, since
                 // Roll(801) is taken to give 0 to 800. Only the top part, above 1400, is flagged.
-                lastJolt = jolt > 1400;
+                lastJolt = jolt > JobSkills.WildJolt;
             }
             // This crit multiplies by 1500 per thousand. It comes after the jolt and
             // weapon crits, so it stacks on top of them.
@@ -123,17 +123,17 @@ namespace Ixtera.Sim
         {
             switch (Sp(f))
             {
-                case 11:
-                    if (f.Hero == null || !(target.Def.Type == 6 || target.Def.Type == 9))
+                case SoldierLines.BeastBane:
+                    if (f.Hero == null || !(target.Def.Type == PawnType.Beast || target.Def.Type == PawnType.Monster))
                         return 0;
                     return 300;
-                case 3:
+                case SoldierLines.Lifesteal:
                     if (f.Hp * 2 >= f.MaxHp) return 0;
-                    return 200;
-                case 16:
-                    if (target.Def.Type != 8 && target.Def.Type != 5) return 0;
-                    return 200;
-                case 17:
+                    return JobSkills.BloodPriceWounded;
+                case SoldierLines.HeavyBolts:
+                    if (target.Def.Type != PawnType.Hero && target.Def.Type != PawnType.Machine) return 0;
+                    return JobSkills.HeavyBolts;
+                case SoldierLines.Deadeye:
                     return (JobSkills.Deadeye + JobEx(f, 554, 20)) * Math.Max(0, Reach(f.Cell, target) - 2);
                 default:
                     return 0;
@@ -149,15 +149,15 @@ namespace Ixtera.Sim
                 if (c.Dead || c.Camp != f.Camp) continue;
                 int dist = Grid.Distance(c.Cell, f.Cell);
                 if (dist <= 2) bonus += c.Hero.PassiveValue(112);
-                if (dist <= 3 && f.Def.Type == 3)
+                if (dist <= 3 && f.Def.Type == PawnType.Archer)
                     bonus += c.Hero.PassiveValue(414);
             }
-            if (f.Def.Type == 1)
+            if (f.Def.Type == PawnType.Pikeman)
             {
                 foreach (var c in Fighters)
                 {
                     if (c.Dead || c.Camp != f.Camp || c == f) continue;
-                    if (Sp(c) != 4 || Grid.Distance(c.Cell, f.Cell) > 2) continue;
+                    if (Sp(c) != SoldierLines.WarCry || Grid.Distance(c.Cell, f.Cell) > 2) continue;
                     bonus += 100 + (c.Mods?.Aura ?? 0);
                     break;
                 }
@@ -197,7 +197,7 @@ namespace Ixtera.Sim
             int cut = heroes.Count > 0 ? NamedCut(target, ranged, attacker) : 0;
             // A type-5 job guards itself against everything. Only other targets hit by missiles
             // look for an adjacent type-5 guard, and at most one guard counts.
-            if (Sp(target) == 5) cut += JobSkills.Bulwark;
+            if (Sp(target) == SoldierLines.Guard) cut += JobSkills.Bulwark;
             else if (ranged)
             {
                 // A guard beside the mark covers it against missiles.
@@ -208,8 +208,8 @@ namespace Ixtera.Sim
                     // empty cell. Both are checked before looking up a fighter.
                     int oc = c >= 0 ? occupant[c] : -1;
                     var guard = oc >= 0 ? Get(oc) : null;
-                    if (guard != null && !guard.Dead && guard.Camp == target.Camp && Sp(guard) == 5)
-                    { cut += 100 + JobEx(guard, 546, 80); break; }
+                    if (guard != null && !guard.Dead && guard.Camp == target.Camp && Sp(guard) == SoldierLines.Guard)
+                    { cut += JobSkills.BulwarkCover + JobEx(guard, 546, 80); break; }
                 }
             }
             if (targetHero != null)
@@ -225,9 +225,9 @@ namespace Ixtera.Sim
                 // The equipment's own defensive idea, applied to whoever wields it.
                 int tp = target.Def.Type;
                 cut += ExV(target, 614, 50);
-                if (tp == 2) cut += ExV(target, 502, 100) + ExV(target, 627, 120) + ExV(target, 516, 40);
-                if (tp == 1) cut += ExV(target, 616, 120);
-                if (ranged) cut += ExV(target, 631, 150) + (tp == 4 ? ExV(target, 521, 150) : 0);
+                if (tp == PawnType.Peltast) cut += ExV(target, 502, 100) + ExV(target, 627, 120) + ExV(target, 516, 40);
+                if (tp == PawnType.Pikeman) cut += ExV(target, 616, 120);
+                if (ranged) cut += ExV(target, 631, 150) + (tp == PawnType.Sowar ? ExV(target, 521, 150) : 0);
                 cut += target.Mods?.Guard ?? 0;
                 cut += target.GearGuard;
                 foreach (var eh in heroes)
@@ -303,7 +303,7 @@ namespace Ixtera.Sim
 
             // The riposte chance adds the type-8 job base to the weapon's Riposte. Heroes never
             // use the weapon part.
-            int riposte = (Sp(target) == 8
+            int riposte = (Sp(target) == SoldierLines.Riposte
                     ? 200 + JobEx(target, 550, 100) + (JobOf(target) == 3206 ? ExV(target, 603, 100) : 0)
                     : 0)
                 + (targetHero != null ? 0 : (target.Mods?.Riposte ?? 0));
@@ -325,52 +325,52 @@ namespace Ixtera.Sim
             int sp = Sp(attacker);
             var wm = attacker.Mods;
             var ph = PolicyOf(attacker);
-            int steel = ph != null && attacker.Def.Type == 1 ? ph.BarbarianMastery * 10 : 0;
+            int steel = ph != null && attacker.Def.Type == PawnType.Pikeman ? ph.BarbarianMastery * 10 : 0;
             // BarbarianMastery lifesteal is skipped for job 3 because job 3 folds steel into its
             // own heal in the switch below.
-            if (steel > 0 && sp != 3 && !attacker.Dead)
+            if (steel > 0 && sp != SoldierLines.Lifesteal && !attacker.Dead)
                 Heal(attacker, Math.Max(1, dealt * steel / HitRageMs));
             // A plain job with no weapon has nothing further to apply, but the steel heal above
             // has already run.
-            if (sp == 0 && wm == null) return;
+            if (sp == SoldierLines.None && wm == null) return;
             int craft = ph != null ? ph.MastersOfTheCraft : 0;
             int craftStun = (ph?.CraftStun ?? 0) * 10, craftSlow = ph?.CraftSlow ?? 0;
             int craftSplash = (ph?.CraftSplash ?? 0) * 10;
             int burnPer = Math.Max(1, attacker.Def.Attack * (100 + (wm != null ? wm.BurnPer : 0)) / HitRageMs * (100 + craft) / 100);
             int burnMs = wm != null ? wm.BurnMs : 0;
-            if (sp == 10) burnPer = burnPer * (HitRageMs + JobEx(attacker, 555, 500)) / HitRageMs;
+            if (sp == SoldierLines.Burn) burnPer = burnPer * (HitRageMs + JobEx(attacker, 555, 500)) / HitRageMs;
             if ((wm != null ? wm.BurnMore : 0) > 0) burnPer = burnPer * (HitRageMs + wm.BurnMore) / HitRageMs;
-            if (sp == 9) burnMs += JobEx(attacker, 552, 2000);
+            if (sp == SoldierLines.Poison) burnMs += JobEx(attacker, 552, 2000);
             int stunPct = 150 + (wm != null ? wm.StunChance : 0) + craftStun;
             int stunMs = HitRageMs + (wm != null ? wm.StunMs : 0);
-            if (sp == 2) { stunPct += JobEx(attacker, 543, 70) + (JobOf(attacker) == 3104 ? ExV(attacker, 630, 50) : 0); }
+            if (sp == SoldierLines.Stun) { stunPct += JobEx(attacker, 543, 70) + (JobOf(attacker) == 3104 ? ExV(attacker, 630, 50) : 0); }
             // Slow is a velocity value per thousand. 700 means 70 percent speed, and each point of
             // SlowPct removes a further 10. The result never goes below 200.
             int slowPct = Math.Max(200, 700 - ((wm != null ? wm.SlowPct : 0) + craftSlow) * 10);
             int slowMs = 2000 + (wm != null ? wm.SlowMs : 0);
             // Burning jobs already set a burn in the switch, so the weapon's separate burn is
             // suppressed for them. This keeps the burn from being applied twice.
-            bool wildfire = sp == 9 || sp == 10 || sp == 14;
+            bool wildfire = sp == SoldierLines.Poison || sp == SoldierLines.Burn || sp == SoldierLines.Firestorm;
             // the job's own effect
             switch (sp)
             {
-                case 3:
-                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (250 + JobEx(attacker, 544, 80) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
+                case SoldierLines.Lifesteal:
+                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (JobSkills.BloodPrice + JobEx(attacker, 544, 80) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
                     break;
-                case 2:
+                case SoldierLines.Stun:
                     if (!fromSkill && !target.Dead && Chance(stunPct))
                         AddBuff(target, BuffKind.Stun, 0, stunMs, attacker);
                     break;
-                case 9:
+                case SoldierLines.Poison:
                     if (!target.Dead) AddBuff(target, BuffKind.Burn, burnPer, 4000 + burnMs, attacker);
                     break;
-                case 10:
+                case SoldierLines.Burn:
                     if (!target.Dead) AddBuff(target, BuffKind.Burn, burnPer, ShellBurnMs + burnMs, attacker);
                     break;
-                case 13:
+                case SoldierLines.Frost:
                     if (!target.Dead) AddBuff(target, BuffKind.Velocity, slowPct, slowMs, attacker);
                     break;
-                case 14:
+                case SoldierLines.Firestorm:
                     if (!target.Dead) AddBuff(target, BuffKind.Burn, burnPer, ShellBurnMs + burnMs, attacker);
                     break;
             }
@@ -378,19 +378,19 @@ namespace Ixtera.Sim
             // equipment: the same effects, paying extra on top of whatever the job does
             if (wm != null)
             {
-                if (wm.Lifesteal > 0 && sp != 3 && !attacker.Dead)
+                if (wm.Lifesteal > 0 && sp != SoldierLines.Lifesteal && !attacker.Dead)
                     Heal(attacker, Math.Max(1, dealt * wm.Lifesteal / HitRageMs));
-                if (wm.StunChance > 0 && sp != 2 && !fromSkill && !target.Dead && Chance(wm.StunChance + craftStun))
+                if (wm.StunChance > 0 && sp != SoldierLines.Stun && !fromSkill && !target.Dead && Chance(wm.StunChance + craftStun))
                     AddBuff(target, BuffKind.Stun, 0, stunMs, attacker);
-                if (wm.SlowPct > 0 && sp != 13 && !target.Dead)
+                if (wm.SlowPct > 0 && sp != SoldierLines.Frost && !target.Dead)
                     AddBuff(target, BuffKind.Velocity, Math.Max(200, HitRageMs - (wm.SlowPct + craftSlow) * 10), wm.SlowMs, attacker);
                 if (wm.BurnPer > 0 && !wildfire && !target.Dead)
                     AddBuff(target, BuffKind.Burn, Math.Max(1, attacker.Def.Attack * wm.BurnPer / HitRageMs * (100 + craft) / 100), ShellBurnMs + burnMs, attacker);
             }
             // the machines' own scatter
-            int splash = (sp == 15 ? 250 : (sp == 6 || sp == 14 ? JobSkills.Crush : 0))
+            int splash = (sp == SoldierLines.BigSplash ? JobSkills.GreatBolts : (sp == SoldierLines.Splash || sp == SoldierLines.Firestorm ? JobSkills.Crush : 0))
                        + (wm != null ? wm.Splash : 0);
-            if (sp == 6) splash += JobEx(attacker, 548, 100)
+            if (sp == SoldierLines.Splash) splash += JobEx(attacker, 548, 100)
                       + (JobOf(attacker) == 3204 ? ExV(attacker, 601, 100) : 0);
             // CraftSplash increases splash only when some splash already exists. It never gives
             // splash on its own.

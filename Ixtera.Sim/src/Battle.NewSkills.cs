@@ -218,7 +218,7 @@ public sealed partial class Battle
             case 1112:      t = StrongestSoldier(f, 4); break;
             case 1113: case 1213:
                 t = portrait == 1113 ? HeroOrStrongest(f, 5)
-                    : Farthest(f, 6, e => e.Def.Type == 3 || e.Def.Type == 4);
+                    : Farthest(f, 6, e => e.Def.Type == PawnType.Archer || e.Def.Type == PawnType.Sowar);
                 if (t == null) return false;
                 // Already beside the target: he acts from where he stands and need not move.
                 if (Grid.Distance(f.Cell, t.Cell) <= 1) { targetId = t.Id; cell = f.Cell; return true; }
@@ -267,7 +267,7 @@ public sealed partial class Battle
             case 1112:
                 if (!got) return false;
                 var foes = EnemiesWithin(f.Cell, 4, f.Camp);
-                foes.RemoveAll(e => e.Hero != null || e.OnWall || e.IsDoor || e.IsTower || e.Def.Type == 5);
+                foes.RemoveAll(e => e.Hero != null || e.OnWall || e.IsDoor || e.IsTower || e.Def.Type == PawnType.Machine);
                 // Strongest attack first, EnterIndex breaking ties, so the two stunned are the
                 // same on every run.
                 foes.Sort((a, b) => { int c = b.Def.Attack.CompareTo(a.Def.Attack); return c != 0 ? c : a.EnterIndex.CompareTo(b.EnterIndex); });
@@ -320,7 +320,7 @@ public sealed partial class Battle
                 {
                     // At most three men of the caster's own army who are not heroes and are of
                     // type 2 get the buff; the rest are skipped.
-                    if (lent >= 3 || a.Army != f.Army || a.Hero != null || a.Def.Type != 2) continue;
+                    if (lent >= 3 || a.Army != f.Army || a.Hero != null || a.Def.Type != PawnType.Peltast) continue;
                     AddBuff(a, BuffKind.Attack, HitRageMs + Scale(300), 5000, f);
                     AddBuff(a, BuffKind.Regen, Scale(50), 5000, f);
                     lent++;

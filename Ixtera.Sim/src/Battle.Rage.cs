@@ -59,7 +59,7 @@ public sealed partial class Battle
                 f.Buffs.RemoveAt(k);
                 f.Hp = 1;
                 // The spent buff's Value is reused as the regen strength, running for 4000 ms.
-                AddBuff(f, BuffKind.Regen, b.Value, 4000, f);
+                AddBuff(f, BuffKind.Regen, b.Value, CheatDeathRegenMs, f);
                 return true;
             }
         }
@@ -156,7 +156,7 @@ public sealed partial class Battle
                 AttackerId = f.Id, AttackerCamp = f.Camp, TargetId = v.Id, FromCell = f.Cell,
                 Damage = AttackerDamage(f, v, pct), Crit = lastCrit,
                 LaunchMs = at, LandMs = at + Math.Max(TickMs, travel * CellPx * 1000 / speed),
-                BulletId = f.Def.BulletId, Skill = -1,
+                BulletId = f.Def.BulletId, Skill = Shell,
                 Splash = splashPct, Burn = burnPct > 0 ? Math.Max(1, f.Def.Attack * burnPct / 1000) : 0,
             });
         }
@@ -746,8 +746,8 @@ public sealed partial class Battle
     {
         Fighter best = null;
         // Only allies under 800 per-mille, that is 80% HP, count as hurt.
-        long bestPct = 800;
-        foreach (var o in AlliesWithin(f.Cell, 3, f.Camp))
+        long bestPct = JobSkills.LayOnHandsBelow;
+        foreach (var o in AlliesWithin(f.Cell, JobSkills.LayOnHandsReach, f.Camp))
         {
             long pct = o.Hp * 1000L / Math.Max(1, o.MaxHp);
             if (pct < bestPct) { best = o; bestPct = pct; }
@@ -759,10 +759,10 @@ public sealed partial class Battle
     {
         switch (kind)
         {
-            case 3302: return 1500;
-            case 3306: return 800;
-            case 3404: return 2000;
-            case 3406: return 1500;
+            case 3302: return JobSkills.PiercingBolt;
+            case 3306: return JobSkills.FireRain;
+            case 3404: return JobSkills.MeteorMain;
+            case 3406: return JobSkills.InfernoMain;
             default: return 1000;
         }
     }
@@ -776,7 +776,7 @@ public sealed partial class Battle
         if (skill == 3402)
         {
             // A nonzero expertise 556 adds a fourth shot.
-            int shots = 3 + (JobEx(f, 556, 1000) > 0 ? 1 : 0);
+            int shots = JobSkills.Missiles + (JobEx(f, 556, 1000) > 0 ? 1 : 0);
             var others = new List<Fighter>();
             foreach (var e in EnemiesWithin(target.Cell, f.Def.Range * 2, f.Camp))
                 if (!ReferenceEquals(e, target) && !e.OnWall && Reach(f.Cell, e) <= f.Def.Range) others.Add(e);

@@ -54,7 +54,7 @@ public sealed partial class Battle
         if (TimeMs >= MaxTimeMs)
         {
             // Out of time: the Door's holder keeps it, anything else is a draw.
-            Winner = Kind == PlotKind.Door ? HolderCamp : -2;
+            Winner = Kind == PlotKind.Door ? HolderCamp : NoWinner;
             return;
         }
         // int.MinValue means no side counted yet; the local Count records one camp and flags when
@@ -68,7 +68,7 @@ public sealed partial class Battle
             if (TimeMs >= a.AtMs && a.Left.Count > 0) Count(a.Army.Camp);
         if (several) return;
         // Nobody left on either side is a draw (-2); exactly one camp left wins.
-        Winner = only == int.MinValue ? -2 : only;
+        Winner = only == int.MinValue ? NoWinner : only;
     }
 
     /// <summary>FNV-1a over the per-tick state.</summary>
@@ -228,7 +228,7 @@ public sealed partial class Battle
         // is a full pass over the grid.
         for (int ring = 0; ring <= Grid.Radius * 2; ring++)
             for (int c = 0; c < Grid.Count; c++)
-                if (Hex.Distance(Grid.Cells[c], at) == ring && occupant[c] == -1 && TerrainOf(c) != 1)
+                if (Hex.Distance(Grid.Cells[c], at) == ring && occupant[c] == -1 && TerrainOf(c) != Blocked)
                     return c;
         return -1;
     }
@@ -260,7 +260,7 @@ public sealed partial class Battle
             }
             if (!hold.Advance || TimeMs < hold.NextMoveMs) continue;
             // Wait for stragglers, but never longer than four seconds.
-            if (lagging * 4 > members && TimeMs - hold.MovedMs < 4000) continue;
+            if (lagging * 4 > members && TimeMs - hold.MovedMs < HoldWaitMs) continue;
             var middle = EnemyMiddle(hold);
             if (middle == null) continue;
             int best = Hex.Distance(hold.Anchor, middle.Value);
@@ -289,7 +289,7 @@ public sealed partial class Battle
     {
         if (f.Act == Act.Swinging || f.Act == Act.Casting || f.Def.Velocity <= 0) return false;
         int place = Grid.IndexOf(h.PlaceOf(f.Id));
-        if (place < 0 || TerrainOf(place) == 1) return false;
+        if (place < 0 || TerrainOf(place) == Blocked) return false;
         // One cell of slack counts as in place.
         return Grid.Distance(f.Cell, place) > 1;
     }
@@ -329,22 +329,22 @@ public sealed partial class Battle
         }
         f.TargetId = -1;
         int place = Grid.IndexOf(hold.PlaceOf(f.Id));
-        if (place < 0 || TerrainOf(place) == 1 || f.Def.Velocity <= 0)
+        if (place < 0 || TerrainOf(place) == Blocked || f.Def.Velocity <= 0)
         {
-            f.NextThinkMs = TimeMs + 250;
+            f.NextThinkMs = TimeMs + RethinkMs;
             return true;
         }
         // If someone else holds the slot, being next to it is enough.
         int within = occupant[place] == -1 || occupant[place] == f.Id ? 0 : 1;
         if (Grid.Distance(f.Cell, place) <= within)
         {
-            f.NextThinkMs = TimeMs + 250;
+            f.NextThinkMs = TimeMs + RethinkMs;
             return true;
         }
         int step = FirstStepToCell(f.Cell, place, within);
         if (step < 0)
         {
-            f.NextThinkMs = TimeMs + 250;
+            f.NextThinkMs = TimeMs + RethinkMs;
             return true;
         }
         f.FromCell = f.Cell;
@@ -354,7 +354,7 @@ public sealed partial class Battle
         f.ActStartMs = TimeMs;
         // Move time is 80000 / velocity ms per cell, doubled on terrain 2; the target cell is
         // claimed at once so others route around it.
-        f.ActEndMs = TimeMs + 80000 / VelocityOf(f) * (TerrainOf(step) == 2 ? 2 : 1);
+        f.ActEndMs = TimeMs + 80000 / VelocityOf(f) * (TerrainOf(step) == Slow ? 2 : 1);
         return true;
     }
 
@@ -494,7 +494,7 @@ public sealed partial class Battle
         for (int i = 0; i < Fighters.Count; i++)
         {
             var p = Fighters[i];
-            if (p.Dead || p.IsDoor || p.IsTower || Sp(p) != 7) continue;
+            if (p.Dead || p.IsDoor || p.IsTower || Sp(p) != SoldierLines.HealAura) continue;
             int heal = PaladinHeal(p);
             foreach (var ally in AlliesWithin(p.Cell, 2, p.Camp))
                 if (ally.Hp < ally.MaxHp)
@@ -517,7 +517,7 @@ public sealed partial class Battle
     {
         f.EnterMs = TimeMs;
         var hero = f.Army?.Hero;
-        if (f.Def.Type == 8)
+        if (f.Def.Type == PawnType.Hero)
         {
             if (hero == null || hero.HeroId != f.Def.Id)
             {
@@ -530,7 +530,7 @@ public sealed partial class Battle
             heroes.Add(f);
             NamedSpawn(f);
         }
-        else if (!f.IsDoor && !f.IsTower && f.Def.Type != 100 && f.Def.Type != 101)
+        else if (!f.IsDoor && !f.IsTower && f.Def.Type != PawnType.Build && f.Def.Type != PawnType.Tower)
         {
             int hp = SoldierMaxHp(f);
             if (hp != f.MaxHp)
@@ -566,7 +566,7 @@ public sealed partial class Battle
         int flat = 0;
         if (JobOf(f) == 3204) percent += ExV(f, 601, 100);
         percent += NewHp(f);
-        if (f.Def.Type == 1)
+        if (f.Def.Type == PawnType.Pikeman)
             percent += ExV(f, 606, 100) + ExV(f, 511, 120);
         percent += ExV(f, 634, 60);
         if (pm != null)
@@ -591,7 +591,7 @@ public sealed partial class Battle
     /// holder's fighters that came without a marching army.</summary>
     private PolicyMods PolicyOf(Fighter f)
     {
-        if (f.IsDoor || f.Def.Type == 100) return null;
+        if (f.IsDoor || f.Def.Type == PawnType.Build) return null;
         var own = f.Army?.Policy;
         if (own != null) return own;
         // Army ids below 0 mark garrison fighters without a marching army.
@@ -616,7 +616,7 @@ public sealed partial class Battle
     }
 
     private static bool WildFoe(Fighter g) =>
-        g != null && (g.Camp == 100 || g.Army?.Wild == true || g.Def.Type == 6 || g.Def.Type == 9);
+        g != null && (g.Camp == World.GarrisonCamp || g.Army?.Wild == true || g.Def.Type == PawnType.Beast || g.Def.Type == PawnType.Monster);
 
     private int PolicyBonus(Fighter f, Fighter target, PolicyMods pm)
     {
@@ -631,7 +631,7 @@ public sealed partial class Battle
         int g = f.Def.Level;
         if (Jobs.Fresh(f.Def)) bonus += pm.PrimordialStrength * 10;
         if (f.Def.Mounted) bonus += pm.RiderMastery * 10;
-        if (f.Def.Type == 3) bonus += pm.RangerMastery * 10;
+        if (f.Def.Type == PawnType.Archer) bonus += pm.RangerMastery * 10;
         if (pm.MightyPower > 0 && g >= pm.TopLevel) bonus += pm.MightyPower * 10;
         if (pm.DevastatingMove > 0 && target.Hero == null && Jobs.Tier(target.Def) < Jobs.Tier(f.Def))
             bonus += pm.DevastatingMove * 10 * (Jobs.Tier(f.Def) - Jobs.Tier(target.Def));
@@ -644,8 +644,8 @@ public sealed partial class Battle
         int cut = 0;
         if (pm.WardensOfTheWild > 0 && WildFoe(Get(attackerId))) cut += pm.WardensOfTheWild * 10;
         if (target.Hero != null) return cut;
-        if (target.Def.Type == 2) cut += pm.KnightMastery * 10;
-        if (target.Def.Type == 4) cut += pm.ArcaneWards * 10;
+        if (target.Def.Type == PawnType.Peltast) cut += pm.KnightMastery * 10;
+        if (target.Def.Type == PawnType.Sowar) cut += pm.ArcaneWards * 10;
         if (pm.MightyPower > 0 && target.Def.Level >= pm.TopLevel) cut += pm.MightyPower * 10;
         return cut;
     }
@@ -666,7 +666,7 @@ public sealed partial class Battle
         if (f.Hero == null)
         {
             int mul = HitRageMs;
-            bool ranged = f.Def.Type == 3;
+            bool ranged = f.Def.Type == PawnType.Archer;
             mul += ExV(f, 505, 100) + ExV(f, 615, 150) + ExV(f, 622, 100)
                  + ExV(f, 626, 80) + ExV(f, 629, 120);
             if (ranged) mul += ExV(f, 620, 100) + ExV(f, 635, 80);
@@ -688,13 +688,13 @@ public sealed partial class Battle
     private int SwingTimeOf(Fighter f)
     {
         int t = Mult(f, BuffKind.AttackTime);
-        if (f.Hero == null && f.Def.Type == 3)
+        if (f.Hero == null && f.Def.Type == PawnType.Archer)
         {
             if (f.Def.Id == 3302)
                 t = t * (HitRageMs - ExV(f, 608, 120)) / HitRageMs;
             t = t * (HitRageMs - ExV(f, 635, 80)) / HitRageMs * (HitRageMs - ExV(f, 517, 100)) / HitRageMs;
         }
-        if (f.Hp * 2 < f.MaxHp && Sp(f) == 1)
+        if (f.Hp * 2 < f.MaxHp && Sp(f) == SoldierLines.Fury)
             t = t * 770 / HitRageMs;   // Below half HP, with no ramp.
         if (heroes.Count > 0) t = t * NamedSwing(f) / HitRageMs;
         // PacePct scales speed up and attack time down by the same percentage.

@@ -81,7 +81,7 @@ namespace Ixtera.Sim
 				if ((n = Own(f, 1314)) > 0 && (Afflicted(target) || HasBuff(target, BuffKind.MissMore))) b += 200 * n / HitRageMs;
 				// Type 6 targets always qualify; any other target qualifies only above eight
 				// tenths of its hit points. The long math keeps Hp times 10 from overflowing.
-				if ((n = Own(f, 1316)) > 0 && (target.Def.Type == 6 || target.Hp * 10L > target.MaxHp * 8L)) b += 250 * n / HitRageMs;
+				if ((n = Own(f, 1316)) > 0 && (target.Def.Type == PawnType.Beast || target.Hp * 10L > target.MaxHp * 8L)) b += 250 * n / HitRageMs;
 				if ((n = Own(f, 1318)) > 0 && WildFoe(target)) b += 200 * n / HitRageMs;
 				// This grows by 20 for each whole ten seconds on the field and caps at 200; for
 				// example, 35 seconds in gives 20 times 3, which is 60.
@@ -90,8 +90,8 @@ namespace Ixtera.Sim
 			else
 			{
 				if ((n = TroopHero(f, 1211)) > 0 && f.Def.Mounted)       b += 100 * n / HitRageMs;
-				if ((n = TroopHero(f, 1310)) > 0 && f.Def.Type == 3)     b += 100 * n / HitRageMs;
-				if ((n = TroopHero(f, 1411)) > 0 && (f.Def.Type == 4 || Jobs.IsJob(f.Def.Id))) b += 100 * n / HitRageMs;
+				if ((n = TroopHero(f, 1310)) > 0 && f.Def.Type == PawnType.Archer)     b += 100 * n / HitRageMs;
+				if ((n = TroopHero(f, 1411)) > 0 && (f.Def.Type == PawnType.Sowar || Jobs.IsJob(f.Def.Id))) b += 100 * n / HitRageMs;
 				// The aura strengthens from 50 to 80 once the owning hero's army fields three or
 				// more distinct troop kinds.
 				if ((n = Aura(f.Cell, f.Camp, true, 1116, 3)) > 0)       b += (KindsInTroopOf(f.Camp, 1116) >= 3 ? 80 : 50) * n / HitRageMs;
@@ -144,7 +144,7 @@ namespace Ixtera.Sim
 				if ((n = TroopHero(target, 1214)) > 0)                               b -= 50;
 				// Only type-1 troops with at least one fellow from their own army in an adjacent
 				// cell gain this, and they gain it once however many neighbours there are.
-				if (target.Def.Type == 1 && (n = TroopHero(target, 1213)) > 0)
+				if (target.Def.Type == PawnType.Pikeman && (n = TroopHero(target, 1213)) > 0)
 					foreach (var x in AlliesWithin(target.Cell, 1, target.Camp))
 						if (x != target && x.Army == target.Army) { b += 100 * n / HitRageMs; break; }
 			}
@@ -300,7 +300,7 @@ namespace Ixtera.Sim
 				case 1104: // Volley — ranged aura
 					radius = 3; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 3, f.Camp))
-						if (a.Army == f.Army && (a.Def.Type == 2 || a == f))
+						if (a.Army == f.Army && (a.Def.Type == PawnType.Peltast || a == f))
 						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 250), 6000, f);
 					foreach (var e in EnemiesWithin(f.Cell, 2, f.Camp))
 					    AddBuff(e, BuffKind.Velocity, 800, 3000, f);
@@ -402,7 +402,7 @@ namespace Ixtera.Sim
 				case 1203: // Vanish — infantry aura, self-heal
 					radius = 3; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 3, f.Camp))
-					    if (a.Def.Type == 1 || a == f)
+					    if (a.Def.Type == PawnType.Pikeman || a == f)
 					    {
 						    AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 200), 6000, f);
 						    AddBuff(a, BuffKind.Velocity, 1200, 6000, f);
@@ -414,7 +414,7 @@ namespace Ixtera.Sim
 					foreach (var e in EnemiesWithin(f.Cell, 2, f.Camp))
 					    Hit(f, e, Scale(sc, 1200), false);
 					foreach (var a in AlliesWithin(f.Cell, 2, f.Camp))
-					    if (a.Def.Type == 1 || a == f)
+					    if (a.Def.Type == PawnType.Pikeman || a == f)
 					    	AddBuff(a, BuffKind.DamageTaken, HitRageMs - Scale(sc, 350), 5000, f);
 					break;
 				case 1205: // Shadow Step — teleport + soft strike
@@ -447,7 +447,7 @@ namespace Ixtera.Sim
 				case 1209: // Arrows In the Face — ranged aura
 					radius = 2; centre = f.Cell;
 					foreach (var a in AlliesWithin(f.Cell, 2, f.Camp))
-					    if (a.Def.Type == 1 || a == f)
+					    if (a.Def.Type == PawnType.Pikeman || a == f)
 					    {
 						    AddBuff(a, BuffKind.RangedTaken, HitRageMs - Scale(sc, 400), 6000, f);
 						    AddBuff(a, BuffKind.Lifesteal, Scale(sc, 200), 6000, f);
@@ -602,7 +602,7 @@ namespace Ixtera.Sim
 					    var shells = new List<Fighter> { target };
 						Shells(f, shells, 0, Scale(sc, 2500), 400, 0);
 						foreach (var a in Fighters)
-						    if (!a.Dead && a.Army == f.Army && a.Def.Type == 5)
+						    if (!a.Dead && a.Army == f.Army && a.Def.Type == PawnType.Machine)
 						    	AddBuff(a, BuffKind.Attack, HitRageMs + Scale(sc, 250), 6000, f);
 						break;
 					}

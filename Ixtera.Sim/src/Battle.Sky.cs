@@ -18,7 +18,7 @@ namespace Ixtera.Sim
             int power = SkillPower(shooter);
             // -1 marks a plain shell: one hit plus its follow-up effects, with no skill event
             // recorded.
-            if (p.Skill == -1)
+            if (p.Skill == Shell)
             {
                 Hit(target, p.Damage);
                 ShellAfter(p, shooter, target);
@@ -37,7 +37,7 @@ namespace Ixtera.Sim
                             // Each cell along the shot's line hits one living enemy behind the
                             // target. Doors, the target itself and dead fighters are passed over.
                             if (behind != null && behind != target && !behind.Dead && behind.Camp != p.AttackerCamp && !behind.IsDoor)
-                                Hit(behind, Blow(behind, 1500));
+                                Hit(behind, Blow(behind, JobSkills.PiercingBolt));
                         }
                     break;
                 case 3303:
@@ -47,13 +47,13 @@ namespace Ixtera.Sim
                         // Burn is 20% of the shooter's attack, or of the target's attack when
                         // there is no shooter. The next line then replaces that with 20% of the
                         // shot's damage, floored at 1.
-                        int burn = Math.Max(1, (shooter ?? target).Def.Attack * 200 / 1000);
-                        if (shooter == null) burn = Math.Max(1, p.Damage * 200 / 1000);
+                        int burn = Math.Max(1, (shooter ?? target).Def.Attack * JobSkills.CloudPoison / 1000);
+                        if (shooter == null) burn = Math.Max(1, p.Damage * JobSkills.CloudPoison / 1000);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                         {
-                            int ms = 5000 + (shooter != null ? JobEx(shooter, 552, 2000) : 0);
+                            int ms = JobSkills.CloudMs + (shooter != null ? JobEx(shooter, 552, 2000) : 0);
                             AddBuff(e, BuffKind.Burn, burn, ms, shooter);
-                            AddBuff(e, BuffKind.HealCut, 500, ms, shooter);
+                            AddBuff(e, BuffKind.HealCut, JobSkills.HealCut, ms, shooter);
                         }
                         break;
                     }
@@ -62,20 +62,20 @@ namespace Ixtera.Sim
                     if (!target.Dead && shooter != null)
                     {
                         int extra = (200 + JobEx(shooter, 553, 50) + ExV(shooter, 609, 100)) * power / 1000;
-                        AddBuff(target, BuffKind.DamageTaken, 1000 + extra, 5000 + JobEx(shooter, 553, 2000), shooter);
+                        AddBuff(target, BuffKind.DamageTaken, 1000 + extra, JobSkills.MarkMs + JobEx(shooter, 553, 2000), shooter);
                     }
                     else if (!target.Dead)
-                        AddBuff(target, BuffKind.DamageTaken, 1200, 5000, shooter);
+                        AddBuff(target, BuffKind.DamageTaken, JobSkills.MarkTaken, JobSkills.MarkMs, shooter);
                     break;
                 case 3306:
                     {
                         radius = 1;
-                        int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * 200 / 1000
+                        int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * JobSkills.FireRainBurn / 1000
                             * (1000 + (shooter != null ? JobEx(shooter, 555, 500) : 0)) / 1000);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                             if (e == target || shooter != null)
                             {
-                                Hit(e, e == target ? p.Damage : Blow(e, 800));
+                                Hit(e, e == target ? p.Damage : Blow(e, JobSkills.FireRain));
                                 if (!e.Dead) AddBuff(e, BuffKind.Burn, burn, JobSkills.FireRainMs, shooter);
                             }
                         break;
@@ -88,29 +88,29 @@ namespace Ixtera.Sim
                     radius = 1;
                     Hit(target, p.Damage);
                     if (!target.Dead)
-                        AddBuff(target, BuffKind.Stun, 0, 1000 + (shooter != null ? JobEx(shooter, 560, 500) : 0), shooter);
+                        AddBuff(target, BuffKind.Stun, 0, JobSkills.MeteorStunMs + (shooter != null ? JobEx(shooter, 560, 500) : 0), shooter);
                     if (shooter != null)
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
-                            if (e != target) Hit(e, Blow(e, 1000 * (1000 + JobEx(shooter, 560, 200)) / 1000));
+                            if (e != target) Hit(e, Blow(e, JobSkills.MeteorSplash * (1000 + JobEx(shooter, 560, 200)) / 1000));
                     break;
                 case 3405:
                     radius = 1;
                     Hit(target, p.Damage);
                     if (!target.Dead)
-                        AddBuff(target, BuffKind.Stun, 0, 2000 + (shooter != null ? JobEx(shooter, 559, 500) : 0), shooter);
+                        AddBuff(target, BuffKind.Stun, 0, JobSkills.IceStunMs + (shooter != null ? JobEx(shooter, 559, 500) : 0), shooter);
                     foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                         if (e != target)
                         {
-                            AddBuff(e, BuffKind.Velocity, 600, 3000, shooter);
-                            AddBuff(e, BuffKind.AttackTime, 1300, 3000, shooter);
+                            AddBuff(e, BuffKind.Velocity, JobSkills.IceSlow, JobSkills.IceMs, shooter);
+                            AddBuff(e, BuffKind.AttackTime, JobSkills.IceSwing, JobSkills.IceMs, shooter);
                         }
                     break;
                 case 3406:
                     {
                         radius = 1;
                         Hit(target, p.Damage);
-                        int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * 250 / 1000);
-                        int ms = 4000 + (shooter != null ? JobEx(shooter, 558, 1000) : 0);
+                        int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * JobSkills.InfernoBurn / 1000);
+                        int ms = JobSkills.InfernoMs + (shooter != null ? JobEx(shooter, 558, 1000) : 0);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                             AddBuff(e, BuffKind.Burn, burn, ms, shooter);
                         break;
@@ -160,16 +160,16 @@ namespace Ixtera.Sim
                     {
                         SkillHit(f, target, AttackerDamage(f, target, 1000), false);
                         // The troop-level skill-duration mod applies only to non-heroes.
-                        int ms = 5000 + JobEx(f, 541, 2000) + (f.Hero != null ? 0 : f.Mods?.SkillMs ?? 0);
-                        AddBuff(f, BuffKind.AttackTime, 667, ms, f);
-                        AddBuff(f, BuffKind.Lifesteal, 100, ms, f);
+                        int ms = JobSkills.FrenzyMs + JobEx(f, 541, 2000) + (f.Hero != null ? 0 : f.Mods?.SkillMs ?? 0);
+                        AddBuff(f, BuffKind.AttackTime, JobSkills.FrenzySwing, ms, f);
+                        AddBuff(f, BuffKind.Lifesteal, JobSkills.FrenzyLifesteal, ms, f);
                         cell = f.Cell;
                         break;
                     }
                 case 3103:
                     {
                         int d = Grid.Distance(f.Cell, target.Cell);
-                        SkillHit(f, target, AttackerDamage(f, target, 1800), false);
+                        SkillHit(f, target, AttackerDamage(f, target, JobSkills.ImpaleMain), false);
                         var line = LineFrom(f.Cell, target.Cell, d + 1);
                         // The cell one step beyond the target is hit only when the line reaches
                         // that far, for example when it is not cut short at the grid edge.
@@ -178,13 +178,13 @@ namespace Ixtera.Sim
                             int id = occupant[line[d]];
                             var behind = id >= 0 ? Get(id) : null;
                             if (behind != null && behind != target && !behind.Dead && behind.Camp != f.Camp && !behind.IsDoor && !behind.IsTower)
-                                SkillHit(f, behind, AttackerDamage(f, behind, 1200 + JobEx(f, 542, 300)), false);
+                                SkillHit(f, behind, AttackerDamage(f, behind, JobSkills.ImpaleBehind + JobEx(f, 542, 300)), false);
                         }
                         break;
                     }
                 case 3104:
-                    SkillHit(f, target, AttackerDamage(f, target, 2000), false);
-                    if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, 1500, f);
+                    SkillHit(f, target, AttackerDamage(f, target, JobSkills.SmashBlow), false);
+                    if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, JobSkills.SmashStunMs, f);
                     break;
                 case 3105:
                     SkillHit(f, target, AttackerDamage(f, target, 1000), false);
@@ -192,27 +192,27 @@ namespace Ixtera.Sim
                     radius = 2 + (JobEx(f, 545, 1000) > 0 ? 1 : 0);
                     cell = f.Cell;
                     foreach (var a in AlliesWithin(f.Cell, radius, f.Camp))
-                        AddBuff(a, BuffKind.Attack, 1200 + ExV(f, 606, 100), 6000, f);
+                        AddBuff(a, BuffKind.Attack, JobSkills.WarhornAttack + ExV(f, 606, 100), JobSkills.WarhornMs, f);
                     break;
                 case 3203:
                     SkillHit(f, target, AttackerDamage(f, target, 1000), false);
                     radius = 1;
                     cell = f.Cell;
                     foreach (var a in AlliesWithin(f.Cell, 1, f.Camp))
-                        AddBuff(a, BuffKind.DamageTaken, Shield(750 - JobEx(f, 547, 100), power), 4000, f);
+                        AddBuff(a, BuffKind.DamageTaken, Shield(JobSkills.BraceTaken - JobEx(f, 547, 100), power), JobSkills.BraceMs, f);
                     break;
                 case 3204:
                     radius = 1;
                     cell = f.Cell;
                     foreach (var e in EnemiesWithin(f.Cell, 1, f.Camp))
                     {
-                        SkillHit(f, e, AttackerDamage(f, e, P(1500)), false);
-                        if (!e.Dead) AddBuff(e, BuffKind.Velocity, 700, 3000 + JobEx(f, 548, 1000), f);
+                        SkillHit(f, e, AttackerDamage(f, e, P(JobSkills.SlamBlow)), false);
+                        if (!e.Dead) AddBuff(e, BuffKind.Velocity, JobSkills.SlamSlow, JobSkills.SlamMs + JobEx(f, 548, 1000), f);
                     }
                     // The ring around f already hit any adjacent target; only a target further off
                     // is struck here, so no one is hit twice.
                     if (Grid.Distance(f.Cell, target.Cell) > 1)
-                        SkillHit(f, target, AttackerDamage(f, target, P(1500)), false);
+                        SkillHit(f, target, AttackerDamage(f, target, P(JobSkills.SlamBlow)), false);
                     break;
                 case 3205:
                     {
@@ -227,15 +227,15 @@ namespace Ixtera.Sim
                         }
                         // The heal is 15% of max HP scaled by power, then by the paladin factor
                         // per 1000, with a floor of 1.
-                        Heal(hurt, Math.Max(1, hurt.MaxHp * P(150) / 1000 * PaladinHeal(f) / 1000));
+                        Heal(hurt, Math.Max(1, hurt.MaxHp * P(JobSkills.LayOnHands) / 1000 * PaladinHeal(f) / 1000));
                         cell = hurt.Cell;
                         Casts.Add(new SkillEvent { CasterId = f.Id, SkillId = f.Def.Id, Cell = cell, TargetId = hurt.Id });
                         return;
                     }
                 case 3206:
-                    SkillHit(f, target, AttackerDamage(f, target, P(2000)), false);
-                    if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, 1500, f);
-                    AddBuff(f, BuffKind.DamageTaken, Shield(700, power), 3000, f);
+                    SkillHit(f, target, AttackerDamage(f, target, P(JobSkills.BashBlow)), false);
+                    if (!target.Dead) AddBuff(target, BuffKind.Stun, 0, JobSkills.BashStunMs, f);
+                    AddBuff(f, BuffKind.DamageTaken, Shield(JobSkills.BashTaken, power), JobSkills.BashMs, f);
                     break;
                 default:
                     SkillHit(f, target, AttackerDamage(f, target, 1000), false);
@@ -252,16 +252,16 @@ namespace Ixtera.Sim
             if (d.Mounted) return WeatherKind.Horse;
             switch (d.Type)
             {
-                case 3:
-                case 4:
-                case 5: return WeatherKind.Ranged;
-                case 2: return WeatherKind.Shield;
-                case 1:
-                case 7: return WeatherKind.Foot;
-                case 6:
-                case 9:
+                case PawnType.Archer:
+                case PawnType.Sowar:
+                case PawnType.Machine: return WeatherKind.Ranged;
+                case PawnType.Peltast: return WeatherKind.Shield;
+                case PawnType.Pikeman:
+                case PawnType.Cateran: return WeatherKind.Foot;
+                case PawnType.Beast:
+                case PawnType.Monster:
                     return d.IsRanged ? WeatherKind.Ranged : WeatherKind.Wild;
-                case 8:
+                case PawnType.Hero:
                     return d.IsRanged ? WeatherKind.Ranged : WeatherKind.Foot;
                 default: return WeatherKind.Other;
             }
@@ -282,7 +282,7 @@ namespace Ixtera.Sim
             var p = PolicyOf(f);
             if (p == null) return 0;
             int share = 0;
-            if (f.Def.Type == 3 || f.Def.Type == 4 || f.Def.Type == 5)
+            if (f.Def.Type == PawnType.Archer || f.Def.Type == PawnType.Sowar || f.Def.Type == PawnType.Machine)
                 share = p.RainDrill;
             if (f.Def.Mounted)
                 share = Math.Max(share, p.MudRiders);
@@ -377,7 +377,7 @@ namespace Ixtera.Sim
             }
         }
 
-        public byte TerrainOf(int cell) { return terrain == null ? (byte)0 : terrain[cell]; }
+        public byte TerrainOf(int cell) { return terrain == null ? Open : terrain[cell]; }
 
         public void SetTerrain(int cell, byte t)
         {
@@ -389,7 +389,7 @@ namespace Ixtera.Sim
             terrain[cell] = t;
             // Terrain 1 blocks the cell with the -2 marker; any other terrain leaves it open at
             // -1. Both are negative, so occupant lookups read them as empty of fighters.
-            occupant[cell] = t == 1 ? -2 : -1;
+            occupant[cell] = t == Blocked ? BlockedCell : -1;
         }
 
         /// The class a fighter fights as — a hero's job, a soldier's line.
@@ -504,7 +504,7 @@ namespace Ixtera.Sim
                 // The ranged branch is a flat -250 not scaled by rank; only the melee +250 scales.
                 if ((g = Own(target, 1205)) > 0) c += ranged ? -250 : 250 * g / 1000;
             }
-            else if (target.Def.Type == 2)
+            else if (target.Def.Type == PawnType.Peltast)
             {
                 if ((g = Aura(target.Cell, target.Camp, true, 1106, 2)) > 0) c += 80 * g / 1000;
             }
@@ -530,7 +530,7 @@ namespace Ixtera.Sim
             int swing = 1000;
             int g;
             if ((g = Own(f, 1202)) > 0 && f.Hp * 2 < f.MaxHp) swing = swing * (1000 - 200 * g / 1000) / 1000;
-            if (f.Hero == null && f.Def.Type == 2 &&
+            if (f.Hero == null && f.Def.Type == PawnType.Peltast &&
                 (g = TroopHero(f, 1109)) > 0 &&
                 Grid.Distance(HeroOf(f.Army).Cell, f.Cell) <= 3) swing = swing * (1000 - 80 * g / 1000) / 1000;
             if ((g = Aura(f.Cell, f.Camp, false, 1404, 2)) > 0) swing = swing * (1000 + 150 * g / 1000) / 1000;
@@ -702,7 +702,7 @@ namespace Ixtera.Sim
         {
             Fighter best = null;
             foreach (var e in EnemiesWithin(f.Cell, range, f.Camp))
-                if (e.Hero == null && !e.OnWall && e.Def.Type != 5 &&
+                if (e.Hero == null && !e.OnWall && e.Def.Type != PawnType.Machine &&
                     (best == null || e.Def.Attack > best.Def.Attack)) best = e;
             return best;
         }

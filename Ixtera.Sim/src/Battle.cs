@@ -318,7 +318,7 @@ public sealed partial class Battle
 
     /// <summary>A mounted shooter of type 3 may miss from the saddle, by the quality of his horse.</summary>
     bool SaddleMiss(Fighter f) =>
-        f.Def.Mounted && f.Def.Type == 3
+        f.Def.Mounted && f.Def.Type == PawnType.Archer
         && Chance(World.SaddleMissOf(World.HorseQ(f.Gear)));
 
     bool CoverMiss(Fighter f, Fighter target)
@@ -459,7 +459,7 @@ public sealed partial class Battle
         Fighters.Add(f);
         byId[f.Id] = f;
         // Type 101 fighters and wall posts never claim a grid cell, so they do not block movement.
-        if (f.Def.Type != 101 && !spawningOnWall) occupant[cell] = f.Id;
+        if (f.Def.Type != PawnType.Tower && !spawningOnWall) occupant[cell] = f.Id;
         f.OnWall = spawningOnWall;
         OnSpawn(f);
         return f;
@@ -646,7 +646,7 @@ public sealed partial class Battle
             bool jolted = lastJolt;
             ApplyHit(f, f.Id, f.Camp, target, dmg, false, false, crit: lastCrit);
             if (jolted && !target.Dead)
-                AddBuff(target, BuffKind.Stun, 0, 500 + JobEx(f, 557, 500), f);
+                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + JobEx(f, 557, 500), f);
         }
     }
 
@@ -665,7 +665,7 @@ public sealed partial class Battle
             if (p.Skill != 0) { LandSkillShot(p, attacker, target); continue; }
             ApplyHit(attacker, p.AttackerId, p.AttackerCamp, target, p.Damage, true, false, crit: p.Crit);
             if (p.Jolt && !target.Dead)
-                AddBuff(target, BuffKind.Stun, 0, 500 + (attacker != null ? JobEx(attacker, 557, 500) : 0), attacker);
+                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + (attacker != null ? JobEx(attacker, 557, 500) : 0), attacker);
         }
     }
 
@@ -757,7 +757,7 @@ public sealed partial class Battle
     static int Damage(PawnDef attacker, PawnDef defender, int moreAttack, int counterMore)
     {
         // Type 100 always takes exactly 1 damage.
-        if (defender.Type == 100) return 1;             // can't hurt a wall
+        if (defender.Type == PawnType.Build) return 1;             // can't hurt a wall
         int a = attacker.Attack + moreAttack;
         var att = attacker.AttackRestrain;
         for (int i = 0; i + 1 < att.Length; i += 2)

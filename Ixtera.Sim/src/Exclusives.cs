@@ -138,7 +138,7 @@ public static class Exclusives
         var rnd = Seeded(seed);
         // Draws a value from the kind's range, then scales it by the tier, clamped to 1-4. Kind 1
         // drawing 60 at tier 2 gives 60 * 1250 / 1000 = 75. Range[0] is never used.
-        int Val(int k) => (Range[k].Lo + rnd(Range[k].Hi - Range[k].Lo + 1)) * Scale[Math.Max(1, Math.Min(4, tier))] / 1000;
+        int Val(int k) => (Range[k].Lo + rnd(Range[k].Hi - Range[k].Lo + 1)) * Scale[Math.Max(1, Math.Min(MaxTier, tier))] / 1000;
         // rnd(FxVsMage) gives 0-9, so kinds run 1-10; b is redrawn until it differs from a.
         int a = 1 + rnd(FxVsMage), b;
         do b = 1 + rnd(FxVsMage); while (b == a);
@@ -161,7 +161,7 @@ public static class Exclusives
             fx[2 * i] = k;
             // Values are drawn in kind order, after all kinds are chosen, so the same seed and
             // count always give the same array.
-            fx[2 * i + 1] = (Range[k].Lo + rnd(Range[k].Hi - Range[k].Lo + 1)) * Scale[Math.Max(1, Math.Min(4, tier))] / 1000;
+            fx[2 * i + 1] = (Range[k].Lo + rnd(Range[k].Hi - Range[k].Lo + 1)) * Scale[Math.Max(1, Math.Min(MaxTier, tier))] / 1000;
         }
         return fx;
     }
@@ -229,7 +229,7 @@ public static class Exclusives
     /// Only for a Chosen weapon: below tier 4 there is nothing more to add.</summary>
     public static int CounterBonus(ExclusiveGear g, PawnDef unit, PawnDef target)
     {
-        if (g == null || g.Tier < 4 || unit == null || target == null) return 0;
+        if (g == null || g.Tier < MaxTier || unit == null || target == null) return 0;
         if (SmithExclusives.IsSmith(g)) return 0;
         // Looks up the level 1 row first and falls back to level 0; an unknown weapon gives no
         // bonus.
@@ -264,7 +264,7 @@ public static class Exclusives
         m.VsType[4] += Effect(g, FxVsMage);
         // Tiers 2 and 3 pass level 1 and level 2 to Special; tier 4 keeps level 2 and adds Second.
         if (g.Tier >= 2) Special(m, g.Id, g.Tier >= 3 ? 2 : 1);
-        if (g.Tier >= 4) Second(m, g.Id);
+        if (g.Tier >= MaxTier) Second(m, g.Id);
         return m;
     }
 
@@ -375,7 +375,7 @@ public static class Exclusives
         var first = new WeaponMods();
         Special(first, id, tier >= 3 ? 2 : 1);
         Describe(first, tiers);
-        if (tier >= 4)
+        if (tier >= MaxTier)
         {
             // Only the second special is described here. The first is already in tiers, so the
             // second joins it as a single "and" entry.
