@@ -220,7 +220,7 @@ namespace Ixtera.View
         // figures per band; leftovers go to the remaining free cells.
         public static void PlaceRest(TestSide side, bool attacker, int radius, Func<Hex, bool> free)
         {
-            var loose = new List<(int, int, int)>();
+            var loose = new List<(int troop, int unit, int rank)>();
             foreach (var (t, u, count) in Unplaced(side))
             {
                 // a hero ranks as heavy
@@ -229,8 +229,8 @@ namespace Ixtera.View
             }
             // Sorted by rank, then by troop, then by unit, so a troop's figures of one rank sit
             // side by side.
-            loose.Sort((a, b) => a.Item3 != b.Item3 ? a.Item3.CompareTo(b.Item3)
-                : a.Item1 != b.Item1 ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));
+            loose.Sort((a, b) => a.rank != b.rank ? a.rank.CompareTo(b.rank)
+                : a.troop != b.troop ? a.troop.CompareTo(b.troop) : a.unit.CompareTo(b.unit));
             var taken = new HashSet<long>();
             // Cells are keyed as q*100000+r, which stays unique while |r| is below 100000.
             foreach (var p in side.placed) taken.Add(p.q * 100000L + p.r);
@@ -272,7 +272,7 @@ namespace Ixtera.View
                     taken.Add(zoneCell.Q * 100000L + zoneCell.R);
                     side.placed.Add(new TestPlace
                     {
-                        troop = loose[i].Item1, unit = loose[i].Item2,
+                        troop = loose[i].troop, unit = loose[i].unit,
                         q = zoneCell.Q, r = zoneCell.R
                     });
                     i++; onBand++;
@@ -299,7 +299,7 @@ namespace Ixtera.View
                 taken.Add(zoneCell.Q * 100000L + zoneCell.R);
                 side.placed.Add(new TestPlace
                 {
-                    troop = loose[i].Item1, unit = loose[i].Item2,
+                    troop = loose[i].troop, unit = loose[i].unit,
                     q = zoneCell.Q, r = zoneCell.R
                 });
                 i++;

@@ -323,7 +323,7 @@ namespace Ixtera.View
         private SoldierLooks.Kit wallArcherKit;
 
         // What the field shows besides the fight: set by each way in, read by Use and the drawing.
-        private List<(Hex, int, int)> townLayout;     // the town's buildings: hex, type, level
+        private List<(Hex at, int type, int level)> townLayout;     // the town's buildings: hex, type, level
         private TileDesign fieldDesign;
         private int observeLand, obstacleLand;
         private bool observeWall, observeGate, observeSiege, wallBattle, gateBattle;
@@ -394,7 +394,7 @@ namespace Ixtera.View
         /// </summary>
         private float shapeFrontZ = float.MinValue;
 
-        private readonly Dictionary<PropLibrary.Prop, (bool, Vector3, Matrix4x4)> armCups = new Dictionary<PropLibrary.Prop, (bool, Vector3, Matrix4x4)>();
+        private readonly Dictionary<PropLibrary.Prop, (bool found, Vector3 cup, Matrix4x4 local)> armCups = new Dictionary<PropLibrary.Prop, (bool, Vector3, Matrix4x4)>();
         private readonly Dictionary<PropLibrary.Prop, Vector3> muzzles = new Dictionary<PropLibrary.Prop, Vector3>();
         private readonly Crowd crowd = new Crowd();
         private int editSide = 2;

@@ -396,7 +396,7 @@ namespace Ixtera.View
         private void ApplyPriorities()
         {
             foreach (var army in battle.Armies)
-                army.Priority = Priorities[army.Camp == 2 ? attackerPrio : defenderPrio].Item2;
+                army.Priority = Priorities[army.Camp == 2 ? attackerPrio : defenderPrio].order;
         }
 
         private void SendBackup(int camp, int count)

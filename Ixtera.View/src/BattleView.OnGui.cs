@@ -211,7 +211,7 @@ namespace Ixtera.View
 
             GUILayout.Label("<b>Two Expertise</b>", Rich());
             // A portrait's own Signature line joins the list, marked *.
-            var expertise = new List<(int, string)>(HeroKit.CommonExpertise);
+            var expertise = new List<(int id, string name)>(HeroKit.CommonExpertise);
             if (l.PortraitId != 0)
             {
                 var p = HeroKit.GetPortrait(l.PortraitId);
@@ -221,11 +221,11 @@ namespace Ixtera.View
             for (int i = 0; i < expertise.Count; i++)
             {
                 if (i > 0 && i % 3 == 0) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); }
-                bool on = Array.IndexOf(l.Expertise, expertise[i].Item1) >= 0;
-                bool now = GUILayout.Toggle(on, expertise[i].Item2, GUI.skin.button);
+                bool on = Array.IndexOf(l.Expertise, expertise[i].id) >= 0;
+                bool now = GUILayout.Toggle(on, expertise[i].name, GUI.skin.button);
                 // Same rule as passives: a new pick pushes out the older slot, and unticking does
                 // nothing, so the hero keeps two expertise lines.
-                if (now && !on) l.Expertise = new[] { l.Expertise[1], expertise[i].Item1 };
+                if (now && !on) l.Expertise = new[] { l.Expertise[1], expertise[i].id };
             }
             GUILayout.EndHorizontal();
             // A signature line belongs only to its own portrait.
@@ -315,7 +315,7 @@ namespace Ixtera.View
             if (labels == null)
             {
                 labels = new string[Priorities.Length];
-                for (int i = 0; i < labels.Length; i++) labels[i] = Priorities[i].Item1;
+                for (int i = 0; i < labels.Length; i++) labels[i] = Priorities[i].name;
             }
             return labels;
         }
@@ -467,7 +467,7 @@ namespace Ixtera.View
             int barracksAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == World.Barracks) : -1;
             if (barracksAt >= 0)
             {
-                selectedCell = battle.Grid.IndexOf(townLayout[barracksAt].Item1);
+                selectedCell = battle.Grid.IndexOf(townLayout[barracksAt].at);
                 yield return new WaitForSeconds(1.5f);
                 ScreenCapture.CaptureScreenshot("shot-capitalfield-barracks.png");
                 Debug.Log($"[Ixtera] shot shot-capitalfield-barracks.png; window open {Popup.IsOpen}");
@@ -479,7 +479,7 @@ namespace Ixtera.View
             }
             // Then a second building, still inside the field.
             int lumberCampAt = townCells != null ? townCells.FindIndex(c => w.Buildings[c].Type == World.LumberCamp) : -1;
-            if (lumberCampAt >= 0) selectedCell = battle.Grid.IndexOf(townLayout[lumberCampAt].Item1);
+            if (lumberCampAt >= 0) selectedCell = battle.Grid.IndexOf(townLayout[lumberCampAt].at);
             yield return new WaitForSeconds(1f);
             // A land plot's window opens in here too; the run goes on back on the map, at that building.
             Popup.CloseAll(); if (lumberCampAt >= 0) WorldSession.OpenTileOnReturn = townCells[lumberCampAt]; BackToMap();

@@ -18,7 +18,7 @@ namespace Ixtera.View
             Hex c = battle.Grid.Cells[fieldCell];
             // The two lists are paired by index, so the loop stops at the shorter one.
             for (int i = 0; i < townLayout.Count && i < townCells.Count; i++)
-                if (Hex.Distance(townLayout[i].Item1, c) <= 1 && battle.TerrainOf(battle.Grid.IndexOf(townLayout[i].Item1)) == 1)
+                if (Hex.Distance(townLayout[i].at, c) <= 1 && battle.TerrainOf(battle.Grid.IndexOf(townLayout[i].at)) == Battle.Blocked)
                     return townCells[i];
             // The capital is not in the layout: it stands on the centre hex.
             if (Hex.Distance(c, new Hex(0, 0)) <= 2 && battle.TerrainOf(fieldCell) == Battle.Blocked) return lookCell;
@@ -52,7 +52,7 @@ namespace Ixtera.View
             }
             for (int i = 0; i < townLayout.Count && i < townCells.Count; i++)
             {
-                int fieldCell = battle.Grid.IndexOf(townLayout[i].Item1);
+                int fieldCell = battle.Grid.IndexOf(townLayout[i].at);
                 // Layout hexes off the field or not on building ground get no tag.
                 if (fieldCell >= 0 && battle.TerrainOf(fieldCell) == Battle.Blocked) Plaque(fieldCell, townCells[i]);
             }

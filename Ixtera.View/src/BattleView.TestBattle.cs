@@ -93,7 +93,7 @@ namespace Ixtera.View
             // A formation keeps its pattern: mapped as a body, held as one.
             if (holding)
             {
-                var pool = new List<(Army, PawnDef, Ixtera.Sim.Hex)>();
+                var pool = new List<(Army army, PawnDef def, Ixtera.Sim.Hex cell)>();
                 foreach (var place in side.placed)
                 {
                     // Each placement takes the first remaining def from its banner and removes it,
@@ -111,7 +111,7 @@ namespace Ixtera.View
                 {
                     // Anchor at the squad's own middle.
                     long sq = 0, sr = 0;
-                    foreach (var p in pool) { sq += p.Item3.Q; sr += p.Item3.R; }
+                    foreach (var p in pool) { sq += p.cell.Q; sr += p.cell.R; }
                     // The anchor is the rounded mean of the pooled cells. For example, cells
                     // (0,0), (2,0) and (1,3) give sums 3 and 3 over 3 cells, so the anchor is
                     // (1,1). Every unit is then placed by its offset from that anchor, so the

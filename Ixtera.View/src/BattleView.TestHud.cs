@@ -486,7 +486,7 @@ namespace Ixtera.View
             {
                 // Only armies with id 100 or above take the chosen priority from their side's
                 // setup, clamped to the table's range.
-                if (a.Id >= 100) a.Priority = Priorities[Mathf.Clamp((a.Camp == 2 ? setup.attacker : setup.defender).priority, 0, Priorities.Length - 1)].Item2;
+                if (a.Id >= 100) a.Priority = Priorities[Mathf.Clamp((a.Camp == 2 ? setup.attacker : setup.defender).priority, 0, Priorities.Length - 1)].order;
                 if (a.Id == -4) a.Priority = new[] { 3, 5 };
             }
             // Tallies and floaters belong to the old battle, so they are cleared along with it.

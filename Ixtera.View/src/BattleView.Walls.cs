@@ -279,15 +279,15 @@ namespace Ixtera.View
                 }
                 armCups[p] = arm;
             }
-            cup = arm.Item2;
-            return arm.Item1;
+            cup = arm.cup;
+            return arm.found;
         }
 
         Matrix4x4 ArmLocal(PropLibrary.Prop p)
         {
             // This relies on ArmCup having filled the cache first. Before that it returns
             // identity.
-            return armCups.TryGetValue(p, out var arm) ? arm.Item3 : Matrix4x4.identity;
+            return armCups.TryGetValue(p, out var arm) ? arm.local : Matrix4x4.identity;
         }
 
         // Cannon flash and a short puff of smoke from the barrel's mouth.

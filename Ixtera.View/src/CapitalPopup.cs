@@ -504,10 +504,10 @@ namespace Ixtera.View {
                                   Mathf.Min(cur.lv, b.Level), Mathf.Max(cur.lvHi, b.Level), cur.busy || busy);
                 else by[b.Type] = (c, 1, b.Level, b.Level, busy);
             }
-            var list = new List<(int, int, int, int, int, bool)>();
+            var list = new List<(int type, int rep, int count, int lv, int lvHi, bool busy)>();
             foreach (var kv in by) list.Add((kv.Key, kv.Value.rep, kv.Value.count, kv.Value.lv, kv.Value.lvHi, kv.Value.busy));
             // The special buildings first, then those outside the limit groups, then the rest; by type within each.
-            list.Sort((a, b) => Rank(a.Item1) == Rank(b.Item1) ? a.Item1.CompareTo(b.Item1) : Rank(a.Item1).CompareTo(Rank(b.Item1)));
+            list.Sort((a, b) => Rank(a.type) == Rank(b.type) ? a.type.CompareTo(b.type) : Rank(a.type).CompareTo(Rank(b.type)));
             return list;
         }
         static int Rank(int t) => World.IsSpecialTwo(t) || t == World.Market || t == World.Walls ? 0 : World.LimitGroup(t) == 0 ? 1 : 2;
