@@ -44,7 +44,7 @@ namespace Ixtera.Sim
                 b = new WorldArmy { Id = nextArmyId++, Owner = player, Cell = a.Cell };
                 Armies.Add(b);
                 // the new troop starts scouting from where its unit stands
-                AddVision(Players[player], b.Cell, 6, 1);
+                AddVision(Players[player], b.Cell, VisionArmy, 1);
             }
             else
             {
@@ -58,7 +58,7 @@ namespace Ixtera.Sim
                     return "the troops must stand together";
                 }
                 // Twelve units is the hard cap for a troop that receives a unit.
-                if (b.Troops.Count >= 12)
+                if (b.Troops.Count >= MaxUnits)
                 {
                     return "a troop holds 12 units";
                 }
@@ -70,7 +70,7 @@ namespace Ixtera.Sim
             // indices. When the moved unit is itself the captain, null is kept instead.
             PawnDef commander = CaptainOf(a) >= 0 && CaptainOf(a) != unit ? a.Troops[CaptainOf(a)] : null;
             b.Troops.Add(a.Troops[unit]);
-            if (hp < 1000 || b.Health != null)
+            if (hp < FullHealth || b.Health != null)
             {
                 if (b.Health == null)
                 {
@@ -162,7 +162,7 @@ namespace Ixtera.Sim
             // the opposite sign.
             if (a.Size == 0)
             {
-                AddVision(Players[player], a.Cell, 6, -1);
+                AddVision(Players[player], a.Cell, VisionArmy, -1);
                 Armies.Remove(a);
             }
             return null;
@@ -237,17 +237,17 @@ namespace Ixtera.Sim
                 forgeTier = System.Math.Max(forgeTier, era);
             }
             int[] c = new int[8];
-            c[1] = 15 * forgeTier;
-            c[2] = 10 * forgeTier;
-            c[3] = 8 * forgeTier;
-            c[4] = era >= 2 ? 3 * era : 0;
-            c[6] = era >= 4 ? 2 : 0;
-            c[7] = era >= 5 ? 1 : 0;
+            c[Res.Wood] = 15 * forgeTier;
+            c[Res.Stone] = 10 * forgeTier;
+            c[Res.Gold] = 8 * forgeTier;
+            c[Res.Iron] = era >= 2 ? 3 * era : 0;
+            c[Res.Oil] = era >= 4 ? 2 : 0;
+            c[Res.Crystal] = era >= 5 ? 1 : 0;
             int[] cost = Res.Of(c);
             // Only kinds of era 2 and up add a charge in slot 9, equal to the tier.
             if (era >= 2)
             {
-                cost[9] = forgeTier;
+                cost[Res.Steel] = forgeTier;
             }
             return cost;
         }
@@ -294,7 +294,7 @@ namespace Ixtera.Sim
             // the cost becomes all zeros.
             int freeLeft = System.Math.Min(count, FreeLeft(player, Policies.ThoroughlyTempered));
             int[] cost = g ? GearTable.Cost(GearTable.Get(kind)) : ForgeCost(kind);
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < Res.Count; i++)
             {
                 cost[i] *= count - freeLeft;
             }
@@ -401,7 +401,7 @@ namespace Ixtera.Sim
                 int kind = r.Forging.Dequeue();
                 // Kinds from ExclusiveForge up to below 80100 are exclusives and go to their own
                 // block, offset back by ExclusiveForge.
-                if (kind >= ExclusiveForge && kind < 80100)
+                if (kind >= ExclusiveForge && kind < ExclusiveForge + 100)
                 {
                     // an exclusive goes to its own block
                     ForgedExclusive(r, kind - ExclusiveForge);
@@ -506,8 +506,8 @@ namespace Ixtera.Sim
         // whether a card's hex lies on the attacker's side of the field0 zone, within the field's radius
         public bool CardGreen(int q, int r)
         {
-            Hex f = ZoneTable.ToField(new Hex(q, r), true, 1, 14);
-            return Hex.Distance(f, new Hex(0, 0)) <= 14 && FormationZones.InZone(f, true, 1, 14, "field0");
+            Hex f = ZoneTable.ToField(new Hex(q, r), true, 1, CardRadius);
+            return Hex.Distance(f, new Hex(0, 0)) <= CardRadius && FormationZones.InZone(f, true, 1, CardRadius, ZoneTable.Open);
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace Ixtera.Sim
             a.Slots = null;
             a.Places = null;
             a.HeroAt = null;
-            if (mode == 1 && !string.IsNullOrEmpty(slots))
+            if (mode == FormCustom && !string.IsNullOrEmpty(slots))
             {
                 string[] p = slots.Split(',');
                 // In Flat mode each unit needs a distinct slot from 0 to 14. A missing or
@@ -632,13 +632,13 @@ namespace Ixtera.Sim
         /// <summary>Where each of the troop's units stands for its formation, as rank * 5 + file, rank 0 the front. The Flat formation uses the slots that were set; the others are derived from the units' types. Null when the troop has no formation or no units.</summary>
         public static byte[] SlotsOf(WorldArmy a)
         {
-            if (a.Formation == 0 || a.Troops.Count == 0)
+            if (a.Formation == FormNone || a.Troops.Count == 0)
             {
                 return null;
             }
             // Hand-set slots are used only while their count still matches the units, which is why
             // MoveUnit nulls them.
-            if (a.Formation == 1 && a.Slots != null && a.Slots.Length == a.Troops.Count)
+            if (a.Formation == FormCustom && a.Slots != null && a.Slots.Length == a.Troops.Count)
             {
                 return a.Slots;
             }
@@ -747,7 +747,7 @@ namespace Ixtera.Sim
             int R = b.Grid.Radius;
             // Terrain 1 is excluded, and so is any cell outside this side's zone of the named
             // field.
-            bool Free(int h) { return b.OccupantOf(h) == -1 && b.TerrainOf(h) != 1 && FormationZones.InZone(b.Grid.Cells[h], attacker, edge, R, field); }
+            bool Free(int h) { return b.OccupantOf(h) == -1 && b.TerrainOf(h) != Battle.Blocked && FormationZones.InZone(b.Grid.Cells[h], attacker, edge, R, field); }
             int at = b.Grid.IndexOf(want);
             if (at >= 0 && Free(at))
             {
@@ -825,7 +825,7 @@ namespace Ixtera.Sim
             // Equal references are matched one for one with taken, so duplicate unit definitions
             // each keep a different entry. If any unit is not found in before, the kept placement
             // is dropped.
-            if (places != null && a.Formation == 1 && places.Length == before.Count * 2)
+            if (places != null && a.Formation == FormCustom && places.Length == before.Count * 2)
             {
                 // place [i] is unit i's place; each unit that is still there keeps its own
                 var taken = new bool[before.Count];
@@ -854,7 +854,7 @@ namespace Ixtera.Sim
                 return;
             }
             a.Places = null;
-            if (slots == null || a.Formation != 1)
+            if (slots == null || a.Formation != FormCustom)
             {
                 a.Slots = null;
                 return;
@@ -928,7 +928,7 @@ namespace Ixtera.Sim
         /// <summary>How many troops each side fields here: 16 at a big centre (a capital, a special tile or a camp), 8 elsewhere.</summary>
         public int TroopsPerSide(int cell)
         {
-            return BigCentre(cell) < 0 ? 8 : 16;
+            return BigCentre(cell) < 0 ? PlotTroops : BigTroops;
         }
 
         public ThreatCamp SpawnLair(int player)
@@ -1005,7 +1005,7 @@ namespace Ixtera.Sim
             {
                 Id = nextCampId++,
                 Cell = cell,
-                Kind = 3,
+                Kind = ThreatCamp.Lair,
                 Target = player,
                 Level = level,
                 NextRaidMs = int.MaxValue, // a lair never raids: it waits to be broken
@@ -1042,7 +1042,7 @@ namespace Ixtera.Sim
                     CampChanges.Add(n);
                 }
             }
-            AddVision(p, cell, 2, 1);
+            AddVision(p, cell, CampSight, 1);
             Reports.Add(new BattleReport
             {
                 Cell = cell,
@@ -1071,9 +1071,9 @@ namespace Ixtera.Sim
             // For example, a level-3 lair with no policy bonus gives 450. Stock is kept in
             // thousandths, hence the * 1000.
             int gold = 150 * level * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100;
-            r.Stock[3] += gold * 1000L;
+            r.Stock[Res.Gold] += gold * 1000L;
             List<string> wasted = new();
-            foreach (int res in new[] { 0, 1, 2 })
+            foreach (int res in new[] { Res.Food, Res.Wood, Res.Stone })
             {
                 // Gain returns how much of the amount went in. Whatever did not fit the store is
                 // reported as left behind.
@@ -1098,9 +1098,9 @@ namespace Ixtera.Sim
             int chance = 5 + 5 * level;
             if (Rand(100) < System.Math.Min(25, chance))
             {
-                int g = Rand(2) == 0 ? 1 : 2;
+                int g = Rand(2) == 0 ? Items.Diamond : Items.Emerald;
                 r.Gems[g]++;
-                fine = ", and " + (g == 2 ? "an" : "a") + " " + Items.GemNames[g] + "!";
+                fine = ", and " + (g == Items.Emerald ? "an" : "a") + " " + Items.GemNames[g] + "!";
             }
             return $"{Players[winner].Name} broke the monster lair at ({Map.Col(lair.Cell)}, {Map.Row(lair.Cell)}): {gold} gold, {gold} each of food, wood and stone, {2 * level} pieces for the armoury{fine}" + (wasted.Count > 0 ? "; the store was full: " + string.Join(", ", wasted) + " left behind." : ".");
         }
@@ -1231,7 +1231,7 @@ namespace Ixtera.Sim
         /// <summary>Getting harder with the realm's hall: a wall edge stands 5 times a gate. A ring that is not closed stands at half a gate's strength on every edge.</summary>
         public int WallHp(WallRing ring, int edge)
         {
-            int hall = System.Math.Max(1, System.Math.Min(20, ring.Level));
+            int hall = System.Math.Max(1, System.Math.Min(RingTop, ring.Level));
             // The gate's strength by hall level (clamped to 1..20), raised by policy 1108 as a
             // percentage.
             long hp = GateHp[hall - 1] * (100 + PolicyValue(ring.Owner, Policies.StoutGates)) / 100;
@@ -1243,7 +1243,7 @@ namespace Ixtera.Sim
             }
             // A closed ring gives a gate its strength and every other edge five times that. For
             // example, with a gate of 200, a wall edge is 1000.
-            return (int)(ring.IsGate(edge) ? hp : hp * 5);
+            return (int)(ring.IsGate(edge) ? hp : hp * WallTimes);
         }
 
         /// <summary>The archers a closed wall gives its defender; none while it is not closed.</summary>

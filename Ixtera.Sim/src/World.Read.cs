@@ -16,7 +16,7 @@ public sealed partial class World
         // fails at once rather than partway through.
         if (r.ReadInt32() != 1094931031) throw new InvalidDataException("not a saved world");
         int version = r.ReadInt32();
-        if (version < 1 || version > 32)
+        if (version < 1 || version > SaveVersion)
             throw new InvalidDataException("saved world version " + version);
         // readVersion, oldDrills and oldMarks are static and shared with ReadArmy. They are reset
         // here so nothing left over from an earlier read reaches this world.
@@ -112,9 +112,9 @@ public sealed partial class World
             // Saves from version 30 on hold 16 goods, 16 to 29 hold 15, 4 to 15 hold 8, and older
             // saves hold 4. Slots past the saved count keep their default values. The same count
             // is used below for camp loot.
-            int goodSlots = version >= 30 ? 16
-                : version >= 16 ? 15
-                : version >= 4 ? 8 : 4;
+            int goodSlots = version >= 30 ? Res.Count
+                : version >= 16 ? Res.CountBefore30
+                : version >= 4 ? Res.CountBefore16 : 4;
             for (int g = 0; g < goodSlots; g++) realm.Stock[g] = r.ReadInt64();
             realm.Population = r.ReadInt32();
             realm.Happiness = r.ReadInt32();
@@ -217,9 +217,9 @@ public sealed partial class World
                 Target = r.ReadInt32(), Level = r.ReadInt32(), Ship = r.ReadInt32(),
             };
             c.Captives = r.ReadInt32();
-            int lootGoods = version >= 30 ? 16
-                : version >= 16 ? 15
-                : version >= 4 ? 8 : 4;
+            int lootGoods = version >= 30 ? Res.Count
+                : version >= 16 ? Res.CountBefore30
+                : version >= 4 ? Res.CountBefore16 : 4;
             for (int g = 0; g < lootGoods; g++) c.Loot[g] = r.ReadInt64();
             c.Band.AddRange(ReadDefs(r));
             c.NextRaidMs = ReadTime(r);
@@ -460,11 +460,11 @@ public sealed partial class World
         PawnDef top = PawnTable.Get(kind, 1);
         // Units of type 5 never take a second weapon, and neither do kinds whose top tier is type
         // 5.
-        if (top == null || unit == null || top.Type == 5
-            || unit.Type == 5) return false;
+        if (top == null || unit == null || top.Type == PawnType.Machine
+            || unit.Type == PawnType.Machine) return false;
         if (top.Type == unit.Type) return true;
         return unit.IsRanged && !top.IsRanged
-            && (top.Type == 1 || top.Type == 2);
+            && (top.Type == PawnType.Pikeman || top.Type == PawnType.Peltast);
     }
 
     /// <summary>Arms a troop's unit with a second weapon from the kingdom's armoury.</summary>
@@ -598,8 +598,8 @@ public sealed partial class World
         bool adds = SecondAddsAttack(kind);
         // 80/1000 is eight percent, rounded down but at least 1. A health of 500 gains 40, and a
         // health of 10 gains 1.
-        int hp = adds ? 0 : Math.Max(1, unit.Hp * 80 / 1000);
-        int attack = adds ? Math.Max(1, unit.Attack * 80 / 1000) : 0;
+        int hp = adds ? 0 : Math.Max(1, unit.Hp * SecondBonus / 1000);
+        int attack = adds ? Math.Max(1, unit.Attack * SecondBonus / 1000) : 0;
         return new PawnDef(unit.Id, unit.Level, unit.Name, unit.Type, unit.Velocity,
             unit.AttackSpeed, unit.Hp + hp, unit.Attack + attack, unit.Range, unit.SwingMs,
             unit.HitMs, unit.BulletSpeed, unit.BulletId, unit.AttackRestrain,
@@ -660,7 +660,7 @@ public sealed partial class World
     }
 
     /// <summary>Whether a spot lies within three steps of the middle of the shape.</summary>
-    public static bool InShape(Hex h) => Hex.Distance(h, new Hex(0, 0)) <= 3;
+    public static bool InShape(Hex h) => Hex.Distance(h, new Hex(0, 0)) <= ShapeRadius;
 
     /// <summary>Names a troop; "" goes back to "Troop 5" and a long name is refused.</summary>
     public string RenameTroop(int player, int armyId, string name)
@@ -698,7 +698,7 @@ public sealed partial class World
         var have = new List<Hex>();
         var taken = new HashSet<long>();
         // a troop drawn out as a shape of its own names every spot itself
-        bool place = a.Formation == 1 && a.Places != null;
+        bool place = a.Formation == FormCustom && a.Places != null;
         hero = HeroFront;
         if (a.Hero != null && a.HeroAt is { Length: 2 }
             && InShape(new Hex(a.HeroAt[0], a.HeroAt[1])))
@@ -739,8 +739,8 @@ public sealed partial class World
 
     /// <summary>Where a kind of soldier stands, front to back, when no order says where.</summary>
     private static int DefaultRow(PawnDef d) =>
-        d.Type == 2 ? 0
-        : d.Type == 3 || d.Type == 4 || d.Type == 5 ? 2
+        d.Type == PawnType.Peltast ? 0
+        : d.Type == PawnType.Archer || d.Type == PawnType.Sowar || d.Type == PawnType.Machine ? 2
         : 1;
 
     /// <summary>The free spot in the shape nearest to the one wanted; the middle when
@@ -751,8 +751,8 @@ public sealed partial class World
         int bestD = int.MaxValue;
         // The 7 by 7 square is filtered down to the 37 spots within three steps. Because the
         // comparison is strict, a tie keeps the first spot met, scanning r and then q upward.
-        for (int r = -3; r <= 3; r++)
-            for (int q = -3; q <= 3; q++)
+        for (int r = -ShapeRadius; r <= ShapeRadius; r++)
+            for (int q = -ShapeRadius; q <= ShapeRadius; q++)
             {
                 Hex h = new Hex(q, r);
                 if (!InShape(h) || taken.Contains(ZoneTable.Key(q, r))) continue;
@@ -799,7 +799,7 @@ public sealed partial class World
         }
         // The army is changed only after every part has been checked, so a refused shape leaves it
         // as it was. Slots are cleared because Places now governs where each unit stands.
-        a.Formation = 1;
+        a.Formation = FormCustom;
         a.Slots = null;
         a.Places = places;
         a.HeroAt = heroAt;

@@ -454,7 +454,7 @@ namespace Ixtera.Sim
             // soldiers.
             for (int i = 0; i < soldiers && unit != null; i++) a.Troops.Add(unit);
             Armies.Add(a);
-            AddVision(p, cell, 6, 1);
+            AddVision(p, cell, VisionArmy, 1);
             return a;
         }
 
@@ -488,11 +488,11 @@ namespace Ixtera.Sim
             if (why != null) return why;
             WorldPlayer p = Players[player];
             p.Capital = cell;
-            Map.Around(cell, 1, around);
+            Map.Around(cell, StartReach, around);
             // Iterates over a copy, since Claim may change the shared around buffer.
             foreach (int c in new List<int>(around))
                 if (Owner[c] < 0 || Owner[c] == player) Claim(p, c);
-            AddVision(p, cell, 8, 1);
+            AddVision(p, cell, VisionCapital, 1);
             FoundRealm(p);
             // The truce and the first threat are both timed from the moment of founding.
             p.TruceUntilMs = TimeMs + CapitalTruceMs;
@@ -629,7 +629,7 @@ namespace Ixtera.Sim
                 if (live < MaxCamps) Spawn(p.Id);
             }
             // From minute ten, every quarter hour, a realm without a lair gets one.
-            if (TimeMs >= 600000 && TimeMs % 900000 < 100)
+            if (TimeMs >= LairFirstMs && TimeMs % LairEveryMs < TickMs)
                 foreach (WorldPlayer p in Players)
                     if (!p.Bot && p.Capital >= 0 && RealmOf(p.Id) != null
                         && !Camps.Exists(c => c.Target == p.Id && c.Kind == ThreatCamp.Lair))
@@ -728,7 +728,7 @@ namespace Ixtera.Sim
             Camps.Add(t);
             CampChanges.Add(camp);
             if (ship >= 0) CampChanges.Add(ship);
-            AddVision(p, camp, 2, 1);                // its eyes see it straight away
+            AddVision(p, camp, CampSight, 1);                // its eyes see it straight away
             // The report names the place.
             string at = "(" + Map.Col(camp) + ", " + Map.Row(camp) + ")";
             Reports.Add(new BattleReport { Cell = camp, WinnerPlayer = -1, Threat = true, Players = new[] { player },
@@ -756,7 +756,7 @@ namespace Ixtera.Sim
             {
                 if (c == to.Capital || BattleAt(c) != null) continue;
                 // A ready wall keeps its section: raiders pass it by.
-                if (Buildings != null && Buildings[c].Type == 9 && Ready(c)) continue;
+                if (Buildings != null && Buildings[c].Type == Walls && Ready(c)) continue;
                 // Distance is weighted ten per step, and any building subtracts 15. A building one
                 // step farther still wins.
                 int value = Map.Distance(c, camp.Cell) * 10 - (Buildings != null && Buildings[c].Type != 0 ? 15 : 0);
@@ -773,14 +773,14 @@ namespace Ixtera.Sim
                 camp.Band.RemoveAt(camp.Band.Count - 1);
             }
             Armies.Add(a);
-            AddVision(Players[a.Owner], a.Cell, 6, 1);
+            AddVision(Players[a.Owner], a.Cell, VisionArmy, 1);
             // A non-null result from Send means no route. The army is then undone, along with its
             // vision.
             if (Send(a, target) != null)
             {
                 // no road to it: the band goes back into the camp
                 camp.Band.AddRange(a.Troops);
-                AddVision(Players[a.Owner], a.Cell, 6, -1);
+                AddVision(Players[a.Owner], a.Cell, VisionArmy, -1);
                 Armies.Remove(a);
                 return;
             }
@@ -801,7 +801,7 @@ namespace Ixtera.Sim
                 // A raid reaching home, or one with no camp, is removed; its troops rejoin the
                 // camp if there is one.
                 if (camp != null) { camp.Band.AddRange(a.Troops); camp.Raid = null; camp.RaidTarget = -1; }
-                AddVision(Players[a.Owner], a.Cell, 6, -1);
+                AddVision(Players[a.Owner], a.Cell, VisionArmy, -1);
                 Armies.Remove(a);
                 return;
             }
@@ -819,7 +819,7 @@ namespace Ixtera.Sim
             int cell = a.Cell;
             Realm r = RealmOf(camp.Target);
             int captives = 0;
-            var lost = new int[16];
+            var lost = new int[Res.Count];
             if (r != null && Owner[cell] == camp.Target)
             {
                 // Takes level + 1 villagers, but always leaves at least one.
@@ -830,7 +830,7 @@ namespace Ixtera.Sim
                 if (tribute > 0) captives = tribute >= 10 ? captives / 2 : tribute >= 7 ? captives / 4 : 0;
                 r.Population -= captives;
                 camp.Captives += captives;
-                foreach (int res in new[] { 0, 3 })          // food and gold
+                foreach (int res in new[] { Res.Food, Res.Gold })          // food and gold
                 {
                     // The tribute value is the percentage taken, defaulting to 15. For example,
                     // 15% of 20000 is 3000.
@@ -844,15 +844,15 @@ namespace Ixtera.Sim
             }
             string at = "(" + Map.Col(cell) + ", " + Map.Row(cell) + ")";
             Reports.Add(new BattleReport { Cell = cell, WinnerPlayer = -1, Threat = true, Players = new[] { camp.Target },
-                Text = captives > 0 || lost[0] + lost[3] > 0
-                    ? camp.Name + " raided " + at + ": " + captives + " villager" + (captives == 1 ? "" : "s") + ", " + lost[0] + " food and " + lost[3] + " gold taken. Beat their " + camp.Place + " to free them."
+                Text = captives > 0 || lost[Res.Food] + lost[Res.Gold] > 0
+                    ? camp.Name + " raided " + at + ": " + captives + " villager" + (captives == 1 ? "" : "s") + ", " + lost[Res.Food] + " food and " + lost[Res.Gold] + " gold taken. Beat their " + camp.Place + " to free them."
                     : camp.Name + " raided " + at + " but found little." });
             // With no way home, the raiders fold straight back into the camp.
             if (Send(a, camp.Cell) != null)
             {
                 camp.Band.AddRange(a.Troops);
                 camp.Raid = null;
-                AddVision(Players[a.Owner], a.Cell, 6, -1);
+                AddVision(Players[a.Owner], a.Cell, VisionArmy, -1);
                 Armies.Remove(a);
             }
             camp.RaidTarget = -1;

@@ -22,7 +22,7 @@ namespace Ixtera.Sim
                 if (c.Ship >= 0) CampChanges.Add(c.Ship);
                 // Vision is added with -1 here, which takes back the sight the camp gave its
                 // target. The bounds check lets camps with no valid target be removed.
-                if (c.Target >= 0 && c.Target < Players.Count) AddVision(Players[c.Target], c.Cell, 2, -1);
+                if (c.Target >= 0 && c.Target < Players.Count) AddVision(Players[c.Target], c.Cell, CampSight, -1);
                 // The camp's raiding army goes with it, so it never outlives its camp.
                 if (c.Raid != null) Armies.Remove(c.Raid);
                 var tr = c.Target >= 0 ? RealmOf(c.Target) : null;
@@ -49,7 +49,7 @@ namespace Ixtera.Sim
             CampChanges.Add(camp.Cell);
             for (int d = 0; d < 6; d++) { int n = Map.Neighbor(camp.Cell, d); if (n >= 0) CampChanges.Add(n); }
             if (camp.Ship >= 0) CampChanges.Add(camp.Ship);
-            AddVision(Players[camp.Target], camp.Cell, 2, -1);
+            AddVision(Players[camp.Target], camp.Cell, CampSight, -1);
             // The cleared-cell marks are allocated on first use, one byte per map cell.
             if (cleared == null) cleared = new byte[Map.Count];
             cleared[camp.Cell] = 1;
@@ -58,23 +58,23 @@ namespace Ixtera.Sim
             var to = RealmOf(winner);
             // Kind 3 still counts toward campsBeaten for the target, but it returns before the
             // loot is paid out.
-            if (camp.Kind == 3) { campsBeaten.TryGetValue(camp.Target, out int n); campsBeaten[camp.Target] = n + 1; return LairTreasure(camp, winner); }
+            if (camp.Kind == ThreatCamp.Lair) { campsBeaten.TryGetValue(camp.Target, out int n); campsBeaten[camp.Target] = n + 1; return LairTreasure(camp, winner); }
             // Cash scales with level and the winner's policy 1014 as a percent bonus. For example,
             // level 3 with a 25 bonus gives 20*3*125/100 = 75 gold. The food figure defaults to
             // the full loot, which the report uses if there is no winner realm.
-            int cash = 20 * camp.Level * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100; long food = camp.Loot[0]; var over = new List<string>();
+            int cash = 20 * camp.Level * (100 + PolicyValue(winner, Policies.SuperBounty)) / 100; long food = camp.Loot[Res.Food]; var over = new List<string>();
             if (to != null)
             {
                 // Stock and loot are kept in thousandths, so whole units are amount/1000. Whatever
                 // Gain could not fit into storage is listed as left behind, in whole units.
-                for (int r = 0; r < 16; r++) { long got = Gain(to, r, camp.Loot[r]); if (r == Res.Food) food = got; long left = camp.Loot[r] / 1000 - got / 1000; if (left > 0) over.Add(left + " " + Res.Names[r].ToLowerInvariant()); }
+                for (int r = 0; r < Res.Count; r++) { long got = Gain(to, r, camp.Loot[r]); if (r == Res.Food) food = got; long left = camp.Loot[r] / 1000 - got / 1000; if (left > 0) over.Add(left + " " + Res.Names[r].ToLowerInvariant()); }
                 // Cash is in whole gold, so it is scaled to thousandths here.
                 to.Stock[Res.Gold] += cash * 1000L;
             }
             campsBeaten.TryGetValue(camp.Target, out int b); campsBeaten[camp.Target] = b + 1;
             string home = camp.Captives > 0 ? camp.Captives + " villager" + (camp.Captives == 1 ? " is" : "s are") + " home again" : "nobody was held there";
             return Players[winner].Name + " broke the " + camp.Place + " at (" + Map.Col(camp.Cell) + ", " + Map.Row(camp.Cell) + "): " + home + "; "
-                + (food / 1000) + " food and " + (camp.Loot[3] / 1000 + cash) + " gold won back" + (over.Count > 0 ? "; the store was full: " + string.Join(", ", over) + " left behind." : ".");
+                + (food / 1000) + " food and " + (camp.Loot[Res.Gold] / 1000 + cash) + " gold won back" + (over.Count > 0 ? "; the store was full: " + string.Join(", ", over) + " left behind." : ".");
         }
         /// <summary>
         /// Adds up to amount to a stock and returns what was actually kept. Capped resources stop
@@ -90,11 +90,11 @@ namespace Ixtera.Sim
 
         /// <summary>A Market's bonus at this level, rising evenly from nothing at the first
         /// level to twice the span at the twentieth.</summary>
-        static int MarketStep(int level, int span) { return ((Math.Max(1, Math.Min(20, level)) - 1) * span * 2 + 19) / 38; }
+        static int MarketStep(int level, int span) { return ((Math.Max(1, Math.Min(MarketTop, level)) - 1) * span * 2 + 19) / 38; }
         /// <summary>How many merchants a Market of this level runs. Five at the first.</summary>
         public static int MerchantsAt(int level) { return level <= 0 ? 0 : 5 + MarketStep(level, 15); }
         /// <summary>How much one merchant carries.</summary>
-        public static int LoadAt(int level) { return 200 + MarketStep(level, 300); }
+        public static int LoadAt(int level) { return MerchantLoad + MarketStep(level, 300); }
         /// <summary>How long a merchant takes for one cell of road.</summary>
         public static int CellMsAt(int level) { return TraderCellMs - MarketStep(level, 2500); }
         /// <summary>
@@ -111,31 +111,31 @@ namespace Ixtera.Sim
         public int MerchantsFor(int player, int type, int count) { int cap = LoadAt(MarketLevel(player)); return Math.Max(1, (count * WeightOf(type) + cap - 1) / cap); }
 
         /// <summary>Weapon goods are numbered above 1000 and map onto item ids from 100000.</summary>
-        public static bool IsWeaponGoods(int type) { return type > 1000; }
+        public static bool IsWeaponGoods(int type) { return type > WeaponGoods; }
         /// <summary>
         /// Goods ids and item ids map one-to-one. For example, goods 1007 is item 100007, and
         /// PieceGoods maps it back.
         /// </summary>
-        public static int WeaponOfGoods(int type) { return type - 1000 + 100000; }
-        public static int PieceGoods(int piece) { return piece - 100000 + 1000; }
+        public static int WeaponOfGoods(int type) { return type - WeaponGoods + Items.PieceBase; }
+        public static int PieceGoods(int piece) { return piece - Items.PieceBase + WeaponGoods; }
 
         /// <summary>Goods: the resources with a trade weight, horses, and weapon pieces.</summary>
-        public static bool Tradable(int type) { return (type >= 0 && type < 16 && (TradeWeight[type] > 0 || type == 5)) || type == 50 || (IsWeaponGoods(type) && Items.IsPiece(WeaponOfGoods(type))); }
+        public static bool Tradable(int type) { return (type >= 0 && type < Res.Count && (TradeWeight[type] > 0 || type == Res.Knowledge)) || type == HorseGoods || (IsWeaponGoods(type) && Items.IsPiece(WeaponOfGoods(type))); }
 
         /// <summary>
         /// Horses are type 50 and weapon pieces are 1000+. Both have fixed weights; resources take
         /// theirs from TradeWeight.
         /// </summary>
-        public static int WeightOf(int type) { return type == 50 ? 4 : IsWeaponGoods(type) ? 3 : type == 5 ? 3 : TradeWeight[type]; }
-        public static int FairValueOf(int type) { return type == 50 ? 80 : IsWeaponGoods(type) ? 60 : type == 5 ? 25 : FairValue[type]; }
-        public static string GoodsName(int type) { return type == 50 ? "Horses" : IsWeaponGoods(type) ? Items.Name(WeaponOfGoods(type)) + " (" + Items.StudyOf(WeaponOfGoods(type)) + "/8)" : type >= 0 && type < 16 ? Res.Names[type] : "goods"; }
+        public static int WeightOf(int type) { return type == HorseGoods ? HorseWeight : IsWeaponGoods(type) ? WeaponWeight : type == Res.Knowledge ? KnowledgeWeight : TradeWeight[type]; }
+        public static int FairValueOf(int type) { return type == HorseGoods ? HorseValue : IsWeaponGoods(type) ? WeaponValue : type == Res.Knowledge ? KnowledgeValue : FairValue[type]; }
+        public static string GoodsName(int type) { return type == HorseGoods ? "Horses" : IsWeaponGoods(type) ? Items.Name(WeaponOfGoods(type)) + " (" + Items.StudyOf(WeaponOfGoods(type)) + "/8)" : type >= 0 && type < Res.Count ? Res.Names[type] : "goods"; }
         /// <summary>
         /// Horses and weapons are counted in whole units. Resources go through Amount.
         /// </summary>
         public int GoodsOf(int player, int type)
         {
             var r = RealmOf(player); if (r == null) return 0;
-            if (type == 50) return r.Horses;
+            if (type == HorseGoods) return r.Horses;
             if (IsWeaponGoods(type)) { return r.Armoury.TryGetValue(WeaponOfGoods(type), out int n) ? n : 0; }
             return r.Amount(type);
         }
@@ -146,7 +146,7 @@ namespace Ixtera.Sim
         void TakeGoods(int player, int type, int count)
         {
             var r = RealmOf(player);
-            if (type == 50) { TakeHorses(r, count); return; }
+            if (type == HorseGoods) { TakeHorses(r, count); return; }
             if (IsWeaponGoods(type)) { int w = WeaponOfGoods(type); r.Armoury[w] = GoodsOf(player, type) - count; if (r.Armoury[w] <= 0) r.Armoury.Remove(w); }
             else r.Stock[type] -= count * 1000L;
         }
@@ -205,7 +205,7 @@ namespace Ixtera.Sim
             if (sellCount < 1 || buyCount < 1 || sellCount > 1000000 || buyCount > 1000000) return "choose how much";
             int standing = 0; foreach (var o in Orders) if (o.Seller == player) standing++;
             // A seller may hold five standing offers at most.
-            if (standing >= 5) return 5 + " offers at most";
+            if (standing >= MaxOrdersEach) return MaxOrdersEach + " offers at most";
             if (GoodsOf(player, sellType) < sellCount) return "not enough " + GoodsName(sellType).ToLowerInvariant();
             // Merchants for the whole sale are tied up from posting until the offer is bought,
             // cancelled or expired.
@@ -224,7 +224,7 @@ namespace Ixtera.Sim
             Orders.Add(new TradeOrder { Id = nextTradeId++, Seller = player, SellType = sellType, SellCount = sellCount,
                 BuyType = buyType, BuyCount = buyCount, Merchants = MerchantsFor(player, sellType, sellCount), PostedMs = TimeMs,
                 Scope = scope == 1 ? 1 : 0,
-                ExpireMs = Mode == 0 || MatchLengthMs <= 0 ? TimeMs + ListingMs[Math.Max(0, Math.Min(2, life))] : int.MaxValue });
+                ExpireMs = Mode == MatchModes.Normal || MatchLengthMs <= 0 ? TimeMs + ListingMs[Math.Max(0, Math.Min(2, life))] : int.MaxValue });
             return null;
         }
         public string CancelOrder(int player, int id)
@@ -266,7 +266,7 @@ namespace Ixtera.Sim
             TakeGoods(player, o.BuyType, price);
             // A full buy sends all of the offer's merchants. Kind 0 carries the payment back to
             // the seller on the return leg.
-            if (got >= o.SellCount) { Orders.Remove(o); Dispatch(o.Seller, player, 0, o.Merchants, o.SellType, o.SellCount, o.BuyType, price); }
+            if (got >= o.SellCount) { Orders.Remove(o); Dispatch(o.Seller, player, Transit.TradeKind, o.Merchants, o.SellType, o.SellCount, o.BuyType, price); }
             else
             {
                 // A part buy sends only the merchants its share needs, never more than the offer
@@ -275,7 +275,7 @@ namespace Ixtera.Sim
                 // The remaining offer keeps at least one merchant and a price of at least 1.
                 // Because part prices round up, the remainder gets cheaper per unit.
                 o.SellCount -= got; o.BuyCount = Math.Max(1, o.BuyCount - price); o.Merchants = Math.Max(1, o.Merchants - back);
-                Dispatch(o.Seller, player, 0, back, o.SellType, got, o.BuyType, price);
+                Dispatch(o.Seller, player, Transit.TradeKind, back, o.SellType, got, o.BuyType, price);
             }
             return null;
         }
@@ -294,13 +294,13 @@ namespace Ixtera.Sim
             string why = CanGift(player, to, type, count); if (why != null) return why;
             TakeGoods(player, type, count);
             // Kind 1 is a gift, with nothing carried back.
-            Dispatch(player, to, 1, MerchantsFor(player, type, count), type, count, 0, 0);
+            Dispatch(player, to, Transit.GiftKind, MerchantsFor(player, type, count), type, count, 0, 0);
             return null;
         }
 
         /// <summary>How many resource exchanges a realm has left today, three a day. The
         /// counter keeps the day's number, so a new day resets it.</summary>
-        public int NatureLeft(int player) { var r = RealmOf(player); if (r == null) return 0; int day = (int)(TimeMs / 86400000L); return r.NatureDay != day ? 3 : Math.Max(0, 3 - r.NatureUses); }
+        public int NatureLeft(int player) { var r = RealmOf(player); if (r == null) return 0; int day = (int)(TimeMs / 86400000L); return r.NatureDay != day ? NaturePerDay : Math.Max(0, NaturePerDay - r.NatureUses); }
         /// <summary>An exchange gives 40% of what was paid.</summary>
         public static int NatureGives(int count) { return count * 40 / 100; }
         /// <summary>
@@ -310,8 +310,8 @@ namespace Ixtera.Sim
         public string CanNature(int player, int from, int to, int count)
         {
             string why = MayTrade(player); if (why != null) return why;
-            if (from == to || from > 2 || to > 2 || from < 0 || to < 0) return "food, wood and stone only";
-            if (count < 100) return 100 + " at least";
+            if (from == to || from > Res.Stone || to > Res.Stone || from < 0 || to < 0) return "food, wood and stone only";
+            if (count < NatureMin) return NatureMin + " at least";
             if (NatureLeft(player) <= 0) return "three a day: come back tomorrow";
             if (RealmOf(player).Amount(from) < count) return "not enough " + Res.Names[from].ToLowerInvariant();
             return null;
@@ -336,7 +336,7 @@ namespace Ixtera.Sim
         {
             // Zero, negative or realm-less deliveries are dropped.
             var r = RealmOf(player); if (r == null || count <= 0) return;
-            if (type == 50) { r.Horses += count; return; }
+            if (type == HorseGoods) { r.Horses += count; return; }
             if (IsWeaponGoods(type)) { int w = WeaponOfGoods(type); r.Armoury[w] = GoodsOf(player, type) + count; return; }
             long cap = type == Res.Food || type == Res.Wood || type == Res.Stone ? StorageOf(r) * 1000L : long.MaxValue;
             // Max keeps a stock that is already over the cap from being cut down to the cap.
@@ -363,14 +363,14 @@ namespace Ixtera.Sim
                 int at = Map.IndexOf(Hex.Lerp(a, b, s, whole));
                 if (at < 0) continue;
                 foreach (var c in Camps)
-                    if (c.Kind != 3 && Map.Distance(c.Cell, at) <= 2)
+                    if (c.Kind != ThreatCamp.Lair && Map.Distance(c.Cell, at) <= RobReach)
                     {
                         // A failed roll ends this step's camps too, so only the first nearby camp
                         // ever rolls.
-                        if (Rand(100) >= 25) break;
+                        if (Rand(100) >= RobChance) break;
                         // The robbery is placed at the same fraction of the trip as the step. For
                         // example, step 2 of 5 on a 10,000 ms trip robs at 4000 ms.
-                        tr.RobAtMs = tr.NeedMs * s / whole; tr.RobCamp = c.Id; tr.RobShare = 30;
+                        tr.RobAtMs = tr.NeedMs * s / whole; tr.RobCamp = c.Id; tr.RobShare = RobSharePercent;
                         break;
                     }
             }
@@ -404,7 +404,7 @@ namespace Ixtera.Sim
                 t.Paused = CityAttacked(t.Owner);
                 if (t.Paused) continue;
                 // Each call advances a shipment by 100 ms. Paused shipments do not advance.
-                t.ElapsedMs += 100;
+                t.ElapsedMs += TickMs;
                 // The robbing camp takes its share once, on the way out.
                 if (t.Leg == 0 && t.RobAtMs >= 0 && t.ElapsedMs >= t.RobAtMs)
                 {
@@ -417,7 +417,7 @@ namespace Ixtera.Sim
                         t.GoodsCount -= take;
                         // Only resources 0..15 become camp loot. Horses and weapons taken this way
                         // are gone.
-                        if (t.GoodsType >= 0 && t.GoodsType < 16) c.Loot[t.GoodsType] += take * 1000L;
+                        if (t.GoodsType >= 0 && t.GoodsType < Res.Count) c.Loot[t.GoodsType] += take * 1000L;
                         Reports.Add(new BattleReport { Cell = c.Cell, Threat = true, Players = new[] { t.Owner, t.To }, WinnerPlayer = -1,
                             Text = c.Name + " robbed " + Players[t.Owner].Name + "'s traders of " + take + " " + GoodsName(t.GoodsType).ToLowerInvariant() });
                     }
@@ -474,7 +474,7 @@ namespace Ixtera.Sim
                     // A bot with more than 20 times the gold price buys even goods it is nearly
                     // full of.
                     bool heavyGold = o.BuyType == Res.Gold && r.Amount(Res.Gold) > 20 * o.BuyCount;
-                    if (o.BuyType < 0 || o.BuyType >= 16 || o.Seller == p.Id || (share(o.SellType) >= 95 && !heavyGold)) continue;
+                    if (o.BuyType < 0 || o.BuyType >= Res.Count || o.Seller == p.Id || (share(o.SellType) >= 95 && !heavyGold)) continue;
                     // Needs twice the price in stock, so a purchase never drains the bot.
                     if (r.Amount(o.BuyType) < o.BuyCount * 2) continue;
                     // Skips offers asking more than 120% of the fair value of what they give.
@@ -547,7 +547,7 @@ namespace Ixtera.Sim
         {
             // Hall level is clamped to 1..20 for the TroopsByHall lookup. A missing realm counts
             // as level 1.
-            var p = Players[player]; int level = Math.Max(1, Math.Min(20, RealmOf(player)?.HallLevel ?? 1));
+            var p = Players[player]; int level = Math.Max(1, Math.Min(HallTop, RealmOf(player)?.HallLevel ?? 1));
             return TroopsByHall[level] + p.ExtraTroops + PolicyValue(player, Policies.ExpansionProtocol);
         }
 
@@ -560,11 +560,11 @@ namespace Ixtera.Sim
             {
                 // The given army takes the man while short of twelve, then another idle army
                 // on the same cell; a new one is opened only when every one of them is full.
-                var target = a.Troops.Count < 12 ? a : null;
+                var target = a.Troops.Count < MaxUnits ? a : null;
                 // Another army qualifies only when it is idle: not marching and not in battle.
                 if (target == null)
                     foreach (var o in Armies)
-                        if (o.Owner == a.Owner && o.Cell == a.Cell && !o.Marching && o.BattleId == 0 && o.Troops.Count < 12) { target = o; break; }
+                        if (o.Owner == a.Owner && o.Cell == a.Cell && !o.Marching && o.BattleId == 0 && o.Troops.Count < MaxUnits) { target = o; break; }
                 // Bots never get a new army here, so their overflow is always refused.
                 if (target == null && !Players[a.Owner].Bot)
                 {
@@ -576,7 +576,7 @@ namespace Ixtera.Sim
                         target = new WorldArmy { Id = nextArmyId++, Owner = a.Owner, Cell = a.Cell };
                         Armies.Add(target);
                         // A new army brings six cells of vision.
-                        AddVision(Players[a.Owner], target.Cell, 6, +1);
+                        AddVision(Players[a.Owner], target.Cell, VisionArmy, +1);
                     }
                 }
                 if (target == null) refused++;
@@ -593,19 +593,19 @@ namespace Ixtera.Sim
             foreach (var a in new List<WorldArmy>(Armies))
             {
                 // Bots and armies in battle keep their size. Owners out of range are skipped.
-                if (a.Owner < 0 || a.Owner >= Players.Count || Players[a.Owner].Bot || a.Troops.Count <= 12 || a.BattleId != 0) continue;
+                if (a.Owner < 0 || a.Owner >= Players.Count || Players[a.Owner].Bot || a.Troops.Count <= MaxUnits || a.BattleId != 0) continue;
                 // The first twelve stay and the rest go into new armies of up to twelve. For
                 // example, 30 troops become 12, 12 and 6.
-                var over = a.Troops.GetRange(12, a.Troops.Count - 12);
-                a.Troops.RemoveRange(12, over.Count);
+                var over = a.Troops.GetRange(MaxUnits, a.Troops.Count - MaxUnits);
+                a.Troops.RemoveRange(MaxUnits, over.Count);
                 while (over.Count > 0)
                 {
-                    int n = Math.Min(12, over.Count);
+                    int n = Math.Min(MaxUnits, over.Count);
                     var b = new WorldArmy { Id = nextArmyId++, Owner = a.Owner, Cell = a.Cell, BattleId = 0 };
                     b.Troops.AddRange(over.GetRange(0, n));
                     over.RemoveRange(0, n);
                     Armies.Add(b);
-                    AddVision(Players[a.Owner], b.Cell, 6, +1);
+                    AddVision(Players[a.Owner], b.Cell, VisionArmy, +1);
                 }
             }
         }
@@ -621,6 +621,6 @@ namespace Ixtera.Sim
         /// <summary>The army stands at its realm's capital, not marching and not in battle.</summary>
         public bool AtHome(WorldArmy a) { return a.Cell == Players[a.Owner].Capital && !a.Marching && a.BattleId == 0; }
         /// <summary>Keeps one health entry per troop; new entries start at full health.</summary>
-        static void FitHealthTo(WorldArmy a, int count) { while (a.Health.Count < count) a.Health.Add(1000); if (a.Health.Count > count) a.Health.RemoveRange(count, a.Health.Count - count); }
+        static void FitHealthTo(WorldArmy a, int count) { while (a.Health.Count < count) a.Health.Add(FullHealth); if (a.Health.Count > count) a.Health.RemoveRange(count, a.Health.Count - count); }
     }
 }
