@@ -422,26 +422,26 @@ namespace Ixtera.View
             for (int i = 0; i < side.troops.Count; i++)
             {
                 TestTroop t = side.troops[i];
-                RectTransform c2 = Gui.Card(c, 700, "BasicFrame_Rectangle_04_Border_Ivory", 22, 18, 10);
-                RectTransform head = Row(c2, 64, 10);
+                RectTransform troopCard = Gui.Card(c, 700, "BasicFrame_Rectangle_04_Border_Ivory", 22, 18, 10);
+                RectTransform head = Row(troopCard, 64, 10);
                 Ui.Size(Gui.Text(head, $"TROOP {i + 1}", 32, troopSide == 0 ? AttackerInk : DefenderInk, TextAlignmentOptions.MidlineLeft, false), 200, 64);
                 Gui.Button(head, "All Lv -", ButtonStyle.Secondary, () => TestDo(() => { foreach (TestUnit u in t.units) u.level = Mathf.Max(1, u.level - 1); }), 60, 150);
                 // Raising a level stops at the kind's maximum, or at 1 when the kind is unknown.
                 Gui.Button(head, "All Lv +", ButtonStyle.Secondary, () => TestDo(() => { foreach (TestUnit u in t.units) u.level = Mathf.Min(BattleTest.KindOf(u.kind)?.MaxLevel ?? 1, u.level + 1); }), 60, 150);
 
-                foreach (TestUnit u in t.units) UnitGear(c2, u);
+                foreach (TestUnit u in t.units) UnitGear(troopCard, u);
 
                 if (t.hero != 0)
                 {
-                    Stepper(c2, BattleTest.HeroName(t), "Lv" + t.heroLevel,
+                    Stepper(troopCard, BattleTest.HeroName(t), "Lv" + t.heroLevel,
                         () => TestDo(() => t.heroLevel = Mathf.Max(1, t.heroLevel - 1)),
                         () => TestDo(() => t.heroLevel = Mathf.Min(HeroKit.MaxLevel, t.heroLevel + 1)), 300);
                     if (t.portrait != 0)
-                        Stepper(c2, "Portrait tier", Portraits.TierName[Mathf.Clamp(t.heroTier, 0, 8)],
+                        Stepper(troopCard, "Portrait tier", Portraits.TierName[Mathf.Clamp(t.heroTier, 0, 8)],
                             () => TestDo(() => t.heroTier = Mathf.Max(1, t.heroTier - 1)),
                             () => TestDo(() => t.heroTier = Mathf.Min(8, t.heroTier + 1)), 300);
                 }
-                WeaponGear(c2, t);
+                WeaponGear(troopCard, t);
             }
         }
 
