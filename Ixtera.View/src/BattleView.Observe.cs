@@ -208,9 +208,9 @@ namespace Ixtera.View
                 {
                     b = Scenarios.Siege(20, 10, 16, 0, 1, null, null, Loadout(2), Loadout(1), null);
                     // the town's buildings: cell, type, level
-                    townLayout = new List<(Hex, int, int)> { (new Hex(5, 0), 2, 1), (new Hex(-5, 5), 6, 1), (new Hex(0, -5), 7, 1), (new Hex(10, -5), 3, 1),
-                        (new Hex(-10, 5), 2, 2), (new Hex(5, 5), 8, 1), (new Hex(-5, -5), 9, 2), (new Hex(-15, 10), 4, 1),
-                        (new Hex(10, 5), 28, 1), (new Hex(0, 10), 2, 1), (new Hex(-10, 0), 5, 1), (new Hex(15, -10), 3, 2) };
+                    townLayout = new List<(Hex, int, int)> { (new Hex(5, 0), World.House, 1), (new Hex(-5, 5), World.Barracks, 1), (new Hex(0, -5), World.Market, 1), (new Hex(10, -5), World.Farm, 1),
+                        (new Hex(-10, 5), World.House, 2), (new Hex(5, 5), World.Shrine, 1), (new Hex(-5, -5), World.Walls, 2), (new Hex(-15, 10), World.LumberCamp, 1),
+                        (new Hex(10, 5), World.Blacksmith, 1), (new Hex(0, 10), World.House, 1), (new Hex(-10, 0), World.Quarry, 1), (new Hex(15, -10), World.Farm, 2) };
                     foreach (var (cell, kind, _) in townLayout) b.PlaceBuilding(cell);
                     observeSiege = true;
                     b.Arrive(new Army(3, 2), engines, 0, 2000);

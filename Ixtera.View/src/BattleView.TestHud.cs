@@ -445,10 +445,10 @@ namespace Ixtera.View
                 // A whole small town behind the door for the siege view to show
                 townLayout = new List<(Hex, int, int)>
                 {
-                    (new Hex(5, 0), 2, 1), (new Hex(-5, 5), 6, 1), (new Hex(0, -5), 7, 1),
-                    (new Hex(10, -5), 3, 1), (new Hex(-10, 5), 2, 2), (new Hex(5, 5), 8, 1),
-                    (new Hex(-5, -5), 9, 2), (new Hex(-15, 10), 4, 1), (new Hex(10, 5), 28, 1),
-                    (new Hex(0, 10), 2, 1), (new Hex(-10, 0), 5, 1), (new Hex(15, -10), 3, 2),
+                    (new Hex(5, 0), World.House, 1), (new Hex(-5, 5), World.Barracks, 1), (new Hex(0, -5), World.Market, 1),
+                    (new Hex(10, -5), World.Farm, 1), (new Hex(-10, 5), World.House, 2), (new Hex(5, 5), World.Shrine, 1),
+                    (new Hex(-5, -5), World.Walls, 2), (new Hex(-15, 10), World.LumberCamp, 1), (new Hex(10, 5), World.Blacksmith, 1),
+                    (new Hex(0, 10), World.House, 1), (new Hex(-10, 0), World.Quarry, 1), (new Hex(15, -10), World.Farm, 2),
                 };
                 // Only the positions go to the battle; kind and level stay in townLayout for the
                 // siege view.
