@@ -297,7 +297,7 @@ namespace Ixtera.View
         /// </summary>
         static string Afford(Realm r, int[] cost)
         {
-            for (int k = 0; k < 16 && k < cost.Length; k++)
+            for (int k = 0; k < Res.Count && k < cost.Length; k++)
                 if (r.Amount(k) < cost[k]) return $"Needs {cost[k] - r.Amount(k):N0} more {Res.Names[k].ToLowerInvariant()}";
             return null;
         }

@@ -34,7 +34,7 @@ namespace Ixtera.View
                 if (cell != cap && map.Holdable(cell) && world.Owner[cell] < 0) world.Grant(Me, cell);
             }
             // The stores are filled before each step, so no raise or upgrade is refused for cost.
-            void refill() { for (int i = 0; i < 16; i++) realm.Stock[i] = 1000000000L; }
+            void refill() { for (int i = 0; i < Res.Count; i++) realm.Stock[i] = 1000000000L; }
             var home = new HomePlots { r = realm, near = land };
             for (int hall = 2; hall <= World.CastleLevel; hall++)
             {
@@ -115,7 +115,7 @@ namespace Ixtera.View
                     yield return new WaitForSeconds(0.5f);
                     int farm = -1;
                     foreach (int cell in land)
-                        if (world.Owner[cell] == Me && world.Buildings[cell].Type == 3)
+                        if (world.Owner[cell] == Me && world.Buildings[cell].Type == World.Farm)
                         { farm = cell; break; }
                     if (farm < 0) Debug.Log("[Ixtera] era test: no Farm for the choice shot");
                     else
@@ -162,7 +162,7 @@ namespace Ixtera.View
         private IEnumerator EveryAge(Realm r, int cap)
         {
             // Every stock is set so high that no raise or upgrade is refused for cost.
-            for (int i = 0; i < 16; i++) r.Stock[i] = 1000000000L;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 1000000000L;
             List<int> near = new List<int>();
             map.Around(cap, 3, near);
             foreach (int c in near)
@@ -178,7 +178,7 @@ namespace Ixtera.View
                 world.Buildings[cap] = m;
             }
             yield return new WaitForSeconds(1.5f);
-            foreach (int def in new int[] { 2, 2, 3, 4, 5, 7 })
+            foreach (int def in new int[] { World.House, World.House, World.Farm, World.LumberCamp, World.Quarry, World.Market })
                 RaiseAtHome(def, ref home);
             rig.focus = Pos(cap); rig.distance = 9f; rig.Place();
             for (int era = 1; era <= 5; era++)
@@ -220,30 +220,30 @@ namespace Ixtera.View
             // Around reaches radius 4, but only plots within 3 are taken. This leaves the outer
             // band free for the ally and rival grants below.
             foreach (int c in near) if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 3) world.Grant(Me, c);
-            for (int i = 0; i < 16; i++) r.Stock[i] = 500000L;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 500000L;
             // Stock 4 is emptied before the works go up and again after the wait, because the
             // works may have filled it in the meantime.
-            r.Stock[4] = 0;
+            r.Stock[Res.Iron] = 0;
             List<(int Plot, string What)> after = new List<(int, string)>();
             var plots = new StockedPlots { r = r, near = near };
             // The shrine is raised first and its plot is kept aside, so it is still shot after the
             // others.
-            int shrine = PlaceFree(8, 4, 8, ref plots);
+            int shrine = PlaceFree(World.Shrine, 4, World.Shrine, ref plots);
             // Four houses are raised without being shot. Only the fifth is added to the list.
-            for (int s = 0; s < 4; s++) PlaceFree(2, 2 + s, 2, ref plots);
-            after.Add((PlaceFree(2, 3, 2, ref plots), "house"));
-            after.Add((PlaceFree(3, 1, 3, ref plots), "farm"));
-            after.Add((PlaceFree(34, 4, 3, ref plots), "livestock"));
-            after.Add((PlaceFree(40, 3, 4, ref plots), "sawmill"));
-            after.Add((PlaceFree(42, 2, 5, ref plots), "steelworks"));
+            for (int s = 0; s < 4; s++) PlaceFree(World.House, 2 + s, World.House, ref plots);
+            after.Add((PlaceFree(World.House, 3, World.House, ref plots), "house"));
+            after.Add((PlaceFree(World.Farm, 1, World.Farm, ref plots), "farm"));
+            after.Add((PlaceFree(World.LivestockFarm, 4, World.Farm, ref plots), "livestock"));
+            after.Add((PlaceFree(World.SawMill, 3, World.LumberCamp, ref plots), "sawmill"));
+            after.Add((PlaceFree(World.SteelWorks, 2, World.Quarry, ref plots), "steelworks"));
             after.Add((shrine, "shrine"));
-            after.Add((PlaceFree(30, 6, 3, ref plots), "barn"));
+            after.Add((PlaceFree(World.Barn, 6, World.Farm, ref plots), "barn"));
             r.Horses = 14;
             r.HorsesMid = 4;
             r.HorsesHigh = 2;
             r.Population = Mathf.Max(r.Population, 40);
             yield return new WaitForSeconds(2.5f);
-            r.Stock[4] = 0;
+            r.Stock[Res.Iron] = 0;
             foreach ((int plot, string what) in after)
             {
                 // A negative plot means the building could not be placed, so its shot is skipped.

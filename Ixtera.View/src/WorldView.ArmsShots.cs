@@ -22,10 +22,10 @@ namespace Ixtera.View {
                 if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 2)
                     world.Grant(Me, c);
             var stores = new StockedPlots { r = r, near = near };
-            PlaceFree(6, ref stores);
-            PlaceFree(28, ref stores);
-            PlaceFree(30, ref stores);
-            PlaceFree(31, ref stores);
+            PlaceFree(World.Barracks, ref stores);
+            PlaceFree(World.Blacksmith, ref stores);
+            PlaceFree(World.Barn, ref stores);
+            PlaceFree(World.Altar, ref stores);
 
             // the capital's own troop, for the captain and gear tests below
             var home = world.Armies.Find(a => a.Owner == Me);
@@ -125,7 +125,7 @@ namespace Ixtera.View {
             Debug.Log("[Ixtera] arms test: scout sent (" + (scouted ?? "ok") + ")");
             // The tick count scales with the scout's path: ScoutSteps of 2 gives (2 * 15 + 2) =
             // 32, times 10 ticks, so the report is in before the tile is reopened.
-            for (int t = 0; t < (world.ScoutSteps(Me, unknown) * 15 + 2) * 10; t++)
+            for (int t = 0; t < (world.ScoutSteps(Me, unknown) * World.ScoutSecondsPerStep + 2) * 10; t++)
                 world.Tick();
             OpenTile(unknown);
             yield return new WaitForSeconds(FogLiftSeconds);
@@ -142,7 +142,7 @@ namespace Ixtera.View {
             AreaArmies.Close();
 
             // a Ranger given an axe, then picked in the switcher
-            int ranger = home.Troops.FindIndex(u => u.Type == 3);
+            int ranger = home.Troops.FindIndex(u => u.Type == PawnType.Archer);
             if (ranger >= 0) {
                 Debug.Log("[Ixtera] arms test: a Ranger's axe ("
                           + (WorldSession.Do(new Command { Kind = CommandKind.Equip, A = home.Id, B = ranger,
@@ -212,7 +212,7 @@ namespace Ixtera.View {
                 r.ExclusiveStore.Add(new ExclusiveGear { Id = 3101, Tier = 1, Effects = Exclusives.RollEffects(1, 1, 7) });
                 // All sixteen stock entries are filled so the Smith order below is not short of
                 // anything.
-                for (int i = 0; i < 16; i++) r.Stock[i] = 500000;
+                for (int i = 0; i < Res.Count; i++) r.Stock[i] = 500000;
                 foreach (var g in world.ForgeableGear(Me)) {
                     WorldSession.Do(new Command { Kind = CommandKind.Forge, A = g, B = 2 });
                     // A single forge order is enough for the forge tab to show one in progress.

@@ -92,7 +92,7 @@ namespace Ixtera.View {
                 // current step elapsed, with the clock taken 100 ms back and accMs added for time
                 // not yet stepped. The divisor is held at 1 or more, so a zero StepMs cannot
                 // divide by zero. Example: 300 ms into a 600 ms step gives t 0.5.
-                var t = a.Path.Count > 0 ? Mathf.Clamp01((world.TimeMs - 100 + WorldSession.AccMs - a.StepStartMs) / Mathf.Max(1f, a.StepMs)) : 0f;
+                var t = a.Path.Count > 0 ? Mathf.Clamp01((world.TimeMs - World.TickMs + WorldSession.AccMs - a.StepStartMs) / Mathf.Max(1f, a.StepMs)) : 0f;
                 // With an empty path the line starts at the army's own cell, and the loop below
                 // draws nothing.
                 var prev = a.Path.Count > 0 ? Vector3.Lerp(Pos(a.Cell), Pos(a.Path[0]), t) : Pos(a.Cell);
@@ -159,10 +159,10 @@ namespace Ixtera.View {
             yield return null;
             // An empty crop plot gets a type 3 building, otherwise the empty
             // plot a type 2.
-            var cropPlot = plots.Where(c => world.Owner[c] == Me && world.Buildings[c].Type == 0 && map.Type[c] == 3).DefaultIfEmpty(-1).First();
+            var cropPlot = plots.Where(c => world.Owner[c] == Me && world.Buildings[c].Type == 0 && map.Type[c] == Land.Crop).DefaultIfEmpty(-1).First();
             // If neither an empty crop plot nor an empty plot was found, the cell passed here is
             // -1.
-            world.Build(Me, cropPlot >= 0 ? cropPlot : empty, cropPlot >= 0 ? 3 : 2);
+            world.Build(Me, cropPlot >= 0 ? cropPlot : empty, cropPlot >= 0 ? World.Farm : World.House);
             OpenSheet(SheetKind.Realm);
             yield return new WaitForSeconds(0.8f);
             ScreenCapture.CaptureScreenshot("shot-hud-realm.png");
@@ -183,14 +183,14 @@ namespace Ixtera.View {
                         }
                         // Forest gets type 4, crop type 3, anything else
                         // type 2, falling back to type 2; one build per pass.
-                        var t = map.Type[c] == 4 ? 4 : map.Type[c] == 3 ? 3 : 2;
+                        var t = map.Type[c] == Land.Wood ? World.LumberCamp : map.Type[c] == Land.Crop ? World.Farm : World.House;
                         // Build returns null on success here: the type-specific build stops the
                         // pass once it lands. If it fails, a type 2 is tried, and success there
                         // also ends the pass. If both fail, the next cell is tried.
                         if (world.Build(Me, c, t) == null) {
                             break;
                         }
-                        if (world.Build(Me, c, 2) == null) {
+                        if (world.Build(Me, c, World.House) == null) {
                             break;
                         }
                     }
@@ -395,12 +395,12 @@ namespace Ixtera.View {
             Application.Quit();
         }
 
-        // Remembers the cells that get village life: farms, drill yards and
+        // Remembers the cells that get village life: barns, drill yards and
         // homes.
         void NoteLife(int cell, int owner, int type) {
             // Types 30, 6, 29 and 2 are the ones the life drawing reads: 30 for horses, 6 and 29
             // for drill, 2 for chimney smoke and children.
-            if (type == 30 || type == 6 || type == 29 || type == 2) { lifeCells.Add((cell, owner, type)); }
+            if (type == World.Barn || type == World.Barracks || type == World.DrillGround || type == World.House) { lifeCells.Add((cell, owner, type)); }
         }
 
         // A translucent copy of the prop material for chimney smoke, drawn
@@ -419,11 +419,11 @@ namespace Ixtera.View {
             return smokeMaterial;
         }
 
-        // Up to three of the realm's horses graze around each farm, each a
+        // Up to three of the realm's horses graze around each barn, each a
         // breed picked by the cell's hash.
         void DrawBarnHorses(RenderParams rp) {
             foreach (var (cell, owner, type) in lifeCells) {
-                if (type != 30 || !world.Ready(cell)) { continue; }
+                if (type != World.Barn || !world.Ready(cell)) { continue; }
                 var realm = world.RealmOf(owner);
                 // The number of horses is the realm's horse count capped at three; none when the
                 // realm is null.
@@ -475,7 +475,7 @@ namespace Ixtera.View {
             var cloud = props.Get("cloud_small");
             foreach (var (cell, owner, type) in lifeCells) {
                 if (!world.Ready(cell) || FolkHide(owner, cell)) { continue; }
-                if (type == 2 && cloud != null) {
+                if (type == World.House && cloud != null) {
                     var realm = world.RealmOf(owner);
                     if (realm == null || realm.Population <= 0) { continue; } // no one home, no fire
                     var yaw = 30f + (Hash(cell, 3) % 6) * 60f; // a different side of the house each
@@ -498,7 +498,7 @@ namespace Ixtera.View {
                             mats.Add(piece * cloud.local[s]);
                         }
                     }
-                } else if (type == 6 || type == 29) {
+                } else if (type == World.Barracks || type == World.DrillGround) {
                     DrawDrill(cell, owner);
                 }
             }
@@ -519,16 +519,16 @@ namespace Ixtera.View {
             // more homes.
             var homes = new Dictionary<int, int>();
             foreach (var (cell, owner, type) in lifeCells) {
-                if (type != 2 || !world.Ready(cell)) { continue; }
+                if (type != World.House || !world.Ready(cell)) { continue; }
                 var realm = world.RealmOf(owner);
                 // Children show only where the realm is not starving, has happiness of 50 or more,
-                // is not hidden, and the cell's level is under 2.
-                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || (byte)world.LevelAt(cell) >= 2) { continue; }
+                // is not hidden, and the cell's weather is below light rain.
+                if (realm == null || realm.Starving || realm.Happiness < 50 || FolkHide(owner, cell) || world.LevelAt(cell) >= WeatherLevel.LightRain) { continue; }
                 homes.TryGetValue(owner, out var shown);
                 var alive = 0;
                 // Counts every home of the owner in lifeCells, ready or not, on each pass, so the
                 // work grows with the square of the home count.
-                foreach (var (c, o, t) in lifeCells) { if (o == owner && t == 2) { alive++; } }
+                foreach (var (c, o, t) in lifeCells) { if (o == owner && t == World.House) { alive++; } }
                 if (shown >= (alive >= 4 ? 2 : 1)) { continue; } // the homes of a realm share its handful
                 // Half the homes skip by hash bit, except when the realm has just one home.
                 if ((Hash(cell, 71) & 1) == 1 && alive > 1) { continue; } // half the homes sit it out
@@ -627,15 +627,15 @@ namespace Ixtera.View {
         // show; null and none for other types.
         static string JobOf(int type, out int show) {
             show = 2;
-            if (type == 3) { return "Digging"; } // marsh
-            if (type == 4 || type == 40) { return "Chopping"; } // lumberyard
-            if (type == 5 || type == 12 || type == 16 || type == 41 || type == 42) { return "Pickaxing"; } // mine, foundry
-            if (type == 28) { show = 1; return "Hammering"; } // workshop
-            if (type == 30) { show = 1; return "Working_A"; } // farm
-            if (type == 15) { show = 1; return "Fishing_Idle"; } // fisher's
-            if (type == 7) { return "Idle"; } // granary
+            if (type == World.Farm) { return "Digging"; } // farm
+            if (type == World.LumberCamp || type == World.SawMill) { return "Chopping"; } // lumberyard
+            if (type == World.Quarry || type == World.IronMine || type == World.GoldMine || type == World.IronQuarry || type == World.SteelWorks) { return "Pickaxing"; } // mine, foundry
+            if (type == World.Blacksmith) { show = 1; return "Hammering"; } // workshop
+            if (type == World.Barn) { show = 1; return "Working_A"; } // barn
+            if (type == World.Harbour) { show = 1; return "Fishing_Idle"; } // fisher's
+            if (type == World.Market) { return "Idle"; } // market
             // Types 8, 11, 13, 14 and 17 show two seated workers.
-            if (type == 8 || type == 11 || type == 13 || type == 14 || type == 17) { show = 2; return "Sit_Floor_Idle"; }
+            if (type == World.Shrine || type == World.School || type == World.Cathedral || type == World.University || type == World.GrandLibrary) { show = 2; return "Sit_Floor_Idle"; }
             // Other types return null and show 0.
             show = 0;
             return null;

@@ -94,7 +94,7 @@ namespace Ixtera.View
             buildingTop[cell] = top;        // how tall the era building stands
             // a capital or a great building flies the owner's flag
             var def = World.DefOf(b.Type);
-            if (b.Type == 1 || (def != null && def.Great))
+            if (b.Type == World.Hall || (def != null && def.Great))
                 Place(ch.Big, "flag_" + kit, at + new Vector3(0.38f, 0f, 0.32f), 0f, 1.2f);
             return true;
         }
@@ -273,14 +273,14 @@ namespace Ixtera.View
             var r = world.RealmOf(Me);
             int cap = world.Players[Me].Capital;
             var nearby = new List<int>(); map.Around(cap, 3, nearby);
-            for (int i = 0; i < 16; i++) r.Stock[i] = 500000;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 500000;
             foreach (int c in nearby)
                 if (world.Owner[c] < 0 && map.Holdable(c) && map.Distance(c, cap) <= 2) world.Grant(Me, c);
             int clinic = -1;
             foreach (int c in nearby)
                 if (world.Owner[c] == Me && !world.Protected(c) && world.Buildings[c].Type == 0
-                    && world.CanBuild(Me, c, 37) == null)
-                { world.Build(Me, c, 37);
+                    && world.CanBuild(Me, c, World.Clinic) == null)
+                { world.Build(Me, c, World.Clinic);
                   // finished at once
                   var cb = world.Buildings[c]; cb.ReadyMs = world.TimeMs; world.Buildings[c] = cb;
                   Dirty(c, true, true);
@@ -298,7 +298,7 @@ namespace Ixtera.View
                 r.Wounded.Add(new WoundedUnit { Unit = PawnTable.Get(t, rank), Xp = Jobs.XpTo[rank] + 5, Heavy = i % 3 == 1 });
             }
             // heal the army at the capital, twice
-            var arm = world.Armies.Find(a => a.Owner == Me && a.Cell == cap && a.Troops.Count < 12);
+            var arm = world.Armies.Find(a => a.Owner == Me && a.Cell == cap && a.Troops.Count < World.MaxUnits);
             // The second heal is sent as well to log what a repeat gives. A null result from Do is
             // shown as ok.
             if (arm != null) Debug.Log("[Ixtera] jobs test: heal " + (WorldSession.Do(new Command { Kind = CommandKind.Heal, A = 0, B = arm.Id }) ?? "ok") + ", "
@@ -331,14 +331,14 @@ namespace Ixtera.View
             var nearby = new List<int>(); map.Around(cap, 3, nearby);
             foreach (int c in nearby)
                 if (world.Owner[c] < 0 && map.Holdable(c)) world.Grant(Me, c);
-            for (int i = 0; i < 16; i++) r.Stock[i] = 50000000;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 50000000;
             // FindIndex returns -1 when no free buildable plot is near, and that case ends the
             // test below.
             int found = nearby.FindIndex(c => world.Owner[c] == Me && !world.Protected(c)
-                && world.Buildings[c].Type == 0 && world.CanBuild(Me, c, 28) == null);
+                && world.Buildings[c].Type == 0 && world.CanBuild(Me, c, World.Blacksmith) == null);
             int forge = found < 0 ? -1 : nearby[found];
             if (forge < 0) { Debug.Log("[Ixtera] forge test: no plot"); Application.Quit(); yield break; }
-            world.Build(Me, forge, 28);
+            world.Build(Me, forge, World.Blacksmith);
             var built = world.Buildings[forge]; built.Level = 10; built.ReadyMs = world.TimeMs; world.Buildings[forge] = built;
             Dirty(forge, true, true);
             string[] nowStudying = { "sword", "cap", "handaxe", "chain" };
@@ -377,9 +377,9 @@ namespace Ixtera.View
             var army = world.Armies.Find(a => a.Owner == Me && a.Cell == cap && a.Troops.Count > 0);
             if (army != null)
             {
-                // The first troop that is not type 5 is taken. When there is none, idx is -1 and
+                // The first troop that is not a Machine is taken. When there is none, idx is -1 and
                 // the commands are sent with it anyway.
-                int idx = army.Troops.FindIndex(d => d.Type != 5);
+                int idx = army.Troops.FindIndex(d => d.Type != PawnType.Machine);
                 Debug.Log($"[Ixtera] forge test: w1 {WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = idx, C = Items.PieceId(BlueprintByKey("sword").Id, 8, 2), S = "w1" }) ?? "ok"}"
                     + $", w2 {WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = idx, C = Items.PieceId(BlueprintByKey("cap").Id, 3, 0), S = "w2" }) ?? "ok"}");
                 OpenUnitCard(army, idx);
@@ -399,7 +399,7 @@ namespace Ixtera.View
 
         /// <summary>The kinds with a window of their own on the plot panel: the land works, and the buildings
         /// that keep a queue of their own there.</summary>
-        static bool HasWindow(int type) => LandWindow(type) || type == 29 || type == 37 || type == 30 || type == 31;
+        static bool HasWindow(int type) => LandWindow(type) || type == World.DrillGround || type == World.Clinic || type == World.Barn || type == World.Altar;
 
         /// <summary>A plot of yours whose building has a window.</summary>
         bool WindowCell(int c) => world.Owner[c] == Me && world.Buildings != null && HasWindow(world.Buildings[c].Type);
@@ -420,17 +420,17 @@ namespace Ixtera.View
             // The window closes once the plot is no longer yours or its building is gone.
             if (d == null || world.Owner[c] != Me) { CloseSheet(); return; }
             Header(d.Icon, $"{d.Name}  Lv.{b.Level}", Land.Name(map.Type[c]));
-            if (b.Type == 29) DrillSection();
-            else if (b.Type == 37) ClinicSection();
-            else if (b.Type == 31) AltarSection();
-            else if (b.Type == 30) BarnSection();
+            if (b.Type == World.DrillGround) DrillSection();
+            else if (b.Type == World.Clinic) ClinicSection();
+            else if (b.Type == World.Altar) AltarSection();
+            else if (b.Type == World.Barn) BarnSection();
             if (LandWindow(b.Type)) LandSection(c, b, d);
         }
 
         void LandSection(int c, Building b, BuildingDef d)
         {
-            if (b.Type == 2) { HouseSection(c, b, d); return; }
-            if (b.Type == 8) { ShrineSection(c, b); return; }
+            if (b.Type == World.House) { HouseSection(c, b, d); return; }
+            if (b.Type == World.Shrine) { ShrineSection(c, b); return; }
             if (World.PathBase(b.Type) != 0) WorkSection(c, b, d);
         }
 
@@ -474,11 +474,11 @@ namespace Ixtera.View
 
         void DemolishButton(RectTransform row, int c, Building b, BuildingDef d)
         {
-            if (b.Type == 1) return;                 // the capital can't be demolished
+            if (b.Type == World.Hall) return;                 // the capital can't be demolished
             SheetButton(row, "Demolish", null, ButtonStyle.Danger, () =>
                 AskPopup.Show("Demolish?",
                     $"The <b>{d.Name}</b> (level {b.Level}) is demolished and its levels are lost. The plot is left empty: you can build anything there again, from level 1."
-                    + ((HasWindow(b.Type) && !LandWindow(b.Type)) || b.Type == 28 ? "\n\nIts queue is called off and everything in it paid back." : "")
+                    + ((HasWindow(b.Type) && !LandWindow(b.Type)) || b.Type == World.Blacksmith ? "\n\nIts queue is called off and everything in it paid back." : "")
                     + "\n\n<color=#D04040><b>This can't be undone.</b></color>",
                     "Demolish", () =>
                     {

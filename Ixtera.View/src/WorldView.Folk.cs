@@ -339,7 +339,7 @@ namespace Ixtera.View {
       // faster.
       float rate = f.State == FolkState.Walk ? f.Speed / FolkWalk : 1f;
       float frame = look.Row(clipKey, Time.time * rate + f.Phase);
-      float size = 0.3f / Mathf.Max(0.1f, look.height);   // folk stand 0.3 tall
+      float size = FolkHeight / Mathf.Max(0.1f, look.height);   // folk stand 0.3 tall
       // The high bit keeps folk hop ids apart from other users of hops.
       var at = Matrix4x4.TRS(new Vector3(f.Pos.x, hops.Y(1L << 40 | (uint)f.Id, Ground(f.Pos)), f.Pos.z), Quaternion.Euler(0f, f.Yaw - look.facing, 0f), Vector3.one * size);
       worldCrowd.Add(look, at, frame, Color.clear);

@@ -306,10 +306,10 @@ namespace Ixtera.View
                         // The threshold is more than 7 tiles, not simply more than 0.
                         progress = me.Tiles > 7 ? 1 : 0; break;
                 case 1: title = "Build a Farm"; text = "Tap one of your farmland plots and build a Farm: villagers and soldiers eat.";
-                        // The numbers 3 and 2 below are building type ids passed to CountOf.
-                        progress = world.CountOf(Me, 3) > 0 ? 1 : 0; break;
+                        // World.Farm and World.House below are the building types passed to CountOf.
+                        progress = world.CountOf(Me, World.Farm) > 0 ? 1 : 0; break;
                 case 2: title = "Build a House"; text = "Villagers need room to move in. Tap any plot of yours.";
-                        progress = world.CountOf(Me, 2) > 0 ? 1 : 0; break;
+                        progress = world.CountOf(Me, World.House) > 0 ? 1 : 0; break;
                 case 3: title = "Reach 15 villagers"; text = "Keep them fed, housed and happy (taxes low). Build a Lumber Camp for wood.";
                         // Progress can go above 1 here and for the 40-plot goal; SetGoal clamps it
                         // for display.

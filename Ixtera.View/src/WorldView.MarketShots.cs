@@ -108,7 +108,7 @@ namespace Ixtera.View
                     rig.focus = at;
                     // The first step is a close shot of the trader and the second is a wider road
                     // shot at the same focus.
-                    rig.distance = step == 0 ? 2.2f : 5.714286f;
+                    rig.distance = step == 0 ? 2.2f : WorldCamera.CloseDist;
                     rig.Place();
                     yield return new WaitForSeconds(0.5f);
                     Shot(step == 0 ? "market-trader" : "market-road");
@@ -126,7 +126,7 @@ namespace Ixtera.View
             Realm r = world.RealmOf(player);
             int cap = world.Players[player].Capital;
             if (r == null || cap < 0) return;
-            for (int i = 0; i < 16; i++) r.Stock[i] = 500000L;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 500000L;
             if (world.CountOf(player, World.Market) > 0) return;
             var near = new List<int>();
             map.Around(cap, 2, near);
@@ -170,9 +170,9 @@ namespace Ixtera.View
                     world.Grant(Me, tile);
             }
             var plots = new StockedPlots { r = realm, near = near };
-            PlaceFree(6, ref plots);
-            PlaceFree(28, ref plots);
-            int drill = PlaceFree(29, ref plots);
+            PlaceFree(World.Barracks, ref plots);
+            PlaceFree(World.Blacksmith, ref plots);
+            int drill = PlaceFree(World.DrillGround, ref plots);
             if (drill >= 0)
             {
                 Building ground = world.Buildings[drill];
@@ -250,7 +250,7 @@ namespace Ixtera.View
                 // placed earlier in this test is one of them.
                 for (int t = 0; t < world.Map.Count; t++)
                 {
-                    if (world.Owner[t] == Me && world.Buildings[t].Type == 28)
+                    if (world.Owner[t] == Me && world.Buildings[t].Type == World.Blacksmith)
                         forge = t;
                 }
                 if (forge >= 0)
@@ -267,13 +267,13 @@ namespace Ixtera.View
                 {
                     if (gear.Line == line && gear.Tier == 3)
                     {
-                        if (gear.Slot == 2) body = gear.Id;
-                        if (gear.Slot == 3) cape = gear.Id;
+                        if (gear.Slot == GearTable.Body) body = gear.Id;
+                        if (gear.Slot == GearTable.Cape) cape = gear.Id;
                     }
                 }
                 foreach (GearDef gear in GearTable.All)
                 {
-                    if (gear.Slot == 1 && gear.Tier == 1) head = gear.Id;
+                    if (gear.Slot == GearTable.Head && gear.Tier == 1) head = gear.Id;
                 }
                 string onBody = WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = unit, C = body, S = "body" }) ?? "ok";
                 string onHead = WorldSession.Do(new Command { Kind = CommandKind.Equip, A = army.Id, B = unit, C = head, S = "head" }) ?? "ok";

@@ -56,7 +56,7 @@ namespace Ixtera.View
                     new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(48f, 48f));
             }
             // Level 20 is treated as the top, so no next-level line is shown there.
-            if (r.HallLevel < 20)
+            if (r.HallLevel < World.HallTop)
             {
                 // Rounds the member count up to whole rows so this line lands below the last
                 // frame; 4 members take one row, and 21 take three.
@@ -101,7 +101,7 @@ namespace Ixtera.View
             At(tax, r.TaxRate + "%", 100, 54, 150, 78, 54, GuiPro.Ink, AlignmentOptions.Center, true);
             Enable(Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Plus", tax), 256, 54, 76, 78), () => SetTax(5)), r.TaxRate < 30, "30% is the most");
             // Income index 3 is shown as the total per minute.
-            At(tax, $"<b><color=#2E9E52>{r.Income[3]} gold</color></b> a minute in all", 352, 60, Left - 370, 34, 24, GuiPro.Ink, AlignmentOptions.Left);
+            At(tax, $"<b><color=#2E9E52>{r.Income[Res.Gold]} gold</color></b> a minute in all", 352, 60, Left - 370, 34, 24, GuiPro.Ink, AlignmentOptions.Left);
             At(tax, "villagers × the rate, more from happy ones", 352, 96, Left - 370, 30, 19, GuiPro.InkSoft, AlignmentOptions.Left);
             At(tax, "More gold, less happy villagers: each 1% above 10% costs 2 happiness. Below 40 people leave; above 50 families move in while there are houses.",
                 18, 144, Left - 36, 70, 19, GuiPro.InkSoft, AlignmentOptions.Left);
@@ -124,8 +124,8 @@ namespace Ixtera.View
             var page = realmPage;
             // Next is clamped to 20, so at the top level the table lookups stay in range even
             // though the next-level column is hidden.
-            int hall = r.HallLevel, next = Mathf.Min(20, hall + 1);
-            bool mastered = hall >= 20;
+            int hall = r.HallLevel, next = Mathf.Min(World.HallTop, hall + 1);
+            bool mastered = hall >= World.HallTop;
             At(page, "What your Capital's level allows  <color=#8B5C45>·  a conquered capital's houses, farms, lumber camps and quarries add to these</color>",
                 8, 0, PageW, 38, 24, GuiPro.InkWarm, AlignmentOptions.Left);
             float[] col = { 10, 470, 680, 890, 1110 };
@@ -137,7 +137,7 @@ namespace Ixtera.View
             int biggest = 0;
             // Storage applies to each resource, so the fullest of resource ids 0 to 15 is what
             // gets compared with the limit.
-            for (int resource = 0; resource < 16; ++resource) biggest = Mathf.Max(biggest, r.Amount(resource));
+            for (int resource = 0; resource < Res.Count; ++resource) biggest = Mathf.Max(biggest, r.Amount(resource));
             // Recovers the realm's storage multiplier by dividing its storage by the hall's base
             // storage. The next-level storage is that base times the same multiplier; Max(1, …)
             // guards against a zero base.
@@ -147,12 +147,12 @@ namespace Ixtera.View
             {
                 ("Troops (12 units each)", armies, world.MaxArmiesOf(Me), World.TroopsByHall[next], "soldiers are recruited at the Barracks"),
                 ("Horses (stabled, ridden, ordered)", world.HorsesHeld(Me), world.HorseLimit(Me), World.TroopsByHall[next] * 6, "troops × 6"),
-                ("Houses", world.GroupCount(Me, 2), World.HouseCap(hall), World.HouseCap(next), (CountConquered(2) > 0 ? $"+{CountConquered(2)} conquered" : "")),
+                ("Houses", world.GroupCount(Me, World.House), World.HouseCap(hall), World.HouseCap(next), (CountConquered(World.House) > 0 ? $"+{CountConquered(World.House)} conquered" : "")),
                 ("People (room in houses)", r.Population, r.Housing, -1, "build houses for more"),
                 ("Ruling family", World.Royals(hall), World.Royals(hall), World.Royals(next), "live in the Capital"),
-                ("Farms (with Livestock Farms, Barns)", world.GroupCount(Me, 3), World.FieldCap(hall), World.FieldCap(next), (CountConquered(3) > 0 ? $"+{CountConquered(3)} conquered" : "")),
-                ("Lumber camps (with Saw Mills)", world.GroupCount(Me, 4), World.FieldCap(hall), World.FieldCap(next), (CountConquered(4) > 0 ? $"+{CountConquered(4)} conquered" : "")),
-                ("Quarries (Stone, Iron, Steel Works)", world.GroupCount(Me, 5), World.FieldCap(hall), World.FieldCap(next), (CountConquered(5) > 0 ? $"+{CountConquered(5)} conquered" : "")),
+                ("Farms (with Livestock Farms, Barns)", world.GroupCount(Me, World.Farm), World.FieldCap(hall), World.FieldCap(next), (CountConquered(World.Farm) > 0 ? $"+{CountConquered(World.Farm)} conquered" : "")),
+                ("Lumber camps (with Saw Mills)", world.GroupCount(Me, World.LumberCamp), World.FieldCap(hall), World.FieldCap(next), (CountConquered(World.LumberCamp) > 0 ? $"+{CountConquered(World.LumberCamp)} conquered" : "")),
+                ("Quarries (Stone, Iron, Steel Works)", world.GroupCount(Me, World.Quarry), World.FieldCap(hall), World.FieldCap(next), (CountConquered(World.Quarry) > 0 ? $"+{CountConquered(World.Quarry)} conquered" : "")),
                 ("Storage (each resource)", biggest, world.StorageOf(r), World.HallStorage[next] * unitStorage, "more is lost"),
                 ("Builders (upgrades at once)", world.BuildersAtWork(Me), world.Builders(Me), World.HallBuilders[next], ""),
             };
@@ -211,12 +211,12 @@ namespace Ixtera.View
         {
             switch (type)
             {
-                case 6: return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
-                case 28: return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
-                case 30: return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
+                case World.Barracks: return r.RecruitOrders.Count > 0 ? $"{r.RecruitOrders.Count} recruit orders" : "";
+                case World.Blacksmith: return r.ForgeJobs.Count > 0 ? $"forging {r.ForgeJobs.Count}" : "";
+                case World.Barn: return r.BreedOrders > 0 ? $"breeding {r.BreedOrders}" : $"{r.Horses} horses";
                 // Counts every caravan the player has out, not only those from this building, so
                 // each card of this kind shows the same number.
-                case 7: { int caravans = world.Transits.FindAll(t => t.Owner == Me).Count; return caravans > 0 ? $"{caravans} caravans out" : ""; }
+                case World.Market: { int caravans = world.Transits.FindAll(t => t.Owner == Me).Count; return caravans > 0 ? $"{caravans} caravans out" : ""; }
                 default: return "";
             }
         }
@@ -319,7 +319,7 @@ namespace Ixtera.View
             Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", researchCard), (Width - 420) / 2, 30, 420, 62), "RESEARCH");
             Gui.TopLeft(Gui.Text(researchCard, World.EraNames[r.Era], 64, GuiPro.Ink, AlignmentOptions.Center, false).rectTransform, 0, 92f, Width, 76);
             Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", researchCard), Width - 136, 26, 68 + 35, 70 + 35), () => CloseResearch());
-            Gui.TopLeft(Gui.Picture(researchCard, CostIcons[5], 60).rectTransform, 60, Top + 18, 60, 60);
+            Gui.TopLeft(Gui.Picture(researchCard, CostIcons[Res.Knowledge], 60).rectTransform, 60, Top + 18, 60, 60);
             tKnowledge = Gui.Text(researchCard, "", 34, GuiPro.InkWarm, AlignmentOptions.Left, false);
             Gui.TopLeft(tKnowledge.rectTransform, 132, Top + 24, 560, 48f);
             tStudying = Gui.Text(researchCard, "", 30, GuiPro.InkSoft, AlignmentOptions.Right, false);
@@ -348,7 +348,7 @@ namespace Ixtera.View
                 Gui.TopLeft(help.rectTransform, 122, 60, 760, 56); help.enableAutoSizing = true; help.fontSizeMin = 18; help.fontSizeMax = 24;
                 var cost = Gui.TopLeft(Ui.Rect(card, "Cost"), 900, 38, 260, 48);
                 Ui.HStack(cost, 6, 0, TextAnchor.MiddleLeft);
-                Ui.Size(Gui.Picture(cost, CostIcons[5], 36), 36, 36);
+                Ui.Size(Gui.Picture(cost, CostIcons[Res.Knowledge], 36), 36, 36);
                 var val = Gui.Text(cost, $"{t.Knowledge:N0}  ·  {Clock(t.Seconds)}", 28, GuiPro.Ink, AlignmentOptions.Left, true);
                 val.textWrappingMode = TextWrappingModes.NoWrap;
                 Ui.Size(val, val.preferredWidth + 8, 40);

@@ -171,8 +171,8 @@ namespace Ixtera.View
             rightBar.pivot = new Vector2(1, 1);
             Ui.VStack(rightBar, 12, 0, TextAnchor.UpperRight);
             Ui.FitContent(rightBar, false, true);
-            foreach (var (kind, icon) in new[] { (6, "Gear_Helmet_04"), (29, "UI_ETC_Target_01"), (37, "Consumable_Potion_01_Red"),
-                                                 (28, "Item_Anvil_01_Dark"), (31, "Economy_Crown_01_Gold"), (30, "Item_Horseshoe_01_Silver") })
+            foreach (var (kind, icon) in new[] { (World.Barracks, "Gear_Helmet_04"), (World.DrillGround, "UI_ETC_Target_01"), (World.Clinic, "Consumable_Potion_01_Red"),
+                                                 (World.Blacksmith, "Item_Anvil_01_Dark"), (World.Altar, "Economy_Crown_01_Gold"), (World.Barn, "Item_Horseshoe_01_Silver") })
             {
                 string word = World.DefOf(kind).Name;
                 var open = IconButton(rightBar, "Button_01_Blue", icon, word, () => ShowBuilding(kind));
@@ -206,18 +206,18 @@ namespace Ixtera.View
                 bool built = MyBuilding(kind) >= 0;
                 int steps = realm == null ? 0 : kind switch
                 {
-                    29 => realm.DrillQueue.Count,
-                    6 => realm.RecruitOrders.Count,
-                    37 => realm.HealQueue.Count,
-                    28 => realm.ForgeJobs.Count,
-                    31 => realm.HireQueue.Count,
-                    30 => realm.BreedOrders,
+                    World.DrillGround => realm.DrillQueue.Count,
+                    World.Barracks => realm.RecruitOrders.Count,
+                    World.Clinic => realm.HealQueue.Count,
+                    World.Blacksmith => realm.ForgeJobs.Count,
+                    World.Altar => realm.HireQueue.Count,
+                    World.Barn => realm.BreedOrders,
                     _ => 0,
                 };
                 // A positive queue count wins over "!". The "!" only appears when nothing is
                 // queued but a free slot can be picked.
-                bool slotFree = (kind == 28 && world.NextSmithSlot(Me) >= 0)
-                    || (kind == 29 && world.NextJobSlot(Me) >= 0);
+                bool slotFree = (kind == World.Blacksmith && world.NextSmithSlot(Me) >= 0)
+                    || (kind == World.DrillGround && world.NextJobSlot(Me) >= 0);
                 SetRightBadge(open, word, steps > 0 ? steps.ToString() : slotFree ? "!" : null);
                 if (open.gameObject.activeSelf != built)
                     open.gameObject.SetActive(built);
@@ -273,13 +273,13 @@ namespace Ixtera.View
             map.Around(cap, 3, around);
             // The first 16 stock entries are filled, so no build below fails for lack of
             // resources.
-            for (int r = 0; r < 16; r++)
+            for (int r = 0; r < Res.Count; r++)
                 realm.Stock[r] = 500000L;
             // Every unowned holdable cell within 3 of the capital is handed to the player, so
             // there are free cells to build on.
             foreach (int t in around)
                 if (world.Owner[t] < 0 && map.Holdable(t)) world.Grant(Me, t);
-            int[] kinds = { 6, 7, 2, 2, 3, 4, 28, 5 };
+            int[] kinds = { World.Barracks, World.Market, World.House, World.House, World.Farm, World.LumberCamp, World.Blacksmith, World.Quarry };
             int made = 0;
             foreach (int t in around)
             {
@@ -560,7 +560,7 @@ namespace Ixtera.View
             doorRefreshAt = Time.unscaledTime + 0.5f;
             var realm = world.RealmOf(Me);
             if (realm == null) { CloseDoor(); return; }
-            int level = world.DoorLevel(Me), worked = world.PolicyValue(Me, 1119);
+            int level = world.DoorLevel(Me), worked = world.PolicyValue(Me, Policies.IronBoundDoor);
             var body = new System.Text.StringBuilder();
             body.Append(
                 $"<b>Level {level}</b> of 5: {100 + World.DoorBonus[level] + worked}% strength");
@@ -570,13 +570,13 @@ namespace Ixtera.View
             if (world.DoorBusy(Me))
                 body.Append($"Being raised to level {realm.DoorLevel}: "
                     + $"{Mathf.Max(0f, (realm.DoorReadyMs - world.TimeMs + 999) / 1000)} s left");
-            else if (level < 5)
+            else if (level < World.DoorMaxLevel)
             {
                 // The cost is looked up for the next level. Entries 1 to 3 are shown as wood,
                 // stone and gold.
                 var need = World.DoorCost[level + 1];
                 body.Append($"<b>Level {level + 1}</b>: {100 + World.DoorBonus[level + 1] + worked}% strength\n"
-                    + $"<size=26>{need[1]} wood, {need[2]} stone, {need[3]} gold  ·  {World.DoorSeconds[level + 1]} s</size>");
+                    + $"<size=26>{need[Res.Wood]} wood, {need[Res.Stone]} stone, {need[Res.Gold]} gold  ·  {World.DoorSeconds[level + 1]} s</size>");
             }
             else body.Append("The door is at its top level.");
             doorText.text = body.ToString();
@@ -584,7 +584,7 @@ namespace Ixtera.View
             // The button is hidden at the top level or while the door is being raised. Otherwise
             // it stays visible but is disabled, showing CanUpgradeDoor's reason when that reason
             // isn't null.
-            doorRaise.gameObject.SetActive(level < 5 && !world.DoorBusy(Me));
+            doorRaise.gameObject.SetActive(level < World.DoorMaxLevel && !world.DoorBusy(Me));
             Enable(doorRaise, note == null, note);
         }
 

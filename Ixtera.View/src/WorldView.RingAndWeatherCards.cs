@@ -152,7 +152,7 @@ namespace Ixtera.View
             {
                 // Stops at the first resource of the 16 that falls short, so only one shortage is
                 // reported.
-                for (var i = 0; i < 16; i++)
+                for (var i = 0; i < Res.Count; i++)
                 {
                     if (realm.Amount(i) < cost[i])
                     {
@@ -187,7 +187,7 @@ namespace Ixtera.View
         private static string Price(int[] cost)
         {
             var parts = new List<string>();
-            for (var i = 0; i < 16 && i < cost.Length; i++)
+            for (var i = 0; i < Res.Count && i < cost.Length; i++)
             {
                 if (cost[i] > 0)
                 {
@@ -282,7 +282,7 @@ namespace Ixtera.View
             WorldSession.Speed = 2f;
             yield return new WaitForSeconds(2f);
             var realm = world.RealmOf(Me)!;
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < Res.Count; i++)
             {
                 // Stock is filled before the ticks and again after, since ticks can spend or
                 // change it.
@@ -304,7 +304,7 @@ namespace Ixtera.View
             {
                 world.Tick();
             }
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < Res.Count; i++)
             {
                 realm.Stock[i] = 1000000000;
             }

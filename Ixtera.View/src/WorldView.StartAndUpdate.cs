@@ -19,7 +19,7 @@ namespace Ixtera.View
         {
             yield return new WaitForSeconds(2.0f);
             var me = world.RealmOf(Me);
-            for (var k = 0; k < 16; k++) me.Stock[k] = 400_000;
+            for (var k = 0; k < Res.Count; k++) me.Stock[k] = 400_000;
             // the buildings the realm tabs list, one of them at a higher level
             var capital = world.Players[Me].Capital;
             var cells = new List<int>();
@@ -29,7 +29,7 @@ namespace Ixtera.View
             foreach (var tile in cells)
                 if (world.Owner[tile] < 0 && world.Map.Holdable(tile) && world.Map.Distance(tile, capital) >= 2)
                     world.Grant(Me, tile);
-            int[] kinds = {6, 7, 2, 2, 3, 4, 5, 28};
+            int[] kinds = {World.Barracks, World.Market, World.House, World.House, World.Farm, World.LumberCamp, World.Quarry, World.Blacksmith};
             var placed = 0;
             // Plots are walked in the order Around filled them, and each kind is tried once per
             // free plot: a plot that refuses the current kind is skipped, and the same kind is
@@ -82,11 +82,11 @@ namespace Ixtera.View
             Shot("realm-changed");
             yield return null;
             // growing the hall: what the next step asks for, and watching it start
-            me.Population = Mathf.Max(me.Population, World.HallPopulation[Mathf.Min(20, me.HallLevel + 1)]);
+            me.Population = Mathf.Max(me.Population, World.HallPopulation[Mathf.Min(World.HallTop, me.HallLevel + 1)]);
             realmTab = 0;
             // The stock is refilled because the tax and build steps above may have spent from it;
             // every one of the 16 goods is set to 400,000.
-            for (var k = 0; k < 16; k++) me.Stock[k] = 400_000;
+            for (var k = 0; k < Res.Count; k++) me.Stock[k] = 400_000;
             GrowHall();
             yield return new WaitForSeconds(1.5f);
             Shot("realm-upgrading");
@@ -431,12 +431,12 @@ namespace Ixtera.View
                 if (world.CanBuild(Me, tile, type) == null) { StoryShowCell(tile); return; }
                 if (fallback < 0 && buildDef != null)
                     if ((buildDef.Land <= 0 || buildDef.Land == map.Type[tile])
-                        && (type != 9 || world.Protected(tile))) fallback = tile;
+                        && (type != World.Walls || world.Protected(tile))) fallback = tile;
             }
             if (fallback >= 0) { StoryShowCell(fallback); return; }
             // For kind 9 with no usable plot, a built ring plot other than the capital is pointed
             // at, a kind 2 building preferred, so the player can clear it.
-            if (type == 9)
+            if (type == World.Walls)
             {
                 // every ring plot is built on: point at one to clear
                 var toClear = -1;
@@ -444,7 +444,7 @@ namespace Ixtera.View
                 {
                     if (world.Owner[tile] != Me || !world.Protected(tile) || tile == world.Players[Me].Capital
                         || world.Buildings[tile].Type == 0) continue;
-                    if (toClear < 0 || (world.Buildings[tile].Type == 2 && world.Buildings[toClear].Type != 2)) toClear = tile;
+                    if (toClear < 0 || (world.Buildings[tile].Type == World.House && world.Buildings[toClear].Type != World.House)) toClear = tile;
                 }
                 Say($"Walls stand on your capital's ring, and every ring plot is built on: demolish one building there (Demolish on its card), then build Walls.", UiTheme.Warn);
                 if (toClear >= 0) StoryShowCell(toClear);

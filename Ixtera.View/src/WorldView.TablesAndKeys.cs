@@ -14,13 +14,13 @@ namespace Ixtera.View
         /// <summary>The right-hand bar's seven entries: tip, icon and kind.</summary>
         static readonly (string tip, string icon, int kind)[] RightEntries =
         {
-            ("Recruit", "Gear_Weapons_Sword_01", 6),
-            ("Train", "UI_ETC_Target_01", 29),
-            ("Forge", "Item_Anvil_01_Dark", 28),
+            ("Recruit", "Gear_Weapons_Sword_01", World.Barracks),
+            ("Train", "UI_ETC_Target_01", World.DrillGround),
+            ("Forge", "Item_Anvil_01_Dark", World.Blacksmith),
             ("Equip", "Gear_Shield_03_Blue", 0),
-            ("Heal", "Consumable_Healing_Bandage_01", 37),
-            ("Breed", "Item_Horseshoe_01_Silver", 30),
-            ("Heroes", "UI_Rewards_Medal_01_Gold", 31),
+            ("Heal", "Consumable_Healing_Bandage_01", World.Clinic),
+            ("Breed", "Item_Horseshoe_01_Silver", World.Barn),
+            ("Heroes", "UI_Rewards_Medal_01_Gold", World.Altar),
         };
         static readonly Vector3[] fitCorners = new Vector3[4];
         static readonly string[] BuildingKinds = { "Town", "Food and resources", "Goods", "Army", "Great works" };
@@ -43,7 +43,7 @@ namespace Ixtera.View
         static readonly float[] MarkSizes = { 46, 34, 34, 36, 30, 30, 38, 38, 32, 30, 24 };
         static readonly bool[] markShown = { true, true, true, true, true, true, true, true, true, true, true };
         static readonly Color32 Unseen = new Color32(58, 50, 40, 255);
-        static readonly int[] PaintLands = { 8, 7, 9, 6, 1, 3, 4, 5, 2 };
+        static readonly int[] PaintLands = { Land.Lake, Land.Sea, Land.Beach, Land.Mountain, Land.Cliff, Land.Crop, Land.Wood, Land.Stone, Land.Pass };
         static readonly float Sqrt3 = Mathf.Sqrt(3f);
 
         static readonly Color[] PlayerColours =
@@ -74,7 +74,7 @@ namespace Ixtera.View
         static float returnDistance = 100f * 4f / 30f;
 
         static int siegeCell = -1;
-        static readonly int[] DrillTypes = { 1, 2, 3, 4 };
+        static readonly int[] DrillTypes = { PawnType.Pikeman, PawnType.Peltast, PawnType.Archer, PawnType.Sowar };
 
         // What a body carries, and the tool it holds, by the animation it plays.
         static readonly Dictionary<string, string> FolkCarries = new Dictionary<string, string>
@@ -135,7 +135,7 @@ namespace Ixtera.View
         internal static int BuildTier(int t)
         {
             // Types 7 and 9 count as tier 0 along with the special-two types.
-            if (World.IsSpecialTwo(t) || t == 7 || t == 9) return 0;
+            if (World.IsSpecialTwo(t) || t == World.Market || t == World.Walls) return 0;
             return World.LimitGroup(t) == 0 ? 1 : 2;
         }
 
@@ -143,7 +143,7 @@ namespace Ixtera.View
         int PlaceFree(int type, ref StockedPlots plots)
         {
             // All 16 stores are filled first so cost never stops the build.
-            for (int s = 0; s < 16; s++) plots.r.Stock[s] = 500000L;
+            for (int s = 0; s < Res.Count; s++) plots.r.Stock[s] = 500000L;
             foreach (var near in plots.near)
                 if (world.Owner[near] == Me && !world.Protected(near) && world.Buildings[near].Type == 0 && world.CanBuild(Me, near, type) == null)
                 { world.Build(Me, near, type); var b = world.Buildings[near]; b.ReadyMs = world.TimeMs; world.Buildings[near] = b; return near; }

@@ -19,7 +19,7 @@ namespace Ixtera.View
             {
                 // Only with byKind set are soldiers grouped under their kind name; otherwise each
                 // distinct display name gets its own line.
-                var key = byKind && soldier.Type != 8
+                var key = byKind && soldier.Type != PawnType.Hero
                     ? PawnType.Name(soldier.Type)
                     : SoldierLooks.DisplayName(soldier);
                 // The first soldier seen for a key stays as the card's representative, and the
@@ -122,7 +122,7 @@ namespace Ixtera.View
             var gold = World.ScoutGold(Mathf.Max(1, steps));
             // A zero step count is billed and timed as one step, so the cost and time never show
             // as zero. For example, 4 steps give 60 s.
-            var secs = Mathf.Max(1, steps) * 15;   // how long he'll be away, so the player isn't waiting for nothing
+            var secs = Mathf.Max(1, steps) * World.ScoutSecondsPerStep;   // how long he'll be away, so the player isn't waiting for nothing
             var button = IconSheetButton(row, "view", $"{(again ? "Scout again" : "Send scout")}: {gold} gold · {secs} s", ButtonStyle.Primary, () =>
             {
                 // The scout goes through WorldSession, the same route as the march command.
@@ -154,7 +154,7 @@ namespace Ixtera.View
             var camp = SeesCell(c) ? world.CampAt(c) : null;   // robbers show as themselves, never as the tile they stand on
             var title = capital >= 0 ? "Capital of " + world.Players[capital].Name
                 : ruin ? "Ruins of a capital"
-                : camp != null ? ((camp.Kind == 2 ? "Pirate landing" : "Robbers' camp") + $"  Lv.{camp.Level}")
+                : camp != null ? ((camp.Kind == ThreatCamp.Pirates ? "Pirate landing" : "Robbers' camp") + $"  Lv.{camp.Level}")
                 : Land.Name(map.Type[c]) + (map.Level[c] > 0 ? $"  Lv.{map.Level[c]}" : "");
             var building = world.Buildings != null && capital < 0 && !ruin && camp == null && owner >= 0 && SeesCell(c)
                 ? world.Buildings[c] : default(Building);

@@ -156,7 +156,7 @@ namespace Ixtera.View
             int[] cost = World.TrainLevelCost(none ? 1 : u.Level + 1);
             // Index 13 of the cost array is read as the Book count and shown only when above zero,
             // with a plural for more than one.
-            string price = cost[Res.Food] + " food" + (cost[13] > 0 ? ", " + cost[13] + " Book" + (cost[13] == 1 ? "" : "s") : "")
+            string price = cost[Res.Food] + " food" + (cost[Res.Books] > 0 ? ", " + cost[Res.Books] + " Book" + (cost[Res.Books] == 1 ? "" : "s") : "")
                 + ", " + (world.TrainLevelSeconds(Me, none ? 1 : u.Level + 1) / 60f).ToString("0.#") + " min";
             TextMeshProUGUI trT = Gui.SetText(tr, drilling ? "Call off its training"
                 : none ? (basePick != 0 ? "Train as " + PawnTable.Get(basePick, 1)?.Name + "\n" + price : "Pick its job")
@@ -254,7 +254,7 @@ namespace Ixtera.View
                 18f, GuiPro.InkSoft).rectTransform, 420f, 330f, w - 440f, 50f);
 
             // Move it into another troop on this cell, or into a new one.
-            var into = world.Armies.FindAll(o => o.Owner == Me && o != a && o.Cell == a.Cell && !o.Marching && o.BattleId == 0 && o.Troops.Count < 12);
+            var into = world.Armies.FindAll(o => o.Owner == Me && o != a && o.Cell == a.Cell && !o.Marching && o.BattleId == 0 && o.Troops.Count < World.MaxUnits);
             RectTransform mt = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", troopSide), 20f, 390f, 380f, 76f);
             Gui.SetText(mt, into.Count > 0 ? "Move to troop " + into[0].Id : "Move to a new troop");
             // -1 asks for a new troop when no troop here can take the unit.
@@ -337,8 +337,8 @@ namespace Ixtera.View
             if (!GearTable.IsGear(id)) { PawnDef m = PawnTable.Get(id, 1); return m != null ? TroopIcon(m.Type) : "Gear_Weapons_Hammer_01"; }
             GearDef g = GearTable.Get(id);
             // Helmet and flag tables hold an empty first entry, so tiers are expected from 1 to 3.
-            if (g.Slot == 1) return new[] { "", "Gear_Helmet_01", "Gear_Helmet_03", "Gear_Helmet_05_Purple" }[g.Tier];
-            if (g.Slot == 2) return "Gear_Chest_01";
+            if (g.Slot == GearTable.Head) return new[] { "", "Gear_Helmet_01", "Gear_Helmet_03", "Gear_Helmet_05_Purple" }[g.Tier];
+            if (g.Slot == GearTable.Body) return "Gear_Chest_01";
             return new[] { "", "Item_Flag_02_White", "Item_Flag_02_Blue", "Item_Flag_02_Purple" }[g.Tier];
         }
 
@@ -390,7 +390,7 @@ namespace Ixtera.View
             System.Collections.Generic.List<string> p = new System.Collections.Generic.List<string>();
             // Only the first 16 resources are listed, and zero or negative amounts are left out,
             // so an all-zero cost gives an empty string.
-            for (int i = 0; i < 16; i++) if (cost[i] > 0) p.Add(cost[i] + " " + Res.Names[i].ToLowerInvariant());
+            for (int i = 0; i < Res.Count; i++) if (cost[i] > 0) p.Add(cost[i] + " " + Res.Names[i].ToLowerInvariant());
             return string.Join(", ", p);
         }
     }

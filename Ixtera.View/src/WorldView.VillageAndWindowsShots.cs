@@ -21,7 +21,7 @@ namespace Ixtera.View
             // held back by supplies or land.
             var cap = world.Players[Me].Capital;
             var r = world.RealmOf(Me);
-            for (var i = 0; i < 16; i++) r.Stock[i] = 5000000L;
+            for (var i = 0; i < Res.Count; i++) r.Stock[i] = 5000000L;
             r.HallLevel = 7;
             var near = new List<int>();
             world.Map.Around(cap, 4, near);
@@ -32,14 +32,14 @@ namespace Ixtera.View
             // built grows by what FindSpot returns for each attempt, so the logged count is the
             // sum of those returns and can fall short of the number of calls.
             void put(int t, int n) { for (var k = 0; k < n; k++) built += world.FindSpot(Me, t, near, done); }
-            put(2, 5); put(3, 3); put(4, 1); put(5, 1);
-            put(7, 1); put(28, 1); put(30, 1); put(6, 1); put(8, 1);
+            put(World.House, 5); put(World.Farm, 3); put(World.LumberCamp, 1); put(World.Quarry, 1);
+            put(World.Market, 1); put(World.Blacksmith, 1); put(World.Barn, 1); put(World.Barracks, 1); put(World.Shrine, 1);
             r.Horses = 3;
             // The buildings placed so far use done = true; clearing it before the last house gives
             // one placement made with the flag off, so the two outcomes can be compared in the
             // same village.
             done = false;
-            put(2, 1);
+            put(World.House, 1);
             r.Population = 40;
             Debug.Log("[Ixtera] village test: " + built + " buildings");
             yield return new WaitForSeconds(4f);
@@ -107,7 +107,7 @@ namespace Ixtera.View
             // Each pair is the caption and the building type searched for among owned, finished
             // tiles near the capital; a type that is missing is logged as at -1 and gets no
             // screenshot.
-            var sights = new[] { ("drill", 6), ("barn", 30), ("shrine", 8), ("smoke", 2) };
+            var sights = new[] { ("drill", World.Barracks), ("barn", World.Barn), ("shrine", World.Shrine), ("smoke", World.House) };
             for (var i = 0; i < sights.Length; i++)
             {
                 var what = sights[i].Item1;
@@ -137,7 +137,7 @@ namespace Ixtera.View
             Shot("village-children");
             yield return null;
             var market = -1;
-            foreach (var i in near) if (world.Owner[i] == Me && world.Buildings[i].Type == 7) { market = i; break; }
+            foreach (var i in near) if (world.Owner[i] == Me && world.Buildings[i].Type == World.Market) { market = i; break; }
             if (market >= 0) { rig.focus = Pos(market) + Vector3.up * Height(market); rig.distance = 2f; rig.Place(); }
             yield return new WaitForSeconds(0.6f);
             Shot("village-market");
@@ -186,17 +186,17 @@ namespace Ixtera.View
             var near = new List<int>();
             map.Around(cap, 7, near);
             foreach (var i in near) if (world.Owner[i] < 0 && map.Holdable(i)) world.Grant(Me, i);
-            for (var i = 0; i < 16; i++) r.Stock[i] = 500000L;
+            for (var i = 0; i < Res.Count; i++) r.Stock[i] = 500000L;
             // Keeps a larger population if the realm already has one, and otherwise raises it to
             // 200.
             r.Population = Mathf.Max(r.Population, 200);
             var plots = new StockedPlots { r = r, near = near };
             var items = new List<(int, string)>
             {
-                (PlaceFree(6, 8, 6, ref plots), "barracks"), (PlaceFree(29, 8, 29, ref plots), "drill"), (PlaceFree(37, 8, 37, ref plots), "clinic"),
-                (PlaceFree(28, 8, 28, ref plots), "forge"), (PlaceFree(31, 8, 31, ref plots), "altar"), (PlaceFree(7, 5, 7, ref plots), "market"), (PlaceFree(30, 4, 3, ref plots), "barn"),
-                (PlaceFree(2, 3, 2, ref plots), "house"), (PlaceFree(3, 1, 3, ref plots), "farm"), (PlaceFree(4, 3, 4, ref plots), "lumber"), (PlaceFree(5, 3, 5, ref plots), "quarry"),
-                (PlaceFree(34, 3, 3, ref plots), "livestock"), (PlaceFree(8, 3, 8, ref plots), "shrine"),
+                (PlaceFree(World.Barracks, 8, World.Barracks, ref plots), "barracks"), (PlaceFree(World.DrillGround, 8, World.DrillGround, ref plots), "drill"), (PlaceFree(World.Clinic, 8, World.Clinic, ref plots), "clinic"),
+                (PlaceFree(World.Blacksmith, 8, World.Blacksmith, ref plots), "forge"), (PlaceFree(World.Altar, 8, World.Altar, ref plots), "altar"), (PlaceFree(World.Market, 5, World.Market, ref plots), "market"), (PlaceFree(World.Barn, 4, World.Farm, ref plots), "barn"),
+                (PlaceFree(World.House, 3, World.House, ref plots), "house"), (PlaceFree(World.Farm, 1, World.Farm, ref plots), "farm"), (PlaceFree(World.LumberCamp, 3, World.LumberCamp, ref plots), "lumber"), (PlaceFree(World.Quarry, 3, World.Quarry, ref plots), "quarry"),
+                (PlaceFree(World.LivestockFarm, 3, World.Farm, ref plots), "livestock"), (PlaceFree(World.Shrine, 3, World.Shrine, ref plots), "shrine"),
             };
             yield return new WaitForSeconds(2.5f);
             // A negative index means fill found nowhere for that building, so its window is
@@ -217,7 +217,7 @@ namespace Ixtera.View
                 }
             }
             // under construction
-            var b = PlaceFree(30, 1, 3, ref plots);
+            var b = PlaceFree(World.Barn, 1, World.Farm, ref plots);
             if (b >= 0)
             {
                 var bb = world.Buildings[b];
@@ -233,7 +233,7 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(0.3f);
             }
             // the build list
-            var found = near.FindIndex(i => world.CanBuild(Me, i, 3) == null);
+            var found = near.FindIndex(i => world.CanBuild(Me, i, World.Farm) == null);
             if (found >= 0)
             {
                 rig.focus = Pos(near[found]); rig.distance = 10f; rig.Place();
@@ -244,8 +244,8 @@ namespace Ixtera.View
                 CloseSheet();
                 yield return new WaitForSeconds(0.3f);
                 // build confirm: what it will give
-                BuildingPopups.ConfirmBuild(near[found], World.DefOf(3),
-                    Gives(World.DefOf(3), 1), null);
+                BuildingPopups.ConfirmBuild(near[found], World.DefOf(World.Farm),
+                    Gives(World.DefOf(World.Farm), 1), null);
                 yield return new WaitForSeconds(1f);
                 Shot("win-confirm");
                 yield return null;

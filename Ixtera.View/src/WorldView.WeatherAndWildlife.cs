@@ -42,7 +42,7 @@ namespace Ixtera.View
         int testHoverCell = -1;
         int hoverLabelCell = -1;
         int plotShownCell = -1;
-        TMP_Text[] resText = new TMP_Text[16];
+        TMP_Text[] resText = new TMP_Text[Res.Count];
         int shownChipEra = -1;
         int buildOpenCell = -1;
         int clinicTroop = -1;
@@ -61,8 +61,8 @@ namespace Ixtera.View
         int sheetCell = -1;
         float mapZoom = 1f;
 
-        readonly TextMeshProUGUI[] mapCounts = new TextMeshProUGUI[11];
-        readonly CanvasGroup[] mapLegendRows = new CanvasGroup[11];
+        readonly TextMeshProUGUI[] mapCounts = new TextMeshProUGUI[(int)Mark.Count];
+        readonly CanvasGroup[] mapLegendRows = new CanvasGroup[(int)Mark.Count];
 
         int brushLand = 8;
         int brushLevel = 1;
@@ -157,7 +157,7 @@ namespace Ixtera.View
             // Clouds fade in between those rig distances: 0 at or below the near bound, 1 at or
             // beyond the far one, so close-up views show no clouds and cloud instances get scale
             // 0.
-            float cloudsOn = Mathf.InverseLerp(5.714286f, 8.214286f, rig.distance);
+            float cloudsOn = Mathf.InverseLerp(WorldCamera.CloseDist, 8.214286f, rig.distance);
             float cloudY = 3.5f + rig.distance * 0.08f + CloudLift;
             Vector3 side = rig.transform.right;
             side.y = 0f;
@@ -382,12 +382,12 @@ namespace Ixtera.View
             {
                 Material mat = cloudMats[sky] = new Material(propMaterial) { name = "Cloud " + ((WeatherLevel)sky).ToString() };
                 Color tint = CloudTint[sky];
-                mat.SetColor("_Tint", new Color(tint.r, tint.g, tint.b, 0.5f));
+                mat.SetColor("_Tint", new Color(tint.r, tint.g, tint.b, CloudAlpha));
                 // These values set standard alpha blending (source alpha, one minus source alpha)
                 // without depth writes. The material is queued in the transparent range so it
                 // draws after opaque geometry.
-                mat.SetFloat("_SrcBlend", 5f);
-                mat.SetFloat("_DstBlend", 10f);
+                mat.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+                mat.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
                 mat.SetFloat("_ZWrite", 0f);
                 mat.renderQueue = 3000;
             }
@@ -515,7 +515,7 @@ namespace Ixtera.View
             return best;
         }
 
-        bool IsWater(int c) => c >= 0 && (map.Type[c] == 8 || map.Type[c] == 7);
+        bool IsWater(int c) => c >= 0 && (map.Type[c] == Land.Lake || map.Type[c] == Land.Sea);
 
         void UpdateWildlife()
         {
@@ -553,7 +553,7 @@ namespace Ixtera.View
                 // the frame.
                 for (int tries = 0; tries < 30 && lifeSpots.Count < LifeSpots; tries++)
                     TrySpot(centre);
-                while (worldLife.Birds < 4)
+                while (worldLife.Birds < LifeBirds)
                     worldLife.AddBird(centre + new Vector3(R(-LifeRange, LifeRange), 0f, R(-LifeRange, LifeRange)) * 0.6f,
                                       5f + R(0f, 3f));
                 // Keeps at most two flocks, and when below that adds one with a 12% chance per
@@ -597,19 +597,19 @@ namespace Ixtera.View
             {
                 switch (map.Type[cell])
                 {
-                    case 4:
+                    case Land.Wood:
                         worldLife.AddPack(at);
                         break;
-                    case 7:
-                    case 8:
+                    case Land.Sea:
+                    case Land.Lake:
                         worldLife.AddShoal(at);
                         break;
-                    case 3:
+                    case Land.Crop:
                         if (lifeRng.NextDouble() < 0.5) worldLife.AddPlay(at);
                         else worldLife.AddProwl(at, "Cat");
                         break;
-                    case 5:
-                    case 9:
+                    case Land.Stone:
+                    case Land.Beach:
                         worldLife.AddProwl(at, "Cat");
                         break;
                     default:

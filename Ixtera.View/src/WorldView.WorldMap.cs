@@ -239,7 +239,7 @@ namespace Ixtera.View
             float legendW = 1640f - legendLeft - PageX;
             Gui.TopLeft(Gui.Text(mapCard, "On the map", 34f, GuiPro.InkWarm, align: TextAlignmentOptions.Left).rectTransform,
                 legendLeft, 116f, legendW, 44f);
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < (int)Mark.Count; i++)
             {
                 // A copy for the closure. Otherwise every button would capture the loop variable.
                 int kind = i;
@@ -328,17 +328,17 @@ namespace Ixtera.View
             {
                 // Types 1 and 6 are the hills and 7 and 8 the water, matching IsHill and
                 // IsMapWater below. Any other type uses the default colour.
-                case 4: return new Color32(196, 200, 146, 255);
-                case 1: case 6: return new Color32(166, 138, 104, 255);
-                case 7: return new Color32(104, 152, 186, 255);
-                case 8: return new Color32(128, 174, 204, 255);
-                case 9: return new Color32(232, 216, 176, 255);
+                case Land.Wood: return new Color32(196, 200, 146, 255);
+                case Land.Cliff: case Land.Mountain: return new Color32(166, 138, 104, 255);
+                case Land.Sea: return new Color32(104, 152, 186, 255);
+                case Land.Lake: return new Color32(128, 174, 204, 255);
+                case Land.Beach: return new Color32(232, 216, 176, 255);
                 default: return new Color32(222, 206, 164, 255);
             }
         }
 
-        static bool IsHill(int type) { return type == 6 || type == 1; }
-        static bool IsMapWater(int type) { return type == 7 || type == 8; }
+        static bool IsHill(int type) { return type == Land.Mountain || type == Land.Cliff; }
+        static bool IsMapWater(int type) { return type == Land.Sea || type == Land.Lake; }
 
         UnityEngine.UI.Image MarkPicture(Transform parent, Mark kind, float size)
         {
@@ -444,7 +444,7 @@ namespace Ixtera.View
             // Every pin is rebuilt from scratch each time. The loop walks backwards because
             // children are being removed.
             for (int i = mapMarks.childCount - 1; i >= 0; i--) Destroy(mapMarks.GetChild(i).gameObject);
-            var counts = new int[11];
+            var counts = new int[(int)Mark.Count];
             void Pin(Mark kind, int cell, string label = null)
             {
                 if (!markShown[(int)kind]) { counts[(int)kind]++; return; }
@@ -497,8 +497,8 @@ namespace Ixtera.View
                     else if (water >= 5 && water * 4 >= looked) Pin(Mark.Water, nearWater);
                 }
             foreach (var c in world.Camps)
-                Pin(c.Kind == 3 ? Mark.Lair : c.Kind == 2 ? Mark.Outpost : Mark.Camp,
-                    c.Cell, c.Kind == 3 ? string.Format("Lair Lv.{0}", c.Level) : null);
+                Pin(c.Kind == ThreatCamp.Lair ? Mark.Lair : c.Kind == ThreatCamp.Pirates ? Mark.Outpost : Mark.Camp,
+                    c.Cell, c.Kind == ThreatCamp.Lair ? string.Format("Lair Lv.{0}", c.Level) : null);
             foreach (var p in world.Players)
                 if (p.Capital >= 0 && p.Id != Me && !world.IsWild(p.Id))
                     Pin(p.Bot ? Mark.BotCity : Mark.City, p.Capital, p.Name);
@@ -510,7 +510,7 @@ namespace Ixtera.View
             // always placed.
             Pin(Mark.Home, world.Players[Me].Capital >= 0 ? world.Players[Me].Capital : HomeCell, "Home");
             YouFrame();
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < (int)Mark.Count; i++)
             {
                 mapCounts[i].text = counts[i].ToString();
                 // Pins are counted whether shown or hidden. Here a hidden kind also dims its
