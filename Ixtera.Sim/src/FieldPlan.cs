@@ -9,7 +9,7 @@ public sealed class FieldPlan
 {
     public int Radius;
     /// <summary>Whether any of the painted cells is blocked.</summary>
-    public bool HasBlocked => Cells.Exists(c => c.Terrain == 1);
+    public bool HasBlocked => Cells.Exists(c => c.Terrain == Battle.Blocked);
 
     /// <summary>What they show up with, each a whole number; null means the offer's
     /// own wall-to-wall shape.</summary>

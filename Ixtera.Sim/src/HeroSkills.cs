@@ -181,11 +181,11 @@ namespace Ixtera.Sim
 			// class gives 4.
 			switch (cls)
 			{
-				case 3: return 3;
-				case 2: return 1;
-				case 1: return 2;
+				case 3: return PawnType.Archer;
+				case 2: return PawnType.Pikeman;
+				case 1: return PawnType.Peltast;
 			}
-			return 4;
+			return PawnType.Sowar;
 		}
 
 		/// <summary>The job a hero class leads when its own doesn't fit.</summary>

@@ -38,12 +38,12 @@ namespace Ixtera.Sim
                 case Stat.Hp: case Stat.Def: case Stat.HealingReceived:
                 case Stat.Dodge: case Stat.HpPct: case Stat.Lifesteal: case Stat.DamageTaken:
                     // Returns the Diamond value, so it can be compared to a gem directly.
-                    return 1;
+                    return Diamond;
                 case Stat.Atk: case Stat.Attack: case Stat.CritChance: case Stat.ArmourPierce:
                 case Stat.AttackSpeed: case Stat.HitChance: case Stat.SkillDamage: case Stat.CritDamage:
                 case Stat.StunChance: case Stat.SplashDamage:
                     // Returns the Emerald value.
-                    return 2;
+                    return Emerald;
                 default:
                     return 0;
             }
@@ -174,7 +174,7 @@ namespace Ixtera.Sim
 
         /// <summary>The id of blueprint `blueprint` at study `study` (ceiling
         /// MaxStudy), raised by `gem` (NoGem, Diamond, Emerald).</summary>
-        public static int PieceId(int blueprint, int study = 0, int gem = 0)
+        public static int PieceId(int blueprint, int study = 0, int gem = NoGem)
         {
             // Study takes the tens digit and the gem the units digit. Blueprint 3 at study 5 with
             // an Emerald gives 100000 + 300 + 50 + 2 = 100352.

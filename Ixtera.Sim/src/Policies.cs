@@ -301,8 +301,8 @@ namespace Ixtera.Sim {
         /// </summary>
         public static int[] PlotsToOpen(byte mode) {
             switch (mode) {
-                case 4: return new[] { 5, 12, 22, 35, 50 };
-                case 3: return new[] { 8, 18, 35, 55, 80 };
+                case MatchModes.Mini: return new[] { 5, 12, 22, 35, 50 };
+                case MatchModes.Quick: return new[] { 8, 18, 35, 55, 80 };
                 // Modes other than 3 and 4 take the longest thresholds.
                 default: return new[] { 10, 25, 50, 80, 120 };
             }
@@ -606,7 +606,7 @@ namespace Ixtera.Sim {
         public static (int Id, int Fragments) Muster(Func<int, int> random) {
             // Pool 0 with the flag off is the regular draw. The first value of the result is
             // discarded.
-            var (_, Id, Fragments) = Ixtera.Sim.Muster.Draw(0, random, false);
+            var (_, Id, Fragments) = Ixtera.Sim.Muster.Draw(Ixtera.Sim.Muster.HeroBanner, random, false);
             return (Id, Fragments);
         }
 

@@ -19,7 +19,7 @@ namespace Ixtera.Sim
         public int Coins;
         public int Ingots;
         public int Stones;
-        public readonly ModeRecord[] Modes = new ModeRecord[6];
+        public readonly ModeRecord[] Modes = new ModeRecord[MatchModes.Count];
         public readonly List<PortraitRecord> Portraits = new List<PortraitRecord>();
         public readonly List<ExclusiveRecord> Exclusives = new List<ExclusiveRecord>();
         public readonly List<string> Owned = new List<string>();
@@ -185,9 +185,9 @@ namespace Ixtera.Sim
             {
             // Rows are bands 0 to 4; columns are shards, unlock for others, unlock for you. Only
             // band 0 in modes 1 and 3 unlocks for you.
-            case 1: r = new[,] { { 12, 12, 1 }, { 9, 9, 0 }, { 7, 7, 0 }, { 4, 4, 0 }, { 2, 2, 0 } }; break;
-            case 3: r = new[,] { {  6,  6, 1 }, { 5, 5, 0 }, { 4, 4, 0 }, { 2, 2, 0 }, { 1, 1, 0 } }; break;
-            case 4: r = new[,] { {  4,  4, 0 }, { 3, 3, 0 }, { 2, 2, 0 }, { 1, 1, 0 }, { 1, 0, 0 } }; break;
+            case MatchModes.Classic: r = new[,] { { 12, 12, 1 }, { 9, 9, 0 }, { 7, 7, 0 }, { 4, 4, 0 }, { 2, 2, 0 } }; break;
+            case MatchModes.Quick: r = new[,] { {  6,  6, 1 }, { 5, 5, 0 }, { 4, 4, 0 }, { 2, 2, 0 }, { 1, 1, 0 } }; break;
+            case MatchModes.Mini: r = new[,] { {  4,  4, 0 }, { 3, 3, 0 }, { 2, 2, 0 }, { 1, 1, 0 }, { 1, 0, 0 } }; break;
             default: return (0, 0, 0);
             }
             // Band is clamped into 0 to 4, so a rank outside the table pays like the nearest end
@@ -203,9 +203,9 @@ namespace Ixtera.Sim
             switch (mode)
             {
             // In mode 1 a band 2 finish pays 12 coins and 600 ingots.
-            case 1: c = new[] { 20, 15, 12, 8, 4 }; i = new[] { 1000, 800, 600, 400, 200 }; break;
-            case 3: c = new[] { 10,  8,  6, 4, 2 }; i = new[] {  500, 400, 300, 200, 100 }; break;
-            case 4: c = new[] {  6,  5,  4, 2, 1 }; i = new[] {  300, 250, 200, 100,  50 }; break;
+            case MatchModes.Classic: c = new[] { 20, 15, 12, 8, 4 }; i = new[] { 1000, 800, 600, 400, 200 }; break;
+            case MatchModes.Quick: c = new[] { 10,  8,  6, 4, 2 }; i = new[] {  500, 400, 300, 200, 100 }; break;
+            case MatchModes.Mini: c = new[] {  6,  5,  4, 2, 1 }; i = new[] {  300, 250, 200, 100,  50 }; break;
             default: return (0, 0);
             }
             // Clamped the same way as in For so both tables agree on out-of-range bands.

@@ -11,7 +11,7 @@ namespace Ixtera.Sim
         public string Target = "";
 
         /// <summary>the model stored in each <see cref="Skins.SlotNames"/> slot.</summary>
-        public string[] Slots = new string[9];
+        public string[] Slots = new string[Skins.SlotCount];
         public string Right, Left;
         /// <summary>tint per slot, in the same order as <see cref="Slots"/>;
         /// 0xFFFFFF is the part as drawn.</summary>

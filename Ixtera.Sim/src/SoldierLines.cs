@@ -85,10 +85,10 @@ public static class SoldierLines
     /// </summary>
     static int Beats(int type) => type switch
     {
-        3 => 1,
-        4 => 2,
-        1 => 4,
-        _ => 3,
+        PawnType.Archer => PawnType.Pikeman,
+        PawnType.Sowar => PawnType.Peltast,
+        PawnType.Pikeman => PawnType.Sowar,
+        _ => PawnType.Archer,
     };
 
     /// <summary>
@@ -104,7 +104,7 @@ public static class SoldierLines
         // The target type of the counter pairs, stored in both the dealt and taken arrays.
         var foe = Beats(type);
         // One counter pair by default; a beast-bane adds two more.
-        var attackRestrain = sp == BeastBane ? new[] { foe, CounterDealt, 6, 1300, 9, 1300 } : new[] { foe, CounterDealt };
+        var attackRestrain = sp == BeastBane ? new[] { foe, CounterDealt, PawnType.Beast, 1300, PawnType.Monster, 1300 } : new[] { foe, CounterDealt };
         // Every row of a kind shares these same array instances.
         var defenseRestrain = new[] { foe, CounterTaken };
         for (var era = 0; era <= 10; era++)
@@ -159,14 +159,14 @@ public static class SoldierLines
     /// </summary>
     public static int HorseSpeed(int type) => type switch
     {
-        3 or 4 => 400, 2 => 500,
-        _ => type is 1 ? PikemanHorseSpeed : 0,
+        PawnType.Archer or PawnType.Sowar => 400, PawnType.Peltast => 500,
+        _ => type is PawnType.Pikeman ? PikemanHorseSpeed : 0,
     };
 
     /// <summary>How much attack a mounted unit of this type loses, per mille.</summary>
     public static int HorseAttackCut(int type) => type switch
     {
-        1 or 4 => 200,
+        PawnType.Pikeman or PawnType.Sowar => 200,
         _ => 0,
     };
 
