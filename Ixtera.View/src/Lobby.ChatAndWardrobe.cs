@@ -253,7 +253,7 @@ namespace Ixtera.View
                 var kit = SoldierLooks.For(pawn);
                 // Pawn type 9 is skipped, and each look is taken once through the set, so pawns
                 // sharing a look give one target, labelled by the first pawn met.
-                if (kit != null && pawn.Type != 9 && looks.Add(kit.Look))
+                if (kit != null && pawn.Type != PawnType.Monster && looks.Add(kit.Look))
                 {
                     var spec = System.Array.Find(SoldierLooks.Looks, x => x.Name == kit.Look);
                     if (spec != null && !spec.Folk && !spec.Name.StartsWith("Skel"))
@@ -520,7 +520,7 @@ namespace Ixtera.View
         /// tint to step through with its swatch.</summary>
         private void WardrobeParts(RectTransform list, OutfitLibrary outfits, PlayerProfile mine)
         {
-            for (int s = 0; s < 9; s++)
+            for (int s = 0; s < Skins.SlotCount; s++)
             {
                 var slot = s;
                 // Null means the target's own part and comes first; an empty string means no part

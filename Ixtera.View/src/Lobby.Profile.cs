@@ -41,13 +41,13 @@ namespace Ixtera.View
                                  26f, GuiPro.InkWarm, TextAlignmentOptions.Left).rectTransform, 210f, 66f, 760f, 110f);
 
             // What it gives now, and what the next tier would give.
-            int next = Mathf.Min(8, Mathf.Max(1, rec.Tier + 1));
+            int next = Mathf.Min(Portraits.MaxTier, Mathf.Max(1, rec.Tier + 1));
 
             string now = rec.Tier > 0
                              ? $"<b>Now</b>: HP and attack +{Portraits.StatBonus(rec.Tier)}%, {Portraits.ExpertiseSlots(rec.Tier)} Expertise"
                              : "<b>Damaged</b>: repair it to lead armies with it";
 
-            string then = rec.Tier >= 8
+            string then = rec.Tier >= Portraits.MaxTier
                               ? "The highest tier."
                               : $"<b>{Portraits.TierName[next]}</b>: HP and attack +{Portraits.StatBonus(next)}%, {Portraits.ExpertiseSlots(next)} Expertise";
 
@@ -133,7 +133,7 @@ namespace Ixtera.View
             Ui.HStack(actions, 16f, anchor: TextAnchor.MiddleLeft);
             Ui.Size(actions, -1f, 100f);
 
-            if (rec.Tier < 8)
+            if (rec.Tier < Portraits.MaxTier)
             {
                 // Tier is below 8 here, so it indexes Cost within 0..7.
                 int cost = Portraits.Cost[rec.Tier];
@@ -262,7 +262,7 @@ namespace Ixtera.View
         {
             // Clamps to 0..8, so a tier outside that range takes the colour of the nearest end; a
             // string that fails to parse leaves the colour as all zeros, fully transparent.
-            ColorUtility.TryParseHtmlString(Portraits.TierColour[Mathf.Clamp(tier, 0, 8)], out Color colour);
+            ColorUtility.TryParseHtmlString(Portraits.TierColour[Mathf.Clamp(tier, 0, Portraits.MaxTier)], out Color colour);
 
             return colour;
         }
@@ -307,7 +307,7 @@ namespace Ixtera.View
             Ui.At(rt, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(size, size));
 
             // Tier 8 gets a red glow behind it.
-            if (tier >= 8)
+            if (tier >= Portraits.MaxTier)
             {
                 // Layers are drawn in the order added, so the glow must come first to stay behind
                 // the frame.
@@ -473,7 +473,7 @@ namespace Ixtera.View
             }
 
             // The player's own record in each of the three modes.
-            foreach (byte mode in new byte[] { 1, 3, 4 })
+            foreach (byte mode in new byte[] { MatchModes.Classic, MatchModes.Quick, MatchModes.Mini })
             {
                 // Modes is indexed by mode byte, so it has to cover 1, 3 and 4.
                 ModeRecord record = p.Modes[mode];

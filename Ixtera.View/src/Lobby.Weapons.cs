@@ -65,7 +65,7 @@ namespace Ixtera.View
             name.enableAutoSizing = true; name.fontSizeMin = 12; name.fontSizeMax = 20;
             // Tier 4 is the top, with no further cost, so the count shows as "fragments" without a
             // "/need" part; Cost is indexed only for tiers 0 to 3.
-            int need = rec.Tier >= 4 ? 0 : Exclusives.Cost[rec.Tier];
+            int need = rec.Tier >= Exclusives.MaxTier ? 0 : Exclusives.Cost[rec.Tier];
             var tier = Gui.Text(cell, Exclusives.TierName[rec.Tier] + "\n" + rec.Fragments + (need > 0 ? "/" + need : "") + " frag.",
                 17, Color.white, TextAlignmentOptions.Center, false, true);
             Gui.TopLeft(tier.rectTransform, 4, 104, 154, 48);
@@ -101,7 +101,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(weaponBody, "The tiers", 30, GuiPro.Orange, TextAlignmentOptions.Left), -1, 40);
             // Lists every tier from 1 to 4, with the weapon's current tier in the main ink and
             // bold.
-            for (int t = 1; t <= 4; t++)
+            for (int t = 1; t <= Exclusives.MaxTier; t++)
             {
                 // Tiers without a special of their own get the shared text about rolled effects.
                 string special = Exclusives.SpecialText(id, t) ?? "two rolled effects (recast with iron, smelted from another weapon); no special";
@@ -113,7 +113,7 @@ namespace Ixtera.View
             }
             var row = Ui.Rect(weaponBody, "Actions"); Ui.HStack(row, 16, 0, TextAnchor.MiddleLeft); Ui.Size(row, -1, 96);
             // Only below the top tier is there a repair or redraw to offer.
-            if (rec.Tier < 4)
+            if (rec.Tier < Exclusives.MaxTier)
             {
                 int need = Exclusives.Cost[rec.Tier];
                 // The same server call covers both: from Tier 0 it is a repair, otherwise a
@@ -156,27 +156,27 @@ namespace Ixtera.View
         // ---- modes ---------------------------------------------------------
         static readonly Mode[] Modes = new Mode[]
         {
-            new Mode { id = 0, name = "Story Mode", icon = "UI_Common_Home_01_Blue", ready = true,
+            new Mode { id = MatchModes.Normal, name = "Story Mode", icon = "UI_Common_Home_01_Blue", ready = true,
                 length = "Permanent", players = "Shared world",
                 blurb = "Build your realm, grow through the eras and face the wilds with everyone else. Begin again any time.",
                 more = "The shared world: a lasting realm that keeps going while you are away. Raise your town, train troops, take land and push back raiders and monsters together with the other players (PvE)." },
-            new Mode { id = 1, name = "Classic Match", icon = "UI_Rewards_Trophy_01_Gold", ready = true, servers = true,
+            new Mode { id = MatchModes.Classic, name = "Classic Match", icon = "UI_Rewards_Trophy_01_Gold", ready = true, servers = true,
                 length = "3 days", players = "Up to 50 players",
                 blurb = "Start from nothing and fight for the land against other lords.",
                 more = "A match of three days. Everyone starts from zero, builds up, then fights the other players for the land. Start a server and bring your friends, or join an open one. Its own rules are still to come: for now it is the shared world's game with players fighting players." },
-            new Mode { id = 2, name = "Brawl Match", icon = "Misc_Fire_01_Red",
+            new Mode { id = MatchModes.Brawl, name = "Brawl Match", icon = "Misc_Fire_01_Red",
                 length = "1 day", players = "10-50 players",
                 blurb = "A faster Classic Match, over in a day.",
                 more = "A match of one day: the Classic Match at a faster pace, with rules of its own. 10 to 50 players a match." },
-            new Mode { id = 3, name = "Quick Match", icon = "Item_Hourglass_01_Gold", ready = true, servers = true,
+            new Mode { id = MatchModes.Quick, name = "Quick Match", icon = "Item_Hourglass_01_Gold", ready = true, servers = true,
                 length = "1.5 hours", players = "Up to 20 players",
                 blurb = "Race for the win in an hour and a half.",
                 more = "A match of an hour and a half. Start a server and bring your friends, or join an open one. Later its buildings and troops will come ready-built, with a fast pace and other ways to win; for now it is the shared world's game with players fighting players." },
-            new Mode { id = 4, name = "Mini Match", icon = "Gear_Weapons_Sword_02", ready = true, servers = true,
+            new Mode { id = MatchModes.Mini, name = "Mini Match", icon = "Gear_Weapons_Sword_02", ready = true, servers = true,
                 length = "45 min", players = "Up to 10 players",
                 blurb = "Small, quick fights between friends.",
                 more = "A match of 45 minutes. Start a server and bring your friends, or join an open one. Later it will be about tactics, not building: farm to level your units and change their weapons; for now it is the shared world's game with players fighting players." },
-            new Mode { id = 5, name = "Adventure", icon = "Item_Compass_01_Gold",
+            new Mode { id = MatchModes.Adventure, name = "Adventure", icon = "Item_Compass_01_Gold",
                 length = "Solo", players = "1 player",
                 blurb = "Be the hero: walk the land yourself with your troops behind you.",
                 more = "A map for solo play, seen in third or first person. You are the hero: move around the land yourself, and your troops follow you. An adventure RPG." },

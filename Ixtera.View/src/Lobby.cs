@@ -406,13 +406,13 @@ namespace Ixtera.View {
                 UiButton b = Gui.Button(actionRow, "Start a server", ButtonStyle.Go, () => ShowCreate(m), 96, 380);
                 // A mode allows at most 3 running servers. At 3, Start is disabled and the reason
                 // text names that limit.
-                bool full = (lobby?.Rooms.FindAll(r => r.Mode == m.id).Count ?? 0) >= 3;
+                bool full = (lobby?.Rooms.FindAll(r => r.Mode == m.id).Count ?? 0) >= MatchModes.MaxRunning;
                 b.Interactable = lobby != null && !full && !membersLead;
                 // The reason is chosen in priority order: logged out first, then not the leader,
                 // then the mode being full.
                 b.Why = lobby == null ? "log in first"
                       : membersLead ? "your party's leader picks the server"
-                      : string.Format("{0} servers are running: join one, or wait for one to end", 3);
+                      : string.Format("{0} servers are running: join one, or wait for one to end", MatchModes.MaxRunning);
             }
 
             if (membersLead) {
@@ -491,7 +491,7 @@ namespace Ixtera.View {
                 // instead of showing it.
                 int running = lb?.Rooms.FindAll(r => r.Mode == m.id).Count ?? 0;
                 TextMeshProUGUI summary = Gui.Text(card,
-                    lb != null ? $"{running} of {3} servers running" : "Servers: log in to see",
+                    lb != null ? $"{running} of {MatchModes.MaxRunning} servers running" : "Servers: log in to see",
                     24, GuiPro.Cream,
                     TextAlignmentOptions.Left, false, false);
                 Gui.TopLeft(summary.rectTransform, 28, h - 160, w - 56, 34);
@@ -550,7 +550,7 @@ namespace Ixtera.View {
             Ui.Size(Gui.Text(card, m.more, 30, GuiPro.InkWarm, TextAlignmentOptions.Left), -1);
             if (m.servers) Ui.Size(Gui.Text(card, MatchModes.CollectionRule(m.id), 26, GuiPro.InkSoft,
                 TextAlignmentOptions.Left), -1);
-            if (m.servers) Ui.Size(Gui.Text(card, $"At most {3} servers of this mode run at once. Each shows how long it has run; it ends when its time is up.",
+            if (m.servers) Ui.Size(Gui.Text(card, $"At most {MatchModes.MaxRunning} servers of this mode run at once. Each shows how long it has run; it ends when its time is up.",
                 26, GuiPro.InkSoft, TextAlignmentOptions.Left), -1);
             if (!m.ready) Ui.Size(Gui.Text(card, "Coming soon. Its rules will be set later.",
                 30, UiTheme.Hex("C0392B"), TextAlignmentOptions.Center), -1, 50);
@@ -561,7 +561,7 @@ namespace Ixtera.View {
             if (m.ready && !m.servers) {
                 Gui.Button(row, "Play", ButtonStyle.Go, () => Play(m), 96, -1);
             }
-            if (m.id != 5) {
+            if (m.id != MatchModes.Adventure) {
                 Gui.Button(row, "Full rules & help", ButtonStyle.Primary, () => { CloseDetail(); HelpBook.Open(HelpBook.Tab.Rules, m.id); }, 96, -1);
             }
             Gui.Button(row, "Back", ButtonStyle.Secondary, CloseDetail, 96, -1);

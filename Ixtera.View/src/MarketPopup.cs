@@ -15,20 +15,20 @@ namespace Ixtera.View
 
         public static void Register()
         {
-            BuildingPopups.Register(7, Draw, PX, PY, PW, PH, 540);
+            BuildingPopups.Register(World.Market, Draw, PX, PY, PW, PH, 540);
         }
 
         /// <summary>
         /// The pay choices in the order their icons are drawn; the first matches the default "pay"
         /// of 3 that DrawBasket reads.
         /// </summary>
-        static readonly int[] PayWith = { 3, 0, 1, 2, 4 };
+        static readonly int[] PayWith = { Res.Gold, Res.Food, Res.Wood, Res.Stone, Res.Iron };
 
         static readonly string[] Tabs = { "All", "Resources", "Horses", "Weapons, gear" };
         static readonly string[] Views = { "Union market", "World market", "My listings", "Gift" };
         const string HorsePic = "Item_Horseshoe_01_Silver";
-        const int Horses = 50;
-        const int MaxListings = 5;
+        const int Horses = World.HorseGoods;
+        const int MaxListings = World.MaxOrdersEach;
         // A weapon or gear piece is shown with its blueprint's icon.
         static int KindOf(int g) { return g == Horses ? 2 : World.IsWeaponGoods(g) ? 3 : 1; }
         static string Frame(int g) { return g == Horses ? "ItemFrame_01_Normal_Brown" : World.IsWeaponGoods(g) ? "ItemFrame_01_Normal_Blue" : "ItemFrame_01_Normal_Gray"; }
@@ -44,7 +44,7 @@ namespace Ixtera.View
         {
             List<int> g = new List<int>(); int era = w.EraOf(me);
             // Only resource ids below 16 are looked at, and only those the era has reached.
-            for (int t = 0; t < 16; t++) if (World.Tradable(t) && Res.FromEra[t] <= era) g.Add(t);
+            for (int t = 0; t < Res.Count; t++) if (World.Tradable(t) && Res.FromEra[t] <= era) g.Add(t);
             g.Add(Horses);
             Realm r = w.RealmOf(me);
             if (r != null)
@@ -172,7 +172,7 @@ namespace Ixtera.View
             {
                 int c = w.Map.IndexOf(Hex.Lerp(ha, hb, i, steps));
                 if (c < 0) continue;
-                foreach (var camp in w.Camps) if (camp.Kind != 3 && w.Map.Distance(camp.Cell, c) <= 2) return true;
+                foreach (var camp in w.Camps) if (camp.Kind != ThreatCamp.Lair && w.Map.Distance(camp.Cell, c) <= World.RobReach) return true;
             }
             return false;
         }
@@ -534,7 +534,7 @@ namespace Ixtera.View
             // With no saved scope, the world board lists to everyone (0), and any other view to
             // the union (1).
             int scope = p.Get("scope", view == 1 ? 0 : 1);
-            int dur = p.Get("dur", 1), pay = p.Get("pay", 3);
+            int dur = p.Get("dur", 1), pay = p.Get("pay", Res.Gold);
             Pk.Text(box, "Sell on", 784, 618, 90, 34, 19);
             foreach ((int s, string label, int slot) in new[] { (1, "Union", 0), (0, "Everyone", 1) })
             {
@@ -683,7 +683,7 @@ namespace Ixtera.View
             Pk.Text(box, "On the road " + Pk.C("#8B5C45", string.Format("·  {0}/{1} merchants out", merchantsOut, w.MerchantsOf(me)) + (mine > 0 ? string.Format("  ·  {0} with your listings", mine) : "")), 44, 664, 460, 40, 26);
             Pk.Button(box, "Button_02_Yellow", "Nature Exchange", 520, 662, 230, 42,
                 () => Nature(p),
-                false, null, string.Format("Food, wood and stone swapped at once, less a {0}% fee  ·  {1} of {2} left today", 60, w.NatureLeft(me), 3), 20);
+                false, null, string.Format("Food, wood and stone swapped at once, less a {0}% fee  ·  {1} of {2} left today", World.NatureFeePercent, w.NatureLeft(me), World.NaturePerDay), 20);
             if (road.Count == 0) { Pk.Text(box, "No merchants on the road", 50, 754, 600, 60, 26, Pk.Soft); return; }
             const int rows = 3; int page = Mathf.Clamp(p.Get("roads"), 0, Math.Max(1, (road.Count + rows - 1) / rows) - 1);
             float tall = 176;
@@ -735,9 +735,9 @@ namespace Ixtera.View
                 int from = p.Get("nfrom");
                 int to = p.Get("nto", Res.Stone);
                 // 100 is the least that can be swapped, whatever is saved.
-                int n = Math.Max(100, p.Get("nn", 100));
+                int n = Math.Max(World.NatureMin, p.Get("nn", 100));
 
-                Pk.Text(box, string.Format("Nature delivers at once, less a {0}% fee  ·  {1} at least  ·  {2} of {3} left today", 60, 100, Pk.B(w.NatureLeft(me).ToString()), 3), 44, 66, 852, 40, 22, Pk.Soft, TextAlignmentOptions.Center);
+                Pk.Text(box, string.Format("Nature delivers at once, less a {0}% fee  ·  {1} at least  ·  {2} of {3} left today", World.NatureFeePercent, World.NatureMin, Pk.B(w.NatureLeft(me).ToString()), World.NaturePerDay), 44, 66, 852, 40, 22, Pk.Soft, TextAlignmentOptions.Center);
                 void Pick(string label, string key, int cur, float y)
                 {
                     Pk.Text(box, label, 44, y, 120, 60, 26);
@@ -757,13 +757,13 @@ namespace Ixtera.View
                 // Since n is at least 100, -/+ use 50 or 100.
                 int step = n >= 1000 ? 100 : n >= 100 ? 50 : 10;
                 Pk.Text(box, "How many", 44, 278, 140, 60, 26);
-                Pk.Button(box, "Button_02_Blue", $"-{step}", 190, 284, 80, 48, () => p.Set("nn", Math.Max(100, n - step)), false, null, null, 20);
+                Pk.Button(box, "Button_02_Blue", $"-{step}", 190, 284, 80, 48, () => p.Set("nn", Math.Max(World.NatureMin, n - step)), false, null, null, 20);
                 Pk.Text(box, n.ToString("N0"), 274, 278, 120, 60, 28, Pk.Ink, TextAlignmentOptions.Center, false, false, true);
                 // The amount can't go past 100000 by steps.
                 Pk.Button(box, "Button_02_Blue", $"+{step}", 398, 284, 80, 48, () => p.Set("nn", Math.Min(100000, n + step)), false, null, null, 20);
                 // Max takes all of the resource you hold, but never less than 100, even when you
                 // hold less.
-                Pk.Button(box, "Button_02_Blue", "Max", 486, 284, 90, 48, () => p.Set("nn", Math.Max(100, r.Amount(from))), false, null, null, 20);
+                Pk.Button(box, "Button_02_Blue", "Max", 486, 284, 90, 48, () => p.Set("nn", Math.Max(World.NatureMin, r.Amount(from))), false, null, null, 20);
                 Pk.Text(box, "gives " + Pk.B(World.NatureGives(n).ToString("N0")) + " " + Name(to).ToLowerInvariant(), 590, 278, 310, 60, 26, Pk.Ink, TextAlignmentOptions.Right);
 
                 // Whether the swap can go through, and the limits on it, are decided by the world;

@@ -143,30 +143,30 @@ namespace Ixtera.View
         ///<summary>The mode's signature pieces. Pieces whose model is missing are skipped when placed.</summary>
         static IEnumerable<Piece> Pieces(byte mode)
         {
-            if (mode == 0) return new[] { // Story Mode: a village that has grown into a capital.
+            if (mode == MatchModes.Normal) return new[] { // Story Mode: a village that has grown into a capital.
                 new Piece("building_castle_blue", 0, 0, 30f, 1.1f),
                 new Piece("building_home_A_blue", 1, -1), new Piece("building_home_B_blue", -1, 1, 60f),
                 new Piece("building_windmill_blue", 2, -1), new Piece("building_lumbermill_blue", -2, 1, 120f),
                 new Piece("building_market_blue", 1, 1, 30f), new Piece("building_well_blue", -1, 0),
                 new Piece("trees_A_medium", 0, -2), new Piece("trees_B_small", -2, 2, 40f, 1f),
                 new Piece("building_grain", 0, 2) };
-            if (mode == 1) return new[] { // Classic: two sides, same hall.
+            if (mode == MatchModes.Classic) return new[] { // Classic: two sides, same hall.
                 new Piece("building_castle_blue", -1, 0, 30f), new Piece("building_castle_red", 1, 0, 210f),
                 new Piece("building_tower_A_blue", -2, 1), new Piece("building_tower_A_red", 2, -1),
                 new Piece("unit_blue_full", 0, -1, 90f), new Piece("unit_red_full", 0, 1, 270f),
                 new Piece("flag_blue", -1, 2), new Piece("flag_red", 1, -2),
                 new Piece("trees_A_small", -2, 0), new Piece("trees_B_small", 2, 0) };
-            if (mode == 2) return new[] { // Brawl: walls, a catapult, a dead plot.
+            if (mode == MatchModes.Brawl) return new[] { // Brawl: walls, a catapult, a dead plot.
                 new Piece("building_tower_catapult_red", 0, 0, 30f, 1.1f), new Piece("catapult_blue_full", -1, 1, 300f),
                 new Piece("cannon_red_full", 1, -1, 120f), new Piece("unit_blue_full", -1, 0, 60f), new Piece("unit_red_full", 1, 0, 240f),
                 new Piece("building_destroyed", 0, 2), new Piece("building_destroyed", 0, -2),
                 new Piece("building_barracks_blue", -2, 1), new Piece("building_barracks_red", 2, -1, 180f) };
-            if (mode == 3) return new[] { // Quick Match: blue's things.
+            if (mode == MatchModes.Quick) return new[] { // Quick Match: blue's things.
                 new Piece("building_barracks_blue", 0, 0, 30f, 1.1f), new Piece("building_archeryrange_blue", 1, -1),
                 new Piece("building_blacksmith_blue", -1, 1, 60f), new Piece("catapult_blue_full", 1, 0, 200f),
                 new Piece("unit_blue_full", -1, 0), new Piece("horse_blue_full", 0, 1, 120f),
                 new Piece("weaponrack", 0, -1), new Piece("crate_A_big", 2, -1), new Piece("building_market_blue", -2, 1) };
-            if (mode == 4) return new[] { // Mini Match: tents, a range, trees.
+            if (mode == MatchModes.Mini) return new[] { // Mini Match: tents, a range, trees.
                 new Piece("tent", -1, 0, 30f, 1.2f), new Piece("tent", 1, -1, 200f, 1.2f),
                 new Piece("weaponrack", 0, 0), new Piece("target", 1, 1, 30f, 1f),
                 new Piece("unit_blue_full", 0, -1), new Piece("unit_red_full", -1, 1, 180f),

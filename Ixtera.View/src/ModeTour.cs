@@ -50,11 +50,11 @@ namespace Ixtera.View
         ///<summary>What the mode is, in one or two sentences: the Story Mode's "no winner" world, or how a match of this mode ends.</summary>
         static string Goal(byte mode)
         {
-            if (mode == 0) return "Story Mode is the shared world: it never ends and nobody can attack a player. Grow your village into a capital, lead it through the five ages, and fight the wilds: robbers, pirates, monsters and raiders.";
-            if (mode == 1) return "A Classic Match lasts 3 days. Everyone starts from nothing. When the time is up, the player (or party) holding the most plots wins.";
-            if (mode == 2) return "A Brawl lasts one day: a truce to farm and build first, then war. The most land at the end wins.";
-            if (mode == 3) return "A Quick Match lasts an hour and a half. When the time is up, the player (or party) holding the most plots wins. Take land fast.";
-            if (mode == 4) return "A Mini Match lasts 45 minutes, for up to 10 players. When the time is up, the player (or party) holding the most plots wins.";
+            if (mode == MatchModes.Normal) return "Story Mode is the shared world: it never ends and nobody can attack a player. Grow your village into a capital, lead it through the five ages, and fight the wilds: robbers, pirates, monsters and raiders.";
+            if (mode == MatchModes.Classic) return "A Classic Match lasts 3 days. Everyone starts from nothing. When the time is up, the player (or party) holding the most plots wins.";
+            if (mode == MatchModes.Brawl) return "A Brawl lasts one day: a truce to farm and build first, then war. The most land at the end wins.";
+            if (mode == MatchModes.Quick) return "A Quick Match lasts an hour and a half. When the time is up, the player (or party) holding the most plots wins. Take land fast.";
+            if (mode == MatchModes.Mini) return "A Mini Match lasts 45 minutes, for up to 10 players. When the time is up, the player (or party) holding the most plots wins.";
             // Modes without a goal text get an empty string, and the card still shows the tour
             // offer.
             return "";
@@ -62,7 +62,7 @@ namespace Ixtera.View
         ///<summary>How fighting works in this mode: Story Mode's safety rule, or the war rules of the matches.</summary>
         static string War(byte mode)
         {
-            if (mode == 0) return "Here nobody can attack your land or your armies. Plots you attack must touch your land; robbers' camps can be attacked from anywhere. Raiders may march on your villages: keep troops at home.";
+            if (mode == MatchModes.Normal) return "Here nobody can attack your land or your armies. Plots you attack must touch your land; robbers' camps can be attacked from anywhere. Raiders may march on your villages: keep troops at home.";
             return "Players fight players here. A plot you attack must touch your land. A new capital has a short truce (the blue shield on the top bar); after it, to besiege a capital, hold land touching its ground. Your party's players are your allies.";
         }
 

@@ -173,7 +173,7 @@ namespace Ixtera.View
             bool any = false;
             // Only the first 16 cost slots are read, however long the array is; a null array
             // counts as no cost.
-            for (int ki = 0; cost != null && ki < 16 && ki < cost.Length; ki++)
+            for (int ki = 0; cost != null && ki < Res.Count && ki < cost.Length; ki++)
             {
                 // Zero and negative amounts are skipped, so a cost of all zeros shows as "free"
                 // (when no time is given).

@@ -407,10 +407,10 @@ namespace Ixtera.View
         /// <summary>The line a kind belongs to; 4 for those outside the cycle.</summary>
         static int LineOf(PawnDef d) => d.Type switch
         {
-            1 => 0,
-            2 => 1,
-            3 => 2,
-            4 => 3,
+            PawnType.Pikeman => World.Line.Barbarian,
+            PawnType.Peltast => World.Line.Knight,
+            PawnType.Archer => World.Line.Ranger,
+            PawnType.Sowar => World.Line.Mage,
             _ => 4,
         };
 
@@ -496,7 +496,7 @@ namespace Ixtera.View
             foreach (TechDef t in World.TechDefs)
                 for (int i = 1; i < t.Troops.Length; i += 2)
                     if (t.Troops[i] == d.Id)
-                        return d.Type == 5
+                        return d.Type == PawnType.Machine
                             ? $"Opened by the research {t.Name} in the {World.EraNames[t.Era]}; then recruited at the Barracks."
                             : $"Opened by the research {t.Name} in the {World.EraNames[t.Era]}: the line recruits it from then on, and the Blacksmith forges its weapon.";
             // The last two digits of the kind run 1 to 6, and (n + 1) / 2 in integer division maps
@@ -514,7 +514,7 @@ namespace Ixtera.View
             {
                 // Kind 100 stands for walls and gates, not a soldier line, so it gets fixed
                 // wording instead of a percentage.
-                if (d.AttackRestrain[i] == 100)
+                if (d.AttackRestrain[i] == PawnType.Build)
                     parts.Add("smashes walls and castle doors (3 blows a stone)");
                 else
                 {
@@ -744,7 +744,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(right, "Every tier also rolls two effects (attack, HP, speed, swing, crit, " +
                 "guard or against a line), recast with iron in a match and smelted from another weapon.",
                 23, GuiPro.InkWarm));
-            for (int tier = 1; tier <= 4; tier++)
+            for (int tier = 1; tier <= Exclusives.MaxTier; tier++)
             {
                 string special = Exclusives.SpecialText(id, tier) ?? "no special";
                 Ui.Size(Gui.Text(right, $"{Lobby.WeaponTierWord(tier)}  +{Exclusives.StatBonus[tier]}% attack and HP: " +
@@ -838,7 +838,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(right, "<b>By tier</b>  <size=22>(repair it with fragments from the Muster or " +
                 "matches, then redraw to rise)</size>", 27, GuiPro.Ink), h: 44);
             var tiers = new System.Text.StringBuilder();
-            for (int t = 1; t <= 8; t++)
+            for (int t = 1; t <= Portraits.MaxTier; t++)
                 tiers.Append($"{Lobby.TierWord(t)}  HP and attack +{Portraits.StatBonus(t)}%  ·  " +
                     $"{Portraits.ExpertiseSlots(t)} Expertise\n");
             Ui.Size(Gui.Text(right, tiers.ToString(), 24, GuiPro.InkWarm));
@@ -871,7 +871,7 @@ namespace Ixtera.View
                 {
                     BuildingDef def = d;
                     Tile(grid, d.Great ? "ItemFrame_01_Normal_Yellow" : "BasicFrame_Rectangle_04_Border_Ivory",
-                        null, d.Icon, d.Name, d.Great ? "great work" : d.Id == 27 ? "made by a ring" : null,
+                        null, d.Icon, d.Name, d.Great ? "great work" : d.Id == World.CastleGate ? "made by a ring" : null,
                         () => BuildingDetail(def));
                 }
             }
@@ -882,7 +882,7 @@ namespace Ixtera.View
             var parts = new List<string>();
             // At most the first 16 resources are listed, and zero or negative amounts are skipped.
             // An empty result reads "free".
-            for (int r = 0; r < cost.Length && r < 16; r++)
+            for (int r = 0; r < cost.Length && r < Res.Count; r++)
                 if (cost[r] > 0) parts.Add($"{cost[r]} {Res.Names[r].ToLowerInvariant()}");
             return parts.Count > 0 ? string.Join(", ", parts) : "free";
         }
@@ -908,9 +908,9 @@ namespace Ixtera.View
             Line(card, "Where", where);
             // Building 27 (gates) and building 1 (the hall) get hand-written text instead of cost
             // and level rows.
-            if (d.Id == 27)
+            if (d.Id == World.CastleGate)
                 Line(card, "How to get it", "Never built by hand: when a ring of walls closes, four of its pieces become gates.");
-            else if (d.Id != 1)
+            else if (d.Id != World.Hall)
             {
                 string tech = d.Tech != 0
                     ? $" Needs the research {Array.Find(World.TechDefs, t => t.Id == d.Tech)?.Name}."
@@ -918,7 +918,7 @@ namespace Ixtera.View
                 Line(card, "Cost", $"{CostText(d.Cost)}; {d.BuildS} s to build." +
                     (d.MaxCount < 99 ? $" At most {d.MaxCount}." : "") + tech);
             }
-            if (d.Id == 1)
+            if (d.Id == World.Hall)
                 Line(card, "Levels", "Village, Town, City, Capital: each raises housing, storage, builders and the troops you may keep.");
             else
             {
@@ -930,7 +930,7 @@ namespace Ixtera.View
                     string g = WorldView.Gives(d, lv);
                     if (!string.IsNullOrEmpty(g)) gives.Add($"<b>Lv.{lv}</b>  {g}");
                 }
-                if (d.Id == 26 || d.Id == 27)
+                if (d.Id == World.CastleWall || d.Id == World.CastleGate)
                     gives.Add($"Strength: gate {World.GateHp[0]} blows at level 1 to {World.GateHp[19]} at 20, ring wall 5 times that, a wall that closes no ring a tenth of a ring wall.");
                 if (gives.Count > 0) Line(card, "Levels", string.Join("\n", gives));
             }
@@ -1121,7 +1121,7 @@ namespace Ixtera.View
             ScreenCapture.CaptureScreenshot("shot-gallery-buildings.png");
             yield return null;
             yield return null;
-            BuildingDetail(World.DefOf(7));
+            BuildingDetail(World.DefOf(World.Market));
             yield return new WaitForSeconds(0.8f);
             ScreenCapture.CaptureScreenshot("shot-gallery-building.png");
             yield return null;
@@ -1134,7 +1134,7 @@ namespace Ixtera.View
             yield return null;
             yield return null;
             yield return ScrollShot(0.5f, "shot-gallery-admin-2.png");
-            PolicyDetail(Array.Find(Policies.All, d => d.Id == 1027), "Attack");
+            PolicyDetail(Array.Find(Policies.All, d => d.Id == Policies.Warhorn), "Attack");
             yield return new WaitForSeconds(0.8f);
             ScreenCapture.CaptureScreenshot("shot-gallery-policy.png");
             yield return null;

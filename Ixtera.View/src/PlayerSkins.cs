@@ -38,7 +38,7 @@ namespace Ixtera.View
 			if (s == null) return admin;
 			// The admin look is copied so the stored design is never changed.
 			LookDesign l = admin != null ? admin.Copy() : new LookDesign { id = id };
-			for (int i = 0; i < 9; i++)
+			for (int i = 0; i < Skins.SlotCount; i++)
 			{
 				OutfitSlot slot = (OutfitSlot)i;
 				if (s.Slots[i] != null) l[slot] = s.Slots[i];

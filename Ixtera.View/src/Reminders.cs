@@ -105,7 +105,7 @@ namespace Ixtera.View
 			// is settled.
 			if (r == null || w.Players[me].Capital < 0) yield break;
 			if (r.Starving)
-				yield return new Reminder { Key = "hungry", Title = "Hungry villagers", ShowMe = () => ResourceGuide.Show(r, 0),
+				yield return new Reminder { Key = "hungry", Title = "Hungry villagers", ShowMe = () => ResourceGuide.Show(r, Res.Food),
 					Text = "Your food has run out: villagers go hungry and leave, and soldiers can't be fed. Build Farms, or buy food at the Market." };
 			// Free weapons and gear are left out, and negative counts add nothing.
 			int weapons = r.Armoury.Sum(kv => !World.FreeWeapon(kv.Key) && !GearTable.IsGear(kv.Key) ? Math.Max(0, kv.Value) : 0);
@@ -115,22 +115,22 @@ namespace Ixtera.View
 			int wounded = r.Wounded.Count, beds = w.HealPlaces(me);
 			// Only reminds when some heal place is free beyond those already queued.
 			if (wounded > 0 && beds > r.HealQueue.Count)
-				yield return new Reminder { Key = "clinic", Title = "Wounded at the Clinic", ShowMe = () => View.ShowBuilding(37),
+				yield return new Reminder { Key = "clinic", Title = "Wounded at the Clinic", ShowMe = () => View.ShowBuilding(World.Clinic),
 					Text = $"{wounded} wounded unit{S(wounded)} wait{(wounded == 1 ? "s" : "")} at your Clinic and {beds - r.HealQueue.Count} heal place{S(beds - r.HealQueue.Count)} {(beds - r.HealQueue.Count == 1 ? "is" : "are")} free. Heal them to have them back in your troops." };
 			if (w.DrillLevel(me) > 0 && r.DrillQueue.Count == 0 && r.Unlocked.Count > 0)
-				yield return new Reminder { Key = "drill", Title = "Nobody at the Drill Ground", ShowMe = () => View.ShowBuilding(29),
+				yield return new Reminder { Key = "drill", Title = "Nobody at the Drill Ground", ShowMe = () => View.ShowBuilding(World.DrillGround),
 					Text = $"Your Drill Ground's queue is empty. Units train there a level at a time, up to level {w.MaxUnitLevel(me)}: queue them from their troop's card." };
 			if (w.NextJobSlot(me) >= 0)
 				yield return new Reminder { Key = "job", Title = "A job slot to fill", ShowMe = () => View.ShowBuilding(29),
 					Text = "A Barracks job slot has three jobs dealt: pick one. The Barracks recruits the jobs you picked; jobs give soldiers an active skill and a passive." };
 			if (w.NextSmithSlot(me) >= 0)
-				yield return new Reminder { Key = "blueprint", Title = "A blueprint to pick", ShowMe = () => View.ShowBuilding(28),
+				yield return new Reminder { Key = "blueprint", Title = "A blueprint to pick", ShowMe = () => View.ShowBuilding(World.Blacksmith),
 					Text = "A Blacksmith slot has three blueprints dealt: pick one to forge." };
-			int scrolls = r.Amount(14);
+			int scrolls = r.Amount(Res.Scrolls);
 			if (scrolls > 0)
 				yield return new Reminder { Key = "scrolls", Title = $"EXP Scrolls to use", ShowMe = () => View.OpenArmiesCard(),
 					Text = $"You have {scrolls} EXP Scroll{S(scrolls)}. Each raises a unit a level at once, at home: open the unit's card." };
-			int books = r.Amount(13);
+			int books = r.Amount(Res.Books);
 			if (books > 0 && r.Researching != 0)
 				yield return new Reminder { Key = "books", Title = "Books for the research", ShowMe = () => View.StoryOpenResearch(),
 					Text = $"You have {books} Book{S(books)}. Read them into the research under way: each saves a minute." };

@@ -86,7 +86,7 @@ namespace Ixtera.View {
 
 			float y = 120;
 			// The list covers only indices 8 to 15, one row each, 86 apart starting at 120.
-			for (int res = 8; res < 16; res++) {
+			for (int res = 8; res < Res.Count; res++) {
 				// This is a per-pass copy for the tap handler. A lambda capturing the for variable
 				// itself would see its final value of 16.
 				int keep = res;
@@ -119,7 +119,7 @@ namespace Ixtera.View {
 		public static void Show(Realm r, int res) {
 			Close();
 			// This guard keeps res inside the 16-slot Income, Upkeep and Names arrays.
-			if (r == null || res < 0 || res >= 16) return;
+			if (r == null || res < 0 || res >= Res.Count) return;
 			canvas = Ui.Canvas("Resource guide", 60);
 			var root = (RectTransform)canvas.transform;
 			var dim = Gui.Block(root, new Color(0.05f, 0.04f, 0.03f, 0.5f), "Dim").rectTransform; Ui.Fill(dim);
@@ -160,7 +160,7 @@ namespace Ixtera.View {
 			if (r == null) return false;
 			var lacks = new List<(int res, int needed)>();
 			if (cost != null)
-				for (int k = 0; k < 16 && k < cost.Length; k++)
+				for (int k = 0; k < Res.Count && k < cost.Length; k++)
 					if (cost[k] > 0 && r.Amount(k) < cost[k]) lacks.Add((k, cost[k]));
 
 			// a bare message, "Not enough: needs 4 more wood", still names its resource
@@ -169,7 +169,7 @@ namespace Ixtera.View {
 				// lowercased and trimmed. "needed" is rebuilt as what the realm has plus the
 				// shortfall. For example, having 10 with "needs 4 more wood" gives 14.
 				var match = System.Text.RegularExpressions.Regex.Match(why, @"needs (\d+) more ([a-z ]+)");
-				if (match.Success) for (int k = 0; k < 16; k++)
+				if (match.Success) for (int k = 0; k < Res.Count; k++)
 					if (Res.Names[k].ToLowerInvariant() == match.Groups[2].Value.Trim())
 						lacks.Add((k, r.Amount(k) + int.Parse(match.Groups[1].Value)));
 			}

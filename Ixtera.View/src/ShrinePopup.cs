@@ -13,8 +13,8 @@ namespace Ixtera.View
     public static class ShrinePopup
     {
         private const float PX = 120f, PY = 92f, PW = 1680f, PH = 940f;
-        const int Shrine = 8;
-        const int Empty = 0, Capital = 1, House = 2, Walls = 9;
+        const int Shrine = World.Shrine;
+        const int Empty = 0, Capital = World.Hall, House = World.House, Walls = World.Walls;
 
         public static void Register()
         {
@@ -191,7 +191,7 @@ namespace Ixtera.View
             // The levels, so the right one to go up to is visible.
             Pk.Text(box, $"<b>Levels:</b> happiness +{World.ShrineHappiness(1)} (Lv.1) to +{World.ShrineHappiness(10)} (Lv.{10})"
                 + $"  ·  productivity +{World.ShrineWork(1)}% to +{World.ShrineWork(10)}%"
-                + $"  ·  reach {World.ShrineReachAt(1)} tiles round (5 across) to {6} (13 across), a ring more every second level",
+                + $"  ·  reach {World.ShrineReachAt(1)} tiles round (5 across) to {World.ShrineReachMax} (13 across), a ring more every second level",
                 1130f, 690f, 510f, 60f, 20f, Pk.Ink, TextAlignmentOptions.TopLeft, true, false, false);
         }
 

@@ -207,7 +207,7 @@ namespace Ixtera.View
         // The mounted look for each class type.
         static string RiderLook(int type) => type switch
         {
-            4 => "MageRider", 3 => "RangerRider", 2 => "KnightRider", 1 => "BarbarianRider",
+            PawnType.Sowar => "MageRider", PawnType.Archer => "RangerRider", PawnType.Peltast => "KnightRider", PawnType.Pikeman => "BarbarianRider",
             _ => "Rider"
         };
 
@@ -252,7 +252,7 @@ namespace Ixtera.View
                 return null;
             // Type 9 is a monster. Its kit is built once per id and then reused; its look is the
             // def's name and its attack clip is plainly "Attack".
-            if (d.Type == 9)
+            if (d.Type == PawnType.Monster)
             {
                 if (!MonsterKits.TryGetValue(d.Id, out Kit k))
                     MonsterKits[d.Id] = k = new Kit { Look = d.Name, Attack = "Attack" };
@@ -379,8 +379,8 @@ namespace Ixtera.View
         // Kits by pawn type, for ids that have no kit of their own.
         static readonly Dictionary<int, Kit> ByType = new Dictionary<int, Kit>
         {
-            [1] = ById[3101], [2] = ById[3201], [3] = ById[3301], [4] = ById[3401],
-            [7] = ById[4202], [6] = ById[4101],
+            [PawnType.Pikeman] = ById[3101], [PawnType.Peltast] = ById[3201], [PawnType.Archer] = ById[3301], [PawnType.Sowar] = ById[3401],
+            [PawnType.Cateran] = ById[4202], [PawnType.Beast] = ById[4101],
         };
 
         // Monster kits, cached per pawn id.
@@ -407,10 +407,10 @@ namespace Ixtera.View
         public static string DisplayName(PawnDef d)
         {
             // Monster names use underscores as spaces, so "Cave_Troll" shows as "Cave Troll".
-            if (d != null && d.Type == 9)
+            if (d != null && d.Type == PawnType.Monster)
                 return d.Name.Replace('_', ' ');
             // Only type 6 pawns pass through their kit, to pick up a skeleton display name.
-            Kit k = d != null && d.Type == 6 ? For(d) : null;
+            Kit k = d != null && d.Type == PawnType.Beast ? For(d) : null;
             return k != null && LookNames.TryGetValue(k.Look, out string n) ? n : d?.Name;
         }
 

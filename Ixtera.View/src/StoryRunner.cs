@@ -647,9 +647,9 @@ namespace Ixtera.View
         {
             switch (name)
             {
-                case "Farm": return 3; case "House": return 2; case "LumberCamp": return 4;
-                case "Quarry": return 5; case "Barracks": return 6; case "Market": return 7;
-                case "Shrine": return 8; case "Walls": return 9; case "GreatWork": return 10;
+                case "Farm": return World.Farm; case "House": return World.House; case "LumberCamp": return World.LumberCamp;
+                case "Quarry": return World.Quarry; case "Barracks": return World.Barracks; case "Market": return World.Market;
+                case "Shrine": return World.Shrine; case "Walls": return World.Walls; case "GreatWork": return World.GreatWork;
             }
             foreach (var b in World.BuildingDefs)
                 if (b.Name.Replace(" ", "") == name || TypeName(b.Id) == name) return b.Id;
@@ -664,11 +664,11 @@ namespace Ixtera.View
         {
             switch (type)
             {
-                case 11: return "School"; case 12: return "IronMine"; case 13: return "Cathedral";
-                case 14: return "University"; case 15: return "Harbour"; case 16: return "GoldMine";
-                case 17: return "GrandLibrary"; case 18: return "OilWell"; case 19: return "Factory";
-                case 20: return "Apartment"; case 21: return "ResearchLab"; case 22: return "Railway";
-                case 23: return "CrystalMine"; case 24: return "Habitat"; case 25: return "ColonyShip";
+                case World.School: return "School"; case World.IronMine: return "IronMine"; case World.Cathedral: return "Cathedral";
+                case World.University: return "University"; case World.Harbour: return "Harbour"; case World.GoldMine: return "GoldMine";
+                case World.GrandLibrary: return "GrandLibrary"; case World.OilWell: return "OilWell"; case World.Factory: return "Factory";
+                case World.Apartment: return "Apartment"; case World.ResearchLab: return "ResearchLab"; case World.Railway: return "Railway";
+                case World.CrystalMine: return "CrystalMine"; case World.Habitat: return "Habitat"; case World.ColonyShip: return "ColonyShip";
                 default: return null;
             }
         }
@@ -716,7 +716,7 @@ namespace Ixtera.View
                 // On to the next chapter, or the campaign is over.
                 Profile.Current.chapter = chapterNo + 1;
                 // The server is told only when online and in room mode 0.
-                if (WorldSession.Online && NetClient.Instance != null && NetClient.Instance.RoomMode == 0)
+                if (WorldSession.Online && NetClient.Instance != null && NetClient.Instance.RoomMode == MatchModes.Normal)
                     NetClient.Instance.ChapterDone(chapterNo);
                 Profile.Current.chapterStep = 0;
                 Profile.Current.Save();
@@ -996,7 +996,7 @@ namespace Ixtera.View
             var r = w.RealmOf(Me);
             int hall = w.Players[Me].Capital;
             // The Hall stops at level 20. Nothing is done without a realm or a capital.
-            if (r == null || hall < 0 || r.HallLevel >= 20) return;
+            if (r == null || hall < 0 || r.HallLevel >= World.HallTop) return;
             r.Population = Mathf.Max(r.Population, World.HallPopulation[r.HallLevel + 1]);
             // Going to level 10 also grants the six neighbours of the Hall, where they can be
             // held.
@@ -1019,7 +1019,7 @@ namespace Ixtera.View
         void Cheat(World w, string until, ref bool acted)
         {
             // Gifts 3000 of each of the 16 goods, in slots 0 to 15.
-            void Rich() { for (int i = 0; i < 16; i++) w.Gift(Me, i, 3000); } // the test's wallet, not the story's gold
+            void Rich() { for (int i = 0; i < Res.Count; i++) w.Gift(Me, i, 3000); } // the test's wallet, not the story's gold
             var r = w.RealmOf(Me);
             var mine = w.Players[Me];
             string arg = until.Contains(":") ? until.Substring(until.IndexOf(':') + 1) : "";
@@ -1037,7 +1037,7 @@ namespace Ixtera.View
                     Rich();
                     // Nothing is built once the asked count already stands, which defaults to 1.
                     if (w.CountOf(Me, type) >= (parts.Length > 1 ? int.Parse(parts[1]) : 1)) break;
-                    if (type == 10) r.Population = Mathf.Max(r.Population, 150);
+                    if (type == World.GreatWork) r.Population = Mathf.Max(r.Population, 150);
                     var built = World.DefOf(type);
                     // The building's tech is unlocked as one bit per tech id in the Techs mask.
                     if (built != null && built.Tech != 0) r.Techs |= 1L << built.Tech;
@@ -1049,7 +1049,7 @@ namespace Ixtera.View
                     // first.
                     int made = built != null && built.From != 0 ? built.From : type;
                     foreach (int c in OwnCells(w))
-                        if ((type == 9 || !w.Protected(c)) && w.CanBuild(Me, c, made) == null)
+                        if ((type == World.Walls || !w.Protected(c)) && w.CanBuild(Me, c, made) == null)
                         {
                             w.Build(Me, c, made);
                             if (made == type) break;
@@ -1069,9 +1069,9 @@ namespace Ixtera.View
                     w.Grant(freeArmy, w.RecruitKind(Me, 0), N(arg) - have);
                     break;
                 }
-                case "heroes": Rich(); if (w.CountOf(Me, 6) == 0)
+                case "heroes": Rich(); if (w.CountOf(Me, World.Barracks) == 0)
                         foreach (int c in OwnCells(w))
-                            if (!w.Protected(c) && w.CanBuild(Me, c, 6) == null) { w.Build(Me, c, 6); break; }
+                            if (!w.Protected(c) && w.CanBuild(Me, c, World.Barracks) == null) { w.Build(Me, c, World.Barracks); break; }
                     // The hero is hired after a Barracks (type 6) is ensured.
                     w.HireHero(Me, 9003, 0, null); break;
                 case "tax": w.SetTax(Me, N(arg)); break;
@@ -1335,7 +1335,7 @@ namespace Ixtera.View
                         if (wrong != null) { Debug.LogError($"[Ixtera] story test: step {index} can't march: {wrong}"); Application.Quit(); yield break; }
                         continue;
                     case "founded": WorldSession.World.Found(Me, Place("start")); continue;
-                    case "built": WorldSession.World.Build(Me, Place("meadow"), 3); continue;
+                    case "built": WorldSession.World.Build(Me, Place("meadow"), World.Farm); continue;
                     case "realm": if (view != null) view.StoryOpenRealm(); continue;
                     // Card steps: the last step ends the test before its button is pressed.
                     case null when s.buttons != null && s.buttons.Length > 0:
