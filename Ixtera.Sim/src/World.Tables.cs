@@ -379,7 +379,7 @@ public sealed partial class World {
         EraPopulationOf = [0, 150, 400, 1000, 3000, 0],
         EraPlotsOf = [0, 60, 150, 300, 600, 0],
         /// The great work that completes each era.
-        GreatWorkOf = [0, 10, Cathedral, GrandLibrary, Railway, 25];
+        GreatWorkOf = [0, GreatWork, Cathedral, GrandLibrary, Railway, ColonyShip];
 
     /// <summary>
     /// Each tech's Id is its place in this array plus one, and buildings name these Ids in their
