@@ -53,9 +53,9 @@ namespace Ixtera.Sim
             // Rank 0 starts at 1 and slots 1 and 2 at 0, so these caps hold every skill at rank 3
             // or below.
             foreach (int s in Plan) { if (s < 0 || s > 2) return "plan names a slot that is not 0-2"; if (++cnt[s] > (s == 0 ? 2 : 3)) return "plan raises a skill past rank 3"; }
-            if (Array.FindIndex(HeroKit.Weapons, w => w.Item1 == Weapon) < 0) return "no such weapon";
-            if (Array.FindIndex(HeroKit.Armours, w => w.Item1 == Armour) < 0) return "no such armour";
-            if (Array.FindIndex(HeroKit.Trinkets, w => w.Item1 == Trinket) < 0) return "no such trinket";
+            if (Array.FindIndex(HeroKit.Weapons, w => w.Id == Weapon) < 0) return "no such weapon";
+            if (Array.FindIndex(HeroKit.Armours, w => w.Id == Armour) < 0) return "no such armour";
+            if (Array.FindIndex(HeroKit.Trinkets, w => w.Id == Trinket) < 0) return "no such trinket";
             var port = PortraitId == 0 ? null : HeroKit.GetPortrait(PortraitId);
             if (PortraitId != 0 && (port == null || port.Class != c)) return "portrait not of this class";
             if (port != null && owned != null && !owned.Contains(PortraitId)) return "portrait not repaired";
@@ -66,7 +66,7 @@ namespace Ixtera.Sim
             for (int i = 0; i < Expertise.Length; i++) for (int j = i + 1; j < Expertise.Length; j++) if (Expertise[i] == Expertise[j]) return "each Expertise once";
             int field = 0;
             foreach (int e in Expertise)
-                if (Array.FindIndex(HeroKit.CommonExpertise, x => x.Item1 == e) < 0 && HeroKit.JobOfExpertise(e) == 0)
+                if (Array.FindIndex(HeroKit.CommonExpertise, x => x.Id == e) < 0 && HeroKit.JobOfExpertise(e) == 0)
                 {
                     // Ids above 10000 stand for a portrait's signature taken at field reach,
                     // offset by 10000.

@@ -94,7 +94,7 @@ namespace Ixtera.Sim
         /// Ids follow the table's order from 1.</summary>
         static List<Blueprint> Make()
         {
-            (string, string, int, int, string, (Stat, int, int)[])[] table =
+            (string Key, string Name, int Kind, int Tier, string Model, (Stat, int, int)[] Rolls)[] table =
             {
                 ("sword","Iron Sword",Weapon,1,"Fantasy Weapons/sword_A",
                     new[] { (Stat.Attack,2,6), (Stat.CritChance,1,4) }),
@@ -155,16 +155,16 @@ namespace Ixtera.Sim
             {
                 var t = table[i];
                 // Every table row gets its kind's basic stat first, ahead of its own rolls.
-                var (basicMin, basicMax) = Basic[t.Item3, t.Item4 - 1];
-                var stats = new List<StatRange> { new StatRange(BasicStat[t.Item3], basicMin, basicMax) };
-                foreach (var (s, min, max) in t.Item6) stats.Add(new StatRange(s, min, max));
+                var (basicMin, basicMax) = Basic[t.Kind, t.Tier - 1];
+                var stats = new List<StatRange> { new StatRange(BasicStat[t.Kind], basicMin, basicMax) };
+                foreach (var (s, min, max) in t.Rolls) stats.Add(new StatRange(s, min, max));
                 list.Add(new Blueprint
                 {
-                    Id = i + 1, Key = t.Item1, Name = t.Item2, Kind = t.Item3, Tier = t.Item4,
-                    Model = t.Item5, Stats = stats.ToArray(),
-                    Cost = t.Item3 == Weapon ? Res.Of(0, 15 * t.Item4, 10 * t.Item4, 8 * t.Item4)
-                                             : Res.Of(0, 12 * t.Item4, 6 * t.Item4, 10 * t.Item4),
-                    Seconds = t.Item3 == Weapon ? 6 * t.Item4 : 10 * t.Item4,
+                    Id = i + 1, Key = t.Key, Name = t.Name, Kind = t.Kind, Tier = t.Tier,
+                    Model = t.Model, Stats = stats.ToArray(),
+                    Cost = t.Kind == Weapon ? Res.Of(0, 15 * t.Tier, 10 * t.Tier, 8 * t.Tier)
+                                             : Res.Of(0, 12 * t.Tier, 6 * t.Tier, 10 * t.Tier),
+                    Seconds = t.Kind == Weapon ? 6 * t.Tier : 10 * t.Tier,
                 });
             }
             return list;

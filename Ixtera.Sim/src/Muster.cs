@@ -110,7 +110,7 @@ namespace Ixtera.Sim
             foreach (int e in rec.Expertise ?? new int[0])
                 if (keep != null && keep.Contains(e) && !rolled.Contains(e) && rolled.Count < slots) rolled.Add(e);
             var pool = new List<int>();
-            foreach (var e in HeroKit.CommonExpertise) if (!rolled.Contains(e.Item1)) pool.Add(e.Item1);
+            foreach (var e in HeroKit.CommonExpertise) if (!rolled.Contains(e.Id)) pool.Add(e.Id);
             // Pool entries are removed as they are drawn, so no common skill repeats. When the
             // pool runs out, the result has fewer entries than slots.
             while (rolled.Count < slots && pool.Count > 0) { int i = random(pool.Count); rolled.Add(pool[i]); pool.RemoveAt(i); }

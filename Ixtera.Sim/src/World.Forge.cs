@@ -1151,12 +1151,12 @@ namespace Ixtera.Sim
             edge = -1;
             // Edges are keyed by cell * 6 + dir. A ring still being built, or a broken edge, does
             // not count as wall.
-            if (!wallEdges.TryGetValue(cell * 6L + dir, out (WallRing, int) hit) || !Standing(hit.Item1) || hit.Item1.Broken.Contains(hit.Item2))
+            if (!wallEdges.TryGetValue(cell * 6L + dir, out (WallRing Ring, int Edge) hit) || !Standing(hit.Ring) || hit.Ring.Broken.Contains(hit.Edge))
             {
                 return false;
             }
-            ring = hit.Item1;
-            edge = hit.Item2;
+            ring = hit.Ring;
+            edge = hit.Edge;
             return true;
         }
 

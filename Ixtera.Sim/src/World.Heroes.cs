@@ -625,19 +625,19 @@ namespace Ixtera.Sim
         ///  nearest to the centre.</summary>
         private int FreshSite(int oldCapital)
         {
-            var wide = PvE ? Sites(oldCapital, 20, 12) : new System.Collections.Generic.List<(int, int)>();
+            var wide = PvE ? Sites(oldCapital, 20, 12) : new System.Collections.Generic.List<(int Distance, int Cell)>();
             if (wide.Count == 0) wide = Sites(oldCapital, 10, 6);
             if (wide.Count == 0) return -1;
-            wide.Sort((a, b) => a.Item1 != b.Item1 ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));
-            return wide[Rand(System.Math.Min(64, wide.Count))].Item2;
+            wide.Sort((a, b) => a.Distance != b.Distance ? a.Distance.CompareTo(b.Distance) : a.Cell.CompareTo(b.Cell));
+            return wide[Rand(System.Math.Min(64, wide.Count))].Cell;
         }
 
         /// <summary>Good seats far from every capital, from 10 to 150 hops from the
         ///  centre, none within 25 of the fallen capital's cell; `apart` is how far
         ///  the sites keep from the capitals.</summary>
-        private System.Collections.Generic.List<(int, int)> Sites(int oldCapital, int apart, int clearRadius)
+        private System.Collections.Generic.List<(int Distance, int Cell)> Sites(int oldCapital, int apart, int clearRadius)
         {
-            var sites = new System.Collections.Generic.List<(int, int)>();
+            var sites = new System.Collections.Generic.List<(int Distance, int Cell)>();
             for (int c = 0; c < Map.Count; c++)
             {
                 int dC = Map.Distance(c, Centre);

@@ -328,21 +328,21 @@ namespace Ixtera.Sim
             if (!IsExclusiveSlot(slot)) r.Blueprints.Add(pick);
             return null;
         }
-        public List<ValueTuple<int, int>> ExclusiveBlueprints(int player)
+        public List<(int, int)> ExclusiveBlueprints(int player)
         {
-            var list = new List<ValueTuple<int, int>>();
+            var list = new List<(int, int)>();
             Realm r = RealmOf(player);
             if (r == null) return list;
             for (int i = 0; i < r.SmithSlots.Count; i++)
-                if (IsExclusiveSlot(i) && r.SmithSlots[i].Picked != 0) list.Add(new ValueTuple<int, int>(i, r.SmithSlots[i].Picked));
+                if (IsExclusiveSlot(i) && r.SmithSlots[i].Picked != 0) list.Add((i, r.SmithSlots[i].Picked));
             return list;
         }
-        public static ValueTuple<int, int> ExclusiveSlotRank(int slot)
+        public static (int, int) ExclusiveSlotRank(int slot)
         {
             int i = Math.Max(0, ExclusiveRank(slot));
             // A non-exclusive slot is clamped to rank 0 and reports the first rank's tier and
             // effects.
-            return new ValueTuple<int, int>(ExclusiveSlotTier[i], ExclusiveSlotEffects[i]);
+            return (ExclusiveSlotTier[i], ExclusiveSlotEffects[i]);
         }
         public static int[] ExclusiveForgeCost(int slot)
         {
