@@ -77,7 +77,7 @@ public sealed partial class WorldView {
 		int count = a.Troops.Count + (a.Hero != null ? 1 : 0);
 		// Rows of cards are rounded up, six per line, with at most thirteen cards; for example a
 		// hero and 12 troops give (13 + 5) / 6 = 3 lines, and an empty troop still gets one line.
-		int rows = Mathf.Max(1, (Mathf.Min(count, 13) + 6 - 1) / 6);
+		int rows = Mathf.Max(1, (Mathf.Min(count, 13) + UnitsPerRow - 1) / UnitsPerRow);
 		RectTransform row = Gui.Block(content, GuiPro.Sand, "Troop").rectTransform;
 		// The height is the header band (112), 158 per card line and a small margin: three lines
 		// give 112 + 474 + 6 = 592.
@@ -102,7 +102,7 @@ public sealed partial class WorldView {
 		string leader = a.Hero != null ? "led by " + Heroes.Get(a.Hero.HeroId)?.Name
 			: cap >= 0 ? "captain: " + (SoldierLooks.DisplayName(a.Troops[cap]) ?? a.Troops[cap].Name) : "";
 		// The limit shown is a fixed 12 units; the hero is not counted in it.
-		TextMeshProUGUI where = Gui.Text(row, string.Format("{0}/{1} units  ·  {2}  ·  {3}", a.Troops.Count, 12, leader, status),
+		TextMeshProUGUI where = Gui.Text(row, string.Format("{0}/{1} units  ·  {2}  ·  {3}", a.Troops.Count, World.MaxUnits, leader, status),
 			22f, GuiPro.InkSoft, TextAlignmentOptions.Left, false, false);
 		Gui.TopLeft(where.rectTransform, 16f, 78f, listW - 700f, 30f);
 		where.enableAutoSizing = true; where.fontSizeMin = 14f; where.fontSizeMax = 22f;
@@ -142,14 +142,14 @@ public sealed partial class WorldView {
 		if (a.Hero != null) {
 			// Card positions: column k % 6 at 180 apart, line k / 6 at 158 apart below the header;
 			// the seventh card (k = 6) starts the second line at y = 270.
-			HeroUnitCard(row, a, 16f + k % 6 * 180f, 112f + k / 6 * 158f);
+			HeroUnitCard(row, a, 16f + k % UnitsPerRow * 180f, 112f + k / UnitsPerRow * 158f);
 			k++;
 		}
 		// k counts cards including the hero, so with a hero at most twelve troops are drawn and
 		// the thirteen-card limit holds either way.
 		for (int i = 0; i < a.Troops.Count && k < 13; i++, k++) {
 			RectTransform card = AreaArmies.UnitCard(row, a, a.Troops[i], i, cap, false,
-				16f + k % 6 * 180f, 112f + k / 6 * 158f, UnitCardW, UnitCardH);
+				16f + k % UnitsPerRow * 180f, 112f + k / UnitsPerRow * 158f, UnitCardW, UnitCardH);
 			if (armiesWeapons) WeaponMarks(card, a, i);
 		}
 	}
@@ -184,7 +184,7 @@ public sealed partial class WorldView {
 				int carrier = World.CarrierOf(a);
 				for (int i = 0; i < a.Troops.Count; i++)
 					if (i != carrier)      // a carrier carries its ONE piece
-						if (a.Troops[i].Type != 5 && a.Troops[i].Type != 8) yield return (a, i);
+						if (a.Troops[i].Type != PawnType.Machine && a.Troops[i].Type != PawnType.Hero) yield return (a, i);
 			}
 	}
 
@@ -320,7 +320,7 @@ public sealed partial class WorldView {
 			}
 		}
 		// The carrier and type 5 units are never flagged as needing gear, even with an empty slot.
-		if (missing && World.CarrierOf(a) != i && unit.Type != 5) {
+		if (missing && World.CarrierOf(a) != i && unit.Type != PawnType.Machine) {
 			TextMeshProUGUI needs = Gui.Text(tile, "needs gear", 14f, UiTheme.Hex("FF6B5E"), TextAlignmentOptions.Center, false, true);
 			Ui.At(needs.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-34f, 22f), new Vector2(64f, 20f));
 			needs.raycastTarget = false;
@@ -434,7 +434,7 @@ public sealed partial class WorldView {
 		// The card goes when its troop is gone.
 		if (a == null || !world.Armies.Contains(a)) { CloseSheet(); return; }
 		int capital = world.Players[Me].Capital;
-		aStrength.text = string.Format("{0}  ·  {1}/{2} units  ·  strength {3:N0}", World.TitleOf(a), a.Troops.Count, 12, a.Power);
+		aStrength.text = string.Format("{0}  ·  {1}/{2} units  ·  strength {3:N0}", World.TitleOf(a), a.Troops.Count, World.MaxUnits, a.Power);
 		int left = MarchSecondsLeft(a);
 		string state = a.BattleId != 0 ? Ui.Rich("Fighting", UiTheme.Bad) + string.Format(" at ({0}, {1})", map.Col(a.Cell), map.Row(a.Cell))
 			: a.Marching ? string.Format("{0} ({1}, {2}): {3}", a.Returning ? "Going home to" : "Marching to", map.Col(a.Target), map.Row(a.Target),
@@ -489,7 +489,7 @@ public sealed partial class WorldView {
 		RectTransform panel = armyPanel;
 		Vector2 home = panel.anchoredPosition;
 		Tween.Kill(panel);
-		Tween.To(panel, 0.20f, (k) => { panel.anchoredPosition = home + new Vector2(0f, -404f * k); }, Ease.InCubic, 0f,
+		Tween.To(panel, 0.20f, (k) => { panel.anchoredPosition = home + new Vector2(0f, -ArmyPanelH * k); }, Ease.InCubic, 0f,
 				() => { if (c != null) Destroy(c.gameObject); }, false);
 	}
 
@@ -498,7 +498,7 @@ public sealed partial class WorldView {
 		if (armyPanel == null) return;
 		// The card is designed 1500 wide with 16 margin each side; the scale is capped at S, so on
 		// a 1000-wide canvas it becomes 968 / 1500 ≈ 0.65 when S is larger than that.
-		float v = Mathf.Min(S, (ScreenFit.CanvasWidth - 32f) / 1500f);
+		float v = Mathf.Min(S, (ScreenFit.CanvasWidth - 32f) / ArmyPanelW);
 		armyPanel.localScale = new Vector3(v, v, 1f);
 	}
 

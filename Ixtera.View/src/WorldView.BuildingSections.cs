@@ -57,7 +57,7 @@ namespace Ixtera.View
             int cap = world.Players[Me].Capital;
             // A troop can take the healed only if it is at the capital, not marching, not in
             // battle, and holds fewer than 12; those are the rows offered under Heal into.
-            var troops = world.Armies.FindAll(a => a.Owner == Me && a.Cell == cap && !a.Marching && a.BattleId == 0 && a.Troops.Count < 12);
+            var troops = world.Armies.FindAll(a => a.Owner == Me && a.Cell == cap && !a.Marching && a.BattleId == 0 && a.Troops.Count < World.MaxUnits);
             bool opening = world.HealRoom(Me);
             if (troops.Count == 0)
             {
@@ -80,7 +80,7 @@ namespace Ixtera.View
                 foreach (var troop in troops)
                 {
                     int id = troop.Id;
-                    SheetButton(pc, $"Army {troop.Id} ({troop.Troops.Count}/{12})", null,
+                    SheetButton(pc, $"Army {troop.Id} ({troop.Troops.Count}/{World.MaxUnits})", null,
                         id == clinicTroop ? ButtonStyle.Primary : ButtonStyle.Secondary, () => { clinicTroop = id; RebuildSheet(); }, 52f);
                 }
             }
@@ -101,7 +101,7 @@ namespace Ixtera.View
                 var w = mine.Wounded[index];
                 int[] cost = World.HealCost(w.Unit);
                 var row = Row(8f);
-                SheetLabel(row, $"{w.Unit.Name} Lv.{w.Unit.Level}{(w.Heavy ? "  (heavy wound)" : "")}  ·  {cost[0]} food, {cost[3]} gold, {world.HealSeconds(Me, w.Unit)} s", 22f, UiTheme.Ink);
+                SheetLabel(row, $"{w.Unit.Name} Lv.{w.Unit.Level}{(w.Heavy ? "  (heavy wound)" : "")}  ·  {cost[Res.Food]} food, {cost[Res.Gold]} gold, {world.HealSeconds(Me, w.Unit)} s", 22f, UiTheme.Ink);
                 // Queue full is checked first, so its reason wins when both apply; the button's
                 // reason and the list of troops both come from this draw, not from click time.
                 string why = mine.HealQueue.Count >= places ? $"the heal queue is full ({places}): wait for one to finish"
@@ -160,7 +160,7 @@ namespace Ixtera.View
                 return;
             }
             int room = world.StableRoom(Me);
-            Note($"<b>Horses</b> {mine.Horses}/{room}  ·  <b>ordered</b> {mine.BreedOrders}/{10}  ·  {20} food each, paid when ordered  ·  your realm keeps {world.HorseLimit(Me)} ({world.HorsesHeld(Me)} now: stabled, ridden, ordered)", UiTheme.Ink);
+            Note($"<b>Horses</b> {mine.Horses}/{room}  ·  <b>ordered</b> {mine.BreedOrders}/{10}  ·  {World.HorseFood} food each, paid when ordered  ·  your realm keeps {world.HorseLimit(Me)} ({world.HorsesHeld(Me)} now: stabled, ridden, ordered)", UiTheme.Ink);
             var odds = World.HorseOdds(world.BarnLevel(Me));
             Note($"In the stables: <color=#8B5A2B>{world.StabledOf(mine, 0)} low</color>, <color=#C0392B>{world.StabledOf(mine, 1)} medium</color>, <color=#C8A000>{world.StabledOf(mine, 2)} high</color>  ·  a new horse: {odds.Item1}% low, {odds.Item2}% medium, {odds.Item3}% high", UiTheme.InkSoft);
             // Which quality the troop card's Saddle buttons put on.
@@ -213,7 +213,7 @@ namespace Ixtera.View
                 SheetButton(row, "Call off one", null, ButtonStyle.Secondary, () =>
                 {
                     string e = WorldSession.Do(new Command { Kind = CommandKind.CancelBreed });
-                    Say(e == null ? $"One horse called off, {20} food back" : "Can't: " + e, e == null ? UiTheme.You : UiTheme.Bad);
+                    Say(e == null ? $"One horse called off, {World.HorseFood} food back" : "Can't: " + e, e == null ? UiTheme.You : UiTheme.Bad);
                     RebuildSheet();
                 }, 56f);
             }
@@ -249,11 +249,11 @@ namespace Ixtera.View
                 string name = Heroes.Get(id)?.Name ?? "Hero";
                 // Worked out per hero but it does not depend on the hero; every recruit takes
                 // AltarSeconds(Me, 60).
-                int secs = world.AltarSeconds(Me, 60);
+                int secs = world.AltarSeconds(Me, World.HireSeconds);
                 var hireUi = SheetButton(roster, name, "helmet", ButtonStyle.Gold, () =>
                 {
                     AskPopup.Show("Recruit for good?",
-                    $"<b>{name}</b> joins your realm: {50} food, {150} gold, {secs} s.\n\nYou can't dismiss or swap this hero: it only changes if your capital falls and your realm starts again on another plot, or the match is reset.\n\nHeroes after it: {world.HeroesOf(Me) + 1}/{world.MaxHeroes(Me)}.",
+                    $"<b>{name}</b> joins your realm: {World.HeroFood} food, {World.HeroGold} gold, {secs} s.\n\nYou can't dismiss or swap this hero: it only changes if your capital falls and your realm starts again on another plot, or the match is reset.\n\nHeroes after it: {world.HeroesOf(Me) + 1}/{world.MaxHeroes(Me)}.",
                     "Recruit " + name,
                     () =>
                     {
@@ -264,7 +264,7 @@ namespace Ixtera.View
                 }, 64f);
                 // A full Altar queue is named first; otherwise CanHire gives the reason, and null
                 // means the button is open.
-                string why = mine.HireQueue.Count >= 3 ? $"the Altar's queue is full ({3})" : world.CanHire(Me);
+                string why = mine.HireQueue.Count >= World.HireQueueMax ? $"the Altar's queue is full ({World.HireQueueMax})" : world.CanHire(Me);
                 hireUi.Interactable = why == null;
                 hireUi.Why = why;
             }
@@ -305,12 +305,12 @@ namespace Ixtera.View
                     // one.
                     string ex = string.Join(",", rec.Expertise ?? new int[0]);
                     // A reason tied to the named hero comes before the queue and hire checks.
-                    string why = world.NamedHeroWhy(Me, pid) ?? (mine.HireQueue.Count >= 3 ? $"the Altar's queue is full ({3})" : world.CanHire(Me));
+                    string why = world.NamedHeroWhy(Me, pid) ?? (mine.HireQueue.Count >= World.HireQueueMax ? $"the Altar's queue is full ({World.HireQueueMax})" : world.CanHire(Me));
                     var hire = SheetButton(heroRow, pt.Name + " (" + jobName + ")", "helmet",
                         why == null ? ButtonStyle.Gold : ButtonStyle.Secondary, () =>
                         {
                             AskPopup.Show("Recruit for good?",
-                                $"<b>{pt.Name}</b>, {Article(jobName)} {jobName}, joins your realm: {50} food, {150} gold, {world.AltarSeconds(Me, 60)} s.\n\nYou can't dismiss or swap this hero: it only changes if your capital falls and your realm starts again on another plot, or the match is reset.\n\nHeroes after it: {world.HeroesOf(Me) + 1}/{world.MaxHeroes(Me)}.",
+                                $"<b>{pt.Name}</b>, {Article(jobName)} {jobName}, joins your realm: {World.HeroFood} food, {World.HeroGold} gold, {world.AltarSeconds(Me, World.HireSeconds)} s.\n\nYou can't dismiss or swap this hero: it only changes if your capital falls and your realm starts again on another plot, or the match is reset.\n\nHeroes after it: {world.HeroesOf(Me) + 1}/{world.MaxHeroes(Me)}.",
                                 "Recruit " + pt.Name,
                                 () =>
                                 {
@@ -328,7 +328,7 @@ namespace Ixtera.View
                 }
 
             }
-            Note($"A hero costs {50} food and {150} gold and comes {world.AltarSeconds(Me, 60)} s after the call; heroes called and brought back share <b>one queue</b> {mine.HireQueue.Count}/{3}, one after another" + (World.DrillDiscount(world.AltarLevel(Me)) > 0 ? $"  ·  Altar level {world.AltarLevel(Me)}: {World.DrillDiscount(world.AltarLevel(Me))}% quicker" : ""), UiTheme.InkSoft);
+            Note($"A hero costs {World.HeroFood} food and {World.HeroGold} gold and comes {world.AltarSeconds(Me, World.HireSeconds)} s after the call; heroes called and brought back share <b>one queue</b> {mine.HireQueue.Count}/{World.HireQueueMax}, one after another" + (World.DrillDiscount(world.AltarLevel(Me)) > 0 ? $"  ·  Altar level {world.AltarLevel(Me)}: {World.DrillDiscount(world.AltarLevel(Me))}% quicker" : ""), UiTheme.InkSoft);
             for (int i = 0; i < mine.HireQueue.Count; i++)
             {
                 int at = i;
@@ -357,17 +357,17 @@ namespace Ixtera.View
                 var hr = Row(10f);
                 SheetLabel(hr, $"Fallen: {HeroLabel(fallen)}", 24f, UiTheme.Warn);
                 var c = World.ReviveCost(fallen);
-                var reviveUi = SheetButton(hr, $"Bring back · {c[0]} food, {c[3]} gold, {world.AltarSeconds(Me, World.ReviveSeconds(fallen))} s", "helmet", ButtonStyle.Go, () =>
+                var reviveUi = SheetButton(hr, $"Bring back · {c[Res.Food]} food, {c[Res.Gold]} gold, {world.AltarSeconds(Me, World.ReviveSeconds(fallen))} s", "helmet", ButtonStyle.Go, () =>
                 {
                     string e = WorldSession.Do(new Command { Kind = CommandKind.Revive, A = index });
                     Say(e == null ? "On the way back, in the Altar's queue" : "Can't: " + e, e == null ? UiTheme.Good : UiTheme.Bad);
                     RebuildSheet();
                 }, 60f);
                 // Bringing back shares the hire queue, so its limit of 3 closes this button too.
-                if (mine.HireQueue.Count >= 3)
+                if (mine.HireQueue.Count >= World.HireQueueMax)
                 {
                     reviveUi.Interactable = false;
-                    reviveUi.Why = $"the Altar's queue is full ({3})";
+                    reviveUi.Why = $"the Altar's queue is full ({World.HireQueueMax})";
                 }
             }
 
@@ -441,7 +441,7 @@ namespace Ixtera.View
             // line.
             if (world.Buildings[c].Type != 0 && World.ZoneFor(world.Buildings[c].Type) != 0)
             {
-                Note(world.Zoned(c) ? $"Zoned for it: +{10}%." : $"A {World.ZoneNames[World.ZoneFor(world.Buildings[c].Type)]} zone would give it +{10}%.",
+                Note(world.Zoned(c) ? $"Zoned for it: +{World.ZoneBonus}%." : $"A {World.ZoneNames[World.ZoneFor(world.Buildings[c].Type)]} zone would give it +{World.ZoneBonus}%.",
                     world.Zoned(c) ? UiTheme.Good : UiTheme.InkSoft);
             }
         }
@@ -492,10 +492,10 @@ namespace Ixtera.View
             Tween.Fade(dimRect, 1f, 0.25f);
 
             // The card is the art at a fixed size, scaled down to fit narrow screens.
-            var art = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1640f, 960));
+            var art = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(RealmW, RealmH));
             // Never bigger than 1, and shrinks to fit the canvas width less 32 of margin. Example:
             // width 1000 gives (1000 - 32) / 1640, about 0.59.
-            float scale = Mathf.Min(new float[] { 1f, (ScreenFit.CanvasWidth - 32f) / 1640f, 1.0916667f });
+            float scale = Mathf.Min(new float[] { 1f, (ScreenFit.CanvasWidth - 32f) / RealmW, 1.0916667f });
             art.localScale = new Vector3(scale, scale, 1f);
             realmCard = Gui.Spawn("Popup_Box_02_DecoLine_Basic", art);
             Ui.Fill(realmCard, 0f);

@@ -13,7 +13,6 @@ namespace Ixtera.View
     {
         private void RefreshUnitCard()
         {
-            const int ResBook = 13, ResScroll = 14;
             // The card is rebuilt from scratch only when the key below changes; without this early
             // return every refresh would destroy and respawn all of its children.
             if (unitCanvas == null) return;
@@ -44,7 +43,7 @@ namespace Ixtera.View
             // Every armoury count goes in, since the option list shows a count for each piece and
             // drops a piece that runs out.
             foreach (var own in realm.Armoury) key.Append('a').Append(own.Key).Append('=').Append(own.Value);
-            key.Append('b').Append(realm.Amount(ResBook)).Append('s').Append(realm.Amount(ResScroll))
+            key.Append('b').Append(realm.Amount(Res.Books)).Append('s').Append(realm.Amount(Res.Scrolls))
                .Append('q').Append(world.DrillOrderOf(Me, army.Id, index))
                .Append('r').Append(army.Cell == world.Players[Me].Capital && !army.Marching && army.BattleId == 0)
                .Append('o').Append(OwnGround(army)).Append('m').Append(world.MaxUnitLevel(Me));
@@ -145,7 +144,7 @@ namespace Ixtera.View
             // it cannot train, and that reason becomes the disabled hint.
             var cause = ordered >= 0 ? null : world.CanTrain(Me, army, index, pickedJob);
             Enable(act, cause == null, cause);
-            var books = realm.Amount(ResBook); var scrolls = realm.Amount(ResScroll);
+            var books = realm.Amount(Res.Books); var scrolls = realm.Amount(Res.Scrolls);
             var book = Gui.TopLeft(Gui.Spawn("Button_02_Blue", who), 20, 590, 234, 72);
             Gui.SetText(book, $"Book ({books})");
             Enable(Gui.Pressable(book, () => UnitDo(new Command { Kind = CommandKind.ReadBooks, A = 1, B = army.Id, C = index }, null)),
@@ -299,10 +298,10 @@ namespace Ixtera.View
             dim.GetComponent<Image>().raycastTarget = true;
 
             var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero,
-                new Vector2(1640f, 960f));
+                new Vector2(RingW, RingH));
             // The 1640-wide plate shrinks to fit the canvas with 16 on each side, and is never
             // enlarged past its own size.
-            var scale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / 1640f, 1790f / 1640f);
+            var scale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / RingW, 1790f / RingW);
             fit.localScale = new Vector3(scale, scale, 1f);
 
             var card = Gui.Spawn("Popup_Box_02_DecoLine_Basic", fit);

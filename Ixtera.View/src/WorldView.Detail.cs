@@ -56,7 +56,7 @@ namespace Ixtera.View {
       var hall = r.HallLevel;
       Note($"<b>Realm limits</b>, set by the Capital (Lv.{hall}); a conquered capital's houses and plots count on top", UiTheme.Ink);
       var bits = new List<string>();
-      foreach (var (group, label) in new[] { (2, "Houses"), (3, "Farms"), (4, "Lumber Camps"), (5, "Quarries") }) {
+      foreach (var (group, label) in new[] { (World.House, "Houses"), (World.Farm, "Farms"), (World.LumberCamp, "Lumber Camps"), (World.Quarry, "Quarries") }) {
         var have = world.GroupCount(Me, group);
         var cap = World.LimitOf(group, hall);
         var conquered = 0;
@@ -86,7 +86,7 @@ namespace Ixtera.View {
       if (o.RainPct > 0) lines.Add($"rain +{o.RainPct}%");
       // Farm-path buildings that make nothing still show the season line at 100%, so the seasonal
       // rule stays visible.
-      if ((o.SeasonPct != 100) || (World.PathBase(b.Type) == 3 && d.Makes == 0))
+      if ((o.SeasonPct != 100) || (World.PathBase(b.Type) == World.Farm && d.Makes == 0))
         lines.Add($"{World.SeasonNames[world.Season].ToLowerInvariant()} {o.SeasonPct}%");
       // Share is in tenths of a percent: 875 shows as 87%.
       if (o.Need > 0) lines.Add($"workers {o.Share / 10}%");
@@ -97,13 +97,13 @@ namespace Ixtera.View {
       // The idle line names Uses, or the first of AlsoUses when Uses is negative. That second case
       // needs AlsoUses to hold at least one entry.
       if (o.Idle) Note($"Idle: it needs {Res.Names[d.Uses >= 0 ? d.Uses : d.AlsoUses[0].Item1].ToLowerInvariant()} in store.", UiTheme.Bad);
-      if (World.PathBase(b.Type) == 3)
+      if (World.PathBase(b.Type) == World.Farm)
         Note($"{World.SeasonNames[world.Season]}: farms make {World.SeasonFood[world.Season]}% food · {World.SeasonNames[(world.Season + 1) % 4]} in {world.SeasonLeftMs / 60000 + 1} min", UiTheme.InkSoft);
       var group = World.LimitGroup(b.Type);
       var have = world.GroupCount(Me, group);
       var cap = World.LimitOf(group, realm.HallLevel);
       // Any group other than 3 or 4 reads as quarries.
-      var what = group switch { 4 => "lumber camps (Saw Mills too)", 3 => "farms (Livestock Farms and Barns too)", _ => "quarries (Iron Quarries and Steel Works too)" };
+      var what = group switch { World.LumberCamp => "lumber camps (Saw Mills too)", World.Farm => "farms (Livestock Farms and Barns too)", _ => "quarries (Iron Quarries and Steel Works too)" };
       Note($"Your realm: {have} / {cap} {what}", have >= cap ? UiTheme.Warn : UiTheme.InkSoft);
     }
 
@@ -149,16 +149,16 @@ namespace Ixtera.View {
         var t = world.Buildings[o].Type;
         // Types 0, 1 and 8 are left out of the count. Type 2 counts as a house and every other
         // type as a work building.
-        if (t == 0 || t == 1 || t == 8) continue;
-        if (t == 2) houses++; else works++;
+        if (t == 0 || t == World.Hall || t == World.Shrine) continue;
+        if (t == World.House) houses++; else works++;
       }
       foreach (var cell in world.OwnedCells(Me))
-        if (world.Buildings[cell].Type == 8) { shrines++; best = Mathf.Max(best, world.Buildings[cell].Level); }
+        if (world.Buildings[cell].Type == World.Shrine) { shrines++; best = Mathf.Max(best, world.Buildings[cell].Level); }
       Note($"Reaches {World.ShrineReachAt(b.Level)} plots round it: houses +{World.ShrineHappiness(b.Level)} happiness, work buildings +{World.ShrineWork(b.Level)}% (the best shrine counts where they overlap).", UiTheme.InkSoft);
       Note($"<b>In reach</b>: {houses} house{(houses == 1 ? "" : "s")}  ·  {works} work building{(works == 1 ? "" : "s")}", UiTheme.Ink);
       // The next-level preview stops at level 10.
       if (b.Level < 10) Note($"Level {b.Level + 1}: houses +{World.ShrineHappiness(b.Level + 1)} happiness, work buildings +{World.ShrineWork(b.Level + 1)}%", UiTheme.You);
-      var cap = World.DefOf(8).MaxCount;
+      var cap = World.DefOf(World.Shrine).MaxCount;
       Note($"Your shrines: {shrines} / {cap}", shrines >= cap ? UiTheme.Warn : UiTheme.InkSoft);
     }
 
@@ -221,9 +221,9 @@ namespace Ixtera.View {
       var backing = dim.rectTransform;
       Ui.Fill(backing);
       Gui.Pressable(backing, CloseMarchList);
-      var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(1320, 900));
+      var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(MarchListW, MarchListH));
       // At most the phone size: the panel never runs edge to edge.
-      var fitScale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32) / 1320f, 1048f / 900f);
+      var fitScale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32) / MarchListW, 1048f / MarchListH);
       fit.localScale = new Vector3(fitScale, fitScale, 1);
       var boxBack = Gui.Spawn("Popup_Box_02_DecoLine_Basic", fit); Ui.Fill(boxBack);
       // The clear Image catches taps on the box, so they don't reach the dim backing and close the
@@ -254,7 +254,7 @@ namespace Ixtera.View {
       for (var i = marchListBody.childCount - 1; i >= 0; i--) Destroy(marchListBody.GetChild(i).gameObject);
       Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", marchListBody), 460, 26, 400, 62), "MARCHES");
       Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", marchListBody), 1184, 26, 103, 105), CloseMarchList);
-      Gui.TopLeft(Gui.Text(marchListBody, "Tap a place to see it.", 24, GuiPro.InkSoft, TextAlignmentOptions.Center, false).rectTransform, 0, 96, 1320, 34);
+      Gui.TopLeft(Gui.Text(marchListBody, "Tap a place to see it.", 24, GuiPro.InkSoft, TextAlignmentOptions.Center, false).rectTransform, 0, 96, MarchListW, 34);
 
       var scrollBox = Gui.TopLeft(Ui.Rect(marchListBody, "List"), 50, 140, 1220, 710);
       scrollBox.gameObject.AddComponent<RectMask2D>();
@@ -358,9 +358,9 @@ namespace Ixtera.View {
       Ui.Fill(backing);
       // The dim backing takes raycasts, so taps don't pass through to the map.
       dim.GetComponent<Image>().raycastTarget = true;
-      var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(1500, 940));
+      var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(MarchPickerW, MarchPickerH));
       // At most the phone size: the panel never runs edge to edge.
-      var fitScale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / 1500f, 1048f / 940f);
+      var fitScale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / MarchPickerW, 1048f / MarchPickerH);
       fit.localScale = new Vector3(fitScale, fitScale, 1);
       var boxBack = Gui.Spawn("Popup_Box_02_DecoLine_Basic", fit); Ui.Fill(boxBack);
       boxBack.gameObject.AddComponent<Image>().color = new Color(1, 1, 1, 0);

@@ -82,10 +82,10 @@ public sealed partial class WorldView
             // is reset when switching tabs.
             Pressable(tile, () => { forgeTab = tab; forgeConfirm = 0; forgeKey = null; RefreshForgeCard(); });
         }
-        int smithCell = MyBuilding(28);
+        int smithCell = MyBuilding(World.Blacksmith);
         if (smithCell >= 0)
         {
-            BuildingDef def = World.DefOf(28);
+            BuildingDef def = World.DefOf(World.Blacksmith);
             if (level < def.MaxLevel)
             {
                 RectTransform upg = Gui.TopLeft(Spawn("Button_02_Green", forgeBody), 60f, 150f - 4f, 300f, 64f);
@@ -102,7 +102,7 @@ public sealed partial class WorldView
                 // The button stays but is disabled with the reason when CanUpgrade returns a
                 // message; null means the upgrade is allowed.
                 Enable(u, blocked == null, blocked);
-                u.Cost = world.CostOf(28, level + 1);
+                u.Cost = world.CostOf(World.Blacksmith, level + 1);
                 Gui.TopLeft(Text(forgeBody, $"Level {level + 1}: {Gives(def, level + 1)}  ·  {CostText(world.CostOf(28, level + 1))}", 18f, UiTheme.You, TextAlignmentOptions.Center).rectTransform, 60f, 212f, 1520f, 24f);
             }
             RectTransform gate = Gui.TopLeft(Spawn("Button_02_Yellow", forgeBody), 1280f, 150f - 4f, 300f, 64f);
@@ -284,7 +284,7 @@ public sealed partial class WorldView
                 // cost show the next step not yet queued. For example, Study 3 with two queued
                 // gives "Restudy 6/8".
                 foreach (ForgeJob f in r.ForgeJobs) if (f.Kind == ForgeJob.Restudy && f.Slot == i) study++;
-                Act("Button_02_Blue", study >= 8 ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < 8 ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.Restudy, A = at }, 160f);
+                Act("Button_02_Blue", study >= SmithExclusives.MaxStudy ? "Studied" : $"Restudy {study + 1}/8", world.CanRestudy(Me, i), study < SmithExclusives.MaxStudy ? World.ExclusiveRestudyCost(study) : null, new Command { Kind = CommandKind.Restudy, A = at }, 160f);
                 Act("Button_02_Yellow", "Reroll extra", world.CanReroll(Me, i), World.RerollCost, new Command { Kind = CommandKind.Reroll, A = at }, 150f);
                 // Both merge charges are listed for every eligible slot. CanMerge decides which of
                 // them are usable.
@@ -327,7 +327,7 @@ public sealed partial class WorldView
             }
             int studying = ss.Study;
             foreach (ForgeJob j in r.ForgeJobs) if (j.Kind == ForgeJob.Restudy && j.Slot == i) studying++;
-            Tap("Button_02_Blue", studying >= 8 ? "Studied" : $"Restudy {studying + 1}/8", world.CanRestudy(Me, i), studying < 8 ? Items.RestudyCost(bp, studying) : null, () => StartRestudy(at), 170f);
+            Tap("Button_02_Blue", studying >= Items.MaxStudy ? "Studied" : $"Restudy {studying + 1}/8", world.CanRestudy(Me, i), studying < Items.MaxStudy ? Items.RestudyCost(bp, studying) : null, () => StartRestudy(at), 170f);
             Tap("Button_02_Yellow", "+1", world.CanForgePiece(Me, i, 1, 0), bp.Cost, () => StartForge(at, 1, 0), 70f);
             // The +5 button shows no price, unlike +1.
             Tap("Button_02_Green", "+5", world.CanForgePiece(Me, i, 5, 0), null, () => StartForge(at, 5, 0), 70f);

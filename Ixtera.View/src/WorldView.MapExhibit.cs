@@ -180,7 +180,7 @@ namespace Ixtera.View
             Debug.Log("[Ixtera] map test: marches button '" + marchesShown + "'");
             CloseMarchList();
             // Queue a few buildings, so the build button and list have a queue to show.
-            for (var r = 0; r < 16; r++) world.RealmOf(Me).Stock[r] = 500_000_000;
+            for (var r = 0; r < Res.Count; r++) world.RealmOf(Me).Stock[r] = 500_000_000;
             var queued = 0;
             foreach (var cell in near)
             {
@@ -190,8 +190,8 @@ namespace Ixtera.View
                 if (world.Owner[cell] != Me || world.Buildings[cell].Type != 0) continue;
                 // Skips the cell when CanBuild gives a reason. A Do result of null counts as
                 // success.
-                if (world.CanBuild(Me, cell, 2) != null) continue;
-                if (WorldSession.Do(new Sim.Command { Kind = CommandKind.Build, A = cell, B = 2 }) == null) queued++;
+                if (world.CanBuild(Me, cell, World.House) != null) continue;
+                if (WorldSession.Do(new Sim.Command { Kind = CommandKind.Build, A = cell, B = World.House }) == null) queued++;
             }
             yield return new WaitForSeconds(FogLiftSeconds);
             UpdateBuildingButton();
@@ -221,13 +221,13 @@ namespace Ixtera.View
 
         private static string PaintName(int land) => land switch
         {
-            1 => "Cliff / hills",
-            2 => "Mountain pass",
-            8 => "Lake / river / pond",
+            Land.Cliff => "Cliff / hills",
+            Land.Pass => "Mountain pass",
+            Land.Lake => "Lake / river / pond",
             _ => Sim.Land.Name(land),
         };
 
-        private static bool HasLevel(int land) => land is 3 or 4 or 5;
+        private static bool HasLevel(int land) => land is Land.Crop or Land.Wood or Land.Stone;
 
         private void StartPainting()
         {
@@ -374,12 +374,12 @@ namespace Ixtera.View
             StartPainting();
             var home = map.HexOf(world.Players[Me].Capital);
             brush = Brush.Land;
-            brushLand = 8;
+            brushLand = Land.Lake;
             brushSize = 2;
             // i % 3 moves two of every three steps one column over, so the line wanders as it runs
             // down 9 rows.
             for (var i = 0; i < 9; i++) PaintAround(map.IndexOf(new Hex(home.Q + 4 + (i % 3 == 0 ? 0 : 1), home.R - 4 + i))); // a wobbly river
-            brushLand = 6;
+            brushLand = Land.Mountain;
             brushSize = 1;
             for (var i = 0; i < 5; i++) PaintAround(map.IndexOf(new Hex(home.Q - 4, home.R - 2 + i)));
             var special = DesignStore.All().Find(d => d.special);
@@ -490,7 +490,7 @@ namespace Ixtera.View
             var turn = Quaternion.Euler(0, face, 0);
             void Put(string name, float x, float z, float yaw, float scale) =>
                 Place(ch.Big, name, root + turn * new Vector3(x, 0, z), face + yaw, scale);
-            if (camp.Kind == 3)
+            if (camp.Kind == ThreatCamp.Lair)
             {
                 // A lair: a crypt behind a gate, with a lit torch on each side.
                 PlaceProp(ch, "Halloween/crypt", root, face, 0.62f);
@@ -499,7 +499,7 @@ namespace Ixtera.View
                 PlaceProp(ch, "Dungeon/torch_lit", root + turn * new Vector3(0.30f, 0, -0.42f), face, 0.12f);
                 return;
             }
-            if (camp.Kind == 2)
+            if (camp.Kind == ThreatCamp.Pirates)
             {
                 Put("tent",          -0.2f, 0.25f, 0, 1.2f);
                 Put("barrel",         0.35f, 0.15f, 20, 1.1f);
@@ -519,7 +519,7 @@ namespace Ixtera.View
                 Put("banner",         0f, 0.45f, 0, 1.2f);
             }
             // In woods, a small tree beside the camp.
-            if (map.Type[cell] == 4) Place(ch.Small, SmallTrees[(int)Hash(cell, 5) & 1], root + turn * new Vector3(0.55f, 0, -0.45f), face, 0.9f);
+            if (map.Type[cell] == Land.Wood) Place(ch.Small, SmallTrees[(int)Hash(cell, 5) & 1], root + turn * new Vector3(0.55f, 0, -0.45f), face, 0.9f);
         }
 
         // A Halloween edge on a cell: a dead tree, a grave, bones, maybe a skull post. Picked

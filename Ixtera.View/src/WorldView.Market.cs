@@ -59,7 +59,7 @@ namespace Ixtera.View {
 				var pick = a;
 				bool added = marchPicked.Contains(a.Id);
 				// Six to a row, up to twelve: the card grows by a row of unit cards for each.
-				int rowsHere = Mathf.Max(1, (Mathf.Min(a.Troops.Count, 12) + 6 - 1) / 6);
+				int rowsHere = Mathf.Max(1, (Mathf.Min(a.Troops.Count, World.MaxUnits) + UnitsPerRow - 1) / UnitsPerRow);
 				var card = Gui.Block(list, added ? new Color(1f, 0.93f, 0.62f) : GuiPro.Sand, "Troop").rectTransform;
 				// The card is 112 for the header, 158 per unit row, and 6 of padding; two rows
 				// make 434.
@@ -88,7 +88,7 @@ namespace Ixtera.View {
 					: "at (" + map.Col(a.Cell) + ", " + map.Row(a.Cell) + ")";
 				Gui.TopLeft(Gui.Text(card, "Troop " + a.Id + "  ·  " + who + "  ·  " + where,
 					26f, GuiPro.Ink).rectTransform, 116, 10, cardW - 520, 36);
-				Gui.TopLeft(Gui.Text(card, string.Join(", ", parts) + "  (" + a.Troops.Count + "/" + 12 + ")",
+				Gui.TopLeft(Gui.Text(card, string.Join(", ", parts) + "  (" + a.Troops.Count + "/" + World.MaxUnits + ")",
 					22, GuiPro.InkSoft).rectTransform, 116, 52, cardW - 520, 50);
 				// The preview: who it faces and what to expect.
 				string line = "tick to see how it would go";
@@ -121,9 +121,9 @@ namespace Ixtera.View {
 				Gui.TopLeft(note.rectTransform, cardW - 400, 10, 380, 92f);
 				// Its roster, one unit card each.
 				int captainHere = World.CaptainOf(a);
-				for (int i = 0; i < a.Troops.Count && i < 12; i++) {
+				for (int i = 0; i < a.Troops.Count && i < World.MaxUnits; i++) {
 					var slot = AreaArmies.UnitCard(card, a, a.Troops[i], i, captainHere, false,
-						116 + (i % 6) * 180, 112 + (i / 6) * 158, UnitCardW, UnitCardH);
+						116 + (i % UnitsPerRow) * 180, 112 + (i / UnitsPerRow) * 158, UnitCardW, UnitCardH);
 					foreach (var img in slot.GetComponentsInChildren<Image>()) {
 						// Only each slot's own image takes clicks, so the inner images don't
 						// swallow taps meant for the slot or the card.
@@ -207,12 +207,12 @@ namespace Ixtera.View {
 				int era = world.EraOf(Me);
 				// Goods 0 to 15 are offered only if they are tradable and your era has reached
 				// them.
-				for (int t = 0; t < 16; t++) {
+				for (int t = 0; t < Res.Count; t++) {
 					if (World.Tradable(t) && Res.FromEra[t] <= era) {
 						goods.Add(t);
 					}
 				}
-				goods.Add(50);
+				goods.Add(World.HorseGoods);
 				var r = world.RealmOf(Me);
 				if (r != null) {
 					var pieces = new List<int>();
@@ -248,7 +248,7 @@ namespace Ixtera.View {
 			dim.GetComponent<Image>().raycastTarget = true;
 			Gui.Pressable(dim, CloseMarket);
 			Tween.Fade(dim, 1, 0.25f, 0, null);
-			var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(MarketW, 900));
+			var fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(MarketW, MarketH));
 			float scale = Mathf.Min(1, (ScreenFit.CanvasWidth - 32) / MarketW, 1.1644444f);
 			fit.localScale = new Vector3(scale, scale, 1);
 			marketCard = Gui.Spawn("Popup_Box_02_DecoLine_Basic", fit);
@@ -397,7 +397,7 @@ namespace Ixtera.View {
 		private static int StepGoods(int type, int n, int dir) {
 			// Good 50 and weapons step by one and are clamped to 1..999; everything else uses the
 			// gold steps.
-			return type != 50 && !World.IsWeaponGoods(type) ? StepAmount(n, dir) : Mathf.Clamp(n + dir, 1, 999);
+			return type != World.HorseGoods && !World.IsWeaponGoods(type) ? StepAmount(n, dir) : Mathf.Clamp(n + dir, 1, 999);
 		}
 
 		// How far off the seller's merchants are, in seconds.

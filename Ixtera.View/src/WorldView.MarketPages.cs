@@ -59,7 +59,7 @@ namespace Ixtera.View
             Enable(Gui.Button(post, $"List ({world.MerchantsFor(Me, postSell, postSellN)} merchants)",
                 ButtonStyle.Go, () => MarketDo(new Command
                 {
-                    Kind = CommandKind.TradePost, A = postSell * 65536 + postBuy,
+                    Kind = CommandKind.TradePost, A = postSell * World.TradePack + postBuy,
                     B = postSellN, C = postBuyN,
                     S = $"{postScope},{postLife}"
                 }, "Listed on the " + (postScope == 1 ? "Union" : "World") + " market for "
@@ -128,7 +128,7 @@ namespace Ixtera.View
         {
             // Only goods 0, 1 and 2 can be swapped with nature, both for what you give and what
             // you get.
-            int[] give = { 0, 1, 2 };
+            int[] give = { Res.Food, Res.Wood, Res.Stone };
             MarketLine(page, $"Nature delivers at once, less a 60% fee. "
                 + $"100 at least; {world.NatureLeft(Me)} of "
                 + $"3 left today.", 24f, 44f);
@@ -136,7 +136,7 @@ namespace Ixtera.View
             Ui.Size(Gui.Text(deal, "Give", 24f, GuiPro.InkSoft, TextAlignmentOptions.Left), 70f, 56f);
             // Stepping down never goes below 100, the least the nature deal takes; stepping up has
             // no cap here and CanNature decides.
-            MarketPicker(deal, $"{natN}", () => natN = Mathf.Max(100, StepAmount(natN, -1)),
+            MarketPicker(deal, $"{natN}", () => natN = Mathf.Max(World.NatureMin, StepAmount(natN, -1)),
                 () => natN = StepAmount(natN, 1), 90f);
             MarketPicker(deal, GoodName(natFrom), () => natFrom = NextGood(give, natFrom, -1),
                 () => natFrom = NextGood(give, natFrom, 1), 130f);
@@ -357,7 +357,7 @@ namespace Ixtera.View
         {
             // Fill the first 16 stock entries far beyond need so no build in the demo stops for
             // lack of goods.
-            for (int i = 0; i < 16; i++) r.Stock[i] = 1_000_000_000L;
+            for (int i = 0; i < Res.Count; i++) r.Stock[i] = 1_000_000_000L;
             var near = new List<int>();
             map.Around(cap, 9, near);
             // The town's centre is the first free, passable cell 5 away from the capital; Find
@@ -367,7 +367,7 @@ namespace Ixtera.View
             map.Around(centre, 4, ring);
             foreach (int c in ring)
                 if (world.Owner[c] < 0) world.Grant(Me, c); // a cleared space for the town
-            WorldSession.Do(new Command { Kind = CommandKind.Build, A = centre, B = 2 });
+            WorldSession.Do(new Command { Kind = CommandKind.Build, A = centre, B = World.House });
             rig.focus = Pos(centre);
             rig.distance = 13f;
             rig.Place();
@@ -385,9 +385,9 @@ namespace Ixtera.View
             foreach (int c in shell)
             {
                 // Goods 1 and 2 are topped up before every piece so each wall can be paid for.
-                r.Stock[1] = r.Stock[2] = 500_000;
+                r.Stock[Res.Wood] = r.Stock[Res.Stone] = 500_000;
                 if (world.Buildings[c].Type == 0)
-                    WorldSession.Do(new Command { Kind = CommandKind.Build, A = c, B = 26 });
+                    WorldSession.Do(new Command { Kind = CommandKind.Build, A = c, B = World.CastleWall });
                 yield return new WaitForSeconds(0.45f);
             }
             yield return new WaitForSeconds(1.5f);

@@ -59,7 +59,7 @@ namespace Ixtera.View
         void BuildResourceChips(RectTransform bar, RectTransform realmRow)
         {
             // Tapping a chip opens that resource's guide.
-            for (int res = 0; res < 16; res++)
+            for (int res = 0; res < Res.Count; res++)
             {
                 // Copy the index, so each chip's tap lambda keeps its own resource and not the
                 // loop's last value.
@@ -92,7 +92,7 @@ namespace Ixtera.View
         {
             Realm realm = world.RealmOf(Me);
             bool have = realm != null;
-            for (int res = 0; res < 16; res++)
+            for (int res = 0; res < Res.Count; res++)
                 if (resText[res] != null && !have) ChipOf(resText[res])?.SetActive(false);
             foreach (TMP_Text t in new[] { goodsText, popText, happyText })
                 ChipOf(t)?.SetActive(have);
@@ -103,11 +103,11 @@ namespace Ixtera.View
             if (shownChipEra != realm.Era)
             {
                 shownChipEra = realm.Era;
-                for (int res = 0; res < 16; res++)
+                for (int res = 0; res < Res.Count; res++)
                     if (resText[res] != null)
                         ChipOf(resText[res])?.SetActive(Res.FromEra[res] <= realm.Era);
             }
-            for (int res = 0; res < 16; res++)
+            for (int res = 0; res < Res.Count; res++)
             {
                 // Skip resources the era hasn't reached and the goods slots that have no chip.
                 if (Res.FromEra[res] > realm.Era || resText[res] == null) continue;
@@ -123,7 +123,7 @@ namespace Ixtera.View
             int goods = 0;
             // Add up only the goods the era has reached, so locked goods don't count toward the
             // total.
-            for (int res = 8; res < 16; res++)
+            for (int res = 8; res < Res.Count; res++)
                 if (Res.FromEra[res] <= realm.Era) goods += realm.Amount(res);
             goodsText.text = Short(goods);
             popText.text = $"{realm.Population}<size=24>/{realm.Housing}</size>";
@@ -152,7 +152,7 @@ namespace Ixtera.View
             foreach (int c in cost) if (c > 0) nonZero++;
             // Four or more lines: smaller, so all four stay readable on the card.
             bool compact = nonZero >= 4;
-            for (int res = 0; res < 16; res++)
+            for (int res = 0; res < Res.Count; res++)
             {
                 // Resources with a zero or negative cost are left out of the row.
                 if (cost[res] <= 0) continue;
@@ -421,7 +421,7 @@ namespace Ixtera.View
                     + (world.BigCastle(c) ? "  Its castle covers the six plots round it."
                         : $"  At level 10 it becomes a castle over the six plots round it."), null);
                 Note($"Level {b.Level}: {HallGives(b.Level, realmMine.Era)}", null);
-                if (b.Level < 20)
+                if (b.Level < World.HallTop)
                     Note($"Level {b.Level + 1}: {HallGives(b.Level + 1, realmMine.Era)}",
                         UiTheme.You);
                 // The wall ring's state, green once it is closed.
@@ -530,11 +530,11 @@ namespace Ixtera.View
                 int lvl = Ixtera.Sim.HeroKit.LevelFor(a.Hero.Xp);
                 // Heroes at level 10, or already in the queue with the hero marker -1, get no
                 // button.
-                if (lvl >= 10 || world.DrillOrderOf(Me, a.Id, -1) >= 0) continue;
+                if (lvl >= HeroKit.MaxLevel || world.DrillOrderOf(Me, a.Id, -1) >= 0) continue;
                 int[] cost = World.TrainCost(lvl);
                 WorldArmy army = a;
                 RectTransform erow = Row(10f);
-                UiButton trainButton = SheetButton(erow, $"Train {HeroLabel(a.Hero)} to level {lvl + 1} · {cost[0]} food, {cost[3]} gold, "
+                UiButton trainButton = SheetButton(erow, $"Train {HeroLabel(a.Hero)} to level {lvl + 1} · {cost[Res.Food]} food, {cost[Res.Gold]} gold, "
                     + $"{world.HeroTrainSeconds(Me, lvl)} s", "helmet", ButtonStyle.Primary, () =>
                     {
                         string err = WorldSession.Do(new Command

@@ -26,7 +26,7 @@ namespace Ixtera.View
             }
             var me = world.RealmOf(Me);
             var cap = world.Players[Me].Capital;
-            for (var r = 0; r < 16; r++) me.Stock[r] = 500000;
+            for (var r = 0; r < Res.Count; r++) me.Stock[r] = 500000;
             var near = new List<int>();
             map.Around(cap, 3, near);
             foreach (var c in near)
@@ -107,7 +107,7 @@ namespace Ixtera.View
                 yield return new WaitForSeconds(1.5f);
                 // Stock is refilled after the build, so the horse order or hero hire that follows
                 // is not refused for lack of goods.
-                for (var r = 0; r < 16; r++) me.Stock[r] = 500000;
+                for (var r = 0; r < Res.Count; r++) me.Stock[r] = 500000;
                 var queued = type == World.Barn
                     ? WorldSession.Do(new Command { Kind = CommandKind.Breed, A = 5 })
                     : WorldSession.Do(new Command { Kind = CommandKind.Hire, A = Heroes.All[0] })
@@ -169,7 +169,7 @@ namespace Ixtera.View
                 hoverSince = Time.unscaledTime;
                 if (hoverLabel != null) hoverLabel.gameObject.SetActive(false);
             }
-            if (hoverCell < 0 || hud == null || Time.unscaledTime - hoverSince < 3f
+            if (hoverCell < 0 || hud == null || Time.unscaledTime - hoverSince < HoverLabelDelay
                 || !SeenCell(hoverCell)) return;
             if (hoverLabel == null)
             {
@@ -442,7 +442,7 @@ namespace Ixtera.View
                 return;
             }
             // Costs are read for indexes 0 to 15, so the array needs at least 16 entries.
-            for (var r = 0; r < 16; r++)
+            for (var r = 0; r < Res.Count; r++)
             {
                 if (cost[r] <= 0) continue;
                 any = true;
@@ -470,7 +470,7 @@ namespace Ixtera.View
             grid.childAlignment = TextAnchor.MiddleCenter;
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             grid.constraintCount = 4;
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < Res.Count; i++)
             {
                 if (cost[i] <= 0) continue;
                 var pair = Ui.Rect(row, "Cost " + Res.Names[i]);

@@ -26,7 +26,7 @@ namespace Ixtera.View
                 CloseRealm);
 
             // The capital's title line beside its portrait.
-            Gui.TopLeft(Ui.Icon(realmCard, World.DefOf(1).Icon, 72f).rectTransform, PageX, 30f, 72f, 72f);
+            Gui.TopLeft(Ui.Icon(realmCard, World.DefOf(World.Hall).Icon, 72f).rectTransform, PageX, 30f, 72f, 72f);
             rTitle = Gui.Text(realmCard, "", 24f, GuiPro.InkSoft, TextAlignmentOptions.Left);
             Gui.TopLeft(rTitle.rectTransform, PageX, 104f, 1484f, 40f);
             rTitle.enableAutoSizing = true; rTitle.fontSizeMin = 16f; rTitle.fontSizeMax = 24f;
@@ -77,7 +77,7 @@ namespace Ixtera.View
             // title shows "Lv.5-8".
             int stageFirst = r.HallLevel, stageLast = r.HallLevel;
             while (stageFirst > 1 && World.StageOf(stageFirst - 1) == World.StageOf(r.HallLevel)) stageFirst--;
-            while (stageLast < 20 && World.StageOf(stageLast + 1) == World.StageOf(r.HallLevel)) stageLast++;
+            while (stageLast < World.HallTop && World.StageOf(stageLast + 1) == World.StageOf(r.HallLevel)) stageLast++;
             rTitle.text = string.Format("{0}  ·  <b>{1}</b> (Lv.{2}-{3})  ·  {4}  ·  {5} plots  ·  the heart of your realm: it can never be demolished",
                 Ui.Rich("Your capital", UiTheme.You),
                 World.StageName(r.HallLevel), stageFirst, stageLast,
@@ -209,10 +209,10 @@ namespace Ixtera.View
             Ui.HStack(row, 8f, 0, TextAnchor.MiddleLeft);
             TextMeshProUGUI pl = Gui.Text(row, string.Format("needs {0} ({1})  ·", Good(peopleOk, "<b>" + World.HallPopulation[next] + " villagers</b>"), r.Population), 22f, GuiPro.InkSoft);
             pl.textWrappingMode = TextWrappingModes.NoWrap; Ui.Size(pl, pl.preferredWidth + 6f, 38f);
-            int[] cost = world.CostOf(1, next);
+            int[] cost = world.CostOf(World.Hall, next);
             // Resources occupy 16 slots. Slots with no cost are skipped, and an amount turns red
             // when the stock is below what is needed.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < Res.Count; i++)
             {
                 if (cost[i] <= 0) continue;
                 Ui.Size(Gui.Picture(row, ResIcons[i], 30f), 30f, 30f);
@@ -251,7 +251,7 @@ namespace Ixtera.View
             }
             // At the top level with the era not yet open (CanAdvance gives a reason), only the
             // current figures are shown and there is no button.
-            if (r.HallLevel >= 20 && world.CanAdvance(Me) != null)
+            if (r.HallLevel >= World.HallTop && world.CanAdvance(Me) != null)
             {
                 At(box, string.Format("<b>Top level</b>  ·  {0} troops  ·  {1} houses  ·  storage {2:N0}  ·  see the Realm tab for the next era",
                     World.TroopsByHall[r.HallLevel], World.HouseCap(r.HallLevel), world.StorageOf(r)),
@@ -275,7 +275,7 @@ namespace Ixtera.View
             // The hall can grow only below level 20, and from stage 4 onwards only while the era
             // cannot yet be advanced. When CanAdvance returns null, moving on is offered instead
             // of another level.
-            return r.HallLevel < 20
+            return r.HallLevel < World.HallTop
                 && (World.StageOf(r.HallLevel) < 4 || world.CanAdvance(Me) != null);
         }
 
@@ -318,7 +318,7 @@ namespace Ixtera.View
                 8f, 0f, PageW, 38f, 26f, GuiPro.InkWarm);
             List<int> show = new List<int>();
             // Only resources that open at or before the current era are shown.
-            for (int i = 0; i < 16; i++) if (Res.FromEra[i] <= e) show.Add(i);
+            for (int i = 0; i < Res.Count; i++) if (Res.FromEra[i] <= e) show.Add(i);
             // Cards are laid out in two rows, with columns rounded up and at least one. For
             // example, 7 shown resources give 4 columns. The width splits PageW less a 14-unit gap
             // between columns.

@@ -28,8 +28,8 @@ namespace Ixtera.View
                 // The era changed: reopen over the new picture.
                 CloseResearch(); OpenResearch(); return;
             }
-            int knowledge = realm.Income[5] - realm.Upkeep[5];
-            tKnowledge.text = $"Knowledge <b>{realm.Amount(5):N0}</b>  <color=#2E9E52>+{knowledge}/min</color>";
+            int knowledge = realm.Income[Res.Knowledge] - realm.Upkeep[Res.Knowledge];
+            tKnowledge.text = $"Knowledge <b>{realm.Amount(Res.Knowledge):N0}</b>  <color=#2E9E52>+{knowledge}/min</color>";
             if (knowledge <= 0 && realm.Researching == 0) tKnowledge.text += "  <size=24><color=#D04040>build a school</color></size>";
             if (realm.Researching != 0)
             {
@@ -45,7 +45,7 @@ namespace Ixtera.View
             // study, and can be used only when both are there.
             if (tBooks != null)
             {
-                int have = realm.Amount(13);
+                int have = realm.Amount(Res.Books);
                 tBooks.gameObject.SetActive(have > 0 || realm.Researching != 0);
                 tBooks.Interactable = have > 0 && realm.Researching != 0;
                 // This reason matters only when the button cannot be used. With books on hand, the
@@ -111,11 +111,11 @@ namespace Ixtera.View
 
             // The card keeps its 1640x960 proportions exactly (no squish).
             // Capped at 1:1, shrinking on a screen narrower than that.
-            var holder = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1640, 960));
+            var holder = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(TroopCardW, TroopCardH));
             // The scale never goes above 1. The width term leaves 32 units of margin, so a canvas
             // 1000 wide gives (1000 - 32) / 1640 ≈ 0.59. The height term is (1188 - 140) / 960 ≈
             // 1.09, so it never binds.
-            float scale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / 1640f, (1188f - 140f) / 960f);
+            float scale = Mathf.Min(1f, (ScreenFit.CanvasWidth - 32f) / TroopCardW, (1188f - 140f) / TroopCardH);
             holder.localScale = new Vector3(scale, scale, 1f);
 
             troopCard = Gui.Spawn("Popup_Box_02_DecoLine_Basic", holder);
@@ -168,7 +168,7 @@ namespace Ixtera.View
                 // empty the card rebuilds about once a second.
                 if (r.DrillQueue.Count > 0) b.Append('q').Append(r.DrillQueue.Count).Append(':').Append((r.DrillReadyMs - world.TimeMs) / 1000);
                 foreach (var j in r.Unlocked) b.Append('j').Append(j);
-                b.Append('b').Append(r.Amount(13)).Append('s').Append(r.Amount(14)).Append('n').Append(world.DrillLevel(Me)).Append('k').Append(jobPick);
+                b.Append('b').Append(r.Amount(Res.Books)).Append('s').Append(r.Amount(Res.Scrolls)).Append('n').Append(world.DrillLevel(Me)).Append('k').Append(jobPick);
                 for (int i = 0; i < a.Troops.Count; i++) b.Append('x').Append(World.XpOf(a, i));
                 for (int i = 0; i < a.Troops.Count; i++) b.Append('w').Append(World.SecondOf(a, i));
             }
@@ -207,7 +207,7 @@ namespace Ixtera.View
             Gui.TopLeft(Gui.Text(troopBody, $"{a.Troops.Count}/12 units"
                 + (a.Hero != null ? "  ·  led by a " + Heroes.Get(a.Hero.HeroId).Name : ""),
                 44, GuiPro.Ink).rectTransform, 0, 92, 1640, 56);
-            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", troopBody), 1640 - 136, 26, 103, 105), CloseTroopCard);
+            Gui.Pressable(Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", troopBody), TroopCardW - 136, 26, 103, 105), CloseTroopCard);
 
             // Left: the troop's shape.
             Gui.TopLeft(Gui.Text(troopBody, "THE ENEMY  ·  the troop comes in from the bottom edge",
@@ -222,7 +222,7 @@ namespace Ixtera.View
                 21, GuiPro.InkSoft).rectTransform, 60, 200 + fieldH + 84, 660, 50);
 
             // Right: formation, who fights first, then each unit and its spot.
-            float xs = 770, cw = 1640 - xs - 60;
+            float xs = 770, cw = TroopCardW - xs - 60;
             Gui.TopLeft(Gui.Text(troopBody, "Formation", 30, GuiPro.InkWarm, TextAlignmentOptions.Left).rectTransform, xs, 160, cw, 40);
             troopModes = Gui.TopLeft(Ui.Rect(troopBody, "Modes"), xs, 200, cw, 80);
             for (int i = 0; i < World.FormNames.Length; i++)
@@ -239,7 +239,7 @@ namespace Ixtera.View
             }
             Gui.TopLeft(Gui.Text(troopBody, "Attack first", 30, GuiPro.InkWarm, TextAlignmentOptions.Left).rectTransform, xs, 296, cw, 40);
             troopOrder = Gui.TopLeft(Ui.Rect(troopBody, "Order"), xs, 340, cw, 76);
-            var kinds = new[] { 1, 2, 3, 4, 5, 8 };
+            var kinds = new[] { PawnType.Pikeman, PawnType.Peltast, PawnType.Archer, PawnType.Sowar, PawnType.Machine, PawnType.Hero };
             for (int i = 0; i < kinds.Length; i++)
             {
                 int kind = kinds[i];

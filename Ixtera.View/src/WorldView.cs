@@ -396,7 +396,7 @@ namespace Ixtera.View
                 return "";
             System.Text.StringBuilder b = new System.Text.StringBuilder();
             // Always reads exactly five slots, so Slots must hold at least five entries.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Policies.Slots; i++)
             {
                 PolicySlot s = mine.Slots[i];
                 b.Append(world.SlotOpen(Me, i) ? 'o' : 'x').Append(s.Id).Append(':')
@@ -449,7 +449,7 @@ namespace Ixtera.View
             // Only the slot that is due and has cards dealt shows choices. Other empty slots show
             // why they are waiting.
             int due = world.NextSlot(Me);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Policies.Slots; i++)
             {
                 // Rows are 128 tall on a 140 step, leaving a 12 gap. The fifth row spans 808 to
                 // 936, inside the 980 card.
@@ -592,7 +592,7 @@ namespace Ixtera.View
             // The button is enabled or disabled by coin count only when the player's online record
             // is known. Otherwise it stays pressable.
             if (paid && WorldSession.Online && NetClient.Instance?.Mine != null)
-                Enable(ub, NetClient.Instance.Mine.Coins >= 30, "needs 30 Coins");
+                Enable(ub, NetClient.Instance.Mine.Coins >= Policies.ResetCoins, "needs 30 Coins");
         }
 
         public bool ArmiesBoxOpen => armiesCanvas != null;
