@@ -132,14 +132,14 @@ namespace Ixtera.View
             // the next level in words: what it gives, what it costs, what stands in the way
             if (!built)
                 Pk.Text(box, "<b>Build a ring first</b>  ·  choose its size and gates on the right", 66, 156, W - 460, 40, 28);
-            else if (ring.Level < 20)
+            else if (ring.Level < World.RingTop)
             {
                 int to = ring.Level + 1;
                 int seeds = ring.Edges.Count;
                 // GateHp is indexed from zero by level, so level to reads slot to - 1; to stays at
                 // most 20 here.
                 int gt = World.GateHp[to - 1];
-                Pk.Text(box, $"<b>Next: Lv.{to}</b>  ·  gate {gt} blows  ·  wall {gt * 5}  ·  {World.ArchersAt(to)} archers  ·  {World.GuardsAt(to)} guards a gate",
+                Pk.Text(box, $"<b>Next: Lv.{to}</b>  ·  gate {gt} blows  ·  wall {gt * World.WallTimes}  ·  {World.ArchersAt(to)} archers  ·  {World.GuardsAt(to)} guards a gate",
                         66, 140, W - 460, 38, 27);
                 int[] full = w.RingCost(pid, seeds, to);
                 Pk.Text(box, $"<b>All {seeds} edges:</b>", 66, 178, 170, 34, 23);
@@ -168,8 +168,8 @@ namespace Ixtera.View
                       rad <= 1, "The smallest ring is radius 1");
             Pk.Text(box, rad.ToString(), rx + 172, 284, 60, 56, 36,
                     plan.Why != null && plan.Why.Contains("isn't yours") ? Pk.Red : Pk.Blue, TextAlignmentOptions.Center, bold: true);
-            Pk.Button(box, "Button_Plus", "", rx + 236, 288, 48, 48, () => { ClearOuts(p); p.Set("rad", Mathf.Min(6, rad + 1)); },
-                      rad >= 6, "The widest ring is radius 6");
+            Pk.Button(box, "Button_Plus", "", rx + 236, 288, 48, 48, () => { ClearOuts(p); p.Set("rad", Mathf.Min(World.MaxRingRadius, rad + 1)); },
+                      rad >= World.MaxRingRadius, "The widest ring is radius 6");
             int foreign = 0;
             foreach (int c in plan.Inside) if (w.Map.Holdable(c) && w.Owner[c] != pid) foreign++;
             Pk.Text(box, $"{pn} edges  ·  {plan.Inside.Count} plots inside"
@@ -237,12 +237,12 @@ namespace Ixtera.View
             else
             {
                 gHp = World.GateHp[0];
-                wHp = gHp * 5;
+                wHp = gHp * World.WallTimes;
                 arch = World.ArchersAt(1);
                 guard = World.GuardsAt(1);
             }
             // the archers' own level, 1 to 3 across the twenty levels of the walls
-            int archLv = 1 + (Mathf.Max(1, Mathf.Min(20, level)) - 1) * 2 / 19;
+            int archLv = 1 + (Mathf.Max(1, Mathf.Min(World.RingTop, level)) - 1) * 2 / 19;
             var rows = new[]
             {
                 ("Gate", $"{gHp} blows", "a soldier's blow is 1, a machine's 3"),

@@ -106,9 +106,9 @@ namespace Ixtera.View
         public static WorldBattle Watching => World != null && WatchingBattleId != 0 ? FindBattle(WatchingBattleId) : null;
         public static WorldBattle FindBattle(int id) { foreach (var b in World.Battles) if (b.Id == id) return b; return null; }
         // The colours a camp's soldiers wear: its player's, or a per-camp one for the wild.
-        public static int KitOf(int camp) => camp == 100 || World.IsWild(World.PlayerOf(camp)) ? 0 : Slot(World.PlayerOf(camp)) % 4 + 1;
+        public static int KitOf(int camp) => camp == World.GarrisonCamp || World.IsWild(World.PlayerOf(camp)) ? 0 : Slot(World.PlayerOf(camp)) % 4 + 1;
         public static string CampName(int camp) => World == null ? "Camp " + camp :
-            camp == 100 ? Watching is WorldBattle b ? (World.CampAt(b.Cell)?.Name ?? "Garrison") : "Garrison" :
+            camp == World.GarrisonCamp ? Watching is WorldBattle b ? (World.CampAt(b.Cell)?.Name ?? "Garrison") : "Garrison" :
             World.PlayerOf(camp) is int p && p >= 0 && p < World.Players.Count ? World.Players[p].Name : "Camp " + camp;
         public static void Advance(float deltaSeconds, System.Action onTick)
         {
@@ -127,7 +127,7 @@ namespace Ixtera.View
             int guard = 0;
             // One simulation tick runs per 100 ms of scaled time. At Speed 2, a 50 ms frame adds
             // 100 ms and runs one tick. At most 200 ticks run per call.
-            while (accMs >= 100 && guard++ < 200) { accMs -= 100; World.Tick(); onTick?.Invoke(); }
+            while (accMs >= World.TickMs && guard++ < 200) { accMs -= World.TickMs; World.Tick(); onTick?.Invoke(); }
             // After 200 ticks in one call, the leftover time is dropped instead of carried into
             // the next frame.
             if (guard >= 200) accMs = 0;

@@ -506,7 +506,7 @@ namespace Ixtera.View {
             // Each batch is drawn in one instanced call with the shared smoke material.
             foreach (var kv in smokeBatches) {
                 if (kv.Value.Count > 0) {
-                    Graphics.RenderMeshInstanced(rp, pieces[kv.Key].Item1, pieces[kv.Key].Item2, kv.Value);
+                    Graphics.RenderMeshInstanced(rp, pieces[kv.Key].mesh, pieces[kv.Key].sub, kv.Value);
                 }
             }
         }

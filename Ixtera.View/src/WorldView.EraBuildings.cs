@@ -109,40 +109,40 @@ namespace Ixtera.View
             {
                 switch (type)
                 {
-                    case 1: return new[] { new EraPart("City Builder/building_H", 0.85f, 0, 0, 0) };
+                    case World.Hall: return new[] { new EraPart("City Builder/building_H", 0.85f, 0, 0, 0) };
                     // The model follows the level. Level 2 and up shows the larger model, and
                     // lower levels show the smaller one.
-                    case 2: return new[] { new EraPart(level >= 2 ? "City Builder/building_B" : "City Builder/building_A", 0.62f, 0, 0, 0) };
-                    case 20: return new[] { new EraPart(level >= 3 ? "City Builder/building_G" : level == 2 ? "City Builder/building_F" : "City Builder/building_E", 0.72f, 0, 0, 0) };
-                    case 7: return new[] { new EraPart("City Builder/building_C", 0.66f, 0, 0, 0) };
-                    case 11: case 14: case 21:
+                    case World.House: return new[] { new EraPart(level >= 2 ? "City Builder/building_B" : "City Builder/building_A", 0.62f, 0, 0, 0) };
+                    case World.Apartment: return new[] { new EraPart(level >= 3 ? "City Builder/building_G" : level == 2 ? "City Builder/building_F" : "City Builder/building_E", 0.72f, 0, 0, 0) };
+                    case World.Market: return new[] { new EraPart("City Builder/building_C", 0.66f, 0, 0, 0) };
+                    case World.School: case World.University: case World.ResearchLab:
                         return new[] { new EraPart("City Builder/building_D", 0.66f, 0, 0, 0) };
-                    case 19: return new[] { new EraPart("Space Base/cargodepot_A", 0.75f, 0, 0, 0), new EraPart("City Builder/watertower", 0.3f, 0.32f, -0.28f, 0) };
-                    case 18: return new[] { new EraPart("Space Base/drill_structure", 0.6f, 0, 0, 0) };
-                    case 22: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
-                    case 3: return new[] { new EraPart("City Builder/park_base_decorated_trees", 0.85f, 0, 0, 0) };
+                    case World.Factory: return new[] { new EraPart("Space Base/cargodepot_A", 0.75f, 0, 0, 0), new EraPart("City Builder/watertower", 0.3f, 0.32f, -0.28f, 0) };
+                    case World.OilWell: return new[] { new EraPart("Space Base/drill_structure", 0.6f, 0, 0, 0) };
+                    case World.Railway: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
+                    case World.Farm: return new[] { new EraPart("City Builder/park_base_decorated_trees", 0.85f, 0, 0, 0) };
                 }
             }
             if (era == 5)
             {
                 switch (type)
                 {
-                    case 1: return new[] { new EraPart("Space Base/mobile_base_command", 0.85f, 0, 0, 0) };
-                    case 2: return new[] { new EraPart(level >= 2 ? "Space Base/basemodule_B" : "Space Base/basemodule_A", 0.6f, 0, 0, 0) };
-                    case 20: return new[] { new EraPart("Space Base/structure_tall", 0.6f, 0, 0, 0) };
-                    case 24: return new[] { new EraPart("Space Base/basemodule_C", 0.66f, 0, 0, 0), new EraPart("Space Base/roofmodule_solarpanels", 0.4f, 0.3f, 0.25f, 0) };
-                    case 3: return new[] { new EraPart("Space Base/space_farm_large", 0.8f, 0, 0, 0) };
-                    case 7: return new[] { new EraPart("Space Base/cargo_A_stacked", 0.6f, 0, 0, 0) };
-                    case 6: return new[] { new EraPart("Space Base/basemodule_garage", 0.7f, 0, 0, 0) };
-                    case 11: case 14: case 21:
+                    case World.Hall: return new[] { new EraPart("Space Base/mobile_base_command", 0.85f, 0, 0, 0) };
+                    case World.House: return new[] { new EraPart(level >= 2 ? "Space Base/basemodule_B" : "Space Base/basemodule_A", 0.6f, 0, 0, 0) };
+                    case World.Apartment: return new[] { new EraPart("Space Base/structure_tall", 0.6f, 0, 0, 0) };
+                    case World.Habitat: return new[] { new EraPart("Space Base/basemodule_C", 0.66f, 0, 0, 0), new EraPart("Space Base/roofmodule_solarpanels", 0.4f, 0.3f, 0.25f, 0) };
+                    case World.Farm: return new[] { new EraPart("Space Base/space_farm_large", 0.8f, 0, 0, 0) };
+                    case World.Market: return new[] { new EraPart("Space Base/cargo_A_stacked", 0.6f, 0, 0, 0) };
+                    case World.Barracks: return new[] { new EraPart("Space Base/basemodule_garage", 0.7f, 0, 0, 0) };
+                    case World.School: case World.University: case World.ResearchLab:
                         return new[] { new EraPart("Space Base/eco_module", 0.66f, 0, 0, 0) };
-                    case 19: return new[] { new EraPart("Space Base/cargodepot_B", 0.75f, 0, 0, 0) };
-                    case 18: return new[] { new EraPart("Space Base/water_storage", 0.55f, 0, 0, 0) };
-                    case 23: return new[] { new EraPart("Space Base/rocks_A", 0.6f, 0, 0, 0), new EraPart("Space Base/drill_structure", 0.45f, 0.1f, 0.1f, 0) };
-                    case 25: return new[] { new EraPart("Space Base/landingpad_large", 0.95f, 0, 0, 0), new EraPart("Space Base/dropship", 0.6f, 0, 0, 0) };
-                    case 22: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
-                    case 4: return new[] { new EraPart("Space Base/windturbine_tall", 0.45f, 0, 0, 0) };
-                    case 5: return new[] { new EraPart("Space Base/rocks_B", 0.6f, 0, 0, 0), new EraPart("Space Base/spacetruck", 0.3f, 0.3f, -0.2f, 0) };
+                    case World.Factory: return new[] { new EraPart("Space Base/cargodepot_B", 0.75f, 0, 0, 0) };
+                    case World.OilWell: return new[] { new EraPart("Space Base/water_storage", 0.55f, 0, 0, 0) };
+                    case World.CrystalMine: return new[] { new EraPart("Space Base/rocks_A", 0.6f, 0, 0, 0), new EraPart("Space Base/drill_structure", 0.45f, 0.1f, 0.1f, 0) };
+                    case World.ColonyShip: return new[] { new EraPart("Space Base/landingpad_large", 0.95f, 0, 0, 0), new EraPart("Space Base/dropship", 0.6f, 0, 0, 0) };
+                    case World.Railway: return new[] { new EraPart("Holiday/tracks_straight_station", 0.95f, 0, 0, 0), new EraPart("Holiday/train_locomotive", 0.5f, 0, 0.05f, 90f) };
+                    case World.LumberCamp: return new[] { new EraPart("Space Base/windturbine_tall", 0.45f, 0, 0, 0) };
+                    case World.Quarry: return new[] { new EraPart("Space Base/rocks_B", 0.6f, 0, 0, 0), new EraPart("Space Base/spacetruck", 0.3f, 0.3f, -0.2f, 0) };
                 }
             }
             return null;

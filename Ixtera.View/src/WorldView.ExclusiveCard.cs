@@ -80,7 +80,7 @@ namespace Ixtera.View
             }
             // Chips left over from a longer earlier list are hidden, not destroyed, so they can be
             // reused.
-            for (int k = workCells.Count; k < workChips.Count; k++) workChips[k].Item2.gameObject.SetActive(false);
+            for (int k = workCells.Count; k < workChips.Count; k++) workChips[k].chip.gameObject.SetActive(false);
         }
         (int cell, RectTransform chip, TextMeshProUGUI text) MakeWorkChip(RectTransform root)
         {
@@ -195,9 +195,9 @@ namespace Ixtera.View
                 y += 150f;
 
                 RectTransform recast = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 60, y, 360, 80);
-                Gui.SetText(recast, $"Recast ({60} iron)");
-                Enable(Gui.Pressable(recast, () => ExclusiveDo(new Command { Kind = CommandKind.Recast, A = a.Id })), athome && iron >= 60,
-                    !athome ? "at home only" : $"needs {60} iron (you have {iron})");
+                Gui.SetText(recast, $"Recast ({Exclusives.RecastIron} iron)");
+                Enable(Gui.Pressable(recast, () => ExclusiveDo(new Command { Kind = CommandKind.Recast, A = a.Id })), athome && iron >= Exclusives.RecastIron,
+                    !athome ? "at home only" : $"needs {Exclusives.RecastIron} iron (you have {iron})");
                 RectTransform take = Gui.TopLeft(Gui.Spawn("Button_02_Yellow", exBody), 440, y, 260, 80);
                 Gui.SetText(take, "Take it off");
                 Enable(Gui.Pressable(take, () => ExclusiveDo(new Command { Kind = CommandKind.Exclusive, A = a.Id, B = 0 })), athome, "at home only");
@@ -205,7 +205,7 @@ namespace Ixtera.View
                 y += 100f;
 
                 // Upgrade the weapon in place, per effect: pick another weapon, then smelt one of its effects into a place of this one.
-                Gui.TopLeft(Gui.Text(exBody, $"Smelt  <size=20><color={UiTheme.Html(GuiPro.InkSoft)}>{120} iron and {3} of the other weapon's fragments</color></size>", 30f, GuiPro.InkWarm).rectTransform, 60, y, 1180, 40);
+                Gui.TopLeft(Gui.Text(exBody, $"Smelt  <size=20><color={UiTheme.Html(GuiPro.InkSoft)}>{Exclusives.SmeltIron} iron and {Exclusives.SmeltFragments} of the other weapon's fragments</color></size>", 30f, GuiPro.InkWarm).rectTransform, 60, y, 1180, 40);
                 y += 46f;
                 // Sources are the account's repaired weapons other than the one worn; with no
                 // login the list is empty.
@@ -248,8 +248,8 @@ namespace Ixtera.View
                                 // The target is packed as source field times 10 plus this
                                 // weapon's field; source effect 1 into place 2
                                 // gives 11.
-                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * 10 + into }); smeltFrom = 0; }), athome && iron >= 120 && src.Fragments >= 3,
-                                    !athome ? "at home only" : iron < 120 ? $"needs {120} iron" : $"needs {3} of its fragments");
+                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * 10 + into }); smeltFrom = 0; }), athome && iron >= Exclusives.SmeltIron && src.Fragments >= Exclusives.SmeltFragments,
+                                    !athome ? "at home only" : iron < Exclusives.SmeltIron ? $"needs {Exclusives.SmeltIron} iron" : $"needs {Exclusives.SmeltFragments} of its fragments");
                             }
                             y += 68f;
                         }

@@ -134,7 +134,7 @@ namespace Ixtera.View {
       foreach (var kv in want) { if (arriving.Contains(kv.Key) || folk.Count >= FolkMax) continue;
         var (cell, owner, clip, seed) = kv.Value;
         var spot = WorkSpot(cell, seed, clip, out var faced); var look = FolkLookFor(clip, cell + seed);
-        var f = NewFolk(look, owner); f.Key = kv.Key; f.Clip = clip; f.Face = faced; f.Tool = FolkTools.TryGetValue(clip, out var tool) ? tool.Item1 : null;
+        var f = NewFolk(look, owner); f.Key = kv.Key; f.Clip = clip; f.Face = faced; f.Tool = FolkTools.TryGetValue(clip, out var tool) ? tool.model : null;
         // Only a slot that was wanted on the last plan too sends its new worker out from a house
         // door; a slot seen for the first time puts the worker straight on the spot, already
         // working.
@@ -351,7 +351,7 @@ namespace Ixtera.View {
         var toolKv = FolkTools[f.Clip];
         // A tool scale of zero or less keeps the prop's own size; otherwise it is sized relative
         // to the figure's height.
-        float ts = toolKv.Item2 <= 0f ? 1f : toolKv.Item2 * look.height / Mathf.Max(0.01f, tool.bounds.size.magnitude);   // in hand
+        float ts = toolKv.fit <= 0f ? 1f : toolKv.fit * look.height / Mathf.Max(0.01f, tool.bounds.size.magnitude);   // in hand
         var toolAt = at * look.HandR(frame) * Matrix4x4.Scale(Vector3.one * ts);
         for (int i = 0; i < tool.meshes.Length; i++) {
           var mat = tool.materials != null && i < tool.materials.Length ? tool.materials[i] : null; if (mat == null) continue;

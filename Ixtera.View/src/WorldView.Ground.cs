@@ -88,7 +88,7 @@ namespace Ixtera.View
                 case Terrain.Beach: return -0.02f;
                 // Each step is half a unit above the last; water and beach sit below the land's
                 // lowest level of 0.04.
-                default: return 0.04f + StepOf(c) * 0.5f;
+                default: return 0.04f + StepOf(c) * StepHeight;
             }
         }
 
@@ -191,7 +191,7 @@ namespace Ixtera.View
             float half = Sqrt3 * 0.5f;
             // Rises half a step, one full step height, from the low edge to the high edge across
             // the hexagon's width of Sqrt3: the centre sits 0.25 up, matching Height.
-            return h + 0.5f * Mathf.Clamp01((along + half) / (2f * half));
+            return h + StepHeight * Mathf.Clamp01((along + half) / (2f * half));
         }
 
         /// <summary>Levels the ground around each capital and walled ring to its centre's step, and

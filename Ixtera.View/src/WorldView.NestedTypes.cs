@@ -68,14 +68,14 @@ namespace Ixtera.View
             /// <summary>
             /// The key tuple holds the material, the mesh and the submesh index, in that order.
             /// </summary>
-            public void Render((Material, Mesh, int) k)
+            public void Render((Material mat, Mesh mesh, int sub) k)
             {
                 if (list.Count == 0) return;
-                var p = new RenderParams(k.Item1) { shadowCastingMode = ShadowCastingMode.Off };
+                var p = new RenderParams(k.mat) { shadowCastingMode = ShadowCastingMode.Off };
                 // Draws every queued matrix in one instanced call without shadows, then clears the
                 // list so each frame re-queues from empty. An empty list returns early and issues
                 // no draw.
-                Graphics.RenderMeshInstanced(in p, k.Item2, k.Item3, list);
+                Graphics.RenderMeshInstanced(in p, k.mesh, k.sub, list);
                 list.Clear();
             }
         }

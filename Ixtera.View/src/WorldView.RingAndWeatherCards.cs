@@ -88,7 +88,7 @@ namespace Ixtera.View
                     Gui.Button(row, $"Mend ({Price(world.RingCost(Me, ring.Broken.Count, ring.Level))})", ButtonStyle.Go,
                         () => RingDo(new Command { Kind = CommandKind.WallRingMend, A = Me }), 66, W);
                 }
-                else if (ring.Level < 20)
+                else if (ring.Level < World.RingTop)
                 {
                     // GateHp is indexed from zero, so level next reads entry next - 1; the wall
                     // figure shown is five times the gate's.
@@ -101,7 +101,7 @@ namespace Ixtera.View
                     {
                         raise.Interactable = false;
                     }
-                    need = $"Level {next}: gate {World.GateHp[next - 1]} blows (wall {World.GateHp[next - 1] * 5}), {World.ArchersAt(next)} archers, {World.GuardsAt(next)} guards at each gate";
+                    need = $"Level {next}: gate {World.GateHp[next - 1]} blows (wall {World.GateHp[next - 1] * World.WallTimes}), {World.ArchersAt(next)} archers, {World.GuardsAt(next)} guards at each gate";
                 }
                 // Advance past the 70 px button row plus a 10 px gap.
                 y += 80;

@@ -162,11 +162,11 @@ namespace Ixtera.View
             RenderParams propRp = new RenderParams(propMaterial) { shadowCastingMode = ShadowCastingMode.Off };
             for (int i = 0; i < batches.Count && i < pieces.Count; i++)
             {
-                Material m = pieces[i].Item3;
+                Material m = pieces[i].mat;
                 // A piece with its own material draws with it; otherwise it shares the common prop
                 // material.
                 RenderParams rp = m != null ? new RenderParams(m) { shadowCastingMode = ShadowCastingMode.Off } : propRp;
-                Render(rp, pieces[i].Item1, pieces[i].Item2, batches[i]);
+                Render(rp, pieces[i].mesh, pieces[i].sub, batches[i]);
             }
             DrawArmies(propRp);
             DrawWeather();
@@ -258,7 +258,7 @@ namespace Ixtera.View
             float row = look.Row(clip, Time.time + a.Id * 0.41f);
             // The look is scaled to a height of 0.62 whatever its own size, and its height is
             // taken as at least 0.1 so the division cannot blow up.
-            Matrix4x4 m = Matrix4x4.TRS(pos, Quaternion.Euler(0, yaw - look.facing, 0), Vector3.one * (0.62f / Mathf.Max(0.1f, look.height)));
+            Matrix4x4 m = Matrix4x4.TRS(pos, Quaternion.Euler(0, yaw - look.facing, 0), Vector3.one * (RaiderHeight / Mathf.Max(0.1f, look.height)));
             raidersToDraw.Add((look, kit, m, row));
             return true;
         }
@@ -297,7 +297,7 @@ namespace Ixtera.View
             raidersToDraw.Clear();
             // Positions are drawn 100 ms behind world time, plus the time built up since the last
             // tick, so movement eases between ticks.
-            float now = world.TimeMs - 100 + WorldSession.AccMs;
+            float now = world.TimeMs - World.TickMs + WorldSession.AccMs;
 
             foreach (WorldArmy a in world.Armies)
             {
@@ -428,7 +428,7 @@ namespace Ixtera.View
 
             // Batches are emptied at the start of this method, so these are drawn every frame and
             // not cached.
-            foreach (var kv in armyBatches) Render(prop, pieces[kv.Key].Item1, pieces[kv.Key].Item2, kv.Value);
+            foreach (var kv in armyBatches) Render(prop, pieces[kv.Key].mesh, pieces[kv.Key].sub, kv.Value);
             if (!loggedArmies)
             {
                 loggedArmies = true;
@@ -449,7 +449,7 @@ namespace Ixtera.View
                 if (f.Dead || f.IsDoor || f.IsTower || f.Army == null) continue;
                 holding.Add(f.Army);
                 // A fighter with camp 100 is the first picked as the holding's own captain.
-                if (captain == null && f.Army.Camp == 100) captain = f;
+                if (captain == null && f.Army.Camp == World.GarrisonCamp) captain = f;
             }
             // The holding's own captain stands with the defenders.
             if (defending && captain?.Def != null)

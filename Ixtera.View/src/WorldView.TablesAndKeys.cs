@@ -161,7 +161,7 @@ namespace Ixtera.View
         }
 
         /// <summary>Counts a seen cell's mark and, if its kind is shown, lays its icon on the map — with its name once zoomed in.</summary>
-        void AddMark(Mark kind, int cell, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string name, ref MarkTally tally)
+        void AddMark(Mark kind, int cell, ref MarkTally tally, string name = null)
         {
             // A negative cell or one the player has not seen is neither counted nor drawn.
             if (cell < 0 || !SeenCell(cell)) return;

@@ -93,10 +93,10 @@ namespace Ixtera.View
             // Held land, and land that can't be held, get no scout line.
             if (owner >= 0 || !map.Holdable(c)) return;
             var player = world.Players[Me];
-            var scout = player.Scouts.FindIndex(x => x.Item1 == c);
+            var scout = player.Scouts.FindIndex(x => x.Cell == c);
             // Arrival time and world time are in milliseconds. The result is clamped at 0, so a
             // scout already due reads "0 s" rather than a negative wait.
-            if (scout >= 0) Note($"Your scout gets there in {Mathf.Max(0, (player.Scouts[scout].Item2 - world.TimeMs) / 1000)} s.");
+            if (scout >= 0) Note($"Your scout gets there in {Mathf.Max(0, (player.Scouts[scout].DoneMs - world.TimeMs) / 1000)} s.");
         }
 
         /// <summary>What a wild camp is: its band and level, whom it holds, and when it raids.</summary>
@@ -117,7 +117,7 @@ namespace Ixtera.View
             // A negative step count means no scout can be sent here, so no button is made and
             // callers get null.
             if (steps < 0) return null;
-            var coming = world.Players[Me].Scouts.FindIndex(x => x.Item1 == c) >= 0;
+            var coming = world.Players[Me].Scouts.FindIndex(x => x.Cell == c) >= 0;
             var why = coming ? "your scout is on the way" : world.CanScout(Me, c);
             var gold = World.ScoutGold(Mathf.Max(1, steps));
             // A zero step count is billed and timed as one step, so the cost and time never show
