@@ -126,7 +126,7 @@ namespace Ixtera.View
             var net = Net;
             var lobby = net?.Lobby;
             Clear(chatChannels);
-            var channels = new List<(int, string)>();
+            var channels = new List<(int id, string person)>();
             if (lobby != null && lobby.Party.Count > 0)
             {
                 channels.Add((0, "Party"));
@@ -140,9 +140,9 @@ namespace Ixtera.View
             }
             // A channel that has gone away (party broken up, friend removed) falls back to the
             // first one listed, so the chat never reads a channel with no tab.
-            if (channels.Count > 0 && !channels.Exists(c => c.Item1 == chatWith))
+            if (channels.Count > 0 && !channels.Exists(c => c.id == chatWith))
             {
-                chatWith = channels[0].Item1;
+                chatWith = channels[0].id;
             }
             // At most five tabs are drawn; channels past the fifth still count above, so a chosen
             // sixth friend stays selected without a tab.

@@ -236,7 +236,7 @@ namespace Ixtera.View
                 Mounted = look == "Rider" || look.EndsWith("Rider") };
 
         // Vehicles: model name and scale.
-        public static System.ValueTuple<string, float>? Vehicle(int id) => id switch
+        public static (string, float)? Vehicle(int id) => id switch
         {
             5501 => ("cannon_{c}_full", 0.42f),
             6501 => ("cannon_{c}_full", 0.52f),
