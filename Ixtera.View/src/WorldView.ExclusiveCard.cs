@@ -243,12 +243,12 @@ namespace Ixtera.View
                             for (int f = 0; f < 2; f++)
                             {
                                 int into = f;   // field of this weapon
-                                RectTransform into1 = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 500 + f * 330, y, 310, 60);
-                                Gui.SetText(into1, $"Into place {f + 1}");
+                                RectTransform intoButton = Gui.TopLeft(Gui.Spawn("Button_02_Green", exBody), 500 + f * 330, y, 310, 60);
+                                Gui.SetText(intoButton, $"Into place {f + 1}");
                                 // The target is packed as source field times 10 plus this
                                 // weapon's field; source effect 1 into place 2
                                 // gives 11.
-                                Enable(Gui.Pressable(into1, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * 10 + into }); smeltFrom = 0; }), athome && iron >= Exclusives.SmeltIron && src.Fragments >= Exclusives.SmeltFragments,
+                                Enable(Gui.Pressable(intoButton, () => { ExclusiveDo(new Command { Kind = CommandKind.Smelt, A = a.Id, B = src.Id, C = from * 10 + into }); smeltFrom = 0; }), athome && iron >= Exclusives.SmeltIron && src.Fragments >= Exclusives.SmeltFragments,
                                     !athome ? "at home only" : iron < Exclusives.SmeltIron ? $"needs {Exclusives.SmeltIron} iron" : $"needs {Exclusives.SmeltFragments} of its fragments");
                             }
                             y += 68f;
