@@ -25,7 +25,7 @@ namespace Ixtera.Sim
                     if (pol.SiegeExpert > 0 && Chance(pol.SiegeExpert * 10)) gate *= 2;
                 }
                 if (Own(f, 1406) > 0) gate *= 2;
-                return Ex(f, 507) < HitRageMs ? gate : gate * 2;
+                return Ex(f, HeroKit.SiegeCraft) < HitRageMs ? gate : gate * 2;
             }
 
             var pol2 = PolicyOf(f);
@@ -45,33 +45,33 @@ namespace Ixtera.Sim
             var hr = f.Hero;
             if (hr != null)
             {
-                if (f.Hp * 2 < f.MaxHp) pressure += hr.PassiveValue(212);
+                if (f.Hp * 2 < f.MaxHp) pressure += hr.PassiveValue(HeroKit.WoundedFury);
                 if (target.Def.Type == PawnType.Hero || target.Def.Mounted)
-                    pressure += hr.PassiveValue(313);
-                if (target.Def.Type == PawnType.Hero && hr.Loadout.Has(609)) pressure += 250;
-                if (hr.Loadout.Has(619) && Chance(150)) { pressure += 1000; lastCrit = true; }
+                    pressure += hr.PassiveValue(HeroKit.Headhunter);
+                if (target.Def.Type == PawnType.Hero && hr.Loadout.Has(HeroKit.Duel)) pressure += 250;
+                if (hr.Loadout.Has(HeroKit.AppleShot) && Chance(150)) { pressure += 1000; lastCrit = true; }
             }
             else
             {
                 int af = f.Def.Type;
                 bool fresh = TimeMs - f.EnterMs < 10000;
-                if (af == PawnType.Pikeman) pressure += ExV(f, 501, 100) + ExV(f, 630, 80)
-                    + ExV(f, 513, 40);
-                if (af == PawnType.Archer) pressure += ExV(f, 503, 100) + ExV(f, 620, 80)
-                    + ExV(f, 633, 60) + ExV(f, 519, 40);
-                if (af == PawnType.Peltast) pressure += ExV(f, 613, 120) + ExV(f, 514, 80);
-                if (af == PawnType.Sowar) pressure += ExV(f, 520, 100) + ExV(f, 523, 40);
-                if (af == PawnType.Machine) pressure += ExV(f, 624, 250);
-                if (f.Def.Mounted) pressure += ExV(f, 625, 120) + (fresh ? ExV(f, 504, 150) + ExV(f, 632, 120) : 0);
-                if (f.Hp * 2 < f.MaxHp) pressure += ExV(f, 618, 200);
-                pressure += ExV(f, 626, 60) + ExV(f, 629, 50);
+                if (af == PawnType.Pikeman) pressure += ExV(f, HeroKit.SpearWall, 100) + ExV(f, HeroKit.DeepBattle, 80)
+                    + ExV(f, HeroKit.TheHorde, 40);
+                if (af == PawnType.Archer) pressure += ExV(f, HeroKit.SteadyAim, 100) + ExV(f, HeroKit.MerryMen, 80)
+                    + ExV(f, HeroKit.Cannae, 60) + ExV(f, HeroKit.ArcheryCorps, 40);
+                if (af == PawnType.Peltast) pressure += ExV(f, HeroKit.Lionheart, 120) + ExV(f, HeroKit.IronDiscipline, 80);
+                if (af == PawnType.Sowar) pressure += ExV(f, HeroKit.ArcaneFocus, 100) + ExV(f, HeroKit.CircleOfMages, 40);
+                if (af == PawnType.Machine) pressure += ExV(f, HeroKit.Engineer, 250);
+                if (f.Def.Mounted) pressure += ExV(f, HeroKit.Companions, 120) + (fresh ? ExV(f, HeroKit.CavalryCharge, 150) + ExV(f, HeroKit.Blitzkrieg, 120) : 0);
+                if (f.Hp * 2 < f.MaxHp) pressure += ExV(f, HeroKit.Uprising, 200);
+                pressure += ExV(f, HeroKit.VeniVidiVici, 60) + ExV(f, HeroKit.ThirdArmy, 50);
             }
             // These timing bonuses are measured from EnterMs and apply to heroes and units alike,
             // unlike the job-specific ones above.
             int live = TimeMs - f.EnterMs;
-            if (live < 8000) pressure += ExV(f, 508, 150) + ExV(f, 633, 100);
-            if (live < 12000) pressure += ExV(f, 602, 100);
-            if (live < 6000) pressure += ExV(f, 628, 200);
+            if (live < 8000) pressure += ExV(f, HeroKit.Ambush, 150) + ExV(f, HeroKit.Cannae, 100);
+            if (live < 12000) pressure += ExV(f, HeroKit.HefeiRaid, 100);
+            if (live < 6000) pressure += ExV(f, HeroKit.Delaware, 200);
             if (hr == null)
             {
                 pressure += AuraBonus(f) + Exclusives.CounterBonus(f.Army?.Exclusive, f.Def, target.Def);
@@ -114,7 +114,7 @@ namespace Ixtera.Sim
             }
             // This crit multiplies by 1500 per thousand. It comes after the jolt and
             // weapon crits, so it stacks on top of them.
-            if (hr != null && hr.Loadout.Weapon == 4 && Chance(200)) { raw = raw * 1500 / HitRageMs; lastCrit = true; }
+            if (hr != null && hr.Loadout.Weapon == HeroKit.Keen && Chance(200)) { raw = raw * 1500 / HitRageMs; lastCrit = true; }
             return Math.Max(1, raw);
         }
 
@@ -134,7 +134,7 @@ namespace Ixtera.Sim
                     if (target.Def.Type != PawnType.Hero && target.Def.Type != PawnType.Machine) return 0;
                     return JobSkills.HeavyBolts;
                 case SoldierLines.Deadeye:
-                    return (JobSkills.Deadeye + JobEx(f, 554, 20)) * Math.Max(0, Reach(f.Cell, target) - 2);
+                    return (JobSkills.Deadeye + JobEx(f, HeroKit.DeadeyeEx, 20)) * Math.Max(0, Reach(f.Cell, target) - 2);
                 default:
                     return 0;
             }
@@ -148,9 +148,9 @@ namespace Ixtera.Sim
             {
                 if (c.Dead || c.Camp != f.Camp) continue;
                 int dist = Grid.Distance(c.Cell, f.Cell);
-                if (dist <= 2) bonus += c.Hero.PassiveValue(112);
+                if (dist <= 2) bonus += c.Hero.PassiveValue(HeroKit.Commander);
                 if (dist <= 3 && f.Def.Type == PawnType.Archer)
-                    bonus += c.Hero.PassiveValue(414);
+                    bonus += c.Hero.PassiveValue(HeroKit.Inspire);
             }
             if (f.Def.Type == PawnType.Pikeman)
             {
@@ -178,7 +178,7 @@ namespace Ixtera.Sim
 
             var targetHero = target.Hero;
             // The hero himself may slip the blow.
-            if (targetHero != null && Chance(targetHero.PassiveValue(314) + NamedDodge(target, attacker)))
+            if (targetHero != null && Chance(targetHero.PassiveValue(HeroKit.Evasion) + NamedDodge(target, attacker)))
             {
                 Misses.Add(target.Id);
                 return;
@@ -209,30 +209,30 @@ namespace Ixtera.Sim
                     int oc = c >= 0 ? occupant[c] : -1;
                     var guard = oc >= 0 ? Get(oc) : null;
                     if (guard != null && !guard.Dead && guard.Camp == target.Camp && Sp(guard) == SoldierLines.Guard)
-                    { cut += JobSkills.BulwarkCover + JobEx(guard, 546, 80); break; }
+                    { cut += JobSkills.BulwarkCover + JobEx(guard, HeroKit.TowerShields, 80); break; }
                 }
             }
             if (targetHero != null)
             {
-                cut += targetHero.PassiveValue(111);
-                if (target.Hp * 2 < target.MaxHp && targetHero.Loadout.Has(604)) cut += 250;
-                if (ranged) cut += targetHero.PassiveValue(412);
-                if (ranged && targetHero.Loadout.Armour == 14) cut += 250;
-                if (targetHero.Loadout.Has(617)) cut -= 100;
+                cut += targetHero.PassiveValue(HeroKit.PlateDiscipline);
+                if (target.Hp * 2 < target.MaxHp && targetHero.Loadout.Has(HeroKit.TigerGuard)) cut += 250;
+                if (ranged) cut += targetHero.PassiveValue(HeroKit.ManaShield);
+                if (ranged && targetHero.Loadout.Armour == HeroKit.WardedRobe) cut += 250;
+                if (targetHero.Loadout.Has(HeroKit.Wrath)) cut -= 100;
             }
             else
             {
                 // The equipment's own defensive idea, applied to whoever wields it.
                 int tp = target.Def.Type;
-                cut += ExV(target, 614, 50);
-                if (tp == PawnType.Peltast) cut += ExV(target, 502, 100) + ExV(target, 627, 120) + ExV(target, 516, 40);
-                if (tp == PawnType.Pikeman) cut += ExV(target, 616, 120);
-                if (ranged) cut += ExV(target, 631, 150) + (tp == PawnType.Sowar ? ExV(target, 521, 150) : 0);
+                cut += ExV(target, HeroKit.MaidOfOrleans, 50);
+                if (tp == PawnType.Peltast) cut += ExV(target, HeroKit.ShieldLine, 100) + ExV(target, HeroKit.ObliqueOrder, 120) + ExV(target, HeroKit.Phalanx, 40);
+                if (tp == PawnType.Pikeman) cut += ExV(target, HeroKit.HoldThePass, 120);
+                if (ranged) cut += ExV(target, HeroKit.HugTheEnemy, 150) + (tp == PawnType.Sowar ? ExV(target, HeroKit.Wards, 150) : 0);
                 cut += target.Mods?.Guard ?? 0;
                 cut += target.GearGuard;
                 foreach (var eh in heroes)
                     if (!eh.Dead && eh.Camp == target.Camp
-                        && eh.Hero.Loadout.Has(605) && Grid.Distance(eh.Cell, target.Cell) == 1)
+                        && eh.Hero.Loadout.Has(HeroKit.Bodyguard) && Grid.Distance(eh.Cell, target.Cell) == 1)
                     { cut += 120; break; }
             }
             var pol = target.IsTower ? null : PolicyOf(target);
@@ -254,12 +254,12 @@ namespace Ixtera.Sim
                 var attackerHero = attacker.Hero;
                 // Heroes earn xp equal to the damage dealt plus 30 for a kill. A plain unit's hero
                 // below earns a tenth of the damage.
-                AddXp(attacker, after + (kill ? 30 : 0));
-                if (kill && attackerHero.Loadout.Has(603)) Heal(attacker, attacker.MaxHp * 50 / HitRageMs);
-                Heal(attacker, after * attackerHero.PassiveValue(211) / HitRageMs);
+                AddXp(attacker, after + (kill ? HeroKit.XpPerKill : 0));
+                if (kill && attackerHero.Loadout.Has(HeroKit.Changban)) Heal(attacker, attacker.MaxHp * 50 / HitRageMs);
+                Heal(attacker, after * attackerHero.PassiveValue(HeroKit.Bloodlust) / HitRageMs);
                 if (!fromSkill && !ranged)
                 {
-                    int splash = attackerHero.PassiveValue(213);
+                    int splash = attackerHero.PassiveValue(HeroKit.Cleave);
                     if (splash > 0)
                         foreach (var b in EnemiesWithin(target.Cell, 1, attacker.Camp))
                             if (b != target)
@@ -267,10 +267,10 @@ namespace Ixtera.Sim
                 }
                 if (ranged && !target.Dead)
                 {
-                    int b = attackerHero.PassiveValue(413);
+                    int b = attackerHero.PassiveValue(HeroKit.BurningBolts);
                     if (b > 0) AddBuff(target, BuffKind.Burn, Math.Max(1, attacker.Def.Attack * b / HitRageMs), ShellBurnMs, attacker);
                 }
-                if (!target.Dead && attackerHero.Loadout.Has(612) && Chance(150))
+                if (!target.Dead && attackerHero.Loadout.Has(HeroKit.Beguile) && Chance(150))
                     AddBuff(target, BuffKind.Stun, 0, HitRageMs, attacker);
                 UnitSpecial(attacker, target, damage, after, ranged, fromSkill);
                 if (attacker.Buffs != null && !attacker.Dead)
@@ -304,7 +304,7 @@ namespace Ixtera.Sim
             // The riposte chance adds the type-8 job base to the weapon's Riposte. Heroes never
             // use the weapon part.
             int riposte = (Sp(target) == SoldierLines.Riposte
-                    ? 200 + JobEx(target, 550, 100) + (JobOf(target) == 3206 ? ExV(target, 603, 100) : 0)
+                    ? 200 + JobEx(target, HeroKit.SpikedShields, 100) + (JobOf(target) == 3206 ? ExV(target, HeroKit.Changban, 100) : 0)
                     : 0)
                 + (targetHero != null ? 0 : (target.Mods?.Riposte ?? 0));
             if (riposte > 0 && !target.Dead && !ranged && attacker != null && !attacker.Dead && !fromSkill && Chance(riposte))
@@ -312,10 +312,10 @@ namespace Ixtera.Sim
             // The hero's own answers to a melee blow: a counter passive and a reflecting armour.
             if (targetHero != null && !target.Dead && !ranged && attacker != null && !attacker.Dead && !fromSkill)
             {
-                if (Chance(targetHero.PassiveValue(113))) Strike(target.Id, target.Camp, attacker, Math.Max(1, target.Def.Attack / 2));
+                if (Chance(targetHero.PassiveValue(HeroKit.Riposte))) Strike(target.Id, target.Camp, attacker, Math.Max(1, target.Def.Attack / 2));
                 // The reflect is checked for the attacker still being alive, because the counter
                 // just before it may have killed them.
-                if (targetHero.Loadout.Armour == 15 && !attacker.Dead) Strike(target.Id, target.Camp, attacker, Math.Max(1, after * 200 / HitRageMs));
+                if (targetHero.Loadout.Armour == HeroKit.SpikedMail && !attacker.Dead) Strike(target.Id, target.Camp, attacker, Math.Max(1, after * 200 / HitRageMs));
             }
         }
 
@@ -338,12 +338,12 @@ namespace Ixtera.Sim
             int craftSplash = (ph?.CraftSplash ?? 0) * 10;
             int burnPer = Math.Max(1, attacker.Def.Attack * (100 + (wm != null ? wm.BurnPer : 0)) / HitRageMs * (100 + craft) / 100);
             int burnMs = wm != null ? wm.BurnMs : 0;
-            if (sp == SoldierLines.Burn) burnPer = burnPer * (HitRageMs + JobEx(attacker, 555, 500)) / HitRageMs;
+            if (sp == SoldierLines.Burn) burnPer = burnPer * (HitRageMs + JobEx(attacker, HeroKit.PitchArrows, 500)) / HitRageMs;
             if ((wm != null ? wm.BurnMore : 0) > 0) burnPer = burnPer * (HitRageMs + wm.BurnMore) / HitRageMs;
-            if (sp == SoldierLines.Poison) burnMs += JobEx(attacker, 552, 2000);
+            if (sp == SoldierLines.Poison) burnMs += JobEx(attacker, HeroKit.Virulence, 2000);
             int stunPct = 150 + (wm != null ? wm.StunChance : 0) + craftStun;
             int stunMs = HitRageMs + (wm != null ? wm.StunMs : 0);
-            if (sp == SoldierLines.Stun) { stunPct += JobEx(attacker, 543, 70) + (JobOf(attacker) == 3104 ? ExV(attacker, 630, 50) : 0); }
+            if (sp == SoldierLines.Stun) { stunPct += JobEx(attacker, HeroKit.HeavyHeads, 70) + (JobOf(attacker) == 3104 ? ExV(attacker, HeroKit.DeepBattle, 50) : 0); }
             // Slow is a velocity value per thousand. 700 means 70 percent speed, and each point of
             // SlowPct removes a further 10. The result never goes below 200.
             int slowPct = Math.Max(200, 700 - ((wm != null ? wm.SlowPct : 0) + craftSlow) * 10);
@@ -355,7 +355,7 @@ namespace Ixtera.Sim
             switch (sp)
             {
                 case SoldierLines.Lifesteal:
-                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (JobSkills.BloodPrice + JobEx(attacker, 544, 80) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
+                    if (!attacker.Dead) Heal(attacker, Math.Max(1, dealt * (JobSkills.BloodPrice + JobEx(attacker, HeroKit.Feast, 80) + (wm != null ? wm.Lifesteal : 0) + steel) / HitRageMs));
                     break;
                 case SoldierLines.Stun:
                     if (!fromSkill && !target.Dead && Chance(stunPct))
@@ -390,8 +390,8 @@ namespace Ixtera.Sim
             // the machines' own scatter
             int splash = (sp == SoldierLines.BigSplash ? JobSkills.GreatBolts : (sp == SoldierLines.Splash || sp == SoldierLines.Firestorm ? JobSkills.Crush : 0))
                        + (wm != null ? wm.Splash : 0);
-            if (sp == SoldierLines.Splash) splash += JobEx(attacker, 548, 100)
-                      + (JobOf(attacker) == 3204 ? ExV(attacker, 601, 100) : 0);
+            if (sp == SoldierLines.Splash) splash += JobEx(attacker, HeroKit.HallowedHammers, 100)
+                      + (JobOf(attacker) == 3204 ? ExV(attacker, HeroKit.GreenDragon, 100) : 0);
             // CraftSplash increases splash only when some splash already exists. It never gives
             // splash on its own.
             if (splash > 0) splash += craftSplash;
@@ -417,9 +417,9 @@ namespace Ixtera.Sim
             // multipliers from working on zero.
             if (amount <= 0 || hero.Dead) return;
             var kit = hero.Hero;
-            if (kit.Loadout.Trinket == 24) amount = amount * 1300 / HitRageMs;
-            if (kit.Loadout.Has(623)) amount = amount * 1300 / HitRageMs;
-            if (kit.Loadout.Has(637)) amount = amount * 1150 / HitRageMs;
+            if (kit.Loadout.Trinket == HeroKit.LuckyCoin) amount = amount * 1300 / HitRageMs;
+            if (kit.Loadout.Has(HeroKit.KnowThyself)) amount = amount * 1300 / HitRageMs;
+            if (kit.Loadout.Has(HeroKit.GeneralStaff)) amount = amount * 1150 / HitRageMs;
             amount = amount * NewXp(hero) / HitRageMs;
             var ph = PolicyOf(hero);
             int leg = ph?.LegendsInTheMaking ?? 0;
@@ -485,24 +485,24 @@ namespace Ixtera.Sim
             int targetId = -1, landCell = -1;
             switch (skill)
             {
-                case 101: // a shield for friends: only with a foe close
+                case HeroKit.ShieldWall: // a shield for friends: only with a foe close
                     if (EnemiesWithin(f.Cell, 2, f.Camp).Count > 0) landCell = f.Cell;
                     break;
-                case 103: // a mass heal: three hurt friends, or himself badly hurt
+                case HeroKit.Rally: // a mass heal: three hurt friends, or himself badly hurt
                     int hurt = 0;
                     foreach (var l in AlliesWithin(f.Cell, 3, f.Camp)) if (l.Hp * 10 < l.MaxHp * 7) hurt++;
                     if (hurt >= 3 || f.Hp * 2 < f.MaxHp) landCell = f.Cell;
                     break;
-                case 201: // bull-rush: only with two to hit
+                case HeroKit.Whirlwind: // bull-rush: only with two to hit
                     if (EnemiesWithin(f.Cell, 1, f.Camp).Count >= 2) landCell = f.Cell;
                     break;
-                case 202: // a self buff, so an enemy in reach first
+                case HeroKit.Berserk: // a self buff, so an enemy in reach first
                     if (EnemiesWithin(f.Cell, 1, f.Camp).Count >= 1) landCell = f.Cell;
                     break;
-                case 402: // the quench: two or more drawn
+                case HeroKit.FrostNova: // the quench: two or more drawn
                     if (EnemiesWithin(f.Cell, 2, f.Camp).Count >= 2) landCell = f.Cell;
                     break;
-                case 102: // close the gap to the nearest foe with room beside him
+                case HeroKit.Charge: // close the gap to the nearest foe with room beside him
                 {
                     Fighter best = null;
                     int bestD = int.MaxValue;
@@ -514,7 +514,7 @@ namespace Ixtera.Sim
                     if (best != null) { targetId = best.Id; landCell = FreeBeside(best.Cell, f.Cell); }
                     break;
                 }
-                case 203: // burst: the foe standing among the most of his own
+                case HeroKit.Leap: // burst: the foe standing among the most of his own
                 {
                     Fighter best = null;
                     // most starts at 1, so a target must have at least two enemies within one cell
@@ -528,10 +528,10 @@ namespace Ixtera.Sim
                     if (best != null) { targetId = best.Id; landCell = FreeBeside(best.Cell, f.Cell); }
                     break;
                 }
-                case 301: case 302: case 303: case 401: // need a target within the bow
+                case HeroKit.Volley: case HeroKit.PiercingShot: case HeroKit.HuntersMark: case HeroKit.Fireball: // need a target within the bow
                 {
                     Fighter t = null;
-                    if (skill == 303) // prefer an enemy hero in range
+                    if (skill == HeroKit.HuntersMark) // prefer an enemy hero in range
                         foreach (var ht in heroes)
                             if (!ht.Dead && ht.Camp != f.Camp && Grid.Distance(ht.Cell, f.Cell) <= f.Def.Range)
                             { t = ht; break; }
@@ -540,7 +540,7 @@ namespace Ixtera.Sim
                     { targetId = t.Id; landCell = t.Cell; }
                     break;
                 }
-                case 403: // needs an ally hurt enough to be worth mending
+                case HeroKit.MendingLight: // needs an ally hurt enough to be worth mending
                 {
                     Fighter friend = null;
                     long lowest = 600; // under six tenths
@@ -566,8 +566,8 @@ namespace Ixtera.Sim
             f.ActStartMs = TimeMs;
             // The effect lands 400 ms into a 700 ms cast. Land reads the target state at that
             // moment.
-            f.HitAtMs = TimeMs + 400;
-            f.ActEndMs = TimeMs + 700;
+            f.HitAtMs = TimeMs + HeroKit.CastHitMs;
+            f.ActEndMs = TimeMs + HeroKit.CastMs;
             f.TargetId = targetId;
             f.TargetCell = landCell;
             f.Rage = 0;
@@ -588,16 +588,16 @@ namespace Ixtera.Sim
 
             switch (kit.Id)
             {
-                case 101: // the shield
+                case HeroKit.ShieldWall: // the shield
                     radius = 2;
                     foreach (var l in AlliesWithin(f.Cell, 2, f.Camp))
                         AddBuff(l, BuffKind.DamageTaken, HitRageMs - at, at2, f);
                     break;
-                case 103:
+                case HeroKit.Rally:
                     radius = 3;
                     foreach (var l in AlliesWithin(f.Cell, 3, f.Camp)) Heal(l, l.MaxHp * at / HitRageMs);
                     break;
-                case 102: case 203: // into the named foe
+                case HeroKit.Charge: case HeroKit.Leap: // into the named foe
                     // The dash cell chosen at cast time may have filled up since then. In that
                     // case the skill fizzles without a cast event.
                     if (given == null || given.Dead || occupant[f.TargetCell] != -1) return;
@@ -611,36 +611,36 @@ namespace Ixtera.Sim
                         landCell = f.Cell;
                     }
                     break;
-                case 201:
+                case HeroKit.Whirlwind:
                     radius = 1; landCell = f.Cell;
                     foreach (var e in EnemiesWithin(f.Cell, 1, f.Camp)) SkillHit(f, e, AttackerDamage(f, e, at), false);
                     break;
-                case 202:
+                case HeroKit.Berserk:
                     // AttackTime is per thousand of the interval. With at=250 the result is
                     // 1000000/1250 = 800, so attacks come 25 percent faster.
                     AddBuff(f, BuffKind.AttackTime, 1000000 / (HitRageMs + at), at2, f);
                     break;
-                case 402: // the Quench
+                case HeroKit.FrostNova: // the Quench
                     radius = 2; landCell = f.Cell;
                     foreach (var e in EnemiesWithin(f.Cell, 2, f.Camp))
                     { SkillHit(f, e, AttackerDamage(f, e, at), true); AddBuff(e, BuffKind.Velocity, 600, at2, f); AddBuff(e, BuffKind.AttackTime, 1300, at2, f); }
                     break;
-                case 301: // the rake: the named man and any marching with him
+                case HeroKit.Volley: // the rake: the named man and any marching with him
                     if (given == null || given.Dead) return;
                     radius = 1; landCell = given.Cell;
                     foreach (var e in EnemiesWithin(given.Cell, 1, f.Camp)) SkillHit(f, e, AttackerDamage(f, e, at), true);
                     break;
-                case 401: // the named man in full, the ones beside him at half
+                case HeroKit.Fireball: // the named man in full, the ones beside him at half
                     if (given == null || given.Dead) return;
                     radius = 1; landCell = given.Cell;
                     foreach (var e in EnemiesWithin(given.Cell, 1, f.Camp))
                         SkillHit(f, e, AttackerDamage(f, e, e == given ? at : at / 2), true);
                     break;
-                case 303:
+                case HeroKit.HuntersMark:
                     if (given == null || given.Dead) return;
                     AddBuff(given, BuffKind.DamageTaken, HitRageMs + at, at2, f); landCell = given.Cell;
                     break;
-                case 302: // every foe on the line towards the mark
+                case HeroKit.PiercingShot: // every foe on the line towards the mark
                     if (given == null || given.Dead) return;
                     foreach (int mc in LineFrom(f.Cell, given.Cell, f.Def.Range))
                     {

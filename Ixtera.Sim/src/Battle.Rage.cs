@@ -776,7 +776,7 @@ public sealed partial class Battle
         if (skill == 3402)
         {
             // A nonzero expertise 556 adds a fourth shot.
-            int shots = JobSkills.Missiles + (JobEx(f, 556, 1000) > 0 ? 1 : 0);
+            int shots = JobSkills.Missiles + (JobEx(f, HeroKit.FourthMissile, 1000) > 0 ? 1 : 0);
             var others = new List<Fighter>();
             foreach (var e in EnemiesWithin(target.Cell, f.Def.Range * 2, f.Camp))
                 if (!ReferenceEquals(e, target) && !e.OnWall && Reach(f.Cell, e) <= f.Def.Range) others.Add(e);
@@ -793,7 +793,7 @@ public sealed partial class Battle
             int travel = Reach(f.Cell, v);
             // Divide after each factor in turn. For example, 1500 at power 1000 with a 300 bonus
             // gives 1500·1000/1000·1300/1000 = 1950.
-            int pct = ShotPct(skill) * SkillPower(f) / 1000 * (skill == 3302 ? 1000 + JobEx(f, 551, 300) : 1000) / 1000;
+            int pct = ShotPct(skill) * SkillPower(f) / 1000 * (skill == 3302 ? 1000 + JobEx(f, HeroKit.HeavyDraw, 300) : 1000) / 1000;
             Projectiles.Add(new Projectile
             {
                 AttackerId = f.Id, AttackerCamp = f.Camp, TargetId = v.Id, FromCell = f.Cell,

@@ -119,7 +119,7 @@ public sealed partial class Battle
                 if (fieldWide && a.Hero.Has(id)) return HitRageMs;
                 // The first same-camp fallback gives 400, but a later army with the field-wide id
                 // still returns full, since the loop keeps going.
-                if (fallback == 0 && a.Hero.Has(id + 10000)) fallback = 400;
+                if (fallback == 0 && a.Hero.Has(id + HeroKit.FieldSig)) fallback = HeroKit.FieldShare;
             }
         return fallback;
     }
@@ -143,8 +143,8 @@ public sealed partial class Battle
         // use 515.
         int bonus = (JobOf(f) / 100) switch
         {
-            33 => ExV(f, 518, 200),
-            32 => ExV(f, 515, 200),
+            33 => ExV(f, HeroKit.EagleEyes, 200),
+            32 => ExV(f, HeroKit.Oathbound, 200),
             _ => 0,
         };
         return HitRageMs + bonus;
@@ -159,15 +159,15 @@ public sealed partial class Battle
         if (f.Hero != null || !Jobs.IsJob(f.Def.Id)) return 0;
         switch (f.Def.Id / 100)
         {
-            case 34: return ExV(f, 522, 150);
-            case 31: return ExV(f, 512, 150);
+            case 34: return ExV(f, HeroKit.ManaWells, 150);
+            case 31: return ExV(f, HeroKit.Bloodrage, 150);
             default: return 0;
         }
     }
 
     private int PaladinHeal(Fighter p)
     {
-        int heal = HitRageMs + JobEx(p, 549, 200) + (JobOf(p) == 3205 ? ExV(p, 614, 150) : 0);
+        int heal = HitRageMs + JobEx(p, HeroKit.HealingHands, 200) + (JobOf(p) == 3205 ? ExV(p, HeroKit.MaidOfOrleans, 150) : 0);
         // The pawn mods bonus is skipped when the healer is a hero.
         int more = p.Hero == null ? p.Mods?.HealMore ?? 0 : 0;
         return heal + more;
@@ -175,11 +175,11 @@ public sealed partial class Battle
 
     private void ExpertiseSpawn(Fighter f)
     {
-        int p = Ex(f, 509);
+        int p = Ex(f, HeroKit.BattleFervour);
         // Starting rage is the floor share of the rage needed, scaled by the expertise permille;
         // the multiply and divide order sets where integer truncation falls.
         if (p > 0) f.Rage = RageNeeded(f) * RageFloor / HitRageMs * p / HitRageMs;
-        if (f.Hero == null && f.Def.Id == 3305 && Ex(f, 607) >= HitRageMs)
+        if (f.Hero == null && f.Def.Id == 3305 && Ex(f, HeroKit.OldGeneralsBow) >= HitRageMs)
         {
             var d = f.Def;
             // PawnDef is rebuilt with every field copied and only range raised by one; new PawnDef
@@ -192,7 +192,7 @@ public sealed partial class Battle
     private void ExpertiseFallen(Fighter fallen)
     {
         var army = fallen.Army;
-        if (army?.Hero == null || !army.Hero.Has(510)) return;
+        if (army?.Hero == null || !army.Hero.Has(HeroKit.Vengeance)) return;
         foreach (var f in Fighters)
             if (!f.Dead && ReferenceEquals(f.Army, army) && !ReferenceEquals(f, fallen))
                 GainRage(f, 2);
@@ -526,7 +526,7 @@ public sealed partial class Battle
             f.Hero = new HeroState(hero, f.Def);
             f.Def = f.Hero.BuildDef();
             f.Hp = f.MaxHp = HeroMaxHp(f);
-            if (hero.Trinket == 22) AddBuff(f, BuffKind.Regen, 10, -1);
+            if (hero.Trinket == HeroKit.HealingCharm) AddBuff(f, BuffKind.Regen, 10, -1);
             heroes.Add(f);
             NamedSpawn(f);
         }
@@ -539,8 +539,8 @@ public sealed partial class Battle
                 f.Hp = Math.Max(1, (int)((long)f.Hp * hp / Math.Max(1, f.MaxHp)));
                 f.MaxHp = hp;
             }
-            int r6 = ExV(f, 506, 5);
-            int r3 = ExV(f, 634, 3);
+            int r6 = ExV(f, HeroKit.FieldMedicine, 5);
+            int r3 = ExV(f, HeroKit.Overlord, 3);
             if (r6 > 0) AddBuff(f, BuffKind.Regen, r6, -1);
             if (r3 > 0) AddBuff(f, BuffKind.Regen, r3, -1);
             int sigReg = SigSum(f, HeroSkills.SigWhat.Regen);
@@ -550,11 +550,11 @@ public sealed partial class Battle
         // Only one enemy army's 610 slow applies, however many have it; the same goes for 636.
         if (!f.IsDoor && !f.IsTower)
             foreach (var a in Armies)
-                if (a.Camp != f.Camp && a.Hero != null && a.Hero.Has(610))
+                if (a.Camp != f.Camp && a.Hero != null && a.Hero.Has(HeroKit.EightTrigrams))
                 { AddBuff(f, BuffKind.Velocity, 800, 6000); break; }
         if (!f.IsDoor && !f.IsTower)
             foreach (var a in Armies)
-                if (a.Camp != f.Camp && a.Hero != null && a.Hero.Has(636))
+                if (a.Camp != f.Camp && a.Hero != null && a.Hero.Has(HeroKit.Gravity))
                 { AddBuff(f, BuffKind.Velocity, 850, 8000); break; }
     }
 
@@ -564,11 +564,11 @@ public sealed partial class Battle
         var pm = PolicyOf(f);
         int percent = HitRageMs;
         int flat = 0;
-        if (JobOf(f) == 3204) percent += ExV(f, 601, 100);
+        if (JobOf(f) == 3204) percent += ExV(f, HeroKit.GreenDragon, 100);
         percent += NewHp(f);
         if (f.Def.Type == PawnType.Pikeman)
-            percent += ExV(f, 606, 100) + ExV(f, 511, 120);
-        percent += ExV(f, 634, 60);
+            percent += ExV(f, HeroKit.SouthernHorde, 100) + ExV(f, HeroKit.ThickHides, 120);
+        percent += ExV(f, HeroKit.Overlord, 60);
         if (pm != null)
         {
             percent += pm.HomeHp * 10;
@@ -667,19 +667,19 @@ public sealed partial class Battle
         {
             int mul = HitRageMs;
             bool ranged = f.Def.Type == PawnType.Archer;
-            mul += ExV(f, 505, 100) + ExV(f, 615, 150) + ExV(f, 622, 100)
-                 + ExV(f, 626, 80) + ExV(f, 629, 120);
-            if (ranged) mul += ExV(f, 620, 100) + ExV(f, 635, 80);
-            if (hero != null && hero.Trinket == 26) mul += 80;
+            mul += ExV(f, HeroKit.ForcedMarch, 100) + ExV(f, HeroKit.GrandeArmee, 150) + ExV(f, HeroKit.Relativity, 100)
+                 + ExV(f, HeroKit.VeniVidiVici, 80) + ExV(f, HeroKit.ThirdArmy, 120);
+            if (ranged) mul += ExV(f, HeroKit.MerryMen, 100) + ExV(f, HeroKit.Bagration, 80);
+            if (hero != null && hero.Trinket == HeroKit.WarHorn) mul += 80;
             if (pm != null) mul += pm.SwiftFeet * 10;
             v = v * mul / HitRageMs;
         }
         else if (pm != null && pm.SwiftFeet > 0)
             v = v * (HitRageMs + pm.SwiftFeet * 10) / HitRageMs;
         if (TimeMs - f.EnterMs < 12000)
-            v = v * (HitRageMs + ExV(f, 602, 200)) / HitRageMs;
+            v = v * (HitRageMs + ExV(f, HeroKit.HefeiRaid, 200)) / HitRageMs;
         if (f.Hero == null && f.Def.Mounted && TimeMs - f.EnterMs < 10000)
-            v = v * (HitRageMs + ExV(f, 632, 200)) / HitRageMs;
+            v = v * (HitRageMs + ExV(f, HeroKit.Blitzkrieg, 200)) / HitRageMs;
         if (heroes.Count > 0) v = v * NamedVelocity(f) / HitRageMs;
         // Velocity never falls below 10, which also keeps 80000 / velocity finite.
         return Math.Max(10, v * PacePct / 100);
@@ -691,8 +691,8 @@ public sealed partial class Battle
         if (f.Hero == null && f.Def.Type == PawnType.Archer)
         {
             if (f.Def.Id == 3302)
-                t = t * (HitRageMs - ExV(f, 608, 120)) / HitRageMs;
-            t = t * (HitRageMs - ExV(f, 635, 80)) / HitRageMs * (HitRageMs - ExV(f, 517, 100)) / HitRageMs;
+                t = t * (HitRageMs - ExV(f, HeroKit.BowPrincess, 120)) / HitRageMs;
+            t = t * (HitRageMs - ExV(f, HeroKit.Bagration, 80)) / HitRageMs * (HitRageMs - ExV(f, HeroKit.QuickQuivers, 100)) / HitRageMs;
         }
         if (f.Hp * 2 < f.MaxHp && Sp(f) == SoldierLines.Fury)
             t = t * 770 / HitRageMs;   // Below half HP, with no ramp.

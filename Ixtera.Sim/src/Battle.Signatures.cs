@@ -17,7 +17,7 @@ namespace Ixtera.Sim
 			foreach (var a in Armies)
 				if (a.Hero?.Expertise != null)
 					foreach (var e in a.Hero.Expertise)
-						if (HeroSkills.SigById(e > 10000 ? e - 10000 : e) != null) sigAny = true;
+						if (HeroSkills.SigById(e > HeroKit.FieldSig ? e - HeroKit.FieldSig : e) != null) sigAny = true;
 			return sigAny;
 		}
 

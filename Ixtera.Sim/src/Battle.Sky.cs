@@ -51,7 +51,7 @@ namespace Ixtera.Sim
                         if (shooter == null) burn = Math.Max(1, p.Damage * JobSkills.CloudPoison / 1000);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                         {
-                            int ms = JobSkills.CloudMs + (shooter != null ? JobEx(shooter, 552, 2000) : 0);
+                            int ms = JobSkills.CloudMs + (shooter != null ? JobEx(shooter, HeroKit.Virulence, 2000) : 0);
                             AddBuff(e, BuffKind.Burn, burn, ms, shooter);
                             AddBuff(e, BuffKind.HealCut, JobSkills.HealCut, ms, shooter);
                         }
@@ -61,8 +61,8 @@ namespace Ixtera.Sim
                     Hit(target, p.Damage);
                     if (!target.Dead && shooter != null)
                     {
-                        int extra = (200 + JobEx(shooter, 553, 50) + ExV(shooter, 609, 100)) * power / 1000;
-                        AddBuff(target, BuffKind.DamageTaken, 1000 + extra, JobSkills.MarkMs + JobEx(shooter, 553, 2000), shooter);
+                        int extra = (200 + JobEx(shooter, HeroKit.ThePrey, 50) + ExV(shooter, HeroKit.Duel, 100)) * power / 1000;
+                        AddBuff(target, BuffKind.DamageTaken, 1000 + extra, JobSkills.MarkMs + JobEx(shooter, HeroKit.ThePrey, 2000), shooter);
                     }
                     else if (!target.Dead)
                         AddBuff(target, BuffKind.DamageTaken, JobSkills.MarkTaken, JobSkills.MarkMs, shooter);
@@ -71,7 +71,7 @@ namespace Ixtera.Sim
                     {
                         radius = 1;
                         int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * JobSkills.FireRainBurn / 1000
-                            * (1000 + (shooter != null ? JobEx(shooter, 555, 500) : 0)) / 1000);
+                            * (1000 + (shooter != null ? JobEx(shooter, HeroKit.PitchArrows, 500) : 0)) / 1000);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                             if (e == target || shooter != null)
                             {
@@ -88,16 +88,16 @@ namespace Ixtera.Sim
                     radius = 1;
                     Hit(target, p.Damage);
                     if (!target.Dead)
-                        AddBuff(target, BuffKind.Stun, 0, JobSkills.MeteorStunMs + (shooter != null ? JobEx(shooter, 560, 500) : 0), shooter);
+                        AddBuff(target, BuffKind.Stun, 0, JobSkills.MeteorStunMs + (shooter != null ? JobEx(shooter, HeroKit.TwinStars, 500) : 0), shooter);
                     if (shooter != null)
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
-                            if (e != target) Hit(e, Blow(e, JobSkills.MeteorSplash * (1000 + JobEx(shooter, 560, 200)) / 1000));
+                            if (e != target) Hit(e, Blow(e, JobSkills.MeteorSplash * (1000 + JobEx(shooter, HeroKit.TwinStars, 200)) / 1000));
                     break;
                 case 3405:
                     radius = 1;
                     Hit(target, p.Damage);
                     if (!target.Dead)
-                        AddBuff(target, BuffKind.Stun, 0, JobSkills.IceStunMs + (shooter != null ? JobEx(shooter, 559, 500) : 0), shooter);
+                        AddBuff(target, BuffKind.Stun, 0, JobSkills.IceStunMs + (shooter != null ? JobEx(shooter, HeroKit.DeepFreeze, 500) : 0), shooter);
                     foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                         if (e != target)
                         {
@@ -110,7 +110,7 @@ namespace Ixtera.Sim
                         radius = 1;
                         Hit(target, p.Damage);
                         int burn = Math.Max(1, (shooter != null ? shooter.Def.Attack : p.Damage) * JobSkills.InfernoBurn / 1000);
-                        int ms = JobSkills.InfernoMs + (shooter != null ? JobEx(shooter, 558, 1000) : 0);
+                        int ms = JobSkills.InfernoMs + (shooter != null ? JobEx(shooter, HeroKit.Wildfire, 1000) : 0);
                         foreach (var e in EnemiesWithin(target.Cell, 1, p.AttackerCamp))
                             AddBuff(e, BuffKind.Burn, burn, ms, shooter);
                         break;
@@ -160,7 +160,7 @@ namespace Ixtera.Sim
                     {
                         SkillHit(f, target, AttackerDamage(f, target, 1000), false);
                         // The troop-level skill-duration mod applies only to non-heroes.
-                        int ms = JobSkills.FrenzyMs + JobEx(f, 541, 2000) + (f.Hero != null ? 0 : f.Mods?.SkillMs ?? 0);
+                        int ms = JobSkills.FrenzyMs + JobEx(f, HeroKit.BloodFrenzy, 2000) + (f.Hero != null ? 0 : f.Mods?.SkillMs ?? 0);
                         AddBuff(f, BuffKind.AttackTime, JobSkills.FrenzySwing, ms, f);
                         AddBuff(f, BuffKind.Lifesteal, JobSkills.FrenzyLifesteal, ms, f);
                         cell = f.Cell;
@@ -178,7 +178,7 @@ namespace Ixtera.Sim
                             int id = occupant[line[d]];
                             var behind = id >= 0 ? Get(id) : null;
                             if (behind != null && behind != target && !behind.Dead && behind.Camp != f.Camp && !behind.IsDoor && !behind.IsTower)
-                                SkillHit(f, behind, AttackerDamage(f, behind, JobSkills.ImpaleBehind + JobEx(f, 542, 300)), false);
+                                SkillHit(f, behind, AttackerDamage(f, behind, JobSkills.ImpaleBehind + JobEx(f, HeroKit.LongSpears, 300)), false);
                         }
                         break;
                     }
@@ -189,17 +189,17 @@ namespace Ixtera.Sim
                 case 3105:
                     SkillHit(f, target, AttackerDamage(f, target, 1000), false);
                     // Any nonzero job bonus widens the rally from 2 to 3 cells.
-                    radius = 2 + (JobEx(f, 545, 1000) > 0 ? 1 : 0);
+                    radius = 2 + (JobEx(f, HeroKit.EchoingHorn, 1000) > 0 ? 1 : 0);
                     cell = f.Cell;
                     foreach (var a in AlliesWithin(f.Cell, radius, f.Camp))
-                        AddBuff(a, BuffKind.Attack, JobSkills.WarhornAttack + ExV(f, 606, 100), JobSkills.WarhornMs, f);
+                        AddBuff(a, BuffKind.Attack, JobSkills.WarhornAttack + ExV(f, HeroKit.SouthernHorde, 100), JobSkills.WarhornMs, f);
                     break;
                 case 3203:
                     SkillHit(f, target, AttackerDamage(f, target, 1000), false);
                     radius = 1;
                     cell = f.Cell;
                     foreach (var a in AlliesWithin(f.Cell, 1, f.Camp))
-                        AddBuff(a, BuffKind.DamageTaken, Shield(JobSkills.BraceTaken - JobEx(f, 547, 100), power), JobSkills.BraceMs, f);
+                        AddBuff(a, BuffKind.DamageTaken, Shield(JobSkills.BraceTaken - JobEx(f, HeroKit.BracedSpears, 100), power), JobSkills.BraceMs, f);
                     break;
                 case 3204:
                     radius = 1;
@@ -207,7 +207,7 @@ namespace Ixtera.Sim
                     foreach (var e in EnemiesWithin(f.Cell, 1, f.Camp))
                     {
                         SkillHit(f, e, AttackerDamage(f, e, P(JobSkills.SlamBlow)), false);
-                        if (!e.Dead) AddBuff(e, BuffKind.Velocity, JobSkills.SlamSlow, JobSkills.SlamMs + JobEx(f, 548, 1000), f);
+                        if (!e.Dead) AddBuff(e, BuffKind.Velocity, JobSkills.SlamSlow, JobSkills.SlamMs + JobEx(f, HeroKit.HallowedHammers, 1000), f);
                     }
                     // The ring around f already hit any adjacent target; only a target further off
                     // is struck here, so no one is hit twice.
@@ -410,13 +410,13 @@ namespace Ixtera.Sim
             int c = HeroSkills.RageOf(hs.Loadout.Active);
             // A skill with no rage cost needs no charge, and none of the cuts apply.
             if (c <= 0) return 0;
-            int cut = hs.PassiveValue(411) + (PolicyOf(f)?.CaptainsOath ?? 0) * 10;
-            if (hs.Loadout.Trinket == 23) cut += 200;
-            if (hs.Loadout.Has(611))
+            int cut = hs.PassiveValue(HeroKit.SwiftMind) + (PolicyOf(f)?.CaptainsOath ?? 0) * 10;
+            if (hs.Loadout.Trinket == HeroKit.Hourglass) cut += 200;
+            if (hs.Loadout.Has(HeroKit.Patience))
                 cut += 250;
-            if (hs.Loadout.Has(622))
+            if (hs.Loadout.Has(HeroKit.Relativity))
                 cut += 150;
-            if (hs.Loadout.Has(637))
+            if (hs.Loadout.Has(HeroKit.GeneralStaff))
                 cut += 200;
             cut += NewRageCut(f);
             cut = Math.Min(700, cut);

@@ -646,7 +646,7 @@ public sealed partial class Battle
             bool jolted = lastJolt;
             ApplyHit(f, f.Id, f.Camp, target, dmg, false, false, crit: lastCrit);
             if (jolted && !target.Dead)
-                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + JobEx(f, 557, 500), f);
+                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + JobEx(f, HeroKit.Chaos, 500), f);
         }
     }
 
@@ -665,7 +665,7 @@ public sealed partial class Battle
             if (p.Skill != 0) { LandSkillShot(p, attacker, target); continue; }
             ApplyHit(attacker, p.AttackerId, p.AttackerCamp, target, p.Damage, true, false, crit: p.Crit);
             if (p.Jolt && !target.Dead)
-                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + (attacker != null ? JobEx(attacker, 557, 500) : 0), attacker);
+                AddBuff(target, BuffKind.Stun, 0, JobSkills.WildJoltMs + (attacker != null ? JobEx(attacker, HeroKit.Chaos, 500) : 0), attacker);
         }
     }
 
