@@ -378,10 +378,10 @@ namespace Ixtera.View
             // Heroes training at the Drill Ground, each with the time to its next level.
             foreach (var t in mine.HeroTraining)
             {
-                var army = world.Armies.Find(a => a.Id == t.Item1);
+                var army = world.Armies.Find(a => a.Id == t.Hero);
                 if (army?.Hero != null)
                 {
-                    Note($"{HeroLabel(army.Hero)} trains: {Mathf.Max(0f, (t.Item2 - world.TimeMs + 999) / 1000)} s to its next level.", UiTheme.You);
+                    Note($"{HeroLabel(army.Hero)} trains: {Mathf.Max(0f, (t.ReadyMs - world.TimeMs + 999) / 1000)} s to its next level.", UiTheme.You);
                 }
             }
             Note("Heroes train at the Drill Ground (its window lists the heroes at home).", UiTheme.InkSoft);

@@ -96,7 +96,7 @@ namespace Ixtera.View {
       if (o.Burns.Count > 0) AmountRow("Burns", o.Burns, UiTheme.Warn);
       // The idle line names Uses, or the first of AlsoUses when Uses is negative. That second case
       // needs AlsoUses to hold at least one entry.
-      if (o.Idle) Note($"Idle: it needs {Res.Names[d.Uses >= 0 ? d.Uses : d.AlsoUses[0].Item1].ToLowerInvariant()} in store.", UiTheme.Bad);
+      if (o.Idle) Note($"Idle: it needs {Res.Names[d.Uses >= 0 ? d.Uses : d.AlsoUses[0].Good].ToLowerInvariant()} in store.", UiTheme.Bad);
       if (World.PathBase(b.Type) == World.Farm)
         Note($"{World.SeasonNames[world.Season]}: farms make {World.SeasonFood[world.Season]}% food · {World.SeasonNames[(world.Season + 1) % 4]} in {world.SeasonLeftMs / 60000 + 1} min", UiTheme.InkSoft);
       var group = World.LimitGroup(b.Type);

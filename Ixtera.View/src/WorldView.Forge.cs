@@ -263,7 +263,7 @@ public sealed partial class WorldView
                 Gui.TopLeft(Text(card, $"{Exclusives.Name(ss.Picked)}  {Stars(ss.Study)}  <size=18>(exclusive, only for {PawnTable.Get(ss.Picked, 1)?.Name}s)</size>", 24f, GuiPro.Ink, TextAlignmentOptions.Left).rectTransform, 76f, 4f, width - 140f, 34f);
                 (Items.Stat basic, int floor, int ceiling) = SmithExclusives.Basic(ss.Picked);
                 List<string> lines = new() { Items.StatText(basic, SmithExclusives.BasicAt(ss.Picked, ss.Study)), SmithExclusives.FixedText(ss.Picked, ss.Study) };
-                if (ss.Extra >= 0) lines.Add("extra: " + Items.StatText(SmithExclusives.Extras[ss.Extra].Item1, SmithExclusives.Extras[ss.Extra].Item2));
+                if (ss.Extra >= 0) lines.Add("extra: " + Items.StatText(SmithExclusives.Extras[ss.Extra].Stat, SmithExclusives.Extras[ss.Extra].Amount));
                 else lines.Add($"extra effect at Blacksmith Lv.{8}");
                 foreach (int piece in new[] { ss.Merge1, ss.Merge2 }) if (piece != 0) lines.Add($"merged: {Items.Name(piece)} ({Items.StudyOf(piece)}/8)");
                 TextMeshProUGUI eff = Text(card, string.Join("  ·  ", lines) + $"\nforge {CostText(World.ExclusiveForgeCost(i))}, {world.ForgeTime(Me, World.ExclusiveForgeSeconds(i))} s", 18f, GuiPro.InkSoft, TextAlignmentOptions.Left);

@@ -198,7 +198,7 @@ namespace Ixtera.View
         /// <summary>What a building of yours is doing this instant, and the colour to show it in.
         /// Going up, waiting for a builder, short of workers, or working: the shortage only
         /// happens to things that need workers.</summary>
-        ValueTuple<string, Color> StateOf(int c)
+        (string, Color) StateOf(int c)
         {
             var b = world.Buildings[c];
             var def = World.DefOf(b.Type);
