@@ -498,7 +498,7 @@ public sealed partial class WorldView {
 		if (armyPanel == null) return;
 		// The card is designed 1500 wide with 16 margin each side; the scale is capped at S, so on
 		// a 1000-wide canvas it becomes 968 / 1500 ≈ 0.65 when S is larger than that.
-		float v = Mathf.Min(S, (ScreenFit.CanvasWidth - 32f) / ArmyPanelW);
+		float v = Mathf.Min(UiScale, (ScreenFit.CanvasWidth - 32f) / ArmyPanelW);
 		armyPanel.localScale = new Vector3(v, v, 1f);
 	}
 

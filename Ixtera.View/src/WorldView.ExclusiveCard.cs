@@ -118,10 +118,10 @@ namespace Ixtera.View
             Ui.Fill(dim); dim.GetComponent<Image>().raycastTarget = true;
             // Fixed size, not the prefab's.
             RectTransform fit = Ui.At(Ui.Rect(root, "Fit"), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
-                Vector2.zero, new Vector2(EW, EH));
+                Vector2.zero, new Vector2(ExclusiveW, ExclusiveH));
             // The card shrinks to fit a narrow canvas with 16 units of margin each side and to at
             // most 1048 units high, but never grows past its own size: k is at most 1.
-            float k = Mathf.Min(new[] { 1f, (ScreenFit.CanvasWidth - 32f) / EW, 1048f / EH });
+            float k = Mathf.Min(new[] { 1f, (ScreenFit.CanvasWidth - 32f) / ExclusiveW, 1048f / ExclusiveH });
             fit.localScale = new Vector3(k, k, 1f);
             exCard = Gui.Spawn("Popup_Box_02_DecoLine_Basic", fit);
             Ui.Fill(exCard);
@@ -173,9 +173,9 @@ namespace Ixtera.View
             WorldArmy a = world.Armies.Find(x => x.Id == exArmy.Id);
             if (a == null) { CloseExclusiveCard(); return; }
             exArmy = a;
-            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", exBody), EW / 2 - 230, 26f, 460, 62), "EXCLUSIVE WEAPON");
+            Gui.SetText(Gui.TopLeft(Gui.Spawn("Label_Tapered_01_Yellow", exBody), ExclusiveW / 2 - 230, 26f, 460, 62), "EXCLUSIVE WEAPON");
             // Button_Close_Circle_01: the circle-x at the corner.
-            var close = Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", exBody), EW - 136, 26f, 103, 105);
+            var close = Gui.TopLeft(Gui.Spawn("Button_Close_Circle_01", exBody), ExclusiveW - 136, 26f, 103, 105);
             Gui.Pressable(close, () => CloseExclusiveCard());
             PlayerProfile me = NetClient.Instance != null ? NetClient.Instance.Mine : null;
             // Every change needs the army at its capital, not marching and not in battle.
@@ -275,7 +275,7 @@ namespace Ixtera.View
             foreach (var rec in chosen)
             {
                 // Rows stop 140 units above the card's foot.
-                if (y > EH - 140f) break;   // what doesn't fit is left out, not drawn over the card's edge
+                if (y > ExclusiveH - 140f) break;   // what doesn't fit is left out, not drawn over the card's edge
                 int rid = rec.Id;
                 RectTransform row = Gui.TopLeft(Gui.Block(exBody, GuiPro.Cream, "Fits").rectTransform, 60, y, 1180, 150f - 50f);
                 // The weapon's picture.

@@ -14,11 +14,11 @@ namespace Ixtera.View
         void BuildGoalCard(RectTransform root)
         {
             RectTransform gc = goalCard = Ui.At(Ui.Rect(root, "Goal"),
-                new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f * S, -116f * S),
-                new Vector2(440f * S, 0f));
-            VerticalLayoutGroup col = Ui.VStack(gc, 8f * S);
-            col.padding = new RectOffset((int)(26f * S), (int)(26f * S),
-                (int)(24f * S), (int)(26f * S));
+                new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f * UiScale, -116f * UiScale),
+                new Vector2(440f * UiScale, 0f));
+            VerticalLayoutGroup col = Ui.VStack(gc, 8f * UiScale);
+            col.padding = new RectOffset((int)(26f * UiScale), (int)(26f * UiScale),
+                (int)(24f * UiScale), (int)(26f * UiScale));
             Ui.FitContent(gc, false, true);
             // Pack cards are paper with a rope border; the sim's dark Panel reads wrong on tan.
             Image bg = gc.gameObject.AddComponent<Image>();
@@ -31,27 +31,27 @@ namespace Ixtera.View
             packBorder.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
             Ui.Fill(packBorder);
             RectTransform head = Ui.Rect(gc, "Head");
-            Ui.HStack(head, 10f * S);
+            Ui.HStack(head, 10f * UiScale);
             RectTransform tag = Gui.Spawn("Label_Tapered_01_Yellow", head);
-            Ui.Size(tag, 150f, 46f * S);
+            Ui.Size(tag, 150f, 46f * UiScale);
             Gui.SetText(tag, "GOAL");
-            goalTitle = Gui.Text(gc, "", 34f * S, GuiPro.Ink, TextAlignmentOptions.Left, false);
-            goalText = Gui.Text(gc, "", 24f * S, GuiPro.InkSoft, TextAlignmentOptions.Left, false);
+            goalTitle = Gui.Text(gc, "", 34f * UiScale, GuiPro.Ink, TextAlignmentOptions.Left, false);
+            goalText = Gui.Text(gc, "", 24f * UiScale, GuiPro.InkSoft, TextAlignmentOptions.Left, false);
             RectTransform barRow = Gui.Spawn("Slider_01_Green", gc);
-            Ui.Size(barRow, -1f, 40f * S);
+            Ui.Size(barRow, -1f, 40f * UiScale);
             goalBar = barRow.GetComponent<Slider>();
             // The bar shows progress only. The range is 0 to 1, matching the clamped progress
             // value.
             if (goalBar != null) { goalBar.interactable = false; goalBar.minValue = 0; goalBar.maxValue = 1; goalBar.value = 0; }
             RectTransform showBtn = Gui.Spawn("Button_02_Yellow", gc);
-            Ui.Size(showBtn, -1f, 76f * S);
+            Ui.Size(showBtn, -1f, 76f * UiScale);
             var show = Gui.SetText(showBtn, "Show me");
-            if (show != null) show.fontSize = 34f * S;
+            if (show != null) show.fontSize = 34f * UiScale;
             Gui.Pressable(showBtn, ShowGoal);
             var details = gc.gameObject.AddComponent<UiButton>();
             details.Background = bg;
             details.OnClick = ShowGoal;
-            Tween.SlideIn(gc, new Vector2(-480f * S, 0f), 0.45f, 0.25f);
+            Tween.SlideIn(gc, new Vector2(-480f * UiScale, 0f), 0.45f, 0.25f);
         }
 
         void SetGoal(string title, string text, float progress)
@@ -100,7 +100,7 @@ namespace Ixtera.View
         void BarButton(string label, string icon, Action onClick)
         {
             RectTransform tab = Gui.Spawn("Tab_01", bottomBar);
-            Ui.Size(tab, 196f * S, Slot);
+            Ui.Size(tab, 196f * UiScale, Slot);
             Gui.OnlyStates(tab, new[] { "Normal" });
             RectTransform normal = Gui.Child(tab, "Normal");
             RectTransform tabBody = normal ?? tab;
@@ -110,11 +110,11 @@ namespace Ixtera.View
                 Image g = glyph.GetComponent<Image>(); g.sprite = Gui.Pro?.Sprite(icon);
                 g.enabled = g.sprite != null; g.preserveAspect = true;
                 Ui.At(glyph, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-                    new Vector2(0f, -8f * S), new Vector2(84f * S, 84f * S));
+                    new Vector2(0f, -8f * UiScale), new Vector2(84f * UiScale, 84f * UiScale));
             }
-            var txt = Gui.Text(tabBody, label, 30f * S, Color.white, TextAlignmentOptions.Center, false, true);
+            var txt = Gui.Text(tabBody, label, 30f * UiScale, Color.white, TextAlignmentOptions.Center, false, true);
             Ui.At(txt.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-                new Vector2(0f, 8f * S), new Vector2(190f * S, 40f * S));
+                new Vector2(0f, 8f * UiScale), new Vector2(190f * UiScale, 40f * UiScale));
             txt.textWrappingMode = TextWrappingModes.NoWrap;
             Gui.Pressable(tab, onClick);
             // Each later tab starts its bounce 0.05 seconds after the one before, producing a
@@ -125,14 +125,14 @@ namespace Ixtera.View
         UiButton ClockButton(RectTransform parent, string prefab, string word, float width, Action onClick)
         {
             RectTransform b = Gui.Spawn(prefab, parent);
-            Ui.Size(b, width, 72f * S);
+            Ui.Size(b, width, 72f * UiScale);
             var t = Gui.SetText(b, word);
             if (t != null)
             {
-                t.fontSize = 32f * S;
+                t.fontSize = 32f * UiScale;
                 t.textWrappingMode = TextWrappingModes.NoWrap;
                 t.enableAutoSizing = true;
-                t.fontSizeMin = 20f * S; t.fontSizeMax = 32f * S;
+                t.fontSizeMin = 20f * UiScale; t.fontSizeMax = 32f * UiScale;
             }
             Tween.Bounce(b, 0.4f, 0.5f);
             return Gui.Pressable(b, onClick);
@@ -143,16 +143,16 @@ namespace Ixtera.View
         {
             observerBar = Ed.Panel(root, Ed.Paper, "Observer", true).rectTransform;
             Ui.At(observerBar, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-                new Vector2(0f, -14f * S), new Vector2(0f, 84f * S));
+                new Vector2(0f, -14f * UiScale), new Vector2(0f, 84f * UiScale));
             Ui.FitContent(observerBar, true, false);
-            HorizontalLayoutGroup row = Ui.HStack(observerBar, 12f * S, 0, TextAnchor.MiddleCenter);
-            row.padding = new RectOffset((int)(18f * S), (int)(18f * S),
-                (int)(10f * S), (int)(10f * S));
+            HorizontalLayoutGroup row = Ui.HStack(observerBar, 12f * UiScale, 0, TextAnchor.MiddleCenter);
+            row.padding = new RectOffset((int)(18f * UiScale), (int)(18f * UiScale),
+                (int)(10f * UiScale), (int)(10f * UiScale));
             string room = NetClient.Instance != null ? NetClient.Instance.RoomName : "";
             Ui.Size(Gui.Text(observerBar,
                 "Watching <b>" + room + "</b> as its admin  ·  the whole map  ·  " +
                 "nothing can be changed", 26f, GuiPro.Ink, TextAlignmentOptions.Left, false),
-                -1f, 60f * S);
+                -1f, 60f * UiScale);
             Gui.Button(observerBar, "Map", ButtonStyle.Secondary, () => ToggleWorldMap(), 64f, 140f);
             Gui.Button(observerBar, "Leave", ButtonStyle.Danger,
                 () => { Lobby.BackToLobby(); }, 64f, 160f);
@@ -434,13 +434,13 @@ namespace Ixtera.View
             bg.color = new Color(0.118f, 0.118f, 0.122f, 0.86f);
             // Index 0 puts the newest note at the top, so the last child is always the oldest.
             card.SetSiblingIndex(0);
-            HorizontalLayoutGroup row = Ui.HStack(card, 12f * S);
-            row.padding = new RectOffset((int)(14f * S), (int)(22f * S), (int)(12f * S), (int)(12f * S));
-            Ui.Size(card, 540f * S, -1f);
-            Ui.Size(Ui.Panel(card, colour, 6f * S, "Stripe"), 10f * S, 56f * S);
-            if (icon != null) Ui.Icon(card, icon, 56f * S);
+            HorizontalLayoutGroup row = Ui.HStack(card, 12f * UiScale);
+            row.padding = new RectOffset((int)(14f * UiScale), (int)(22f * UiScale), (int)(12f * UiScale), (int)(12f * UiScale));
+            Ui.Size(card, 540f * UiScale, -1f);
+            Ui.Size(Ui.Panel(card, colour, 6f * UiScale, "Stripe"), 10f * UiScale, 56f * UiScale);
+            if (icon != null) Ui.Icon(card, icon, 56f * UiScale);
             Ui.Size(Gui.Text(card, text + (onTap != null ? "  <color=#FFD84A>Tap</color>" : ""),
-                26f * S, Color.white, TextAlignmentOptions.Left, false), -1f, -1f, 1f);
+                26f * UiScale, Color.white, TextAlignmentOptions.Left, false), -1f, -1f, 1f);
             Tween.PopIn(card, 0.3f, 0f, 0.85f);
             Toast t = card.gameObject.AddComponent<Toast>();
             // A note with a tap action stays 9 seconds instead of 6, giving time to act on it.
@@ -584,7 +584,7 @@ namespace Ixtera.View
         RectTransform Row(float spacing = 14f)
         {
             RectTransform r = Ui.Rect(sheetBody, "Row");
-            Ui.HStack(r, spacing * S);
+            Ui.HStack(r, spacing * UiScale);
             return r;
         }
 
@@ -593,13 +593,13 @@ namespace Ixtera.View
             if (Pack) { PackHeader(icon, title, subtitle); return; }
 
             RectTransform r = Row(18f);
-            Ui.Icon(r, icon, 96f * S);
+            Ui.Icon(r, icon, 96f * UiScale);
             RectTransform titles = Ui.Rect(r, "Titles");
-            Ui.VStack(titles, 2f * S);
+            Ui.VStack(titles, 2f * UiScale);
             Ui.Size(titles, -1f, -1f, 1f);
-            Ui.Label(titles, title, 44f * S, UiTheme.Ink, TextAnchor.MiddleLeft, true);
-            if (!string.IsNullOrEmpty(subtitle)) Ui.Label(titles, subtitle, 26f * S, UiTheme.InkSoft, TextAnchor.MiddleLeft, false);
-            Ui.Size(Ui.Button(r, "X", null, ButtonStyle.Secondary, CloseSheet, 80f * S), 80f * S, 80f * S);
+            Ui.Label(titles, title, 44f * UiScale, UiTheme.Ink, TextAnchor.MiddleLeft, true);
+            if (!string.IsNullOrEmpty(subtitle)) Ui.Label(titles, subtitle, 26f * UiScale, UiTheme.InkSoft, TextAnchor.MiddleLeft, false);
+            Ui.Size(Ui.Button(r, "X", null, ButtonStyle.Secondary, CloseSheet, 80f * UiScale), 80f * UiScale, 80f * UiScale);
         }
 
         static string LandIcon(int type)

@@ -185,8 +185,8 @@ namespace Ixtera.View
         private RectTransform exBody;
         private WorldArmy exArmy;
         private int smeltFrom;
-        private const float EW = 1300f;
-        private const float EH = 860f;
+        private const float ExclusiveW = 1300f;
+        private const float ExclusiveH = 860f;
         private Canvas hud;
         private TMP_Text landText;
         private TMP_Text soldiersText;
@@ -256,7 +256,7 @@ namespace Ixtera.View
         public Material propMaterial;
         public Material overlayMaterial;
         public UiTheme theme;
-        public const float S = 1f;
+        public const float UiScale = 1f;
         private const float KayKitScale = 0.8660258f;
         private const int ChunkSize = 32;
         private const float SmallPropsUntil = 45f;
