@@ -269,7 +269,7 @@ namespace Ixtera.Sim
         public long EndUnixMs;
         public int MyUid;
         public readonly List<Row> Rows = new List<Row>();
-        public readonly List<(byte Currency, int Amount, int Big)> Gains = new List<(byte, int, int)>();
+        public readonly List<(byte Kind, int Id, int Count)> Gains = new List<(byte, int, int)>();
 
         /// <summary>
         /// Null when no row carries MyUid.
@@ -290,9 +290,9 @@ namespace Ixtera.Sim
                 w.Write(r.Counted);
             }
             w.Write(Gains.Count);
-            // Each gain is a currency byte followed by two ints, matching the tuple read back
+            // Each gain is a kind byte followed by two ints, matching the tuple read back
             // below.
-            foreach ((byte cur, int amt, int big) in Gains) { w.Write(cur); w.Write(amt); w.Write(big); }
+            foreach ((byte kind, int id, int count) in Gains) { w.Write(kind); w.Write(id); w.Write(count); }
         }
 
         public static MatchResult Read(BinaryReader r)

@@ -62,7 +62,7 @@ public sealed class Realm
     public readonly HashSet<int> ExclusivesLost = [];
     public readonly List<(int Kind, long ReadyMs)> ExclusiveMend = [];
     public readonly List<HeroLoadout> FallenHeroes = [];
-    public readonly List<(HeroLoadout, long)> Reviving = [];
+    public readonly List<(HeroLoadout Hero, long ReadyMs)> Reviving = [];
     public readonly List<(int Hero, long ReadyMs)> HeroTraining = [];
     public int Unlocking;
     public long UnlockReadyMs;

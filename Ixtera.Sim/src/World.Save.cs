@@ -205,7 +205,7 @@ public sealed partial class World
             w.Write(b.Sides.Count);
             foreach (var (inner, outer) in b.Sides) { w.Write(b.Battle.Armies.IndexOf(inner)); w.Write(Armies.IndexOf(outer)); }
             w.Write(b.Queue.Count);
-            foreach (var (arm, ix) in b.Queue) { w.Write(Armies.IndexOf(arm)); w.Write(ix); }
+            foreach (var (arm, from) in b.Queue) { w.Write(Armies.IndexOf(arm)); w.Write(from); }
         }
 
         w.Write(CapitalTruceMs);

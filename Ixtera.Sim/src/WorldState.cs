@@ -152,7 +152,7 @@ public sealed class WorldBattle
     /// </summary>
     public int Defender = -1;
     public int Dropped, Broken;
-    public readonly List<(WorldArmy Host, int Side)> Queue = [];
+    public readonly List<(WorldArmy Host, int From)> Queue = [];
     public readonly HashSet<int> Players = [];
     public int SentHome, HorsesHome, HorsesDied;
     /// <summary>

@@ -81,7 +81,7 @@ namespace Ixtera.View
             if (realm == null) return false;
             foreach (var h in realm.FallenHeroes) if (h.PortraitId == portrait) return true;
             foreach (var h in realm.HireRevived) if (h != null && h.PortraitId == portrait) return true;
-            foreach (var pair in realm.Reviving) if (pair.Item1.PortraitId == portrait) return true;
+            foreach (var pair in realm.Reviving) if (pair.Hero.PortraitId == portrait) return true;
             return false;
         }
 
@@ -319,7 +319,7 @@ namespace Ixtera.View
             var rows = new List<(HeroLoadout h, int heroId, int kind, WorldArmy a, int index)>();
             foreach (var a in w.Armies) if (a.Owner == me && a.Hero != null) rows.Add((a.Hero, a.Hero.HeroId, 0, a, -1));
             for (int i = 0; i < realm.FallenHeroes.Count; i++) rows.Add((realm.FallenHeroes[i], realm.FallenHeroes[i].HeroId, 1, null, i));
-            foreach (var pair in realm.Reviving) { var h = pair.Item1; rows.Add((h, h.HeroId, 2, null, -1)); }
+            foreach (var pair in realm.Reviving) { var h = pair.Hero; rows.Add((h, h.HeroId, 2, null, -1)); }
             // Queue entries are matched to HireRevived and HireWhat by index, and either list may
             // be shorter than the queue.
             for (int i = 0; i < realm.HireQueue.Count; i++)

@@ -220,7 +220,7 @@ namespace Ixtera.View
             b.Weather = Observe.Weather;
             if (Observe.Shots) StartCoroutine(Observe.Shoot(id, new[] { 3f, 9f, 16f }));
             // A battle without a label is titled by its id.
-            string title = System.Array.Find(Observe.Battles, x => x.Item1 == id).Item2 ?? id;
+            string title = System.Array.Find(Observe.Battles, x => x.Id == id).Title ?? id;
             Use(b, $"{title}  ·  {(Observe.Weather == WeatherLevel.None ? "clear" : Sim.World.LevelName(Observe.Weather))}", b.Grid.Radius);
         }
 

@@ -319,9 +319,9 @@ namespace Ixtera.View {
 			// 1, so a skin colour not in the table (FindIndex gives -1) shows as entry 1 rather
 			// than as "none".
 			int sk = looking.Skinned ? Mathf.Max(1, Array.FindIndex(SkinPaint.Colours, c => Approximately(c.Item2, looking.skin))) : 0;
-			RectTransform skinRow = LookRow(lookLeft, "Skin", SkinPaint.Colours[sk].Item1,
-				() => { looking.skin = SkinPaint.Colours[(sk + 1) % SkinPaint.Colours.Length].Item2; LookChanged(); },
-				() => { looking.skin = SkinPaint.Colours[(sk + SkinPaint.Colours.Length - 1) % SkinPaint.Colours.Length].Item2; LookChanged(); });
+			RectTransform skinRow = LookRow(lookLeft, "Skin", SkinPaint.Colours[sk].Name,
+				() => { looking.skin = SkinPaint.Colours[(sk + 1) % SkinPaint.Colours.Length].Colour; LookChanged(); },
+				() => { looking.skin = SkinPaint.Colours[(sk + SkinPaint.Colours.Length - 1) % SkinPaint.Colours.Length].Colour; LookChanged(); });
 			Ui.Size(Ui.Rect(skinRow, "Gap"), 84f, RowH, -1f);
 			if (looking.Skinned) Ui.Size(EdPanel(skinRow, looking.skin, 8f, "Swatch").rectTransform, 44f, 44f, -1f);
 

@@ -426,19 +426,19 @@ namespace Ixtera.View
             yield return new WaitForSeconds(1.5f);
             lookTable = false;
             spin = false;
-            var guanYu = ShootLook(1101, "attach-guanyu", SkinPaint.Colours[1].Item2, new[] { "Long_beard_black" });
+            var guanYu = ShootLook(1101, "attach-guanyu", SkinPaint.Colours[1].Colour, new[] { "Long_beard_black" });
             while (guanYu.MoveNext()) yield return guanYu.Current;
             var einstein = ShootLook(1404, "attach-einstein", Color.clear, new[] { "Einstein_hair", "Einstein_moustache" });
             while (einstein.MoveNext()) yield return einstein.Current;
             var sidePart = ShootLook(1104, "attach-sidepart", Color.clear, new[] { "Side_part_hair", "Toothbrush_moustache" });
             while (sidePart.MoveNext()) yield return sidePart.Current;
-            var newton = ShootLook(1405, "attach-newton", SkinPaint.Colours[3].Item2, new[] { "Newton_wig" });
+            var newton = ShootLook(1405, "attach-newton", SkinPaint.Colours[3].Colour, new[] { "Newton_wig" });
             while (newton.MoveNext()) yield return newton.Current;
 
             // From here each step sets the scene, waits for it to settle, and then shoots. The
             // yield return null after each shot gives the capture a frame before the next change.
             GoTo(LookTargets().FindIndex(t => t.Spec != null && t.Spec.Name == "Infantry"));
-            looking.skin = SkinPaint.Colours[7].Item2;
+            looking.skin = SkinPaint.Colours[7].Colour;
             looking.attachments = new List<LookAttachment> { Attachments.Fit("Custom Attachments/Long_beard_black") };
             LookChanged();
             yield return new WaitForSeconds(1f);

@@ -142,12 +142,12 @@ namespace Ixtera.View
                 result.Rows.Add(new MatchResult.Row { Rank = 2, Uid = 2,        Name = "Alice the Bold",   Tiles = 52,           Hero = 5, Weapon = 5, Counted = true });
                 result.Rows.Add(new MatchResult.Row { Rank = 3, Uid = 3,        Name = "Commander 4410023", Tiles = 12,          Hero = 4, Weapon = 4, Counted = true });
                 result.Rows.Add(new MatchResult.Row { Rank = 4, Uid = 4,        Name = "late eve",          Tiles = 3,           Counted = false });
-                result.Gains.Add(((byte)0, 1101, 2));
-                result.Gains.Add(((byte)0, 1302, 1));
-                result.Gains.Add(((byte)0, 1401, 3));
-                result.Gains.Add(((byte)1, 3306, 2));
-                result.Gains.Add(((byte)1, 3104, 1));
-                result.Gains.Add(((byte)1, 3405, 3));
+                result.Gains.Add((Rewards.HeroKind, 1101, 2));
+                result.Gains.Add((Rewards.HeroKind, 1302, 1));
+                result.Gains.Add((Rewards.HeroKind, 1401, 3));
+                result.Gains.Add((Rewards.WeaponKind, 3306, 2));
+                result.Gains.Add((Rewards.WeaponKind, 3104, 1));
+                result.Gains.Add((Rewards.WeaponKind, 3405, 3));
 
                 ShowResult(result);
                 yield return new WaitForSeconds(1f);

@@ -99,7 +99,7 @@ namespace Ixtera.View
         }
 
         // What can be watched: an id and a line that describes it.
-        public static readonly (string, string)[] Battles =
+        public static readonly (string Id, string Title)[] Battles =
         {
             ("field-beasts", "A forest (trees in the way): 12 of yours v 8 beasts"),
             ("field-bandits", "A quarry (rocks in the way): 12 of yours v 8 bandits"),

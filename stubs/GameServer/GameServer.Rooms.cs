@@ -62,7 +62,7 @@ namespace Ixtera.Server
 
         byte[] SkinsOf(Room r)
         {
-            var all = new List<(int Id, List<SkinRecord> Keys)>();
+            var all = new List<(int Id, List<SkinRecord> Skins)>();
             foreach (var kv in r.Seats) all.Add((kv.Value, byUid[kv.Key].Profile.Skins));
             return Net.Message(Net.SkinsOf, w => Skins.WriteAll(w, all));
         }
