@@ -32,6 +32,9 @@ namespace Ixtera.View
             // the armoury, books, scrolls, the drill order, where the army stands and the level
             // cap. A value printed here but left out
             // of the key would go stale on screen.
+            // Books and scrolls are used only in the capital, by an army that is neither marching
+            // nor in a battle.
+            var ready = army.Cell == world.Players[Me].Capital && !army.Marching && army.BattleId == 0;
             var key = new StringBuilder().Append(army.Troops[index].Id).Append('/').Append(army.Troops[index].Level)
                 .Append('/').Append(army.Troops[index].Mounted).Append('/').Append(unitSlot).Append('/').Append(World.XpOf(army, index))
                 .Append('/').Append(World.HealthOf(army, index));
@@ -45,7 +48,7 @@ namespace Ixtera.View
             foreach (var own in realm.Armoury) key.Append('a').Append(own.Key).Append('=').Append(own.Value);
             key.Append('b').Append(realm.Amount(Res.Books)).Append('s').Append(realm.Amount(Res.Scrolls))
                .Append('q').Append(world.DrillOrderOf(Me, army.Id, index))
-               .Append('r').Append(army.Cell == world.Players[Me].Capital && !army.Marching && army.BattleId == 0)
+               .Append('r').Append(ready)
                .Append('o').Append(OwnGround(army)).Append('m').Append(world.MaxUnitLevel(Me));
             var repaint = key.ToString();
             // An unchanged key means the card on screen is still right, so nothing is torn down.
@@ -122,9 +125,6 @@ namespace Ixtera.View
                 + "\n" + (troop.Mounted ? "on a horse" : SoldierLines.CanRide(troop) ? "on foot (can ride)" : "on foot");
             Gui.TopLeft(Gui.Text(who, readout, 24, GuiPro.Ink, TMPro.TextAlignmentOptions.Left).rectTransform, 20, 256, 480, 240);
 
-            // Books and scrolls are used only in the capital, by an army that is neither marching
-            // nor in a battle.
-            var ready = army.Cell == world.Players[Me].Capital && !army.Marching && army.BattleId == 0;
             // The job it will train as, the troop card has to have picked one first.
             var pickedJob = 0;
             // A basic unit trains as the first unlocked job whose basic line is this unit's id.
