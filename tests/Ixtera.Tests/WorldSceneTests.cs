@@ -22,6 +22,16 @@ public class WorldSceneTests
         return data;
     }
 
+    // The World scene loaded in this process, past the lobby's Play and the mode's tour.
+    static void InRealm()
+    {
+        InGame.Load("World", pastChapter1: true);
+        Assert.Equal("", Engine.Execute("click Play"));
+        Engine.RunFrames(60);
+        Engine.Execute("click Skip");                        // the mode's tour
+        Engine.RunFrames(30);
+    }
+
     [Fact]
     public void OfflineTheLobbyOpensAndPlayGivesTheRealmWithItsHud()
     {
@@ -37,11 +47,7 @@ public class WorldSceneTests
     [Fact]
     public void AHouseBuiltThroughItsConfirmBoxSpendsWoodAndRisesAfterItsBuildTime()
     {
-        InGame.Load("World", pastChapter1: true);
-        Assert.Equal("", Engine.Execute("click Play"));
-        Engine.RunFrames(60);
-        Engine.Execute("click Skip");                        // the mode's tour
-        Engine.RunFrames(30);
+        InRealm();
 
         World w = WorldSession.World;
         int me = WorldSession.Me;
@@ -72,11 +78,7 @@ public class WorldSceneTests
     [Fact]
     public void TheGoodsPageOpensTheGuideOfItsLastRow()
     {
-        InGame.Load("World", pastChapter1: true);
-        Assert.Equal("", Engine.Execute("click Play"));
-        Engine.RunFrames(60);
-        Engine.Execute("click Skip");                        // the mode's tour
-        Engine.RunFrames(30);
+        InRealm();
 
         ResourceGuide.ShowGoods(WorldSession.World.RealmOf(WorldSession.Me));   // as the Goods chip does
         Engine.RunFrames(10);
