@@ -384,7 +384,6 @@ namespace Ixtera.View
             }
 
             // Battles on the ground: two ranks, swords crossed above them.
-            TidyCaptains();
             foreach (WorldBattle wb in world.Battles)
             {
                 // A battle shows when its cell is visible or when you take part in it.
@@ -422,6 +421,9 @@ namespace Ixtera.View
                 ArmyPiece(prop, "sword", swords * Matrix4x4.TRS(new Vector3(0, 0.45f, 0), Quaternion.Euler(0, 0, 35 + swing), Vector3.one * 1.1f));
                 ArmyPiece(prop, "sword", swords * Matrix4x4.TRS(new Vector3(0, 0.45f, 0), Quaternion.Euler(0, 0, -35 - swing), Vector3.one * 1.1f));
             }
+
+            // Figures not placed this frame, in the field or in a battle, are hidden or freed.
+            TidyCaptains();
 
             DrawTraderCarts(prop);
             DrawBarnHorses(prop);

@@ -91,6 +91,33 @@ public class WorldSceneTests
     }
 
     [Fact]
+    public void AFightOnTheMapKeepsItsFiguresFromFrameToFrame()
+    {
+        InRealm();
+        var dolls = StoryAssets.Load().characters.characters;              // a blank doll for each look, for the figures
+        foreach (SoldierLooks.LookSpec look in SoldierLooks.Looks)
+            dolls.Add(new CharacterLibrary.Character { pack = look.Pack, name = look.Character, prefab = new GameObject(look.Character) });
+
+        World w = WorldSession.World;
+        int me = WorldSession.Me;
+        WorldArmy troop = w.Armies.Find(a => a.Owner == me);
+        int plot = -1;
+        foreach (int c in w.OwnedCells(me))
+            for (int d = 0; d < 6; d++)
+                if (w.Map.Neighbor(c, d) is int n && plot < 0 && n >= 0 && w.Owner[n] < 0 && w.CanAttack(me, n) == null && w.GarrisonOf(n).Count > 0) plot = n;
+        Assert.Null(WorldSession.Do(new Command { Kind = CommandKind.March, A = troop.Id, B = plot }));
+        for (int i = 0; i < 100 && troop.BattleId == 0; i++) Engine.RunFrames(10);
+        Assert.NotEqual(0, troop.BattleId);
+        Engine.RunFrames(2);
+        CaptainActor[] shown = UnityEngine.Object.FindObjectsByType<CaptainActor>(FindObjectsSortMode.None);
+        Assert.True(shown.Length >= 2);                                     // the troop's captain and the holding's
+        Engine.RunFrames(5);
+        Assert.All(shown, f => Assert.True(f != null && f.gameObject.activeSelf));
+        dolls.Clear();
+        Lobby.Passed = false;
+    }
+
+    [Fact]
     public void TheWindowsTestOpensEveryBuildingWindowAndIsDone()
     {
         string output = PlayerRun.Run("", 120, "-windowstest");
