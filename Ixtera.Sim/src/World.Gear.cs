@@ -589,10 +589,12 @@ public sealed partial class World
     {
         if (player < 0 || player >= Players.Count) return "no such player";
         var p = Players[player];
-        // Both refusals come before any land or troop is touched, so a refused restart leaves the
-        // player as they were.
+        // All three refusals come before any land or troop is touched, so a refused restart leaves
+        // the player as they were.
         foreach (var a in Armies) if (a.Owner == player && a.BattleId != 0) return "a troop of yours is fighting: wait for it to end";
         foreach (var b in Battles) if (b.Defender == player) return "your land is under attack: wait for the battle to end";
+        int cell = FreshSite(-1);
+        if (cell < 0) return "no free land to start on";
         for (int i = 0; i < Owner.Length; i++) if (Owner[i] == player)
         {
             if (Buildings != null && Buildings[i].Type != 0) SetBuilding(i, default);
@@ -617,8 +619,6 @@ public sealed partial class World
         var gift = new List<string>();                                                               // the old start's gift sites go
         foreach (var k in StoryPlaces.Keys) if (k.StartsWith(player + ":gift:")) gift.Add(k);
         foreach (var k in gift) StoryPlaces.Remove(k);
-        int cell = FreshSite(-1);
-        if (cell < 0) return "no free land to start on";
         PlaceCapital(p, cell);
         ScheduleThreat(p.Id, TimeMs + ThreatFirstMs);                                   // a restart is a fresh first hour
         Reports.Add(new BattleReport { Cell = cell, WinnerPlayer = -1, Players = new[] { player }, Text = $"{p.Name} begins again" });

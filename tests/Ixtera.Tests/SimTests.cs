@@ -30,6 +30,26 @@ public class SimTests
     }
 
     [Fact]
+    public void ARestartWithNoFreshLandIsRefusedAndLeavesTheCommanderAsTheyWere()
+    {
+        var map = new WorldMap(16, 16);
+        var world = new World(map, 12345u);
+        for (int i = 0; i < map.Count; i++) { map.Type[i] = Land.Crop; map.Level[i] = (byte)(map.Distance(i, world.Centre) < 10 ? 1 : 0); }   // none of it ten steps out
+        var you = world.AddPlayer("You", false);
+        int home = map.IndexOf(new Hex(3, 4));
+        world.Grant(you.Id, home);
+        Assert.Null(world.Found(you.Id, home));
+        world.SeatCamp(you, home, 9001, 6, 3201);
+        int hero = you.Hero;
+
+        Assert.Equal("no free land to start on", world.Apply(new Command { Kind = CommandKind.Restart, Player = you.Id, A = hero == 9003 ? 9002 : 9003 }));
+        Assert.Equal(home, you.Capital);
+        Assert.Equal(7, you.Tiles);
+        Assert.Contains(world.Armies, a => a.Owner == you.Id);
+        Assert.Equal(hero, you.Hero);
+    }
+
+    [Fact]
     public void ATroopAllOnHorsesMarchesFasterThanOneOnFoot()
     {
         var map = new WorldMap(16, 16);
