@@ -178,8 +178,9 @@ namespace Ixtera.Server
         }
 
         /// <summary>What the account knows and the client may not claim: a named hero's tier and
-        /// expertise, an account weapon's tier and effects, and whether a reset is paid (its Coins
-        /// taken once the world has done it). The Coins a paid reset costs, else 0.</summary>
+        /// expertise, an account weapon's tier and effects, a smelt's donor weapon (its tier and
+        /// effects, its fragments taken once the world has done it), and whether a reset is paid
+        /// (its Coins taken once the world has done it). The Coins a paid reset costs, else 0.</summary>
         int FromAccount(World w, ref Command cmd, PlayerProfile p)
         {
             int a = cmd.A, b = cmd.B;
@@ -194,6 +195,10 @@ namespace Ixtera.Server
                     var weapon = p.Exclusives.Find(x => x.Id == b);
                     cmd.C = weapon?.Tier ?? 0;
                     cmd.S = weapon?.Effects != null ? string.Join(",", weapon.Effects) : "";
+                    return 0;
+                case CommandKind.Smelt:
+                    var donor = p.Exclusives.Find(x => x.Id == b);
+                    cmd.S = donor?.Effects != null && donor.Fragments >= Exclusives.SmeltFragments ? donor.Tier + "," + string.Join(",", donor.Effects) : "";
                     return 0;
                 case CommandKind.Policy:
                 case CommandKind.SmithSlot:
@@ -240,6 +245,7 @@ namespace Ixtera.Server
                 commands.Add(cmd);
                 string err = w.Apply(cmd);
                 if (err == null && coins > 0) { a.Profile.Coins -= coins; Changed(a); }
+                if (err == null && cmd.Kind == CommandKind.Smelt) { a.Profile.Exclusives.Find(x => x.Id == cmd.B).Fragments -= Exclusives.SmeltFragments; Changed(a); }
                 if (cmd.Kind == CommandKind.Join && r.Joining.Remove(uid))
                 {
                     if (w.Players.Count > players)
